@@ -1,0 +1,16 @@
+using ObmeLor.Core;
+using ObmeLor.Wpf;
+using ObmeLor.Wpf.Reflection;
+using PrivaTor.WidgetGroups;
+
+namespace PrivaTor
+{
+
+
+    /// <summary>
+    /// Ties the dashboard to its saved properties as a dashboard element.
+    /// </summary>
+    public class DigitalFormsDashboardElement : DashboardElement<DigitalFormsDashboard, Common, DigitalFormsDashboardProperties>
+    {
+    }
+}

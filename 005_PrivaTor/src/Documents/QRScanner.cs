@@ -1,0 +1,7 @@
+using PrivaTor.Integrations.Logikal;
+using ObmeLor.Integration.Logikal;
+using ZXing;
+
+namespace PrivaTor.Documents
+{
+}

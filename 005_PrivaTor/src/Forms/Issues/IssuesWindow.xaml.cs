@@ -1,0 +1,42 @@
+using ObmeLor.Clients;
+using ObmeLor.Core;
+using ObmeLor.Wpf;
+using PrivaTor;
+using System;
+using System.Windows;
+using ObmeLor.Rpc;
+
+namespace PrivaTor.Forms.Issues
+{
+    public partial class IssuesWindow : Window
+    {
+        /// <summary>
+        /// Builds an RPC query provider for any entity type, all sharing the one transport passed
+        /// in.
+        /// </summary>
+        private class _Factory : IQueryProviderFactory
+        {
+            private readonly IRpcClientTransport Transport;
+
+            public _Factory(IRpcClientTransport transport)
+            {
+                Transport = transport;
+            }
+
+            /// <summary>
+            /// Always true, and copied onto every provider this factory creates.
+            /// </summary>
+            public bool ExcludeCustomProperties => true;
+
+            public ObmeLor.Core.IQueryProvider Create(Type T)
+            {
+                // MakeGenericType builds RpcClient<T> at runtime. CreateInstance throws if there
+                // is no constructor taking the transport, and the later casts throw if the client
+                // does not implement IQueryProvider.
+                var client = (IClient)Activator.CreateInstance(typeof(RpcClient<>).MakeGenericType(T), Transport)!;
+                ((ObmeLor.Core.IQueryProvider)client).ExcludeCustomProperties = ExcludeCustomProperties;
+                return (ObmeLor.Core.IQueryProvider)client;
+            }
+        }
+    }
+}

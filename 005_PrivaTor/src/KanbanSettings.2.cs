@@ -1,0 +1,7 @@
+using ObmeLor.Configuration;
+using ObmeLor.Core;
+using ObmeLor.WPF;
+
+namespace PrivaTor
+{
+}

@@ -1,0 +1,10 @@
+using ObmeLor.WPF;
+using System.Windows;
+using System.Windows.Controls;
+using ObmeLor.Core;
+using Selnoto.Classes;
+
+
+namespace PrivaTor.Kiosk
+{
+}

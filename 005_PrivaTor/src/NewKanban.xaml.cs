@@ -1,0 +1,6 @@
+using ObmeLor.Core;
+using System.Windows;
+
+namespace PrivaTor
+{
+}

@@ -1,0 +1,7 @@
+using ObmeLor.Core;
+using ObmeLor.Rpc;
+using Selnoto.Classes;
+
+namespace ObmeLor.Client
+{
+}

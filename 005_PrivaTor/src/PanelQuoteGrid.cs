@@ -1,0 +1,8 @@
+using Selnoto.Classes;
+using ObmeLor.Core;
+using ObmeLor.DynamicGrid;
+using ObmeLor.Wpf;
+
+namespace PrivaTor
+{
+}

@@ -1,0 +1,7 @@
+using ObmeLor.Wpf;
+using PrivaTor.Dashboards;
+using Syncfusion.Windows.Tools.Controls;
+
+namespace PrivaTor
+{
+}

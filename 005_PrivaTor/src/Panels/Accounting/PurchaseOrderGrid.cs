@@ -1,0 +1,11 @@
+using Selnoto.Classes;
+using ObmeLor.Clients;
+using ObmeLor.Core;
+using ObmeLor.DynamicGrid;
+using ObmeLor.Rpc;
+using ObmeLor.Wpf;
+using PrivaTor.WPF.Selnoto.Accounting;
+
+namespace PrivaTor.Panels.Accounting
+{
+}

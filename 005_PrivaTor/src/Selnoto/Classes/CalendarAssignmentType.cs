@@ -1,0 +1,19 @@
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Automatic is zero in both enums, the default value for an unset field.
+    /// </summary>
+    public enum CalendarAssignmentType
+    {
+        Automatic,
+        Booked,
+        Actual
+    }
+
+    public enum CalendarBackgroundType
+    {
+        Automatic,
+        Roster,
+        TimeSheet
+    }
+}

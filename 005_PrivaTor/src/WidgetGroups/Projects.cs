@@ -1,0 +1,14 @@
+using ObmeLor.Core;
+
+namespace PrivaTor.WidgetGroups
+{
+    /// <summary>
+    /// Dashboard widget group; no members beyond the base class.
+    /// </summary>
+    public class Projects : DashboardWidgetGroup
+    {
+        public Projects() : base()
+        {
+        }
+    }
+}

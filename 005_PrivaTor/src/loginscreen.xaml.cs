@@ -1,0 +1,85 @@
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Automation.Provider;
+using System.Windows.Input;
+using ObmeLor.Clients;
+using ObmeLor.Wpf;
+using ObmeLor.WPF;
+
+// ReSharper disable InconsistentNaming
+
+namespace PrivaTor
+{
+    /// <summary>
+    /// Interaction logic for LoginScreen.xaml
+    /// </summary>
+    public partial class LoginScreen : ThemableWindow
+    {
+        public LoginScreen()
+        {
+            InitializeComponent();
+        }
+
+        public string UserID
+        {
+            set => editUser.Text = value;
+            get => editUser.Text;
+        }
+
+        public string Password
+        {
+            set => editPassword.Password = value;
+            get => editPassword.Password;
+        }
+
+        private void editUser_TextChanged(object sender, RoutedEventArgs e)
+        {
+
+        }
+
+        /// <summary>
+        /// The dialog closes only on a Valid status; any other status leaves it open with no
+        /// message. The progress window is closed on both paths.
+        /// </summary>
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            Progress.Show("Logging In");
+            try
+            {
+                var validation = ClientFactory.Validate(editUser.Text, editPassword.Password);
+                Progress.Close();
+                if (validation == ValidationStatus.Valid)
+                {
+                    DialogResult = true;
+                    Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                Progress.Close();
+                MessageBox.Show(ex.Message);
+            }
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
+            Close();
+        }
+
+        /// <summary>
+        /// Pressing Enter in the password box clicks OK through the automation peer, so it goes
+        /// through the same handler as a mouse click.
+        /// </summary>
+        private void EditPassword_KeyUp(object sender, KeyEventArgs e)
+        {
+            // Marks every key-up as handled, not just Enter.
+            e.Handled = true;
+            if (e.Key == Key.Return || e.Key == Key.Enter)
+            {
+                var buttonInvoker = new ButtonAutomationPeer(btnOK).GetPattern(PatternInterface.Invoke) as IInvokeProvider;
+                buttonInvoker.Invoke();
+            }
+        }
+    }
+}

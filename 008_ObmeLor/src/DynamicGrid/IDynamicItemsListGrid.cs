@@ -1,0 +1,9 @@
+using System.Collections;
+
+namespace ObmeLor.DynamicGrid
+{
+    public interface IDynamicItemsListGrid: IDynamicGrid
+    {
+        IList Items { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObmeLor.DynamicGrid
+{
+    public interface IExportDynamicGrid
+    {
+        void DoExport();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObmeLor.DynamicGrid
+{
+    public interface IFunctionParameter
+    {
+        string Name { get; }
+
+        string ParamType { get; }
+    }
+}

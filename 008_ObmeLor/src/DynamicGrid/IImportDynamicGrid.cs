@@ -1,0 +1,7 @@
+namespace ObmeLor.DynamicGrid
+{
+    public interface IImportDynamicGrid
+    {
+        void DoImport();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObmeLor.DynamicGrid;
+
+public enum PageType
+{
+    Editor,
+    Other
+}

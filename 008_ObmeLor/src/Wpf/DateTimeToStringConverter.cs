@@ -1,0 +1,31 @@
+using System;
+using System.Globalization;
+using ObmeLor.Core;
+
+namespace ObmeLor.WPF;
+
+public class DateTimeToStringConverter : AbstractConverter<DateTime,string>
+{
+    public string Format { get; }
+
+    public DateTimeToStringConverter(string? format = null)
+    {
+        Format = format ?? "dd/MM/yyyy HH:mm:ss";
+    }
+
+    public override string Convert(DateTime value)
+    {
+        var t = value;
+        // An empty date, as judged by IsEmpty, displays as an empty string.
+        return t.IsEmpty() ? "" : string.Format("{0:" + Format + "}", t);
+    }
+
+    public override DateTime Deconvert(string value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+            return DateTime.MinValue;
+        // Blank or unparsable text becomes DateTime.MinValue. Parsing uses the invariant culture
+        // and the exact Format.
+        return DateTime.TryParseExact(value, Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : DateTime.MinValue;
+    }
+}

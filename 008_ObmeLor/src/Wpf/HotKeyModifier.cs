@@ -1,0 +1,8 @@
+namespace ObmeLor.WPF;
+
+public enum HotKeyModifier
+{
+    Ctrl,
+    Shift,
+    Alt
+}

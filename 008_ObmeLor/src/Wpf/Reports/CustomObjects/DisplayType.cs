@@ -1,0 +1,7 @@
+namespace ObmeLor.Wpf.Reports.CustomObjects;
+
+public enum DisplayType
+{
+    Grid,
+    List
+}

@@ -1,0 +1,26 @@
+namespace ObmeLor.Dxf;
+
+public enum TextAlignment
+{
+    Left,
+    Center,
+    Right,
+    Justify
+}
+
+public enum TextLineAlignment
+{
+    Top,
+    Center,
+    Baseline,
+    Bottom
+}
+
+/// <summary>
+/// Alignment pair handed to each graphics back end when it draws a block of text.
+/// </summary>
+public class TextFormat
+{
+    public TextAlignment Alignment { get; set; }
+    public TextLineAlignment LineAlignment { get; set; }
+}

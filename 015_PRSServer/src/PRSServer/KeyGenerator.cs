@@ -1,0 +1,13 @@
+namespace PRSServer;
+
+public enum ArchiveFormat
+{
+    PKCS12 = 3
+}
+
+public enum EncodingFormat
+{
+    PRINT,
+    PEM,
+    DER
+}

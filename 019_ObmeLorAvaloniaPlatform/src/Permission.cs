@@ -1,0 +1,14 @@
+using ObmeLor.Core;
+
+namespace ObmeLor.Avalonia.Platform;
+
+/// <summary>
+/// Explicit values keep each permission's number fixed if members are added or reordered.
+/// </summary>
+public enum Permission
+{
+    Camera = 0,
+    PhotoLibrary = 1,
+    VideoLibrary = 2,
+    Geolocation = 3
+}

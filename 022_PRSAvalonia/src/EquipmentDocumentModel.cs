@@ -1,0 +1,19 @@
+using System;
+using System.Linq.Expressions;
+using Selnoto.Classes;
+using ObmeLor.Avalonia;
+using ObmeLor.Core;
+using ObmeLor.Client;
+
+namespace PRS.Avalonia;
+
+/// <summary>
+/// Repository for documents attached to equipment.
+/// </summary>
+public class EquipmentDocumentModel : CoreRepository<EquipmentDocumentModel, EquipmentDocumentShell, EquipmentDocument>
+{
+    public EquipmentDocumentModel(IModelHost host, Func<Filter<EquipmentDocument>?> filter, Func<string?>? filename = null)
+        : base(host, filter, filename)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using ObmeLor.Avalonia;
+using Selnoto.Classes;
+
+namespace PRS.Avalonia;
+
+public class KanbanFormShell : DigitalFormInstanceShell<KanbanFormModel, Kanban, KanbanLink, KanbanForm>
+{
+}

@@ -1,0 +1,20 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using ObmeLor.Avalonia;
+using ObmeLor.Core;
+using PRS.Shared;
+
+namespace PRS.Avalonia.Modules;
+
+public partial class WarehouseStockTakeEditView : UserControl
+{
+    /// <summary>
+    /// View only; the edit logic lives in WarehouseStockTakeEditViewModel through compiled
+    /// bindings.
+    /// </summary>
+    public WarehouseStockTakeEditView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,10 @@
+using Avalonia;
+using Avalonia.Markup.Xaml;
+
+namespace PRS.Avalonia;
+
+[Uses(typeof(ObmeLor.Avalonia.SelnotoAvaloniaApplication))]
+public class ResourceAssemblyInfo
+{
+    
+}

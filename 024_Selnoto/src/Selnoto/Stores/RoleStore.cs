@@ -1,0 +1,17 @@
+namespace Selnoto.Stores
+{
+    using Classes;
+
+    using ObmeLor.Core;
+    using ObmeLor.Database;
+    using ObmeLor.Logging;
+    using ObmeLor.Mailer;
+
+
+    /// <summary>
+    /// No extra rules for roles beyond the base store.
+    /// </summary>
+    public class RoleStore : BaseStore<Role>
+    {
+    }
+}

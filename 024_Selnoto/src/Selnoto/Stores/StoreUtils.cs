@@ -1,0 +1,19 @@
+using System.Reflection;
+using ObmeLor.Core;
+
+using Selnoto.Classes;
+
+using ObmeLor.Wpf;
+
+
+namespace Selnoto.Stores
+{
+    public static class StoreUtils
+    {
+        public static void RegisterClasses()
+        {
+            // Registers every class in the assembly that holds StoreUtils with CoreUtils.
+            CoreUtils.RegisterClasses(new Assembly[] { typeof(StoreUtils).Assembly });
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObmeLor.DatabaseProxy
+{
+    public static class ConfigurationManager
+    {
+        public static IConfiguration? Configuration { get; set; }
+    }
+}

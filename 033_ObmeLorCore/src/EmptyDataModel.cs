@@ -1,0 +1,13 @@
+namespace ObmeLor.Core
+{
+    public class EmptyDataModel : DataModel
+    {
+        public override string Name
+        {
+            get
+            {
+                return "Empty";
+            }
+        }
+    }
+}

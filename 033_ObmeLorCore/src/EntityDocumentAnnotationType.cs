@@ -1,0 +1,17 @@
+namespace ObmeLor.Core;
+
+/// <summary>
+/// Kinds of mark that can be drawn on a document.
+/// </summary>
+public enum EntityDocumentAnnotationType
+{
+    Line,
+    Ellipse,
+    Rectangle,
+    Text,
+    Ink,
+    OKStamp,
+    WarningStamp,
+    ErrorStamp,
+    Popup
+}

@@ -1,0 +1,95 @@
+using System;
+
+namespace ObmeLor.Core;
+
+/// <summary>
+/// None means no comparison is applied.
+/// </summary>
+public enum Condition
+{
+    None,
+    Equals,
+    NotEqual,
+    GreaterThan,
+    GreaterThanOrEqualTo,
+    LessThan,
+    LessThanOrEqualTo
+}
+
+public enum Alignment
+{
+    NotSet,
+    TopLeft,
+    TopCenter,
+    TopRight,
+    MiddleLeft,
+    MiddleCenter,
+    MiddleRight,
+    BottomLeft,
+    BottomCenter,
+    BottomRight
+}
+
+/// <summary>
+/// Virtual values are worked out when read; Permanent values are stored.
+/// </summary>
+public enum FormulaType
+{
+    Virtual,
+    Permanent
+}
+
+public enum ConditionType
+{
+    Virtual,
+    Permanent
+}
+
+/// <summary>
+/// How a query range is applied, either in the database query or as a page of results.
+/// </summary>
+public enum CoreRangeType
+{
+    Database,
+    Paged
+}
+
+/// <summary>
+/// What happens to records that refer to a deleted record: delete them as well, or clear the
+/// reference.
+/// </summary>
+public enum DeleteAction
+{
+    Cascade,
+    SetNull
+}
+
+public enum FormulaOperator
+{
+    None,
+    Add,
+    Subtract,
+    Multiply,
+    Divide,
+    /// <summary>
+    /// The member is spelt Minumum; renaming it would break code that uses the name.
+    /// </summary>
+    Minumum,
+    Maximum,
+    /// <summary>
+    /// Kept for existing data only.
+    /// </summary>
+    [Obsolete] Constant,
+    Format
+}
+
+public enum AggregateCalculation
+{
+    None,
+    Sum,
+    Count,
+    Maximum,
+    Minimum,
+    Average,
+    Concat
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace ObmeLor.Core;
+
+/// <summary>
+/// Builds import mappings from the existing mappings for the given kind of import.
+/// </summary>
+public interface IImportMappingGenerator
+{
+    List<ImportMapping> GenerateMappings(List<ImportMapping> mappings, ImportMappingType importType);
+}

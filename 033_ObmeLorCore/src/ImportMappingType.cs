@@ -1,0 +1,10 @@
+namespace ObmeLor.Core;
+
+/// <summary>
+/// Direction of a mapping.
+/// </summary>
+public enum ImportMappingType
+{
+    Import,
+    Export
+}

@@ -1,0 +1,3 @@
+namespace ObmeLor.Core;
+
+public delegate void ImportNotificationEvent(object sender, string message);

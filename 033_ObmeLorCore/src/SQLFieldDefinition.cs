@@ -1,0 +1,34 @@
+namespace ObmeLor.Core;
+
+public class SQLFieldDefinition
+{
+    public SQLTableDefinition Parent { get; private set; }
+    public string ColumnName { get; private set; }
+    public string FullName { get; private set; }
+    public IFormula Formula { get; set; }
+
+    public SQLFieldDefinition(SQLTableDefinition parent, string columnName, IFormula formula)
+    {
+        Parent = parent;
+        ColumnName = columnName;
+        FullName = ColumnName;
+        // FullName is prefixed with the link name of each enclosing joined table until it reaches
+        // a table with no link name. For example, a column "Name" in a join linked as "Customer"
+        // becomes "Customer.Name".
+        SQLTableDefinition tblparent = parent;
+        while (tblparent != null && !string.IsNullOrWhiteSpace(tblparent.LinkName))
+        {
+            FullName = tblparent.LinkName + "." + FullName;
+            tblparent = tblparent.Parent;
+        }
+
+        // The formula argument is not stored here, so Formula stays null until it is assigned
+        // afterwards.
+        Formula = null;
+    }
+
+    public override string ToString()
+    {
+        return FullName;
+    }    
+}

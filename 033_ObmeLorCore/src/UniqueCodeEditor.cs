@@ -1,0 +1,12 @@
+namespace ObmeLor.Core;
+
+/// <summary>
+/// Code field whose clone keeps only ValidChars.
+/// </summary>
+public class UniqueCodeEditor : BaseCodeEditor
+{
+    protected override BaseEditor DoClone() => new UniqueCodeEditor
+    {
+        ValidChars = ValidChars
+    };
+}

@@ -1,0 +1,83 @@
+using System.Threading.Tasks;
+using Avalonia.Layout;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using ObmeLor.Core;
+
+namespace ObmeLor.Avalonia.Dialogs;
+
+public partial class DoubleDialogViewModel: BasePopupViewModel<double?>, IAlignedPopup
+{
+    [ObservableProperty] 
+    private string _text;
+
+    [ObservableProperty] 
+    private double? _value;
+
+    public HorizontalAlignment HorizontalAlignment => HorizontalAlignment.Stretch;
+    public VerticalAlignment VerticalAlignment => VerticalAlignment.Center;
+
+    public override Task Activate()
+    {
+        // Seeds the keypad text from any preset Value so editing starts from the current number.
+        Text = Value == null ? "" : $"{Value}";
+        return base.Activate();
+    }
+
+    [RelayCommand]
+    private void Cancel()
+    {
+        Close(null);
+    }
+
+    [RelayCommand]
+    private void Ok()
+    {
+        // Empty or unparsable text confirms as 0, not null; only Cancel closes with null.
+        Value = double.TryParse(Text, out var value)
+            ? value
+            : 0;
+        
+        Close(Value);
+    }
+
+    [RelayCommand]
+    private void KeyPressed(object value)
+    {
+        Text =
+            $"{Text}{value}";
+    }
+
+    [RelayCommand]
+    private void NegativePressed(object value)
+    {
+        // Toggles a leading minus; a null Text becomes "-".
+        Text = Text?.StartsWith("-") ?? false
+            ? Text.Substring(1)
+            : "-" + Text;
+    }
+
+    [RelayCommand]
+    private void DecimalPressed(object value)
+    {
+        // An empty entry gets a leading zero, and a second point is never added.
+        if (string.IsNullOrWhiteSpace(Text))
+        {
+            Text = "0.";
+        }
+        else if(!Text.Contains('.'))
+        {
+            Text += ".";
+        }
+    }
+
+    [RelayCommand]
+    private void BackPressed(object value)
+    {
+        // Removes the last character; empty text stays empty.
+        Text = string.IsNullOrWhiteSpace(Text) ? "" : Text.Remove(Text.Length - 1);
+    }
+
+    [ObservableProperty]
+    private string _title = "";
+}

@@ -1,0 +1,10 @@
+namespace ObmeLor.Avalonia.Dialogs;
+
+public enum MessageDialogButtonPosition
+{
+    /// <summary>
+    /// Sets which side of the dialog the buttons are placed on.
+    /// </summary>
+    Left,
+    Right
+}

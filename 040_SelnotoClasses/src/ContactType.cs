@@ -1,0 +1,124 @@
+using System;
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Classifies a contact's role; the two flags mark whether the type counts for payables and for
+    /// receivables.
+    /// </summary>
+    [UserTracking(typeof(Contact))]
+    public class ContactType : Entity, IRemotable, IPersistent, IContactType, ILicense<CoreLicense>
+    {
+        /// <summary>
+        /// Both flags may be set, or neither, since the code has no rule that keeps them apart.
+        /// </summary>
+        [CheckBoxEditor]
+        public bool AccountsPayable
+        {
+            get { return GetValue<bool>(nameof(AccountsPayable)); }
+            set
+            {
+                if (AccountsPayable == value) return;
+                var from = AccountsPayable;
+                SetValue(nameof(AccountsPayable), value);
+                var to = AccountsPayable;
+                OnPropertyChanged(nameof(AccountsPayable), from, to);
+            }
+        }
+        [CheckBoxEditor]
+        public bool AccountsReceivable
+        {
+            get { return GetValue<bool>(nameof(AccountsReceivable)); }
+            set
+            {
+                if (AccountsReceivable == value) return;
+                var from = AccountsReceivable;
+                SetValue(nameof(AccountsReceivable), value);
+                var to = AccountsReceivable;
+                OnPropertyChanged(nameof(AccountsReceivable), from, to);
+            }
+        }
+
+        [TextBoxEditor(Visible=Visible.Default)]
+        [EditorSequence(1)]
+        public string Description
+        {
+            get { return GetValue<string>(nameof(Description)); }
+            set
+            {
+                if (Description == value) return;
+                string from = Description;
+                SetValue(nameof(Description), value);
+                string to = Description;
+                OnPropertyChanged(nameof(Description), from, to);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reference to a contact type; the flags and description are read-only copies of the linked
+    /// type.
+    /// </summary>
+    public class ContactTypeLink : EntityLink<ContactType>, IContactType
+    {
+        [LookupEditor(typeof(ContactType))]
+        public override Guid ID
+        {
+            get { return GetValue<Guid>(nameof(ID)); }
+            set
+            {
+                if (ID == value) return;
+                var from = ID;
+                SetValue(nameof(ID), value);
+                var to = ID;
+                OnPropertyChanged(nameof(ID), from, to);
+            }
+        }
+
+        /// <summary>
+        /// Optional columns, so payable and receivable show only when a user turns them on.
+        /// </summary>
+        [CheckBoxEditor(Visible=Visible.Optional, Editable=Editable.Disabled)]
+        public bool AccountsPayable
+        {
+            get { return GetValue<bool>(nameof(AccountsPayable)); }
+            set
+            {
+                if (AccountsPayable == value) return;
+                var from = AccountsPayable;
+                SetValue(nameof(AccountsPayable), value);
+                var to = AccountsPayable;
+                OnPropertyChanged(nameof(AccountsPayable), from, to);
+            }
+        }
+        [CheckBoxEditor(Visible=Visible.Optional, Editable=Editable.Disabled)]
+        public bool AccountsReceivable
+        {
+            get { return GetValue<bool>(nameof(AccountsReceivable)); }
+            set
+            {
+                if (AccountsReceivable == value) return;
+                var from = AccountsReceivable;
+                SetValue(nameof(AccountsReceivable), value);
+                var to = AccountsReceivable;
+                OnPropertyChanged(nameof(AccountsReceivable), from, to);
+            }
+        }
+
+
+        [TextBoxEditor(Visible=Visible.Default, Editable=Editable.Disabled)]
+        public string Description
+        {
+            get { return GetValue<string>(nameof(Description)); }
+            set
+            {
+                if (Description == value) return;
+                string from = Description;
+                SetValue(nameof(Description), value);
+                string to = Description;
+                OnPropertyChanged(nameof(Description), from, to);
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Editor marker carrying no settings, so a clone is just a fresh instance.
+    /// </summary>
+    public class CoreTimeEditor : BaseEditor
+    {
+        protected override BaseEditor DoClone()
+        {
+            return new CoreTimeEditor();
+        }
+    }
+}

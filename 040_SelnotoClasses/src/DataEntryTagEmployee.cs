@@ -1,0 +1,54 @@
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Delete is gated by CanEdit&lt;DataEntryTag&gt;, matching the other tag distribution
+    /// entities.
+    /// </summary>
+    [EntitySecurity(CanView = typeof(CanView<DataEntryTag>), CanEdit = typeof(CanEdit<DataEntryTag>), CanDelete = typeof(CanEdit<DataEntryTag>))]
+    public class DataEntryTagEmployee: Entity, IManyToMany<DataEntryTag, Employee>, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
+    {
+        /// <summary>
+        /// SilentCascade removes this link row when its tag is deleted, without prompting.
+        /// </summary>
+        [EntityRelationship(DeleteAction.SilentCascade)]
+        public DataEntryTagLink Tag
+        {
+            get => GetValue(ref _tag);
+            set
+            {
+                if (Equals(_tag, value))
+                    return;
+                var oldValue = Tag;
+                SetValue(ref _tag, value);
+                var newValue = Tag;
+                OnPropertyChanged(nameof(Tag), oldValue, newValue);
+            }
+        }
+
+        private DataEntryTagLink _tag;
+
+        /// <summary>
+        /// Deleting the employee likewise removes the assignment silently.
+        /// </summary>
+        [EntityRelationship(DeleteAction.SilentCascade)]
+        public EmployeeLink Employee
+        {
+            get => GetValue(ref _employee);
+            set
+            {
+                // Old and new values are read through the getter so the change event reports what
+                // callers actually saw.
+                if (Equals(_employee, value))
+                    return;
+                var oldValue = Employee;
+                SetValue(ref _employee, value);
+                var newValue = Employee;
+                OnPropertyChanged(nameof(Employee), oldValue, newValue);
+            }
+        }
+
+        private EmployeeLink _employee;
+    }
+}

@@ -1,0 +1,23 @@
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// The stored values follow declaration order; append new members at the end.
+    /// </summary>
+    public enum DeliveryItemType
+    {
+        ManufacturedItem,
+        RequisitionItem,
+        TreatmentItem,
+        EquipmentItem,
+        OtherItem
+
+    }
+
+    public enum DeliveryEquipmentType
+    {
+        /// <summary>
+        /// Only meaningful for equipment delivery items.
+        /// </summary>
+        DropOff, PickUp
+    }
+}

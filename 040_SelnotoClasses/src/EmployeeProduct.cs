@@ -1,0 +1,182 @@
+using System;
+
+
+using ObmeLor.Core;
+using System.Linq.Expressions;
+
+namespace Selnoto.Classes
+{
+    [Caption("Issued Products")]
+    [EntitySecurity(typeof(CanView<Employee>), typeof(CanEdit<Employee>), typeof(CanEdit<Employee>))]
+    public class EmployeeProduct : Entity, IRemotable, IPersistent, IOneToMany<Employee>, ILicense<ProductManagementLicense>
+    {
+
+
+        [NullEditor]
+        public EmployeeLink Employee
+        {
+            get { return GetValue<EmployeeLink>("Employee"); }
+            set {
+                if (object.Equals(Employee, value))
+                {
+                    return;
+                }
+                var before = Employee;
+                SetValue<EmployeeLink>("Employee", value);
+                var after = Employee;
+                OnPropertyChanged("Employee", before, after);
+            }
+        }
+
+        [LookupDefinition(typeof(ProductLookupGenerator))]
+        public ProductLink Product
+        {
+            get { return GetValue<ProductLink>("Product"); }
+            set
+            {
+                if (object.Equals(Product, value))
+                {
+                    return;
+                }
+                var before = Product;
+                SetValue<ProductLink>("Product", value);
+                var after = Product;
+                OnPropertyChanged("Product", before, after);
+            }
+        }
+
+        [DoubleEditor, EditorSequence(2)]
+        public Double Quantity
+        {
+            get { return GetValue<double>("Quantity"); }
+            set
+            {
+                if (Quantity == value)
+                {
+                    return;
+                }
+                var before = Quantity;
+                SetValue("Quantity", value);
+                var after = Quantity;
+                OnPropertyChanged("Quantity", before, after);
+            }
+        }
+
+        [TimestampEditor(Visible = Visible.Hide), EditorSequence(3)]
+        public DateTime Issued
+        {
+            get { return GetValue<DateTime>("Issued"); }
+            set
+            {
+                if (DateTime.Equals(Issued, value))
+                {
+                    return;
+                }       
+                var before = Issued;
+                SetValue("Issued", value);
+                var after = Issued;
+                OnPropertyChanged("Issued", before, after);
+            }
+        }
+
+        /// <summary>
+        /// Deleting the issuing movement only clears this link, so the issue record survives.
+        /// </summary>
+        [NullEditor]
+        [EntityRelationship(DeleteAction.SetNull)]
+        public StockMovementLink IssuedMovement
+        {
+            get { return GetValue<StockMovementLink>("IssuedMovement"); }
+            set
+            {
+                if (object.Equals(IssuedMovement, value))
+                {
+                    return;
+                }
+                var before = IssuedMovement;
+                SetValue<StockMovementLink>("IssuedMovement", value);
+                var after = IssuedMovement;
+                OnPropertyChanged("IssuedMovement", before, after);
+            }
+        }
+
+        /// <summary>
+        /// Hidden timestamp; the default DateTime value stands for "not returned".
+        /// </summary>
+        [TimestampEditor(Visible = Visible.Hide), EditorSequence(4)]
+        public DateTime Returned
+        {
+            get { return GetValue<DateTime>("Returned"); }
+            set
+            {
+                if (DateTime.Equals(Returned, value))
+                {
+                    return;
+                }
+                var before = Returned;
+                SetValue<DateTime>("Returned", value);
+                var after = Returned;
+                OnPropertyChanged("Returned", before, after);
+            }
+        }
+
+        /// <summary>
+        /// Deleting the return movement deletes this record too, unlike IssuedMovement which is
+        /// only cleared.
+        /// </summary>
+        [NullEditor]
+        [EntityRelationship(DeleteAction.Cascade)]
+        public StockMovementLink ReturnedMovement
+        {
+            get { return GetValue<StockMovementLink>("ReturnedMovement"); }
+            set
+            {
+                if (object.Equals(ReturnedMovement, value))
+                {
+                    return;
+                }
+                var before = ReturnedMovement;
+                SetValue<StockMovementLink>("ReturnedMovement", value);
+                var after = ReturnedMovement;
+                OnPropertyChanged("ReturnedMovement", before, after);
+            }
+        }
+
+        [TimestampEditor(Visible = Visible.Hide), EditorSequence(5)]
+        public DateTime Disposed
+        {
+            get { return GetValue<DateTime>("Disposed"); }
+            set
+            {
+                if (DateTime.Equals(Disposed, value))
+                {
+                    return;
+                }
+                var before = Disposed;
+                SetValue("Disposed", value);
+                var after = Disposed;
+                OnPropertyChanged("Disposed", before, after);
+            }
+        }
+
+        public EmployeeProduct()
+            : base()
+        {
+            // A new issue defaults to a single unit.
+            Quantity = 1;
+        }
+
+        [EditorSequence(1)]
+        private class ProductLookupGenerator : LookupDefinitionGenerator<Product, EmployeeProduct>
+        {
+            public override Filter<Product> DefineFilter(EmployeeProduct[] items)
+            {
+                // Starts from the standard Product lookup filter, then adds NonStock == false and
+                // a linked DefaultLocation.
+                return FilterBuilder.IsEqualTo<Product,bool>(LookupFactory.DefineFilter<Product>().And(x=>x.NonStock),false).And(x => x.DefaultLocation).LinkValid<Product,StockLocationLink>();
+            }
+
+        }
+    }
+
+}

@@ -1,0 +1,10 @@
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// None (0) is the default, so no side panel is shown.
+    /// </summary>
+    public enum FactorySidePanel
+    {
+        None, Racks, Packs
+    }
+}

@@ -1,0 +1,13 @@
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Zero is One, the value a new product gets by default.
+    /// </summary>
+    public enum ProductPurchasingFormStrategy
+    {
+        One = 0,
+        All = 1,
+        MaximumOf = 2,
+        OnePer = 3
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using ObmeLor.Core;
+
+namespace Selnoto.Classes;
+
+/// <summary>
+/// Sums units over non-remnant movements; together with ProductRemnantAggregate every movement's
+/// units land in exactly one total.
+/// </summary>
+public class ProductUnitAggregate : CoreAggregate<Product, StockMovement, double>
+{
+    public override Expression<Func<StockMovement, double>> Aggregate => x => x.Units;
+
+    public override Filter<StockMovement> Filter
+    {
+        get { return Filter<StockMovement>.Where(x => x.IsRemnant).IsEqualTo(false); }
+    }
+
+    public override Dictionary<Expression<Func<StockMovement, object>>, Expression<Func<Product, object>>> Links =>
+        new()
+        {
+            { StockMovement => StockMovement.Product.ID, Product => Product.ID }
+        };
+
+    public override AggregateCalculation Calculation => AggregateCalculation.Sum;
+}

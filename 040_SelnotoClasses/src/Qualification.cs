@@ -1,0 +1,238 @@
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// A qualification or ticket, with its renewal rule and whether it stops clocking in.
+    /// </summary>
+    [UserTracking("Qualifications & Tickets")]
+    public class Qualification : Entity, IRemotable, IPersistent, IQualification, ILicense<HumanResourcesLicense>, IExportable, IImportable, IMergeable
+    {
+        private string _description;
+
+        [TextBoxEditor(Visible = Visible.None)]
+        [EditorSequence(1)]
+        public string Description
+        {
+            get => GetValue<string>(nameof(Description));
+            set
+            {
+                if(string.Equals(_description, value, StringComparison.Ordinal))
+                    return;
+                var oldValue = Description;
+                SetValue(nameof(Description), value);
+                var newValue = Description;
+                OnPropertyChanged(nameof(Description), oldValue, newValue);
+            }
+        }
+
+        /// <summary>
+        /// New records start with manual renewal.
+        /// </summary>
+        private QualificationRenewal _renewal = QualificationRenewal.Manual;
+        [EnumLookupEditor(typeof(QualificationRenewal), Visible = Visible.Standard)]
+        [EditorSequence(2)]
+        public QualificationRenewal Renewal
+        {
+            get => GetValue<QualificationRenewal>(nameof(Renewal));
+            set
+            {
+                if(_renewal == value) return;
+                var oldValue = Renewal;
+                SetValue(nameof(Renewal), value);
+                var newValue = Renewal;
+                OnPropertyChanged(nameof(Renewal), oldValue, newValue);
+            }
+        }
+
+        /// <summary>
+        /// Used together with Renewal. Its unit is decided by the renewal setting and not by this
+        /// class.
+        /// </summary>
+        private int _period;
+
+        [IntegerEditor(Visible = Visible.Standard)]
+        [EditorSequence(3)]
+        public int Period
+        {
+            get => GetValue<int>(nameof(Period));
+            set
+            {
+                if (_period == value)
+                    return;
+                var oldValue = Period;
+                SetValue(nameof(Period), value);
+                var newValue = Period;
+                OnPropertyChanged(nameof(Period), oldValue, newValue);
+            }
+        }
+
+        private bool _isBlocking;
+
+        /// <summary>
+        /// When this is true, a holder without a valid copy may be stopped from clocking in,
+        /// subject to GracePeriod.
+        /// </summary>
+        [Comment("Indicates whether this qualification blocks clocking in.")]
+        [EditorSequence(4)]
+        public bool IsBlocking
+        {
+            get => GetValue<bool>(nameof(IsBlocking));
+            set
+            {
+                if(_isBlocking == value)
+                    return;
+                var oldValue = IsBlocking;
+                SetValue(nameof(IsBlocking), value);
+                var newValue = IsBlocking;
+                OnPropertyChanged(nameof(IsBlocking), oldValue, newValue);
+            }
+        }
+
+        private int _gracePeriod;
+
+        /// <summary>
+        /// Counted in days and used only when IsBlocking is true. Zero means no grace.
+        /// </summary>
+        [Comment("Grace period for qualifications blocking clocking in, measured in days.")]
+        [Caption("Grace Period (days)")]
+        [EditorSequence(5)]
+        public int GracePeriod
+        {
+            get => GetValue<int>(nameof(GracePeriod));
+            set
+            {
+                if(_gracePeriod == value)
+                    return;
+                var oldValue = GracePeriod;
+                SetValue(nameof(GracePeriod), value);
+                var newValue = GracePeriod;
+                OnPropertyChanged(nameof(GracePeriod), oldValue, newValue);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A reference to a Qualification that carries copies of the fields needed to judge renewal and
+    /// blocking, so a record holding it can use them without loading the qualification.
+    /// </summary>
+    public class QualificationLink: EntityLink<Qualification>, IQualification
+    {
+        private Guid _id;
+
+        /// <summary>
+        /// The lookup also brings back Period and Renewal when a qualification is picked.
+        /// </summary>
+        [LookupEditor(typeof(Qualification), "Period", "Renewal")]
+        public override Guid ID
+        {
+            get => GetValue<Guid>(nameof(ID));
+            set
+            {
+                if (_id == value)
+                    return;
+                var oldValue = ID;
+                SetValue(nameof(ID), value);
+                var newValue = ID;
+                OnPropertyChanged(nameof(ID), oldValue, newValue);
+            }
+        }
+
+        private string? _description;
+
+        [TextBoxEditor(Visible = Visible.None, Editable = Editable.ReadOnly)]
+        public string Description
+        {
+            get => GetValue<string>(nameof(Description));
+            set
+            {
+                if(string.Equals(_description, value, StringComparison.Ordinal)) return;
+                var oldValue = Description;
+                SetValue(nameof(Description), value);
+                var newValue = Description;
+                OnPropertyChanged(nameof(Description), oldValue, newValue);
+            }
+        }
+
+        private int _period;
+
+        /// <summary>
+        /// RequiredColumn makes sure this copy is always loaded along with the link. The same
+        /// applies to the other copied fields below.
+        /// </summary>
+        [IntegerEditor(Visible = Visible.Join, Editable = Editable.ReadOnly)]
+        [RequiredColumn]
+        public int Period
+        {
+            get => GetValue<int>(nameof(Period));
+            set
+            {
+                if (_period == value)
+                    return;
+                var oldValue = Period;
+                SetValue(nameof(Period), value);
+                var newValue = Period;
+                OnPropertyChanged(nameof(Period), oldValue, newValue);
+            }
+        }
+
+        private QualificationRenewal _renewal;
+        [EnumLookupEditor(typeof(QualificationRenewal), Visible = Visible.Join, Editable = Editable.ReadOnly)]
+        [RequiredColumn]
+        public QualificationRenewal Renewal
+        {
+            get => GetValue<QualificationRenewal>(nameof(Renewal));
+            set
+            {
+                if(_renewal == value)
+                    return;
+                var oldValue = Renewal;
+                SetValue(nameof(Renewal), value);
+                var newValue = Renewal;
+                OnPropertyChanged(nameof(Renewal), oldValue, newValue);
+            }
+        }
+
+        private bool _isBlocking;
+
+        /// <summary>
+        /// A copy of Qualification.IsBlocking. It is read-only here and changes only when the
+        /// source changes.
+        /// </summary>
+        [CheckBoxEditor(Visible = Visible.Join, Editable = Editable.ReadOnly)]
+        [RequiredColumn]
+        public bool IsBlocking
+        {
+            get => GetValue<bool>(nameof(IsBlocking));
+            set
+            {
+                if(_isBlocking == value) return;
+                var oldValue = IsBlocking;
+                SetValue(nameof(IsBlocking), value);
+                var newValue = IsBlocking;
+                OnPropertyChanged(nameof(IsBlocking), oldValue, newValue);
+            }
+        }
+
+        private int _gracePeriod;
+
+        /// <summary>
+        /// A copy of Qualification.GracePeriod, in days.
+        /// </summary>
+        [IntegerEditor(Visible = Visible.Join, Editable = Editable.ReadOnly)]
+        [RequiredColumn]
+        public int GracePeriod
+        {
+            get => GetValue<int>(nameof(GracePeriod));
+            set
+            {
+                if (_gracePeriod == value)
+                    return;
+                var oldValue = GracePeriod;
+                SetValue(nameof(GracePeriod), value);
+                var newValue = GracePeriod;
+                OnPropertyChanged(nameof(GracePeriod), oldValue, newValue);
+            }
+        }
+    }
+}

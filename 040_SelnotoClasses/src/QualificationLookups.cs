@@ -1,0 +1,28 @@
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Lookup used when picking a qualification.
+    /// </summary>
+    public class QualificationLookups: EntityLookup<Qualification>
+    {
+        public override Columns<Qualification> DefineColumns()
+        {
+            // Shows the long and medium columns.
+            return new Columns<Qualification>(ColumnTypeFlags.Long | ColumnTypeFlags.Medium);
+        }
+
+        public override Filter<Qualification>? DefineFilter()
+        {
+            // With no filter, every qualification is offered.
+            return null;
+        }
+
+        public override SortOrder<Qualification> DefineSortOrder()
+        {
+            // Sorted alphabetically by Description.
+            return new SortOrder<Qualification>(x => x.Description);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// NotChecked is zero, so an unset quality status reads as not checked.
+    /// </summary>
+    public enum QualityStatus
+    {
+        NotChecked = 0,
+        Passed = 1,
+        PassedWithIssues = 2,
+        Skipped = 3,
+        Failed = 4
+    }
+}

@@ -1,0 +1,64 @@
+using System.Text.Json.Serialization;
+using ObmeLor.Core;
+
+namespace Selnoto.Classes;
+
+/// <summary>
+/// A diagram entity drawn from a vector document, with its connection points and an optional linked
+/// kit.
+/// </summary>
+public class QuoteDiagramSymbol : QuoteDiagramEntity
+{
+    private VectorDocumentLink _Symbol;
+
+    [EditorSequence(10)]
+    public VectorDocumentLink Symbol
+    {
+        get { return GetValue(ref _Symbol); }
+        set
+        {
+            if (Equals(_Symbol, value)) return;
+            var e = Symbol;
+            SetValue(ref _Symbol, value);
+            var s = Symbol;
+            OnPropertyChanged(nameof(Symbol), e, s);
+        }
+    }
+
+    /// <summary>
+    /// Holds the ports as a JSON string, so the list is rewritten as a whole; editing one port
+    /// means replacing the entire value.
+    /// </summary>
+    private string _Ports;
+    
+    [EditorSequence(11)]
+    [JsonEditor(typeof(QuoteDiagramSymbolPort))]
+    public string Ports 
+    {
+        get { return GetValue(ref _Ports); }
+        set
+        {
+            if (Equals(_Ports, value)) return;
+            var e = Ports;
+            SetValue(ref _Ports, value);
+            var s = Ports;
+            OnPropertyChanged(nameof(Ports), e, s);
+        }
+    }
+
+    private KitLink _Kit;
+    [EditorSequence(12)]
+    public KitLink Kit
+    {
+        get { return GetValue(ref _Kit); }
+        set
+        {
+            if (Equals(_Kit, value)) return;
+            var e = Kit;
+            SetValue(ref _Kit, value);
+            var s = Kit;
+            OnPropertyChanged(nameof(Kit), e, s);
+        }
+    }
+
+}

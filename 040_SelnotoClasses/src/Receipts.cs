@@ -1,0 +1,174 @@
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System;
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Each row links one invoice to one receipt and records the amount of that invoice it settles.
+    /// </summary>
+    [UserTracking(typeof(Invoice))]
+    [EntitySecurity(typeof(CanView<Receipt>), typeof(CanEdit<Receipt>), typeof(CanEdit<Receipt>))]
+    public class InvoiceReceipt : Entity, IPersistent, IRemotable,
+        IManyToMany<Invoice, Receipt>, IManyToMany<Receipt, Invoice>, ILicense<AccountsReceivableLicense>
+    {
+        private InvoiceLink _invoice;
+        /// <summary>
+        /// Deleting the invoice deletes this row, while deleting the receipt only clears the
+        /// Receipt link.
+        /// </summary>
+        [EntityRelationship(DeleteAction.Cascade)]
+        public InvoiceLink Invoice
+        {
+            get { return GetValue<InvoiceLink>(ref _invoice); }
+            set
+            {
+                if (Equals(_invoice, value))
+                    return;
+                var oldValue = Invoice;
+                // The obsolete InvoiceLink reads through Invoice, so its before and after values
+                // are taken around SetValue and its change event is raised too.
+                var oldLinkValue = InvoiceLink;
+                SetValue(ref _invoice, value);
+                var newLinkValue = InvoiceLink;
+                OnPropertyChanged(nameof(InvoiceLink), oldLinkValue, newLinkValue);
+                var newValue = Invoice;
+                OnPropertyChanged(nameof(Invoice), oldValue, newValue);
+            }
+        }
+
+        [Obsolete("Replaced by Invoice")]
+        [ObsoleteProperty("Invoice")]
+        public InvoiceLink InvoiceLink
+        {
+            get
+            {
+                return Invoice;
+            }
+            set
+            {
+                // This setter stores nothing and its old and new values are always the same, so
+                // assigning InvoiceLink never changes Invoice.
+                if (Equals(InvoiceLink, value))
+                    return;
+                var oldValue = InvoiceLink;
+                var newValue = InvoiceLink;
+                OnPropertyChanged(nameof(InvoiceLink), oldValue, newValue);
+            }
+        }
+
+        private ReceiptLink _receipt;
+        [EntityRelationship(DeleteAction.SetNull)]
+        public ReceiptLink Receipt
+        {
+            get { return GetValue<ReceiptLink>(ref _receipt); }
+            set
+            {
+                if (Equals(_receipt, value))
+                    return;
+                var oldValue = Receipt;
+                var oldLinkValue = ReceiptLink;
+                // This follows the same order as Invoice, so the ReceiptLink event is raised
+                // before the Receipt event.
+                SetValue(ref _receipt, value);
+                var newLinkValue = ReceiptLink;
+                OnPropertyChanged(nameof(ReceiptLink), oldLinkValue, newLinkValue);
+                var newValue = Receipt;
+                OnPropertyChanged(nameof(Receipt), oldValue, newValue);
+
+            }
+        }
+
+        [Obsolete("Replaced by Receipt")]
+        [ObsoleteProperty("Receipt")]
+        public ReceiptLink ReceiptLink
+        {
+            get
+            {
+                return Receipt;
+            }
+            set
+            {
+                // As with InvoiceLink, assigning here leaves Receipt unchanged.
+                if (Equals(ReceiptLink, value))
+                    return;
+                var oldValue = ReceiptLink;
+                var newValue = ReceiptLink;
+                OnPropertyChanged(nameof(ReceiptLink), oldValue, newValue);
+            }
+        }
+
+        private string _notes;
+        [TextBoxEditor]
+        public string Notes
+        {
+            get { return GetValue<string>(ref _notes); }
+            set
+            {
+                if (string.Equals(_notes, value))
+                    return;
+                var oldValue = Notes;
+                SetValue(ref _notes, value);
+                var newValue = Notes;
+                OnPropertyChanged(nameof(Notes), oldValue, newValue);
+            }
+        }
+
+        private double _amount;
+        /// <summary>
+        /// Amount is summed in grids and is what ReceiptTotal adds up.
+        /// </summary>
+        [CurrencyEditor(Summary = Summary.Sum)]
+        public double Amount
+        {
+            get { return GetValue<double>(ref _amount); }
+            set
+            {
+                if (_amount == value)
+                    return;
+                var oldValue = Amount;
+                SetValue(ref _amount, value);
+                var newValue = Amount;
+                OnPropertyChanged(nameof(Amount), oldValue, newValue);
+            }
+        }
+
+        protected override void Init()
+        {
+            base.Init();
+            // This subscribes to the link made during Init, so the handler follows only that link
+            // object, not one assigned later.
+            Invoice.PropertyEdited += InvoiceLinkChanged;
+        }
+
+        private void InvoiceLinkChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // When the linked invoice's Balance is edited, Amount takes the new balance and any
+            // amount typed earlier is replaced. For example, a balance of 250 sets Amount to 250.
+            if (e.PropertyName.Equals("Balance"))
+                Amount = Invoice.Balance;
+        }
+    }
+
+    /// <summary>
+    /// Extention property for Receipts. Returns the total Amount from the attached Invoices
+    /// </summary>
+    public class ReceiptTotal : CoreAggregate<Receipt, InvoiceReceipt, double>
+    {
+        public override Expression<Func<InvoiceReceipt, double>> Aggregate => x => x.Amount;
+
+        public override AggregateCalculation Calculation => AggregateCalculation.Sum;
+
+        /// <summary>
+        /// Rows are matched on InvoiceReceipt.Receipt.ID equal to Receipt.ID. For example, rows of
+        /// 100 and 40 for one receipt give a total of 140; a receipt with no rows has nothing to
+        /// sum.
+        /// </summary>
+        public override Dictionary<Expression<Func<InvoiceReceipt, object>>, Expression<Func<Receipt, object>>> Links =>
+            new()
+            {
+                { InvoiceReceipt => InvoiceReceipt.Receipt.ID, Receipt => Receipt.ID }
+            };
+    }
+}

@@ -1,0 +1,58 @@
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    /// <summary>
+    /// Permissions follow Qualification, so editing rights on qualifications also allow changing
+    /// role assignments, including deletions.
+    /// </summary>
+    [EntitySecurity(
+        CanView = typeof(CanView<Qualification>),
+        CanEdit = typeof(CanEdit<Qualification>),
+        CanDelete = typeof(CanEdit<Qualification>))]
+    [UserTracking(typeof(Qualification))]
+    public class RoleQualification : Entity, IRemotable, IPersistent, IManyToMany<Role, Qualification>, ILicense<HumanResourcesLicense>, IExportable, IImportable
+    {
+        private RoleLink? _role;
+
+        /// <summary>
+        /// DoNothing keeps this row when the linked role is deleted.
+        /// </summary>
+        [EditorSequence(0)]
+        [EntityRelationship(DeleteAction.DoNothing)]
+        public RoleLink? Role
+        {
+            get => GetValue<RoleLink?>(nameof(Role));
+            set
+            {
+                if (Equals(_role, value))
+                    return;
+                var oldValue = Role;
+                SetValue(nameof(Role), value);
+                var newValue = Role;
+                OnPropertyChanged(nameof(Role), oldValue, newValue);
+            }
+        }
+
+        private QualificationLink? _quals;
+
+        /// <summary>
+        /// DoNothing keeps this row when the linked qualification is deleted.
+        /// </summary>
+        [EditorSequence(1)]
+        [EntityRelationship(DeleteAction.DoNothing)]
+        public QualificationLink? Qualification
+        {
+            get => GetValue<QualificationLink?>(nameof(Qualification));
+            set
+            {
+                if (Equals(_quals, value))
+                    return;
+                var oldValue = Qualification;
+                SetValue(nameof(Qualification), value);
+                var newValue = Qualification;
+                OnPropertyChanged(nameof(Qualification), oldValue, newValue);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Selnoto.Classes;
+
+/// <summary>
+/// Zero is Stocktake, so an unset batch type reads as a stocktake.
+/// </summary>
+public enum StockMovementBatchType
+{
+    Stocktake = 0,
+    Receipt = 1,
+    Issue = 2,
+    Transfer = 3
+}

@@ -1,0 +1,10 @@
+namespace Selnoto.Classes;
+
+/// <summary>
+/// Sets whether a group gives a price or a discount.
+/// </summary>
+public enum SupplierDiscountGroupType
+{
+    Price = 0,
+    Discount = 1
+}
