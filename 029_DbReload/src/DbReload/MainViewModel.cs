@@ -75,8 +75,8 @@ public partial class MainViewModel : ObservableObject
 
         using var command = new SQLiteCommand(connection);
 
-        // Files are sorted by full path using the default string comparer.
-        foreach (var logfile in LogFiles.OrderBy(x => x))
+        // Files are sorted by full path, ordinally, so a day's journal replays before its _001, _002 sessions.
+        foreach (var logfile in LogFiles.OrderBy(x => x, StringComparer.Ordinal))
         {
             Progress = "Opening " + Path.GetFileName(logfile);
             string logContents = await File.ReadAllTextAsync(logfile).ConfigureAwait(false);
