@@ -79,7 +79,10 @@ public enum LogType
     Query,
     Update,
     Error,
-    Important
+    Important,
+
+    Info = Information, Message = Information, Debug = Information, All = Information,
+    Read = Query, Database = Update, Warning = Important, Warn = Important, Fatal = Error
 }
 
 public delegate void LogEvent (LogType type, string userid, string message, Guid transaction);

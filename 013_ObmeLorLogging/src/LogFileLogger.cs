@@ -31,7 +31,7 @@ namespace ObmeLor.Logging
         /// </summary>
         /// <param name="folder"></param>
         /// <param name="trackSessions"></param>
-        public LogFileLogger(string folder, bool trackSessions)
+        public LogFileLogger(string folder, bool trackSessions = false)
         {
             Folder = folder;
             _trackSessions = trackSessions;

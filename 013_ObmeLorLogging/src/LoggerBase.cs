@@ -12,7 +12,7 @@ namespace ObmeLor.Logging
         /// <summary>
         /// An array of log types that this logger handles. Logs not contained in this collection are ignored.
         /// </summary>
-        public LogType[] LogTypes;
+        public LogType[] LogTypes = Enum.GetValues<LogType>();
 
         /// <summary>
         /// Writes the formatted message to this logger's output.
@@ -29,8 +29,6 @@ namespace ObmeLor.Logging
         /// <param name="transaction"></param>
         public virtual void Send(LogType logType, string user, string message, Guid transaction)
         {
-            // A null LogTypes array throws here, so every subclass must assign it before the first
-            // send.
             if (!LogTypes.Any(x => x == logType)) return;
             // Unknown values fall back to ERROR so each line still gets a six character type
             // column.

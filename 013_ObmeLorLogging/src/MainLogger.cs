@@ -41,7 +41,7 @@ public static class MainLogger
     /// <param name="user"></param>
     /// <param name="message"></param>
     /// <param name="transaction"></param>
-    public static void Send(LogType logType, string user, string message, Guid transaction)
+    public static void Send(LogType logType, string user, string message, Guid transaction = default)
     {
         foreach (var logger in Loggers)
         {

@@ -33,7 +33,7 @@ namespace ObmeLor.Core
         /// </summary>
         private readonly List<Tuple<Type, string, bool>> _childtables = new();
 
-        public AutoDataModel(Filter<T> filter, Columns<T> columns, SortOrder<T> sort) : base(filter, columns, sort)
+        public AutoDataModel(Filter<T> filter, Columns<T> modelColumns, SortOrder<T> sort) : base(filter, modelColumns, sort)
         {
             var tablename = TableName<T>();
 
@@ -62,7 +62,7 @@ namespace ObmeLor.Core
                     var columns = ObmeLor.Core.Columns.None(type);
                     // Skips columns under the back-link to T, since that side is the parent
                     // itself, then re-adds only its ID so rows can be matched to the parent.
-                    foreach (var s in CoreUtils.GetColumnNames(type).Where(x =>
+                    foreach (var s in DatabaseSchema.Properties(type).Where(x =>
                         x.GetOuterParent(a=>a.IsEntityLink)?.Name != prop.Name && x.IsObsolete == false))
                     {
                         columns.Add(s);
@@ -110,7 +110,7 @@ namespace ObmeLor.Core
                     var _table = tablename + "_" + DataModel.TableName(type);
                     var columns = ObmeLor.Core.Columns.None(type);
                     // Unlike the one-to-many case, obsolete columns are not filtered out here.
-                    foreach (var s in CoreUtils.GetColumnNames(type).Where(x =>
+                    foreach (var s in DatabaseSchema.Properties(type).Where(x =>
                         x.GetOuterParent(a=>a.IsEntityLink)?.Name != prop.Name))
                     {
                         columns.Add(s);

@@ -20,7 +20,7 @@ public abstract class AutoSecurityDescriptor<TAction> : IAutoSecurityDescriptor
     /// Category is the pluralized last segment of the entity name, split at case changes, so an
     /// entity named "Sales.PurchaseOrder" lands under "Purchase Orders".
     /// </summary>
-    public string Category => new Inflector.Inflector(new CultureInfo("en")).Pluralize(
+    public string Category => Humanizer.InflectorExtensions.Pluralize(
         TEntity
             .EntityName()
             .Split('.')
@@ -78,9 +78,9 @@ public abstract class AutoSecurityDescriptor<TAction> : IAutoSecurityDescriptor
     private string GetCode()
     {
         return $"Can{_action.Prefix}{(string.IsNullOrWhiteSpace(_action.Postfix)
-            ? new Inflector.Inflector(new CultureInfo("en")).Pluralize(TEntity.EntityName().Split('.').Last())
+            ? Humanizer.InflectorExtensions.Pluralize(TEntity.EntityName().Split('.').Last())
             : TEntity.EntityName().Split('.').Last())}{(string.IsNullOrWhiteSpace(_action.Postfix)
             ? ""
-            : new Inflector.Inflector(new CultureInfo("en")).Pluralize(_action.Postfix))}";
+            : Humanizer.InflectorExtensions.Pluralize(_action.Postfix))}";
     }
 }

@@ -52,11 +52,6 @@ public interface IBaseEditor
 
 }
 
-public interface IButtonEditor : IBaseEditor
-{
-    EditorButton[] Buttons { get; set; }
-}
-
 public interface ILookupEditor : IButtonEditor, IBaseEditor
 {
     /// <summary>

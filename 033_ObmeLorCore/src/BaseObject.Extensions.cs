@@ -57,7 +57,7 @@ public static class BaseObjectExtensions
     /// Null and the empty string count as equal, so going from null to "" is no change; values of
     /// different runtime types always count as changed.
     /// </summary>
-    public static bool HasChanged(object? before, object? after)
+    public static bool HasChanged(this object? before, object? after)
     {
         if (before == null || before.Equals(""))
         {

@@ -453,6 +453,24 @@ public abstract class BaseObject : INotifyPropertyChanged, IBaseObject, IJsonOnD
         }
     }
 
+    /// <summary>
+    /// The body of a plain property setter: stores a different value and raises the change;
+    /// returns whether the value changed.
+    /// </summary>
+    protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string name = "")
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+            return false;
+        var before = field;
+        field = value;
+        OnPropertyChanged(name, before, value);
+        return true;
+    }
+
+    protected bool SetField<T>(ref T field, T value, [CallerMemberName] string name = "") => SetProperty(ref field, value, name);
+
+    protected bool Set<T>(ref T field, T value, [CallerMemberName] string name = "") => SetProperty(ref field, value, name);
+
     protected virtual IOriginalValues CreateOriginalValues()
     {
         return new OriginalValues();

@@ -17,12 +17,12 @@ namespace ObmeLor.Core
 
         public T[] Load(Filter<T> filter)
         {
-            return ObmeLor.Clients.Client.Query(filter, null, null, null).ToArray<T>();
+            return ObmeLor.Clients.Client.Query(filter, null, null).ToArray<T>();
         }
 
         public CoreTable Query(Filter<T> filter, Columns<T> columns, SortOrder<T> sort)
         {
-            return ObmeLor.Clients.Client.Query(filter, columns, sort, null);
+            return ObmeLor.Clients.Client.Query(filter, columns, sort);
         }
 
         public void Save(T entity)

@@ -80,7 +80,7 @@ public class Columns<T> : IColumns, ISerializeBinary, IBaseColumns, ICollection<
             // first-level link.
             var isRootField = !prop.HasParentEntityLink() || (prop.Parent?.HasParentEntityLink() != true && prop.Name.EndsWith(".ID"));
 
-            if (flags.HasFlag(ColumnTypeFlags.Local) && isRootField && prop is not CalculatedProperty)
+            if (flags.HasFlag(ColumnTypeFlags.Local) && isRootField && !prop.IsCalculated)
             {
                 columns.Add(new Column<T>(prop));
             }

@@ -9,7 +9,7 @@ namespace ObmeLor.Core
     /// return its root from GetFormula. Every helper forwards to a private internal generator, so
     /// node construction lives in one place.
     /// </summary>
-    public abstract class ComplexFormulaGenerator<TType, TResult> : ComplexFormulaGenerator, IComplexFormulaGenerator<TType, TResult>
+    public abstract class ComplexFormulaGenerator<TType, TResult> : ComplexFormulaGenerator, IComplexFormulaGenerator<TType, TResult>, IComplexFormulaGenerator
     {
         protected ComplexFormulaGenerator()
         {

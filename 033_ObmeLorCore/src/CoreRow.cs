@@ -121,7 +121,7 @@ public class CoreRow : ICoreRow, IEnumerable<KeyValuePair<string, object>>
     /// </summary>
     /// <param name="exclude">list of columns to exclude</param>
     /// <returns></returns>
-    public Dictionary<string, object> ToDictionary(string[] exclude = null)
+    public Dictionary<string, object> ToDictionary(params string[] exclude)
     {
         var result = new Dictionary<string, object>();
         // Excluded names must match column names exactly.

@@ -80,7 +80,7 @@ public class CoreTableJsonConverter : CustomJsonConverter<CoreTable>
             int iCol = 0;
             // Validation is turned off so values can be set one by one while the row is
             // incomplete.
-            var newRow = result.NewRow(validate: false);
+            var newRow = result.NewRow(false);
 
             this.ReadArray(ref reader, (ref Utf8JsonReader reader) =>
             {

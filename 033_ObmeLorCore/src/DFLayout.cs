@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Text;
 using ObmeLor.Clients;
 using Tuple = System.Tuple;
 namespace ObmeLor.Core;

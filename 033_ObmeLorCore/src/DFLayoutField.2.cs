@@ -34,4 +34,31 @@ public interface IDFLayoutFieldConverter<TFrom, TFromValue, TTo, TToValue> : IDF
 {
     public void ConvertProperties(TFrom properties, TTo toProperties);
     public TToValue Convert(TFrom properties, TFromValue value, TTo toProperties);
+
+    void IDFLayoutFieldConverter.ConvertProperties(DFLayoutFieldProperties from, DFLayoutFieldProperties to)
+        => ConvertProperties((TFrom)(object)from, (TTo)(object)to);
+
+    object IDFLayoutFieldConverter.Convert(DFLayoutFieldProperties from, object fromValue, DFLayoutFieldProperties toProperties)
+        => Convert((TFrom)(object)from, fromValue is TFromValue value ? value : default!, (TTo)(object)toProperties)!;
+}
+
+/// <summary>
+/// Marks a field type that can be placed on a form and stores a value.
+/// </summary>
+public interface IDFLayoutFormField
+{
+}
+
+/// <summary>
+/// Field properties whose value is of type TValue.
+/// </summary>
+public interface IDFLayoutFieldProperties<TValue>
+{
+}
+
+/// <summary>
+/// Marks a field type that is kept for old forms but not offered for new ones.
+/// </summary>
+public interface IDFLayoutObsoleteField
+{
 }

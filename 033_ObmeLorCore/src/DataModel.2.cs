@@ -114,6 +114,13 @@ public interface IDataModel
 }
 
 /// <summary>
+/// A data model whose main table holds entities of type T.
+/// </summary>
+public interface IDataModel<T> : IDataModel
+{
+}
+
+/// <summary>
 /// A query definition bound to one table of the model by name.
 /// </summary>
 public interface IDataModelQueryDef : IQueryDef

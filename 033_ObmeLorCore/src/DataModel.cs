@@ -8,10 +8,6 @@ using ObmeLor.Clients;
 
 namespace ObmeLor.Core;
 
-public delegate void OnBeforeLoad(CancelEventArgs args);
-
-public delegate void OnAfterLoad(CancelEventArgs args);
-
 public abstract class DataModel : IDataModel
 {
     public abstract string Name { get; }

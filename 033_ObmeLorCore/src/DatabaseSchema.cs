@@ -145,7 +145,7 @@ namespace ObmeLor.Core
             try
             {
                 // Skips interface-typed properties and members declared on BaseObject itself.
-                var cols = type.PropertyList(x => !x.PropertyType.IsInterface && x.DeclaringType != typeof(BaseObject));
+                var cols = type.PropertyList(x => !x.PropertyType.IsInterface && x.DeclaringType != typeof(BaseObject)).Values;
 
                 List<Tuple<Type, string>> subObjects = new List<Tuple<Type, string>>();
 

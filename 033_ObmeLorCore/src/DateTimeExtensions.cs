@@ -28,4 +28,14 @@ public static class DateTimeExtensions
 
         return dateTime.AddTicks(halfIntervalTicks - ((dateTime.Ticks + halfIntervalTicks) % interval.Ticks));
     }
+
+    public static bool IsEmpty(this DateTime date) => CoreUtils.IsEmpty(date);
+
+    public static bool IsNotEmpty(this DateTime date) => !CoreUtils.IsEmpty(date);
+
+    public static DateTime StartOfWeek(this DateTime date, DayOfWeek firstDay = DayOfWeek.Monday) => CoreUtils.StartOfWeek(date, firstDay);
+
+    public static DateTime StartOfMonth(this DateTime date) => new(date.Year, date.Month, 1, 0, 0, 0, date.Kind);
+
+    public static DateTime StartOfYear(this DateTime date) => new(date.Year, 1, 1, 0, 0, 0, date.Kind);
 }

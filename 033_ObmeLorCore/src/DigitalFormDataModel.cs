@@ -267,7 +267,7 @@ namespace ObmeLor.Core
             {
                 client.Add(
                     new QueryDef<TInstance>(
-                        FilterBuilder.IsEqualTo(Filter<TInstance>.Where<TInstance, Guid>(x => x.ID),
+                        FilterBuilder.IsEqualTo(Filter<TInstance>.Where<Guid>(x => x.ID),
                             Instance.ID),
                         Columns.None<TInstance>()
                                .Add(x => x.ID, 

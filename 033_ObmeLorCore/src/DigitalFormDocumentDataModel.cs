@@ -71,8 +71,8 @@ namespace ObmeLor.Core
                 new Client<Document>().Query(
                     FilterBuilder.InList(
                         Filter<Document>.Where(x => x.ID), docids),
-                    range: CoreRange.All,
-                    action: (table, error) =>
+                    null, null, CoreRange.All,
+                    (table, error) =>
                     {
                         if (table is not null)
                         {

@@ -7,8 +7,8 @@ namespace ObmeLor.Core;
 /// rights. Deleting the linked form deletes its layouts.
 /// </summary>
 [Caption("Layouts")]
-[EntitySecurity(typeof(CanEdit<DigitalForm>), typeof(CanEdit<DigitalForm>), typeof(CanView<DigitalForm>))]
-public class DigitalFormLayout : Entity, ILicense<DigitalFormsLicense>
+[EntitySecurity(typeof(CanView<DigitalForm>), typeof(CanEdit<DigitalForm>), typeof(CanEdit<DigitalForm>))]
+public class DigitalFormLayout : Entity, IRemotable, IPersistent, ILicense<DigitalFormsLicense>
 {
 
     [NullEditor]

@@ -103,7 +103,7 @@ public class DigitalFormReportDataModel<T> : AutoDataModel<T>, IDigitalFormRepor
                 storage = DigitalForm.DeserializeFormData(formJson, formBin);
             }
 
-            var row = FormDataTable.NewRow(acceptChanges: false);
+            var row = FormDataTable.NewRow(false);
             row["Parent.ID"] = ids[idx];
             if(storage != null)
                 LoadFormDataIntoRow(row, storage);

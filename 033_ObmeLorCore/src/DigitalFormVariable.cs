@@ -34,8 +34,8 @@ public class VariableTypeLookupGenerator : LookupGenerator<DigitalFormVariable>
 /// "V001".
 /// </summary>
 [Caption("Variables")]
-[EntitySecurity(typeof(CanEdit<DigitalForm>), typeof(CanEdit<DigitalForm>), typeof(CanView<DigitalForm>))]
-public class DigitalFormVariable : Entity, IStringAutoIncrement<DigitalFormVariable>, IStringAutoIncrement, ISequenceable, ILicense<DigitalFormsLicense>
+[EntitySecurity(typeof(CanView<DigitalForm>), typeof(CanEdit<DigitalForm>), typeof(CanEdit<DigitalForm>))]
+public class DigitalFormVariable : Entity, IRemotable, IPersistent, IStringAutoIncrement<DigitalFormVariable>, IStringAutoIncrement, ISequenceable, ILicense<DigitalFormsLicense>
 {
     [NullEditor]
     [Obsolete("Replaced with Form")]

@@ -17,7 +17,8 @@ public enum DFLayoutAlignment
     Start,
     Middle,
     End,
-    Stretch
+    Stretch,
+    Left = Start, Top = Start, Center = Middle, Centre = Middle, Right = End, Bottom = End, Justify = Stretch
 }
 
 /// <summary>
@@ -27,8 +28,8 @@ public enum DFLayoutType
 {
     
     Desktop,
-    Mobile
-    
+    Mobile,
+    Print, Calculation, Normal, Horizontal, EntityList, Assigned, Default
 }
 
 /// <summary>

@@ -23,7 +23,7 @@ public abstract class DisabledSecurityDescriptor<TLicense, TEntity>:
     /// <summary>
     /// Category follows the same pluralized, word-split entity name rule as generated descriptors.
     /// </summary>
-    public override string Category => new Inflector.Inflector(new CultureInfo("en")).Pluralize(
+    public override string Category => Humanizer.InflectorExtensions.Pluralize(
         typeof(TEntity)
             .EntityName()
             .Split('.')

@@ -17,7 +17,7 @@ namespace ObmeLor.Core
     {
         private Guid _default;
         [EditorSequence(-995)]
-        [NullEditorAttribute]
+        [NullEditor]
         public override Guid Default
         {
             get => _default;

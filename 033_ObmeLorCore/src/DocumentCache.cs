@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using ObmeLor.Clients;
-using ObmeLor.Logging.Shared;
 
 namespace ObmeLor.Core
 {

@@ -23,7 +23,7 @@ public abstract class EnabledSecurityDescriptor<TLicense, TEntity> :
     /// Category comes from the first entity only; further type parameters in the subclasses below
     /// leave it unchanged.
     /// </summary>
-    public override string Category => new Inflector.Inflector(new CultureInfo("en")).Pluralize(
+    public override string Category => Humanizer.InflectorExtensions.Pluralize(
         typeof(TEntity)
             .EntityName()
             .Split('.')

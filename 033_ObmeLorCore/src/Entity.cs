@@ -342,7 +342,7 @@ namespace ObmeLor.Core
                 {
                     // A failed cast or setter is logged and swallowed, so one bad tax value never
                     // aborts the original property change.
-                    Logging.Logger.Send(Logging.LogType.Error, "", string.Join("\n", e.Message, e.StackTrace));
+                    Logger.Send(LogType.Error, "", string.Join("\n", e.Message, e.StackTrace));
                 }
 
                 // Reset only after the try/catch, so the guard clears even when the recalculation

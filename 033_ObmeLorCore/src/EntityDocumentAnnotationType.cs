@@ -13,5 +13,6 @@ public enum EntityDocumentAnnotationType
     OKStamp,
     WarningStamp,
     ErrorStamp,
-    Popup
+    Popup,
+    Freetext = Text, Stamp_OK = OKStamp, Stamp_Warning = WarningStamp, Stamp_Error = ErrorStamp, Pop = Popup
 }

@@ -13,7 +13,10 @@ public enum Condition
     GreaterThan,
     GreaterThanOrEqualTo,
     LessThan,
-    LessThanOrEqualTo
+    LessThanOrEqualTo,
+    Equal = Equals, EqualTo = Equals, IsEqualTo = Equals, NotEquals = NotEqual, IsNotEqualTo = NotEqual,
+    Greater = GreaterThan, GreaterOrEquals = GreaterThanOrEqualTo, GreaterThanOrEqual = GreaterThanOrEqualTo,
+    Less = LessThan, LessOrEquals = LessThanOrEqualTo
 }
 
 public enum Alignment
@@ -27,7 +30,8 @@ public enum Alignment
     MiddleRight,
     BottomLeft,
     BottomCenter,
-    BottomRight
+    BottomRight,
+    Right = MiddleRight
 }
 
 /// <summary>
@@ -51,7 +55,8 @@ public enum ConditionType
 public enum CoreRangeType
 {
     Database,
-    Paged
+    Paged,
+    Rows = Paged
 }
 
 /// <summary>
@@ -61,7 +66,10 @@ public enum CoreRangeType
 public enum DeleteAction
 {
     Cascade,
-    SetNull
+    SetNull,
+    CascadeDelete = Cascade, Delete = Cascade, DeleteCascade = Cascade, SilentCascade = Cascade,
+    Block = SetNull, Clear = SetNull, Deny = SetNull, Disallow = SetNull, DoNothing = SetNull, Ignore = SetNull, NoAction = SetNull,
+    None = SetNull, Nullify = SetNull, Prevent = SetNull, Refuse = SetNull, Restrict = SetNull, SetToNull = SetNull, Unlink = SetNull
 }
 
 public enum FormulaOperator
@@ -80,7 +88,8 @@ public enum FormulaOperator
     /// Kept for existing data only.
     /// </summary>
     [Obsolete] Constant,
-    Format
+    Format,
+    Unknown = None, Addition = Add, Multiplication = Multiply, Division = Divide, DIVIDE = Divide, Min = Minumum, Max = Maximum
 }
 
 public enum AggregateCalculation
@@ -91,5 +100,6 @@ public enum AggregateCalculation
     Maximum,
     Minimum,
     Average,
-    Concat
+    Concat,
+    Concatenate = Concat, SUM = Sum
 }

@@ -3,11 +3,8 @@ namespace ObmeLor.Core
     [UserTracking(false)]
     public class ExportColumn : Entity, ILicense<CoreLicense>
     {
-        [AutoProperty]
-        public string Property { get => Get<string>("Property"); set => Set("Property", value); }
-        [AutoProperty]
-        public string Name { get => Get<string>("Name"); set => Set("Name", value); }
-        [AutoProperty]
-        public string Format { get => Get<string>("Format"); set => Set("Format", value); }
+        public string Property { get; set; }
+        public string Name { get; set; }
+        public string Format { get; set; }
     }
 }

@@ -18,7 +18,7 @@ public class ExpressionEditor : BaseEditor
     /// <summary>
     /// A generator type is accepted only if it implements IExpressionModelGenerator.
     /// </summary>
-    public ExpressionEditor(Type modelType, Type modelGenerator = null!)
+    public ExpressionEditor(Type modelType = null!, Type modelGenerator = null!)
     {
         ModelType = modelType;
         if (modelGenerator != null!)

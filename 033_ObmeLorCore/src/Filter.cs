@@ -89,6 +89,11 @@ namespace ObmeLor.Core
     public static class FilterBuilder
     {
         /// <summary>
+        /// Starts a filter on the property that the expression names, as Filter&lt;T&gt;.Where does.
+        /// </summary>
+        public static FilterBuilder<T, TProp> Where<T, TProp>(Expression<Func<T, TProp>> expression) => Filter<T>.Where(expression);
+
+        /// <summary>
         /// Two IsEqualTo overloads are needed: one for reference types and one taking a nullable
         /// for value types, so null can be passed for either.
         /// </summary>

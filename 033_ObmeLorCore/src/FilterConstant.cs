@@ -65,6 +65,19 @@ public enum FilterConstant {
     /// Shown to users as Empty; matches a missing value.
     /// </summary>
     [Caption("Empty")]
-    Null
-    
+    Null,
+
+    TODAY = Today, ZERO = Zero, ONE_WEEK_AGO = OneWeekAgo, ONE_WEEK_FUTURE = OneWeekAhead,
+    ONE_MONTH_AGO = OneMonthAgo, ONE_MONTH_FUTURE = OneMonthAhead, THREE_MONTHS_AGO = ThreeMonthsAgo,
+    THREE_MONTHS_FUTURE = ThreeMonthsAhead, SIX_MONTHS_AGO = SixMonthsAgo, SIX_MONTHS_FUTURE = SixMonthsAhead,
+    ONE_YEAR_AGO = OneYearAgo, ONE_YEAR_FUTURE = OneYearAhead,
+    STARTWEEKLASTMINUS1 = StartOfLastWeek, ENDWEEKLASTMINUS1 = EndOfLastWeek, STARTWEEKLAST = StartOfThisWeek,
+    ENDWEEKLAST = EndOfThisWeek, STARTWEEKTHIS = StartOfNextWeek, ENDWEEKTHIS = EndOfNextWeek,
+    STARTMONTHLASTMINUS1 = StartOfLastMonth, ENDMONTHLASTMINUS1 = EndOfLastMonth, STARTMONTHLAST = StartOfThisMonth,
+    ENDMONTHLAST = EndOfThisMonth, STARTMONTHTHIS = StartOfNextMonth, ENDMONTHTHIS = EndOfNextMonth,
+    STARTYEARLASTMINUS1 = StartOfLastCalendarYear, ENDYEARLASTMINUS1 = EndOfLastCalendarYear,
+    STARTYEARLAST = StartOfThisCalendarYear, ENDYEARLAST = EndOfThisCalendarYear,
+    STARTYEARTHIS = StartOfNextCalendarYear, ENDYEARTHIS = EndOfNextCalendarYear,
+    STARTFYLAST = StartOfLastFinancialYear, ENDFYLAST = EndOfLastFinancialYear, STARTFYTHIS = StartOfThisFinancialYear,
+    ENDFYTHIS = EndOfThisFinancialYear, STARTFYNEXT = StartOfNextFinancialYear, ENDFYNEXT = EndOfNextFinancialYear
 }

@@ -1,4 +1,13 @@
+using ObmeLor.Configuration;
+
 namespace ObmeLor.Core;
+
+/// <summary>
+/// Settings shared by all posters, stored once for the database.
+/// </summary>
+public interface IGlobalPosterSettings : IGlobalConfigurationSettings
+{
+}
 
 public interface IGlobalSettingsPoster
 {

@@ -6,7 +6,7 @@ namespace ObmeLor.Core
     [Unrecoverable]
     [UserTracking(typeof(User))]
     [Caption("Security Defaults")]
-    public class GlobalSecurityToken : Entity, ILicense<CoreLicense>, ISecurityToken
+    public class GlobalSecurityToken : Entity, IRemotable, IPersistent, ILicense<CoreLicense>, ISecurityToken
     {
         /// <summary>
         /// Lookup items list the code and description of every descriptor whose scope includes

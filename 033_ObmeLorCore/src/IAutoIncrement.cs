@@ -16,3 +16,10 @@ public interface IAutoIncrement<T, TType>
     /// </summary>
     int AutoIncrementDefault();
 }
+
+/// <summary>
+/// An entity numbered by an integer field.
+/// </summary>
+public interface INumericAutoIncrement<T> : IAutoIncrement<T, int>
+{
+}

@@ -7,3 +7,10 @@ public interface IAutoRefresher<TEntity>
     /// </summary>
     bool ShouldRepost(TEntity entity);
 }
+
+/// <summary>
+/// A poster of TEntity whose posted entities are checked by a TRefresher after they change.
+/// </summary>
+public interface IAutoRefreshPoster<TEntity, TRefresher>
+{
+}

@@ -5,9 +5,6 @@ public interface IButtonEditor : IBaseEditor
     EditorButton[]? Buttons { get; set; }
 }
 
-public delegate void EditorButtonClick(object editor, object item);
-public delegate void EditorButtonEnabled(bool enabled);
-
 /// <summary>
 /// Button shown next to an editor; Item is passed to OnClick.
 /// </summary>

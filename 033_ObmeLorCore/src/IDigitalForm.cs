@@ -15,3 +15,10 @@ public interface IDigitalForm<T> : IDigitalForm
     QAFormLink QAForm { get; }
     DigitalFormLink Form { get; }
 }
+
+/// <summary>
+/// Marks an entity type that digital forms can be attached to.
+/// </summary>
+public interface IDigitalForm
+{
+}

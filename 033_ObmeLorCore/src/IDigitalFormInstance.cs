@@ -9,3 +9,10 @@ public interface IDigitalFormInstance<TEntityLink> : IDigitalFormInstance, ICore
 
     IEntityLink ICoreDigitalFormInstance.Parent => Parent;
 }
+
+/// <summary>
+/// A filled-in form, whatever type of entity owns it.
+/// </summary>
+public interface IDigitalFormInstance : ICoreDigitalFormInstance
+{
+}

@@ -19,3 +19,10 @@ public interface IEntityLink : ISubObject
     /// </summary>
     bool IsValid();
 }
+
+/// <summary>
+/// A link to a record of entity type T.
+/// </summary>
+public interface IEntityLink<T> : IEntityLink
+{
+}

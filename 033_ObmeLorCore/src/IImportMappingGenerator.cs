@@ -9,3 +9,10 @@ public interface IImportMappingGenerator
 {
     List<ImportMapping> GenerateMappings(List<ImportMapping> mappings, ImportMappingType importType);
 }
+
+/// <summary>
+/// Builds import mappings for entity type T.
+/// </summary>
+public interface IImportMappingGenerator<T> : IImportMappingGenerator
+{
+}

@@ -11,3 +11,10 @@ public interface ISettingsImporter
 
     void SetSettings(object settings);
 }
+
+/// <summary>
+/// An importer whose settings are of type TSettings.
+/// </summary>
+public interface ISettingsImporter<TSettings> : ISettingsImporter
+{
+}

@@ -15,4 +15,11 @@ namespace ObmeLor.Core
         string AutoIncrementFormat();
 
     }
+
+    /// <summary>
+    /// An entity numbered by a string field: the prefix followed by the formatted counter.
+    /// </summary>
+    public interface IStringAutoIncrement<T> : IAutoIncrement<T, string>, IStringAutoIncrement
+    {
+    }
 }

@@ -8,5 +8,6 @@ public enum ImportLookupType
 {
     None,
     Restrict,
-    Create
+    Create,
+    ByCode = Restrict, ByID = Restrict
 }

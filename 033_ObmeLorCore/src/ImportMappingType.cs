@@ -6,5 +6,6 @@ namespace ObmeLor.Core;
 public enum ImportMappingType
 {
     Import,
-    Export
+    Export,
+    Default = Import
 }

@@ -3,6 +3,21 @@ using System.Linq;
 
 namespace ObmeLor.Core
 {
+    /// <summary>
+    /// Declared on entity type TEntity to name the lookup definition TLookup that describes it.
+    /// </summary>
+    public interface IEntityLookup<TEntity, TLookup>
+    {
+    }
+
+    /// <summary>
+    /// Declared on entity type TChild to name the generator TGenerator of its lookups under a
+    /// TParent.
+    /// </summary>
+    public interface IChildEntityLookup<TParent, TChild, TGenerator>
+    {
+    }
+
     public interface ILookupDefinition<TLookup> : ILookupDefinition where TLookup : BaseObject, new()
     {
         Filter<TLookup>? DefineFilter();

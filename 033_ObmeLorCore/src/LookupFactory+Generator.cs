@@ -107,7 +107,7 @@ namespace ObmeLor.Core
         private static ILookupDefinitionGenerator GetChildGenerator(Type TParent, Type TChild)
         {
             // TParent/TChild corresponds to the equivalent entity types.
-            var source = TParent.GetInterfaces(typeof(IChildEntityLookup<,,>))
+            var source = TChild.GetInterfaces(typeof(IChildEntityLookup<,,>))
                 .FirstOrDefault(x => x.GenericTypeArguments[0] == TParent && x.GenericTypeArguments[1] == TChild)
                 ?.GenericTypeArguments[2] ??
                 _childGenerators.GetValueOrDefault(Tuple.Create(TParent, TChild));

@@ -41,14 +41,14 @@ public class MultiSave
     /// this blocks and rethrows failures. With a callback it runs on a pool thread even if a save
     /// failed.
     /// </summary>
-    public void Save(Action<MultiSave>? callback = null, string? audittrail = "")
+    public void Save(Action<MultiSave>? callback = null, string? history = "")
     {
         var tasks = new List<Task>();
         foreach (var type in _updates.Keys)
         {
             var task = Task.Run(() =>
             {
-                ClientFactory.CreateClient(type).Save(_updates[type], audittrail);
+                ClientFactory.CreateClient(type).Save(_updates[type], history);
             });
             tasks.Add(task);
         }

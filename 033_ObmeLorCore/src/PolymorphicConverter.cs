@@ -4,6 +4,14 @@ using System.Text.Json.Serialization;
 namespace ObmeLor.Core;
 
 /// <summary>
+/// Marks an interface or abstract type whose values are written to JSON with their concrete type,
+/// so they can be read back as that type.
+/// </summary>
+public interface IPolymorphicallySerialisable
+{
+}
+
+/// <summary>
 /// JSON converter that supports polymorphic serialistion, that is
 /// the ability to serialise an object interface into JSON and retain the
 /// underlying type information, and upon deserlisation to convert the JSON

@@ -18,6 +18,16 @@ public interface IPosterEngine<TPostable>
 }
 
 /// <summary>
+/// An engine that posts TPostable through a TPoster configured by TSettings.
+/// </summary>
+public interface IPosterEngine<TPostable, TPoster, TSettings> : IPosterEngine<TPostable>
+    where TPostable : Entity, IPostable, ObmeLor.Core.IRemotable, IPersistent, new()
+    where TPoster : class, IPoster<TPostable, TSettings>
+    where TSettings : PosterSettings, new()
+{
+}
+
+/// <summary>
 /// A poster bound to its settings type.
 /// </summary>
 public interface IPoster<TEntity, TSettings>
@@ -25,4 +35,11 @@ public interface IPoster<TEntity, TSettings>
     where TSettings : PosterSettings
 {
     TSettings Settings { get; set; }
+}
+
+/// <summary>
+/// A part of a TPostable that is posted along with it.
+/// </summary>
+public interface IPostableFragment<TPostable> : IPostableFragment
+{
 }

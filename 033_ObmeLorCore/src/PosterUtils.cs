@@ -159,7 +159,7 @@ namespace ObmeLor.Core
         {
             var settings = LoadPostableSettings(T);
             if (String.IsNullOrWhiteSpace(settings.PosterType))
-                return Result.Error(new Postable.MissingSettingsException(T));
+                return Result.Error<Exception>(new Postable.MissingSettingsException(T));
                 
             var poster = GetPoster(settings.PosterType);
             if (poster == null)

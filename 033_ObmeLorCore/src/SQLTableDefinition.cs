@@ -74,7 +74,7 @@ public class SQLTableDefinition
                                               && x.PropertyType != typeof(UserProperties) 
                                               && x.GetCustomAttribute<AggregateAttribute>() == null
                                               && x.GetCustomAttribute<ComplexFormulaAttribute>() == null
-                                              && x.GetCustomAttribute<ConditionAttribute>() == null).Where(x => predicate.Invoke(x));
+                                              && x.GetCustomAttribute<ConditionAttribute>() == null).Values.Where(x => predicate.Invoke(x));
     }
 
     /// <summary>

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using ObmeLor.Logging;
 
 namespace ObmeLor.Core
 {

@@ -12,6 +12,7 @@ public enum SecurityDescriptorScope
     Global,
     Group,
     User,
+    GlobalOnly = Global
 }
 
 /// <summary>

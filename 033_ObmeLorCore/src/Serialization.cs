@@ -43,6 +43,11 @@ namespace ObmeLor.Core
                 {
                     typeInfo.Properties.Remove(propertyInfo);
                 }
+
+                // A sub-object behind a getter (a link made by InitializeField) is read into the
+                // instance the getter creates, so it survives a round trip.
+                foreach (var propertyInfo in typeInfo.Properties.Where(x => x.Set == null && typeof(ISubObject).IsAssignableFrom(x.PropertyType)))
+                    propertyInfo.ObjectCreationHandling = JsonObjectCreationHandling.Populate;
             }
         }
         

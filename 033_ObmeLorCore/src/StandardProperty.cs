@@ -304,7 +304,7 @@ namespace ObmeLor.Core
 
             try
             {
-                _setter = Expressions.Setter(_class, _name, null);
+                _setter = Expressions.Setter(_class, _name, (Type)null);
             }
             catch (Exception ex)
             {

@@ -81,7 +81,8 @@ public enum AutoEntitySummaryAggregate
     Average,
     Count,
     Minimum,
-    Maximum
+    Maximum,
+    Avg = Average, Min = Minimum, Max = Maximum
 }
 
 public interface IAutoEntityUnionConstant

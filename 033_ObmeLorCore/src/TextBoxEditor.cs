@@ -11,6 +11,11 @@ public class TextBoxEditor : BaseEditor, IButtonEditor
     {
         Visible = Visible.Default;
     }
+
+    public TextBoxEditor(bool immediateUpdates) : this()
+    {
+        ImmediateUpdates = immediateUpdates;
+    }
     
     public EditorButton[]? Buttons { get; set; }
 

@@ -27,7 +27,11 @@ namespace ObmeLor.Core
         AfterSave,
         BeforeDelete,
         AfterDelete,
-        RowStyle
+        RowStyle,
+        Method, Data, Test, API, Notifications, Job, Library,
+        SystemScript, SystemFilter, SystemColumns, SystemSort, SystemLookup, SystemMigration, Global,
+        QueryBefore = BeforeQuery, QueryAfter = AfterQuery, SaveBefore = BeforeSave, SaveAfter = AfterSave,
+        DeleteBefore = BeforeDelete, DeleteAfter = AfterDelete
     }
 
     public enum ScriptEditorType { Default, TemplateEditor }
@@ -56,6 +60,12 @@ namespace ObmeLor.Core
         Regex,
         Resembles,
         Not = 255,
+        And, Or,
+        Equal = IsEqualTo, Equals = IsEqualTo, EqualTo = IsEqualTo,
+        NotEqual = IsNotEqualTo, NotEquals = IsNotEqualTo, NotEqualTo = IsNotEqualTo,
+        Greater = IsGreaterThan, GreaterThan = IsGreaterThan, GreaterEquals = IsGreaterThanOrEqualTo, GreaterThanOrEqualTo = IsGreaterThanOrEqualTo,
+        Less = IsLessThan, LessThan = IsLessThan, LessEquals = IsLessThanOrEqualTo, LessThanOrEqualTo = IsLessThanOrEqualTo,
+        StartsWith = BeginsWith, In = InList, Includes = InList, NotIn = NotInList, AlwaysTrue = All, AlwaysFalse = None,
     }
     
     
@@ -100,18 +110,23 @@ namespace ObmeLor.Core
         GPSEngine,
         SchedulerEngine,
         Server,
-        LicensingEngine
+        LicensingEngine,
+        Windows, Other, Auto, Email, Html, Pdf, Print, Spreadsheet, Word,
+        Mobile = TimeBench, Desktop = Wpf, Service = Server, Web = WebEngine, Scheduler = SchedulerEngine
     }
 
     public enum Summary {
         None,
         Count,
-        Sum    
+        Sum,
+        Disabled = None, Hide = None, Off = None, ReadOnly = None,
+        Show = Sum
     }
     
     public enum SortDirection {
         Ascending,
-        Descending
+        Descending,
+        Forwards = Ascending
     }
 
     public enum UnderlineType
@@ -147,17 +162,19 @@ namespace ObmeLor.Core
         v26_x,
         v29_x,
         v31_x,
-        Unspecified
+        Unspecified,
+        v18 = v18_4, Version_19 = v19_4, Version2024 = v26_x
     }
     
-    public enum SyntaxLanguage { CSharp, XAML, HTML, CSS }
+    public enum SyntaxLanguage { CSharp, XAML, HTML, CSS, Python, CS = CSharp, Mustache = HTML, CSHARP = CSharp, CSharpScript = CSharp, VBNet = XAML, Scriban = HTML }
 
     public enum Selection { All, Selected, None }
 
     public enum PullResultType {
         New,
         Linked,
-        Updated
+        Updated,
+        Import = New, Add = New, Pull = New, Link = Linked, Update = Updated, Refresh = Updated
     }
 
     public enum PostedStatus
@@ -165,13 +182,17 @@ namespace ObmeLor.Core
         NeverPosted,
         PostFailed,
         RequiresRepost,
-        Posted
+        Posted,
+        Ignored, ImportedChanges,
+        NotPosted = NeverPosted, Error = PostFailed, Failed = PostFailed, Repost = RequiresRepost,
+        RepostRequired = RequiresRepost, Success = Posted, PostedOK = Posted, Processed = Posted
     }
 
     public enum SerializationFormat
     {
         Json,
-        Binary
+        Binary,
+        JSON = Json
     }
 
     public enum TwoFactorAuthenticationType
@@ -202,7 +223,8 @@ namespace ObmeLor.Core
         /// E.g., different users can have different layouts or preferences
         /// for the same device
         /// </summary>
-        Write
+        Write,
+        Create = Write, QueryInsert = Write
     }
 
     /// <summary>
@@ -261,6 +283,9 @@ namespace ObmeLor.Core
         /// <summary>
         /// The property is not visible, and can only retrieved/updated via scripting
         /// </summary>
-        Hidden = 2 // cannot serialise
+        Hidden = 2, // cannot serialise
+        Always = Default, Visible = Default, Show = Default, Normal = Default, Standard = Default, On = Default, ReadOnly = Default, Browse = Default,
+        DontCare = Optional, Join = Optional, WhenEditing = Optional,
+        Hide = Hidden, Invisible = Hidden, Never = Hidden, No = Hidden, None = Hidden, Off = Hidden, False = Hidden, Disabled = Hidden, System = Hidden
     }
 }

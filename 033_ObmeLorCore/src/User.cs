@@ -1,7 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
-using ObmeLor.Logging;
 using System.Text.Json;
 
 namespace ObmeLor.Core

@@ -7,7 +7,8 @@ namespace ObmeLor.API;
 /// </summary>
 public enum SMSProviderType
 {
-    Exchange, IMAP, ASPSMS, Twilio
+    Exchange, IMAP, ASPSMS, Twilio,
+    ASP = ASPSMS
 }
 
 public interface ISMSProvider

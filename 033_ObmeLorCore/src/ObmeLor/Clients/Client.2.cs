@@ -259,7 +259,7 @@ namespace ObmeLor.Clients
         /// <param name="entity">The entity to save</param>
         /// <param name="auditnote">A note about the save reason, for auditing purposes</param>
         /// <exception cref="ClientException">Thrown when there's an exception on the server side, as well as serialization issues</exception>
-        public void Save(TEntity entity, string auditnote)
+        public void Save(TEntity entity, string auditnote = "")
         {
             try
             {
@@ -312,7 +312,7 @@ namespace ObmeLor.Clients
         /// </summary>
         /// <param name="entities">A collection of entities to save</param>
         /// <param name="auditnote">A note about the save reason, for auditing purposes</param>
-        public void Save(IEnumerable<TEntity> entities, string auditnote)
+        public void Save(IEnumerable<TEntity> entities, string auditnote = "")
         {
             try
             {

@@ -88,7 +88,7 @@ public abstract class Client
             {
                 // Rows come back in server order, not collection order, so each row is matched
                 // back to its entity by ID.
-                var id = row.Get(x => x.ID, true);
+                var id = row.Get<TEntity, Guid>(x => x.ID, true);
                 // Entities sharing an ID cause only the first to be filled. Entities with no
                 // returned row stay as they were.
                 var entity = entities.FirstOrDefault(x => x.ID == id);

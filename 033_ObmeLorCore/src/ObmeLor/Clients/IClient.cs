@@ -11,7 +11,7 @@ namespace ObmeLor.Clients;
 /// Client contract for login, queries, saving and deleting; each blocking call has an async twin
 /// taking a cancellation token.
 /// </summary>
-public interface IClient: IQueryProvider
+public interface IClient: ObmeLor.Core.IQueryProvider
 {
     
     /// <summary>

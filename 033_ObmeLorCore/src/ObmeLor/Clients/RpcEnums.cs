@@ -11,7 +11,8 @@ public enum SerializerProtocol
     /// Rest and RPC are two different wire formats; client and server must use the same one.
     /// </summary>
     Rest,
-    RPC
+    RPC,
+    Rpc = RPC, WebSocket = RPC, Generic = Rest
 }
 
 /// <summary>
@@ -45,6 +46,8 @@ public enum RequestMethod
     ReleaseNotes,
     
     Installer,
+
+    DeleteMultiple = MultiDelete, PushRequest = Push,
 }
 
 /// <summary>
@@ -60,4 +63,7 @@ public enum StatusCode
     Error, // Http: StatusCode.BadRequest @ 400
     Unauthenticated, // Http: StatusCode.Unauthorized @ 401
     BadServer, // Http: StatusCode.InternalServerError @ 500
+
+    Success = OK, Exception = Error, ServerError = BadServer,
+    NotAuthenticated = Unauthenticated, InvalidSession = Unauthenticated, InvalidUser = Unauthenticated,
 }

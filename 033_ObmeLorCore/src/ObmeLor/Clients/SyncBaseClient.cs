@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Threading.Tasks;
 using ObmeLor.Core;
-using ObmeLor.Logging;
 
 namespace ObmeLor.Clients;
 

@@ -20,6 +20,11 @@ public enum ValidationStatus
         
     // Password expired, configurable experiation
     PASSWORD_EXPIRED,
+
+    Valid = VALID, Success = VALID, Okay = VALID,
+    Invalid = INVALID, Failed = INVALID, Failure = INVALID, UserPassInvalid = INVALID, Unknown_User = INVALID,
+    Require2FA = REQUIRE_2FA, Verify2FA = REQUIRE_2FA,
+    PasswordExpired = PASSWORD_EXPIRED, Expired = PASSWORD_EXPIRED,
 }
 
 public interface IValidationData

@@ -54,3 +54,31 @@ public interface IDatabaseStoredSettings
     String Key { get; set; }
     String Contents { get; set; }
 }
+
+/// <summary>
+/// Settings that a configuration loads and saves as one serialized object.
+/// </summary>
+public interface IConfigurationSettings
+{
+}
+
+/// <summary>
+/// Settings shared by every user, kept in the database.
+/// </summary>
+public interface IGlobalConfigurationSettings : IConfigurationSettings
+{
+}
+
+/// <summary>
+/// Settings kept in the database for each user.
+/// </summary>
+public interface IUserConfigurationSettings : IConfigurationSettings
+{
+}
+
+/// <summary>
+/// Settings kept in a file on this machine.
+/// </summary>
+public interface ILocalConfigurationSettings : IConfigurationSettings
+{
+}

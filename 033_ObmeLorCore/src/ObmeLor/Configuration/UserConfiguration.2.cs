@@ -287,11 +287,10 @@ namespace ObmeLor.Configuration
                 .And(x => x.UserID).IsEqualTo(Provider.UserID);
             var columns = Columns.None<UserSettings>()
                 .Add(x => x.Key);
-            // The key is read formatted, and Distinct collapses any duplicate rows for the same
-            // section.
+            // Distinct collapses any duplicate rows for the same section.
             var records = Provider.Query(filter, columns, new SortOrder<UserSettings>(x => x.Key))
                 .Rows
-                .Select(r => r.Get<UserSettings, string>(c => c.Key, formatted: true))
+                .Select(r => r.Get<UserSettings, string>(c => c.Key))
                 .Distinct()
                 .ToArray();
             return records;

@@ -1,0 +1,82 @@
+using ObmeLor.Core;
+using Xunit;
+
+namespace ObmeLor.Core.Tests;
+
+public class CoreTests
+{
+    private static User NewUser(string id, int logins)
+    {
+        var user = new User { UserID = id, Description = "User " + id, Logins = logins };
+        user.CommitChanges();
+        return user;
+    }
+
+    [Fact]
+    public void EntityRoundTripsThroughJsonAndBinary()
+    {
+        var user = NewUser("fred", 3);
+        user.SecurityGroup.ID = Guid.NewGuid();
+
+        var json = Serialization.Deserialize<User>(Serialization.Serialize(user))!;
+        Assert.Equal(("fred", 3, user.SecurityGroup.ID, user.ID), (json.UserID, json.Logins, json.SecurityGroup.ID, json.ID));
+
+        var stream = new MemoryStream();
+        new CoreBinaryWriter(stream, BinarySerializationSettings.V1_2).WriteObject(user);
+        stream.Position = 0;
+        var binary = new CoreBinaryReader(stream, BinarySerializationSettings.V1_2).ReadObject<User>();
+        Assert.Equal(("fred", 3, user.SecurityGroup.ID, user.ID), (binary.UserID, binary.Logins, binary.SecurityGroup.ID, binary.ID));
+    }
+
+    [Fact]
+    public void LinkIsASubObjectAndChangesKeepTheOriginalValue()
+    {
+        var user = NewUser("fred", 3);
+        Assert.Same(user, user.SecurityGroup.GetLinkedParent());
+        Assert.Equal(nameof(User.SecurityGroup), user.SecurityGroup.GetLinkedPath());
+        Assert.False(user.IsChanged());
+
+        user.UserID = "barney";
+        user.UserID = "wilma";
+        Assert.True(user.IsChanged());
+        Assert.Equal("fred", user.OriginalValueList[nameof(User.UserID)]);
+
+        user.CancelChanges();
+        Assert.Equal("fred", user.UserID);
+        Assert.False(user.IsChanged());
+    }
+
+    [Fact]
+    public void FiltersMatchThroughAndsAndOrs()
+    {
+        var fred = NewUser("fred", 3);
+        var barney = NewUser("barney", 5);
+        var wilma = NewUser("wilma", 5);
+
+        var equal = Filter<User>.Where(x => x.UserID).IsEqualTo("fred");
+        Assert.True(equal.Match(fred, null));
+        Assert.False(equal.Match(barney, null));
+
+        // (Logins = 5 AND UserID = barney) OR UserID = fred
+        var combined = Filter<User>.Where(x => x.Logins).IsEqualTo(5)
+            .And(x => x.UserID).IsEqualTo("barney")
+            .Or(x => x.UserID).IsEqualTo("fred");
+        Assert.Equal([true, true, false], new[] { fred, barney, wilma }.Select(x => combined.Match(x, null)));
+    }
+
+    [Fact]
+    public void CoreExpressionEvaluatesFormulasAndText()
+    {
+        var variables = new Dictionary<string, object?> { ["Length"] = 2.5, ["Width"] = 4.0, ["Name"] = "Fred" };
+        Assert.Equal(10.0, Convert.ToDouble(new CoreExpression("[Length] * [Width]").Evaluate(variables)));
+        Assert.Equal("Hello Fred", new CoreExpression("Hello [Name]").Evaluate(variables));
+    }
+
+    [Fact]
+    public void RegisterClassesFindsEntityTypes()
+    {
+        CoreUtils.RegisterClasses(typeof(User).Assembly);
+        Assert.Contains(typeof(User), CoreUtils.Entities);
+        Assert.Equal(typeof(User), CoreUtils.GetEntity(typeof(User).EntityName()));
+    }
+}
