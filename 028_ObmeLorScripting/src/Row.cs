@@ -169,7 +169,7 @@ public class Row : ObmeLor.Scripting.IRow
             // Missing cells are read as blank, so empty positions give "" rather than an error.
             // Numbers use the current culture's ToString.
             var cell = _row.GetCell(column, MissingCellPolicy.CREATE_NULL_AS_BLANK);
-            if (cell.CellType == CellType.Numeric)
+            if (cell.CellType == NPOI.SS.UserModel.CellType.Numeric)
                 output = cell.NumericCellValue.ToString();
             else
                 output = cell.StringCellValue;
@@ -218,9 +218,9 @@ public class Row : ObmeLor.Scripting.IRow
             
             // Formula cells are read as their cached numeric result. Blank cells and other types
             // give 0, not null.
-            if (cell.CellType == CellType.Numeric || cell.CellType == CellType.Formula)
+            if (cell.CellType == NPOI.SS.UserModel.CellType.Numeric || cell.CellType == NPOI.SS.UserModel.CellType.Formula)
                 output = cell.NumericCellValue;
-            else if (cell.CellType == CellType.String)
+            else if (cell.CellType == NPOI.SS.UserModel.CellType.String)
             {
                 output = double.Parse(cell.StringCellValue);
             }
