@@ -230,6 +230,26 @@ namespace ObmeLor.Mail
             return null;
         }
 
+        /// <summary>
+        /// The id is an item's unique id, as ExchangeMailSummary.ID gives it; it names the item in
+        /// the whole mailbox, so the folder is not needed.
+        /// </summary>
+        protected override ExchangeMailMessage DoGetMessage(ExchangeMailFolder folder, string id)
+        {
+            return new ExchangeMailMessage(EmailMessage.Bind(GetService(), new ItemId(id)).Result);
+        }
+
+        /// <summary>
+        /// min and max are inclusive positions in the folder, as in IMAPMailer; with no folder the
+        /// inbox is listed.
+        /// </summary>
+        protected override IEnumerable<ExchangeMailSummary> DoListMessages(ExchangeMailFolder folder, int min = 0, int max = int.MaxValue)
+        {
+            Folder f = folder?.Folder ?? Folder.Bind(GetService(), WellKnownFolderName.Inbox).Result;
+            ItemView view = new ItemView(max == int.MaxValue ? int.MaxValue : max - min + 1, min);
+            return f.FindItems(view).Result.OfType<EmailMessage>().Select(x => new ExchangeMailSummary(x)).ToList();
+        }
+
         protected override ExchangeMailMessage DoCreateMessage()
         {
             return new ExchangeMailMessage(new EmailMessage(Service));
