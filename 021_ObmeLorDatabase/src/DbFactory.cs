@@ -346,7 +346,7 @@ namespace ObmeLor.Database
             }
         }
 
-        private static Timer LicenseTimer = new Timer(LicenseCheckInterval.TotalMilliseconds) { AutoReset = true };
+        private static System.Timers.Timer LicenseTimer = new System.Timers.Timer(LicenseCheckInterval.TotalMilliseconds) { AutoReset = true };
 
         private static void BeginLicenseCheckTimer()
         {

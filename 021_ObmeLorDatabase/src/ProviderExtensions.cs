@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using ObmeLor.Core;
+using IQueryProvider = ObmeLor.Core.IQueryProvider;
 
 namespace ObmeLor.Database
 {

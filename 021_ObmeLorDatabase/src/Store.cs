@@ -68,10 +68,7 @@ public class Store<T> : IStore<T>
         if (UserTrackingCache.Date != DateTime.Today)
         {
             UserTrackingCache.Cache = new ConcurrentBag<UserTracking>(Provider.Query<UserTracking>(
-                    Filter<UserTracking>.Where(x => x.Date).IsEqualTo(DateTime.Today), new Columns<UserTracking>(
-                        ColumnTypeFlags.Read |
-                        ColumnTypeFlags.User |
-                        ColumnTypeFlags.UserInformation),
+                    Filter<UserTracking>.Where(x => x.Date).IsEqualTo(DateTime.Today), new Columns<UserTracking>(ColumnTypeFlags.All),
                     null, null, false, false).Rows.Select(x => x.ToObject<UserTracking>()));
             UserTrackingCache.Date = DateTime.Today;
         }
@@ -385,8 +382,8 @@ public class Store<T> : IStore<T>
     {
         if (entity is IPostable)
         {
-            new GlobalConfiguration<PostableSettings>(typeof(T).Name, new DbConfigurationProvider<GlobalSettings>(UserID)).Load()
-                .CheckPostedStatus(entity);
+            PosterUtils.CheckPostedStatus(new GlobalConfiguration<PostableSettings>(typeof(T).Name, new DbConfigurationProvider<GlobalSettings>(UserID)).Load(),
+                entity);
         }
         Filter<T> duplicate = null;
         var all = Columns.None<T>()

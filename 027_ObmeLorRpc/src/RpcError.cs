@@ -14,4 +14,15 @@ public enum RpcError
     BADMESSAGERECEIVED,
     SESSIONNOTFOUND,
     UNAUTHENTICATED,
+
+    // The names the client and server use for the codes above.
+    None = NONE,
+    ServerDisconnected = DISCONNECTED,
+    Unknown = UNKNOWN,
+    Timeout = TIMEOUT,
+    CommandNotFound = COMMANDNOTFOUND,
+    InternalError = SERVERERROR,
+    Exception = SERVERERROR,
+    SessionNotFound = SESSIONNOTFOUND,
+    UserNotFound = UNAUTHENTICATED,
 }

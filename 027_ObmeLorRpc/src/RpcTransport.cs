@@ -24,7 +24,11 @@ public class RpcTransportOpenArgs
 public enum RpcTransportCloseEventType
 {
     Closed,
-    Error
+    Error,
+    Unknown,
+    Close = Closed,
+    Normal = Closed,
+    Disconnected = Closed
 }
 
 public class RpcTransportExceptionArgs

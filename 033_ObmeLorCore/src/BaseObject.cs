@@ -98,7 +98,7 @@ public class LoadedColumns: ILoadedColumns
     }
 }
 
-public abstract class BaseObject : INotifyPropertyChanged, IBaseObject, IJsonOnDeserializing, IJsonOnDeserialized, IJsonOnSerialized, IJsonOnSerializing
+public abstract partial class BaseObject : INotifyPropertyChanged, IBaseObject, IJsonOnDeserializing, IJsonOnDeserialized, IJsonOnSerialized, IJsonOnSerializing
 {
     public static bool GlobalObserving = true;
 
@@ -163,7 +163,7 @@ public abstract class BaseObject : INotifyPropertyChanged, IBaseObject, IJsonOnD
     }
 
     [GetInterceptor]
-    protected T? GetValue<T>(Type propertyType, ref T? field, string name)
+    protected T? GetValue<T>(Type propertyType, ref T? field, [CallerMemberName] string name = "")
     {
         // Reads of raw fields bypass lazy creation while serialising or deserialising, or while
         // sub-objects are being walked.

@@ -284,11 +284,14 @@ public static partial class CoreUtils
     #region Columns and values
 
     /// <summary>
-    /// The given columns, or all columns of the type when there are none.
+    /// The given columns, or when there are none every column of the type that is stored or
+    /// calculated, leaving out [DoNotPersist] properties, which no table holds.
     /// </summary>
-    public static IColumns GetColumns(Type type, IColumns? columns = null) => columns ?? Columns.All(type);
+    public static IColumns GetColumns(Type type, IColumns? columns = null) =>
+        columns ?? Columns.None(type).Add(Columns.All(type).ColumnNames().Where(x => DatabaseSchema.Property(type, x)?.IsPersistable != false));
 
-    public static Columns<T> GetColumns<T>(this Columns<T>? columns) => columns ?? Columns.All<T>();
+    public static Columns<T> GetColumns<T>(this Columns<T>? columns) =>
+        columns ?? Columns.None<T>().Add(Columns.All<T>().ColumnNames().Where(x => DatabaseSchema.Property(typeof(T), x)?.IsPersistable != false));
 
     /// <summary>
     /// The names of the type's schema properties, leaving out link and enclosed parents, that pass

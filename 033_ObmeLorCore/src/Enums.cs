@@ -40,7 +40,8 @@ public enum Alignment
 public enum FormulaType
 {
     Virtual,
-    Permanent
+    Permanent,
+    Any = Virtual, Calculation = Virtual, Count = Virtual, Create = Virtual, Local = Virtual, Simple = Virtual
 }
 
 public enum ConditionType

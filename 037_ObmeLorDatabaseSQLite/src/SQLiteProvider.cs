@@ -577,7 +577,32 @@ public class SQLiteProvider : IProvider
             }
             using (MemoryStream stream = new MemoryStream())
             {
-                new BinaryFormatter().Serialize(stream, arr);
+                // BinaryFormatter is gone on .NET 10, so the layout it wrote, which ReadStringArray
+                // reads, is written directly: header, ArraySingleString, a string or null record
+                // per element, end record.
+                using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
+                {
+                    writer.Write((byte)0);
+                    writer.Write(1);
+                    writer.Write(-1);
+                    writer.Write(1);
+                    writer.Write(0);
+                    writer.Write((byte)17);
+                    writer.Write(1);
+                    writer.Write(arr.Length);
+                    for (int i = 0; i < arr.Length; i++)
+                    {
+                        if (arr[i] == null)
+                            writer.Write((byte)10);
+                        else
+                        {
+                            writer.Write((byte)6);
+                            writer.Write(i + 2);
+                            writer.Write(arr[i]);
+                        }
+                    }
+                    writer.Write((byte)11);
+                }
                 // GetBuffer can include unused capacity after the data. ReadStringArray stops
                 // after the declared number of elements, so those trailing bytes are never read.
                 return stream.GetBuffer();
@@ -780,7 +805,7 @@ public class SQLiteProvider : IProvider
             // and adding 6 months back lands on the latest 1 July not after today. From March it
             // gives 1 July of the previous year. From August it gives 1 July of this year.
             case FilterConstant.STARTFYLAST: return "datetime(date(), '-18 months', 'start of year', '+6 months')";
-            case FilterConstant.ENDFYLAST: return "datetime(date(), '-18 months', 'start of year', '-18 months', '-000.0001 seconds')";
+            case FilterConstant.ENDFYLAST: return "datetime(date(), '-18 months', 'start of year', '+18 months', '-000.0001 seconds')";
             case FilterConstant.STARTFYTHIS: return "datetime(date(), '-6 months', 'start of year', '+6 months')";
             case FilterConstant.ENDFYTHIS: return "datetime(date(), '-6 months', 'start of year', '+18 months', '-000.0001 seconds')";
             case FilterConstant.STARTFYNEXT: return "datetime(date(), '+6 months', 'start of year', '+6 months')";
@@ -1057,7 +1082,7 @@ public class SQLiteProvider : IProvider
         AggregateCalculation.Count => "COUNT({0})",
         AggregateCalculation.Maximum => "MAX({0})",
         AggregateCalculation.Minimum => "MIN({0})",
-        AggregateCalculation.Average => "AVERAGE({0})",
+        AggregateCalculation.Average => "AVG({0})",
         AggregateCalculation.Concatenate => "GROUP_CONCAT(DISTINCT {0})",
         _ => throw new Exception($"{columnname}.{calculation} is not a valid aggregate")
     };
@@ -1851,7 +1876,7 @@ public class SQLiteProvider : IProvider
     /// <returns></returns>
     public string PrepareSelectNonGeneric(Type T, SQLiteCommand command, char prefix, IFilter? filter,
         IEnumerable<IBaseColumn>? columns, ISortOrder? sort, Dictionary<string, string>? aggregates,
-        Dictionary<string, object?>? constants, CoreRange? range, bool distinct, bool useparams)
+        Dictionary<string, object?>? constants, CoreRange? range, bool distinct, bool useparams = false)
     {
         var fieldmap = new Dictionary<string, string>(); // custom/calculated property name, sql-expression
         

@@ -536,7 +536,7 @@ public class SQLiteProviderFactory : IProviderFactory
         { // For each entity type, find the entity properties that use this one as a link
             var fields = new List<string>();
             var setnull = new List<string>();
-            foreach (var link in linktype.LocalProperties().Where(x =>
+            foreach (var link in DatabaseSchema.LocalProperties(linktype).Where(x =>
                          x.Parent is { IsEntityLink: true } && x.Parent.PropertyType.GetInterfaceDefinition(typeof(IEntityLink<>))?.GenericTypeArguments[0] == type &&
                          !x.IsCalculated))
             {
@@ -1209,7 +1209,7 @@ HAVING
                 continue;
             
             var notes = new List<IProperty>();
-            foreach (var prop in type.LocalProperties())
+            foreach (var prop in DatabaseSchema.LocalProperties(type))
                 if (prop.PropertyType == typeof(string[]))
                     notes.Add(prop);
 
