@@ -37,7 +37,10 @@ namespace ObmeLor.IPC
         NONE,
         DISCONNECTED,
         UNKNOWN,
-        TIMEOUT
+        TIMEOUT,
+        Disconnected = DISCONNECTED,
+        Timeout = TIMEOUT,
+        NoResult = UNKNOWN
     }
 
     /// <summary>
@@ -118,9 +121,9 @@ namespace ObmeLor.IPC
 
         public TRequest GetRequest<TRequest>()
         {
-            // Any non-null BinaryData takes the binary path, even an empty array. The text path
-            // runs only when BinaryData has been set to null.
-            if (BinaryData != null)
+            // BinaryData with bytes takes the binary path. A text payload arrives with an empty
+            // BinaryData, since Write sends a missing one as length 0.
+            if (BinaryData is { Length: > 0 })
             {
                 return (TRequest)Serialization.ReadBinary(typeof(TRequest), BinaryData, BinarySerializationSettings.Latest);
             }
@@ -130,11 +133,11 @@ namespace ObmeLor.IPC
 
         /// <summary>
         /// Same selection as the generic overload, but returns null when both payload fields are
-        /// null.
+        /// empty.
         /// </summary>
         public object GetRequest(Type TRequest)
         {
-            if (BinaryData != null) return Serialization.ReadBinary(TRequest, BinaryData, BinarySerializationSettings.Latest);
+            if (BinaryData is { Length: > 0 }) return Serialization.ReadBinary(TRequest, BinaryData, BinarySerializationSettings.Latest);
             if (Data != null) return Serialization.Deserialize(TRequest, Data, false);
             return null;
         }

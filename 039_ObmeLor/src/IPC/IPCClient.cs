@@ -127,8 +127,8 @@ public class IPCClient<TEntity> : SyncBaseClient<TEntity>
             }
         }
 
-        // A timeout, a disconnect or any status other than OK or Error ends here as Invalid with
-        // empty ids, not as an exception.
+        // Any status other than OK or Error ends here as Invalid with empty ids, not as an
+        // exception; a timeout or disconnect comes back as Error.
         return new ValidationData(ValidationStatus.Invalid, "", Guid.Empty, Guid.Empty, Guid.Empty,
             default(string), DateTime.MinValue);
     }
@@ -337,8 +337,8 @@ public class IPCClient<TEntity> : SyncBaseClient<TEntity>
             var request = new PingRequest();
             PrepareRequest(request);
 
-            // A 100 second timeout; a timeout or disconnect reply still counts as reachable
-            // because its status is not one of the error codes below.
+            // A 100 second timeout; a timeout or disconnect reply comes back as Error, so it
+            // counts as unreachable.
             var resultdata = Send(IPCMessage.Ping(request), 100000)?.GetResponse<PingResponse>();
             if (resultdata is not null)
             {
