@@ -15,6 +15,7 @@ using GenHTTP.Api.Content;
 using GenHTTP.Api.Protocol;
 using GenHTTP.Api.Routing;
 using GenHTTP.Api.Infrastructure;
+using RequestMethod = GenHTTP.Api.Protocol.RequestMethod;
 
 namespace ObmeLor.API;
 

@@ -20,8 +20,11 @@ public class IPCServer : IDisposable
     public IPCServer(string name)
     {
         Server = new PipeServer<IPCMessage>(name, new CoreFormatter<IPCMessage>());
-        // Security must be set before Start, since it applies when the pipe is created.
-        SetPipeSecurity();
+        // Security must be set before Start, since it applies when the pipe is created. Access
+        // rules by security identifier exist on Windows only.
+        if (OperatingSystem.IsWindows())
+            SetPipeSecurity();
+        PushManager.AddPusher(new IPCPusher(PushState));
         Server.ClientConnected += Server_ClientConnected;
         Server.ClientDisconnected += Server_ClientDisconnected;
         Server.MessageReceived += Server_MessageReceived;
@@ -147,19 +150,32 @@ public class IPCServer : IDisposable
     private IPCMessage QueryMultiple(IPCMessage request, RequestData data)
     {
         // secure: true is passed on every pipe request, whatever the caller is.
-        var multiQueryResponse = API.RestService.QueryMultiple(request.GetRequest<MultiQueryRequest>(), secure: true, Logger.New());
+        var multiQueryResponse = API.RestService.QueryMultiple(request.GetRequest<MultiQueryRequest>(), isSecure: true, Logger.New());
         return request.Respond(multiQueryResponse);
     }
 
     private IPCMessage Validate(IPCMessage request, RequestData data)
     {
-        var response = API.RestService.Validate(request.GetRequest<ValidateRequest>(), Logger.New());
+        var validateRequest = request.GetRequest<ValidateRequest>();
+        var response = API.RestService.Validate(validateRequest, Logger.New());
+        if (response.ValidationStatus == ValidationStatus.Okay)
+            AddSession(data, response.Session, validateRequest.Credentials.Platform);
         return request.Respond(response);
+    }
+
+    /// <summary>
+    /// A signed-in session joins the push sessions of its connection and is polled once.
+    /// </summary>
+    private void AddSession(RequestData data, Guid sessionID, Platform platform)
+    {
+        var session = new IPCPushState.Session(data.e.Connection, sessionID, platform);
+        PushState.SessionMap[sessionID] = session;
+        PushState.Poll(session);
     }
     private IPCMessage Ping(IPCMessage request, RequestData data)
     {
         // Answered locally without the data service, so it reports that this process is reachable.
-        var response = new PingResponse().Status();
+        var response = new PingResponse().Status(StatusCode.Success);
         return request.Respond(response);
     }
     private IPCMessage Info(IPCMessage request, RequestData data)
@@ -169,7 +185,10 @@ public class IPCServer : IDisposable
     }
     private IPCMessage Check2FA(IPCMessage request, RequestData data)
     {
-        var response = API.RestService.Check2FA(request.GetRequest<Check2FARequest>(), Logger.New());
+        var check2FARequest = request.GetRequest<Check2FARequest>();
+        var response = API.RestService.Check2FA(check2FARequest, Logger.New());
+        if (response.Valid)
+            AddSession(data, check2FARequest.Credentials.Session, check2FARequest.Credentials.Platform);
         return request.Respond(response);
     }
     private IPCMessage Query<T>(IPCMessage request, RequestData data)

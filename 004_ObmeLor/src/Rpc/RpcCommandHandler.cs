@@ -35,7 +35,7 @@ namespace ObmeLor.Rpc
         {
             var start = DateTime.Now;
 
-            var parameters = Serialization.ReadBinary<TParameters>(payload);
+            var parameters = Serialization.ReadBinary<TParameters>(payload, BinarySerializationSettings.Latest);
 
             // Only commands marked as log commands write start and finish entries; timing is in
             // milliseconds padded to eight digits.
@@ -50,7 +50,7 @@ namespace ObmeLor.Rpc
                 {
                     logger.Info(session.UserID, $"[{session.Platform} {session.Version}] [{(int)(DateTime.Now.Subtract(start).TotalMilliseconds):D8}] {parameters.ShortDescription()} Complete: {result.FullDescription()}");
                 }
-                return (result as ISerializeBinary)!.WriteBinary();
+                return (result as ISerializeBinary)!.WriteBinary(BinarySerializationSettings.Latest);
             }
             catch (RpcException)
             {

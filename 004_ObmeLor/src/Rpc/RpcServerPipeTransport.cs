@@ -37,8 +37,10 @@ namespace ObmeLor.Rpc
         public RpcServerPipeTransport(string name)
         {
             _transport = new PipeServer<RpcMessage>(name, new CoreFormatter<RpcMessage>());
-            // Pipe security must be set before the server is started.
-            SetPipeSecurity();
+            // Pipe security must be set before the server is started; access rules by security
+            // identifier exist on Windows only.
+            if (OperatingSystem.IsWindows())
+                SetPipeSecurity();
 
             _transport.ClientConnected += Transport_OnConnected;
             _transport.ClientDisconnected += Transport_OnDisconnected;

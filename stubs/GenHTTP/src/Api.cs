@@ -1,0 +1,210 @@
+// Stand-in for GenHTTP's API (package not served here): handlers, requests, responses, routing and
+// the server host, as the project's handlers call them; the host in Engine.cs serves them.
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using GenHTTP.Api.Protocol;
+
+namespace GenHTTP.Api.Content
+{
+    public interface IHandler
+    {
+        IHandler Parent { get; }
+
+        ValueTask PrepareAsync();
+
+        /// <summary>A null response is answered as not found.</summary>
+        ValueTask<IResponse?> HandleAsync(IRequest request);
+    }
+
+    public interface IHandlerBuilder
+    {
+        IHandler Build(IHandler parent);
+    }
+
+    public interface IHandlerBuilder<out TBuilder> : IHandlerBuilder
+        where TBuilder : IHandlerBuilder<TBuilder>
+    {
+        TBuilder Add(IConcernBuilder concern);
+    }
+
+    /// <summary>A handler that wraps the content handler made by contentFactory.</summary>
+    public interface IConcernBuilder
+    {
+        IHandler Build(IHandler parent, Func<IHandler, IHandler> contentFactory);
+    }
+
+    public static class Concerns
+    {
+        /// <summary>
+        /// The first concern is outermost; the handler made by factory sits inside the last one.
+        /// </summary>
+        public static IHandler Chain(IHandler parent, IEnumerable<IConcernBuilder> concerns, Func<IHandler, IHandler> factory)
+        {
+            var first = concerns.FirstOrDefault();
+            return first == null
+                ? factory(parent)
+                : first.Build(parent, inner => Chain(inner, concerns.Skip(1), factory));
+        }
+    }
+
+    public sealed class ContentElement
+    {
+    }
+}
+
+namespace GenHTTP.Api.Content.IO
+{
+    public interface IResource
+    {
+        ulong? Length { get; }
+
+        ValueTask<Stream> GetContentAsync();
+    }
+}
+
+namespace GenHTTP.Api.Protocol
+{
+    using GenHTTP.Api.Routing;
+
+    public enum RequestMethod
+    {
+        Get,
+        Head,
+        Post,
+        Put,
+        Patch,
+        Delete,
+        Options
+    }
+
+    public sealed class FlexibleRequestMethod(string rawMethod)
+    {
+        /// <summary>Null for a method outside <see cref="RequestMethod"/>.</summary>
+        public RequestMethod? KnownMethod { get; } = Enum.TryParse<RequestMethod>(rawMethod, true, out var method) ? method : null;
+    }
+
+    public enum ResponseStatus
+    {
+        OK = 200,
+        NotFound = 404,
+        MethodNotAllowed = 405,
+        InternalServerError = 500
+    }
+
+    public enum ContentType
+    {
+        ApplicationJson,
+        ApplicationOctetStream
+    }
+
+    public sealed class FlexibleContentType(ContentType knownType)
+    {
+        public ContentType KnownType { get; } = knownType;
+
+        public string RawType => KnownType switch
+        {
+            ContentType.ApplicationJson => "application/json",
+            _ => "application/octet-stream"
+        };
+    }
+
+    public interface IClientConnection
+    {
+        IPAddress IPAddress { get; }
+    }
+
+    public interface IRequest
+    {
+        FlexibleRequestMethod Method { get; }
+
+        RoutingTarget Target { get; }
+
+        IReadOnlyDictionary<string, string> Query { get; }
+
+        /// <summary>The request body, read in full before the handler runs.</summary>
+        Stream? Content { get; }
+
+        IClientConnection Client { get; }
+
+        IResponseBuilder Respond();
+    }
+
+    public interface IResponseContent
+    {
+        ulong? Length { get; }
+
+        ValueTask WriteAsync(Stream target, uint bufferSize);
+    }
+
+    public interface IResponse
+    {
+        ResponseStatus Status { get; }
+
+        IReadOnlyDictionary<string, string> Headers { get; }
+
+        FlexibleContentType? ContentType { get; }
+
+        IResponseContent? Content { get; }
+    }
+
+    public interface IResponseBuilder
+    {
+        IResponseBuilder Status(ResponseStatus status);
+
+        IResponseBuilder Header(string key, string value);
+
+        IResponseBuilder Type(FlexibleContentType contentType);
+
+        IResponseBuilder Content(IResponseContent content);
+
+        /// <summary>
+        /// The stream is sent from its start; the checksum (for caching) is not used by this host.
+        /// </summary>
+        IResponseBuilder Content(Stream stream, ulong? length, Func<ValueTask<ulong?>> checksumProvider);
+
+        IResponse Build();
+    }
+}
+
+namespace GenHTTP.Api.Routing
+{
+    public sealed class WebPathPart(string value)
+    {
+        public string Value { get; } = value;
+    }
+
+    /// <summary>The request path split into segments, read one at a time.</summary>
+    public sealed class RoutingTarget(string path)
+    {
+        private readonly WebPathPart[] _parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries)
+            .Select(part => new WebPathPart(Uri.UnescapeDataString(part))).ToArray();
+
+        private int _index;
+
+        /// <summary>Null once every segment has been passed.</summary>
+        public WebPathPart? Current => _index < _parts.Length ? _parts[_index] : null;
+
+        public void Advance() => _index++;
+    }
+}
+
+namespace GenHTTP.Api.Infrastructure
+{
+    using GenHTTP.Api.Content;
+
+    public interface IServerHost
+    {
+        IServerHost Handler(IHandlerBuilder handler);
+
+        IServerHost Backlog(ushort backlog);
+
+        IServerHost Bind(IPAddress address, ushort port);
+
+        IServerHost Bind(IPAddress address, ushort port, X509Certificate2 certificate);
+
+        /// <summary>Starts listening on every bound endpoint and returns at once.</summary>
+        IServerHost Start();
+
+        IServerHost Stop();
+    }
+}

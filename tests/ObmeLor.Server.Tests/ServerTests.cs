@@ -1,0 +1,152 @@
+using System.Net;
+using System.Net.Sockets;
+using ObmeLor.API;
+using ObmeLor.Client.IPC;
+using ObmeLor.Clients;
+using ObmeLor.Core;
+using ObmeLor.Database;
+using ObmeLor.Database.SQLite;
+using ObmeLor.IPC;
+using ObmeLor.Rpc;
+using Xunit;
+
+namespace ObmeLor.Server.Tests;
+
+/// <summary>
+/// One SQLite database in a temp folder, started through DbFactory as the server starts it. It has
+/// no licence, so it is read-only and holds no user.
+/// </summary>
+public sealed class DatabaseFixture
+{
+    public DatabaseFixture()
+    {
+        // Lower case: the module settings are kept beside the database under its lower-cased path.
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"server-tests-{Guid.NewGuid():N}")).FullName;
+        CoreUtils.RegisterClasses();
+        DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
+            type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
+        DbFactory.ProviderFactory = new SQLiteProviderFactory(Path.Combine(folder, "test.dbs"));
+        DbFactory.RestPort = FreePort();
+        DbFactory.RPCPort = FreePort();
+        DbFactory.Start();
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+/// <summary>
+/// DbFactory and ClientFactory are static, so these tests share one database and run one at a time.
+/// </summary>
+public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixture>
+{
+    [Fact]
+    public void RpcSocketServerAnswersInfoValidateQueryAndPushes()
+    {
+        var port = DbFactory.RPCPort;
+        var transport = new RpcServerSocketTransport(port);
+        using var server = new RpcServer<RpcServerSocketTransport>(transport);
+        server.Start();
+        ClientFactory.SetClientType(typeof(RpcClient<>), Platform.Wpf, "1.0", new RpcClientSocketTransport([$"127.0.0.1:{port}"]));
+        var client = ClientFactory.CreateClient<User>();
+
+        var info = client.Info();
+        Assert.Equal(port, info.RPCPort);
+        Assert.Equal(DbFactory.ID, info.DatabaseID);
+        Assert.False(info.IsHTTPS);
+
+        Assert.Equal(ValidationStatus.INVALID, ClientFactory.Validate("ADMIN", "wrong"));
+
+        // No session was signed in, so the query handler refuses before it reaches the database.
+        var refused = Assert.IsType<RpcException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
+        Assert.Equal(RpcError.UserNotFound, refused.Error);
+
+        var pushed = new TaskCompletionSource<User>();
+        ClientFactory.PushHandlers.AddHandler<User>(pushed.SetResult);
+        transport.PushToAll(new User { UserID = "PUSHED" });
+        Assert.True(pushed.Task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("PUSHED", pushed.Task.Result.UserID);
+    }
+
+    [Fact]
+    public void RestListenerAnswersInfoPingAndQuery()
+    {
+        var port = DbFactory.RestPort;
+        RestListener.Init((ushort)port, null);
+        RestListener.Start();
+        try
+        {
+            ClientFactory.SetClientType(typeof(RestClient<>), Platform.Wpf, "1.0", $"127.0.0.1:{port}");
+            var client = ClientFactory.CreateClient<User>();
+
+            Assert.Equal(port, client.Info().RestPort);
+            Assert.True(client.Ping());
+            var refused = Assert.IsType<RemoteException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
+            Assert.Equal(StatusCode.InvalidUser, refused.Status);
+
+            // Unknown endpoints and entities are not found; other methods are not allowed.
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("/nothing").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, http.PostAsync("/ListNothing", new StringContent("{}")).Result.StatusCode);
+            var put = http.PutAsync("/info", new StringContent("")).Result;
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, put.StatusCode);
+            Assert.Equal(["GET", "POST", "HEAD"], put.Content.Headers.Allow);
+        }
+        finally
+        {
+            RestListener.Stop();
+        }
+    }
+
+    [Fact]
+    public void RpcPipeTransportAnswersPing()
+    {
+        var name = $"server-tests-{Guid.NewGuid():N}";
+        using var server = new RpcServer<RpcServerPipeTransport>(new RpcServerPipeTransport(name));
+        server.Start();
+        ClientFactory.SetClientType(typeof(RpcClient<>), Platform.Wpf, "1.0", new RpcClientPipeTransport(name));
+
+        Assert.True(ClientFactory.CreateClient<User>().Ping());
+    }
+
+    [Fact]
+    public void IPCServerAnswersInfo()
+    {
+        var name = $"server-tests-{Guid.NewGuid():N}";
+        // The client's first request is lost if its pipe has not connected yet, so it waits for
+        // the server before asking.
+        var connected = new ManualResetEventSlim();
+        IPCClientFactory.GetClient(name).OnConnect += connected.Set;
+        using var server = new IPCServer(name);
+        server.Start();
+        Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
+        ClientFactory.SetClientType(typeof(IPCClient<>), Platform.Wpf, "1.0", name);
+
+        Assert.Equal(DbFactory.RPCPort, ClientFactory.CreateClient<User>().Info().RPCPort);
+    }
+
+    [Fact]
+    public void SessionsExpireAndWaitForTheirSecondFactor()
+    {
+        var user = new User { ID = Guid.NewGuid(), UserID = "SESSION" };
+        var live = CredentialsCache.NewSession(user);
+        Assert.Equal(user.ID, CredentialsCache.Validate(live, out var userID));
+        Assert.Equal("SESSION", userID);
+
+        var expired = CredentialsCache.NewSession(user, true, DateTime.Now.AddMinutes(-1));
+        Assert.Equal(Guid.Empty, CredentialsCache.Validate(expired, out _));
+        Assert.False(CredentialsCache.SessionExists(expired));
+
+        // A session opened for a second factor is refused until its code has been checked.
+        var pending = CredentialsCache.NewSession(user, false);
+        Assert.Equal(Guid.Empty, CredentialsCache.Validate(pending, out _));
+        Assert.False(CredentialsCache.ValidateCode(pending, "000000"));
+        Assert.Equal(Guid.Empty, CredentialsCache.Validate(pending, out _));
+    }
+}
