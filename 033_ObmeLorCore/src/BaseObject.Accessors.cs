@@ -95,6 +95,33 @@ public abstract partial class BaseObject
         return true;
     }
 
+    protected T? Get<T>([CallerMemberName] string name = "") => GetValue<T>(name);
+
+    /// <summary>
+    /// Set and SetAndNotify raise the change themselves, as no property that calls them does;
+    /// FirePropertyChanged is another name for OnPropertyChanged.
+    /// </summary>
+    protected bool Set<T>(T? value, [CallerMemberName] string name = "")
+    {
+        var before = GetStoredValue<T>(name);
+        if (!SetValue(name, value))
+            return false;
+        OnPropertyChanged(name, before, value);
+        return true;
+    }
+
+    protected bool SetAndNotify<T>(ref T? field, T? value, Expression<Func<T>> property)
+    {
+        var name = ((MemberExpression)property.Body).Member.Name;
+        var before = field;
+        if (!StoreValue(typeof(T), ref field, name, value))
+            return false;
+        OnPropertyChanged(name, before, value);
+        return true;
+    }
+
+    protected void FirePropertyChanged(string name, object? before, object? after) => OnPropertyChanged(name, before, after);
+
     private T? GetStoredValue<T>(string name) =>
         _values != null && _values.TryGetValue(name, out var value) && value is T stored ? stored : default;
 

@@ -12,10 +12,14 @@ public class Columns<T> : IColumns, ISerializeBinary, IBaseColumns, ICollection<
     /// </summary>
     readonly List<Column<T>> columns;
 
-    private Columns()
+    public Columns()
     {
         columns = new List<Column<T>>();
     }
+
+    public static Columns<T> None() => new(ColumnTypeFlags.None);
+    public static Columns<T> Required() => new(ColumnTypeFlags.Required);
+    public static Columns<T> All() => new(ColumnTypeFlags.All);
 
     public Columns(ColumnTypeFlags flags)
     {

@@ -738,6 +738,7 @@ namespace ObmeLor.Core
         public new IEnumerable<T> ToObjects() => this.ToObjects<T>();
         public new List<T>        ToList()    => this.ToList<T>();
         public new T[]            ToArray()   => this.ToArray<T>();
+        public TValue[] ExtractValues<TValue>(Expression<Func<T, TValue>> column, bool distinct = true) => ExtractValues<T, TValue>(column, distinct);
     }
     
     /// <summary>

@@ -65,6 +65,28 @@ public static partial class CoreUtils
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
+    public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+
+    /// <summary>
+    /// A list of the one item; C# picks this form for a string, so a string stays whole.
+    /// </summary>
+    public static List<T> AsList<T>(this T item) => [item];
+
+    public static Queue<T> ToQueue<T>(this IEnumerable<T> items) => new(items);
+
+    /// <summary>
+    /// Takes up to count items off the queue, fewer when it runs out.
+    /// </summary>
+    public static List<T> Dequeue<T>(this Queue<T> queue, int count)
+    {
+        var items = new List<T>();
+        while (items.Count < count && queue.TryDequeue(out var item))
+            items.Add(item);
+        return items;
+    }
+
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T>? items) => items == null || !items.Any();
+
     public static T[] One<T>(this T item) => [item];
 
     public static T[] InArray<T>(this T item) => [item];

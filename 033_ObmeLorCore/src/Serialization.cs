@@ -87,7 +87,7 @@ namespace ObmeLor.Core
             return settings;
         }
         
-        public static string Serialize(object o, bool indented = false)
+        public static string Serialize(this object o, bool indented = false)
         {
             var settings = SerializerSettings(indented);
             return JsonSerializer.Serialize(o, settings);
@@ -145,7 +145,7 @@ namespace ObmeLor.Core
         /// <summary>
         /// Empty or whitespace text gives default without parsing.
         /// </summary>
-        public static T? Deserialize<T>(string? json, bool strict = false)
+        public static T? Deserialize<T>(this string? json, bool strict = false)
         {
             T? result;
             result = default;

@@ -10,7 +10,7 @@ namespace Selnoto.Classes
     [EntitySecurity(CanView = typeof(CanView<Activity>), CanEdit = typeof(CanEdit<Activity>), CanDelete = typeof(CanEdit<Activity>))]
     [UserTracking("Digital Forms")]
     [Caption("Digital Forms")]
-    public class ActivityForm : Entity, IOneToMany<Activity>, IDigitalForm<Assignment>, IDigitalForm<TimeSheet>, IDigitalForm<LeaveRequest>
+    public class ActivityForm : Entity, IRemotable, IPersistent, IOneToMany<Activity>, IDigitalForm<Assignment>, IDigitalForm<TimeSheet>, IDigitalForm<LeaveRequest>
     {
         private ActivityLink _Activity;
         [NullEditor]

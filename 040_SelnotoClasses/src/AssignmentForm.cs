@@ -23,7 +23,7 @@ namespace Selnoto.Classes
         {
             // Starts from the filter defined for AssignmentForm's Form lookup, falling back to all
             // forms when none is defined, so the employee checks below narrow that filter.
-            var result = LookupFactory.DefineLookupFilter<AssignmentForm, DigitalForm, DigitalFormLink>(x => x.Form) ?? new Filter<DigitalForm>().All();
+            var result = LookupFactory.DefineLookupFilter<AssignmentForm, DigitalForm, DigitalFormLink>(x => x.Form, []) ?? new Filter<DigitalForm>().All();
             // Each assignment adds an AND clause, so with several assignments only forms granted
             // to every one of their employees remain. With no assignments the starting filter is
             // returned unchanged.

@@ -14,7 +14,7 @@ namespace Selnoto.Classes
             : base(filter, columns, sort)
         {
             // The user ID is read when the model is constructed.
-            AddTable<Employee>(Filter<Employee>.Where(x => x.User.ID).IsEqualTo(ClientFactory.UserGuid));
+            AddTable<Employee>(Filter<Employee>.Where(x => x.User.ID).IsEqualTo(ClientFactory.UserGuid), null, null);
         }
     }
 }

@@ -178,7 +178,7 @@ namespace Selnoto.Classes
 
         protected override void DoDelete(KanbanSubscriber[] deletes)
         {
-            new Client<KanbanSubscriber>().Delete(deletes);
+            new Client<KanbanSubscriber>().Delete(deletes, "");
         }
 
         protected override CoreTable DoQuery(Filter<KanbanSubscriber> filter, Columns<KanbanSubscriber> columns)

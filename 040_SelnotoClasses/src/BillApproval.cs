@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     /// approvals follow the bill's security rather than having their own.
     /// </summary>
     [EntitySecurity(typeof(CanView<Bill>), typeof(CanEdit<Bill>), typeof(CanEdit<Bill>))]
-    public class BillApproval: Entity, ISequenceable, ILicense<AccountsPayableLicense>
+    public class BillApproval: Entity, IRemotable, IPersistent, ISequenceable, ILicense<AccountsPayableLicense>
     {
         public BillApproval()
         {

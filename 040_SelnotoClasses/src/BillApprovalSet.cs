@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// approval sets and their scripts.
     /// </summary>
     [EntitySecurity(typeof(CanView<Bill>), typeof(CanEdit<Bill>), typeof(CanEdit<Bill>))]
-    public class BillApprovalSet : Entity, ILicense<AccountsPayableLicense>, IHasDesktopScript
+    public class BillApprovalSet : Entity, IRemotable, IPersistent, ILicense<AccountsPayableLicense>, IHasDesktopScript
     {
         public BillApprovalSet()
         {

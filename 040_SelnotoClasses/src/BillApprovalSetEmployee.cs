@@ -6,7 +6,7 @@ namespace Selnoto.Classes
     /// Rights follow BillApprovalSet, so anyone able to edit a set can also change its members.
     /// </summary>
     [EntitySecurity(typeof(CanView<BillApprovalSet>), typeof(CanEdit<BillApprovalSet>), typeof(CanEdit<BillApprovalSet>))]
-    public class BillApprovalSetEmployee: Entity, IManyToMany<BillApprovalSet, Employee>, ISequenceable, ILicense<AccountsPayableLicense>
+    public class BillApprovalSetEmployee: Entity, IRemotable, IPersistent, IManyToMany<BillApprovalSet, Employee>, ISequenceable, ILicense<AccountsPayableLicense>
     {
         static BillApprovalSetEmployee()
         {

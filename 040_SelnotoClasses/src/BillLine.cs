@@ -6,7 +6,7 @@ namespace Selnoto.Classes;
 
 [UserTracking(typeof(Bill))]
 [EntitySecurity(CanView = typeof(CanView<Bill>), CanEdit = typeof(CanEdit<Bill>), CanDelete = typeof(CanEdit<Bill>))]
-public class BillLine : Entity, 
+public class BillLine : Entity, IRemotable, IPersistent, 
     IOneToMany<Bill>,
     ITaxable,
     ILicense<AccountsPayableLicense>,

@@ -5,7 +5,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes
 {
     [UserTracking(typeof(Delivery))]
-    public class Consignment : Entity, ITaxable, ILicense<LogisticsLicense>
+    public class Consignment : Entity, IRemotable, IPersistent, ITaxable, ILicense<LogisticsLicense>
     {
         private String FNumber;
         private SupplierLink FSupplier;

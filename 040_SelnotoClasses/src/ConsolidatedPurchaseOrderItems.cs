@@ -11,16 +11,16 @@ namespace Selnoto.Classes
     /// </summary>
     [AutoEntity(typeof(ConsolidatedPurchaseOrderItemGenerator))]
     [EntitySecurity(typeof(CanView<PurchaseOrderItem>), typeof(CanEdit<PurchaseOrder>), typeof(CanEdit<PurchaseOrder>))]
-    public class ConsolidatedPurchaseOrderItem : Entity, IConsolidatedPurchaseOrderItem, ILicense<AccountsPayableLicense>
+    public class ConsolidatedPurchaseOrderItem : Entity, IRemotable, IPersistent, IConsolidatedPurchaseOrderItem, ILicense<AccountsPayableLicense>
     {
         static ConsolidatedPurchaseOrderItem()
         {
-            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.PurchaseOrder.PONumber, header: "PONumber");
+            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.PurchaseOrder.PONumber, caption: "PONumber");
             DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Description);
-            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Product.Code, width: 100, header: "Product");
-            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Style.Code, width: 100, header: "Style");
-            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Dimensions.UnitSize, width: 70, header: "Size");
-            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.Job.JobNumber, width: 70, header: "Job");
+            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Product.Code, width: 100, caption: "Product");
+            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Style.Code, width: 100, caption: "Style");
+            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.OrderItem.Dimensions.UnitSize, width: 70, caption: "Size");
+            DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.Job.JobNumber, width: 70, caption: "Job");
             DefaultColumns.Add<ConsolidatedPurchaseOrderItem>(x => x.Qty, width: 50);
         }
 

@@ -7,7 +7,7 @@ using System.Linq.Expressions;
 namespace Selnoto.Classes;
 
 [UserTracking(typeof(Product))]
-public class CostCentre : Entity, ILicense<ProductManagementLicense>,IExportable,IImportable,IMergeable
+public class CostCentre : Entity, IRemotable, IPersistent, ILicense<ProductManagementLicense>,IExportable,IImportable,IMergeable
 {
     /// <summary>
     /// Code is entered with a unique-code editor, so each cost centre has a distinct code.

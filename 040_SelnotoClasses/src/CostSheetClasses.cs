@@ -6,7 +6,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes
 {
     [UserTracking(typeof(Quote))]
-    public class CostSheet : Entity, ICostSheet, IIssues, ILicense<QuotesManagementLicense>, IProblems<ManagedProblem>
+    public class CostSheet : Entity, IRemotable, IPersistent, ICostSheet, IIssues, ILicense<QuotesManagementLicense>, IProblems<ManagedProblem>
     {
         private string _code;
         [UniqueCodeEditor(Visible = Visible.Default, Editable = Editable.Enabled)]
@@ -160,7 +160,7 @@ namespace Selnoto.Classes
         }
     }
 
-    public class CostSheetBrand : Entity, ICostSheetBrand, ILicense<QuotesManagementLicense>
+    public class CostSheetBrand : Entity, IRemotable, IPersistent, ICostSheetBrand, ILicense<QuotesManagementLicense>
     {
         private string _code;
         [UniqueCodeEditor(Visible = Visible.Default, Editable = Editable.Enabled)]

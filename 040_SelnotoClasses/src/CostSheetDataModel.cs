@@ -9,12 +9,12 @@ namespace Selnoto.Classes
     {
         public CostSheetDataModel(Filter<CostSheet> filter) : base(filter)
         {
-            AddChildTable<CostSheet, CostSheetKit>(x => x.ID, x => x.CostSheet.ID, childprefix: "CostSheet_CostSheetKit");
+            AddChildTable<CostSheet, CostSheetKit>(x => x.ID, x => x.CostSheet.ID, childalias: "CostSheet_CostSheetKit");
             // Kits join to products by kit ID; the prefixes must match the kit table added above
             // so the tables chain.
             AddChildTable<CostSheetKit, KitProduct>(x => x.Kit.ID, x => x.Kit.ID, 
-                childprefix:"CostSheet_CostSheetKit",
-                parentprefix: "CostSheet_CostSheetKit_KitProduct");
+                parentalias: "CostSheet_CostSheetKit",
+                childalias: "CostSheet_CostSheetKit_KitProduct");
         }
 
         public override string Name => "Cost Sheets";

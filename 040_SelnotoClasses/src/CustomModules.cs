@@ -12,7 +12,7 @@ namespace Selnoto.Classes
     /// </summary>
     [UserTracking(false)]
     [EntitySecurity(typeof(CanCustomiseModules), typeof(CanCustomiseModules), typeof(CanCustomiseModules))]
-    public class CustomModule: Entity, ISchedulable, ILicense<CoreLicense>, IHasDesktopScript
+    public class CustomModule: Entity, IRemotable, IPersistent, ISchedulable, ILicense<CoreLicense>, IHasDesktopScript
     {
         private string _name;
         private string _section;

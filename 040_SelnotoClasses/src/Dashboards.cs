@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 
 namespace Selnoto.Classes
 {
-    public class Dashboard : Entity
+    public class Dashboard : Entity, IRemotable, IPersistent
     {
         private string _section;
         private string _name;
@@ -80,7 +80,7 @@ namespace Selnoto.Classes
     /// CanEdit&lt;Dashboard&gt;.
     /// </summary>
     [EntitySecurity(typeof(CanView<Dashboard>), typeof(CanEdit<Dashboard>), typeof(CanEdit<Dashboard>))]
-    public class DashboardRole : Entity, IManyToMany<Dashboard, Role>, ILicense<DashboardLicense>
+    public class DashboardRole : Entity, IRemotable, IPersistent, IManyToMany<Dashboard, Role>, ILicense<DashboardLicense>
     {
         private RoleLink _role;
         private DashboardLink _dashboard;

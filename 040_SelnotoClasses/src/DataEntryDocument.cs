@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     /// Security follows the tag permissions, so the rights that govern tags also govern documents.
     /// </summary>
     [EntitySecurity(typeof(CanView<DataEntryTag>), typeof(CanEdit<DataEntryTag>), typeof(CanEdit<DataEntryTag>))]
-    public class DataEntryDocument : Entity, ILicense<DataEntryLicense>, IProblems<ManagedProblem> 
+    public class DataEntryDocument : Entity, IRemotable, IPersistent, ILicense<DataEntryLicense>, IProblems<ManagedProblem> 
     {
         private DocumentLink _document;
         private DataEntryTagLink _tag;

@@ -4,7 +4,7 @@ using ObmeLor.Core;
 
 namespace Selnoto.Classes
 {
-    public class DataEntryTag : Entity, IDataEntryTag, ILicense<DataEntryLicense>
+    public class DataEntryTag : Entity, IRemotable, IPersistent, IDataEntryTag, ILicense<DataEntryLicense>
     {
         private string _name;
         private String _appliesTo;

@@ -9,7 +9,7 @@ using System.Linq.Expressions;
 /// </summary>
 [AutoEntity(typeof(DataEntryTagDistributionUnionGenerator))]
 [EntitySecurity(CanView = typeof(CanView<DataEntryTag>), CanEdit = typeof(CanEdit<DataEntryTag>), CanDelete = typeof(CanEdit<DataEntryTag>))]
-public class DataEntryTagDistributionEmployee : Entity, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
+public class DataEntryTagDistributionEmployee : Entity, IRemotable, IPersistent, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
 {
     private EmployeeLink _employee;
     

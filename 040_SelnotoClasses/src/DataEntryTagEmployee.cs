@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// entities.
     /// </summary>
     [EntitySecurity(CanView = typeof(CanView<DataEntryTag>), CanEdit = typeof(CanEdit<DataEntryTag>), CanDelete = typeof(CanEdit<DataEntryTag>))]
-    public class DataEntryTagEmployee: Entity, IManyToMany<DataEntryTag, Employee>, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
+    public class DataEntryTagEmployee: Entity, IRemotable, IPersistent, IManyToMany<DataEntryTag, Employee>, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
     {
         /// <summary>
         /// SilentCascade removes this link row when its tag is deleted, without prompting.

@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// employees.
     /// </summary>
     [EntitySecurity(CanView = typeof(CanView<DataEntryTag>), CanEdit = typeof(CanEdit<DataEntryTag>), CanDelete = typeof(CanEdit<DataEntryTag>))]
-    public class DataEntryTagRole: Entity, IManyToMany<DataEntryTag, Role>, ILicense<DataEntryLicense>
+    public class DataEntryTagRole: Entity, IRemotable, IPersistent, IManyToMany<DataEntryTag, Role>, ILicense<DataEntryLicense>
     {
         /// <summary>
         /// Deleting the tag silently drops its role assignments.

@@ -46,7 +46,7 @@ namespace Selnoto.Classes
     /// </summary>
     [AutoEntity(typeof(DataEntryTagRoleEmployeeCrossGenerator))]
     [EntitySecurity(CanView = typeof(CanView<DataEntryTag>), CanEdit = typeof(CanEdit<DataEntryTag>), CanDelete = typeof(CanEdit<DataEntryTag>))]
-    public class DataEntryTagRoleEmployee: Entity, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
+    public class DataEntryTagRoleEmployee: Entity, IRemotable, IPersistent, IDataEntryTagDistributionEmployee, ILicense<DataEntryLicense>
     {
         private EmployeeLink _employee;
         

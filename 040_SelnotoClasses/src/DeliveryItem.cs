@@ -5,7 +5,7 @@ using ObmeLor.Core;
 
 namespace Selnoto.Classes;
 
-[UserTracking(new[] { typeof(Delivery) })]
+[UserTracking(typeof(Delivery))]
 [Caption("Delivery Items")]
 [EntitySecurity(CanView = typeof(CanView<Delivery>), CanEdit = typeof(CanEdit<Delivery>), CanDelete = typeof(CanEdit<Delivery>))]
 public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IOneToMany<Delivery>, IOneToMany<ManufacturingPacket>, IOneToMany<Shipment>, ILicense<LogisticsLicense>, IExportable

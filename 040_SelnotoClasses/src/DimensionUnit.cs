@@ -239,7 +239,7 @@ public class Module
         // eg. the following will explode a pack into its component parts:
         // 
         // var qty = Dimensions.Quantity;
-        // if (qty.{nameof(Maths.IsEffectivelyEqual)}(0.0))
+        // if (qty.{nameof(CoreUtils.IsEffectivelyEqual)}(0.0))
         //     return false;
         // 
         // Dimensions.Quantity = 1;

@@ -9,6 +9,11 @@ namespace Selnoto.Classes
 
         public bool AllowEditingUnit { get; set; } = false;
 
+        public DimensionsEditor(Type dimensionsType)
+        {
+            DimensionsType = dimensionsType;
+        }
+
         /// <summary>
         /// The clone has to copy AllowEditingUnit by hand, or it falls back to false.
         /// </summary>

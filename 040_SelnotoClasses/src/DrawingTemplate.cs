@@ -6,7 +6,7 @@ namespace Selnoto.Classes
     /// <summary>
     /// Template record pairing a code and description with an image document.
     /// </summary>
-    public class DrawingTemplate : Entity, IPersistent
+    public class DrawingTemplate : Entity, IRemotable, IPersistent
     {
         private string _code;
         /// <summary>

@@ -21,7 +21,7 @@ namespace Selnoto.Classes
                 if (_to == value)
                     return;
                 var before = To;
-                if (SetValue(ref _to, value))
+                if (SetValue(nameof(To), ref _to, value))
                 {
                     var after = To;
                     OnPropertyChanged("To", before, after);
@@ -39,7 +39,7 @@ namespace Selnoto.Classes
                 if (_cc == value)
                     return;
                 var before = CC;
-                if (SetValue(ref _cc, value))
+                if (SetValue(nameof(CC), ref _cc, value))
                 {
                     var after = CC;
                     OnPropertyChanged("CC", before, after);
@@ -57,7 +57,7 @@ namespace Selnoto.Classes
                 if (_bcc == value)
                     return;
                 var before = BCC;
-                if (SetValue(ref _bcc, value))
+                if (SetValue(nameof(BCC), ref _bcc, value))
                 {
                     var after = BCC;
                     OnPropertyChanged("BCC", before, after);
@@ -77,7 +77,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_subject, value, StringComparison.Ordinal))
                     return;
                 var before = Subject;
-                if (SetValue(ref _subject, value))
+                if (SetValue(nameof(Subject), ref _subject, value))
                 {
                     var after = Subject;
                     OnPropertyChanged("Subject", before, after);
@@ -94,7 +94,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_message, value, StringComparison.Ordinal))
                     return;
                 var before = Message;
-                if (SetValue( ref _message, value))
+                if (SetValue(nameof(Message), ref _message, value))
                 {
                     var after = Message;
                     OnPropertyChanged("Message", before, after);

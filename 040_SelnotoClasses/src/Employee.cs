@@ -64,8 +64,9 @@ namespace Selnoto.Classes
             // so anything bound to the old name still refreshes.
             set 
             { 
-                if (SetValue(ref _user, value))
-                    OnPropertyChanged(nameof(UserLink));
+                var before = User;
+                if (SetValue(nameof(User), ref _user, value))
+                    OnPropertyChanged(nameof(UserLink), before, value);
             } 
         }
 
@@ -76,7 +77,7 @@ namespace Selnoto.Classes
             get => User;
             // The alias writes the same field as User but does not raise a notification for User
             // itself.
-            set { if (SetValue(ref _user, value)) { } }
+            set { if (SetValue(nameof(User), ref _user, value)) { } }
         }
 
         string _department;
@@ -141,8 +142,9 @@ namespace Selnoto.Classes
             // obsolete OvertimeRuleLink name.
             set
             {
-                if (SetValue(ref _overtimeRule, value))
-                    OnPropertyChanged(nameof(OvertimeRuleLink));
+                var before = OvertimeRule;
+                if (SetValue(nameof(OvertimeRule), ref _overtimeRule, value))
+                    OnPropertyChanged(nameof(OvertimeRuleLink), before, value);
             } 
         }
 
@@ -152,7 +154,7 @@ namespace Selnoto.Classes
         {
             get => OvertimeRule;
             // This writes the shared field without raising a notification for OvertimeRule.
-            set { if (SetValue(ref _overtimeRule, value)) { } }
+            set { if (SetValue(nameof(OvertimeRule), ref _overtimeRule, value)) { } }
         }
 
         string _payrollid;

@@ -102,7 +102,7 @@ namespace Selnoto.Classes
     [EntitySecurity(CanView = typeof(CanView<Employee>),
                     CanEdit = typeof(CanEdit<Employee>),
                     CanDelete = typeof(CanEdit<Employee>))]
-    public class EmployeeActivity : Entity, IEmployeeActivity
+    public class EmployeeActivity : Entity, IRemotable, IPersistent, IEmployeeActivity
     {
         private EmployeeLink _employee;
         public EmployeeLink Employee
@@ -146,10 +146,9 @@ namespace Selnoto.Classes
     public class EmployeeActivityLookups : EntityLookup<EmployeeActivity>
     {
         /// <summary>
-        /// Passes flags, not named properties, so the lookup shows whichever columns are marked as
-        /// code, active or description.
+        /// The lookup shows the ID and the visible columns.
         /// </summary>
-        public override Columns<EmployeeActivity> DefineColumns() => new Columns<EmployeeActivity>(ColumnTypeFlags.IsCode|ColumnTypeFlags.IsActive|ColumnTypeFlags.IsDescription);
+        public override Columns<EmployeeActivity> DefineColumns() => new Columns<EmployeeActivity>(ColumnTypeFlags.DefaultVisible);
 
         /// <summary>
         /// Null means no filter: every generated employee/activity pair is offered.

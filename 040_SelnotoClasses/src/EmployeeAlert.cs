@@ -41,7 +41,7 @@ namespace Selnoto.Classes
     [EntitySecurity(CanView = typeof(CanView<Employee>),
                     CanEdit = typeof(CanEdit<Employee>),
                     CanDelete = typeof(CanEdit<Employee>))]
-    public class EmployeeAlert : Entity, IEmployeeAlert
+    public class EmployeeAlert : Entity, IRemotable, IPersistent, IEmployeeAlert
     {
         private EmployeeLink _employee;
         public EmployeeLink Employee

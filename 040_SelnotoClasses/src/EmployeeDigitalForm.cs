@@ -97,7 +97,7 @@ namespace Selnoto.Classes
     [EntitySecurity(CanView = typeof(CanView<Employee>),
                     CanEdit = typeof(CanEdit<Employee>),
                     CanDelete = typeof(CanEdit<Employee>))]
-    public class EmployeeDigitalForm : Entity, IEmployeeDigitalForm
+    public class EmployeeDigitalForm : Entity, IRemotable, IPersistent, IEmployeeDigitalForm
     {
         private EmployeeLink _employee;
         public EmployeeLink Employee

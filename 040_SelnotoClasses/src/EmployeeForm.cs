@@ -18,7 +18,7 @@ namespace Selnoto.Classes
     {
         public override Filter<DigitalForm> DefineFilter(Employee[] items)
         {
-            var result = LookupFactory.DefineLookupFilter<EmployeeForm, DigitalForm, DigitalFormLink>(x => x.Form) ??
+            var result = LookupFactory.DefineLookupFilter<EmployeeForm, DigitalForm, DigitalFormLink>(x => x.Form, []) ??
                          new Filter<DigitalForm>().All();
             
             // For each employee, adds the condition that the form ID must be among the forms that

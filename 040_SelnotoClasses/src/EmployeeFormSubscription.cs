@@ -12,7 +12,7 @@ namespace Selnoto.Classes
         CanDelete = typeof(CanEdit<Employee>)
     )]
     [Caption("Digital Form Subscriptions")]
-    public class EmployeeFormSubscription : Entity, IOneToMany<Employee>, ILicense<DigitalFormsLicense>
+    public class EmployeeFormSubscription : Entity, IRemotable, IPersistent, IOneToMany<Employee>, ILicense<DigitalFormsLicense>
     {
         private EmployeeLink _employee;
         public EmployeeLink Employee

@@ -34,7 +34,7 @@ public class EmployeeLeaveSummaryGenerator : AutoEntityUnionGenerator<IEmployeeL
 [Obsolete("Not Used at this stage")]
 [AutoEntity(typeof(EmployeeLeaveSummaryGenerator))]
 [EntitySecurity(typeof(CanView<Employee>), typeof(CanEdit<Employee>), typeof(CanEdit<Employee>))]
-public class EmployeeLeaveSummary : Entity, IEmployeeLeaveRequest, ILicense<LeaveManagementLicense>
+public class EmployeeLeaveSummary : Entity, IRemotable, IPersistent, IEmployeeLeaveRequest, ILicense<LeaveManagementLicense>
 {
     public EmployeeLink EmployeeLink
     {

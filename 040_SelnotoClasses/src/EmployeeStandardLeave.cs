@@ -44,7 +44,7 @@ public class EmployeeStandardLeaveGenerator : AutoEntityCartesianGenerator<IEmpl
 [AutoEntity(typeof(EmployeeStandardLeaveGenerator))]
 [Obsolete("Not Used at this stage")]
 [EntitySecurity(typeof(CanView<Employee>), typeof(CanEdit<Employee>), typeof(CanEdit<Employee>))]
-public class EmployeeStandardLeave : Entity, IEmployeeLeaveRequest, ILicense<LeaveManagementLicense>
+public class EmployeeStandardLeave : Entity, IRemotable, IPersistent, IEmployeeLeaveRequest, ILicense<LeaveManagementLicense>
 {
     public EmployeeLink EmployeeLink
     {

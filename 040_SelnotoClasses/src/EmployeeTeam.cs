@@ -13,14 +13,14 @@ namespace Selnoto.Classes
         private EmployeeLink fEmployee;
         private TeamLink fTeam;
 
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         public EmployeeLink Employee { get => GetValue(ref fEmployee); set => SetValue(ref fEmployee, value); }
         
         [Obsolete("Replaced by Employee")]
         [ObsoleteProperty(nameof(Employee))]
         public EmployeeLink EmployeeLink { get => Employee; set => OnPropertyChanged(nameof(EmployeeLink), EmployeeLink, value); }
         
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         public TeamLink Team { get => GetValue(ref fTeam); set => SetValue(ref fTeam, value); }
         
         [Obsolete("Replaced by Team")]

@@ -545,14 +545,14 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
         // width and alignment.
         DefaultColumns.Add<Equipment>(x => x.Type, 120, alignment: Alignment.MiddleCenter);
         // Shows the group's code under the heading "Group" rather than the whole link.
-        DefaultColumns.Add<Equipment>(x => x.Group.Code, heading: "Group");
+        DefaultColumns.Add<Equipment>(x => x.Group.Code, caption: "Group");
         DefaultColumns.Add<Equipment>(x => x.SerialNumber);
         // The tracker columns read through the Tracker link. Equipment without a tracker shows
         // these columns with no tracker data.
-        DefaultColumns.Add<Equipment>(x => x.Tracker.DeviceID, heading: "GPS Tracker");
-        DefaultColumns.Add<Equipment>(x => x.Tracker.Location.Address, heading: "Address");
-        DefaultColumns.Add<Equipment>(x => x.Tracker.Location.Latitude, heading: "Latitude");
-        DefaultColumns.Add<Equipment>(x => x.Tracker.Location.Longitude, heading: "Longitude");
+        DefaultColumns.Add<Equipment>(x => x.Tracker.DeviceID, caption: "GPS Tracker");
+        DefaultColumns.Add<Equipment>(x => x.Tracker.Location.Address, caption: "Address");
+        DefaultColumns.Add<Equipment>(x => x.Tracker.Location.Latitude, caption: "Latitude");
+        DefaultColumns.Add<Equipment>(x => x.Tracker.Location.Longitude, caption: "Longitude");
     }
     
     private class KanbanCountFormula : ComplexFormulaGenerator<Equipment, int>

@@ -11,7 +11,7 @@ namespace Selnoto.Classes
     [EntitySecurity(CanView = typeof(CanView<Equipment>), CanEdit = typeof(CanEdit<Equipment>),
         CanDelete = typeof(CanEdit<Equipment>))]
 
-    public class EquipmentActivity : Entity, IOneToMany<Equipment>, ILicense<EquipmentLicense>
+    public class EquipmentActivity : Entity, IRemotable, IPersistent, IOneToMany<Equipment>, ILicense<EquipmentLicense>
     {
 
 

@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     [Caption("EquipmentAssignments")]
     [EntitySecurity(CanView = typeof(CanView<Equipment>), CanEdit = typeof(CanEdit<Equipment>),
         CanDelete = typeof(CanEdit<Equipment>))]
-    public class EquipmentAssignment : Entity, IOneToMany<Equipment>, IOneToMany<Job>,
+    public class EquipmentAssignment : Entity, IRemotable, IPersistent, IOneToMany<Equipment>, IOneToMany<Job>,
         ILicense<SchedulingControlLicense>, INumericAutoIncrement<EquipmentAssignment>,
         IOneToMany<Invoice>, IJobScopedItem
     {

@@ -3,7 +3,7 @@ using ObmeLor.Core;
 
 namespace Selnoto.Classes
 {
-    public class EquipmentFuelType : Entity, ILicense<EquipmentLicense>
+    public class EquipmentFuelType : Entity, IRemotable, IPersistent, ILicense<EquipmentLicense>
     {
 
         /// <summary>

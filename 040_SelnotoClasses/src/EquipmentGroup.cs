@@ -4,7 +4,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes
 {
     [UserTracking(typeof(Equipment))]
-    public class EquipmentGroup : Entity, ILicense<EquipmentLicense>, IEquipmentGroup, IExportable, IImportable,
+    public class EquipmentGroup : Entity, IRemotable, IPersistent, ILicense<EquipmentLicense>, IEquipmentGroup, IExportable, IImportable,
         IMergeable
     {
         private ImageDocumentLink _thumbnail;

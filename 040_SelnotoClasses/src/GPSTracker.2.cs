@@ -20,7 +20,7 @@ public class GPSBatteryFormulaModel : IExpressionModel<double>
     CanDelete = typeof(CanEdit<GPSTracker>)
 )]
 [UserTracking(typeof(GPSTracker))]
-public class GPSTrackerType : Entity, IGPSTrackerType, ILicense<GPSTrackerLicense>
+public class GPSTrackerType : Entity, IRemotable, IPersistent, IGPSTrackerType, ILicense<GPSTrackerLicense>
 {
     private string? myDescription;
     private GPSTrackerPowerTypeLink? myPower;
@@ -32,15 +32,15 @@ public class GPSTrackerType : Entity, IGPSTrackerType, ILicense<GPSTrackerLicens
     [TextBoxEditor(Visible = Visible.Default, Editable = Editable.Enabled)]
     public string? Description
     {
-        get => GetValue(ref myDescription, x => x.Description);
-        set => SetValue(ref myDescription, value, x => x.Description);
+        get => GetValue(ref myDescription);
+        set => SetValue(ref myDescription, value);
     }
 
     [EditorSequence(2)]
     public GPSTrackerPowerTypeLink? Power
     {
-        get => GetValue(ref myPower, x => x.Power);
-        set => SetValue(ref myPower, value, x => x.Power);
+        get => GetValue(ref myPower);
+        set => SetValue(ref myPower, value);
     }
     
     /// <summary>
@@ -51,22 +51,22 @@ public class GPSTrackerType : Entity, IGPSTrackerType, ILicense<GPSTrackerLicens
     [ExpressionEditor(typeof(GPSBatteryFormulaModel), Visible = Visible.Hidden)]
     public string? BatteryFormula
     {
-        get => GetValue(ref myBatteryFormula, x => x.BatteryFormula);
-        set => SetValue(ref myBatteryFormula, value, x => x.BatteryFormula);
+        get => GetValue(ref myBatteryFormula);
+        set => SetValue(ref myBatteryFormula, value);
     }
 
     [EditorSequence(4)]
     public GPSTrackerConnectivityTypeLink? Connectivity
     {
-        get => GetValue(ref myConnectivity, x => x.Connectivity);
-        set => SetValue(ref myConnectivity, value, x => x.Connectivity);
+        get => GetValue(ref myConnectivity);
+        set => SetValue(ref myConnectivity, value);
     }
     
     [EditorSequence(5)]
     public GPSTrackerLocationTypeLink? LocationType
     {
-        get => GetValue(ref myLocationType, x => x.LocationType);
-        set => SetValue(ref myLocationType, value, x => x.LocationType);
+        get => GetValue(ref myLocationType);
+        set => SetValue(ref myLocationType, value);
     }
     
     /// <summary>
@@ -91,39 +91,39 @@ public class GPSTrackerTypeLink : EntityLink<GPSTrackerType>, IGPSTrackerType
     [PopupEditor(typeof(GPSTrackerType), CanAdd = true)]
     public override Guid ID
     {
-        get => GetValue(ref myID, x => x.ID);
-        set => SetValue(ref myID, value, x => x.ID);
+        get => GetValue(ref myID);
+        set => SetValue(ref myID, value);
     }
     
     [TextBoxEditor(Visible = Visible.Default, Editable = Editable.Hidden)]
     public string? Description
     {
-        get => GetValue(ref myDescription, x => x.Description);
-        set => SetValue(ref myDescription, value, x => x.Description);
+        get => GetValue(ref myDescription);
+        set => SetValue(ref myDescription, value);
     }
     
     public GPSTrackerPowerTypeLink? Power
     {
-        get => GetValue(ref myPower, x => x.Power);
-        set => SetValue(ref myPower, value, x => x.Power);
+        get => GetValue(ref myPower);
+        set => SetValue(ref myPower, value);
     }
     
     public string? BatteryFormula
     {
-        get => GetValue(ref myBatteryFormula, x => x.BatteryFormula);
-        set => SetValue(ref myBatteryFormula, value, x => x.BatteryFormula);
+        get => GetValue(ref myBatteryFormula);
+        set => SetValue(ref myBatteryFormula, value);
     }
     
     public GPSTrackerConnectivityTypeLink? Connectivity
     {
-        get => GetValue(ref myConnectivity, x => x.Connectivity);
-        set => SetValue(ref myConnectivity, value, x => x.Connectivity);
+        get => GetValue(ref myConnectivity);
+        set => SetValue(ref myConnectivity, value);
     }
     
     public GPSTrackerLocationTypeLink? LocationType
     {
-        get => GetValue(ref myLocationType, x => x.LocationType);
-        set => SetValue(ref myLocationType, value, x => x.LocationType);
+        get => GetValue(ref myLocationType);
+        set => SetValue(ref myLocationType, value);
     }
 }
 
@@ -132,7 +132,7 @@ public class GPSTrackerTypeLookups: EntityLookup<GPSTrackerType>
     /// <summary>
     /// Lookups load only plain fields and the primary key, not nested links.
     /// </summary>
-    public override Columns<GPSTrackerType> DefineColumns() => new(ColumnTypeFlags.Field | ColumnTypeFlags.Primary);
+    public override Columns<GPSTrackerType> DefineColumns() => new(ColumnTypeFlags.Local | ColumnTypeFlags.IncludeID);
 
     /// <summary>
     /// No filter, so every type is offered.

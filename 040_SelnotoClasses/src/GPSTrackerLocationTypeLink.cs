@@ -16,15 +16,15 @@ public class GPSTrackerLocationTypeLink : EntityLink<GPSTrackerLocationType>
     [CodePopupEditor(typeof(GPSTrackerLocationType), CanAdd = true)]
     public override Guid ID
     {
-        get => GetValue(ref myID, x => x.ID);
-        set => SetValue(ref myID, value, x => x.ID);
+        get => GetValue(ref myID);
+        set => SetValue(ref myID, value);
     }
 
     [CodeEditor(Visible = Visible.Default)]
     public string? Code
     {
-        get => GetValue(ref myCode, x => x.Code);
-        set => SetValue(ref myCode, value, x => x.Code);
+        get => GetValue(ref myCode);
+        set => SetValue(ref myCode, value);
     }
 
     /// <summary>
@@ -33,7 +33,7 @@ public class GPSTrackerLocationTypeLink : EntityLink<GPSTrackerLocationType>
     [TextBoxEditor(Visible = Visible.Hidden)]
     public string? Description
     {
-        get => GetValue(ref myDescription, x => x.Description);
-        set => SetValue(ref myDescription, value, x => x.Description);
+        get => GetValue(ref myDescription);
+        set => SetValue(ref myDescription, value);
     }
 }

@@ -10,7 +10,7 @@ using ObmeLor.Integration;
 namespace Selnoto.Classes
 {
     [UserTracking("Accounts Receivable")]
-    public class Invoice : Entity, IPersistent, INumericAutoIncrement<Invoice>, ILicense<AccountsReceivableLicense>, IExportable, IPostable, IPostableFragment
+    public class Invoice : Entity, IRemotable, IPersistent, INumericAutoIncrement<Invoice>, ILicense<AccountsReceivableLicense>, IExportable, IPostable, IPostableFragment
 
     {
         #region Private Fields

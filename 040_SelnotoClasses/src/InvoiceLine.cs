@@ -40,7 +40,7 @@ namespace Selnoto.Classes
         /// the lines in place.
         /// </summary>
         [NullEditor]
-        [EntityRelationship(DeleteAction = DeleteAction.SetNull)]
+        [EntityRelationship(DeleteAction.SetNull)]
         public InvoiceLink Invoice { get { return GetValue<InvoiceLink>(typeof(InvoiceLink), ref _invoice, "Invoice"); } set { if (!object.Equals(_invoice, value)) { object ov1 = this.Invoice; object ov2 = this.InvoiceLink; SetValue<InvoiceLink>(typeof(InvoiceLink), ref _invoice, "Invoice", value); object nv2 = this.InvoiceLink; OnPropertyChanged("InvoiceLink", ov2, nv2); object nv1 = this.Invoice; OnPropertyChanged("Invoice", ov1, nv1); } } }
 
         private InvoiceLink _invoice;

@@ -255,7 +255,7 @@ namespace Selnoto.Classes
     /// Provides a mapping from a job and product to a set of documents
     /// </summary>
     [EntitySecurity(CanView = typeof(CanView<Job>), CanEdit = typeof(CanEdit<Job>), CanDelete = typeof(CanEdit<Job>))]
-    public class JobProductMapping : Entity, ILicense<ProjectManagementLicense>
+    public class JobProductMapping : Entity, IRemotable, IPersistent, ILicense<ProjectManagementLicense>
     {
         private JobLink _job;
         private string _code;

@@ -9,7 +9,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
     INumericAutoIncrement<JobBillOfMaterials>
 {
     private JobLink bus;
-    [NullEditor, EntityRelationship]
+    [NullEditor, EntityRelationship(DeleteAction.Cascade)]
     public JobLink Job
     {
         get => GetValue(ref bus);

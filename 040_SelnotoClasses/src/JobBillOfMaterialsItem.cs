@@ -436,9 +436,9 @@ namespace Selnoto.Classes
             // per item.
             query.Query();
             
-            var supplierProducts = query.Get<SupplierProduct>().ToArray();
-            var supplierDiscounts = query.Get<SupplierDiscount>().ToArray();
-            var productInstances = query.Get<ProductInstance>().ToArray();
+            var supplierProducts = query.Get<SupplierProduct>().ToArray<SupplierProduct>();
+            var supplierDiscounts = query.Get<SupplierDiscount>().ToArray<SupplierDiscount>();
+            var productInstances = query.Get<ProductInstance>().ToArray<ProductInstance>();
             
             foreach (var item in arr)
             {

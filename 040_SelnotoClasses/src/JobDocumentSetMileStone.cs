@@ -300,7 +300,7 @@ public class DigitalFormJobDocumentSetMileStoneLookup : LookupDefinitionGenerato
     /// of which milestones are passed in.
     /// </summary>
     public override Filter<DigitalForm>? DefineFilter(JobDocumentSetMileStone[] items) =>
-        LookupFactory.DefineLookupFilter<JobDocumentSetMileStoneForm, DigitalForm, DigitalFormLink>(x => x.Form);
+        LookupFactory.DefineLookupFilter<JobDocumentSetMileStoneForm, DigitalForm, DigitalFormLink>(x => x.Form, []);
 
     public override Columns<JobDocumentSetMileStone> DefineFilterColumns() => Columns.None<JobDocumentSetMileStone>().Add(x => x.ID);
 }

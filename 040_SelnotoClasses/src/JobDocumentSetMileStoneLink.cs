@@ -38,7 +38,7 @@ namespace Selnoto.Classes
         public JobDocumentSetMileStoneTypelink Type { get => _Type; set => SetProperty(ref _Type, value); }
         private JobDocumentSetMileStoneTypelink _Type;
 
-        [CodeEditor(Visible.Never, Editable.Always)]
+        [CodeEditor(Visible = Visible.Never, Editable = Editable.Always)]
         [EditorSequence(2)]
         public string Revision { get => _Revision; set => SetProperty(ref _Revision, value); }
         private string _Revision;
@@ -51,9 +51,9 @@ namespace Selnoto.Classes
         [EditorSequence(3)]
         public JobDocumentSetMileStoneStatus Status { get => _Status; set => SetProperty(ref _Status, value); }
         /// <summary>
-        /// New links start as Incomplete, not as the enum's zero value.
+        /// New links start as NotStarted, not as the enum's zero value.
         /// </summary>
-        private JobDocumentSetMileStoneStatus _Status = JobDocumentSetMileStoneStatus.Incomplete;
+        private JobDocumentSetMileStoneStatus _Status = JobDocumentSetMileStoneStatus.NotStarted;
 
         [EditorSequence(4)]
         [DateTimeEditor(Editable = Editable.ReadOnly)]
@@ -127,7 +127,7 @@ namespace Selnoto.Classes
         public JobDocumentSetMileStoneTypelink Type { get => _Type; set => SetProperty(ref _Type, value); }
         private JobDocumentSetMileStoneTypelink _Type;
 
-        [CodeEditor(Visible.Never, Editable.Always)]
+        [CodeEditor(Visible = Visible.Never, Editable = Editable.Always)]
         [EditorSequence(2)]
         public string Revision { get => _Revision; set => SetProperty(ref _Revision, value); }
         private string _Revision;
@@ -135,7 +135,7 @@ namespace Selnoto.Classes
         [EnumLookupEditor(typeof(JobDocumentSetMileStoneStatus), Editable = Editable.Always)]
         [EditorSequence(3)]
         public JobDocumentSetMileStoneStatus Status { get => _Status; set => SetProperty(ref _Status, value); }
-        private JobDocumentSetMileStoneStatus _Status = JobDocumentSetMileStoneStatus.Incomplete;
+        private JobDocumentSetMileStoneStatus _Status = JobDocumentSetMileStoneStatus.NotStarted;
 
         [EditorSequence(4)]
         [DateTimeEditor(Editable = Editable.ReadOnly)]

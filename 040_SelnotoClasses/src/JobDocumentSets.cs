@@ -12,7 +12,7 @@ namespace Selnoto.Classes
     /// </summary>
     [UserTracking("Accounts Receivable")]
     [EntitySecurity(CanView = typeof(CanView<Invoice>), CanEdit = typeof(CanEdit<Invoice>), CanDelete = typeof(CanEdit<Invoice>))]
-    public class InvoiceStatus : Entity, IInvoiceStatus, ILicense<AccountsReceivableLicense>
+    public class InvoiceStatus : Entity, IRemotable, IPersistent, IInvoiceStatus, ILicense<AccountsReceivableLicense>
     {
         private string code;
         private string description;
@@ -201,7 +201,7 @@ namespace Selnoto.Classes
     /// rather than a separate delete right.
     /// </summary>
     [EntitySecurity(CanView = typeof(CanView<JobDocument>), CanEdit = typeof(CanEdit<JobDocument>), CanDelete = typeof(CanEdit<JobDocument>))]
-    public class JobDocumentSet : Entity, IJobDocumentSet, IOneToMany<Job>, ILicense<ProjectManagementLicense>
+    public class JobDocumentSet : Entity, IRemotable, IPersistent, IJobDocumentSet, IOneToMany<Job>, ILicense<ProjectManagementLicense>
     {
         private JobLink job;
         private JobDocumentSetFolderLink folder;
@@ -542,7 +542,7 @@ namespace Selnoto.Classes
         };
     }
     [EntitySecurity(CanView = typeof(CanView<JobDocument>), CanEdit = typeof(CanEdit<JobDocument>), CanDelete = typeof(CanEdit<JobDocument>))]
-    public class JobDocumentSetFolder : Entity, IJobDocumentSetFolder, IOneToMany<Job>, ILicense<ProjectManagementLicense>
+    public class JobDocumentSetFolder : Entity, IRemotable, IPersistent, IJobDocumentSetFolder, IOneToMany<Job>, ILicense<ProjectManagementLicense>
     {
         private JobLink job;
         private JobDocumentSetFolderLink parent;

@@ -13,9 +13,9 @@ namespace Selnoto.Classes
             // The prefixes tie each qualification table to the job or employee reached through the
             // job employee.
             AddChildTable<Job, JobQualification>(x => x.ID, x => x.Job.ID, 
-                childprefix: "JobEmployee_Job", parentprefix: "JobEmployee_Job_JobQualification");
+                parentalias: "JobEmployee_Job", childalias: "JobEmployee_Job_JobQualification");
             AddChildTable<Employee, EmployeeQualification>(x => x.ID, x => x.Employee.ID,
-                childprefix: "JobEmployee_Employee", parentprefix: "JobEmployee_Employee_EmployeeQualification");
+                parentalias: "JobEmployee_Employee", childalias: "JobEmployee_Employee_EmployeeQualification");
         }
         public override string Name => "Job Employees";
     }

@@ -13,12 +13,12 @@ namespace Selnoto.Classes
         /// </summary>
         static JobEquipment()
         {
-            DefaultColumns.Add<JobEquipment>(_ => _.Job.JobNumber, Caption: "Job #");
-            DefaultColumns.Add<JobEquipment>(_ => _.Job.Name, Caption: "Job Name");
-            DefaultColumns.Add<JobEquipment>(_ => _.Equipment.Code, Caption: "Code");
-            DefaultColumns.Add<JobEquipment>(_ => _.Equipment.Description, Caption: "Description");
+            DefaultColumns.Add<JobEquipment>(_ => _.Job.JobNumber, caption: "Job #");
+            DefaultColumns.Add<JobEquipment>(_ => _.Job.Name, caption: "Job Name");
+            DefaultColumns.Add<JobEquipment>(_ => _.Equipment.Code, caption: "Code");
+            DefaultColumns.Add<JobEquipment>(_ => _.Equipment.Description, caption: "Description");
             DefaultColumns.Add<JobEquipment>(_ => _.Certified);
-            DefaultColumns.Add<JobEquipment>(_ => _.OnSite, Caption: "On Site?");
+            DefaultColumns.Add<JobEquipment>(_ => _.OnSite, caption: "On Site?");
         }
 
         private JobLink _Job;

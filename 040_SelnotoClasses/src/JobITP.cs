@@ -9,7 +9,7 @@ using System.Data;
 /// </summary>
 [EntitySecurity(CanView = typeof(CanView<Job>), CanEdit = typeof(CanEdit<Job>), CanDelete = typeof(CanEdit<Job>))]
 [UserTracking(typeof(Job))]
-public class JobITP: Entity, IOneToMany<Job>, IStringAutoIncrement<JobITP>, ILicense<ProjectManagementLicense>
+public class JobITP: Entity, IRemotable, IPersistent, IOneToMany<Job>, IStringAutoIncrement<JobITP>, ILicense<ProjectManagementLicense>
 {
     private JobLink _Job;
     [NullEditor]
@@ -54,10 +54,11 @@ public class JobITP: Entity, IOneToMany<Job>, IStringAutoIncrement<JobITP>, ILic
         get => GetValue(ref _Employee);
         set
         {
+            var before = Employee;
             SetValue(ref _Employee, value);
             // Raises changes for the obsolete alias as well, so bindings on either name refresh.
-            OnPropertyChanged("EmployeeLink", EmployeeLink);
-            OnPropertyChanged("Employee", Employee);
+            OnPropertyChanged("EmployeeLink", before, EmployeeLink);
+            OnPropertyChanged("Employee", before, Employee);
         }
     }
     
@@ -68,7 +69,7 @@ public class JobITP: Entity, IOneToMany<Job>, IStringAutoIncrement<JobITP>, ILic
     public EmployeeLink EmployeeLink
     {
         get => Employee;
-        set => OnPropertyChanged("EmployeeLink", EmployeeLink);
+        set => OnPropertyChanged("EmployeeLink", EmployeeLink, value);
     }
 
     private DateTime _DueDate;

@@ -6,16 +6,6 @@ using ObmeLor.Core;
 
 namespace Selnoto.Classes
 {
-    public interface IJobMaterial : IStockEntity
-    {
-        [EditorSequence(1)]
-        ProductLink Product { get; set; }
-        [EditorSequence(2)]
-        ProductStyleLink Style { get; set; }
-        [EditorSequence(3)]
-        StockDimensions Dimensions { get; set; }
-    }
-
     /// <summary>
     /// Rows are produced by JobMaterialUnionGenerator rather than stored directly, and viewing or
     /// editing them is governed by the permissions on Job.
@@ -23,7 +13,7 @@ namespace Selnoto.Classes
     [AutoEntity(typeof(JobMaterialUnionGenerator))]
     [EntitySecurity(CanView = typeof(CanView<Job>), CanEdit = typeof(CanEdit<Job>), CanDelete = typeof(CanEdit<Job>))]
     [UserTracking(typeof(Job))]
-    public class JobMaterial : StockEntity, IJobMaterial, IJobMaterialSummary, IManyToMany<Job, Product>, ILicense<ProjectManagementLicense>
+    public class JobMaterial : StockEntity, IRemotable, IPersistent, IJobMaterial, IJobMaterialSummary, IManyToMany<Job, Product>, ILicense<ProjectManagementLicense>
     {
         [NullEditor]
         public JobLink Job

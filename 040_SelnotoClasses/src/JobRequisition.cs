@@ -6,7 +6,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes
 {
     [UserTracking(typeof(Job))]
-    public class JobRequisition : Entity, 
+    public class JobRequisition : Entity, IRemotable, IPersistent, 
         IJobMaterialRequisition,
         INumericAutoIncrement<JobRequisition>,
         ILicense<ProjectManagementLicense>,
@@ -97,10 +97,10 @@ namespace Selnoto.Classes
                 // Counts linked items whose Allocated exceeds Qty and marks the requisition
                 // completed only when that count is exactly 1; with no such items or with two or
                 // more, Completed is false.
-                return If(g => g.Aggregate((AggregateCalculation.Sum),
-                    g2 => g2.If(g3 => g3.Property(x => x.Allocated), Condition.Greater,
-                        g3 => g3.Property(x => x.Qty)).Then(g2.Constant(1)).Else(g2.Constant(0)),
-                    g2 => g2.Link(x => x.Requisition.ID,x => x.ID)),Condition.Equal,g => g.Constant(1))
+                return If<int>(g => g.Aggregate<JobRequisitionItem>((AggregateCalculation.Sum),
+                    g2 => g2.If<double>(g3 => g3.Property(x => x.Allocated), Condition.Greater,
+                        g3 => g3.Property(x => x.Qty), null).Then(g2.Constant(1)).Else(g2.Constant(0)))
+                    .WithLink(x => x.Requisition.ID,x => x.ID),Condition.Equal,g => g.Constant(1))
                     .Then(Constant(true))
                     .Else(Constant(false));
             }
@@ -110,7 +110,7 @@ namespace Selnoto.Classes
         /// hand.
         /// </summary>
         [ComplexFormula(typeof(CompletedAggregate))]
-        [Editable(Editable = Editable.ReadOnly)]
+        [Editable(Editable.ReadOnly)]
         public bool Completed
         {
             get => GetValue(ref _Completed);

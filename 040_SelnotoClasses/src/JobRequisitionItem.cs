@@ -765,19 +765,19 @@ namespace Selnoto.Classes
         private class StatusFormula : ComplexFormulaGenerator<JobRequisitionItem, JobRequisitionItemStatus>
         {
             public override IComplexFormulaNode<JobRequisitionItem, JobRequisitionItemStatus> GetFormula()
-                => If(Property(x=>x.Cancelled), Condition.NotEqual, Constant(DateTime.MinValue), DateTime.MinValue)
+                => If<DateTime>(x => x.Property(x => x.Cancelled), Condition.NotEqual, x => x.Constant(DateTime.MinValue), DateTime.MinValue)
                         .Then(Constant(JobRequisitionItemStatus.Cancelled))
                         .Else(
-                            If(Property(x => x.Archived), Condition.NotEqual, Constant(DateTime.MinValue), DateTime.MinValue)
+                            If<DateTime>(x => x.Property(x => x.Archived), Condition.NotEqual, x => x.Constant(DateTime.MinValue), DateTime.MinValue)
                                 .Then(Constant(JobRequisitionItemStatus.Archived))
                                 .Else(
-                                    If(Property(x => x.Issued), Condition.GreaterThanOrEqual, Property(x=>x.Qty))
+                                    If<double>(x => x.Property(x => x.Issued), Condition.GreaterThanOrEqual, x => x.Property(x => x.Qty))
                                         .Then(Constant(JobRequisitionItemStatus.Issued))
                                         .Else(
-                                            If(Formula(FormulaOperator.Add, Property(x => x.Issued), Property(x => x.Allocated)), Condition.GreaterThanOrEqual, Property(x => x.Qty))
+                                            If<double>(x => x.Formula(FormulaOperator.Add, x.Property(x => x.Issued), x.Property(x => x.Allocated)), Condition.GreaterThanOrEqual, x => x.Property(x => x.Qty))
                                                 .Then(Constant(JobRequisitionItemStatus.Allocated))
                                                 .Else(
-                                                    If(Formula(FormulaOperator.Add, Property(x => x.InStock), Property(x => x.Issued)), Condition.GreaterThanOrEqual, Property(x => x.Qty))
+                                                    If<double>(x => x.Formula(FormulaOperator.Add, x.Property(x => x.InStock), x.Property(x => x.Issued)), Condition.GreaterThanOrEqual, x => x.Property(x => x.Qty))
                                                         .Then(Constant(JobRequisitionItemStatus.Treatment))
                                                         .Else(Constant(JobRequisitionItemStatus.Stock))
                                                 )
@@ -795,7 +795,7 @@ namespace Selnoto.Classes
         private class InStockFormula : ComplexFormulaGenerator<JobRequisitionItem, double>
         {
             public override IComplexFormulaNode<JobRequisitionItem, double> GetFormula()
-                => If(Property(x=>x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                => If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                     .Then(
                         Aggregate<StockMovement>(AggregateCalculation.Sum, x=>x.Property(x=>x.Units), null)
                           .WithLink(x=>x.JobRequisitionItem.ID, x=>x.ID)
@@ -817,7 +817,7 @@ namespace Selnoto.Classes
         private class OnOrderFormula : ComplexFormulaGenerator<JobRequisitionItem, double>
         {
             public override IComplexFormulaNode<JobRequisitionItem, double> GetFormula()
-                => If(Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                => If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                     .Then(
                         Aggregate<PurchaseOrderItemAllocation>(AggregateCalculation.Sum, x=>x.Property(x=>x.Quantity), Filter<PurchaseOrderItemAllocation>.Where(x=>x.Item.ReceivedDate).IsEqualTo<PurchaseOrderItemAllocation, DateTime>(null))
                             .WithLink(x => x.JobRequisitionItem.ID, x => x.ID)                            
@@ -848,7 +848,7 @@ namespace Selnoto.Classes
                         Filter<PurchaseOrderItem>.Where(x=>x.ReceivedDate).IsEqualTo<PurchaseOrderItem, DateTime>(null)
                             .And(x=>x.Job.ID).IsEqualTo<PurchaseOrderItem, Guid>(Guid.Empty))
                         .WithLink(x=>x.Product.ID, x=>x.Product.ID),
-                    If(Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                    If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                         .Then(
                             Aggregate<PurchaseOrderItemAllocation>(AggregateCalculation.Sum, 
                                 x=>x.Property(c=>c.Quantity), 
@@ -882,7 +882,7 @@ namespace Selnoto.Classes
         private class TotalOrdersFormula : ComplexFormulaGenerator<JobRequisitionItem, double>
         {
             public override IComplexFormulaNode<JobRequisitionItem, double> GetFormula()
-                => If(Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                => If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                     .Then(
                         Aggregate<PurchaseOrderItemAllocation>(AggregateCalculation.Sum, 
                             x => x.Property(x => x.Quantity), 
@@ -928,7 +928,7 @@ namespace Selnoto.Classes
             public override IComplexFormulaNode<JobRequisitionItem, double> GetFormula()
                 => Formula(FormulaOperator.Subtract,
                     Formula(FormulaOperator.Add, 
-                        If(Property(x=>x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                        If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                         .Then(
                             Aggregate<StockMovement>(AggregateCalculation.Sum, x => x.Property(c => c.Units), null)
                                 .WithLink(x => x.JobRequisitionItem.ID, x => x.ID)
@@ -956,7 +956,7 @@ namespace Selnoto.Classes
         private class PickRequestedFormula : ComplexFormulaGenerator<JobRequisitionItem, double>
         {
             public override IComplexFormulaNode<JobRequisitionItem, double> GetFormula()
-                => If(Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                => If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                     .Then(
                         Aggregate<PickingListItem>(AggregateCalculation.Sum, x=>x.Property(x=>x.Quantity), Filter<PickingListItem>.Where(x=>x.PickingList.StockUpdated).IsEqualTo<PickingListItem, DateTime>(DateTime.MinValue) )
                             .WithLink(x => x.JobRequisitionItem.ID, x => x.ID)
@@ -977,7 +977,7 @@ namespace Selnoto.Classes
         private class IssuedFormula : ComplexFormulaGenerator<JobRequisitionItem, double>
         {
             public override IComplexFormulaNode<JobRequisitionItem, double> GetFormula()
-                => If(Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, Constant(""), "")
+                => If<string>(x => x.Property(x => x.Dimensions.Unit.Conversion), Condition.Equals, x => x.Constant(""), "")
                        .Then(
                            Aggregate<StockMovement>(AggregateCalculation.Sum, x => x.Property(x => x.Issued), Filter<StockMovement>.Where(x => x.Type).IsEqualTo<StockMovement, StockMovementType>(StockMovementType.Issue))
                                .WithLink(x => x.JobRequisitionItem.ID, x => x.ID)
@@ -1022,7 +1022,7 @@ namespace Selnoto.Classes
         private class PurchaseOrderNumbersFormula : ComplexFormulaGenerator<JobRequisitionItem, string>
         {
             public override IComplexFormulaNode<JobRequisitionItem, string> GetFormula()
-                => Aggregate<PurchaseOrderItemAllocation>(AggregateCalculation.String, x => x.Property(x => x.Item.PurchaseOrder.PONumber), null)
+                => Aggregate<PurchaseOrderItemAllocation>(AggregateCalculation.Concat, x => x.Property(x => x.Item.PurchaseOrder.PONumber), null)
                        .WithLink(x => x.JobRequisitionItem.ID, x => x.ID);
         }
 
@@ -1094,7 +1094,7 @@ namespace Selnoto.Classes
                     );
                 // Discounts are limited to the jobs collected above and to discount groups used by
                 // any supplier product of these products, whatever its supplier.
-                q.Add<SupplierDiscount>(Filter<SupplierDiscount>.Where(x => x.Job.ID).InList(jobids).And(x=>x.Group.ID).InQuery<SupplierProduct>(Filter<SupplierProduct>.Where(x => x.Product.ID).InList(productIds), x => x.DiscountGroup.ID),
+                q.Add<SupplierDiscount>(Filter<SupplierDiscount>.Where(x => x.Job.ID).InList(jobids).And(x=>x.Group.ID).InQuery(Filter<SupplierProduct>.Where(x => x.Product.ID).InList(productIds), x => x.DiscountGroup.ID),
                     Columns.None<SupplierDiscount>().Add(x => x.Group.ID).Add(x => x.Job.ID).Add(x => x.Group.Type).Add(x => x.Value)
                 );
 
@@ -1108,11 +1108,11 @@ namespace Selnoto.Classes
                 // Collect in a way we can pull back from the data
                 q.Query();
 
-                supplierProduct = q.Get<SupplierProduct>().ToArray();
-                discount = q.Get<SupplierDiscount>().ToArray();
+                supplierProduct = q.Get<SupplierProduct>().ToArray<SupplierProduct>();
+                discount = q.Get<SupplierDiscount>().ToArray<SupplierDiscount>();
                 // Inside this branch collectArrays is always true, so instances always come from
                 // the query here.
-                instance = collectArrays ? q.Get<ProductInstance>().ToArray() : data!.Instances;
+                instance = collectArrays ? q.Get<ProductInstance>().ToArray<ProductInstance>() : data!.Instances;
 
                 // Store into data
                 if (data != null)

@@ -8,7 +8,7 @@ namespace Selnoto.Classes;
 /// A retention type with a rate, a maximum, a completion value and a release value, plus whether
 /// variations are included. Sequence sets its place in ordered lists through ISequenceable.
 /// </summary>
-public class JobRetentionType : Entity, ILicense<ProjectManagementLicense>, ISequenceable
+public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<ProjectManagementLicense>, ISequenceable
 {
     private string _description;
     private double _rate;

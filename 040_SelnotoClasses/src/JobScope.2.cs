@@ -139,7 +139,7 @@ namespace Selnoto.Classes
                 // Guid.Empty is the root key, so scopes with no parent hang directly off the root
                 // node.
                 var tree = new CoreTreeNodes<Guid>(Guid.Empty);
-                tree.Load(scopes, x => x.ID, x => x.Parent.ID);
+                tree.Load<JobScope>(scopes, x => x.ID, x => x.Parent.ID);
                 
                 // Children of all the edited items are merged, so a multi-select edit blocks any
                 // scope that sits under any of them.

@@ -5,7 +5,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes;
 
 [EntitySecurity(typeof(CanView<Job>), typeof(CanEdit<Job>), typeof(CanEdit<Job>))]
-public class JobScopeActivity : Entity, IOneToMany<Job>, IOneToMany<JobScope>, ILicense<ProjectManagementLicense>
+public class JobScopeActivity : Entity, IRemotable, IPersistent, IOneToMany<Job>, IOneToMany<JobScope>, ILicense<ProjectManagementLicense>
 {
     private JobLink _Job;
     [NullEditor]

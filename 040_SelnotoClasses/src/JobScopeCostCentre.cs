@@ -3,7 +3,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes;
 
 [EntitySecurity(typeof(CanView<Job>), typeof(CanEdit<Job>), typeof(CanEdit<Job>))]
-public class JobScopeCostCentre : Entity, IOneToMany<Job>, IOneToMany<JobScope>,
+public class JobScopeCostCentre : Entity, IRemotable, IPersistent, IOneToMany<Job>, IOneToMany<JobScope>,
     ILicense<ProjectManagementLicense>
 {
     private JobLink _Job;

@@ -87,7 +87,7 @@ public class JobScopeLookups : EntityLookup<JobScope>
 {
     public override Columns<JobScope> DefineColumns()
     {
-        return new Columns<JobScope>(ColumnTypeFlags.DisplayColumn | ColumnTypeFlags.DefaultSortColumn);
+        return new Columns<JobScope>(ColumnTypeFlags.DefaultVisible);
     }
 
     public override Filter<JobScope> DefineFilter()

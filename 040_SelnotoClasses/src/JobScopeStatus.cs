@@ -7,7 +7,7 @@ namespace Selnoto.Classes;
 /// </summary>
 [UserTracking(typeof(Job))]
 [EntitySecurity(typeof(CanView<Job>), typeof(CanEdit<Job>), typeof(CanEdit<Job>))]
-public class JobScopeStatus : Entity, IJobScopeStatus, ILicense<ProjectManagementLicense>
+public class JobScopeStatus : Entity, IRemotable, IPersistent, IJobScopeStatus, ILicense<ProjectManagementLicense>
 {
     private string _Description;
     [TextBoxEditor(Visible = Visible.Hidden)]

@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     /// dates through the calendar in DoPropertyChanged; BookedHours is summed from assignments.
     /// </summary>
     [UserTracking("Gantt Charts")]
-    public class JobStage : Entity, IPersistent, ISequenceable, ILicense<ProjectManagementLicense>, IOneToMany<Job>, IChildEntityLookup<Job, JobStage, JobStageJobLookup>
+    public class JobStage : Entity, IRemotable, IPersistent, ISequenceable, ILicense<ProjectManagementLicense>, IOneToMany<Job>, IChildEntityLookup<Job, JobStage, JobStageJobLookup>
     {
         /// <summary>
         /// Guard set while DoPropertyChanged writes derived fields, so those writes do not set off
@@ -252,7 +252,7 @@ namespace Selnoto.Classes
             public override Filter<JobStage> DefineFilter(JobStage[] items)
             {
                 if (items.Length == 1)
-                    return Filter<JobStage>.Where(x => x.Job.ID).IsEqualTo(items.First().Job.ID) && Filter<JobStage>.Where(x => x.IsHeader).IsEqualTo(false);
+                    return Filter<JobStage>.Where(x => x.Job.ID).IsEqualTo(items.First().Job.ID).And(x => x.IsHeader).IsEqualTo(false);
                 else
                     return Filter<JobStage>.Where(x => x.ID).IsEqualTo(Guid.Empty);
             }

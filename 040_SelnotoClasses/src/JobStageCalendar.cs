@@ -111,10 +111,20 @@ namespace Selnoto.Classes
 
             return hours;
         }
+
+        /// <summary>
+        /// Workers needed to put in the given hours over start..end inclusive: the hours divided by
+        /// one worker's hours over that span, or 0 when the span has no working hours.
+        /// </summary>
+        public double CalculateWorkers(DateTime start, DateTime end, double hours)
+        {
+            var available = CalculateHours(start, end, 1.0);
+            return available > 0 ? hours / available : 0;
+        }
     }
 
     [UserTracking(typeof(JobStage))]
-    public class JobStageCalendar : Entity, ILicense<ProjectManagementLicense>
+    public class JobStageCalendar : Entity, IRemotable, IPersistent, ILicense<ProjectManagementLicense>
     {
         public string Name { get => GetValue<string>(nameof(Name)); set => SetValue(nameof(Name), value); }
 

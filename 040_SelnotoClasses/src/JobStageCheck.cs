@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// Rights follow Job, and delete reuses the edit right.
     /// </summary>
     [EntitySecurity(CanView = typeof(CanView<Job>), CanEdit = typeof(CanEdit<Job>), CanDelete = typeof(CanEdit<Job>))]
-    public class JobStageCheck : Entity
+    public class JobStageCheck : Entity, IRemotable, IPersistent
     {
         /// <summary>
         /// Identifies the record being checked, of the kind named in the check type's EntityType.

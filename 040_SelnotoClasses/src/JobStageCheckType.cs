@@ -4,7 +4,7 @@ using System;
 namespace Selnoto.Classes
 {
     [EntitySecurity(CanView = typeof(CanView<Job>), CanEdit = typeof(CanEdit<Job>), CanDelete = typeof(CanEdit<Job>))]
-    public class JobStageCheckType : Entity
+    public class JobStageCheckType : Entity, IRemotable, IPersistent
     {
         [UniqueCodeEditor]
         [EditorSequence(1)]

@@ -14,7 +14,7 @@ namespace Selnoto.Classes
         {
             // Header stages are left out, so only stages that are not headers can be picked.
             if (items.Length == 1)
-                return Filter<JobStage>.Where(x => x.Job.ID).IsEqualTo(items.First().ID) && Filter<JobStage>.Where(x => x.IsHeader).IsEqualTo(false);
+                return Filter<JobStage>.Where(x => x.Job.ID).IsEqualTo(items.First().ID).And(x => x.IsHeader).IsEqualTo(false);
             else
                 return Filter<JobStage>.Where(x => x.ID).IsEqualTo(Guid.Empty);
         }

@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// project management licence.
     /// </summary>
     [UserTracking("Gantt Charts")]
-    public class JobStageType : Entity, IPersistent, ILicense<ProjectManagementLicense>
+    public class JobStageType : Entity, IRemotable, IPersistent, ILicense<ProjectManagementLicense>
     {
         private string _Code;
         /// <summary>

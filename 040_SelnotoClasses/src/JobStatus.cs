@@ -98,12 +98,12 @@ namespace Selnoto.Classes
 
         private string _description;
 
-        [TextBoxEditor(editable: Editable.ReadOnly, Visible = Visible.Optional)]
+        [TextBoxEditor(Editable = Editable.ReadOnly, Visible = Visible.Optional)]
         public string Description { get { return GetValue(ref _description); } set { if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 SetValue(ref _description, value); } }
 
         private bool _active;
-        [CheckBoxEditor(editable: Editable.ReadOnly, Visible = Visible.Optional)]
+        [CheckBoxEditor(Editable = Editable.ReadOnly, Visible = Visible.Optional)]
         public bool Active { get { return GetValue(ref _active); } set { if (_active == value) return;
                 SetValue(ref _active, value); } }
 }
@@ -112,7 +112,7 @@ namespace Selnoto.Classes
     {
         public override Columns<JobStatus> DefineColumns()
         {
-            return new Columns<JobStatus>(ColumnTypeFlags.Visible | ColumnTypeFlags.Default);
+            return new Columns<JobStatus>(ColumnTypeFlags.DefaultVisible);
         }
     
         public override Filter<JobStatus> DefineFilter()

@@ -19,7 +19,7 @@ namespace Selnoto.Classes
         public JobLink Job { get { return GetValue(ref _job); } set { if(Equals(_job, value)) return; SetValue(ref _job, value); } }
 
         private string _gate;
-        [TextBoxEditor(editable:Editable.ReadOnly)]
+        [TextBoxEditor(Editable = Editable.ReadOnly)]
         public string Gate { get { return GetValue(ref _gate); } set { if(string.Equals(_gate, value, StringComparison.Ordinal)) return; SetValue(ref _gate, value); } }
     }
     

@@ -28,7 +28,7 @@ namespace Selnoto.Classes
         {
             // Falls back to an unrestricted filter when no lookup filter is defined for the form
             // link, so the employee conditions below still have a filter to join onto.
-            var formFilter = LookupFactory.DefineLookupFilter<KanbanForm, DigitalForm, DigitalFormLink>(x => x.Form);
+            var formFilter = LookupFactory.DefineLookupFilter<KanbanForm, DigitalForm, DigitalFormLink>(x => x.Form, []);
             if (formFilter == null)
                 formFilter = new Filter<DigitalForm>().All();
 

@@ -7,7 +7,7 @@ using ObmeLor.Core;
 namespace Selnoto.Classes
 {
     [UserTracking("Task Management"),Caption("Tasks")]
-    public class Kanban : Entity, IKanban, IScheduleAction, IOneToMany<Schedule>, INumericAutoIncrement<Kanban>, IOneToMany<Equipment>, ILicense<TaskManagementLicense>, IExportable, IImportable, IJobScopedItem
+    public class Kanban : Entity, IRemotable, IPersistent, IKanban, IScheduleAction, IOneToMany<Schedule>, INumericAutoIncrement<Kanban>, IOneToMany<Equipment>, ILicense<TaskManagementLicense>, IExportable, IImportable, IJobScopedItem
     {
         private bool bChanging;
 
@@ -182,7 +182,7 @@ namespace Selnoto.Classes
                 var typequery = Client.Query<KanbanTypeQualification>(Filter<KanbanTypeQualification>.Where(x => x.Type.ID).InList(types),
                     Columns.None<KanbanTypeQualification>().Add(x => x.Qualification.ID));
 
-                var qualifications = typequery.ExtractValues(x => x.Qualification.ID, true);
+                var qualifications = typequery.ExtractValues<KanbanTypeQualification, Guid>(x => x.Qualification.ID, true);
 
                 var filter = KanbanTypeQualification.QualifiedEmployeeFilter(qualifications);
                 // The qualification filter may be null, in which case only the CanAllocateTasks
@@ -484,8 +484,8 @@ namespace Selnoto.Classes
             if (name.Equals(nameof(Completed)))
             {
                 // Setting a non-empty Completed date forces Status to Complete. Clearing the date
-                // demotes a Complete task to Ongoing, and any other status is left as it is.
-                Status = IsCompleted(after) ? KanbanStatus.Complete : IsCompleted(Status) ? KanbanStatus.Ongoing : Status;
+                // demotes a Complete task to InProgress, and any other status is left as it is.
+                Status = IsCompleted(after) ? KanbanStatus.Complete : IsCompleted(Status) ? KanbanStatus.InProgress : Status;
             }
             else if (name.Equals(nameof(Status)))
             {

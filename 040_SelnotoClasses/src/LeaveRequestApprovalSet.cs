@@ -13,7 +13,7 @@ namespace Selnoto.Classes;
 /// edit rights on leave requests, so no separate permission exists for sets.
 /// </summary>
 [EntitySecurity(typeof(CanView<LeaveRequest>), typeof(CanEdit<LeaveRequest>), typeof(CanEdit<LeaveRequest>))]
-public class LeaveRequestApprovalSet : Entity, ILicense<HumanResourcesLicense>, IHasDesktopScript
+public class LeaveRequestApprovalSet : Entity, IRemotable, IPersistent, ILicense<HumanResourcesLicense>, IHasDesktopScript
 {
     private string _code;
     private string _description;
@@ -125,7 +125,7 @@ public class LeaveRequestApprovalSetLink : EntityLink<LeaveRequestApprovalSet>
 /// Uses the same leave request rights as LeaveRequestApprovalSet.
 /// </summary>
 [EntitySecurity(typeof(CanView<LeaveRequest>), typeof(CanEdit<LeaveRequest>), typeof(CanEdit<LeaveRequest>))]
-public class LeaveRequestApprovalSetEmployee: Entity, IManyToMany<LeaveRequestApprovalSet, Employee>, ISequenceable, ILicense<HumanResourcesLicense>
+public class LeaveRequestApprovalSetEmployee: Entity, IRemotable, IPersistent, IManyToMany<LeaveRequestApprovalSet, Employee>, ISequenceable, ILicense<HumanResourcesLicense>
 {
     private LeaveRequestApprovalSetLink _setLink;
     private EmployeeLink _employeeLink;

@@ -31,7 +31,7 @@ namespace Selnoto.Classes
         public override Filter<DigitalForm> DefineFilter(LeaveRequest[] items)
         {
             // Starts from every form when the general lookup defines no filter.
-            var filter = LookupFactory.DefineLookupFilter<LeaveRequestForm, DigitalForm, DigitalFormLink>(x => x.Form) ?? new Filter<DigitalForm>().All();
+            var filter = LookupFactory.DefineLookupFilter<LeaveRequestForm, DigitalForm, DigitalFormLink>(x => x.Form, []) ?? new Filter<DigitalForm>().All();
 
             foreach (var leave in items)
             {

@@ -21,7 +21,7 @@ namespace Selnoto.Classes
 		public string JobNumber { get { return GetValue(ref _jobNumber); } set { if(string.Equals(_jobNumber, value, StringComparison.Ordinal)) return; SetValue(ref _jobNumber, value); } }
 
 		private string _name;
-		[TextBoxEditor(editable:Editable.ReadOnly)]
+		[TextBoxEditor(Editable = Editable.ReadOnly)]
 		public string Name { get { return GetValue(ref _name); } set { if(string.Equals(_name, value, StringComparison.Ordinal)) return; SetValue(ref _name, value); } }
 	}
 }

@@ -1,3 +1,4 @@
+using ObmeLor.Core;
 namespace Selnoto.Classes
 {
     [UserTracking(typeof(ManufacturingPacket))]

@@ -958,7 +958,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             if (_groupedBarcode == value) 
                 return;
             var old = GroupedBarcode;
-            // BarcodeType is derived from GroupedBarcode while _barcodetype is Default, so its old
+            // BarcodeType is derived from GroupedBarcode while _barcodetype is Unspecified, so its old
             // and new values are read around the change and a change event is raised for it as
             // well.
             var oldType = BarcodeType;
@@ -976,9 +976,9 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
     {
         get
         {
-            // An explicit type overrides the older flag. Only Default falls back to
+            // An explicit type overrides the older flag. Only Unspecified falls back to
             // GroupedBarcode, where true gives Grouped and false gives Individual.
-            if (_barcodetype != BarcodeType.Default) return _barcodetype;
+            if (_barcodetype != BarcodeType.Unspecified) return _barcodetype;
             return GroupedBarcode ? BarcodeType.Grouped : BarcodeType.Individual;
         }
         set

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using ObmeLor.Core;
 
 namespace Selnoto.Classes;
 

@@ -67,9 +67,9 @@ namespace Selnoto.Classes
         public ManufacturingPacketLink ManufacturingPacketLink
         {
             get => Parent;
-            // The setter writes through Set with Parent as the backing value, so the old name and
-            // Parent always stay one field.
-            set => Set(x => x.ManufacturingPacketLink, value, Parent);
+            // The setter writes through to Parent, so the old name and Parent always stay one
+            // field.
+            set => Parent = value;
         }
 
         [EditorSequence(1)]
@@ -95,7 +95,12 @@ namespace Selnoto.Classes
             // The extra x => x.ManufacturingSectionLink names the obsolete alias, which reads this
             // same value, so that a change to ManufacturingSection is also reported under the old
             // property name.
-            set => Set(x => x.ManufacturingSection, value, () => SetValue(value), x => x.ManufacturingSectionLink);
+            set
+            {
+                var before = ManufacturingSection;
+                if (Set(value))
+                    OnPropertyChanged(nameof(ManufacturingSectionLink), before, value);
+            }
         }
 
         [ObsoleteProperty("ManufacturingSection")]
@@ -103,7 +108,7 @@ namespace Selnoto.Classes
         public ManufacturingSectionLink ManufacturingSectionLink
         {
             get => ManufacturingSection;
-            set => Set(x => x.ManufacturingSectionLink, value, x => x.ManufacturingSectionLink);
+            set => ManufacturingSection = value;
         }
 
         [TimeOfDayEditor]
@@ -224,7 +229,12 @@ namespace Selnoto.Classes
             get => GetValue<ManufacturingPacketLink>();
             // Like ManufacturingSection, edits to Parent are also reported under the obsolete
             // ManufacturingPacketLink alias, which reads the same stored value.
-            set => Set(x => x.Parent, value, () => SetValue(value), x => x.ManufacturingPacketLink);
+            set
+            {
+                var before = Parent;
+                if (Set(value))
+                    OnPropertyChanged(nameof(ManufacturingPacketLink), before, value);
+            }
         }
 
         public Guid ParentID()

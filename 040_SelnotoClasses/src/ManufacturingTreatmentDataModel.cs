@@ -18,12 +18,12 @@ namespace Selnoto.Classes
         public ManufacturingTreatmentDataModel(PurchaseOrder order, Delivery delivery)
         {
             _order = order;
-            AddTable<PurchaseOrder>(Filter<PurchaseOrder>.Where(x => x.ID).IsEqualTo(order.ID));
+            AddTable<PurchaseOrder>(Filter<PurchaseOrder>.Where(x => x.ID).IsEqualTo(order.ID), null, null);
             AddChildTable<PurchaseOrder, PurchaseOrderItem>(x => x.ID, x => x.PurchaseOrder.ID);
             // Each order item's image document is joined through the item's ItemImage ID.
             AddChildTable<PurchaseOrderItem, Document>(x => x.ItemImage.ID, x => x.ID,
-                childprefix: "PurchaseOrderItem_ItemImage");
-            AddTable<Delivery>(Filter<Delivery>.Where(x => x.ID).IsEqualTo(delivery.ID));
+                childalias: "PurchaseOrderItem_ItemImage");
+            AddTable<Delivery>(Filter<Delivery>.Where(x => x.ID).IsEqualTo(delivery.ID), null, null);
         }
 
         public override string Name => "Manufacturing Treatment";

@@ -11,7 +11,7 @@ namespace Selnoto.Classes
     /// so agenda items carry no separate permission of their own.
     /// </summary>
     [EntitySecurity(typeof(CanView<Meeting>), typeof(CanEdit<Meeting>), typeof(CanEdit<Meeting>))]
-    public class MeetingItem : Entity, ILicense<MeetingLicence>, IMeetingItem
+    public class MeetingItem : Entity, IRemotable, IPersistent, ILicense<MeetingLicence>, IMeetingItem
     {
         /// <summary>
         /// Blocking delete means a meeting cannot be removed while any agenda item still points at

@@ -57,7 +57,7 @@ namespace Selnoto.Classes
     /// Motions share the meeting's view and edit rights rather than having their own.
     /// </summary>
     [EntitySecurity(typeof(CanView<Meeting>), typeof(CanEdit<Meeting>), typeof(CanEdit<Meeting>))]
-    public class MeetingMotion : Entity, ILicense<MeetingLicence>, IMeetingMotion
+    public class MeetingMotion : Entity, IRemotable, IPersistent, ILicense<MeetingLicence>, IMeetingMotion
     { 
         /// <summary>
         /// Delete is blocked on the agenda item while a motion still refers to it.
@@ -172,7 +172,7 @@ namespace Selnoto.Classes
     /// </summary>
     [UserTracking(typeof(Meeting))]
     [EntitySecurity(typeof(CanView<Meeting>), typeof(CanEdit<Meeting>), typeof(CanEdit<Meeting>))]
-    public class MeetingMotionVote : Entity, ILicense<CoreLicense>, IMeetingMotionVote
+    public class MeetingMotionVote : Entity, IRemotable, IPersistent, ILicense<CoreLicense>, IMeetingMotionVote
     {
         /// <summary>
         /// Its ID is the key the vote count aggregates join on, so a vote without a motion is

@@ -10,7 +10,7 @@ namespace Selnoto.Classes
     /// A reusable starting point that holds the same Title, Description and Activity fields as a
     /// meeting, without a date, time or number.
     /// </summary>
-    public class MeetingTemplate : Entity, ILicense<MeetingLicence>, IMeeting
+    public class MeetingTemplate : Entity, IRemotable, IPersistent, ILicense<MeetingLicence>, IMeeting
     {
         private string _Title;
 

@@ -5,7 +5,7 @@ namespace Selnoto.Classes;
 /// <summary>
 /// Represents the overtime rule that applies to an employee.
 /// </summary>
-public class Overtime : Entity, IOvertime, ILicense<TimeManagementLicense>
+public class Overtime : Entity, IRemotable, IPersistent, IOvertime, ILicense<TimeManagementLicense>
 {
     private string fCode;
     /// <summary>

@@ -6,7 +6,7 @@ namespace Selnoto.Classes;
 /// An interval of time where the overtime rate applied
 /// </summary>
 [EntitySecurity(typeof(CanView<Overtime>), typeof(CanEdit<Overtime>), typeof(CanEdit<Overtime>))]
-public class OvertimeInterval : Entity, IOneToMany<Overtime>, ILicense<TimeManagementLicense>, ISequenceable
+public class OvertimeInterval : Entity, IRemotable, IPersistent, IOneToMany<Overtime>, ILicense<TimeManagementLicense>, ISequenceable
 {
     /// <summary>
     /// The Overtime this Interval belongs to

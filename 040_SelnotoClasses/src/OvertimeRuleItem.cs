@@ -7,7 +7,7 @@ namespace Selnoto.Classes;
 /// </summary>
 [UserTracking(typeof(TimeSheet))]
 [EntitySecurity(typeof(CanView<Overtime>), typeof(CanEdit<Overtime>), typeof(CanEdit<Overtime>))]
-public class OvertimeRuleItem : Entity, IOneToMany<OvertimeRule>, ILicense<TimeManagementLicense>
+public class OvertimeRuleItem : Entity, IRemotable, IPersistent, IOneToMany<OvertimeRule>, ILicense<TimeManagementLicense>
 {
     /// <summary>
     /// THe  Overtime Rule which this belongs to

@@ -15,7 +15,7 @@ namespace Selnoto.Classes
     public class EmployeeQualification: Entity, IRemotable, IPersistent, IManyToMany<Employee, Qualification>, ILicense<HumanResourcesLicense>, IExportable, IImportable
     {
         [EditorSequence(0)]
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         public EmployeeLink Employee
         {
             get => GetValue(ref _employee);
@@ -25,7 +25,7 @@ namespace Selnoto.Classes
         private EmployeeLink _employee;
 
         [EditorSequence(1)]
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         [RequiredColumn]
         public QualificationLink Qualification
         {
@@ -113,7 +113,7 @@ namespace Selnoto.Classes
         /// </summary>
         public DateTime CalculateExpiry(DateTime start, QualificationRenewal renewal, int period, DateTime expiry)
         {
-            if (renewal == QualificationRenewal.Never)
+            if (renewal == QualificationRenewal.Permanent)
             {
                 // DateTime.MaxValue stands for "never expires" and is treated as unset below.
                 return DateTime.MaxValue;

@@ -147,7 +147,7 @@ namespace Selnoto.Classes
             get { return GetValue(ref _Job); }
             set
             {
-                if (ObjectExtensions.Equals(_Job, value))
+                if (Equals(_Job, value))
                     return;
                 var old = Job;
                 SetValue(ref _Job, value);
@@ -181,7 +181,7 @@ namespace Selnoto.Classes
             get { return GetValue(ref _JobScope); }
             set
             {
-                if (ObjectExtensions.Equals(_JobScope, value))
+                if (Equals(_JobScope, value))
                     return;
                 var old = JobScope;
                 SetValue(ref _JobScope, value);
@@ -196,7 +196,7 @@ namespace Selnoto.Classes
             get { return GetValue(ref _RequestedBy); }
             set
             {
-                if (ObjectExtensions.Equals(_RequestedBy, value))
+                if (Equals(_RequestedBy, value))
                     return;
                 var old = RequestedBy;
                 SetValue(ref _RequestedBy, value);
@@ -242,7 +242,7 @@ namespace Selnoto.Classes
             get => GetValue(ref _Destination);
             set
             {
-                if (ObjectExtensions.Equals(_Destination, value))
+                if (Equals(_Destination, value))
                     return;
                 var old = Destination;
                 SetValue(ref _Destination, value);
@@ -275,7 +275,7 @@ namespace Selnoto.Classes
             get { return GetValue(ref _Employee); }
             set
             {
-                if (ObjectExtensions.Equals(_Employee, value))
+                if (Equals(_Employee, value))
                     return;
                 var old = Employee;
                 SetValue(ref _Employee, value);
@@ -325,7 +325,7 @@ namespace Selnoto.Classes
             get { return GetValue(ref _TakenBy); }
             set
             {
-                if (ObjectExtensions.Equals(_TakenBy, value))
+                if (Equals(_TakenBy, value))
                     return;
                 var old = TakenBy;
                 SetValue(ref _TakenBy, value);

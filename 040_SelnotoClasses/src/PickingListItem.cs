@@ -250,7 +250,7 @@ public class PickingListItem : StockEntity, IPersistent, IRemotable, IOneToMany<
 
             multi.Query();
 
-            instances = changeChargeable ? multi.Get<ProductInstance>().ToArray() : data!.Instances;
+            instances = changeChargeable ? multi.Get<ProductInstance>().ToArray<ProductInstance>() : data!.Instances;
             
             // The cache is replaced only when a fetch happened. Its product IDs then become
             // exactly this call's IDs, so a later call with a smaller subset can reuse it.

@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     /// </summary>
     [AutoEntity(typeof(ManagedProblemSummaryUnionGenerator))]
     [UserTracking(typeof(Job))]
-    public class Problems : Entity, IManagedProblemSummary
+    public class Problems : Entity, IRemotable, IPersistent, IManagedProblemSummary
     {
         private string _Type;
         /// <summary>

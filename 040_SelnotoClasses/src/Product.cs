@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using ObmeLor.Core;
-using ObmeLor.Logging.Shared;
 
 namespace Selnoto.Classes
 {
@@ -189,7 +188,7 @@ namespace Selnoto.Classes
         #region Pricing Properties
 
         [EnumLookupEditor( typeof( ProductPricingStrategy ) )]
-        [EditorSequence( categoryName: "Pricing", sequence: 1 )]
+        [EditorSequence( page: "Pricing", sequence: 1 )]
         public ProductPricingStrategy PricingStrategy
         {
             get => GetValue( ref _PricingStrategy );
@@ -204,7 +203,7 @@ namespace Selnoto.Classes
         private ProductPricingStrategy _PricingStrategy;
 
         [EnumLookupEditor( typeof( SupplierProductOrderStrategy ) )]
-        [EditorSequence( categoryName: "Pricing", sequence: 2 )]
+        [EditorSequence( page: "Pricing", sequence: 2 )]
         public SupplierProductOrderStrategy OrderStrategy
         {
             get => GetValue( ref _OrderStrategy );
@@ -238,7 +237,7 @@ namespace Selnoto.Classes
             }
         }
         [LookupDefinition( typeof( SupplierProductLookup ))]
-        [EditorSequence( categoryName: "Pricing", sequence: 3 )]
+        [EditorSequence( page: "Pricing", sequence: 3 )]
         [RequiredColumn]
         public ProductSupplierLink Supplier
         {
@@ -254,7 +253,7 @@ namespace Selnoto.Classes
         private ProductSupplierLink _Supplier;
 
         [CheckBoxEditor]
-        [EditorSequence( categoryName: "Pricing", sequence: 4 )]
+        [EditorSequence( page: "Pricing", sequence: 4 )]
         public bool UseDefaultSupplierPricing
         {
             get => GetValue( ref _UseDefaultSupplierPricing );
@@ -272,7 +271,7 @@ namespace Selnoto.Classes
         private bool _UseDefaultSupplierPricing = true;
 
         [CurrencyEditor( Visible = Visible.Optional )]
-        [EditorSequence( categoryName: "Pricing", sequence: 5 )]
+        [EditorSequence( page: "Pricing", sequence: 5 )]
         public double BaseCost
         {
             get => GetValue( ref _BaseCost );
@@ -291,7 +290,7 @@ namespace Selnoto.Classes
         /// it for kits and subtracts it for subcontracted items.
         /// </summary>
         [CurrencyEditor( Visible = Visible.Optional )]
-        [EditorSequence( categoryName: "Pricing", sequence: 6 )]
+        [EditorSequence( page: "Pricing", sequence: 6 )]
         [Aggregate( typeof( ProductComponentCost ) )]
         public double ComponentCost
         {
@@ -311,7 +310,7 @@ namespace Selnoto.Classes
         /// CalculateNettCost using the pricing strategy, base cost and component cost.
         /// </summary>
         [CurrencyEditor( Visible = Visible.Optional, Editable = Editable.Disabled )]
-        [EditorSequence( categoryName: "Pricing", sequence: 7 )]
+        [EditorSequence( page: "Pricing", sequence: 7 )]
         public double NettCost
         {
             get => GetValue( ref _NettCost );
@@ -329,7 +328,7 @@ namespace Selnoto.Classes
         /// Replaced with ProductInstance.AverageCost
         /// </summary>
         [CurrencyEditor( Visible = Visible.Optional )]
-        [EditorSequence( categoryName: "Pricing", sequence: 8 )]
+        [EditorSequence( page: "Pricing", sequence: 8 )]
         [Obsolete( "Replaced with ProductInstance.AverageCost", true )]
         [LoggableProperty]
         public double AverageCost
@@ -345,7 +344,7 @@ namespace Selnoto.Classes
         }
         private double _AverageCost;
 
-        [EditorSequence( categoryName: "Pricing", sequence: 9 )]
+        [EditorSequence( page: "Pricing", sequence: 9 )]
         [RequiredColumn]
         public TaxCodeLink TaxCode
         {
@@ -360,7 +359,7 @@ namespace Selnoto.Classes
         }
         private TaxCodeLink _TaxCode;
 
-        [EditorSequence( categoryName: "Pricing", sequence: 10 )]
+        [EditorSequence( page: "Pricing", sequence: 10 )]
         [RequiredColumn]
         public PurchaseGLCodeLink PurchaseGL
         {
@@ -375,7 +374,7 @@ namespace Selnoto.Classes
         }
         private PurchaseGLCodeLink _PurchaseGL;
 
-        [EditorSequence( categoryName: "Pricing", sequence: 11 )]
+        [EditorSequence( page: "Pricing", sequence: 11 )]
         [RequiredColumn]
         public SalesGLCodeLink SellGL
         {
@@ -390,7 +389,7 @@ namespace Selnoto.Classes
         }
         private SalesGLCodeLink _SellGL;
 
-        [EditorSequence( categoryName: "Pricing", sequence: 12 )]
+        [EditorSequence( page: "Pricing", sequence: 12 )]
         [RequiredColumn]
         public CostCentreLink CostCentre
         {
@@ -405,7 +404,7 @@ namespace Selnoto.Classes
         }
         private CostCentreLink _CostCentre;
 
-        [EditorSequence( categoryName: "Pricing", sequence: 13 )]
+        [EditorSequence( page: "Pricing", sequence: 13 )]
         public CostSheetSectionLink CostSheetSection
         {
             get => GetValue( ref _CostSheetSection );
@@ -437,7 +436,7 @@ namespace Selnoto.Classes
         }
         private ProductCharge _Charge;
 
-        [EditorSequence( categoryName: "Pricing", sequence: 14 )]
+        [EditorSequence( page: "Pricing", sequence: 14 )]
         public bool Chargeable
         {
             get => GetValue( ref _Chargeable );
@@ -455,7 +454,7 @@ namespace Selnoto.Classes
         /// The markup is a percentage and can be overridden per product instance, as the tooltip
         /// states.
         /// </summary>
-        [EditorSequence( categoryName: "Pricing", sequence: 15 )]
+        [EditorSequence( page: "Pricing", sequence: 15 )]
         [Comment("Default markup (%) when invoicing stock movements.")]
         [DoubleEditor(
             ToolTip = "Default markup (%) when invoicing stock movements. Can be overriden by product instances.")]
@@ -476,7 +475,7 @@ namespace Selnoto.Classes
         #endregion
         #region Ware Housing
         [CheckBoxEditor]
-        [EditorSequence( categoryName: "Warehousing", sequence: 1 )]
+        [EditorSequence( page: "Warehousing", sequence: 1 )]
         public bool NonStock
         {
             get => GetValue( ref _NonStock );
@@ -490,7 +489,7 @@ namespace Selnoto.Classes
         }
         private bool _NonStock;
 
-        [EditorSequence( categoryName: "Warehousing", sequence: 2 )]
+        [EditorSequence( page: "Warehousing", sequence: 2 )]
         public StockWarehouseLink Warehouse
         {
             get => GetValue( ref _Warehouse );
@@ -531,7 +530,7 @@ namespace Selnoto.Classes
             }
         }
         [LookupDefinition( typeof( StockLocationLookup ) )]
-        [EditorSequence( categoryName: "Warehousing", sequence: 4 )]
+        [EditorSequence( page: "Warehousing", sequence: 4 )]
         public StockLocationLink DefaultLocation
         {
             get => GetValue( ref _DefaultLocation );
@@ -563,7 +562,7 @@ namespace Selnoto.Classes
         }
 
         [Caption("Incoming QA")]
-        [EditorSequence( categoryName: "Warehousing", sequence: 5 )]
+        [EditorSequence( page: "Warehousing", sequence: 5 )]
         [LookupDefinition( typeof( ProductFormLookups ) )]
         public DigitalFormLink DigitalForm
         {
@@ -579,7 +578,7 @@ namespace Selnoto.Classes
         private DigitalFormLink _DigitalForm;
 
         [EnumLookupEditor( typeof( ProductPurchasingFormStrategy ) )]
-        [EditorSequence( categoryName: "Warehousing", sequence: 6 )]
+        [EditorSequence( page: "Warehousing", sequence: 6 )]
         public ProductPurchasingFormStrategy PurchasingFormStrategy
         {
             get => GetValue( ref _PurchasingFormStrategy );
@@ -597,7 +596,7 @@ namespace Selnoto.Classes
         /// This is a plain integer. How it is read depends on PurchasingFormStrategy.
         /// </summary>
         [IntegerEditor]
-        [EditorSequence( categoryName: "Warehousing", sequence: 7 )]
+        [EditorSequence( page: "Warehousing", sequence: 7 )]
         public int PurchasingFormValue
         {
             get => GetValue( ref _PurchasingFormValue );
@@ -653,7 +652,7 @@ namespace Selnoto.Classes
             }
         }
         [LookupDefinition( typeof( TreatmentTypeLookup ) )]
-        [EditorSequence( categoryName: "Warehousing", sequence: 8 )]
+        [EditorSequence( page: "Warehousing", sequence: 8 )]
         public TreatmentTypeLink TreatmentType
         {
             get => GetValue( ref _TreatmentType );
@@ -954,7 +953,7 @@ namespace Selnoto.Classes
         }
         private string _Issues;
 
-        [EditorSequence( categoryName: "Issues", sequence: 1 )]
+        [EditorSequence( page: "Issues", sequence: 1 )]
         public ManagedProblem Problem
         {
             get => GetValue( ref _Problem );

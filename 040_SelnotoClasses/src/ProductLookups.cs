@@ -13,7 +13,7 @@ namespace Selnoto.Classes
     {
         public override Columns<Product> DefineColumns()
         {
-            return Dimensions.AddDimensionsColumns<Product, StockDimensions>(Columns<Product>.None()
+            return Dimensions.AddDimensionsColumns<Product, StockDimensions>(Columns.None<Product>()
                                                                               .Add(x => x.ID, x => x.Code, x => x.Name, x => x.TaxCode.ID, x => x.PurchaseGL.ID, x => x.NettCost),
                 x => x.DefaultInstance.Dimensions, Dimensions.ColumnsType.All);
         }

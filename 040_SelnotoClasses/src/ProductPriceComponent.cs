@@ -105,7 +105,7 @@ namespace Selnoto.Classes
         /// </summary>
         protected override void DoPropertyChanged(string name, dynamic before, dynamic after)
         {
-            base.DoPropertyChanged(name, before, after);
+            base.DoPropertyChanged(name, (object?)before, (object?)after);
             if (name.Equals(nameof(Quantity)))
             {
                 // after is the new Quantity; Component.NettCost must already be loaded, otherwise

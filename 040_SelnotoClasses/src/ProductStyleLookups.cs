@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// </summary>
     public class ProductStyleLookups : EntityLookup<ProductStyle>
     {
-        public override Columns<ProductStyle> DefineColumns() => Columns<ProductStyle>.None()
+        public override Columns<ProductStyle> DefineColumns() => Columns.None<ProductStyle>()
             .Add(
                 x => x.ID,
                 x => x.Code,

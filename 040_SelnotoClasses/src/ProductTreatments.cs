@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// Product, so treatments follow the product's own permissions.
     /// </summary>
     [EntitySecurity(typeof(CanView<Product>), typeof(CanEdit<Product>), typeof(CanEdit<Product>))]
-    public class ProductTreatment : Entity, IManyToMany<Product, TreatmentType>, ILicense<ProductManagementLicense>
+    public class ProductTreatment : Entity, IRemotable, IPersistent, IManyToMany<Product, TreatmentType>, ILicense<ProductManagementLicense>
     {
         private ProductLink _product;
         [NullEditor]
@@ -90,7 +90,7 @@ namespace Selnoto.Classes
         public double Parameter { get; set; }
     }
 
-    public class TreatmentType : Entity, ILicense<ProductManagementLicense>
+    public class TreatmentType : Entity, IRemotable, IPersistent, ILicense<ProductManagementLicense>
     {
         /// <summary>
         /// New types start active with an empty description, so Description is never null.

@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     {
         public override Columns<ProductUOM> DefineColumns()
         {
-            return Columns<ProductUOM>.None().Add(x => x.ID, x => x.Code, x => x.Description);
+            return Columns.None<ProductUOM>().Add(x => x.ID, x => x.Code, x => x.Description);
         }
 
         public override Filter<ProductUOM>? DefineFilter()

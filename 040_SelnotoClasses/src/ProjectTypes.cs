@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// A project type that a job can be classified under. Code is edited with a unique-code editor,
     /// so duplicate codes are rejected in the editor.
     /// </summary>
-    public class ProjectType : Entity, ILicense<ProjectManagementLicense>
+    public class ProjectType : Entity, IRemotable, IPersistent, ILicense<ProjectManagementLicense>
     {
         [UniqueCodeEditor]
         [EditorSequence(1)]

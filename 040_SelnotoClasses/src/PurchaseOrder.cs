@@ -224,7 +224,7 @@ namespace Selnoto.Classes
             }
         }
 
-        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Behaviour.ReadOnly)]
+        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Summary.ReadOnly)]
         [Aggregate(typeof(PurchaseOrderExTax))]
         public double ExTax 
         {
@@ -242,7 +242,7 @@ namespace Selnoto.Classes
             }
         }
 
-        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Behaviour.ReadOnly)]
+        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Summary.ReadOnly)]
         [Aggregate(typeof(PurchaseOrderTax))]
         public double Tax
         {
@@ -260,7 +260,7 @@ namespace Selnoto.Classes
             }
         }
 
-        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Behaviour.ReadOnly)]
+        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Summary.ReadOnly)]
         [Aggregate(typeof(PurchaseOrderIncTax))]
         public double IncTax
         {
@@ -278,7 +278,7 @@ namespace Selnoto.Classes
             }
         }
 
-        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Behaviour.ReadOnly)]
+        [CurrencyEditor(Editable = Editable.ReadOnly, Summary = Summary.ReadOnly)]
         [Aggregate(typeof(PurchaseOrderBalance))]
         public double Balance
         {
@@ -389,7 +389,7 @@ namespace Selnoto.Classes
             }
         }
 
-        [DoubleEditor(Editable = Editable.ReadOnly, Summary = Behaviour.ReadOnly)]
+        [DoubleEditor(Editable = Editable.ReadOnly, Summary = Summary.ReadOnly)]
         [Aggregate(typeof(PurchaseOrderUnreceivedQtyAggregate))]
         public double Unreceived
         {
@@ -407,7 +407,7 @@ namespace Selnoto.Classes
             }
         }
         
-        [DoubleEditor(Editable = Editable.ReadOnly, Summary = Behaviour.ReadOnly)]
+        [DoubleEditor(Editable = Editable.ReadOnly, Summary = Summary.ReadOnly)]
         [Aggregate(typeof(PurchaseOrderReceivedQtyAggregate))]
         public double Received
         {
@@ -691,9 +691,9 @@ namespace Selnoto.Classes
             );
             query.Query();
 
-            var products = query.Get<SupplierProduct>().ToArray();
-            var discounts = query.Get<SupplierDiscount>().ToArray();
-            var stocks = query.Get<ProductInstance>().ToArray();
+            var products = query.Get<SupplierProduct>().ToArray<SupplierProduct>();
+            var discounts = query.Get<SupplierDiscount>().ToArray<SupplierDiscount>();
+            var stocks = query.Get<ProductInstance>().ToArray<ProductInstance>();
 
             foreach (var item in _items)
             {

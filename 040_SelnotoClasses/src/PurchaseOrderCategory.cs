@@ -1,7 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using ObmeLor.Core;
-using ObmeLor.Logging;
 
 namespace Selnoto.Classes
 {

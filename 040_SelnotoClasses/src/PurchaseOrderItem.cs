@@ -84,7 +84,7 @@ namespace Selnoto.Classes
                 
                 // Change notifications are raised for the obsolete ProductLink name as well as
                 // Product. Bindings that still use the old name stay current.
-                OnPropertyChanged(nameof(ProductLink), oldLink, newLink);
+                OnPropertyChanged("ProductLink", oldLink, newLink);
                 OnPropertyChanged(nameof(Product), oldLink, newLink);
             }
         }
@@ -108,7 +108,7 @@ namespace Selnoto.Classes
 
                 // Change notifications are raised for the obsolete StyleLink name as well as
                 // Style.
-                OnPropertyChanged(nameof(StyleLink), oldLink, newLink);
+                OnPropertyChanged("StyleLink", oldLink, newLink);
                 OnPropertyChanged(nameof(Style), oldLink, newLink);
             }
         }
@@ -515,7 +515,7 @@ namespace Selnoto.Classes
                 return Count<PurchaseOrderItemForm, Guid>(x => x
                     .Property(y => y.ID)
                 )
-                    .Filter(
+                    .WithFilter(
                         Filter<PurchaseOrderItemForm>.Where(x => x.FormCompleted)
                             .IsEqualTo(DateTime.MinValue)
                             .Or(x => x.FormData)

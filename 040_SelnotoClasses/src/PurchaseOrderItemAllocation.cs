@@ -79,7 +79,7 @@ namespace Selnoto.Classes
             }
         }
         
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         public PurchaseOrderItemLink Item
         {
             get => GetValue(ref _item);
@@ -88,7 +88,7 @@ namespace Selnoto.Classes
 
         private PurchaseOrderItemLink _item;
 
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         [EditorSequence(1)]
         public JobLink Job
         {
@@ -98,7 +98,7 @@ namespace Selnoto.Classes
 
         private JobLink _job;
 
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         [LookupDefinition(typeof(JobRequisitionItemLookup))]
         [EditorSequence(2)]
         public JobRequisitionItemLink? JobRequisitionItem

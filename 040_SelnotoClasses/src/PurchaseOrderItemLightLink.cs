@@ -18,9 +18,9 @@ namespace Selnoto.Classes
         /// Setting PurchaseOrder also raises a change for the obsolete PurchaseOrderLink, so
         /// listeners on either name see the update.
         /// </summary>
-        public LightPurchaseOrderLink PurchaseOrder { get => GetValue(ref _purchaseOrder); set => SetValue(ref _purchaseOrder, value, () => PurchaseOrderLink); }
+        public LightPurchaseOrderLink PurchaseOrder { get => GetValue(ref _purchaseOrder); set { var before = PurchaseOrder; if (SetValue(nameof(PurchaseOrder), ref _purchaseOrder, value)) OnPropertyChanged("PurchaseOrderLink", before, value); } }
         [NullEditor, Obsolete("Replaced with PurchaseOrder"), ObsoleteProperty("PurchaseOrder")]
-        public LightPurchaseOrderLink PurchaseOrderLink { get => PurchaseOrder; set => SetValue(PurchaseOrderLink, value); }
+        public LightPurchaseOrderLink PurchaseOrderLink { get => PurchaseOrder; set => PurchaseOrder = value; }
         public string Description { get => GetValue(ref _description); set => SetValue(ref _description, value); }
     }
 

@@ -9,8 +9,8 @@ namespace Selnoto.Classes
     {
         public override Columns<Qualification> DefineColumns()
         {
-            // Shows the long and medium columns.
-            return new Columns<Qualification>(ColumnTypeFlags.Long | ColumnTypeFlags.Medium);
+            // Shows the ID and the visible columns.
+            return new Columns<Qualification>(ColumnTypeFlags.DefaultVisible);
         }
 
         public override Filter<Qualification>? DefineFilter()

@@ -58,7 +58,7 @@ namespace Selnoto.Classes
             {
                 // No columns of this record are needed to build the filter beyond those it reads
                 // from the rows passed in.
-                return new Columns<QuoteContractProposal>(ColumnTypeFlags.Exclude);
+                return new Columns<QuoteContractProposal>(ColumnTypeFlags.None);
             }
         }
 
@@ -125,7 +125,7 @@ namespace Selnoto.Classes
             {
                 // A Price of exactly 0 counts as "no price entered", so a zero price cannot be
                 // charged: the proposal's ExTax is used instead.
-                return If(_ => Property(x => x.Price), Condition.Equals, _ => Constant(0.0), null)
+                return If<double>(_ => Property(x => x.Price), Condition.Equals, _ => Constant(0.0), null)
                 .Then(Property(x => x.Proposal.ExTax))
                 .Else(Property(x => x.Price));
             }
@@ -159,7 +159,7 @@ namespace Selnoto.Classes
                 // With no price the proposal's own Tax is taken as is; otherwise Price is
                 // multiplied by the proposal's tax code rate as a percentage, so 200 at a rate of
                 // 10 gives 200 × 10 × 0.01 = 20.
-                return If(_ => Property(x => x.Price), Condition.Equals, _ => Constant(0.0), null)
+                return If<double>(_ => Property(x => x.Price), Condition.Equals, _ => Constant(0.0), null)
                 .Then(Property(x => x.Proposal.Tax))
                 .Else(Formula(FormulaOperator.Multiply,
                     Property(x => x.Price),
@@ -193,7 +193,7 @@ namespace Selnoto.Classes
                 // With no price the total is the proposal's own IncTax; otherwise it is Price plus
                 // this record's Tax, so Tax must be worked out first. A price of 100 with a 10%
                 // rate gives 100 + 10 = 110.
-                return If(_ => Property(x => x.Price), Condition.Equals, _ => Constant(0.0), null)
+                return If<double>(_ => Property(x => x.Price), Condition.Equals, _ => Constant(0.0), null)
                 .Then(Property(x => x.Proposal.IncTax))
                 .Else(Formula(FormulaOperator.Add,
                     Property(x => x.Price),

@@ -2,13 +2,12 @@ using System;
 using System.Linq;
 using ObmeLor.Core;
 using ObmeLor.Integration;
-using ObmeLor.Logging.Shared;
 
 namespace Selnoto.Classes
 {
     [UserTracking(typeof(Quote))]
     [EntitySecurity(CanView = typeof(CanView<Quote>), CanEdit = typeof(CanEdit<Quote>), CanDelete = typeof(CanEdit<Quote>))]
-    public class QuoteContract : Entity,IQuoteContract,ILicense<QuotesManagementLicense>,IOneToMany<Quote>
+    public class QuoteContract : Entity, IRemotable, IPersistent,IQuoteContract,ILicense<QuotesManagementLicense>,IOneToMany<Quote>
     {
         private QuoteLink fQuote;
         [NullEditor]
@@ -54,7 +53,7 @@ namespace Selnoto.Classes
             {
                 // The filter is built from items[0].Quote.Job.ID, but only the primary key is
                 // asked for here.
-                return new Columns<QuoteContract>(ColumnTypeFlags.PrimaryKey);
+                return new Columns<QuoteContract>(ColumnTypeFlags.IncludeID);
             }
         }
         
@@ -127,7 +126,7 @@ namespace Selnoto.Classes
                 // becomes the sum of ExTax over every QuoteContractProposal whose Contract.ID
                 // matches this line's ID; any other Price, negative included, is used as is.
                 return
-                    If(x => x.Property(x => x.Price), condition:Condition.Equal,
+                    If<double>(x => x.Property(x => x.Price), condition:Condition.Equal,
                         x => x.Constant(0.00))
                         .Then(
                             Aggregate<QuoteContractProposal>(AggregateCalculation.Sum,
@@ -169,7 +168,7 @@ namespace Selnoto.Classes
                 // Price × TaxCode.Rate × 0.01, so Rate is read as a percentage; Price 200 at rate
                 // 10 gives 200 × 10 × 0.01 = 20.
                 return 
-                    If(x => x.Property(x => x.Price), condition:Condition.Equal,
+                    If<double>(x => x.Property(x => x.Price), condition:Condition.Equal,
                             x => x.Constant(0.00))
                        .Then(
                            Aggregate<QuoteContractProposal>(AggregateCalculation.Sum,
@@ -211,7 +210,7 @@ namespace Selnoto.Classes
                 // one source: with no price the proposals' IncTax is summed, otherwise Price plus
                 // this line's own Tax, e.g. 200 + 20 = 220.
                 return
-                    If(x => x.Property(x => x.Price), condition:Condition.Equal,
+                    If<double>(x => x.Property(x => x.Price), condition:Condition.Equal,
                             x => x.Constant(0.00))
                         .Then(
                             Aggregate<QuoteContractProposal>(AggregateCalculation.Sum,

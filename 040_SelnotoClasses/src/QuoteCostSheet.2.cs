@@ -8,7 +8,7 @@ namespace Selnoto.Classes
 {
     [UserTracking(typeof(Quote))]
     [EntitySecurity(CanView = typeof(CanView<QuoteCostSheet>), CanEdit = typeof(CanEdit<QuoteCostSheet>),  CanDelete =  typeof(CanEdit<QuoteCostSheet>))]
-    public class QuoteCostSheetItem : StockEntity, IQuoteCostSheetItem, IQuoteCostSheetChild, ILicense<QuotesManagementLicense>
+    public class QuoteCostSheetItem : StockEntity, IRemotable, IPersistent, IQuoteCostSheetItem, IQuoteCostSheetChild, ILicense<QuotesManagementLicense>
     {
 
         /// <summary>
@@ -212,15 +212,15 @@ namespace Selnoto.Classes
 
             // These are the columns shown by default in grids. Dimensions.UnitSize stands in for
             // the full dimensions record.
-            DefaultColumns.Add(Item => Item.Description);
-            DefaultColumns.Add(Item => Item.Product.Code);
-            DefaultColumns.Add(Item => Item.Style.Code);
-            DefaultColumns.Add(Item => Item.Dimensions.UnitSize);
-            DefaultColumns.Add(Item => Item.Qty);
-            DefaultColumns.Add(Item => Item.Cost);
-            DefaultColumns.Add(Item => Item.ExTax);
-            DefaultColumns.Add(Item => Item.TaxCode.Code);
-            DefaultColumns.Add(Item => Item.IncTax);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.Description);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.Product.Code);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.Style.Code);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.Dimensions.UnitSize);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.Qty);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.Cost);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.ExTax);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.TaxCode.Code);
+            DefaultColumns.Add<QuoteCostSheetItem>(Item => Item.IncTax);
 
         }
 
@@ -317,7 +317,7 @@ namespace Selnoto.Classes
     {
         public override Columns<QuoteCostSheet> DefineColumns()
         {
-            return new Columns<QuoteCostSheet>(ColumnTypeFlags.Name);
+            return new Columns<QuoteCostSheet>(ColumnTypeFlags.DefaultVisible);
         }
 
         public override Filter<QuoteCostSheet> DefineFilter()

@@ -248,7 +248,7 @@ public class QuoteCostSheet : Entity, IRemotable, IPersistent, IQuoteCostSheet, 
             // A price of exactly zero means no manual price is set, so the amount is summed from
             // the items whose CostSheet.ID matches this record's ID. Any other price, negative
             // included, is used as it stands.
-            return If(x => x.Property(y => y.Price), Condition.Equals, _ => Constant(0.0))
+            return If<double>(x => x.Property(y => y.Price), Condition.Equals, _ => Constant(0.0))
                 .Then(Aggregate<QuoteCostSheetItem>(AggregateCalculation.Sum,
                         x => x.Property(y => y.ExTax))
                     .WithLink(x => x.CostSheet.ID, x => x.ID))
@@ -262,7 +262,7 @@ public class QuoteCostSheet : Entity, IRemotable, IPersistent, IQuoteCostSheet, 
             // With a price set, tax is Price times the tax code's rate as a percentage, e.g. 200 ×
             // 10 × 0.01 = 20. With no tax code the rate term follows whatever a missing rate
             // yields.
-            return If(x => x.Property(y => y.Price), Condition.Equals, x => x.Constant(0.0))
+            return If<double>(x => x.Property(y => y.Price), Condition.Equals, x => x.Constant(0.0))
                 .Then(Aggregate<QuoteCostSheetItem>(AggregateCalculation.Sum,
                         x => x.Property(y => y.Tax))
                     .WithLink(x => x.CostSheet.ID, x => x.ID))
@@ -276,7 +276,7 @@ public class QuoteCostSheet : Entity, IRemotable, IPersistent, IQuoteCostSheet, 
         {
             // IncTax is Price plus the Tax formula's result, e.g. 200 + 20 = 220. If Tax changes,
             // this must change with it, or the two will disagree.
-            return If(x => x.Property(y => y.Price), Condition.Equals, x => x.Constant(0.0))
+            return If<double>(x => x.Property(y => y.Price), Condition.Equals, x => x.Constant(0.0))
                 .Then(Aggregate<QuoteCostSheetItem>(AggregateCalculation.Sum,
                         x => x.Property(y => y.IncTax))
                     .WithLink(x => x.CostSheet.ID, x => x.ID))

@@ -1,6 +1,5 @@
 using ObmeLor.Core;
 using ObmeLor.Integration;
-using ObmeLor.Logging.Shared;
 
 namespace Selnoto.Classes
 {
@@ -16,8 +15,8 @@ namespace Selnoto.Classes
             AddChildTable<QuoteDesign, QuoteDesignItem>(
                 x => x.ID,
                 x => x.Design.ID,
-                child: "Quote_QuoteDesign",
-                item: "Quote_QuoteDesign_QuoteDesignItem"
+                parentalias: "Quote_QuoteDesign",
+                childalias: "Quote_QuoteDesign_QuoteDesignItem"
             );
 
 
@@ -26,37 +25,37 @@ namespace Selnoto.Classes
             AddChildTable<Quote, QuoteCostSheet>(
                 x => x.ID,
                 x => x.Quote.ID,
-                child: "Quote",
-                item: "Quote_QuoteCostSheet"
+                parentalias: "Quote",
+                childalias: "Quote_QuoteCostSheet"
             );
             AddChildTable<QuoteCostSheet, QuoteCostSheetItem>(
                 x => x.ID,
                 x => x.CostSheet.ID,
-                child: "Quote_QuoteCostSheet",
-                item: "Quote_QuoteCostSheet_QuoteCostSheetItem"
+                parentalias: "Quote_QuoteCostSheet",
+                childalias: "Quote_QuoteCostSheet_QuoteCostSheetItem"
             );
 
             AddChildTable<QuoteProposal, QuoteProposalCostSheet>(
                 x => x.ID,
                 x => x.Proposal.ID,
-                child: "Quote_QuoteProposal",
-                item: "Quote_QuoteProposal_QuoteProposalCostSheet"
+                parentalias: "Quote_QuoteProposal",
+                childalias: "Quote_QuoteProposal_QuoteProposalCostSheet"
             );
             // Both keys read CostSheet.ID, so items are matched through the shared cost sheet
             // rather than by the proposal cost sheet's own ID.
             AddChildTable<QuoteProposalCostSheet, QuoteCostSheetItem>(
                 x => x.CostSheet.ID,
                 x => x.CostSheet.ID,
-                child: "Quote_QuoteProposal_QuoteProposalCostSheet",
-                item: "Quote_QuoteProposal_QuoteProposalCostSheet_QuoteCostSheetItem"
+                parentalias: "Quote_QuoteProposal_QuoteProposalCostSheet",
+                childalias: "Quote_QuoteProposal_QuoteProposalCostSheet_QuoteCostSheetItem"
             );
 
 
             AddChildTable<QuoteContract, QuoteContractProposal>(
                 x => x.ID,
                 x => x.Contract.ID,
-                child: "Quote_QuoteContract",
-                item: "Quote_QuoteContract_QuoteContractProposal"
+                parentalias: "Quote_QuoteContract",
+                childalias: "Quote_QuoteContract_QuoteContractProposal"
             );
         }
 

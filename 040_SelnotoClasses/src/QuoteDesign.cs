@@ -25,7 +25,7 @@ namespace Selnoto.Classes
     /// </summary>
     [UserTracking(typeof(Quote))]
     [EntitySecurity(CanView = typeof(CanView<Quote>), CanEdit = typeof(CanEdit<Quote>),  CanDelete =  typeof(CanEdit<Quote>))]
-    public class QuoteDesign : Entity, IQuoteDesign, ILicense<QuotesManagementLicense>
+    public class QuoteDesign : Entity, IRemotable, IPersistent, IQuoteDesign, ILicense<QuotesManagementLicense>, IOneToMany<Quote>
     {
         
         private QuoteLink iQuote;

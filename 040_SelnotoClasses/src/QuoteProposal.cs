@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using ObmeLor.Core;
-using ObmeLor.Logging;
 
 namespace Selnoto.Classes
 {

@@ -11,16 +11,16 @@ namespace Selnoto.Classes
          CanEdit = typeof(CanEdit<QuoteProposal>),
          CanDelete = typeof(CanEdit<QuoteProposal>)
     )]
-    public class QuoteProposalCostSheet : Entity, IQuoteProposalCostSheet, ISequenceable, ILicense<QuotesManagementLicense>
+    public class QuoteProposalCostSheet : Entity, IRemotable, IPersistent, IQuoteProposalCostSheet, ISequenceable, ILicense<QuotesManagementLicense>
     {
 
         /// <summary>
-        /// Default grid columns, in this order: cost sheet description under the "Selected Cost
-        /// Sheets" group, then quantity, then ex-tax total.
+        /// Default grid columns, in this order: cost sheet description, then quantity, then ex-tax
+        /// total.
         /// </summary>
         static QuoteProposalCostSheet()
         {
-            DefaultColumns.Add<QuoteProposalCostSheet>(x => x.CostSheet.Description, columnGroup: "Selected Cost Sheets");
+            DefaultColumns.Add<QuoteProposalCostSheet>(x => x.CostSheet.Description);
             DefaultColumns.Add<QuoteProposalCostSheet>(x => x.Qty);
             DefaultColumns.Add<QuoteProposalCostSheet>(x => x.ExTax);
 

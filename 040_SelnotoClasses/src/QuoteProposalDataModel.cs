@@ -12,16 +12,16 @@ namespace Selnoto.Classes
             AddChildTable<QuoteProposal, QuoteProposalCostSheet>(
                 x => x.ID,
                 x => x.CostSheet.ID,
-                child: "QuoteProposal",
-                item: "QuoteProposal_QuoteProposalCostSheet"
+                parentalias: "QuoteProposal",
+                childalias: "QuoteProposal_QuoteProposalCostSheet"
             );
 
             // Items are joined on CostSheet.ID against the proposal's ID.
             AddChildTable<QuoteProposal, QuoteCostSheetItem>(
                 x => x.ID,
                 x => x.CostSheet.ID,
-                child: "QuoteProposal",
-                item: "QuoteProposal_QuoteCostSheetItem"
+                parentalias: "QuoteProposal",
+                childalias: "QuoteProposal_QuoteCostSheetItem"
             );
         }
 

@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// Description should stay stable enough to match records on.
     /// </summary>
     [UserTracking(typeof(Quote))]
-    public class QuoteStatus : Entity, IQuoteStatus, ILicense<QuotesManagementLicense>, IImportable, IExportable, IMergeable
+    public class QuoteStatus : Entity, IRemotable, IPersistent, IQuoteStatus, ILicense<QuotesManagementLicense>, IImportable, IExportable, IMergeable
     {
 
         private String? _description;

@@ -9,7 +9,7 @@ namespace Selnoto.Classes
          CanEdit = typeof(CanEdit<Quote>),
          CanDelete = typeof(CanEdit<Quote>)
     )]
-    public class QuoteTakeoff : DimensionedEntity<QuoteTakeOffDimensions>, ISequenceable, IOneToMany<Quote>, IQuoteTakeoff, ILicense<QuotesManagementLicense>
+    public class QuoteTakeoff : DimensionedEntity<QuoteTakeOffDimensions>, IRemotable, IPersistent, ISequenceable, IOneToMany<Quote>, IQuoteTakeoff, ILicense<QuotesManagementLicense>
     {    
 
         /// <summary>

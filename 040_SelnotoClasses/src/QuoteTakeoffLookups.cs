@@ -9,8 +9,8 @@ namespace Selnoto.Classes
     {
         public override Columns<QuoteTakeoff> DefineColumns()
         {
-            // The columns are those flagged for Add and View.
-            return new Columns<QuoteTakeoff>(ColumnTypeFlags.Add | ColumnTypeFlags.View);
+            // The ID and the visible columns.
+            return new Columns<QuoteTakeoff>(ColumnTypeFlags.DefaultVisible);
         }
 
         public override Filter<QuoteTakeoff> DefineFilter()

@@ -10,7 +10,7 @@ namespace Selnoto.Classes
     /// under Invoice.
     /// </summary>
     [UserTracking(typeof(Invoice))]
-    public class Receipt : Entity, ILicense<AccountsReceivableLicense>, IPostable, IPostableFragment
+    public class Receipt : Entity, IRemotable, IPersistent, ILicense<AccountsReceivableLicense>, IPostable, IPostableFragment
     {
         /// <summary>
         /// New receipts default to the day they are constructed, so a receipt entered without

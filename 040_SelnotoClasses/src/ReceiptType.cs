@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     /// Invoice like receipts.
     /// </summary>
     [UserTracking(typeof(Invoice))]
-    public class ReceiptType : Entity, ILicense<AccountsReceivableLicense>, IExportable, IImportable, IMergeable
+    public class ReceiptType : Entity, IRemotable, IPersistent, ILicense<AccountsReceivableLicense>, IExportable, IImportable, IMergeable
     {
         private string code;
 

@@ -13,7 +13,7 @@ namespace Selnoto.Classes
     [UserTracking(typeof(StockMovement))]
     [Caption("Picking List")]
     [Obsolete("Replaced with PickingList")]
-    public class Requisition : Entity, IRequisition, INumericAutoIncrement<Requisition>, ILicense<ProjectManagementLicense>, IJobScopedItem
+    public class Requisition : Entity, IRemotable, IPersistent, IRequisition, INumericAutoIncrement<Requisition>, ILicense<ProjectManagementLicense>, IJobScopedItem
     {
         
         /// <summary>
@@ -404,9 +404,9 @@ namespace Selnoto.Classes
         static Requisition()
         {
             LinkedProperties.Register<Requisition, JobScopeLink,Guid>(
-                source: c => c.Job.DefaultScope,
-                link: c => c.ID,
-                destination: c => c.JobScope.ID
+                path: c => c.Job.DefaultScope,
+                source: c => c.ID,
+                target: c => c.JobScope.ID
             );
         }
 

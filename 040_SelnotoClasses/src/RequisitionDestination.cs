@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// Obsolete lookup list of pick-up destinations, kept for existing requisitions.
     /// </summary>
     [Obsolete("Replaced with PickingListDestination")]
-    public class RequisitionDestination: Entity, ISequenceable, ILicense<ProjectManagementLicense>
+    public class RequisitionDestination: Entity, IRemotable, IPersistent, ISequenceable, ILicense<ProjectManagementLicense>
     {
         
         /// <summary>

@@ -12,14 +12,14 @@ namespace Selnoto.Classes
     /// </summary>
     [UserTracking(typeof(Requisition))]
     [Obsolete("Replaced with PickingListItem")]
-    public class RequisitionItem : StockEntity, IAutoIncrement<RequisitionItem, int>, IOneToMany<Requisition>, ILicense<LogisticsLicense>, IJobMaterial
+    public class RequisitionItem : StockEntity, IRemotable, IPersistent, IAutoIncrement<RequisitionItem, int>, IOneToMany<Requisition>, ILicense<LogisticsLicense>, IJobMaterial, IJobScopedItem
     {
         private int _sequence = 0;
         [IntegerEditor(Editable = Editable.Hidden)]
         [NullEditor]
         public int Sequence
         {
-            get => GetValue(_sequence);
+            get => GetValue(ref _sequence);
             set => SetValue(ref _sequence, value);
         }
 
@@ -28,7 +28,7 @@ namespace Selnoto.Classes
         [NullEditor]
         public RequisitionLink Requisition
         {
-            get => GetValue(_requisitionItem);
+            get => GetValue(ref _requisitionItem);
             set
             {
                 // Returning early on an equal value avoids firing the two change notifications
@@ -77,7 +77,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public StockLocationLink Location
         {
-            get => GetValue(_location);
+            get => GetValue(ref _location);
             set => SetValue(ref _location, value);
         }
 
@@ -86,7 +86,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public override ProductLink Product
         {
-            get => GetValue(_product);
+            get => GetValue(ref _product);
             set => SetValue(ref _product, value);
         }
 
@@ -215,7 +215,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public ProductStyleLink Style
         {
-            get => GetValue(_style); 
+            get => GetValue(ref _style); 
             set
             {
                 // Each of these setters skips equal values so that OnPropertyChanged fires only on
@@ -238,7 +238,7 @@ namespace Selnoto.Classes
         [DimensionsEditor(typeof(StockDimensions))]
         public override StockDimensions Dimensions
         {
-            get => GetValue(_dimensions);
+            get => GetValue(ref _dimensions);
             set
             {
                 if (_dimensions.Equals(value))
@@ -259,7 +259,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public JobLink Job 
         { 
-            get => GetValue(_job); 
+            get => GetValue(ref _job); 
             set
             {
                 if (_job.Equals(value))
@@ -280,7 +280,7 @@ namespace Selnoto.Classes
         [ObsoleteProperty(nameof(Job))]
         public JobLink JobLink
         {
-            get => GetValue(_jobLink);
+            get => GetValue(ref _jobLink);
             set
             {
                 if (_jobLink.Equals(value))
@@ -305,7 +305,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public double Quantity
         {
-            get => GetValue(_quantity);
+            get => GetValue(ref _quantity);
             set => SetValue(ref _quantity, value);
         }
         
@@ -314,7 +314,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public double ActualQuantity
         {
-            get => GetValue(_actualQuantity);
+            get => GetValue(ref _actualQuantity);
             set => SetValue(ref _actualQuantity, value);
         }
 
@@ -327,7 +327,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public double Cost
         {
-            get => GetValue(_cost);
+            get => GetValue(ref _cost);
             set => SetValue(ref _cost, value);
         }
 
@@ -339,7 +339,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public JobRequisitionItemLink SourceJRI
         {
-            get => GetValue(_sourceJRI);
+            get => GetValue(ref _sourceJRI);
             set
             {
                 if (_sourceJRI.Equals(value))
@@ -359,7 +359,7 @@ namespace Selnoto.Classes
         [RequiredColumn]
         public JobRequisitionItemLink JobRequisitionItem
         {
-            get => GetValue(_jobRequisitionItem);
+            get => GetValue(ref _jobRequisitionItem);
             set
             {
                 if (_jobRequisitionItem.Equals(value))
@@ -379,7 +379,7 @@ namespace Selnoto.Classes
         [Obsolete("Replaced with Done")]
         public DateTime Picked
         {
-            get => GetValue(_picked);
+            get => GetValue(ref _picked);
             set
             {
                 if (_picked.Equals(value))
@@ -403,7 +403,7 @@ namespace Selnoto.Classes
         [CheckBoxEditor()]
         public bool Done
         {
-            get => GetValue(_done);
+            get => GetValue(ref _done);
             set
             {
                 if (_done.Equals(value))
@@ -423,7 +423,7 @@ namespace Selnoto.Classes
         [DataModelTableName("Image")]
         public ImageDocumentLink Image
         {
-            get => GetValue(_image);
+            get => GetValue(ref _image);
             set => SetValue(ref _image, value);
         }
 
@@ -431,7 +431,7 @@ namespace Selnoto.Classes
         [NullEditor]
         public string BarCode
         {
-            get => GetValue(_barCode); 
+            get => GetValue(ref _barCode); 
             set
             {
                 // Strings are compared with the string == operator, which compares values, so
@@ -452,7 +452,7 @@ namespace Selnoto.Classes
         [NullEditor]
         public PickingListItemEditType EditType
         {
-            get => GetValue(_editType); 
+            get => GetValue(ref _editType); 
             set
             {
                 // The enum is compared by value, so setting the same edit type again is a no-op.
@@ -473,7 +473,7 @@ namespace Selnoto.Classes
         [EditorSequence("Processing", 1)]
         public JobScopeLink JobScope
         {
-            get => GetValue(_jobScope);
+            get => GetValue(ref _jobScope);
             set => SetValue(ref _jobScope, value);
         }
 
@@ -485,7 +485,7 @@ namespace Selnoto.Classes
         [EditorSequence("Processing", 2)]
         public ActualCharge Charge
         {
-            get => GetValue(_charge);
+            get => GetValue(ref _charge);
             set
             {
                 if (_charge.Equals(value))

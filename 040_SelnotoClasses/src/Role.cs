@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// Changes to roles are recorded against the employee who made them.
     /// </summary>
     [UserTracking(typeof(Employee))]
-    public class Role : Entity, ILicense<CoreLicense>, IExportable, IImportable, IOrgChart<RoleLink>
+    public class Role : Entity, IRemotable, IPersistent, ILicense<CoreLicense>, IExportable, IImportable, IOrgChart<RoleLink>
     {
         #region Local Properties
 

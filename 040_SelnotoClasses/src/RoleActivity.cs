@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// </summary>
     [UserTracking(typeof(Employee))]
     [EntitySecurity(CanView = typeof(CanView<Role>), CanEdit = typeof(CanEdit<Role>), CanDelete = typeof(CanEdit<Role>))]
-    public class RoleActivity : Entity, IManyToMany<Role, Activity>, IManyToMany<Activity, Role>, ILicense<CoreLicense>
+    public class RoleActivity : Entity, IRemotable, IPersistent, IManyToMany<Role, Activity>, IManyToMany<Activity, Role>, ILicense<CoreLicense>
     {
         private RoleLink _role;
         /// <summary>

@@ -6,7 +6,7 @@ namespace Selnoto.Classes
     /// Joins roles to digital forms, guarded by the role's view and edit rights.
     /// </summary>
     [EntitySecurity(CanView = typeof(CanView<Role>), CanEdit = typeof(CanEdit<Role>), CanDelete = typeof(CanEdit<Role>))]
-    public class RoleForm : Entity, IManyToMany<Role, DigitalForm>, ILicense<CoreLicense>, IManyToMany<DigitalForm, Role>
+    public class RoleForm : Entity, IRemotable, IPersistent, IManyToMany<Role, DigitalForm>, ILicense<CoreLicense>, IManyToMany<DigitalForm, Role>
     {
         #region Local Properties
 

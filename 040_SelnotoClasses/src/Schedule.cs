@@ -518,9 +518,9 @@ namespace Selnoto.Classes
                 return DueDate;
             }
 
-            // With Schedule rollover the steps stay on the DueDate grid. Otherwise they count from
+            // With FromDueDate rollover the steps stay on the DueDate grid. Otherwise they count from
             // the last trigger.
-            DateTime result = Rollover == ScheduleRollover.Schedule ? DueDate : last;
+            DateTime result = Rollover == ScheduleRollover.FromDueDate ? DueDate : last;
 
             // The loop advances at least once and stops at the first step strictly after last. For
             // example, DueDate Jan 10, monthly, last Mar 15 gives Apr 10. Frequency must be

@@ -6,7 +6,7 @@ namespace Selnoto.Classes;
 /// <summary>
 /// A named C# script run by the scheduler according to its schedules.
 /// </summary>
-public class ScheduledScript : Entity, ILicense<CoreLicense>, ISchedulable
+public class ScheduledScript : Entity, IRemotable, IPersistent, ILicense<CoreLicense>, ISchedulable
 {
     private string _name;
     [EditorSequence(1)]

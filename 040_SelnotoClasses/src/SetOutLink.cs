@@ -82,14 +82,17 @@ namespace Selnoto.Classes
                     return;
                 // One assignment raises change notifications for both Job and the obsolete JobLink
                 // alias.
-                NotifyPropertyChanged(() => Job, () => JobLink, SetValue(ref _job, value));
+                var before = Job;
+                SetValue(ref _job, value);
+                OnPropertyChanged(nameof(Job), before, value);
+                OnPropertyChanged("JobLink", before, value);
             }
         }
 
         [NullEditor]
         [Obsolete("Replaced with Job")]
         [ObsoleteProperty("Job")]
-        public JobLink JobLink { get => Job; set => NotifyPropertyChanged(() => JobLink, JobLink); }
+        public JobLink JobLink { get => Job; set => OnPropertyChanged("JobLink", JobLink, value); }
 
         public SetoutGroupLink Group
         {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Linq.Expressions;
 
 using ObmeLor.Core;
-using ObmeLor.Logging.Shared;
 
 namespace Selnoto.Classes;
 
@@ -52,7 +51,7 @@ public class Setout : Entity, IPersistent, IRemotable, ILicense<ManufacturingLic
     /// <summary>
     /// A link to the Job this Setout belongs to.
     /// </summary>
-    [EntityRelationship]
+    [EntityRelationship(DeleteAction.Cascade)]
     [EditorSequence(3)]
     public JobLink Job
     {
@@ -176,11 +175,11 @@ public class Setout : Entity, IPersistent, IRemotable, ILicense<ManufacturingLic
             {
                 // Header stages are excluded, so a Setout can only be placed on a non-header stage
                 // of its own job.
-                return (Filter<JobStage>.Where(x => x.Job.ID) == items.First().Job.ID)
-                       & (Filter<JobStage>.Where(x => x.IsHeader) == false);
+                return Filter<JobStage>.Where(x => x.Job.ID).IsEqualTo(items.First().Job.ID)
+                       .And(x => x.IsHeader).IsEqualTo(false);
             }
 
-            return (Filter<JobStage>.Where(x => x.ID) == Guid.Empty);
+            return Filter<JobStage>.Where(x => x.ID).IsEqualTo(Guid.Empty);
         }
 
         public override Columns<Setout> DefineFilterColumns()
@@ -201,8 +200,8 @@ public class Setout : Entity, IPersistent, IRemotable, ILicense<ManufacturingLic
             if (item is not null)
             {
                 // Only scopes of the Setout's own job whose status is approved are offered.
-                return (Filter<JobScope>.Where(x => x.Job.ID) == item.Job.ID)
-                       & (Filter<JobScope>.Where(x => x.Status.Approved) == true);
+                return Filter<JobScope>.Where(x => x.Job.ID).IsEqualTo(item.Job.ID)
+                       .And(x => x.Status.Approved).IsEqualTo(true);
             }
             
             // With no single Setout to scope by, the lookup offers no scopes at all.
@@ -261,7 +260,7 @@ public class Setout : Entity, IPersistent, IRemotable, ILicense<ManufacturingLic
             // Setting any real date removes it from this count.
             return Count<ManufacturingPacket, Guid>(
                     x => x.Property(x => x.ID),
-                    Filter<ManufacturingPacket>.Where(x => x.Approved) == DateTime.MinValue)
+                    Filter<ManufacturingPacket>.Where(x => x.Approved).IsEqualTo(DateTime.MinValue))
                 .WithLink(x => x.Setout.ID, x => x.ID);
         }
     }
@@ -306,7 +305,7 @@ public class Setout : Entity, IPersistent, IRemotable, ILicense<ManufacturingLic
         {
             // A form stays open until FormCompleted holds a date other than DateTime.MinValue.
             // This count is a subset of Forms.
-            return Count<SetoutForm, Guid>(x => x.Property(x => x.ID), Filter<SetoutForm>.Where(x => x.FormCompleted) == DateTime.MinValue)
+            return Count<SetoutForm, Guid>(x => x.Property(x => x.ID), Filter<SetoutForm>.Where(x => x.FormCompleted).IsEqualTo(DateTime.MinValue))
                 .WithLink(x => x.Parent.ID, x => x.ID);
         }
     }
@@ -329,7 +328,7 @@ public class Setout : Entity, IPersistent, IRemotable, ILicense<ManufacturingLic
         {
             // Documents are linked through Entity.ID. A document counts as active while Superceded
             // is still DateTime.MinValue.
-            return Count<SetoutDocument, Guid>(x => x.Property(x => x.ID), Filter<SetoutDocument>.Where(x => x.Superceded) == DateTime.MinValue)
+            return Count<SetoutDocument, Guid>(x => x.Property(x => x.ID), Filter<SetoutDocument>.Where(x => x.Superceded).IsEqualTo(DateTime.MinValue))
                 .WithLink(x => x.Entity.ID, x => x.ID);
         }
     }

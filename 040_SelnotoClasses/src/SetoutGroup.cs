@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// Group access uses the same Setout view and edit rights as setouts themselves.
     /// </summary>
     [EntitySecurity(typeof(CanView<Setout>), typeof(CanEdit<Setout>), typeof(CanEdit<Setout>))]
-    public class SetoutGroup : Entity, ILicense<ManufacturingLicense>
+    public class SetoutGroup : Entity, IRemotable, IPersistent, ILicense<ManufacturingLicense>
     {
 
         private string _name;

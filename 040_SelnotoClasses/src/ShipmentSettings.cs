@@ -11,8 +11,7 @@ public class ShipmentSettings : BaseObject, IGlobalConfigurationSettings
         set
         {
             if (_closeManufacturingPacketOnScan == value) return;
-            SetProperty(ref _closeManufacturingPacketOnScan, value, nameof(CloseManufacturingPacketOnScan), 
-                nameof(CloseManufacturingPacketOnScan));
+            SetProperty(ref _closeManufacturingPacketOnScan, value, nameof(CloseManufacturingPacketOnScan));
         }
     } 
     

@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// A spreadsheet template entity. Each property setter returns early when the value is
     /// unchanged, so no store write or change notification happens for a no-op assignment.
     /// </summary>
-    public class SpreadsheetTemplate : Entity, ISpreadsheet, ILicense<CoreLicense>
+    public class SpreadsheetTemplate : Entity, IRemotable, IPersistent, ISpreadsheet, ILicense<CoreLicense>
     {
         private string code;
         private string description;

@@ -15,7 +15,7 @@ namespace Selnoto.Classes
             {
                 // A null filter counts every staged packet linked to this setout, so Packets is
                 // always at least UnprocessedPackets.
-                return Count<StagingManufacturingPacket, Guid>(x => x.ID, null).
+                return Count<StagingManufacturingPacket, Guid>(x => x.Property(x => x.ID), null).
                     WithLink(x => x.StagingSetout.ID, x => x.ID);
             }
         }
@@ -26,7 +26,7 @@ namespace Selnoto.Classes
             {
                 // A staged packet counts as unprocessed while its ManufacturingPacket link is
                 // still Guid.Empty; once linked to a real packet it drops out of this count.
-                return Count<StagingManufacturingPacket, Guid>(x => x.ID, Filter<StagingManufacturingPacket>.Where(x => x.ManufacturingPacket.ID).IsEqualTo(Guid.Empty)).
+                return Count<StagingManufacturingPacket, Guid>(x => x.Property(x => x.ID), Filter<StagingManufacturingPacket>.Where(x => x.ManufacturingPacket.ID).IsEqualTo(Guid.Empty)).
                     WithLink(x => x.StagingSetout.ID, x => x.ID);
             }
         }
@@ -37,7 +37,7 @@ namespace Selnoto.Classes
             {
                 // Counts only documents whose Approved flag is false, so approving a document
                 // lowers this total.
-                return Count<StagingSetoutDocument, Guid>(x => x.ID, Filter<StagingSetoutDocument>.Where(x => x.Approved).IsEqualTo(false)).
+                return Count<StagingSetoutDocument, Guid>(x => x.Property(x => x.ID), Filter<StagingSetoutDocument>.Where(x => x.Approved).IsEqualTo(false)).
                     WithLink(x => x.Entity.ID, x => x.ID);
             }
         }
@@ -274,7 +274,7 @@ namespace Selnoto.Classes
             public override IComplexFormulaNode<StagingSetout, int> GetFormula()
             {
                 // A null filter counts every linked form, so Forms is always at least OpenForms.
-                return Count<StagingSetoutForm, Guid>(x => x.ID, null).
+                return Count<StagingSetoutForm, Guid>(x => x.Property(x => x.ID), null).
                     WithLink(x => x.Parent.ID, x => x.ID);
             }
         }
@@ -285,7 +285,7 @@ namespace Selnoto.Classes
             {
                 // A form is open while FormCompleted still holds DateTime.MinValue, the unset
                 // value; any real completion time removes it from the count.
-                return Count<StagingSetoutForm, Guid>(x => x.ID, Filter<StagingSetoutForm>.Where(x => x.FormCompleted).IsEqualTo(DateTime.MinValue)).
+                return Count<StagingSetoutForm, Guid>(x => x.Property(x => x.ID), Filter<StagingSetoutForm>.Where(x => x.FormCompleted).IsEqualTo(DateTime.MinValue)).
                     WithLink(x => x.Parent.ID, x => x.ID);
             }
         }

@@ -1,5 +1,4 @@
 using ObmeLor.Core;
-using FluentValidation;
 using System;
 // ReSharper disable InconsistentNaming
 #pragma warning disable CS0618 // Type or member is obsolete
@@ -199,7 +198,7 @@ namespace Selnoto.Classes
         {
             // The import resolves StagingSetout.Number through a lookup on every row and is not
             // used as a key, so rows are matched to existing setouts by number rather than by ID.
-            mappings.Add(new ImportMapping { Property = "StagingSetout.Number", Field = "", Constant = "", Lookup = ImportLookupType.AlwaysLookup, Key = false });
+            mappings.Add(new ImportMapping { Property = "StagingSetout.Number", Field = "", Constant = "", Lookup = ImportLookupType.Restrict, Key = false });
             // The supplied list is changed in place and the same instance is returned.
             return mappings;
         }

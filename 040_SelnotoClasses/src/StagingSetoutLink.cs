@@ -35,7 +35,7 @@ namespace Selnoto.Classes
     /// licence and tracked under leave requests.
     /// </summary>
     [UserTracking(typeof(LeaveRequest))]
-    public class StandardLeave : Entity, IStandardLeave, ILicense<LeaveManagementLicense>
+    public class StandardLeave : Entity, IRemotable, IPersistent, IStandardLeave, ILicense<LeaveManagementLicense>
     {
         private string _name;
         private ActivityLink _leaveType;

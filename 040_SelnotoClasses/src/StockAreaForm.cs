@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// stock movements.
     /// </summary>
     [UserTracking(typeof(StockMovement))]
-    public class StockArea : Entity, IStockArea, ILicense<WarehouseLicense>, IExportable, IImportable
+    public class StockArea : Entity, IRemotable, IPersistent, IStockArea, ILicense<WarehouseLicense>, IExportable, IImportable
     {
         private bool _active;
         private string _code;

@@ -130,21 +130,21 @@ public class StockHoldingSummaryGenerator : AutoEntitySummaryGenerator<StockHold
 
         // Units nets movements as Received + Issued, so issues must carry a negative sign; e.g.
         // received 10 and issued -4 gives 6.
-        Aggregate(x => x.Units, new UnitsFormula());
+        Aggregate(x => x.Units, AutoEntitySummaryAggregate.Sum, new UnitsFormula());
         // Qty and Weight scale net units by the per-unit dimension; e.g. 6 units at value 2.5
         // gives 15.
-        Aggregate(x => x.Qty, new QtyFormula());
-        Aggregate(x => x.Weight, new WeightFormula());
-        Aggregate(x => x.Available, new AvailableStockFomula());
-        Aggregate(x => x.Allocated, new AllocatedStockFomula());
-        Aggregate(x => x.Value, new TotalCostFomula());
+        Aggregate(x => x.Qty, AutoEntitySummaryAggregate.Sum, new QtyFormula());
+        Aggregate(x => x.Weight, AutoEntitySummaryAggregate.Sum, new WeightFormula());
+        Aggregate(x => x.Available, AutoEntitySummaryAggregate.Sum, new AvailableStockFomula());
+        Aggregate(x => x.Allocated, AutoEntitySummaryAggregate.Sum, new AllocatedStockFomula());
+        Aggregate(x => x.Value, AutoEntitySummaryAggregate.Sum, new TotalCostFomula());
         // Non-stocktake movements yield DateTime.MinValue, so with Max a holding with no stocktake
         // reports MinValue rather than null.
         Aggregate(x => x.LastStockTake, AutoEntitySummaryAggregate.Max, new StockTakeFormula());
 
         // Keeps a group only if units, available or allocated is outside ±0.0001, dropping
         // holdings that net to zero apart from rounding noise.
-        Having(x => x.Units).IsGreaterThan(0.0001).Or(x => x.Units).IsLessThan(-0.0001).Or(x => x.Available).IsGreaterThan(0.0001).Or(x => x.Available).IsLessThan(-0.0001).Or(x => x.Allocated).IsGreaterThan(0.0001).Or(x => x.Allocated).IsLessThan(-0.0001);
+        Having(Filter<StockHolding>.Where(x => x.Units).IsGreaterThan(0.0001).Or(x => x.Units).IsLessThan(-0.0001).Or(x => x.Available).IsGreaterThan(0.0001).Or(x => x.Available).IsLessThan(-0.0001).Or(x => x.Allocated).IsGreaterThan(0.0001).Or(x => x.Allocated).IsLessThan(-0.0001));
 
     }
 
@@ -184,7 +184,7 @@ public class StockHoldingSummaryGenerator : AutoEntitySummaryGenerator<StockHold
     {
         public override IComplexFormulaNode<StockMovement, object> GetFormula()
         {
-            return If(Property(x => x.Type), Condition.Equal, Constant(StockMovementType.StockTake), null)
+            return If<StockMovementType>(x => x.Property(x => x.Type), Condition.Equal, x => x.Constant(StockMovementType.StockTake), null)
                 .Then(Property(x => x.Date))
                 .Else(Constant(DateTime.MinValue));
         }
@@ -195,7 +195,7 @@ public class StockHoldingSummaryGenerator : AutoEntitySummaryGenerator<StockHold
         {
             // Movements with no requisition item count as available; those with one count as
             // allocated, so Available + Allocated equals Units.
-            return If(Property(x => x.JobRequisitionItem.ID), Condition.Equal, Constant(Guid.Empty))
+            return If<Guid>(x => x.Property(x => x.JobRequisitionItem.ID), Condition.Equal, x => x.Constant(Guid.Empty))
                 .Then(Formula(FormulaOperator.Addition,
                     Property(x => x.Received),
                     Property(x => x.Issued)))
@@ -206,7 +206,7 @@ public class StockHoldingSummaryGenerator : AutoEntitySummaryGenerator<StockHold
     {
         public override IComplexFormulaNode<StockMovement, object> GetFormula()
         {
-            return If(Property(x => x.JobRequisitionItem.ID), Condition.NotEqual, Constant(Guid.Empty))
+            return If<Guid>(x => x.Property(x => x.JobRequisitionItem.ID), Condition.NotEqual, x => x.Constant(Guid.Empty))
                 .Then(Formula(FormulaOperator.Addition,
                     Property(x => x.Received),
                     Property(x => x.Issued)))

@@ -100,7 +100,7 @@ namespace Selnoto.Classes
                 // property, so a movement matches only when job, location, product, style, unit,
                 // quantity and all four measurements agree. Adding or removing a column here
                 // changes which movements count toward a holding.
-                result.Add(Filter<StockMovement>.Where(column.Cast<StockMovement>()).IsEqualTo(holding.GetPropertyValue(column.Property)));
+                result.Add(Filter<StockMovement>.Where<object>(column.Cast<StockMovement>()).IsEqualTo(holding.GetPropertyValue(column.Property)));
             }
 
             // The filters are joined by Combine; with Columns fixed at ten entries, the list is

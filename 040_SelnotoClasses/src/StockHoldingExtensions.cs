@@ -34,7 +34,7 @@ namespace Selnoto.Classes
         public static List<StockHolding> GroupMovements(IEnumerable<StockMovement> movements)
         {
             var retVal = new List<StockHolding>();
-            var list = movements.AsList();
+            var list = movements.ToList();
 
             // Each pass takes the first remaining movement, gathers every movement that matches
             // it, and removes that group, so the loop ends once every movement has been assigned.
@@ -145,7 +145,7 @@ namespace Selnoto.Classes
                 new Client<JobRequisitionItem>()
                     .Query(Filter<JobRequisitionItem>.Where(x => x.ID).InQuery(StockHolding.GetFilter(holding), y => y.JobRequisitionItem.ID),
                         columns)
-                    .ToObjects()
+                    .ToObjects<JobRequisitionItem>()
                     .Where(x =>
                         x.Product.ID == holding.Product.ID 
                         && x.Style.ID == holding.Style.ID
@@ -266,7 +266,7 @@ namespace Selnoto.Classes
                     .And(x => x.Style.ID).InList(styles)
                     .And(x => x.Job.ID).InList(jobs)
                 , columns
-            ).ToObjects();
+            ).ToObjects<StockHolding>();
 
             foreach (var holding in rows)
             {

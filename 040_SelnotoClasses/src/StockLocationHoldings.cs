@@ -18,5 +18,5 @@ public class StockLocationHoldings : CoreAggregate<StockLocation, StockHolding, 
         {StockHolding => StockHolding.Location.ID, StockLocation => StockLocation.ID}
     };
 
-    public override AggregateCalculation Calculation => AggregateCalculation.Synced;
+    public override AggregateCalculation Calculation => AggregateCalculation.Count;
 }

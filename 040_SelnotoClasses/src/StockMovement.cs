@@ -150,7 +150,7 @@ namespace Selnoto.Classes
         [EditorSequence(13)]
         [EnumLookupEditor(typeof(StockMovementType), Visible = Visible.Default)]
         public StockMovementType Type { get => GetValue(ref fir); set => SetValue(ref fir, value); }
-        private StockMovementType fir = StockMovementType.Adjustment;
+        private StockMovementType fir = StockMovementType.StockTake;
 
         [EditorSequence(14)]
         [EntityRelationship(DeleteAction.SetNull)]

@@ -1,6 +1,5 @@
 using ObmeLor.Core;
 using ObmeLor.Integration;
-using ObmeLor.Logging.Shared;
 using System;
 
 namespace Selnoto.Classes

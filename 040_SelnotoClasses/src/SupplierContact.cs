@@ -11,7 +11,7 @@ namespace Selnoto.Classes;
 /// </summary>
 [EntitySecurity(CanView = typeof(CanView<Contact>), CanEdit = typeof(CanEdit<Contact>), CanDelete = typeof(CanEdit<Contact>))]
 [UserTracking(typeof(Contact))]
-public class SupplierContact : Entity, IManyToMany<Supplier, Contact>, ILicense<CoreLicense>
+public class SupplierContact : Entity, IRemotable, IPersistent, IManyToMany<Supplier, Contact>, ILicense<CoreLicense>
 {
     /// <summary>
     /// Deleting the supplier clears this link instead of deleting the row, so orphaned rows with an

@@ -23,12 +23,12 @@ namespace Selnoto.Classes
         /// required columns, so they are always loaded when discounts are queried.
         /// </summary>
         [LookupDefinition(typeof(DiscountGroupLookup))]
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         [EditorSequence(1)]
         [RequiredColumn]
         public SupplierDiscountGroupLink Group { get => GetValue<SupplierDiscountGroupLink>(typeof(SupplierDiscountGroupLink), ref group, nameof(Group)); set { SupplierDiscount x = this; if (object.Equals((object)this.group, (object)value)) return; object _oldValue = (object)x.Group; this.SetValue<SupplierDiscountGroupLink>(typeof(SupplierDiscountGroupLink), ref this.group, nameof(Group), value); object _newValue = x.Group; this.OnPropertyChanged(nameof(Group), _oldValue, _newValue); } }
 
-        [EntityRelationship]
+        [EntityRelationship(DeleteAction.Cascade)]
         [EditorSequence(2)]
         [RequiredColumn]
         public JobLink Job { get => GetValue<JobLink>(typeof(JobLink), ref job, nameof(Job)); set { SupplierDiscount x = this; if (object.Equals((object)this.job, (object)value)) return; object _oldValue = (object)x.Job; this.SetValue<JobLink>(typeof(JobLink), ref this.job, nameof(Job), value); object _newValue = x.Job; this.OnPropertyChanged(nameof(Job), _oldValue, _newValue); } }

@@ -6,7 +6,7 @@ namespace Selnoto.Classes
 {
     [EntitySecurity(CanView = typeof(CanView<Supplier>), CanEdit = typeof(CanEdit<Supplier>), CanDelete = typeof(CanEdit<Supplier>))]
     [UserTracking(typeof(Product))]
-    public class SupplierProduct : StockEntity, ILicense<ProductManagementLicense>, IManyToMany<Supplier, Product>, IJobMaterial
+    public class SupplierProduct : StockEntity, IRemotable, IPersistent, ILicense<ProductManagementLicense>, IManyToMany<Supplier, Product>, IJobMaterial
     {
         /// <summary>
         /// Guards DoPropertyChanged against re-entry, so the price fields it sets do not run the

@@ -6,7 +6,7 @@ namespace Selnoto.Classes
     /// A status value that can be assigned to suppliers. Changes are tracked against Supplier.
     /// </summary>
     [UserTracking(typeof(Supplier))]
-    public class SupplierStatus : Entity, ISupplierStatus, ILicense<CoreLicense>
+    public class SupplierStatus : Entity, IRemotable, IPersistent, ISupplierStatus, ILicense<CoreLicense>
     {
         private string _code;
 

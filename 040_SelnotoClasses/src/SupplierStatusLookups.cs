@@ -10,7 +10,7 @@ namespace Selnoto.Classes
     {
         public override Columns<SupplierStatus> DefineColumns()
         {
-            return new Columns<SupplierStatus>(ColumnTypeFlags.Code | ColumnTypeFlags.Description);
+            return new Columns<SupplierStatus>(ColumnTypeFlags.DefaultVisible);
         }
 
         public override Filter<SupplierStatus> DefineFilter()

@@ -20,7 +20,7 @@ namespace Selnoto.Classes
         public override Filter<DigitalForm>? DefineFilter(TimeSheet[] items)
         {
             // Starts from the form lookup filter, or every form when that lookup defines none.
-            var baseFilter = LookupFactory.DefineLookupFilter<TimeSheetForm, DigitalForm, DigitalFormLink>(x => x.Form) ?? new Filter<DigitalForm>().All();
+            var baseFilter = LookupFactory.DefineLookupFilter<TimeSheetForm, DigitalForm, DigitalFormLink>(x => x.Form, []) ?? new Filter<DigitalForm>().All();
             // Each time sheet adds one more restriction to the same filter, so with several time
             // sheets only forms assigned to all of their employees remain. An empty array leaves
             // the base filter unchanged.

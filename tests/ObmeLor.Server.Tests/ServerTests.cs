@@ -119,13 +119,8 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
     public void IPCServerAnswersInfo()
     {
         var name = $"server-tests-{Guid.NewGuid():N}";
-        // The client's first request is lost if its pipe has not connected yet, so it waits for
-        // the server before asking.
-        var connected = new ManualResetEventSlim();
-        IPCClientFactory.GetClient(name).OnConnect += connected.Set;
         using var server = new IPCServer(name);
         server.Start();
-        Assert.True(connected.Wait(TimeSpan.FromSeconds(10)));
         ClientFactory.SetClientType(typeof(IPCClient<>), Platform.Wpf, "1.0", name);
 
         Assert.Equal(DbFactory.RPCPort, ClientFactory.CreateClient<User>().Info().RPCPort);

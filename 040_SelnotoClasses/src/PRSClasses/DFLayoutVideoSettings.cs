@@ -16,5 +16,5 @@ public class DFLayoutVideoSettings : IGlobalConfigurationSettings
     public int DefaultMaximumVideoLength { get; set; } = 15;
 
     [EnumLookupEditor(typeof(DFLayoutVideoFieldProperties.VideoQuality))]
-    public DFLayoutVideoFieldProperties.VideoQuality DefaultQuality { get; set; } = DFLayoutVideoFieldProperties.VideoQuality.Normal;
+    public DFLayoutVideoFieldProperties.VideoQuality DefaultQuality { get; set; } = DFLayoutVideoFieldProperties.VideoQuality.Default;
 }

@@ -15,7 +15,7 @@ namespace PRSServer
         [TextBoxEditor, EditorSequence(1)]
         public string DisplayName
         {
-            get => GetValue<string>(_DisplayName);
+            get => GetValue<string>(ref _DisplayName);
             set => SetValue(ref _DisplayName, value);
         }
         
@@ -28,7 +28,7 @@ namespace PRSServer
         [NullEditor]
         public string ServerURL
         {
-            get => GetValue<string>(_ServerURL);
+            get => GetValue<string>(ref _ServerURL);
             set => SetValue(ref _ServerURL, value);
         }
         
@@ -37,7 +37,7 @@ namespace PRSServer
         [NullEditor]
         public int ServerPort
         {
-            get => GetValue<int>(_ServerPort);
+            get => GetValue<int>(ref _ServerPort);
             set => SetValue(ref _ServerPort, value);
         }
 
@@ -45,7 +45,7 @@ namespace PRSServer
         [TextBoxEditor, EditorSequence(2)]
         public string ServerURLs
         {
-            get => GetValue<string>(_ServerURLs);
+            get => GetValue<string>(ref _ServerURLs);
             set => SetValue(ref _ServerURLs, value);
         }
 
@@ -54,7 +54,7 @@ namespace PRSServer
         [EditorSequence(3)]
         public SerializerProtocol Protocol
         {
-            get => GetValue<SerializerProtocol>(_SerializerProtocol);
+            get => GetValue<SerializerProtocol>(ref _SerializerProtocol);
             set => SetValue(ref _SerializerProtocol, value);
         }
 
@@ -64,7 +64,7 @@ namespace PRSServer
         [EditorSequence(9)]
         public string LibraryLocation
         {
-            get => GetValue<string>(_LibraryLocation);
+            get => GetValue<string>(ref _LibraryLocation);
             set => SetValue(ref _LibraryLocation, value);
         }
 
@@ -73,7 +73,7 @@ namespace PRSServer
         [EditorSequence(10)]
         public string GoogleAPIKey
         {
-            get => GetValue<string>(_GoogleAPIKey);
+            get => GetValue<string>(ref _GoogleAPIKey);
             set => SetValue(ref _GoogleAPIKey, value);
         }
 

@@ -61,7 +61,7 @@ namespace PRSServer
         [FileNameEditor("Database Files (*.dbs)|*.dbs", AllowView = false, RequireExisting = false), EditorSequence(1)]
         public string FileName
         {
-            get => GetValue<string>(_FileName);
+            get => GetValue<string>(ref _FileName);
             set => SetValue(ref _FileName, value);
         }
         
@@ -69,7 +69,7 @@ namespace PRSServer
         [EditorSequence(2)]
         public int Port
         {
-            get => GetValue<int>(_Port);
+            get => GetValue<int>(ref _Port);
             set => SetValue(ref _Port, value);
         }
         
@@ -80,7 +80,7 @@ namespace PRSServer
         [EditorSequence(3)]
         public int RPCPort
         {
-            get => GetValue<int>(_RPCPort);
+            get => GetValue<int>(ref _RPCPort);
             set => SetValue(ref _RPCPort, value);
         }
 
@@ -88,7 +88,7 @@ namespace PRSServer
         [EditorSequence(4)]
         public string GoogleAPIKey
         {
-            get => GetValue<string>(_GoogleAPIKey);
+            get => GetValue<string>(ref _GoogleAPIKey);
             set => SetValue(ref _GoogleAPIKey, value);
         }
         
@@ -96,7 +96,7 @@ namespace PRSServer
         [CodeEditor(Editable = Editable.Enabled), EditorSequence(5)]
         public string JobPrefix
         {
-            get => GetValue<string>(_JobPrefix);
+            get => GetValue<string>(ref _JobPrefix);
             set => SetValue(ref _JobPrefix, value);
         }
         
@@ -104,7 +104,7 @@ namespace PRSServer
         [CodeEditor(Editable = Editable.Enabled), EditorSequence(6)]
         public string PurchaseOrderPrefix
         {
-            get => GetValue<string>(_PurchaseOrderPrefix);
+            get => GetValue<string>(ref _PurchaseOrderPrefix);
             set => SetValue(ref _PurchaseOrderPrefix, value);
         }
 
@@ -112,7 +112,7 @@ namespace PRSServer
         [EditorSequence(7)]
         public int PasswordExpiryTime
         {
-            get => GetValue<int>(_PasswordExpiryTime);
+            get => GetValue<int>(ref _PasswordExpiryTime);
             set => SetValue(ref _PasswordExpiryTime, value);
         }
         
@@ -121,7 +121,7 @@ namespace PRSServer
         [Caption("Login Expiry Time (mins)")]
         public int SessionExpiryTime
         {
-            get => GetValue<int>(_SessionExpiryTime);
+            get => GetValue<int>(ref _SessionExpiryTime);
             set => SetValue(ref _SessionExpiryTime, value);
         }
         
@@ -129,7 +129,7 @@ namespace PRSServer
         [NullEditor]
         public Dictionary<SMSProviderType, string> SMSProviderProperties
         {
-            get => GetValue<Dictionary<SMSProviderType, string>>(_SMSProviderProperties);
+            get => GetValue<Dictionary<SMSProviderType, string>>(ref _SMSProviderProperties);
             set => SetValue(ref _SMSProviderProperties, value);
         }
 
@@ -138,7 +138,7 @@ namespace PRSServer
         [FileNameEditor("Certificate Files (*.pfx)|*.pfx")]
         public string CertificateFile
         {
-            get => GetValue<string>(_CertificateFile);
+            get => GetValue<string>(ref _CertificateFile);
             set => SetValue(ref _CertificateFile, value);
         }
 
@@ -146,7 +146,7 @@ namespace PRSServer
         [EditorSequence(10)]
         public string CertificateExpirationSubscriber
         {
-            get => GetValue<string>(_CertificateExpirationSubscriber);
+            get => GetValue<string>(ref _CertificateExpirationSubscriber);
             set => SetValue(ref _CertificateExpirationSubscriber, value);
         }
 
@@ -155,7 +155,7 @@ namespace PRSServer
         [ColorEditor()]
         public string ColorScheme
         {
-            get => GetValue<string>(_ColorScheme);
+            get => GetValue<string>(ref _ColorScheme);
             set => SetValue(ref _ColorScheme, value);
         }
 
@@ -164,7 +164,7 @@ namespace PRSServer
         [EditorSequence(12)]
         public byte[] Logo
         {
-            get => GetValue<byte[]>(_Logo);
+            get => GetValue<byte[]>(ref _Logo);
             set => SetValue(ref _Logo, value);
         }
 
@@ -172,7 +172,7 @@ namespace PRSServer
         [EditorSequence(13)]
         public ServerEmailType EmailType
         {
-            get => GetValue(_EmailType);
+            get => GetValue(ref _EmailType);
             set => SetValue(ref _EmailType, value);
         }
         
@@ -180,7 +180,7 @@ namespace PRSServer
         [NullEditor]
         public String EmailProperties
         {
-            get => GetValue<string>(_EmailProperties);
+            get => GetValue<string>(ref _EmailProperties);
             set => SetValue(ref _EmailProperties, value);
         }
 

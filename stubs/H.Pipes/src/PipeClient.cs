@@ -79,9 +79,17 @@ public sealed class PipeClient<T> : IAsyncDisposable
             _ = ConnectAsync().ContinueWith(task => OnException(task.Exception!), TaskContinuationOptions.OnlyOnFaulted);
     }
 
-    public Task WriteAsync(T? value, CancellationToken ct = default) => _connection is { IsConnected: true } connection
-        ? connection.WriteAsync(value, ct)
-        : Task.FromException(new InvalidOperationException($"Pipe '{PipeName}' is not connected"));
+    /// <summary>
+    /// A message written while the client is still connecting goes out once the connection is made.
+    /// </summary>
+    public async Task WriteAsync(T? value, CancellationToken ct = default)
+    {
+        if (_connecting is { IsCompleted: false } connecting)
+            await connecting.WaitAsync(ct).ConfigureAwait(false);
+        if (_connection is not { IsConnected: true } connection)
+            throw new InvalidOperationException($"Pipe '{PipeName}' is not connected");
+        await connection.WriteAsync(value, ct).ConfigureAwait(false);
+    }
 
     public async Task DisconnectAsync()
     {

@@ -1,0 +1,8 @@
+using ObmeLor.Core;
+
+namespace Selnoto.Classes
+{
+    public interface IQuoteProposalCostSheet : IEntity
+    {
+    }
+}
