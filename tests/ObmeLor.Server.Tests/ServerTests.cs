@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using System.Net;
 using System.Net.Sockets;
 using ObmeLor.API;
@@ -14,18 +15,40 @@ namespace ObmeLor.Server.Tests;
 
 /// <summary>
 /// One SQLite database in a temp folder, started through DbFactory as the server starts it. It has
-/// no licence, so it is read-only and holds no user.
+/// no licence, so it is read-only and the server seeds no user: like an older database whose licence
+/// has lapsed, its users are written into the file before the server starts.
 /// </summary>
 public sealed class DatabaseFixture
 {
+    public const string Password = "secret";
+
     public DatabaseFixture()
     {
         // Lower case: the module settings are kept beside the database under its lower-cased path.
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"server-tests-{Guid.NewGuid():N}")).FullName;
+        var file = Path.Combine(folder, "test.dbs");
         CoreUtils.RegisterClasses();
         DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
             type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
-        DbFactory.ProviderFactory = new SQLiteProviderFactory(Path.Combine(folder, "test.dbs"));
+
+        // The provider lays out its tables, then the users go in as it stores them: Guids as text,
+        // passwords in plain text as the credentials cache compares them.
+        new SQLiteProviderFactory(file) { Types = DbFactory.Entities.Where(x => x.IsClass && !x.IsGenericType && x.IsSubclassOf(typeof(Entity))).ToArray() }.Start();
+        using (var connection = new SQLiteConnection($"Data Source={file}"))
+        {
+            connection.Open();
+            foreach (var (userID, description) in new[] { ("ADMIN", "Administrator"), ("ALPHA", "First"), ("BRAVO", "Second") })
+            {
+                using var command = new SQLiteCommand("INSERT INTO [User] ([ID], [UserID], [Password], [Description]) VALUES (@id, @userid, @password, @description)", connection);
+                command.Parameters.AddWithValue("@id", Guid.NewGuid().ToString());
+                command.Parameters.AddWithValue("@userid", userID);
+                command.Parameters.AddWithValue("@password", Password);
+                command.Parameters.AddWithValue("@description", description);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
         DbFactory.RestPort = FreePort();
         DbFactory.RPCPort = FreePort();
         DbFactory.Start();
@@ -67,6 +90,10 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
         var refused = Assert.IsType<RpcException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
         Assert.Equal(RpcError.UserNotFound, refused.Error);
 
+        Assert.Equal(ValidationStatus.VALID, ClientFactory.Validate("ADMIN", DatabaseFixture.Password));
+        Assert.NotEqual(Guid.Empty, ClientFactory.SessionID);
+        AssertQueryFiltersAndSorts(client);
+
         var pushed = new TaskCompletionSource<User>();
         ClientFactory.PushHandlers.AddHandler<User>(pushed.SetResult);
         transport.PushToAll(new User { UserID = "PUSHED" });
@@ -83,12 +110,17 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
         try
         {
             ClientFactory.SetClientType(typeof(RestClient<>), Platform.Wpf, "1.0", $"127.0.0.1:{port}");
+            ClientFactory.InvalidateUser();
             var client = ClientFactory.CreateClient<User>();
 
             Assert.Equal(port, client.Info().RestPort);
             Assert.True(client.Ping());
             var refused = Assert.IsType<RemoteException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
             Assert.Equal(StatusCode.InvalidUser, refused.Status);
+
+            Assert.Equal(ValidationStatus.VALID, ClientFactory.Validate("ALPHA", DatabaseFixture.Password));
+            Assert.NotEqual(Guid.Empty, ClientFactory.SessionID);
+            AssertQueryFiltersAndSorts(client);
 
             // Unknown endpoints and entities are not found; other methods are not allowed.
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
@@ -102,6 +134,15 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
         {
             RestListener.Stop();
         }
+    }
+
+    private static void AssertQueryFiltersAndSorts(IClient<User> client)
+    {
+        var table = client.Query(Filter<User>.Where(x => x.UserID).IsNotEqualTo("ADMIN"),
+            Columns.None<User>().Add(x => x.UserID).Add(x => x.Description),
+            new SortOrder<User>(x => x.UserID, SortDirection.Descending));
+        Assert.Equal([("BRAVO", "Second"), ("ALPHA", "First")],
+            table.Rows.Select(row => (row.Get<User, string>(x => x.UserID), row.Get<User, string?>(x => x.Description))));
     }
 
     [Fact]
