@@ -1,6 +1,5 @@
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using ObmeLor.IO;
 using System;
 using System.IO;
 using System.Linq;
