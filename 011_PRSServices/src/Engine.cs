@@ -2,9 +2,7 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Logging;
-using ObmeLor.Logging.Shared;
 using ObmeLor.Rpc;
-using ObmeLor.Rpc.Engine;
 
 using PRSServer;
 
@@ -19,7 +17,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using ObmeLor.Client;
 
 namespace PRSServices;
 

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Linq;
 
 using System.ServiceProcess;
-using ObmeLor.Logging.Shared;
 using System.IO;
 using System.Reflection;
 

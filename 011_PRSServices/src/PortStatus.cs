@@ -1,3 +1,5 @@
+using ObmeLor.Core;
+
 namespace PRSServices;
 
 /// <summary>
@@ -11,7 +13,8 @@ public enum PortType
     Web = 3,
     GPS = 4,
     Sigfox = 5,
-    Certificate = 6
+    Certificate = 6,
+    RPC = 7
 }
 
 public enum PortState
@@ -21,7 +24,7 @@ public enum PortState
     Secure = 2
 }
 
-public class PortStatus
+public class PortStatus : ISerializeBinary
 {
     public int Port { get; set; }
     public PortType Type { get; set; }
@@ -44,5 +47,19 @@ public class PortStatus
         Port = 0;
         Type = PortType.None;
         State = PortState.Unavailable;
+    }
+
+    public void SerializeBinary(CoreBinaryWriter writer)
+    {
+        writer.Write(Port);
+        writer.WriteBinaryValue(Type);
+        writer.WriteBinaryValue(State);
+    }
+
+    public void DeserializeBinary(CoreBinaryReader reader)
+    {
+        Port = reader.ReadInt32();
+        Type = reader.ReadBinaryValue<PortType>();
+        State = reader.ReadBinaryValue<PortState>();
     }
 }

@@ -40,18 +40,16 @@ public class PortStatusResult : IRpcCommandResult
 }
 
 /// <summary>
-/// Has no fields to send, yet both serialize methods throw.
+/// Has no fields to send.
 /// </summary>
 public class PortStatusParameters : IRpcCommandParameters
 {
     public void SerializeBinary(CoreBinaryWriter writer)
     {
-        throw new System.NotImplementedException();
     }
 
     public void DeserializeBinary(CoreBinaryReader reader)
     {
-        throw new System.NotImplementedException();
     }
 
     public string FullDescription() => null;

@@ -196,6 +196,9 @@ namespace GenHTTP.Api.Infrastructure
     {
         IServerHost Handler(IHandlerBuilder handler);
 
+        /// <summary>Writes a line for each request to the console.</summary>
+        IServerHost Console();
+
         IServerHost Backlog(ushort backlog);
 
         IServerHost Bind(IPAddress address, ushort port);

@@ -35,6 +35,14 @@ namespace GenHTTP.Engine
             return this;
         }
 
+        private bool _console;
+
+        public IServerHost Console()
+        {
+            _console = true;
+            return this;
+        }
+
         public IServerHost Backlog(ushort backlog)
         {
             _backlog = backlog;
@@ -73,7 +81,7 @@ namespace GenHTTP.Engine
             var app = builder.Build();
             if (Compression)
                 app.UseResponseCompression();
-            app.Run(context => HandleAsync(handler, context));
+            app.Run(context => HandleAsync(handler, context, _console));
             app.StartAsync().GetAwaiter().GetResult();
             _app = app;
             return this;
@@ -87,7 +95,7 @@ namespace GenHTTP.Engine
             return this;
         }
 
-        private static async Task HandleAsync(IHandler handler, HttpContext context)
+        private static async Task HandleAsync(IHandler handler, HttpContext context, bool console)
         {
             // Handlers read the body synchronously, which Kestrel forbids on its own stream.
             var body = new MemoryStream();
@@ -98,6 +106,8 @@ namespace GenHTTP.Engine
             var response = await handler.HandleAsync(request) ?? request.Respond().Status(ResponseStatus.NotFound).Build();
 
             context.Response.StatusCode = (int)response.Status;
+            if (console)
+                System.Console.WriteLine($"{context.Request.Method} {context.Request.Path} {(int)response.Status}");
             foreach (var (key, value) in response.Headers)
                 context.Response.Headers[key] = value;
             if (response.ContentType != null)

@@ -51,12 +51,13 @@ namespace GenHTTP.Modules.IO.Streaming
 
 namespace GenHTTP.Modules.Practices
 {
-    public static class PracticesExtensions
+    public static class Extensions
     {
-        /// <summary>The default practices of this host: compressed responses for clients that accept them.</summary>
-        public static IServerHost Defaults(this IServerHost host)
+        /// <summary>The default practices of this host; the first switch (on when not given) compresses
+        /// responses for clients that accept it, the others have no counterpart here.</summary>
+        public static IServerHost Defaults(this IServerHost host, params bool[] practices)
         {
-            ((Engine.KestrelServerHost)host).Compression = true;
+            ((Engine.KestrelServerHost)host).Compression = practices.Length == 0 || practices[0];
             return host;
         }
     }
