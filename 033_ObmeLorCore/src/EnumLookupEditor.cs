@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace ObmeLor.Core;
 
 public class EnumLookupEditor : StaticLookupEditor
@@ -22,11 +24,12 @@ public class EnumLookupEditor : StaticLookupEditor
         result.Columns.Add(new CoreColumn{ ColumnName = columnname.Split('.').Last(), DataType = Type });
         result.Columns.Add(new CoreColumn{ ColumnName = "Display", DataType = typeof(string)});
 
-        foreach (var value in Enum.GetValues(Type))
+        // One row a value, under the name declared first: later names of the same value are aliases.
+        foreach (var field in Type.GetFields(BindingFlags.Public | BindingFlags.Static).GroupBy(x => x.GetValue(null)).Select(x => x.First()))
         {
             var row = result.NewRow(false);
-            row[columnname.Split('.').Last()] = value;
-            row["Display"] = CoreUtils.SplitCamelCase(value.ToString()!);
+            row[columnname.Split('.').Last()] = field.GetValue(null);
+            row["Display"] = CoreUtils.SplitCamelCase(field.Name);
             result.Rows.Add(row);
         }
 

@@ -9,6 +9,7 @@ namespace Selnoto.Classes
         Basic,
         Scale,
         Extend,
-        FillTimeSheet
+        FillTimeSheet,
+        NoFill = Basic
     }
 }

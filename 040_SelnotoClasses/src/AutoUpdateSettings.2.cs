@@ -26,7 +26,8 @@ namespace Selnoto.Classes
         /// <summary>
         /// The Unstable (Alpha) versions of the Application
         /// </summary>
-        Unstable
+        Unstable,
+        PreReleaseUpdates = PreRelease, AlphaUpdates = Unstable
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ namespace Selnoto.Classes
         Unknown,
         NotYetApproved,
         Approved,
-        Rejected
+        Rejected,
+        Pending = NotYetApproved, Awaiting = NotYetApproved, UnApproved = NotYetApproved
     }
 }

@@ -11,6 +11,7 @@ namespace Selnoto.Classes
     /// </summary>
     public enum DatabaseType
     {
-        Standalone, Networked, Local, RPC
+        Standalone, Networked, Local, RPC,
+        Server = Standalone, Client = Standalone, Development = Standalone, Legacy = Standalone, Remote = Networked, Rest = Networked, Service = Networked, LocalServer = Local
     }
 }

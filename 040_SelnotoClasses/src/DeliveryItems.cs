@@ -9,7 +9,8 @@ namespace Selnoto.Classes
         RequisitionItem,
         TreatmentItem,
         EquipmentItem,
-        OtherItem
+        OtherItem,
+        Scanned = ManufacturedItem
 
     }
 
@@ -18,6 +19,7 @@ namespace Selnoto.Classes
         /// <summary>
         /// Only meaningful for equipment delivery items.
         /// </summary>
-        DropOff, PickUp
+        DropOff, PickUp,
+        OnSite = DropOff, Pickup = PickUp
     }
 }

@@ -11,7 +11,8 @@ public static class Dimensions
     {
         Local,
         Data,
-        All
+        All,
+        Clean = Local, FromColumns = Local, Full = All, AllDimensions = All
     }
 
     public static readonly Column<IDimensions> unitid = new( x => x.Unit.ID );

@@ -16,7 +16,8 @@ namespace Selnoto.Classes
         /// Approved comes first and is therefore the default (0); do not rely on the default value
         /// to mean "pending".
         /// </summary>
-        Approved, NotYetApproved, Rejected
+        Approved, NotYetApproved, Rejected,
+        Declined = Rejected, Pending = NotYetApproved, APPROVED = Approved, DECLINED = Rejected, NOT_SET = NotYetApproved, Waiting = NotYetApproved
     }
     
     /// <summary>
@@ -24,7 +25,8 @@ namespace Selnoto.Classes
     /// </summary>
     public enum LeaveRequestStatus
     {
-        NotSubmitted, InProgress, Approved, Rejected
+        NotSubmitted, InProgress, Approved, Rejected, Submitted, Cancelled,
+        Declined = Rejected, Pending = Submitted, AwaitingApproval = Submitted, Open = InProgress
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ namespace Selnoto.Classes
     /// </summary>
     public enum FactorySidePanel
     {
-        None, Racks, Packs
+        None, Racks, Packs,
+        Closed = None, Rack = Racks, Pack = Packs, Stock = Packs
     }
 }

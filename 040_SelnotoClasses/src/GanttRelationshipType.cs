@@ -11,5 +11,6 @@ namespace Selnoto.Classes
         StartToStart = 1,
         FinishToStart = 2,
         FinishToFinish = 3,
+        StartFinish = StartToFinish, StartStart = StartToStart, FinishStart = FinishToStart, FinishFinish = FinishToFinish
     }
 }

@@ -15,7 +15,8 @@ namespace Selnoto.Classes
         Office,
         Job,
         Supplier,
-        Employee
+        Employee,
+        Other = Office, Client = Job, ManualVerification = Supplier, ClientEmployee = Employee
     }
 
     /// <summary>

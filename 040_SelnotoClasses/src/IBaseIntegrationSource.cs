@@ -11,7 +11,8 @@ namespace Selnoto.Classes
     {
         Logikal,
         V6,
-        File
+        File,
+        Excel = File
     }
     
     /// <summary>

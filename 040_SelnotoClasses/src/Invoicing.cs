@@ -19,7 +19,8 @@ namespace Selnoto.Classes
     public enum InvoiceType
     {
         Standard,
-        ProgressClaim
+        ProgressClaim,
+        Claim = ProgressClaim
     }
 
     /// <summary>

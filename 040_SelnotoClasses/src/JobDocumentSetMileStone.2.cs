@@ -7,7 +7,8 @@ namespace Selnoto.Classes
     /// </summary>
     public enum JobDocumentSetMileStoneStatus
     {
-        Unknown, NotStarted, InProgress, OnHold, InfoRequired, Submitted, Approved, Rejected, Cancelled
+        Unknown, NotStarted, InProgress, OnHold, InfoRequired, Submitted, Approved, Rejected, Cancelled,
+        Completed = Approved, Pending = Submitted, AwaitingApproval = Submitted, NoStatus = Unknown, Instruction = NotStarted, Assigned = NotStarted, Issued = InProgress, AreYouFinished = OnHold, Incomplete = OnHold, AwaitingQuote = InfoRequired, NeedsRevision = InfoRequired, ForReview = Rejected, Closed = Cancelled, Failed = Cancelled
     }
     
     /// <summary>

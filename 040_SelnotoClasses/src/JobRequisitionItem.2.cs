@@ -15,7 +15,8 @@ namespace Selnoto.Classes
         Allocated,
         Issued,
         Cancelled,
-        Archived
+        Archived,
+        InStock, OnOrder, NoItems = Stock, Requisition = Stock
     }
 
     public interface IJobRequisitionItem: IEntity

@@ -22,7 +22,9 @@ namespace Selnoto.Classes
         Contract,
         Variation,
         Adjustment,
-        ContractWork
+        ContractWork,
+        Cost,
+        Estimate = Contract, Base = Contract, Original = Contract, Scope = Variation, ProVariation = Variation
     }
     
     /// <summary>

@@ -8,7 +8,7 @@ namespace Selnoto.Classes
     /// <summary>
     /// Project (0) is the default.
     /// </summary>
-    public enum JobType    { Project, Service }
+    public enum JobType    { Project, Service, TimeAndMaterials = Service }
     
     /// <summary>
     /// Describes a job status.

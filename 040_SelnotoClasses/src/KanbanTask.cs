@@ -8,7 +8,10 @@ namespace Selnoto.Classes
     /// </summary>
     public enum KanbanStatus
     {
-        Open, InProgress, Waiting, Complete
+        Open, InProgress, Waiting, Complete, Cancelled,
+        Completed = Complete, Archived = Complete, Active = InProgress, Sent = InProgress, Partially = InProgress, Picked = InProgress,
+        Pending = Open, Unallocated = Open, None = Open, NotStarted = Open, Ordered = Open, Filled = Waiting,
+        ToDo = Open, Todo = Open, toDo = Open, New = Open, Planned = Open, Current = InProgress, WaitingForOthers = Waiting
     }
     
     public interface IKanban

@@ -7,7 +7,8 @@ namespace Selnoto.Classes
     {
         None,
         Quote, 
-        Project
+        Project,
+        Solo = Project
     }
 
     /// <summary>
@@ -15,6 +16,7 @@ namespace Selnoto.Classes
     /// </summary>
     public enum LogikalUpdateType
     {
-        None, NewOnly, AlwaysUpdate
+        None, NewOnly, AlwaysUpdate,
+        Ignore = None, Enforce = AlwaysUpdate
     }
 }

@@ -6,6 +6,7 @@ namespace Selnoto.Classes
     public enum LoginType
     {
         PIN = 1,
-        UserID = 2
+        UserID = 2,
+        Pin = PIN, UserNamePassword = UserID
     }
 }

@@ -9,5 +9,6 @@ namespace Selnoto.Classes
         Full = 0, // shows both cutting and machining
         Compact = 1, // shows only cutting
         Job = 2, // shows only cutting, and only for a single job, no work centre black dots
+        JobPanel = Job
     }
 }

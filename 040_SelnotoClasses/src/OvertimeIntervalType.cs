@@ -7,5 +7,6 @@ namespace Selnoto.Classes
     {
         Interval = 0, // the amount of overtime incurred over a flat work shift exceeds the length of this interval
         RemainingTime = 1, // a portion of the work shift exceeds the length of flat time worked
+        AllThereafter = RemainingTime
     }
 }

@@ -12,6 +12,7 @@ namespace Selnoto.Classes
         A4 = 4,
         A5 = 5,
         Custom = 6,
-        NotSet = 7
+        NotSet = 7,
+        Other = Custom
     }
 }

@@ -13,6 +13,7 @@ namespace Selnoto.Classes
         /// <summary>
         /// The <see cref="JobItem"/>s have been modified.
         /// </summary>
-        Custom = 1
+        Custom = 1,
+        Source = Normal
     }
 }

@@ -6,6 +6,7 @@ namespace Selnoto.Classes
     public enum ProductPriceType
     {
         FixedPrice = 0,
-        CostPlus = 1
+        CostPlus = 1,
+        Fixed = FixedPrice, Markup = CostPlus, MarkUpOnCost = CostPlus
     }
 }

@@ -20,6 +20,9 @@ namespace Selnoto.Classes
         /// <summary>
         /// Assembly has no description here, unlike Standard, Subcontractor and Kit.
         /// </summary>
-        Assembly = 3
+        Assembly = 3,
+        NotRecommended = 4,
+        Wage = 5,
+        Cost = Standard, NoWIP = Standard, CostPercentageOnAverageCost = Standard, Markup = Kit, Service = Subcontractor
     }
 }

@@ -8,6 +8,7 @@ namespace Selnoto.Classes
         One = 0,
         All = 1,
         MaximumOf = 2,
-        OnePer = 3
+        OnePer = 3,
+        None = One, EachItem = All, FixedValue = MaximumOf, ItemsPerForm = OnePer
     }
 }

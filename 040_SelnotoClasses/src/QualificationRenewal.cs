@@ -10,6 +10,7 @@ namespace Selnoto.Classes
         Days = 2,
         Weeks = 3,
         Months = 4,
-        Years = 5
+        Years = 5,
+        None = Permanent, Perpetual = Permanent
     }
 }

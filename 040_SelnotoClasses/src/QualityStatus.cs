@@ -9,6 +9,7 @@ namespace Selnoto.Classes
         Passed = 1,
         PassedWithIssues = 2,
         Skipped = 3,
-        Failed = 4
+        Failed = 4,
+        None = NotChecked, NotSet = NotChecked, Unchecked = NotChecked, Pending = NotChecked, Incomplete = NotChecked, Ok = Passed, Issues = PassedWithIssues
     }
 }

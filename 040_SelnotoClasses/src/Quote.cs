@@ -21,7 +21,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
         {
             if (_number == value) return;
             var before = Number;
-            var old = SetValue(value, ref _number, nameof(Number));
+            var old = SetValue(value, ref _number, nameof(Number), returnsBefore: true);
             var changed = Number;
             OnPropertyChanged(nameof(Number), old, changed);
         }
@@ -38,7 +38,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
         {
             if (_title == value) return;
             var before = Title;
-            var old = SetValue(value, ref _title, nameof(Title));
+            var old = SetValue(value, ref _title, nameof(Title), returnsBefore: true);
             var changed = Title;
             OnPropertyChanged(nameof(Title), old, changed);
         }
@@ -140,7 +140,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
         {
             if (_requestDetails == value) return;
             var before = Request;
-            var old = SetValue(value, ref _requestDetails, nameof(Request));
+            var old = SetValue(value, ref _requestDetails, nameof(Request), returnsBefore: true);
             var changed = Request;
             OnPropertyChanged(nameof(Request), old, changed);
         }

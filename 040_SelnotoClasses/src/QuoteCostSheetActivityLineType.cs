@@ -7,5 +7,6 @@ namespace Selnoto.Classes
     {
         Header = 0,
         Costing = 1,
+        Kit = Header, Activity = Costing, Labour = Costing, Item = Costing
     }
 }

@@ -11,5 +11,6 @@ namespace Selnoto.Classes
         /// </summary>
         [Obsolete]
         Unused = 2,
+        Kit = Header, Title = Header, Product = Costing, Item = Costing, Stock = Costing
     }
 }

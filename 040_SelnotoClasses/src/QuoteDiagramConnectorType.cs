@@ -8,6 +8,7 @@ namespace Selnoto.Classes
         StraightLine = 0,
         OrthogonalLine = 1,
         CubicBezier = 2,
-        QuadraticBezier = 3
+        QuadraticBezier = 3,
+        Straight = StraightLine, Orthogonal = OrthogonalLine, CubicCurve = CubicBezier, QuadraticCurve = QuadraticBezier
     }
 }

@@ -6,6 +6,7 @@ namespace Selnoto.Classes
     public enum ScheduleRollover
     {
         FromDueDate = 0,
-        FromActualDate = 1
+        FromActualDate = 1,
+        Rollover = FromActualDate, OriginalDate = FromDueDate
     }
 }

@@ -11,5 +11,6 @@ namespace Selnoto.Classes
         None = 0,
         Job = 1,
         Task = 2,
+        DateBased = Job, StockLevel = Task
     }
 }

@@ -4,7 +4,8 @@ namespace Selnoto.Classes
     {
         Register = 0,
         Combined = 1,
-        Details = 2
+        Details = 2,
+        Grid = Register, List = Register, Split = Combined, Full = Combined, Detail = Details, Editor = Details, ListForm = Details, Anchor = Details
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ namespace Selnoto.Classes
     {
         None = 0,
         Link = 1,
-        Consolidate = 2        
+        Consolidate = 2,        
+        Positive = Link, Sequence = Link
     }
 }

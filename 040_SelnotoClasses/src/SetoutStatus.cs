@@ -7,6 +7,7 @@ namespace Selnoto.Classes
     {
         Unapproved = 0,
         Approved = 1,
-        Cancelled = 2
+        Cancelled = 2,
+        New = Unapproved, InProgress = Unapproved, Loaded = Unapproved, HasProblems = Unapproved
     }
 }

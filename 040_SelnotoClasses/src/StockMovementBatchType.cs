@@ -8,5 +8,7 @@ public enum StockMovementBatchType
     Stocktake = 0,
     Receipt = 1,
     Issue = 2,
-    Transfer = 3
+    Transfer = 3,
+    Adjustment = Stocktake, Received = Receipt, PickingList = Issue, StockTake = Stocktake, StockTakeAdjust = Stocktake, MiscStockTake = Stocktake, Manual = Stocktake,
+    Adjust = Transfer, AdjustStockLocation = Transfer, Return = Transfer, System = Transfer, Consumption = Issue
 }

@@ -12,5 +12,6 @@ public enum StockTakeFrequency
     Monthly = 4,
     Quarterly = 5,
     TwiceYearly = 6,
-    Yearly = 7
+    Yearly = 7,
+    None = Never, Unknown = Never
 }

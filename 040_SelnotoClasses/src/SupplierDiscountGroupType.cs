@@ -6,5 +6,6 @@ namespace Selnoto.Classes;
 public enum SupplierDiscountGroupType
 {
     Price = 0,
-    Discount = 1
+    Discount = 1,
+    Trade = Price, TradePrice = Price, DiscountPercentage = Discount, ProductGroup = Discount
 }

@@ -35,7 +35,7 @@ namespace Selnoto.Classes
         public JobLink? JobLink
         {
             get => Job;
-            set => SetValue(() => JobLink, value);
+            set => Job = value;
         }
 
         /// <summary>

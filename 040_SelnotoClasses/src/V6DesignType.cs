@@ -7,5 +7,6 @@ public enum V6DesignType
 {
     None = 0,
     Approved = 1,
-    NotApproved = 2
+    NotApproved = 2,
+    BOM = 3, CRE8 = 4
 }

@@ -7,5 +7,6 @@ public enum V6Measurement
 {
     Millimetres = 0,
     Metres = 1,
-    Inches = 2
+    Inches = 2,
+    MILLIMETRES = Millimetres, Millimeters = Millimetres, INCHES = Inches
 }

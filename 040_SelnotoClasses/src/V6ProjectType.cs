@@ -7,5 +7,6 @@ public enum V6ProjectType
 {
     None = 0,
     Quote = 1,
-    Project = 2
+    Project = 2,
+    JobAndScope = 3, Solo = Project
 }

@@ -14,4 +14,5 @@ public enum V6ReportParameterSource
     QuoteNumSuffix = 3, // Retrieve numeric characters from Quote Number field specified under Data Source
     QuoteNum = 4, // Retrieve both alpha+numeric characters from Quote Number field specified under Data Source
     QuoteItemId = 5, // Retrieve numeric characters from Quote Item Id field specified under Data Source
+    Fixed = CustomValue, QuotePref = QuoteNumPrefix, QuotePrefix = QuoteNumPrefix, QuoteSuff = QuoteNumSuffix, QuoteSuffix = QuoteNumSuffix, QuoteNumber = QuoteNum, QuoteID = QuoteItemId, QuoteItemID = QuoteItemId
 }

@@ -27,5 +27,6 @@ public enum ServerType
     /// None is marked as not to be stored.
     /// </summary>
     [EnumDoNotStore]
-    None
+    None,
+    Scheduler = Schedule, CertificateEngine = Certificate
 }
