@@ -39,7 +39,7 @@ public class BillApprovalSetStore : BaseStore<BillApprovalSet>
             // A script that fails to compile is logged and cached as null rather than thrown.
             if (!ret.Compile())
             {
-                Logger.Send(LogType.Error, "", $"Bill Approval Script failed to compile: {ret.Result}");
+                ObmeLor.Core.Logger.Send(LogType.Error, "", $"Bill Approval Script failed to compile: {ret.Result}");
                 ret = null;
             }
         }

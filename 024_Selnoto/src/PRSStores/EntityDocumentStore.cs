@@ -3,6 +3,7 @@ using System.Linq;
 using Selnoto.Classes;
 using Selnoto.Stores;
 using ObmeLor.Core;
+using SkiaSharp;
 
 namespace PRSStores
 {
@@ -46,11 +47,8 @@ namespace PRSStores
             {
                 try
                 {
-                    var pdf = new Syncfusion.Pdf.Parsing.PdfLoadedDocument(documents.Data);
-                    var thumbnail = pdf.ExportAsImage(0, new System.Drawing.SizeF(256, 256), true);
-                    var ms = new System.IO.MemoryStream();
-                    thumbnail.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                    entity.Thumbnail = ms.ToArray();
+                    using var page = PDFtoImage.Conversion.ToImage(documents.Data, 0);
+                    entity.Thumbnail = Thumbnail(page);
                 }
                 catch (Exception e)
                 {
@@ -63,15 +61,25 @@ namespace PRSStores
                 {
                     // Any other file is treated as an image; if it cannot be decoded, the
                     // exception is logged and ignored.
-                    var bitmap = ObmeLor.WPF.ImageUtils.BitmapImageFromBytes(documents.Data);    
-                    bitmap = ObmeLor.WPF.ImageUtils.Scale(bitmap, 256, 256);
-                    entity.Thumbnail = ObmeLor.WPF.ImageUtils.ToArray<System.Windows.Media.Imaging.JpegBitmapEncoder>(bitmap);
+                    using var bitmap = SKBitmap.Decode(documents.Data);
+                    entity.Thumbnail = Thumbnail(bitmap);
                 }
                 catch( Exception e)
                 {
                     Logger.Send(LogType.Information, UserID, e.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// Fits the image inside 256x256, keeping its aspect ratio (sizes truncated), as a JPEG.
+        /// </summary>
+        private static byte[] Thumbnail(SKBitmap bitmap)
+        {
+            var scale = Math.Min(256F / bitmap.Height, 256F / bitmap.Width);
+            using var scaled = bitmap.Resize(new SKImageInfo((int)(bitmap.Width * scale), (int)(bitmap.Height * scale)), new SKSamplingOptions(SKFilterMode.Linear));
+            using var data = scaled.Encode(SKEncodedImageFormat.Jpeg, 75);
+            return data.ToArray();
         }
     }
 }

@@ -9,7 +9,7 @@ using ObmeLor.Scripting;
 
 namespace PRSStores
 {
-    public class JobRequisitionStore : BaseStore<JobRequisition>
+    public class JobRequisitionStore : JobMaterialRequsitionStore
     {
         /// <summary>
         /// Adds nothing to the base save behaviour.

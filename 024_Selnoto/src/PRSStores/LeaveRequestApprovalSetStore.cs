@@ -40,7 +40,7 @@ namespace PRSStores
                 // script rather than a broken one.
                 if (!compiled.Compile())
                 {
-                    Logger.Send(LogType.Error, "", $"Leave Request Approval Script failed to compile: {compiled.Result}");
+                    ObmeLor.Core.Logger.Send(LogType.Error, "", $"Leave Request Approval Script failed to compile: {compiled.Result}");
                     compiled = null;
                 }
             }

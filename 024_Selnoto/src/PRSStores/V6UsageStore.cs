@@ -31,12 +31,12 @@ public class V6UsageStore : Store<V6Usage>
     /// </summary>
     protected override void OnSave(V6Usage[] entities, ref string? auditnote)
     {
-        UpdateUserTracking(typeof(V6Usage));
+        UpdateUserTracking(typeof(V6Usage), UserTrackingAction.Write);
     }
 
     protected override void OnSave(V6Usage entity, ref string? auditnote)
     {
-        UpdateUserTracking(typeof(V6Usage));
+        UpdateUserTracking(typeof(V6Usage), UserTrackingAction.Write);
     }
 
     /// <summary>

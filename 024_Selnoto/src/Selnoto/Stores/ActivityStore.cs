@@ -33,7 +33,7 @@ public class ActivityStore : BaseStore<Activity>
             // per scope for every entity passed in, not only the ones now flagged.
             var jobscopeactivity =
                 Provider.Query<JobScope>(FilterBuilder.NotInQuery<JobScope, Guid, JobScopeActivity>(
-                            JobScope.Field(x => x.ID), 
+                            Filter<JobScope>.Where(x => x.ID), 
                             Filter<JobScopeActivity>.Where(x => x.Activity.ID)
                                 .InList(activities.Select(x => x.ID).ToArray()),
                             x => x.Scope.ID)
@@ -66,7 +66,7 @@ public class ActivityStore : BaseStore<Activity>
             // activity being unmarked.
             var jobscopeactivity =
                 Provider.Query<JobScopeActivity>(
-                        JobScopeActivity.Field(x => x.Activity.ID).InList(activities2.Select(x => x.ID).ToArray())
+                        Filter<JobScopeActivity>.Where(x => x.Activity.ID).InList(activities2.Select(x => x.ID).ToArray())
                             .And(x => x.Hours).IsEqualTo(TimeSpan.Zero),
                         Columns.None<JobScopeActivity>().Add(x => x.ID)).ToArray<JobScopeActivity>();
             

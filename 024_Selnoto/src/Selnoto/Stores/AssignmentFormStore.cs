@@ -1,8 +1,5 @@
 using ObmeLor.Core;
 using Selnoto.Classes;
-using PRSClasses.Constants;
-using PRSClasses.Core.Shared;
-using PRSClasses.Shared;
 
 namespace Selnoto.Stores
 {

@@ -24,7 +24,7 @@ public class BaseProductStore<T> : BaseStore<T> where T : Entity, new()
     protected void UpdateProductComponentCost(Product entity)
     {
         // Finds every product that uses this product as a price component.
-        var table = Provider.Query<ProductPriceComponent>(ProductPriceComponent.Field(x => x.Component.ID).IsEqualTo(entity.ID), Columns.None<ProductPriceComponent>().Add(x => x.ID).Add(x => x.Product.ID).Add(x => x.Product.PricingStrategy).Add(x => x.Product.BaseCost));
+        var table = Provider.Query<ProductPriceComponent>(Filter<ProductPriceComponent>.Where(x => x.Component.ID).IsEqualTo(entity.ID), Columns.None<ProductPriceComponent>().Add(x => x.ID).Add(x => x.Product.ID).Add(x => x.Product.PricingStrategy).Add(x => x.Product.BaseCost));
         if (!table.Rows.Any())
             return;
 
@@ -33,7 +33,7 @@ public class BaseProductStore<T> : BaseStore<T> where T : Entity, new()
         // Loads all components of the affected products to total their nett cost.
         var components =
             Provider.Query<ProductPriceComponent>(
-                ProductPriceComponent.Field(x => x.Product.ID).InList(prodids),
+                Filter<ProductPriceComponent>.Where(x => x.Product.ID).InList(prodids),
                 Columns.None<ProductPriceComponent>()
                     .Add(x => x.Product.ID)
                     .Add(x => x.NettCost));
@@ -68,7 +68,7 @@ public class BaseProductStore<T> : BaseStore<T> where T : Entity, new()
     protected void UpdateDefaultSupplierPricing(SupplierProduct entity)
     {
         var suppliers = Provider.Query<Product>(
-            Product.Field(x => x.Supplier.ID).IsEqualTo(entity.ID).And(x => x.UseDefaultSupplierPricing)
+            Filter<Product>.Where(x => x.Supplier.ID).IsEqualTo(entity.ID).And(x => x.UseDefaultSupplierPricing)
                 .IsEqualTo(true),
             Columns.Required<Product>().Add(x => x.ID).Add(x => x.PricingStrategy).Add(x => x.BaseCost).Add(x => x.ComponentCost).Add(x => x.NettCost));
 

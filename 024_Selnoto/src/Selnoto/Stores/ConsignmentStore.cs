@@ -5,7 +5,6 @@ namespace Selnoto.Stores
     using System.Linq;
 
     using ObmeLor.Core;
-    using ObmeLor.DBObjectStores;
 
     public class ConsignmentStore : BaseStore<Selnoto.Classes.Consignment>
     {

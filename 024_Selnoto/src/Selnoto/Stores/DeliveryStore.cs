@@ -60,11 +60,11 @@ internal class DeliveryStore : BaseStore<Delivery>
             var key = "";
             // A shipment link wins over a picking list link when both are valid, so the key is the
             // rack, but the line format below still follows the picking list branch.
-            if (item.IsEntityLinkValid(x => x.Shipment))
+            if (item.IsEntityLinkValid<DeliveryItem, ShipmentLink>(x => x.Shipment))
             {
                 key = $"Rack #{item.Get<DeliveryItem, string>(c => c.Shipment.Code, true)}";
             }
-            else if (item.IsEntityLinkValid(x => x.PickingList))
+            else if (item.IsEntityLinkValid<DeliveryItem, PickingListLink>(x => x.PickingList))
             {
                 key = $"Picking List #{item.Get<DeliveryItem, int>(c => c.PickingList.Number, true)}";
             }
@@ -72,7 +72,7 @@ internal class DeliveryStore : BaseStore<Delivery>
             if (string.IsNullOrWhiteSpace(key)) continue;
             if (!groups.ContainsKey(key)) groups[key] = new List<string>();
             
-            if (item.IsEntityLinkValid(x => x.PickingList))
+            if (item.IsEntityLinkValid<DeliveryItem, PickingListLink>(x => x.PickingList))
             {
                 groups[key].Add(
                     $"{item.Get<DeliveryItem, string>(c => c.Piece, true)}: {item.Get<DeliveryItem, string>(c => c.Description, true)}"

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Selnoto.Classes;
-using ObmeLor.DynamicGrid;
 using ObmeLor.Scripting;
 using System.Data;
 using ObmeLor.Clients;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using ObmeLor.Core;
-using PRSClasses.Shared;
 using Selnoto.Classes;
 
 namespace Selnoto.Stores

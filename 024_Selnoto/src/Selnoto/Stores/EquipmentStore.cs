@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using ObmeLor.DynamicGrid;
 using Selnoto.Classes;
 using ObmeLor.Scripting;
 

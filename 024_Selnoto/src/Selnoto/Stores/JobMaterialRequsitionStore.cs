@@ -15,7 +15,7 @@ namespace Selnoto.Stores
             var items = Provider.Load<JobRequisitionItem>(FilterBuilder.IsEqualTo(Filter<JobRequisitionItem>.Where(x => x.Requisition.ID), entity.ID), null, null);
             foreach (var item in items)
             {
-                FindSubStore<JobRequisitionItem>().Delete(item);
+                FindSubStore<JobRequisitionItem>().Delete(item, "");
             }
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using ObmeLor.Core;
 using Selnoto.Classes;
-using PRSClasses.Shared;
 
 namespace Selnoto.Stores
 {

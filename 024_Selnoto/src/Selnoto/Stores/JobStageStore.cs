@@ -47,7 +47,7 @@ namespace Selnoto.Stores
                     // actually moved are saved and walked.
                     if(parent.IsChanged())
                     {
-                        Save(parent);
+                        Save(parent, "");
                         CheckParentDates(parent);
                     }
                 }

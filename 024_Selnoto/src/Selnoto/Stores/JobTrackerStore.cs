@@ -33,7 +33,7 @@ namespace Selnoto.Stores
                     .Query<GPSTracker>(
                         FilterBuilder
                         .IsEqualTo(Filter<GPSTracker>.Where(x => x.ID), oldID)
-                        .Or(x => x.ID, newID)
+                        .Or(x => x.ID).IsEqualTo(newID)
                         , Columns.None<GPSTracker>().Add(x => x.ID).Add(x => x.JobTracker.ID)
                       );
 
@@ -81,7 +81,7 @@ namespace Selnoto.Stores
 
         protected override void DoDelete(KanbanSubscriber[] deletes)
         {
-            m_Provider.Delete(deletes);
+            m_Provider.Delete(deletes, "");
         }
 
         protected override CoreTable DoQuery(Filter<KanbanSubscriber> filter, Columns<KanbanSubscriber> columns)

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Selnoto.Classes;
-using Geocoding;
 using ObmeLor.Core;
 
 namespace Selnoto.Stores
@@ -25,7 +24,7 @@ namespace Selnoto.Stores
                         .And(x => x.Closed).IsEqualTo(DateTime.MinValue),
                     Columns.None<Notification>()
                         .Add(x => x.ID)
-                ).ToArray();
+                ).ToArray<Notification>();
                 
                 foreach (var notification in notifications)
                 {
@@ -184,7 +183,7 @@ namespace Selnoto.Stores
             if (entity.ID != Guid.Empty)
             {
                 // If the ID has an original value that is empty, the entity has just been created, so notify the users
-                if (entity.HasOriginalValue(x => x.ID) && entity.GetOriginalValue("ID") == Guid.Empty)
+                if (entity.HasOriginalValue(x => x.ID) && entity.GetOriginalValue(x => x.ID) == Guid.Empty)
                 {
                     NotifyUsers(entity);
                 }
@@ -238,7 +237,7 @@ namespace Selnoto.Stores
                     .And(c => c.Expiry).IsGreaterThanOrEqualTo(DateTime.Today),
                 Columns.None<EmployeeQualification>()
                     .Add(x => x.Qualification.ID)
-            ).ExtractValues(c => c.Qualification.ID).ToHashSet();
+            ).ExtractValues<EmployeeQualification, Guid>(c => c.Qualification.ID).ToHashSet();
             
             
             // compare the two, and if some don't match - report an error

@@ -40,7 +40,7 @@ namespace Selnoto.Stores
                     .Add(x => x.ID)
                     .Add(x => x.Description)
                     .Add(x => x.Actual.Finish),
-                order: new SortOrder<Assignment>(x => x.Actual.Finish, SortDirection.Descending)
+                sort: new SortOrder<Assignment>(x => x.Actual.Finish, SortDirection.Descending)
             ).Rows.Where(r => (r.Get<Assignment, string>(c => c.Description) ?? "").StartsWith(description)).FirstOrDefault()?.ToObject<Assignment>();
             // No assignment in this employee's day and activity ends inside the slot with a
             // matching description prefix, so a new one starts at the rounded slot start.

@@ -3,7 +3,6 @@ using System.Net.Mail;
 using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.Database;
-using ObmeLor.Wpf;
 
 namespace Selnoto.Stores;
 

@@ -3,7 +3,6 @@ using System.Linq;
 
 using ObmeLor.Core;
 using ObmeLor.Database;
-using ObmeLor.Wpf;
 using Selnoto.Classes;
 
 namespace Selnoto.Stores
@@ -34,8 +33,8 @@ namespace Selnoto.Stores
                 // Only IDs are fetched; any item with Done set on this list makes it Partially,
                 // otherwise NotStarted.
                 return Provider.Query<PickingListItem>(Filter<PickingListItem>
-                    .Where(x => x.PickingList.ID, r.ID)
-                    .And(x => x.Done, true),
+                    .Where(x => x.PickingList.ID).IsEqualTo(r.ID)
+                    .And(x => x.Done).IsEqualTo(true),
                         Columns.None<PickingListItem>().Add(x => x.ID), null, null).Rows.Any() ?
                             KanbanStatus.Partially : KanbanStatus.NotStarted;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ObmeLor.Core;
 using ObmeLor.Database;
+using Selnoto.Classes;
 
 namespace Selnoto.Stores
 {
@@ -69,7 +70,7 @@ namespace Selnoto.Stores
                             .AddSubColumns(x => x.Charge, Columns<ActualCharge>.All())
                             .Add(x => x.JobScope.ID)
                             .Add(x => x.Cost)
-                    ).ToList();
+                    ).ToList<PickingListItem>();
             }
             return requisitionitems.Any();
         }
@@ -85,7 +86,7 @@ namespace Selnoto.Stores
                 deliveryitems = Provider.Query<DeliveryItem>(
                         Filter<DeliveryItem>.Where(x => x.PickingList.ID).IsEqualTo(entity.ID),
                         Columns<DeliveryItem>.None().Add(x => x.ID, x => x.DeliveredDate)
-                    ).ToList();
+                    ).ToList<DeliveryItem>();
             }
 
             return deliveryitems.Any();

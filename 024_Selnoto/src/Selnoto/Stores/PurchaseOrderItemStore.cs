@@ -37,7 +37,7 @@ namespace Selnoto.Stores
                 FilterBuilder.IsEqualTo<StockMovement,Guid>(
                     Filter<StockMovement>.Where(x => x.OrderItem.ID),
                     entity.ID)
-            ).ToArray();
+            ).ToArray<StockMovement>();
             foreach (var movement in movements)
             {
                 movement.Date = entity.ReceivedDate;
@@ -232,7 +232,7 @@ namespace Selnoto.Stores
                         FilterBuilder.IsEqualTo<Employee, Guid>(
                                 Filter<Employee>.Where(x => x.User.ID), UserGuid),
                         Columns.None<Employee>().Add(x => x.ID))
-                    .ToArray().FirstOrDefault()
+                    .ToArray<Employee>().FirstOrDefault()
                     ?.ID ?? Guid.Empty;
             
             var batch = new StockMovementBatch()
@@ -389,7 +389,7 @@ namespace Selnoto.Stores
                         entity.ID),
                     x => x.Transaction
                 ),
-                Columns.None<StockMovement>().Add(x => x.ID)).ToArray();
+                Columns.None<StockMovement>().Add(x => x.ID)).ToArray<StockMovement>();
 
             if (moveids.Length != 0)
             {

@@ -1,10 +1,8 @@
 namespace Selnoto.Stores
 {
     using Classes;
-    using Geocoding;
     using ObmeLor.Core;
     using ObmeLor.Database;
-    using ObmeLor.Expressions;
     using System;
     using System.Collections.Generic;
     using System.Linq;

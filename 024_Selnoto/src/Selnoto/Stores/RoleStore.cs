@@ -5,7 +5,6 @@ namespace Selnoto.Stores
     using ObmeLor.Core;
     using ObmeLor.Database;
     using ObmeLor.Logging;
-    using ObmeLor.Mailer;
 
 
     /// <summary>

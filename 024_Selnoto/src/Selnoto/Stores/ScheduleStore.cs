@@ -3,7 +3,6 @@ namespace Selnoto.Stores
     using Classes;
 
     using ObmeLor.Database;
-    using ObmeLor.Expressions;
 
 
     /// <summary>

@@ -4,7 +4,6 @@ namespace Selnoto.Stores
 
     using ObmeLor.Core;
     using ObmeLor.Database;
-    using ObmeLor.Expressions;
 
     using System;
     using System.Collections.Generic;

@@ -3,7 +3,6 @@ using ObmeLor.Core;
 
 using Selnoto.Classes;
 
-using ObmeLor.Wpf;
 
 
 namespace Selnoto.Stores

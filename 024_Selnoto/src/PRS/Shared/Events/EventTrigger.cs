@@ -7,9 +7,7 @@ using System.Text.Json.Serialization;
 using Expressive;
 
 using ObmeLor.Core;
-using ObmeLor.CoreUI;
 using ObmeLor.Database;
-using ObmeLor.DynamicGrid;
 
 namespace PRS.Shared.Events;
 

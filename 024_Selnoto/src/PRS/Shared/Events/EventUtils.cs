@@ -19,10 +19,7 @@ public static class EventUtils
 {
     static JsonSerializerOptions SerializationSettings()
     {
-        var settings = Serialization.CreateSerializerSettings(
-            public_: true,
-            fields: false
-            );
+        var settings = Serialization.CreateSerializerSettings();
         // A resolver must exist before a modifier can be added to it, so the default one is
         // supplied when the settings have none.
         settings.TypeInfoResolver ??= new DefaultJsonTypeInfoResolver();
@@ -151,7 +148,7 @@ public static class EventUtils
         var storeNotifications = new List<Notification>();
         foreach (var (subType, notification) in notifications)
         {
-            if (subType == EventSubscriberType.Store)
+            if (subType == EventSubscriberType.Notification)
             {
                 storeNotifications.Add(notification);
             }
@@ -203,7 +200,7 @@ public static class EventUtils
                 .Add(x => x.Employee.ID)
                 .Add(x => x.Employee.Email)
                 .Add(x => x.SubscriberType),
-            null, null, false, false).ToArray();
+            null, null, false, false).ToArray<EventSubscriber>();
 
         // Each subscriber gets its own generated notification, so changing the employee or
         // description does not touch another subscriber's copy.
@@ -221,7 +218,7 @@ public static class EventUtils
     {
         switch (type)
         {
-            case EventType.Save:
+            case EventType.AfterSave:
                 return typeof(SaveEvent<>);
             case EventType.Scheduled:
                 return typeof(ScheduledEvent);
@@ -367,7 +364,7 @@ public static class EventUtils
     {
         if (!_loadedCache)
             ReloadCache(store.Provider);
-        var events = _entityEvents.GetValueOrDefault(Selnoto.Classes.EventType.Save)?.GetValueOrDefault(typeof(T));
+        var events = _entityEvents.GetValueOrDefault(Selnoto.Classes.EventType.AfterSave)?.GetValueOrDefault(typeof(T));
         if (events is null)
             return;
         foreach (var (ev, data) in events)

@@ -14,7 +14,6 @@ using ObmeLor.Scripting;
 
 using ObmeLor.Database;
 using System.ComponentModel;
-using ObmeLor.Wpf;
 
 namespace PRS.Shared.Events;
 
@@ -78,13 +77,9 @@ public class SaveEvent<T> : IEvent<SaveEventDataModel<T>>, IEntityEvent<T> where
             if (!model.Entity.HasOriginalValue(name))
                 columns.Add(name);
         }
-        // Row security and locking are turned off so the rule sees the full record whatever the
-        // user may see.
         var row = store.Provider.Query<T>(
             Filter<T>.Where(x => x.ID).IsEqualTo(model.Entity.ID),
-            columns: columns,
-            withRowSecurity: false,
-            isLockable: false
+            columns: columns
         );
         if (row.Rows.Count > 0)
             row.Rows[0].FillObject(model.Entity, false);
@@ -109,6 +104,12 @@ public class SaveEventDataModel<T> : IEventDataModel, ITypedEventDataModel where
     /// The data store being saved to.
     /// </summary>
     public IStore Store { get; }
+
+    public SaveEventDataModel(T entity, IStore store)
+    {
+        Entity = entity;
+        Store = store;
+    }
 
     /// <summary>
     /// Resolves only "TypeName.Property" names; anything else yields null and false.

@@ -6,13 +6,8 @@ using System.Text.Json.Serialization;
 using Selnoto.Classes;
 
 using ObmeLor.Core;
-using ObmeLor.CoreUI;
 using ObmeLor.Database;
-using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.Mail;
-using ObmeLor.Wpf;
 using System.Runtime.Serialization;
-using ObmeLor.Wpf.Editors;
 
 namespace PRS.Shared.Events;
 

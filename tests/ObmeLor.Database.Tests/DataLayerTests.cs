@@ -1,0 +1,135 @@
+using System.Data.SQLite;
+using ObmeLor.Clients;
+using ObmeLor.Core;
+using ObmeLor.Database;
+using ObmeLor.Database.SQLite;
+using Selnoto.Classes;
+using Selnoto.Stores;
+using SkiaSharp;
+using Xunit;
+
+namespace ObmeLor.Database.Tests;
+
+/// <summary>
+/// One SQLite database in a temp folder, started as the server's DatabaseEngine starts it, with the
+/// real stores. It has no licence, so the code makes it read-only.
+/// </summary>
+public sealed class DatabaseFixture
+{
+    public string File { get; }
+
+    public DatabaseFixture()
+    {
+        // Lower case: the module settings are kept beside the database under its lower-cased path.
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"data-tests-{Guid.NewGuid():N}")).FullName;
+        File = Path.Combine(folder, "test.dbs");
+        StoreUtils.RegisterClasses();
+        CoreUtils.RegisterClasses();
+        SelnotoUtils.RegisterClasses();
+        DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
+            type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
+        DbFactory.DefaultStore = typeof(BaseStore<>);
+        DbFactory.ProviderFactory = new SQLiteProviderFactory(File);
+        DbFactory.Start();
+        ClientFactory.SetClientType(typeof(LocalClient<>), Platform.Wpf, "1.0");
+    }
+
+    /// <summary>
+    /// Writes rows into the database file directly, outside the program.
+    /// </summary>
+    public void Insert(string sql, params (string Name, object Value)[] values)
+    {
+        using var connection = new SQLiteConnection($"Data Source={File}");
+        connection.Open();
+        using var command = new SQLiteCommand(sql, connection);
+        foreach (var (name, value) in values)
+            command.Parameters.AddWithValue(name, value);
+        command.ExecuteNonQuery();
+    }
+}
+
+public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFixture>
+{
+    [Fact]
+    public void StartCreatesTheTablesAndGoesReadOnlyWithoutALicence()
+    {
+        using var connection = new SQLiteConnection($"Data Source={database.File}");
+        connection.Open();
+        using var command = new SQLiteCommand("SELECT name FROM sqlite_master WHERE type = 'table'", connection);
+        using var reader = command.ExecuteReader();
+        var tables = new List<string>();
+        while (reader.Read())
+            tables.Add(reader.GetString(0));
+        Assert.Contains("Customer", tables);
+        Assert.Contains("TaxCode", tables);
+        Assert.Contains("User", tables);
+        Assert.True(DbFactory.IsReadOnly);
+    }
+
+    [Fact]
+    public void LocalClientQueriesWithAFilterAndASort()
+    {
+        foreach (var (code, name) in new[] { ("C1", "Acme"), ("C2", "Zenith"), ("C3", "Bolt") })
+            database.Insert("INSERT INTO [Customer] ([ID], [Code], [Name]) VALUES (@id, @code, @name)",
+                ("@id", Guid.NewGuid().ToString()), ("@code", code), ("@name", name));
+
+        var customers = ClientFactory.CreateClient<Customer>().Query(
+            Filter<Customer>.Where(x => x.Code).IsNotEqualTo("C1").And(x => x.Code).BeginsWith("C"),
+            Columns.None<Customer>().Add(x => x.Code).Add(x => x.Name),
+            new SortOrder<Customer>(x => x.Name, SortDirection.Descending)).ToObjects<Customer>().ToArray();
+
+        Assert.Equal(["Zenith", "Bolt"], customers.Select(x => x.Name));
+    }
+
+    [Fact]
+    public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
+    {
+        var client = ClientFactory.CreateClient<TaxCode>();
+        var code = new TaxCode { Code = "GST", Description = "Goods and services", Default = false };
+
+        Assert.Throws<DbLockedException>(() => client.Save(code, ""));
+
+        // TaxCodeStore promotes the only code to the default before the save reaches the provider.
+        Assert.True(code.Default);
+        Assert.Empty(client.Query(null, null, null).Rows);
+
+        // A stored row can be read but neither changed nor deleted (the store logs the refused delete).
+        database.Insert("INSERT INTO [Customer] ([ID], [Code], [Name]) VALUES (@id, 'RO', 'Unchanged')", ("@id", Guid.NewGuid().ToString()));
+        var customers = ClientFactory.CreateClient<Customer>();
+        var customer = customers.Query(Filter<Customer>.Where(x => x.Code).IsEqualTo("RO"), null, null).ToObjects<Customer>().Single();
+        customer.Name = "Changed";
+        Assert.Throws<DbLockedException>(() => customers.Save(customer, ""));
+        customers.Delete(customer, "");
+        Assert.Equal("Unchanged", customers.Query(Filter<Customer>.Where(x => x.Code).IsEqualTo("RO"), null, null).ToObjects<Customer>().Single().Name);
+    }
+
+    /// <summary>
+    /// Saves a document link to a Document row written outside the program; the store makes the
+    /// thumbnail before the read-only provider refuses the save.
+    /// </summary>
+    private SKBitmap Thumbnail(string fileName, byte[] data)
+    {
+        var id = Guid.NewGuid();
+        database.Insert("INSERT INTO [Document] ([ID], [FileName], [Data]) VALUES (@id, @name, @data)",
+            ("@id", id.ToString()), ("@name", fileName), ("@data", data));
+        var link = new KanbanDocument();
+        link.DocumentLink.ID = id;
+        Assert.Throws<DbLockedException>(() => ClientFactory.CreateClient<KanbanDocument>().Save(link, ""));
+        return SKBitmap.Decode(link.Thumbnail);
+    }
+
+    [Fact]
+    public void DocumentStoreMakesThumbnailsOfImagesAndPdfs()
+    {
+        using var image = new SKBitmap(600, 300);
+        using var png = image.Encode(SKEncodedImageFormat.Png, 100);
+        using var imageThumbnail = Thumbnail("photo.png", png.ToArray());
+        Assert.Equal((256, 128), (imageThumbnail.Width, imageThumbnail.Height));
+
+        var pdf = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
+                  + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 400]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF";
+        using var pdfThumbnail = Thumbnail("plan.PDF", System.Text.Encoding.ASCII.GetBytes(pdf));
+        Assert.InRange(pdfThumbnail.Height, 255, 256);
+        Assert.InRange(pdfThumbnail.Width, 127, 128);
+    }
+}
