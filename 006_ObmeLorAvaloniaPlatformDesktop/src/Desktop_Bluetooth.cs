@@ -54,7 +54,7 @@ public partial class Desktop_Bluetooth: IBluetooth
             catch (Exception e)
             {
                 // Errors are only logged, since this runs inside the adapter's event callback.
-                Logger?.Send(LogType.Error, "", e.Message + "\n" + e.StackTrace);
+                Logger?.Send(Core.LogType.Error, "", e.Message + "\n" + e.StackTrace);
             }
         };
     }

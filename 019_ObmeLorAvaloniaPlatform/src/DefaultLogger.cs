@@ -22,7 +22,8 @@ public class DefaultLogger : ILogger
             // folder.
             var folderPath = OperatingSystem.IsIOS()
                 ? Environment.GetFolderPath(Environment.SpecialFolder.Resources)
-                : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments,
+                    Environment.SpecialFolderOption.DoNotVerify);
             // The name holds today's date, so the file is picked when the logger is created; a
             // logger kept across midnight goes on writing to the previous day's file.
             var filename = $"{DateTime.Today:yyyy-MMM-dd}.prsmobile";

@@ -39,7 +39,7 @@ public sealed class PdfPixels : IDisposable
     {
         // Any format other than Bgra is read as Rgba8888. Pixels without alpha are marked opaque,
         // and the bitmap is tagged 96 dpi.
-        var format = Format == PdfPixelFormat.Bgra ? PixelFormats.Bgra8888 : PixelFormats.Rgba8888;
+        var format = Format == PdfPixelFormat.Bgra8888 ? PixelFormats.Bgra8888 : PixelFormats.Rgba8888;
         var alpha = HasAlpha ? AlphaFormat.Unpremul : AlphaFormat.Opaque;
         return new Bitmap(format, alpha, Data, new PixelSize(Width, Height), new Vector(96, 96), Stride);
     }

@@ -10,5 +10,10 @@ public enum Permission
     Camera = 0,
     PhotoLibrary = 1,
     VideoLibrary = 2,
-    Geolocation = 3
+    Geolocation = 3,
+    StorageRead = 4,
+    StorageWrite = 5,
+    Phone = 6,
+    BackgroundLocation = 7,
+    Cameras = Camera
 }

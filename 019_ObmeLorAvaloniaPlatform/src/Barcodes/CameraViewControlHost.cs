@@ -1,8 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Platform;
+using PropertyChanged;
 
 namespace ObmeLor.Avalonia.Platform.Barcodes;
 
+[DoNotNotify]
 internal class CameraViewControlHost : NativeControlHost
 {
     protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
