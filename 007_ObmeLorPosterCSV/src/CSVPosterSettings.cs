@@ -61,7 +61,7 @@ public class Module
             // Do processing
             
             // Add item to export
-            export.Add({{lower}}, {{lower}});
+            export.AddSuccess({{lower}}, {{lower}});
         }
 
         Results = export; // Set result
