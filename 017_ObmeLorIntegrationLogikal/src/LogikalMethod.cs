@@ -22,9 +22,11 @@ public enum LogikalMethod
     
     // Quoting
     ElevationSummary = 7,
+    Elevations = ElevationSummary,
     
     // Exporting
     BOM = 8,
+    BillOfMaterial = BOM,
     ElevationDetail = 9,
 
     // Tear-Down Phase

@@ -7,7 +7,7 @@ using System;
 /// </summary>
 public abstract class LogikalResponse: LogikalObject
 {
-    public abstract string ToString();
+    public abstract override string ToString();
 
     public LogikalResponse Always(Action<LogikalResponse>? handler)
     {

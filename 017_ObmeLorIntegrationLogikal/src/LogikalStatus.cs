@@ -26,5 +26,20 @@ public enum LogikalStatus
     /// <summary>
     /// 8192 comes after IsError in the list but is still inside its mask.
     /// </summary>
-    ElevationNotFound = 8192
+    ElevationNotFound = 8192,
+
+    // The names the desktop and the PRSLogikal server use
+    Exception = Error,
+    ExecutableNotFound = NotRunning,
+    ConnectFailure = CannotConnect,
+    BadRequest = Failed,
+    NOT_CONNECTED = Disconnected,
+    CONNECT_FAILED = CannotConnect,
+    NO_USER = NotLoggedIn,
+    LOGIN_FAILED = Failed,
+    RESTRICTED = Restricted,
+    ERROR = Error,
+    NOT_JOB = InvalidProjectID,
+    NOT_PHASE = InvalidPhaseID,
+    NOT_ELEVATION = InvalidElevationID
 }
