@@ -5,7 +5,7 @@ using ObmeLor.Avalonia.Components;
 
 namespace ObmeLor.Avalonia;
 
-public class BasePopupViewModel<TResult> : ObservableObject, IPopupViewModel<TResult>
+public class BasePopupViewModel<TResult> : ObservableObject, IPopupViewModel<TResult>, IViewModelBase
 {
     protected TResult? _result;
 

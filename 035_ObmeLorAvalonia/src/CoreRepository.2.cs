@@ -13,15 +13,6 @@ using JetBrains.Annotations;
 
 namespace ObmeLor.Avalonia
 {
-    public delegate void CoreRepositoryChangedEvent(object Sender, CoreRepositoryChangedEventArgs args);
-
-    public class CoreRepositoryChangedEventArgs : EventArgs
-    {
-
-    }
-
-    public delegate void CoreRepositoryItemCreatedEvent<T>(object Sender, CoreRepositoryItemCreatedArgs<T> args);
-
     public class CoreRepositoryItemCreatedArgs<T> : EventArgs
     {
         public T Item {get; }
@@ -322,7 +313,7 @@ namespace ObmeLor.Avalonia
                     selected ??= FilterSettingsConfiguration.Load().SelectedFilterName;
      
                     var local = new GlobalConfiguration<CoreFilterDefinitions>(FilterTag).Load()
-                        .Where(x => x.Visibility == CoreFilterDefinitionVisibility.Local)
+                        .Where(x => x.Visibility == CoreFilterDefinitionVisibility.DesktopAndMobile)
                         .Select(x => new CoreRepositoryFilter()
                         {
                             Name = x.Name,
@@ -333,7 +324,7 @@ namespace ObmeLor.Avalonia
      
                     local.AddRange(
                         new UserConfiguration<CoreFilterDefinitions>(FilterTag).Load()
-                            .Where(x => x.Visibility == CoreFilterDefinitionVisibility.Local)
+                            .Where(x => x.Visibility == CoreFilterDefinitionVisibility.DesktopAndMobile)
                             .Select(x => new CoreRepositoryFilter()
                             {
                                 Name = x.Name,
@@ -676,7 +667,7 @@ namespace ObmeLor.Avalonia
                     selected ??= FilterSettingsConfiguration.Load().SelectedFilterName;
 
                     var global = new GlobalConfiguration<CoreFilterDefinitions>(FilterTag).Load()
-                        .Where(x => x.Visibility == CoreFilterDefinitionVisibility.Local)
+                        .Where(x => x.Visibility == CoreFilterDefinitionVisibility.DesktopAndMobile)
                         .Select(x => new CoreRepositoryFilter()
                         {
                             Name = x.Name,
@@ -687,7 +678,7 @@ namespace ObmeLor.Avalonia
 
                     global.AddRange(
                         new UserConfiguration<CoreFilterDefinitions>(FilterTag).Load()
-                            .Where(x => x.Visibility == CoreFilterDefinitionVisibility.Local)
+                            .Where(x => x.Visibility == CoreFilterDefinitionVisibility.DesktopAndMobile)
                             .Select(x => new CoreRepositoryFilter()
                             {
                                 Name = x.Name,
@@ -744,7 +735,7 @@ namespace ObmeLor.Avalonia
             if (ImageColumn is not null)
             {
                 Images.Clear();
-                _query.Get<Document>().IntoDictionary(Images, x => x.ID,
+                _query.Get<Document>().IntoDictionary<Document, Guid, byte[]>(Images, x => x.ID,
                     r => r.Get<Document, byte[]>(x => x.Data, true));
             }
         }

@@ -3,16 +3,6 @@ using ObmeLor.Core;
 
 namespace ObmeLor.Avalonia;
 
-public class CoreRepositoryItemCreatedArgs<TShell> : EventArgs
-{
-    public TShell Item { get; private set; }
-
-    public CoreRepositoryItemCreatedArgs(TShell item)
-    {
-        Item = item;
-    }
-}
-
 public abstract class CoreRepository
 {
     /// <summary>

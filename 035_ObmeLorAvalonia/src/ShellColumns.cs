@@ -74,8 +74,8 @@ public class ShellColumns<TParent, TEntity> : IShellColumns<TEntity> where TEnti
     /// Mapped columns plus the entity's identity columns, which is the column set needed to load
     /// rows for this shell.
     /// </summary>
-    public ObmeLor.Core.Columns<TEntity>? Columns => new ObmeLor.Core.Columns<TEntity>(ColumnTypeFlags.Include)
+    public ObmeLor.Core.Columns<TEntity>? Columns => new ObmeLor.Core.Columns<TEntity>(ColumnTypeFlags.None)
         .Add(_columns.Values.Select(x => x.ColumnName))
-        .Add(new Columns<TEntity>(ColumnTypeFlags.Identity));
+        .Add(new Columns<TEntity>(ColumnTypeFlags.IncludeID));
     public int Count => _columns.Count;
 }

@@ -12,7 +12,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.LogicalTree;
 using Avalonia.Metadata;
 using CommunityToolkit.Mvvm.Input;
-using Inflector;
 
 namespace ObmeLor.Avalonia.Components;
 

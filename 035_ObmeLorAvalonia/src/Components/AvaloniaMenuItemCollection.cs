@@ -3,8 +3,8 @@ namespace ObmeLor.Avalonia.Components;
 using System.Collections.ObjectModel;
 
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Interactivity;
+using global::Avalonia.Controls;
+using global::Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 public partial class AvaloniaMenuItemCollection: ObservableObject

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Avalonia.Svg.Skia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Svg;
 
 namespace ObmeLor.Avalonia.Components;
 

@@ -14,6 +14,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using ObmeLor.Avalonia.Converters;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ObmeLor.Avalonia.Components
 {

@@ -10,7 +10,7 @@ namespace ObmeLor.Avalonia.Components;
 /// Search box that runs Command on each text edit when SearchOnChanged is true; Enter always runs
 /// it through the key binding.
 /// </summary>
-public class SearchBar : UserControl
+public partial class SearchBar : UserControl
 {
     public static readonly StyledProperty<string> PlaceholderTextProperty =
         AvaloniaProperty.Register<SearchBar, string>(nameof(PlaceholderText), "Search...");

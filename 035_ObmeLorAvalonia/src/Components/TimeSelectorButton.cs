@@ -89,7 +89,7 @@ public partial class TimeSelectorButton : TemplatedControl
         var result = await Navigation.Popup<Components.TimeSelector.TimeSelectorViewModel, TimeSpan?>(viewModel =>
             {
                 viewModel.Time = Time;
-            }, showStandardButtons: true
+            }, canTapAway: true
         );
         
         if (result.HasValue)

@@ -4,14 +4,14 @@ public class StringCalculatorFunction : AbstractCalculatorFunction<string, Strin
 {
     public string Separator { get; set; }
     /// <summary>
-    /// For Concat, Separator is placed between the running text and the next value. A null
+    /// For Append, Separator is placed between the running text and the next value. A null
     /// Separator is treated as empty.
     /// </summary>
     protected override string Calculate(string current, string next, StringCalculatorType type)
     {
         return type switch
         {
-            StringCalculatorType.Concat => string.Join(Separator, current, next),
+            StringCalculatorType.Append => string.Join(Separator, current, next),
             _ => current
         };
     }

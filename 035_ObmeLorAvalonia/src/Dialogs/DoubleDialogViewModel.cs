@@ -42,14 +42,14 @@ public partial class DoubleDialogViewModel: BasePopupViewModel<double?>, IAligne
     }
 
     [RelayCommand]
-    private void KeyPressed(object value)
+    private void Number(object value)
     {
         Text =
             $"{Text}{value}";
     }
 
     [RelayCommand]
-    private void NegativePressed(object value)
+    private void ChangeSign(object value)
     {
         // Toggles a leading minus; a null Text becomes "-".
         Text = Text?.StartsWith("-") ?? false
@@ -58,7 +58,7 @@ public partial class DoubleDialogViewModel: BasePopupViewModel<double?>, IAligne
     }
 
     [RelayCommand]
-    private void DecimalPressed(object value)
+    private void DecimalPoint(object value)
     {
         // An empty entry gets a leading zero, and a second point is never added.
         if (string.IsNullOrWhiteSpace(Text))
@@ -72,7 +72,7 @@ public partial class DoubleDialogViewModel: BasePopupViewModel<double?>, IAligne
     }
 
     [RelayCommand]
-    private void BackPressed(object value)
+    private void Backspace(object value)
     {
         // Removes the last character; empty text stays empty.
         Text = string.IsNullOrWhiteSpace(Text) ? "" : Text.Remove(Text.Length - 1);

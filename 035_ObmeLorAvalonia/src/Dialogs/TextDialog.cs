@@ -17,14 +17,3 @@ public static class TextDialog
     }
 }
 
-/// <summary>
-/// Converts the multiline flag into a top alignment for multiline entry, and center alignment
-/// otherwise.
-/// </summary>
-internal class TextDialogVerticalAlignmentConverter : AbstractConverter<bool, VerticalAlignment>
-{
-    protected override VerticalAlignment Convert(bool value, object? parameter = null)
-    {
-        return value ? VerticalAlignment.Top : VerticalAlignment.Center;
-    }
-}

@@ -114,7 +114,7 @@ internal class DimensionObject : IImageEditorStateObject
     {
         // Everything except the thumb is rebuilt each call, so the thumb keeps its drag capture
         // while Update runs during a drag.
-        Control.Children.RemoveAll(Control.Children.Where(x => x is not Thumb));
+        Control.Children.RemoveAll(Control.Children.Where(x => x is not global::Avalonia.Controls.Primitives.Thumb));
 
         var p1 = new Vector(Point1.X, Point1.Y);
         var p2 = new Vector(Point2.X, Point2.Y);

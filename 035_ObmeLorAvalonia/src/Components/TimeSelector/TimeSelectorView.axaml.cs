@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
-using ObmeLor.Avalonia.Controls;
 
 namespace ObmeLor.Avalonia.Components.TimeSelector;
 
