@@ -4,7 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
-using BRIVOTO.DigitalKey.Modules;
+using PRS.DigitalKey;
+using PRS.DigitalKey.Modules;
 
 namespace BRIVOTO.DigitalKey;
 

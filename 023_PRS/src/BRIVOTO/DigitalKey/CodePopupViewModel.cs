@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using ObmeLor.Avalonia;
 using ObmeLor.Core;
 
 namespace BRIVOTO.DigitalKey;

@@ -1,7 +1,7 @@
 using Avalonia.Media;
 using ObmeLor.Avalonia.Converters;
 
-namespace BRIVOTO.DigitalKey;
+namespace PRS.DigitalKey;
 
 public class DigitalKeyStatusColorConverter : AbstractConverter<byte?, IBrush>
 {

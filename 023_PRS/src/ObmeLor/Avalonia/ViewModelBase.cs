@@ -12,7 +12,7 @@ namespace ObmeLor.Avalonia;
 public abstract partial class ViewModelBase : ObservableObject, IViewModelBase
 {
     [ObservableProperty] private bool _backButtonVisible = true;
-    [ObservableProperty] private AvaloniaMenuItemCollection _primaryMenu = [];
+    [ObservableProperty] private AvaloniaMenuItemCollection _primaryMenu = new();
     [ObservableProperty] private AvaloniaMenuItemCollection _secondaryMenu;
     [ObservableProperty] private bool _reverseTransition;
     public bool ProgressVisible { get; set; }

@@ -7,7 +7,7 @@ public partial class MainViewModel : ViewModelBase
 {
     public MainViewModel()
     {
-        Navigation.CurrentViewModelChanging += (@base, direction) => ReverseTransition = direction == Router.RouterDirection.Forwards;
+        Navigation.CurrentViewModelChanging += (@base, direction) => ReverseTransition = direction == ObmeLor.Avalonia.Router.RouterDirection.Forward;
 
         Navigation.CurrentViewModelChanged += viewModel =>
         {
