@@ -16,13 +16,43 @@ public abstract class PdfDocumentBase
     protected PdfDocumentBase(PdfSharp.Pdf.PdfDocument document) => Document = document;
 
     public void Save(Stream stream) => Document.Save(stream, false);
+
+    /// <summary>
+    /// Closes the document; with completely set, its content is released too.
+    /// </summary>
+    public void Close(bool completely = false)
+    {
+        if (completely)
+            Document.Dispose();
+    }
 }
 
 public class PdfDocument : PdfDocumentBase
 {
-    public PdfDocument() : base(new PdfSharp.Pdf.PdfDocument()) => Sections = new PdfSectionCollection(this);
+    public PdfDocument() : base(new PdfSharp.Pdf.PdfDocument())
+    {
+        Sections = new PdfSectionCollection(this);
+        _defaultPages = new Lazy<PdfSectionPageCollection>(() => Sections.Add().Pages);
+    }
+
+    private readonly Lazy<PdfSectionPageCollection> _defaultPages;
 
     public PdfSectionCollection Sections { get; }
+
+    /// <summary>The settings each new section starts from.</summary>
+    public PdfPageSettings PageSettings { get; } = new();
+
+    /// <summary>The pages of the document's first section, made when first asked for.</summary>
+    public PdfSectionPageCollection Pages => _defaultPages.Value;
+}
+
+public enum PdfPageOrientation { Portrait, Landscape }
+
+/// <summary>Image compression asked for when a loaded document is saved.</summary>
+public class PdfCompressionOptions
+{
+    public bool CompressImages { get; set; }
+    public int ImageQuality { get; set; } = 100;
 }
 
 public class PdfSectionCollection
@@ -31,7 +61,15 @@ public class PdfSectionCollection
 
     internal PdfSectionCollection(PdfDocument document) => _document = document;
 
-    public PdfSection Add() => new(_document);
+    public PdfSection Add()
+    {
+        var section = new PdfSection(_document);
+        section.PageSettings.Width = _document.PageSettings.Width;
+        section.PageSettings.Height = _document.PageSettings.Height;
+        section.PageSettings.Margins.All = _document.PageSettings.Margins.All;
+        section.PageSettings.Orientation = _document.PageSettings.Orientation;
+        return section;
+    }
 }
 
 /// <summary>
@@ -54,6 +92,8 @@ public class PdfPageSettings
     public PdfMargins Margins { get; } = new();
     public float Width { get; set; } = 595;
     public float Height { get; set; } = 842;
+    public PdfPageOrientation Orientation { get; set; }
+    public SizeF Size { get => new(Width, Height); set { Width = value.Width; Height = value.Height; } }
 }
 
 public class PdfSectionPageCollection
@@ -72,24 +112,43 @@ public class PdfSectionPageCollection
         var page = _document.Document.AddPage();
         page.Width = XUnit.FromPoint(_section.PageSettings.Width);
         page.Height = XUnit.FromPoint(_section.PageSettings.Height);
-        return new PdfPage(page, _section.PageSettings.Margins.All);
+        if (_section.PageSettings.Orientation == PdfPageOrientation.Landscape && page.Height.Point > page.Width.Point)
+            (page.Width, page.Height) = (page.Height, page.Width);
+        return new PdfPage(page, _section.PageSettings.Margins.All) { Owner = this };
     }
 }
 
-public class PdfPage
+/// <summary>
+/// A page of a new or a loaded document.
+/// </summary>
+public abstract class PdfPageBase
 {
-    private readonly PdfSharp.Pdf.PdfPage _page;
+    internal readonly PdfSharp.Pdf.PdfPage Page;
 
-    internal PdfPage(PdfSharp.Pdf.PdfPage page, float margin)
+    protected PdfPageBase(PdfSharp.Pdf.PdfPage page, float margin)
     {
-        _page = page;
+        Page = page;
         Graphics = new PdfGraphics(page, margin);
     }
 
     /// <summary>
     /// The whole page, margins included.
     /// </summary>
-    public SizeF Size => new((float)_page.Width.Point, (float)_page.Height.Point);
+    public SizeF Size => new((float)Page.Width.Point, (float)Page.Height.Point);
 
     public PdfGraphics Graphics { get; }
+}
+
+public class PdfPage : PdfPageBase
+{
+    private readonly float _margin;
+
+    internal PdfPage(PdfSharp.Pdf.PdfPage page, float margin) : base(page, margin) => _margin = margin;
+
+    internal PdfSectionPageCollection? Owner { get; init; }
+
+    /// <summary>
+    /// The area inside the margins.
+    /// </summary>
+    public SizeF GetClientSize() => new(Size.Width - 2 * _margin, Size.Height - 2 * _margin);
 }

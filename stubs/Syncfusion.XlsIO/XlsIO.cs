@@ -1,0 +1,174 @@
+// Stand-in for Syncfusion.XlsIO (paid and not served): the engine, workbook, worksheet and range members the program calls, handed on to ClosedXML.
+using System.Collections;
+using ClosedXML.Excel;
+
+namespace Syncfusion.XlsIO
+{
+    public enum ExcelVersion { Excel97to2003, Excel2007, Excel2010, Excel2013, Excel2016, Xlsx }
+    public enum ExcelSaveType { SaveAsXLS, SaveAsTemplate, SaveAsMacro }
+    public enum ExcelVAlign { VAlignTop, VAlignCenter, VAlignBottom, VAlignJustify, VAlignDistributed }
+
+    public interface IApplication
+    {
+        IWorkbooks Workbooks { get; }
+        ExcelVersion DefaultVersion { get; set; }
+    }
+
+    public interface IWorkbooks
+    {
+        IWorkbook Create(int sheetCount);
+        IWorkbook Open(Stream stream);
+    }
+
+    public interface IWorkbook
+    {
+        IWorksheets Worksheets { get; }
+        ExcelVersion Version { get; set; }
+        void SaveAs(string fileName, ExcelSaveType saveType);
+        void SaveAs(Stream stream);
+    }
+
+    public interface IWorksheets : IEnumerable
+    {
+        IWorksheet this[int index] { get; }
+        int Count { get; }
+        IWorksheet Create(string name);
+    }
+
+    public interface IWorksheet
+    {
+        string Name { get; set; }
+        IRanges Range { get; }
+        IRange UsedRange { get; }
+    }
+
+    public interface IRanges
+    {
+        IRange this[int row, int column] { get; }
+    }
+
+    public interface IRange
+    {
+        string Text { get; set; }
+        object? Value2 { get; set; }
+        double ColumnWidth { get; set; }
+        double RowHeight { get; set; }
+        ExcelVAlign VerticalAlignment { get; set; }
+        IRange[] Columns { get; }
+        IRange[] Rows { get; }
+        void AutofitColumns();
+    }
+
+    /// <summary>The entry point: its Excel application makes and opens workbooks.</summary>
+    public class ExcelEngine : IDisposable
+    {
+        public IApplication Excel { get; } = new Implementation.ApplicationImpl();
+        public void Dispose() { }
+    }
+}
+
+namespace Syncfusion.XlsIO.Implementation
+{
+    internal class ApplicationImpl : IApplication, IWorkbooks
+    {
+        public IWorkbooks Workbooks => this;
+        public ExcelVersion DefaultVersion { get; set; } = ExcelVersion.Xlsx;
+
+        public IWorkbook Create(int sheetCount)
+        {
+            var workbook = new WorkbookImpl(new XLWorkbook()) { Version = DefaultVersion };
+            for (var i = 1; i <= sheetCount; i++)
+                workbook.Worksheets.Create("Sheet" + i);
+            return workbook;
+        }
+
+        public IWorkbook Open(Stream stream) => new WorkbookImpl(new XLWorkbook(stream)) { Version = DefaultVersion };
+    }
+
+    public class WorkbookImpl : IWorkbook, IWorksheets
+    {
+        internal WorkbookImpl(XLWorkbook workbook) { Book = workbook; }
+        internal XLWorkbook Book { get; }
+
+        /// <summary>True once a cell has been written through this workbook.</summary>
+        internal bool IsCellModified { get; set; }
+
+        public IWorksheets Worksheets => this;
+        public ExcelVersion Version { get; set; }
+        public IWorksheet this[int index] => new WorksheetImpl(this, Book.Worksheet(index + 1));
+        public int Count => Book.Worksheets.Count;
+        public IWorksheet Create(string name) => new WorksheetImpl(this, Book.Worksheets.Add(name));
+        public IEnumerator GetEnumerator() => Book.Worksheets.Select(w => (IWorksheet)new WorksheetImpl(this, w)).GetEnumerator();
+
+        public void SaveAs(string fileName, ExcelSaveType saveType) { Book.SaveAs(fileName); IsCellModified = false; }
+        public void SaveAs(Stream stream) { Book.SaveAs(stream); IsCellModified = false; }
+    }
+
+    internal class WorksheetImpl : IWorksheet, IRanges
+    {
+        private readonly WorkbookImpl _workbook;
+        internal WorksheetImpl(WorkbookImpl workbook, IXLWorksheet sheet) { _workbook = workbook; Sheet = sheet; }
+        internal IXLWorksheet Sheet { get; }
+        public string Name { get => Sheet.Name; set => Sheet.Name = value; }
+        public IRanges Range => this;
+        public IRange this[int row, int column] => new RangeImpl(_workbook, Sheet.Range(row, column, row, column));
+        public IRange UsedRange => new RangeImpl(_workbook, Sheet.RangeUsed() ?? Sheet.Range(1, 1, 1, 1));
+    }
+
+    internal class RangeImpl : IRange
+    {
+        private readonly WorkbookImpl _workbook;
+        private readonly IXLRange _range;
+        internal RangeImpl(WorkbookImpl workbook, IXLRange range) { _workbook = workbook; _range = range; }
+
+        private IXLCell First => _range.FirstCell();
+
+        public string Text
+        {
+            get => First.GetFormattedString();
+            set { First.SetValue(value); _workbook.IsCellModified = true; }
+        }
+
+        public object? Value2
+        {
+            get => First.Value.IsBlank ? null : First.Value.ToString();
+            set { First.Value = XLCellValue.FromObject(value); _workbook.IsCellModified = true; }
+        }
+
+        public double ColumnWidth
+        {
+            get => _range.FirstColumn().WorksheetColumn().Width;
+            set { foreach (var c in _range.Columns()) c.WorksheetColumn().Width = value; }
+        }
+
+        public double RowHeight
+        {
+            get => _range.FirstRow().WorksheetRow().Height;
+            set { foreach (var r in _range.Rows()) r.WorksheetRow().Height = value; }
+        }
+
+        public ExcelVAlign VerticalAlignment
+        {
+            get => _range.Style.Alignment.Vertical switch
+            {
+                XLAlignmentVerticalValues.Top => ExcelVAlign.VAlignTop,
+                XLAlignmentVerticalValues.Center => ExcelVAlign.VAlignCenter,
+                XLAlignmentVerticalValues.Justify => ExcelVAlign.VAlignJustify,
+                XLAlignmentVerticalValues.Distributed => ExcelVAlign.VAlignDistributed,
+                _ => ExcelVAlign.VAlignBottom
+            };
+            set => _range.Style.Alignment.Vertical = value switch
+            {
+                ExcelVAlign.VAlignTop => XLAlignmentVerticalValues.Top,
+                ExcelVAlign.VAlignCenter => XLAlignmentVerticalValues.Center,
+                ExcelVAlign.VAlignJustify => XLAlignmentVerticalValues.Justify,
+                ExcelVAlign.VAlignDistributed => XLAlignmentVerticalValues.Distributed,
+                _ => XLAlignmentVerticalValues.Bottom
+            };
+        }
+
+        public IRange[] Columns => _range.Columns().Select(c => (IRange)new RangeImpl(_workbook, c.AsRange())).ToArray();
+        public IRange[] Rows => _range.Rows().Select(r => (IRange)new RangeImpl(_workbook, r.AsRange())).ToArray();
+        public void AutofitColumns() => _range.Worksheet.Columns(_range.FirstColumn().ColumnNumber(), _range.LastColumn().ColumnNumber()).AdjustToContents();
+    }
+}
