@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PRSLogikal;
+
+public partial class App : Application
+{
+}
