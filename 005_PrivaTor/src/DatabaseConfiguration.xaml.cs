@@ -41,10 +41,10 @@ public partial class DataBaseConfiguration : ThemableWindow
         }
         else
         {
-            // Only servers of the Local type from the machine's PRSServer configuration are
+            // Only database servers from the machine's PRSServer configuration are
             // offered; they are keyed by their Key so a profile can store just the key.
             var servers = GetLocalServerConfiguration().LoadAll().Select(x => x.Value.CreateServer(x.Key))
-                .Where(x => x.Type == ServerType.Local).ToDictionary(x => x.Key, x => x);
+                .Where(x => x.Type == ServerType.Database).ToDictionary(x => x.Key, x => x);
 
             LocalServerName.Items.Clear();
             _servers = servers;
@@ -195,12 +195,12 @@ public partial class DataBaseConfiguration : ThemableWindow
         // A saved type whose option row is hidden on this machine is shown as a networked
         // database. The stored value changes only once a control writes the profile back.
         var databaseType = settings.DatabaseType;
-        if (!hasStandalone && databaseType == DatabaseType.Local)
+        if (!hasStandalone && databaseType == DatabaseType.Standalone)
             databaseType = DatabaseType.Service;
         if (!hasLocal && databaseType == DatabaseType.LocalServer)
             databaseType = DatabaseType.Service;
 
-        StandaloneOption.IsChecked = databaseType == DatabaseType.Local;
+        StandaloneOption.IsChecked = databaseType == DatabaseType.Standalone;
         if (StandaloneOption.IsChecked == true)
         {
             DBLocation.Text = settings.FileName;
@@ -319,7 +319,7 @@ public partial class DataBaseConfiguration : ThemableWindow
         settings.ColorScheme = ColorScheme.SelectedColor.ToString();
 
         // If no option is checked the profile falls back to a networked database.
-        settings.DatabaseType = StandaloneOption.IsChecked == true ? DatabaseType.Local :
+        settings.DatabaseType = StandaloneOption.IsChecked == true ? DatabaseType.Standalone :
                                  NetworkOption.IsChecked == true ? DatabaseType.Service :
                                  LocalOption.IsChecked == true ? DatabaseType.LocalServer :
                                  DatabaseType.Service;
@@ -383,12 +383,12 @@ public partial class DataBaseConfiguration : ThemableWindow
 
     private void SelectOption(DatabaseType databaseType)
     {
-        DBLocation.IsEnabled = databaseType == DatabaseType.Local;
-        DBButton.IsEnabled = databaseType == DatabaseType.Local;
-        ColorScheme.IsEnabled = databaseType == DatabaseType.Local;
+        DBLocation.IsEnabled = databaseType == DatabaseType.Standalone;
+        DBButton.IsEnabled = databaseType == DatabaseType.Standalone;
+        ColorScheme.IsEnabled = databaseType == DatabaseType.Standalone;
 
-        SplashView.IsEnabled = databaseType == DatabaseType.Local;
-        SplashSelect.IsEnabled = databaseType == DatabaseType.Local;
+        SplashView.IsEnabled = databaseType == DatabaseType.Standalone;
+        SplashSelect.IsEnabled = databaseType == DatabaseType.Standalone;
 
         ServerURLs.IsEnabled = databaseType == DatabaseType.Service;
         Protocol.IsEnabled = databaseType == DatabaseType.Service;
@@ -418,7 +418,7 @@ public partial class DataBaseConfiguration : ThemableWindow
     {
         // A radio button that is not the standalone or network option is taken as the local
         // server.
-        var databaseType = sender == StandaloneOption ? DatabaseType.Local : sender == NetworkOption ? DatabaseType.Service : DatabaseType.LocalServer;
+        var databaseType = sender == StandaloneOption ? DatabaseType.Standalone : sender == NetworkOption ? DatabaseType.Service : DatabaseType.LocalServer;
         SelectOption(databaseType);
         UnloadSettings();
     }

@@ -105,7 +105,7 @@ namespace PrivaTor
             // This runs only after all class registration above has completed.
             RegisterModules(progress);
 
-            if (DatabaseType == DatabaseType.Local) {
+            if (DatabaseType == DatabaseType.Standalone) {
 
                 progress.Report("Starting local database...");
                 try {

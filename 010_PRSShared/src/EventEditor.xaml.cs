@@ -35,8 +35,8 @@ namespace PRS.Shared
                 OnPropertyChanged(nameof(EventType));
                 // The entity selector is shown only for event types that implement IEntityEvent.
                 HasType = value is not null && EventTypeHasEntityType(value.Value);
-                // Class events have no trigger list; a null type still shows triggers.
-                HasTriggers = value != Selnoto.Classes.EventType.Class;
+                // Every event type (save and scheduled) has a trigger list.
+                HasTriggers = true;
                 DoChanged();
                 UpdateEventData();
             }

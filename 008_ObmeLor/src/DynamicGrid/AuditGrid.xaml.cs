@@ -1,7 +1,5 @@
 using ObmeLor.Core;
 
-using ObmeLor.Theme;
-using ObmeLor.WPF.Editors;
 using Syncfusion.Windows.Shared;
 using System;
 using System.Linq;

@@ -53,7 +53,8 @@ public class CurrencyEditorControl : DynamicEditorControl<double, CurrencyEditor
 
         // Buttons dock right and are added before the editor, so the editor fills what is left on
         // the left.
-        foreach (var button in CreateButtons(out bool disabled))
+        var buttons = CreateButtons(out bool disabled);
+        foreach (var button in buttons)
         {
             button.SetValue(DockPanel.DockProperty, Dock.Right);
             area.Children.Add(button);

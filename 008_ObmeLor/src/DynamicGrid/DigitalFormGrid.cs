@@ -389,7 +389,7 @@ namespace ObmeLor.DynamicGrid
 
                     using (var f = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        var spreadsheet = new Spreadsheet(f);
+                        var spreadsheet = new ObmeLor.Scripting.Spreadsheet(f);
                         layout = DigitalFormUtils.LoadLayout(spreadsheet);
                         layoutForm.Layout = layout.SaveLayout();
                     }

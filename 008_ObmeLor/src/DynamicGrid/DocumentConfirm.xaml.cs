@@ -1,5 +1,4 @@
 using ObmeLor.Core;
-using ObmeLor.IO;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 

@@ -6,7 +6,6 @@ using System.Net.WebSockets;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ObmeLor.IO;
 using ObmeLor.WPF;
 using Microsoft.Win32;
 
@@ -113,7 +112,7 @@ public class DocumentEditorControl : DynamicEditorControl<Guid, BaseDocumentEdit
         var text = _document.FileName;
         // Rename saves straight away through Host. It does not call CheckChanged, because the Guid
         // value stays the same.
-        if (Editors.TextEdit.Execute("Enter filename:", ref text))
+        if (Wpf.Editors.TextEdit.Execute("Enter filename:", ref text))
         {
             _document.FileName = text;
             Editor.Text = _document.FileName;

@@ -346,7 +346,7 @@ namespace ObmeLor.DynamicGrid
         private Func<CoreRow, T> _rowData;
         private Tuple<string, T>[] _data;
 
-        public StaticColumnFilter(Func<CoreRow, T> rowData, Tuple<string, T>[] data)
+        public StaticColumnFilter(Func<CoreRow, T> rowData, params Tuple<string, T>[] data)
         {
             _rowData = rowData;
             // A null list is treated as no choices.

@@ -25,7 +25,6 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.Lookup;
 using Syncfusion.SfSkinManager;
 using Syncfusion.Windows.Tools.Controls.Notifications;
 using Syncfusion.Data.Extensions;
@@ -322,7 +321,7 @@ namespace ObmeLor.DynamicGrid
             }
         }
 
-        public override void Refresh(bool reloadcolumns, bool reloaddata)
+        public override void Refresh(bool reloadcolumns = true, bool reloaddata = true)
         {
             // Taken before the base refresh starts, since the refresh replaces the rows and their
             // selection.

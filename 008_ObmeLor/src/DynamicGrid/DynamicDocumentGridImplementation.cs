@@ -34,6 +34,11 @@ namespace ObmeLor.DynamicGrid
 
         private DynamicGrid<TDocument> _grid;
 
+        public DynamicDocumentGridImplementation(DynamicGrid<TDocument> grid)
+        {
+            _grid = grid;
+        }
+
         /// <summary>
         /// Picks between the thumbnail-only layout (CreateSimpleTemplate) and the row layout that
         /// follows Size (CreateDetailedTemplate).

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Media;
 
 using ObmeLor.Clients;
-using ObmeLor.Clients.WPF;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;

@@ -149,7 +149,7 @@ namespace ObmeLor.DynamicGrid
                     using (FileStream stream = new(filename.FileName, FileMode.Open, FileAccess.Read,
                                FileShare.Read))
                     {
-                        layout = LoadLayoutFromSpreadsheet(new Spreadsheet(stream));
+                        layout = LoadLayoutFromSpreadsheet(new ObmeLor.Scripting.Spreadsheet(stream));
                     }
 
                     var newItem = CreateItem();

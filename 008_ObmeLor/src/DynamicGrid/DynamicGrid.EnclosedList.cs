@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 
-using static ObmeLor.Core.Enums;
 
 namespace ObmeLor.DynamicGrid;
 
@@ -45,7 +44,7 @@ public class DynamicEnclosedListGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamic
         Items = new();
         property = prop;
         
-        ColumnsComponent = new DynamicGridCustomColumnsComponent<TMany>(this, FilePath: null);
+        ColumnsComponent = new DynamicGridCustomColumnsComponent<TMany>(this, null);
     }
 
     protected override void DoReconfigure(DynamicGridOptions options)

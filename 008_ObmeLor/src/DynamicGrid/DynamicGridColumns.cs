@@ -9,7 +9,7 @@ using ObmeLor.WPF;
 
 namespace ObmeLor.DynamicGrid;
 
-public class DynamicGridColumns : List<DynamicGridColumn>, IGlobalConfigurationSettings
+public class DynamicGridColumns : List<DynamicGridColumn>, IGlobalConfigurationSettings, IUserConfigurationSettings
 {
     
     public string? GridName { get; set; }

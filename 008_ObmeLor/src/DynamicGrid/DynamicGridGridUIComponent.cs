@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using ObmeLor.Core;
 using ObmeLor.WPF;
-using ObmeLor.WPF.Editors;
 using Syncfusion.Data;
 using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.Grid.Cells;

@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using ObmeLor.Core;
-using ObmeLor.Dpi;
 using Syncfusion.Data;
 using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.ScrollAxis;
@@ -243,7 +242,7 @@ namespace ObmeLor.DynamicGrid
         /// (A or B) and C. Each predicate's own PredicateType decides how it joins the result
         /// before it. Returns null when there are no predicates.
         /// </summary>
-        public static Func<CoreRow, bool> ConvertColumnPredicates(DynamicGridColumn gridColumn, IEnumerable<FilterPredicate> predicates)
+        public static Func<CoreRow, bool> ConvertColumnPredicates(this DynamicGridColumn gridColumn, IEnumerable<FilterPredicate> predicates)
         {
             Func<CoreRow, bool> result = null;
             

@@ -100,7 +100,7 @@ namespace ObmeLor.DynamicGrid
 		/// <summary>
 		/// With a null source the base defaults stay; otherwise every value is copied over them.
 		/// </summary>
-		public DynamicGridStyle(IDynamicGridStyle source) : base(typeof(T))
+		public DynamicGridStyle(IDynamicGridStyle source = null) : base(typeof(T))
 		{
 			if (source != null)
 			{

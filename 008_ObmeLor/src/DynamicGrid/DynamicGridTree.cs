@@ -24,7 +24,7 @@ using Syncfusion.Windows.Shared;
 
 namespace ObmeLor.DynamicGrid
 {
-    public partial class DynamicGridTreeUIComponent<T, TKey> : IDynamicGridUIComponent<T>
+    public partial class DynamicGridTreeUIComponent<T, TKey> : IDynamicGridUIComponent<T>, IDynamicGridGridUIComponent
         where T : BaseObject, new()
     {
 
@@ -171,7 +171,7 @@ namespace ObmeLor.DynamicGrid
         /// This form reads keys from columns. The parent column is optional, and without it every
         /// parent key is NullKey.
         /// </summary>
-        public DynamicGridTreeUIComponent(Expression<Func<T, TKey>> idColumn, Expression<Func<T, TKey>> parentIDColumn, TKey nullKey) : this()
+        public DynamicGridTreeUIComponent(Expression<Func<T, TKey>> idColumn, Expression<Func<T, TKey>> parentIDColumn, TKey nullKey = default!) : this()
         {
             IDColumn = new Column<T>(CoreUtils.GetFullPropertyName(idColumn));
             if (parentIDColumn != null) ParentColumn = new Column<T>(CoreUtils.GetFullPropertyName(parentIDColumn));
@@ -2373,22 +2373,5 @@ namespace ObmeLor.DynamicGrid
         private readonly Dictionary<string, CoreTable> _lookups;
 
         #endregion
-    }
-
-    public delegate void OnContextMenuOpening<in T>(CoreTreeNode<T> selected, ContextMenu menu);
-
-    public enum DynamicTreeGridLines
-    {
-        None,
-        Horizontal,
-        Vertical,
-        Both
-    }
-
-    public enum DynamicTreeGridExpandMode
-    {
-        None,
-        Root,
-        All
     }
 }

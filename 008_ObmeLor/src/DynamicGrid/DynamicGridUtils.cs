@@ -16,11 +16,11 @@ using ObmeLor.Core.Reports;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using ObmeLor.Wpf;
-using Windows = System.Windows;
 
 
 namespace ObmeLor.DynamicGrid
 {
+    using Windows = System.Windows;
 
     /// <summary>
     /// Central helpers for the dynamic grids. Most lookups scan CoreUtils.Entities once, then cache

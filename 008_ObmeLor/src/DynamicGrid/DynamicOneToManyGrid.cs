@@ -16,7 +16,7 @@ using ObmeLor.WPF;
 
 namespace ObmeLor.DynamicGrid;
 
-public interface IDynamicOneToManyGrid<TOne, TMany> : IDynamicGrid<TMany>
+public partial interface IDynamicOneToManyGrid<TOne, TMany> : IDynamicGrid<TMany>
     where TOne : Entity, new()
     where TMany : Entity, IPersistent, IRemotable, new()
 {

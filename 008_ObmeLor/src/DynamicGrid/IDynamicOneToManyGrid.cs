@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ObmeLor.DynamicGrid;
 
-public interface IDynamicOneToManyGrid<TOne, TMany> : IDynamicEditorPage
+public partial interface IDynamicOneToManyGrid<TOne, TMany> : IDynamicEditorPage
 {
     /// <summary>
     /// The current child items, including any edits not yet saved.

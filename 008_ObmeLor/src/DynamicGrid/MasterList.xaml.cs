@@ -49,8 +49,8 @@ namespace ObmeLor.DynamicGrid
       else
         this.grid = dynamicGrid;
       this.grid.Margin = new Thickness(5.0, 5.0, 5.0, 5.0);
-      this.grid.SetValue(Grid.ColumnProperty, (object) 1);
-      this.grid.SetValue(Grid.RowProperty, (object) 0);
+      ((FrameworkElement) this.grid).SetValue(Grid.ColumnProperty, (object) 1);
+      ((FrameworkElement) this.grid).SetValue(Grid.RowProperty, (object) 0);
       this.layoutGrid.Width = this.Width;
       this.layoutGrid.Children.Add((UIElement) this.grid);
       this.DataModelType = typeof (AutoDataModel<>).MakeGenericType(type);
@@ -237,7 +237,7 @@ namespace ObmeLor.DynamicGrid
       Point point = new Point(this.Left + this.Width / 2.0, this.Top + this.Height / 2.0);
       VisualTreeHelper.GetDpi((Visual) this);
       WpfScreen.GetScreenFrom((Window) this);
-      this.grid.MinWidth = (double) this.grid.DesiredWidth();
+      ((FrameworkElement) this.grid).MinWidth = (double) this.grid.DesiredWidth();
       this.Left = point.X - this.Width / 2.0;
       this.Top = point.Y - this.Height / 2.0;
     }

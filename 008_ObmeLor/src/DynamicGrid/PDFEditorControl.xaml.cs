@@ -30,10 +30,6 @@ using ObmeLor.WPF;
 
 namespace ObmeLor.DynamicGrid
 {
-    public delegate void PDFSettingsChangedEvent(object sender, string linecolor, int textsize);
-
-    public delegate void PDFDocumentLoadedEvent(object sender, IEntityDocument document);
-
     public partial class PDFEditorControl : UserControl, IDocumentEditor
     {
         public bool EditAllowed { get; set; } = true;

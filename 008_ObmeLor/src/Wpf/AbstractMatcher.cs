@@ -21,10 +21,10 @@ public class AbstractMatcher<T> : AbstractMultiConverter<T, bool>
     {
         return Type switch
         {
-            MatchType.Any => Comparison == MatchComparison.Equals
+            MatchType.Any => Comparison == MatchComparison.EqualTo
                 ? value.Any(x => Equals(Value, x))
                 : value.Any(x => !Equals(Value, x)),
-            MatchType.All => Comparison == MatchComparison.Equals
+            MatchType.All => Comparison == MatchComparison.EqualTo
                 ? value.All(x => Equals(Value, x))
                 : value.All(x => !Equals(Value, x)),
             _ => false,

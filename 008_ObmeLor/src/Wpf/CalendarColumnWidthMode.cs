@@ -8,7 +8,7 @@ namespace ObmeLor.Wpf
         /// <summary>
         /// Columns are equally spread out.
         /// </summary>
-        ConstantColumns,
+        ConstantWidth,
         /// <summary>
         /// Subcolumns are equally spread out.
         /// </summary>

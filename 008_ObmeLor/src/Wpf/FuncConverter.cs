@@ -9,6 +9,12 @@ namespace ObmeLor.Wpf
 	
 	public class FuncConverter<TIn, TOut> : IValueConverter<TIn, TOut>
 	{
+		public FuncConverter(Func<TIn, TOut> convert, Func<TOut, TIn> convertBack = null)
+		{
+			ConvertFunc = convert;
+			ConvertBackFunc = convertBack;
+		}
+
 		public Func<TIn, TOut> ConvertFunc { get; set; }
 		public Func<TOut, TIn> ConvertBackFunc { get; set; }
 		

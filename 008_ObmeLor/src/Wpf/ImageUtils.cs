@@ -340,7 +340,7 @@ public static class ImageUtils
     /// </summary>
     /// <param name="source"></param>
     /// <returns></returns>
-    public static SysDrawing.Bitmap BitmapSourceToBitmap(BitmapSource source)
+    public static SysDrawing.Bitmap BitmapSourceToBitmap(this BitmapSource source)
     {
         // Null input returns null rather than throwing.
         if (source == null)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using ObmeLor.Core;
+using ObmeLor.DynamicGrid;
 
 namespace ObmeLor.Wpf;
 

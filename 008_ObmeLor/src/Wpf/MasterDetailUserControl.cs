@@ -30,10 +30,10 @@ public interface IMasterDetailPanelPage
 public interface IMasterDetailPage
 {
     /// <summary>
-    /// The tab that hosts this page. It is marked NoSerialise so that it is left out of saved page
+    /// The tab that hosts this page. It is marked DoNotSerialize so that it is left out of saved page
     /// state.
     /// </summary>
-    [NoSerialise]
+    [DoNotSerialize]
     DynamicTabItem? Tab
     {
         get;

@@ -1,5 +1,4 @@
 using ObmeLor.Core;
-using PRSClasses.Classes;
 using System.Security.Cryptography.X509Certificates;
 using ACMESharp;
 using ACMESharp.Protocol;

@@ -7,7 +7,6 @@ using Selnoto.Classes;
 using ObmeLor.Core;
 
 using PRSServices;
-using PRSShared.Engines;
 
 namespace PRSServer
 {

@@ -13,7 +13,6 @@ using ObmeLor.Core;
 
 using PRSServices;
 using PRSServer;
-using PRSShared.Engines;
 
 namespace PRSServer
 {

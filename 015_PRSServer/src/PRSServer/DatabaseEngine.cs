@@ -336,7 +336,7 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
                         // The Key mapping marks the column used to match existing records on
                         // import.
                         Property = nameof(User.UserID),
-                        Field = $"{nameof(User)}.{nameof(User.Code)}",
+                        Field = $"{nameof(User)}.Code",
                         Key = true
                     },
                     new()
@@ -369,7 +369,7 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
                     new()
                     {
                         Property = $"{nameof(Employee.User)}.{nameof(Employee.User.UserID)}",
-                        Field = $"{nameof(Employee.User)}.{nameof(Employee.User.Code)}",
+                        Field = $"{nameof(Employee.User)}.Code",
                         Lookup = ImportLookupType.ByID
                     },
                     new()
@@ -435,23 +435,23 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
                     },
                     new()
                     {
-                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.Street)}",
-                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.Street)}"
+                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.Street)}",
+                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.Street)}"
                     },
                     new()
                     {
-                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.City)}",
-                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.City)}"
+                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.City)}",
+                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.City)}"
                     },
                     new()
                     {
-                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.State)}",
-                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.State)}"
+                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.State)}",
+                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.State)}"
                     },
                     new()
                     {
-                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.PostCode)}",
-                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Address.PostCode)}"
+                        Property = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.PostCode)}",
+                        Field = $"{nameof(Customer.Delivery)}.{nameof(Customer.Delivery.PostCode)}"
                     },
                     new()
                     {
@@ -549,23 +549,23 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
                     },
                     new()
                     {
-                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.Street)}",
-                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.Street)}"
+                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.Street)}",
+                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.Street)}"
                     },
                     new()
                     {
-                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.City)}",
-                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.City)}"
+                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.City)}",
+                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.City)}"
                     },
                     new()
                     {
-                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.State)}",
-                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.State)}"
+                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.State)}",
+                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.State)}"
                     },
                     new()
                     {
-                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.PostCode)}",
-                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Address.PostCode)}"
+                        Property = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.PostCode)}",
+                        Field = $"{nameof(Supplier.Delivery)}.{nameof(Supplier.Delivery.PostCode)}"
                     }
                 }
             },
@@ -679,8 +679,8 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
                     },
                     new()
                     {
-                        Property = $"{nameof(StockMovement.Dimensions)}.{nameof(StockMovement.Dimensions.Unit)}.{nameof(UnitOfMeasure.Code)}",
-                        Field = $"{nameof(UnitOfMeasure)}.{nameof(UnitOfMeasure.Code)}",
+                        Property = $"{nameof(StockMovement.Dimensions)}.{nameof(StockMovement.Dimensions.Unit)}.{nameof(StockMovement.Dimensions.Unit.Code)}",
+                        Field = $"{nameof(Product.UnitOfMeasure)}.{nameof(StockMovement.Dimensions.Unit.Code)}",
                         Lookup = ImportLookupType.ByCode
                     },
                     new()
@@ -1053,7 +1053,7 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
 
                 // The notification is saved under the subscriber's own credentials, so the store
                 // records it as coming from that user.
-                DbFactory.FindStore<Notification>(employee.User.ID, employee.User.UserID, Platform.Service, "", Logger.New()).Save(notification);
+                DbFactory.FindStore<Notification>(employee.User.ID, employee.User.UserID, Platform.Service, "", Logger.New()).Save(notification, "");
             }
             else
             {

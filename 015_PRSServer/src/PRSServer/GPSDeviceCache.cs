@@ -33,7 +33,7 @@ namespace PRSServer
         {
             if (BatteryFormula is not null)
             {
-                return BatteryFormula.Evaluate(new()
+                return BatteryFormula.Evaluate(new Dictionary<string, object?>()
                 {
                     { nameof(GPSBatteryFormulaModel.BatteryLevel), batteryValue }
                 });

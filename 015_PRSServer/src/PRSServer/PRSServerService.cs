@@ -8,9 +8,6 @@ using Newtonsoft.Json;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
-using ObmeLor.DynamicGrid;
-using ObmeLor.Mailer;
-using ObmeLor.Wpf;
 using PRSServer.Properties;
 using PRSServices;
 using Task = System.Threading.Tasks.Task;
@@ -32,7 +29,7 @@ namespace PRSServer
                 return new DatabaseEngine();
             if (settings.Type == ServerType.GPS)
                 return new GPSEngine();
-            if (settings.Type == ServerType.Location)
+            if (settings.Type == ServerType.AutoDiscovery)
                 return new AutoDiscoveryEngine();
             if (settings.Type == ServerType.Schedule)
                 return new ScheduleEngine();

@@ -12,7 +12,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Scripting;
-using ObmeLor.Wpf.Charts.Themes;
 using ObmeLor.WPF;
 using Key = System.Windows.Input.Key;
 

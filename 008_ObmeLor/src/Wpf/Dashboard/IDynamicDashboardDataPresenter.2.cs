@@ -6,7 +6,7 @@ using System.Windows;
 namespace ObmeLor.Wpf.Dashboard;
 
 /// <summary>
-/// A dashboard presenter saved through polymorphic serialisation. Members marked NoSerialise or
+/// A dashboard presenter saved through polymorphic serialisation. Members marked DoNotSerialize or
 /// JsonIgnore are runtime state and are rebuilt after loading.
 /// </summary>
 public interface IDynamicDashboardDataPresenter : IPolymorphicallySerialisable
@@ -21,17 +21,17 @@ public interface IDynamicDashboardDataPresenter : IPolymorphicallySerialisable
     /// True when the presenter is shown as a preview. It is hidden from property grids and never
     /// saved.
     /// </summary>
-    [NoSerialise]
+    [DoNotSerialize]
     [Browsable(false)]
     public bool IsPreview { get; set; }
 
-    [NoSerialise]
+    [DoNotSerialize]
     public object? Properties { get; set; }
     
     /// <summary>
     /// The attached DynamicDashboardDataComponent
     /// </summary>
-    [NoSerialise]
+    [DoNotSerialize]
     public DynamicDashboardDataComponent DataComponent { get; set; }
 
     /// <summary>

@@ -405,7 +405,7 @@ namespace ObmeLor.Wpf.DynamicGrid
         {
             // The position is captured now because the conversion is deferred to the dispatcher.
             var Pos = Mouse.GetPosition(Map);
-            Console.WriteLine($"Preview: {Pos.X}, {Pos.Y}");
+            System.Console.WriteLine($"Preview: {Pos.X}, {Pos.Y}");
             Dispatcher.BeginInvoke(() =>
             {
                 var LL = ImageryLayer.GetLatLonFromPoint(Pos);

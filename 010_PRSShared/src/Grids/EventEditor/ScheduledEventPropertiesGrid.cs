@@ -29,11 +29,11 @@ namespace PRS.Shared.Grids.EventEditor
             
             if (DayOfWeekSettingsColumn.IsEqualTo(column.ColumnName))
             {
-                editor.Editable = (item.Period is SchedulePeriod.Daily or SchedulePeriod.Weekly or SchedulePeriod.Manual) ? Editable.Enabled : Editable.Disabled;
+                editor.Editable = (item.Period is SchedulePeriod.Minute or SchedulePeriod.Hour or SchedulePeriod.Day) ? Editable.Enabled : Editable.Disabled;
             }
             else if (NextScheduleColumn.IsEqualTo(column.ColumnName))
             {
-                editor.Editable = (item.Period is SchedulePeriod.Daily or SchedulePeriod.Weekly or SchedulePeriod.Manual) ? Editable.Disabled : Editable.Enabled;
+                editor.Editable = (item.Period is SchedulePeriod.Minute or SchedulePeriod.Hour or SchedulePeriod.Day) ? Editable.Disabled : Editable.Enabled;
             }
         }
 
@@ -81,11 +81,11 @@ namespace PRS.Shared.Grids.EventEditor
                 {
                     switch (newPeriod)
                     {
-                        case SchedulePeriod.Daily or SchedulePeriod.Weekly or SchedulePeriod.Manual:
+                        case SchedulePeriod.Minute or SchedulePeriod.Hour or SchedulePeriod.Day:
                             daysOfWeekEditor.IsEnabled = true;
                             nextEditor.IsEnabled = false;
                             break;
-                        case SchedulePeriod.Hourly or SchedulePeriod.Minutely or SchedulePeriod.Secondly:
+                        case SchedulePeriod.Week or SchedulePeriod.Month or SchedulePeriod.Year:
                             daysOfWeekEditor.IsEnabled = false;
                             nextEditor.IsEnabled = true;
                             break;

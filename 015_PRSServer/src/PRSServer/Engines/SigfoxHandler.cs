@@ -8,9 +8,7 @@ using GenHTTP.Api.Protocol;
 using ObmeLor.Clients;
 using ObmeLor.Core;
 
-using PRDevices;
 
-using PRSServer.Workers.Shared;
 
 using PRSServices;
 

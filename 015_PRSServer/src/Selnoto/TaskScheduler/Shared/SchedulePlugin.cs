@@ -199,13 +199,13 @@ namespace Selnoto.TaskScheduler.Shared
         {
             // AtDueDate advances the schedule on each firing regardless of whether earlier work is
             // finished.
-            if ( schedule.Rollover.Equals(ScheduleRollover.AtDueDate) )
+            if ( schedule.Rollover.Equals(ScheduleRollover.FromDueDate) )
             {
                 DateTime LeadDate = schedule.DueDate.AddDays(0 - schedule.LeadTime);
                 if ( LeadDate <= DateTime.Now )
                 {
                     // Fire off any tasks or jobs.
-                    if (schedule.ScheduleType == ScheduleType.Tasks)
+                    if (schedule.ScheduleType == ScheduleType.Task)
                         CreateKanban(schedule, entity);
                     else
                         CreateJob(schedule, entity);
@@ -219,12 +219,12 @@ namespace Selnoto.TaskScheduler.Shared
             else
             {
                 // Other rollovers wait until all earlier work is completed before creating more.
-                if(!(schedule.ScheduleType == ScheduleType.Tasks? IsOpen<Kanban>(schedule): IsOpen<Job>(schedule)))
+                if(!(schedule.ScheduleType == ScheduleType.Task? IsOpen<Kanban>(schedule): IsOpen<Job>(schedule)))
                 {
                     DateTime LeadDate = schedule.DueDate.AddDays(0 - schedule.LeadTime);
                     if(LeadDate <= DateTime.Now)
                     {
-                        if (schedule.ScheduleType == ScheduleType.Tasks)
+                        if (schedule.ScheduleType == ScheduleType.Task)
                             CreateKanban(schedule, entity);
                         else
                             CreateJob(schedule, entity);

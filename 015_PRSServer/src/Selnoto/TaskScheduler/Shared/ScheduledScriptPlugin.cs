@@ -43,7 +43,7 @@ namespace Selnoto.TaskScheduler.Shared
                         if (result)
                         {
                             Logger.Send(LogType.Information, ClientFactory.UserID, "  * Execute() returns true - updating schedule");
-                            schedule.DueDate = schedule.GetNextDate(schedule.Rollover.Equals(ScheduleRollover.AtDueDate)? schedule.DueDate: NextDueDate);
+                            schedule.DueDate = schedule.GetNextDate(schedule.Rollover.Equals(ScheduleRollover.FromDueDate)? schedule.DueDate: NextDueDate);
                             new Client<Schedule>().Save(schedule, "Schedule Updated by Task (Due Date)");
                         }
                         else

@@ -1,0 +1,15 @@
+namespace ObmeLor.DigitalMatter;
+
+/// <summary>
+/// A sensor node tag: its address, then its battery in millivolts.
+/// </summary>
+public class DMSensorNodeBluetoothTag : DMBluetoothTag
+{
+    public double BatteryVoltage { get; private set; }
+
+    protected override void Decode(BinaryReader reader)
+    {
+        base.Decode(reader);
+        BatteryVoltage = reader.ReadUInt16() / 1000.0;
+    }
+}
