@@ -29,7 +29,7 @@ public static class DxfUtils
         if (el is Polyline2D poly2) return new DxfPolyline2D(poly2);
         if (el is Dimension dim) return new DxfDimension(dim);
         if (el is Solid solid) return new DxfSolid(solid);
-        if (el is Point) return null;
+        if (el is netDxf.Entities.Point) return null;
         if (el is Viewport) return null;
         if (el is Arc arc) return new DxfArc(arc);
         if (el is Text text) return new DxfText(text);

@@ -1,21 +1,5 @@
 namespace ObmeLor.Dxf;
 
-public enum TextAlignment
-{
-    Left,
-    Center,
-    Right,
-    Justify
-}
-
-public enum TextLineAlignment
-{
-    Top,
-    Center,
-    Baseline,
-    Bottom
-}
-
 /// <summary>
 /// Alignment pair handed to each graphics back end when it draws a block of text.
 /// </summary>

@@ -90,6 +90,7 @@ public class PdfSection
 public class PdfPageSettings
 {
     public PdfMargins Margins { get; } = new();
+    public void SetMargins(float all) => Margins.All = all;
     public float Width { get; set; } = 595;
     public float Height { get; set; } = 842;
     public PdfPageOrientation Orientation { get; set; }

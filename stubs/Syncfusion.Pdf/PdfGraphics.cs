@@ -104,6 +104,7 @@ public class PdfStringFormat
 {
     public PdfTextAlignment Alignment { get; set; }
     public PdfVerticalAlignment LineAlignment { get; set; }
+    public bool EnableBaseline { get; set; }
 }
 
 public enum PdfLayoutType { Paginate, OnePage }
@@ -172,7 +173,7 @@ public class PdfTextElement
 /// <summary>
 /// Draws inside the page's margins: (0, 0) is the top left corner of the area within them.
 /// </summary>
-public class PdfGraphics
+public partial class PdfGraphics
 {
     private readonly PdfSharp.Pdf.PdfPage _page;
     private readonly float _margin;
@@ -188,7 +189,7 @@ public class PdfGraphics
 
     public void DrawImage(PdfImage image, float x, float y, float width, float height)
     {
-        using var graphics = XGraphics.FromPdfPage(_page);
+        using var graphics = Open();
         graphics.DrawImage(image.Image, x + _margin, y + _margin, width, height);
     }
 
@@ -200,9 +201,17 @@ public class PdfGraphics
 
     public void DrawImage(PdfImage image, System.Drawing.RectangleF rect) => DrawImage(image, rect.X, rect.Y, rect.Width, rect.Height);
 
-    public void Save() => _saved.Push(_alpha);
+    public void Save()
+    {
+        _saved.Push(_alpha);
+        _savedTransforms.Push(_transform);
+    }
 
-    public void Restore() => _alpha = _saved.Count > 0 ? _saved.Pop() : 1;
+    public void Restore()
+    {
+        _alpha = _saved.Count > 0 ? _saved.Pop() : 1;
+        _transform = _savedTransforms.Count > 0 ? _savedTransforms.Pop() : XMatrix.Identity;
+    }
 
     /// <summary>
     /// The opacity, 0 to 1, of what is drawn after this.
@@ -223,13 +232,13 @@ public class PdfGraphics
             PdfVerticalAlignment.Bottom => rect.Bottom - blockHeight,
             _ => rect.Y
         };
-        using var graphics = XGraphics.FromPdfPage(_page);
+        using var graphics = Open();
         var color = XColor.FromArgb((int)(_alpha * 255), brush.Color.R, brush.Color.G, brush.Color.B);
-        var alignment = format.Alignment switch
+        var alignment = new XStringFormat
         {
-            PdfTextAlignment.Center => XStringFormats.TopCenter,
-            PdfTextAlignment.Right => XStringFormats.TopRight,
-            _ => XStringFormats.TopLeft
+            Alignment = format.Alignment switch { PdfTextAlignment.Center => XStringAlignment.Center, PdfTextAlignment.Right => XStringAlignment.Far, _ => XStringAlignment.Near },
+            // A baseline format puts each line's baseline at its top.
+            LineAlignment = format.EnableBaseline ? XLineAlignment.BaseLine : XLineAlignment.Near
         };
         for (var i = 0; i < lines.Length; i++)
             graphics.DrawString(lines[i], font.Font, new XSolidBrush(color),
@@ -238,7 +247,7 @@ public class PdfGraphics
 
     internal void DrawLines(IEnumerable<string> lines, PdfFont font, float x, float y, float lineHeight)
     {
-        using var graphics = XGraphics.FromPdfPage(_page);
+        using var graphics = Open();
         var brush = new XSolidBrush(XColor.FromArgb((int)(_alpha * 255), 0, 0, 0));
         foreach (var line in lines)
         {
