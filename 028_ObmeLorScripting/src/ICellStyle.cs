@@ -7,7 +7,8 @@ public enum CellAlignment
     Start,
     Middle,
     End,
-    Justify
+    Justify,
+    Left = Start, Top = Start, Centre = Middle, Right = End, Bottom = End
 }
 
 /// <summary>

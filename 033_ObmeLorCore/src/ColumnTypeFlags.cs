@@ -28,5 +28,6 @@ public enum ColumnTypeFlags
     /// <summary>
     /// Value 3609: 1 + 8 + 16 + 512 + 1024 + 2048.
     /// </summary>
-    EditorColumns = Required | IncludeID | IncludeForeignKeys | IncludeUserProperties | IncludeEditable | IncludeOptional
+    EditorColumns = Required | IncludeID | IncludeForeignKeys | IncludeUserProperties | IncludeEditable | IncludeOptional,
+    Visible = IncludeVisible, ReportDefault = IncludeVisible, Column = DefaultVisible, Lookup = DefaultVisible
 }

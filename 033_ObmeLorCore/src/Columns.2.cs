@@ -421,7 +421,7 @@ public class Columns<T> : IColumns, ISerializeBinary, IBaseColumns, ICollection<
 
 public static class ColumnsExtensions
 {
-    public static Columns<T> ToColumns<T>(this IEnumerable<Column<T>> columns, ColumnTypeFlags flags)
+    public static Columns<T> ToColumns<T>(this IEnumerable<Column<T>> columns, ColumnTypeFlags flags = ColumnTypeFlags.None)
     {
         return new Columns<T>(flags).AddRange(columns);
     }

@@ -4,7 +4,7 @@ namespace ObmeLor.Core;
 
 public static class Columns
 {
-    public static IColumns Create<T>(Type concrete, ColumnTypeFlags flags)
+    public static IColumns Create<T>(Type concrete, ColumnTypeFlags flags = ColumnTypeFlags.None)
     {
         // Guards that the concrete type really implements T before building a column set for it.
         if (!typeof(T).IsAssignableFrom(concrete))
@@ -17,7 +17,7 @@ public static class Columns
         return Activator.CreateInstance(typeof(Columns<>).MakeGenericType(concrete), new object[] { flags }) as IColumns;
     }
     
-    public static IColumns Create(Type concrete, ColumnTypeFlags flags)
+    public static IColumns Create(Type concrete, ColumnTypeFlags flags = ColumnTypeFlags.None)
     {
         return Activator.CreateInstance(typeof(Columns<>).MakeGenericType(concrete), new object[] { flags }) as IColumns;
     }

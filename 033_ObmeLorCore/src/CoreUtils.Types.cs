@@ -63,6 +63,8 @@ public static partial class CoreUtils
 
     public static bool HasAttribute<T>(this Type type) where T : Attribute => type.GetCustomAttribute<T>() != null;
 
+    public static bool HasProperty(this Type type, string name) => type.GetProperty(name) != null;
+
     public static string? GetCaptionOrNull(this Type type, bool inherit = true) => type.GetCustomAttribute<Caption>(inherit)?.Text;
 
     /// <summary>

@@ -131,7 +131,7 @@ public static partial class DFUtils
     /// <summary>
     /// Returns an empty sequence when no converter starts from the given field type, never null.
     /// </summary>
-    public static IEnumerable<(Type, Type)> GetFieldConverters(Type from)
+    public static IEnumerable<(Type, Type)> GetFieldConverters(this Type from)
     {
         
             if (FieldConverters.TryGetValue(from, out var result))
@@ -183,7 +183,7 @@ public static partial class DFUtils
     /// appliesTo must be the entity's short class name, matched case-sensitively. It returns null
     /// when nothing matches.
     /// </summary>
-    public static Type? GetFormInstanceType(string appliesTo)
+    public static Type? GetFormInstanceType(this string appliesTo)
     {
         if (FormInstanceTypes.TryGetValue(appliesTo, out var tuple))
         {

@@ -24,7 +24,7 @@ public class DigitalFormCategoryLookups : LookupGenerator<object>
         }
     }
     
-    public DigitalFormCategoryLookups(object[] items) : base(items)
+    public DigitalFormCategoryLookups(object[] items = null) : base(items)
     {
         foreach(var (name, caption) in Lookups())
         {

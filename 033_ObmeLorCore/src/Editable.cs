@@ -13,5 +13,6 @@ public enum Editable
     ReadOnly = Disabled, Readonly = Disabled, Locked = Disabled, Never = Disabled, No = Disabled, None = Disabled, Off = Disabled,
     Display = Disabled, Protected = Disabled, System = Disabled, Admin = Disabled, Auto = Disabled,
     Hide = Hidden,
-    RequireDoubleClick = DisabledOnDirectEdit
+    RequireDoubleClick = DisabledOnDirectEdit,
+    Yes = Enabled, Inherit = Enabled, INHERIT = Enabled, READONLY = Disabled
 }

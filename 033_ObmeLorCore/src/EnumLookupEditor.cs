@@ -18,7 +18,7 @@ public class EnumLookupEditor : StaticLookupEditor
     /// The value column takes the last segment of a dotted path, for example "Job.Status" gives
     /// "Status"; Display holds the camel-case name split into words.
     /// </summary>
-    public override CoreTable Values(string columnname, BaseObject[] items)
+    public override CoreTable Values(string columnname, BaseObject[] items = null)
     {
         var result = new CoreTable();
         result.Columns.Add(new CoreColumn{ ColumnName = columnname.Split('.').Last(), DataType = Type });

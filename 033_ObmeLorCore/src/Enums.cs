@@ -31,7 +31,8 @@ public enum Alignment
     BottomLeft,
     BottomCenter,
     BottomRight,
-    Right = MiddleRight
+    Right = MiddleRight,
+    Undefined = NotSet, Center = MiddleCenter
 }
 
 /// <summary>

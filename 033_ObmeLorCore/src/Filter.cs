@@ -105,6 +105,8 @@ namespace ObmeLor.Core
         {
             return builder.Filter.IsEqualTo(value);
         }
+        public static Filter<T> IsEqualTo<T, TProp>(Expression<Func<T, TProp>> property, TProp value) where TProp: class => Where(property).IsEqualTo(value);
+        public static Filter<T> IsEqualTo<T, TProp>(Expression<Func<T, TProp>> property, TProp? value) where TProp: struct => Where(property).IsEqualTo(value);
         /// <summary>
         /// The Constant variants take a FilterConstant preset in place of a literal. Resolve turns
         /// it into a real value later.

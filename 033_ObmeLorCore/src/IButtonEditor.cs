@@ -10,7 +10,7 @@ public interface IButtonEditor : IBaseEditor
 /// </summary>
 public class EditorButton
 {
-    public EditorButton(object item, string caption, int width, EditorButtonClick onclick, bool disableeditor)
+    public EditorButton(object item, string caption, int width, EditorButtonClick onclick, bool disableeditor = false)
     {
         Width = width;
         Caption = caption;

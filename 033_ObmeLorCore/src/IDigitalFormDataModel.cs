@@ -20,7 +20,7 @@ public interface IDigitalFormDataModel
     /// Both Load and Update pass the model back through a callback.
     /// </summary>
     void Load(Action<IDigitalFormDataModel> callback);
-    void Update(Action<IDigitalFormDataModel> callback);
+    void Update(Action<IDigitalFormDataModel> callback = null);
 
     /// <summary>
     /// Makes a copy of the instance this model holds.

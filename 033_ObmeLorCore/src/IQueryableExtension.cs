@@ -36,7 +36,7 @@ public static class IQueryableExtensions
     /// The property is boxed to object so sorting works on value-type properties. The expression
     /// must refer to a T parameter.
     /// </summary>
-    public static Expression<Func<T, object?>> ToLambda<T>(Expression property)
+    public static Expression<Func<T, object?>> ToLambda<T>(this Expression property)
     {
         var parameter = Expression.Parameter(typeof(T));
         var propertyAsObject = Expression.Convert(property, typeof(object));

@@ -332,7 +332,7 @@ namespace ObmeLor.Core
         }
         
 
-        public static string FormatLookup(Type T, Dictionary<string, object> values, IEnumerable<string> exclude)
+        public static string FormatLookup(Type T, Dictionary<string, object> values, IEnumerable<string> exclude = null)
         {
             var lookup = GetDefinition(T);
             if (lookup != null) { return lookup.FormatLookup(values, exclude); }
@@ -376,12 +376,12 @@ namespace ObmeLor.Core
             return DefineFilter(typeof(TLookup)) as Filter<TLookup>;
         }
 
-        public static Filter<TLookup> DefineChildFilter<TEntity, TLookup>(TEntity[] items) where TEntity : BaseObject
+        public static Filter<TLookup> DefineChildFilter<TEntity, TLookup>(params TEntity[] items) where TEntity : BaseObject
         {
             return DefineChildFilter(typeof(TEntity), typeof(TLookup), items) as Filter<TLookup>;
         }
 
-        public static Filter<TLookup> DefineLookupFilter<TEntity, TLookup, TLookupLink>(Expression<Func<TEntity, TLookupLink>> column, TEntity[] items) 
+        public static Filter<TLookup> DefineLookupFilter<TEntity, TLookup, TLookupLink>(Expression<Func<TEntity, TLookupLink>> column, params TEntity[] items) 
             where TEntity : BaseObject
             where TLookupLink : IEntityLink<TLookup>
         {

@@ -216,7 +216,7 @@ public class DFMultiImageControl : DynamicFormFieldControl<DFLayoutMultiImage, D
 
     }
 
-    private void MultiImageRemove_Click((FrameworkElement border, DFLayoutEmbeddedMediaValue value) element)
+    private void MultiImageRemove_Click((Border border, DFLayoutEmbeddedMediaValue value) element)
     {
         _value.Remove(element.value);
         Images.Children.Remove(element.border);

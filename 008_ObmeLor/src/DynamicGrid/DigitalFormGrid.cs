@@ -248,7 +248,7 @@ namespace ObmeLor.DynamicGrid
                 _variables = Client.Query<DigitalFormVariable>(
                     FilterBuilder.IsEqualTo(Filter<DigitalFormVariable>.Where(x => x.Form.ID), items[0].ID),
                     columns
-                ).ToList();
+                ).ToList<DigitalFormVariable>();
             }
             else
             {

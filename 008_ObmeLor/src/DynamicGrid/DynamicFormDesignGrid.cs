@@ -580,9 +580,9 @@ namespace ObmeLor.DynamicGrid
         /// </summary>
         internal void CollapseRows(FormHeader header, bool collapsed)
         {
-            var startRow = this.GetRow(header) + this.GetRowSpan(header);
+            var startRow = GetRow(header) + GetRowSpan(header);
             var endRow = elementmap.Where(x => x.Value is DFHeaderControl headerControl && headerControl.Header != header)
-                .Select(x => this.GetRow(x.Value)).Where(x => x >= startRow).DefaultIfEmpty(-1).Min();
+                .Select(x => GetRow(x.Value)).Where(x => x >= startRow).DefaultIfEmpty(-1).Min();
 
             // No later header: collapse runs to the last row.
             if (endRow == -1)

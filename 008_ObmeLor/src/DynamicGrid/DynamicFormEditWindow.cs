@@ -384,13 +384,13 @@ namespace ObmeLor.DynamicGrid
             // These are the columns the editor reads from the instance, including Parent.ID for
             // the parent lookup during load.
             return Columns.Create<IDigitalFormInstance>(TForm)
-                    .Add(x => x.ID)
-                    .Add(x => x.Number)
-                    .Add(x => x.Description)
-                    .Add(x => x.FormCompleted)
-                    .Add(x => x.FormData)
-                    .Add(x => x.BlobData)
-                    .Add(x => x.Form.ID).Add(x => x.Form.Description).Add(x=>x.Form.DescriptionExpression)
+                    .Add<IDigitalFormInstance>(x => x.ID)
+                    .Add<IDigitalFormInstance>(x => x.Number)
+                    .Add<IDigitalFormInstance>(x => x.Description)
+                    .Add<IDigitalFormInstance>(x => x.FormCompleted)
+                    .Add<IDigitalFormInstance>(x => x.FormData)
+                    .Add<IDigitalFormInstance>(x => x.BlobData)
+                    .Add<IDigitalFormInstance>(x => x.Form.ID).Add<IDigitalFormInstance>(x => x.Form.Description).Add<IDigitalFormInstance>(x => x.Form.DescriptionExpression)
                     .Add("Parent.ID")
                 ;
         }

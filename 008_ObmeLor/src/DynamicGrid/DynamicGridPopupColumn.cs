@@ -116,7 +116,7 @@ public class DynamicGridPopupColumn<TEntity> : DynamicGridEditorColumn<PopupEdit
         {
             var dialogType = typeof(MultiSelectDialog<>).MakeGenericType([type]);
             if (Activator.CreateInstance(dialogType, 
-                                             [LookupFactory.DefineLookupFilter(typeof(TEntity), type, prefix, entity), columns, false])
+                                             [LookupFactory.DefineLookupFilter(typeof(TEntity), type, prefix, [entity]), columns, false])
                     is IMultiSelectDialog dlg && dlg.ShowDialog(null, null, FilterType.Contains))
             {
                 

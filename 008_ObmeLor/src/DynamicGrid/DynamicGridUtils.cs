@@ -298,7 +298,7 @@ namespace ObmeLor.DynamicGrid
             return columns;
         }
         
-        public static Columns<T> LoadEditorColumns<T>(Columns<T>? additional = null)
+        public static Columns<T> LoadEditorColumns<T>(this Columns<T>? additional)
         {
             // Returns null if Columns.Create does not produce a Columns<T> for typeof(T).
             return LoadEditorColumns(typeof(T), additional) as Columns<T>;
@@ -867,7 +867,7 @@ namespace ObmeLor.DynamicGrid
                             }
                             else
                             {
-                                Client<TEntityForm>.Save(entform, "Added by user");
+                                Client.Save(entform, "Added by user");
                                 onSaved?.Invoke();
                             }
                         }
@@ -957,7 +957,7 @@ namespace ObmeLor.DynamicGrid
                 // updated and onSaved runs.
                 if (nonModalHost != null)
                 {
-                    DynamicFormEditWindow.EditDigitalFormNonModal(nonModalHost, form, customiseEdit: customiseEditor).ContinueWith(task =>
+                    DynamicFormEditWindow.EditDigitalFormNonModal(nonModalHost, form, customise: customiseEditor).ContinueWith(task =>
                         {
                             if (task.Result.Item1)
                             {
@@ -970,7 +970,7 @@ namespace ObmeLor.DynamicGrid
                 {
                     // Without a host the editor is modal, and the data model is updated only if
                     // the user saved.
-                    if (DynamicFormEditWindow.EditDigitalForm(form, out var dataModel, customiseEdit: customiseEditor))
+                    if (DynamicFormEditWindow.EditDigitalForm(form, out var dataModel, customise: customiseEditor))
                     {
                         dataModel.Update();
                         onSaved?.Invoke();

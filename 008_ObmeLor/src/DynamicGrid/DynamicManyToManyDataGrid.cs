@@ -325,7 +325,7 @@ public abstract class DynamicManyToManyCrossTab<TManyToMany, TRow, TColumn> : Dy
         var id = row.Get<TRow, Guid>(e => e.ID, true);
         var obj = Client.Query(Filter<TRow>.Where<Guid>(e =>  e.ID)
                 .IsEqualTo(id),
-                    DataColumns().LoadEditorColumns<TRow>(), null, null).ToObjects<TRow>().FirstOrDefault();
+                    DataColumns().LoadEditorColumns<TRow>(), null, (CoreRange?)null).ToObjects<TRow>().FirstOrDefault();
         if (obj == null) throw new Exception($"No {typeof(TRow).Name} with ID {id}");
         return obj;
     }
@@ -346,7 +346,7 @@ public class DynamicManyToManyDataGrid<TManyToMany, TThis> : DynamicManyToManyGr
         // The first link property that points at TThis is taken as the parent link. Construction
         // fails if there is none.
         prop = CoreUtils.PropertyList(typeof(TManyToMany), p => p.PropertyType.IsSubclassOf(typeof(EntityLink<TThis>)))
-            .FirstOrDefault() ?? throw new Exception($"No EntityLink property to link entities for DynamicManyToManyGrid<{typeof(TManyToMany)},{typeof(TThis)}>");
+            .Values.FirstOrDefault() ?? throw new Exception($"No EntityLink property to link entities for DynamicManyToManyGrid<{typeof(TManyToMany)},{typeof(TThis)}>");
     }
 
     public Guid ID { get; set; }
@@ -393,7 +393,7 @@ public class DynamicManyToManyDataGrid<TManyToMany, TThis> : DynamicManyToManyGr
     {
         var id = row.Get<TManyToMany, Guid>(e => e.ID, true);
         var retVal = Client.Query(Filter<TManyToMany>.Where<Guid>(e => e.ID).IsEqualTo(id), 
-            DataColumns().LoadEditorColumns<TManyToMany>(), null, null).ToObjects<TManyToMany>().FirstOrDefault();
+            DataColumns().LoadEditorColumns<TManyToMany>(), null, (CoreRange?)null).ToObjects<TManyToMany>().FirstOrDefault();
         if (retVal == null)
         {
             throw new Exception($"{typeof(TManyToMany)} with ID {id} does not exist!");

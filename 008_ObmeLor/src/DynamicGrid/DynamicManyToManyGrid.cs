@@ -329,7 +329,7 @@ namespace ObmeLor.DynamicGrid
             {
                 if (EditorGrid.Model is not null)
                 {
-                    EditorGrid.Model.DeleteChildEntities(
+                    EditorGrid.Model.DeleteChildEntities<TThis, TManyToMany>(
                         Item,
                         GetParentIDProperty(),
                         GetChildIDProperty(),
@@ -343,7 +343,7 @@ namespace ObmeLor.DynamicGrid
             // The full working list is handed back to the model after deletions, so the model's
             // cached children mirror exactly what the user sees, including new and edited rows.
             if (EditorGrid.Model is not null)
-                EditorGrid.Model.AddChildEntities(Item, GetParentIDProperty(), GetChildIDProperty(), WorkingList);
+                EditorGrid.Model.AddChildEntities<TThis, TManyToMany>(Item, GetParentIDProperty(), GetChildIDProperty(), WorkingList);
         }
 
         /// <summary>
@@ -463,7 +463,7 @@ namespace ObmeLor.DynamicGrid
         /// </summary>
         protected virtual IFilter? GetFilter()
         {
-            var thefilter = LookupFactory.DefineChildFilter(typeof(TThis), OtherType(), Item);
+            var thefilter = LookupFactory.DefineChildFilter(typeof(TThis), OtherType(), [Item]);
             // Entities already linked are excluded from the pick list; the child filter from the
             // lookup is then combined with this exclusion.
             var idfilter = Filter.Create(OtherType(), "ID").NotInList(CurrentGuids());
@@ -490,7 +490,7 @@ namespace ObmeLor.DynamicGrid
                 var columns = LookupFactory.DefineLookupColumns(typeof(TManyToMany), OtherType(), otherproperty.Name);
                 // Grid columns under the other link are added to the dialog with the link prefix
                 // removed, so for a link named Equipment, "Equipment.Code" becomes "Code".
-                columns.AddRange(
+                columns.Add(
                         from c in DataColumns() 
                         let prefix = otherproperty.Name + "." 
                         where c.Property.StartsWith(prefix) 

@@ -188,7 +188,7 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
             {
                 var filter = new Filters<TMany>();
                 if (Item.ID.Equals(Guid.Empty)) filter.Add(Filter.None<TMany>());
-                else filter.Add(Filter<TMany>.Where(childprop).IsEqualTo(Item.ID));
+                else filter.Add(Filter<TMany>.Where<Guid>(childprop).IsEqualTo(Item.ID));
                 filter.AddRange(Criteria.Items);
                 var sort = LookupFactory.DefineSort<TMany>();
                 var columns = DynamicGridUtils.LoadEditorColumns<TMany>(DataColumns());
@@ -450,12 +450,12 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
         // Work Out the Sort
         if (sort is not null)
         {
-            var expr = sort.Expression.ToLambda();
+            var expr = sort.Expression.ToLambda<TMany>();
             var sorted = (sort.Direction == SortDirection.Ascending) ? Items.AsQueryable().OrderBy(expr) : Items.AsQueryable().OrderByDescending(expr);
             
             foreach (var then in sort.Thens)
             {
-                var expr2 = then.Expression.ToLambda();
+                var expr2 = then.Expression.ToLambda<TMany>();
                 sorted = (then.Direction == SortDirection.Ascending) ? sorted.ThenBy(expr2) : sorted.ThenByDescending(expr2);
             }
             // Items itself is reordered, so later index lookups through the record map follow the

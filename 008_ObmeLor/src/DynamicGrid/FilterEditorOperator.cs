@@ -45,7 +45,8 @@ namespace ObmeLor.DynamicGrid
         Filling,
         Preview,
         Editing,
-        Designing
+        Designing,
+        Complete = ReadOnly
     }
 
     public delegate Dictionary<string, object> EditorValueChangedHandler(IDynamicEditorForm sender, string name, object value);

@@ -48,7 +48,7 @@ public class MultiSelectDialog<T> : IMultiSelectDialog where T : Entity, IRemota
                 {
                     // Only a grid that has already loaded is refreshed; before that, the first
                     // load picks up the column.
-                    datagrid.Refresh(softrefresh: true, keeppageindex: false);
+                    datagrid.Refresh(true, false);
                 }
             }
             else if (!value)
@@ -59,7 +59,7 @@ public class MultiSelectDialog<T> : IMultiSelectDialog where T : Entity, IRemota
                     _tickBoxColumn = null;
                     if (datagrid.IsReady)
                     {
-                        datagrid.Refresh(softrefresh: true, keeppageindex: false);
+                        datagrid.Refresh(true, false);
                     }
                 }
             }
@@ -134,7 +134,7 @@ public class MultiSelectDialog<T> : IMultiSelectDialog where T : Entity, IRemota
             }
         }
         MultiSelectDialogSettings multiSelectDialogSettings = new UserConfiguration<MultiSelectDialogSettings>(datagrid.GetTag()).Load();
-        datagrid.FilterComponent.SetSettings(multiSelectDialogSettings.Filters, update: false);
+        datagrid.FilterComponent.SetSettings(multiSelectDialogSettings.Filters, refresh: false);
         // Every filter change is saved at once, so the next dialog with the same tag opens with
         // this user's last filters.
         datagrid.FilterComponent.OnFiltersSelected += delegate(DynamicGridSelectedFilterSettings settings)
@@ -310,7 +310,7 @@ public class MultiSelectDialog<T> : IMultiSelectDialog where T : Entity, IRemota
             }
         }
 
-        if (window.DialogResult == true && datagrid.Data?.Any() == true)
+        if (window.DialogResult == true && datagrid.Data?.Rows.Any() == true)
         {
             foreach (var srow in SelectedRows)
             {
@@ -348,7 +348,7 @@ public class MultiSelectDialog<T> : IMultiSelectDialog where T : Entity, IRemota
                     columns,
                     null,
                     null
-                ).ToArray();
+                ).ToArray<T>();
             }
         }
         else if (window.DialogResult == false)

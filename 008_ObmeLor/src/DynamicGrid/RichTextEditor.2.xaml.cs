@@ -19,6 +19,9 @@ namespace ObmeLor.DynamicGrid;
 
 public partial class RichTextEditor
 {
+    // The XAML names its view model as a resource, which gets no generated field.
+    private RichTextEditorViewModel ViewModel => (RichTextEditorViewModel)Resources["ViewModel"];
+
     public RichTextEditorButtons VisibleButtons
     {
         get => ViewModel.VisibleButtons;

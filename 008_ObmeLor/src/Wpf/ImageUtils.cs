@@ -1080,7 +1080,7 @@ public static class ImageUtils
         }
     }
     
-    public static Byte[] PDFToBitmap(Byte[] pdfData, int page)
+    public static Byte[] PDFToBitmap(Byte[] pdfData, int page = 0)
     {
         using (MemoryStream fileStream = new MemoryStream(pdfData))
         using (PdfToImageConverter converter = new PdfToImageConverter(fileStream))

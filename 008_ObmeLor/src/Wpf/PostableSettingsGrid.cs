@@ -112,7 +112,7 @@ namespace ObmeLor.Wpf
             var settings = PosterUtils.LoadGlobalPosterSettings(globalSettingsType);
             var grid = DynamicGridUtils.CreateDynamicGrid(typeof(DynamicItemsListGrid<>), globalSettingsType);
 
-            if (grid.EditItems(new object[] { settings }, Modal: false))
+            if (grid.EditItems(new object[] { settings }))
             {
                 PosterUtils.SaveGlobalPosterSettings(globalSettingsType, settings);
                 return true;
@@ -128,7 +128,7 @@ namespace ObmeLor.Wpf
             var settings = PosterUtils.LoadPosterSettings(entityType, settingsType);
             var grid = DynamicGridUtils.CreateDynamicGrid(typeof(PosterSettingsGrid<>), settingsType);
 
-            if (grid.EditItems(new object[] { settings }, Modal: false))
+            if (grid.EditItems(new object[] { settings }))
             {
                 PosterUtils.SavePosterSettings(entityType, settingsType, settings);
                 return true;

@@ -23,7 +23,8 @@ public enum NumericCalculatorType
 
 public enum StringCalculatorType
 {
-    Append
+    Append,
+    Concatenate = Append
 }
 
 public delegate void UtilityCoverterEvent(object sender, UtilityConverterEventArgs args);

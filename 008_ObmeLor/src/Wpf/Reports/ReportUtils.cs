@@ -23,6 +23,7 @@ using ObmeLor.Wpf.Reports.CustomObjects;
 using Syncfusion.Pdf;
 using Syncfusion.Pdf.Parsing;
 using Syncfusion.PdfToImageConverter;
+using Column = FastReport.Data.Column;
 using DataSet = System.Data.DataSet;
 using XmlDocument = System.Xml.XmlDocument;
 

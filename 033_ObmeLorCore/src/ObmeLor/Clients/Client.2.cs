@@ -418,7 +418,7 @@ namespace ObmeLor.Clients
         /// </summary>
         /// <param name="entities">The identities to delete</param>
         /// <param name="auditnote">A note about the delete reason, for auditing purposes</param>
-        public void Delete(IEnumerable<TEntity> entities, string auditnote)
+        public void Delete(IEnumerable<TEntity> entities, string auditnote = "")
         {
             try
             {

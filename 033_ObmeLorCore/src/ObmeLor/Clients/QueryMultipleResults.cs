@@ -22,9 +22,12 @@ public class QueryMultipleResults
     /// Typed lookups use the short type name with no namespace, so the queries must be keyed by
     /// typeof(T).Name for these to find them.
     /// </summary>
-    public CoreTable Get<T>()
+    public CoreTable<T> Get<T>() where T : BaseObject, new()
     {
-        return Results[typeof(T).Name];
+        var result = new CoreTable<T>();
+        result.LoadColumns(Results[typeof(T).Name].Columns);
+        result.AddPage(Results[typeof(T).Name]);
+        return result;
     }
 
     public IEnumerable<T> GetObjects<T>()
