@@ -59,6 +59,9 @@ namespace FastReport
 
     public class ObjectCollection : List<Base> { }
 
+    [Flags]
+    public enum Flags { HasSmartTag = 1 }
+
     /// <summary>An object of the report: it has a name, a parent, children and is written to and read from the report file.</summary>
     public abstract class Base
     {
@@ -66,6 +69,12 @@ namespace FastReport
         public Base? Parent { get; set; }
         public ObjectCollection ChildObjects { get; } = new();
         public Report? Report => this as Report ?? Parent?.Report;
+        public ReportPage? Page => this as ReportPage ?? Parent?.Page;
+        /// <summary>True while the object is shown in a designer; the stand-in's designer shows no objects.</summary>
+        public bool IsDesigning => false;
+        public Flags Flags { get; private set; }
+
+        public void SetFlags(Flags flags, bool value) => Flags = value ? Flags | flags : Flags & ~flags;
 
         public virtual void AddChild(Base child) { child.Parent = this; ChildObjects.Add(child); }
         public virtual void Assign(Base source) { Name = source.Name; }
@@ -142,6 +151,7 @@ namespace FastReport
     public class ReportPage : ComponentBase
     {
         public bool Landscape { get; set; }
+        public bool IsImperialUnitsUsed => !System.Globalization.RegionInfo.CurrentRegion.IsMetric;
         public float PaperWidth { get; set; } = 210;
         public float PaperHeight { get; set; } = 297;
         public float LeftMargin { get; set; } = 10;
@@ -272,8 +282,8 @@ namespace FastReport.Design
 {
     public abstract class SmartTagBase
     {
-        protected SmartTagBase(ComponentBase obj) { Component = obj; }
-        public ComponentBase Component { get; }
+        protected SmartTagBase(ComponentBase obj) { Obj = obj; }
+        public ComponentBase Obj { get; }
         protected virtual void ItemClicked() { }
     }
 

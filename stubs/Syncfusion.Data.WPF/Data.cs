@@ -27,7 +27,7 @@ namespace Syncfusion.Data
     {
         string Name { get; set; }
         string MappingName { get; set; }
-        Type? CustomAggregate { get; set; }
+        ISummaryAggregate? CustomAggregate { get; set; }
         SummaryType SummaryType { get; set; }
         string Format { get; set; }
     }
@@ -48,7 +48,7 @@ namespace Syncfusion.Data
         /// <summary>Runs a column's custom aggregate over the records of the view and hands back the aggregate; built-in summary types give null.</summary>
         public static object? GetSummaryAggregate(ISummaryColumn column, ICollectionViewAdv view)
         {
-            if (column.CustomAggregate == null || Activator.CreateInstance(column.CustomAggregate) is not ISummaryAggregate aggregate)
+            if (column.CustomAggregate is not { } aggregate)
                 return null;
             var items = view.Records.Select(r => r.Data).Where(d => d != null).ToList();
             var descriptor = items.Count > 0 ? TypeDescriptor.GetProperties(items[0]!).Find(column.MappingName, false) : null;
@@ -81,6 +81,8 @@ namespace Syncfusion.Data.Extensions
     {
         public static object? GetValue(this object? item, string propertyName)
             => item?.GetType().GetProperty(propertyName)?.GetValue(item);
+
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action) => Syncfusion.Linq.EnumerableExtensions.ForEach(source, action);
     }
 }
 

@@ -107,7 +107,7 @@ namespace Syncfusion.UI.Xaml.Grid
     {
         public string Name { get; set; } = "";
         public string MappingName { get; set; } = "";
-        public Type? CustomAggregate { get; set; }
+        public ISummaryAggregate? CustomAggregate { get; set; }
         public SummaryType SummaryType { get; set; }
         public string Format { get; set; } = "";
         public DataTemplateSelector? TemplateSelector { get; set; }

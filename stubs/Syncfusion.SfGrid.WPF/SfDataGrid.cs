@@ -23,7 +23,8 @@ namespace Syncfusion.UI.Xaml.Grid
     public enum FilterRowEditorType { TextBox, Numeric, MultiSelectComboBox, ComboBox, DateTime, CheckBox }
     public enum FilterRowCondition { Equals, NotEquals, LessThan, LessThanOrEqual, GreaterThan, GreaterThanOrEqual, Contains, NotContains, BeginsWith, EndsWith, Null, NotNull, Empty, NotEmpty, After, Before, AfterOrEqual, BeforeOrEqual }
     public enum DropPosition { None, DropAbove, DropBelow, DropAsChild, Default }
-    public enum RowDropIndicatorMode { Line, DropBox }
+    public enum DropIndicatorMode { Line, DropBox }
+    public enum AutoFitMode { AutoFit, Default, SmartFit }
     public enum SummaryCalculationUnit { AllRows, SelectedRows, SelectedCells, Mixed }
 
     /// <summary>The data grid: its items, columns, selection, summaries and events.</summary>
@@ -77,7 +78,7 @@ namespace Syncfusion.UI.Xaml.Grid
         public GridLengthUnitType ColumnSizer { get; set; }
         public FilterRowPosition FilterRowPosition { get; set; }
         public LiveDataUpdateMode LiveDataUpdateMode { get; set; }
-        public RowDropIndicatorMode RowDropIndicatorMode { get; set; }
+        public DropIndicatorMode RowDropIndicatorMode { get; set; }
         public SummaryCalculationUnit SummaryCalculationUnit { get; set; }
         public Thickness CurrentCellBorderThickness { get; set; }
         public Brush? RowSelectionBrush { get; set; }
@@ -148,6 +149,17 @@ namespace Syncfusion.UI.Xaml.Grid
     {
         public List<string> ExcludeColumns { get; set; } = new();
         public bool CanIncludeHiddenColumns { get; set; }
-        public GridLengthUnitType AutoFitMode { get; set; }
+        public AutoFitMode AutoFitMode { get; set; }
+    }
+
+    /// <summary>FocusedElement, set on an element of a cell's edit template, gives that element the keyboard focus once it is loaded.</summary>
+    public static class FocusManagerHelper
+    {
+        public static readonly DependencyProperty FocusedElementProperty = DependencyProperty.RegisterAttached("FocusedElement", typeof(bool), typeof(FocusManagerHelper),
+            new PropertyMetadata(false, (d, e) =>
+            {
+                if (d is UIElement element && e.NewValue is true)
+                    element.Dispatcher.BeginInvoke(() => element.Focus(), System.Windows.Threading.DispatcherPriority.Loaded);
+            }));
     }
 }

@@ -16,7 +16,7 @@ namespace Syncfusion.UI.Xaml.TreeGrid
 {
     public enum AutoExpandMode { None, RootNodes, AllNodes }
     public enum FilterLevel { Root, All, Extended }
-    public enum TreeGridLengthUnitType { None, Auto, AutoWithLastColumnFill, AutoLastColumnFill, SizeToCells, SizeToHeader, Star }
+    public enum TreeColumnSizer { None, Auto, AutoWithLastColumnFill, AutoLastColumnFill, SizeToCells, SizeToHeader, Star }
 
     public class TreeNode
     {
@@ -82,7 +82,7 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         public bool AllowSelectionOnExpanderClick { get; set; } = true;
         public bool AutoGenerateColumns { get; set; } = true;
         public AutoExpandMode AutoExpandMode { get; set; }
-        public TreeGridLengthUnitType ColumnSizer { get; set; }
+        public TreeColumnSizer ColumnSizer { get; set; }
         public EditTrigger EditTrigger { get; set; }
         public FilterLevel FilterLevel { get; set; }
         public GridLinesVisibility GridLinesVisibility { get; set; }
@@ -148,11 +148,16 @@ namespace Syncfusion.UI.Xaml.TreeGrid
 
     public class TreeGridColumns : ObservableCollection<TreeGridColumn>
     {
+        /// <summary>The column bound to a property.</summary>
+        public TreeGridColumn this[string mappingName] => this.First(c => c.MappingName == mappingName);
         public void Suspend() { }
         public void Resume() { }
     }
 
-    public class TreeGridColumn : GridColumnBase { }
+    public class TreeGridColumn : GridColumnBase
+    {
+        public new TreeColumnSizer ColumnSizer { get; set; }
+    }
     public class TreeGridTextColumn : TreeGridColumn { }
     public class TreeGridTemplateColumn : TreeGridColumn { }
     public class TreeGridCheckBoxColumn : TreeGridColumn { }

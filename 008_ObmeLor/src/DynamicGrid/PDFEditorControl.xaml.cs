@@ -20,6 +20,7 @@ using Syncfusion.Windows.PdfViewer;
 
 using PrintDialog = System.Windows.Controls.PrintDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+using PdfGraphics = Syncfusion.Pdf.Graphics.PdfGraphics;
 using ObmeLor.Clients;
 using Ghostscript.NET;
 using Ghostscript.NET.Processor;
