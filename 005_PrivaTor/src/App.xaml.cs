@@ -18,8 +18,7 @@ using ObmeLor.Logging;
 using ObmeLor.WPF;
 using ObmeLor.Wpf;
 using Microsoft.Win32;
-using NDesk.Options;
-using PrivaTor.Utilities;
+using Mono.Options;
 using Syncfusion.Licensing;
 
 #endregion

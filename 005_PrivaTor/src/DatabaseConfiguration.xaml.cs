@@ -1,3 +1,23 @@
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Microsoft.Win32;
+using Selnoto.Classes;
+using ObmeLor.Clients;
+using ObmeLor.Configuration;
+using ObmeLor.Core;
+using ObmeLor.DynamicGrid;
+using ObmeLor.Wpf;
+using PRSServer;
+using WPF = ObmeLor.WPF;
+
 namespace PrivaTor;
 
 public partial class DataBaseConfiguration : ThemableWindow

@@ -9,16 +9,13 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Selnoto.Classes;
-using Selnoto.Controls;
 using DeviceId;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.ComboBox;
 using ObmeLor.Integration;
 using ObmeLor.Integration.Logikal;
-using ObmeLor.RPC;
 using ObmeLor.Wpf;
 using ObmeLor.Wpf.Reports;
 using Microsoft.Win32;
@@ -33,11 +30,7 @@ using Syncfusion.Windows.Tools.Controls;
 using Fluent;
 using ObmeLor.WPF;
 using Selnoto.Stores;
-using Syncfusion.Themes.MaterialDark.WPF;
-using Syncfusion.Themes.MaterialLight.WPF;
-using Syncfusion.UI.Xaml.Schedule;
 using Color = System.Windows.Media.Color;
-using TabControl = Syncfusion.UI.Xaml.Grid.TabControl;
 
 namespace PrivaTor;
 
@@ -290,13 +283,13 @@ public partial class MainWindow : Fluent.RibbonWindow, IPanelHostControl
             return this;
         }
 
-        public HeaderGroup Add<T>(string name, System.Windows.Media.ImageSource image, bool visible = true) where T : class, IBasePanel, new()
+        public HeaderGroup Add<T>(string name, System.Windows.Media.ImageSource icon, bool isVisible = true) where T : class, IBasePanel, new()
         {
-            var actionButton = CreateButton(name, image);
+            var actionButton = CreateButton(name, icon);
 
             // Buttons added by panel type get a null factory and an empty ID in their model.
             actionButton.Tag = new PanelButtonModel(typeof(T), null, Guid.Empty);
-            _window.SetFrameworkItemVisibility(actionButton, visible);
+            _window.SetFrameworkItemVisibility(actionButton, isVisible);
             return this;
         }
 

@@ -31,12 +31,9 @@ namespace PrivaTor
             Restart,
             Ok
         }
-        private enum DatabaseConfigurationResult
-        {
-            RestartRequired,
-            RestartNotRequired,
-            Cancel
-        }
+        // Set by Preload and AutoLogin, the steps of the start-up sequence kept in this file.
+        private Exception? startupException;
+        private ValidationStatus? loginStatus;
 
         /// <summary>
         /// Runs before login in a fixed order: report, import and form handlers first, then class,

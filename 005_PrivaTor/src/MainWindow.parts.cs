@@ -8,14 +8,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Selnoto.Classes;
-using NDesk.Options;
+using Mono.Options;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.Clients;
 using ObmeLor.WPF;
 using AvalonDock.Layout;
 using PRS.Shared;
-using ObmeLor.Standard;
 
 namespace PrivaTor
 {

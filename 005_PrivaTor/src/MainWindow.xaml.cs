@@ -39,8 +39,6 @@ using PRS.Shared;
 
 using WindowsShortcutFactory;
 
-using NewsArticle = Selnoto.Stores.NewsArticle;
-using NewsArticles = Selnoto.Stores.NewsArticles;
 
 namespace PrivaTor
 {

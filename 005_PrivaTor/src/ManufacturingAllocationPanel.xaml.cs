@@ -17,36 +17,6 @@ using ObmeLor.WPF;
 namespace PrivaTor
 {
     /// <summary>
-    /// View model for one card on the board. Its display strings are built once in CreateKanban and
-    /// do not raise change notifications, so changing them needs a rebuild of the card.
-    /// </summary>
-    public class ManufacturingKanban
-    {
-        public string ID { get; set; }
-        public string Title { get; set; }
-        public int Quantity { get; set; }
-        public string JobName { get; set; }
-
-        public DateTime DueDate { get; set; }
-        public string Description { get; set; }
-
-        public string Category { get; set; }
-        public ImageSource Image { get; set; }
-        public string Status { get; set; }
-        
-        public string[] Tags { get; set; }
-
-        public string SelectedColor { get; set; }
-        public string ColorKey { get; set; }
-        public string SharedColor { get; set; }
-        public string Assignee { get; set; }
-
-        public string Flags { get; set; }
-
-        public bool Checked { get; set; }
-    }
-
-    /// <summary>
     /// Card that keeps the packet and its stage for this section, so menu actions can edit and save
     /// the entities directly.
     /// </summary>

@@ -132,7 +132,7 @@ namespace PrivaTor
                 var notification = expander.Tag as Notification;
 
                 // The Border's single child is the StackPanel from the item template; children 0
-                // and 1 are the ToolBar and the ExtendedRichTextEditor, and PreviewPhotos appends
+                // and 1 are the ToolBar and the RichTextEditor, and PreviewPhotos appends
                 // a ScrollViewer after them.
                 var stack = ((expander.Content as Border).Child as StackPanel);
 
@@ -161,7 +161,7 @@ namespace PrivaTor
                 LoadButton(toolbar, notification, 8, entityType != typeof(PickingList), PRS.Shared.Lucide.boxes, "Create Picking List");
                 LoadButton(toolbar, notification, 9, entityType != typeof(Setout), PRS.Shared.Lucide.factory, "Create Setout");
 
-                var editor = stack.Children[1] as ExtendedRichTextEditor;
+                var editor = stack.Children[1] as RichTextEditor;
                 // The description is fetched only on expansion because Refresh leaves it out of
                 // its column list. The callback may run off the UI thread, so the editor is
                 // updated through the Dispatcher.

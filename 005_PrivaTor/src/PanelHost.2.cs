@@ -17,7 +17,6 @@ using MessageBox = System.Windows.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;
 using RadioButton = System.Windows.Controls.RadioButton;
 using Separator = System.Windows.Controls.Separator;
-using TabControl = Syncfusion.Windows.Tools.Controls.TabControl;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 using Selnoto.Classes;
 

@@ -14,7 +14,6 @@ using PRS.Shared;
 using Selnoto.Classes;
 using ObmeLor.Clients;
 using Motorola.Snapi;
-using Motorola.Snapi.Constants;
 using Motorola.Snapi.Constants.Enums;
 using Motorola.Snapi.EventArguments;
 using System.ComponentModel;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Selnoto.Classes;
 using ObmeLor.Core;
-using Interop.V6;
 using PrivaTor.Integrations;
 using PrivaTor.Integrations.V6;
 

@@ -22,8 +22,6 @@ using PrivaTor.Grids;
 
 namespace PrivaTor
 {
-    public delegate void CalendarConfigurationEvent();
-
     /// <summary>
     /// Interaction logic for Calendar.xaml
     /// </summary>

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Input;
+using Selnoto.Classes;
 using ObmeLor.Clients;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
@@ -11,13 +12,32 @@ using ObmeLor.WPF;
 namespace PrivaTor
 {
     /// <summary>
-    /// Interaction logic for LoginScreen.xaml
+    /// Interaction logic for LoginScreen.xaml: the login dialog. A profile that signs in by PIN
+    /// asks for the PIN alone.
     /// </summary>
-    public partial class LoginScreen : ThemableWindow
+    public partial class PinLogin : ThemableWindow
     {
-        public LoginScreen()
+        private readonly bool _pin;
+
+        public PinLogin()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The status is that of the attempt before this dialog; the dialog starts empty whatever
+        /// it was.
+        /// </summary>
+        public PinLogin(string version, ValidationStatus status) : this()
+        {
+            Title = $"Login (Release {version})";
+            _pin = App.DatabaseSettings?.LoginType == LoginType.Pin;
+            if (_pin)
+            {
+                labelUser.Visibility = Visibility.Collapsed;
+                editUser.Visibility = Visibility.Collapsed;
+                labelPassword.Content = "PIN";
+            }
         }
 
         public string UserID
@@ -46,7 +66,9 @@ namespace PrivaTor
             Progress.Show("Logging In");
             try
             {
-                var validation = ClientFactory.Validate(editUser.Text, editPassword.Password);
+                var validation = _pin
+                    ? ClientFactory.Validate(editPassword.Password)
+                    : ClientFactory.Validate(editUser.Text, editPassword.Password);
                 Progress.Close();
                 if (validation == ValidationStatus.Valid)
                 {

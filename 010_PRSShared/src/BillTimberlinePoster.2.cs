@@ -318,7 +318,7 @@ namespace PRS.Shared
                                                 x.Item2?.Invoice.Equals(header.Invoice) ?? false);
 
                                             if (found != null)
-                                                found.Item1.FailPost("");
+                                                ((IPostable)found.Item1).FailPost("");
                                         }
                                         else
                                         {

@@ -9,10 +9,8 @@ using ObmeLor.WPF;
 using PRS.Shared.Events;
 using System.Linq;
 using System.Reflection;
-using PRS.Shared.Wizard;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using PRS.Shared.Fields;
 
 namespace PRS.Shared
 {
@@ -239,7 +237,7 @@ namespace PRS.Shared
         {
             if (Data?.Event is not IPropertiesEvent<TProperties> eventWithProperties) return;
             var properties = eventWithProperties.GetProperties();
-            if (properties.EditEntity())
+            if (DynamicGridUtils.EditObject(properties))
             {
                 eventWithProperties.SetProperties(properties);
                 DoChanged();

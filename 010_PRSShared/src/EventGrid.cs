@@ -30,11 +30,11 @@ public class EventGrid : DynamicDataGrid<Event>
         HiddenColumns.Add(x => x.Enabled);
         HiddenColumns.Add(x => x.Visible);
 
-        ActionColumns.Add(new DynamicMenuColumn(BuildMenu, menuImageSource:Menu_GetImage){ToolTip = Subscribed_ToolTip});
+        ActionColumns.Add(new DynamicMenuColumn(BuildMenu, getImage: Menu_GetImage){ToolTip = Subscribed_ToolTip});
         if (Security.IsAllowed<CanManageEvents>())
         {
             ActionColumns.Add(new DynamicImageColumn(_edit, Edit_Click));
-            EnableButton = AddButton("Disable", clickEvent: Enable_Click);
+            EnableButton = AddButton("Disable", null, Enable_Click);
             EnableButton.Visibility = Visibility.Collapsed;
         }
     }

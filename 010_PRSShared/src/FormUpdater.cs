@@ -36,7 +36,7 @@ public static class FormUpdater
             }
 
             var ids = DbFactory.NewProvider(Logger.Main).Query(instancetype, Filter.Create<IDigitalFormInstance>(instancetype, x => x.Form.ID)
-                    .IsEqualTo(form.ID), Columns.Create<IDigitalFormInstance>(instancetype).Add(x => x.ID), null)
+                    .IsEqualTo(form.ID), Columns.Create<IDigitalFormInstance>(instancetype).Add<IDigitalFormInstance>(x => x.ID), null)
                 .Rows.Select(x => x.Get<Guid>("ID")).ToArray();
 
             // Walks the instance IDs in slices of step; with 250 IDs and step 100 the slices are
@@ -51,8 +51,8 @@ public static class FormUpdater
                 // FormData and BlobData are loaded one slice at a time, so only step instances are
                 // held in memory at once.
                 var table = DbFactory.NewProvider(Logger.Main).Query(instancetype, Filter.Create<IDigitalFormInstance>(instancetype, x => x.ID).InList(part),
-                    Columns.Create<IDigitalFormInstance>(instancetype).Add(x => x.ID).Add(x => x.FormData)
-                        .Add(x => x.BlobData));
+                    Columns.Create<IDigitalFormInstance>(instancetype).Add<IDigitalFormInstance>(x => x.ID).Add<IDigitalFormInstance>(x => x.FormData)
+                        .Add<IDigitalFormInstance>(x => x.BlobData));
                 var lst = new List<Entity>();
                 foreach (var row in table.Rows)
                 {

@@ -14,9 +14,9 @@ global using System.Threading.Tasks;
 global using Selnoto.Classes;
 
 global using CsvHelper;
+global using TypeConverterAttribute = CsvHelper.Configuration.Attributes.TypeConverterAttribute;
 
 global using ObmeLor.Core;
 global using ObmeLor.DynamicGrid;
 global using ObmeLor.Wpf;
-global using ObmeLor.Wpf.Admin;
 global using ObmeLor.Wpf.DynamicGrid;

@@ -78,7 +78,7 @@ namespace PRS.Shared
                         .Add(x => x.Charge.Quantity)
                         .Add(x => x.Actual.Duration),
                     new SortOrder<Assignment>(x => x.Date)
-                ).ToArray();
+                ).ToArray<Assignment>();
             });
 
             var activities = await op;
@@ -230,7 +230,7 @@ namespace PRS.Shared
                             .Add(x => x.Charge.Charge)
                             .Add(x => x.Charge.OverrideQuantity)
                             .Add(x => x.Charge.Quantity)
-                    ).ToArray();
+                    ).ToArray<StockMovement>();
             });
 
             var partlines = new Dictionary<Guid, InvoiceLineDetail>();
@@ -353,7 +353,7 @@ namespace PRS.Shared
                         .Add(x => x.Charge.Charge)
                         .Add(x => x.Charge.OverrideQuantity)
                         .Add(x => x.Charge.Quantity)
-                    ).ToArray();
+                    ).ToArray<BillLine>();
             });
             var expenselines = new Dictionary<Guid, InvoiceLineDetail>();
 

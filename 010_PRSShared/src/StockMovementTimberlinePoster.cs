@@ -277,7 +277,7 @@ namespace PRS.Shared
                 }
             }
             else
-                throw new Postable.PostCancelledException();
+                throw new ObmeLor.Core.Postable.PostCancelledException();
             return result;
         }
 

@@ -81,8 +81,8 @@ namespace PRS.Shared
                 .Add(x => x.Item.ID)
                 .Add(x => x.Quantity)
                 .Add(x => x.Job.JobNumber),
-                tableName:"PurchaseOrder_PurchaseOrderItem", 
-                alias:"Allocations");
+                parentalias:"PurchaseOrder_PurchaseOrderItem", 
+                childalias:"Allocations");
             
             // The script runs after the default columns are set, so it can add to or change them.
             Script?.Execute("Module", "BeforePost", [model]);
@@ -340,7 +340,7 @@ namespace PRS.Shared
                                         var purchaseOrder = result.Items.FirstOrDefault(x => x.Item2?.CommitmentID.Equals(header.CommitmentID) ?? false);
                                         if (purchaseOrder != null)
                                         {
-                                            purchaseOrder.Item1.FailPost("");
+                                            ((IPostable)purchaseOrder.Item1).FailPost("");
                                         }
                                     }
                                     else
@@ -358,7 +358,7 @@ namespace PRS.Shared
                                                 x.Item2?.CommitmentID.Equals(line.CommitmentID) ?? false);
                                         if (purchaseOrder != null)
                                         {
-                                            purchaseOrder.Item1.FailPost("");
+                                            ((IPostable)purchaseOrder.Item1).FailPost("");
                                         }
                                     }
                                     else
@@ -376,7 +376,7 @@ namespace PRS.Shared
                         if (MessageBox.Show("Do you wish to cancel the export?", "Cancel Export?",
                                 MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                         {
-                            throw new Postable.PostCancelledException();
+                            throw new ObmeLor.Core.Postable.PostCancelledException();
                         }
                     }
                 } while (MessageBox.Show("Did everything post successfully?", "Successful?",
@@ -385,7 +385,7 @@ namespace PRS.Shared
                 return result;
             }
             // Cancelling the save dialog cancels the whole post, so nothing is marked as posted.
-            throw new Postable.PostCancelledException(); 
+            throw new ObmeLor.Core.Postable.PostCancelledException(); 
         }
 
         /// <summary>

@@ -22,6 +22,8 @@ public enum StockMovementTimberlineTransactionType
     MiscIssue = 3,
     [Description("Miscellaneous Return")]
     MiscReceipt = 4,
+    [Description("Inventory Cost")]
+    IVCost = MiscIssue,
     
 }
 

@@ -542,7 +542,7 @@ public class TimesheetTimberlinePoster :
                     // mark all timesheets of the group as failed
                     foreach (var sheet in relatedSheets)
                     {
-                        sheet.FailPost("Post cancelled by script.");
+                        ((IPostable)sheet).FailPost("Post cancelled by script.");
                     }
                 }
             }

@@ -88,7 +88,7 @@ namespace PRS.Shared
                 // If any link from a table to this type cascades, the whole row is deleted, so
                 // that table is listed only as a cascade and its other links are dropped from the
                 // set-null list. Links before the cascading one are discarded as well.
-                foreach (var link in CoreUtils.PropertyList(table, x => x.PropertyType == linkclass))
+                foreach (var link in CoreUtils.PropertyList(table, x => x.PropertyType == linkclass).Values)
                 {
                     string linkstr = $"{link.Name}.ID";
                     var attr = link.GetCustomAttributes(typeof(EntityRelationshipAttribute), true).FirstOrDefault();

@@ -6,7 +6,6 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.IO;
 using ObmeLor.Database;
 using System.Linq.Expressions;
 using ObmeLor.Wpf;

@@ -3,7 +3,6 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Database;
-using ObmeLor.IO;
 using Selnoto.Classes;
 
 namespace PRS.Shared;

@@ -45,7 +45,7 @@ namespace PRS.Shared
                 FileName = $"{id}.formdocument",
                 Data = data
             };
-            DbFactory.NewProvider().Save(document);
+            DbFactory.NewProvider(Logger.Main).Save(document);
             return id;
         }
 
@@ -219,7 +219,7 @@ namespace PRS.Shared
                             {
                                 // Reached only when the string is neither a GUID nor the JSON
                                 // tuple; bad Base-64 throws.
-                                var imageData = Convert.FromBase64String(str);
+                                var imageData = System.Convert.FromBase64String(str);
                                 return ConvertImage(imageData);
                             }
                             catch (Exception ex)
@@ -240,7 +240,7 @@ namespace PRS.Shared
                 // Any numeric type is accepted; Convert.ToInt32 rounds fractional values and
                 // throws if the value is out of the Int32 range.
                 if (CoreUtils.IsNumeric(value.GetType()))
-                    return Convert.ToInt32(value);
+                    return System.Convert.ToInt32(value);
                 if (Int32.TryParse(value as String, out int result))
                     return result;
                 if (value is not null)
@@ -297,7 +297,7 @@ namespace PRS.Shared
                     {
                         try
                         {
-                            var data = Convert.FromBase64String(item);
+                            var data = System.Convert.FromBase64String(item);
                             mediaValues.Add(ConvertImage(data));
                         }
                         catch
@@ -374,7 +374,7 @@ namespace PRS.Shared
                             // Base 64?
                             try
                             {
-                                var videoData = Convert.FromBase64String(str);
+                                var videoData = System.Convert.FromBase64String(str);
                                 return ConvertVideo(videoData);
                             }
                             catch (Exception ex)

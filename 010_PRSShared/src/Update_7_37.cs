@@ -46,15 +46,15 @@ public class Update_7_37 : DatabaseUpdateScript
             var formtype = formTypes[i];
             // Setout property names are used for every form type, so each type is assumed to have
             // same-named properties.
-            var filter = Filter.Create(formtype, nameof(Setout.Processed)).IsEqualTo(true)
-                .And(nameof(Setout.FormProcessed)).IsEqualTo(DateTime.MinValue);
+            var filter = Filter.Create(formtype, "Processed").IsEqualTo(true)
+                .And(nameof(SetoutForm.FormProcessed)).IsEqualTo(DateTime.MinValue);
             var columns = Columns
                 .None(formtype)
-                .Add(nameof(Setout.ID))
-                .Add(nameof(Setout.Processed))
-                .Add(nameof(Setout.FormProcessed))
-                .Add(nameof(Setout.LastUpdate));
-            var data = DbFactory.NewProvider()
+                .Add(nameof(SetoutForm.ID))
+                .Add("Processed")
+                .Add(nameof(SetoutForm.FormProcessed))
+                .Add(nameof(SetoutForm.LastUpdate));
+            var data = DbFactory.NewProvider(Logger.Main)
                 .Query(formtype, filter, columns)
                 .Rows.Select(r => r.ToObject(formtype))
                 .OfType<Entity>()
@@ -64,12 +64,12 @@ public class Update_7_37 : DatabaseUpdateScript
 
             foreach (var item in data)
             {
-                var lastUpdateValue = CoreUtils.GetPropertyValue(item, nameof(Setout.LastUpdate));
-                CoreUtils.SetPropertyValue(item, nameof(Setout.FormProcessed), lastUpdateValue);
-                CoreUtils.SetPropertyValue(item, nameof(Setout.Processed), false);
+                var lastUpdateValue = CoreUtils.GetPropertyValue(item, nameof(SetoutForm.LastUpdate));
+                CoreUtils.SetPropertyValue(item, nameof(SetoutForm.FormProcessed), lastUpdateValue);
+                CoreUtils.SetPropertyValue(item, "Processed", false);
             }
 
-            DbFactory.NewProvider().Save(formtype, data);
+            DbFactory.NewProvider(Logger.Main).Save(formtype, data);
             Logger.Send(LogType.Information, "", $"{data.Length} {formtype.Name}s processed");
         }
     }
@@ -87,7 +87,7 @@ public class Update_7_37 : DatabaseUpdateScript
             .Add<Guid>(x => x.SiteLead.ID)
             .Add("ManagerLink.ID")
             .Add("EmployeeLink.ID");
-        var data = DbFactory.NewProvider().Query(typeof(Job), null, columns).ToObjects<Job>().ToList();
+        var data = DbFactory.NewProvider(Logger.Main).Query(typeof(Job), null, columns).ToObjects<Job>().ToList();
         foreach (var item in data)
         {
             // A non-Guid or missing old value becomes Guid.Empty, which also clears ProjectLead.
@@ -102,7 +102,7 @@ public class Update_7_37 : DatabaseUpdateScript
         var changed = data.Where(x => x.IsChanged()).ToArray();
         if (changed.Any())
         {
-            DbFactory.NewProvider().Save(changed);
+            DbFactory.NewProvider(Logger.Main).Save(changed);
         }
         
         Logger.Send(LogType.Information, "", $"{data.Count} {typeof(Job).Name}s processed");

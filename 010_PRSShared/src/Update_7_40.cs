@@ -23,12 +23,12 @@ public class Update_7_40 : DatabaseUpdateScript
     private void UpdateRequitionItemJobLinks()
     {
         // Loads every requisition's job ID into memory once so items need no further queries.
-        var requistions = DbFactory.NewProvider()
+        var requistions = DbFactory.NewProvider(Logger.Main)
             .Query<Requisition>(null, 
                 Columns.None<Requisition>()
                     .Add(x => x.ID)
                     .Add(x => x.JobLink.ID)
-                ).ToDictionary(
+                ).ToObjects<Requisition>().ToDictionary(
                     x => x.ID, 
                     x => x.JobLink.ID);
         
@@ -40,7 +40,7 @@ public class Update_7_40 : DatabaseUpdateScript
             .Add(x => x.RequisitionLink.Archived)
             .Add(x => x.JobLink.ID)
             .Add("Job.ID");
-        var items = DbFactory.NewProvider().Query(typeof(RequisitionItem), filter, columns).Rows.Select(r => r.ToObject<RequisitionItem>()).ToArray();
+        var items = DbFactory.NewProvider(Logger.Main).Query(typeof(RequisitionItem), filter, columns).Rows.Select(r => r.ToObject<RequisitionItem>()).ToArray();
         foreach (var item in items)
         {
             // An unknown requisition leaves jobID as Guid.Empty, so the item stays without a job.
@@ -50,7 +50,7 @@ public class Update_7_40 : DatabaseUpdateScript
             CoreUtils.SetPropertyValue(item, "Job.ID", jobID);
         }
         
-        DbFactory.NewProvider().Save(items);
+        DbFactory.NewProvider(Logger.Main).Save(items);
         Logger.Send(LogType.Information, "", $"{items.Length} requisition items processed");
     }
 }

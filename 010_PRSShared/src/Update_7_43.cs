@@ -16,7 +16,7 @@ public class Update_7_43 : DatabaseUpdateScript
     {
         var filter = Filter<GlobalSettings>.Where(x => x.Section).IsEqualTo("CoreFilterDefinitions");
         var columns = Columns.None<GlobalSettings>().Add(x => x.ID).Add(x => x.Contents);
-        var settingsToUpdate = DbFactory.NewProvider().Query(filter, columns).ToObjects<GlobalSettings>().ToList();
+        var settingsToUpdate = DbFactory.NewProvider(Logger.Main).Query(filter, columns).ToObjects<GlobalSettings>().ToList();
 
         foreach (var item in settingsToUpdate)
         {
@@ -36,7 +36,7 @@ public class Update_7_43 : DatabaseUpdateScript
             item.Contents = Serialization.Serialize(definitions);
         }
         
-        DbFactory.NewProvider().Save(settingsToUpdate);
+        DbFactory.NewProvider(Logger.Main).Save(settingsToUpdate);
         return true;
     }
 }

@@ -122,13 +122,13 @@ namespace PRS.Shared
             // Category is read and written by name through the untyped query, since the typed
             // columns here do not reference it as a member.
             var list = DbFactory.NewProvider(Logger.Main).Query(typeof(Kanban),
-                (IFilter)new Filter<Kanban>(nameof(Kanban.Category)).IsNotEqualTo(""),
-                Columns.None<Kanban>().Add(x => x.ID).Add(x => x.Status).Add(nameof(Kanban.Category))).ToList<Kanban>();
+                (IFilter)new Filter<Kanban>("Category").IsNotEqualTo(""),
+                Columns.None<Kanban>().Add(x => x.ID).Add(x => x.Status).Add("Category")).ToList<Kanban>();
 
             foreach (var kanban in list)
             {
-                kanban.Status = CalculateStatus(kanban.GetPropertyValue(nameof(Kanban.Category)) as string);
-                kanban.SetPropertyValue(nameof(Kanban.Category), "");
+                kanban.Status = CalculateStatus(kanban.GetPropertyValue("Category") as string);
+                kanban.SetPropertyValue("Category", "");
             }
 
             DbFactory.NewProvider(Logger.Main).Save(list);

@@ -207,7 +207,7 @@ namespace PRS.Shared
             var provider = DbFactory.NewProvider(Logger.Main);
             var table = provider.Query<Job>(
                 Filter.All<Job>(),
-                Columns.None<Job>().Add(x => x.ID).Add(x => x.ProjectType.ID).Add(nameof(Job.JobType))
+                Columns.None<Job>().Add(x => x.ID).Add(x => x.ProjectType.ID).Add("JobType")
             );
             Logger.Send(LogType.Information, "", $"Backfilling ProjectType for {table.Rows.Count} jobs.");
 
@@ -229,7 +229,7 @@ namespace PRS.Shared
                 if (job.ProjectType.ID != Guid.Empty)
                     continue;
                 // JobType is read by name, and a missing value is treated as a project job.
-                var jobType = (JobType?)job.GetPropertyValue(nameof(Job.JobType)) ?? JobType.Project;
+                var jobType = (JobType?)job.GetPropertyValue("JobType") ?? JobType.Project;
                 job.ProjectType.ID = jobType == JobType.Service ? serviceID : projectID;
                 // Only jobs whose ProjectType actually changed are queued; they are saved 100 at a
                 // time, and the final Flush writes the remainder.

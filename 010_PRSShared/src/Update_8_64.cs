@@ -31,7 +31,7 @@ namespace PRS.Shared
             var statuses = provider.Query<InvoiceStatus>(
                 new Filter<InvoiceStatus>().All(),
                 Columns.All<InvoiceStatus>()
-            ).ToArray();
+            ).ToArray<InvoiceStatus>();
 
             // When statuses already exist none are created; the preferred target is the service
             // default, then any approved status, then the first one returned.
@@ -96,7 +96,7 @@ namespace PRS.Shared
                 Columns.None<Invoice>()
                     .Add(x => x.ID)
                     .Add(x => x.Status.ID)
-            ).ToList().ToQueue();
+            ).ToList<Invoice>().ToQueue();
 
             var count = invoices.Count;
             var current = 0;

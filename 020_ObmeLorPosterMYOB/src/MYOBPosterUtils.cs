@@ -234,12 +234,12 @@ public static partial class MYOBPosterUtils
             // Unwrapped so the caller sees the exception the script raised, not the reflection
             // wrapper around it.
             if (e.InnerException is not null)
-                return Result<Exception>.Error(e.InnerException);
-            return Result<Exception>.Error(e);
+                return Result.Error(e.InnerException);
+            return Result.Error<Exception>(e);
         }
         catch (Exception e)
         {
-            return Result<Exception>.Error(e);
+            return Result.Error(e);
         }
     } 
 }

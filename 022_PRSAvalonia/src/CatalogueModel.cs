@@ -23,8 +23,8 @@ public class CatalogueModel : CoreRepository<CatalogueModel, CatalogueShell, Sto
     {
         // Both arrays are copied before the holding table is cleared, because the merged rows are
         // written back into that same table.
-        var products = query.Get<ProductInstance>().ToArray();
-        var holdings = query.Get<StockHolding>().ToArray();
+        var products = query.Get<ProductInstance>().ToArray<ProductInstance>();
+        var holdings = query.Get<StockHolding>().ToArray<StockHolding>();
 
         var result = query.Get<StockHolding>();
         result.Rows.Clear();

@@ -6,24 +6,13 @@ using System.Timers;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Components.FormsEditor;
 using ObmeLor.Avalonia.Platform;
-using ObmeLor.Avalonia.Services;
 using ObmeLor.Clients;
-using ObmeLor.Clients.Integrations;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Integration;
-using ObmeLor.Integration.MailerSend;
 using ObmeLor.Logging;
-using ObmeLor.RPC;
-using ObmeLor.Scheduler;
 using Microsoft.Maui.Devices.Sensors;
-using PRS.Avalonia.Components.FormsEditor;
-using PRS.Avalonia.Modules.Booking;
-using PRS.Shared;
-using PRS.Shared.Definitions;
-using PRS.Shared.Fields;
 
 namespace PRS.Avalonia;
 

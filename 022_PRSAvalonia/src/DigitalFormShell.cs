@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using ObmeLor.Core;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 
 #nullable enable
 

@@ -1,7 +1,6 @@
 using System;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using ObmeLor.Client;
 
 namespace PRS.Avalonia;
 

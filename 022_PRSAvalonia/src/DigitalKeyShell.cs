@@ -1,7 +1,6 @@
 using ObmeLor.Core;
 using ObmeLor.Avalonia;
 using Selnoto.Classes;
-using ObmeLor.Client;
 
 #nullable enable
 

@@ -1,7 +1,6 @@
 using System;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using ObmeLor.Client;
 
 #nullable enable
 
@@ -13,7 +12,7 @@ namespace PRS.Avalonia;
 /// </summary>
 public class DocumentModel : CoreRepository<DocumentModel, DocumentShell, global::ObmeLor.Core.Document>
 {
-    public DocumentModel(IModelHost host, Func<Filter<global::ObmeLor.Core.Document>?> filter, Func<string?>? filename)
+    public DocumentModel(IModelHost host, Func<Filter<global::ObmeLor.Core.Document>?> filter, Func<string?>? filename = null)
         : base(host, filter, filename)
     {
     }

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using ObmeLor.Client;
 
 namespace PRS.Avalonia;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
 using Selnoto.Classes;
-using ObmeLor.Client;
 
 #nullable enable
 

@@ -2,7 +2,6 @@ using System;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using ObmeLor.Client;
 
 namespace PRS.Avalonia;
 

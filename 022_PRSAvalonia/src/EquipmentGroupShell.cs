@@ -2,7 +2,6 @@ using System;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
 using Selnoto.Classes;
-using ObmeLor.Client;
 
 #nullable enable
 

@@ -1,6 +1,5 @@
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using System;
 

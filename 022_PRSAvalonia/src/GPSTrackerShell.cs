@@ -1,6 +1,5 @@
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Renderers;
 using System;
 
 namespace PRS.Avalonia;

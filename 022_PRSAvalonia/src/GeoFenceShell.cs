@@ -2,7 +2,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Renderers;
 using ObmeLor.Core;
 using System;
 using System.Linq;

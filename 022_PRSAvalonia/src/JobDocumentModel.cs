@@ -17,7 +17,7 @@ namespace PRS.Avalonia
 	/// </summary>
 	public class JobDocumentSetModel : CoreRepository<JobDocumentSetModel, JobDocumentSetShell, JobDocumentSetMileStoneFile>
 	{
-		public JobDocumentSetModel(IModelHost host, Func<Filter<JobDocumentSetMileStoneFile>> filter, Func<string>? filename) : base(host, filter, filename)
+		public JobDocumentSetModel(IModelHost host, Func<Filter<JobDocumentSetMileStoneFile>> filter, Func<string>? filename = null) : base(host, filter, filename)
 		{
 		}
 	}

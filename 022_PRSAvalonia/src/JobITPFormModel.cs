@@ -16,4 +16,6 @@ public class JobITPFormModel : DigitalFormInstanceModel<JobITPFormModel, JobITPF
     {
         
     }
+
+    public static Filter<JobITPForm> JobFilter(Guid? jobID) => Filter<JobITPForm>.Where(x => x.Parent.Job.ID).IsEqualTo(jobID);
 }

@@ -15,4 +15,6 @@ public class JobITPModel : CoreRepository<JobITPModel, JobITPShell, JobITP>
     public JobITPModel(IModelHost host, Func<Filter<JobITP>> filter, Func<string>? filename = null) : base(host, filter, filename)
     {
     }
+
+    public static Filter<JobITP> JobFilter(Guid? jobID) => Filter<JobITP>.Where(x => x.Job.ID).IsEqualTo(jobID);
 }

@@ -10,7 +10,7 @@ namespace PRS.Avalonia;
 /// </summary>
 public class JobModel : CoreRepository<JobModel, JobShell, Job>
 {
-    public JobModel(IModelHost host, Func<Filter<Job>> filter, Func<string> filename) : base(host, filter, filename)
+    public JobModel(IModelHost host, Func<Filter<Job>> filter, Func<string>? filename = null) : base(host, filter, filename)
     {
         
     }

@@ -51,7 +51,7 @@ namespace PRS.Avalonia
             base.AfterLoad(query);
             // Each item is keyed by its own ID and hung under its Parent.ID, giving the nested
             // order of agenda items.
-            Agenda.Load(query.Get<MeetingItem>(),x => x.ID, x => x.Parent.ID);
+            Agenda.Load<MeetingItem>(query.Get<MeetingItem>(),x => x.ID, x => x.Parent.ID);
         }
 
         

@@ -6,7 +6,6 @@ using Selnoto.Classes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.ImageEditor.ImageCropper;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia
@@ -17,7 +16,7 @@ namespace PRS.Avalonia
     /// </summary>
     public class ProductModel : CoreRepository<ProductModel, ProductShell, Product>
     {
-        public ProductModel(IModelHost host, Func<Filter<Product>> filter, Func<string> filename) : base(host, filter, filename)
+        public ProductModel(IModelHost host, Func<Filter<Product>> filter, Func<string>? filename = null) : base(host, filter, filename)
         {
         }
         
@@ -66,19 +65,19 @@ namespace PRS.Avalonia
         /// These dimension values read the row directly by expression instead of by name, so they
         /// must match the DefaultInstance.Dimensions mappings below.
         /// </summary>
-        public double DimensionsQuantity => Row.Get<double>((x) => x.DefaultInstance.Dimensions.Quantity);
+        public double DimensionsQuantity => Row.Get<Product, double>((x) => x.DefaultInstance.Dimensions.Quantity);
 
-        public double DimensionsLength => Row.Get<double>((x) => x.DefaultInstance.Dimensions.Length);
+        public double DimensionsLength => Row.Get<Product, double>((x) => x.DefaultInstance.Dimensions.Length);
 
-        public double DimensionsWidth => Row.Get<double>((x) => x.DefaultInstance.Dimensions.Width);
+        public double DimensionsWidth => Row.Get<Product, double>((x) => x.DefaultInstance.Dimensions.Width);
 
-        public double DimensionsHeight => Row.Get<double>((x) => x.DefaultInstance.Dimensions.Height);
+        public double DimensionsHeight => Row.Get<Product, double>((x) => x.DefaultInstance.Dimensions.Height);
 
-        public double DimensionsWeight => Row.Get<double>((x) => x.DefaultInstance.Dimensions.Weight);
+        public double DimensionsWeight => Row.Get<Product, double>((x) => x.DefaultInstance.Dimensions.Weight);
 
-        public double DimensionsValue => Row.Get<double>((x) => x.DefaultInstance.Dimensions.Value);
+        public double DimensionsValue => Row.Get<Product, double>((x) => x.DefaultInstance.Dimensions.Value);
 
-        public string DimensionsUnitSize => Row.Get<string>((x) => x.DefaultInstance.Dimensions.UnitSize);
+        public string DimensionsUnitSize => Row.Get<Product, string>((x) => x.DefaultInstance.Dimensions.UnitSize);
         public double AverageCost => Get<double>();
         public double Units => Get<double>();
         public double TotalStock => Get<double>();

@@ -6,15 +6,10 @@ using ObmeLor.Core;
 namespace PRS.Avalonia
 {
     /// <summary>
-    /// Shell over a product group row; Code and Description are read-only views of the mapped
-    /// columns, while Selected is held only in this object and never written back.
+    /// Selected is held only in this object and never written back.
     /// </summary>
-    public class ProductGroupShell : Shell<ProductGroupModel, ProductGroup>
+    public partial class ProductGroupShell
     {
-        public string Code => Get<string>("Code");
-        
-        public string Description => Get<string>("Description");
-
         private bool _selected;
 
         /// <summary>
@@ -25,11 +20,5 @@ namespace PRS.Avalonia
             get => _selected;
             set => SetProperty(ref _selected, value);
         }
-
-        protected override void ConfigureColumns(ShellColumns<ProductGroupModel, ProductGroup> columns)
-            => columns
-                .Map("ID", x => x.ID)
-                .Map("Code", x => x.Code)
-                .Map("Description", x => x.Description);
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Common.ControlGenerator;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia

@@ -8,8 +8,6 @@ using Selnoto.Classes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Common.ControlGenerator.Factories;
-using ObmeLor.Avalonia.DynamicGridSource;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia

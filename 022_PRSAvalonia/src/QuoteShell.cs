@@ -4,7 +4,6 @@ using Selnoto.Classes;
 using System;
 
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Common;
 using ObmeLor.Core;
 using Avalonia.Controls.Notifications;
 using Avalonia;

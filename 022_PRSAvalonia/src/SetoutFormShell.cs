@@ -16,6 +16,8 @@ namespace PRS.Avalonia
         public SetoutFormModel(IModelHost host, Func<Filter<SetoutForm>> filter, Func<String>? filename = null) : base(host, filter, filename)
         {
         }
+
+        public static Filter<SetoutForm> JobFilter(Guid? jobID) => Filter<SetoutForm>.Where(x => x.Parent.Job.ID).IsEqualTo(jobID);
     }
     /// <summary>
     /// All behaviour comes from the generic form-instance shell.

@@ -4,7 +4,6 @@ using ObmeLor.Avalonia;
 using ObmeLor.Core;
 
 using Selnoto.Classes;
-using Selnoto.Assets;
 
 namespace PRS.Avalonia
 {
@@ -13,6 +12,8 @@ namespace PRS.Avalonia
         public SetoutModel(IModelHost host, Func<Filter<Setout>> filter, Func<String>? filename = null) : base(host, filter, filename)
         {
         }
+
+        public static Filter<Setout> JobFilter(Guid? jobID) => Filter<Setout>.Where(x => x.Job.ID).IsEqualTo(jobID);
     }
     /// <summary>
     /// Setout view carrying its job's ID, number and name alongside its own fields.

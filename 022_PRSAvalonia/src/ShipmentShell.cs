@@ -3,7 +3,6 @@ using System;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
 
-using Selnoto.Assets;
 using Selnoto.Classes;
 
 namespace PRS.Avalonia

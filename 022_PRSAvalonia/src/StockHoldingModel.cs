@@ -17,7 +17,7 @@ namespace PRS.Avalonia
     {
         private CoreTable? _movements;
         
-        public StockHoldingModel(IModelHost host, Func<Filter<StockHolding>> filter, Func<string> cachefile) : base(host, filter, cachefile)
+        public StockHoldingModel(IModelHost host, Func<Filter<StockHolding>> filter, Func<string>? cachefile = null) : base(host, filter, cachefile)
         {
         }
 

@@ -4,13 +4,11 @@ using Avalonia;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Selnoto.Classes;
-using DialogHost;
+using DialogHostAvalonia;
 using ObmeLor.Avalonia;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
-using ObmeLor.DynamicGrid;
-using ObmeLor.Wpf;
 
 namespace PRS.Avalonia;
 

@@ -8,8 +8,6 @@ using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using ObmeLor.Wpf;
-using ObmeLor.DynamicGrid;
 using Avalonia.Controls;
 
 namespace PRS.Avalonia;

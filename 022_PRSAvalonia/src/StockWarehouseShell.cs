@@ -5,9 +5,7 @@ using Avalonia;
 using Avalonia.Interactivity;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Wpf;
 using ObmeLor.Core;
-using ObmeLor.DynamicGrid;
 using ObmeLor.Clients;
 
 

@@ -5,8 +5,6 @@ using Avalonia.Interactivity;
 using ObmeLor.Avalonia;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using ObmeLor.Wpf;
-using ObmeLor.DynamicGrid;
 using Avalonia.Controls;
 using Selnoto.Classes;
 

@@ -2,8 +2,8 @@ using Avalonia.Media;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using DialogHost.Avalonia;
 
+using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 
 using PRS.Avalonia.Modules;

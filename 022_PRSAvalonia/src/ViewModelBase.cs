@@ -6,7 +6,6 @@ namespace PRS.Avalonia
     using System.Threading;
     using System.Threading.Tasks;
 
-    using PRS.Logic;
 
     using CommunityToolkit.Mvvm.Input;
     using CommunityToolkit.Mvvm.ComponentModel;
@@ -15,7 +14,6 @@ namespace PRS.Avalonia
     using ObmeLor.Avalonia;
     using ObmeLor.Avalonia.Dialogs;
     using ObmeLor.Avalonia.Components;
-    using ObmeLor.Avalonia.Editors.Password;
     using ObmeLor.Avalonia.Platform;
     using System.Linq;
     using ObmeLor.Logging;
@@ -24,7 +22,7 @@ namespace PRS.Avalonia
     /// Base for app screens: shares one data connection and the saved database profiles, refreshes
     /// data on a timer while shown, and asks before leaving unsaved edits.
     /// </summary>
-    public abstract class ViewModelBase : ObservableValidator, IViewModelBase
+    public abstract partial class ViewModelBase : ObservableValidator, IViewModelBase
     {
         public enum ConfirmChangesResult
         {

@@ -23,6 +23,7 @@ public enum ConnectionStatus
     Disconnected,
     Connecting,
     Connected,
+    Logged_In = Connected, Online = Connected,
 }
 
 /// <summary>
@@ -87,11 +88,11 @@ public interface ICoreRepository : System.ComponentModel.INotifyPropertyChanged,
     /// <summary>
     /// Refreshes the Repository with the results of a search - possibly not changed, but the observable collection has changed
     /// </summary>
-    ICoreRepository Refresh(bool force);
+    ICoreRepository Refresh(bool force = true);
     /// <summary>
     /// Refreshes the Repository with the results of a search - possibly not changed, but the observable collection has changed
     /// </summary>
-    Task<ICoreRepository> RefreshAsync(bool force);
+    Task<ICoreRepository> RefreshAsync(bool force = true);
     /// <summary>
     /// Refreshes the Repository with the results of a search - possibly not changed, but the observable collection has changed
     /// </summary>

@@ -274,7 +274,7 @@ namespace ObmeLor.Avalonia
             NotifyChanged();
         }
         
-        public virtual ICoreRepository Refresh(bool force)
+        public virtual ICoreRepository Refresh(bool force = true)
         {
             DoRefresh(force);
             AfterRefresh();
@@ -406,7 +406,7 @@ namespace ObmeLor.Avalonia
             foreach (var item in Items) item.IsSelected = selectedIDs.Contains(item.ID);
         }
         
-        public async Task<ICoreRepository> RefreshAsync(bool force)
+        public async Task<ICoreRepository> RefreshAsync(bool force = true)
         {
             await DoRefreshAsync(force).ConfigureAwait(false);
             Loaded = true;

@@ -55,6 +55,12 @@ public class ShellColumns<TParent, TEntity> : IShellColumns<TEntity> where TEnti
     }
 
     /// <summary>
+    /// The same, naming the shell property by a lambda that reads it, e.g. () => JobNumber.
+    /// </summary>
+    public ShellColumns<TParent, TEntity> Map<T>(Expression<Func<T>> property, Expression<Func<TEntity, object?>> expression)
+        => Map(((MemberExpression)property.Body).Member.Name, expression);
+
+    /// <summary>
     /// Linear search; returns the first shell name mapped to that entity path, or null.
     /// </summary>
     public string? FindShellProperty(string entityProperty)

@@ -7,7 +7,7 @@ namespace Selnoto.Classes
     /// Work activity that timesheets, assignments and leave refer to; changes are user-tracked.
     /// </summary>
     [UserTracking(typeof(User))]
-    public class Activity : Entity, IRemotable, IPersistent, IProblems<ManagedProblem>
+    public class Activity : Entity, IRemotable, IPersistent, IProblems<ManagedProblem>, IIssues
     {
         private string _Code;
         /// <summary>

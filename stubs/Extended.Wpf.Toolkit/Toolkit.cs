@@ -168,3 +168,5 @@ namespace Xceed.Wpf.Toolkit
 
 // A namespace a caller imports without using a type from it: it holds one internal marker so it exists.
 namespace Xceed.Wpf.Toolkit.PropertyGrid.Editors { internal static class NamespaceMarker { } }
+namespace Xceed.Wpf.Toolkit.Core.Input { internal static class NamespaceMarker { } }
+namespace Xceed.Wpf.Toolkit.Core.Utilities { internal static class NamespaceMarker { } }

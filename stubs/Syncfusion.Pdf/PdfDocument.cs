@@ -44,6 +44,19 @@ public class PdfDocument : PdfDocumentBase
 
     /// <summary>The pages of the document's first section, made when first asked for.</summary>
     public PdfSectionPageCollection Pages => _defaultPages.Value;
+
+    /// <summary>
+    /// Appends the pages startIndex to endIndex (both counted from 0) of another document; PDFsharp
+    /// takes pages only from a document opened for import, so the source is reopened that way.
+    /// </summary>
+    public void ImportPageRange(PdfDocumentBase source, int startIndex, int endIndex)
+    {
+        using var stream = new MemoryStream();
+        source.Document.Save(stream, false);
+        var import = PdfSharp.Pdf.IO.PdfReader.Open(stream, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        for (var i = startIndex; i <= endIndex; i++)
+            Document.AddPage(import.Pages[i]);
+    }
 }
 
 public enum PdfPageOrientation { Portrait, Landscape }

@@ -21,6 +21,8 @@ public class PdfLoadedDocument : PdfDocumentBase
 
     public PdfLoadedPageCollection Pages { get; }
 
+    public int PageCount => Document.PageCount;
+
     /// <summary>
     /// Asks for compressed content when saved.
     /// </summary>

@@ -21,6 +21,36 @@ namespace Syncfusion.UI.Xaml.Grid
         public object? OriginalSource { get; set; }
     }
 
+    public class AutoGeneratingColumnArgs : GridCancelEventArgs
+    {
+        public AutoGeneratingColumnArgs(GridColumn column) { Column = column; }
+        public GridColumn Column { get; set; }
+    }
+
+    /// <summary>Asks which cells a cell is merged with; Range stays null for an unmerged cell.</summary>
+    public class GridQueryCoveredRangeEventArgs : GridEventArgs
+    {
+        public RowColumnIndex RowColumnIndex { get; set; }
+        public object? Record { get; set; }
+        public CoveredCellInfo? Range { get; set; }
+        public bool Handled { get; set; }
+    }
+
+    public class CoveredCellInfo
+    {
+        public CoveredCellInfo(int left, int right, int top, int bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
+        public int Left { get; }
+        public int Right { get; }
+        public int Top { get; }
+        public int Bottom { get; }
+    }
+
+    public class CurrentCellActivatedEventArgs : GridEventArgs
+    {
+        public RowColumnIndex CurrentRowColumnIndex { get; set; }
+        public RowColumnIndex PreviousRowColumnIndex { get; set; }
+    }
+
     public class GridCellInfo
     {
         public GridCellInfo(GridColumn? column, object? rowData, object? nodeEntry = null) { Column = column; RowData = rowData; }

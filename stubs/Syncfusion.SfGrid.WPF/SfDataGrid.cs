@@ -102,6 +102,8 @@ namespace Syncfusion.UI.Xaml.Grid
         public event EventHandler<GridFilterEventArgs>? FilterChanged;
         public event EventHandler<QueryRowHeightEventArgs>? QueryRowHeight;
         public event EventHandler<GridItemsSourceChangedEventArgs>? ItemsSourceChanged;
+        public event EventHandler<AutoGeneratingColumnArgs>? AutoGeneratingColumn;
+        public event EventHandler<GridQueryCoveredRangeEventArgs>? QueryCoveredRange;
 
         protected virtual void OnItemsSourceChanged()
         {

@@ -22,6 +22,21 @@ namespace Syncfusion.UI.Xaml.Maps
         public double MinZoom { get; set; } = 1;
         public double MaxZoom { get; set; } = 20;
         public ObservableCollection<ImageryLayer> Layers { get; }
+
+        /// <summary>Raised by zooming and panning with the mouse, which this stand-in does not draw.</summary>
+        public event EventHandler<ZoomEventArgs>? ZoomedIn;
+        public event EventHandler<ZoomEventArgs>? ZoomedOut;
+        public event EventHandler<PanEventArgs>? Panned;
+    }
+
+    public class ZoomEventArgs : EventArgs
+    {
+        public double PreviousLevel { get; set; }
+        public double CurrentLevel { get; set; }
+    }
+
+    public class PanEventArgs : EventArgs
+    {
     }
 
     /// <summary>A tiled layer centred on a latitude (X) and longitude (Y).</summary>

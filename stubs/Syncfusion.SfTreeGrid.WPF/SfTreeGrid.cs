@@ -65,6 +65,8 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         }
 
         public object? ItemsSource { get => GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
+        /// <summary>The mapping name of the column that shows the expander.</summary>
+        public string ExpanderColumn { get; set; } = "";
         public object? SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
         public ObservableCollection<object> SelectedItems { get; } = new();
         public TreeGridColumns Columns { get; set; } = new();
@@ -110,6 +112,8 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         public event EventHandler<TreeGridItemsSourceChangedEventArgs>? ItemsSourceChanged;
         public event EventHandler<NodeExpandedEventArgs>? NodeExpanded;
         public event EventHandler<NodeCollapsedEventArgs>? NodeCollapsed;
+        public event EventHandler<NodeCollapsingEventArgs>? NodeCollapsing;
+        public event EventHandler<CurrentCellActivatedEventArgs>? CurrentCellActivated;
 
         protected virtual void OnItemsSourceChanged()
         {
@@ -227,6 +231,7 @@ namespace Syncfusion.UI.Xaml.TreeGrid
     public class TreeGridItemsSourceChangedEventArgs : GridEventArgs { }
     public class NodeExpandedEventArgs : GridEventArgs { public TreeNode? Node { get; set; } }
     public class NodeCollapsedEventArgs : GridEventArgs { public TreeNode? Node { get; set; } }
+    public class NodeCollapsingEventArgs : System.ComponentModel.CancelEventArgs { public TreeNode? Node { get; set; } }
 
     public class TreeGridRowDragDropController
     {

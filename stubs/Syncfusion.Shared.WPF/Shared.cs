@@ -131,7 +131,7 @@ namespace Syncfusion.Windows.Shared
     }
 
     public enum DateTimePattern { ShortDate, LongDate, ShortTime, LongTime, FullDateTime, CustomPattern }
-    public enum DropDownViews { Combined, Classic, Time, TimePage, Date }
+    public enum DropDownViews { Combined, Classic, Time, TimePage, Date, Calendar }
 
     /// <summary>A date and time text box; DateTimeChanged fires when DateTime changes.</summary>
     public class DateTimeEdit : TextBox
@@ -184,6 +184,8 @@ namespace Syncfusion.Windows.Shared
         }
     }
 
+    /// <summary>A month calendar.</summary>
+    public class CalendarEdit : System.Windows.Controls.Calendar { }
     public class ChromelessWindow : Window { }
 
     /// <summary>An ICommand over a delegate.</summary>

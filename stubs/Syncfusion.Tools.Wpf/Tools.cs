@@ -53,8 +53,44 @@ namespace Syncfusion.Windows.Tools.Controls
     }
 
     public class RibbonWindow : Window { }
+
+    public class TabItemExt : TabItem { }
+
+    public class AfterLabelEditEventArgs : EventArgs
+    {
+        public AfterLabelEditEventArgs(TabItemExt tabItem, object headerAfterEdit) { TabItem = tabItem; HeaderAfterEdit = headerAfterEdit; }
+        public TabItemExt TabItem { get; }
+        public object HeaderAfterEdit { get; }
+    }
+
+    public class CloseTabEventArgs : EventArgs
+    {
+        public TabItemExt? TargetTabItem { get; set; }
+    }
+
+    /// <summary>A tab control that reports index changes as a property change; in-place renaming of headers is not drawn here.</summary>
+    public class TabControlExt : TabControl
+    {
+        public bool EnableLabelEdit { get; set; }
+        public event EventHandler<AfterLabelEditEventArgs>? AfterLabelEdit;
+        public event PropertyChangedCallback? SelectedIndexChanged;
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            SelectedIndexChanged?.Invoke(this, new DependencyPropertyChangedEventArgs(SelectedIndexProperty, -1, SelectedIndex));
+        }
+    }
+    /// <summary>A separator between ribbon items.</summary>
+    public class RibbonSeparator : Separator { }
+    /// <summary>A ribbon button captioned by its Label.</summary>
+    public class RibbonButton : Button
+    {
+        public string? Label { get => Content as string; set => Content = value; }
+    }
 }
 
 // Namespaces the callers import without using a type from them: each holds one internal marker so it exists.
 namespace Syncfusion.Windows.Tools { internal static class NamespaceMarker { } }
 namespace Syncfusion.Windows.Tools.Controls.Notifications { internal static class NamespaceMarker { } }
+namespace Syncfusion.Windows.Tools.Implementation { internal static class NamespaceMarker { } }

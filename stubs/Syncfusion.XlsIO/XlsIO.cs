@@ -172,3 +172,6 @@ namespace Syncfusion.XlsIO.Implementation
         public void AutofitColumns() => _range.Worksheet.Columns(_range.FirstColumn().ColumnNumber(), _range.LastColumn().ColumnNumber()).AdjustToContents();
     }
 }
+
+// A namespace a caller imports without using a type from it: it holds one internal marker so it exists.
+namespace Syncfusion.XlsIO.Parser.Biff_Records { internal static class NamespaceMarker { } }

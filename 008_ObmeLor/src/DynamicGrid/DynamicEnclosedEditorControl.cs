@@ -15,6 +15,11 @@ public abstract class DynamicEnclosedEditorControl<TEntity, TEditor> : BaseDynam
 {
     public override bool Changed { get; set; }
 
+    /// <summary>
+    /// Values for other columns that the control sets, keyed by their column names.
+    /// </summary>
+    protected Dictionary<string, object?> OtherValues { get; } = new();
+
     protected abstract IEnumerable<KeyValuePair<string, object?>> GetChildValues();
 
     protected abstract object? GetChildValue(string property);
@@ -31,7 +36,7 @@ public abstract class DynamicEnclosedEditorControl<TEntity, TEditor> : BaseDynam
         if (!Loaded)
             return;
         Changed = true;
-        OnEditorValueChanged?.Invoke(this, new Dictionary<string, object?> { { $"{ColumnName}.{property}", GetChildValue(property) } });
+        OnEditorValueChanged?.Invoke(this, new Dictionary<string, object?>(OtherValues) { [$"{ColumnName}.{property}"] = GetChildValue(property) });
     }
 
     /// <summary>
@@ -52,7 +57,10 @@ public abstract class DynamicEnclosedEditorControl<TEntity, TEditor> : BaseDynam
 
     public override Dictionary<string, object?> GetValues()
     {
-        return GetChildValues().ToDictionary(x => $"{ColumnName}.{x.Key}", x => x.Value);
+        var values = GetChildValues().ToDictionary(x => $"{ColumnName}.{x.Key}", x => x.Value);
+        foreach (var (key, value) in OtherValues)
+            values[key] = value;
+        return values;
     }
 
     /// <summary>

@@ -19,7 +19,8 @@ namespace ObmeLor.DynamicGrid
     {
         Master = 1,
         Detail = 2,
-        Combined = 4
+        Combined = 4,
+        Grid = Master, Form = Detail, Split = Combined
     }
 
     /// <summary>

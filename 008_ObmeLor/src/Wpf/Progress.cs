@@ -2,6 +2,8 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace ObmeLor.WPF;
 
@@ -21,7 +23,11 @@ public class ProgressForm : Window
         ShowInTaskbar = false;
         Topmost = true;
         _message = new TextBlock { Text = message, Margin = new Thickness(30, 20, 30, 20), MinWidth = 250, TextAlignment = TextAlignment.Center };
-        Content = new Border { BorderBrush = System.Windows.Media.Brushes.Gray, BorderThickness = new Thickness(1), Child = _message };
+        var panel = new StackPanel();
+        if (Progress.DisplayImage is not null)
+            panel.Children.Add(new Image { Source = Progress.DisplayImage, MaxHeight = 200, Margin = new Thickness(10) });
+        panel.Children.Add(_message);
+        Content = new Border { BorderBrush = System.Windows.Media.Brushes.Gray, BorderThickness = new Thickness(1), Child = panel };
     }
 
     public string Message
@@ -38,6 +44,9 @@ public class ProgressForm : Window
 public static class Progress
 {
     private static ProgressForm? _form;
+
+    /// <summary>The splash image shown above the message of every progress window.</summary>
+    public static ImageSource? DisplayImage { get; set; }
 
     public static void Show(string message)
     {
@@ -92,4 +101,35 @@ public static class Progress
 
     public static void ShowModal(string message, Action<IProgress<string>> action)
         => ShowModal<bool>(message, progress => { action(progress); return true; });
+
+    /// <summary>
+    /// Runs the sections in order on the calling (UI) thread's dispatcher behind one modal progress
+    /// window, which shows each section's message while it runs.
+    /// </summary>
+    public static void ShowModal(params ProgressSection[] sections)
+    {
+        var dispatcher = Dispatcher.CurrentDispatcher;
+        ShowModal(sections.FirstOrDefault()?.Message ?? "", progress =>
+        {
+            foreach (var section in sections)
+            {
+                progress.Report(section.Message);
+                dispatcher.Invoke(section.Action);
+            }
+        });
+    }
+}
+
+/// <summary>One step of a modal progress run: the message shown while its action runs.</summary>
+public class ProgressSection
+{
+    public ProgressSection(string message, Action action)
+    {
+        Message = message;
+        Action = action;
+    }
+
+    public string Message { get; }
+
+    public Action Action { get; }
 }

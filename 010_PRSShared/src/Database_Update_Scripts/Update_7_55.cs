@@ -15,7 +15,7 @@ namespace PRS.Shared.Database_Update_Scripts
             // Saving through the Document store rewrites each record's Data. The query below
             // relies on this clearing or moving Data; otherwise the same first 1000 rows would be
             // fetched forever.
-            var store = DbFactory.FindStore<Document>(Guid.Empty, "", Platform.Shared_Code, CoreUtils.GetVersion(), Logger.New());
+            var store = DbFactory.FindStore<Document>(Guid.Empty, "", Platform.Service, CoreUtils.GetVersion(), Logger.New());
             var total = 0;
             // This must match the page size in the range below, because total counts whole pages.
             // The final page may be smaller, so total can overstate the count.
@@ -27,14 +27,14 @@ namespace PRS.Shared.Database_Update_Scripts
                         Filter<Document>.Where(x => x.Data).IsNotEqualTo(null).And(x => x.Data).IsNotEqualTo(Array.Empty<byte>()),
                         Columns.None<Document>().Add(x => x.ID).Add(x => x.Data),
                         range: CoreRange.Database(1000)
-                    ).ToList();
+                    ).ToList<Document>();
             
                 if (documents.Count == 0)
                 {
                     return true;
                 }
 
-                store.Save(documents);
+                store.Save(documents, "");
             
                 total += count;
 

@@ -40,7 +40,7 @@ namespace PRS.Shared.Database_Update_Scripts
         {
             Logger.Send(LogType.Information, "", $"- Updating Global Column Definitions");
             var settings = DbFactory.NewProvider(Logger.Main)
-                .Query<GlobalSettings>(GlobalSettings.Where(x => x.Section).IsEqualTo("DynamicGridColumns")).ToObjects<GlobalSettings>().ToArray();
+                .Query<GlobalSettings>(Filter<GlobalSettings>.Where(x => x.Section).IsEqualTo("DynamicGridColumns")).ToObjects<GlobalSettings>().ToArray();
 
             foreach (var setting in settings)
             {
@@ -66,7 +66,7 @@ namespace PRS.Shared.Database_Update_Scripts
         {
             Logger.Send(LogType.Information, "", $"- Updating User Column Definitions");
             var settings = DbFactory.NewProvider(Logger.Main)
-                .Query<UserSettings>(UserSettings.Where(x => x.Section).IsEqualTo("DynamicGridColumns")).ToObjects<UserSettings>().ToArray();
+                .Query<UserSettings>(Filter<UserSettings>.Where(x => x.Section).IsEqualTo("DynamicGridColumns")).ToObjects<UserSettings>().ToArray();
             foreach (var setting in settings)
             {
                 if (string.Equals(setting.Key, "Job"))

@@ -34,7 +34,7 @@ namespace PRS.Shared.Database_Update_Scripts
             {
                 var table = DbFactory.NewProvider(Logger.Main).Query(
                     typeof(StockMovement),
-                    StockMovement.Where(x => x.Type).IsEqualTo(null),
+                    Filter<StockMovement>.Where(x => x.Type).IsEqualTo(null),
                     Columns.None<StockMovement>()
                         .Add(x => x.ID)
                         .Add(x => x.Received)

@@ -46,9 +46,9 @@ namespace PRS.Shared.Database_Update_Scripts
                         x => x.Description
                     ).IsEqualTo(""),
                     Columns.Create<ICoreDigitalFormInstance>(entity)
-                        .Add(x => x.ID)
-                        .Add(x => x.Description)
-                        .Add(x => x.Form.Description)
+                        .Add<ICoreDigitalFormInstance>(x => x.ID)
+                        .Add<ICoreDigitalFormInstance>(x => x.Description)
+                        .Add<ICoreDigitalFormInstance>(x => x.Form.Description)
                 )
                     .ToObjects(entity)
                     .Cast<BaseObject>()

@@ -19,7 +19,7 @@ namespace PRS.Shared.Database_Update_Scripts
         private static void PopulateDone()
         {
             var items = DbFactory.NewProvider(Logger.Main)
-                .Query<RequisitionItem>(RequisitionItem.Where(x => x.Done).IsEqualTo(false).And(x => x.Picked).IsNotEqualTo(DateTime.MinValue),
+                .Query<RequisitionItem>(Filter<RequisitionItem>.Where(x => x.Done).IsEqualTo(false).And(x => x.Picked).IsNotEqualTo(DateTime.MinValue),
                     Columns.None<RequisitionItem>()
                         .Add(x => x.ID)
                         .Add(x => x.Picked)
@@ -39,7 +39,7 @@ namespace PRS.Shared.Database_Update_Scripts
         private static void UpdateUndeliveredItems()
         {
             var requisitions = DbFactory.NewProvider(Logger.Main)
-                .Query<Requisition>(Requisition.Where(x => x.TakenBy.ID).IsNotEqualTo(Guid.Empty),
+                .Query<Requisition>(Filter<Requisition>.Where(x => x.TakenBy.ID).IsNotEqualTo(Guid.Empty),
                     Columns.None<Requisition>()
                         .Add(x => x.ID)
                         .Add(x => x.Filled))
@@ -47,7 +47,7 @@ namespace PRS.Shared.Database_Update_Scripts
                 .ToDictionary(x => x.ID, x => x);
             var requisitionIDs = requisitions.Keys.ToArray();
             var items = DbFactory.NewProvider(Logger.Main)
-                .Query<DeliveryItem>(DeliveryItem.Where(x => x.DeliveredDate).IsEqualTo(DateTime.MinValue).And(x => x.RequisitionLink.ID).InList(requisitionIDs),
+                .Query<DeliveryItem>(Filter<DeliveryItem>.Where(x => x.DeliveredDate).IsEqualTo(DateTime.MinValue).And(x => x.RequisitionLink.ID).InList(requisitionIDs),
                     Columns.None<DeliveryItem>()
                         .Add(x => x.ID)
                         .Add(x => x.RequisitionLink.ID))
@@ -71,7 +71,7 @@ namespace PRS.Shared.Database_Update_Scripts
         private static void PopulateManufacturingPacketStageDescription()
         {
             var table = DbFactory.NewProvider(Logger.Main).Query<ManufacturingPacketStage>(
-                ManufacturingPacketStage.Where(x => x.Description).IsEqualTo(null),
+                Filter<ManufacturingPacketStage>.Where(x => x.Description).IsEqualTo(null),
                 Columns.None<ManufacturingPacketStage>()
                     .Add(x => x.ID)
                     .Add(x => x.Form.Description)

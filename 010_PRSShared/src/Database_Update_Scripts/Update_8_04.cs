@@ -18,7 +18,7 @@ internal class Update_8_04 : DatabaseUpdateScript
         Logger.Send(LogType.Information, "", "Correcting empty job field.");   
 
         var jobs = DbFactory.NewProvider(Logger.Main).Query<JobRequisitionItem>(
-            JobRequisitionItem.Where(x => x.Job.ID).IsEqualTo(Guid.Empty),
+            Filter<JobRequisitionItem>.Where(x => x.Job.ID).IsEqualTo(Guid.Empty),
             Columns.None<JobRequisitionItem>()
                 .Add(x => x.ID)
                 .Add(x => x.Job.ID)

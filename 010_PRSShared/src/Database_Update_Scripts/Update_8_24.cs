@@ -51,7 +51,7 @@ internal class Update_8_24 : DatabaseUpdateScript
                 .Add(x => x.ID)
                 .Add(x => x.Qty),
                 null, null, false, false)
-                .ToDictionary(x => x.ID, x => x.Qty);
+                .ToObjects<PurchaseOrderItem>().ToDictionary(x => x.ID, x => x.Qty);
             // The outer joins keep link rows whose requisition item or order item is missing;
             // those rows then get an empty job ID or a null quantity.
             var sql = "select jripoi.[purchaseorderitem.id], jripoi.[jobrequisitionitem.id], jri.[job.id], cast(poi.[qty] as double) as [qty] from jobrequisitionitempurchaseorderitem jripoi left outer join jobrequisitionitem jri on jripoi.[jobrequisitionitem.id] = jri.[id] left outer join purchaseorderitem poi on jripoi.[purchaseorderitem.id] = poi.[id]";

@@ -23,7 +23,7 @@ internal class Update_8_32 : DatabaseUpdateScript
 
         var kanbans = provider.Query<Kanban>(null, Columns.None<Kanban>()
                 .Add(x => x.ID)
-                .Add(x => x.Notes)).ToArray();
+                .Add(x => x.Notes)).ToArray<Kanban>();
         
         Utils.Utils.ProcessInChunks(kanbans, chunk => {
             foreach (var k in chunk)
@@ -78,7 +78,7 @@ internal class Update_8_32 : DatabaseUpdateScript
         Event[] events = provider.Query<Event>(null, Columns.None<Event>()
             .Add(x => x.ID)
             .Add(x => x.Enabled),
-            null, null, false, false).ToArray();
+            null, null, false, false).ToArray<Event>();
         foreach (var e in events)
         {
             // Visible is set as well as Enabled, although only Enabled was loaded.

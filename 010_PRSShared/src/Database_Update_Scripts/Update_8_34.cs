@@ -24,7 +24,7 @@ internal class Update_8_34 : DatabaseUpdateScript
         Event[] events = provider.Query<Event>(null, Columns.None<Event>()
             .Add(x => x.ID)
             .Add(x => x.NotificationsEnabled),
-            null, null, false, false).ToArray();
+            null, null, false, false).ToArray<Event>();
         foreach (var e in events)
         {
             e.NotificationsEnabled = true;

@@ -28,9 +28,9 @@ internal class Update_8_47 : DatabaseUpdateScript
         Logger.Send(LogType.Information, "", "Migrating ProductInstance Minimum Stock Levels...");
         // The old field is read by name because it is no longer a typed property.
         var instances = provider.Query<ProductInstance>(Filter<ProductInstance>
-            .Where("MinimumStockLevel")
-            .IsNotEqualTo(FilterConstant.Default), Columns.Local<ProductInstance>())
-            .ToArray();
+            .Where<int>("MinimumStockLevel")
+            .IsNotEqualTo(0), Columns.Local<ProductInstance>())
+            .ToArray<ProductInstance>();
         Utils.Utils.ProcessInChunks(instances, chunk => 
         {
             foreach (var p in chunk)

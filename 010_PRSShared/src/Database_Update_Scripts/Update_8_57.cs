@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Selnoto.Classes;
-using Selnoto.Classes.FormFields;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
@@ -39,7 +38,7 @@ namespace PRS.Shared.Database_Update_Scripts
                 FilterBuilder.IsNotEqualTo<StagingSetout, Guid>(Filter<StagingSetout>.Where(x => x.Setout.ID), Guid.Empty)
                     .And(FilterBuilder.IsGreaterThan(FilterBuilder.IsNotEqualTo<StagingSetout, Guid>(Filter<StagingSetout>.Where(x => x.Task.ID), Guid.Empty).Or(x => x.UnapprovedDocuments), 0)),
                 Columns.None<StagingSetout>().Add(x => x.ID)
-            ).ExtractValues(x => x.Setout.ID); 
+            ).ExtractValues<StagingSetout, Guid>(x => x.Setout.ID); 
             
             Queue<Setout> setouts = provider.Query<Setout>(
                 FilterBuilder.NotInList<Setout, Guid>(
@@ -51,7 +50,7 @@ namespace PRS.Shared.Database_Update_Scripts
                 Columns.None<Setout>()
                     .Add(x => x.ID)
                     .Add(x => x.Status)
-            ).ToArray().ToQueue();
+            ).ToArray<Setout>().ToQueue();
 
             var totalCount = setouts.Count;
             var countUpdated = 0;
@@ -92,7 +91,7 @@ namespace PRS.Shared.Database_Update_Scripts
                     .Add(x => x.ID)
                     .Add(x => x.Approved)
                     .Add(x => x.Created)
-            ).ToArray().ToQueue();
+            ).ToArray<ManufacturingPacket>().ToQueue();
 
             var totalCount = packets.Count;
             var countUpdated = 0;
@@ -162,7 +161,7 @@ namespace PRS.Shared.Database_Update_Scripts
                     .Add(x => x.Task.Completed)
                     .Add(x => x.JobScope.ID)
                     .Add(x => x.Setout.ID)
-            ).ToArray().ToQueue();
+            ).ToArray<StagingSetout>().ToQueue();
 
             Logger.Send(LogType.Information, "", $"Updating {stagingSetouts.Count} staging setouts");
 

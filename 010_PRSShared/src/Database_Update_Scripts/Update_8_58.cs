@@ -39,7 +39,7 @@ internal class Update_8_58 : DatabaseUpdateScript
                     .IsEqualTo(DateTime.MinValue),
                 Columns.None<TimeSheet>()
                     .Add(x => x.ID).Add(x => x.Processed).Add(x => x.Posted)
-            ).ToArray();
+            ).ToArray<TimeSheet>();
             if (timesheets.Length == 0)
             {
                 Logger.Send(LogType.Information, "", $"Migrating TimeSheet.Processed -> TimeSheet.Posted: Done");
@@ -94,7 +94,7 @@ internal class Update_8_58 : DatabaseUpdateScript
                .Add(toColumn)
                .Add(fromColumn)
         )
-           .ToArray();
+           .ToArray<T>();
 
         if (ts.Length == 0)
             return;
@@ -232,7 +232,7 @@ internal class Update_8_58 : DatabaseUpdateScript
 
                 // Label questions only become a centred caption across columns 1 to 3. They get no
                 // variable and no number, so n is not advanced and the numbering skips them.
-                if (question.Answer == QAAnswer.Label)
+                if (question.Answer == QAAnswer.Comment)
                 {
                     var label = new DFLayoutLabel()
                     {
@@ -270,7 +270,7 @@ internal class Update_8_58 : DatabaseUpdateScript
 
                     switch (question.Answer)
                     {
-                        case QAAnswer.MultipleChoice:
+                        case QAAnswer.Choice:
                             var mcOptions = parameters["Options"].Split(',').ToArray(x => x.Trim());
                             var mcColours = parameters["Colors"].Split(',').ToArray(x => x.Trim());
                             var mcDefault = parameters["Default"].Trim();
@@ -317,7 +317,7 @@ internal class Update_8_58 : DatabaseUpdateScript
                                 Default = textDefault
                             };
                             break;
-                        case QAAnswer.YesNo:
+                        case QAAnswer.Combo:
                             var ynOptions = parameters["Options"].Split(',');
                             var ynDefault = parameters["Default"];
                             type = typeof(DFLayoutOptionField);
@@ -513,7 +513,7 @@ internal class Update_8_58 : DatabaseUpdateScript
             .Add(x => x.ID)
             .Add(maps.Select(x => new Column<TFrom>(x.Item1)));
 
-        var itemsToMigrate = provider.Query(filter, columns).ToArray();
+        var itemsToMigrate = provider.Query(filter, columns).ToArray<TFrom>();
 
         if (itemsToMigrate.Length == 0)
         {
@@ -787,7 +787,7 @@ internal class Update_8_58 : DatabaseUpdateScript
     {
         var settings = provider
             .Query<T>(Filter<T>.Where(x => x.Section).IsEqualTo("CoreFilterDefinitions"), 
-            Columns.None<T>().Add(x => x.ID).Add(x => x.Key).Add(x => x.Contents)).ToArray();
+            Columns.None<T>().Add(x => x.ID).Add(x => x.Key).Add(x => x.Contents)).ToArray<T>();
 
         var changedediting = new List<T>();
 
@@ -947,7 +947,7 @@ internal class Update_8_58 : DatabaseUpdateScript
     {
         var columns = provider
             .Query(Filter<T>.Where(x=>x.Section).IsEqualTo("DynamicGridColumns"), 
-                Columns.None<T>().Add(x=>x.ID).Add(x=>x.Key).Add(x=>x.Contents)).ToArray();
+                Columns.None<T>().Add(x=>x.ID).Add(x=>x.Key).Add(x=>x.Contents)).ToArray<T>();
 
         var changedediting = new List<T>();
 
@@ -1005,7 +1005,7 @@ internal class Update_8_58 : DatabaseUpdateScript
     {
         // Only tokens with exactly the old descriptor are renamed. An empty result leads to a save
         // of an empty array.
-        var allTokens = provider.Query<T>(Filter<T>.Where(x => x.Descriptor).IsEqualTo(oldDescriptor), Columns.None<T>().Add(x => x.ID).Add(x => x.Descriptor)).ToArray();
+        var allTokens = provider.Query<T>(Filter<T>.Where(x => x.Descriptor).IsEqualTo(oldDescriptor), Columns.None<T>().Add(x => x.ID).Add(x => x.Descriptor)).ToArray<T>();
         foreach (var token in allTokens)
         {
             token.Descriptor = newDescriptor;
@@ -1068,7 +1068,7 @@ internal class Update_8_58 : DatabaseUpdateScript
             .Query(
                 Filter<T>.Where(x => x.Section).IsEqualTo(fromSection),
                 Columns.None<T>().Add(x => x.ID).Add(x => x.Section))
-            .ToArray();
+            .ToArray<T>();
 
         foreach (var setting in dgsettings)
         {
@@ -1090,7 +1090,7 @@ internal class Update_8_58 : DatabaseUpdateScript
                 Filter<TSettings>.Where(x => x.Section).IsEqualTo(typeof(T).Name)
                     .And(x=>x.Key).IsEqualTo(fromKey),
                 Columns.None<TSettings>().Add(x => x.ID).Add(x => x.Key))
-            .ToArray();
+            .ToArray<TSettings>();
 
         foreach (var setting in dgsettings)
         {

@@ -21,6 +21,7 @@ using ObmeLor.Core;
 
 using PRSServices;
 using ACMESharp.Authorizations;
+using Authorization = ACMESharp.Protocol.Resources.Authorization;
 
 namespace PRSServer
 {
@@ -73,7 +74,7 @@ namespace PRSServer
                 return (T)(Object)File.ReadAllBytes(path);
             }
 
-            var t = Serialization.Deserialize<T>(File.ReadAllText(path), isFile:false);
+            var t = Serialization.Deserialize<T>(File.ReadAllText(path));
             return t is not null ? t : default(T?);
         }
         
@@ -94,7 +95,7 @@ namespace PRSServer
             }
             else
             {
-                File.WriteAllText(path, Serialization.Serialize(value, isFile:true));
+                File.WriteAllText(path, Serialization.Serialize(value, indented: true));
             }
         }
 
@@ -403,7 +404,7 @@ namespace PRSServer
                                 if (changed)
                                 {
                                     Logger.Send(LogType.Information, "", "Challenge Handler has handled challenge:");
-                                    Logger.Send(LogType.Information, "", Serialization.Serialize(cvd, isFile:true));
+                                    Logger.Send(LogType.Information, "", Serialization.Serialize(cvd, indented: true));
 
                                     //  Answer the challenge to tell the server to make sure it is prepared to
                                     //  validate our challenge response handling

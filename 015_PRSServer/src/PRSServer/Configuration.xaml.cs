@@ -11,11 +11,9 @@ using ObmeLor.Logging;
 using ObmeLor.Scripting;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
-using ObmeLor.WPF.Editors;
 using ObmeLor.WPF.Themes;
 using ObmeLor.Wpf.Reports;
 
-using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 
 using PRS.Shared;
@@ -40,7 +38,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using Global = ObmeLor.Wpf.Global;
 using Point = System.Drawing.Point;
 
 namespace PRSServer

@@ -201,7 +201,9 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
         CoreUtils.RegisterClasses();
         SelnotoUtils.RegisterClasses();
         PRSSharedUtils.RegisterClasses();
-        ObmeLor.Wpf.Reports.ReportUtils.RegisterClasses();
+        // Report printers and designer objects are WPF's, which only Windows has.
+        if (OperatingSystem.IsWindows())
+            ObmeLor.Wpf.Reports.ReportUtils.RegisterClasses();
         ConfigurationUtils.RegisterClasses();
 
         DatabaseUpdateScripts.RegisterScripts();

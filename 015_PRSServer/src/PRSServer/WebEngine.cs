@@ -46,7 +46,9 @@ public class WebEngine : Engine<WebServerProperties>
         CoreUtils.RegisterClasses();
         SelnotoUtils.RegisterClasses();
         PRSSharedUtils.RegisterClasses();
-        ReportUtils.RegisterClasses();
+        // Report printers and designer objects are WPF's, which only Windows has.
+        if (OperatingSystem.IsWindows())
+            ReportUtils.RegisterClasses();
         ConfigurationUtils.RegisterClasses();
         
         try

@@ -33,7 +33,7 @@ namespace PRSServer
 
     public class ByteArrayResource : IResource
     {
-        public ByteArrayResource(byte[] content, string name, FlexibleContentType contentType, DateTime? modified)
+        public ByteArrayResource(byte[] content, string name, FlexibleContentType contentType, DateTime? modified = null)
         {
             Content = content;
             // Computed once here, so later changes to the array's bytes never alter the checksum

@@ -10,8 +10,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.Database;
 using ObmeLor.DynamicGrid;
-using ObmeLor.LookupGenerator;
-using ObmeLor.Pdf;
 using ObmeLor.Scripting;
 
 using PRSServices;
@@ -22,6 +20,8 @@ using RazorEngine.Templating;
 
 using System.Linq.Expressions;
 using System.Reflection;
+
+using RequestMethod = GenHTTP.Api.Protocol.RequestMethod;
 
 namespace PRSServer
 {
@@ -54,7 +54,7 @@ namespace PRSServer
 
             #endregion
 
-            new AutoDataModel<T>(Filter<T>.Where(x => x.ID).IsEqualTo(id)).LoadModel(null, null);
+            new AutoDataModel<T>(Filter<T>.Where(x => x.ID).IsEqualTo(id)).LoadModel(null, (Dictionary<string, IQueryDef>?)null);
 
             Logger.Send(LogType.Information, "", $"Finished '{typeof(T).Name}'");
         }

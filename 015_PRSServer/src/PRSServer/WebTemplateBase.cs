@@ -1,9 +1,7 @@
 using ObmeLor.Core;
 using ObmeLor.Formatters;
-using ObmeLor.JWT;
 
 using Newtonsoft.Json;
-using PRS.Shared.Jobs;
 using RazorEngine.Templating;
 using RazorEngine.Text;
 

@@ -17,7 +17,6 @@ using System.Windows.Media;
 using System.Text.RegularExpressions;
 using System.Drawing;
 
-using RazorEngineCore;
 
 namespace PRSServer
 {
@@ -322,7 +321,7 @@ for(var btn of saveButtons){
                     case EntityTableColumns.REQUIRED:
                         foreach(var prop in properties){
                             var editor = prop.Editor;
-                            if(editor != null && editor.Visible == Visible.Required){
+                            if(editor != null && editor.Visible == Visible.Default){
                                 cols.Add(prop.Name);
                             }
                         }
@@ -355,7 +354,7 @@ for(var btn of saveButtons){
                 foreach(var prop in props){
                     builder.Add("<td>");
                     // Null cells print the text "NULL" so they differ from empty strings.
-                    builder.Add(WebUtility.HtmlEncode(row.Get<object>(prop, validatelength: true)?.ToString() ?? "NULL"));
+                    builder.Add(WebUtility.HtmlEncode(row.Get<object>(prop)?.ToString() ?? "NULL"));
                     builder.Add("</td>");
                 }
                 builder.Add("</tr>");

@@ -11,6 +11,7 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Dialogs;
 using ObmeLor.Avalonia.Platform;
 using PRS.Avalonia.Components.ListView;
+using BRIVOTO.Avalonia.Components;
 
 namespace PRS.Avalonia.Components;
 
@@ -119,7 +120,7 @@ public partial class DocumentList : UserControl
                     // sees progress while the image is encoded and stored.
                     shell.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(file.Data, 256, 256);
                     shell.FileName = file.FileName;
-                    file.SaveDocument(() => shell, "Created on Mobile Device");
+                    EntityDocumentUtils.SaveDocument(file, () => shell, "Created on Mobile Device");
                 });
 
                 return true;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
 using PRS.Avalonia.Modules;
-using PRSClasses.Classes;
 
 namespace PRS.Avalonia.Components;
 

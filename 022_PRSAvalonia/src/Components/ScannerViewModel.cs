@@ -8,7 +8,6 @@ using Selnoto.Classes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Controls;
 using ObmeLor.Avalonia.Dialogs;
 using ObmeLor.Avalonia.Platform.Barcodes;
 using ObmeLor.Core;
@@ -162,7 +161,7 @@ public partial class ScannerViewModel : ModuleViewModel
             : FilterBuilder.IsEqualTo(Filter<DeliveryItem>.Where(x => x.Barcode), barcode.RawValue);
         
         var items = new DeliveryItemModel(DataAccess, () => filter, () => DefaultCacheFileName<DeliveryItemShell>());
-        await items.RefreshAsync(use_cache: true);
+        await items.RefreshAsync(false);
         
         var item = items.FirstOrDefault();
         // An item without a design (empty SetoutID) yields no result.
@@ -170,7 +169,7 @@ public partial class ScannerViewModel : ModuleViewModel
             return null;
 
         var setouts = new SetoutModel(DataAccess, () => FilterBuilder.IsEqualTo(Filter<Setout>.Where(x => x.ID), item.SetoutID), () => DefaultCacheFileName<SetoutShell>(item.SetoutID));
-        await setouts.RefreshAsync(use_cache: true);
+        await setouts.RefreshAsync(false);
 
         var setout = setouts.FirstOrDefault();
         if (setout is null)
@@ -197,7 +196,7 @@ public partial class ScannerViewModel : ModuleViewModel
         
         // Only packets with a non-null Approved value are returned.
         var model = new ManufacturingPacketModel(DataAccess, () => FilterBuilder.IsEqualTo(Filter<ManufacturingPacket>.Where(x => x.ID), packetId).And(x => x.Approved).IsNotEqualTo(null), () => DefaultCacheFileName<ManufacturingPacketShell>());
-        await model.RefreshAsync(use_cache: true);
+        await model.RefreshAsync(false);
         
         var shell =  model.FirstOrDefault();
         if (shell != null)
@@ -222,7 +221,7 @@ public partial class ScannerViewModel : ModuleViewModel
             return null;
 
         var model = new ProductModel(DataAccess, () => FilterBuilder.IsEqualTo(Filter<Product>.Where(x => x.ID), productId), () => DefaultCacheFileName<ProductShell>(productId));
-        await model.RefreshAsync(use_cache: true);
+        await model.RefreshAsync(false);
         
         var shell = model.FirstOrDefault();
         if (shell != null)
@@ -239,7 +238,7 @@ public partial class ScannerViewModel : ModuleViewModel
             return null;
         
         var model = new DeliveryModel(DataAccess, () => FilterBuilder.IsEqualTo(Filter<Delivery>.Where(x => x.ID), deliveryId), () => DefaultCacheFileName<DeliveryShell>(deliveryId));
-        await model.RefreshAsync(use_cache: true);
+        await model.RefreshAsync(false);
         
         var shell = model.FirstOrDefault();
         if (shell != null)
@@ -256,7 +255,7 @@ public partial class ScannerViewModel : ModuleViewModel
             return null;
 
         var model = new StockLocationModel(DataAccess, () => FilterBuilder.IsEqualTo(Filter<StockLocation>.Where(x => x.ID), locationId), () => DefaultCacheFileName<StockLocationShell>(locationId));
-        await model.RefreshAsync(use_cache: true);
+        await model.RefreshAsync(false);
         
         var shell = model.FirstOrDefault();
         if (shell != null)
@@ -287,7 +286,7 @@ public partial class ScannerViewModel : ModuleViewModel
             : FilterBuilder.IsEqualTo(Filter<Equipment>.Where(x => x.Code), barcode.RawValue);
         
         var model = new EquipmentModel(DataAccess, () => filter, () => DefaultCacheFileName<EquipmentShell>());
-        await model.RefreshAsync(use_cache: true);
+        await model.RefreshAsync(false);
 
         var shell = model.FirstOrDefault();
         if (shell == null)

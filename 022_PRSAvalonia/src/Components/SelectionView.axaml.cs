@@ -28,7 +28,7 @@ public partial class SelectionView : UserControl
         Model.WhenPropertyChanged(x => x.SelectionPageMode)
             .Subscribe(value =>
             {
-                Grid.SelectionMode = value.Value == SelectionPageMode.Single
+                Grid.SelectionMode = value.Value != SelectionPageMode.MultiSelect
                     ? AvaloniaDataGridSelectionMode.Single
                     : AvaloniaDataGridSelectionMode.Multiple;
             });

@@ -11,7 +11,7 @@ using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Avalonia.Platform;
-using ObmeLor.Avalonia.Platform.PlatformTools;
+using static ObmeLor.Avalonia.Platform.PlatformTools;
 using ObmeLor.Core;
 
 using PRS.Avalonia.Components;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Platform.PlatformTools;
+using static ObmeLor.Avalonia.Platform.PlatformTools;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.DigitalForms

@@ -135,7 +135,7 @@ internal static class DFImageFilePicker
                 canvas.DrawImage(
                     image,
                     rect,
-                    new SKSamplingOptions(SKCubicResampler.Mitchell));
+                    new SKPaint { FilterQuality = SKFilterQuality.High });
 
                 // The gap is scaled along with the pages so the spacing stays proportional once
                 // everything is shrunk to fit.

@@ -1,4 +1,3 @@
-namespace PRS.Avalonia.DigitalForms;
 
 using System;
 using System.Collections.Generic;
@@ -21,6 +20,8 @@ using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia.Components;
 using PRS.Avalonia.Components;
 using ReactiveUI;
+
+namespace PRS.Avalonia.DigitalForms;
 
 internal partial class DFMultiImageFieldControl : DigitalFormFieldControl<DFLayoutMultiImage, DFLayoutMultiImageProperties, List<Guid>, DFLayoutEmbeddedMediaValues>
 {

@@ -18,6 +18,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
+using Converters = ObmeLor.Avalonia.Converters;
 
 namespace PRS.Avalonia.DigitalForms;
 

@@ -4,9 +4,6 @@ using Avalonia.Media.TextFormatting;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using PRS.Avalonia.Classes.Form;
-using PRS.Avalonia.Screens;
-using PRS.Avalonia.Screens.Views;
 
 namespace PRS.Avalonia.DigitalForms;
 

@@ -155,7 +155,7 @@ class DFImageControl : DigitalFormControl<DFLayoutImage>
                 // bytes.
                 Client.Query(Filter<Document>.Where(x => x.ID).IsEqualTo(Control.Image.ID),
                     Columns.None<Document>().Add(x => x.ID,
-                        x => x.Data), (data, error) =>
+                        x => x.Data), null, (data, error) =>
                     {
                         // An empty result or missing data leaves the image blank; the error
                         // argument is not inspected.

@@ -9,6 +9,7 @@ using ObmeLor.Core;
 using ObmeLor.Rpc;
 using PRS.Avalonia.Modules;
 using PRS.Avalonia.Settings;
+using BRIVOTO.Avalonia.Settings;
 
 namespace PRS.Avalonia.Login;
 

@@ -14,10 +14,10 @@ namespace PRS.Avalonia.Login
 
     using ObmeLor.Avalonia;
     using ObmeLor.Avalonia.Components;
-    using ObmeLor.Avalonia.Controls;
     using ObmeLor.Core;
 
     using PRS.Avalonia.Settings;
+    using BRIVOTO.Avalonia.Settings;
     
     public partial class PinViewModel : ViewModelBase
     {
@@ -77,7 +77,7 @@ namespace PRS.Avalonia.Login
         {
             if (DataAccess.Validate(Pin) == ValidationStatus.Valid)
             {
-                Navigation.Navigate<Modules.HomePageViewModel>();
+                Navigation.Navigate<PRS.Avalonia.Modules.HomePageViewModel>();
             }
         }
         
@@ -101,7 +101,7 @@ namespace PRS.Avalonia.Login
         private void Login()
         {
             // Go On To Home Page
-            Navigation.Navigate<Modules.HomePageViewModel>();
+            Navigation.Navigate<PRS.Avalonia.Modules.HomePageViewModel>();
         }
     }
 }

@@ -7,9 +7,9 @@ using ObmeLor.Avalonia.Dialogs;
 using ObmeLor.Avalonia.Components;
 using Avalonia.Media;
 using ObmeLor.Core;
-using ObmeLor.Client;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using BRIVOTO.Avalonia.Modules;
 
 namespace PRS.Avalonia.Modules
 {

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;

@@ -11,8 +11,6 @@ using Mapsui.Styles;
 using Mapsui.Tiling;
 using Mapsui.Widgets.InfoWidgets;
 using Mapsui.UI.Avalonia;
-using MapsuiExtensions;
-using ReactiveUI;
 using System;
 using System.Linq;
 using System.Reactive.Linq;

@@ -12,7 +12,6 @@ using Selnoto.Classes;
 using DynamicData.Binding;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Avalonia.Core;
 using ObmeLor.Avalonia.Dialogs;
 using ObmeLor.Core;
 using PRS.Avalonia.Components;

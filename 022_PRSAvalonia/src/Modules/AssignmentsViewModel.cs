@@ -97,7 +97,7 @@ public partial class AssignmentsViewModel : ModuleViewModel
         UpdateTitle();
         // The filter is a lambda, so it is rebuilt on every refresh from the current ViewType,
         // Date, DateRange and EmployeeIDs rather than captured once here.
-        Model = new AssignmentModel(DataAccess, () => GetDateFilter().And<Selnoto.Classes.Assignment>(x => x.Employee.ID).InList(EmployeeIDs));
+        Model = new AssignmentModel(DataAccess, () => GetDateFilter().And(x => x.Employee.ID).InList(EmployeeIDs));
         EmployeeModel = Repositories.Employees();
         ActivityModel = new ActivityModel(DataAccess, () => Filter<Selnoto.Classes.EmployeeActivity>.Where(x => x.Employee.ID).InList(EmployeeIDs));
 
@@ -282,13 +282,13 @@ public partial class AssignmentsViewModel : ModuleViewModel
                         Filter<EmployeeRosterItem>.Where(x => x.Employee.ID).IsEqualTo(employee.ID),
                         Columns.None<EmployeeRosterItem>().Add(x => x.Start).Add(x => x.Finish).Add(x => x.Enabled),
                         new SortOrder<EmployeeRosterItem>(x => x.Day))
-                    .ToArray();
+                    .ToArray<EmployeeRosterItem>();
                 _rosters[employee.ID] = rosters;
             }
 
             // The roster for the date is resolved from the cached items, sorted by Day, relative
             // to the employee's RosterStart.
-            var roster = rosters.GetRoster(employee.RosterStart, date);
+            var roster = RosterUtils.GetRoster(rosters, employee.RosterStart, date);
             // A disabled roster day still yields an assignment, defaulting to 9:00 to 10:00.
             if (!roster.Enabled)
             {
@@ -389,7 +389,7 @@ public partial class AssignmentsViewModel : ModuleViewModel
     [RelayCommand]
     private async Task SelectDay()
     {
-        var date = await Navigation.Popup<DateSelector.DateSelectorViewModel, DateTime?>(x => x.Date = Date);
+        var date = await Navigation.Popup<ObmeLor.Avalonia.Components.DateSelector.DateSelectorViewModel, DateTime?>(x => x.Date = Date);
         // A null result means the popup was dismissed, so Date is left as it was.
         if (date != null)
             Date = date.Value == DateTime.MinValue ? DateTime.Today : date.Value;

@@ -21,7 +21,7 @@ public partial class ConsignmentAddItemViewModel : BasePopupViewModel<PurchaseOr
     {
         // Unreceived items are those whose ReceivedDate is still DateTime.MinValue. The filter is
         // a lambda, so SelectedSupplier is read when it is invoked, not here.
-        UnreceivedPurchaseOrderItems = new PurchaseOrderItemModel(DataAccess,
+        UnreceivedPurchaseOrderItems = new PurchaseOrderItemModel(ViewModelBase.DataAccess,
             () => Filter<Selnoto.Classes.PurchaseOrderItem>.Where(x => x.ReceivedDate).
                 IsEqualTo(DateTime.MinValue).And(x => x.SupplierCode).IsEqualTo(SelectedSupplier.Code), null);
         UnreceivedPurchaseOrderItems.Refresh(true);

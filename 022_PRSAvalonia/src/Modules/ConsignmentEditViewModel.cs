@@ -70,7 +70,7 @@ namespace PRS.Avalonia.Modules
         private void AddItems()
         {
             // A null result means the popup was cancelled, so nothing is reloaded.
-            var result = Navigation.Popup<ConsignmentAddItemViewModel>(null!, true);
+            var result = Navigation.Popup<ConsignmentAddItemViewModel>((Action<ConsignmentAddItemViewModel>?)null, true);
             if (result is null) return;
             UnreceivedPurchaseOrderItems.Refresh();
         }

@@ -3,7 +3,6 @@ using Avalonia.Media;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Converters;
 using ObmeLor.Core;
-using PRSClasses.Deliveries;
 
 namespace PRS.Avalonia.Modules;
 

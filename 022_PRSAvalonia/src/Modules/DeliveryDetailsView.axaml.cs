@@ -7,8 +7,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using PRS.Shared.Jobs;
-using ReactiveUI;
 using ObmeLor.Avalonia.Converters;
 
 namespace PRS.Avalonia.Modules
@@ -16,7 +14,7 @@ namespace PRS.Avalonia.Modules
     /// <summary>
     /// The completion button stays enabled regardless of completion.
     /// </summary>
-    public class DeliveryDetailsView : UserControl
+    public partial class DeliveryDetailsView : UserControl
     {
         public DeliveryDetailsView()
         {

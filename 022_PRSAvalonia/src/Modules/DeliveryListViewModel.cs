@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using System;
 using System.Threading;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using System.ComponentModel.Design;
 using Avalonia.Controls;

@@ -11,12 +11,7 @@ using ObmeLor.Avalonia.Platform;
 using Selnoto.Classes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DialogHost;
-using ObmeLor.Avalonia.ImageSources;
-using ObmeLor.Client;
 using ObmeLor.Core;
-using PRS.Avalonia.Modules.ServicesTab;
-using ObmeLor.Logging.Shared;
 
 namespace PRS.Avalonia.Modules
 {
@@ -188,7 +183,7 @@ namespace PRS.Avalonia.Modules
                     }
                     catch (Exception ex)
                     {
-                        Logger.Send(LogType.Error, "", ex.Message);
+                        Logger.Send(ObmeLor.Core.LogType.Error, "", ex.Message);
                     }
                     await PlatformTools.Bluetooth.Disconnect(_connectedBluetoothDevice);
                     // Raising Keys again prompts bindings to re-read the list after the key's

@@ -36,14 +36,14 @@ public partial class DimensionsEditorViewModel : BasePopupViewModel<BaseDimensio
     {
         // With no product the instance list is unfiltered, while the unit list below matches
         // nothing.
-        Instances = new ProductInstanceModel(DataAccess, () =>
+        Instances = new ProductInstanceModel(ViewModelBase.DataAccess, () =>
             Product == null
                 ? new Filter<ProductInstance>().All()
                 : FilterBuilder.IsEqualTo<ProductInstance, Guid>(Filter<ProductInstance>.Where(x => x.Product.ID), Product.ID), null);
         
         // Matches the unit whose ID equals the product's DimensionsUnitID, so at most one unit is
         // expected.
-        Units = new ProductDimensionUnitModel(DataAccess, () =>
+        Units = new ProductDimensionUnitModel(ViewModelBase.DataAccess, () =>
             Product == null
                 ? new Filter<ProductDimensionUnit>().None()
                 : FilterBuilder.IsEqualTo<ProductDimensionUnit, Guid>(Filter<ProductDimensionUnit>.Where(x => x.ID), Product.DimensionsUnitID), null);

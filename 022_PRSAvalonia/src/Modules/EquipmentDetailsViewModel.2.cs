@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using System;
 using System.Collections.Generic;

@@ -145,7 +145,7 @@ namespace PRS.Avalonia.Modules
                 }
                 catch (Exception e)
                 {
-                    Logger.Send(LogType.Error, "", e.Message);
+                    Logger.Send(ObmeLor.Core.LogType.Error, "", e.Message);
                 }
 
                 // Disconnect, dispose and tag reset still run after a logged failure, so the

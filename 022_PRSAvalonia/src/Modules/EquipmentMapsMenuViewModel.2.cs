@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using Mapsui;
 using Mapsui.Layers;

@@ -1,8 +1,6 @@
 using System;
-using Selnoto.Avalonia;
 using ObmeLor.Avalonia;
 using ObmeLor.Configuration;
-using ObmeLor.RPC.CacheSync;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;

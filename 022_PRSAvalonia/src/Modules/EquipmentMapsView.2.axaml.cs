@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using DialogHost;
 using DynamicData;
 using DynamicData.Binding;
 using Mapsui;

@@ -8,9 +8,6 @@ using ObmeLor.Configuration;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using Selnoto.Classes;
-using Selnoto.Avalonia;
-using ObmeLor.Client.RPC;
-using ObmeLor.RPC;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;
@@ -135,13 +132,13 @@ public partial class EquipmentMapsViewModel : ModuleViewModel
             Longitude = minLng
         };
 
-        var coordinates = new Location
+        var otherCorner = new Location
         {
             Latitude = minLat,
             Longitude = maxLongitude
         };
 
-        var distance = coords.DistanceTo(coordinates, UnitOfLength.Kilometers);
+        var distance = coords.DistanceTo(otherCorner, UnitOfLength.Kilometers);
         
         // Resetting to default first forces a change notification even when the new box equals the
         // old one.

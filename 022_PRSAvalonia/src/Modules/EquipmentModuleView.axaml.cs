@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using ObmeLor.Avalonia;
-using DialogHost;
 using SkiaSharp;
 
 namespace PRS.Avalonia.Modules;

@@ -5,11 +5,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using Microsoft.Maui.Storage;
-using Selnoto.Avalonia;
 using Selnoto.Classes;
 using ObmeLor.Core;
-using ObmeLor.Client;
 using PRS.Avalonia.Components;
 
 namespace PRS.Avalonia.Modules;

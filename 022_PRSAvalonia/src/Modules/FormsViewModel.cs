@@ -36,7 +36,7 @@ public partial class FormsViewModel : ModuleViewModel
             // 3rd.
             return FilterBuilder.IsEqualTo(Filter<KanbanForm>.Where(x => x.Parent.Employee.ID), Repositories.Me.ID).And(
                 FilterBuilder.IsGreaterThanOrEqualTo(
-                    FilterBuilder.IsEqualTo(Filter<KanbanForm>.Where(x => x.FormCompleted), DateTime.MinValue).Or(Filter<KanbanForm>.Where(x => x.FormCompleted)),
+                    FilterBuilder.IsEqualTo(Filter<KanbanForm>.Where(x => x.FormCompleted), DateTime.MinValue).Or(x => x.FormCompleted),
                     DateTime.Today.AddDays(-7))
                 );
         },() => DefaultCacheFileName<KanbanFormShell>());

@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
@@ -14,6 +15,8 @@ using PRS.Avalonia.Components;
 using PRS.Avalonia.Login;
 using PRS.Avalonia.Modules.MyHR;
 using PRS.Avalonia.Settings;
+using BRIVOTO.Avalonia.Settings;
+using BRIVOTO.Avalonia.Modules;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

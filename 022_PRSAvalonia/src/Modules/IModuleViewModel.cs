@@ -2,7 +2,6 @@ using System;
 using DynamicData;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using ReactiveUI;
 
 namespace PRS.Avalonia.Modules;
 

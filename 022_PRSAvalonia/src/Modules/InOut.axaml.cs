@@ -17,9 +17,9 @@ namespace PRS.Avalonia.Modules
 
     using Selnoto.Classes;
 
-    using Avalonia;
-    using Avalonia.Controls;
-    using Avalonia.Media;
+    using global::Avalonia;
+    using global::Avalonia.Controls;
+    using global::Avalonia.Media;
 
     public partial class InOutViewModel : ModuleViewModel
     {

@@ -1,7 +1,6 @@
-using PRS.Shared;
 
 namespace PRS.Avalonia.Modules;
-using Avalonia.Controls;
+using global::Avalonia.Controls;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Core;
 

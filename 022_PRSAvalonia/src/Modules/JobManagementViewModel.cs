@@ -11,7 +11,6 @@ using ObmeLor.Avalonia;
 using ObmeLor.Core;
 using ObmeLor.Clients;
 
-using PRS.AvaloniaClasses;
 
 using Selnoto.Classes;
 

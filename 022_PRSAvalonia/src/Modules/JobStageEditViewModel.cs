@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using DynamicData.Binding;
-using GridFilter = ObmeLor.Core.GridFilter;
-using Selnoto.Avalonia.Components;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Configuration;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.Controls;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;

@@ -13,10 +13,8 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
-using ObmeLor.DynamicGrid;
 
 using PRS.Avalonia.Components;
-using PRS.Shared;
 
 namespace PRS.Avalonia.Modules;
 
@@ -88,7 +86,7 @@ internal partial class ManufacturingDesignListViewModel : ModuleViewModel
             model.Buttons.Add(new SelectionViewButton
             {
                 Text="All Jobs",
-                Command = new RelayCommand(() => model.Close(allJobs))
+                Command = new RelayCommand(() => model.Close([allJobs]))
             });
         });
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using PRS.Production;
 
 namespace PRS.Avalonia.Modules
 {

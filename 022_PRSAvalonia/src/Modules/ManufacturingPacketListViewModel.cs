@@ -45,7 +45,7 @@ internal partial class ManufacturingPacketListViewModel : ModuleViewModel
         Model = new ManufacturingPacketModel(DataAccess, 
             () => Filter<ManufacturingPacket>
                 .Where(x => x.Completed).IsEqualTo(DateTime.MinValue).And(x => x.Approved)
-                .IsNotEqualTo<DateTime>(),
+                .IsNotEqualTo(DateTime.MinValue),
             () => DefaultCacheFileName<ManufacturingPacketShell>());
     }
 
@@ -93,7 +93,7 @@ internal partial class ManufacturingPacketListViewModel : ModuleViewModel
         var result = await SelectionViewModel.SelectJob(model => model.Buttons.Add(new SelectionViewButton
         {
             Text = "All Jobs",
-            Command = new RelayCommand(() => model.Close(allJobs))
+            Command = new RelayCommand(() => model.Close([allJobs]))
         }));
 
         if (result is JobShell job)
@@ -116,7 +116,7 @@ internal partial class ManufacturingPacketListViewModel : ModuleViewModel
         var result = await SelectionViewModel.SelectFactory(model => model.Buttons.Add(new SelectionViewButton
          {
              Text = "All Factories",
-             Command = new RelayCommand(() => model.Close(allFactories))
+             Command = new RelayCommand(() => model.Close([allFactories]))
          }));
 
         if (result is ManufacturingFactoryShell factory)

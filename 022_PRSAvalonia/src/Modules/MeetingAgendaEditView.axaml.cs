@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using PRS.Avalonia.Components.ListView;
 using ObmeLor.Avalonia;
 using Avalonia.VisualTree;
-using PRS.Shared.Enums;
 
 namespace PRS.Avalonia.Modules
 {

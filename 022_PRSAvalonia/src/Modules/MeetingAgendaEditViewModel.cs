@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
-using ObmeLor.Avalonia.ListPickers;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;

@@ -5,10 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Svg.Skia;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using PRS.Avalonia.Components.ListView;
-using PRS.Avalonia.Utilities;
-using PRS.Shared;
 
 namespace PRS.Avalonia.Modules
 {

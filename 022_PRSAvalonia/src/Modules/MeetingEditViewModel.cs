@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using Prs.Mobile;
 
 namespace PRS.Avalonia.Modules
 {

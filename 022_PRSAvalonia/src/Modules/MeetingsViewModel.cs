@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using PRS.AvaloniaClasses;
 
 using ObmeLor.Avalonia;
 using ObmeLor.Core;

@@ -4,8 +4,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Converters;
-using ObmeLor.Avalonia.Prompt;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using PRSClasses;
 

@@ -1,5 +1,6 @@
 #region
 
+using ObmeLor.Avalonia;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

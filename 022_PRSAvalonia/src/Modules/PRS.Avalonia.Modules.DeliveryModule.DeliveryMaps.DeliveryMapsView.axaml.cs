@@ -16,10 +16,10 @@ using Mapsui.Styles;
 using Mapsui.Tiling;
 using Mapsui.UI.Avalonia;
 using Mapsui.Widgets.InfoWidgets;
-using PRS.Shared;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls.Primitives;
+using BRIVOTO.Avalonia.Modules;
 namespace PRS.Avalonia.Modules
 {
     public partial class DeliveryMapsView : UserControl

@@ -100,7 +100,7 @@ public static class PdfUtils
             format.Break = PdfLayoutBreakType.FitPage;
 
             //Draw the text in PDF page
-            textelement.Draw(page, new Syncfusion.Drawing.RectangleF(0, 0, page.GetClientSize().Width, page.GetClientSize().Height), format);
+            textelement.Draw(page, new System.Drawing.RectangleF(0, 0, page.GetClientSize().Width, page.GetClientSize().Height), format);
 
             // return the text in a document          
             doc = document; 

@@ -1,9 +1,7 @@
-using PRSClasses.Products;
 
 namespace PRS.Avalonia.Modules;
 
-using Avalonia.Controls;
-using PRSClasses.Products.StockLine;
+using global::Avalonia.Controls;
 
 public partial class ProductDetailsView : UserControl
 {

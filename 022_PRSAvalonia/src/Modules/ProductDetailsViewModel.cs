@@ -10,7 +10,6 @@ using Avalonia.Threading;
 
 using ObmeLor.Core;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 
 using Selnoto.Classes;
 

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Core;
-using PRS.ViewModels;
 using Selnoto.Classes;
 
 namespace PRS.Avalonia.Modules;

@@ -10,7 +10,6 @@ using ObmeLor.Avalonia.Dialogs;
 using ObmeLor.Avalonia.Platform;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using Microsoft.Maui.Devices;
 using PRS.Avalonia.Components;
 using System;
 using System.Linq;
@@ -284,11 +283,11 @@ public partial class PurchaseOrderViewModel : ModuleViewModel
             .AddButton(new MessageDialogButton("Yes, Delete", (window, button) =>
             {
                 DeletePurchaseOrderItem(item);
-                window.Close(MessageDialogResult.Ok);
+                window.Close(MessageDialogResult.OK);
             }))
             .AddButton(new MessageDialogButton("Cancel", (window, button) =>
             {
-                window.Close(MessageDialogResult.Ok);
+                window.Close(MessageDialogResult.OK);
             }))
         );
     }

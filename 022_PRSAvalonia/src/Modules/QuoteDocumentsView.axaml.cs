@@ -7,7 +7,6 @@ using Avalonia.Media.Immutable;
 using ObmeLor.Avalonia;
 using PRS.Avalonia.Components;
 using PRS.Avalonia.Components.ListView;
-using PRS.Avalonia.Components.ListView.Filters;
 
 namespace PRS.Avalonia.Modules;
 

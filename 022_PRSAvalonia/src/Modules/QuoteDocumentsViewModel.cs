@@ -2,9 +2,9 @@ namespace PRS.Avalonia.Modules;
 
 using System;
 using System.Threading.Tasks;
-using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
+using global::Avalonia.Controls;
+using global::Avalonia.Media;
+using global::Avalonia.Media.Imaging;
 using Selnoto.Classes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -115,7 +115,7 @@ public partial class QuoteDocumentsViewModel : ModuleViewModel
         return true;
     }
 
-    private ObmeLor.Avalonia.Components.AvaloniaMenuItem ImageMenuButton;
+    private AvaloniaMenuItem ImageMenuButton;
     [RelayCommand]
     private void RemoveImage(QuoteDocumentShell image)
     {

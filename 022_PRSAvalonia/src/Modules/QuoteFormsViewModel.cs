@@ -1,5 +1,6 @@
 namespace PRS.Avalonia.Modules;
 
+using ObmeLor.Avalonia;
 using Selnoto.Classes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

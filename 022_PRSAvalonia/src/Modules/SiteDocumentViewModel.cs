@@ -44,7 +44,7 @@ public partial class SiteDocumentViewModel : ModuleViewModel
         Document = new DocumentModel(DataAccess,
             filter: () => Filter<Document>.Where(x => x.ID)
                 .IsEqualTo(SetShell?.ID ?? Guid.Empty),
-            cachefile: () => DefaultCacheFileName<DocumentShell>(SetShell?.ID ?? Guid.Empty)
+            filename: () => DefaultCacheFileName<DocumentShell>(SetShell?.ID ?? Guid.Empty)
         );
     }
 

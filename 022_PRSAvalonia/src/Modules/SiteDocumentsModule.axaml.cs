@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Controls;
 using ObmeLor.Core;
 using ObmeLor.Avalonia;
 using ObmeLor.Configuration;

@@ -2,7 +2,6 @@ using Avalonia.Markup.Xaml;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using CommunityToolkit.Mvvm.Input;
-using ObmeLor.Client;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;

@@ -35,12 +35,12 @@ public partial class SiteDocumentsViewModel : SiteModuleViewModel
                 .IsEqualTo(JobShell?.ID ?? Guid.Empty)
                 .And(x => x.Entity.Type.SiteVisible).IsEqualTo(true)
                 .And(x => x.Entity.Status).IsEqualTo(JobDocumentSetMileStoneStatus.Completed),
-            cachefile: () => DefaultCacheFileName<JobDocumentSetShell>(JobShell?.ID ?? Guid.Empty)
+            filename: () => DefaultCacheFileName<JobDocumentSetShell>(JobShell?.ID ?? Guid.Empty)
         );
         JobDocumentFolders = new JobDocumentFolderModel(
             DataAccess,
             filter: () => Filter<JobDocumentSetFolder>.Where(x => x.Job.ID).IsEqualTo(JobShell?.ID ?? Guid.Empty),
-            cachefile: () =>
+            filename: () =>
             DefaultCacheFileName<JobDocumentFolderShell>(JobShell?.ID ?? Guid.Empty));
 
         PrimaryMenu.Add(new AvaloniaMenuItem(Images.lines, OpenFilter));
@@ -56,7 +56,7 @@ public partial class SiteDocumentsViewModel : SiteModuleViewModel
         );
         // Predicate is rebuilt on every refresh so changed settings or folders apply.
         JobDocuments.SearchPredicate = SiteDocumentsFilterViewModel.BuildSearchPredicate(_settings, JobDocumentFolders);
-        JobDocuments.Search(sortHandler: SortJobDocuments);
+        JobDocuments.Search(JobDocuments.SearchPredicate, SortJobDocuments);
         return await base.OnRefresh();
     }
 

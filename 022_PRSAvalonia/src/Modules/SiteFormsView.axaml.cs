@@ -12,7 +12,6 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Avalonia.Converters;
 
-using ObmeLor.Avalonia.Sidebars;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;
@@ -87,7 +86,7 @@ public partial class SiteFormsViewModel : SiteModuleViewModel
     /// </summary>
     private Filter<JobForm> NewFormsFilter()
     {
-        return FilterBuilder<JobForm>.IsEqualTo(x => x.Parent.ID, JobShell?.ID);
+        return FilterBuilder.IsEqualTo<JobForm, Guid>(x => x.Parent.ID, JobShell?.ID);
     }
     
     /// <summary>

@@ -1,7 +1,6 @@
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using PRSClasses;
 

@@ -12,7 +12,6 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Avalonia.Converters;
 
-using ObmeLor.Avalonia.Sidebars;
 using ObmeLor.Core;
 
 using PRS.Avalonia.Components;

@@ -3,7 +3,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using PRSClasses;
 

@@ -1,6 +1,5 @@
 using System;
 using ObmeLor.Configuration;
-using PRS.Avalonia.Applications;
 
 namespace PRS.Avalonia.Modules;
 

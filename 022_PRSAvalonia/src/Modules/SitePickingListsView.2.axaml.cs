@@ -3,7 +3,6 @@ using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Client;
 using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using PRS.Shared;
 using PRS.Avalonia.Components.ListView;
 using System.Linq.Expressions;
 using Avalonia.Controls.Metadata;

@@ -2,7 +2,6 @@ using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Input;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Client;
 using ObmeLor.Core;
 using PRSClasses;
 

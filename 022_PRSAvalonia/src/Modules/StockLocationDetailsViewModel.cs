@@ -73,12 +73,12 @@ public partial class StockLocationDetailsViewModel : BasePopupViewModel<StockLoc
         NextStockTake = value?.NextStocktake ?? DateTime.MinValue;
         // The models are created only once and reused for later locations. Each call still
         // refreshes them so the selections below find the current rows.
-        Warehouses ??= new StockWarehouseModel(DataAccess, () => new Filter<StockWarehouse>().All());
+        Warehouses ??= new StockWarehouseModel(ViewModelBase.DataAccess, () => new Filter<StockWarehouse>().All());
         Warehouses.Refresh(false);
         // If the location's WarehouseID or AreaID matches no loaded row, the selection becomes
         // null. This happens while bChanging is set, so the location keeps its IDs.
         SelectedWarehouse = Warehouses.Items.FirstOrDefault(x => x.ID == value?.WarehouseID);
-        Areas ??= new StockAreaModel(DataAccess, () => new Filter<StockArea>().All());
+        Areas ??= new StockAreaModel(ViewModelBase.DataAccess, () => new Filter<StockArea>().All());
         Areas.Refresh(false);
         SelectedArea = Areas.Items.FirstOrDefault(x => x.ID == value?.AreaID);
         bChanging = false;

@@ -12,11 +12,9 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using PRS.Shared;
 using System.Linq.Expressions;
 using Avalonia.Threading;
 using Avalonia.Layout;
-using ObmeLor.Client;
 using Avalonia.Controls;
 
 namespace PRS.Avalonia.Modules;
@@ -156,7 +154,7 @@ public partial class StockLocationSelectionViewModel : ModuleViewModel
                     newLocation.WarehouseID = Warehouse.ID;
                     newLocation.AreaID = Area.ID;
                     model.Location = newLocation;
-                }, editMode: true);
+                });
                 // A null result means the popup was cancelled, and nothing is committed.
                 if (location != null)
                 {
@@ -249,6 +247,7 @@ public partial class StockLocationSelectionViewModel : ModuleViewModel
         var allWarehouses = new StockWarehouseShell();
         var result = await SelectionViewModel.ExecutePopup<StockWarehouseShell>(model =>
         {
+            model.SelectionPageMode = SelectionPageMode.MultiSelect;
             model.Columns.BeginUpdate()
                 .Add(new AvaloniaDataGridTextColumn<StockWarehouseShell>
                 {
@@ -271,7 +270,7 @@ public partial class StockLocationSelectionViewModel : ModuleViewModel
         {
             Warehouses.Refresh(args.Force);
             return Warehouses;
-        }, multiSelect: true);
+        });
         if (result == null)
             return;
         // The "All Warehouses" button closes with an empty shell, whose empty ID clears the
@@ -287,6 +286,7 @@ public partial class StockLocationSelectionViewModel : ModuleViewModel
         var allAreas = new StockAreaShell();
         var result = await SelectionViewModel.ExecutePopup<StockAreaShell>(model =>
         {
+            model.SelectionPageMode = SelectionPageMode.MultiSelect;
             model.Columns.BeginUpdate()
                 .Add(new AvaloniaDataGridTextColumn<StockAreaShell>
                 {
@@ -313,7 +313,7 @@ public partial class StockLocationSelectionViewModel : ModuleViewModel
                 Warehouse.ID == Guid.Empty || shell.WarehouseID == Warehouse.ID;
             Areas.Refresh(args.Force);
             return Areas;
-        }, multiSelect: true);
+        });
         if (result == null)
             return;
         // As with warehouses, an empty shell or an empty result clears the area filter, and null

@@ -9,7 +9,6 @@ using ObmeLor.Configuration;
 
 using Selnoto.Classes;
 
-using Utilities = ObmeLor.Core.Utilities;
 
 namespace PRS.Avalonia.Modules;
 

@@ -1,7 +1,6 @@
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ObmeLor.Avalonia;
-using ObmeLor.Client;
 
 namespace PRS.Avalonia.Modules
 {

@@ -10,14 +10,12 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Core;
 using PRS.Avalonia.Components;
-using PRS.Shared;
 using System.ComponentModel;
 using Avalonia.Threading;
 using Svg.Model;
 using Point = Avalonia.Point;
 using Size = Avalonia.Size;
 using ObmeLor.Avalonia.Platform;
-using ObmeLor.Client;
 
 namespace PRS.Avalonia.Modules
 {

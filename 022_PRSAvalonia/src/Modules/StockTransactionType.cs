@@ -9,12 +9,3 @@ public enum StockTransactionType
     Receive,
     Transfer
 }
-
-/// <summary>
-/// Side of a stock transaction being shown.
-/// </summary>
-public enum StockTransactionView
-{
-    Source,
-    Target
-}

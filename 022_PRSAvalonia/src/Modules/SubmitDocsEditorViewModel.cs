@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace PRS.Avalonia.Modules;
 
-class SubmitDocsEditorViewModel : ModuleViewModel
+partial class SubmitDocsEditorViewModel : ModuleViewModel
 {
     public override string Title => "Document Editor";
     
@@ -121,7 +121,7 @@ class SubmitDocsEditorViewModel : ModuleViewModel
 
             // The thumbnail is set after the document save and is persisted by the data-entry save
             // that follows.
-            DataEntryDocument.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(imgData);
+            DataEntryDocument.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(imgData, 256, 256);
         }
         await DataEntryDocument.SaveAsync("Updated from Mobile Device");
 

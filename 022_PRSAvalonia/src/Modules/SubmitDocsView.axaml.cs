@@ -5,13 +5,8 @@ using Avalonia.Interactivity;
 using Avalonia.Metadata;
 using Avalonia.Media;
 using PRS.Avalonia.Modules;
-using PRSClasses.Enumerations;
-using PRSClasses.Tables.Core;
-using PRSClasses.ViewModels;
-using ReactiveUI;
 using ObmeLor.Avalonia;
 using Avalonia.Media.Immutable;
-using PRSClasses.Collections;
 
 namespace PRS.Avalonia.Modules
 {

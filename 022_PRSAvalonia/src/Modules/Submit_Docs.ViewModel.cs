@@ -158,9 +158,9 @@ namespace PRS.Avalonia.Modules
 
             // The thumbnail comes from page 0 of the merged PDF, i.e. the first selected document
             // that was found. A null render only leaves the thumbnail unset.
-            var pdfData = await PlatformTools.PdfRenderer.PdfToImageAsync(newDoc.Data, pageNumber:0, resolution:300);
+            var pdfData = await PlatformTools.PdfRenderer.PdfToImageAsync(newDoc.Data, 0, 300);
             if (pdfData is not null)
-                newDataEntryDocument.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(pdfData);
+                newDataEntryDocument.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(pdfData, 256, 256);
             
             // The Document must be saved first because its ID is only known afterwards and the
             // entry points at it through DocumentID.
@@ -258,7 +258,7 @@ namespace PRS.Avalonia.Modules
             if (!await ConfirmScan(shell))
                 return true;
 
-            shell.Thumbnail = ObmeLor.Avalonia.Platform.PlatformTools.ImageTools.CreateThumbnail(image.Data);
+            shell.Thumbnail = ObmeLor.Avalonia.Platform.PlatformTools.ImageTools.CreateThumbnail(image.Data, 256, 256);
             shell.FileName = image.FileName;
        
             ProgressVisible = true;

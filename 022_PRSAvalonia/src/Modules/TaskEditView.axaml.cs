@@ -5,7 +5,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Selnoto.Classes;
-using Selnoto.Shared;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Converters;
 using ObmeLor.Core;

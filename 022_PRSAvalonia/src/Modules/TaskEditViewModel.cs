@@ -12,15 +12,11 @@ using Selnoto.Classes;
 using DynamicData.Binding;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using PRS.Shared.Kanbans;
 using ObmeLor.Core;
 using ObmeLor.Avalonia.Dialogs;
-using ObmeLor.Avalonia.UI;
 using Avalonia.Layout;
 using PRS.Avalonia.Components;
-using Selnoto.Classes.Mobile;
 using PRS.Avalonia.DigitalForms;
-using PRS.Avalonia.Services;
 
 namespace PRS.Avalonia.Modules;
 

@@ -1,3 +1,4 @@
+using ObmeLor.Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PRS.Avalonia.Components;
 

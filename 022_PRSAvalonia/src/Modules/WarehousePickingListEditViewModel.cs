@@ -36,11 +36,11 @@ public partial class WarehousePickingListEditViewModel: ModuleViewModel
         // The filter is a lambda so PickingList.ID is read at refresh time, after PickingList has
         // been assigned, not at construction.
         PickingListItems = new PickingListItemModel(DataAccess,
-            () => FilterBuilder<PickingListItem>.IsEqualTo(Filter<PickingListItem>.Where(x => x.PickingList.ID),
+            () => FilterBuilder.IsEqualTo(Filter<PickingListItem>.Where(x => x.PickingList.ID),
                 PickingList.ID));
 
         Documents = new PickingListDocumentModel(DataAccess,
-            () => FilterBuilder<PickingListDocument>.IsEqualTo(Filter<PickingListDocument>.Where(x => x.Entity.ID),
+            () => FilterBuilder.IsEqualTo(Filter<PickingListDocument>.Where(x => x.Entity.ID),
                 PickingList.ID));
         
         PrimaryMenu.Add(new AvaloniaMenuItem(Images.tick, Save));
@@ -126,7 +126,7 @@ public partial class WarehousePickingListEditViewModel: ModuleViewModel
         catch (Exception exception)
         {
             PlatformTools.Logger.LogExceptionMessage(exception);
-            await MessageDialog.ShowError(exceptionObject: exception);
+            await MessageDialog.ShowError(exception);
         }
 
         try
@@ -151,7 +151,7 @@ public partial class WarehousePickingListEditViewModel: ModuleViewModel
                 doc.Save("Created on Mobile Device");
 
                 var vm = Documents.CreateItem();
-                vm.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(document.Data, width: 256, height: 256);
+                vm.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(document.Data, 256, 256);
                 vm.DocumentID = doc.ID;
                 vm.Entity.Entity.ID = PickingList.ID;
                 vm.FileName = document.FileName;
@@ -161,7 +161,7 @@ public partial class WarehousePickingListEditViewModel: ModuleViewModel
         catch (Exception exception)
         {
             PlatformTools.Logger.LogExceptionMessage(exception);
-            await MessageDialog.ShowError(exceptionObject: exception);
+            await MessageDialog.ShowError(exception);
         }
 
         return true;

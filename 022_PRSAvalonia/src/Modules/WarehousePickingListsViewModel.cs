@@ -17,7 +17,7 @@ public partial class WarehousePickingListsViewModel : ModuleViewModel
     {
         // The model is created once here with a filter that matches every picking list, so the
         // screen never narrows to a subset.
-        PickingLists = new PickingListModel(DataAccess, () => Filter<PickingList>.All());
+        PickingLists = new PickingListModel(DataAccess, () => new Filter<PickingList>().All());
     }
 
     [RelayCommand]

@@ -8,10 +8,6 @@ using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;
 
-using ObmeLor.DynamicGrid;
-using Authentication;
-using Components.DataGrid;
-using Components.Grid;
 using Components.ListView;
 
 public partial class WarehouseQuickPickView : UserControl

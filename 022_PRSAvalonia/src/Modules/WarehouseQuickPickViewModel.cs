@@ -208,7 +208,7 @@ public partial class WarehouseQuickPickViewModel: ModuleViewModel
             // hidden. A product scan lists every location holding that product.
             Holdings.Filter = () => FilterBuilder.IsEqualTo<StockHolding, Guid>(x => x.Location.ID, ScannedStockLocation.ID);
             await Holdings.RefreshAsync(true);
-            foreach (var holding in Holdings)
+            foreach (var holding in Holdings.Items)
             {
                 // Units are rounded to 3 places for display, e.g. 2.00049 becomes 2.0.
                 holding.Units = Math.Round(holding.Units, 3);
@@ -259,7 +259,7 @@ public partial class WarehouseQuickPickViewModel: ModuleViewModel
 
         try
         {
-            var quantity = await DoubleDialog.Execute("Select Quantity");
+            var quantity = await DoubleDialog.Execute("Select Quantity", null);
             if (quantity is null) return;
             // The upper bound is only the units shown in the holding. A zero or negative quantity
             // is not rejected here.
@@ -405,7 +405,7 @@ public partial class WarehouseQuickPickViewModel: ModuleViewModel
 
         // When editing a line, the requested and actual quantities are kept equal, with no check
         // against stock.
-        var quantity = await DoubleDialog.Execute("Select Quantity");
+        var quantity = await DoubleDialog.Execute("Select Quantity", null);
         if (quantity is null) return;
         
         shell.ActualQuantity = (double)quantity;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
-using PRS.Shared;
 
 namespace PRS.Avalonia.Modules;
 

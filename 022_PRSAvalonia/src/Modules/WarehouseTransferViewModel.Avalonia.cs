@@ -271,7 +271,7 @@ public partial class WarehouseTransferViewModel : ModuleViewModel
             // A holding on the transaction's source location, job and style is having stock taken
             // out, so it gets a Remove entry. Any other match is receiving stock and gets an Add
             // entry.
-            var newTransaction = new StockTransaction(holding.LocationID == transaction.Source.LocationID && holding.JobID == transaction.Source.JobID && holding.StyleID == transaction.Source.StyleID ? StockTransactionType.Remove : StockTransactionType.Add, transaction.Source, transaction.Target);
+            var newTransaction = new StockTransaction(holding.LocationID == transaction.Source.LocationID && holding.JobID == transaction.Source.JobID && holding.StyleID == transaction.Source.StyleID ? StockTransactionType.Issue : StockTransactionType.Receive, transaction.Source, transaction.Target);
             newTransaction.Allocations = transaction.Allocations;
             if (holding.Allocations == null)
             {

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Markup.Xaml;
 using Avalonia.Data;
 using PRSClasses;
-using ObmeLor.Client;
 
 namespace PRS.Avalonia.Settings
 {

@@ -16,7 +16,7 @@ public partial class MessageDialogButton : ObservableObject
 
     public MessageDialogButtonDelegate? Action { get; set; }
 
-    public MessageDialogButton(string content, MessageDialogButtonDelegate action, MessageDialogButtonPosition position )
+    public MessageDialogButton(string content, MessageDialogButtonDelegate action, MessageDialogButtonPosition position = MessageDialogButtonPosition.Primary)
     {
         Content = content;
         Action = action;

@@ -6,5 +6,6 @@ public enum MessageDialogButtonPosition
     /// Sets which side of the dialog the buttons are placed on.
     /// </summary>
     Left,
-    Right
+    Right,
+    Primary = Right
 }

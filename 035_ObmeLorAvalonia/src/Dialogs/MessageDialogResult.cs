@@ -10,5 +10,6 @@ public enum MessageDialogResult
     Cancel,
     Yes,
     No,
-    Other
+    Other,
+    Primary = OK
 }

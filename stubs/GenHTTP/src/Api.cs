@@ -74,11 +74,17 @@ namespace GenHTTP.Api.Protocol
         Put,
         Patch,
         Delete,
-        Options
+        Options,
+        // GenHTTP's own upper-case names for the same methods.
+        GET = Get,
+        HEAD = Head,
+        POST = Post
     }
 
     public sealed class FlexibleRequestMethod(string rawMethod)
     {
+        public string RawMethod { get; } = rawMethod;
+
         /// <summary>Null for a method outside <see cref="RequestMethod"/>.</summary>
         public RequestMethod? KnownMethod { get; } = Enum.TryParse<RequestMethod>(rawMethod, true, out var method) ? method : null;
     }
@@ -86,26 +92,74 @@ namespace GenHTTP.Api.Protocol
     public enum ResponseStatus
     {
         OK = 200,
+        BadRequest = 400,
+        Unauthorized = 401,
+        Forbidden = 403,
         NotFound = 404,
         MethodNotAllowed = 405,
+        UnsupportedMediaType = 415,
         InternalServerError = 500
     }
 
     public enum ContentType
     {
         ApplicationJson,
-        ApplicationOctetStream
+        ApplicationOctetStream,
+        ApplicationPdf,
+        ImageJpg,
+        ImagePng,
+        TextHtml
     }
 
-    public sealed class FlexibleContentType(ContentType knownType)
+    public sealed class FlexibleContentType
     {
-        public ContentType KnownType { get; } = knownType;
-
-        public string RawType => KnownType switch
+        private static readonly Dictionary<ContentType, string> RawTypes = new()
         {
-            ContentType.ApplicationJson => "application/json",
-            _ => "application/octet-stream"
+            [ContentType.ApplicationJson] = "application/json",
+            [ContentType.ApplicationOctetStream] = "application/octet-stream",
+            [ContentType.ApplicationPdf] = "application/pdf",
+            [ContentType.ImageJpg] = "image/jpg",
+            [ContentType.ImagePng] = "image/png",
+            [ContentType.TextHtml] = "text/html"
         };
+
+        public FlexibleContentType(ContentType knownType, string? charset = null)
+        {
+            KnownType = knownType;
+            RawType = RawTypes[knownType];
+            Charset = charset;
+        }
+
+        /// <summary>A request's type, e.g. "application/json; charset=utf-8".</summary>
+        public FlexibleContentType(string rawType)
+        {
+            var parts = rawType.Split(';', 2, StringSplitOptions.TrimEntries);
+            RawType = parts[0];
+            KnownType = RawTypes.Where(x => string.Equals(x.Value, parts[0], StringComparison.OrdinalIgnoreCase))
+                .Select(x => (ContentType?)x.Key).FirstOrDefault();
+            Charset = parts.Length > 1 && parts[1].StartsWith("charset=", StringComparison.OrdinalIgnoreCase) ? parts[1][8..] : null;
+        }
+
+        /// <summary>Null for a type outside <see cref="ContentType"/>.</summary>
+        public ContentType? KnownType { get; }
+
+        public string RawType { get; }
+
+        public string? Charset { get; }
+
+        public static FlexibleContentType Get(ContentType knownType, string? charset = null) => new(knownType, charset);
+
+        public override string ToString() => RawType + (Charset == null ? "" : $"; charset={Charset}");
+    }
+
+    /// <summary>A cookie sent with a response; no max age keeps it for the browser session.</summary>
+    public sealed class Cookie(string name, string value, ulong? maxAge = null)
+    {
+        public string Name { get; } = name;
+
+        public string Value { get; } = value;
+
+        public ulong? MaxAge { get; } = maxAge;
     }
 
     public interface IClientConnection
@@ -120,6 +174,11 @@ namespace GenHTTP.Api.Protocol
         RoutingTarget Target { get; }
 
         IReadOnlyDictionary<string, string> Query { get; }
+
+        IReadOnlyDictionary<string, Cookie> Cookies { get; }
+
+        /// <summary>Null when the request names no type.</summary>
+        FlexibleContentType? ContentType { get; }
 
         /// <summary>The request body, read in full before the handler runs.</summary>
         Stream? Content { get; }
@@ -145,6 +204,8 @@ namespace GenHTTP.Api.Protocol
         FlexibleContentType? ContentType { get; }
 
         IResponseContent? Content { get; }
+
+        IReadOnlyDictionary<string, Cookie> Cookies { get; }
     }
 
     public interface IResponseBuilder
@@ -154,6 +215,8 @@ namespace GenHTTP.Api.Protocol
         IResponseBuilder Header(string key, string value);
 
         IResponseBuilder Type(FlexibleContentType contentType);
+
+        IResponseBuilder Cookie(Cookie cookie);
 
         IResponseBuilder Content(IResponseContent content);
 
@@ -173,6 +236,14 @@ namespace GenHTTP.Api.Routing
         public string Value { get; } = value;
     }
 
+    /// <summary>A path as its segments; written as "/a/b".</summary>
+    public sealed class WebPath(IReadOnlyList<WebPathPart> parts)
+    {
+        public IReadOnlyList<WebPathPart> Parts { get; } = parts;
+
+        public override string ToString() => "/" + string.Join('/', Parts.Select(x => x.Value));
+    }
+
     /// <summary>The request path split into segments, read one at a time.</summary>
     public sealed class RoutingTarget(string path)
     {
@@ -181,10 +252,15 @@ namespace GenHTTP.Api.Routing
 
         private int _index;
 
+        public WebPath Path => new(_parts);
+
         /// <summary>Null once every segment has been passed.</summary>
         public WebPathPart? Current => _index < _parts.Length ? _parts[_index] : null;
 
         public void Advance() => _index++;
+
+        /// <summary>The segments not yet passed.</summary>
+        public WebPath GetRemaining() => new(_parts[Math.Min(_index, _parts.Length)..]);
     }
 }
 
@@ -202,6 +278,9 @@ namespace GenHTTP.Api.Infrastructure
         IServerHost Backlog(ushort backlog);
 
         IServerHost Bind(IPAddress address, ushort port);
+
+        /// <summary>Listens on every address on that port.</summary>
+        IServerHost Port(ushort port);
 
         IServerHost Bind(IPAddress address, ushort port, X509Certificate2 certificate);
 

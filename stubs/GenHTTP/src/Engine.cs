@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Cookie = GenHTTP.Api.Protocol.Cookie;
 
 namespace GenHTTP.Engine
 {
@@ -50,6 +51,8 @@ namespace GenHTTP.Engine
         }
 
         public IServerHost Bind(IPAddress address, ushort port) => Bind(address, port, null);
+
+        public IServerHost Port(ushort port) => Bind(IPAddress.Any, port);
 
         public IServerHost Bind(IPAddress address, ushort port, X509Certificate2? certificate)
         {
@@ -110,8 +113,11 @@ namespace GenHTTP.Engine
                 System.Console.WriteLine($"{context.Request.Method} {context.Request.Path} {(int)response.Status}");
             foreach (var (key, value) in response.Headers)
                 context.Response.Headers[key] = value;
+            foreach (var cookie in response.Cookies.Values)
+                context.Response.Cookies.Append(cookie.Name, cookie.Value,
+                    new CookieOptions { MaxAge = cookie.MaxAge is { } age ? TimeSpan.FromSeconds(age) : null });
             if (response.ContentType != null)
-                context.Response.ContentType = response.ContentType.RawType;
+                context.Response.ContentType = response.ContentType.ToString();
             if (response.Content != null)
             {
                 if (response.Content.Length is { } length)
@@ -129,6 +135,10 @@ namespace GenHTTP.Engine
         public RoutingTarget Target { get; } = new(context.Request.Path.Value ?? "");
 
         public IReadOnlyDictionary<string, string> Query { get; } = context.Request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
+
+        public FlexibleContentType? ContentType { get; } = context.Request.ContentType is { } type ? new(type) : null;
+
+        public IReadOnlyDictionary<string, Cookie> Cookies { get; } = context.Request.Cookies.ToDictionary(x => x.Key, x => new Cookie(x.Key, x.Value));
 
         public Stream? Content { get; } = content;
 
@@ -150,6 +160,10 @@ namespace GenHTTP.Engine
         public FlexibleContentType? ContentType { get; set; }
 
         public IResponseContent? Content { get; set; }
+
+        public Dictionary<string, Cookie> Cookies { get; } = [];
+
+        IReadOnlyDictionary<string, Cookie> IResponse.Cookies => Cookies;
     }
 
     internal sealed class ResponseBuilder : IResponseBuilder
@@ -171,6 +185,12 @@ namespace GenHTTP.Engine
         public IResponseBuilder Type(FlexibleContentType contentType)
         {
             _response.ContentType = contentType;
+            return this;
+        }
+
+        public IResponseBuilder Cookie(Cookie cookie)
+        {
+            _response.Cookies[cookie.Name] = cookie;
             return this;
         }
 

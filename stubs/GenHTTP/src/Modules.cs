@@ -6,6 +6,15 @@ using GenHTTP.Api.Protocol;
 
 namespace GenHTTP.Modules.IO
 {
+    public static class ResponseBuilderExtensions
+    {
+        public static IResponseBuilder Content(this IResponseBuilder builder, IResource resource) =>
+            builder.Content(new Streaming.ResourceContent(resource));
+
+        public static IResponseBuilder Content(this IResponseBuilder builder, string content) =>
+            builder.Content(Resource.FromString(content).Build());
+    }
+
     public static class Resource
     {
         public static StringResourceBuilder FromString(string content) => new(content);

@@ -854,8 +854,4 @@ public partial class ScriptAssistantPanel : UserControl
 	}
 }
 
-	public class ScriptDiffLine
-	{
-		public required ScriptDiffKind Kind { get; init; }
-		public required string Text { get; init; }
-	}
+

@@ -9,10 +9,10 @@ using Syncfusion.Windows.Tools.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using ObmeLor.Wpf;
-using BRIVOTO.Shared.Events;
-using BRIVOTO.Shared.Grids.EventEditor;
+using PRS.Shared.Events;
+using PRS.Shared.Grids.EventEditor;
 
-namespace BRIVOTO.Shared;
+namespace PRS.Shared;
 
 /// <summary>
 /// Holds every trigger of the tree as a flat list of containers, one per node, each naming its
@@ -122,7 +122,7 @@ public class EventTriggerGrid<TEvent, TDataModel>:
         OperatorType? op)
     {
         foreach (var type in EventUtils.GetEventTriggerTypes(typeof(TEvent)))
-            menu.AddMenuItem(type.GetCaption(), null, (type, trigger, op), MenuAdd_Click);
+            menu.AddItem(type.GetCaption(), null, (type, trigger, op), MenuAdd_Click);
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ namespace PRS.Shared.Grids.EventEditor
             result.Add(x => x.DayOfWeek);
             // A daily schedule runs at a single time, so only a start time labelled "Time" is
             // shown and no end time.
-            result.Add(x => x.StartTime, title: Period == SchedulePeriod.Day ? "Time" : "StartTime");
+            result.Add(x => x.StartTime, caption: Period == SchedulePeriod.Day ? "Time" : "StartTime");
 
             if (Period != SchedulePeriod.Day)
             {

@@ -41,7 +41,7 @@ namespace PRS.Shared.Grids.EventEditor
         public bool Edit(ScriptSaveEventTrigger<T> trigger)
         {
             // A trigger with no script yet opens on its default template.
-            var window = new ScriptEditorWindow(trigger.Script ?? trigger.DefaultScript(), SyntaxLanguage.CSharp, title: "Edit Custom Script trigger");
+            var window = new ScriptEditorWindow(trigger.Script ?? trigger.DefaultScript(), SyntaxLanguage.CSharp, scriptTitle: "Edit Custom Script trigger");
             // A cancelled or closed dialog returns false or null; both leave the trigger unchanged
             // and report no edit.
             var showWindow = window.ShowDialog() ?? false;
@@ -77,7 +77,7 @@ namespace PRS.Shared.Grids.EventEditor
     {
         public bool Edit(ScriptScheduledEventTrigger trigger)
         {
-            var window = new ScriptEditorWindow(trigger.Script ?? trigger.DefaultScript(), SyntaxLanguage.CSharp, title: "Edit Custom Script trigger");
+            var window = new ScriptEditorWindow(trigger.Script ?? trigger.DefaultScript(), SyntaxLanguage.CSharp, scriptTitle: "Edit Custom Script trigger");
             var showWindow = window.ShowDialog() ?? false;
             if (showWindow)
             {

@@ -49,7 +49,7 @@ namespace PRS.Shared.Grids.EventEditor
                 Message = action.Message
             };
 
-            if (DynamicGridUtils.EditObject(item, configure: grid =>
+            if (DynamicGridUtils.EditObject(item, customiseGrid: grid =>
             {
                 grid.OnCustomiseEditor += (_, _, _, editor) =>
                 {

@@ -213,7 +213,7 @@ public class Module
                         result.AddFailed(bill, ex.Message);
                         continue;
                     }
-                    myobBill.Supplier ??= new SupplierLink();
+                    myobBill.Supplier ??= new();
                     myobBill.Supplier.UID = supplierUID;
 
                     // Records the supplier's posted status so any change made by MapSupplier is

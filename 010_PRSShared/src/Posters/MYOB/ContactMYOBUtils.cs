@@ -22,7 +22,7 @@ namespace PRS.Shared.Posters.MYOB
             lastName = parts.Length > 1 ? parts[1] : "";
         }
 
-        public static ObmeLor.Core.Address ConvertAddress(MYOBAddress address)
+        public static ObmeLor.Core.Address ConvertAddress(this MYOBAddress address)
         {
             return new ObmeLor.Core.Address()
             {
@@ -37,7 +37,7 @@ namespace PRS.Shared.Posters.MYOB
         /// Field lengths are cut to fixed limits, e.g. post code 11 characters and contact name 25,
         /// so long values are shortened rather than rejected.
         /// </summary>
-        public static MYOBAddress ConvertAddress(ObmeLor.Core.Address address, int location, IContact contact)
+        public static MYOBAddress ConvertAddress(this ObmeLor.Core.Address address, int location, IContact contact)
         {
             var mobile = CoreUtils.Truncate(contact.Mobile, 21);
             var phone = CoreUtils.Truncate(contact.Telephone, 21);

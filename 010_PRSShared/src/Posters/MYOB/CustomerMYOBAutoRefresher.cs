@@ -36,7 +36,7 @@ public class CustomerMYOBAutoRefresher : IAutoRefresher<Customer>
             var status = DbFactory
                 .NewProvider(Logger.Main)
                 .Query<CustomerStatus>(Filter<CustomerStatus>.Where(x => x.ID).IsEqualTo(originalId).Or(x => x.ID).IsEqualTo(newId),
-                    Columns.None<CustomerStatus>().Add(x => x.ID).Add(x => x.Active)).ToArray();
+                    Columns.None<CustomerStatus>().Add(x => x.ID).Add(x => x.Active)).ToArray<CustomerStatus>();
             // Only a change that crosses between active and inactive forces a repost. If either
             // status row is missing, fewer than two rows come back, so no repost happens.
             if (status.Length == 2 && status[0].Active != status[1].Active)

@@ -122,9 +122,9 @@ namespace PRS.Shared.Posters.MYOB
                 // Find tax code
                 if (!MYOBPosterUtils.GetDefaultTaxCode(data, settings).Get(out var taxCodeID, out var ex))
                     return Result.Error(ex);
-                myobCustomer.SellingDetails.TaxCode ??= new TaxCodeLink();
+                myobCustomer.SellingDetails.TaxCode ??= new();
                 myobCustomer.SellingDetails.TaxCode.UID = taxCodeID;
-                myobCustomer.SellingDetails.FreightTaxCode ??= new TaxCodeLink();
+                myobCustomer.SellingDetails.FreightTaxCode ??= new();
                 myobCustomer.SellingDetails.FreightTaxCode.UID = taxCodeID;
             }
             return Result.Ok();
@@ -136,7 +136,7 @@ namespace PRS.Shared.Posters.MYOB
             // lookup.
             if (Guid.TryParse(customer.PostedReference, out var postedGuid))
             {
-                return postedGuid;
+                return Result.Ok(postedGuid);
             }
 
             var service = new CustomerService(data.Configuration, null, data.AuthKey);

@@ -27,7 +27,6 @@ using TermsPaymentType = MYOB.AccountRight.SDK.Contracts.Version2.TermsPaymentTy
 using InvoiceLayoutType = MYOB.AccountRight.SDK.Contracts.Version2.Sale.InvoiceLayoutType;
 using MYOB.AccountRight.SDK.Contracts.Version2.Contact;
 using ObmeLor.Poster;
-using ObmeLor.Core.DataModel;
 
 
 
@@ -119,7 +118,7 @@ namespace PRS.Shared.Posters.MYOB
             var invoiceService = new ServiceInvoiceService(ConnectionData.Configuration, null, ConnectionData.AuthKey);
 
 
-            var invoices = model.GetTable<Invoice>().ToArray();
+            var invoices = model.GetTable<Invoice>().ToArray<Invoice>();
             var customers = model.GetTable<Customer>("Invoice_Customer").ToObjects<Customer>().ToDictionary(x => x.ID);
             // Lines are grouped by invoice ID; an invoice with no lines gets an empty line array.
             var invoiceLines = model.GetTable<InvoiceLine>("Invoice_InvoiceLine").ToObjects<InvoiceLine>().GroupBy(x => x.Invoice.ID).ToDictionary(x => x.Key, x => x.ToArray());
@@ -236,7 +235,7 @@ namespace PRS.Shared.Posters.MYOB
                             }
                         }
                         //  Set the account
-                        (myobLine.Account ??= new AccountLink()).UID = accountUid;
+                        (myobLine.Account ??= new()).UID = accountUid;
 
 
                         //  Confirm that the TaxCode exists in MYOB
@@ -273,7 +272,7 @@ namespace PRS.Shared.Posters.MYOB
                             }
                         }
                         //  Set the Tax Code
-                        (myobLine.TaxCode ??= new TaxCodeLink()).UID = taxCodeUid;
+                        (myobLine.TaxCode ??= new()).UID = taxCodeUid;
 
                         // The line script runs after account and tax code are set, so it can
                         // override them; an exception from it fails the whole invoice.

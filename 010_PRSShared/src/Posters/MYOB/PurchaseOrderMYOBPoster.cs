@@ -110,7 +110,7 @@ namespace PRS.Shared.Posters.MYOB
             var pos = new global::MYOB.AccountRight.SDK.Services.Purchase.ServicePurchaseOrderService(ConnectionData!.Configuration, null, ConnectionData!.AuthKey);
 
             // Read POs
-            var purchaseOrders = model.GetTable<PurchaseOrder>().ToArray();
+            var purchaseOrders = model.GetTable<PurchaseOrder>().ToArray<PurchaseOrder>();
 
             // One unissued order aborts the whole batch before anything is sent, because the MYOB
             // order date comes from IssuedDate.

@@ -2,7 +2,6 @@ using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.Database;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.Grids;
 using ObmeLor.Poster.MYOB;
 
 namespace PRS.Shared.Posters.MYOB

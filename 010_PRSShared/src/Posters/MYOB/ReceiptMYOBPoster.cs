@@ -104,12 +104,12 @@ namespace PRS.Shared.Posters.MYOB
                     DepositTo = global::MYOB.AccountRight.SDK.Contracts.Version2.Sale.DepositTo.Account
                 };
                 // A new payment has no account link yet, so this always creates one.
-                myobReceipt.Account ??= new AccountLink();
+                myobReceipt.Account ??= new();
 
                 // A missing account setting throws and aborts the whole batch, because every
                 // receipt would fail for the same reason.
                 if (Settings.Account.IsNullOrWhiteSpace())
-                    throw new MissingSettingException<ReceiptMYOBPosterSettings>(x => x.Account);
+                    throw new ObmeLor.Core.Postable.MissingSettingException<ReceiptMYOBPosterSettings>(x => x.Account);
                 
                 // The account is looked up once per receipt, and a failed lookup fails only that
                 // receipt.

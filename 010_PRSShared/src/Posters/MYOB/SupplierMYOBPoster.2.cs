@@ -101,9 +101,9 @@ public class SupplierMYOBPoster : IMYOBPoster<Supplier, SupplierMYOBPosterSettin
             // supplier unsaved.
             if (!MYOBPosterUtils.GetDefaultTaxCode(data, settings).Get(out var uid, out var exs))
                 return Result.Error(exs);
-            myobSupplier.BuyingDetails.TaxCode ??= new TaxCodeLink();
+            myobSupplier.BuyingDetails.TaxCode ??= new();
             myobSupplier.BuyingDetails.TaxCode.UID = uid;
-            myobSupplier.BuyingDetails.FreightTaxCode ??= new TaxCodeLink();
+            myobSupplier.BuyingDetails.FreightTaxCode ??= new();
             myobSupplier.BuyingDetails.FreightTaxCode.UID = uid;
         }
 
@@ -170,7 +170,7 @@ public class SupplierMYOBPoster : IMYOBPoster<Supplier, SupplierMYOBPosterSettin
                 .Get(out var query, out var error))
             {
                 error.LogException();
-                throw new Postable.PullFailedMessageException(error.Message);
+                throw new ObmeLor.Core.Postable.PullFailedMessageException(error.Message);
             }
 
             if (query.Items.Length == 0)
@@ -194,7 +194,7 @@ public class SupplierMYOBPoster : IMYOBPoster<Supplier, SupplierMYOBPosterSettin
                             .Or(x => x.Code), supplierCodes)
                         .Or(x => x.Name), supplierNames),
                 ObmeLor.Core.Columns.None<Supplier>().Add(x => x.ID).Add(x => x.PostedReference).Add(x => x.Code)
-                    .Add(x => x.Name)).ToArray();
+                    .Add(x => x.Name)).ToArray<Supplier>();
 
             // ToDictionary throws if two local suppliers share the same posted reference.
             var companyLookupByUID = companies.Where(x => !x.PostedReference.IsNullOrWhiteSpace())
@@ -313,7 +313,7 @@ public class SupplierMYOBPoster : IMYOBPoster<Supplier, SupplierMYOBPosterSettin
         var result = new PostResult<Supplier>();
         var service = new SupplierService(ConnectionData.Configuration, authKey: ConnectionData.AuthKey);
 
-        foreach (var supplier in model.GetTable<Supplier>().ToArray())
+        foreach (var supplier in model.GetTable<Supplier>().ToArray<Supplier>())
         {
             // Rejected up front because the code becomes the 15-character MYOB display ID and
             // would otherwise be silently cut.

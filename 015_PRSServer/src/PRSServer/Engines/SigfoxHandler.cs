@@ -12,6 +12,8 @@ using ObmeLor.Core;
 
 using PRSServices;
 
+using RequestMethod = GenHTTP.Api.Protocol.RequestMethod;
+
 namespace PRSServer.Engines;
 
 internal class SigfoxHandlerProperties

@@ -4,7 +4,6 @@ using System.Linq;
 using ObmeLor.API;
 using ObmeLor.Core;
 using ObmeLor.WPF;
-using ObmeLor.SMSProviders;
 using ObmeLor.DynamicGrid;
 using System.Windows;
 using System.Threading;

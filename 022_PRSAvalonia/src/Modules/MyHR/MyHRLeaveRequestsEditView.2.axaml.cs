@@ -9,8 +9,6 @@ using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
 using PRS.Avalonia.Components;
-using PRS.Shared;
-using PRS.Shared.DigitalForms;
 using ObmeLor.Avalonia.Components;
 using PRS.Avalonia.DigitalForms;
 

@@ -1,3 +1,4 @@
+using ObmeLor.Avalonia;
 using System;
 using Avalonia.Controls;
 using Avalonia.Media;

@@ -4,10 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Avalonia.ViewModels;
 using ObmeLor.Core;
 using PRS.Avalonia.DigitalForms;
-using PRS.Shared;
 
 namespace PRS.Avalonia.Modules.MyHR;
 

@@ -15,7 +15,6 @@ using ObmeLor.Avalonia.Components;
 using ObmeLor.Core;
 
 using PRS.Avalonia.Components;
-using PRS.Avalonia.Shared;
 
 namespace PRS.Avalonia.Modules.MyHR;
 

@@ -8,13 +8,10 @@ using Selnoto.Classes;
 
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
-using ObmeLor.Client;
 using ObmeLor.Core;
 
 using PRS.Avalonia.Components;
-using PRS.Avalonia.Shared;
 
-using ReactiveUI;
 
 namespace PRS.Avalonia.Modules.MyHR;
 

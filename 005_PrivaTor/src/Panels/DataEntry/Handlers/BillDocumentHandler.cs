@@ -155,7 +155,7 @@ namespace PrivaTor.Panels.DataEntry.Handlers
 
             // Only POs with unbilled items are looked for, so a PO that is fully billed counts as
             // not found.
-            var po = PurchaseOrderFinder.Find(bill.PurchaseOrderNumber!, requireUnbilled: true);
+            var po = PurchaseOrderFinder.Find(bill.PurchaseOrderNumber!, loadPaymentTerms: true);
             if (po == null)
             {
                 bill.POFound = false;

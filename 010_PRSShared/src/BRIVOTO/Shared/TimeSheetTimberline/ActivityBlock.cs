@@ -2,7 +2,7 @@ using System;
 using ObmeLor.Core;
 using Selnoto.Classes;
 
-namespace BRIVOTO.Shared.TimeSheetTimberline
+namespace PRS.Shared.TimeSheetTimberline
 {
     /// <summary>
     /// A span of time on one activity within a day, tied to the timesheet it came from.

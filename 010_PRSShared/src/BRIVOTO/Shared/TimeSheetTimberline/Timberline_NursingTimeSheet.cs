@@ -4,7 +4,7 @@ using System.ComponentModel;
 using Selnoto.Classes;
 using ObmeLor.Core;
 
-namespace BRIVOTO.Shared.TimeSheetTimberline
+namespace PRS.Shared.TimeSheetTimberline
 {
     /// <summary>
     /// Cancelable base for the payroll export hooks, carrying the data model, employee and date

@@ -5,7 +5,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using PRS.Shared;
-using PRS.Shared.Database;
 using ObmeLor.Wpf;
 
 namespace PRSServer.Formd.DatabaseScripts

@@ -8,7 +8,7 @@ namespace PRSServer.Forms.Version9Update;
 /// <summary>
 /// Console window that mirrors log messages raised anywhere in the process while it is open.
 /// </summary>
-public class EventConsole : Console
+public class EventConsole : ObmeLor.Wpf.Console.Console
 {
     private EventLogger logger;
 

@@ -10,7 +10,6 @@ using ObmeLor.Database.SQLite;
 using ObmeLor.Logging;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
-using Dialog = ObmeLor.Wpf.Dialog;
 using System.Runtime.InteropServices;
 using Selnoto.Stores;
 using Microsoft.Win32;

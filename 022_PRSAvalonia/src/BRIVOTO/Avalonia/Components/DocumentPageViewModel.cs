@@ -7,7 +7,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ObmeLor.Core;
 
 using BRIVOTO.Avalonia.Modules;
-using BRIVOTO.Shared;
+using PRS.Avalonia;
+using PRS.Avalonia.Modules;
 
 namespace BRIVOTO.Avalonia.Components;
 

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using Selnoto.Classes;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
+using PRS.Avalonia;
 namespace BRIVOTO.Avalonia.Modules;
 public partial class AddContactViewModel : PopupViewModel, IAlignedPopup
 {

@@ -14,6 +14,8 @@ using ObmeLor.Avalonia;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using Location = ObmeLor.Core.Location;
+using PRS.Avalonia;
+using PRS.Avalonia.Modules;
 
 namespace BRIVOTO.Avalonia.Modules
 {

@@ -5,6 +5,8 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Core;
 using BRIVOTO.Avalonia.Components;
+using PRS.Avalonia.Modules;
+using PRS.Avalonia.Components;
 
 
 namespace BRIVOTO.Avalonia.Modules;

@@ -10,6 +10,7 @@ using Mapsui.Layers;
 using BRIVOTO.Avalonia;
 using ObmeLor.Avalonia;
 using ObmeLor.Core;
+using PRS.Avalonia;
 
 namespace BRIVOTO.Avalonia.Modules;
 

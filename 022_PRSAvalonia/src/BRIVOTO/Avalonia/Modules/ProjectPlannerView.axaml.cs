@@ -5,9 +5,12 @@ using Avalonia.Markup.Xaml;
 
 namespace BRIVOTO.Avalonia.Modules;
 
+using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Avalonia.Dialogs;
 using ObmeLor.Core;
+using PRS.Avalonia;
+using PRS.Avalonia.Modules;
 
 public partial class ProjectPlannerView : UserControl
 {

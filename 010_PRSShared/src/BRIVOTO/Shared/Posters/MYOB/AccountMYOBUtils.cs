@@ -3,7 +3,7 @@ using System.Linq;
 using ObmeLor.Core;
 using ObmeLor.Poster.MYOB;
 
-namespace BRIVOTO.Shared.Posters.MYOB;
+namespace PRS.Shared.Posters.MYOB;
 
 
 public static class AccountMYOBUtils
@@ -18,7 +18,7 @@ public static class AccountMYOBUtils
         // A failed lookup keeps the underlying exception as the inner exception.
         if (!MYOBPosterUtils.GetUID<global::MYOB.AccountRight.SDK.Services.GeneralLedger.AccountService, global::MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.Account>(data, 
                 FilterBuilder.IsEqualTo<global::MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.Account, string>(Filter<global::MYOB.AccountRight.SDK.Contracts.Version2.GeneralLedger.Account>.Where(x => x.DisplayID), glCode)).
-                Get(ref uid, ref ex))
+                Get(out uid, out ex))
             return Result.Error(new Exception("Failed to find Account in MYOB with code " + glCode,ex));
         // A lookup that succeeds but finds no match leaves the UID empty, so that case is reported
         // as an error too.
