@@ -26,6 +26,7 @@ using Client = ObmeLor.Clients.Client;
 
 using Selnoto.Classes;
 using C=Selnoto.Classes;
+using Activity = Selnoto.Classes.Activity;
 using PrivaTor.Panels.Timesheets;
 using Syncfusion.UI.Xaml.Kanban;
 

@@ -1,6 +1,5 @@
 using DocumentFormat.OpenXml;
 using ObmeLor.WPF;
-using ObmeLor.WPF.Drawing;
 using ObmeLor.Wpf;
 using Microsoft.Extensions.Logging;
 using System;
@@ -20,6 +19,10 @@ namespace PrivaTor
     public delegate void CalendarHandledEvent(object sender, ICalendarHandledEventArgs args);
     public delegate void CalendarDataMenuEvent(object sender, CalendarDataMenuEventArgs args);
     public delegate void CalendarDataEvent(object sender, ICalendarDataEventArgs args);
+
+    public interface ICalendarConfigurationArgs
+    {
+    }
 
     public interface ICalendarDataEventArgs
     {

@@ -3,7 +3,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Dialogs;
 using PRS.Shared;
 using System;
 using System.Diagnostics;

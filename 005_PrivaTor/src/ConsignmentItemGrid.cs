@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -14,6 +14,7 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -3,6 +3,7 @@ using ObmeLor.Core;
 using ObmeLor.Scripting;
 using ObmeLor.Wpf;
 
+using System.IO;
 using System.Reflection;
 
 namespace PrivaTor

@@ -7,6 +7,7 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
 using System.Windows.Media;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Selnoto.Classes;
 using ObmeLor.Core;
-using ObmeLor.Wpf.Interfaces;
 
 namespace PrivaTor
 {

@@ -18,6 +18,7 @@ using PrivaTor.Panels.DataEntry;
 using PrivaTor.Panels.DataEntry.AI;
 using PrivaTor.Panels.DataEntry.Handlers;
 using Syncfusion.Pdf;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

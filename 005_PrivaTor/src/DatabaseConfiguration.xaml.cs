@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,6 +16,7 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
+using ObmeLor.WPF;
 using PRSServer;
 using WPF = ObmeLor.WPF;
 
@@ -777,11 +779,11 @@ public partial class DataBaseConfiguration : ThemableWindow
 
         var dialog = new DynamicEditorForm(typeof(EditableAutoUpdateSettings), buttons: buttons)
         {
-            OnDefineLookups = OnDefineLookups.Combine(editor =>
+            OnDefineLookups = editor =>
             {
                 var values = ((ILookupEditor)editor.EditorDefinition).Values(editor.ColumnName, []);
                 editor.LoadLookups(values);
-            }),
+            },
             OnDefineEditor = PropertyEditor_OnDefineEditor,
             Items = [settings],
         };

@@ -14,6 +14,7 @@ using Selnoto.Classes;
 
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

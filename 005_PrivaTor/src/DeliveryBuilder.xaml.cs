@@ -9,7 +9,6 @@ using ObmeLor.WPF;
 using Motorola.Snapi;
 using Motorola.Snapi.Constants.Enums;
 using Motorola.Snapi.EventArguments;
-using PrivaTor.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,6 +7,7 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
+using WPF = ObmeLor.WPF;
 
 namespace PrivaTor;
 

@@ -12,6 +12,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using WPF = ObmeLor.WPF;
 
 namespace PrivaTor
 {

@@ -8,6 +8,7 @@ using ObmeLor.Wpf;
 using System.Linq;
 using System;
 using System.Windows;
+using WPF = ObmeLor.WPF;
 
 namespace PrivaTor
 {

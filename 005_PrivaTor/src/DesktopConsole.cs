@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 
-using ObmeLor.Id;
 using ObmeLor.Core;
 using ObmeLor.Clients;
 using PRSClasses;

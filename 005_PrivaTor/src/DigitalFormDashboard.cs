@@ -7,7 +7,6 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
-using ObmeLor.WPF.Dashboards;
 using PrivaTor.WidgetGroups;
 
 using Syncfusion.Data;

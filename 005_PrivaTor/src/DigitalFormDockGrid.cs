@@ -24,6 +24,7 @@ using PRS.Shared;
 using PrivaTor.Configuration;
 
 using Syncfusion.Data;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -8,7 +8,6 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 
-using Syncfusion.UI.Xaml.TreeGrid.Helpers;
 
 namespace PrivaTor;
 

@@ -29,10 +29,9 @@ using PRS.Shared;
 using PrivaTor.Configuration;
 using PrivaTor.WidgetGroups;
 using Syncfusion.Windows.Shared;
-using WPFToolkit.Extended.Controls;
+using Lucide = PRS.Shared.Lucide;
 using Binding = System.Windows.Data.Binding;
 
-using PrivaTor.BaseWidgets;
 
 using Button = System.Windows.Controls.Button;
 
@@ -41,6 +40,7 @@ namespace PrivaTor
     public partial class DigitalFormsDashboard :
         UserControl,
         IDashboardWidget<Common, DigitalFormsDashboardProperties>,
+        IBasePanel,
         IRequiresSecurity<CanViewDigitalFormsDashbaord>,
         IHeaderDashboard,
         IActionsDashboard

@@ -1,6 +1,5 @@
 using ObmeLor.Core;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Reflection;
 using PrivaTor.WidgetGroups;
 
 namespace PrivaTor

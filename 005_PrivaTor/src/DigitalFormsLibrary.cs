@@ -15,6 +15,7 @@ using System.Windows.Controls.Primitives;
 using ObmeLor.Configuration;
 
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 
@@ -94,7 +95,7 @@ public partial class DigitalFormsLibrary : INotifyPropertyChanged, IPanel<Digita
         };
     }
 
-    public DataModel DataModel(Selection? selection)
+    public DataModel DataModel(Selection selection)
     {
         Guid[] ids = Forms.ExtractValues(x => x.ID, selection).ToArray();
 

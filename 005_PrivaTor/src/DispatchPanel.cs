@@ -186,6 +186,24 @@ namespace PrivaTor
             }
         }
 
+        /// <summary>
+        /// Connects the barcode scanners: their scans arrive in Instance_DataReceived, indexed by
+        /// scanner in Scanners.
+        /// </summary>
+        private void SetupScanner()
+        {
+            try
+            {
+                Motorola.Snapi.BarcodeScannerManager.Instance.Open();
+                Motorola.Snapi.BarcodeScannerManager.Instance.DataReceived += Instance_DataReceived;
+                Scanners.AddRange(Motorola.Snapi.BarcodeScannerManager.Instance.GetDevices());
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error Setting up Scanner!\n\n{ex.Message}");
+            }
+        }
+
         private void Instance_DataReceived(object sender, BarcodeScanEventArgs e)
         {
             // Ignores scans from scanners this panel did not register. Each handled scan is passed

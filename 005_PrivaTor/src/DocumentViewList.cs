@@ -1,3 +1,4 @@
+using Syncfusion.OCRProcessor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,15 +29,13 @@ using System.IO;
 using System.Security.Policy;
 using System.Windows.Media.Effects;
 using System.Xml.Linq;
-using Syncfusion.OCRProcessor;
 using Bitmap = System.Drawing.Bitmap;
 using Color = System.Drawing.Color;
 using Graphics = System.Drawing.Graphics;
 using RectangleF = System.Drawing.RectangleF;
-using PRS.DataEntry.Company;
 using Microsoft.Win32;
-using PrivaTor.Panels.Admin.Scheduling;
 using System.Runtime.CompilerServices;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -1,7 +1,6 @@
 using ObmeLor.Core;
 using ObmeLor.WPF;
 using System.Windows;
-using ObmeLor.ADODB;
 using ObmeLor.Client;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;

@@ -4,7 +4,6 @@ using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 
-using PrivaTor.DynamicGrid;
 using ObmeLor.DynamicGrid;
 
 using Selnoto.Classes;

@@ -6,21 +6,17 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Core;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
-using ObmeLor.Forms;
 using ObmeLor.WPF;
 using ObmeLor.Wpf;
 
-using PrivaTor.Resources;
-using PrivaTor.Dialogs;
 
 using Selnoto.Classes;
 using PRS.Shared;
 using System.Threading;
 using System.Linq.Expressions;
-using PrivaTor.DynamicGrid.Columns;
 using System.Windows.Controls;
 using System.Windows;
-using ObmeLor.WPF.Dialog;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -3,7 +3,6 @@ using ObmeLor.Core;
 using ObmeLor.Wpf;
 
 using PrivaTor.WidgetGroups;
-using PrivaTor.Resources;
 
 using Selnoto.Classes;
 using Syncfusion.UI.Xaml.Scheduler;

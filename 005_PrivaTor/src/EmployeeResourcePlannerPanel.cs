@@ -6,14 +6,11 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 
-using PrivaTor.Resources;
 
 using Selnoto.Classes;
 using ObmeLor.DynamicGrid;
-using PrivaTor.DynamicGrid;
 using ObmeLor.Clients;
 using System.Windows;
-using PrivaTor.Dialogs;
 using System.Windows.Controls;
 
 namespace PrivaTor;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Selnoto.Classes;
 using ObmeLor.Clients;
-using ObmeLor.Clients.Reports;
 using ObmeLor.Core;
 using ObmeLor.Database;
 using ObmeLor.DynamicGrid;
@@ -13,7 +12,6 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using Syncfusion.Data;
 using Syncfusion.UI.Xaml.Grid;
-using XceedButton = Xceed.Wpf.Toolkit.ButtonDropDown;
 
 namespace PrivaTor;
 

@@ -2,14 +2,12 @@ using System.Windows;
 using System.Windows.Controls;
 using Selnoto.Classes;
 using ObmeLor.Clients;
-using ObmeLor.Clients.Reports;
 using ObmeLor.Core;
 using ObmeLor.Database;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Scripting;
 using ObmeLor.Wpf;
 using Syncfusion.UI.Xaml.Grid;
-using XceedButton = Xceed.Wpf.Toolkit.ButtonDropDown;
 
 namespace PrivaTor;
 

@@ -15,6 +15,7 @@ using ObmeLor.Clients;
 
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
+using Lucide = PRS.Shared.Lucide;
 
 
 namespace PrivaTor

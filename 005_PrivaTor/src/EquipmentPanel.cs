@@ -16,6 +16,7 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
 using Lucide = PRS.Shared.Lucide;
+using ObmeLor.Configuration;
 
 namespace PrivaTor
 {

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows;
 using ObmeLor.Clients;
-using PRS.Shared.Clients;
 using Selnoto.Classes;
 
 namespace PrivaTor

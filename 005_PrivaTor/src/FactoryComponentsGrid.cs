@@ -86,7 +86,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var grid = new DynamicGridColumns();
+            var grid = new DynamicGridColumns<ManufacturingPacketComponent>();
 
             grid.Add(x => x.Product.Code, 100)
                 .Add(x => x.Product.Name, 0)

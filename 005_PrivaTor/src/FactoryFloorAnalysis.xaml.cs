@@ -5,7 +5,6 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
-using PrivaTor.Common;
 using PrivaTor.WidgetGroups;
 using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.Grid.Cells;

@@ -19,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Document = ObmeLor.Core.Document;
-using MenuItem = Selnoto.Classes.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 
 namespace PrivaTor

@@ -15,18 +15,12 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Core.Reports;
 using ObmeLor.DynamicGrid;
-using ObmeLor.Paint;
-using ObmeLor.Reporting;
 using ObmeLor.Wpf;
 
 using ObmeLor.WPF;
-using ObmeLor.Wpf.Behaviours;
-using ObmeLor.WPF.GridStatus;
 using ObmeLor.Wpf.Reports;
 using Xceed.Wpf.Toolkit.Core.Utilities;
 
-using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
-using Syncfusion.XlsIO.Implementation.Security;
 
 namespace PrivaTor
 {

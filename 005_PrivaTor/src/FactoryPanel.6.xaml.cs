@@ -10,8 +10,6 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.Reporting;
-using PrivaTor.Core;
 
 namespace PrivaTor
 {

@@ -24,11 +24,7 @@ using Motorola.Snapi.EventArguments;
 using Syncfusion.XlsIO;
 using PRSClasses;
 using static ObmeLor.Core.FilterBuilder;
-using ObmeLor.Integration.MYOB;
 using Path = System.IO.Path;
-using PrivaTor.PanelWindows;
-using IExternalClient=ObmeLor.Integration.External.IExternalClient;
-using Selnoto.Integration;
 using Syncfusion.Pdf.Parsing;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -285,6 +281,24 @@ namespace PrivaTor
             * 3.   Scan Racks
             * To process a packet to a rack, scan the packet, and then scan the rack
             */
+
+        /// <summary>
+        /// Connects the barcode scanners: their scans arrive in Instance_DataReceived, indexed by
+        /// scanner in _scanners.
+        /// </summary>
+        private void SetupScanner()
+        {
+            try
+            {
+                BarcodeScannerManager.Instance.Open();
+                BarcodeScannerManager.Instance.DataReceived += Instance_DataReceived;
+                _scanners.AddRange(BarcodeScannerManager.Instance.GetDevices());
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error Setting up Scanner!\n\n{ex.Message}");
+            }
+        }
 
         /// <summary>
         /// Send a command to stop the scanner light from staying on after the

@@ -27,7 +27,6 @@ using System.Windows.Threading;
 using System.ComponentModel;
 
 using Image = System.Windows.Controls.Image;
-using MessageBox = ObmeLor.Wpf.MessageBox;
 
 namespace PrivaTor
 {

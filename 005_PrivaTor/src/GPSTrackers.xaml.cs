@@ -3,8 +3,6 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Golden;
-using ObmeLor.Wpf.Resources.Images;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -12,6 +12,7 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 public class GlobalTokenGrid : DynamicGrid<SecurityDescriptor>
 {

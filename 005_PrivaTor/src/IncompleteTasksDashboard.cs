@@ -8,7 +8,6 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using PRS.PRSCloud;
 using PRS.Shared;
 using PrivaTor.Properties;
 

@@ -13,6 +13,7 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using ObmeLor.Wpf.Reports;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

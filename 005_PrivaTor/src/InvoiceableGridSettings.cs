@@ -4,9 +4,7 @@ using Selnoto.Classes;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.IO;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Golden;
 
 namespace PrivaTor;
 

@@ -21,6 +21,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

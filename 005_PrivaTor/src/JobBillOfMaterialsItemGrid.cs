@@ -10,9 +10,8 @@ using Selnoto.Classes;
 using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.ScannerMode;
 using ObmeLor.WPF;
-using ObmeLor.WPF.Core.Scanner;
+using ObmeLor.Wpf;
 using Syncfusion.Windows.Shared;
 using Syncfusion.XlsIO;
 

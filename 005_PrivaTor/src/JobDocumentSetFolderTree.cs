@@ -71,7 +71,7 @@ namespace PrivaTor
 
         protected override DynamicGridColumns LoadColumns()
         {
-            var Columns = new DynamicGridColumns();
+            var Columns = new DynamicGridColumns<JobDocumentSetFolder>();
             Columns.Add(x => x.Name, 0, "Name", "", Alignment.MiddleLeft);
             return Columns;
         }

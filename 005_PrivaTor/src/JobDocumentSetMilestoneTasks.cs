@@ -14,6 +14,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

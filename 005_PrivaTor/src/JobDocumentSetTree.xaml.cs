@@ -11,12 +11,10 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.Wpf.Reports;
 using Microsoft.Win32;
-using Syncfusion.Compression.Zip;
 using Syncfusion.Data.Extensions;
 using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.TreeGrid;
-using Syncfusion.UI.Xaml.TreeGrid.Helpers;
-using Syncfusion.Windows.Controls.Cells;
+using Syncfusion.UI.Xaml.ScrollAxis;
 using Syncfusion.XlsIO;
 using WpfForm = System.Windows.Forms;
 using System.Diagnostics;
@@ -34,6 +32,7 @@ using ObmeLor.WPF;
 using System.Collections;
 using System.Windows.Threading;
 using Syncfusion.Data;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -19,6 +19,7 @@ using ObmeLor.Wpf;
 using PRS.Shared;
 
 using Selnoto.Classes;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

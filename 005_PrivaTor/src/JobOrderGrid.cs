@@ -14,10 +14,8 @@ using ObmeLor.Clients;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 
-using DynamicBuilder;
 
 using Selnoto.Classes;
-using ObmeLor.Dialog;
 
 namespace PrivaTor
 {

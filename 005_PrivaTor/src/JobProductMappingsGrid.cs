@@ -5,7 +5,6 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using Selnoto.Classes;
 using System.Threading;
-using ObmeLor.Wpf.Reporting;
 using System.Windows.Controls;
 using PRS.Shared;
 using ObmeLor.Clients;
@@ -53,7 +52,7 @@ namespace PrivaTor
         
         public override DynamicGridColumns GenerateColumns()
         {
-            var columns = new DynamicGridColumns();
+            var columns = new DynamicGridColumns<JobProductMapping>();
             
             columns.Add(x => x.Code, 150, "", "", Alignment.MiddleCenter);
             columns.Add(x => x.Description, 0, "", "", Alignment.MiddleLeft);

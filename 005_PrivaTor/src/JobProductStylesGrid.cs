@@ -3,7 +3,6 @@ using System.Linq;
 using ObmeLor.Core;
 using Selnoto.Classes;
 using System.Threading;
-using ObmeLor.Wpf.Reporting;
 using PRS.Shared;
 using ObmeLor.Wpf;
 using ObmeLor.Clients;
@@ -52,7 +51,7 @@ namespace PrivaTor
         
         public override DynamicGridColumns GenerateColumns()
         {
-            var columns = new DynamicGridColumns();
+            var columns = new DynamicGridColumns<JobStyle>();
             
             columns.Add(x => x.Style.Code, 150, "", "", Alignment.MiddleCenter);
             columns.Add(x => x.Style.Description, 0, "", "", Alignment.MiddleLeft);

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Selnoto.Classes;
-using ikvm.extensions;
 using PrivaTor.Configuration;
 using PrivaTor.Dashboards;
 using ObmeLor.Clients;

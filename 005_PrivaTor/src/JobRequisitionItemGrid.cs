@@ -13,6 +13,7 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

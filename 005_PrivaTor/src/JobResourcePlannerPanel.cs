@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using ObmeLor.AvalonDock;
 using ObmeLor.Core;
 using Selnoto.Classes;
 using ObmeLor.Wpf;
-using ObmeLor.Scheduler.Wpf;
 using ObmeLor.Configuration;
 using System.Windows;
 using ObmeLor.Clients;

@@ -44,7 +44,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var output = new DynamicGridColumns();
+            var output = new DynamicGridColumns<JobScopeCostCentre>();
             
             output.Add(X => X.CostCentre.Code, 120, "Code", "", Alignment.MiddleLeft);
             output.Add(X => X.CostCentre.Description, 0, "Description", "", Alignment.MiddleLeft);

@@ -31,7 +31,7 @@ public class JobScopeActivityGrid : DynamicDataGrid<JobScopeActivity>, IJobScope
 
     public override DynamicGridColumns GenerateColumns()
     {
-        var columns = new DynamicGridColumns();
+        var columns = new DynamicGridColumns<JobScopeActivity>();
         columns.Add(x => x.Activity.Code, 120, "Code", "", Alignment.MiddleLeft);
         columns.Add(x => x.Activity.Description, 0, "Description", "", Alignment.MiddleLeft);
         columns.Add(x => x.Hours, 70, "Hours", "hh:mm", Alignment.MiddleCenter);

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.LinqExtensions;
 using System.Reflection;
 using System.Windows.Controls;
 using Selnoto.Classes;

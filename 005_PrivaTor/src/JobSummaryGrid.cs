@@ -16,6 +16,7 @@ using System.Windows.Media;
 using Selnoto.Classes;
 using PRS.Shared;
 using PrivaTor.Panels.Jobs.Summary;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

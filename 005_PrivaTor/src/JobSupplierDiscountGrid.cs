@@ -5,8 +5,6 @@ using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.ParameterSets;
-using ObmeLor.Wpf.Adorners;
 
 namespace PrivaTor
 {

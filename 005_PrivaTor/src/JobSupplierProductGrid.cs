@@ -135,7 +135,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var result = new DynamicGridColumns();
+            var result = new DynamicGridColumns<SupplierProduct>();
             result.Add(x => x.Supplier.Code, 150);
             result.Add(x => x.Product.Code, 200);
             result.Add(x => x.Product.Name, 0);

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using ObmeLor.Wpf;
 using ObmeLor.DynamicGrid;
 using Selnoto.Classes;
-using PrivaTor.DataModels;
 
 namespace PrivaTor
 {

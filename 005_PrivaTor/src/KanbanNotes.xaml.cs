@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Selnoto.Classes;
-using Selnoto.Classes.UserControls;
 using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;

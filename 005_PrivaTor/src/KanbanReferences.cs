@@ -5,7 +5,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using Syncfusion.Windows.Controls.Kanban;
 
 namespace PrivaTor
 {

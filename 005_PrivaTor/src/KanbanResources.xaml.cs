@@ -6,7 +6,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
-using Syncfusion.Windows.Controls.Kanban;
 
 namespace PrivaTor
 {

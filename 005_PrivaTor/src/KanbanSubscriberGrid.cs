@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Controls;
 
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

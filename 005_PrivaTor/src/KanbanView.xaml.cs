@@ -5,13 +5,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Selnoto.Classes;
-using Selnoto.Classes.Custom;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using Syncfusion.Windows.Controls.Kanban;
 using Task = System.Threading.Tasks.Task;
 
 namespace PrivaTor

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 
 using Selnoto.Classes;
-using Selnoto.Client.RPC;
 
 using ObmeLor.Wpf;
 using ObmeLor.Core;

@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Syncfusion.UI.Xaml.Maps;
 using PropertyChanged;
-using Syncfusion.Pdf.Barcoding;
 
 namespace PrivaTor
 {

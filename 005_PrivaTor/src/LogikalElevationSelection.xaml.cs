@@ -8,7 +8,6 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Integration.Logikal;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Adornments;
 using PrivaTor.Integrations.Logikal;
 
 namespace PrivaTor

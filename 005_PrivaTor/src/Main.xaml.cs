@@ -64,7 +64,7 @@ namespace PrivaTor
              ValidationStatus? status = null;
              if (status != ValidationStatus.Valid) {
                  var form = new PinLogin(CoreUtils.GetVersion(), status ?? ValidationStatus.Invalid);
-                 if (form.ShowDialog().ValueOrDefault()) {
+                 if (form.ShowDialog().GetValueOrDefault()) {
                      status = ValidationStatus.Valid;
                  }
              }
@@ -72,7 +72,7 @@ namespace PrivaTor
              return status ?? ValidationStatus.Invalid;
          }
 
-         private void AfterLogin(IProgress<string> progress) {
+         private void AfterLogin(IProgress<string> progress = null) {
                 try {
                     Logger.Send(LogType.Information, "", "Checking Support Ticket Status");
                     CheckSupportTicketStatus();
@@ -337,7 +337,7 @@ namespace PrivaTor
             // the profile name.
             Title = $" - {(App.Profile?.ToUpper().Equals("DEFAULT") == true ? "PRS Desktop" : App.Profile)} (Release {CoreUtils.GetVersion()})";
             if (CurrentTab != null) {
-                var border = CurrentTab.EnumChildrenOfType(typeof(Border)).LastOrDefault();
+                var border = ObmeLor.WPF.WPFUtils.FindVisualChildren<Border>(CurrentTab).LastOrDefault();
                 if (border != null) {
                     ((Border)border).Background = new SolidColorBrush(Colors.Transparent);
                     ((Border)border).BorderBrush = new SolidColorBrush(Colors.Transparent);

@@ -31,6 +31,7 @@ using Fluent;
 using ObmeLor.WPF;
 using Selnoto.Stores;
 using Color = System.Windows.Media.Color;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -22,6 +22,7 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
 using Button = Fluent.Button;
+using Lucide = PRS.Shared.Lucide;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using ScrollViewer = System.Windows.Controls.ScrollViewer;
 using ThemeManager = ObmeLor.WPF.Themes.ThemeManager;
@@ -607,52 +608,5 @@ public partial class MainWindow : RibbonWindow, IPanelHostControl
         }
     }
 
-    private static void StartLocalDatabase(IProgress<string> progress)
-    {
-        // Create a folder on disk to host the database if it does not already exist
-        var directory = Path.GetDirectoryName(App.DatabaseSettings.FileName);
-        // GetDirectoryName returns null for a root path, in which case no directory is created.
-        if (!Directory.Exists(directory) && directory is not null)
-            Directory.CreateDirectory(directory);
-
-        // Start the default database
-        progress.Report("Configuring Stores");
-        // Every concrete, non-generic class implementing IStore in the two assemblies is
-        // registered; other entities fall back to the default store.
-        DbFactory.Stores = CoreUtils
-            .TypeList(new List<Assembly> { typeof(Store<>).Assembly, typeof(EquipmentStore).Assembly }, myType =>
-                myType is { IsClass: true, IsAbstract: false, IsGenericType: false } &&
-                CoreUtils.Contains(myType.GetInterfaces(), typeof(IStore))).ToArray();
-        DbFactory.DefaultStore = typeof(BaseStore<>);
-        DbFactory.ProviderFactory = new SQLiteProviderFactory(App.DatabaseSettings.FileName);
-        DbFactory.ColorScheme = App.DatabaseSettings.ColorScheme;
-        DbFactory.Logo = App.DatabaseSettings.Logo;
-
-        progress.Report("Starting Local Database");
-        DbFactory.Start();
-        // The ID is only read after Start, which is the step that sets it.
-        ClientFactory.DatabaseID = DbFactory.ID;
-
-        progress.Report("Checking Database");
-
-        // An ADMIN user, linked to an ADMIN employee, is created only when the database has no
-        // users at all; an existing ADMIN employee is reused and relinked.
-        if (!DbFactory.NewProvider(Logger.Main).Load<ObmeLor.Core.User>().Any())
-        {
-            var user = new ObmeLor.Core.User { UserID = "ADMIN", Password = "admin" };
-            DbFactory.NewProvider(Logger.Main).Save(user);
-
-            var admin = DbFactory.NewProvider(Logger.Main).Load<Employee>(FilterBuilder.IsEqualTo<Employee, string>(Filter<Employee>.Where(x => x.Code), "ADMIN")).FirstOrDefault();
-            if (admin == null)
-            {
-                admin = new Employee { Code = "ADMIN", Name = "Administrator Account" };
-            }
-            // The user is saved first so that it has an ID for the employee to point at.
-            admin.User.ID = user.ID;
-            DbFactory.NewProvider(Logger.Main).Save(admin);
-        }
-        CoreUtils.GoogleAPIKey = App.DatabaseSettings.GoogleAPIKey;
-        Job.JobNumberPrefix = App.DatabaseSettings.JobPrefix;
-        PurchaseOrder.PONumberPrefix = App.DatabaseSettings.PurchaseOrderPrefix;
-    }
+    private static void StartLocalDatabase(IProgress<string> progress) => LocalDatabase.Start(App.DatabaseSettings, progress);
 }

@@ -40,6 +40,7 @@ using PrivaTor.Panels;
 using Syncfusion.Pdf;
 using Window = System.Windows.Window;
 using MenuItem = System.Windows.Controls.MenuItem;
+using ContextMenu = System.Windows.Controls.ContextMenu;
 
 namespace PrivaTor
 {
@@ -80,7 +81,7 @@ namespace PrivaTor
             foreach (var subscriber in Client.Query<KanbanSubscriber>(criteria,
                          Columns.None<KanbanSubscriber>().Add(x => x.Kanban.ID).Add(x => x.Kanban.Number)
                              .Add(x => x.Kanban.Title).Add(x => x.Kanban.Status).Add(x => x.Assignee),
-                         new SortOrder<KanbanSubscriber>(x => x.Kanban.Number), null).ToObjects())
+                         new SortOrder<KanbanSubscriber>(x => x.Kanban.Number)).ToObjects<KanbanSubscriber>())
             {
                 // Tasks where the user is only a subscriber go under "Other Tasks". Assigned tasks
                 // that are waiting go under "Waiting Tasks", and all other assigned tasks appear
@@ -123,10 +124,10 @@ namespace PrivaTor
 
         private void ViewTrackingKanban_Click(Guid guid)
         {
-            var kanban = Client.Query<Kanban>(Filter<Kanban>.Where(x => x.ID).IsEqualTo(guid), DynamicGridUtils.LoadEditorColumns<Kanban>(null), null, null)
-                .ToObjects().FirstOrDefault();
+            var kanban = Client.Query<Kanban>(Filter<Kanban>.Where(x => x.ID).IsEqualTo(guid), DynamicGridUtils.LoadEditorColumns<Kanban>(null))
+                .ToObjects<Kanban>().FirstOrDefault();
             if (kanban is null) return;
-            DynamicGridUtils.CreateDynamicGrid<Kanban>(typeof(DynamicGrid<>)).EditItemsNonModal(ISubPanelHost.Global, [kanban], (items, saved) => { }, null);
+            DynamicGridUtils.CreateDynamicGrid<Kanban>(typeof(DynamicGrid<>)).EditItems([kanban]);
 
         }
         
@@ -149,7 +150,7 @@ namespace PrivaTor
                 if (_kanbantrackingassignment.Actual.Finish < DateTime.Now.TimeOfDay)
                 {
                     _kanbantrackingassignment.Actual.Finish = DateTime.Now.TimeOfDay;
-                    Client.Save(_kanbantrackingassignment);
+                    Client.Save(_kanbantrackingassignment, "");
                 }
                 if (kanbanID == Guid.Empty)
                     _kanbantrackingassignment = null;
@@ -161,7 +162,7 @@ namespace PrivaTor
 
             if (changed)
             {
-                var kanban = Client.Query<Kanban>(Filter<Kanban>.Where(x => x.ID).IsEqualTo(kanbanID), Columns.None<Kanban>().Add(x => x.Type.Activity.ID), null, null).ToObjects().FirstOrDefault();
+                var kanban = Client.Query<Kanban>(Filter<Kanban>.Where(x => x.ID).IsEqualTo(kanbanID), Columns.None<Kanban>().Add(x => x.Type.Activity.ID)).ToObjects<Kanban>().FirstOrDefault();
 
                 _kanbantrackingassignment = new Assignment();
                 _kanbantrackingassignment.Task.ID = kanbanID;
@@ -180,7 +181,7 @@ namespace PrivaTor
                 if (activityID != Guid.Empty)
                     _kanbantrackingassignment.Activity.ID = activityID;
 
-                Client.Save(_kanbantrackingassignment);
+                Client.Save(_kanbantrackingassignment, "");
             }
         }
 
@@ -208,7 +209,7 @@ namespace PrivaTor
 
             // The border's child may be the panel itself or may wrap it, so the visual tree is
             // searched for the first one.
-            var panel = border.Child as IDockPanel ?? border.Child?.FindVisualChildren<IDockPanel>(true).FirstOrDefault();
+            var panel = border.Child as IDockPanel ?? border.Child?.FindVisualChildren<FrameworkElement>(true).OfType<IDockPanel>().FirstOrDefault();
 
             panel?.Refresh();
         }
@@ -223,7 +224,7 @@ namespace PrivaTor
 
             
             
-            var panel = content as IDockPanel ?? content?.FindVisualChildren<IDockPanel>(true).FirstOrDefault();
+            var panel = content as IDockPanel ?? content?.FindVisualChildren<FrameworkElement>(true).OfType<IDockPanel>().FirstOrDefault();
 
             if (panel is null) return;
 

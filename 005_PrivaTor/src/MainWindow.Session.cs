@@ -13,6 +13,9 @@ namespace PrivaTor
 {
     public partial class MainWindow : RibbonWindow, IPanelHostControl
     {
+        /// <summary>The filter of the task-tracking menu, created when the menu is first opened.</summary>
+        private TrackingKanbanFilterItemComponent TrackingKanbanFilterComponent => _trackingKanbanFilterComponent ??= new();
+
         /// <summary>
         /// True when the logged-in employee has time sheets from before today that are not yet
         /// confirmed (their daily reports are outstanding) and may not bypass them. With refresh

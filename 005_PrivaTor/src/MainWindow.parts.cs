@@ -15,6 +15,8 @@ using ObmeLor.Clients;
 using ObmeLor.WPF;
 using AvalonDock.Layout;
 using PRS.Shared;
+using Selnoto.Classes.SecurityDescriptors;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

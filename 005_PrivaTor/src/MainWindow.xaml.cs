@@ -38,6 +38,7 @@ using NAudio.Wave;
 using PRS.Shared;
 
 using WindowsShortcutFactory;
+using Lucide = PRS.Shared.Lucide;
 
 
 namespace PrivaTor
@@ -325,7 +326,7 @@ namespace PrivaTor
                         DynamicGridUtils.PrintMenu = (e,s, m, p) => ReportUtils.PrintMenu(e, s, m, Security.IsAllowed<CanDesignReports>(), p);
                         ImportFactory.Register(typeof(ExcelImporter<>), "Excel File", "Excel Files (*.xls;*.xlsx;*.xlsm)|*.xls;*.xlsx;*.xlsm");
                         ImportFactory.Register(typeof(CustomImporter<>), "Custom", "All Files (*.*)|*.*");
-                        Forms.FormUtils.Register();
+                        FormUtils.Register();
 
                         DigitalFormDocumentFactory.Init(new WpfDigitalFormDocumentHandler(
                             b => Dispatcher.BeginInvoke(() => BackgroundUploadStatus.Visibility = b ? Visibility.Visible : Visibility.Hidden), 

@@ -8,9 +8,9 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
+using ObmeLor.Wpf;
 using PRS.Shared;
 using Syncfusion.Data.Extensions;
-using Syncfusion.Windows.Controls.Notification;
 using Syncfusion.Windows.Tools.Controls;
 
 namespace PrivaTor;

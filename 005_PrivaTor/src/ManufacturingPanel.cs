@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Selnoto.Classes;
-using Selnoto.DynamicGrid;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
@@ -18,9 +17,7 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using ObmeLor.Wpf;
 using PRS.Shared;
-using PRS.Shared.Shared;
-using PrivaTor.Dialogs;
-using Column = Syncfusion.UI.Xaml.ScrollAxis.Column;
+using Lucide = PRS.Shared.Lucide;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace PrivaTor

@@ -12,7 +12,6 @@ using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.Grid.Helpers;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using ObmeLor.RPC.Rpc;
 
 
 namespace PrivaTor

@@ -7,7 +7,6 @@ using ObmeLor.WPF;
 using Syncfusion.UI.Xaml.Diagram;
 
 using PRS.Shared;
-using PPrimitive = ObmeLor.Core.Primitive;
 using Selnoto.Classes;
 using Syncfusion.Data;
 using System.Windows;
@@ -16,6 +15,7 @@ using Syncfusion.UI.Xaml.ScrollAxis;
 
 using System.Threading;
 using System.Windows.Media;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

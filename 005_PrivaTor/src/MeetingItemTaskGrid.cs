@@ -14,7 +14,6 @@ using SWF = System.Windows.Forms;
 
 using Syncfusion.Data;
 using Syncfusion.UI.Xaml.Grid;
-using PSharp = Syncfusion.UI.Xaml.Grid.Primitives;
 using Selnoto.Classes;
 using System.Windows;
 using System.Threading.Tasks;
@@ -22,12 +21,8 @@ using System.Threading;
 using Syncfusion.Windows.Controls.Input;
 using ObmeLor.Clients;
 using ObmeLor.Wpf.Reports;
-using ObmeLor.DynamicGrid.Kanban;
 using ObmeLor.Configuration;
-using Syncfusion.Windows.Shared.Utility;
-using Lockitron;
-using PMessageBoxResult = Syncfusion.UI.Xaml.Grid.MessageBoxResult;
-using PMessageBoxButton = Syncfusion.UI.Xaml.Grid.MessageBoxButton;
+using Lucide = PRS.Shared.Lucide;
 
 
 namespace PrivaTor

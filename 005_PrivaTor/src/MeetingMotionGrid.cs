@@ -6,7 +6,6 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using PRS.Shared;
 
-using PPrimitive = ObmeLor.Core.Primitive;
 
 using Syncfusion.UI.Xaml.ScrollAxis;
 using Syncfusion.Data;

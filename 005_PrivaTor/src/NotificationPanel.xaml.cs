@@ -22,7 +22,7 @@ using System.Media;
 using Syncfusion.Windows.Controls.RichTextBoxAdv;
 using Syncfusion.Windows.Shared;
 using Syncfusion.UI.Xaml.Spreadsheet;
-using Syncfusion.UI.Xaml.Spreadsheet.Helpers.Path;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

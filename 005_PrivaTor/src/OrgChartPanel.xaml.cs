@@ -16,6 +16,7 @@ using ObmeLor.Clients;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using Syncfusion.UI.Xaml.Diagram;
+using ObmeLor.Configuration;
 
 namespace PrivaTor
 {

@@ -4,9 +4,9 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using PRS.Shared;
-using PRS.Shared.Models;
 using Selnoto.Classes;
 using System;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -11,6 +11,7 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 using Button = System.Windows.Controls.Button;
 
 namespace PrivaTor
@@ -43,7 +44,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var result = new DynamicGridColumns();
+            var result = new DynamicGridColumns<StandardLeave>();
             result.Add(x => x.Name, 0, "Name", "", Alignment.MiddleLeft);
             result.Add(x => x.LeaveType.Description, 200, "Type", "", Alignment.MiddleCenter);
             result.Add(x => x.From, 80, "", "dd MMM yy", Alignment.MiddleCenter);

@@ -241,7 +241,7 @@ namespace PrivaTor
                 MessageWindow.ShowMessage("Report must have either [Selected Records] or [All Records] checked to display!", "Error", MessageWindow.WarningImage);
 
             if (sel != Selection.None)
-                ReportUtils.PreviewReport(template, getDataModel(sel), canDesign: ObmeLor.Core.Security.IsAllowed<CanDesignReports>());
+                ReportUtils.PreviewReport(template, getDataModel(sel), allowdesigner: ObmeLor.Core.Security.IsAllowed<CanDesignReports>());
         }
 
         private void ManageReports(PanelAction action)

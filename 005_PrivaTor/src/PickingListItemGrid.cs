@@ -4,7 +4,6 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 
-using PrivaTor.Panels.JobManagement.Report;
 
 using Syncfusion.UI.Xaml.Grid;
 
@@ -13,8 +12,6 @@ using System.Windows.Controls;
 
 using Xceed.Wpf.Toolkit;
 
-using DynamicGrid = ObmeLor.DynamicGrid.DynamicGrid;
-using GridCell = ObmeLor.DynamicGrid.GridCell;
 
 namespace PrivaTor
 {
@@ -32,7 +29,6 @@ namespace PrivaTor
     using Selnoto.Classes;
 
     using ObmeLor.Core;
-    using ObmeLor.DynamicGrid.ColumnData;
 
     using PRS.Shared;
 

@@ -18,6 +18,7 @@ using Motorola.Snapi.Constants.Enums;
 using Motorola.Snapi.EventArguments;
 using System.ComponentModel;
 using Motorola.Snapi.Interfaces;
+using Lucide = PRS.Shared.Lucide;
 
 
 namespace PrivaTor
@@ -166,6 +167,24 @@ namespace PrivaTor
 
         #region Barcode Scanner stuff
 
+
+        /// <summary>
+        /// Connects the barcode scanners: their scans arrive in Instance_DataReceived, indexed by
+        /// scanner in Scanners.
+        /// </summary>
+        private void SetupScanner()
+        {
+            try
+            {
+                BarcodeScannerManager.Instance.Open();
+                BarcodeScannerManager.Instance.DataReceived += Instance_DataReceived;
+                Scanners.AddRange(BarcodeScannerManager.Instance.GetDevices());
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error Setting up Scanner!\n\n{ex.Message}");
+            }
+        }
 
         /// <summary>
         /// LEDs are switched off before the event handler is detached and the manager closed. A

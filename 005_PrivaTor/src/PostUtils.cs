@@ -8,6 +8,7 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
+using Postable = ObmeLor.Core.Postable;
 
 namespace PrivaTor;
 

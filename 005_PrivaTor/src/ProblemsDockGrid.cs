@@ -18,6 +18,7 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Scripting;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -6,7 +6,6 @@ using ObmeLor.Core;
 using ObmeLor.Clients;
 using ObmeLor.Wpf;
 using ObmeLor.DynamicGrid;
-using ObmeLor.Dialog;
 using ObmeLor.Wpf.Editors;
 using ObmeLor.WPF;
 
@@ -14,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Selnoto.Classes;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

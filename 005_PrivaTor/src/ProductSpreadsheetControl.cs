@@ -1,6 +1,5 @@
 using Selnoto.Classes;
 using ObmeLor.Wpf;
-using PRS.Shared.Components;
 
 namespace PrivaTor
 {

@@ -13,7 +13,6 @@ using System.Linq;
 
 using Selnoto.Classes;
 using PRS.Shared;
-using PRS.Shared.Components;
 using System.Linq.Expressions;
 
 namespace PrivaTor

@@ -17,9 +17,9 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Scripting;
 using ObmeLor.WPF;
 
-using PrivaTor.Classes;
 
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

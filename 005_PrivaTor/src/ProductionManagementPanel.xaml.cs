@@ -4,7 +4,6 @@ using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Adorners;
 using PRS.Shared;
 using PrivaTor.Configuration;
 using System;

@@ -22,6 +22,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ObmeLor.Dxf;
+using Lucide = PRS.Shared.Lucide;
 using Bitmap = System.Drawing.Bitmap;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;

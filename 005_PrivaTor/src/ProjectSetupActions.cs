@@ -12,6 +12,7 @@ using ObmeLor.Scripting;
 using Selnoto.Classes;
 using static ObmeLor.Core.FilterBuilder;
 using PrivaTor.Components.Spreadsheet;
+using Lucide = PRS.Shared.Lucide;
 
 using Path = System.IO.Path;
 

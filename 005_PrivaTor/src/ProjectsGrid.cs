@@ -10,18 +10,14 @@ using ObmeLor.WPF;
 using System.Windows;
 using System.Windows.Media;
 using ObmeLor.Scripting;
-using ObmeLor.Wpf.Journals;
 using ObmeLor.Configuration;
 using System.Windows.Controls;
 using System.Security.Policy;
-using ObmeLor.Core.Files;
 using ObmeLor.DynamicGrid;
-using ObmeLor.Wpf.Journals.Pages;
 using System.Windows.Documents;
 using System.ComponentModel;
 using ObmeLor.Clients;
 using ObmeLor.Integration.Logikal;
-using static PrivaTor.Integrations.Logikal.LogikalHelpers;
 using PrivaTor.Integrations.Logikal;
 using PrivaTor.Integrations.V6;
 

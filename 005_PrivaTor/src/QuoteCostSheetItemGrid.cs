@@ -696,10 +696,10 @@ namespace PrivaTor
                 menu.Items.Clear();
             }
 
-            protected override void DropRows(Syncfusion.UI.Xaml.TreeGrid.DropPosition position,
+            protected override void DropRows(Syncfusion.UI.Xaml.Grid.DropPosition position,
                 CoreTreeNode<Guid> targetNode, CoreRow[] rows)
             {
-                if (position == Syncfusion.UI.Xaml.TreeGrid.DropPosition.DropAsChild)
+                if (position == Syncfusion.UI.Xaml.Grid.DropPosition.DropAsChild)
                 {
                     
                     if (IsHeader(targetNode.Row))
@@ -710,7 +710,7 @@ namespace PrivaTor
                         var child = targetNode.Children.FirstOrDefault();
                         if (child != null)
                         {
-                            DropRows(Syncfusion.UI.Xaml.TreeGrid.DropPosition.DropAbove, child, rows);
+                            DropRows(Syncfusion.UI.Xaml.Grid.DropPosition.DropAbove, child, rows);
                         }
                         else
                         {
@@ -752,7 +752,7 @@ namespace PrivaTor
                         Parent.MoveRows(rows, targetNode.Row.Index+1);
                     }
                 }
-                else if (position == Syncfusion.UI.Xaml.TreeGrid.DropPosition.DropAbove)
+                else if (position == Syncfusion.UI.Xaml.Grid.DropPosition.DropAbove)
                 {
                     if (IsHeader(targetNode.Row))
                     {
@@ -774,11 +774,11 @@ namespace PrivaTor
                         var child = parent.Children.LastOrDefault();
                         if (child != null)
                         {
-                            DropRows(Syncfusion.UI.Xaml.TreeGrid.DropPosition.DropAsChild, child, rows);
+                            DropRows(Syncfusion.UI.Xaml.Grid.DropPosition.DropAsChild, child, rows);
                         }
                         else
                         {
-                            DropRows(Syncfusion.UI.Xaml.TreeGrid.DropPosition.DropAsChild, parent, rows);
+                            DropRows(Syncfusion.UI.Xaml.Grid.DropPosition.DropAsChild, parent, rows);
                         }
                     }
                     else
@@ -809,7 +809,7 @@ namespace PrivaTor
             /// </summary>
             protected override void DropRowsAsChildren(CoreTreeNode<Guid> targetNode, CoreRow[] rows)
             {
-                DropRows(Syncfusion.UI.Xaml.TreeGrid.DropPosition.DropAsChild, targetNode, rows);
+                DropRows(Syncfusion.UI.Xaml.Grid.DropPosition.DropAsChild, targetNode, rows);
             }
 
             protected override System.Windows.Media.Brush GetCellBackground(CoreRow row, DynamicColumnBase column)

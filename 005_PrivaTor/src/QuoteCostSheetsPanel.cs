@@ -2,7 +2,6 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using Selnoto.Classes;
 using ObmeLor.Database;
-using ObmeLor.Dependency;
 using ObmeLor.Core;
 
 namespace PrivaTor

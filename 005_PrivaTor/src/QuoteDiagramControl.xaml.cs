@@ -269,6 +269,12 @@ public partial class QuoteDiagramControl : UserControl
         SaveDiagram();
     }
 
+    private void Diagram_ItemTappedEvent(object? sender, ItemTappedEventArgs args)
+    {
+        Logger.Send(LogType.All, "", "ItemTapped");
+        CheckScalers();
+    }
+
     private void QuoteDiagramControl_ItemUnSelectedEvent(object? sender, DiagramEventArgs args)
     {
         Logger.Send(LogType.All, "", "ItemUnSelected");

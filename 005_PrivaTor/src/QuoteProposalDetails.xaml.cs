@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Selnoto.Classes;
-using Selnoto.Client.RPC;
 
 using ObmeLor.Wpf;
 

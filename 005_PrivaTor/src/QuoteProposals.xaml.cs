@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Selnoto.Classes;
-using Selnoto.Client.RPC;
 
 using ObmeLor.Wpf;
 using ObmeLor.Core;

@@ -9,6 +9,7 @@ using ObmeLor.Wpf;
 using static ObmeLor.Core.FilterBuilder;
 using Selnoto.Classes;
 using PrivaTor.Components.Spreadsheet;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

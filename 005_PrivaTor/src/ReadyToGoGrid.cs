@@ -18,6 +18,7 @@ using ObmeLor.Wpf;
 using ObmeLor.Wpf.Reports;
 
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -1,10 +1,7 @@
-using PrivaTor.Objects;
 using System.Windows;
 using System.Windows.Controls;
 using ObmeLor.Wpf;
 using ObmeLor.Core;
-using PrivaTor.Objects.Timetabling;
-using static PrivaTor.ReservationManagementGrid;
 
 using Selnoto.Classes;
 

@@ -11,7 +11,6 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using PRS.Shared;
-using PRS.Shared.Database;
 
 namespace PrivaTor
 {

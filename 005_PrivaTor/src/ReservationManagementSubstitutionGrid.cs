@@ -51,7 +51,7 @@ namespace PrivaTor
 
         protected override DynamicGridColumns LoadColumns()
         {
-            var columns = new DynamicGridColumns();
+            var columns = new DynamicGridColumns<StockHolding>();
             // Unit size heads the grid as the size that stands in for the requested one.
             columns.Add(x => x.Dimensions.UnitSize, 100, "Substitutes", "", Alignment.AlignCenter);
 

@@ -21,6 +21,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Lucide = PRS.Shared.Lucide;
 
 using CoreUtils = ObmeLor.Core.CoreUtils;
 

@@ -10,6 +10,7 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -13,6 +13,7 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using Microsoft.Win32;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

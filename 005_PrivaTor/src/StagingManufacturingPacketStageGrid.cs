@@ -39,7 +39,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var result = new DynamicGridColumns();
+            var result = new DynamicGridColumns<ManufacturingPacketStage>();
 
             result.Add(x => x.ManufacturingSection.ID, 0, "Section");
             result.Add(x => x.Time, 70, "Time");

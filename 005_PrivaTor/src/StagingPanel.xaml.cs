@@ -20,8 +20,8 @@ using ObmeLor.Wpf;
 using PRS.Shared;
 using Selnoto.Classes;
 using ObmeLor.Scripting;
-using ObmeLor.Wpf.Core;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 using Document = ObmeLor.Core.Document;
 using MessageWindow = ObmeLor.Wpf.MessageWindow;
 using Progress = ObmeLor.WPF.Progress;
@@ -921,7 +921,7 @@ public partial class StagingPanel : UserControl, IPanel<Setout>
         }
     }
 
-    private void stagingSetoutGrid_OnCustomiseSetouts(IReadOnlyList<StagingSetoutGrid.SetoutDocument> setouts)
+    private void stagingSetoutGrid_OnCustomiseSetouts(IReadOnlyList<StagingSetoutGrid.SetoutDocument0> setouts)
     {
         if (CustomiseSetoutsMethod is not null && ScriptObject is not null)
         {

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Windows;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -31,6 +31,7 @@ using PRS.Shared;
 using PrivaTor.Integrations.Common;
 using PrivaTor.Integrations.V6;
 using PrivaTor.Panels.Staging;
+using Lucide = PRS.Shared.Lucide;
 using Button = System.Windows.Controls.Button;
 using Task = System.Threading.Tasks.Task;
 

@@ -17,6 +17,7 @@ using ObmeLor.WPF;
 using PRS.Shared;
 
 using PRSDimensionUtils;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -18,7 +18,6 @@ using PrivaTor.Panels.StockForecast.OrderScreen;
 
 using Syncfusion.XlsIO;
 
-using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 using ObmeLor.Clients;
 using ObmeLor.Wpf;
 
@@ -539,7 +538,7 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
         if (!_loadedData)
             LoadData();
 
-        var columns = new DynamicGridColumns();
+        var columns = new DynamicGridColumns<StockOrderingItem>();
 
         columns.Add(x => x.Product.Code, width: 120, name: "Product Code", alignment: Alignment.MiddleCenter);
         columns.Add(x => x.Product.Name, width: 0, name: "Product Name", alignment: Alignment.MiddleLeft);

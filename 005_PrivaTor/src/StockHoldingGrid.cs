@@ -11,6 +11,7 @@ using PRS.Shared;
 using ObmeLor.Wpf;
 using System.Windows;
 using System.Windows.Controls;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

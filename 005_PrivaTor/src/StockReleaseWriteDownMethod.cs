@@ -10,6 +10,7 @@ namespace PrivaTor
     public enum StockReleaseWriteDownMethod
     {
         AverageCost,
+        AveragePrice = AverageCost,
         Zero
     }
 }

@@ -8,8 +8,8 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
-using ObmeLor.WPF.Editors;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

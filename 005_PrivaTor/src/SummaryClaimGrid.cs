@@ -4,13 +4,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Threading;
 using Selnoto.Classes;
-using Selnoto.Forms;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
 using Syncfusion.Windows.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -11,7 +11,6 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using OpenExchangeRates;
 using PRS.Shared;
 using Syncfusion.Data;
 using Alignment = ObmeLor.Core.Alignment;

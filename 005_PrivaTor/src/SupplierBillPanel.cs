@@ -8,13 +8,11 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using ObmeLor.Wpf;
 
-using ObmeLor.Wpf.Core;
 
 using Microsoft.Win32;
 
 using PRS.Shared;
 
-using PrivaTor.Panels.Orders;
 
 using System;
 using System.Collections.Generic;
@@ -24,6 +22,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
+using Lucide = PRS.Shared.Lucide;
 using Control = System.Windows.Controls.UserControl;
 
 namespace PrivaTor

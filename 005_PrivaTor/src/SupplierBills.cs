@@ -12,6 +12,7 @@ using ObmeLor.WPF;
 using PRS.Shared;
 using ObmeLor.Configuration;
 using System.Windows.Media;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

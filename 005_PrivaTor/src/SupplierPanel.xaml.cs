@@ -9,7 +9,6 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using PRS.Shared;
-using Syncfusion.Windows.Controls.Grid;
 
 
 namespace PrivaTor;

@@ -106,7 +106,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var result = new DynamicGridColumns();
+            var result = new DynamicGridColumns<SupplierProduct>();
 
             result.Add(x => x.Product.Code, 200);
             result.Add(x => x.Product.Name);

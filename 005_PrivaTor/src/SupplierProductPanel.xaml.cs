@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System;
 using System.Windows.Controls;
-using Manufacturer = Selnoto.Classes.Manufacturer;
 
 namespace PrivaTor
 {

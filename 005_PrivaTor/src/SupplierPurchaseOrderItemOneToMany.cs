@@ -15,6 +15,7 @@ using System.Linq.Expressions;
 using static ObmeLor.DynamicGrid.DynamicMenuColumn;
 using static ObmeLor.DynamicGrid.DynamicImageColumn;
 using System.Windows.Controls.Primitives;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {
@@ -180,7 +181,7 @@ namespace PrivaTor
             // the readable codes are shown.
             if (IsDirectEditMode())
             {
-                var columns = new DynamicGridColumns();
+                var columns = new DynamicGridColumns<PurchaseOrderItem>();
                 columns.Add(x => x.Description);
                 columns.Add(x => x.Product.ID, 100, "Product");
                 columns.Add(x => x.Style.ID, 100, "Style");
@@ -198,7 +199,7 @@ namespace PrivaTor
             else
             {
 
-                var columns = new DynamicGridColumns();
+                var columns = new DynamicGridColumns<PurchaseOrderItem>();
                 columns.Add(x => x.Description);
                 columns.Add(x => x.Product.Code, 100, "Product");
                 columns.Add(x => x.Style.Code, 100, "Style");

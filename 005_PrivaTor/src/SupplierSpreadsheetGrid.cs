@@ -1,5 +1,4 @@
 using Selnoto.Classes;
-using Selnoto.Classes.Custom;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 

@@ -18,6 +18,7 @@ using ObmeLor.Wpf;
 using PRS.Shared;
 using Syncfusion.Pdf;
 using Syncfusion.Pdf.Graphics;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

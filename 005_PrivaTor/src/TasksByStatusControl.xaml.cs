@@ -15,6 +15,7 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -12,6 +12,7 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 using PRS.Shared;
 using Syncfusion.Windows.Tools.Controls;
+using Lucide = PRS.Shared.Lucide;
 using Color = System.Drawing.Color;
 
 namespace PrivaTor;

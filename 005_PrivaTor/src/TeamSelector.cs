@@ -5,7 +5,6 @@ using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using PropertyChanged;
-using Syncfusion.Dynamic;
 using Syncfusion.Pdf;
 using Syncfusion.Pdf.Graphics;
 using Syncfusion.UI.Xaml.Grid;

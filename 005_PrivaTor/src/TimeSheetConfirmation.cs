@@ -1,6 +1,5 @@
 using Selnoto.Classes;
 using ObmeLor.Core;
-using NDesk.Options;
 using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;

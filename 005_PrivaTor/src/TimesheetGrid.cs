@@ -10,12 +10,12 @@ using Selnoto.Classes;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicGrid.ComboBox;
 using ObmeLor.Wpf;
 using ObmeLor.Core;
 using ObmeLor.WPF;
 
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -4,7 +4,6 @@ using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.Wpf.Dashboard;
 using ObmeLor.Wpf.Dashboard.Editor;
-using ObmeLor.Wpf.TimesheetPanel;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using PRS.Shared;
@@ -15,6 +14,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -49,7 +49,7 @@ namespace PrivaTor
 		{
 			var drawings =
 				QueryFirst(Integrations.V6.V6QueryHelper.CheckItemQuery(V6Drawings.SQL, V6Drawings.SQL, [itemnumber]),
-					(q) =>
+					(dynamic q) =>
 					{
 						var result = new V6Drawings();
 						// A missing or non-byte value gives empty BinaryData, not null.

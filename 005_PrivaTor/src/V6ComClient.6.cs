@@ -66,7 +66,7 @@ namespace PrivaTor
         {
             // Declared outside the try so the finally block can reach it; it stays null if
             // LoadQuote throws.
-            ComObject<Quote>? quote = null;
+            ComObject<V6.Quote>? quote = null;
             try
             {
                 quote = LoadQuote(quoteId);

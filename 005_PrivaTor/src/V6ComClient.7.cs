@@ -14,7 +14,7 @@ namespace PrivaTor
     /// </summary>
     public partial class V6ComClient : IV6Client, IDisposable
     {
-        private static List<V6QuoteItem> GetQuoteItemsFromQuote(ComObject<Quote> quote, int quoteId)
+        private static List<V6QuoteItem> GetQuoteItemsFromQuote(ComObject<V6.Quote> quote, int quoteId)
         {
             var result = new List<V6QuoteItem>();
 

@@ -13,7 +13,6 @@ using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
 using ObmeLor.Integration.Logikal;
-using ObmeLor.Integration.Logikal.Outputs;
 using ObmeLor.Wpf;
 
 using PRSClasses;
@@ -33,7 +32,7 @@ public partial class V6ComClient : IV6Client, IDisposable
     {
         // annoying code to make sure that the V6 settings are available in the system
         // otherwise users have to load the whole settings page just to "initialise" it
-        Client.Save(new V6Usage());
+        Client.Save(new V6Usage(), "");
         Settings = new GlobalConfiguration<V6Settings>().Load();
     }
 

@@ -15,7 +15,6 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using Selnoto.Classes;
 using ObmeLor.WPF;
-using Syncfusion.UI.Xaml.DataGrid.Helpers;
 using Colors = System.Windows.Media.Colors;
 using Color = System.Windows.Media.Color;
 using PrivaTor.Grids;

@@ -9,7 +9,6 @@ using Selnoto.Classes;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
-using ObmeLor.Core.RPC;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.WPF;

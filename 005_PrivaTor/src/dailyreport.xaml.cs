@@ -22,6 +22,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IABAppService;
 using ObmeLor.Clients;
 using ObmeLor.Core;
-using Scriban;
-using Scriban.Runtime;
 
 namespace PrivaTor
 {

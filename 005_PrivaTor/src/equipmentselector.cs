@@ -11,6 +11,7 @@ using ObmeLor.Core;
 using ObmeLor.WPF;
 using PRS.Shared;
 using Syncfusion.Windows.Tools.Controls;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -15,6 +15,8 @@ using System.Collections.Generic;
 using System.Windows.Media.Imaging;
 using ObmeLor.WPF;
 using System.Linq;
+using WPF = ObmeLor.WPF;
+using ObmeLor.Configuration;
 
 namespace PrivaTor;
 

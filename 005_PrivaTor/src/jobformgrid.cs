@@ -3,6 +3,7 @@ using Selnoto.Classes;
 using System.Linq;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
+using ObmeLor.Wpf;
 using System.Linq.Expressions;
 
 namespace PrivaTor

@@ -12,6 +12,7 @@ using ObmeLor.WPF;
 using ObmeLor.Wpf;
 using PRS.Shared;
 using PrivaTor.Integrations.V6;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor;
 

@@ -13,14 +13,12 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using ObmeLor.Wpf;
 using Microsoft.Win32;
-using net.sf.mpxj;
-using net.sf.mpxj.reader;
 using PRS.Shared;
 using Syncfusion.Windows.Controls.Gantt;
 using Syncfusion.XlsIO;
+using Lucide = PRS.Shared.Lucide;
 using IWorkbook = Syncfusion.XlsIO.IWorkbook;
 using IWorksheet = Syncfusion.XlsIO.IWorksheet;
-using net.sf.mpxj.MpxjUtilities;
 
 namespace PrivaTor;
 

@@ -4,7 +4,6 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using Syncfusion.Windows.Controls.Gantt;
-using Syncfusion.WPF;
 using Syncfusion.Windows.Controls.Gantt.Editing;
 using Syncfusion.Windows.Shared;
 using System;

@@ -56,7 +56,8 @@ public abstract partial class Engine<TProperties> : IEngine
     }
 
     public abstract void Run();
-    public string LogFolder() => throw new NotImplementedException();
+    /// <summary>Where the service writes its log files: the engine's folder.</summary>
+    public string LogFolder() => AppDataFolder;
 
     public abstract void Stop();
     

@@ -22,6 +22,8 @@ public class MeetingItemKanbanShell : Shell<MeetingItemKanbanModel, MeetingItemK
     /// </summary>
     public string Employee => Get<string>();
 
+    public KanbanStatus Status => Get<KanbanStatus>();
+
 
     protected override void ConfigureColumns(ShellColumns<MeetingItemKanbanModel, MeetingItemKanban> columns)
     {
@@ -31,6 +33,7 @@ public class MeetingItemKanbanShell : Shell<MeetingItemKanbanModel, MeetingItemK
             .Map(nameof(Title), x => x.Kanban.Title)
             .Map(nameof(Summary), x => x.Kanban.Summary)
             .Map(nameof(Employee), x => x.Kanban.Employee.Name)
+            .Map(nameof(Status), x => x.Kanban.Status)
             ;
     }
 }

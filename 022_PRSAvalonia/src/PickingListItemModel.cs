@@ -151,6 +151,8 @@ namespace PRS.Avalonia
             set => Set(value);
         }
 
+        public string LocationCode => Get<string>();
+
         public Guid LocationID
         {
             get => Get<Guid>();
@@ -226,6 +228,7 @@ namespace PRS.Avalonia
                 .Map(nameof(JobID), x => x.Job.ID)
                 .Map(nameof(TargetJRI), x => x.JobRequisitionItem.ID)
                 .Map(nameof(LocationID), x => x.Location.ID)
+                .Map(nameof(LocationCode), x => x.Location.Code)
                 .Map(nameof(SourceJRI), x => x.SourceJRI.ID)
                 .Map(nameof(ActualQuantity), x => x.ActualQuantity)
                 .Map(nameof(ImageID), x => x.Image.ID)

@@ -31,7 +31,7 @@ public enum Alignment
     BottomLeft,
     BottomCenter,
     BottomRight,
-    Right = MiddleRight,
+    Right = MiddleRight, Left = MiddleLeft, Centre = MiddleCenter, AlignCenter = MiddleCenter,
     Undefined = NotSet, Center = MiddleCenter
 }
 

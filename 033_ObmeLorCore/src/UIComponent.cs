@@ -284,7 +284,7 @@ namespace ObmeLor.Core
         /// The property is not visible, and can only retrieved/updated via scripting
         /// </summary>
         Hidden = 2, // cannot serialise
-        Always = Default, Visible = Default, Show = Default, Normal = Default, Standard = Default, On = Default, ReadOnly = Default, Browse = Default,
+        Always = Default, Auto = Default, Visible = Default, Show = Default, Normal = Default, Standard = Default, On = Default, ReadOnly = Default, Browse = Default,
         DontCare = Optional, Join = Optional, WhenEditing = Optional,
         Hide = Hidden, Invisible = Hidden, Never = Hidden, No = Hidden, None = Hidden, Off = Hidden, False = Hidden, Disabled = Hidden, System = Hidden
     }

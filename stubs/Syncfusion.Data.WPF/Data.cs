@@ -64,11 +64,30 @@ namespace Syncfusion.Data
 
     public class RecordsList : List<RecordEntry> { }
 
+    public interface IPropertyAccessProvider
+    {
+        object? GetValue(object? record, string propertyName);
+    }
+
+    /// <summary>Reads a record's value by name: a data row view's column or an object's property path.</summary>
+    internal sealed class ReflectionPropertyAccessProvider : IPropertyAccessProvider
+    {
+        public object? GetValue(object? record, string propertyName)
+        {
+            if (record is System.Data.DataRowView view)
+                return view.Row.Table.Columns.Contains(propertyName) ? view[propertyName] : null;
+            foreach (var part in propertyName.Split('.'))
+                record = record?.GetType().GetProperty(part)?.GetValue(record);
+            return record;
+        }
+    }
+
     public class ICollectionViewAdv
     {
         public Predicate<object>? Filter { get; set; }
         public RecordsList Records { get; } = new();
         public void RefreshFilter() { }
+        public IPropertyAccessProvider GetPropertyAccessProvider() => new ReflectionPropertyAccessProvider();
         public void Refresh() { }
         public void BeginInit() { }
         public void EndInit() { }

@@ -20,19 +20,51 @@ namespace Syncfusion.Windows.Controls.Gantt
         public bool ShowStripLines { get; set; }
         public bool UseOnDemandSchedule { get; set; }
 
-        public event RoutedEventHandler? TemplateApplied;
-        public event EventHandler<RelationshipEstablishedEventArgs>? RelationshipEstablished;
+        public event EventHandler<TemplateAppliedEventArgs>? TemplateApplied;
+        public event EventHandler<GanttRelationshipEstablishedEventArgs>? RelationshipEstablished;
 
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
             GanttGrid ??= new SfTreeGrid();
-            TemplateApplied?.Invoke(this, new RoutedEventArgs());
+            TemplateApplied?.Invoke(this, new TemplateAppliedEventArgs());
         }
     }
 
-    public class RelationshipEstablishedEventArgs : EventArgs
+    public class TemplateAppliedEventArgs : EventArgs { }
+
+    /// <summary>The chart part of the control, beside its grid.</summary>
+    public class GanttChart : Control { }
+
+    public enum GanttTaskRelationship
     {
+        StartToStart, StartToFinish, FinishToStart, FinishToFinish,
+        StartStart = StartToStart, StartFinish = StartToFinish, FinishStart = FinishToStart, FinishFinish = FinishToFinish
+    }
+
+    public class Predecessor
+    {
+        public int GanttTaskIndex { get; set; }
+        public GanttTaskRelationship GanttTaskRelationship { get; set; }
+    }
+
+    public enum Repeat { None, Day, Week, Month, Year }
+
+    /// <summary>A marked span of the schedule, such as a milestone line.</summary>
+    public class StripLineInfo
+    {
+        public object? Content { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public HorizontalAlignment HorizontalContentAlignment { get; set; }
+        public VerticalAlignment VerticalContentAlignment { get; set; }
+        public System.Windows.Media.Brush? Background { get; set; }
+        public Repeat RepeatBehavior { get; set; }
+    }
+
+    public class GanttRelationshipEstablishedEventArgs : EventArgs
+    {
+        public GanttTaskRelationship Relationship { get; set; }
         public object? StartTask { get; set; }
         public object? EndTask { get; set; }
     }
@@ -52,6 +84,8 @@ namespace Syncfusion.Windows.Controls.Gantt
         public double Progress { get; set; }
         public ObservableCollection<TaskDetails> Child { get; set; } = new();
         public ObservableCollection<Resource> Resources { get; set; } = new();
+        public ObservableCollection<Predecessor> Predecessor { get; set; } = new();
+        public bool IsMileStone { get; set; }
     }
 }
 

@@ -12,6 +12,19 @@ public class PdfPen(Color color, float width)
 
 public class PdfTrueTypeFont(Font font) : PdfFont
 {
+    /// <summary>A font read from a TrueType file's bytes.</summary>
+    public PdfTrueTypeFont(Stream stream, float size) : this(FromStream(stream, size)) { }
+
+    private static Font FromStream(Stream stream, float size)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.ttf");
+        using (var target = File.Create(file))
+            stream.CopyTo(target);
+        var fonts = new System.Drawing.Text.PrivateFontCollection();
+        fonts.AddFontFile(file);
+        return new Font(fonts.Families[0], size);
+    }
+
     internal override XFont Font { get; } = new(font.FontFamily.Name, font.SizeInPoints,
         (font.Bold ? XFontStyleEx.Bold : 0) | (font.Italic ? XFontStyleEx.Italic : 0));
 }

@@ -56,6 +56,8 @@ namespace Syncfusion.UI.Xaml.Grid
         public GridCellInfo(GridColumn? column, object? rowData, object? nodeEntry = null) { Column = column; RowData = rowData; }
         public GridColumn? Column { get; }
         public object? RowData { get; }
+        /// <summary>A cell of a record row, not a header, summary or add-new row.</summary>
+        public bool IsDataRowCell => RowData != null;
     }
 
     public class GridSelectionChangingEventArgs : GridCancelEventArgs

@@ -23,6 +23,19 @@ namespace Syncfusion.UI.Xaml.Grid
     public enum FilterRowEditorType { TextBox, Numeric, MultiSelectComboBox, ComboBox, DateTime, CheckBox }
     public enum FilterRowCondition { Equals, NotEquals, LessThan, LessThanOrEqual, GreaterThan, GreaterThanOrEqual, Contains, NotContains, BeginsWith, EndsWith, Null, NotNull, Empty, NotEmpty, After, Before, AfterOrEqual, BeforeOrEqual }
     public enum DropPosition { None, DropAbove, DropBelow, DropAsChild, Default }
+    public enum ScrollMode { None, Async }
+
+    public class SortComparer
+    {
+        public string PropertyName { get; set; } = "";
+        public System.Collections.IComparer? Comparer { get; set; }
+    }
+
+    public class GroupColumnDescription
+    {
+        public string ColumnName { get; set; } = "";
+    }
+
     public enum DropIndicatorMode { Line, DropBox }
     public enum AutoFitMode { AutoFit, Default, SmartFit }
     public enum SummaryCalculationUnit { AllRows, SelectedRows, SelectedCells, Mixed }
@@ -51,6 +64,14 @@ namespace Syncfusion.UI.Xaml.Grid
         public int SelectedIndex { get => (int)GetValue(SelectedIndexProperty); set => SetValue(SelectedIndexProperty, value); }
 
         public GridColumns Columns { get; set; } = new();
+        public GridCellInfo? CurrentCellInfo { get; set; }
+        public ObservableCollection<SortComparer> SortComparers { get; } = new();
+        public ObservableCollection<GroupColumnDescription> GroupColumnDescriptions { get; } = new();
+        public ScrollMode ScrollMode { get; set; }
+
+        /// <summary>The selected cells: every column of each selected record.</summary>
+        public List<GridCellInfo> GetSelectedCells() =>
+            SelectedItems.SelectMany(item => Columns.Select(column => new GridCellInfo(column, item))).ToList();
         public ObservableCollection<object> SelectedItems { get; } = new();
         public ICollectionViewAdv View { get; } = new();
         public GridSelectionController SelectionController { get; set; }

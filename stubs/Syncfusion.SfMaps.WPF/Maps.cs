@@ -71,11 +71,27 @@ namespace Syncfusion.UI.Xaml.Maps
         public void Refresh() => InvalidateVisual();
     }
 
-    public class MapPolygon : FrameworkElement
+    /// <summary>A shape drawn over the map at latitude/longitude points.</summary>
+    public abstract class MapElement : FrameworkElement
     {
-        public PointCollection Points { get; set; } = new();
         public Brush? Fill { get; set; }
         public Brush? Stroke { get; set; }
         public double StrokeThickness { get; set; }
+    }
+
+    public class MapPolygon : MapElement
+    {
+        public ObservableCollection<Point> Points { get; set; } = new();
+    }
+
+    public class MapPolyline : MapElement
+    {
+        public ObservableCollection<Point> Points { get; set; } = new();
+    }
+
+    public class MapCircle : MapElement
+    {
+        public Point Center { get; set; }
+        public double Radius { get; set; }
     }
 }

@@ -69,6 +69,11 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         public string ExpanderColumn { get; set; } = "";
         public object? SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
         public ObservableCollection<object> SelectedItems { get; } = new();
+        public object? CurrentItem => SelectedItems.FirstOrDefault();
+        public bool ShowRowHeader { get; set; }
+        public double RowHeaderWidth { get; set; }
+        internal TreeGridPanel TreePanel => _treePanel ??= new TreeGridPanel { Grid = this };
+        private TreeGridPanel? _treePanel;
         public TreeGridColumns Columns { get; set; } = new();
         public TreeGridView View { get; } = new();
         public TreeGridRowSelectionController SelectionController { get; set; }
@@ -163,6 +168,27 @@ namespace Syncfusion.UI.Xaml.TreeGrid
         public new TreeColumnSizer ColumnSizer { get; set; }
     }
     public class TreeGridTextColumn : TreeGridColumn { }
+    public class TreeGridDateTimeColumn : TreeGridColumn
+    {
+        public string Pattern { get; set; } = "";
+    }
+
+    public static class TreeGridHelper
+    {
+        public static TreeGridPanel GetTreePanel(this SfTreeGrid grid) => grid.TreePanel;
+    }
+
+    public static class TreeGridIndexResolver
+    {
+        /// <summary>The node shown in a row: row 0 is the header, then the expanded nodes in order.</summary>
+        public static TreeNode? GetNodeAtRowIndex(this SfTreeGrid grid, int rowIndex)
+        {
+            var visible = new List<TreeNode>();
+            void Walk(IEnumerable<TreeNode> nodes) { foreach (var n in nodes) { visible.Add(n); if (n.IsExpanded) Walk(n.ChildNodes); } }
+            Walk(grid.View.Nodes);
+            return rowIndex >= 1 && rowIndex <= visible.Count ? visible[rowIndex - 1] : null;
+        }
+    }
     public class TreeGridTemplateColumn : TreeGridColumn { }
     public class TreeGridCheckBoxColumn : TreeGridColumn { }
 
@@ -272,7 +298,16 @@ namespace Syncfusion.UI.Xaml.TreeGrid
     /// <summary>The panel of the tree grid's rows; RowHeights gives their total height.</summary>
     public class TreeGridPanel : Panel
     {
+        internal SfTreeGrid? Grid { get; set; }
         public LineSizeCollection RowHeights { get; } = new();
+
+        /// <summary>The row under a point: header row 0, then one row per visible node.</summary>
+        public RowColumnIndex PointToCellRowColumnIndex(Point point, bool allowOutsideLines = false)
+        {
+            var header = Grid?.HeaderRowHeight ?? 24;
+            var row = point.Y < header ? 0 : 1 + (int)((point.Y - header) / (Grid?.RowHeight ?? 24));
+            return new RowColumnIndex(row, 0);
+        }
     }
 
     public class LineSizeCollection : List<double>

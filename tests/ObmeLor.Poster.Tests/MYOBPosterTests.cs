@@ -34,4 +34,12 @@ public class MYOBPosterTests
         Assert.False(poster.WrapScript("ProcessHeader", null).Get(out var missing));
         Assert.IsType<PostCancelledException>(missing);
     }
+
+    [Fact]
+    public void TickingNoCredentialsClearsTheStoredLogin()
+    {
+        var settings = new MYOBGlobalPosterSettings { CompanyFileUserID = "admin", CompanyFilePassword = "secret" };
+        settings.NoCredentials = true;
+        Assert.Equal(("", ""), (settings.CompanyFileUserID, settings.CompanyFilePassword));
+    }
 }

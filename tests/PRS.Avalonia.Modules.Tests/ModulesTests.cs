@@ -2,45 +2,60 @@ using System.Data.SQLite;
 using System.Net;
 using System.Net.Sockets;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using BRIVOTO.Avalonia.Settings;
 using ObmeLor.Avalonia;
+using ObmeLor.Avalonia.Components;
+using ObmeLor.Avalonia.Platform;
+using ObmeLor.Avalonia.Platform.Desktop;
 using ObmeLor.Core;
 using ObmeLor.Database;
 using ObmeLor.Database.SQLite;
 using ObmeLor.Rpc;
-using PRS.Avalonia;
-using PRS.Avalonia.Modules;
+using BRIVOTO.Avalonia.Modules;
+using PRS.Avalonia.Components;
+using PRS.Avalonia.Login;
 using PRS.Avalonia.Modules.MyHR;
-using Selnoto.Classes;
 using Xunit;
 
-[assembly: AvaloniaTestApplication(typeof(PRS.Avalonia.Modules.Tests.ServerFixture))]
+[assembly: AvaloniaTestApplication(typeof(PRS.Avalonia.Modules.Tests.Client))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PRS.Avalonia.Modules.Tests;
 
 /// <summary>
-/// One server for the assembly (DbFactory and ClientFactory are static): a SQLite database with no
-/// licence, so read-only, with its user, that user's employee and one assignment for today written
-/// into the file before the server starts; the client signs in to its socket RPC port as the app does.
+/// The client as Program.Main starts it, signed in through Settings and Login to one server for the
+/// assembly (DbFactory and ClientFactory are static): a SQLite database with no licence, so
+/// read-only, whose user, that user's employee, one assignment for today and one product are
+/// written into the file before the server starts. Modules are opened by tapping their Home tiles.
 /// </summary>
-public sealed class ServerFixture
+public static class Client
 {
-    public const string Password = "secret";
+    private const string Password = "secret";
     public static readonly Guid EmployeeID = Guid.NewGuid();
-    private static readonly Lazy<bool> Started = new(Start);
+    private static readonly Lazy<int> Port = new(StartServer);
+    private static MainWindow? _window;
 
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    public static void EnsureSignedIn() => _ = Started.Value;
-
-    private static bool Start()
+    public static AppBuilder BuildAvaloniaApp()
     {
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"avmodules-{Guid.NewGuid():N}")).FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-        var file = Path.Combine(folder, "test.dbs");
+        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"avmodules-{Guid.NewGuid():N}")).FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        PlatformTools.Register<IPdfRenderer, Desktop_PdfRenderer>();
+        PlatformTools.Register<IBluetooth, Desktop_Bluetooth>();
+        PlatformTools.Register<IAppVersion, Desktop_AppVersion>();
+        PlatformTools.Register<IImageTools, Desktop_ImageTools>();
+        PlatformTools.Register<IPermissions, Desktop_Permissions>();
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    private static int StartServer()
+    {
+        AppDomain.CurrentDomain.FirstChanceException += (_, e) => File.AppendAllText("/tmp/avm3-trace.txt", $"EXC {e.Exception.GetType().Name}: {e.Exception.Message}\n{e.Exception.StackTrace}\n"); //TRACE
+        var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs");
         DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
             type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
         new SQLiteProviderFactory(file) { Types = DbFactory.Entities.Where(x => x.IsClass && !x.IsGenericType && x.IsSubclassOf(typeof(Entity))).ToArray() }.Start();
@@ -52,17 +67,14 @@ public sealed class ServerFixture
             Execute(connection, "INSERT INTO [Employee] ([ID], [Code], [Name], [User.ID]) VALUES (@p0, @p1, @p2, @p3)", EmployeeID.ToString(), "E1", "First Employee", userID);
             Execute(connection, "INSERT INTO [Assignment] ([ID], [Number], [Title], [Date], [Employee.ID]) VALUES (@p0, @p1, @p2, @p3, @p4)",
                 Guid.NewGuid().ToString(), 1, "Site visit", DateTime.Today, EmployeeID.ToString());
+            Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), "P1", "Bracket");
         }
 
         DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
         DbFactory.RPCPort = FreePort();
         DbFactory.Start();
-        var server = new RpcServer<RpcServerSocketTransport>(new RpcServerSocketTransport(DbFactory.RPCPort));
-        server.Start();
-
-        ViewModelBase.DataAccess.Connect([$"127.0.0.1:{DbFactory.RPCPort}"]);
-        Assert.Equal(ValidationStatus.VALID, ViewModelBase.DataAccess.Validate("ALPHA", Password));
-        return true;
+        new RpcServer<RpcServerSocketTransport>(new RpcServerSocketTransport(DbFactory.RPCPort)).Start();
+        return DbFactory.RPCPort;
     }
 
     private static void Execute(SQLiteConnection connection, string sql, params object[] values)
@@ -81,54 +93,171 @@ public sealed class ServerFixture
         listener.Stop();
         return port;
     }
+
+    private static MainViewModel? Main => (MainViewModel?)_window?.DataContext;
+
+    private static async Task WaitFor(Func<bool> condition)
+    {
+        File.AppendAllText("/tmp/avm3-trace.txt", $"wait {Main?.Content}\n"); //TRACE
+        var waited = DateTime.Now;
+        while (!condition() && DateTime.Now - waited < TimeSpan.FromSeconds(30))
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>
+    /// Home after signing in through the Settings page and the login page, as the app does.
+    /// </summary>
+    public static async Task<HomePageViewModel> Home()
+    {
+        if (_window is null)
+        {
+            _window = new MainWindow { DataContext = new MainViewModel() };
+            _window.Show();
+            Navigation.Reset<SettingsViewModel>();
+            var settings = Assert.IsType<SettingsViewModel>(Main!.Content);
+            settings.Urls[0].Path = $"127.0.0.1:{Port.Value}";
+            (settings.UserID, settings.Password) = ("ALPHA", Password);
+            settings.PrimaryMenu.Items[0].TapCommand!.Execute(null);
+            Assert.IsType<LoginViewModel>(Main!.Content);
+        }
+        else
+            Navigation.Reset<HomePageViewModel>();
+        await WaitFor(() => Main!.Content is HomePageViewModel { DataReady: true });
+        return Assert.IsType<HomePageViewModel>(Main!.Content);
+    }
+
+    /// <summary>
+    /// Taps the tile as the user does and waits for its page to load; the page must show its own view.
+    /// </summary>
+    public static async Task<T> Open<T>(AvaloniaModuleCollection modules, string title) where T : ViewModelBase
+    {
+        File.AppendAllText("/tmp/avm3-trace.txt", $"open {title}\n"); //TRACE
+        var tile = modules.Items.Single(x => x.Title == title);
+        Assert.True(tile.IsVisible);
+        tile.TapCommand!.Execute(null);
+        await WaitFor(() => Main!.Content is T { DataReady: true });
+        var page = Assert.IsType<T>(Main!.Content);
+        Assert.True(page.DataReady);
+        Assert.Contains(_window.GetVisualDescendants().OfType<Control>(), x => x.DataContext == page && x.GetType().Name == page.GetType().Name.Replace("ViewModel", "View"));
+        return page;
+    }
+
+    /// <summary>
+    /// Opens each page a menu module lists, coming back to the menu after each.
+    /// </summary>
+    public static async Task OpenEach(ViewModelBase menu, AvaloniaModuleCollection modules, params string[] titles)
+    {
+        foreach (var title in titles)
+        {
+            await Open<ViewModelBase>(modules, title);
+            Navigation.Back();
+            await WaitFor(() => Main!.Content == menu);
+            Assert.Same(menu, Main!.Content);
+        }
+    }
 }
 
-/// <summary>
-/// Each module's view model, opened as Home opens it, loads what the server holds for the signed-in
-/// employee: the seeded assignment, and empty lists where the database holds nothing.
-/// </summary>
-public class ModulesTests
+public class FieldWorkModulesTests
 {
-    public ModulesTests() => ServerFixture.EnsureSignedIn();
-
-    private static async Task<T> Open<T>(Action<T>? configure = null) where T : ViewModelBase, new()
-    {
-        var model = new T();
-        configure?.Invoke(model);
-        await model.Activate();
-        var waited = DateTime.Now;
-        while (!model.DataReady && DateTime.Now - waited < TimeSpan.FromSeconds(20))
-            await Task.Delay(50);
-        Assert.True(model.DataReady);
-        return model;
-    }
-
     [AvaloniaFact]
-    public async Task FieldWorkModulesListTheEmployeesAssignmentsAndTasks()
+    public async Task ListTheEmployeesAssignmentsAndEmptyTasksPlannerMeetingsAndClockings()
     {
-        var assignments = await Open<AssignmentsViewModel>();
+        var home = await Client.Home();
+        var assignments = await Client.Open<AssignmentsViewModel>(home.Modules, "Assignments");
         Assert.Equal(["Site visit"], assignments.Model.Items.Select(x => x.Title));
-        Assert.Equal(ServerFixture.EmployeeID, assignments.Model.Items[0].EmployeeID);
+        Assert.Equal(Client.EmployeeID, assignments.Model.Items.Single().EmployeeID);
 
-        var tasks = await Open<MyTasksViewModel>(x => x.Model = ViewModelBase.Repositories.TaskModel());
-        Assert.Empty(tasks.Model.Items);
-        Assert.Empty((await Open<ProjectPlannerViewModel>()).Model.Items);
+        home = await Client.Home();
+        Assert.Empty((await Client.Open<MyTasksViewModel>(home.Modules, "My Tasks")).Model.Items);
+        home = await Client.Home();
+        Assert.Empty((await Client.Open<ProjectPlannerViewModel>(home.Modules, "Planner")).Model.Items);
+        home = await Client.Home();
+        Assert.Empty((await Client.Open<MeetingsViewModel>(home.Modules, "Meetings")).Meetings.Items);
+        home = await Client.Home();
+        Assert.Empty((await Client.Open<InOutViewModel>(home.Modules, "In/Out")).Model.Items);
     }
+}
 
+public class HRModulesTests
+{
     [AvaloniaFact]
-    public async Task HRModulesListNoLeaveOrForms()
+    public async Task MyHROpensEachPageAndNotificationsListNone()
     {
-        var leave = await Open<MyHRLeaveRequestsViewModel>();
-        Assert.Empty(leave.Model.Items);
-        Assert.Empty(leave.Forms.Items);
+        var home = await Client.Home();
+        var hr = await Client.Open<MyHRViewModel>(home.Modules, "My HR");
+        await Client.OpenEach(hr, hr.Modules, "My Details", "Qualifications", "Digital Forms", "Leave Requests", "Timesheets");
+
+        home = await Client.Home();
+        var notifications = await Client.Open<NotificationsViewModel>(home.Modules, "Notifications");
+        Assert.Empty(notifications.NotificationsUnread.Items);
     }
+}
 
+public class DeliveriesAndLogisticsModulesTests
+{
     [AvaloniaFact]
-    public async Task EquipmentAndFormsModulesListEmptyDatabases()
+    public async Task DeliveriesWarehouseOrdersAndProductsOpenWithWhatTheServerHolds()
     {
-        Assert.Empty((await Open<EquipmentListViewModel>()).Equipment.Items);
-        var forms = await Open<FormsViewModel>();
+        var home = await Client.Home();
+        var deliveries = await Client.Open<DeliveryModuleViewModel>(home.Modules, "Deliveries");
+        await Client.OpenEach(deliveries, deliveries.Modules, "Delivery Scanner", "Delivery List", "Live Maps");
+
+        home = await Client.Home();
+        var warehouse = await Client.Open<WarehouseModuleViewModel>(home.Modules, "Warehouse");
+        await Client.OpenEach(warehouse, warehouse.Modules, "Receive Stock", "Transfer Stock", "Rearrange Locations", "Picking Lists", "Quick Pick");
+
+        home = await Client.Home();
+        Assert.Empty((await Client.Open<PurchaseOrdersViewModel>(home.Modules, "Purchase Orders")).PurchaseOrders.Items);
+        home = await Client.Home();
+        Assert.Equal(["Bracket"], (await Client.Open<ProductsViewModel>(home.Modules, "Products")).Products.Items.Select(x => x.Name));
+    }
+}
+
+public class EquipmentModulesTests
+{
+    [AvaloniaFact]
+    public async Task EquipmentOpensItsListMapsScannerAndDigitalKeys()
+    {
+        var home = await Client.Home();
+        var equipment = await Client.Open<EquipmentModuleViewModel>(home.Modules, "Equipment");
+        await Client.OpenEach(equipment, equipment.Modules, "Equipment Scanner", "Equipment List", "Live Maps", "Digital Keys");
+    }
+}
+
+public class SalesAndSiteModulesTests
+{
+    [AvaloniaFact]
+    public async Task QuotesSiteAndFactoryOpenTheirPages()
+    {
+        var home = await Client.Home();
+        await Client.Open<QuotesViewModel>(home.Modules, "Quotes");
+
+        home = await Client.Home();
+        var site = await Client.Open<SiteViewModel>(home.Modules, "Site Module");
+        await Client.OpenEach(site, site.Modules, "Scanner", "ITP Reports", "Site Documents", "Digital Forms", "Manufacturing", "Picking Lists", "Deliveries", "Site Measurements");
+
+        home = await Client.Home();
+        var factory = await Client.Open<ManufacturingViewModel>(home.Modules, "Factory");
+        await Client.OpenEach(factory, factory.Modules!, "Scanner", "Design List", "Packet List");
+    }
+}
+
+public class FormsAndDocumentsModulesTests
+{
+    [AvaloniaFact]
+    public async Task FormsSubmitDocsAndScannerListNothingOnAnEmptyDatabase()
+    {
+        var home = await Client.Home();
+        var forms = await Client.Open<FormsViewModel>(home.Modules, "Forms");
         Assert.Empty(forms.Forms.Items);
         Assert.Empty(forms.Kanbans.Items);
+
+        home = await Client.Home();
+        Assert.Empty((await Client.Open<SubmitDocsViewModel>(home.Modules, "Submit Docs")).Documents.Items);
+        home = await Client.Home();
+        await Client.Open<ScannerViewModel>(home.Modules, "Scanner");
     }
 }

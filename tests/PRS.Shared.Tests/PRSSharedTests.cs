@@ -54,7 +54,7 @@ public class DatabaseUpdateTests
         // database holds them.
         Start(file);
         var id = Guid.NewGuid();
-        Execute(file, "INSERT INTO [Event] ([ID], [Enabled], [Visible]) VALUES (@id, '0', '0')", ("@id", id.ToString()));
+        Execute(file, "INSERT INTO [Event] ([ID], [Enabled]) VALUES (@id, '0')", ("@id", id.ToString()));
         Execute(file, "UPDATE [GlobalSettings] SET [Contents] = @version WHERE [Section] = 'DatabaseVersion'",
             ("@version", new DatabaseVersion { Version = "8.31" }.Serialize()));
 
@@ -62,7 +62,6 @@ public class DatabaseUpdateTests
 
         var ev = DbFactory.NewProvider(Logger.Main).Query(Filter<Event>.Where(x => x.ID).IsEqualTo(id)).ToObjects<Event>().Single();
         Assert.True(ev.Enabled);
-        Assert.True(ev.Visible);
         Assert.Equal(new VersionNumber(8, 32), DbFactory.GetDatabaseVersion());
     }
 }

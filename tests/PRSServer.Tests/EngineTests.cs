@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using ObmeLor.Core;
 using ObmeLor.Rpc;
 using PRSServer;
+using PRSServices;
 using Selnoto.Classes;
 using Selnoto.TaskScheduler.Shared;
 using Xunit;
@@ -28,15 +29,17 @@ public class EngineTests
 
     /// <summary>
     /// The Database engine, configured from its settings as the service does, creates its SQLite
-    /// file and answers Info over socket RPC and REST with its ports.
+    /// file, answers Info over socket RPC and REST with its ports, and its engine-manager pipe
+    /// answers the server console with the ports and the log folder.
     /// </summary>
     [Fact]
     public void DatabaseEngineAnswersInfo()
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"prsserver-tests-{Guid.NewGuid():N}")).FullName;
         var properties = new DatabaseServerProperties { FileName = Path.Combine(folder, "prs.dbs"), Port = FreePort(), RPCPort = FreePort() };
+        var key = $"dbtest{Guid.NewGuid():N}";
         var engine = new DatabaseEngine();
-        engine.Configure(CreateServer($"dbtest{Guid.NewGuid():N}", ServerType.Database, properties));
+        engine.Configure(CreateServer(key, ServerType.Database, properties));
         engine.Run();
         try
         {
@@ -52,6 +55,11 @@ public class EngineTests
             using var http = new HttpClient();
             var rest = http.GetStringAsync($"http://127.0.0.1:{properties.Port}/info").Result;
             Assert.Contains($"\"RPCPort\":{properties.RPCPort}", rest);
+
+            var manager = new RpcClientPipeTransport(key + "M");
+            var ports = manager.Send<PortStatusCommand, PortStatusParameters, PortStatusResult>(new PortStatusParameters()).Ports;
+            Assert.Equal([(properties.Port, PortType.Web), (properties.RPCPort, PortType.RPC)], ports.Select(x => (x.Port, x.Type)));
+            Assert.Equal(engine.AppDataFolder, manager.Send<LogFolderCommand, LogFolderParameters, LogFolderResult>(new LogFolderParameters()).Folder);
         }
         finally
         {

@@ -17,7 +17,6 @@ using System.Threading;
 using System.Linq.Expressions;
 using System.ComponentModel;
 
-using PRForm = Selnoto.Classes.Form;
 
 namespace PrivaTor.Dashboards;
 

@@ -2,7 +2,6 @@ using System;
 using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using PRForm = Selnoto.Classes.Form;
 
 namespace PrivaTor.Dashboards;
 

@@ -8,13 +8,10 @@ using ObmeLor.Core;
 using ObmeLor.Scripting; 
 using PRS.Shared; 
 using PrivaTor.Configuration;
-using PrivaTor.Placements; 
 using PrivaTor.WidgetGroups;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.ComponentModel;
-using PRForm = Selnoto.Classes.Form;
-using ObmeLor.Wpf.Dashboards;
 
 namespace PrivaTor.Dashboards;
 

@@ -7,11 +7,8 @@ using ObmeLor.Wpf;
 using ObmeLor.Logging;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
-using PRForm = Selnoto.Classes.Form;
 
-using PrivaTor.Placements;
 using ObmeLor.Core;
-using ObmeLor.RPC;
 using ObmeLor.Scripting;
 using Motorola.Snapi;
 using PRS.Shared;

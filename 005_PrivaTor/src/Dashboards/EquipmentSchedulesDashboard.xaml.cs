@@ -16,10 +16,11 @@ using ObmeLor.Wpf;
 using PRS.Shared;
 using PrivaTor.Forms;
 using PrivaTor.WidgetGroups;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor.Dashboards;
 
-public partial class EquipmentSchedulesDashboard : UserControl, IDashboardWidget<EquipmentDashboardGroup, EquipmentSchedulesDashboardProperties>, IHeaderDashboard
+public partial class EquipmentSchedulesDashboard : UserControl, IDashboardWidget<EquipmentDashboardGroup, EquipmentSchedulesDashboardProperties>, IHeaderDashboard, IBasePanel
 {
     /// <summary>
     /// Persisted between sessions; SetupHeader reads OnlyShowSchedules and Filters from it, so it

@@ -13,7 +13,6 @@ using Selnoto.Classes;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;
-using ObmeLor.Core.Localisation;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Scripting;
 using PRS.Shared;

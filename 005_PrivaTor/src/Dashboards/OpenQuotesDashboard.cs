@@ -9,7 +9,6 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
 using ObmeLor.Core;
 using PrivaTor.Configuration;
-using PrivaTor.HelpCentre;
 using PrivaTor.WidgetGroups;
 using ObmeLor.Configuration;
 using Selnoto.Classes;

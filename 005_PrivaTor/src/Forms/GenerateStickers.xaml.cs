@@ -1,7 +1,6 @@
 using System.Windows;
 using ObmeLor.Configuration;
 using PRSClasses;
-using PrivaTor.Details;
 
 
 namespace PrivaTor.Forms

@@ -1,6 +1,4 @@
-using Syncfusion.Windows.Controls.Grid;
 using System.Drawing;
-using Syncfusion.Windows.Controls.GridConverter;
 using Syncfusion.UI.Xaml.Kanban;
 using Syncfusion.Data.Extensions;
 

@@ -20,7 +20,7 @@ namespace ObmeLor.DynamicGrid
         Master = 1,
         Detail = 2,
         Combined = 4,
-        Grid = Master, Form = Detail, Split = Combined
+        Grid = Master, List = Master, GridOnly = Master, Anchor = Master, AnchorListOnlyColumn = Master, Editor = Detail, DetailOnly = Detail, TOP_DETAIL = Combined, LEFT_DETAIL = Combined, SplitHorizontal = Combined, Form = Detail, Split = Combined
     }
 
     /// <summary>
@@ -65,7 +65,12 @@ namespace ObmeLor.DynamicGrid
     {
         Start,
         End,
-        Hidden
+        Hidden,
+        Left = Start,
+        Right = End,
+        Front = Start,
+        Position0 = Start,
+        AfterActions = End
     }
 
     public enum DynamicGridButtonPosition
@@ -85,6 +90,7 @@ namespace ObmeLor.DynamicGrid
         Enabled,
         Disabled,
         Hidden,
+        Normal = Enabled,
     }
 
     public enum DynamicRowMovement

@@ -46,7 +46,7 @@ namespace ObmeLor.DynamicGrid
         Preview,
         Editing,
         Designing,
-        Complete = ReadOnly
+        Complete = ReadOnly, Design = Designing, Edit = Editing, Interact = Filling
     }
 
     public delegate Dictionary<string, object> EditorValueChangedHandler(IDynamicEditorForm sender, string name, object value);

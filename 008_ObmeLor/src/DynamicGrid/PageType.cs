@@ -3,5 +3,6 @@ namespace ObmeLor.DynamicGrid;
 public enum PageType
 {
     Editor,
-    Other
+    Other,
+    Fields = Editor
 }

@@ -64,6 +64,15 @@ public interface IPropertiesPanel<TProperties> where TProperties : BaseObject, I
     TProperties Properties { get; set; }
 }
 
+/// <summary>
+/// A panel whose settings only users allowed <typeparamref name="TSecurity"/> may configure.
+/// </summary>
+public interface IPropertiesPanel<TProperties, TSecurity> : IPropertiesPanel<TProperties>
+    where TProperties : BaseObject, IGlobalConfigurationSettings, new()
+    where TSecurity : ISecurityDescriptor, new()
+{
+}
+
 public interface ISubPanel
 {
     /// <summary>

@@ -174,7 +174,7 @@ namespace PRSServer
 
             // Gives up when the progress result is not Ok or when no installer file name comes
             // back.
-            if (!Progress.ShowModal("Retrieving Update",
+            if (!Progress.ShowModal<Result<string, string>>("Retrieving Update",
                     (progress) => Result.Ok(Update.DownloadInstaller((d, destination) =>
                     {
                         return Update.DownloadRemoteFile(GetChannelLocation(d, true) + "/PRSSetup.exe", destination);

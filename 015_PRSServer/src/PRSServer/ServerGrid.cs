@@ -25,8 +25,10 @@ using ObmeLor.DynamicGrid;
 using ObmeLor.Logging;
 using ObmeLor.Rpc;
 using ObmeLor.Wpf;
+using ObmeLor.Wpf.Editors;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 using RestSharp;
 using PRSClasses;
 using PRSServer.Forms.DatabaseLicense;
@@ -449,7 +451,7 @@ namespace PRSServer
                                             // The pipe is made and stored even if Connect fails.
                                             // Later passes then report it insecure through
                                             // IsConnected rather than reconnecting.
-                                            pipe = new RpcClientPipeTransport(DatabaseServerProperties.GetPipeName(key));
+                                            pipe = new RpcClientPipeTransport(DatabaseServerProperties.GetPipeName(key, true));
 
                                             pipe.Connect();
 
@@ -1229,6 +1231,56 @@ namespace PRSServer
                 }
 
                 action();
+            }
+            catch (Exception e)
+            {
+                Logger.Send(LogType.Error, "", CoreUtils.FormatException(e));
+                MessageBox.Show(e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Points the client at the database server that getKey names for the row's server, over
+        /// that server's RPC pipe, then runs action. A blocking action gives the connection back when
+        /// it returns; the window of a non-blocking one does so when it closes. Another database
+        /// server can't be opened while windows of the current one are still open.
+        /// </summary>
+        private void ConfigureIPCServer<TProperties>(CoreRow row, Func<TProperties, string> getKey, Action action, bool blocking)
+            where TProperties : ServerProperties
+        {
+            try
+            {
+                if (row == null)
+                    throw new Exception("No Row Selected!");
+
+                if (LoadItem(row)?.Properties is not TProperties properties)
+                    throw new Exception("Unable to Load Properties!");
+
+                var key = getKey(properties);
+                if (!string.Equals(key, currentServerName) || ClientFactory.ClientType != typeof(RpcClient<>))
+                {
+                    if (currentServerUsers > 0)
+                        throw new Exception($"Please close the windows of {currentServerName} first.");
+
+                    var transport = new RpcClientPipeTransport(DatabaseServerProperties.GetPipeName(key, true));
+                    if (!transport.Connect())
+                        throw new Exception($"Unable to connect to {key}!");
+                    ClientFactory.SetClientType(typeof(RpcClient<>), Platform.Server, CoreUtils.GetVersion(), transport);
+                    if (currentServerName == null)
+                        ClientFactory.SetBypass();
+                    currentServerName = key;
+                }
+
+                currentServerUsers++;
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    if (blocking)
+                        currentServerUsers--;
+                }
             }
             catch (Exception e)
             {

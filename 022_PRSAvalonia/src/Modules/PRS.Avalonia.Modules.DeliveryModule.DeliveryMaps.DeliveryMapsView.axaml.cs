@@ -19,8 +19,7 @@ using Mapsui.Widgets.InfoWidgets;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls.Primitives;
-using BRIVOTO.Avalonia.Modules;
-namespace PRS.Avalonia.Modules
+namespace BRIVOTO.Avalonia.Modules
 {
     public partial class DeliveryMapsView : UserControl
     {

@@ -26,11 +26,15 @@ public class ServiceController : IDisposable
 
     public ServiceControllerStatus Status => throw NotFound();
 
+    public string DisplayName => throw NotFound();
+
     public void Refresh() => throw NotFound();
 
     public void Start() => throw NotFound();
 
     public void Stop() => throw NotFound();
+
+    public void Continue() => throw NotFound();
 
     public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout) => throw NotFound();
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PrivaTor.DockContent;
 using Weave.AI;
 using Weave.AI.Tools;
 

@@ -11,8 +11,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.DynamicGrid;
-using PrivaTor.ViewModels.Common;
-using PRS.Shared.Logikal;
 using PRS.Shared;
 
 namespace PrivaTor.Integrations.Common;

@@ -5,8 +5,6 @@ using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.Wpf;
 using ObmeLor.DynamicGrid;
-using PrivaTor.ViewModels.Common;
-using PRS.Shared.Logikal;
 using ObmeLor.Client;
 using PRS.Shared;
 

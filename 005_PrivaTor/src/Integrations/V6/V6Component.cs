@@ -26,7 +26,7 @@ select
     c.DESCR as Description,
     1.0 as PackSize,
     sum(bc.COMP_COUNT) as Quantity,
-    c.COST as Cost
+    c.COST as Cost 
 from
     bom_comp bc
 join

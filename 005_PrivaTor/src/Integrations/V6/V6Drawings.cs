@@ -14,7 +14,7 @@ public class V6Drawings
     /// </summary>
     public static string SQL = @"
 select
-    d.DRAWING_DATA as BinaryData
+    d.DRAWING_DATA as BinaryData 
 from
     quote_item_drawing d
 join

@@ -37,7 +37,7 @@ select
     qi.QUOTE_ITEM_ID as ID,
     coalesce(nullif(qi.CUST_REF,''), qi.DESCR) as Description,
     qi.QTY as Quantity,
-    (select count(*) from quote_item_drawing d where d.QUOTE_ITEM_ID = qi.QUOTE_ITEM_ID) as Drawings
+    (select count(*) from quote_item_drawing d where d.QUOTE_ITEM_ID = qi.QUOTE_ITEM_ID) as Drawings 
 from
     quote_item qi
 join

@@ -18,7 +18,7 @@ select
     g.GASKET_CODE as Code,
     g.DESCR as Description,
     sum(bg.GASKET_LENGTH) as Quantity,
-    g.COST_LENGTH as Cost
+    g.COST_LENGTH as Cost 
 from
     bom_gasket bg
 join

@@ -31,7 +31,7 @@ select
     bf.FILL_WIDTH as Width,
     '' as Location,
     sum(bf.FILL_COUNT) as Quantity,
-    bf.COST as Cost
+    bf.COST as Cost 
 from
     bom_fill bf
 join

@@ -13,7 +13,7 @@ select
     l.LABOUR_CODE as Code,
     l.DESCR as Description,
     sum(bl.LABOUR_TIME) as Quantity,
-    l.COST as Cost
+    l.COST as Cost 
 from
     bom_labour bl
 join

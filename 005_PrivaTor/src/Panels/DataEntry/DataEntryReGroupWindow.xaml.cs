@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using ObmeLor.Clients;
-using ObmeLor.Clients.MasterDetail;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;

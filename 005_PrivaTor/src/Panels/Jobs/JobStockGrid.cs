@@ -15,10 +15,7 @@ using System.Windows.Controls;
 using PrivaTor.Panels.Products;
 using PrivaTor.Panels.Products.Locations;
 using System.Data;
-using PrivaTor.Panels.Jobs.Forms.Controls;
-using PrivaTor.Panels.Jobs.Forms;
 using ObmeLor.Scripting;
-using PrivaTor.Panels.Jobs.Forms.ToolPanels;
 using ObmeLor.Core;
 
 namespace PrivaTor.Panels.Jobs;

@@ -1,7 +1,6 @@
 using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
-using ObmeLor.DynamicQuery;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -183,7 +182,7 @@ public class PickingListItemBillOfMaterialsPage : DynamicItemsListGrid<JobBOMSum
 
     protected override DynamicGridColumns LoadColumns()
     {
-        var result = new DynamicGridColumns();
+        var result = new DynamicGridColumns<JobBOMSummary>();
         result.Add(x => x.Product.Group.Code, 120, "Group", "", Alignment.MiddleCenter);
         result.Add(x => x.Product.Code, 120, "Code", "", Alignment.MiddleCenter);
         result.Add(x => x.Product.Name, 0, "Name", "", Alignment.MiddleLeft);

@@ -166,7 +166,7 @@ namespace PrivaTor.Panels.PickingLists
 
         protected override DynamicGridColumns LoadColumns()
         {
-            var result = new DynamicGridColumns();
+            var result = new DynamicGridColumns<JobJRISummary>();
 
             result.Add(x => x.JRI.Requisition.Number, 50, "#", "", Alignment.MiddleCenter);
             result.Add(x => x.JRI.Requisition.Description, 200, "Requisition", "", Alignment.MiddleLeft);

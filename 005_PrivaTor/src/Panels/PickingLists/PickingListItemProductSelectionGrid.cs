@@ -42,7 +42,7 @@ namespace PrivaTor.Panels.PickingLists
 
         protected override DynamicGridColumns LoadColumns()
         {
-            var result = new DynamicGridColumns();
+            var result = new DynamicGridColumns<Product>();
 
             result.Add(x => x.Code, 120, "Code", "", Alignment.MiddleCenter);
             result.Add(x => x.Name, 0, "Name", "", Alignment.MiddleLeft);

@@ -1,6 +1,5 @@
 using ObmeLor.DynamicGrid;
 using ObmeLor.Wpf;
-using ObmeLor.Wpf.Drawing;
 
 using System.Windows;
 using System.Windows.Controls;

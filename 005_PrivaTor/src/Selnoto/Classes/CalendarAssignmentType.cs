@@ -13,6 +13,7 @@ namespace Selnoto.Classes
     public enum CalendarBackgroundType
     {
         Automatic,
+        Auto = Automatic,
         Roster,
         TimeSheet
     }

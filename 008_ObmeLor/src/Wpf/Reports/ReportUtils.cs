@@ -42,7 +42,7 @@ public static class ReportUtils
         
         // Designer object registration is queued on the UI dispatcher, so it runs after
         // initialisation returns and not inline.
-        Application.Current.Dispatcher.BeginInvoke(() =>
+        Application.Current?.Dispatcher.BeginInvoke(() =>
         {
             RegisteredObjects.Add(typeof(MultiImageObject), "ReportPage", Resources.multi_image, "Multi-Image",
                 0, false);

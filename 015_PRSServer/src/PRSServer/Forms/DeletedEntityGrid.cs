@@ -53,7 +53,7 @@ namespace PRSServer.Forms
             // Falls back to the ID column so the grid never has zero columns.
             if (deleteColumns.Count == 0)
             {
-                deleteColumns.Add(x => x.ID, 0, nameof(Entity.ID));
+                deleteColumns.Add<T>(x => x.ID, 0, nameof(Entity.ID));
             }
             return deleteColumns;
         }

@@ -44,7 +44,7 @@ namespace PRSServer.Forms
         }
         public bool Visible => true;
 
-        public PageType PageType => PageType.List;
+        public PageType PageType => PageType.Other;
 
         protected override void DoReconfigure(DynamicGridOptions options)
         {
@@ -132,7 +132,7 @@ namespace PRSServer.Forms
         private void MenuItem_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             var type = (SMSProviderType)(sender as MenuItem).Tag;
-            var properties = SMSProviderProperties.ToProperties(type);
+            var properties = SMSProviderProperties.ToProperties(type, "");
             // An item is added only when the type gives properties and the user accepts the
             // editor.
             if (properties is not null && EditProperties(properties))

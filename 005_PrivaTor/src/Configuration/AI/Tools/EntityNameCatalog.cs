@@ -16,6 +16,10 @@ public static class EntityNameCatalog
     public static IEnumerable<IProperty> Columns(Type type, bool includeNested) =>
         DatabaseSchema.Properties(type).Where(x => !x.IsObsolete && (includeNested || x.Parent == null));
 
+    /// <summary>The names of every entity the model may use, for the system prompt.</summary>
+    public static string BuildNameSection() =>
+        "## Entities\n\n" + string.Join(", ", CoreUtils.Entities.Where(x => !EntitySchemaTool.IsBlockedEntity(x)).Select(x => x.Name).OrderBy(x => x)) + "\n";
+
     /// <summary>One "### Name" heading per entity, with at most <paramref name="maxColumns"/> Name:Type pairs.</summary>
     public static string BuildSchemaSection(IEnumerable<Type> types, int maxColumns)
     {

@@ -19,7 +19,7 @@ public class JobDocumentSetMileStoneDataEntryPopupGrid : DynamicDataGrid<JobDocu
     
     public override DynamicGridColumns GenerateColumns()
     {
-        var columns = new DynamicGridColumns();
+        var columns = new DynamicGridColumns<JobDocumentSetMileStone>();
         
         columns.Add(x => x.DocumentSet.Job.JobNumber, 70, "Job No.", "", Alignment.MiddleCenter);
         columns.Add(x => x.DocumentSet.Code, 120, "Document Set", "", Alignment.MiddleCenter);

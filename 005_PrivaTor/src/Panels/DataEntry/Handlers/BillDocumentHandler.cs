@@ -306,7 +306,7 @@ namespace PrivaTor.Panels.DataEntry.Handlers
                 if (string.IsNullOrWhiteSpace(line.Description) && incTax == 0)
                     continue;
 
-                var row = table.NewRow(autoFill: false);
+                var row = table.NewRow(populate: false);
                 // Guid.Empty means no bill-level tax code was resolved, so the column is left
                 // unset.
                 if (billResult.TaxCodeId != Guid.Empty)

@@ -9,9 +9,7 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using PrivaTor.Panels.DataEntry.AI;
 using PrivaTor.Panels.DataEntry.AI.Mappers;
-using PrivaTor.Panels.DataEntry.Forms;
 using PrivaTor.Panels.DataEntry.Grids;
-using PrivaTor.Panels.DataEntry.Generator;
 
 
 namespace PrivaTor.Panels.DataEntry.Handlers

@@ -6,7 +6,6 @@ using Selnoto.Classes;
 using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
-using PrivaTor.Panels.AdministrationPanels;
 
 using Syncfusion.UI.Xaml.Grid;
 

@@ -15,7 +15,6 @@ using ObmeLor.Wpf;
 using ObmeLor.WPF;
 
 using Selnoto.Classes;
-using Selnoto.ClientServer;
 using ObmeLor.Clients;
 using WindowsShortcutFactory;
 using static PRS.Shared.Lucide;
@@ -216,7 +215,7 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
 
         public override DynamicGridColumns GenerateColumns()
         {
-            DynamicGridColumns Columns = new DynamicGridColumns();
+            DynamicGridColumns Columns = new DynamicGridColumns<ReservationManagementTreatmentPOItem>();
             Columns.Add(x => x.Product.Code, 120, "Product");
             Columns.Add(x => x.Style.Code, 120, "Style");
             Columns.Add(x => x.Dimensions.UnitSize, 80, "Size");

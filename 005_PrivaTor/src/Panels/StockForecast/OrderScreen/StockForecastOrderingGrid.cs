@@ -77,7 +77,7 @@ namespace PrivaTor.Panels.StockForecast.OrderScreen
         }
         protected override DynamicGridColumns LoadColumns()
         {
-            var columns = new DynamicGridColumns();
+            var columns = new DynamicGridColumns<StockForecastOrderingJobItem>();
 
             columns.Add(_ => _.Description, 0, "Description", Alignment: Alignment.MiddleLeft);
             columns.Add(_ => _.RequiredQuantity, 70, "Req. Qty.");

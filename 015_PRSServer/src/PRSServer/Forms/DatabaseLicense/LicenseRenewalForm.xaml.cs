@@ -17,6 +17,8 @@ using ObmeLor.WPF;
 using Microsoft.Win32;
 using PRS.Shared;
 using Stripe;
+using Lucide = PRS.Shared.Lucide;
+using File = System.IO.File;
 
 namespace PRSServer.Forms.DatabaseLicense
 {
@@ -181,7 +183,7 @@ namespace PRSServer.Forms.DatabaseLicense
 
         private void LoadData()
         {
-            var result = Progress.ShowModal<bool>("Getting License", progress =>
+            var result = Progress.ShowModal<Result<bool, string>>("Getting License", progress =>
             {
                 try
                 {
@@ -416,7 +418,7 @@ namespace PRSServer.Forms.DatabaseLicense
             // payment fails.
             _config.Save(_licenseRegistrationDetails);
 
-            var result = Result<string, string>.Error("Incomplete");
+            Result<string, string> result = Result.Error("Incomplete");
 
             var renewalRequest = CreateRenewal();
 
@@ -434,7 +436,7 @@ namespace PRSServer.Forms.DatabaseLicense
                 }
                 else
                 {
-                    result = Result<string, string>.Ok("no payment required");
+                    result = Result.Ok("no payment required");
                 }
 
                 progress?.Report("Creating Renewal");
@@ -525,9 +527,9 @@ namespace PRSServer.Forms.DatabaseLicense
 
             // An empty error means success, and the charge id is returned as the transaction id.
             if (!string.IsNullOrWhiteSpace(error))
-                return Result<string, string>.Error(error);
+                return Result.Error(error);
 
-            return Result<string, string>.Ok(paymentMessage);
+            return Result.Ok(paymentMessage);
         }
 
         private LicenseRenewalRequest CreateRenewal()
@@ -555,7 +557,7 @@ namespace PRSServer.Forms.DatabaseLicense
             {
                 var result =
                     LicenseClient.PostRequest<LicenseRenewalResult>(renewalRequest, "LicenseRenewalRequest");
-                return Result<string, string>.Ok(result.License);
+                return Result.Ok(result.License);
             }
             catch (Exception e)
             {

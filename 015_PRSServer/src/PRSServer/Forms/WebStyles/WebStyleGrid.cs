@@ -6,6 +6,7 @@ using ObmeLor.Core;
 using ObmeLor.DynamicGrid;
 using ObmeLor.WPF;
 using PRS.Shared;
+using Lucide = PRS.Shared.Lucide;
 
 namespace PRSServer.Forms.WebStyles;
 

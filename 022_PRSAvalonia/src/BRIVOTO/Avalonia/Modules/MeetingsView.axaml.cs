@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 
-namespace BRIVOTO.Avalonia.Modules
+namespace PRS.Avalonia.Modules
 {
     public partial class MeetingsView : UserControl
     {

@@ -3,7 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 
-namespace BRIVOTO.Avalonia.Modules;
+namespace PRS.Avalonia.Modules;
 
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;

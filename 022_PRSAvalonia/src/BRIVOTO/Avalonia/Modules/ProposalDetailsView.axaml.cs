@@ -1,4 +1,4 @@
-namespace BRIVOTO.Avalonia.Modules;
+namespace PRS.Avalonia.Modules;
 
 using global::Avalonia.Controls;
 
