@@ -94,7 +94,7 @@ public partial class AttendancePanel : IPanel<TimeSheet>
     {
         // With OnlySelected, an empty ID list is passed, so the model's filter starts from no
         // employees.
-        var ids = (selection != Selection.OnlySelected ? Employees.ExtractValues<Employee, Guid>(x => x.ID).ToArray() : new Guid[] { });
+        var ids = (selection != Selection.Selected ? Employees.ExtractValues<Employee, Guid>(x => x.ID).ToArray() : new Guid[] { });
         var filter = FilterBuilder.InList<Employee, Guid>(Filter<Employee>.Where(x => x.ID), ids);
 
         // Inactive employees are left out unless the board is currently showing all staff.

@@ -29,8 +29,8 @@ namespace PrivaTor
         public void LoadFrom(ClaimEditContext context)
         {
             // SetContext runs before Refresh, so each grid loads lines from the new claim.
-            ContractWorks.SetContext(context, forVariations: false);
-            Variations.SetContext(context, forVariations: true);
+            ContractWorks.SetContext(context, variations: false);
+            Variations.SetContext(context, variations: true);
             ContractWorks.Refresh(true, true);
             Variations.Refresh(true, true);
         }

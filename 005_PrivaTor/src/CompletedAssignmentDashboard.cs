@@ -47,7 +47,7 @@ namespace PrivaTor
 
         private DynamicMenuStatus GetStatus(CoreRow row)
         {
-            return DynamicMenuStatus.Off;
+            return DynamicMenuStatus.Hidden;
         }
 
         private void CreateMenu(DynamicMenuColumn menu, CoreRow row)

@@ -52,7 +52,7 @@ namespace PrivaTor
             // another parcel.
             ActionColumns.Add(new DynamicMenuColumn(
                 DoBuildMenu,
-                row => (!CoreUtils.IsEmpty(row.Get(x => x.ReceivedDate))) ? DynamicMenuStatus.Hidden : DynamicMenuStatus.Normal
+                row => (!CoreUtils.IsEmpty(row.Get<PurchaseOrderItem, DateTime>(x => x.ReceivedDate))) ? DynamicMenuStatus.Hidden : DynamicMenuStatus.Normal
             ));
         }
 
@@ -74,7 +74,7 @@ namespace PrivaTor
                 {
                     column.AddItem(parcel.Description, null, r => AllocateParcels([r], parcel));
                 }
-                if (row.Get(x => x.ConsignmentParcel.ID) != Guid.Empty)
+                if (row.Get<PurchaseOrderItem, Guid>(x => x.ConsignmentParcel.ID) != Guid.Empty)
                 {
                     column.AddSeparator();
                     // A blank parcel clears the link, since its ID is empty.
@@ -86,10 +86,10 @@ namespace PrivaTor
         private void SplitLine(CoreRow row)
         {
             // Received lines are not split; the row menu is also hidden for them.
-            if(row is null || !CoreUtils.IsEmpty(row.Get(x => x.ReceivedDate)))
+            if(row is null || !CoreUtils.IsEmpty(row.Get<PurchaseOrderItem, DateTime>(x => x.ReceivedDate)))
                 return;
 
-            var id = row.Get(x => x.ID);
+            var id = row.Get<PurchaseOrderItem, Guid>(x => x.ID);
 
             var query = new MultiQuery();
             query.Add(
@@ -165,7 +165,7 @@ namespace PrivaTor
             var contextMenu = new ContextMenu();
 
             // Clear Allocation is offered only when at least one chosen row already has a parcel.
-            if (rows.Any(r => r.Get(c => c.ConsignmentParcel.ID) != Guid.Empty))
+            if (rows.Any(r => r.Get<PurchaseOrderItem, Guid>(c => c.ConsignmentParcel.ID) != Guid.Empty))
             {
                 contextMenu.Items.Add(new MenuItem() { Header = "Clear Allocation", Command = new ActionCommand(() =>
                 {
@@ -200,8 +200,8 @@ namespace PrivaTor
                 var item = row.ToObject<PurchaseOrderItem>();
                 item.ConsignmentParcel.CopyFrom(parcel);
                 items.Add(item);
-                row.Set(x => x.ConsignmentParcel.ID, parcel.ID);
-                row.Set(x => x.ConsignmentParcel.Description, parcel.Description);
+                row.Set<PurchaseOrderItem, Guid>(x => x.ConsignmentParcel.ID, parcel.ID);
+                row.Set<PurchaseOrderItem, string>(x => x.ConsignmentParcel.Description, parcel.Description);
                 InvalidateRow(row);
             }
 
@@ -228,10 +228,10 @@ namespace PrivaTor
 
             // Parcel and receive buttons are enabled only while at least one chosen row is not yet
             // received; Receive All looks at every loaded row.
-            allocateparcels.IsEnabled = parcels.Any() && rows != null && rows.Any(r => CoreUtils.IsEmpty(r.Get(c => c.ReceivedDate)));
+            allocateparcels.IsEnabled = parcels.Any() && rows != null && rows.Any(r => CoreUtils.IsEmpty(r.Get<PurchaseOrderItem, DateTime>(c => c.ReceivedDate)));
 
-            receiveselected.IsEnabled = rows != null && rows.Any(r => CoreUtils.IsEmpty(r.Get(c => c.ReceivedDate)));
-            receiveall.IsEnabled = Data.Rows.Any(r => CoreUtils.IsEmpty(r.Get(c => c.ReceivedDate)));
+            receiveselected.IsEnabled = rows != null && rows.Any(r => CoreUtils.IsEmpty(r.Get<PurchaseOrderItem, DateTime>(c => c.ReceivedDate)));
+            receiveall.IsEnabled = Data.Rows.Any(r => CoreUtils.IsEmpty(r.Get<PurchaseOrderItem, DateTime>(c => c.ReceivedDate)));
             base.SelectItems(rows);
         }
 
@@ -239,7 +239,7 @@ namespace PrivaTor
         {
             // Only rows without a received date are stamped, so lines received earlier keep their
             // date.
-            var allRows = Data.Rows.Where(r => CoreUtils.IsEmpty(r.Get(c => c.ReceivedDate)));
+            var allRows = Data.Rows.Where(r => CoreUtils.IsEmpty(r.Get<PurchaseOrderItem, DateTime>(c => c.ReceivedDate)));
 
             if(!allRows.Any())
             {

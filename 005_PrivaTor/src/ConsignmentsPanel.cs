@@ -158,9 +158,9 @@ namespace PrivaTor
             Consignments.ColumnsTag = settings.ViewType == ScreenViewType.Anchor ? settings.ViewType.ToString() : "";
             
             // These calls set up columns only. Data loads later through Refresh.
-            Consignments.Refresh(true, load: false);
-            ConsignmentParcels.Refresh(true, load: false);
-            ConsignmentItems.Refresh(true, load: false);
+            Consignments.Refresh(true, false);
+            ConsignmentParcels.Refresh(true, false);
+            ConsignmentItems.Refresh(true, false);
         }
 
         public void Shutdown(System.ComponentModel.CancelEventArgs cancel)

@@ -38,7 +38,7 @@ namespace PrivaTor
             // handler below writes back into this same instance.
             _settings = new UserConfiguration<ReceiptGridSettings>().Load();
             PostUtils.AddPostColumn<Receipt>(this);
-            FilterComponent.SetSettings(_settings.Filters);
+            FilterComponent.SetSettings(_settings.Filters, false);
             FilterComponent.OnFiltersSelected += FilterComponent_OnFilterSelected;
         }
         

@@ -65,6 +65,17 @@ public partial class DashboardGrid: DynamicDataGrid<Dashboard>
         EditDashboard(args.Row);
     }
 
+    /// <summary>Opens the dashboard's designer; a saved design reloads the grid.</summary>
+    private void EditDashboard(CoreRow? row)
+    {
+        if (row is null)
+            return;
+        var dashboard = Client.Query(Filter<Dashboard>.Where(x => x.ID).IsEqualTo(row.Get<Dashboard, Guid>(x => x.ID)))
+            .ToObjects<Dashboard>().FirstOrDefault();
+        if (dashboard is not null && UtilityDashboardPanel.Design(dashboard, x => Client.Save(x, "Dashboard updated by user.")))
+            Refresh(false, true);
+    }
+
     private bool Edit_Click(CoreRow row)
     {
         EditDashboard(row);
@@ -84,7 +95,7 @@ public partial class DashboardGrid: DynamicDataGrid<Dashboard>
     protected override BaseEditor CustomiseEditor(DynamicGridColumn column, BaseEditor editor)
     {
         if (SectionColumn.IsEqualTo(column.ColumnName))
-            editor.Editable = EditableUtils.Combine(editor.Editable, Editable.Greyed);
+            editor.Editable = EditableUtils.Combine(editor.Editable, Editable.Disabled);
         return base.CustomiseEditor(column, editor);
     }
 

@@ -416,7 +416,7 @@ public class DataEntryGrid : DynamicDataGrid<DataEntryDocument>
         // Only PDFs get a 256x256 thumbnail; other file types are saved without one.
         if (string.Equals(Path.GetExtension(filename), ".pdf", StringComparison.OrdinalIgnoreCase))
         {
-            record.Thumbnail = data.GetPDFThumbnail(256, 256);
+            record.Thumbnail = ImageUtils.GetPDFThumbnail(data, 256, 256);
         }
         Client.Save(record, "");
         DataEntryCache.Cache.Add(new DocumentCachedDocument(document));

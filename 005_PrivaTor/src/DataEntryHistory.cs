@@ -37,7 +37,7 @@ namespace PrivaTor
             set
             {
                 if (value != null)
-                    Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition> { value });
+                    Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition> { value }, false, "");
             }
         }
 
@@ -55,7 +55,7 @@ namespace PrivaTor
             // Settings must be loaded before the filter component is given them, or the user's
             // saved filters would not appear on first show.
             _settings = new UserConfiguration<DataEntryHistorySettings>().Load();
-            FilterComponent.SetSettings(_settings.Filters);
+            FilterComponent.SetSettings(_settings.Filters, false);
             FilterComponent.OnFiltersSelected += FilterComponent_OnFilterSelected;
 
             // Hidden columns are still fetched, so LinkedImage can read EntityID and DoReopen can
@@ -69,7 +69,7 @@ namespace PrivaTor
 
             ActionColumns.Add(new DynamicImageColumn(LinkedImage)
             {
-                Position = DynamicActionColumnPosition.Before
+                Position = DynamicActionColumnPosition.Start
             });
 
             AddButton("Re-Open", Lucide.copy, ReopenClick);

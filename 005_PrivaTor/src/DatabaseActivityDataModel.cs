@@ -13,7 +13,7 @@ namespace PrivaTor
     {
       _history = history;
       // Exposes the history points as one table in the model.
-      AddTable<DatabaseActivityDashboard.History>();
+      AddTable<DatabaseActivityDashboard.History>(null, null, null);
     }
     public override string Name => "Database Activity";
 

@@ -13,6 +13,7 @@ namespace PrivaTor
         ThirtyDays,
         Year,
         TwelveMonths,
-        Custom
+        Custom,
+        None
     }
 }

@@ -18,7 +18,7 @@ using Lucide = PRS.Shared.Lucide;
 
 namespace PrivaTor
 {
-    public class DeliveredOnSiteGrid : DynamicDataGrid<DeliveryItem>, IMasterDetailControl<Job, DeliveryItem>
+    public class DeliveredOnSiteGrid : DynamicDataGrid<DeliveryItem>, IMasterDetailControl<Job, DeliveryItem>, IDataModelSource
     {
         public DateTime StartDate { get; set; } = DateTime.MinValue;
         public DateTime EndDate { get; set; } = DateTime.MaxValue;
@@ -235,7 +235,7 @@ namespace PrivaTor
             {
                 var docs = Client.Query<SetoutDocument>(
                     FilterBuilder.IsEqualTo<SetoutDocument, Guid>(Filter<SetoutDocument>.Where(x => x.Entity.ID), link),
-                    DocumentEditor.RequiredColumns<SetoutDocument>()).ToArray();
+                    DocumentEditor.RequiredColumns<SetoutDocument>()).ToArray<SetoutDocument>();
                 if (docs.Length == 0)
                 {
                     MessageWindow.ShowMessage("The setout linked to this delivery has no documents.", "No documents");
@@ -262,7 +262,7 @@ namespace PrivaTor
                 var id = arg.Get<DeliveryItem, Guid>(x => x.Delivery.ID, true);
                 docs = Client.Query<DeliveryDocument>(
                     FilterBuilder.IsEqualTo<DeliveryDocument, Guid>(Filter<DeliveryDocument>.Where(x => x.Entity.ID), id),
-                    DocumentEditor.RequiredColumns<DeliveryDocument>()).ToArray();
+                    DocumentEditor.RequiredColumns<DeliveryDocument>()).ToArray<DeliveryDocument>();
             }
             if (docs.Length > 0)
             {

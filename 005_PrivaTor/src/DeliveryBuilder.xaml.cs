@@ -226,7 +226,7 @@ public partial class DeliveryBuilder : ThemableWindow
     private void PrintButton_Click(object sender, RoutedEventArgs e)
     {
         var dm = new DeliveryDataModel(Filter<Delivery>.Where(x => x.ID).IsEqualTo(_deliveryid));
-        dm.AddTable<PurchaseOrder>(Filter<PurchaseOrder>.Where(x => x.ID).IsEqualTo(_orderid));
+        dm.AddTable<PurchaseOrder>(Filter<PurchaseOrder>.Where(x => x.ID).IsEqualTo(_orderid), null, null);
         dm.AddChildTable<PurchaseOrder, PurchaseOrderItem>(x => x.ID, x => x.PurchaseOrder.ID);
 
         // The template is found by name, data model and section; the first print creates an empty

@@ -127,7 +127,7 @@ internal class DeliveryEquipmentList : DynamicDataGrid<DeliveryEquipment>, IMast
         // the link.
         if (MultiSelectDialog.SelectItems(out Equipment[] equipments,
                 Filter<Equipment>.Where(x => x.ID).NotInList(
-                    ExtractValues(x => x.Equipment.ID, Selection.Visible).ToArray()),
+                    ExtractValues(x => x.Equipment.ID, Selection.All).ToArray()),
                 Columns.None<Equipment>().Add(x => x.ID)))
         {
             WPF.Progress.Show("Adding Equipment to Delivery");

@@ -70,7 +70,7 @@ namespace PrivaTor
 
             // The picker offers only racks whose Delivery link is not set, so a rack cannot be
             // taken from another delivery.
-            var seldlg = new MultiSelectDialog<Shipment>(CoreUtils.NotLinkValid(Filter<Shipment>.Where(x => x.Delivery)));
+            var seldlg = new MultiSelectDialog<Shipment>(CoreUtils.NotLinkValid(Filter<Shipment>.Where(x => x.Delivery)), null);
 
             if (seldlg.ShowDialog())
             {
@@ -120,7 +120,7 @@ namespace PrivaTor
 
             // The picker offers only picking lists on the master's job that have no Archived date
             // (DateTime.MinValue) and no delivery yet.
-            var seldlg = new MultiSelectDialog<PickingList>(CoreUtils.NotLinkValid(FilterBuilder.IsEqualTo<PickingList, DateTime>(FilterBuilder.IsEqualTo<PickingList, Guid>(Filter<PickingList>.Where(x => x.Job.ID), Master.Job.ID).And(x => x.Archived), DateTime.MinValue).And(x => x.Delivery)));
+            var seldlg = new MultiSelectDialog<PickingList>(CoreUtils.NotLinkValid(FilterBuilder.IsEqualTo<PickingList, DateTime>(FilterBuilder.IsEqualTo<PickingList, Guid>(Filter<PickingList>.Where(x => x.Job.ID), Master.Job.ID).And(x => x.Archived), DateTime.MinValue).And(x => x.Delivery)), null);
 
             if (seldlg.ShowDialog())
             {

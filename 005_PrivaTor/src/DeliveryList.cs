@@ -112,7 +112,7 @@ namespace PrivaTor
                 documents = Client.Query(FilterBuilder.IsEqualTo<DeliveryDocument, Guid>(
                         Filter<DeliveryDocument>.Where(x => x.Entity.ID), arg.Get<Delivery, Guid>(x => x.ID, true)),
                         DocumentEditor.RequiredColumns<DeliveryDocument>())
-                            .ToArray();
+                            .ToArray<DeliveryDocument>();
             if (documents.Length > 0)
             {
                 DocumentEditor viewer = new DocumentEditor(documents);

@@ -26,7 +26,7 @@ namespace PrivaTor
     /// <summary>
     /// Interaction logic for DeliveryPanel.xaml
     /// </summary>
-    public partial class DeliveryPanel : UserControl, IPanel<Delivery>
+    public partial class DeliveryPanel : UserControl, IPanel<Delivery>, IMasterDetailControl<Job>
     {
         /// <summary>
         /// Loaded in Setup and written back on every layout change, so SplitPanel_OnChanged relies

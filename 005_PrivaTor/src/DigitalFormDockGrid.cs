@@ -134,7 +134,7 @@ public class DigitalFormDockGrid : DynamicGrid<DigitalFormDockModel>
         var report = new DigitalFormReportDataModel<TEntityForm>(filter, formModel.FormID);
         if (Security.CanView<TEntity>())
         {
-            menu.AddMenuItem(
+            menu.AddItem(
                 $"View {typeof(TEntity).Name}",
                 Images.GetValueOrDefault(typeof(TEntityForm)),
                 formModel,
@@ -145,7 +145,7 @@ public class DigitalFormDockGrid : DynamicGrid<DigitalFormDockModel>
         // Custom modules are fetched on a worker thread so the menu can open at once; the query
         // matches modules whose data model is this report, whose section is the form's ID as text,
         // and which are visible.
-        var customModuleTask = Task.Run(() => new Client<CustomModule>().Query(FilterBuilder.IsEqualTo<CustomModule, bool>(FilterBuilder.IsEqualTo<CustomModule, string>(FilterBuilder.IsEqualTo<CustomModule, string>(Filter<CustomModule>.Where(x => x.DataModel), report.Name).And(x => x.Section), formModel.FormID.ToString()).And(x => x.Visible), true)).ToObjects());
+        var customModuleTask = Task.Run(() => new Client<CustomModule>().Query(FilterBuilder.IsEqualTo<CustomModule, bool>(FilterBuilder.IsEqualTo<CustomModule, string>(FilterBuilder.IsEqualTo<CustomModule, string>(Filter<CustomModule>.Where(x => x.DataModel), report.Name).And(x => x.Section), formModel.FormID.ToString()).And(x => x.Visible), true)).ToObjects<CustomModule>());
 
         var modulesSeparator = menu.AddSeparatorIfNeeded();
 
@@ -264,13 +264,13 @@ public class DigitalFormDockGrid : DynamicGrid<DigitalFormDockModel>
         {
             menu.AddSeparatorIfNeeded();
 
-            menu.AddMenuItem(
+            menu.AddItem(
                 "Set Job",
                 Lucide.folder_kanban,
                 formModel,
                 SetJob_ClickMethod.MakeGenericMethod(typeof(TEntity)).CreateDelegate<Action<DigitalFormDockModel>>());
 
-            menu.AddMenuItem(
+            menu.AddItem(
                 "Set Job Scope",
                 Lucide.pencil_ruler,
                 formModel,

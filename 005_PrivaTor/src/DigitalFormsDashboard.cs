@@ -375,9 +375,9 @@ namespace PrivaTor
         {
             var menu = new ContextMenu();
 
-            menu.AddCheckItem("Use Form Type Icons", ToggleFormTypeIcons, Properties.UseIconsForFormTypes);
-            menu.AddCheckItem("Show Date Filter", ToggleDateFilter, Properties.ShowDateFilter);
-            menu.AddCheckItem("Show Job Filter", ToggleJobFilter, Properties.ShowJobFilter);
+            menu.AddCheckMenuItem("Use Form Type Icons", ToggleFormTypeIcons, Properties.UseIconsForFormTypes);
+            menu.AddCheckMenuItem("Show Date Filter", ToggleDateFilter, Properties.ShowDateFilter);
+            menu.AddCheckMenuItem("Show Job Filter", ToggleJobFilter, Properties.ShowJobFilter);
             menu.AddSeparator();
 
             if (ParentType != null)
@@ -391,7 +391,7 @@ namespace PrivaTor
                     {
                         // Each item's tag carries its index and the shared item list, so checking
                         // one filter can uncheck the rest.
-                        items.Add(menu.AddCheckItem(entry.Name, Tuple.Create(idx, entry.Filter, items), ExecuteFilter, CustomFilterIndex == idx));
+                        items.Add(menu.AddCheckMenuItem(entry.Name, Tuple.Create(idx, entry.Filter, items), ExecuteFilter, CustomFilterIndex == idx));
                         idx++;
                     }
                 }
@@ -425,7 +425,7 @@ namespace PrivaTor
             var menu = new ContextMenu();
             foreach (var report in ReportUtils.LoadReports(SectionName, DataModel(Selection.None)))
             {
-                menu.AddMenuItem(report.Name, Lucide.printer, report, PrintReport_Click);
+                menu.AddItem(report.Name, Lucide.printer, report, PrintReport_Click);
             }
 
             if (Security.IsAllowed<CanDesignReports>())
@@ -857,7 +857,7 @@ namespace PrivaTor
                         menu.AddItem(module.Name, image, module, ExecuteModule_Click, true, idx);
                         idx += 1;
                     }
-                }, TaskScheduler.FromCurrentSynchronizationContext());
+                }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
             
             if (Security.IsAllowed<CanCustomiseModules>())
             {
@@ -1560,7 +1560,7 @@ namespace PrivaTor
                     var dictionary = Serialization.Deserialize<Dictionary<string, object>>(obj.FormData);
                     if (dictionary != null)
                     {
-                        var storage = new DFLoadStorage(dictionary);
+                        var storage = new DFLoadStorage(dictionary, null);
 
                         foreach (var variable in variables)
                         {
@@ -1718,7 +1718,7 @@ namespace PrivaTor
                     .Add(x => x.Created)
                     .Add(x => x.CreatedBy);
 
-                var forms = Client.Query(filter, columns, null, null);
+                var forms = Client.Query(filter, columns, null);
                 
                 foreach (var row in forms.Rows)
                 {

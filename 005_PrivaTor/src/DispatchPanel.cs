@@ -112,7 +112,7 @@ namespace PrivaTor
 
         public void CreateToolbarButtons(IPanelHost host)
         {
-            host.CreateSetupAction(new PanelAction("Shipment Module Settings", null, action =>
+            host.CreateSetupAction(new PanelAction("Shipment Module Settings", (System.Drawing.Bitmap?)null, action =>
             {
                 var settings = new GlobalConfiguration<ShipmentSettings>().Load(true);
                 if (new DynamicItemsListGrid<ShipmentSettings>().EditItems(new[] { settings }))
@@ -200,7 +200,7 @@ namespace PrivaTor
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"Error Setting up Scanner!\n\n{ex.Message}");
+                System.Windows.MessageBox.Show($"Error Setting up Scanner!\n\n{ex.Message}");
             }
         }
 
@@ -289,7 +289,7 @@ namespace PrivaTor
                         _updatingItems = true;
                         // The guard flag lets this programmatic count change be told apart from a
                         // user edit.
-                        Shipments.UpdateRow(Shipments.SelectedRows.First(), x => x.ItemCount, count);
+                        Shipments.UpdateRow<Shipment, int>(Shipments.SelectedRows.First(), x => x.ItemCount, count);
                         _updatingItems = false;
 
                         var rackCode = Shipments.SelectedRows.First().Get((Shipment x) => x.Code);

@@ -350,7 +350,7 @@ namespace PrivaTor
 
                     try
                     {
-                        imageSources = ImageUtils.RenderPDFToImageSources(document.Data, ImageUtils.ImageEncoding.Jpeg);
+                        imageSources = ImageUtils.RenderPDFToImageSources(document.Data, ImageUtils.ImageEncoding.JPEG);
                     }
                     catch (Exception ex)
                     {
@@ -372,7 +372,7 @@ namespace PrivaTor
                 {
                     try
                     {
-                        return x.LoadImage();
+                        return ImageUtils.LoadImage(x);
                     }
                     catch (Exception ex)
                     {

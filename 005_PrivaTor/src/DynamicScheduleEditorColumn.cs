@@ -59,7 +59,7 @@ internal class DynamicScheduleEditorColumn<T> : DynamicImageColumn
         // row.
         var obj = client.Load(Filter<T>.Where(x => x.ID).IsEqualTo(ID)).FirstOrDefault();
         if (obj == null) {
-            Logger.Send($"{typeof(T)} with ID {ID} does not exist!");
+            Logger.Send(LogType.Error, "", $"{typeof(T)} with ID {ID} does not exist!");
             MessageBox.Show("Error opening schedule.");
             return false;
         }

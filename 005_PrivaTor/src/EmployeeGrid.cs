@@ -242,7 +242,7 @@ namespace PrivaTor
                 if (!Security.IsAllowed<CanEditOrgChart>())
                     return new NullEditor();
                 var settings = new GlobalConfiguration<OrgChartSettings>("").Load();
-                if (settings.Layout != OrgChartLayout.Layout_Default)
+                if (settings.Layout != OrgChartLayout.Employee)
                     return new NullEditor();
             }
             return base.GetEditor(item, column);

@@ -59,7 +59,7 @@ public class EmployeeRosterItemGrid : DynamicItemsListGrid<EmployeeRosterItem>
         // save, delete and button handlers all read Item.
         Items = Client.Query<EmployeeRosterItem>(FilterBuilder.IsEqualTo<EmployeeRosterItem, Guid>(Filter<EmployeeRosterItem>.Where(x => x.Employee.ID), employee.ID),
                 DataColumns())
-            .ToList();
+            .ToList<EmployeeRosterItem>();
         Refresh(false, true);
         UpdateButtons();
     }

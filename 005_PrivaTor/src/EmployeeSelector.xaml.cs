@@ -90,7 +90,7 @@ public partial class EmployeeSelector : UserControl
                 new KeyedQueryDef<EmployeeRosterItem>(FilterBuilder.InQuery<EmployeeRosterItem, Guid, Employee>(
                         Filter<EmployeeRosterItem>.Where(x => x.Employee.ID), LookupFactory.DefineFilter<Employee>(),
                         c => c.ID), 
-                    sort: new SortOrder<EmployeeRosterItem>(x  => x.Day, SortDirection.Ascending)),
+                    sortorder: new SortOrder<EmployeeRosterItem>(x  => x.Day, SortDirection.Ascending)),
                 new KeyedQueryDef<Team>(LookupFactory.DefineFilter<Team>(),
                     Columns.None<Team>().Add(x => x.ID).Add(x => x.Name),
                     new SortOrder<Team>(x => x.Name, SortDirection.Ascending)),

@@ -79,13 +79,13 @@ namespace PrivaTor
                 // ID to find its documents.
                 var deliveryID = arg.Get<Delivery, Guid>(x => x.ID);
                 rows = Client.Query(
-                        FilterBuilder.IsEqualTo<EquipmentDocument, Guid?>(
+                        FilterBuilder.IsEqualTo<EquipmentDocument, Guid>(
                             x => x.Entity.ID,
                             deliveryID
                         ),
                         DocumentEditor.RequiredColumns<EquipmentDocument>()
                     )
-                    .ToArray();
+                    .ToArray<EquipmentDocument>();
             }
 
             if (rows.Length > 0)
@@ -124,7 +124,7 @@ namespace PrivaTor
             
             Progress.Show("");
             var equipment = new Client<Equipment>().Load(
-                FilterBuilder.IsEqualTo<Equipment, Guid?>(
+                FilterBuilder.IsEqualTo<Equipment, Guid>(
                     x => x.ID,
                     row.Get<Equipment, Guid>(x => x.ID)
                 )
@@ -145,7 +145,7 @@ namespace PrivaTor
 
             Progress.SetMessage("Duplicating Schedules");
             var scheds = new Client<Schedule>().Load(
-                FilterBuilder.IsEqualTo<Schedule, Guid?>(
+                FilterBuilder.IsEqualTo<Schedule, Guid>(
                     x => x.DocumentID,
                     refID
                 )
@@ -164,7 +164,7 @@ namespace PrivaTor
             {
                 Progress.SetMessage("Duplicating Document References");
                 var docrefs = new Client<EquipmentDocument>().Load(
-                    FilterBuilder.IsEqualTo<EquipmentDocument, Guid?>(
+                    FilterBuilder.IsEqualTo<EquipmentDocument, Guid>(
                         x => x.Entity.ID,
                         refID
                     )
@@ -191,9 +191,9 @@ namespace PrivaTor
             // FullGuid means "all" for either filter; any other value, including Guid.Empty,
             // narrows the list.
             if(GroupID != CoreUtils.FullGuid)
-                criteria.Add(FilterBuilder.IsEqualTo<Equipment, Guid?>(x => x.Group.ID, GroupID));
+                criteria.Add(FilterBuilder.IsEqualTo<Equipment, Guid>(x => x.Group.ID, GroupID));
             if (CustomerID != CoreUtils.FullGuid)
-                criteria.Add(FilterBuilder.IsEqualTo<Equipment, Guid?>(x => x.Customer.ID, CustomerID));
+                criteria.Add(FilterBuilder.IsEqualTo<Equipment, Guid>(x => x.Customer.ID, CustomerID));
             base.Reload(criteria, columns, ref sort, token, action);
         }
 
@@ -205,7 +205,7 @@ namespace PrivaTor
             var documentid = arg.EntityLinkID<Equipment, ImageDocumentLink>(x => x.SpecificationSheet);
             if (documentid.HasValue == false) return false;
             var image = new Client<Document>().Load(
-                FilterBuilder.IsEqualTo<Document, Guid?>(
+                FilterBuilder.IsEqualTo<Document, Guid>(
                     x => x.ID,
                     documentid
                 )

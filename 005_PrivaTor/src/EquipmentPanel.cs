@@ -147,7 +147,7 @@ namespace PrivaTor
         {
             var pages = new DynamicEditorPages();
             var buttons = new DynamicEditorButtons();
-            buttons.Add("", icon: Lucide.circle_help, _settings, (_, _) =>
+            buttons.Add("", Lucide.circle_help, _settings, (_, _) =>
             {
                 Process.Start(new ProcessStartInfo
                 {

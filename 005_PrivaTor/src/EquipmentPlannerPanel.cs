@@ -36,7 +36,7 @@ namespace PrivaTor
         {
             // Filters on an empty ID, so the model matches no assignment records.
             var dataModel = new AutoDataModel<Assignment>(
-                    FilterBuilder.IsEqualTo<Assignment, Guid?>(x => x.ID, Guid.Empty)
+                    FilterBuilder.IsEqualTo<Assignment, Guid>(x => x.ID, Guid.Empty)
             );
 
             return dataModel;

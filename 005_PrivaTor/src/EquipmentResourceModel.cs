@@ -32,7 +32,7 @@ namespace PrivaTor
         {
             // Only ID, Code and Group.ID are queried. Any other field read through Get needs to be
             // added here.
-            return Columns.None<Equipment>()
+            return ObmeLor.Core.Columns.None<Equipment>()
                 .Add(c => c.ID)
                 .Add(c => c.Code)
                 .Add(c => c.Group.ID);

@@ -71,7 +71,7 @@ namespace PrivaTor
             // target state are left as they are.
             foreach (var component in components.Keys.Where(x => x.IsChanged()))
             {
-                components[component].Set(x => x.Consumed, component.Consumed);
+                components[component].Set<ManufacturingPacketComponent, int>(x => x.Consumed, component.Consumed);
                 InvalidateRow(components[component]);
             }
             
@@ -88,10 +88,10 @@ namespace PrivaTor
         {
             var grid = new DynamicGridColumns<ManufacturingPacketComponent>();
 
-            grid.Add(x => x.Product.Code, 100)
-                .Add(x => x.Product.Name, 0)
-                .Add(x => x.Dimensions.UnitSize, 70)
-                .Add(x => x.Quantity, 60)
+            grid.AddFluent(x => x.Product.Code, 100)
+                .AddFluent(x => x.Product.Name, 0)
+                .AddFluent(x => x.Dimensions.UnitSize, 70)
+                .AddFluent(x => x.Quantity, 60)
                 ;
             
             return grid;

@@ -100,7 +100,7 @@ namespace PrivaTor
 
             // Templates
             Dictionary<Guid, string> templates = new Dictionary<Guid, string>() { { Guid.Empty, "All Templates" } };
-            _templateStages = Client.Query(Columns.None<ManufacturingTemplateStage>()
+            _templateStages = Client.Query<ManufacturingTemplateStage>(null, Columns.None<ManufacturingTemplateStage>()
                 .Add(x => x.Template.ID)
                 .Add(x => x.Template.Code)
                 .Add(x => x.Template.Name)

@@ -86,7 +86,7 @@ namespace PrivaTor
                     // Clearing first drops images from the previous area. Otherwise the dictionary
                     // would keep growing as the area changes.
                     _images.Clear();
-                    imagetask.Result.LoadDictionary( _images, x => x.ID, x => x.Data);
+                    imagetask.Result.LoadDictionary<Document, Guid, byte[]>( _images, x => x.ID, x => x.Data);
                 }
             
                 action.Invoke(o, e);
@@ -311,7 +311,7 @@ namespace PrivaTor
                 }
                 else
                 {
-                    foreach (var stockMovement in form.Items)
+                    foreach (var stockMovement in form.Items.Cast<StockMovement>())
                     {
                         // Each item gets its own value in turn, and retVal keeps only the result
                         // for the last item.

@@ -88,11 +88,11 @@ namespace PrivaTor
                         FirstVisibleTab = PdfViewerTab.Items.Count - 1;
                     }
 
-                    _setoutDocuments = Client.Query<SetoutDocument>(x => x.Entity.ID == CurrentKanban.SetoutID,
+                    _setoutDocuments = Client.Query<SetoutDocument>(Filter<SetoutDocument>.Where(x => x.Entity.ID).IsEqualTo(CurrentKanban.SetoutID),
                                 new Columns<SetoutDocument>().Add(x => x.ID)
                                                              .Add(x => x.Superceded)
                                                              .Add(x => x.Document.ID)
-                                                             .Add(x => x.Document.FileName)).ToArray();
+                                                             .Add(x => x.Document.FileName)).ToArray<SetoutDocument>();
                     foreach (var doc in _setoutDocuments)
                     {
                         if (doc.Document.ID == packet.Setout.Group.OptimizationDocument.ID)
@@ -125,8 +125,8 @@ namespace PrivaTor
                         // Only documents of the section's product document type are taken, for
                         // products that appear in this packet's components.
                         productDocuments = Client.Query<ProductDocument>(
-                            Filter<ProductDocument>.Where(x => x.Entity.ID).InQuery<ManufacturingPacketComponent>(x => x.Packet.ID, x => x.Product.ID, FilterBuilder.IsEqualTo(x => x.ID, packet.ID)).And(x => x.Type.ID).IsEqualTo((ulong)(CurrentSection.ProductDocumentType.ID)),
-                                    new Columns<ProductDocument>().Add(x => x.ID).Add(x => x.Superceded).Add(x => x.Document.ID).Add(x => x.Document.FileName)).ToArray();
+                            Filter<ProductDocument>.Where(x => x.Entity.ID).InQuery(Filter<ManufacturingPacketComponent>.Where(x => x.Packet.ID).IsEqualTo(packet.ID), x => x.Product.ID).And(x => x.Type.ID).IsEqualTo(CurrentSection.ProductDocumentType.ID),
+                                    new Columns<ProductDocument>().Add(x => x.ID).Add(x => x.Superceded).Add(x => x.Document.ID).Add(x => x.Document.FileName)).ToArray<ProductDocument>();
                         foreach (var doc in productDocuments)
                         {
                             if (doc.Document.FileName != null)

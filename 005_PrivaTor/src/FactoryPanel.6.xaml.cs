@@ -31,7 +31,7 @@ namespace PrivaTor
             {
                 TemplateStages = Client.Query<ManufacturingTemplateStage>(null,
                     Columns.None<ManufacturingTemplateStage>().Add(x => x.Template.ID).Add(x => x.Section.ID)
-                        .Add(x => x.DigitalForm.ID)).ToArray();
+                        .Add(x => x.DigitalForm.ID)).ToArray<ManufacturingTemplateStage>();
             }
             
             // A stage form set on the packet's template for the current section takes precedence,
@@ -122,7 +122,7 @@ namespace PrivaTor
             // The save runs asynchronously and only logs a failure, so the form stays editable and
             // the user is not told when a save fails.
             if (records.Count > 0)
-                Client.SaveAsync(records).LogIfFail();
+                Client.SaveAsync(records, "").LogIfFail();
         }
 
         private void CloseRack()
@@ -144,7 +144,7 @@ namespace PrivaTor
             rackbarcode = shipment.BarCode;
 
             var records = Client.Query<DeliveryItem>(Filter<DeliveryItem>.Where(x => x.Shipment.ID).IsEqualTo(rackid), _deliveryItemColumns)
-                .ToArray();
+                .ToArray<DeliveryItem>();
 
             rackcontents.Clear();
             rackcontents.AddRange(records);

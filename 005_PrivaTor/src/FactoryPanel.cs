@@ -207,7 +207,7 @@ namespace PrivaTor
                 history.QACompleted = 0;
                 history.WorkCompleted = 0;
                 history.Window = time;
-                CoreUtils.LogIfFail(Client.SaveAsync(history));
+                CoreUtils.LogIfFail(Client.SaveAsync(history, ""));
                 return;
             }
 
@@ -264,7 +264,7 @@ namespace PrivaTor
                 histories.Add(history);
             }
 
-            CoreUtils.LogIfFail(Client.SaveAsync(histories));
+            CoreUtils.LogIfFail(Client.SaveAsync(histories, ""));
         }
 
         #region Scanning Sections

@@ -164,7 +164,7 @@ namespace PrivaTor
             query.Add<Employee>(
                 filter: LookupFactory.DefineFilter<Employee>(),
                 columns: Columns.None<Employee>().Add(x => x.ID).Add(x => x.Name).Add(x => x.User.ID),
-                orders: new SortOrder<Employee>(x => x.Name)
+                sort: new SortOrder<Employee>(x => x.Name)
                 );
             
             query.Add<Shipment>(
@@ -187,9 +187,9 @@ namespace PrivaTor
 
             // These are assigned here and ReloadSections sets Sections, which satisfies the
             // MemberNotNull contract on Setup. Callers may then use all three without null checks.
-            Trolleys = query.Get<ManufacturingTrolley>().ToArray();
+            Trolleys = query.Get<ManufacturingTrolley>().ToArray<ManufacturingTrolley>();
 
-            Shipments = query.Get<Shipment>().ToArray();
+            Shipments = query.Get<Shipment>().ToArray<Shipment>();
 
             ReloadSections();
 
@@ -245,7 +245,7 @@ namespace PrivaTor
                         .Add(x => x.DigitalForm.Description)
                         .Add(x => x.Stations)
                         .Add(x => x.StationNames),
-                    new SortOrder<ManufacturingSection>(x => x.Factory.Sequence).ThenBy(x => x.Sequence)).ToArray();
+                    new SortOrder<ManufacturingSection>(x => x.Factory.Sequence).ThenBy(x => x.Sequence)).ToArray<ManufacturingSection>();
 
             // ReloadSections also runs from the toolbar setup callback while the panel is live.
             // IsReady is cleared so the Section and Station selection handlers can tell these
@@ -297,7 +297,7 @@ namespace PrivaTor
         
         private DigitalFormVariable[] Variables =
             Array.Empty<DigitalFormVariable>();
-        private DigitalFormLayout Layout = DigitalFormLayout.None;
+        private DigitalFormLayout Layout = null!;
         private Guid FormID = Guid.Empty;
 
         private Shipment rack = null!;
@@ -358,9 +358,9 @@ namespace PrivaTor
             // Lists only delivery items that are not yet delivered (delivered date is the minimum
             // value) and that link to a manufacturing packet.
             var dialog = new MultiSelectDialog<DeliveryItem>(
-                CoreUtils.LinkValid<DeliveryItem, ManufacturingPacketLink>(FilterBuilder.IsEqualTo<DeliveryItem, DateTime>(Filter<DeliveryItem>.Where(x => x.DeliveredDate)
+                Filter<DeliveryItem>.Where(x => x.DeliveredDate)
                             .IsEqualTo(DateTime.MinValue)
-                            .And(x => x.ManufacturingPacket), Guid.Empty)), Columns.None<DeliveryItem>().Add(x => x.ID)
+                            .And(x => x.ManufacturingPacket).LinkValid(Guid.Empty), Columns.None<DeliveryItem>().Add(x => x.ID)
                     .Add(x => x.Barcode).Add(x => x.Description), false);
             if (dialog.ShowDialog())
             {

@@ -16,7 +16,7 @@ namespace PrivaTor
             this.history = history;
             // Manufacturing history is the only table this model exposes. The history view model
             // passed in is kept alongside it.
-            AddTable<ManufacturingHistory>();
+            AddTable<ManufacturingHistory>(null, null, null);
         }
 
         public override string Name

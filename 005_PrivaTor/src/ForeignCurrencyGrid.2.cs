@@ -39,7 +39,7 @@ namespace PrivaTor
                 })
             );
 
-            FilterComponent.SetSettings(_preferences.Filters);
+            FilterComponent.SetSettings(_preferences.Filters, false);
             FilterComponent.OnFiltersSelected += FilterComponent_OnFilterSelected;
 
             HiddenColumns.Add(x => x.Code);

@@ -22,12 +22,12 @@ public class GanttSetupBehaviour : Behavior<GanttControl>
     /// </summary>
     private void AssociatedObject_Loaded(object sender, RoutedEventArgs e)
     {
-        GanttChart ganttchart = AssociatedObject.FindName<GanttChart>("PART_GanttChart");
+        GanttChart ganttchart = (GanttChart)AssociatedObject.FindName("PART_GanttChart");
         
         // If either template part is missing, nothing is changed.
         if (ganttchart != null)
         {
-            ScrollViewer ChartScrollViewer = ganttchart.FindName<ScrollViewer>("PART_GanttChartScrollViewer");
+            ScrollViewer ChartScrollViewer = (ScrollViewer)ganttchart.FindName("PART_GanttChartScrollViewer");
 
             if (ChartScrollViewer != null)
             {

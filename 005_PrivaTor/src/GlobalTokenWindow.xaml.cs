@@ -90,7 +90,7 @@ public partial class GlobalTokenWindow
                 r.Get<SecurityGroup, string>(x => x.Description), _key
             )));
 
-            q.Get<SecurityGroup>().IntoDictionary(Tokens.GroupNames, x => x.ID, r => r.Get<SecurityGroup, string>(c => c.Description));
+            q.Get<SecurityGroup>().IntoDictionary<SecurityGroup, Guid>(Tokens.GroupNames, x => x.ID, r => r.Description);
 
             foreach (var user in q.Get<User>().Rows)
             {

@@ -191,7 +191,7 @@ public static class HumanResourcesSetupActions
             if (editor is ScriptEditor se)
             {
                 // The field shows in compact form, and clicking it opens the full script window.
-                se.Type = ScriptEditorType.Compact;
+                se.Type = ScriptEditorType.Default;
                 se.OnEditorClicked += () =>
                 {
                     var box = new ScriptEditorWindow(

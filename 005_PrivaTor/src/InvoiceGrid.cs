@@ -154,7 +154,7 @@ namespace PrivaTor
             // Without a master, the job ID is set to Guid.Empty and the job fields are
             // synchronised from a blank Job.
             result.Job.ID = Master?.ID ?? Guid.Empty;
-            (Master ?? new Job()).Synchronise(result.Job);
+            result.Job.Synchronise(Master ?? new Job());
 
             // The first InvoiceStatus marked ServiceDefault becomes the initial status. If none is
             // marked, the status is left as created.
@@ -415,7 +415,7 @@ namespace PrivaTor
             base.Init();
                 
             // Calculate is offered only for time and materials jobs.
-            AddEditButton("Calculate", Lucide.calculator, CalculateLines, options => Job != null && Job.ProjectType.Type == JobType.TimeAndMaterials);
+            AddEditButton("Calculate", Lucide.calculator, CalculateLines, isVisible: options => Job != null && Job.ProjectType.Type == JobType.TimeAndMaterials);
         }
 
         protected override void DoReconfigure(DynamicGridOptions options)

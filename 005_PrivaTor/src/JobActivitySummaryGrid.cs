@@ -123,7 +123,7 @@ namespace PrivaTor
         {
             // Summary rows are keyed by activity ID, so the JobActivity records are looked up by
             // job plus activity.
-            var activities = SelectedRows.Select(row => row.Get<JobActivitySummary>(c => c.Activity.ID)).ToArray();
+            var activities = SelectedRows.Select(row => row.Get<JobActivitySummary, Guid>(c => c.Activity.ID)).ToArray();
             if (!activities.Any())
                 return;
 
@@ -165,7 +165,7 @@ namespace PrivaTor
         protected override void DoDelete()
         {
             // An empty selection returns before the job check and the confirmation.
-            var activities = SelectedRows.Select(row => row.Get<JobActivitySummary>(c => c.Activity.ID)).ToArray();
+            var activities = SelectedRows.Select(row => row.Get<JobActivitySummary, Guid>(c => c.Activity.ID)).ToArray();
             if (!activities.Any())
                 return;
 

@@ -163,15 +163,15 @@ namespace PrivaTor
             if (_v6Settings.CanImport<ImportV6BillsOfMaterials>(_v6Settings.ImportBoms, Master))
             {
                 contextMenu ??= new ContextMenu();
-                contextMenu.AddItem("Import from V6", Resources.v6.AsBitmapImage(), () => ImportFromV6<V6Client>());
-                contextMenu.AddItem("Import from V6 CRE8 Application", Resources.v6.AsBitmapImage(), () => ImportFromV6<V6ComClient>());
+                contextMenu.AddItem("Import from V6", PrivaTor.Resources.v6.AsBitmapImage(), () => ImportFromV6<V6Client>());
+                contextMenu.AddItem("Import from V6 CRE8 Application", PrivaTor.Resources.v6.AsBitmapImage(), () => ImportFromV6<V6ComClient>());
             }
 
             _logikalSettings ??= new GlobalConfiguration<LogikalSettings>().Load();
             if (_logikalSettings.CanImport<ImportLogikalBillsOfMaterials>(_logikalSettings.ImportBoms, Master))
             {
                 contextMenu ??= new ContextMenu();
-                contextMenu.AddItem("Import from Logikal/ReynaPro", Resources.logikal.AsBitmapImage(), ImportFromLogikal);
+                contextMenu.AddItem("Import from Logikal/ReynaPro", PrivaTor.Resources.logikal.AsBitmapImage(), ImportFromLogikal);
             }
 
             contextMenu ??= new ContextMenu();
@@ -197,7 +197,7 @@ namespace PrivaTor
                 .Error(
                     error => { MessageWindow.ShowMessage( "Unable to locate Logikal App!\n\n" + error.Message, "Error", null ); },
                     LogikalStatus.ExecutableNotFound)
-                .Success(initialize =>
+                .Success<LogikalInitializeResponse>(initialize =>
                 {
                     LogikalClient.Instance.Connect(initialize.Path).Error(
                             error =>
@@ -205,7 +205,7 @@ namespace PrivaTor
                                 MessageWindow.ShowMessage( "Unable to connect to Logikal!\n\n" + initialize.Path + "\n\n" + error.Message, "Error", null );
                             },
                             LogikalStatus.ExecutableNotFound)
-                        .Success(connect =>
+                        .Success<LogikalConnectResponse>(connect =>
                         {
                             LogikalClient.Instance.Login()
                                 .Error(
@@ -214,7 +214,7 @@ namespace PrivaTor
                                         MessageWindow.ShowMessage("Unable to login to Logikal!\n\n" + error.Message, "Error", null);
                                     },
                                     LogikalStatus.ExecutableNotFound)
-                                .Success(login =>
+                                .Success<CalveNooginResponse>(login =>
                                 {
                                     ImportBOMFromLogikal();
                                 });

@@ -24,7 +24,7 @@ namespace PrivaTor
             foreach(var column in DocumentEditor.RequiredColumns<SetoutDocument>())
                 HiddenColumns.Add(column);
             
-            ActionColumns.Add(new DynamicImageColumn(DocumentImage, ViewDocument){Position = DynamicActionColumnPosition.LEFT});
+            ActionColumns.Add(new DynamicImageColumn(DocumentImage, ViewDocument){Position = DynamicActionColumnPosition.Left});
             ActionColumns.Add(new DynamicTickColumn<SetoutDocument, DateTime>(x => x.Superceded, Lucide.check_circle, Lucide.circle_alert, Lucide.check_circle, SupercedeDocument));
         }
 

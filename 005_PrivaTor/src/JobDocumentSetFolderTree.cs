@@ -123,12 +123,12 @@ namespace PrivaTor
                 if (table != null && HasAllItems)
                 {
                     var row = table.NewRow();
-                    row.Set(x => x.ID, CoreUtils.FullGuid);
-                    row.Set(x => x.Parent.ID, Guid.Empty);
-                    row.Set(x => x.Name, "All Items");
+                    row.Set<JobDocumentSetFolder, Guid>(x => x.ID, CoreUtils.FullGuid);
+                    row.Set<JobDocumentSetFolder, Guid>(x => x.Parent.ID, Guid.Empty);
+                    row.Set<JobDocumentSetFolder, string>(x => x.Name, "All Items");
                     // int.MaxValue makes the root look non-empty, so the Documents > 0 check in
                     // CanDeleteItems also blocks it.
-                    row.Set(x => x.Documents, int.MaxValue);
+                    row.Set<JobDocumentSetFolder, int>(x => x.Documents, int.MaxValue);
                     // Inserted at index 0 so the root comes first, ahead of the loaded folders.
                     table.Rows.Insert(0, row);
                 }
@@ -165,7 +165,7 @@ namespace PrivaTor
         public override JobDocumentSetFolder LoadItem(CoreRow row)
         {
             // We need to handle the root node specially
-            if (row.Get(x => x.ID) == CoreUtils.FullGuid)
+            if (row.Get<JobDocumentSetFolder, Guid>(x => x.ID) == CoreUtils.FullGuid)
             {
                 // The root exists only in the table, so it is built from the row rather than
                 // fetched through the base class.

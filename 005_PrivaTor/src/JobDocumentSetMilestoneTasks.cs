@@ -108,7 +108,7 @@ namespace PrivaTor
                     Filter<Document>.Where(x => x.ID).InQuery(Filter<JobDocumentSetMileStoneFile>.Where(x => x.Entity.ID).IsEqualTo(MileStoneID), x => x.Document.ID),
                     Columns.None<Document>().Add(x => x.FileName).Add(x => x.Data)
                 )
-                .ToDictionary(c => c.FileName, c => c.Data);
+                .ToObjects<Document>().ToDictionary(c => c.FileName, c => c.Data);
             StringBuilder subject = new StringBuilder();
             subject.AppendFormat("{0}: ", row.Get<JobDocumentSetMileStoneKanban, int>(x => x.Kanban.Number));
             subject.AppendFormat("{0}", row.Get<JobDocumentSetMileStoneKanban, string>(x => x.Kanban.Title));
@@ -174,7 +174,7 @@ namespace PrivaTor
             var milestone = new Client<JobDocumentSetMileStone>().Query(
                 Filter<JobDocumentSetMileStone>.Where(x => x.ID).IsEqualTo(MileStoneID),
                 Columns.None<JobDocumentSetMileStone>().Add(x => x.DocumentSet.Code).Add(x => x.Type.Code).Add(x => x.Revision)
-            ).ToTuples(x => x.DocumentSet.Code, x => x.Type.Code, x => x.Revision).FirstOrDefault();
+            ).ToTuples<JobDocumentSetMileStone, string, string, string>(x => x.DocumentSet.Code, x => x.Type.Code, x => x.Revision).FirstOrDefault();
             if (milestone != null)
             {
                 // A title such as "Code: SET01 (TYPE)" or "Code: SET01 (TYPE Rev B)", where the

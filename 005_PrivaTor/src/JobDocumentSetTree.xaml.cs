@@ -33,6 +33,7 @@ using System.Collections;
 using System.Windows.Threading;
 using Syncfusion.Data;
 using Lucide = PRS.Shared.Lucide;
+using Syncfusion.Compression.Zip;
 
 namespace PrivaTor
 {
@@ -436,7 +437,7 @@ namespace PrivaTor
             var submenu = new MenuItem();
             // SelectedDate starts as null, so the first date picked raises SelectedDatesChanged.
             // The menu is closed after the action runs.
-            var calendar = new Calendar
+            var calendar = new System.Windows.Controls.Calendar
             {
                 DisplayDate = startDate,
                 SelectedDate = null
@@ -1317,7 +1318,7 @@ namespace PrivaTor
                 // The search starts at the type's own position in _types order and steps back
                 // while the index is above 0. The latest row found for the set is used, and an
                 // unknown type gives -1, so nothing is searched.
-                var typeindex = _types.Keys.IndexOf(typeid);
+                var typeindex = _types.Keys.ToList().IndexOf(typeid);
                 JobDocumentSetMileStone milestone = null;
                 while (milestone == null && typeindex > 0)
                 {

@@ -60,7 +60,7 @@ namespace PrivaTor
             HiddenColumns.Add(x => x.Job.ID);
             
             ActionColumns.Add(new DynamicImageColumn(q => QualificationImage(q)) { Position = DynamicActionColumnPosition.Left, ToolTip = QualificationIssues });
-            AddButton("Edit Employee", Lucide.user, EditEmployee, DynamicGridButtonPosition.Toolbar, (d) => Security.CanView<Employee>());
+            AddButton("Edit Employee", Lucide.user, EditEmployee, DynamicGridButtonPosition.Left, (d) => Security.CanView<Employee>());
         }
 
         protected override void DoReconfigure(DynamicGridOptions options)
@@ -307,7 +307,7 @@ namespace PrivaTor
         protected override void DoAdd(bool openEditorOnDirectEdit = false)
         {
             // Employees already on the job are excluded from the picker so none is added twice.
-            var selected = ExtractValues(x => x.Employee.ID).ToArray();
+            var selected = ExtractValues(x => x.Employee.ID, Selection.All).ToArray();
             var dialog = new MultiSelectDialog<Employee>(
                 FilterBuilder.NotInList<Employee, Guid>(x => x.ID, selected), 
                 Columns.None<Employee>().Add(x => x.ID));

@@ -21,7 +21,7 @@ namespace PrivaTor
             {
                 if (value != null)
                 {
-                    Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition>(){ value });
+                    Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition>(){ value }, false, "");
                 }
             }
         }

@@ -8,13 +8,13 @@ using PRS.Shared;
 
 namespace PrivaTor;
 
-public class JobITPGrid : DynamicDataGrid<JobITP>, IMasterDetailControl<Job, JobITP>
+public class JobITPGrid : DynamicDataGrid<JobITP>, IMasterDetailControl<Job, JobITP>, IDataModelSource
 {
     public Job? Master { get; set; }
     
     public JobITPGrid()
     {
-        ActionColumns.Add(new DynamicMenuColumn(BuildMenu){ Position = DynamicActionColumnPosition.AfterData});
+        ActionColumns.Add(new DynamicMenuColumn(BuildMenu){ Position = DynamicActionColumnPosition.End});
     }
     
     protected override void DoReconfigure(DynamicGridOptions options)

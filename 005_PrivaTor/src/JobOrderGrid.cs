@@ -76,7 +76,7 @@ namespace PrivaTor
             // Editing opens the underlying purchase order item, not the consolidated row, and only
             // the first selected row.
             var Edited = DynamicGridUtils
-                    .EditEntity<PurchaseOrderItem>(SelectedRows[0].Get(x => x.OrderItem.ID),
+                    .EditEntity<PurchaseOrderItem>(SelectedRows[0].Get<ConsolidatedPurchaseOrderItem, Guid>(x => x.OrderItem.ID),
                                 null,
                                 false);
 
@@ -109,7 +109,7 @@ namespace PrivaTor
             criteria.Add(MasterDetailFilter);
 
             // Rows with a zero quantity are left out, so only lines still outstanding are listed.
-            criteria.Add(new Filter<ConsolidatedPurchaseOrderItem>(x=>x.Qty).IsNotEqualToConstant(FilterConstant.Zero));
+            criteria.Add(Filter<ConsolidatedPurchaseOrderItem>.Where(x=>x.Qty).IsNotEqualToConstant(FilterConstant.Zero));
             
             base.Reload(criteria, columns, ref sort, token, action);
         }

@@ -41,7 +41,7 @@ namespace PrivaTor
             HiddenColumns.Add(x => x.Product.Image.FileName);
             
             ActionColumns.Add(new DynamicMenuColumn(BuildMenu));
-            ActionColumns.Add(new DynamicImageManagerColumn<JobProductMapping>(this, x => x.Product.Image) { Position = DynamicActionColumnPosition.Left});
+            ActionColumns.Add(new DynamicImageManagerColumn<JobProductMapping>(this, x => x.Product.Image, true) { Position = DynamicActionColumnPosition.Left});
         }
         
         protected override void DoReconfigure(DynamicGridOptions options)

@@ -40,7 +40,7 @@ namespace PrivaTor
             HiddenColumns.Add(x => x.Style.Image.FileName);
             
             ActionColumns.Add(new DynamicMenuColumn(BuildMenu));
-            ActionColumns.Add(new DynamicImageManagerColumn<JobStyle>(this, x => x.Style.Image) { Position = DynamicActionColumnPosition.Left});
+            ActionColumns.Add(new DynamicImageManagerColumn<JobStyle>(this, x => x.Style.Image, true) { Position = DynamicActionColumnPosition.Left});
         }
         
         protected override void DoReconfigure(DynamicGridOptions options)

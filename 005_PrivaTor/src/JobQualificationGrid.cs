@@ -268,8 +268,7 @@ namespace PrivaTor
             // Qualifications already on the job are left out of the selection dialog, which avoids
             // duplicate rows.
             var exclude = ExtractValues(x => x.Qualification.ID).ToArray();
-            var selector = new MultiSelectDialog<Qualification>(FilterBuilder.NotInList(Filter<Qualification>.Where(x => x.ID), exclude), Columns.None<Qualification>().Add(x => x.ID),
-                allowAdd: true);
+            var selector = new MultiSelectDialog<Qualification>(FilterBuilder.NotInList(Filter<Qualification>.Where(x => x.ID), exclude), Columns.None<Qualification>().Add(x => x.ID));
             if (selector.ShowDialog())
             {
                 var items = new List<JobQualification>();

@@ -277,7 +277,7 @@ namespace PrivaTor
 
                     // Stops before building the mailto link, because a link with no recipient
                     // would still open a blank message.
-                    if (jobobj.Customer.Email.isEmpty())
+                    if (jobobj.Customer.Email.IsNullOrWhiteSpace())
                     {
                         MessageBox.Show("Customer email is Empty");
                         return;

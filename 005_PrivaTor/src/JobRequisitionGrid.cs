@@ -70,7 +70,7 @@ namespace PrivaTor
 
             // A cleared approval is shown as null in the row so the cell appears blank rather than
             // showing the minimum date.
-            UpdateRow(rows[0], nameof(JobRequisition.Approved), item.Approved.IsEmpty() ? null : item.Approved, true);
+            UpdateRow<DateTime?>(rows[0], nameof(JobRequisition.Approved), item.Approved.IsEmpty() ? null : item.Approved, true);
 
             new Client<JobRequisition>().Save(item, item.Approved.IsEmpty() ? "Cleared Approval" : "Marked as Approved");
 
@@ -203,8 +203,8 @@ namespace PrivaTor
             if (_v6Settings.CanImport<ImportV6Requisitions>(_v6Settings.ImportRequis, Master))
             {
                 menu ??= new ContextMenu();
-                menu.AddItem("Import from V6", Resources.v6.AsBitmapImage(), () => ImportFromV6<V6Client>(), true);
-                menu.AddItem("Import from V6 CRE8 Application", Resources.v6.AsBitmapImage(), () => ImportFromV6<V6ComClient>(), true);
+                menu.AddItem("Import from V6", PrivaTor.Resources.v6.AsBitmapImage(), () => ImportFromV6<V6Client>(), true);
+                menu.AddItem("Import from V6 CRE8 Application", PrivaTor.Resources.v6.AsBitmapImage(), () => ImportFromV6<V6ComClient>(), true);
             }
 
             if (_logikalSettings == null)
@@ -219,7 +219,7 @@ namespace PrivaTor
                     Header = "Import from Logikal/ReynaPro",
                     Icon = new Image()
                     {
-                        Source = Resources.logikal.AsBitmapImage(),
+                        Source = PrivaTor.Resources.logikal.AsBitmapImage(),
                     }
                 };
                 importMenu.Click += ImportFromLogikal;
@@ -264,7 +264,7 @@ namespace PrivaTor
                 {
                     MessageWindow.ShowMessage($"Unable to locate Logikal App!\n\n{error.Message}", "Error");
                 })
-                .Success(initialize =>
+                .Success<LogikalInitializeResponse>(initialize =>
                 {
                     LogikalClient
                     .Instance
@@ -273,7 +273,7 @@ namespace PrivaTor
                     {
                         MessageWindow.ShowMessage($"Unable to connect to Logikal!\n\n{initialize.Path}\n\n{error.Message}", "Error");
                     })
-                    .Success(connect =>
+                    .Success<LogikalConnectResponse>(connect =>
                     {
                         LogikalClient
                         .Instance
@@ -282,7 +282,7 @@ namespace PrivaTor
                         {
                             MessageWindow.ShowMessage($"Unable to login to Logikal!\n\n{error.Message}", "Error");
                         })
-                        .Success(login =>
+                        .Success<CalveNooginResponse>(login =>
                         {
                             ImportRequiFromLogikal();
                         });

@@ -174,7 +174,7 @@ namespace PrivaTor
             
             var bomItems = Client.Query<JobBillOfMaterialsItem>(
                 Filter<JobBillOfMaterialsItem>.Where(x => x.BillOfMaterials.ID).IsEqualTo(bom.ID),
-                JobBillOfMaterialsItemGrid.ColumnsForJobRequisitionItemImport()).ToArray();
+                JobBillOfMaterialsItemGrid.ColumnsForJobRequisitionItemImport()).ToArray<JobBillOfMaterialsItem>();
 
             var jris = new List<JobRequisitionItem>();
 

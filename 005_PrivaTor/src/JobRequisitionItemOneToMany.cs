@@ -50,12 +50,12 @@ namespace PrivaTor
             // Item.Job.ID must be loaded before it is used to filter the bill of materials picker
             // below.
             Client.EnsureColumns<JobRequisition>(Item, Columns.None<JobRequisition>().Add(x => x.Job.ID));
-            if (MultiSelectDialog.SelectItem<JobBillOfMaterials>(out var bom, FilterBuilder.IsEqualTo<JobBillOfMaterials>(Filter<JobBillOfMaterials>.Where(x => x.Job.ID), Item.Job.ID), Columns.None<JobBillOfMaterials>().Add(x => x.ID)))
+            if (MultiSelectDialog.SelectItem<JobBillOfMaterials>(out var bom, FilterBuilder.IsEqualTo<JobBillOfMaterials, Guid>(Filter<JobBillOfMaterials>.Where(x => x.Job.ID), Item.Job.ID), Columns.None<JobBillOfMaterials>().Add(x => x.ID)))
             {
                 var items = Client.Query<JobBillOfMaterialsItem>(
                     FilterBuilder.IsEqualTo(Filter<JobBillOfMaterialsItem>.Where(x => x.BillOfMaterials.ID), bom.ID),
                     JobBillOfMaterialsItemGrid.ColumnsForJobRequisitionItemImport()
-                ).ToArray();
+                ).ToArray<JobBillOfMaterialsItem>();
 
                 List<JobRequisitionItem> itemstosave = [];
                 foreach (var bomitem in items)

@@ -151,7 +151,7 @@ public partial class JobResourcePlannerGrid : DynamicItemsListGrid<JobResourcePl
 
             // Cell selection lets the user pick individual days for assigning staff instead of
             // whole rows.
-            SelectionUnit = DynamicGridSelectionUnit.SelectableCells;
+            SelectionUnit = DynamicGridSelectionUnit.Cell;
         }
 
         private Color? GetColour(CoreRow row, DynamicColumnBase column)

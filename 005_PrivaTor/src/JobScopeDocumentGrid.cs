@@ -16,7 +16,7 @@ namespace PrivaTor
         {
             get => base.Item;
             // Setting null loads an empty scope, so the base grid always has an item.
-            set => base.Load(value ?? new JobScope());
+            set => base.Load(value ?? new JobScope(), null);
         }
 
         protected override void DoAdd(bool openEditorOnDirectEdit = false)

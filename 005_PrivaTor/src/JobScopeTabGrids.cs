@@ -20,7 +20,7 @@ public class JobScopeActivityGrid : DynamicDataGrid<JobScopeActivity>, IJobScope
         
         AddButton("Reset", null, ResetActivities, DynamicGridButtonPosition.Left);
         if(Security.CanView<Activity>())
-            AddButton("Manage", null, ManageActivities, DynamicGridButtonPosition.LeftAfter);
+            AddButton("Manage", null, ManageActivities, DynamicGridButtonPosition.Left);
     }
 
     protected override void DoReconfigure(DynamicGridOptions options)

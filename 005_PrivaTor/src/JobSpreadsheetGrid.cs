@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace PrivaTor
 {
-    public class JobSpreadsheetGrid : SpreadsheetGrid<JobSpreadsheet, Job, JobLink>, IMasterDetailControl<Job>
+    public class JobSpreadsheetGrid : SpreadsheetGrid<JobSpreadsheet, Job, JobLink>, IMasterDetailControl<Job>, IDataModelSource
     {
         public string SectionName => "Job Spreadsheets";
 

@@ -962,7 +962,7 @@ namespace PrivaTor
                         // exceeded reqs the inner max stops a negative outstanding amount from
                         // inflating cover.
                         var jobshortage = Math.Max(0, Math.Max(0, reqs - issue) - (resvd + ordrd));
-                        row.Set(x => x.JobShortage, jobshortage);
+                        row.Set<JobMaterial, double>(x => x.JobShortage, jobshortage);
 
                         // Free stock is looked up with an empty job ID because the holding,
                         // purchase and allocation dictionaries are all built with the job part of
@@ -996,14 +996,14 @@ namespace PrivaTor
                             freehand = freeholdings.Sum(x => x.Units);
                             freeord = onorder.Sum(x => x.Unallocated) + onorderallocations.Sum(x => x.Quantity);
                         }
-                        row.Set(x => x.FreeOnHand, freehand);
-                        row.Set(x => x.FreeOnOrder, freeord);
-                        row.Set(x => x.FreeStockTotal, freehand + freeord);
+                        row.Set<JobMaterial, double>(x => x.FreeOnHand, freehand);
+                        row.Set<JobMaterial, double>(x => x.FreeOnOrder, freeord);
+                        row.Set<JobMaterial, double>(x => x.FreeStockTotal, freehand + freeord);
 
                         // Free stock shortage is what the job still lacks after all free stock on
                         // hand and on order is counted. Example: job shortage 3, free on hand 1,
                         // free on order 0.5 gives 1.5; it never goes below zero.
-                        row.Set(x => x.FreeStockShortage, Math.Max(0, jobshortage - (freehand + freeord)));
+                        row.Set<JobMaterial, double>(x => x.FreeStockShortage, Math.Max(0, jobshortage - (freehand + freeord)));
 
                         result.Rows.Add(row);
                     }

@@ -26,7 +26,7 @@ namespace PrivaTor
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var columns = new DynamicGridColumns
+            var columns = new DynamicGridColumns<SupplierDiscount>
             {
                 { x => x.Group.Supplier.Code, 150 },
                 { x => x.Group.Supplier.Name },

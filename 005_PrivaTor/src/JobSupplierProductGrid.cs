@@ -32,7 +32,7 @@ namespace PrivaTor
 
             ColumnsTag = "JobSupplierProducts";
 
-            ActionColumns.Add(new DynamicImageManagerColumn<SupplierProduct>(this, x => x.Product.Image)
+            ActionColumns.Add(new DynamicImageManagerColumn<SupplierProduct>(this, x => x.Product.Image, true)
             {
                 Position = DynamicActionColumnPosition.Left
             });
@@ -63,9 +63,9 @@ namespace PrivaTor
         private double CalculatePrice(CoreRow row, SupplierDiscountGroupType groupType, Expression<Func<SupplierProduct, double>> column)
         {
             if (row == null) return 0;
-            var groupid = row.Get(x => x.DiscountGroup.ID, true);
-            var type = row.Get(x => x.DiscountGroup.Type, true);
-            var jobid = row.Get(x => x.Job.ID, true);
+            var groupid = row.Get<SupplierProduct, Guid>(x => x.DiscountGroup.ID, true);
+            var type = row.Get<SupplierProduct, SupplierDiscountGroupType>(x => x.DiscountGroup.Type, true);
+            var jobid = row.Get<SupplierProduct, Guid>(x => x.Job.ID, true);
             
             var value = row.Get(column, true);
 
@@ -102,14 +102,14 @@ namespace PrivaTor
                 // other columns are grey for shared rows.
                 if (column is DynamicTextColumn)
                 {
-                    if (row.Get(x => x.Job.ID, true) == Guid.Empty)
+                    if (row.Get<SupplierProduct, Guid>(x => x.Job.ID, true) == Guid.Empty)
                     {
                         return new SolidColorBrush(Colors.LightSalmon) {Opacity = 0.5};
                     }
 
                     return new SolidColorBrush(Colors.LightGreen) {Opacity = 0.5};
                 }
-                else if (row.Get(x => x.Job.ID, true) == Guid.Empty)
+                else if (row.Get<SupplierProduct, Guid>(x => x.Job.ID, true) == Guid.Empty)
                 {
                     return new SolidColorBrush(Colors.Gainsboro) { Opacity = 0.5 };
                 }
@@ -154,9 +154,9 @@ namespace PrivaTor
             // matches no job.
             _discounts = Client.Query(
                                 FilterBuilder.IsEqualTo(Filter<SupplierDiscount>.Where(x => x.Job.ID), Job?.ID ?? CoreUtils.FullGuid),
-                                Columns.Required<SupplierDiscount>(), null, null
+                                Columns.Required<SupplierDiscount>(), null
                                 )
-                               .ToArray();
+                               .ToArray<SupplierDiscount>();
 
             var groupList = _discounts.Select(x => x.Group.ID).ToArray();
             
@@ -177,13 +177,13 @@ namespace PrivaTor
         /// <summary>
         /// Shared products (no job) can be viewed here but not deleted.
         /// </summary>
-        protected override bool CanDeleteItems(params CoreRow[] rows) => base.CanDeleteItems(rows) && rows.All(r => r.Get(x => x.Job.ID, true) != Guid.Empty);
+        protected override bool CanDeleteItems(params CoreRow[] rows) => base.CanDeleteItems(rows) && rows.All(r => r.Get<SupplierProduct, Guid>(x => x.Job.ID, true) != Guid.Empty);
 
         protected override void DoEdit()
         {
             // Editing is refused if any selected row is shared, so shared products are never
             // changed from a job screen.
-            if (SelectedRows.Any(r => r.Get(x => x.Job.ID, true) == Guid.Empty)) return;
+            if (SelectedRows.Any(r => r.Get<SupplierProduct, Guid>(x => x.Job.ID, true) == Guid.Empty)) return;
             base.DoEdit();
         }
 

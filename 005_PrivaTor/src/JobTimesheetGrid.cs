@@ -9,7 +9,7 @@ using Selnoto.Classes;
 
 namespace PrivaTor
 {
-    public class JobTimesheetGrid : TimesheetGrid, IMasterDetailControl<Job, TimeSheet>
+    public class JobTimesheetGrid : TimesheetGrid, IMasterDetailControl<Job, TimeSheet>, IDataModelSource
     {
 
         public Job Master { get; set; }

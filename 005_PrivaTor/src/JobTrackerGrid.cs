@@ -7,7 +7,7 @@ using ObmeLor.Wpf;
 
 namespace PrivaTor;
 
-public class JobTrackerGrid : DynamicDataGrid<JobTracker>, IMasterDetailControl<Job, JobTracker>
+public class JobTrackerGrid : DynamicDataGrid<JobTracker>, IMasterDetailControl<Job, JobTracker>, IDataModelSource
 {
     public Job? Master { get; set; }
 

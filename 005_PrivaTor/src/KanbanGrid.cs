@@ -228,7 +228,7 @@ namespace PrivaTor
             if (employeeFilter is null)
                 return new HashSet<Guid>();
             return Client.Query<Employee>(employeeFilter, Columns.None<Employee>().Add(x => x.ID))
-                .ExtractValues(x => x.ID, true)
+                .ExtractValues<Employee, Guid>(x => x.ID, true)
                 .ToHashSet();
         }
 
@@ -238,7 +238,7 @@ namespace PrivaTor
                 Client.Query<KanbanTypeQualification>(
                     Filter<KanbanTypeQualification>.Where(x => x.Type.ID).IsEqualTo(typeID),
                     Columns.None<KanbanTypeQualification>().Add(x => x.Qualification.ID)
-                ).ExtractValues(x => x.Qualification.ID, true)
+                ).ExtractValues<KanbanTypeQualification, Guid>(x => x.Qualification.ID, true)
             );
         }
 

@@ -30,6 +30,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using Activity = Selnoto.Classes.Activity;
 
 namespace PrivaTor;
 

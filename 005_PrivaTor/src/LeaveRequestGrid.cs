@@ -100,7 +100,7 @@ namespace PrivaTor
                 // runs on the captured synchronization context because it touches menu items.
                 Task.Run(() =>
                 {
-                    return Client.Query<LeaveRequestApprovalSet>(null, Columns.None<LeaveRequestApprovalSet>().Add(x => x.ID).Add(x => x.Code).Add(x => x.Description)).ToArray();
+                    return Client.Query<LeaveRequestApprovalSet>(null, Columns.None<LeaveRequestApprovalSet>().Add(x => x.ID).Add(x => x.Code).Add(x => x.Description)).ToArray<LeaveRequestApprovalSet>();
                 })
                     .ContinueWith(approvals =>
                 {

@@ -125,12 +125,12 @@ namespace PrivaTor
                     }
                     
                     
-                    Sites = query.Get<GeoFence>().ToArray();
+                    Sites = query.Get<GeoFence>().ToArray<GeoFence>();
                     // If the saved site type is no longer in the list, "All Sites" is used
                     // instead.
                     SelectedSiteType = SiteTypes.FirstOrDefault(x => x.Item1 == Settings.GeofenceType) ?? SiteTypes.First();
                     SelectedSite = null;
-                    groups = query.Get<EquipmentGroup>().ToList();
+                    groups = query.Get<EquipmentGroup>().ToList<EquipmentGroup>();
                     // A synthetic first entry with ID FullGuid stands for "all groups".
                     // VisibleEquipment treats that ID as "no group filter".
                     groups.Insert(0, new EquipmentGroup { ID = CoreUtils.FullGuid, Description = "(All Groups)" });
@@ -140,7 +140,7 @@ namespace PrivaTor
                     // VisibleEquipment then shows only equipment whose group ID equals null.
                     SelectedEquipmentGroup = EquipmentGroups?.FirstOrDefault( x=> x.ID == Settings.GroupID);
 
-                    Equipment = query.Get<Equipment>().ToArray();
+                    Equipment = query.Get<Equipment>().ToArray<Equipment>();
                     SelectedEquipment = null;
 
                     bRefreshing = false;

@@ -17,6 +17,7 @@ namespace PrivaTor
     public enum LogikalElevationSelectionType
     {
         BOM,
+        BillOfMaterials = BOM,
         Elevation
     }
 }

@@ -20,6 +20,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using StringComparer = System.StringComparer;
 
 namespace PrivaTor
 {
@@ -45,6 +46,7 @@ namespace PrivaTor
             { LogikalMethod.Disconnect, typeof(LogikalDisconnectResponse) },
             { LogikalMethod.ProjectCentres, typeof(LogikalProjectCentresResponse<LogikalProjectCentre, LogikalProject>) },
             { LogikalMethod.Projects, typeof(LogikalProjectsResponse<LogikalProject>) },
+            { LogikalMethod.Project, typeof(LogikalProjectResponse<LogikalProject>) },
             { LogikalMethod.Phases, typeof(LogikalPhasesResponse<LogikalPhase>) },
             { LogikalMethod.Elevations, typeof(LogikalElevationSummaryResponse<LogikalElevationSummary>) },
             { LogikalMethod.ElevationDetail, typeof(LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>) },
@@ -764,7 +766,7 @@ namespace PrivaTor
             return _result ?? new LogikalErrorResponse { Status = LogikalStatus.Exception, Message = "Unknown Error" };
         }
 
-        public LogikalResponse GetBillOfMaterials(Guid projectid, Guid[] elevationids, bool excel, bool sqlite)
+        public LogikalResponse GetBillOfMaterials(Guid projectid, Guid[] elevationids, bool excel = false, bool sqlite = false)
         {
             if (!Ready) return NOTLOGGEDIN;
             
@@ -800,7 +802,7 @@ namespace PrivaTor
             return _result ?? new LogikalErrorResponse { Status = LogikalStatus.Exception, Message = "Unknown Error" };
         }
         
-        public LogikalResponse GetElevationDetails(Guid projectid, Guid[] elevationids, bool excel, bool sqlite)
+        public LogikalResponse GetElevationDetails(Guid projectid, Guid[] elevationids, bool excel = false, bool sqlite = false)
         {
             if (!Ready) return NOTLOGGEDIN;
             

@@ -68,7 +68,7 @@ namespace PrivaTor
                     SplitterRow.Height = new GridLength(0);
                     // The project is fetched only to be passed to the callback; phases load from
                     // the ID alone, so they do not wait for this response.
-                    LogikalClient.Instance.GetProject(projectId).Success(response =>
+                    LogikalClient.Instance.GetProject(projectId).Success<LogikalProjectResponse<LogikalProject>>(response =>
                     {
                         _project = response.Project;
                     });
@@ -161,7 +161,7 @@ namespace PrivaTor
                     {
                         MessageWindow.ShowMessage(error.Message, "Error");
                     }, LogikalStatus.Failed)
-                    .Success(response =>
+                    .Success<LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>(response =>
                     {
                         // The callback's result decides whether the dialog closes; returning false
                         // keeps it open.
@@ -180,7 +180,7 @@ namespace PrivaTor
                         bok = false;
                         MessageWindow.ShowMessage(error.Message, "Error");
                     }, LogikalStatus.Failed)
-                    .Success(response =>
+                    .Success<LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>(response =>
                     {
                         // Elevations that do not implement the BOM interface are dropped before
                         // the callback sees them.

@@ -94,7 +94,7 @@ namespace PrivaTor
 
         public void CreateToolbarButtons(IPanelHost host)
         {
-            ManufacturingSetupActions.Standard(host, _ =>
+            ManufacturingSetupActions.Standard(host, () =>
             {
                 Setup();
                 Refresh();
@@ -208,7 +208,7 @@ namespace PrivaTor
                         .Add(x => x.StationNames),
                     new SortOrder<ManufacturingSection>(x => x.Factory.Sequence)
                         .ThenBy(x => x.Sequence))
-                .ToList();
+                .ToList<ManufacturingSection>();
             UpdateSections();
 
             ReloadColumns();
@@ -625,8 +625,8 @@ namespace PrivaTor
 
                 // A hidden column gets zero width, so an empty station takes no space in the grid.
                 columnDefinition.SetBinding(ColumnDefinition.WidthProperty,
-                    column.CreateBinding(x => x.IsVisible, new FuncConverter<bool, GridLength>(x =>
-                        x ? new GridLength(1, GridUnitType.Star) : new GridLength(0))));
+                    new Binding(nameof(ManufacturingAllocationColumn.IsVisible)) { Source = column, Converter = new FuncConverter<bool, GridLength>(x =>
+                        x ? new GridLength(1, GridUnitType.Star) : new GridLength(0)) });
 
                 check.Tag = column;
                 list.Tag = column;

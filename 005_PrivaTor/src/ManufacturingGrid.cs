@@ -262,7 +262,7 @@ public class ManufacturingGrid : DynamicDataGrid<ManufacturingPacket>, IMasterDe
                 // The page is loaded against the first edited item before items are pushed into
                 // it. When several packets are edited together, the stages are attached in the
                 // context of that first packet.
-                if (!stageedit.Ready) stageedit.Load(items.First());
+                if (!stageedit.Ready) stageedit.Load(items.First(), null);
                 // LoadItems is found and called by reflection because the page is only known as an
                 // untyped editor page. The first void overload by that name is taken.
                 var loadMethod = stageedit.GetType().GetMethods()

@@ -97,28 +97,28 @@ namespace PrivaTor
             // so no empty sub-menu appears.
             if (packetSets.Length > 0)
             {
-                var setMenu = menu.AddMenuItem("Available Packet Sets");
+                var setMenu = menu.AddItem("Available Packet Sets");
                 foreach (var set in packetSets)
-                    setMenu.AddMenuItem(set.Code + ": " + set.Description, () => onSet(set));
-                menu.AddMenuSeparator();
+                    setMenu.AddItem(set.Code + ": " + set.Description, null, () => onSet(set));
+                menu.AddSeparator();
             }
 
             if (onDuplicateLast != null)
             {
-                menu.AddMenuItem("Duplicate Last Item", onDuplicateLast);
-                menu.AddMenuSeparator();
+                menu.AddItem("Duplicate Last Item", null, onDuplicateLast);
+                menu.AddSeparator();
             }
 
             foreach (CoreRow row in templateGroups.Rows)
             {
                 var group = row.ToObject<ManufacturingTemplateGroup>();
-                menu.AddMenuItem(group.Code + ": " + group.Description, () => onGroup(group));
+                menu.AddItem(group.Code + ": " + group.Description, null, () => onGroup(group));
             }
 
-            menu.AddMenuSeparator();
+            menu.AddSeparator();
             // A null group means the packet gets no template group, and its serial has no group
             // segment.
-            menu.AddMenuItem("Miscellaneous Item", () => onGroup(null));
+            menu.AddItem("Miscellaneous Item", null, () => onGroup(null));
         }
 
         // Builds the packet rows for one setout from its packet-set items. Serial numbers account for

@@ -283,7 +283,7 @@ namespace PrivaTor
                     var image = FactoryImages.FirstOrDefault(x =>
                         x.ID.Equals(Factory.Thumbnail.ID))?.Data;
 
-                    var thumb = image.LoadImage() ;
+                    ImageSource? thumb = ImageUtils.LoadImage(image);
                     // A missing or unreadable thumbnail falls back to the generic factory icon.
                     thumb ??= Lucide.factory;
 
@@ -441,7 +441,7 @@ namespace PrivaTor
 
             Columns<ManufacturingPacket> columns = GenerateColumns();
 
-            using (var profile = new Profiler(enable: false, "ReloadPackets"))
+            using (var profile = new Profiler(false, "ReloadPackets"))
             {
                 // Index 0 sorts by setout number. Otherwise the sort is by due date, then higher
                 // priority first, then setout number.
@@ -802,9 +802,9 @@ namespace PrivaTor
             var packets = new List<Guid>();
             foreach (var column in _columns)
             {
-                // Unselected yields no IDs, Selected takes each column's selected packets, and any
+                // None yields no IDs, Selected takes each column's selected packets, and any
                 // other value takes every packet shown.
-                var columnpackets = selection == Selection.Unselected ? Enumerable.Empty<ManufacturingPacket>()
+                var columnpackets = selection == Selection.None ? Enumerable.Empty<ManufacturingPacket>()
                     : selection == Selection.Selected ? column.GetSelectedPackets() : column.GetPackets();
                 packets.AddRange(columnpackets.Select(r => r.ID));
             }

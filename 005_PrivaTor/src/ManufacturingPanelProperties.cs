@@ -54,7 +54,7 @@ namespace PrivaTor
             {
                 if (editor is ScriptEditor se)
                 {
-                    se.Type = ScriptEditorType.Popup;
+                    se.Type = ScriptEditorType.TemplateEditor;
                     se.OnEditorClicked += () => 
                     {
                         // An empty or whitespace-only saved script opens the editor on the default

@@ -123,8 +123,8 @@ namespace PrivaTor
 
                 query.Query();
                 
-                templates = query.Get<ManufacturingTemplate>().ToArray();
-                var packets = query.Get<ManufacturingPacket>().ToArray();
+                templates = query.Get<ManufacturingTemplate>().ToArray<ManufacturingTemplate>();
+                var packets = query.Get<ManufacturingPacket>().ToArray<ManufacturingPacket>();
                 
                 var table = query.Get<ManufacturingHistory>();
 

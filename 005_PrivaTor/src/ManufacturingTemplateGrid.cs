@@ -59,7 +59,7 @@ namespace PrivaTor
             
             // Reacts only when the factory ID changes to a Guid, so clearing the factory leaves
             // the stages as they are.
-            if (name == nameof(ManufacturingTemplate.Factory) + "." + nameof(Factory.ID) && value is Guid ID)
+            if (name == nameof(ManufacturingTemplate.Factory) + "." + nameof(ManufacturingFactoryLink.ID) && value is Guid ID)
             {
                 // The stages page is found by its generic interface name, since the page's
                 // concrete type is not known here.

@@ -44,7 +44,7 @@ namespace PrivaTor
             // so other meetings' assignments never appear.
             Filter<Assignment> f = Model is null || Model.ID == Guid.Empty 
                 ? new Filter<Assignment>().None() 
-                : FilterBuilder<Assignment>.Where(x => x.Meeting.Link.ID).IsEqualTo(Model.ID);
+                : Filter<Assignment>.Where(x => x.Meeting.Link.ID).IsEqualTo(Model.ID);
 
             criteria.Add(f);
 
@@ -68,9 +68,9 @@ namespace PrivaTor
         {
             // Employees already assigned are left out of the picker, so the same employee is not
             // booked twice from here.
-            var ids = Data.ExtractValues(x => x.Employee.ID, true).Distinct().ToArray();
+            var ids = Data.ExtractValues<Assignment, Guid>(x => x.Employee.ID, true).Distinct().ToArray();
 
-            Filter<Employee>? idfilter = ids.Any() ? FilterBuilder<Employee>.Where(x => x.ID).NotInList(ids) : null;
+            Filter<Employee>? idfilter = ids.Any() ? Filter<Employee>.Where(x => x.ID).NotInList(ids) : null;
             Filter<Employee> lookupfilter = LookupFactory.DefineFilter<Employee>();
 
             var md = new MultiSelectDialog<Employee>(idfilter is not null ? idfilter.And(lookupfilter) : lookupfilter, LookupFactory.DefineColumns<Employee>());

@@ -33,7 +33,7 @@ namespace PrivaTor
             // With no model, or an empty meeting ID, no rows load.
             Filter<MeetingItemDocument> f = Model is null || Model.ID == Guid.Empty
                 ? new Filter<MeetingItemDocument>().None()
-                : FilterBuilder<MeetingItemDocument>.Where(x => x.Entity.Meeting.ID).IsEqualTo(Model.ID);
+                : Filter<MeetingItemDocument>.Where(x => x.Entity.Meeting.ID).IsEqualTo(Model.ID);
 
             criteria.Add(f);
 

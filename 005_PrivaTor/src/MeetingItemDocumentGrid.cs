@@ -41,7 +41,7 @@ namespace PrivaTor
 
             ActionColumns.Add(new DynamicImageColumn(DocumentImage, ViewDocument)
             {
-                Position = DynamicActionColumnPosition.Edit
+                Position = DynamicActionColumnPosition.Start
             });
 
         }

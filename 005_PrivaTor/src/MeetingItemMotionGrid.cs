@@ -32,7 +32,7 @@ namespace PrivaTor
 
         public MeetingItemMotionGrid() : base()
         {
-            AddButton("Show Votes", buttonClick: ShowVotes);
+            AddButton("Show Votes", null, ShowVotes);
         }
 
         private bool ShowVotes(SWC.Button arg1, CoreRow[] arg2)

@@ -238,7 +238,7 @@ namespace PrivaTor
 
             if (obj is MeetingItem meetingitem)
             {
-                Client.Save(meetingitem);
+                Client.Save(meetingitem, "");
                 // If the tree has no row for this item, row is null here.
                 var row = MeetingItems.Data.Rows.FirstOrDefault(r => r.Get<MeetingItem,Guid>(c => c.ID) == meetingitem.ID);
                 MeetingItems.Data.FillRow(row, meetingitem);

@@ -19,7 +19,7 @@ namespace PrivaTor
         }
         public override Columns<Activity> GetColumns()
         {
-            return Columns.None<Activity>()
+            return ObmeLor.Core.Columns.None<Activity>()
                 .Add(x => x.ID)
                 .Add(x => x.Code)
                 .Add(x => x.Description)
@@ -143,7 +143,7 @@ namespace PrivaTor
         /// </summary>
         public override Columns<Assignment> GetColumns()
         {
-            return Columns.None<Assignment>()
+            return ObmeLor.Core.Columns.None<Assignment>()
                 .Add(x => x.ID)
                 .Add(x => x.Employee.ID)
                 .Add(x => x.Number)
@@ -269,7 +269,7 @@ namespace PrivaTor
 
         public override Columns<EquipmentAssignment> GetColumns()
         {
-            return Columns.None<EquipmentAssignment>()
+            return ObmeLor.Core.Columns.None<EquipmentAssignment>()
                 .Add(x => x.ID)
                 .Add(x => x.Equipment.ID)
                 .Add(x => x.Number)
@@ -306,7 +306,7 @@ namespace PrivaTor
 
         public override Columns<Job> GetColumns()
         {
-            return Columns.None<Job>()
+            return ObmeLor.Core.Columns.None<Job>()
                 .Add(x => x.ID)
                 .Add(x => x.JobNumber)
                 .Add(x => x.Name)

@@ -160,8 +160,8 @@ namespace PrivaTor
             var row = e.Rows?.FirstOrDefault();
             if (row != null)
             {
-                bool isJobValid = CoreUtils.IsEntityLinkValid(row, c => c.Job);
-                string type = row.Get(c => c.EntityType);
+                bool isJobValid = CoreUtils.IsEntityLinkValid<Notification, JobLink>(row, c => c.Job);
+                string type = row.Get<Notification, string>(c => c.EntityType);
 
                 // Reply is offered in Inbox (index 0) and Archive (index 2) but not in Sent.
                 NotificationUtils.MakeVisible(Reply, 0, 5, singleRow, Folders.SelectedIndex == 0 || Folders.SelectedIndex == 2);
@@ -190,12 +190,12 @@ namespace PrivaTor
                 // The description is fetched separately by ID because the grid row does not carry
                 // it; the callback may run off the UI thread, so the editor load is marshalled
                 // through the dispatcher.
-                new Client<Notification>().Query(Filter<Notification>.Where(x => x.ID).IsEqualTo(row.Get(c => c.ID)), Columns.None<Notification>().Add(x => x.Description), null, CoreRange.All, delegate (CoreTable? table, Exception? error)
+                new Client<Notification>().Query(Filter<Notification>.Where(x => x.ID).IsEqualTo(row.Get<Notification, Guid>(c => c.ID)), Columns.None<Notification>().Add(x => x.Description), null, CoreRange.All, delegate (CoreTable? table, Exception? error)
                 {
 
                     // Strips the "background:NoColor;" style fragment before loading; a missing
                     // row or null description loads an empty document.
-                    string txt = table?.Rows.FirstOrDefault()?.Get(x => x.Description)?.Replace("background:NoColor;","") ?? "";
+                    string txt = table?.Rows.FirstOrDefault()?.Get<Notification, string>(x => x.Description)?.Replace("background:NoColor;","") ?? "";
 
                     // Bytes are ASCII-encoded, so any non-ASCII character in the description
                     // reaches the editor as '?'.
@@ -364,7 +364,7 @@ namespace PrivaTor
             get
             {
                 // SelectedIDs takes only the first selected row, matching the single-row buttons.
-                return Notifications.ExtractValues(x => x.ID, Selection.First).ToArray();
+                return Notifications.ExtractValues(x => x.ID, Selection.Selected).Take(1).ToArray();
             }
         }
 

@@ -47,7 +47,7 @@ namespace PrivaTor
 
             // Only these columns are loaded, so actions should rely only on these fields and on
             // fields they set themselves.
-            var columns = new Columns<Notification>(ColumnTypeFlags.NoSummary | ColumnTypeFlags.NoHyperlinks | ColumnTypeFlags.NoBrowse);
+            var columns = new Columns<Notification>(ColumnTypeFlags.None);
             columns.Add(x => x.EntityID);
             columns.Add(x => x.EntityType);
             columns.Add(x => x.Closed);

@@ -161,7 +161,7 @@ namespace PrivaTor
                 LoadButton(toolbar, notification, 8, entityType != typeof(PickingList), PRS.Shared.Lucide.boxes, "Create Picking List");
                 LoadButton(toolbar, notification, 9, entityType != typeof(Setout), PRS.Shared.Lucide.factory, "Create Setout");
 
-                var editor = stack.Children[1] as RichTextEditor;
+                var editor = stack.Children[1] as ObmeLor.DynamicGrid.RichTextEditor;
                 // The description is fetched only on expansion because Refresh leaves it out of
                 // its column list. The callback may run off the UI thread, so the editor is
                 // updated through the Dispatcher.

@@ -308,7 +308,7 @@ namespace PrivaTor
                     // The template items are loaded in Day order, so the copied items keep the
                     // template's day sequence.
                     var rosterItems = new ObmeLor.Clients.Client<EmployeeRosterTemplateItem>().Load(
-                        Filter<EmployeeRosterTemplateItem>.Where(x => x.Roster.ID).IsEqualTo(template.ID), SortOrder<EmployeeRosterTemplateItem>.Ascending(x => x.Day), null);
+                        Filter<EmployeeRosterTemplateItem>.Where(x => x.Roster.ID).IsEqualTo(template.ID), new SortOrder<EmployeeRosterTemplateItem>(x => x.Day), null);
 
                     var employeeItems = LoadItems(Data.Rows.ToArray());
                     

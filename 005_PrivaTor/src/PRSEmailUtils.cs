@@ -51,14 +51,14 @@ namespace PrivaTor
             {
                 return templates.Select(x =>
                     new ReportExportDefinition("Email Report", ImageUtils.CreatePreviewWindowButtonContent(x, Lucide.mail_open),
-                        ReportExportType.Custom, (b,data)=> DoEmailAction(b, data, x)));
+                        ReportExportType.PDF, (b,data)=> DoEmailAction(b, data, x)));
             }
             else
             {
                 return new[]
                     {
                         new ReportExportDefinition("Email Report",
-                            ImageUtils.CreatePreviewWindowButtonContent("Email", Lucide.mail_open), ReportExportType.Custom,
+                            ImageUtils.CreatePreviewWindowButtonContent("Email", Lucide.mail_open), ReportExportType.PDF,
                             DoEmailReport)
                     };
             }

@@ -131,7 +131,7 @@ namespace PrivaTor
                         FilterBuilder.IsEqualTo<PickingListDocument, Guid>(Filter<PickingListDocument>.Where(_ =>
                                 _.Entity.ID),
                             id), DocumentEditor.RequiredColumns<PickingListDocument>())
-                    .ToArray();
+                    .ToArray<PickingListDocument>();
             }
 
             if (docs.Length > 0)

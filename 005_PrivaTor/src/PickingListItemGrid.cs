@@ -61,7 +61,7 @@ namespace PrivaTor
             _stock.Visibility = Visibility.Collapsed;
             // The product lookup is started in the background at construction, so the item editor
             // rarely has to wait for it. GetProducts blocks on this task's Result.
-            _products = Task.Run(() => Client.Query<Product>(null, Columns.None<Product>().Add(x => x.Code).Add(x => x.Name).Add(x => x.ID)).ToList());
+            _products = Task.Run(() => Client.Query<Product>(null, Columns.None<Product>().Add(x => x.Code).Add(x => x.Name).Add(x => x.ID)).ToList<Product>());
         }
 
         protected override void Init()
@@ -132,11 +132,11 @@ namespace PrivaTor
             {
                 // Saved objects are matched back to their rows by ID, so each row gets the Done
                 // and ActualQuantity values that were just saved.
-                var match = items.FirstOrDefault(x => x.ID == row.Get(c => c.ID, true));
+                var match = items.FirstOrDefault(x => x.ID == row.Get<PickingListItem, Guid>(c => c.ID, true));
                 if (match != null)
                 {
-                    row.Set(c => c.Done, match.Done);
-                    row.Set(c => c.ActualQuantity, match.ActualQuantity);
+                    row.Set<PickingListItem, bool>(c => c.Done, match.Done);
+                    row.Set<PickingListItem, double>(c => c.ActualQuantity, match.ActualQuantity);
                     InvalidateRow(row);
                 }
             }
@@ -162,15 +162,15 @@ namespace PrivaTor
             // Gathers the distinct Done values of the selection. Exactly one value means the
             // selection is uniformly picked or uniformly unpicked. An empty or mixed selection
             // hides the button.
-            var selectedDoneFlags = SelectedRows?.Select( r => r.Get( x => x.Done, true)).Distinct().ToArray() ?? Array.Empty<bool>();
+            var selectedDoneFlags = SelectedRows?.Select( r => r.Get<PickingListItem, bool>( x => x.Done, true)).Distinct().ToArray() ?? Array.Empty<bool>();
 
             // A row with no Location cannot be picked, so any such row in the selection hides the
             // button.
-            var stockNotUpdated = SelectedRows?.Any(r => r.Get( x => x.Location.ID, true) == Guid.Empty) == true;
+            var stockNotUpdated = SelectedRows?.Any(r => r.Get<PickingListItem, Guid>( x => x.Location.ID, true) == Guid.Empty) == true;
 
             // Once stock movements are posted (StockUpdated is set), pick states are frozen until
             // the movements are cleared.
-            if (selectedDoneFlags.Length != 1 || stockNotUpdated || Master?.StockUpdated?.IsEmpty() == false)
+            if (selectedDoneFlags.Length != 1 || stockNotUpdated || Master?.StockUpdated.IsEmpty() == false)
             {
                 _picked.Visibility = Visibility.Collapsed;
             }
@@ -191,8 +191,8 @@ namespace PrivaTor
             // Applies the same rules as the Picked button: no location, or stock already posted,
             // means the click does nothing.
             if (row is null
-                || row.Get(x => x.Location.ID, true) == Guid.Empty
-                || Master?.StockUpdated?.IsEmpty() == false )
+                || row.Get<PickingListItem, Guid>(x => x.Location.ID, true) == Guid.Empty
+                || Master?.StockUpdated.IsEmpty() == false )
             {
                 return false;
             }
@@ -203,8 +203,8 @@ namespace PrivaTor
             item.ActualQuantity = item.Done ? item.Quantity : 0;
             Client.Save(item, item.Done ? "Marked as Picked" : "Marked as unpicked", (o, e) => { });
 
-            row.Set(x => x.Done, item.Done);
-            row.Set(x => x.ActualQuantity, item.ActualQuantity);
+            row.Set<PickingListItem, bool>(x => x.Done, item.Done);
+            row.Set<PickingListItem, double>(x => x.ActualQuantity, item.ActualQuantity);
             InvalidateRow(row);
             
             CheckStockButton();
@@ -214,15 +214,15 @@ namespace PrivaTor
 
         private void CheckStockButton()
         {
-            bool stockUpdated = Master?.StockUpdated?.IsEmpty() == false;
+            bool stockUpdated = Master?.StockUpdated.IsEmpty() == false;
 
             // The Any() check is needed because All() is true for an empty list. Without it, an
             // empty picking list would offer a stock update.
-            bool allDone = Data.Rows.Any() && Data.Rows.All(r => r.Get(x => x.Done, true));
+            bool allDone = Data.Rows.Any() && Data.Rows.All(r => r.Get<PickingListItem, bool>(x => x.Done, true));
             
             // Only the selected rows are checked for a missing Location, not every row in the
             // grid.
-            var hasPendingItems = SelectedRows?.Any(r => r.Get(x => x.Location.ID, true) == Guid.Empty) == true;
+            var hasPendingItems = SelectedRows?.Any(r => r.Get<PickingListItem, Guid>(x => x.Location.ID, true) == Guid.Empty) == true;
 
             _stock.Visibility = allDone && !hasPendingItems && StockButtonVisible ? Visibility.Visible : Visibility.Collapsed;
 
@@ -262,12 +262,12 @@ namespace PrivaTor
             }
 
             // A row with an empty ID has not been saved yet and shows a warning icon.
-            if (row.Get(c => c.ID, true) == Guid.Empty)
+            if (row.Get<PickingListItem, Guid>(c => c.ID, true) == Guid.Empty)
             {
                 return warning;
             }
 
-            if (!row.Get(x => x.Done, true))
+            if (!row.Get<PickingListItem, bool>(x => x.Done, true))
             {
                 // Unpicked rows show no icon, which leaves the cell blank.
                 return null;
@@ -338,7 +338,7 @@ namespace PrivaTor
         {
             if (_products == null)
             {
-                _products = Task.Run(() => Client.Query<Product>(null, Columns.None<Product>().Add(x => x.Code).Add(x => x.Name).Add(x => x.ID)).ToList());
+                _products = Task.Run(() => Client.Query<Product>(null, Columns.None<Product>().Add(x => x.Code).Add(x => x.Name).Add(x => x.ID)).ToList<Product>());
             }
             // Blocks the calling thread until the product query finishes. If the query threw, its
             // exception surfaces here.
@@ -384,7 +384,7 @@ namespace PrivaTor
 
             // Done items go through the base editor, which InitialiseEditorForm opens read-only.
             // Items still being picked use the custom picking-list editor.
-            if (rows[0].Get(x => x.Done, true))
+            if (rows[0].Get<PickingListItem, bool>(x => x.Done, true))
             {
                 base.DoEdit();
             }

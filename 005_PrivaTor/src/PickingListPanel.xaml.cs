@@ -430,7 +430,7 @@ namespace PrivaTor
             }
 
             NotePopup popup = new NotePopup {Caption = "Add Note - Picklist : " + _pickingList.Number, Text = ""};
-            if (!popup.ShowDialog().IsTrue()) return;
+            if (!(popup.ShowDialog() == true)) return;
             if (string.IsNullOrWhiteSpace(popup.Text)) return;
 
             var note = $"{DateTime.Now:dd-MM-yyyy HH:mm:ss} {ClientFactory.UserID}: {popup.Text}";

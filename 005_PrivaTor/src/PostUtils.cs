@@ -544,8 +544,8 @@ public static class PostUtils
     /// </summary>
     public static void AddPostColumn<T>(DynamicGrid<T> grid) where T : Entity, IPostable, ObmeLor.Core.IRemotable, IPersistent, new()
     {
-        (grid.HiddenColumns as DynamicGrid<T>.HiddenColumnsList)!.Add(x => x.PostedStatus);
-        (grid.HiddenColumns as DynamicGrid<T>.HiddenColumnsList)!.Add(x => x.PostedNote);
+        grid.HiddenColumns.Add(x => x.PostedStatus);
+        grid.HiddenColumns.Add(x => x.PostedNote);
         grid.ActionColumns.Add(new DynamicImageColumn(row =>
         {
             if (row is null)

@@ -64,9 +64,9 @@ public class ProblemsDockGrid : DynamicDataGrid<Selnoto.Classes.Problems>
             Position = DynamicActionColumnPosition.Right
         });
         
-        AddEditButton("Add Note", Lucide.package_plus, AddNote, DynamicGridButtonPosition.ToolBar);
-        AddEditButton("Assign To", Lucide.user, AssignTo, DynamicGridButtonPosition.ToolBar);
-        AddEditButton("Mark Resolved", Lucide.circle_x, MarkResolved, DynamicGridButtonPosition.Bottom);
+        AddEditButton("Add Note", Lucide.package_plus, AddNote, DynamicGridButtonPosition.Left);
+        AddEditButton("Assign To", Lucide.user, AssignTo, DynamicGridButtonPosition.Left);
+        AddEditButton("Mark Resolved", Lucide.circle_x, MarkResolved, DynamicGridButtonPosition.Right);
 
     }
 
@@ -182,7 +182,7 @@ public class ProblemsDockGrid : DynamicDataGrid<Selnoto.Classes.Problems>
         if (!items.Any()) return;
         
         string note = "";
-        if (TextBoxDialog.Execute("Add Problem Note", ref note, multiline: true))
+        if (TextBoxDialog.Execute("Add Problem Note", ref note))
         {
 
             // Grouped by concrete type because each save goes through a client made for that one

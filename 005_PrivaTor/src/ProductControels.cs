@@ -230,7 +230,7 @@ public class ProductGroupTree : DynamicDataGrid<ProductGroup>
             {
                 Parent = this,
                 MaxRowHeight = 30,
-                ExpandMode = DynamicTreeGridExpandMode.OnClick,
+                ExpandMode = DynamicTreeGridExpandMode.None,
                 AutoSizeExpander = true
             };
         }
@@ -348,9 +348,9 @@ public class ProductGroupTree : DynamicDataGrid<ProductGroup>
                 // node; it uses FullGuid as its ID and Guid.Empty as parent, which is the tree's
                 // root key, and it is never saved.
                 var root = table.NewRow();
-                root.Set<ProductGroup>(x => x.ID, CoreUtils.FullGuid);
-                root.Set<ProductGroup>(x => x.Parent.ID, Guid.Empty);
-                root.Set<ProductGroup>(x => x.Description, "All Groups");
+                root.Set<ProductGroup, Guid>(x => x.ID, CoreUtils.FullGuid);
+                root.Set<ProductGroup, Guid>(x => x.Parent.ID, Guid.Empty);
+                root.Set<ProductGroup, string>(x => x.Description, "All Groups");
                 table.Rows.Insert(0, root);
             }
 

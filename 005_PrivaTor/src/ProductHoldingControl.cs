@@ -64,7 +64,7 @@ public class ProductHoldingControl : DynamicDataGrid<StockHolding>, IProductCont
         HiddenColumns.Add(x => x.Dimensions.Value);
         HiddenColumns.Add(x => x.Dimensions.UnitSize);
         
-        AdjustValueButton = this.AddEditButton("Adjust Value", Lucide.lock_, AdjustValues, DynamicGridButtonPosition.Below );
+        AdjustValueButton = this.AddEditButton("Adjust Value", Lucide.lock_, AdjustValues, DynamicGridButtonPosition.Left );
         AdjustValueButton.Margin = new Thickness(AdjustValueButton.Margin.Left, AdjustValueButton.Margin.Top, 10, AdjustValueButton.Margin.Bottom);
     }
 

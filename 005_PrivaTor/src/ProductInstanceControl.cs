@@ -85,7 +85,7 @@ namespace PrivaTor
             {
                 // Loads the unit of measure fields so Synchronise copies real values rather than
                 // an ID with blank details.
-                Client.EnsureColumns(Product, Columns.None<Product>().AddSubColumns(x=>x.UnitOfMeasure));
+                Client.EnsureColumns(Product, Columns.None<Product>().AddSubColumns(x=>x.UnitOfMeasure, null));
 
                 item.Dimensions.Unit.ID = Product.UnitOfMeasure.ID;
                 item.Dimensions.Unit.Synchronise(Product.UnitOfMeasure);
@@ -100,7 +100,7 @@ namespace PrivaTor
 
             // Duplicates are checked only against rows already loaded in the grid, which Reload
             // limits to the current product.
-            var items_ = Data.ToArray();
+            var items_ = Data.ToArray<ProductInstance>();
 
             foreach(var item in items)
             {

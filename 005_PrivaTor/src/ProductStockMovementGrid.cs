@@ -122,7 +122,7 @@ namespace PrivaTor
                     // Documents belong to the batch, not the movement, so every movement in a
                     // batch opens the same set.
                     var transactionID = arg.Get<StockMovement, Guid>(x => x.Batch.ID);
-                    documents = Client.Query<StockMovementBatchDocument>(FilterBuilder.IsEqualTo<StockMovementBatchDocument, Guid>(Filter<StockMovementBatchDocument>.Where(x => x.Entity.ID), transactionID), DocumentEditor.RequiredColumns<StockMovementBatchDocument>()).ToArray();
+                    documents = Client.Query<StockMovementBatchDocument>(FilterBuilder.IsEqualTo<StockMovementBatchDocument, Guid>(Filter<StockMovementBatchDocument>.Where(x => x.Entity.ID), transactionID), DocumentEditor.RequiredColumns<StockMovementBatchDocument>()).ToArray<StockMovementBatchDocument>();
                 }
 
                 if (documents.Length > 0)

@@ -192,7 +192,7 @@ namespace PrivaTor
             // product details show before the item is saved.
             entity.Product.Synchronise(Product);
             // Get default dimensions from product;
-            Product? prod = new Client<Product>().Query(FilterBuilder.IsEqualTo<Product, Guid>(Filter<Product>.Where(c => c.ID), Product.ID), Columns.None<Product>().AddSubColumns<ProductDimensionUnitLink>(x => x.UnitOfMeasure)).Rows.FirstOrDefault()?.ToObject<Product>() ?? new Product();
+            Product? prod = new Client<Product>().Query(FilterBuilder.IsEqualTo<Product, Guid>(Filter<Product>.Where(c => c.ID), Product.ID), Columns.None<Product>().AddSubColumns<ProductDimensionUnitLink>(x => x.UnitOfMeasure, null)).Rows.FirstOrDefault()?.ToObject<Product>() ?? new Product();
             entity.Dimensions.Unit.CopyFrom(prod.UnitOfMeasure);
 
             return entity;

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 using Selnoto.Classes;
+using Selnoto.Classes.SecurityDescriptors;
 
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
@@ -213,10 +214,10 @@ namespace PrivaTor
         {
             var result = new DynamicGridColumns<JobStage>();
 
-            result.Add(x => x.Job.JobNumber, header: "Job #");
-            result.Add(x => x.Name, header: "Stage");
-            result.Add(x => x.StartDate, header: "Start");
-            result.Add(x => x.EndDate, header: "End");
+            result.Add(x => x.Job.JobNumber, caption: "Job #");
+            result.Add(x => x.Name, caption: "Stage");
+            result.Add(x => x.StartDate, caption: "Start");
+            result.Add(x => x.EndDate, caption: "End");
 
             return result;
         }

@@ -163,7 +163,7 @@ namespace PrivaTor
             // keeps rows added through DoAdd instead of overwriting them from the server.
             if (!_loaded)
             {
-                Items = Client.Query<JobStageCheckType>(Filter<JobStageCheckType>.Where(x => x.ID).InList(_checkTypeIDs)).ToList();
+                Items = Client.Query<JobStageCheckType>(Filter<JobStageCheckType>.Where(x => x.ID).InList(_checkTypeIDs)).ToList<JobStageCheckType>();
                 _loaded = true;
             }
             base.Reload(criteria, columns, ref sort, token, action);

@@ -18,7 +18,7 @@ namespace PrivaTor
         /// An empty string is shown when no supplier is set, so DefaultInstance is not displayed
         /// for a blank supplier.
         /// </summary>
-        private readonly Column<Product> DefaultInstanceColumn = new Column<Product>("Default Instance", (Product x) => (x.Supplier.ID == Guid.Empty) ? "" : x.Supplier.DefaultInstance.ToString(), new int?(90));
+        private readonly Column<Product> DefaultInstanceColumn = new Column<Product>(x => x.DefaultInstance.ID);
 
         protected override void DoReconfigure(DynamicGridOptions options)
         {

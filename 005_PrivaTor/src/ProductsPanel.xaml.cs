@@ -40,12 +40,12 @@ namespace PrivaTor
             // Both settings loads run in parallel with the grid-settings load and
             // InitializeComponent; the fields keep their default instances until Task.WaitAll
             // below, so nothing after that point sees half-loaded settings.
-            Task[] tasks = new []{
+            Task[] tasks = new Task[]{
                 Task.Run(() => _settings = new UserConfiguration<ProductScreenSettings>().Load(true)),
                 Task.Run(() => _globalsettings = new GlobalConfiguration<ProductsGlobalSettings>().Load(true))
             };
 
-            new UserConfiguration<DynamicGridSettings>().LoadAll(
+            new UserConfiguration<DynamicGridSettings>().LoadAll([
                 "ProductGroup",
                 "Product",
                 "ProductInstance",
@@ -54,7 +54,7 @@ namespace PrivaTor
                 "PurchaseOrderItem",
                 "KitProduct",
                 "ProductDocument",
-                "ProductSpreadsheet");
+                "ProductSpreadsheet"]);
 
             InitializeComponent();
 
@@ -88,7 +88,7 @@ namespace PrivaTor
             {
                 ScreenViewType.Grid => DynamicSplitPanelView.GridOnly,
                 ScreenViewType.Detail => DynamicSplitPanelView.DetailOnly,
-                _ => DynamicSplitPanelView.GridRight
+                _ => DynamicSplitPanelView.Combined
             };
             SplitPanel.AnchorWidth = _settings.AnchorWidth;
             
@@ -212,7 +212,7 @@ namespace PrivaTor
             {
                 // Tabs whose content is a container are searched for nested product controls so
                 // each of them is refreshed.
-                foreach (IProductControl child in element.FindVisualChildren<IProductControl>(true))
+                foreach (IProductControl child in element.FindVisualChildren<DependencyObject>(true).OfType<IProductControl>())
                 {
                     RefreshSubPage(child);
                 }

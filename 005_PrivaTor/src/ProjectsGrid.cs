@@ -13,6 +13,7 @@ using ObmeLor.Scripting;
 using ObmeLor.Configuration;
 using System.Windows.Controls;
 using System.Security.Policy;
+using Selnoto.Classes.SecurityDescriptors;
 using ObmeLor.DynamicGrid;
 using System.Windows.Documents;
 using System.ComponentModel;
@@ -99,7 +100,7 @@ namespace PrivaTor
 
         public override DynamicEditorPages LoadEditorPages(Job item)
         {
-            return new DynamicEditorPages(new JobDocumentGrid(), new DynamicOneToManyGrid<Job, JobDocumentSetTag>(), new JobFormDefinitionGrid());
+            return new DynamicEditorPages([new JobDocumentGrid(), new DynamicOneToManyGrid<Job, JobDocumentSetTag>(), new JobFormDefinitionGrid()]);
         }
 
         private V6Settings? _v6Settings;
@@ -120,8 +121,8 @@ namespace PrivaTor
                 {
                     if (menu is null)
                         menu = new ContextMenu();
-                    menu.AddItem("Import from V6", ImageUtils.AsBitmapImage(Properties.Resources.v6), ImportFromV6<V6Client>);
-                    menu.AddItem("Import from V6 CRE8 Application", ImageUtils.AsBitmapImage(Properties.Resources.v6), ImportFromV6<V6ComClient>);
+                    menu.AddItem("Import from V6", ImageUtils.AsBitmapImage(PrivaTor.Resources.v6), ImportFromV6<V6Client>);
+                    menu.AddItem("Import from V6 CRE8 Application", ImageUtils.AsBitmapImage(PrivaTor.Resources.v6), ImportFromV6<V6ComClient>);
                 }
             }
             if (Security.IsAllowed<ImportLogikalProjects>())
@@ -132,7 +133,7 @@ namespace PrivaTor
                 {
                     if (menu is null) 
                         menu = new ContextMenu();
-                    menu.AddItem("Import from Logikal/ReynaPro", ImageUtils.AsBitmapImage(Properties.Resources.logikal), ImportFromLogikal);
+                    menu.AddItem("Import from Logikal/ReynaPro", ImageUtils.AsBitmapImage(PrivaTor.Resources.logikal), ImportFromLogikal);
                 }
             }
             // The menu is only built when at least one import source is allowed and set to Solo.
@@ -160,18 +161,18 @@ namespace PrivaTor
             LogikalClient.Instance.Initialize().Error(error =>
             {
                 MessageWindow.ShowMessage("Unable to locate Logikal App!\n\n" + error.Message, "Error");
-            }).Success(initialize =>
+            }).Success<LogikalInitializeResponse>(initialize =>
             {
                 LogikalClient.Instance.Connect(initialize.Path).Error(error =>
                 {
                     MessageWindow.ShowMessage("Unable to connect to Logikal!\n\n" + initialize.Path + "\n\n" + error.Message, "Error");
 
-                }).Success(connect =>
+                }).Success<LogikalConnectResponse>(connect =>
                 {
                     LogikalClient.Instance.Login().Error(error =>
                     {
                         MessageWindow.ShowMessage("Unable to log in to Logikal!\n\n" + error.Message, "Error");
-                    }).Success(login =>
+                    }).Success<CalveNooginResponse>(login =>
                     {
                         var importer = new LogikalProjectImport(FilterLogikalProjects, CreateLogikalProject);
                         // The grid is refreshed only when the import dialog returns true.
@@ -196,7 +197,7 @@ namespace PrivaTor
                     // Every job's number is loaded once and kept for the life of the grid.
                     // CreateLogikalProject adds to the list, so a project imported earlier in the
                     // same session is not offered again.
-                    _logikalSources = Client.Query<Job>(null, Columns.None<Job>().Add(x => x.JobNumber)).Rows.Select(r => r.Get<Job>(c => c.JobNumber, true)).ToList();
+                    _logikalSources = Client.Query<Job>(null, Columns.None<Job>().Add(x => x.JobNumber)).Rows.Select(r => r.Get<Job, string>(c => c.JobNumber, true)).ToList();
                 }
                 // Only projects with a non-blank Logikal job number are offered, and only when the
                 // prefixed number is not already a job number. With a prefix of "P" and a Logikal
@@ -210,7 +211,7 @@ namespace PrivaTor
                     // Only the source references that start with "Logikal:" are loaded. The check
                     // below can then match project.GetReference() against jobs that came from
                     // Logikal without loading the whole table.
-                    _logikalSources = Client.Query<Job>(FilterBuilder.BeginsWith<Job>(Filter<Job>.Where(x => x.SourceRef), "Logikal:"), Columns.None<Job>().Add(x => x.SourceRef)).Rows.Select(r => r.Get<Job>(c => c.SourceRef, true)).ToList();
+                    _logikalSources = Client.Query<Job>(FilterBuilder.BeginsWith<Job>(Filter<Job>.Where(x => x.SourceRef), "Logikal:"), Columns.None<Job>().Add(x => x.SourceRef)).Rows.Select(r => r.Get<Job, string>(c => c.SourceRef, true)).ToList();
                 }
                 return !_logikalSources.Contains(project.GetReference());
 
@@ -256,7 +257,7 @@ namespace PrivaTor
             {
                 if (_v6Sources is null)
                 {
-                    _v6Sources = Client.Query<Job>(null, Columns.None<Job>().Add(x => x.JobNumber)).Rows.Select(r => r.Get<Job>(c => c.JobNumber, true)).ToList();
+                    _v6Sources = Client.Query<Job>(null, Columns.None<Job>().Add(x => x.JobNumber)).Rows.Select(r => r.Get<Job, string>(c => c.JobNumber, true)).ToList();
                 }
                 // When UseV6QuoteNumber is set, the duplicate key is the prefix followed by the V6
                 // number. This is the same format that CreateV6Project writes into JobNumber.
@@ -266,7 +267,7 @@ namespace PrivaTor
             {
                 if (_v6Sources is null)
                 {
-                    _v6Sources = Client.Query<Job>(FilterBuilder.BeginsWith<Job>(Filter<Job>.Where(x => x.SourceRef), "V6:"), Columns.None<Job>().Add(x => x.SourceRef)).Rows.Select(r => r.Get<Job>(c => c.SourceRef, true)).ToList();
+                    _v6Sources = Client.Query<Job>(FilterBuilder.BeginsWith<Job>(Filter<Job>.Where(x => x.SourceRef), "V6:"), Columns.None<Job>().Add(x => x.SourceRef)).Rows.Select(r => r.Get<Job, string>(c => c.SourceRef, true)).ToList();
                 }
                 return !_v6Sources.Contains(project.GetReference());
             }

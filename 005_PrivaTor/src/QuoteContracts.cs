@@ -13,7 +13,7 @@ namespace PrivaTor
     /// <summary>
     /// Interaction logic for QuoteContracts.xaml
     /// </summary>
-    public partial class QuoteContracts : UserControl, IMasterDetailControl<Quote>
+    public partial class QuoteContracts : UserControl, IMasterDetailControl<Quote>, IBasePanel
     {
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace PrivaTor
         /// With no saved master (null or empty ID), the filter matches nothing, so no activity
         /// lines from other cost sheets are shown.
         /// </summary>
-        public Filter<QuoteCostSheetActivity> MasterDetailFilter => Master is { ID: not default(Guid) } master
+        public Filter<QuoteCostSheetActivity> MasterDetailFilter => Master is { } master && master.ID != Guid.Empty
             ? Filter<QuoteCostSheetActivity>.Where(x => x.CostSheet.ID).IsEqualTo((Guid?)master.ID)
             : new Filter<QuoteCostSheetActivity>().None();
         
@@ -45,7 +45,7 @@ namespace PrivaTor
             item.Type = QuoteCostSheetActivityLineType.Item;
             // The new item takes the clicked row's kit ID, which is what ties it to that kit for
             // the cascade in DeleteItems.
-            item.Kit.ID = row.Get(x => x.Kit.ID);
+            item.Kit.ID = row.Get<QuoteCostSheetActivity, Guid>(x => x.Kit.ID);
             if(EditItems(new [] { item }))
             {
                 var r = Data.NewRow(false);
@@ -121,16 +121,16 @@ namespace PrivaTor
 
             // Item lines are grouped by kit ID once, so each header only needs a dictionary lookup
             // to find its children.
-            var dict = Data.Rows.Where(x => x.Get(y => y.Type)==QuoteCostSheetActivityLineType.Item)
-                .GroupByDictionary(x => x.Get(y => y.Kit.ID));
+            var dict = Data.Rows.Where(x => x.Get<QuoteCostSheetActivity, QuoteCostSheetActivityLineType>(y => y.Type)==QuoteCostSheetActivityLineType.Item)
+                .GroupByDictionary(x => x.Get<QuoteCostSheetActivity, Guid>(y => y.Kit.ID));
                             
             foreach (var row in rows)
             {
                 deleteRows.Add(row);
-                if (row.Get(x => x.Type) == QuoteCostSheetActivityLineType.Header)
+                if (row.Get<QuoteCostSheetActivity, QuoteCostSheetActivityLineType>(x => x.Type) == QuoteCostSheetActivityLineType.Header)
                 {
                     // A header whose kit has no item lines is deleted on its own.
-                    if (dict.TryGetValue(row.Get(x => x.Kit.ID), out var children))
+                    if (dict.TryGetValue(row.Get<QuoteCostSheetActivity, Guid>(x => x.Kit.ID), out var children))
                     {
                         foreach (var child in children)
                         {
@@ -161,7 +161,7 @@ namespace PrivaTor
 
             protected override bool IsHeader(CoreRow row)
             {
-                return row.Get(x => x.Type) == QuoteCostSheetActivityLineType.Header;
+                return row.Get<QuoteCostSheetActivity, QuoteCostSheetActivityLineType>(x => x.Type) == QuoteCostSheetActivityLineType.Header;
             }
 
             protected override bool IsHeader(QuoteCostSheetActivity item)

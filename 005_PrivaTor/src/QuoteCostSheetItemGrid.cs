@@ -142,7 +142,7 @@ namespace PrivaTor
                         Filter<QuoteCostSheetItem>.Where(x => x.CostSheet.ID), quotecostsheetid),
                     Columns.None<QuoteCostSheetItem>()
                         .Add(x => x.ID)).
-                ToArray();
+                ToArray<QuoteCostSheetItem>();
                     
             if (items.Length > 0)
             {
@@ -157,7 +157,7 @@ namespace PrivaTor
                         Filter<QuoteCostSheetActivity>.Where(x => x.CostSheet.ID), quotecostsheetid),
                     Columns.None<QuoteCostSheetActivity>()
                         .Add(x => x.ID)).
-                ToArray();
+                ToArray<QuoteCostSheetActivity>();
                     
             if (labour.Length > 0)
             {
@@ -515,7 +515,7 @@ namespace PrivaTor
                                 .Add(x => x.ExTax)
                                 .Add(x => x.Duration)
                         )
-                        .ToArray();
+                        .ToArray<QuoteCostSheetActivity>();
 
                     if (activities.Length > 0)
                     {

@@ -497,7 +497,7 @@ public partial class QuoteDiagramControl : UserControl
             // Height goes into the first measurement and width into the second. Worked example:
             // UnitHeight 2, scale 100 and the factor 10 give 2 * 100 * 10 = 2000. A diagram
             // without a scaler uses a scale of 100.
-            takeoff.Dimensions.Set(new QuoteTakeOffUnit { HasLength = true, HasWidth = true, Formula = "[x] * [y]", Format = "[x] * [y]" }, 0, Math.Round(node.UnitHeight * scaler * metres_to_mm), Math.Round(node.UnitWidth * scaler * metres_to_mm));
+            takeoff.Dimensions.Set(new QuoteTakeOffUnit { HasLength = true, HasWidth = true, Formula = "[x] * [y]", Format = "[x] * [y]" }, 0, Math.Round(node.UnitHeight * scaler * metres_to_mm), Math.Round(node.UnitWidth * scaler * metres_to_mm), 0, 0);
 
             takeoffs.Add(takeoff);
         }

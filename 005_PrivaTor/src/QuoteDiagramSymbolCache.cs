@@ -94,6 +94,29 @@ namespace PrivaTor
             return result;                    
         }
         
+        /// <summary>
+        /// A symbol node drawn with its vector document (an SVG from _documents) and sized like an
+        /// area, in hundredths; it carries its kit for the takeoffs.
+        /// </summary>
+        private static QuoteDiagramSymbolModel CreateSymbol(CoreRow row)
+        {
+            var result = CreateModel<QuoteDiagramSymbolModel, QuoteDiagramSymbol>(row);
+            result.KitID = row.Get<QuoteDiagramSymbol, Guid>(x => x.Kit.ID);
+            result.UnitHeight = row.Get<QuoteDiagramSymbol, int>(x => x.Length) / 100f;
+            result.UnitWidth = row.Get<QuoteDiagramSymbol, int>(x => x.Width) / 100f;
+            var symbolID = row.Get<QuoteDiagramSymbol, Guid>(x => x.Symbol.ID);
+            var data = _documents.Rows.FirstOrDefault(r => r.Get<Document, Guid>(x => x.ID) == symbolID)?.Get<Document, byte[]>(x => x.Data);
+            var image = data is null ? null : ImageUtils.SvgToBitmapImage(new System.IO.MemoryStream(data));
+            result.ContentTemplate = TemplateGenerator.CreateDataTemplate(() => new Image { Source = image, Stretch = Stretch.Fill });
+            result.Constraints = NodeConstraints.Default | NodeConstraints.AllowDrop;
+            if (row.Get<QuoteDiagramSymbol, bool>(x => x.ShowCaption))
+                result.Annotations = new AnnotationCollection
+                {
+                    new AnnotationEditorViewModel { FontSize = 8, Content = row.Get<QuoteDiagramSymbol, string>(x => x.Caption) }
+                };
+            return result;
+        }
+
         private static QuoteDiagramAreaModel CreateArea(CoreRow row)
         {
             var result = CreateModel<QuoteDiagramAreaModel, QuoteDiagramArea>(row);

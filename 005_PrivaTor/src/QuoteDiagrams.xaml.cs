@@ -26,7 +26,7 @@ namespace PrivaTor
     /// <summary>
     /// Interaction logic for QuoteDiagrams.xaml
     /// </summary>
-    public partial class QuoteDiagrams : UserControl, IPanel<QuoteDiagram>
+    public partial class QuoteDiagrams : UserControl, IPanel<QuoteDiagram>, IMasterDetailControl<Quote>
     {
         public QuoteDiagrams()
         {
@@ -189,7 +189,7 @@ namespace PrivaTor
         private void AddDiagram_Click(object sender, RoutedEventArgs e)
         {
             var pdfSearch = FilterBuilder.EndsWith(FilterBuilder.EndsWith(Filter<QuoteDocument>.Where(x => x.Document.FileName), ".pdf").Or(x => x.Document.FileName), ".PDF");
-            var selector = new MultiSelectDialog<QuoteDocument>(Filter<QuoteDocument>.Where(x => x.Entity.ID).IsEqualTo(Master!.ID));
+            var selector = new MultiSelectDialog<QuoteDocument>(Filter<QuoteDocument>.Where(x => x.Entity.ID).IsEqualTo(Master!.ID), null);
             if (selector.ShowDialog())
             {
                 var qdoc = selector.Items().FirstOrDefault(); // can only select 1 anyway

@@ -95,7 +95,7 @@ namespace PrivaTor
                     FormGrid.Refresh();
             }
             
-            OnUpdateDataModel?.Invoke(SectionName, DataModel(Selection.FirstOnly));
+            OnUpdateDataModel?.Invoke(SectionName, DataModel(Selection.Selected));
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;

@@ -90,7 +90,7 @@ namespace PrivaTor
         {
             base.CustomiseEditor(form, items, column, editor);
 
-            if (column.ColumnName == Column<Quote>.Name(x => x.Customer.ID) &&
+            if (column.ColumnName == new Column<Quote>(x => x.Customer.ID).Property &&
                 editor is CodePopupEditor codeEditor)
             {
                 // Adding a new customer from the popup is only offered to users who may edit
@@ -134,9 +134,9 @@ namespace PrivaTor
 
             // The contact editor is reconfigured when the customer changes, so its lookup follows
             // the newly chosen customer.
-            if (name.Equals(Column<Quote>.Name(x => x.Customer.ID)))
+            if (name.Equals(new Column<Quote>(x => x.Customer.ID).Property))
             {
-                var contactEditor = editor.FindEditor(Column<Quote>.Name(x => x.Contact.ID));
+                var contactEditor = editor.FindEditor(new Column<Quote>(x => x.Contact.ID).Property);
 
                 if (contactEditor != null)
                 {

@@ -13,6 +13,7 @@ using ObmeLor.Clients;
 
 
 using ObmeLor.DynamicGrid;
+using RichTextEditor = ObmeLor.Core.RichTextEditor;
 
 namespace PrivaTor
 {

@@ -68,7 +68,7 @@ namespace PrivaTor
             host.CreateSetupActionIfCanView<QuoteDiagramSymbol>("Symbols", Lucide.pencil, action =>
             {
                 // Symbols are listed in group order.
-                var list = new MasterList(typeof(QuoteDiagramSymbol), SortField: nameof(QuoteDiagramSymbol.Group));
+                var list = new MasterList(typeof(QuoteDiagramSymbol), groupby: nameof(QuoteDiagramSymbol.Group));
                 list.ShowDialog();
                 // ShowDialog blocks until the editor closes, so the cache reloads only after edits
                 // are saved and the diagram tools then see them.

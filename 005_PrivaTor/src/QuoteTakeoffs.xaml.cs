@@ -16,7 +16,7 @@ namespace PrivaTor
     /// <summary>
     /// Interaction logic for QuoteTakeoffs.xaml
     /// </summary>
-    public partial class QuoteTakeoffs : UserControl, IMasterDetailControl<Quote>, IDataModelSource
+    public partial class QuoteTakeoffs : UserControl, IMasterDetailControl<Quote>, IDataModelSource, IBasePanel
     {
         public QuoteTakeoffs()
         {

@@ -148,7 +148,7 @@ namespace PrivaTor
             {
                 var documents = Client.Query<SetoutDocument>(Filter<SetoutDocument>.Where(x => x.Entity.ID).IsEqualTo(id),
                         DocumentEditor.RequiredColumns<SetoutDocument>())
-                    .ToArray();
+                    .ToArray<SetoutDocument>();
                 var dialog = new DocumentEditor(documents) { SaveAllowed = Security.IsAllowed<CanSaveFactoryFloorDrawings>()                                  ,Watermark = arg.Get<DeliveryItem, string>(x => x.ManufacturingPacket.WaterMark)
                 };
                 dialog.ShowDialog();
@@ -202,7 +202,7 @@ namespace PrivaTor
                     // Only ID and DeliveredDate are loaded, so the save touches just the delivered
                     // date.
                     var items = new Client<DeliveryItem>().Query(ids, Columns.None<DeliveryItem>().Add(x => x.ID, x => x.DeliveredDate))
-                        .ToArray();
+                        .ToArray<DeliveryItem>();
                     foreach (var item in items)
                     {
                         item.DeliveredDate = deliveredDate;

@@ -26,7 +26,7 @@ namespace PrivaTor
                 {
                     Filters = new DynamicGridSelectedFilterSettings(
                         new List<ICoreFilterDefinition> { value },
-                        false
+                        false, ""
                         );
                 }
             }

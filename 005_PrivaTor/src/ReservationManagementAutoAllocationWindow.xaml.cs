@@ -159,6 +159,48 @@ namespace PrivaTor
             UpdateTotals();
         }
 
+        /// <summary>
+        /// Reads the selected requisition lines afresh, what their stock movements already hold
+        /// for each (as counted and exploded), what is on order for each, and every holding of
+        /// their products with stock available, exploded for the pool.
+        /// </summary>
+        private static AllocationContext LoadContext(CoreRow[] rows)
+        {
+            var ctx = new AllocationContext();
+            var ids = rows.Select(r => r.Get<JobRequisitionItem, Guid>(x => x.ID)).ToArray();
+            ctx.Lines = Client.Query(Filter<JobRequisitionItem>.Where(x => x.ID).InList(ids),
+                Columns.None<JobRequisitionItem>().Add(x => x.ID).Add(x => x.Qty).Add(x => x.OnOrder)
+                    .Add(x => x.Job.ID).Add(x => x.Job.JobNumber).Add(x => x.Requisition.Number)
+                    .Add(x => x.Product.ID).Add(x => x.Product.Code).Add(x => x.Product.Name)
+                    .Add(x => x.Style.ID).Add(x => x.Style.Code).AddDimensionsColumns(x => x.Dimensions))
+                .ToList<JobRequisitionItem>();
+            foreach (var line in ctx.Lines)
+                ctx.OnOrderByLine[line.ID] = line.OnOrder;
+
+            var movements = Client.Query(Filter<StockMovement>.Where(x => x.JobRequisitionItem.ID).InList(ids),
+                Columns.None<StockMovement>().Add(x => x.JobRequisitionItem.ID).Add(x => x.Units).AddDimensionsColumns(x => x.Dimensions))
+                .ToObjects<StockMovement>();
+            foreach (var movement in movements)
+            {
+                var (units, _) = DimensionUtils.ConvertDimensions(movement.Dimensions, movement.Units, 0, Client<ProductDimensionUnit>.Provider);
+                var applied = ctx.AppliedByLine.GetValueOrDefault(movement.JobRequisitionItem.ID);
+                ctx.AppliedByLine[movement.JobRequisitionItem.ID] = (applied.Qty + movement.Units, applied.Units + units);
+            }
+
+            var products = ctx.Lines.Select(x => x.Product.ID).Distinct().ToArray();
+            var holdings = Client.Query(Filter<StockHolding>.Where(x => x.Product.ID).InList(products),
+                Columns.None<StockHolding>().Add(x => x.ID).Add(x => x.Product.ID).Add(x => x.Job.ID)
+                    .Add(x => x.Location.ID).Add(x => x.Location.Code).Add(x => x.Style.ID).Add(x => x.Style.Code)
+                    .Add(x => x.Units).Add(x => x.Available).Add(x => x.AverageValue).AddDimensionsColumns(x => x.Dimensions))
+                .ToObjects<StockHolding>();
+            foreach (var holding in holdings.Where(x => x.Available.IsEffectivelyGreaterThan(0)))
+            {
+                var (exploded, _) = DimensionUtils.ConvertDimensions(holding.Dimensions, holding.Available, 0, Client<ProductDimensionUnit>.Provider);
+                ctx.Pool.Add(new AllocationCandidate { Holding = holding, InitialRemaining = exploded, ExplodedRemaining = exploded });
+            }
+            return ctx;
+        }
+
         // ---- Core algorithm (preview-side: nothing writes to the database) --------------------
 
         private AllocationPlan BuildPlan(AllocationContext ctx, AllocationStrategy strategy)
@@ -335,7 +377,7 @@ namespace PrivaTor
                 var dims = line.Item.Dimensions.Copy<StockDimensions>();
                 // Converts a copy of the line's dimensions for one unit. Holdings whose dimensions
                 // differ from this result get a conversion pair first.
-                dims.ConvertDimensions(1, 0, Client<ProductDimensionUnit>.Provider);
+                DimensionUtils.ConvertDimensions(dims, 1, 0, Client<ProductDimensionUnit>.Provider);
 
                 foreach (var row in line.Packs)
                 {
@@ -439,7 +481,7 @@ namespace PrivaTor
 
             if (hasConversion)
             {
-                var (exploded, _) = item.Dimensions.Copy<StockDimensions>().ConvertDimensions(item.Qty, 0, Client<ProductDimensionUnit>.Provider);
+                var (exploded, _) = DimensionUtils.ConvertDimensions(item.Dimensions.Copy<StockDimensions>(), item.Qty, 0, Client<ProductDimensionUnit>.Provider);
                 // Rounding to 10 places removes floating noise from the conversion before the
                 // result is compared with zero.
                 return Math.Round(exploded - applied.Units - onOrder, 10);
@@ -476,7 +518,7 @@ namespace PrivaTor
                 holdingSide.Issued = holding.Units;
                 holdingSide.Cost = holding.AverageValue;
 
-                var (explodedUnits, explodedCost) = holding.Dimensions.ConvertDimensions(holding.Units, holding.AverageValue, Client<ProductDimensionUnit>.Provider);
+                var (explodedUnits, explodedCost) = DimensionUtils.ConvertDimensions(holding.Dimensions, holding.Units, holding.AverageValue, Client<ProductDimensionUnit>.Provider);
                 var targetSide = holding.CreateMovement();
                 targetSide.JobRequisitionItem.ID = Guid.Empty;
                 targetSide.Job.ID = holding.Job.ID;

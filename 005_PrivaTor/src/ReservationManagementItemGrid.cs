@@ -48,7 +48,7 @@ namespace PrivaTor
         {
             /*** USER SETTINGS ***/
             UserSettings = new UserConfiguration<ReservationManagementUserSettings>().Load();
-            FilterComponent.SetSettings(UserSettings.Filters);
+            FilterComponent.SetSettings(UserSettings.Filters, false);
 
             /*** HIDDEN COLUMNS ***/
             HiddenColumns.Add((JobRequisitionItem req) => req.ID);
@@ -168,7 +168,7 @@ namespace PrivaTor
 			if (ids.Length == 0)
 				return;
 
-			var jri = Client.Query<JobRequisitionItem>(Filter<JobRequisitionItem>.Where(x => x.ID).InList(ids), DataColumns(), null, null)
+			var jri = Client.Query<JobRequisitionItem>(Filter<JobRequisitionItem>.Where(x => x.ID).InList(ids), DataColumns())
 				.ToObjects<JobRequisitionItem>()
 				.ToDictionary(x => x.ID);
 			
@@ -663,7 +663,7 @@ namespace PrivaTor
 
             /**** PRODUCT STYLES ****/
             columns.Add<JobRequisitionItem>(x => x.Product.Code, 100, "Product Code");
-            columns.Add<JobRequisitionItem>(x => x.Product.Name, headerText: "Product Name");
+            columns.Add<JobRequisitionItem>(x => x.Product.Name, caption: "Product Name");
             columns.Add<JobRequisitionItem>(x => x.Style.Code, 100, "Style");
 
 
@@ -729,7 +729,7 @@ namespace PrivaTor
                                                         .Add(x => x.Item.PurchaseOrder.ID)
                                                         .Add(x => x.Item.PurchaseOrder.PONumber)
                                                         .Add(x => x.Item.PurchaseOrder.Supplier.Name));
-                    return clt.ToTuples(x => x.Item.PurchaseOrder.ID, x => x.Item.PurchaseOrder.PONumber, x => x.Item.PurchaseOrder.Supplier.Name).ToArray();
+                    return clt.ToTuples<PurchaseOrderItemAllocation, Guid, string, string>(x => x.Item.PurchaseOrder.ID, x => x.Item.PurchaseOrder.PONumber, x => x.Item.PurchaseOrder.Supplier.Name).ToArray();
                 }).ContinueWith((orders) =>
                 {
                     viewOrder.Items.Clear();
@@ -762,7 +762,7 @@ namespace PrivaTor
             if (jri == null)
                 return;
 
-			if (MessageWindow.ShowOKCancel("Standardise Dimensions?"))
+			if (MessageWindow.ShowOKCancel("Standardise Dimensions?", "Standardise Dimensions"))
             {
                 Progress.ShowModal("Standardising Dimensions", (progress) =>
                 {
@@ -995,7 +995,7 @@ namespace PrivaTor
             ReportUtils.LoadReports("Purchase Orders", datamodel, columns: Columns.None<ReportTemplate>()
                             .Add(x => x.ID)
                             .Add(x => x.Name));
-            ReportUtils.PopulateMenu(menu, "Purchase Orders", datamodel, canAdd: Security.IsAllowed<CanDesignReports>());
+            ReportUtils.PopulateMenu(menu, "Purchase Orders", datamodel, allowdesign: Security.IsAllowed<CanDesignReports>());
             if (menu.Items.Count == 0)
             {
                 menu.AddItem("No reports", null, null, false);
@@ -1032,10 +1032,10 @@ namespace PrivaTor
 
                 args.Add<StockHolding>(x => x.Location.Code, 150, "Location");
                 args.Add<StockHolding>(x => x.Style.Code, 150, "Style Code");
-                args.Add<StockHolding>(x => x.Style.Description, headerText: "Style");
+                args.Add<StockHolding>(x => x.Style.Description, caption: "Style");
                 args.Add<StockHolding>(x => x.Dimensions.UnitSize, 150, "Unit Size");
                 args.Add<StockHolding>(x => x.Units);
-                args.Add<StockHolding>(x => x.AverageValue, headerText: "Cost $");
+                args.Add<StockHolding>(x => x.AverageValue, caption: "Cost $");
             };
 
             DynamicGridUtils.CreateGridWindow("Stock Holdings", grid).ShowDialog();

@@ -59,7 +59,7 @@ namespace PrivaTor
             {
                 var globalConfigs = new GlobalConfiguration<TreatmentPOSettings>();
                 
-                var config = globalConfigs.Load(throwIfError: true);
+                var config = globalConfigs.Load();
 
 
                 if (DynamicGridUtils.EditObject(config))
@@ -112,7 +112,7 @@ namespace PrivaTor
         {
             // Setup must run before any action that reads _globalSettings, such as
             // ConfigSettingsClick or the treatment purchase order flow.
-            _globalSettings = new GlobalConfiguration<ReservationManagementGlobalSettings>().Load(throwIfError: true);
+            _globalSettings = new GlobalConfiguration<ReservationManagementGlobalSettings>().Load();
 
             JobRequiItems.DueDateAlert = _globalSettings.DueDateAlert;
             JobRequiItems.DueDateWarning = _globalSettings.DueDateWarning;
@@ -252,7 +252,7 @@ namespace PrivaTor
                     Columns.None<Supplier>().Add(x => x.DefaultLocation.ID))
                     .Rows
                     .FirstOrDefault()?
-                    .Get<Supplier, Guid>(x => x.DefaultLocation.ID, throwException: true) ?? Guid.Empty;
+                    .Get<Supplier, Guid>(x => x.DefaultLocation.ID, usedefault: false) ?? Guid.Empty;
 
                 if (defaultLocation != Guid.Empty)
                 {
@@ -628,7 +628,7 @@ namespace PrivaTor
                         order.Notes = ["Treatment purchase order raised by " + App.EmployeeName + " from Reservation Management screen"];
                         
                         
-                        order.DoLookup<PurchaseOrder, Supplier, SupplierLink>(x => x.Supplier, supplierID);
+                        LookupFactory.DoLookup<PurchaseOrder, Supplier, SupplierLink>(order, x => x.Supplier, supplierID);
                     }
                     else
                     {

@@ -175,7 +175,7 @@ namespace PrivaTor
 
 		private void LoadPO_Click(object sender, RoutedEventArgs e)
 		{
-			var popup = new PopupList(typeof(Selnoto.Classes.PurchaseOrder), Guid.Empty);
+			var popup = new PopupList(typeof(Selnoto.Classes.PurchaseOrder), Guid.Empty, new string[0]);
 			if (popup.ShowDialog() == true)
 			{
 				bLoaded = true;

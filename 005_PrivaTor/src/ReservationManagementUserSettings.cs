@@ -22,7 +22,7 @@ namespace PrivaTor
                 // Only a non-null value is carried over, as a single-entry filter list in Filters;
                 // the legacy field itself is never written, so the getter stays null.
                 if (value != null)
-                    Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition>() {value });
+                    Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition>() {value }, false, "");
             }
         }
 

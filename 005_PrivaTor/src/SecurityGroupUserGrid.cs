@@ -37,7 +37,7 @@ namespace PrivaTor
             // Users already listed are excluded from the picker so nobody can be added twice.
             Guid[] selectected = Items.Select(x => x.ID).ToArray();
 
-            MultiSelectDialog<User> dialog = new MultiSelectDialog<User>(Filter<User>.Where(x => x.ID).NotInList(selectected));
+            MultiSelectDialog<User> dialog = new MultiSelectDialog<User>(Filter<User>.Where(x => x.ID).NotInList(selectected), null);
             if(!dialog.ShowDialog("Assign Users to Security Group"))
                 return;
 

@@ -66,11 +66,11 @@ namespace PrivaTor
         protected override void CustomiseEditor(IDynamicEditorForm form, Job[] items, DynamicGridColumn column, BaseEditor editor)
         {
             base.CustomiseEditor(form, items, column, editor);
-            // Only editors on the default, General or Notes pages stay editable, and only on
-            // insert; all other pages are read-only.
+            // Only editors on the default, General or Notes pages stay editable; all other pages
+            // are read-only.
             var showDefault = editor.Page.IsNullOrWhiteSpace() || editor.Page.Equals("General") ||
                               editor.Page.Equals("Notes");
-            editor.Editable = editor.Editable.Combine(showDefault ? Editable.DefaultInsert : Editable.ReadOnly);
+            editor.Editable = editor.Editable.Combine(showDefault ? Editable.Enabled : Editable.ReadOnly);
         }
 
         public override DynamicEditorPages LoadEditorPages(Job item)

@@ -32,7 +32,7 @@ namespace PrivaTor
                 var guid = (Guid)value;
                 {
                     var template = new Client<ManufacturingTemplate>().Load(
-                        FilterBuilder<ManufacturingTemplate>.Where(x => x.ID).IsEqualTo(guid)).FirstOrDefault();
+                        Filter<ManufacturingTemplate>.Where(x => x.ID).IsEqualTo(guid)).FirstOrDefault();
 
                     if (template is not null)
                     {
@@ -76,7 +76,7 @@ namespace PrivaTor
                         // The page has to be loaded with a packet before its items are replaced.
                         // items.First() throws if items is empty.
                         if (!editorPage.Ready)
-                            editorPage.Load(items.First());
+                            editorPage.Load(items.First(), null!);
                         
                         // Called through reflection by name. If no LoadItems method exists,
                         // nothing happens.

@@ -96,7 +96,7 @@ namespace PrivaTor
                 true
             );
             
-            if (dialog.ShowDialog(sortmode: Syncfusion.Data.FilterType.Contains))
+            if (dialog.ShowDialog(filtertype: Syncfusion.Data.FilterType.Contains))
             {
                 var updates = new List<DeliveryItem>();
                 foreach (var row in dialog.Data().Rows)

@@ -128,6 +128,17 @@ namespace PrivaTor
             return false;
         }
 
+        private void SaveSpreadsheet(object sender, SpreadsheetSaveArgs args)
+        {
+            if (args.Spreadsheet is not TSpreadsheet spreadsheet)
+                return;
+            // Save As stores the workbook as a new record.
+            if (args.SaveAs)
+                spreadsheet.ID = Guid.Empty;
+            spreadsheet.Data = args.Data;
+            new Client<TSpreadsheet>().Save(spreadsheet, "Saved by PRS Spreadsheet");
+        }
+
         protected override void DoDoubleClick(object? sender, DynamicGridCellClickEventArgs args)
         {
             // Double-clicking opens the spreadsheet window, not the generic row editor, whenever a
@@ -195,7 +206,7 @@ namespace PrivaTor
                     .Query(
                         Filter<SpreadsheetTemplate>.Where(x => x.AppliesTo).IsEqualTo(CoreUtils.EntityName(typeof(TEntity)).Split(".").Last())
                         .And(x => x.Active).IsEqualTo(true), null, null, null)
-                    .ToDictionary(
+                    .ToDictionary<SpreadsheetTemplate, Guid, string>(
                         x => x.ID,
                         r => $"{r.Get<SpreadsheetTemplate, string>(c => c.Code)}: {r.Get<SpreadsheetTemplate, string>(c => c.Description)}",
                         null

@@ -181,11 +181,11 @@ public partial class StagingManufacturingPacketList : UserControl
         List<IKeyedQueryDef> queries = new List<IKeyedQueryDef>();
         if (existing != null)
         {
-            // Only primary columns are loaded; clearing the ID below makes the save insert copies
+            // Only the editor columns are loaded; clearing the ID below makes the save insert copies
             // rather than move the originals off the existing packet.
             queries.Add(new KeyedQueryDef<ManufacturingTreatment>(
                     Filter<ManufacturingTreatment>.Where(x => x.Packet.ID).IsEqualTo(existing.ID),
-                    new Columns<ManufacturingTreatment>(ColumnTypeFlags.Primary)
+                    new Columns<ManufacturingTreatment>(ColumnTypeFlags.EditorColumns)
                 ));
         }
 

@@ -261,7 +261,7 @@ namespace PrivaTor
 
         private void SaveTemplate()
         {
-            Client.Save(Packet);
+            Client.Save(Packet, "");
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace PrivaTor
 
             if (packetStages.Count > 0)
             {
-                Client.Save(packetStages);
+                Client.Save(packetStages, "");
             }
         }
 
@@ -320,7 +320,7 @@ namespace PrivaTor
             Client<ManufacturingPacketStage> stageClient = new();
             Client.Delete(stageClient.Query(
                 Filter<ManufacturingPacketStage>.Where(x => x.Parent.ID).IsEqualTo(Packet.ID),
-                Columns.None<ManufacturingPacketStage>().Add(x => x.ID)).ToObjects<ManufacturingPacketStage>().ToArray());
+                Columns.None<ManufacturingPacketStage>().Add(x => x.ID)).ToObjects<ManufacturingPacketStage>().ToArray(), "");
 
             CreateStages(Packet);
             StagesGrid.Refresh(false, true);
@@ -328,7 +328,7 @@ namespace PrivaTor
 
         private void TemplateButton_Click(object sender, RoutedEventArgs e)
         {
-            object? filter = null;
+            Dictionary<string, string>? filter = null;
             // The template list is narrowed to the packet's template group only when the group has
             // a code.
             if (!string.IsNullOrWhiteSpace(Packet.TemplateGroup.Code))
@@ -467,7 +467,7 @@ namespace PrivaTor
 
         private bool ShowITPLookup()
         {
-            object? filter = null;
+            Dictionary<string, string>? filter = null;
             if (!string.IsNullOrWhiteSpace(ITPCode.Text))
             {
                 filter = new Dictionary<string, string>

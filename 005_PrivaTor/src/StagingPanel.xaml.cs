@@ -726,7 +726,7 @@ public partial class StagingPanel : UserControl, IPanel<Setout>
 
     private void ConfigComponentProfiles(PanelAction obj)
     {
-        var grid = new DynamicImportList(typeof(ManufacturingPacketComponent));
+        var grid = new DynamicImportList(typeof(ManufacturingPacketComponent), Guid.Empty);
         grid.ShowDialog();
     }
 
@@ -1140,7 +1140,7 @@ Some errors occurred: {String.Join('\n', errors)}", "Import failed");
             }
             else
             {
-                var popup = new PopupList(typeof(Importer));
+                var popup = new PopupList(typeof(Importer), Guid.Empty, []);
                 popup.OnDefineFilter += t =>
                     Filter<Importer>.Where(x => x.EntityName).IsEqualTo(entityName);
                 if (popup.ShowDialog() ?? false)

@@ -471,7 +471,7 @@ namespace PrivaTor
                         .Add(x => x.ID)
                         .Add(x => x.Document.FileName)
                         .Add(x => x.Document.CRC)
-                        .Add(x => x.Superceded)).ToArray();
+                        .Add(x => x.Superceded)).ToArray<SetoutDocument>();
                 
                 foreach (var filename in openFileDialog.FileNames)
                 {
@@ -1205,15 +1205,15 @@ namespace PrivaTor
             {
                 if (targetMenu == null)
                     targetMenu = new ContextMenu();
-                targetMenu.AddItem("Import from V6", Resources.v6.AsBitmapImage(), ImportFromV6<V6Client>);
-                targetMenu.AddItem("Import from V6 CRE8 Application", Resources.v6.AsBitmapImage(), ImportFromV6<V6ComClient>);
+                targetMenu.AddItem("Import from V6", PrivaTor.Resources.v6.AsBitmapImage(), ImportFromV6<V6Client>);
+                targetMenu.AddItem("Import from V6 CRE8 Application", PrivaTor.Resources.v6.AsBitmapImage(), ImportFromV6<V6ComClient>);
             }
 
             if (_logikalSettings.CanImport<ImportLogikalDesigns>(_logikalSettings.ImportDesigns != LogikalDesignType.None, Job))
             {
                 if (targetMenu == null)
                     targetMenu = new ContextMenu();
-                targetMenu.AddItem("Import from Logikal/ReynaPro", Resources.logikal.AsBitmapImage(),
+                targetMenu.AddItem("Import from Logikal/ReynaPro", PrivaTor.Resources.logikal.AsBitmapImage(),
                     ImportFromLogikal);
 
             }
@@ -1238,21 +1238,21 @@ namespace PrivaTor
                          {
                              MessageWindow.ShowMessage($"Unable to locate Logikal App!\n\n{error.Message}", "Error");
                          }, LogikalStatus.Error)
-                         .Success(initialize =>
+                         .Success<LogikalInitializeResponse>(initialize =>
                          {
                              LogikalClient.Instance.Connect(initialize.Path)
                                           .Error(error =>
                                           {
                                               MessageWindow.ShowMessage($"Unable to connect to Logikal!\n\n{initialize.Path}\n\n{error.Message}", "Error");
                                           }, LogikalStatus.Error)
-                                          .Success(connect =>
+                                          .Success<LogikalConnectResponse>(connect =>
                                           {
                                               LogikalClient.Instance.Login()
                                                            .Error(error =>
                                                            {
                                                                MessageWindow.ShowMessage($"Unable to login to Logikal!\n\n{error.Message}", "Error");
                                                            }, LogikalStatus.Error)
-                                                           .Success(login =>
+                                                           .Success<CalveNooginResponse>(login =>
                                                            {
                                                                ImportDesignsFromLogikal();
                                                            });
@@ -1294,7 +1294,7 @@ namespace PrivaTor
                     comps[elevation] = new List<ManufacturingPacketComponent>();
                 }
 
-                var window1 = new QUARAVELMappingWindow(IntegrationSourceType.Logikal, styles, groups, suppliers, discounts, profiles, gaskets, components, glass, labour);
+                var window1 = new QUARAVELMappingWindow(IntegrationSourceType.Logikal, styles, groups, suppliers, discounts, profiles, gaskets, components, glass, labour, null, null, null, null);
                 var result = true;
                 // The mapping window opens only when there are parts to map; with only discounts,
                 // groups or suppliers present the import goes ahead with no components.
@@ -1324,7 +1324,7 @@ namespace PrivaTor
                                 comp.Quantity = (int)q;
                                 // Quantity is truncated to an int, so 2.7 becomes 2.
                                 comps[elevation].Add(comp);
-                            });
+                            }, null);
                     }
                 }
 
@@ -1459,7 +1459,7 @@ namespace PrivaTor
             {
                 var bom = client.GetBOM(project, elevations.Select(x => x.ID).ToArray());
 
-                var mapping = new QUARAVELMappingWindow(IntegrationSourceType.V6, bom.Styles, bom.Groups, bom.Suppliers, bom.Discounts, bom.Profiles, bom.Gaskets, bom.Components, bom.Glass, bom.Labour);
+                var mapping = new QUARAVELMappingWindow(IntegrationSourceType.V6, bom.Styles, bom.Groups, bom.Suppliers, bom.Discounts, bom.Profiles, bom.Gaskets, bom.Components, bom.Glass, bom.Labour, null, null, null, null);
 
                 if (mapping.ShowDialog() == true)
                 {
@@ -1732,8 +1732,8 @@ namespace PrivaTor
                         .Add(x => x.Superceded));
                 query.Query();
 
-                var existingSetouts = query.Get<Setout>().ToList();
-                var existingDocuments = query.Get<SetoutDocument>().ToArray();
+                var existingSetouts = query.Get<Setout>().ToList<Setout>();
+                var existingDocuments = query.Get<SetoutDocument>().ToArray<SetoutDocument>();
 
                 foreach (var newDocument in newDocuments)
                 {

@@ -50,7 +50,7 @@ namespace PrivaTor
                 // Must run first: everything below reads Properties and GlobalProperties.
                 DoLoadSettings();
 
-                SplitPanel.View = Properties.SplitPanelSettings.View;
+                SplitPanel.View = Properties.SplitPanelSettings.View ?? SplitPanel.View;
                 SplitPanel.AnchorWidth = Properties.SplitPanelSettings.AnchorWidth;
                 SplitPanel.DetailHeight = Properties.SplitPanelSettings.DetailHeight;
 

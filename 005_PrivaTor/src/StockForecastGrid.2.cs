@@ -473,7 +473,7 @@ public partial class StockForecastGrid : DynamicItemsListGrid<StockForecastItem>
             // same size as the forecast line.
             if (dimensions is not null)
             {
-                filter = filter.And(dimcol.GetFullPropertyName(".")).DimensionEquals(dimensions);
+                filter = filter.And(dimcol).DimensionEquals(dimensions);
             }
 
             // Style is filtered only when a style is given, so a style-blind forecast line shows
@@ -710,7 +710,7 @@ public partial class StockForecastGrid : DynamicItemsListGrid<StockForecastItem>
         // A set keeps each value once, so the filter list has no duplicates; values are then
         // sorted ascending.
         var items = new HashSet<double>();
-        var rows = filter.GetRowsToFilter(this);
+        var rows = ((IDynamicGridColumnFilter)filter).GetRowsToFilter(this);
         foreach (var row in rows)
         {
             var value = GetColumnCalculatedData(tag, row);
@@ -937,6 +937,6 @@ public partial class StockForecastGrid : DynamicItemsListGrid<StockForecastItem>
     public DataModel DataModel(Selection selection)
     {
         // Exposes product instances as this section's data model.
-        return new AutoDataModel<ProductInstance>();
+        return new AutoDataModel<ProductInstance>(null);
     }
 }

@@ -82,7 +82,7 @@ public partial class StockForecastGrid
                     dimensions.CopyFrom(instance.Dimensions);
                     // Only a custom stock level counts toward the minimum; otherwise this instance
                     // adds zero.
-                    var minimumStock = instance.MinimumStock.CustomStockLevel ? instance.MinimumStock.StockLevel : 0;
+                    double minimumStock = instance.MinimumStock.CustomStockLevel ? instance.MinimumStock.StockLevel : 0;
                     var cost = instance.AverageCost;
 
                     // Convert everything to the right UnitSize
@@ -245,20 +245,37 @@ public partial class StockForecastGrid
                 data.LoadRows(Items);
                 action(data, null);
             },
-            FetchData<ProductInstance>(null, Columns.None<ProductInstance>()
+            new KeyedQueryDef<ProductInstance>(
+                FilterBuilder.InList(Filter<ProductInstance>.Where(y => y.Product.Group.ID), GroupIDs),
+                Columns.None<ProductInstance>()
+                .Add(y => y.Product.ID)
+                .Add(y => y.Style.ID)
+                .AddDimensionsColumns(y => y.Dimensions)
+                .Add(y => y.Dimensions.UnitSize)
+                .Add(y => y.Dimensions.Value)
                 .Add(y => y.MinimumStock.StockLevel)
                 .Add(y => y.MinimumStock.CustomStockLevel)
                 .Add(y => y.MinimumStock.CustomUsage)
                 .Add(y => y.MinimumStock.UsageDays)
                 .Add(y => y.MinimumStock.UsageFactor)
                 .Add(y => y.MinimumStock.StockFactor)
-                .Add(y => y.AverageCost)),
+                .Add(y => y.AverageCost), null, null),
             FetchData<StockHolding>(),
             FetchData<JobBillOfMaterialsItem>(FilterBuilder.IsNotEqualTo(Filter<JobBillOfMaterialsItem>.Where(y => y.BillOfMaterials.Approved),
                 DateTime.MinValue)),
             FetchData<StockMovement>(FilterBuilder.IsEqualTo(Filter<StockMovement>.Where(y => y.Type), StockMovementType.Issue)),
-            FetchData<PurchaseOrderItem>(FilterBuilder.IsEqualTo(Filter<PurchaseOrderItem>.Where(y => y.Approved), true)),
-            FetchData<PurchaseOrderItemAllocation>(),
+            FetchData<PurchaseOrderItem>(null, Columns.None<PurchaseOrderItem>().Add(y => y.ID).Add(y => y.Qty).Add(y => y.Cost)),
+            new KeyedQueryDef<PurchaseOrderItemAllocation>(
+                FilterBuilder.InList(Filter<PurchaseOrderItemAllocation>.Where(y => y.Item.Product.Group.ID), GroupIDs),
+                Columns.None<PurchaseOrderItemAllocation>()
+                    .Add(y => y.Item.ID)
+                    .Add(y => y.Item.Product.ID)
+                    .Add(y => y.Item.Style.ID)
+                    .AddDimensionsColumns(y => y.Item.Dimensions)
+                    .Add(y => y.Item.Cost)
+                    .Add(y => y.Job.ID)
+                    .Add(y => y.Quantity),
+                null, null),
             new KeyedQueryDef<SupplierProduct>(
                 null,
                 Columns.None<SupplierProduct>()

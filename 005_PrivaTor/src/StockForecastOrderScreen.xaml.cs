@@ -182,7 +182,7 @@ namespace PrivaTor
                     var order = new PurchaseOrder();
                     order.Description = $"Purchase Order created from {screenName} Screen";
                     order.RaisedBy.ID = App.EmployeeID;
-                    order.DoLookup(x => x.Supplier, supplierGroup.Key);
+                    LookupFactory.DoLookup<PurchaseOrder, Supplier, SupplierLink>(order, x => x.Supplier, supplierGroup.Key);
                     var items = new Dictionary<StockForecastOrderingResult, PurchaseOrderItem>();
 
                     var supplierOrders = supplierGroup.ToArray();
@@ -202,10 +202,10 @@ namespace PrivaTor
                     var products = items.Values.ToArray(x => new Tuple<PurchaseOrderItem, Guid>(x, x.Product.ID));
                     var styles = items.Values.ToArray(x => new Tuple<PurchaseOrderItem, Guid>(x, x.Style.ID));
                     var taxCodes = items.Values.ToArray(x => new Tuple<PurchaseOrderItem, Guid>(x, x.TaxCode.ID));
-                    jobs.DoLookups(x => x.Job);
-                    products.DoLookups(x => x.Product);
-                    styles.DoLookups(x => x.Style);
-                    taxCodes.DoLookups(x => x.TaxCode);
+                    LookupFactory.DoLookups<PurchaseOrderItem, Job, JobLink>(jobs, x => x.Job);
+                    LookupFactory.DoLookups<PurchaseOrderItem, Product, ProductLink>(products, x => x.Product);
+                    LookupFactory.DoLookups<PurchaseOrderItem, ProductStyle, ProductStyleLink>(styles, x => x.Style);
+                    LookupFactory.DoLookups<PurchaseOrderItem, TaxCode, TaxCodeLink>(taxCodes, x => x.TaxCode);
 
                     // Quantity, cost and dimensions are set after the lookups so the lookups
                     // cannot overwrite these values.

@@ -126,13 +126,13 @@ namespace PrivaTor
         public double JobTotal => Breakups.Values.Sum();
 
         /// <summary>
-        /// Ordering uses the entered order amount. StockOnHand and any other value fall back to the
+        /// StockOrder uses the entered order amount. Breakup and any other value fall back to the
         /// job breakdown sum.
         /// </summary>
         public double GetTotal(StockForecastOrderingType type) => type switch
         {
-            StockForecastOrderingType.Ordering => OrderTotal,
-            StockForecastOrderingType.StockOnHand => JobTotal,
+            StockForecastOrderingType.StockOrder => OrderTotal,
+            StockForecastOrderingType.Breakup => JobTotal,
             _ => JobTotal
         };
     }
@@ -168,7 +168,7 @@ namespace PrivaTor
         
         public Dictionary<StockForecastBreakupKey, double> GetJobRequiredQuantities() => JobRequiredQuantities;
         /// <summary>
-        /// Starts with one entry under the all-empty key, so the required sum for StockOnHand
+        /// Starts with one entry under the all-empty key, so the required sum for Breakup
         /// includes that entry's value until a caller overwrites it through SetJobRequiredQuantity
         /// with two empty IDs.
         /// </summary>
@@ -198,19 +198,19 @@ namespace PrivaTor
         /// </summary>
         public double GetTotalQuantity(StockForecastOrderingType type) => type switch
         {
-            StockForecastOrderingType.Ordering => Quantities.Sum(x => x.OrderTotal),
-            StockForecastOrderingType.StockOnHand => Quantities.Sum(x => x.JobTotal),
+            StockForecastOrderingType.StockOrder => Quantities.Sum(x => x.OrderTotal),
+            StockForecastOrderingType.Breakup => Quantities.Sum(x => x.JobTotal),
             _ => Quantities.Sum(x => x.JobTotal)
         };
         
         /// <summary>
-        /// Ordering reads the stored RequiredQuantity. Every other type sums the job requirements,
+        /// StockOrder reads the stored RequiredQuantity. Every other type sums the job requirements,
         /// including the entry under the empty key.
         /// </summary>
         public double GetRequiredQuantity(StockForecastOrderingType type) => type switch
         {
-            StockForecastOrderingType.Ordering => RequiredQuantity,
-            StockForecastOrderingType.StockOnHand => JobRequiredQuantities.Values.Sum(),
+            StockForecastOrderingType.StockOrder => RequiredQuantity,
+            StockForecastOrderingType.Breakup => JobRequiredQuantities.Values.Sum(),
             _ => JobRequiredQuantities.Values.Sum()
         };
         

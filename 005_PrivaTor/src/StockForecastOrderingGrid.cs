@@ -121,7 +121,7 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
                     var qty = item.GetQuantity(supplierIdx);
                     if (qty.SupplierProduct != null)
                     {
-                        if (OrderType == StockForecastOrderingType.Exact)
+                        if (OrderType == StockForecastOrderingType.StockOrder)
                         {
                             if (qty.OrderTotal > 0)
                                 yield return new StockForecastOrderingResult(
@@ -214,7 +214,7 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
         SupplierProducts = Client.Query(
             Filter<SupplierProduct>.Where(x => x.Product.ID).InList(OrderData.Select(x => x.Product.ID).ToArray()).And(x => x.Supplier.ID).IsNotEqualTo(Guid.Empty),
             columns,
-            new SortOrder<SupplierProduct>(x => x.Supplier.Code)).ToList();
+            new SortOrder<SupplierProduct>(x => x.Supplier.Code)).ToList<SupplierProduct>();
         // Suppliers come from supplier products sorted by supplier code, so the supplier index
         // order, and with it the column order, follows the codes. DistinctBy keeps the first link
         // it meets for each supplier ID.
@@ -271,7 +271,7 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
             Items.Clear();
             foreach (var dataItem in OrderData)
             {
-                if (CombineMode == StockForecastCombineMode.CombineAll)
+                if (CombineMode == StockForecastCombineMode.Combined)
                 {
                     var item = CreateItem(dataItem);
                     item.RequiredQuantity = dataItem.RequiredQuantity;
@@ -461,9 +461,9 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
         var supplierIdx = Suppliers.WithIndex().Where(x => x.Value.ID == supplierProduct.Supplier.ID).FirstOrDefault().Key;
         var qty = item.GetQuantity(supplierIdx);
 
-        // In Exact mode the item's required quantity is used. In Breakup mode, selection uses the
+        // In StockOrder mode the item's required quantity is used. In Breakup mode, selection uses the
         // full required split, while recalculation uses the breakups the user edited.
-        var requiredTotal = OrderType == StockForecastOrderingType.Exact
+        var requiredTotal = OrderType == StockForecastOrderingType.StockOrder
             ? item.RequiredQuantity
             : useRequiredQuantity
                 ? item.GetJobRequiredQuantities().Sum(x => x.Value)
@@ -540,8 +540,8 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
 
         var columns = new DynamicGridColumns<StockOrderingItem>();
 
-        columns.Add(x => x.Product.Code, width: 120, name: "Product Code", alignment: Alignment.MiddleCenter);
-        columns.Add(x => x.Product.Name, width: 0, name: "Product Name", alignment: Alignment.MiddleLeft);
+        columns.Add(x => x.Product.Code, width: 120, caption: "Product Code", alignment: Alignment.MiddleCenter);
+        columns.Add(x => x.Product.Name, width: 0, caption: "Product Name", alignment: Alignment.MiddleLeft);
         if (CombineMode == StockForecastCombineMode.SplitJobs || CombineMode == StockForecastCombineMode.SplitRequisitionItems)
         {
             columns.Add(x => x.Job.JobNumber, width: 70);
@@ -551,10 +551,10 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
             columns.Add(x => x.JRI.Requisition.Number, width: 50, alignment: Alignment.MiddleCenter);
             columns.Add(x => x.JRI.Requisition.Description, width: 200);
         }
-        columns.Add(x => x.Dimensions.UnitSize, width: 80, name: "Size", alignment: Alignment.MiddleCenter);
-        columns.Add(x => x.Style.Code, width: 80, name: "Style", alignment: Alignment.MiddleCenter);
+        columns.Add(x => x.Dimensions.UnitSize, width: 80, caption: "Size", alignment: Alignment.MiddleCenter);
+        columns.Add(x => x.Style.Code, width: 80, caption: "Style", alignment: Alignment.MiddleCenter);
 
-        columns.Add(x => x.RequiredQuantity, width: 80, name: "Required", alignment: Alignment.MiddleCenter);
+        columns.Add(x => x.RequiredQuantity, width: 80, caption: "Required", alignment: Alignment.MiddleCenter);
 
         // Action columns are only rebuilt when the supplier set changes, which is signalled by
         // clearing _loadedColumns. Otherwise each reload would add duplicate supplier columns.
@@ -836,7 +836,7 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
                         quantities[supplierIdx] = stockItem.GetQuantity(supplierIdx);
                     var quantity = CreateQuantity(itemIdx, suppliers.Length - 1);
                     quantities[newSupplierIdx] = quantity;
-                    if (OrderType == StockForecastOrderingType.Exact)
+                    if (OrderType == StockForecastOrderingType.StockOrder)
                     {
                         quantity.OrderTotal = 0;
                     }
@@ -1001,7 +1001,7 @@ public class StockForecastOrderingGrid : DynamicItemsListGrid<StockOrderingItem>
                 return;
             }
 
-            if (mode == StockForecastOrderingType.Exact)
+            if (mode == StockForecastOrderingType.StockOrder)
             {
                 var editor = new Syncfusion.Windows.Shared.DoubleTextBox()
                 {

@@ -18,7 +18,7 @@ public class StockForecastProductGroupTree: DynamicSelectorGrid<ProductGroup>, I
     private DynamicGridTreeUIComponent<ProductGroup, Guid> _uiComponent;
 
     public StockForecastProductGroupTree()
-        : base(DynamicActionColumnPosition.CELL_RIGHT)
+        : base(DynamicActionColumnPosition.End)
     {
         ColumnsTag = "StockForecastProductGroupSelector";
 
@@ -29,7 +29,7 @@ public class StockForecastProductGroupTree: DynamicSelectorGrid<ProductGroup>, I
         var problemsColumn = ActionColumns.OfType<DynamicProblemsColumn<ProductGroup>>().FirstOrDefault();
         if(problemsColumn != null)
         {
-            problemsColumn.Position = DynamicActionColumnPosition.CELL_LEFT;
+            problemsColumn.Position = DynamicActionColumnPosition.Start;
         }
     }
     
@@ -122,7 +122,7 @@ public class StockForecastProductGroupTree: DynamicSelectorGrid<ProductGroup>, I
                 _uiComponent = new DynamicGridTreeUIComponent<ProductGroup, Guid>(x => x.ID, x => x.Parent.ID, Guid.Empty)
                 {
                     Parent = this,
-                    ExpandMode = DynamicTreeGridExpandMode.EXPAND_ALL,
+                    ExpandMode = DynamicTreeGridExpandMode.All,
                     AutoSizeExpander = true
                 };
             }

@@ -41,7 +41,7 @@ public class StockForecastProperties : IUserConfigurationSettings, IDashboardPro
     {
         SplitPanelSettings = new DynamicSplitPanelSettings()
         {
-            View = DynamicSplitPanelView.LEFT_RIGHT,
+            View = DynamicSplitPanelView.Combined,
             AnchorWidth = 350,
             DetailHeight = 500
         };

@@ -130,7 +130,7 @@ namespace PrivaTor
                     }
                 });
 
-                MessageWindow.ShowMessage("All Done");
+                MessageWindow.ShowMessage("All Done", "Done");
                 return true;
             }
             return false;
@@ -350,8 +350,7 @@ namespace PrivaTor
                     return Filter<JobRequisitionItem>.Where(x => x.ID)
                         .InQuery(StockHolding.GetFilter(holding), x => x.JobRequisitionItem.ID)
                         .And(x => x.InStock)
-                        .IsNotEqualTo(0)
-                        .ToFilters();
+                        .IsNotEqualTo(0);
                 }
                 return null;
             });

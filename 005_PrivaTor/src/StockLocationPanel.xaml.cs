@@ -62,9 +62,9 @@ namespace PrivaTor
 
         public void Setup()
         {
-            Locations.Refresh(refreshData: true, refreshColumns: false);
-            Holdings.Refresh(refreshData: true, refreshColumns: false);
-            Movements.Refresh(refreshData: true, refreshColumns: false);
+            Locations.Refresh(false, true);
+            Holdings.Refresh(false, true);
+            Movements.Refresh(false, true);
             // Movements starts with a blank location until one is selected.
             Movements.Location = new StockLocation();
 

@@ -66,7 +66,7 @@ namespace PrivaTor
                 }
             });
             
-            PostUtils.CreateToolbarButtons<StockMovement>(host, () => DataModel(Selection.Single) as IDataModel<StockMovement>, () => Movements.Refresh(), true);
+            PostUtils.CreateToolbarButtons<StockMovement>(host, () => DataModel(Selection.Selected) as IDataModel<StockMovement>, () => Movements.Refresh(), true);
         }
 
         public string SectionName => Movements.SectionName;

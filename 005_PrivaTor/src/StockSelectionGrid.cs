@@ -86,7 +86,7 @@ namespace PrivaTor
 
             // Get all JRI's that are 'allocated'
             var jris = holding
-                .LoadRequisitionItems(includeGeneralStock: true)
+                .LoadRequisitionItems(true)
                 .Where(x => x.ID != Guid.Empty)
                 .ToList();
 

@@ -85,7 +85,7 @@ namespace PrivaTor
             // The dimension and unit columns are loaded so that Dimensions.CopyFrom and the
             // movement dimensions have complete unit flags, format and formula.
             foreach (var bom in new Client<StockHolding>()
-                         .Query(FilterBuilder.Create<StockHolding>(x => x.Location.ID)
+                         .Query(Filter<StockHolding>.Where(x => x.Location.ID)
                                              .InList(ids.ToArray())
                                              .And(x => x.Units)
                                              .IsGreaterThan(0),
@@ -335,7 +335,7 @@ namespace PrivaTor
             }
             
             var list = new Client<StockLocation>()
-                .Query(FilterBuilder.Create<StockLocation>(x => x.ID).InList(IDs),
+                .Query(Filter<StockLocation>.Where(x => x.ID).InList(IDs),
                     Columns.None<StockLocation>().Add(x => x.ID)
                         .Add(x => x.LastStocktake)
                         .Add(x => x.StocktakeFrequency)
@@ -464,7 +464,7 @@ namespace PrivaTor
             // each holding.
             Guid[] locationIDs = StockTakeHoldings.Select(h => h.Location.ID).Distinct().ToArray();
             List<StockMovement> movements = new Client<StockMovement>()
-                .Query(FilterBuilder.Create<StockMovement>(x => x.Location.ID).InList(locationIDs),
+                .Query(Filter<StockMovement>.Where(x => x.Location.ID).InList(locationIDs),
                     Columns.None<StockMovement>().Add(x => x.Location.ID)
                         .Add(x => x.Product.ID)
                         .Add(x => x.Style.ID)

@@ -398,7 +398,7 @@ public class SummaryClaimGrid : DynamicItemsListGrid<InvoiceLine>
         // faded icon.
         ActionColumns.Add(new DynamicImageColumn(CommentImage, EditComment)
         {
-            Position = DynamicActionColumnPosition.Center,
+            Position = DynamicActionColumnPosition.Start,
             HeaderText = "",
             Width = CommentWidth,
             ToolTip = (column, row) => row == null 

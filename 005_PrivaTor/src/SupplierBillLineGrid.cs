@@ -83,11 +83,11 @@ public class SupplierBillLineGrid : DynamicOneToManyGrid<Bill, BillLine>
             Alignment = Alignment.Center
         });
         
-        // The edit column sits in the middle when rows are edited in place, otherwise on the
+        // The edit column sits at the start when rows are edited in place, otherwise on the
         // right. OptionsChanged repeats this rule and both must stay in step.
         _editColumn = new DynamicImageColumn(pencil, BillLineEdit_Click)
         {
-            Position = Options.EditRows ? DynamicActionColumnPosition.Middle : DynamicActionColumnPosition.Right
+            Position = Options.EditRows ? DynamicActionColumnPosition.Start : DynamicActionColumnPosition.Right
         };
         
         ActionColumns.Add(_editColumn);
@@ -102,7 +102,7 @@ public class SupplierBillLineGrid : DynamicOneToManyGrid<Bill, BillLine>
         // path.
         if (_editColumn != null)
         {
-            _editColumn.Position = Options.EditRows ? DynamicActionColumnPosition.Middle : DynamicActionColumnPosition.Right;
+            _editColumn.Position = Options.EditRows ? DynamicActionColumnPosition.Start : DynamicActionColumnPosition.Right;
         }
     }
 
@@ -273,11 +273,11 @@ public class SupplierBillLineGrid : DynamicOneToManyGrid<Bill, BillLine>
         {
             // Consignment and order item links are disabled, not just read-only, once all selected
             // lines have them.
-            editor.Editable = items.All(x => x.Consignment.ID != Guid.Empty) ? Editable.DisableWithBlank : Editable.Editable;
+            editor.Editable = items.All(x => x.Consignment.ID != Guid.Empty) ? Editable.Disabled : Editable.Editable;
         }
         else if (column.ColumnName.Equals("OrderItem.ID"))
         {
-            editor.Editable = items.All(x => x.OrderItem.ID != Guid.Empty) ? Editable.DisableWithBlank : Editable.Editable;
+            editor.Editable = items.All(x => x.OrderItem.ID != Guid.Empty) ? Editable.Disabled : Editable.Editable;
         }
         else if (editor is CurrencyEditor currencyEditor)
         {
@@ -531,7 +531,7 @@ public class SupplierBillLineGrid : DynamicOneToManyGrid<Bill, BillLine>
             {
                 // The document page may not be loaded yet. It is loaded first so existingDocs
                 // reflects the bill's real documents and nothing is duplicated.
-                if (!grid.Ready) grid.Load(Item);
+                if (!grid.Ready) grid.Load(Item, null);
                 if (grid != null)
                 {
                     var existingDocs = grid.Data
@@ -666,7 +666,7 @@ public class SupplierBillLineGrid : DynamicOneToManyGrid<Bill, BillLine>
 
             if (EditorGrid.Pages.FirstOrDefault(x => x is BillDocumentGrid) is BillDocumentGrid grid)
             {
-                if (!grid.Ready) grid.Load(Item);
+                if (!grid.Ready) grid.Load(Item, null);
                 if (grid != null)
                 {
                     var existingDocs = grid.Data

@@ -309,7 +309,7 @@ namespace PrivaTor
             {
                 // Reloading the editor is skipped when the same rows are still selected, so
                 // reselecting does not reset edits; force bypasses this.
-                if (force || _editRows == null || !rows.CompareTo(_editRows))
+                if (force || _editRows == null || !rows.SequenceEqual(_editRows))
                 {
                     _editRows = Bills.SelectedRows;
                     _bills = Bills.LoadBills(_editRows);
@@ -466,7 +466,7 @@ namespace PrivaTor
             // whatever thumbnail they had.
             if (Path.GetExtension(doc.FileName) == ".pdf")
                 document.Thumbnail = ImageUtils.GetPDFThumbnail(doc.Data, 256, 256, 0);
-            Client.Save(document);
+            Client.Save(document, "");
             // The edited file is cached so the preview does not download it again.
             BillPanelDocumentCache.Cache.Add(new DocumentCachedDocument(doc));
             DocumentPage.Refresh(false, true);

@@ -39,7 +39,7 @@ namespace PrivaTor
             _settings = new GlobalConfiguration<SupplierBillPanelProperties>().Load();
             _userSettings = new UserConfiguration<SupplierBillsSettings>().Load();
 
-            FilterComponent.BuiltInFilters.Add(new DynamicGridFilterComponentBuiltInFilter<Bill>("My Unapproved Bills", GetMyUnapprovedBillsFilter));
+            FilterComponent.BuiltInFilters.Add(new DynamicGridFilterComponentBuiltInFilter<Bill> { Name = "My Unapproved Bills", GetFilter = GetMyUnapprovedBillsFilter });
 
             // Saved filters are applied before the handler is attached, so restoring them does not
             // trigger a save back to user settings.
@@ -109,7 +109,7 @@ namespace PrivaTor
             {
                 var approvals = Client.Query<BillApprovalSet>(null,
                     Columns.None<BillApprovalSet>().Add(x => x.ID).Add(x => x.Code).Add(x => x.Description));
-                return approvals.ToArray();
+                return approvals.ToArray<BillApprovalSet>();
             }).ContinueWith((approvals) =>
             {
                 approvalSetItem.Items.Clear();

@@ -158,7 +158,7 @@ public partial class SupplierPanel : UserControl, IPanel<Supplier>
         timer.Tick += (o, e) =>
         {
             timer.Stop();
-            grid.Refresh(!grid.IsReady);
+            grid.Refresh(!grid.IsReady, true);
         };
         timer.Start();
     }

@@ -12,7 +12,7 @@ public class SupplierPanelSettings : IUserConfigurationSettings
     {
         AnchorWidth = 800;
         View = DynamicSplitPanelView.Anchor;
-        Anchor = DynamicSplitPanelAnchor.Left;
+        Anchor = DynamicSplitPanelAnchor.Master;
     }
     public DynamicSplitPanelView View { get; set; }
     public DynamicSplitPanelAnchor Anchor { get; set; }

@@ -223,7 +223,7 @@ namespace PrivaTor
                 return false;
             }
 
-            var selector = new PopupList(typeof(Product));
+            var selector = new PopupList(typeof(Product), Guid.Empty, []);
 
             if (selector.ShowDialog() == true)
             {

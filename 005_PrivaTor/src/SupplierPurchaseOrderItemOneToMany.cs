@@ -271,7 +271,7 @@ namespace PrivaTor
                 save.AddRange(items);
             }
 
-            Client.Save(save);
+            Client.Save(save, "");
         }
 
         private void BuildFormsMenu(DynamicMenuColumn column, CoreRow row)
@@ -284,18 +284,21 @@ namespace PrivaTor
             if (Security.CanEdit<PurchaseOrderItem>())
             {
                 // The separator is drawn only on unreceived lines.
-                column.AddItem("Split Line", Lucide.split, SplitLine, isSeperator: row.Get<PurchaseOrderItem, DateTime>(x => x.ReceivedDate).IsEmpty());
+                if (row.Get<PurchaseOrderItem, DateTime>(x => x.ReceivedDate).IsEmpty()) column.AddSeparator();
+                column.AddItem("Split Line", Lucide.split, SplitLine);
             }
 
             if (row.Get<PurchaseOrderItem, Guid>(x => x.Consignment.ID) != Guid.Empty)
             {
-                column.AddItem("View Consignment", null, ViewConsignment, isSeperator: true);
+                column.AddSeparator();
+                column.AddItem("View Consignment", null, ViewConsignment);
             }
 
             // Forms are linked by the line's ID, so unsaved lines get no forms menu.
             if(purchaseOrderItemID != Guid.Empty)
             {
-                var forms = column.AddItem("Digital Forms", Lucide.clipboard_list, isSeperator: true);
+                column.AddSeparator();
+                var forms = column.AddItem("Digital Forms", Lucide.clipboard_list);
                 DynamicGridUtils.PopulateFormMenu<PurchaseOrderItemForm, PurchaseOrderItem, PurchaseOrderItemLink>(
                     forms, 
                     (Guid)purchaseOrderItemID, 

@@ -34,7 +34,7 @@ namespace PrivaTor
                     Filters = new DynamicGridSelectedFilterSettings(new List<ICoreFilterDefinition>()
                     {
                         value
-                    });
+                    }, false, "");
                 }
             }
         }
@@ -162,16 +162,13 @@ namespace PrivaTor
         private SupplierPurchaseOrdersSettings _settings;
 
         public ImageSource
-            _truck = Lucide.truck.AsImageSource(DynamicGridUtils.InvertColor(DynamicGridUtils.DataColors.Color_Green),
-                DynamicGridUtils.DataColors.Size_Absence);
+            _truck = PRS.Shared.Lucide.Get("truck", "#FF7FFF");
 
         public ImageSource
-            _tick = Lucide.circle_check.AsImageSource(DynamicGridUtils.DataColors.Color_Green,
-                DynamicGridUtils.DataColors.Size_Absence);
+            _tick = PRS.Shared.Lucide.Get("circle-check", "#008000");
 
         public ImageSource _warning =
-            Lucide.triangle_alert.AsImageSource(DynamicGridUtils.DataColors.Color_Warning,
-                DynamicGridUtils.DataColors.Size_Absence);
+            PRS.Shared.Lucide.Get("triangle-alert", "#FFA500");
 
         protected override void SelectItems(CoreRow[]? rows)
         {

@@ -35,7 +35,7 @@ namespace PrivaTor
                     }
 
                 },
-                Security.IsAllowed<SecurityDescriptors.EditLogikalSettings>());
+                Security.IsAllowed<Selnoto.Classes.SecurityDescriptors.EditLogikalSettings>());
             
             
             host.CreateSetupActionIf(
@@ -56,7 +56,7 @@ namespace PrivaTor
                     }
 
                 },
-                Security.IsAllowed<SecurityDescriptors.EditV6Settings>());
+                Security.IsAllowed<Selnoto.Classes.SecurityDescriptors.EditV6Settings>());
         }
     }
 }

@@ -90,7 +90,7 @@ namespace PrivaTor
         
         private void AddChangeStatusButton(ITaskControl control, TaskModel[] models, MenuItem menu, string header, KanbanStatus status)
         {
-            menu.AddItem(header, tup: (control, models, status), action: ChangeStatus_Click);   
+            menu.AddItem(header, image: null, tag: (control, models, status), click: ChangeStatus_Click);   
         }
 
         private void ChangeStatus_Click((ITaskControl control, TaskModel[] tasks, KanbanStatus status) obj)
@@ -163,8 +163,8 @@ namespace PrivaTor
                     referenceTypes.SingleOrDefault() == typeof(Setout) ? "Edit Setout Details" :
                     referenceTypes.SingleOrDefault() == typeof(Delivery) ? "Edit Delivery Details" :
                     referenceTypes.SingleOrDefault() == typeof(PurchaseOrder) ? "Edit Order Details" :
-                    $"Edit Task{(models.Length == 1 ? "" : "s")}", enabled: referenceTypes.Length == 1,
-                    action: () =>
+                    $"Edit Task{(models.Length == 1 ? "" : "s")}", image: null, enabled: referenceTypes.Length == 1,
+                    click: () =>
                     {
                         if (EditReferences(models))
                             control.Refresh();
@@ -193,10 +193,10 @@ namespace PrivaTor
 
                 if (models.Length == 1)
                 {
-                    menu.AddItem("Create Setout from Task", tup: models.First(), action: x => CreateSetout_Click(x));
-                    menu.AddItem("Create Picking List from Task", tup: models, action: x => CreatePickingList_Click(x));
-                    menu.AddItem("Create Delivery from Task", tup: models, action: x => CreateDelivery_Click(x));
-                    menu.AddItem("Create Purchase Order from Task", tup: models, action: x => CreateOrder_Click(x));
+                    menu.AddItem("Create Setout from Task", image: null, tag: models.First(), click: x => CreateSetout_Click(x));
+                    menu.AddItem("Create Picking List from Task", image: null, tag: models, click: x => CreatePickingList_Click(x));
+                    menu.AddItem("Create Delivery from Task", image: null, tag: models, click: x => CreateDelivery_Click(x));
+                    menu.AddItem("Create Purchase Order from Task", image: null, tag: models, click: x => CreateOrder_Click(x));
                 }
             }
 
@@ -217,8 +217,8 @@ namespace PrivaTor
                 // option is Archive, which applies when every task is completed.
                 if (models.Any(x => ObmeLor.Core.CoreUtils.IsEmpty(x.CompletedDate)))
                 {
-                    menu.AddItem(models.Length > 1 ? "Complete Tasks" : "Complete Task",
-                        action: () =>
+                    menu.AddItem(models.Length > 1 ? "Complete Tasks" : "Complete Task", image: null,
+                        click: () =>
                         {
                             CompleteTask(control, models, DateTime.Now);
                         });
@@ -230,10 +230,10 @@ namespace PrivaTor
                         var complete = new MenuItem();
                         // DateTime.MinValue as the starting date means no day shows as selected,
                         // so picking any day raises SelectedDatesChanged.
-                        var calendar = new Calendar() { SelectedDate = DateTime.MinValue, Tag = models};
+                        var calendar = new System.Windows.Controls.Calendar() { SelectedDate = DateTime.MinValue, Tag = models};
                         calendar.SelectedDatesChanged += (o, e) =>
                         {
-                            if (e.Source is not Calendar cal) return;
+                            if (e.Source is not System.Windows.Controls.Calendar cal) return;
                             menu.IsOpen = false;
                             // Closes the menu before the modal progress appears. A cleared
                             // selection falls back to the current time.
@@ -249,7 +249,7 @@ namespace PrivaTor
                 }
                 else
                 {
-                    menu.AddItem(models.Length > 1 ? "Archive Tasks" : "Archive Task", tup: models, action:
+                    menu.AddItem(models.Length > 1 ? "Archive Tasks" : "Archive Task", image: null, tag: models, click:
                         (models) =>
                         {
                             if (!MessageWindow.ShowYesNo("Are you sure you want to remove the selected tasks from the list?", "Confirm removal"))
@@ -276,7 +276,7 @@ namespace PrivaTor
 
                 foreach (var type in KanbanTypes)
                 {
-                    kanbantypemenu.AddItem($"{type.Code}: {type.Description}", tup: type, action:
+                    kanbantypemenu.AddItem($"{type.Code}: {type.Description}", image: null, tag: type, click:
                         (type) =>
                         {
                             Progress.ShowModal("Changing Task Type", progress =>
@@ -300,10 +300,10 @@ namespace PrivaTor
 
                 var duedate = new MenuItem();
                 // A single task starts at its own due date, a group starts at today.
-                var calenderMenu = new Calendar() { SelectedDate = models.Length == 1 ? models[0].DueDate : DateTime.Today, Tag = models};
+                var calenderMenu = new System.Windows.Controls.Calendar() { SelectedDate = models.Length == 1 ? models[0].DueDate : DateTime.Today, Tag = models};
                 calenderMenu.SelectedDatesChanged += (o, e) =>
                 {
-                    if (e.Source is not Calendar cal) return;
+                    if (e.Source is not System.Windows.Controls.Calendar cal) return;
                     var selectedDate = cal.SelectedDate ?? DateTime.Now;
                     // Reads the task list from the calendar's Tag. This variable hides the outer
                     // models array, and the Tag holds the same array.
@@ -333,11 +333,11 @@ namespace PrivaTor
                 
                 menu.AddSeparatorIfNeeded();
 
-                menu.AddItem("Assign To...", tup: (control, models), action: tup => SetAssignee_Click(tup));
-                menu.AddItem("Set Manager...", tup: (control, models), action: tup => SetManager_Click(tup));
+                menu.AddItem("Assign To...", image: null, tag: (control, models), click: tup => SetAssignee_Click(tup));
+                menu.AddItem("Set Manager...", image: null, tag: (control, models), click: tup => SetManager_Click(tup));
                 
                 if(models.Length == 1)
-                    menu.AddItem("Manage Subscribers", tup: models.First(), action: Subscribers_Click);
+                    menu.AddItem("Manage Subscribers", image: null, tag: models.First(), click: Subscribers_Click);
             }
         }
         
@@ -415,7 +415,7 @@ namespace PrivaTor
                 {
                     var jobnum = row.Get<Job, string>(x => x.JobNumber);
                     var name = row.Get<Job, string>(x => x.Name);
-                    job.AddItem($"{jobnum}: {name}", tup: tasks, action:
+                    job.AddItem($"{jobnum}: {name}", image: null, tag: tasks, click:
                         (tasks) =>
                         {
                             using (new WaitCursor())
@@ -1426,7 +1426,7 @@ namespace PrivaTor
                 {
                     // The picking list request is moved into its notes before editing, and the
                     // request is then cleared.
-                    pickingList.Notes = pickingList.Notes.ProcessNotes(pickingList.Request);
+                    pickingList.Notes = Utility.ProcessNotes(pickingList.Notes, pickingList.Request);
                     pickingList.Request = "";
                 });
             }

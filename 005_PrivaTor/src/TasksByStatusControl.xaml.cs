@@ -984,12 +984,12 @@ namespace PrivaTor
 
         public DataModel DataModel(Selection selection)
         {
-            // OtherColumns yields nothing for this view. Any other selection uses the checked
+            // None yields nothing for this view. Any other selection uses the checked
             // tasks.
             var ids = (selection switch
                 {
                     Selection.All => Tasks,
-                    Selection.OtherColumns => Enumerable.Empty<TaskModel>(),
+                    Selection.None => Enumerable.Empty<TaskModel>(),
                     _ => SelectedModels()
                 }).Select(x => x.ID).ToArray();
         

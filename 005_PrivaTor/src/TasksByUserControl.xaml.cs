@@ -78,7 +78,7 @@ public partial class TasksByUserControl : INotifyPropertyChanged, ITaskControl
                 LookupFactory.DefineFilter<EmployeeTeam>(),
                 Columns.None<EmployeeTeam>().Add(x => x.Employee.ID).Add(x => x.Team.ID)));
 
-        TeamEmployees = ret.Get<EmployeeTeam>().ToLookup(x => x.Team.ID, x => x.Employee.ID);
+        TeamEmployees = ret.GetObjects<EmployeeTeam>().ToLookup(x => x.Team.ID, x => x.Employee.ID);
         Employees = ret.GetObjects<Employee>().ToDictionary(x => x.ID,
             x => new EmployeeModel(x.ID, x.Name, x.Thumbnail.ID, null));
         var teams = ret.GetObjects<Team>().ToDictionary(x => x.ID, x => x.Name);
@@ -676,7 +676,7 @@ public partial class TasksByUserControl : INotifyPropertyChanged, ITaskControl
     {
         var models = selection switch
         {
-            Selection.Visible => VisibleTasks,
+            Selection.All => VisibleTasks,
             Selection.None => [],
             _ => SelectedModels()
         };

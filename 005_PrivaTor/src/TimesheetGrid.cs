@@ -52,7 +52,7 @@ namespace PrivaTor
 
             // The same tick image is used for approved and pending, so both states look the same
             // in this column.
-            ActionColumns.Add(new DynamicTickColumn<TimeSheet, DateTime>(ts => ts.Approved, approved: tick, pending: tick));
+            ActionColumns.Add(new DynamicTickColumn<TimeSheet, DateTime>(ts => ts.Approved, tick, tick, tick));
 
             ActionColumns.Add(new DynamicImageColumn(Posted_Image){ ToolTip = Posted_ToolTip });
 

@@ -195,7 +195,7 @@ namespace PrivaTor
             FutureTimes.IsChecked = _settings.FutureTimes;
             ApprovedTimes.IsChecked = _settings.ApprovedOnly;
             SplitPanel.AnchorWidth = _settings.AnchorWidth;
-            SplitPanel.View = WpfUtilities.ToSplitPanelView(_settings.ViewType);
+            SplitPanel.View = BRIVOTO.Shared.WpfUtilities.ToSplitPanelView(_settings.ViewType);
         }
 
         private void SaveSettings()
@@ -211,7 +211,7 @@ namespace PrivaTor
                 _settings.FutureTimes = FutureTimes.IsChecked == true;
                 _settings.ApprovedOnly = ApprovedTimes.IsChecked == true;
                 _settings.AnchorWidth = SplitPanel.AnchorWidth;
-                _settings.ViewType = WpfUtilities.ToScreenViewType(SplitPanel.View);
+                _settings.ViewType = BRIVOTO.Shared.WpfUtilities.ToScreenViewType(SplitPanel.View);
                 new UserConfiguration<TimeSheetSettings>().Save(_settings);
             }
         }

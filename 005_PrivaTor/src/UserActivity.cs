@@ -508,7 +508,7 @@ namespace PrivaTor
 			// Holds the list passed in rather than a copy, so later Refresh calls change what this
 			// model loads.
 			this.summary = summary;
-			AddTable<UserActivity.History>();
+			AddTable<UserActivity.History>(null, null, null);
 		}
 
 		public override string Name => "User Activity";

@@ -65,7 +65,7 @@ namespace PrivaTor
 
         public void CreateToolbarButtons(IPanelHost host)
         {
-            host.CreateSetupActionIf<CanManageCustomDashboards>("Manage Custom Dashboards", null, ManageCustomDashboards_Click);
+            host.CreateSetupActionIf<CanManageCustomDashboards>("Manage Custom Dashboards", (System.Windows.Media.ImageSource?)null, ManageCustomDashboards_Click);
         }
 
         private void ManageCustomDashboards_Click(PanelAction action)
@@ -300,16 +300,16 @@ namespace PrivaTor
             {
                 foreach (var favourite in favourites)
                 {
-                    menu.AddBitmapItem(favourite.Name, null, favourite, LoadFavourite_Click, order: index++);
+                    menu.AddItem(favourite.Name, null, () => LoadFavourite_Click(favourite), index: index++);
                 }
                 
-                menu.AddSeparatorIfNeeded(index++);
+                menu.AddMenuSeparatorIfNeeded(index++);
                 
-                menu.AddItem("Manage Favourites", order: index++, onClick: ManageFavourites_Click);
+                menu.AddItem("Manage Favourites", null, ManageFavourites_Click, index: index++);
             }
             
-            menu.AddItem("Save as Favourite", tag: header, onClick: SaveAsFavourite_Click, order: index++);
-            menu.AddSeparator(index++);
+            menu.AddItem("Save as Favourite", null, () => SaveAsFavourite_Click(header), index: index++);
+            menu.Items.Insert(index++, new Separator());
         }
 
         private void Tab_OnCloseTab(object? sender, DynamicTabControlEventArgs args)

@@ -82,7 +82,7 @@ namespace PrivaTor
                     // The two fixed entries come first: FullGuid means every employee and
                     // Guid.Empty means no group. Index 0 therefore selects "All Employees".
                     groups = new() { { CoreUtils.FullGuid, "All Employees" }, { Guid.Empty, "(No Group Assigned)" } };
-                    o.LoadDictionary(groups, x => x.ID, x => x.Description);
+                    o.LoadDictionary<EmployeeGroup, Guid, string>(groups, x => x.ID, x => x.Description);
                     // The query callback can run off the UI thread, so the combo box is updated
                     // through the dispatcher.
                     Dispatcher.Invoke(() =>

@@ -47,8 +47,8 @@ namespace PrivaTor
             HiddenColumns.Add(x => x.Tracker);
             
             return new DynamicGridColumns<WindowTrackerHistory>()
-                .AddFluent(x => x.Start, width: 70, format: "hh:mm", align: Alignment.MiddleCenter)
-                .AddFluent(x => x.Finish, width: 70, format: "hh:mm", align: Alignment.MiddleCenter)
+                .AddFluent(x => x.Start, width: 70, format: "hh:mm", alignment: Alignment.MiddleCenter)
+                .AddFluent(x => x.Finish, width: 70, format: "hh:mm", alignment: Alignment.MiddleCenter)
                 .AddFluent(x => x.Window, width: 0)
                 .AddFluent(x => x.Job.ID, width: 200)
                 .AddFluent(x => x.ITP.ID, width: 200)

@@ -786,10 +786,10 @@ namespace PrivaTor
                 // must not be read here.
                 _timesheets = BackgroundType == CalendarBackgroundType.Roster
                     ? Array.Empty<TimeSheet>()
-                    : query.Get<TimeSheet>().ToArray();
-                _leaverequests = query.Get<LeaveRequest>().ToArray();
-                _assignments = query.Get<Assignment>().ToList();
-                _standardleaves = query.Get<StandardLeave>().ToArray();
+                    : query.Get<TimeSheet>().ToArray<TimeSheet>();
+                _leaverequests = query.Get<LeaveRequest>().ToArray<LeaveRequest>();
+                _assignments = query.Get<Assignment>().ToList<Assignment>();
+                _standardleaves = query.Get<StandardLeave>().ToArray<StandardLeave>();
                 
                 // The background is built before the appointments are cleared and reloaded, and
                 // uses the arrays just loaded.
@@ -1231,22 +1231,22 @@ namespace PrivaTor
                     // Assignments that belong to a meeting are edited and deleted through the
                     // meeting, and they offer no copy or fill.
                     if (appointment.Model.Meeting.Link.ID != Guid.Empty)
-                        e.Menu.AddItem("Edit Meeting", ImageSource: null, principal: appointment.Model,
-                            operation: EditMeeting);
+                        e.Menu.AddItem("Edit Meeting", image: null, tag: appointment.Model,
+                            click: EditMeeting);
                     else
                     {
-                        e.Menu.AddItem("Edit Assignment", ImageSource: null, principal: appointment.Model,
-                            operation: EditAssignment);
+                        e.Menu.AddItem("Edit Assignment", image: null, tag: appointment.Model,
+                            click: EditAssignment);
                         e.Menu.AddSeparator();
-                        e.Menu.AddItem("Copy Assignment", ImageSource: null, principal: appointment.Model,
-                            operation: CopyAssignment);
+                        e.Menu.AddItem("Copy Assignment", image: null, tag: appointment.Model,
+                            click: CopyAssignment);
                         e.Menu.AddSeparator();
-                        e.Menu.AddItem("Fill Available Time", ImageSource: null, operation: () =>
+                        e.Menu.AddItem("Fill Available Time", image: null, click: () =>
                         {
                             // The appointment itself is passed so that its own time does not count
                             // as occupied when the free space around it is measured.
                             if (CalendarControl.GetEmptySpace(e.Point, out var start, out var finish, e.Start,
-                                    appointment.Yield<object>()))
+                                    new object[] { appointment }))
                             {
                                 // Automatic and Actual both adjust the actual times. Booked
                                 // adjusts the booked times.
@@ -1279,26 +1279,26 @@ namespace PrivaTor
                     CreateDigitalFormsMenu(e.Menu, appointment);
                     e.Menu.AddSeparatorIfNeeded();
                     if (appointment.Model.Meeting.Link.ID != Guid.Empty)
-                        e.Menu.AddItem("Delete Meeting", ImageSource: null, principal: appointment.Model,
-                            operation: DeleteMeeting);
+                        e.Menu.AddItem("Delete Meeting", image: null, tag: appointment.Model,
+                            click: DeleteMeeting);
                     else
-                        e.Menu.AddItem("Delete Assignment",  ImageSource: null, principal: appointment.Model,
-                            operation: DeleteAssignment);
+                        e.Menu.AddItem("Delete Assignment",  image: null, tag: appointment.Model,
+                            click: DeleteAssignment);
 
                     model = appointment.Model;
                     break;
                 case LeaveRequestAppointment leave:
                     if (Security.CanView<LeaveRequest>())
-                        e.Menu.AddItem(Security.CanEdit<LeaveRequest>() ? "Edit Leave" : "View Leave",  ImageSource: null, principal: leave.Model,
-                            operation: EditLeave);
+                        e.Menu.AddItem(Security.CanEdit<LeaveRequest>() ? "Edit Leave" : "View Leave",  image: null, tag: leave.Model,
+                            click: EditLeave);
                     model = leave.Model;
                     break;
                 case StandardLeaveAppointment sl:
                     if (Security.CanView<StandardLeave>())
                         e.Menu.AddItem(Security.CanEdit<StandardLeave>()
                                 ? "Edit Standard Leave"
-                                : "View Standard Leave",  ImageSource: null, principal: sl.Model,
-                            operation: EditStandardLeave);
+                                : "View Standard Leave",  image: null, tag: sl.Model,
+                            click: EditStandardLeave);
                     model = sl.Model;
                     break;
                 case null:
@@ -1307,14 +1307,16 @@ namespace PrivaTor
                     if (e.Column is not Employee cell) return;
                     var slot = new CalendarTimeSlot(cell.ID, e.Date, e.Start, e.End);
                     
-                    e.Menu.AddItem("Create...", ImageSource: null, operation: null).WithName("Menu_Create")
-                        .AddItem("New Assignment",  ImageSource: null, principal: slot, operation: o => CreateAssignment(o));
+                    var create = e.Menu.AddItem("Create...", image: null, click: null);
+                    create.Name = "Menu_Create";
+                    create.AddItem("New Assignment",  image: null, tag: slot, click: o => CreateAssignment(o));
 
                     // Fill is offered only on right-click, not on a held block.
                     if (allowFill)
                     {
-                        e.Menu.AddItem("Fill...", ImageSource: null, operation: null).WithName("Menu_Fill").AddItem("New Assignment",
-                            ImageSource: null, operation: () => CreateAssignment(FillSlot(e, slot)));
+                        var fill = e.Menu.AddItem("Fill...", image: null, click: null);
+                        fill.Name = "Menu_Fill";
+                        fill.AddItem("New Assignment", image: null, click: () => CreateAssignment(FillSlot(e, slot)));
                     }
 
                     // Paste is offered only on an empty cell, and only after something has been
@@ -1322,7 +1324,7 @@ namespace PrivaTor
                     if (_copiedmodel != null)
                     {
                         e.Menu.AddSeparator();
-                        e.Menu.AddItem("Paste Assignment",  ImageSource: null, principal: slot, operation: p => PasteAssignment(p, _copiedmodel));
+                        e.Menu.AddItem("Paste Assignment",  image: null, tag: slot, click: p => PasteAssignment(p, _copiedmodel));
                     }
 
                     model = slot;
@@ -1333,10 +1335,10 @@ namespace PrivaTor
             }
             e.Menu.AddSeparatorIfNeeded();
             
-            e.Menu.AddItem("Zoom In",  ImageSource: null, operation: ZoomIn);
+            e.Menu.AddItem("Zoom In",  image: null, click: ZoomIn);
             // Disabled at 100, because the zoom coercion would keep the value at 100 anyway.
-            e.Menu.AddItem("Zoom Out",  ImageSource: null, operation: ZoomOut, enabled: Zoom > 100.00);
-            e.Menu.AddItem("Reset Zoom",  ImageSource: null, operation: ResetZoom);
+            e.Menu.AddItem("Zoom Out",  image: null, click: ZoomOut, enabled: Zoom > 100.00);
+            e.Menu.AddItem("Reset Zoom",  image: null, click: ResetZoom);
 
             // Handlers receive the assignment or leave record, the slot for an empty cell, or null
             // for other blocks.
@@ -1402,8 +1404,8 @@ namespace PrivaTor
             result.LoadColumns(typeof(Assignment));
             var assignment = new Assignment();
             // The lookup fills the employee fields of the new row from the given ID.
-            LookupFactory.DoLookup(assignment, x => x.Employee, employeeid);
-            result.LoadRows(assignment.Yield());
+            LookupFactory.DoLookup<Assignment, Employee, EmployeeLink>(assignment, x => x.Employee, employeeid);
+            result.LoadRows(new[] { assignment });
             return result;
         }
 
@@ -1491,7 +1493,7 @@ namespace PrivaTor
             var grid = CheckGrid(ref ag);
             // The editor's columns are loaded onto the model before editing, because assignments
             // are loaded with a limited column set.
-            model.EnsureColumns(grid.LoadEditorColumns());
+            Client.EnsureColumns(model, grid.LoadEditorColumns());
 
             if (grid.EditItems(new[] {model}))
             {
@@ -1553,7 +1555,7 @@ namespace PrivaTor
         private void EditLeave(LeaveRequest model)
         {
             var grid = CheckGrid(ref lg);
-            model.EnsureColumns(grid.LoadEditorColumns());
+            Client.EnsureColumns(model, grid.LoadEditorColumns());
 
             if (DynamicGridUtils.EditEntity(model))
             {
@@ -1573,7 +1575,7 @@ namespace PrivaTor
         private void EditStandardLeave(StandardLeave model)
         {
             var grid = CheckGrid(ref slg);
-            model.EnsureColumns(grid.LoadEditorColumns());
+            Client.EnsureColumns(model, grid.LoadEditorColumns());
 
             if (DynamicGridUtils.EditEntity(model))
             {

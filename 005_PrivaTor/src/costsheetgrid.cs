@@ -78,7 +78,7 @@ namespace PrivaTor
             CostSheetDocument[] documents;
             using (new WaitCursor()){
                 documents = Client.Query(Filter<CostSheetDocument>.Where(x => x.Entity.ID).IsEqualTo(costSheetID),
-                    DocumentEditor.RequiredColumns<CostSheetDocument>()).ToArray();
+                    DocumentEditor.RequiredColumns<CostSheetDocument>()).ToArray<CostSheetDocument>();
             }
 
 

@@ -91,12 +91,12 @@ internal class CostSheetKitGrid : DynamicDataGrid<CostSheetKit>
 
                 // Delete all the old items
                 var item = new CostSheetKit() { ID = row.Get<CostSheetKit, Guid>(x => x.ID) };
-                new Client<CostSheetKit>().Delete(item);
+                new Client<CostSheetKit>().Delete(item, "");
             }
 
             // All sections are read, with no filter, so every section template gets lines on this
             // sheet.
-            var data = new Client<CostSheetSection>().Query(null, null, SortOrder<CostSheetSection>.By(x => x.Sequence));
+            var data = new Client<CostSheetSection>().Query(null, null, new SortOrder<CostSheetSection>(x => x.Sequence));
 
             var new_items = new List<CostSheetKit>();
 

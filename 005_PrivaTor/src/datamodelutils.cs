@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using ObmeLor.Clients;
 using ObmeLor.Core;
+using Scriban;
+using Scriban.Runtime;
 
 namespace PrivaTor
 {

@@ -101,7 +101,7 @@ namespace PrivaTor
             if(Emails == null || Emails.IsLoaded == false)
                 return;
 
-            Emails.RootFolder =  Folder.SelectedIndex == 1 ? EmailRootFolder.SentItems : EmailRootFolder.Inbox ;
+            Emails.RootFolder =  Folder.SelectedIndex == 1 ? EmailRootFolder.Sent : EmailRootFolder.Inbox ;
             Emails.Refresh(false, true);
         }
 

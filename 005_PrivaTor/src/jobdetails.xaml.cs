@@ -13,7 +13,7 @@ namespace PrivaTor
     /// <summary>
     /// Interaction logic for JobDetails.xaml
     /// </summary>
-    public partial class JobDetails : UserControl, IPanel<Job>
+    public partial class JobDetails : UserControl, IPanel<Job>, IMasterDetailControl<Job>
     {
         private CoreTable? Data;
 

@@ -23,7 +23,7 @@ namespace PrivaTor;
 /// <summary>
 /// Interaction logic for JobDocumentSetPanel.xaml
 /// </summary>
-public partial class JobDocumentSetPanel : UserControl, IMasterDetailControl<Job>
+public partial class JobDocumentSetPanel : UserControl, IMasterDetailControl<Job>, IBasePanel
 {
     
     public Job Master { get; set; }
@@ -165,7 +165,7 @@ public partial class JobDocumentSetPanel : UserControl, IMasterDetailControl<Job
     
     private void JobSettingsClick(PanelAction obj)
     {
-        if (_settings.EditObject())
+        if (DynamicGridUtils.EditObject(_settings))
         {
             new GlobalConfiguration<JobDocumentSetSettings>("").Save(_settings);
         }

@@ -12,7 +12,7 @@ namespace PrivaTor
     /// A Dynamic Grid control that links to an entity called JobForm.
     /// </summary>
     public class JobFormGrid : DynamicEntityFormGrid<JobForm, Job, JobLink>,
-        IMasterDetailControl<Job, JobForm>
+        IMasterDetailControl<Job, JobForm>, IDataModelSource
     {
         protected override Job Entity
         {

@@ -68,7 +68,7 @@ class JobScopeGrid : DynamicDataGrid<JobScope>, IMasterDetailControl<Job, JobSco
         var first = rows.FirstOrDefault(x => x.Get<JobScope, Guid>(x => x.ID) == x.Get<JobScope, Guid>(x => x.Job.DefaultScope.ID));
         if (first is not null)
         {
-            var job = Client.Query<Job>(x => x.ID.IsEqualTo(first.Get<JobScope, Guid>(x => x.Job.ID)),
+            var job = Client.Query<Job>(Filter<Job>.Where(x => x.ID).IsEqualTo(first.Get<JobScope, Guid>(x => x.Job.ID)),
                  Columns.Required<Job>(x => x.ID, x => x.DefaultScope.ID))
                  .Rows.FirstOrDefault()?.ToObject<Job>();
             if (job is not null)
@@ -111,7 +111,7 @@ class JobScopeGrid : DynamicDataGrid<JobScope>, IMasterDetailControl<Job, JobSco
                 return false;
             using (new WaitCursor())
             {
-                var job = new Client<Job>().Query(x => x.ID.IsEqualTo(row.Get<JobScope, Guid>(x => x.Job.ID)),
+                var job = new Client<Job>().Query(Filter<Job>.Where(x => x.ID).IsEqualTo(row.Get<JobScope, Guid>(x => x.Job.ID)),
                      Columns.Required<Job>(x => x.ID, x => x.DefaultScope.ID))
                      .Rows.FirstOrDefault()?.ToObject<Job>();
                 if (job is not null)
@@ -155,7 +155,7 @@ class JobScopeGrid : DynamicDataGrid<JobScope>, IMasterDetailControl<Job, JobSco
         if (item.Type == JobScopeType.ProVariation || item.Type == JobScopeType.Variation)
             item.RetentionRate = Master?.Retention.Rate ?? 0;
         // If no tax code is marked default, the new scope's tax code is left empty.
-        var tax = Client.Query<TaxCode>(x => x.Default.IsEqualTo(true),
+        var tax = Client.Query<TaxCode>(Filter<TaxCode>.Where(x => x.Default).IsEqualTo(true),
              Columns.Required<TaxCode>(x => x.Code, x => x.Description, x => x.Rate))
              .Rows.FirstOrDefault()?.ToObject<TaxCode>();
         if (tax is not null)
@@ -171,7 +171,7 @@ class JobScopeGrid : DynamicDataGrid<JobScope>, IMasterDetailControl<Job, JobSco
         // The menu is built only when V6 import is both allowed and set to import scopes.
         // Otherwise Add goes straight to the base behaviour with no popup.
         ContextMenu? menu = null;
-        if (Security.IsAllowed<SecurityDescriptors.ImportV6Projects>())
+        if (Security.IsAllowed<Selnoto.Classes.SecurityDescriptors.ImportV6Projects>())
         {
             {
                 // Settings are loaded once, on first use, and cached for the life of the grid.

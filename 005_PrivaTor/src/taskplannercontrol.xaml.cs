@@ -81,7 +81,7 @@ namespace PrivaTor
                 };
                 new Client<KanbanType>()
                     .Query(FilterBuilder.IsEqualTo<KanbanType, bool>(Filter<KanbanType>.Where(x => x.Hidden), false))
-                    .IntoDictionary(Types, x => x.ID, x => x.Description);
+                    .IntoDictionary<KanbanType, Guid>(Types, x => x.ID, x => x.Description);
                 // The list always starts with the all-types and uncategorized entries ahead of the
                 // visible task types.
                 SelectedType.ItemsSource = Types;

@@ -32,6 +32,15 @@ public static class Columns
     /// </summary>
     public static Columns<T> None<T>() => new Columns<T>(ColumnTypeFlags.None);
     public static Columns<T> Required<T>() => new Columns<T>(ColumnTypeFlags.Required);
+
+    /// <summary>The required columns and the given ones.</summary>
+    public static Columns<T> Required<T>(params Expression<Func<T, object>>[] columns)
+    {
+        var result = Required<T>();
+        foreach (var column in columns)
+            result.Add(column);
+        return result;
+    }
     public static Columns<T> Local<T>() => new Columns<T>(ColumnTypeFlags.Local);
     public static Columns<T> All<T>() => new Columns<T>(ColumnTypeFlags.All);
 

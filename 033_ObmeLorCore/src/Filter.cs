@@ -531,6 +531,10 @@ namespace ObmeLor.Core
             return builder.Filter.NotInList(value);
         }
 
+        public static Filter<T> InList<T, TProp>(Expression<Func<T, TProp>> property, params TProp[] value) => Where(property).InList(value);
+
+        public static Filter<T> NotInList<T, TProp>(Expression<Func<T, TProp>> property, params TProp[] value) => Where(property).NotInList(value);
+
         /// <summary>
         /// Matches rows whose property value appears in the chosen column of another filter's
         /// results. The column must have the same type as the property.

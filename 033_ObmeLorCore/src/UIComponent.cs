@@ -34,7 +34,7 @@ namespace ObmeLor.Core
         DeleteBefore = BeforeDelete, DeleteAfter = AfterDelete
     }
 
-    public enum ScriptEditorType { Default, TemplateEditor, Script = Default, Button = Default }
+    public enum ScriptEditorType { Default, TemplateEditor, Script = Default, Button = Default, Custom = TemplateEditor, Additional_Scripts = TemplateEditor }
 
     /// <summary>
     /// IsEqualTo through Resembles are numbered 0 to 16 in order, so inserting a member renumbers

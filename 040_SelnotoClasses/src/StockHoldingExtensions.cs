@@ -31,7 +31,7 @@ namespace Selnoto.Classes
             return movement;
         }
 
-        public static List<StockHolding> GroupMovements(IEnumerable<StockMovement> movements)
+        public static List<StockHolding> GroupMovements(this IEnumerable<StockMovement> movements)
         {
             var retVal = new List<StockHolding>();
             var list = movements.ToList();

@@ -46,6 +46,9 @@ namespace AvalonDock.Layout
 
         public bool IsActive => IsSelected;
 
+        /// <summary>As in the layout model: visible while not hidden, whether or not its tab is the one shown.</summary>
+        public new bool IsVisible => Visibility != Visibility.Collapsed;
+
         public event EventHandler? IsActiveChanged;
 
         protected override void OnSelected(RoutedEventArgs e)

@@ -75,8 +75,9 @@ namespace Syncfusion.Windows.Controls.Gantt
         public string Name { get; set; } = "";
     }
 
-    public class TaskDetails
+    public class TaskDetails : System.ComponentModel.INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
         public int TaskId { get; set; }
         public string TaskName { get; set; } = "";
         public DateTime StartDate { get; set; }

@@ -49,6 +49,8 @@ public class PdfDocument : PdfDocumentBase
     /// Appends the pages startIndex to endIndex (both counted from 0) of another document; PDFsharp
     /// takes pages only from a document opened for import, so the source is reopened that way.
     /// </summary>
+    public void ImportPage(PdfDocumentBase source, int index) => ImportPageRange(source, index, index);
+
     public void ImportPageRange(PdfDocumentBase source, int startIndex, int endIndex)
     {
         using var stream = new MemoryStream();
@@ -110,10 +112,26 @@ public class PdfPageSettings
     public SizeF Size { get => new(Width, Height); set { Width = value.Width; Height = value.Height; } }
 }
 
-public class PdfSectionPageCollection
+/// <summary>
+/// Add makes a page with the section's settings; Count, the indexer and enumeration read the whole
+/// document's pages (what PdfDocument.Pages shows).
+/// </summary>
+public class PdfSectionPageCollection : IEnumerable<PdfPageBase>
 {
     private readonly PdfDocument _document;
     private readonly PdfSection _section;
+
+    public int Count => _document.Document.PageCount;
+
+    public PdfPageBase this[int index] => new PdfPage(_document.Document.Pages[index], _section.PageSettings.Margins.All) { Owner = this };
+
+    public IEnumerator<PdfPageBase> GetEnumerator()
+    {
+        for (var i = 0; i < Count; i++)
+            yield return this[i];
+    }
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
     internal PdfSectionPageCollection(PdfDocument document, PdfSection section)
     {
@@ -135,6 +153,8 @@ public class PdfSectionPageCollection
 /// <summary>
 /// A page of a new or a loaded document.
 /// </summary>
+public enum PdfPageRotateAngle { RotateAngle0, RotateAngle90, RotateAngle180, RotateAngle270 }
+
 public abstract class PdfPageBase
 {
     internal readonly PdfSharp.Pdf.PdfPage Page;
@@ -151,6 +171,13 @@ public abstract class PdfPageBase
     public SizeF Size => new((float)Page.Width.Point, (float)Page.Height.Point);
 
     public PdfGraphics Graphics { get; }
+
+    /// <summary>The page's rotation, kept in the PDF page's /Rotate entry.</summary>
+    public PdfPageRotateAngle Rotation
+    {
+        get => (PdfPageRotateAngle)(((Page.Rotate % 360 + 360) % 360) / 90);
+        set => Page.Rotate = (int)value * 90;
+    }
 }
 
 public class PdfPage : PdfPageBase

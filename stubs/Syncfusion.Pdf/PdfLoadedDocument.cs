@@ -81,6 +81,20 @@ public class PdfLoadedDocument : PdfDocumentBase
     /// </summary>
     public System.Drawing.Bitmap[] ExportAsImage(int startIndex, int endIndex) => ExportAsImage(startIndex, endIndex, 96, 96);
 
+    /// <summary>Renders one page at 96 dots per inch.</summary>
+    public System.Drawing.Bitmap ExportAsImage(int pageIndex) => ExportAsImage(pageIndex, pageIndex)[0];
+
+    /// <summary>Renders one page scaled to size, keeping its proportions when asked to.</summary>
+    public System.Drawing.Bitmap ExportAsImage(int pageIndex, System.Drawing.SizeF size, bool keepAspectRatio)
+    {
+        using var page = ExportAsImage(pageIndex);
+        var scaleX = size.Width / page.Width;
+        var scaleY = size.Height / page.Height;
+        if (keepAspectRatio)
+            scaleX = scaleY = Math.Min(scaleX, scaleY);
+        return new System.Drawing.Bitmap(page, Math.Max(1, (int)(page.Width * scaleX)), Math.Max(1, (int)(page.Height * scaleY)));
+    }
+
     /// <summary>
     /// Renders the pages from start to end at the given resolution.
     /// </summary>

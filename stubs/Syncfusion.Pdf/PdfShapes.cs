@@ -68,6 +68,8 @@ public partial class PdfGraphics
         graphics.DrawPolygon(Brush(brush), points.Select(p => new XPoint(p.X + _margin, p.Y + _margin)).ToArray(), XFillMode.Winding);
     }
 
+    public void DrawString(string text, PdfFont font, PdfBrush brush, PointF point) => DrawString(text, font, brush, point, new PdfStringFormat());
+
     /// <summary>The text is aligned about the point.</summary>
     public void DrawString(string text, PdfFont font, PdfBrush brush, PointF point, PdfStringFormat format)
     {

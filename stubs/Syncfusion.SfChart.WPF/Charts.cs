@@ -26,10 +26,19 @@ namespace Syncfusion.UI.Xaml.Charts
 
     public class ChartSeriesCollection : ObservableCollection<ChartSeries> { }
 
+    /// <summary>The chart palettes; Metro is a fixed list of ten solid colours.</summary>
+    public class ChartColorModel
+    {
+        public List<Brush> GetMetroBrushes() =>
+            new[] { Colors.DodgerBlue, Colors.Chocolate, Colors.ForestGreen, Colors.YellowGreen, Colors.MediumVioletRed, Colors.Orange, Colors.HotPink, Colors.Red, Colors.OliveDrab, Colors.DarkCyan }
+                .Select(x => (Brush)new SolidColorBrush(x)).ToList();
+    }
+
     public class ChartSelectionChangedEventArgs : EventArgs
     {
         public int SelectedIndex { get; set; } = -1;
         public int PreviousSelectedIndex { get; set; } = -1;
+        public bool IsDataPointSelection { get; set; } = true;
     }
 
     public abstract class ChartSeries : Control

@@ -21,7 +21,7 @@ namespace Syncfusion.UI.Xaml.Grid
         private readonly SfDataGrid _grid;
         public VisualContainer(SfDataGrid grid) { _grid = grid; }
 
-        public RowColumnIndex PointToCellRowColumnIndex(Point point, bool allowOutsideLines)
+        public RowColumnIndex PointToCellRowColumnIndex(Point point, bool allowOutsideLines = false)
         {
             var headerLines = _grid.HeaderLineCount;
             int row;
@@ -105,6 +105,17 @@ namespace Syncfusion.UI.Xaml.Grid.Helpers
             var index = GridIndexResolver.ResolveToRecordIndex(grid, rowIndex);
             return index >= 0 && index < grid.View.Records.Count ? grid.View.Records[index].Data : null;
         }
+
+        /// <summary>The column and record at a grid cell; header cells have no record.</summary>
+        public static GridCellInfo GetGridCellInfo(SfDataGrid grid, RowColumnIndex index)
+        {
+            var column = GridIndexResolver.ResolveToGridVisibleColumnIndex(grid, index.ColumnIndex);
+            return new GridCellInfo(column >= 0 && column < grid.Columns.Count ? grid.Columns[column] : null, GetRecordAtRowIndex(grid, index.RowIndex));
+        }
+
+        /// <summary>The header cell of a column, holding its header text (the stand-in draws no header row).</summary>
+        public static GridHeaderCellControl? GetHeaderCell(this SfDataGrid grid, GridColumn column) =>
+            grid.Columns.Contains(column) ? new GridHeaderCellControl { Content = column.HeaderText } : null;
     }
 
     /// <summary>Turns record and column indexes into the grid's row and column indexes and back: the header rows come before the records.</summary>
@@ -129,7 +140,7 @@ namespace Syncfusion.UI.Xaml.Grid.Helpers
 
     public static class GridHelper
     {
-        public static VisualContainer GetVisualContainer(SfDataGrid grid) => new(grid);
+        public static VisualContainer GetVisualContainer(this SfDataGrid grid) => new(grid);
         public static void RefreshColumns(SfDataGrid grid) => grid.GridColumnSizer.Refresh();
     }
 }

@@ -26,6 +26,7 @@ namespace Syncfusion.UI.Xaml.Grid
         public bool ImmediateUpdateColumnFilter { get; set; }
         public bool AllowBlankFilters { get; set; } = true;
         public TextAlignment TextAlignment { get; set; }
+        public VerticalAlignment VerticalAlignment { get; set; }
         public TextWrapping TextWrapping { get; set; }
         public HorizontalAlignment HorizontalHeaderContentAlignment { get; set; }
         public Thickness Padding { get; set; }
@@ -51,6 +52,10 @@ namespace Syncfusion.UI.Xaml.Grid
 
     public class GridColumn : GridColumnBase { }
     public class GridTextColumn : GridColumn { }
+    public class GridTimeSpanColumn : GridColumn
+    {
+        public string Format { get; set; } = "";
+    }
     public class GridCheckBoxColumn : GridColumn { }
     public class GridTemplateColumn : GridColumn { }
     public class GridHyperlinkColumn : GridColumn { }

@@ -173,7 +173,6 @@ namespace Syncfusion.UI.Xaml.Grid
 
 // Namespaces the callers import without using a type from them: each holds one internal marker so it exists.
 namespace Syncfusion.UI.Xaml.Grid.RowDragDrop { internal static class NamespaceMarker { } }
-namespace Syncfusion.UI.Xaml.Grid.Converter { internal static class NamespaceMarker { } }
 
 namespace Syncfusion.UI.Xaml.ScrollAxis
 {

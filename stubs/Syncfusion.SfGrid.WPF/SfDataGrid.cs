@@ -23,12 +23,12 @@ namespace Syncfusion.UI.Xaml.Grid
     public enum FilterRowEditorType { TextBox, Numeric, MultiSelectComboBox, ComboBox, DateTime, CheckBox }
     public enum FilterRowCondition { Equals, NotEquals, LessThan, LessThanOrEqual, GreaterThan, GreaterThanOrEqual, Contains, NotContains, BeginsWith, EndsWith, Null, NotNull, Empty, NotEmpty, After, Before, AfterOrEqual, BeforeOrEqual }
     public enum DropPosition { None, DropAbove, DropBelow, DropAsChild, Default }
-    public enum ScrollMode { None, Async }
+    public enum ScrollMode { None, Async, LineByLine }
 
     public class SortComparer
     {
         public string PropertyName { get; set; } = "";
-        public System.Collections.IComparer? Comparer { get; set; }
+        public IComparer<object>? Comparer { get; set; }
     }
 
     public class GroupColumnDescription
@@ -43,6 +43,7 @@ namespace Syncfusion.UI.Xaml.Grid
     /// <summary>The data grid: its items, columns, selection, summaries and events.</summary>
     public class SfDataGrid : Control
     {
+        public DataTemplate? HeaderTemplate { get; set; }
         public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource), typeof(object), typeof(SfDataGrid),
             new PropertyMetadata(null, (d, e) => ((SfDataGrid)d).OnItemsSourceChanged()));
         public static readonly DependencyProperty RowHeightProperty = DependencyProperty.Register(nameof(RowHeight), typeof(double), typeof(SfDataGrid), new PropertyMetadata(24.0));
@@ -67,6 +68,8 @@ namespace Syncfusion.UI.Xaml.Grid
         public GridCellInfo? CurrentCellInfo { get; set; }
         public ObservableCollection<SortComparer> SortComparers { get; } = new();
         public ObservableCollection<GroupColumnDescription> GroupColumnDescriptions { get; } = new();
+        public bool AutoExpandGroups { get; set; }
+        public string GroupCaptionTextFormat { get; set; } = "";
         public ScrollMode ScrollMode { get; set; }
 
         /// <summary>The selected cells: every column of each selected record.</summary>
@@ -160,6 +163,7 @@ namespace Syncfusion.UI.Xaml.Grid
     {
         private readonly SfDataGrid _grid;
         public GridColumnSizer(SfDataGrid grid) { _grid = grid; }
+        public bool GetAutoRowHeight(int rowIndex, GridRowSizingOptions options, out double height, bool fromCache) => GetAutoRowHeight(rowIndex, options, out height);
         public bool GetAutoRowHeight(int rowIndex, GridRowSizingOptions options, out double height)
         {
             height = _grid.RowHeight;

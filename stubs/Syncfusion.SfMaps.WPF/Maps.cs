@@ -10,6 +10,12 @@ using System.Windows.Media;
 
 namespace Syncfusion.UI.Xaml.Maps
 {
+    /// <summary>The item a marker template is chosen for: the marker's own data object.</summary>
+    public class CustomDataSymbol
+    {
+        public object? Data { get; set; }
+    }
+
     public class SfMap : Control
     {
         public SfMap()

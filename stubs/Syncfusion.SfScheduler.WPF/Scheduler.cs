@@ -74,6 +74,12 @@ namespace Syncfusion.UI.Xaml.Scheduler
 
     public class QueryAppointmentsEventArgs : EventArgs
     {
-        public DateTime[] VisibleDateRange { get; set; } = [];
+        public DateRange VisibleDateRange { get; set; } = new();
+    }
+
+    public class DateRange
+    {
+        public DateTime ActualStartDate { get; set; }
+        public DateTime ActualEndDate { get; set; }
     }
 }

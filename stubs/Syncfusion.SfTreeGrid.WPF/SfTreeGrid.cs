@@ -176,6 +176,8 @@ namespace Syncfusion.UI.Xaml.TreeGrid
     public static class TreeGridHelper
     {
         public static TreeGridPanel GetTreePanel(this SfTreeGrid grid) => grid.TreePanel;
+        /// <summary>Redraws a row; the stand-in draws no rows, so there is nothing to redo.</summary>
+        public static void UpdateDataRow(this SfTreeGrid grid, int rowIndex) { }
     }
 
     public static class TreeGridIndexResolver

@@ -54,7 +54,8 @@ namespace Syncfusion.Windows.Shared
         public int MaximumNumberDecimalDigits { get; set; } = 2;
         public int NumberDecimalDigits { get => MinimumNumberDecimalDigits; set => MinimumNumberDecimalDigits = MaximumNumberDecimalDigits = value; }
         public double MinValue { get; set; } = double.MinValue;
-        public double MaxValue { get; set; } = double.MaxValue;
+        public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(nameof(MaxValue), typeof(double), typeof(DoubleTextBox), new PropertyMetadata(double.MaxValue));
+        public double MaxValue { get => (double)GetValue(MaxValueProperty); set => SetValue(MaxValueProperty, value); }
         public NumberFormatInfo? NumberFormat { get; set; }
         public bool IsScrollingOnCircle { get; set; } = true;
         protected override string FormatValue(double? value) => value?.ToString("N" + MinimumNumberDecimalDigits, NumberFormat) ?? "";

@@ -22,6 +22,17 @@ namespace Syncfusion.Windows.Tools.Controls
     {
         public CheckListBox() { SelectionMode = SelectionMode.Multiple; }
         public bool IsCheckOnFirstClick { get; set; }
+        /// <summary>The ticked items; setting it ticks exactly the given items.</summary>
+        public new IList SelectedItems
+        {
+            get => base.SelectedItems;
+            set
+            {
+                base.SelectedItems.Clear();
+                foreach (var item in value ?? Array.Empty<object>())
+                    base.SelectedItems.Add(item);
+            }
+        }
         public event EventHandler<ItemCheckedEventArgs>? ItemChecked;
         protected override DependencyObject GetContainerForItemOverride() => new CheckListBoxItem();
         protected override bool IsItemItsOwnContainerOverride(object item) => item is CheckListBoxItem;

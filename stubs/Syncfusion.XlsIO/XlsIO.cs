@@ -7,6 +7,7 @@ namespace Syncfusion.XlsIO
     public enum ExcelVersion { Excel97to2003, Excel2007, Excel2010, Excel2013, Excel2016, Xlsx }
     public enum ExcelSaveType { SaveAsXLS, SaveAsTemplate, SaveAsMacro }
     public enum ExcelVAlign { VAlignTop, VAlignCenter, VAlignBottom, VAlignJustify, VAlignDistributed }
+    public enum ExcelHAlign { HAlignGeneral, HAlignLeft, HAlignCenter, HAlignRight, HAlignJustify }
 
     public interface IApplication
     {
@@ -18,12 +19,16 @@ namespace Syncfusion.XlsIO
     {
         IWorkbook Create(int sheetCount);
         IWorkbook Open(Stream stream);
+        IWorkbook Add();
+        /// <summary>The workbooks made or opened by this application, in order.</summary>
+        IWorkbook this[int index] { get; }
     }
 
     public interface IWorkbook
     {
         IWorksheets Worksheets { get; }
         ExcelVersion Version { get; set; }
+        void SaveAs(string fileName);
         void SaveAs(string fileName, ExcelSaveType saveType);
         void SaveAs(Stream stream);
     }
@@ -40,6 +45,7 @@ namespace Syncfusion.XlsIO
         string Name { get; set; }
         IRanges Range { get; }
         IRange UsedRange { get; }
+        void SetColumnWidth(int column, double width);
     }
 
     public interface IRanges
@@ -54,9 +60,23 @@ namespace Syncfusion.XlsIO
         double ColumnWidth { get; set; }
         double RowHeight { get; set; }
         ExcelVAlign VerticalAlignment { get; set; }
+        bool WrapText { get; set; }
+        IStyle CellStyle { get; }
         IRange[] Columns { get; }
         IRange[] Rows { get; }
+        double Number { get; set; }
         void AutofitColumns();
+        void AutofitRows();
+        void BorderAround();
+        void BorderInside();
+    }
+
+    /// <summary>A range's look: alignment, fill colour and text rotation.</summary>
+    public interface IStyle
+    {
+        ExcelHAlign HorizontalAlignment { get; set; }
+        System.Drawing.Color Color { get; set; }
+        int Rotation { get; set; }
     }
 
     /// <summary>The entry point: its Excel application makes and opens workbooks.</summary>
@@ -73,16 +93,26 @@ namespace Syncfusion.XlsIO.Implementation
     {
         public IWorkbooks Workbooks => this;
         public ExcelVersion DefaultVersion { get; set; } = ExcelVersion.Xlsx;
+        private readonly List<IWorkbook> _workbooks = new();
+        public IWorkbook this[int index] => _workbooks[index];
 
         public IWorkbook Create(int sheetCount)
         {
             var workbook = new WorkbookImpl(new XLWorkbook()) { Version = DefaultVersion };
             for (var i = 1; i <= sheetCount; i++)
                 workbook.Worksheets.Create("Sheet" + i);
+            _workbooks.Add(workbook);
             return workbook;
         }
 
-        public IWorkbook Open(Stream stream) => new WorkbookImpl(new XLWorkbook(stream)) { Version = DefaultVersion };
+        public IWorkbook Open(Stream stream)
+        {
+            var workbook = new WorkbookImpl(new XLWorkbook(stream)) { Version = DefaultVersion };
+            _workbooks.Add(workbook);
+            return workbook;
+        }
+
+        public IWorkbook Add() => Create(1);
     }
 
     public class WorkbookImpl : IWorkbook, IWorksheets
@@ -100,6 +130,7 @@ namespace Syncfusion.XlsIO.Implementation
         public IWorksheet Create(string name) => new WorksheetImpl(this, Book.Worksheets.Add(name));
         public IEnumerator GetEnumerator() => Book.Worksheets.Select(w => (IWorksheet)new WorksheetImpl(this, w)).GetEnumerator();
 
+        public void SaveAs(string fileName) { Book.SaveAs(fileName); IsCellModified = false; }
         public void SaveAs(string fileName, ExcelSaveType saveType) { Book.SaveAs(fileName); IsCellModified = false; }
         public void SaveAs(Stream stream) { Book.SaveAs(stream); IsCellModified = false; }
     }
@@ -113,6 +144,7 @@ namespace Syncfusion.XlsIO.Implementation
         public IRanges Range => this;
         public IRange this[int row, int column] => new RangeImpl(_workbook, Sheet.Range(row, column, row, column));
         public IRange UsedRange => new RangeImpl(_workbook, Sheet.RangeUsed() ?? Sheet.Range(1, 1, 1, 1));
+        public void SetColumnWidth(int column, double width) => Sheet.Column(column).Width = width;
     }
 
     internal class RangeImpl : IRange
@@ -167,9 +199,61 @@ namespace Syncfusion.XlsIO.Implementation
             };
         }
 
+        public bool WrapText
+        {
+            get => _range.Style.Alignment.WrapText;
+            set => _range.Style.Alignment.WrapText = value;
+        }
+
+        public IStyle CellStyle => new StyleImpl(_range);
+
         public IRange[] Columns => _range.Columns().Select(c => (IRange)new RangeImpl(_workbook, c.AsRange())).ToArray();
         public IRange[] Rows => _range.Rows().Select(r => (IRange)new RangeImpl(_workbook, r.AsRange())).ToArray();
         public void AutofitColumns() => _range.Worksheet.Columns(_range.FirstColumn().ColumnNumber(), _range.LastColumn().ColumnNumber()).AdjustToContents();
+        public void AutofitRows() => _range.Worksheet.Rows(_range.FirstRow().RowNumber(), _range.LastRow().RowNumber()).AdjustToContents();
+        public void BorderAround() => _range.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+        public void BorderInside() => _range.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
+
+        public double Number
+        {
+            get => First.Value.IsNumber ? First.Value.GetNumber() : 0;
+            set { First.Value = value; _workbook.IsCellModified = true; }
+        }
+    }
+
+    internal class StyleImpl(IXLRange range) : IStyle
+    {
+        public ExcelHAlign HorizontalAlignment
+        {
+            get => range.Style.Alignment.Horizontal switch
+            {
+                XLAlignmentHorizontalValues.Left => ExcelHAlign.HAlignLeft,
+                XLAlignmentHorizontalValues.Center => ExcelHAlign.HAlignCenter,
+                XLAlignmentHorizontalValues.Right => ExcelHAlign.HAlignRight,
+                XLAlignmentHorizontalValues.Justify => ExcelHAlign.HAlignJustify,
+                _ => ExcelHAlign.HAlignGeneral
+            };
+            set => range.Style.Alignment.Horizontal = value switch
+            {
+                ExcelHAlign.HAlignLeft => XLAlignmentHorizontalValues.Left,
+                ExcelHAlign.HAlignCenter => XLAlignmentHorizontalValues.Center,
+                ExcelHAlign.HAlignRight => XLAlignmentHorizontalValues.Right,
+                ExcelHAlign.HAlignJustify => XLAlignmentHorizontalValues.Justify,
+                _ => XLAlignmentHorizontalValues.General
+            };
+        }
+
+        public System.Drawing.Color Color
+        {
+            get => System.Drawing.Color.FromArgb(range.Style.Fill.BackgroundColor.Color.ToArgb());
+            set => range.Style.Fill.BackgroundColor = XLColor.FromColor(value);
+        }
+
+        public int Rotation
+        {
+            get => range.Style.Alignment.TextRotation;
+            set => range.Style.Alignment.TextRotation = value;
+        }
     }
 }
 

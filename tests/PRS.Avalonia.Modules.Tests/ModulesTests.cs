@@ -36,7 +36,9 @@ public static class Client
 {
     private const string Password = "secret";
     public static readonly Guid EmployeeID = Guid.NewGuid();
-    private static readonly Lazy<int> Port = new(StartServer);
+    // Started off the UI thread: the server's socket loops must not run on the dispatcher that the
+    // client blocks while it waits for the server's answers.
+    private static readonly Lazy<int> Port = new(() => Task.Run(StartServer).Result);
     private static MainWindow? _window;
 
     public static AppBuilder BuildAvaloniaApp()
@@ -44,6 +46,9 @@ public static class Client
         var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"avmodules-{Guid.NewGuid():N}")).FullName;
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        // The headless dispatcher and xunit each hold a pool thread for the whole run; the client's
+        // sync-over-async queries need more than the two a two-core machine starts with.
+        ThreadPool.SetMinThreads(16, 16);
         PlatformTools.Register<IPdfRenderer, Desktop_PdfRenderer>();
         PlatformTools.Register<IBluetooth, Desktop_Bluetooth>();
         PlatformTools.Register<IAppVersion, Desktop_AppVersion>();
@@ -54,7 +59,7 @@ public static class Client
 
     private static int StartServer()
     {
-        AppDomain.CurrentDomain.FirstChanceException += (_, e) => File.AppendAllText("/tmp/avm3-trace.txt", $"EXC {e.Exception.GetType().Name}: {e.Exception.Message}\n{e.Exception.StackTrace}\n"); //TRACE
+        AppDomain.CurrentDomain.FirstChanceException += (_, e) => File.AppendAllText("/tmp/avm3-trace.txt", $"{DateTime.Now:HH:mm:ss.fff} EXC {e.Exception.GetType().Name}: {e.Exception.Message}\n{e.Exception.StackTrace}\n"); //TRACE
         var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs");
         DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
             type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
@@ -96,16 +101,24 @@ public static class Client
 
     private static MainViewModel? Main => (MainViewModel?)_window?.DataContext;
 
-    private static async Task WaitFor(Func<bool> condition)
+    /// <summary>
+    /// Waits for the condition while the window renders, repeating the action until it holds: a tap
+    /// made while the page slide is running is dropped by Navigation, as it is for the user.
+    /// </summary>
+    private static async Task Until(Func<bool> condition, Action? action = null)
     {
-        File.AppendAllText("/tmp/avm3-trace.txt", $"wait {Main?.Content}\n"); //TRACE
+        File.AppendAllText("/tmp/avm3-trace.txt", $"{DateTime.Now:HH:mm:ss.fff} wait {Main?.Content}\n"); //TRACE
         var waited = DateTime.Now;
         while (!condition() && DateTime.Now - waited < TimeSpan.FromSeconds(30))
         {
+            action?.Invoke();
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             await Task.Delay(50);
         }
     }
+
+    private static UserControl? View(ViewModelBase page) => _window!.GetVisualDescendants().OfType<UserControl>()
+        .FirstOrDefault(x => x.DataContext == page && x.GetType().Name == page.GetType().Name.Replace("ViewModel", "View"));
 
     /// <summary>
     /// Home after signing in through the Settings page and the login page, as the app does.
@@ -125,7 +138,7 @@ public static class Client
         }
         else
             Navigation.Reset<HomePageViewModel>();
-        await WaitFor(() => Main!.Content is HomePageViewModel { DataReady: true });
+        await Until(() => Main!.Content is HomePageViewModel { DataReady: true });
         return Assert.IsType<HomePageViewModel>(Main!.Content);
     }
 
@@ -134,14 +147,15 @@ public static class Client
     /// </summary>
     public static async Task<T> Open<T>(AvaloniaModuleCollection modules, string title) where T : ViewModelBase
     {
-        File.AppendAllText("/tmp/avm3-trace.txt", $"open {title}\n"); //TRACE
+        File.AppendAllText("/tmp/avm3-trace.txt", $"{DateTime.Now:HH:mm:ss.fff} open {title}\n"); //TRACE
         var tile = modules.Items.Single(x => x.Title == title);
         Assert.True(tile.IsVisible);
-        tile.TapCommand!.Execute(null);
-        await WaitFor(() => Main!.Content is T { DataReady: true });
-        var page = Assert.IsType<T>(Main!.Content);
+        var before = Main!.Content;
+        await Until(() => Main.Content != before, () => tile.TapCommand!.Execute(null));
+        var page = Assert.IsAssignableFrom<T>(Main.Content);
+        await Until(() => page.DataReady && View(page) is not null);
         Assert.True(page.DataReady);
-        Assert.Contains(_window.GetVisualDescendants().OfType<Control>(), x => x.DataContext == page && x.GetType().Name == page.GetType().Name.Replace("ViewModel", "View"));
+        Assert.NotNull(View(page));
         return page;
     }
 
@@ -153,8 +167,7 @@ public static class Client
         foreach (var title in titles)
         {
             await Open<ViewModelBase>(modules, title);
-            Navigation.Back();
-            await WaitFor(() => Main!.Content == menu);
+            await Until(() => Main!.Content == menu, Navigation.Back);
             Assert.Same(menu, Main!.Content);
         }
     }

@@ -31,7 +31,7 @@ namespace PRS.Avalonia.Tests;
 public class LoginTests
 {
     private const string Password = "secret";
-    private static readonly Lazy<int> Port = new(StartServer);
+    private static int _port;
 
     public static AppBuilder BuildAvaloniaApp()
     {
@@ -43,12 +43,16 @@ public class LoginTests
         PlatformTools.Register<IAppVersion, Desktop_AppVersion>();
         PlatformTools.Register<IImageTools, Desktop_ImageTools>();
         PlatformTools.Register<IPermissions, Desktop_Permissions>();
+        // Started before the app's dispatcher exists, so none of the server's work runs on it.
+        _port = StartServer();
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
     private static int StartServer()
     {
         var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs");
+        CoreUtils.RegisterClasses();
+        Selnoto.Classes.SelnotoUtils.RegisterClasses();
         DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
             type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
         new SQLiteProviderFactory(file) { Types = DbFactory.Entities.Where(x => x.IsClass && !x.IsGenericType && x.IsSubclassOf(typeof(Entity))).ToArray() }.Start();
@@ -114,7 +118,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task SignsInAndHomeListsTheModulesTheUsersSecurityAllows()
     {
-        var home = await SignIn<HomePageViewModel>($"127.0.0.1:{Port.Value}", "ALPHA");
+        var home = await SignIn<HomePageViewModel>($"127.0.0.1:{_port}", "ALPHA");
 
         Assert.Equal(ConnectionStatus.Logged_In, ViewModelBase.DataAccess.Status);
         var shown = home.Modules.Items.Where(x => x.IsVisible == true).Select(x => x.Title).ToArray();
@@ -127,9 +131,13 @@ public class LoginTests
     [AvaloniaFact]
     public async Task AnUnknownUserIsRefusedByTheServerAndGoesBackToSettings()
     {
-        await SignIn<SettingsViewModel>($"127.0.0.1:{Port.Value}", "NOBODY");
+        await SignIn<SettingsViewModel>($"127.0.0.1:{_port}", "NOBODY");
 
-        // The server was reached and answered: connected, but not signed in.
+        // The server was reached and answered: connected, but not signed in. The previous
+        // connection's close may land after the new connect; the reconnect loop then restores it.
+        var waited = DateTime.Now;
+        while (ViewModelBase.DataAccess.Status != ConnectionStatus.Connected && DateTime.Now - waited < TimeSpan.FromSeconds(15))
+            await Task.Delay(100);
         Assert.Equal(ConnectionStatus.Connected, ViewModelBase.DataAccess.Status);
         Assert.Equal(Guid.Empty, ObmeLor.Clients.ClientFactory.UserGuid);
     }

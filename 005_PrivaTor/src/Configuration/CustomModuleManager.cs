@@ -32,7 +32,7 @@ namespace PrivaTor.Configuration
             base.Init();
             // The schedule editor column is inline at the left. ActiveSchedules is hidden because
             // that column already shows the schedules.
-            ActionColumns.Add(new DynamicScheduleEditorColumn<CustomModule>() { Position = DynamicActionColumnPosition.LeftInline });
+            ActionColumns.Add(new DynamicScheduleEditorColumn<CustomModule>() { Position = DynamicActionColumnPosition.Start });
             HiddenColumns.Add(x => x.ActiveSchedules);
 
             HiddenColumns.Add(x => x.Section);
@@ -118,13 +118,13 @@ namespace PrivaTor.Configuration
             new AI.ScriptAssistantPanel(
                 Section,
                 DataModel,
-                getScript: () => editor.Script,
-                applyScript: script => editor.Script = script);
+                readScript: () => editor.Script,
+                writeScript: script => editor.Script = script);
 
         protected override void Reload(Filters<CustomModule> criteria, Columns<CustomModule> columns, ref SortOrder<CustomModule> sort, System.Threading.CancellationToken token, Action<CoreTable, Exception> action)
         {
             // Any caller-supplied sort is replaced, so the list is always ordered by Name.
-            sort = SortOrder<CustomModule>.Ascending(r => r.Name);
+            sort = new SortOrder<CustomModule>(r => r.Name);
             // A null DataModel matches modules stored with an empty name, the same value
             // CreateItem writes. Modules created without a model therefore stay visible under the
             // same filter.
@@ -244,7 +244,7 @@ public class Module
             Title = "Custom Modules - " + SectionDisplay;
             grid.DataModel = DataModel;
             grid.Section = Section;
-            grid.Refresh(refreshColumns: true, forceReload: true);
+            grid.Refresh(true, true);
         }
     }
 }

@@ -100,9 +100,9 @@ public partial class EquipmentSchedulesDashboard : UserControl, IDashboardWidget
         };
         // Offered as a selectable filter; equipment with any Disposed date is left out only when
         // the user picks it.
-        FilterBtn.BuiltInFilters.Add(new DynamicGridFilterComponentBuiltInFilter<Equipment>("Exclude Disposed",
-            () => Filter<Equipment>.Where(x => x.Disposed).IsEqualTo((DateTime?)null)
-        ));
+        FilterBtn.BuiltInFilters.Add(new DynamicGridFilterComponentBuiltInFilter<Equipment> { Name = "Exclude Disposed",
+            GetFilter = () => Filter<Equipment>.Where(x => x.Disposed).IsEqualTo((DateTime?)null)
+        });
         // Restores the saved filter selection; OnFiltersSelected then writes changes back into
         // Properties.Filters.
         FilterBtn.SetSettings(Properties.Filters, false);
@@ -163,7 +163,7 @@ public partial class EquipmentSchedulesDashboard : UserControl, IDashboardWidget
             {
                 // Values may be null when no document data exists; the null-forgiving operator
                 // only silences the compiler, and readers fall back to the placeholder icon.
-                EmployeeImages = task.Result.Employees.ToDictionary(x => x.ID, x =>
+                EmployeeImages = task.Result.Employees.ToDictionary<Employee, Guid, ImageSource>(x => x.ID, x =>
                 {
                     byte[]? data = task.Result.Documents.GetValueOrDefault(x.Thumbnail.ID);
                     if(data is null) return null;

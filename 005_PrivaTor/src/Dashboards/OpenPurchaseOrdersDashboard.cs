@@ -65,7 +65,7 @@ namespace PrivaTor.Dashboards
 
         private DynamicMenuStatus GetStatus(CoreRow row)
         {
-            return DynamicMenuStatus.Show;
+            return DynamicMenuStatus.Enabled;
         }
         
         private void CreateMenu(DynamicMenuColumn menu, CoreRow row)

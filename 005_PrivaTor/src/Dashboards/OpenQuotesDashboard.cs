@@ -170,12 +170,12 @@ public class OpenQuotesDashboard
     }
     public override DynamicGridColumns GenerateColumns()
     {
-        DynamicGridColumns<Quote> columns = [
+        DynamicGridColumns<Quote> columns = new() {
             x => x.Number,
             x => x.Title,
             x => x.ID,
             x => x.DueDate
-        ];
+        };
 
         return columns;
     }

@@ -102,13 +102,13 @@ public class ProcessedAssignmentDashboard
 
     public override DynamicGridColumns GenerateColumns()
     {
-        DynamicGridColumns<Assignment> columns = [
+        DynamicGridColumns<Assignment> columns = new() {
             x => x.Title,
             x => x.Description,
             x => x.Completed,
             x => x.Processed,
             x => x.CreatedBy,
-        ];
+        };
         return columns;
     }
 }

@@ -24,9 +24,8 @@ public class ResidentialDashboard : DynamicDataGrid<Quote>, IDashboardWidget<Res
         // Quote grids.
         ColumnsTag = GetType().Name;
         BuildHeader();
-        // The first load keeps grid state and selection. The later user-driven Refresh() resets
-        // both.
-        Refresh(keepState: true, clearSelection: false);
+        // The first load builds the columns; the later user-driven Refresh() reloads the data.
+        Refresh(true, false);
     }
 
     protected override void DoReconfigure(DynamicGridOptions options)
@@ -146,7 +145,7 @@ public class ResidentialDashboard : DynamicDataGrid<Quote>, IDashboardWidget<Res
         // not including 1 February.
         var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-Properties.MonthOffset);
         criteria.Add(FilterBuilder.IsLessThan(
-            FilterBuilder.IsGreaterThanOrEqualTo(Filter<Quote>.Where(x => x.QuoteDate), start).And(Filter<Quote>.Where(x => x.QuoteDate)),
+            FilterBuilder.IsGreaterThanOrEqualTo(Filter<Quote>.Where(x => x.QuoteDate), start).And(x => x.QuoteDate),
             start.AddMonths(1)));
 
         // A blank or whitespace status keyword adds no filter, so quotes of any status are
@@ -258,15 +257,15 @@ public class ResidentialDashboard : DynamicDataGrid<Quote>, IDashboardWidget<Res
 
     private DynamicMenuStatus GetStatus(CoreRow row)
     {
-        return DynamicMenuStatus.None;
+        return DynamicMenuStatus.Enabled;
     }
 
     /// <summary>
-    /// A user-triggered reload drops the saved grid state and the current selection.
+    /// A user-triggered reload of the data.
     /// </summary>
     public void Refresh()
     {
-        Refresh(keepState: false, clearSelection: true);
+        Refresh(false, true);
     }
 
     public void Shutdown(System.ComponentModel.CancelEventArgs cancel)

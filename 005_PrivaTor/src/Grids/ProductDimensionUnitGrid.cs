@@ -44,14 +44,14 @@ namespace PrivaTor.Grids
             {
                 UpdateExpressions(rows.ToArray<ProductDimensionUnit>());
                 return false;
-            }, DynamicGridButtonPosition.Below);
+            });
             // The button is kept in a field so SelectItems can show or hide it depending on
             // whether the first selected unit has a conversion script.
             ConvertButton = AddButton("Convert Movements", null, (b, rows) =>
             {
                 UpdateConversion(rows.ToArray<ProductDimensionUnit>());
                 return false;
-            }, DynamicGridButtonPosition.Below);
+            });
         }
 
         protected override void SelectItems(CoreRow[] rows)
@@ -305,7 +305,7 @@ namespace PrivaTor.Grids
             base.CustomiseEditor(form, items, column, editor);
             if (column.ColumnName == nameof(ProductDimensionUnit.Conversion) && editor is ScriptEditor scriptEditor)
             {
-                scriptEditor.Type = ScriptEditorType.ScriptType;
+                scriptEditor.Type = ScriptEditorType.TemplateEditor;
                 scriptEditor.OnEditorClicked += () =>
                 {
                     // The editor opens on the first item's script. If that is blank, it opens on

@@ -34,7 +34,7 @@ namespace PrivaTor.Grids
             {
                 Position = DynamicActionColumnPosition.AfterActions
             });
-            AddEditButton("Generate Stickers", null, GenerateSticker_Click, DynamicGridButtonPosition.Below);
+            AddEditButton("Generate Stickers", null, GenerateSticker_Click);
         }
 
         private ImageSource PrintImage(CoreRow arg)

@@ -197,7 +197,7 @@ namespace ObmeLor.DynamicGrid
         /// <summary>
         /// The column's value in each selected row, or in every row for Selection.All.
         /// </summary>
-        public IEnumerable<TType> ExtractValues<TType>(Expression<Func<T, TType>> column, Selection selection)
+        public IEnumerable<TType> ExtractValues<TType>(Expression<Func<T, TType>> column, Selection selection = Selection.All)
         {
             var rows = selection switch
             {
@@ -207,6 +207,43 @@ namespace ObmeLor.DynamicGrid
             };
             return rows.Select(row => row.Get(column));
         }
+
+        /// <summary>Adds a row holding item's values and redraws the grid without reloading.</summary>
+        public void AddRow(T item)
+        {
+            if (MasterData == null) return;
+            var newrow = MasterData.NewRow();
+            MasterData.FillRow(newrow, item);
+            MasterData.Rows.Add(newrow);
+            Refresh(false, false);
+        }
+
+        /// <summary>
+        /// Replaces the forms on the editor's <typeparamref name="TForm"/> page with a new form for each
+        /// <typeparamref name="TEntityForm"/> whose column equals <paramref name="id"/> (e.g. the forms set
+        /// up for the chosen activity). With no such page, or no item, the forms stay as they are.
+        /// </summary>
+        protected void ReloadForms<TEntity, TForm, TEntityForm>(IDynamicEditorForm editor, TEntity? item,
+            Expression<Func<TEntityForm, Guid>> column, Guid id)
+            where TEntity : Entity, new()
+            where TForm : Entity, IPersistent, IRemotable, IBaseDigitalFormInstance, new()
+            where TEntityForm : Entity, IRemotable, IPersistent, IDigitalForm<TEntity>, new()
+        {
+            var page = editor.Pages.OfType<DynamicOneToManyGrid<TEntity, TForm>>().FirstOrDefault();
+            if (page is null || item is null)
+                return;
+            var forms = ObmeLor.Clients.Client.Query(Filter<TEntityForm>.Where(column).IsEqualTo(id),
+                Columns.None<TEntityForm>().Add(x => x.Form.ID)).ToObjects<TEntityForm>();
+            page.LoadItems(forms.Select(x =>
+            {
+                var form = new TForm();
+                form.Form.ID = x.Form.ID;
+                return form;
+            }).ToArray());
+        }
+
+        public void UpdateRow<TType>(CoreRow row, Expression<Func<T, TType>> column, TType value, bool refresh = true) =>
+            UpdateRow<T, TType>(row, column, value, refresh);
 
         public void UpdateRow(CoreRow row, T obj, bool invalidateRow = true)
         {

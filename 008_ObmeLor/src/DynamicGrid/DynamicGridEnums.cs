@@ -20,7 +20,7 @@ namespace ObmeLor.DynamicGrid
         Master = 1,
         Detail = 2,
         Combined = 4,
-        Grid = Master, List = Master, GridOnly = Master, Anchor = Master, AnchorListOnlyColumn = Master, Editor = Detail, DetailOnly = Detail, TOP_DETAIL = Combined, LEFT_DETAIL = Combined, SplitHorizontal = Combined, Form = Detail, Split = Combined
+        Grid = Master, List = Master, GridOnly = Master, Anchor = Master, AnchorListOnlyColumn = Master, Editor = Detail, DetailOnly = Detail, TOP_DETAIL = Combined, LEFT_DETAIL = Combined, SplitHorizontal = Combined, Form = Detail, Split = Combined, SplitDocked = Combined, Toggle = Combined, Top = Master, Details = Detail
     }
 
     /// <summary>

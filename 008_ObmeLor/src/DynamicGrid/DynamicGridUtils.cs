@@ -785,7 +785,7 @@ namespace ObmeLor.DynamicGrid
         /// thread, because the rebuild is scheduled on the calling synchronization context.
         /// </summary>
         public static void PopulateFormMenu<TEntityForm, TEntity, TEntityLink>(
-            ItemsControl menu,
+            this ItemsControl menu,
             Guid entityID,
             Func<TEntity> loadEntity,
             bool editOnAdd = false,

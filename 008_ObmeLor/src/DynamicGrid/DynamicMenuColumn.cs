@@ -71,7 +71,7 @@ public class DynamicMenuColumn : DynamicImageColumn
 
     public System.Windows.Controls.ContextMenu GetMenu() => _menu;
 
-    public System.Windows.Controls.MenuItem AddItem(string text, System.Windows.Media.ImageSource image, Action<CoreRow> action, object parent = null, bool enabled = true)
+    public System.Windows.Controls.MenuItem AddItem(string text, System.Windows.Media.ImageSource image, Action<CoreRow>? action = null, object parent = null, bool enabled = true)
     {
         var menuItem = new System.Windows.Controls.MenuItem();
         if (image != null) menuItem.Icon = new System.Windows.Controls.Image { Source = (enabled ? image : image.Fade(0.2f)) };

@@ -600,7 +600,7 @@ public static class ImageUtils
     /// <summary>
     /// Formats as #AARRGGBB with alpha first.
     /// </summary>
-    public static String ColorToString(SysDrawing.Color color)
+    public static String ColorToString(this SysDrawing.Color color)
     {
         return string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", color.A, color.R, color.G, color.B);
     }

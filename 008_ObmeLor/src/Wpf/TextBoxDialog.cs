@@ -48,9 +48,12 @@ public partial class TextBoxDialog : ThemableWindow
     /// <summary>
     /// Blank text is accepted by default; on cancel the text argument is left untouched.
     /// </summary>
-    public static bool Execute(string caption, ref string text, bool allowblank = true)
+    /// <summary>A multiline dialog takes Enter as a new line and wraps the text.</summary>
+    public static bool Execute(string caption, ref string text, bool allowblank = true, bool multiline = false)
     {
         TextBoxDialog dlg = new TextBoxDialog(caption, text, allowblank);
+        dlg.Memo.AcceptsReturn = multiline;
+        dlg.Memo.TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap;
         if (dlg.ShowDialog() == true)
         {
             text = dlg.Memo.Text;

@@ -55,27 +55,42 @@ public static class WPFUtils
         return item;
     }
 
-    public static MenuItem AddItem(this ItemsControl menu, string caption, ImageSource? image, Action? click, bool enabled = true)
+    /// <summary>An item that runs click when chosen, put at index, or at the end when index is negative.</summary>
+    public static MenuItem AddItem(this ItemsControl menu, string caption, ImageSource? image, Action? click, bool enabled = true, int index = -1)
     {
         var item = NewItem(menu, caption, image, enabled);
         if (click is not null)
             item.Click += (o, e) => click();
+        if (index >= 0)
+        {
+            menu.Items.Remove(item);
+            menu.Items.Insert(index, item);
+        }
         return item;
     }
 
     /// <summary>
     /// An item that hands tag to click when chosen.
     /// </summary>
-    public static MenuItem AddItem<T>(this ItemsControl menu, string caption, ImageSource? image, T tag, Action<T> click, bool enabled = true)
+    public static MenuItem AddItem<T>(this ItemsControl menu, string caption, ImageSource? image, T tag, Action<T> click, bool enabled = true, int index = -1)
     {
         var item = NewItem(menu, caption, image, enabled);
         item.Tag = tag;
         item.Click += (o, e) => click(tag);
+        if (index >= 0)
+        {
+            menu.Items.Remove(item);
+            menu.Items.Insert(index, item);
+        }
         return item;
     }
 
-    public static MenuItem AddMenuItem(this ItemsControl menu, string caption, ImageSource? image, Action? click, bool enabled = true)
-        => menu.AddItem(caption, image, click, enabled);
+    public static MenuItem AddMenuItem(this ItemsControl menu, string caption, ImageSource? image, Action? click, bool enabled = true, int index = -1)
+        => menu.AddItem(caption, image, click, enabled, index);
+
+    /// <summary>The item of this menu (not of its submenus) with the given Name, or null.</summary>
+    public static MenuItem? FindMenuItem(this ItemsControl menu, string name)
+        => menu.Items.OfType<MenuItem>().FirstOrDefault(x => x.Name == name);
 
     /// <summary>
     /// A checkable item; click gets the new checked state.
@@ -99,10 +114,10 @@ public static class WPFUtils
         return item;
     }
 
-    public static Separator AddSeparator(this ItemsControl menu)
+    public static Separator AddSeparator(this ItemsControl menu, int index = -1)
     {
         var separator = new Separator();
-        menu.Items.Add(separator);
+        if (index < 0) menu.Items.Add(separator); else menu.Items.Insert(index, separator);
         return separator;
     }
 
@@ -117,6 +132,16 @@ public static class WPFUtils
     }
 
     public static Separator? AddMenuSeparatorIfNeeded(this ItemsControl menu) => menu.AddSeparatorIfNeeded();
+
+    /// <summary>Puts a separator at index unless the item before it is already one, or index is 0.</summary>
+    public static Separator? AddMenuSeparatorIfNeeded(this ItemsControl menu, int index)
+    {
+        if (index <= 0 || index > menu.Items.Count || menu.Items[index - 1] is Separator)
+            return null;
+        var separator = new Separator();
+        menu.Items.Insert(index, separator);
+        return separator;
+    }
 
     /// <summary>
     /// Removes separators at the start or end of the menu and those that follow another separator.

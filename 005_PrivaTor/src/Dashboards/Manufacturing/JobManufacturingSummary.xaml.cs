@@ -93,17 +93,17 @@ public partial class JobManufacturingSummary : UserControl, IDashboardWidget<Wid
                 Columns.None<ManufacturingFactory>()
                     .Add(x => x.ID)
                     .Add(x => x.Name),
-                orderBy: new SortOrder<ManufacturingFactory>(x => x.Sequence, SortDirection.Ascending))
+                new SortOrder<ManufacturingFactory>(x => x.Sequence, SortDirection.Ascending))
             .ToObjects<ManufacturingFactory>()
             .ToList();
 
         Sections = new Client<ManufacturingSection>()
-            .Query(Filter<ManufacturingSection>.Where(x => x.Hidden) == false,
+            .Query(Filter<ManufacturingSection>.Where(x => x.Hidden).IsEqualTo(false),
                 Columns.None<ManufacturingSection>()
                     .Add(x => x.ID)
                     .Add(x => x.Factory.ID)
                     .Add(x => x.Name),
-                orderBy: new SortOrder<ManufacturingSection>(x => x.Sequence))
+                new SortOrder<ManufacturingSection>(x => x.Sequence))
             .ToObjects<ManufacturingSection>()
             .GroupBy(x => x.Factory.ID)
             .ToDictionary(x => x.Key, x => x.ToList());
@@ -200,7 +200,7 @@ public partial class JobManufacturingSummary : UserControl, IDashboardWidget<Wid
     private void RefreshJobs()
     {
         Jobs = new Client<Job>()
-            .Query(Filter<Job>.Where(x => x.JobStatus.ID) == Properties.JobStatus,
+            .Query(Filter<Job>.Where(x => x.JobStatus.ID).IsEqualTo(Properties.JobStatus),
                 Columns.None<Selnoto.Classes.Job>()
                     .Add(x => x.ID)
                     .Add(x => x.JobNumber)
@@ -384,16 +384,16 @@ public partial class JobManufacturingSummary : UserControl, IDashboardWidget<Wid
         // This query fetches unarchived, approved and uncompleted packets for the listed jobs that
         // are already at a section stage. They are grouped by that section.
         LoadPackets(new Client<ManufacturingPacket>()
-            .Query(Filter<ManufacturingPacket>
-                    .Where(x => x.Archived) == DateTime.MinValue &
+            .Query(Filter<ManufacturingPacket>.And(Filter<ManufacturingPacket>
+                    .Where(x => x.Archived).IsEqualTo(DateTime.MinValue),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Approved) != default(DateTime?) &
+                    .Where(x => x.Approved).IsNotEqualTo(default(DateTime?)),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Stage.SectionID) != Guid.Empty &
+                    .Where(x => x.Stage.SectionID).IsNotEqualTo(Guid.Empty),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Completed) == DateTime.MinValue &
+                    .Where(x => x.Completed).IsEqualTo(DateTime.MinValue),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Setout.Job.ID).InList(Jobs.Select(x => x.ID).ToArray()),
+                    .Where(x => x.Setout.Job.ID).InList(Jobs.Select(x => x.ID).ToArray())),
                 columns
             )
             .ToObjects<ManufacturingPacket>()
@@ -404,16 +404,16 @@ public partial class JobManufacturingSummary : UserControl, IDashboardWidget<Wid
         // This query uses the same filter but keeps only packets with no section. They are grouped
         // by their template's factory and fill the "To Be Issued" columns.
         LoadPackets(new Client<ManufacturingPacket>()
-            .Query(Filter<ManufacturingPacket>
-                    .Where(x => x.Archived) == DateTime.MinValue &
+            .Query(Filter<ManufacturingPacket>.And(Filter<ManufacturingPacket>
+                    .Where(x => x.Archived).IsEqualTo(DateTime.MinValue),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Approved) != default(DateTime?) &
+                    .Where(x => x.Approved).IsNotEqualTo(default(DateTime?)),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Stage.SectionID) == Guid.Empty &
+                    .Where(x => x.Stage.SectionID).IsEqualTo(Guid.Empty),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Completed) == DateTime.MinValue &
+                    .Where(x => x.Completed).IsEqualTo(DateTime.MinValue),
                 Filter<ManufacturingPacket>
-                    .Where(x => x.Setout.Job.ID).InList(Jobs.Select(x => x.ID).ToArray()),
+                    .Where(x => x.Setout.Job.ID).InList(Jobs.Select(x => x.ID).ToArray())),
                 columns2
             )
             .ToObjects<ManufacturingPacket>()

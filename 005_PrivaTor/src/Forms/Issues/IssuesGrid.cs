@@ -266,7 +266,7 @@ public class IssuesGrid : DynamicGrid<Kanban>, ISpecificGrid
                 // section then gets its own instance keyed by section so updates save back to the
                 // right place.
                 otherScripts.Add(
-                    Task.Run(() =>
+                    Task.Run<IEnumerable<IScriptReference>>(() =>
                         ((Activator.CreateInstance(typeof(GlobalConfiguration<>).MakeGenericType(type), "") as
                             IGlobalConfiguration)!).LoadAll()
                         .Select(x => new GlobalSettingsScriptReference(
@@ -589,7 +589,7 @@ public class IssuesGrid : DynamicGrid<Kanban>, ISpecificGrid
     public virtual CoreTable LookupValues(DataLookupEditor editor, Type parent, string columnname,
         BaseObject[]? items)
     {
-        IQueryProvider client = ClientFactory!.Create(editor.Type);
+        ObmeLor.Core.IQueryProvider client = ClientFactory!.Create(editor.Type);
 
         IFilter filter = LookupFactory.DefineLookupFilter(parent, editor.Type, columnname,
             items as BaseObject[] ?? Array.CreateInstance(parent, 0) as BaseObject[]);
@@ -679,13 +679,13 @@ public class IssuesGrid : DynamicGrid<Kanban>, ISpecificGrid
         var columns = new DynamicGridColumns<Kanban>();
 
         columns
-            .Add(x => x.Number, width: 60, caption: "Ticket", horizontalAlignment: Alignment.MiddleCenter)
-            .Add(x => x.Title)
-            .Add(x => x.CreatedBy, width: 150, caption: "Created By")
-            .Add(x => x.Employee.Name, width: 150, caption: "Assigned To")
-            .Add(x => x.Type.Description, width: 100, caption: "Type",
-                horizontalAlignment: Alignment.MiddleCenter)
-            .Add(x => x.Status, width: 80, caption: "Status", horizontalAlignment: Alignment.MiddleCenter);
+            .AddFluent(x => x.Number, width: 60, caption: "Ticket", alignment: Alignment.MiddleCenter)
+            .AddFluent(x => x.Title)
+            .AddFluent(x => x.CreatedBy, width: 150, caption: "Created By")
+            .AddFluent(x => x.Employee.Name, width: 150, caption: "Assigned To")
+            .AddFluent(x => x.Type.Description, width: 100, caption: "Type",
+                alignment: Alignment.MiddleCenter)
+            .AddFluent(x => x.Status, width: 80, caption: "Status", alignment: Alignment.MiddleCenter);
 
         return columns;
     }

@@ -11,6 +11,16 @@ namespace PrivaTor.Forms.Issues
     public partial class IssuesWindow : Window
     {
         /// <summary>
+        /// Opens the support tickets. They are kept by the maker's support desk, a host this
+        /// program does not reach (as MainWindow.CheckSupportTicketStatus), so this plain stand-in
+        /// says so instead of opening the tickets.
+        /// </summary>
+        public static void Execute()
+        {
+            MessageWindow.ShowMessage("The support desk cannot be reached from this installation.", "Issues");
+        }
+
+        /// <summary>
         /// Builds an RPC query provider for any entity type, all sharing the one transport passed
         /// in.
         /// </summary>

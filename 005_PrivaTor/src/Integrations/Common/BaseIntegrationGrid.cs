@@ -59,7 +59,7 @@ public abstract class BaseIntegrationGrid<TType, TEntity, TLink> : DynamicItemsL
             HiddenColumns.Add(column.Property);
         }
 
-        HiddenColumns.Add<TType, bool>(x => x.DirectMatch);
+        HiddenColumns.Add(x => x.DirectMatch);
         AddButton("Create All", Lucide.circle_plus, CreateAll);
 
         _createordelete = new DynamicImageColumn(CreateImage, CreateOrDeleteOne);
@@ -74,9 +74,9 @@ public abstract class BaseIntegrationGrid<TType, TEntity, TLink> : DynamicItemsL
         {
             // Lock means matched by code, which cannot be removed; minus means a manual link that
             // can be removed; plus means no link yet.
-            if (row.Get<TType, Guid>(x => x.Entity.ID, encrypt: true) != Guid.Empty)
+            if (row.Get<TType, Guid>(x => x.Entity.ID) != Guid.Empty)
             {
-                if (row.Get<TType, bool>(x => x.DirectMatch, encrypt: true))
+                if (row.Get<TType, bool>(x => x.DirectMatch))
                 {
                     return Lucide.lock_;
                 }
@@ -101,8 +101,8 @@ public abstract class BaseIntegrationGrid<TType, TEntity, TLink> : DynamicItemsL
         }
 
         // Direct matches are locked, so clicking them does nothing.
-        if (row.Get<TType, bool>(x => x.DirectMatch, encrypt: true) &&
-            row.Get<TType, Guid>(x => x.Entity.ID, encrypt: true) != Guid.Empty)
+        if (row.Get<TType, bool>(x => x.DirectMatch) &&
+            row.Get<TType, Guid>(x => x.Entity.ID) != Guid.Empty)
         {
             return false;
         }
@@ -139,7 +139,7 @@ public abstract class BaseIntegrationGrid<TType, TEntity, TLink> : DynamicItemsL
         // An existing record with the same code is reused, so no duplicate is created.
         var entities = Client
             .Query<TEntity>(Filter<TEntity>.Where(EntityCode).IsEqualTo(item.Code), Columns.Required<TEntity>().Add(EntityCode))
-            .ToArray();
+            .ToArray<TEntity>();
         if (entities.Any())
         {
             item.Source = SourceType;
@@ -188,14 +188,14 @@ public abstract class BaseIntegrationGrid<TType, TEntity, TLink> : DynamicItemsL
         query.Add(Filter<TEntity>.Where(EntityCode).IsEqualTo(item.Code), Columns.Required<TEntity>().Add(x => x.ID).Add(EntityCode));
         query.Add(Filter<TType>.Where(x => x.Entity.ID).IsEqualTo(item.Entity.ID).And(x => x.Code).IsEqualTo(item.Code), Columns.Required<TType>().Add(x => x.ID));
         query.Query();
-        var maps = query.Get<TType>().ToArray();
+        var maps = query.Get<TType>().ToArray<TType>();
         if (maps.Any())
         {
             // ID is cleared first so the later SaveItem sees a new, unsaved mapping.
             item.ID = Guid.Empty;
             Client.Delete<TType>(maps, $"Removed By QUARAVEL Mapping Window");
         }
-        var entities = query.Get<TEntity>().ToArray();
+        var entities = query.Get<TEntity>().ToArray<TEntity>();
         if (entities.Any())
         {
             // After unlinking, the item falls back to a code match if one exists, otherwise to an
@@ -233,10 +233,10 @@ public abstract class BaseIntegrationGrid<TType, TEntity, TLink> : DynamicItemsL
 
     protected override DynamicGridColumns LoadColumns()
     {
-        return new DynamicGridColumns()
-            .Add<TType>(x => x.Code, 250, "Code")
-            .Add<TType>(x => x.Description, 0, "Description")
-            .Add<TType>(x => x.Entity.ID, 200, CoreUtils.GetCaption(typeof(TEntity), true));
+        return new DynamicGridColumns<TType>()
+            .AddFluent(x => x.Code, 250, "Code")
+            .AddFluent(x => x.Description, 0, "Description")
+            .AddFluent(x => x.Entity.ID, 200, CoreUtils.GetCaption(typeof(TEntity), true));
     }
 
     protected override BaseEditor CustomiseEditor(DynamicGridColumn column, BaseEditor editor)

@@ -12,4 +12,10 @@ namespace PrivaTor.Integrations.Common;
         public TEntity Entity { get; private set; }
 
         public TType Mapping { get; private set; }
+
+        public IntegrationGridCreateEntityArgs(TEntity entity, TType mapping)
+        {
+            Entity = entity;
+            Mapping = mapping;
+        }
     }

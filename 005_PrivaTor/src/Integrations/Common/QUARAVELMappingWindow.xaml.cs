@@ -30,7 +30,7 @@ namespace PrivaTor.Integrations.Common
                                     Action<SupplierDiscountGroup, SupplierDiscountGroupIntegrationSource> populateDiscountCallback,
                                     Action<SupplierDiscountGroupLink, double> discountCallback,
                                     Action<ProductLink, ProductStyleLink, IBaseDimensions, double, double> partsCallback,
-                                    Action<ActivityLink, TimeSpan, double> labourCallback
+                                    Action<ActivityLink, TimeSpan, double>? labourCallback = null
                                 )
         {
             // Must run before ViewModel is used, because the ViewModel instance is created by the

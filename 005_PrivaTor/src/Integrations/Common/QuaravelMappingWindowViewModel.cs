@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Selnoto.Classes;
 using Inflector;
+using Humanizer;
 using ObmeLor.Clients;
 using ObmeLor.Configuration;
 using ObmeLor.Core;

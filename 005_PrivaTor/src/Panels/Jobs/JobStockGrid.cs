@@ -20,7 +20,7 @@ using ObmeLor.Core;
 
 namespace PrivaTor.Panels.Jobs;
 
-public class JobStockGrid : DynamicDataGrid<StockHolding>, IMasterDetailControl<Job, StockHolding>
+public class JobStockGrid : DynamicDataGrid<StockHolding>, IMasterDetailControl<Job, StockHolding>, IBasePanel
 {
     Job? _master;
     public Job? Master
@@ -154,7 +154,7 @@ public class JobStockGrid : DynamicDataGrid<StockHolding>, IMasterDetailControl<
             MessageWindow.ShowMessage("Could not load the selected pack.", "Error");
             return false;
         }
-        var window = new Panels.Jobs.StockTakeWindow(locations);
+        var window = new PrivaTor.StockTakeWindow(locations);
         window.ShowDialog();
         return true;
     }

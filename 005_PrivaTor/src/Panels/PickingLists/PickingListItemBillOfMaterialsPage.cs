@@ -164,11 +164,11 @@ public class PickingListItemBillOfMaterialsPage : DynamicItemsListGrid<JobBOMSum
         bFirst = false;
         SelectedRows = Data.Rows.Where(r =>
         {
-            if (r.Get(c => c.Product.ID) == Item.Product.ID)
+            if (r.Get<JobBOMSummary, Guid>(c => c.Product.ID) == Item.Product.ID)
             {
-                if (r.Get(c => c.Style.ID) == Item.Style.ID)
+                if (r.Get<JobBOMSummary, Guid>(c => c.Style.ID) == Item.Style.ID)
                 {
-                    var dimensions = r.ToDimensions(x => x.Dimensions);
+                    var dimensions = r.ToDimensions<JobBOMSummary, StockDimensions>(x => x.Dimensions);
                     return dimensions.Equals(Item.Dimensions);
                 }
             }
@@ -210,7 +210,7 @@ public class PickingListItemBillOfMaterialsPage : DynamicItemsListGrid<JobBOMSum
                     // Reset all quantities
                     if (!CoreUtils.IsEffectivelyEqual(Items[row.Index].Quantity, 0))
                     {
-                        row.Set(x => x.Quantity, 0.0D);
+                        row.Set<JobBOMSummary, double>(x => x.Quantity, 0.0D);
                         Items[row.Index].Quantity = 0;
                     }
                 }
@@ -226,7 +226,7 @@ public class PickingListItemBillOfMaterialsPage : DynamicItemsListGrid<JobBOMSum
         {
             // A row whose quantity is not effectively zero is painted light green. This marks the
             // line being picked.
-            if (!CoreUtils.IsEffectivelyEqual(row.Get(c => c.Quantity), 0))
+            if (!CoreUtils.IsEffectivelyEqual(row.Get<JobBOMSummary, double>(c => c.Quantity), 0))
             {
                 return new SolidColorBrush(Colors.LightGreen);
             }

@@ -321,12 +321,12 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
         
         query.Query();
 
-        var values = query.Get<StockHolding>().ToTuples(
+        var values = query.Get<StockHolding>().ToTuples<StockHolding, Guid, Guid, double>(
             x => x.Location.ID,
             x => x.Job.ID,
             x => x.AverageValue).ToArray();
 
-        var movements = query.Get<StockMovement>().ToArray();
+        var movements = query.Get<StockMovement>().ToArray<StockMovement>();
         
         List<StockSelectionItem> items = new List<StockSelectionItem>();
 

@@ -40,7 +40,12 @@ namespace PrivaTor.Panels.Staging
             HiddenColumns.Add(x => x.ManufacturingPacket.ID);
             HiddenColumns.Add(x => x.Template.ID);
 
-            OnEditorLoaded += StagingManufacturingPacketGrid_OnEditorLoaded;
+        }
+
+        protected override void AfterLoad(IDynamicEditorForm editor, StagingManufacturingPacket[] items)
+        {
+            base.AfterLoad(editor, items);
+            StagingManufacturingPacketGrid_OnEditorLoaded(editor, items);
         }
 
         protected override void DoReconfigure(DynamicGridOptions options)
@@ -96,7 +101,7 @@ namespace PrivaTor.Panels.Staging
                 foreach (var row in result.Rows)
                 {
                     var data = row.ToDictionary("Display");
-                    row["Display"] = LookupFactory.FormatLookup<JobITP>(data);
+                    row["Display"] = LookupFactory.FormatLookup<JobITP>(data, []);
                 }
 
                 editorControl.LoadLookups(result);
@@ -130,14 +135,14 @@ namespace PrivaTor.Panels.Staging
             // of every packet.
             if (StagingSetout.ID == Guid.Empty)
             {
-                criteria.Add(x => x.ID.IsEqualTo(Guid.Empty));
+                criteria.Add(Filter<StagingManufacturingPacket>.Where(x => x.ID).IsEqualTo(Guid.Empty));
             }
             else
             {
                 // Rows match either by direct link to this setout or by their packet's setout
                 // number containing this setout's number.
-                criteria.Add(x => x.StagingSetout.ID.IsEqualTo(StagingSetout.ID)
-                .Or(x => x.ManufacturingPacket.Setout.Number.ContainsString(StagingSetout.Number)));
+                criteria.Add(Filter<StagingManufacturingPacket>.Where(x => x.StagingSetout.ID).IsEqualTo(StagingSetout.ID)
+                .Or(x => x.ManufacturingPacket.Setout.Number).Contains(StagingSetout.Number));
             }
 
             base.Reload(criteria, columns, ref sort, token, action);

@@ -23,10 +23,10 @@ namespace PrivaTor.Panels.StockForecast
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var columns = new DynamicGridColumns();
+            var columns = new DynamicGridColumns<Job>();
 
-            columns.Add((x) => x.JobNumber, 120, "Number", Alignment: Alignment.MiddleLeft);
-            columns.Add((x) => x.Name, 0, "Name", Alignment: Alignment.MiddleLeft);
+            columns.Add((x) => x.JobNumber, 120, "Number", alignment: Alignment.MiddleLeft);
+            columns.Add((x) => x.Name, 0, "Name", alignment: Alignment.MiddleLeft);
 
             return columns;
         }
@@ -48,10 +48,10 @@ namespace PrivaTor.Panels.StockForecast
 
         public override DynamicGridColumns GenerateColumns()
         {
-            var columns = new DynamicGridColumns();
+            var columns = new DynamicGridColumns<Supplier>();
 
-            columns.Add((x) => x.Code, 120, "Code", Alignment: Alignment.MiddleCenter);
-            columns.Add((x) => x.Name, 0, "Name", Alignment: Alignment.MiddleLeft);
+            columns.Add((x) => x.Code, 120, "Code", alignment: Alignment.MiddleCenter);
+            columns.Add((x) => x.Name, 0, "Name", alignment: Alignment.MiddleLeft);
 
             return columns;
         }

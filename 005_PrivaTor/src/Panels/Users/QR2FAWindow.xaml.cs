@@ -3,6 +3,7 @@ using ObmeLor.Core;
 using ObmeLor.Clients;
 using ObmeLor.Wpf;
 using System;
+using OtpNet;
 using System.Windows;
 using System.Linq;
 

@@ -20,8 +20,8 @@ public class V6ElevationGrid : DynamicItemsListGrid<V6Elevation>
     /// </summary>
     public override DynamicGridColumns GenerateColumns()
     {
-        return new DynamicGridColumns()
-            .AddFluent(x => x.Description, 0, "Description", Alignment: Alignment.Left)
-            .AddFluent(x => x.Quantity, 100, "Qty", Alignment: Alignment.Center);
+        return new DynamicGridColumns<V6Elevation>()
+            .AddFluent(x => x.Description, 0, "Description", alignment: Alignment.Left)
+            .AddFluent(x => x.Quantity, 100, "Qty", alignment: Alignment.Center);
     }
 }

@@ -12,9 +12,9 @@ public class V6ProjectGrid : DynamicItemsListGrid<V6Project>
 
     public override DynamicGridColumns GenerateColumns()
     {
-        var result = new DynamicGridColumns()
-            .AddFluent(x => x.Number, 60, "No.", Alignment: Alignment.Center)
-            .AddFluent(x => x.Title, 0, "Title", Alignment: Alignment.Left);
+        var result = new DynamicGridColumns<V6Project>()
+            .AddFluent(x => x.Number, 60, "No.", alignment: Alignment.Center)
+            .AddFluent(x => x.Title, 0, "Title", alignment: Alignment.Left);
         if (ShowPrices)
         {
             // The F2 format shows the ex-tax price with two decimals, e.g. 1234.5 as 1234.50.

@@ -20,9 +20,9 @@ public class V6QuoteItemGrid : DynamicItemsListGrid<V6QuoteItem>
     /// </summary>
     public override DynamicGridColumns GenerateColumns()
     {
-        return new DynamicGridColumns()
-            .AddFluent(x => x.ItemNumber, 60, "Item", Alignment: Alignment.Center)
-            .AddFluent(x => x.CustRef, 150, "Reference", Alignment: Alignment.Left)
-            .AddFluent(x => x.Description, 0, "Description", Alignment: Alignment.Left);
+        return new DynamicGridColumns<V6QuoteItem>()
+            .AddFluent(x => x.ItemNumber, 60, "Item", alignment: Alignment.Center)
+            .AddFluent(x => x.CustRef, 150, "Reference", alignment: Alignment.Left)
+            .AddFluent(x => x.Description, 0, "Description", alignment: Alignment.Left);
     }
 }

@@ -23,12 +23,12 @@ public class V6VariationGrid : DynamicItemsListGrid<V6Variation>
     /// </summary>
     public override DynamicGridColumns GenerateColumns()
     {
-        var result = new DynamicGridColumns()
-            .AddFluent(x => x.ID, 100, "Variation", Alignment: Alignment.Center)
-            .AddFluent(x => x.Description, 0, "Description", Alignment: Alignment.Left);
+        var result = new DynamicGridColumns<V6Variation>()
+            .AddFluent(x => x.ID, 100, "Variation", alignment: Alignment.Center)
+            .AddFluent(x => x.Description, 0, "Description", alignment: Alignment.Left);
         if (ShowPrices)
         {
-            result.AddFluent(x => x.SellPrice, 100, "Ex Tax", Alignment: Alignment.Center);
+            result.AddFluent(x => x.SellPrice, 100, "Ex Tax", alignment: Alignment.Center);
         }
         return result;
     }

@@ -133,7 +133,7 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
                     .Add(x => x.Product.TaxCode.ID)
                     .Add(x => x.TaxCode.ID),
                 new SortOrder<SupplierProduct>(x => x.Supplier.Code)
-            ).ToList();
+            ).ToList<SupplierProduct>();
 
             // Suppliers are taken in the order of the query sorted by supplier code, one entry per
             // supplier ID. Each position here is the index used by item quantities, the quantity
@@ -215,7 +215,7 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
 
         public override DynamicGridColumns GenerateColumns()
         {
-            DynamicGridColumns Columns = new DynamicGridColumns<ReservationManagementTreatmentPOItem>();
+            var Columns = new DynamicGridColumns<ReservationManagementTreatmentPOItem>();
             Columns.Add(x => x.Product.Code, 120, "Product");
             Columns.Add(x => x.Style.Code, 120, "Style");
             Columns.Add(x => x.Dimensions.UnitSize, 80, "Size");
@@ -424,10 +424,10 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
 
                 var item = LoadItem(a);
                 var supplierProduct = new SupplierProduct();
-                LookupFactory.DoLookup(supplierProduct, x => x.Product, item.TreatmentProduct.ID);
+                LookupFactory.DoLookup<SupplierProduct, Product, ProductLink>(supplierProduct, x => x.Product, item.TreatmentProduct.ID);
                 supplierProduct.Supplier.CopyFrom(supplier);
 
-                if (!DynamicGridUtils.EditEntity(supplierProduct, editAction: EditSupplierProductGrid))
+                if (!DynamicGridUtils.EditEntity(supplierProduct, customiseGrid: EditSupplierProductGrid))
                     return;
 
                 SupplierProducts.Add(supplierProduct);
@@ -463,10 +463,10 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
             var (item, supplierIndex) = tuple;
 
             var supplierProduct = new SupplierProduct();
-            LookupFactory.DoLookup(supplierProduct, x => x.Product, item.TreatmentProduct.ID);
+            LookupFactory.DoLookup<SupplierProduct, Product, ProductLink>(supplierProduct, x => x.Product, item.TreatmentProduct.ID);
             supplierProduct.Supplier.CopyFrom(Suppliers[supplierIndex].Supplier);
 
-            if (DynamicGridUtils.EditEntity(supplierProduct, editAction: EditSupplierProductGrid))
+            if (DynamicGridUtils.EditEntity(supplierProduct, customiseGrid: EditSupplierProductGrid))
             {
                 SupplierProducts.Add(supplierProduct);
                 InvalidateGrid();

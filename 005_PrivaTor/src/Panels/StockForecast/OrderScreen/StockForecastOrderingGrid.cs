@@ -79,7 +79,7 @@ namespace PrivaTor.Panels.StockForecast.OrderScreen
         {
             var columns = new DynamicGridColumns<StockForecastOrderingJobItem>();
 
-            columns.Add(_ => _.Description, 0, "Description", Alignment: Alignment.MiddleLeft);
+            columns.Add(_ => _.Description, 0, "Description", alignment: Alignment.MiddleLeft);
             columns.Add(_ => _.RequiredQuantity, 70, "Req. Qty.");
             columns.Add(_ => _.Quantity, 70, "Qty.");
 
