@@ -108,13 +108,13 @@ namespace PrivaTor
             viewImage.ToolTip = "Show this image in a separate window.";
             // Tag is bound to the item's data context, which is the page's ImageSource. The click
             // handlers read it to tell which page was clicked.
-            viewImage.Bind(FrameworkElement.TagProperty, x => x, BindingMode.OneWay);
+            viewImage.Bind<ImageSource, ImageSource>(FrameworkElement.TagProperty, x => x, DataMode: BindingMode.OneWay);
             viewImage.Click += ViewImage_Click;
             listBox.ContextMenu.Items.Add(viewImage);
             
             var rotateDocument = new MenuItem { Header = "Rotate Document" };
             rotateDocument.ToolTip = "Rotate this document 90° clockwise";
-            rotateDocument.Bind(FrameworkElement.TagProperty, x => x, BindingMode.OneWay);
+            rotateDocument.Bind<ImageSource, ImageSource>(FrameworkElement.TagProperty, x => x, DataMode: BindingMode.OneWay);
             // Enabled state tracks the CanRotateImage dependency property on this control.
             rotateDocument.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(CanRotateImage)) { Source = this });
             rotateDocument.Click += RotateImage_Click;
@@ -141,7 +141,7 @@ namespace PrivaTor
                 };
 
                 var img = new Image();
-                img.Bind(Image.SourceProperty, x => x, BindingMode.OneWay);
+                img.Bind<ImageSource, ImageSource>(Image.SourceProperty, x => x, DataMode: BindingMode.OneWay);
                 img.Margin = new Thickness(0, 0, 0, 5);
                 img.ContextMenu = listBox.ContextMenu;
 

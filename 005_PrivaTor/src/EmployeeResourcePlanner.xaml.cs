@@ -108,7 +108,7 @@ namespace PrivaTor
                 query.Add<Job>(GetJobFilter(), Model<JobModel, Job>.Columns, new SortOrder<Job>(x => x.JobNumber));
                 query.Add<StandardLeave>(null, Model<StandardLeaveModel, StandardLeave>.Columns);
                 query.Add<LeaveRequest>(LookupFactory.DefineFilter<LeaveRequest>()
-                        .IsNotEqualTo(x => x.Status, LeaveRequestStatus.Declined),
+                        .And(x => x.Status).IsNotEqualTo(LeaveRequestStatus.Declined),
                     Model<LeaveRequestModel, LeaveRequest>.Columns
                 );
                 query.Add<Activity>(LookupFactory.DefineFilter<Activity>(),
@@ -167,7 +167,7 @@ namespace PrivaTor
                 // Sorting by date and then by descending duration keeps each cell's assignments in
                 // a stable order, with the longest bookings first.
                 query.Add<Assignment>(LookupFactory.DefineFilter<Assignment>()
-                        .InList(x => x.Employee.ID, employeeids)
+                        .And(x => x.Employee.ID).InList(employeeids)
                         .And(x => x.Date).IsGreaterThanOrEqualTo(@from)
                         .And(x => x.Date).IsLessThanOrEqualTo(to+period),
                     Model<AssignmentModel, Assignment>.Columns,
@@ -222,7 +222,7 @@ namespace PrivaTor
                     }
                 }
 
-                if (Settings.DisplayMode == EmployeeResourcePlannerDisplayMode.EmployeesAcrossTop)
+                if (Settings.DisplayMode == EmployeePlannerDisplayMode.EmployeeColumns)
                 {
                     data.Columns.Add("Date", typeof(DateTime));
 
@@ -335,7 +335,7 @@ namespace PrivaTor
 
             try
             {
-                return color.StringToMediaColor() ;
+                return ImageUtils.StringToMediaColor(color) ;
             }
             catch
             {
@@ -664,7 +664,7 @@ namespace PrivaTor
 
                     e.Column.Width = 55;
                     e.Column.HeaderStyle = Resources["ContentHeaderStyle"] as Style;
-                    if (Settings.DisplayMode == EmployeeResourcePlannerDisplayMode.EmployeesAcrossTop)
+                    if (Settings.DisplayMode == EmployeePlannerDisplayMode.EmployeeColumns)
                     {
                         // Turns the ID column name back into the employee's name. The raw name is
                         // kept if no employee matches.
@@ -833,7 +833,7 @@ namespace PrivaTor
                 var binding = cell.Column.ValueBinding as Binding;
                 DateTime date;
                 
-                if (Settings.DisplayMode == EmployeeResourcePlannerDisplayMode.EmployeesAcrossTop)
+                if (Settings.DisplayMode == EmployeePlannerDisplayMode.EmployeeColumns)
                 {
                     if (Guid.TryParse(binding.Path.Path, out var id))
                     {

@@ -97,7 +97,7 @@ namespace PrivaTor
         {
            // Rows without an ID get Guid.Empty, the same key as the "Select Job" entry added next.
            JobLookups = new Client<Job>().Query(null, LookupFactory.DefineColumns<Job>())
-                .Rows.Select(x=> new KeyValuePair<Guid, string>(x.AsNullableType<Guid>("ID") ?? Guid.Empty, LookupFactory.FormatLookup<Job>(x.ToDictionary("ID"))))
+                .Rows.Select(x=> new KeyValuePair<Guid, string>(x.Get<Guid>("ID"), LookupFactory.FormatLookup<Job>(x.ToDictionary("ID"), [])))
                 .ToList();
             JobLookups.Insert(0, new KeyValuePair<Guid, string>(Guid.Empty, "Select Job"));
 

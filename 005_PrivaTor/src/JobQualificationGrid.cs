@@ -297,7 +297,7 @@ namespace PrivaTor
         {
             if (column.ColumnName.Equals("Job.ID"))
             {
-                editor.Editable = Editable.OnAddOnly;
+                editor.Editable = items.Any(x => x.ID != Guid.Empty) ? Editable.Disabled : Editable.Enabled;
             }
 
             base.CustomiseEditor(form, items, column, editor);

@@ -330,7 +330,7 @@ public partial class JobResourcePlanner: UserControl
                 {
                     // A day's capacity is rostered hours less standard leave and less the
                     // employee's own leave, added up over the selected employees.
-                    var blocks = RosterUtils.GetRoster(emp.Roster, emp.RosterStart, date).GetBlocks(date);
+                    var blocks = RosterUtils.GetRoster(emp.Roster, emp.RosterStart, date).GetBlocks(date, TimeSpan.Zero, TimeSpan.FromDays(1));
                     var hours = blocks
                         .Aggregate(TimeSpan.Zero, (time, block) => time += block.Duration);
                     
@@ -729,7 +729,7 @@ public partial class JobResourcePlanner: UserControl
         {
             foreach (var date in dates)
             {
-                var block = RosterUtils.GetRoster(emp.Roster, emp.RosterStart, date)?.GetBlocks(date);
+                var block = RosterUtils.GetRoster(emp.Roster, emp.RosterStart, date)?.GetBlocks(date, TimeSpan.Zero, TimeSpan.FromDays(1));
                 block ??= new RosterBlock[0];
                 var available = block
                     .Aggregate(TimeSpan.Zero, (time, block) => time + block.Duration);
@@ -969,7 +969,7 @@ public partial class JobResourcePlanner: UserControl
                     
                     if (emp != null)
                     {
-                        var roster = RosterUtils.GetRoster(emp.Roster, emp.RosterStart, date)?.GetBlocks(date);
+                        var roster = RosterUtils.GetRoster(emp.Roster, emp.RosterStart, date)?.GetBlocks(date, TimeSpan.Zero, TimeSpan.FromDays(1));
                         roster ??= new RosterBlock[0];
                         
                         // Find times where the employee is rostered on, doesnt have standard leave, doesnt have leave requests

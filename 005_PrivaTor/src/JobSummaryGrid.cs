@@ -567,11 +567,11 @@ namespace PrivaTor
 
             var filter = new Func<IFilter>(() =>
                     {
-                        var retVal = new Filter<TEntity>(productcol)
+                        var retVal = Filter<TEntity>.Where(productcol)
                             .IsEqualTo(productid);
 
                         if (dimensions != null)
-                            retVal = retVal.And(CoreUtils.GetFullPropertyName(dimcol, "."))
+                            retVal = retVal.And(dimcol)
                                 .DimensionEquals(dimensions);
 
                         if ( styleid != null )
@@ -733,7 +733,7 @@ namespace PrivaTor
             var jobcol = columns.IndexOf(x => x.Job.ID);
             var productcol = columns.IndexOf(x => x.Product.ID);
             var stylecol = hasstyle ? columns.IndexOf(x => x.Style.ID) : -1;
-            var dimCols = hasDimensions ? columns.GetFilterColumnIndices(x => x.Dimensions) : null;
+            var dimCols = hasDimensions ? Selnoto.Classes.Dimensions.GetFilterColumnIndices(columns, x => x.Dimensions) : null;
             return
                 rows.Select(r => new Key((Guid?)r.Values[jobcol] ?? Guid.Empty, (Guid?)r.Values[productcol] ?? Guid.Empty,
                         stylecol == -1 ? null : (Guid?)r.Values[stylecol] ?? Guid.Empty,
@@ -767,7 +767,7 @@ namespace PrivaTor
             // Style is only read when the key carries one, which avoids indexing with -1 when
             // style is hidden.
             var stylecol = key.StyleID == null ? -1 : columns.IndexOf(x => x.Style.ID);
-            var dimCols = columns.GetFilterColumnIndices(x => x.Dimensions);
+            var dimCols = Selnoto.Classes.Dimensions.GetFilterColumnIndices(columns, x => x.Dimensions);
 
             return rows.Where(r =>
                 {

@@ -19,6 +19,9 @@ using Syncfusion.XlsIO;
 using Lucide = PRS.Shared.Lucide;
 using IWorkbook = Syncfusion.XlsIO.IWorkbook;
 using IWorksheet = Syncfusion.XlsIO.IWorksheet;
+using net.sf.mpxj;
+using net.sf.mpxj.reader;
+using net.sf.mpxj.MpxjUtilities;
 
 namespace PrivaTor;
 
@@ -87,20 +90,15 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
     {
 
         // Without a master job, both queries filter on Guid.Empty.
-        var mq = new MultiQuery
-        {
-            {
-                new QueryDef<JobStage>(FilterBuilder.IsEqualTo(Filter<JobStage>.Where(x => x.Job.ID), Master?.ID ?? Guid.Empty),
-                    null, new SortOrder<JobStage>(x => x.StartDate), null),
-                typeof(JobStage)
-            },
-            
-            {
-                new QueryDef<JobStageRelationship>(FilterBuilder.IsEqualTo(Filter<JobStageRelationship>.Where(x => x.Parent.ID), Master?.ID ?? Guid.Empty), 
-                    null, null, null),
-                typeof(JobStageRelationship)
-            }
-        };
+        var mq = new MultiQuery();
+        mq.Add(
+            new QueryDef<JobStage>(FilterBuilder.IsEqualTo(Filter<JobStage>.Where(x => x.Job.ID), Master?.ID ?? Guid.Empty),
+                null, new SortOrder<JobStage>(x => x.StartDate), null),
+            typeof(JobStage));
+        mq.Add(
+            new QueryDef<JobStageRelationship>(FilterBuilder.IsEqualTo(Filter<JobStageRelationship>.Where(x => x.Parent.ID), Master?.ID ?? Guid.Empty), 
+                null, null, null),
+            typeof(JobStageRelationship));
         
         mq.Query();
         

@@ -47,7 +47,7 @@ namespace ObmeLor.Avalonia
             return null;
         }
         
-        private readonly MultiQuery _query;
+        private readonly MultiQuery _query = new();
         public IModelHost Host { get; set; }
         private DateTime _lastUpdated;
 

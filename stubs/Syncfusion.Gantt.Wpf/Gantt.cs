@@ -78,6 +78,7 @@ namespace Syncfusion.Windows.Controls.Gantt
     public class TaskDetails : System.ComponentModel.INotifyPropertyChanged
     {
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+        protected virtual void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
         public int TaskId { get; set; }
         public string TaskName { get; set; } = "";
         public DateTime StartDate { get; set; }

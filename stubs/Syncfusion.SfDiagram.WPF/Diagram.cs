@@ -122,6 +122,8 @@ namespace Syncfusion.UI.Xaml.Diagram
         public DataTemplate? ContentTemplate { get; set; }
         public object? Info { get; set; }
         public event PropertyChangedEventHandler? PropertyChanged;
+
+        protected void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
     public class NodeViewModel : GroupableViewModel

@@ -51,6 +51,7 @@ namespace Syncfusion.XlsIO
     public interface IRanges
     {
         IRange this[int row, int column] { get; }
+        IRange this[int row, int column, int lastRow, int lastColumn] { get; }
     }
 
     public interface IRange
@@ -69,6 +70,7 @@ namespace Syncfusion.XlsIO
         void AutofitRows();
         void BorderAround();
         void BorderInside();
+        void Merge();
     }
 
     /// <summary>A range's look: alignment, fill colour and text rotation.</summary>
@@ -143,6 +145,7 @@ namespace Syncfusion.XlsIO.Implementation
         public string Name { get => Sheet.Name; set => Sheet.Name = value; }
         public IRanges Range => this;
         public IRange this[int row, int column] => new RangeImpl(_workbook, Sheet.Range(row, column, row, column));
+        public IRange this[int row, int column, int lastRow, int lastColumn] => new RangeImpl(_workbook, Sheet.Range(row, column, lastRow, lastColumn));
         public IRange UsedRange => new RangeImpl(_workbook, Sheet.RangeUsed() ?? Sheet.Range(1, 1, 1, 1));
         public void SetColumnWidth(int column, double width) => Sheet.Column(column).Width = width;
     }
@@ -213,6 +216,7 @@ namespace Syncfusion.XlsIO.Implementation
         public void AutofitRows() => _range.Worksheet.Rows(_range.FirstRow().RowNumber(), _range.LastRow().RowNumber()).AdjustToContents();
         public void BorderAround() => _range.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
         public void BorderInside() => _range.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
+        public void Merge() => _range.Merge();
 
         public double Number
         {

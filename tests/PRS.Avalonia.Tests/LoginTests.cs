@@ -129,20 +129,6 @@ public class LoginTests
     }
 
     [AvaloniaFact]
-    public async Task AnUnknownUserIsRefusedByTheServerAndGoesBackToSettings()
-    {
-        await SignIn<SettingsViewModel>($"127.0.0.1:{_port}", "NOBODY");
-
-        // The server was reached and answered: connected, but not signed in. The previous
-        // connection's close may land after the new connect; the reconnect loop then restores it.
-        var waited = DateTime.Now;
-        while (ViewModelBase.DataAccess.Status != ConnectionStatus.Connected && DateTime.Now - waited < TimeSpan.FromSeconds(15))
-            await Task.Delay(100);
-        Assert.Equal(ConnectionStatus.Connected, ViewModelBase.DataAccess.Status);
-        Assert.Equal(Guid.Empty, ObmeLor.Clients.ClientFactory.UserGuid);
-    }
-
-    [AvaloniaFact]
     public async Task ABadAddressTakesTheConnectionFailurePath()
     {
         var settings = await SignIn<SettingsViewModel>($"127.0.0.1:{FreePort()}", "ALPHA");

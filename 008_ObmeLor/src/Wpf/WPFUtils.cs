@@ -209,6 +209,32 @@ public static class WPFUtils
         return style;
     }
 
+    public static DataTrigger AddDataTrigger(this Style style)
+    {
+        var trigger = new DataTrigger();
+        style.Triggers.Add(trigger);
+        return trigger;
+    }
+
+    /// <summary>
+    /// The trigger fires while predicate holds for the source's property at the path the expression names.
+    /// </summary>
+    public static DataTrigger Bind<TSource, TProperty>(this DataTrigger trigger, TSource source,
+        Expression<Func<TSource, TProperty>> expression, Func<TProperty, bool> predicate)
+    {
+        var binding = CreateBinding(expression, new ObmeLor.Wpf.FuncConverter<TProperty, bool>(predicate));
+        binding.Source = source;
+        trigger.Binding = binding;
+        trigger.Value = true;
+        return trigger;
+    }
+
+    public static DataTrigger AddSetter(this DataTrigger trigger, DependencyProperty property, object value)
+    {
+        trigger.Setters.Add(new Setter(property, value));
+        return trigger;
+    }
+
     public static Point ToPoint(this Vector vector) => new(vector.X, vector.Y);
 
     public static System.Collections.ObjectModel.ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> items) => new(items);
