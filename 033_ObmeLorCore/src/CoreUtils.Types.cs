@@ -102,7 +102,8 @@ public static partial class CoreUtils
     {
         if (value == null)
             return GetDefault(type);
-        if (type.IsInstanceOfType(value))
+        // A filter constant, sub-query or custom value stands in for the value and is kept as is.
+        if (type.IsInstanceOfType(value) || value is FilterConstant or ISubQuery or CustomFilterValue)
             return value;
         var target = Nullable.GetUnderlyingType(type) ?? type;
         if (target.IsEnum)

@@ -65,6 +65,18 @@ public class CoreTests
     }
 
     [Fact]
+    public void FilterConstantsAndSubQueriesSurviveTheBinaryRoundTrip()
+    {
+        var filter = new Filter<User>(x => x.PasswordExpiration).IsGreaterThanOrEqualTo(FilterConstant.Today);
+        filter.And(new Filter<User>(x => x.ID).InQuery(new Filter<User>(x => x.UserID).IsEqualTo("fred"), x => x.ID));
+
+        var read = Serialization.ReadBinary<Filter<User>>(Serialization.WriteBinary(filter, BinarySerializationSettings.Latest), BinarySerializationSettings.Latest)!;
+        Assert.Equal(FilterConstant.Today, read.Value);
+        var subQuery = Assert.IsType<SubQuery<User>>(read.Ands.Single().Value);
+        Assert.Equal("(UserID eq 'fred')", subQuery.GetFilter()!.ToString());
+    }
+
+    [Fact]
     public void CoreExpressionEvaluatesFormulasAndText()
     {
         var variables = new Dictionary<string, object?> { ["Length"] = 2.5, ["Width"] = 4.0, ["Name"] = "Fred" };
