@@ -35,7 +35,7 @@ public sealed class BillLineMapper
     {
         // Built first so every early exit and failure still returns exactly one entry per bill
         // line.
-        var unmatched = CreateUnmatched();
+        var unmatched = CreateUnmatched(_lines.Count);
         // With no lines or no PO items there is nothing to match, so no model call is made.
         if (_lines.Count == 0 || _poItems.Count == 0) return unmatched;
 
@@ -46,7 +46,7 @@ public sealed class BillLineMapper
             ct:           ct);
 
         // A null reply or an unparseable one both collapse to the all-unmatched list.
-        return raw is not null ? ParseResponse(raw) ?? unmatched : unmatched;
+        return raw is not null ? ParseResponse(raw, _lines.Count) ?? unmatched : unmatched;
     }
 
     // ── Private helpers ────────────────────────────────────────────────────
@@ -149,7 +149,7 @@ public sealed class BillLineMapper
     /// Returns null, not an empty list, on any failure so MapAsync can substitute the unmatched
     /// list; it is also null when "mappings" is missing.
     /// </summary>
-    private List<MappedLine> ParseResponse(string raw)
+    internal static List<MappedLine> ParseResponse(string raw, int count)
     {
         try
         {
@@ -158,12 +158,12 @@ public sealed class BillLineMapper
             if (parsed?.Mappings == null) return null;
 
             // Starts from one unmatched entry per line, so lines the model omits stay unmatched.
-            var result = CreateUnmatched();
+            var result = CreateUnmatched(count);
             foreach (var m in parsed.Mappings)
             {
                 // Out-of-range indices are dropped. If the model repeats an index, the later
                 // mapping overwrites the earlier one.
-                if (m.LineIndex < 0 || m.LineIndex >= _lines.Count) continue;
+                if (m.LineIndex < 0 || m.LineIndex >= count) continue;
                 // An itemId that is not a valid GUID, including null, becomes a null PoItemId
                 // while the flags are still kept.
                 result[m.LineIndex] = new MappedLine
@@ -184,8 +184,8 @@ public sealed class BillLineMapper
         }
     }
 
-    private List<MappedLine> CreateUnmatched() =>
-        Enumerable.Range(0, _lines.Count)
+    internal static List<MappedLine> CreateUnmatched(int count) =>
+        Enumerable.Range(0, count)
             .Select(i => new MappedLine { LineIndex = i })
             .ToList();
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ObmeLor.Core;
 
@@ -30,7 +28,7 @@ public sealed class ReceivalLineMapper
     /// </summary>
     public async Task<List<MappedLine>> MapAsync(System.Threading.CancellationToken ct = default)
     {
-        var unmatched = CreateUnmatched();
+        var unmatched = BillLineMapper.CreateUnmatched(_items.Count);
         if (_items.Count == 0 || _poItems.Count == 0) return unmatched;
 
         var raw = await LlmDocumentExtractor.Create().CallAsync(
@@ -38,7 +36,7 @@ public sealed class ReceivalLineMapper
             userMessage: BuildUserMessage(),
             ct: ct);
 
-        return raw is not null ? ParseResponse(raw) ?? unmatched : unmatched;
+        return raw is not null ? BillLineMapper.ParseResponse(raw, _items.Count) ?? unmatched : unmatched;
     }
 
     private string BuildUserMessage() =>
@@ -58,45 +56,4 @@ public sealed class ReceivalLineMapper
           ]
         }
         """;
-
-    private List<MappedLine>? ParseResponse(string raw)
-    {
-        try
-        {
-            var cleaned = raw.Trim();
-            if (cleaned.StartsWith("```"))
-                cleaned = Regex.Replace(cleaned, @"```[a-zA-Z]*\r?\n?", string.Empty).Trim();
-            var parsed = JsonSerializer.Deserialize<MappingResponse>(cleaned);
-            if (parsed?.Mappings == null) return null;
-
-            var result = CreateUnmatched();
-            foreach (var m in parsed.Mappings.Where(m => m.LineIndex >= 0 && m.LineIndex < _items.Count))
-            {
-                result[m.LineIndex] = new MappedLine
-                {
-                    LineIndex = m.LineIndex,
-                    PoItemId = Guid.TryParse(m.ItemId, out var id) ? id : null,
-                    QuantityMatches = m.QuantityMatches,
-                    NotInPO = m.NotFound,
-                };
-            }
-            return result;
-        }
-        catch (Exception ex)
-        {
-            Logger.Send(LogType.Error, "", $"ReceivalLineMapper.ParseResponse failed: {ex.Message}\nRaw: {raw}");
-            return null;
-        }
-    }
-
-    private List<MappedLine> CreateUnmatched() =>
-        Enumerable.Range(0, _items.Count).Select(i => new MappedLine { LineIndex = i }).ToList();
-
-    private record MappingResponse(
-        [property: JsonPropertyName("mappings")] List<MappingEntry> Mappings);
-    private record MappingEntry(
-        [property: JsonPropertyName("lineIndex")] int LineIndex,
-        [property: JsonPropertyName("itemId")] string? ItemId,
-        [property: JsonPropertyName("quantityMatches")] bool QuantityMatches,
-        [property: JsonPropertyName("notFound")] bool NotFound);
 }
