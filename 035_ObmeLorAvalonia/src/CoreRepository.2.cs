@@ -908,6 +908,13 @@ namespace ObmeLor.Avalonia
         /// </summary>
         public virtual TItem CreateItem()
         {
+            if (_table is null)
+            {
+                // Not loaded yet: an empty table with the columns a load brings.
+                DoBeforeLoad();
+                InitializeTables();
+                _table = _query.Get<TEntity>();
+            }
             var row = _table.NewRow(false);
             var entity = new TEntity();
             _table.FillRow(row, entity);

@@ -105,7 +105,7 @@ public static class Client
     /// Waits for the condition while the window renders, repeating the action until it holds: a tap
     /// made while the page slide is running is dropped by Navigation, as it is for the user.
     /// </summary>
-    private static async Task Until(Func<bool> condition, Action? action = null)
+    public static async Task Until(Func<bool> condition, Action? action = null)
     {
         var waited = DateTime.Now;
         while (!condition() && DateTime.Now - waited < TimeSpan.FromSeconds(30))
@@ -177,7 +177,10 @@ public class FieldWorkModulesTests
     public async Task OpenWithTheEmployeesAssignmentAsAMeetingAndNoTasksPlansOrClockings()
     {
         var home = await Client.Home();
-        await Client.Open<AssignmentsViewModel>(home.Modules, "Assignments");
+        var assignments = await Client.Open<AssignmentsViewModel>(home.Modules, "Assignments");
+        // The day's assignments load once the employee list has restored the selection.
+        await Client.Until(() => assignments.Model.Items.Any());
+        Assert.Equal(Client.AssignmentID, Assert.Single(assignments.Model.Items).ID);
 
         home = await Client.Home();
         Assert.Empty((await Client.Open<MyTasksViewModel>(home.Modules, "My Tasks")).Model.Items);
@@ -199,6 +202,10 @@ public class HRModulesTests
         var home = await Client.Home();
         var hr = await Client.Open<MyHRViewModel>(home.Modules, "My HR");
         await Client.OpenEach(hr, hr.Modules, "My Details", "Qualifications", "Digital Forms", "Leave Requests", "Timesheets");
+        home = await Client.Home();
+        var notifications = await Client.Open<NotificationsViewModel>(home.Modules, "Notifications");
+        Assert.Empty(notifications.NotificationsUnread.Items);
+        Assert.Empty(notifications.NotificationsHistory.Items);
     }
 }
 
@@ -213,7 +220,7 @@ public class DeliveriesAndLogisticsModulesTests
 
         home = await Client.Home();
         var warehouse = await Client.Open<WarehouseModuleViewModel>(home.Modules, "Warehouse");
-        await Client.OpenEach(warehouse, warehouse.Modules, "Receive Stock", "Rearrange Locations", "Picking Lists", "Quick Pick");
+        await Client.OpenEach(warehouse, warehouse.Modules, "Receive Stock", "Transfer Stock", "Rearrange Locations", "Picking Lists", "Quick Pick");
 
         home = await Client.Home();
         Assert.Empty((await Client.Open<PurchaseOrdersViewModel>(home.Modules, "Purchase Orders")).PurchaseOrders.Items);
@@ -229,7 +236,7 @@ public class EquipmentModulesTests
     {
         var home = await Client.Home();
         var equipment = await Client.Open<EquipmentModuleViewModel>(home.Modules, "Equipment");
-        await Client.OpenEach(equipment, equipment.Modules, "Equipment Scanner", "Live Maps", "Digital Keys");
+        await Client.OpenEach(equipment, equipment.Modules, "Equipment Scanner", "Equipment List", "Live Maps", "Digital Keys");
     }
 }
 

@@ -59,7 +59,8 @@ public class WebSocketServer
         var certificate = _location.Scheme == "wss"
             ? Certificate ?? throw new InvalidOperationException("A wss:// location needs a certificate")
             : null;
-        _ = AcceptAsync(config, certificate);
+        // On the pool, so the socket loops resume there and never on the caller's UI context.
+        _ = Task.Run(() => AcceptAsync(config, certificate));
     }
 
     private async Task AcceptAsync(Action<IWebSocketConnection> config, X509Certificate2? certificate)
@@ -105,10 +106,10 @@ internal sealed class WebSocketConnection : IWebSocketConnection
     {
         if (_socket is not { State: WebSocketState.Open })
             return;
-        await _sendLock.WaitAsync();
+        await _sendLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            await _socket.SendAsync(data, type, true, CancellationToken.None);
+            await _socket.SendAsync(data, type, true, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception e)
         {

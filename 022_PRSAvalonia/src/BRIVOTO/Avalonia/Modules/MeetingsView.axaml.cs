@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 
-namespace PRS.Avalonia.Modules
+namespace BRIVOTO.Avalonia.Modules
 {
     public partial class MeetingsView : UserControl
     {

@@ -3,7 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 
-namespace PRS.Avalonia.Modules;
+namespace BRIVOTO.Avalonia.Modules;
 
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;

@@ -1,4 +1,4 @@
-namespace PRS.Avalonia.Modules;
+namespace BRIVOTO.Avalonia.Modules;
 
 using global::Avalonia.Controls;
 

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace PRS.Avalonia.Modules;
+
+public partial class NotificationsView : UserControl
+{
+    public NotificationsView()
+    {
+        InitializeComponent();
+    }
+}
