@@ -197,11 +197,12 @@ namespace ObmeLor.Core
         private bool? _dbColumn;
 
         /// <summary>
-        /// A stored column must be writable, persistable and not calculated; under an entity link
-        /// only the link's own ID is stored, and only when the link itself is not nested inside
-        /// another link.
+        /// A stored column must be writable (here or where a getter-only override's base declares it),
+        /// persistable and not calculated; under an entity link only the link's own ID is stored, and
+        /// only when the link itself is not nested inside another link.
         /// </summary>
-        public bool IsDBColumn => _dbColumn ??= !IsCalculated && IsPersistable && Property.CanWrite && 
+        public bool IsDBColumn => _dbColumn ??= !IsCalculated && IsPersistable &&
+                                           (Property.CanWrite || Property.GetMethod?.GetBaseDefinition().DeclaringType?.GetProperty(Property.Name)?.CanWrite == true) && 
                                            (!this.HasParentEntityLink() || (Parent?.HasParentEntityLink() != true &&
                                                                      Property.Name == nameof(Entity.ID)));
 

@@ -82,6 +82,21 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void AGetterOnlyOverrideOfCreatedKeepsItsStoredColumn()
+    {
+        // Notification overrides Created only to show it read-only on its form; the value is still stored.
+        var created = new DateTime(2026, 1, 2, 3, 4, 5);
+        database.Insert("INSERT INTO [Notification] ([ID], [Title], [Created]) VALUES (@id, @title, @created)",
+            ("@id", Guid.NewGuid().ToString()), ("@title", "Stored"), ("@created", created.ToString("yyyy-MM-dd HH:mm:ss")));
+
+        var row = ClientFactory.CreateClient<Notification>().Query(
+            Filter<Notification>.Where(x => x.Title).IsEqualTo("Stored"),
+            Columns.None<Notification>().Add(x => x.Title).Add(x => x.Created)).Rows.Single();
+
+        Assert.Equal(created, row.Get<Notification, DateTime>(x => x.Created));
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
