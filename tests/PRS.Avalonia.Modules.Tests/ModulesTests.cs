@@ -116,7 +116,7 @@ public static class Client
         }
     }
 
-    private static UserControl? View(ViewModelBase page) => _window!.GetVisualDescendants().OfType<UserControl>()
+    public static UserControl? View(ViewModelBase page) => _window!.GetVisualDescendants().OfType<UserControl>()
         .FirstOrDefault(x => x.DataContext == page && x.GetType().Name == page.GetType().Name.Replace("ViewModel", "View"));
 
     /// <summary>
@@ -190,7 +190,11 @@ public class FieldWorkModulesTests
         // Meetings lists the signed-in employee's assignments: the seeded one.
         Assert.Equal(Client.AssignmentID, Assert.Single((await Client.Open<MeetingsViewModel>(home.Modules, "Meetings")).Meetings.Items).ID);
         home = await Client.Home();
-        Assert.Empty((await Client.Open<InOutViewModel>(home.Modules, "In/Out")).Model.Items);
+        var inOut = await Client.Open<InOutViewModel>(home.Modules, "In/Out");
+        Assert.Empty(inOut.Model.Items);
+        // Its filter buttons (All, Not In) stand above the board.
+        await Client.Until(() => Client.View(inOut)!.GetVisualDescendants().OfType<ButtonStripItem>().Count() == 2);
+        Assert.Equal(2, Client.View(inOut)!.GetVisualDescendants().OfType<Button>().Count(x => x.TemplatedParent is ButtonStripItem));
     }
 }
 
