@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using BluetoothLENet;
 using BRIVOTO.Avalonia.Settings;
 using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
@@ -37,6 +38,7 @@ public static class Client
     private const string Password = "secret";
     public static readonly Guid EmployeeID = Guid.NewGuid();
     public static readonly Guid AssignmentID = Guid.NewGuid();
+    public static readonly Guid EquipmentID = Guid.NewGuid();
     // Started off the UI thread: the server's socket loops must not run on the dispatcher that the
     // client blocks while it waits for the server's answers.
     private static readonly Lazy<int> Port = new(() => Task.Run(StartServer).Result);
@@ -73,6 +75,7 @@ public static class Client
             Execute(connection, "INSERT INTO [Assignment] ([ID], [Number], [Title], [Date], [Employee.ID]) VALUES (@p0, @p1, @p2, @p3, @p4)",
                 AssignmentID.ToString(), 1, "Site visit", DateTime.Today, EmployeeID.ToString());
             Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), "P1", "Bracket");
+            Execute(connection, "INSERT INTO [Equipment] ([ID], [Code], [Description]) VALUES (@p0, @p1, @p2)", EquipmentID.ToString(), "EQ1", "Cordless drill");
         }
 
         DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
@@ -165,9 +168,14 @@ public static class Client
         foreach (var title in titles)
         {
             await Open<ViewModelBase>(modules, title);
-            await Until(() => Main!.Content == menu, Navigation.Back);
-            Assert.Same(menu, Main!.Content);
+            await Back(menu);
         }
+    }
+
+    public static async Task Back(ViewModelBase menu)
+    {
+        await Until(() => Main!.Content == menu, Navigation.Back);
+        Assert.Same(menu, Main!.Content);
     }
 }
 
@@ -240,7 +248,19 @@ public class EquipmentModulesTests
     {
         var home = await Client.Home();
         var equipment = await Client.Open<EquipmentModuleViewModel>(home.Modules, "Equipment");
-        await Client.OpenEach(equipment, equipment.Modules, "Equipment Scanner", "Equipment List", "Live Maps", "Digital Keys");
+        await Client.OpenEach(equipment, equipment.Modules, "Equipment Scanner", "Live Maps");
+        var list = await Client.Open<EquipmentListViewModel>(equipment.Modules, "Equipment List");
+        await Client.Until(() => list.Equipment.Items.Any());
+        Assert.Equal("Cordless drill", Assert.Single(list.Equipment.Items).Description);
+        await Client.Back(equipment);
+
+        // A key in range that advertises the equipment's ID beside the key service is listed under the equipment's code.
+        BLE.InRange.Add(new BLEDevice("EE:FF", "Key 1", [1], new BLEService(PlatformTools.DigitalKeyServiceId), new BLEService(Client.EquipmentID)));
+        var keys = await Client.Open<DigitalKeyListViewModel>(equipment.Modules, "Digital Keys");
+        await Client.Until(() => keys.Keys?.Length > 0);
+        Assert.Equal(("EQ1", "Cordless drill"), (Assert.Single(keys.Keys).Code, keys.Keys[0].Description));
+        await Client.Until(() => Client.View(keys)!.GetVisualDescendants().OfType<Label>().Any(x => Equals(x.Content, "EQ1")));
+        Assert.Contains(Client.View(keys)!.GetVisualDescendants().OfType<Label>(), x => Equals(x.Content, "EQ1"));
     }
 }
 
