@@ -630,7 +630,7 @@ public class SQLiteProviderFactory : IProviderFactory
     }
     
     /// <summary>
-    /// Views must expose the standard ID and audit columns; any the generator's definition lacks
+    /// Views must expose the standard ID, audit and Deleted columns; any the generator's definition lacks
     /// are returned with null values so they can be selected as NULL.
     /// </summary>
     private Dictionary<string, object> CheckDefaultColumns(IAutoEntityGenerator generator, bool initialiseNulls)
@@ -649,6 +649,8 @@ public class SQLiteProviderFactory : IProviderFactory
             fields["LastUpdate"] = null;
         if (!defFields.ContainsKey("LastUpdateBy"))
             fields["LastUpdateBy"] = null;
+        if (!defFields.ContainsKey("Deleted"))
+            fields["Deleted"] = null;
         return fields;
     }
 

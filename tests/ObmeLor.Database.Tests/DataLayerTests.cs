@@ -97,6 +97,18 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void AUnionViewAnswersAQueryForAllItsColumns()
+    {
+        // GeoFence is a view over the addresses that carry a geofence; all its columns include Deleted (the server's GPS location cache reads them).
+        database.Insert("INSERT INTO [CompanyInformation] ([ID], [CompanyName], [DeliveryAddress.Geofence]) VALUES (@id, @name, @fence)",
+            ("@id", Guid.NewGuid().ToString()), ("@name", "Head office"), ("@fence", "fence"));
+
+        var fences = ClientFactory.CreateClient<GeoFence>().Query(null, Columns.All<GeoFence>()).ToObjects<GeoFence>();
+
+        Assert.Equal(("OFFICE", "Head office"), fences.Select(x => (x.Code, x.Name)).Single());
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
