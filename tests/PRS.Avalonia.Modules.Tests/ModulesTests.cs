@@ -1,6 +1,3 @@
-using System.Data.SQLite;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -12,14 +9,11 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Avalonia.Platform;
 using ObmeLor.Avalonia.Platform.Desktop;
-using ObmeLor.Core;
-using ObmeLor.Database;
-using ObmeLor.Database.SQLite;
-using ObmeLor.Rpc;
 using BRIVOTO.Avalonia.Modules;
 using PRS.Avalonia.Components;
 using PRS.Avalonia.Login;
 using PRS.Avalonia.Modules.MyHR;
+using PRS.Avalonia.Tests;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(PRS.Avalonia.Modules.Tests.Client))]
@@ -60,47 +54,17 @@ public static class Client
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
-    private static int StartServer()
-    {
-        var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs");
-        DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
-            type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
-        new SQLiteProviderFactory(file) { Types = DbFactory.Entities.Where(x => x.IsClass && !x.IsGenericType && x.IsSubclassOf(typeof(Entity))).ToArray() }.Start();
-        using (var connection = new SQLiteConnection($"Data Source={file}"))
+    private static int StartServer() =>
+        TestServer.Start(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs"), connection =>
         {
-            connection.Open();
             var userID = Guid.NewGuid().ToString();
-            Execute(connection, "INSERT INTO [User] ([ID], [UserID], [Password]) VALUES (@p0, @p1, @p2)", userID, "ALPHA", Password);
-            Execute(connection, "INSERT INTO [Employee] ([ID], [Code], [Name], [User.ID]) VALUES (@p0, @p1, @p2, @p3)", EmployeeID.ToString(), "E1", "First Employee", userID);
-            Execute(connection, "INSERT INTO [Assignment] ([ID], [Number], [Title], [Date], [Employee.ID]) VALUES (@p0, @p1, @p2, @p3, @p4)",
+            TestServer.Execute(connection, "INSERT INTO [User] ([ID], [UserID], [Password]) VALUES (@p0, @p1, @p2)", userID, "ALPHA", Password);
+            TestServer.Execute(connection, "INSERT INTO [Employee] ([ID], [Code], [Name], [User.ID]) VALUES (@p0, @p1, @p2, @p3)", EmployeeID.ToString(), "E1", "First Employee", userID);
+            TestServer.Execute(connection, "INSERT INTO [Assignment] ([ID], [Number], [Title], [Date], [Employee.ID]) VALUES (@p0, @p1, @p2, @p3, @p4)",
                 AssignmentID.ToString(), 1, "Site visit", DateTime.Today, EmployeeID.ToString());
-            Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), "P1", "Bracket");
-            Execute(connection, "INSERT INTO [Equipment] ([ID], [Code], [Description]) VALUES (@p0, @p1, @p2)", EquipmentID.ToString(), "EQ1", "Cordless drill");
-        }
-
-        DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
-        DbFactory.RPCPort = FreePort();
-        DbFactory.Start();
-        new RpcServer<RpcServerSocketTransport>(new RpcServerSocketTransport(DbFactory.RPCPort)).Start();
-        return DbFactory.RPCPort;
-    }
-
-    private static void Execute(SQLiteConnection connection, string sql, params object[] values)
-    {
-        using var command = new SQLiteCommand(sql, connection);
-        for (var i = 0; i < values.Length; i++)
-            command.Parameters.AddWithValue($"@p{i}", values[i]);
-        command.ExecuteNonQuery();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+            TestServer.Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), "P1", "Bracket");
+            TestServer.Execute(connection, "INSERT INTO [Equipment] ([ID], [Code], [Description]) VALUES (@p0, @p1, @p2)", EquipmentID.ToString(), "EQ1", "Cordless drill");
+        });
 
     private static MainViewModel? Main => (MainViewModel?)_window?.DataContext;
 

@@ -1,6 +1,3 @@
-using System.Data.SQLite;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -10,9 +7,6 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Platform;
 using ObmeLor.Avalonia.Platform.Desktop;
 using ObmeLor.Core;
-using ObmeLor.Database;
-using ObmeLor.Database.SQLite;
-using ObmeLor.Rpc;
 using PRS.Avalonia.Login;
 using PRS.Avalonia.Modules;
 using Selnoto.Classes.SecurityDescriptors;
@@ -48,46 +42,14 @@ public class LoginTests
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
-    private static int StartServer()
-    {
-        var file = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs");
-        CoreUtils.RegisterClasses();
-        Selnoto.Classes.SelnotoUtils.RegisterClasses();
-        DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
-            type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
-        new SQLiteProviderFactory(file) { Types = DbFactory.Entities.Where(x => x.IsClass && !x.IsGenericType && x.IsSubclassOf(typeof(Entity))).ToArray() }.Start();
-        using (var connection = new SQLiteConnection($"Data Source={file}"))
+    private static int StartServer() =>
+        TestServer.Start(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "test.dbs"), connection =>
         {
-            connection.Open();
             var userID = Guid.NewGuid().ToString();
-            Execute(connection, "INSERT INTO [User] ([ID], [UserID], [Password]) VALUES (@p0, @p1, @p2)", userID, "ALPHA", Password);
-            Execute(connection, "INSERT INTO [UserSecurityToken] ([ID], [User.ID], [Descriptor], [Enabled]) VALUES (@p0, @p1, @p2, @p3)",
+            TestServer.Execute(connection, "INSERT INTO [User] ([ID], [UserID], [Password]) VALUES (@p0, @p1, @p2)", userID, "ALPHA", Password);
+            TestServer.Execute(connection, "INSERT INTO [UserSecurityToken] ([ID], [User.ID], [Descriptor], [Enabled]) VALUES (@p0, @p1, @p2, @p3)",
                 Guid.NewGuid().ToString(), userID, new ViewMobileQuotingModule().Code, false);
-        }
-
-        DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
-        DbFactory.RPCPort = FreePort();
-        DbFactory.Start();
-        new RpcServer<RpcServerSocketTransport>(new RpcServerSocketTransport(DbFactory.RPCPort)).Start();
-        return DbFactory.RPCPort;
-    }
-
-    private static void Execute(SQLiteConnection connection, string sql, params object[] values)
-    {
-        using var command = new SQLiteCommand(sql, connection);
-        for (var i = 0; i < values.Length; i++)
-            command.Parameters.AddWithValue($"@p{i}", values[i]);
-        command.ExecuteNonQuery();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+        });
 
     private static MainWindow? _window;
 
@@ -131,7 +93,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task ABadAddressTakesTheConnectionFailurePath()
     {
-        var settings = await SignIn<SettingsViewModel>($"127.0.0.1:{FreePort()}", "ALPHA");
+        var settings = await SignIn<SettingsViewModel>($"127.0.0.1:{TestServer.FreePort()}", "ALPHA");
 
         Assert.NotEqual(ConnectionStatus.Logged_In, ViewModelBase.DataAccess.Status);
         Assert.Contains("Connect: NoConnection", settings.Log);
