@@ -164,9 +164,10 @@ public class FieldWorkModulesTests
         home = await Client.Home();
         var inOut = await Client.Open<InOutViewModel>(home.Modules, "In/Out");
         Assert.Empty(inOut.Model.Items);
-        // Its filter buttons (All, Not In) stand above the board.
-        await Client.Until(() => Client.View(inOut)!.GetVisualDescendants().OfType<ButtonStripItem>().Count() == 2);
-        Assert.Equal(2, Client.View(inOut)!.GetVisualDescendants().OfType<Button>().Count(x => x.TemplatedParent is ButtonStripItem));
+        // Its filter buttons (All, Not In) stand above the board, once their templates are applied.
+        int Buttons() => Client.View(inOut)!.GetVisualDescendants().OfType<Button>().Count(x => x.TemplatedParent is ButtonStripItem);
+        await Client.Until(() => Buttons() == 2);
+        Assert.Equal(2, Buttons());
     }
 }
 
