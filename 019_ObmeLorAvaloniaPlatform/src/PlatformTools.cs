@@ -113,7 +113,9 @@ public static class PlatformTools
     {
         // The container is built once, on the first resolve. Registrations made after that are not
         // in it.
-        _container ??= _builder.Build();
+        // Locked: the first resolves can come at once from the UI thread and a socket callback.
+        lock (_builder)
+            _container ??= _builder.Build();
         // An interface with no registration falls back to a new TDefault instance.
         var result = _container.IsRegistered<TInterface>() ? _container.Resolve<TInterface>() : new TDefault();
         // Logger is set to the main logger on both registered and default instances.

@@ -9,6 +9,8 @@ using ObmeLor.Avalonia;
 using ObmeLor.Avalonia.Components;
 using ObmeLor.Avalonia.Platform;
 using ObmeLor.Avalonia.Platform.Desktop;
+using ObmeLor.Core;
+using Selnoto.Classes;
 using BRIVOTO.Avalonia.Modules;
 using PRS.Avalonia.Components;
 using PRS.Avalonia.Login;
@@ -62,11 +64,22 @@ public static class Client
             TestServer.Execute(connection, "INSERT INTO [Employee] ([ID], [Code], [Name], [User.ID]) VALUES (@p0, @p1, @p2, @p3)", EmployeeID.ToString(), "E1", "First Employee", userID);
             TestServer.Execute(connection, "INSERT INTO [Assignment] ([ID], [Number], [Title], [Date], [Employee.ID]) VALUES (@p0, @p1, @p2, @p3, @p4)",
                 AssignmentID.ToString(), 1, "Site visit", DateTime.Today, EmployeeID.ToString());
-            TestServer.Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), "P1", "Bracket");
+            var productID = Guid.NewGuid().ToString();
+            TestServer.Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", productID, "P1", "Bracket");
+            // Five brackets received into bay L1; L2 is empty.
+            var (warehouseID, areaID, bayID) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+            TestServer.Execute(connection, "INSERT INTO [StockWarehouse] ([ID], [Code], [Description], [Active]) VALUES (@p0, @p1, @p2, @p3)", warehouseID, "W1", "Main", 1);
+            TestServer.Execute(connection, "INSERT INTO [StockArea] ([ID], [Code], [Description], [Active], [Warehouse.ID]) VALUES (@p0, @p1, @p2, @p3, @p4)", areaID, "A1", "Racks", 1, warehouseID);
+            foreach (var (id, code) in new[] { (bayID, "L1"), (Guid.NewGuid().ToString(), "L2") })
+                TestServer.Execute(connection, "INSERT INTO [StockLocation] ([ID], [Code], [Description], [Active], [Area.ID], [Warehouse.ID]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", id, code, "Bay " + code, 1, areaID, warehouseID);
+            TestServer.Execute(connection, "INSERT INTO [StockMovement] ([ID], [Product.ID], [Location.ID], [Received], [Issued], [Date], [Type], [Employee.ID], [Dimensions.Value], [Dimensions.Quantity]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
+                Guid.NewGuid().ToString(), productID, bayID, 5, 0, DateTime.Today, "Receive", EmployeeID.ToString(), 1, 1);
             TestServer.Execute(connection, "INSERT INTO [Equipment] ([ID], [Code], [Description]) VALUES (@p0, @p1, @p2)", EquipmentID.ToString(), "EQ1", "Cordless drill");
         });
 
     private static MainViewModel? Main => (MainViewModel?)_window?.DataContext;
+
+    public static object? Current => Main?.Content;
 
     /// <summary>
     /// Waits for the condition while the window renders, repeating the action until it holds: a tap
@@ -153,6 +166,14 @@ public class FieldWorkModulesTests
         // The day's assignments load once the employee list has restored the selection.
         await Client.Until(() => assignments.Model.Items.Any());
         Assert.Equal(Client.AssignmentID, Assert.Single(assignments.Model.Items).ID);
+        // The header's buttons: the next day has none, Today brings the assignment back under today's date.
+        var header = Client.View(assignments)!.GetVisualDescendants().OfType<Button>().Take(5).ToArray();
+        header[4].Command!.Execute(null);
+        await Client.Until(() => !assignments.Model.Items.Any());
+        header[3].Command!.Execute(null);
+        await Client.Until(() => assignments.Model.Items.Any());
+        Assert.Equal(DateTime.Today.ToString("dd MMMM yyyy"), header[1].Content);
+        Assert.Single(assignments.Model.Items);
 
         home = await Client.Home();
         Assert.Empty((await Client.Open<MyTasksViewModel>(home.Modules, "My Tasks")).Model.Items);
@@ -160,7 +181,9 @@ public class FieldWorkModulesTests
         Assert.Empty((await Client.Open<ProjectPlannerViewModel>(home.Modules, "Planner")).Model.Items);
         home = await Client.Home();
         // Meetings lists the signed-in employee's assignments: the seeded one.
-        Assert.Equal(Client.AssignmentID, Assert.Single((await Client.Open<MeetingsViewModel>(home.Modules, "Meetings")).Meetings.Items).ID);
+        var meetings = await Client.Open<MeetingsViewModel>(home.Modules, "Meetings");
+        await Client.Until(() => meetings.Meetings.Items.Any());
+        Assert.Equal(Client.AssignmentID, Assert.Single(meetings.Meetings.Items).ID);
         home = await Client.Home();
         var inOut = await Client.Open<InOutViewModel>(home.Modules, "In/Out");
         Assert.Empty(inOut.Model.Items);
@@ -202,7 +225,38 @@ public class DeliveriesAndLogisticsModulesTests
         home = await Client.Home();
         Assert.Empty((await Client.Open<PurchaseOrdersViewModel>(home.Modules, "Purchase Orders")).PurchaseOrders.Items);
         home = await Client.Home();
-        Assert.Equal(["Bracket"], (await Client.Open<ProductsViewModel>(home.Modules, "Products")).Products.Items.Select(x => x.Name));
+        var products = await Client.Open<ProductsViewModel>(home.Modules, "Products");
+        await Client.Until(() => products.Products.Items.Any());
+        Assert.Equal(["Bracket"], products.Products.Items.Select(x => x.Name));
+    }
+}
+
+public class WarehouseTransferTests
+{
+    [AvaloniaFact]
+    public async Task TransferStockMovesPartOfAHoldingAndListsTheMoveOnBothSides()
+    {
+        var home = await Client.Home();
+        var warehouse = await Client.Open<WarehouseModuleViewModel>(home.Modules, "Warehouse");
+        var transfer = await Client.Open<WarehouseTransferViewModel>(warehouse.Modules, "Transfer Stock");
+        // The two bays as the location popups hand them back.
+        var locations = new StockLocationModel(ViewModelBase.DataAccess, () => new Filter<StockLocation>().All());
+        await locations.RefreshAsync(true);
+        (transfer.SourceLocation, transfer.DestinationLocation) = (locations.Single(x => x.Code == "L1"), locations.Single(x => x.Code == "L2"));
+        await transfer.SourceHoldings.RefreshAsync(true);
+        var holding = Assert.Single(transfer.SourceHoldings.Items);
+
+        // Tapped again while the page is still sliding in, as a tap then is dropped.
+        await Client.Until(() => Client.Current is WarehouseTransferEditViewModel, () => transfer.SelectHoldingCommand.Execute(holding));
+        var editor = Assert.IsType<WarehouseTransferEditViewModel>(Client.Current);
+        await Client.Until(() => Client.View(editor) is not null);
+        // One fewer than the five on hand, then confirmed.
+        editor.IncrementDownCommand.Execute(Assert.Single(editor.Transaction.Allocations));
+        editor.PrimaryMenu.Items[0].TapCommand!.Execute(null);
+        await Client.Until(() => Client.View(transfer)?.GetVisualDescendants().OfType<TextBlock>().Any(x => x.Text == "Transferred To: L2") == true);
+
+        Assert.Equal(4, Assert.Single(transfer.Transactions).Quantity);
+        Assert.Contains(Client.View(transfer)!.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == "Transferred To: L2");
     }
 }
 

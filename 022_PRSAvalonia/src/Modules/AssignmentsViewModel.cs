@@ -141,13 +141,19 @@ public partial class AssignmentsViewModel : ModuleViewModel
         return TimeSpan.Zero;
     }
 
+    /// <summary>
+    /// The chosen date as the title and the date button show it.
+    /// </summary>
+    public string DateText => Date.ToString(ViewType switch
+    {
+        AssignmentsViewType.Day => "dd MMMM yyyy",
+        _ => "MMMM yyyy"
+    });
+
     private void UpdateTitle()
     {
-        UpdateTitle(Date.ToString(ViewType switch
-        {
-            AssignmentsViewType.Day => "dd MMMM yyyy",
-            _ => "MMMM yyyy"
-        }));
+        UpdateTitle(DateText);
+        OnPropertyChanged(nameof(DateText));
     }
 
     public void EmptyBlockClicked(TimeSpan start, TimeSpan end, Guid employeeID)
@@ -395,6 +401,9 @@ public partial class AssignmentsViewModel : ModuleViewModel
             Date = date.Value == DateTime.MinValue ? DateTime.Today : date.Value;
     }
     
+    [RelayCommand]
+    private void Today() => Date = DateTime.Today;
+
     [RelayCommand]
     private void NextDay()
     {
