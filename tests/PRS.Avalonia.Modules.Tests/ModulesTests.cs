@@ -162,6 +162,10 @@ public class FieldWorkModulesTests
     public async Task OpenWithTheEmployeesAssignmentAsAMeetingAndNoTasksPlansOrClockings()
     {
         var home = await Client.Home();
+        // Not clocked on: Home's Select Job and Select Task stay disabled.
+        var homeButtons = Client.View(home)!.GetVisualDescendants().OfType<Button>().ToArray();
+        Assert.False(homeButtons.Single(x => x.Command == home.SelectJobCommand).IsEnabled);
+        Assert.False(homeButtons.Single(x => x.Command == home.SelectTaskCommand).IsEnabled);
         var assignments = await Client.Open<AssignmentsViewModel>(home.Modules, "Assignments");
         // The day's assignments load once the employee list has restored the selection.
         await Client.Until(() => assignments.Model.Items.Any());
