@@ -24,6 +24,8 @@ public class MeetingItemKanbanShell : Shell<MeetingItemKanbanModel, MeetingItemK
 
     public KanbanStatus Status => Get<KanbanStatus>();
 
+    public DateTime Due => Get<DateTime>();
+
 
     protected override void ConfigureColumns(ShellColumns<MeetingItemKanbanModel, MeetingItemKanban> columns)
     {
@@ -34,6 +36,7 @@ public class MeetingItemKanbanShell : Shell<MeetingItemKanbanModel, MeetingItemK
             .Map(nameof(Summary), x => x.Kanban.Summary)
             .Map(nameof(Employee), x => x.Kanban.Employee.Name)
             .Map(nameof(Status), x => x.Kanban.Status)
+            .Map(nameof(Due), x => x.Kanban.DueDate)
             ;
     }
 }

@@ -106,6 +106,10 @@ namespace PRS.Avalonia
 
         public string SupplierName => Get<string>();
 
+        public string ProductName => Get<string>();
+
+        public double Balance => Get<double>();
+
         /// <summary>
         /// Read-only product purchasing settings, carried on each line so form requirements can be
         /// checked without loading the product.
@@ -124,6 +128,8 @@ namespace PRS.Avalonia
                 .Map("JobID", x => x.Job.ID)
                 .Map(nameof(ProductID), x => x.Product.ID)
                 .Map(nameof(ProductCode), x => x.Product.Code)
+                .Map(nameof(ProductName), x => x.Product.Name)
+                .Map(nameof(Balance), x => x.Balance)
                 .Map(nameof(ProductDigitalFormID), x => x.Product.DigitalForm.ID)
                 .Map(nameof(ProductPurchasingFormStrategy), x => x.Product.PurchasingFormStrategy)
                 .Map(nameof(ProductPurchasingFormValue), x => x.Product.PurchasingFormValue)

@@ -107,6 +107,8 @@ namespace PRS.Avalonia
             set => Set(value);
         }
 
+        public string WarehouseCode => Get<string>();
+
         public Guid StyleID
         {
             get => Get<Guid>();
@@ -300,6 +302,7 @@ namespace PRS.Avalonia
                 .Map(nameof(LocationAreaCode), x => x.Location.Area.Code)
                 .Map(nameof(LocationAreaDescription), x => x.Location.Area.Description)
                 .Map(nameof(LocationAreaWarehouseDescription), x => x.Location.Area.Warehouse.Description)
+                .Map(nameof(WarehouseCode), x => x.Location.Area.Warehouse.Code)
                 .Map(nameof(StyleID), x => x.Style.ID)
                 .Map(nameof(StyleCode), x => x.Style.Code)
                 .Map(nameof(StyleDescription), x => x.Style.Description)

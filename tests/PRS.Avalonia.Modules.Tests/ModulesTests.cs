@@ -232,6 +232,12 @@ public class DeliveriesAndLogisticsModulesTests
         var products = await Client.Open<ProductsViewModel>(home.Modules, "Products");
         await Client.Until(() => products.Products.Items.Any());
         Assert.Equal(["Bracket"], products.Products.Items.Select(x => x.Name));
+        // Its details list where it is held: five in bay L1 of warehouse W1.
+        await Client.Until(() => Client.Current is ProductDetailsViewModel, () => products.ProductSelectedCommand.Execute(products.Products.Items.First()));
+        var details = Assert.IsType<ProductDetailsViewModel>(Client.Current);
+        await Client.Until(() => details.StockHoldings.Items.Any());
+        var held = Assert.Single(details.StockHoldings.Items);
+        Assert.Equal(("L1", "W1", 5.0), (held.LocationCode, held.WarehouseCode, held.Units));
     }
 }
 
