@@ -1,6 +1,5 @@
 using System.Data.SQLite;
 using System.Net;
-using System.Net.Sockets;
 using ObmeLor.API;
 using ObmeLor.Client.IPC;
 using ObmeLor.Clients;
@@ -49,18 +48,9 @@ public sealed class DatabaseFixture
         }
 
         DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
-        DbFactory.RestPort = FreePort();
-        DbFactory.RPCPort = FreePort();
+        DbFactory.RestPort = TestPorts.FreePort();
+        DbFactory.RPCPort = TestPorts.FreePort();
         DbFactory.Start();
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
 

@@ -93,7 +93,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task ABadAddressTakesTheConnectionFailurePath()
     {
-        var settings = await SignIn<SettingsViewModel>($"127.0.0.1:{TestServer.FreePort()}", "ALPHA");
+        var settings = await SignIn<SettingsViewModel>($"127.0.0.1:{TestPorts.FreePort()}", "ALPHA");
 
         Assert.NotEqual(ConnectionStatus.Logged_In, ViewModelBase.DataAccess.Status);
         Assert.Contains("Connect: NoConnection", settings.Log);

@@ -1,6 +1,4 @@
 using System.Data.SQLite;
-using System.Net;
-using System.Net.Sockets;
 using ObmeLor.Core;
 using ObmeLor.Database;
 using ObmeLor.Database.SQLite;
@@ -33,7 +31,7 @@ public static class TestServer
         }
 
         DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
-        DbFactory.RPCPort = FreePort();
+        DbFactory.RPCPort = TestPorts.FreePort();
         DbFactory.Start();
         new RpcServer<RpcServerSocketTransport>(new RpcServerSocketTransport(DbFactory.RPCPort)).Start();
         return DbFactory.RPCPort;
@@ -45,14 +43,5 @@ public static class TestServer
         for (var i = 0; i < values.Length; i++)
             command.Parameters.AddWithValue($"@p{i}", values[i]);
         command.ExecuteNonQuery();
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

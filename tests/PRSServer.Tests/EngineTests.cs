@@ -15,15 +15,6 @@ namespace PRSServer.Tests;
 
 public class EngineTests
 {
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static Server CreateServer(string key, ServerType type, ServerProperties properties) =>
         new ServerSettings { Type = type, Properties = Serialization.Serialize(properties) }.CreateServer(key);
 
@@ -36,7 +27,7 @@ public class EngineTests
     public void DatabaseEngineAnswersInfo()
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"prsserver-tests-{Guid.NewGuid():N}")).FullName;
-        var properties = new DatabaseServerProperties { FileName = Path.Combine(folder, "prs.dbs"), Port = FreePort(), RPCPort = FreePort() };
+        var properties = new DatabaseServerProperties { FileName = Path.Combine(folder, "prs.dbs"), Port = TestPorts.FreePort(), RPCPort = TestPorts.FreePort() };
         var key = $"dbtest{Guid.NewGuid():N}";
         var engine = new DatabaseEngine();
         engine.Configure(CreateServer(key, ServerType.Database, properties));
