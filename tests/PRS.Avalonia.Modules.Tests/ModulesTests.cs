@@ -224,7 +224,13 @@ public class DeliveriesAndLogisticsModulesTests
 
         home = await Client.Home();
         var warehouse = await Client.Open<WarehouseModuleViewModel>(home.Modules, "Warehouse");
-        await Client.OpenEach(warehouse, warehouse.Modules, "Receive Stock", "Transfer Stock", "Rearrange Locations", "Picking Lists", "Quick Pick");
+        await Client.OpenEach(warehouse, warehouse.Modules, "Receive Stock", "Transfer Stock", "Picking Lists", "Quick Pick");
+        // Rearrange Locations shows a card for each bay.
+        var relocate = await Client.Open<WarehouseRelocateViewModel>(warehouse.Modules, "Rearrange Locations");
+        IEnumerable<string?> Texts() => Client.View(relocate)!.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text);
+        await Client.Until(() => Texts().Contains("L2"));
+        Assert.Equal(["L1", "L2"], Texts().Where(x => x is "L1" or "L2"));
+        await Client.Back(warehouse);
 
         home = await Client.Home();
         Assert.Empty((await Client.Open<PurchaseOrdersViewModel>(home.Modules, "Purchase Orders")).PurchaseOrders.Items);
@@ -299,7 +305,18 @@ public class SalesAndSiteModulesTests
     public async Task QuotesSiteAndFactoryOpenTheirPages()
     {
         var home = await Client.Home();
-        await Client.Open<QuotesViewModel>(home.Modules, "Quotes");
+        var quotes = await Client.Open<QuotesViewModel>(home.Modules, "Quotes");
+        // A new quote's editor adds a customer: its street fields show, and Copy fills the postal ones.
+        await Client.Until(() => Client.Current is EditQuoteViewModel, () => quotes.PrimaryMenu.Items[0].TapCommand!.Execute(null));
+        var quote = Assert.IsType<EditQuoteViewModel>(Client.Current);
+        await Client.Until(() => Client.Current is AddCustomerViewModel, () => quote.AddCustomerCommand.Execute(null));
+        var customer = Assert.IsType<AddCustomerViewModel>(Client.Current);
+        await Client.Until(() => Client.View(customer) is not null);
+        (customer.Customer.City, customer.Customer.PostCode) = ("Perth", "6000");
+        var view = Client.View(customer)!;
+        view.GetVisualDescendants().OfType<Button>().Single(x => Equals(x.Content, "Copy")).Command!.Execute(null);
+        Assert.Equal(("Perth", "6000"), (customer.Customer.PostalCity, customer.Customer.PostalPostCode));
+        Assert.Equal(2, view.GetVisualDescendants().OfType<TextBox>().Count(x => x.Text == "Perth"));
 
         home = await Client.Home();
         var site = await Client.Open<SiteViewModel>(home.Modules, "Site Module");
