@@ -163,6 +163,7 @@ public class FieldWorkModulesTests
     {
         var home = await Client.Home();
         // Not clocked on: Home's Select Job and Select Task stay disabled.
+        await Client.Until(() => Client.View(home) is not null);
         var homeButtons = Client.View(home)!.GetVisualDescendants().OfType<Button>().ToArray();
         Assert.False(homeButtons.Single(x => x.Command == home.SelectJobCommand).IsEnabled);
         Assert.False(homeButtons.Single(x => x.Command == home.SelectTaskCommand).IsEnabled);
