@@ -26,8 +26,9 @@ namespace PRS.Avalonia.Modules.Tests;
 /// <summary>
 /// The client as Program.Main starts it, signed in through Settings and Login to one server for the
 /// assembly (DbFactory and ClientFactory are static): a SQLite database with no licence, so
-/// read-only, whose user, that user's employee, one assignment for today and one product are
-/// written into the file before the server starts. Modules are opened by tapping their Home tiles.
+/// read-only, whose user, that user's employee, one assignment for today, one product held in a
+/// warehouse bay, a second empty bay and one piece of equipment are written into the file before the
+/// server starts. Modules are opened by tapping their Home tiles.
 /// </summary>
 public static class Client
 {
