@@ -350,6 +350,7 @@ namespace PrivaTor
                                 WPFUtils.RegisterClasses();
                                 ReportUtils.RegisterClasses();
                                 ConfigurationUtils.RegisterClasses();
+                                CoreUtils.RegisterClasses(typeof(ObmeLor.Poster.MYOB.MYOBCompanyFileEditorControl).Assembly);
                             }),
                             Task.Run(() =>
                             {
