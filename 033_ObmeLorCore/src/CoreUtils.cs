@@ -133,7 +133,7 @@ public static partial class CoreUtils
     /// This program's folder in the user's application data, created if missing.
     /// </summary>
     public static string GetPath() =>
-        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppName)).FullName;
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), AppName)).FullName;
 
     /// <summary>
     /// The named folder (this program's by default) in the machine-wide application data; those

@@ -1,7 +1,13 @@
 // Stand-in for BluetoothLENet's adapter (a Bluetooth LE radio, a device): no radio here. A scan
-// finds the devices in BLE.InRange, which stays empty unless a test adds some, so by default it
-// answers as an adapter that finds no devices.
+// finds the devices in BLE.InRange, which starts empty, so by default it answers as an adapter that
+// finds no devices. When the environment variable BLE_DEVICES names a JSON file (such as
+// devices.example.json beside this file), BLE.InRange starts with the devices it lists: an array of
+// { "address", "name", "manufacturerData": [bytes], "services": [{ "uuid", "characteristics":
+// [{ "uuid", "value": text }] }] }. A test can add more. Each value written to a characteristic is
+// printed on standard output as "BLE write <address> <characteristic>: <text>".
 using System.Collections.ObjectModel;
+using System.Text;
+using System.Text.Json;
 
 namespace BluetoothLENet;
 
@@ -14,10 +20,23 @@ public enum ConnectDeviceResult
 public class BLE
 {
     /// <summary>
-    /// The devices that a scan can see; empty unless a test adds some. While scanning, an adapter
-    /// sees devices come into and go out of range.
+    /// The devices that a scan can see: those of the BLE_DEVICES file, if any, and those a test
+    /// adds. While scanning, an adapter sees devices come into and go out of range.
     /// </summary>
-    public static ObservableCollection<BLEDevice> InRange { get; } = new();
+    public static ObservableCollection<BLEDevice> InRange { get; } = new(Load(Environment.GetEnvironmentVariable("BLE_DEVICES")));
+
+    private record FileCharacteristic(Guid Uuid, string? Value);
+    private record FileService(Guid Uuid, FileCharacteristic[] Characteristics);
+    private record FileDevice(string Address, string Name, List<byte> ManufacturerData, FileService[] Services);
+
+    private static IEnumerable<BLEDevice> Load(string? file) => string.IsNullOrEmpty(file)
+        ? []
+        : JsonSerializer.Deserialize<FileDevice[]>(File.ReadAllText(file), JsonSerializerOptions.Web)!
+            .Select(d => new BLEDevice(d.Address, d.Name, d.ManufacturerData.ToArray(), d.Services
+                .Select(s => new BLEService(s.Uuid, s.Characteristics
+                    .Select(c => new BLECharacteristic(c.Uuid, c.Value is null ? null : Encoding.UTF8.GetBytes(c.Value)))
+                    .ToArray()))
+                .ToArray()));
 
     private Guid? _serviceId;
 
@@ -75,6 +94,8 @@ public class BLEDevice : IDisposable
         Native = new BLENative(name, Guid.Empty);
         ManufacturerData = manufacturerData;
         Services = services;
+        foreach (var characteristic in services.SelectMany(x => x.Characteristics))
+            characteristic.Device = this;
     }
 
     public string MacAddress { get; }
@@ -102,7 +123,7 @@ public class BLEService
 }
 
 /// <summary>
-/// Holds the last value written to it, which a read gives back.
+/// Holds the last value written to it, which a read gives back; a write is printed on standard output.
 /// </summary>
 public class BLECharacteristic
 {
@@ -114,10 +135,12 @@ public class BLECharacteristic
 
     public BLENative Native { get; }
     public byte[] Value { get; set; }
+    internal BLEDevice? Device { get; set; }
 
     public Task<bool> WriteAsync(byte[] data)
     {
         Value = data;
+        Console.WriteLine($"BLE write {Device?.MacAddress} {Native.Uuid}: {Encoding.UTF8.GetString(data)}");
         return Task.FromResult(true);
     }
 

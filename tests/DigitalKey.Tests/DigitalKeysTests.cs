@@ -1,3 +1,4 @@
+using System.Text;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -6,6 +7,7 @@ using BRIVOTO.DigitalKey;
 using DialogHostAvalonia;
 using ObmeLor.Avalonia.Platform;
 using ObmeLor.Avalonia.Platform.Desktop;
+using ObmeLor.Core;
 using PRS.DigitalKey;
 using Xunit;
 
@@ -18,7 +20,7 @@ namespace DigitalKey.Tests;
 public class DigitalKeysTests
 {
     [Fact]
-    public async Task KeyInRangeIsListedAndAWrongCodeWritesNothingToIt()
+    public async Task KeyInRangeIsListedAndOnlyItsCodeWritesTheRelayCommandToIt()
     {
         // The remembered unlocks are kept in a folder of this test's own.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
@@ -54,6 +56,7 @@ public class DigitalKeysTests
             popup.LoginCommand.Execute(null);
             Assert.Equal(("", false, false), (popup.Pin, popup.Char1, popup.IsClosed));
             Assert.True(DialogHost.IsDialogOpen());
+            Assert.Empty(control.Value);
 
             // A click away closes the popup with no code.
             DialogHost.GetDialogSession()!.Close();
@@ -66,8 +69,17 @@ public class DigitalKeysTests
             Assert.Equal(("(No Information Available)", "(Not Available)"), (popup.Warning, popup.Contact));
             DialogHost.GetDialogSession()!.Close();
             await start;
-            return control.Value;
+
+            // The code of the key's identity unlocks it and writes the relay command.
+            start = keys.StartCommand.ExecuteAsync(key);
+            popup = Assert.IsType<CodePopupViewModel>(DialogHost.GetDialogSession()?.Content);
+            foreach (var digit in Authenticator.GenerateGoogleAuthenticatorCode(key.Id.ToByteArray()))
+                popup.AddCharCommand.Execute(digit.ToString());
+            popup.LoginCommand.Execute(null);
+            Assert.True(popup.IsClosed);
+            await start;
+            return Encoding.UTF8.GetString(control.Value);
         }, CancellationToken.None);
-        Assert.Empty(written);
+        Assert.Equal("""{"Relay00":0,"Relay01":0,"Relay02":0,"Relay03":0,"Relay4":0,"Relay05":0}""", written);
     }
 }
