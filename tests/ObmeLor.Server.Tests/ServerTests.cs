@@ -146,6 +146,34 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
         Assert.True(ClientFactory.CreateClient<User>().Ping());
     }
 
+    /// <summary>
+    /// An engine's connection: with no bypass set its queries are refused; SetBypass signs it in as
+    /// the bypass user, and again on a new connection, as Engine.CheckConnection does after a drop.
+    /// </summary>
+    [Fact]
+    public void BypassSignsTheRpcPipeClientIn()
+    {
+        var name = $"server-tests-{Guid.NewGuid():N}";
+        using var server = new RpcServer<RpcServerPipeTransport>(new RpcServerPipeTransport(name));
+        server.Start();
+        foreach (var bypass in new[] { false, true, true })
+        {
+            ClientFactory.SetClientType(typeof(RpcClient<>), Platform.Server, "1.0", new RpcClientPipeTransport(name));
+            var client = ClientFactory.CreateClient<User>();
+            if (!bypass)
+            {
+                var refused = Assert.IsType<RpcException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
+                Assert.Equal(RpcError.UserNotFound, refused.Error);
+                continue;
+            }
+            ClientFactory.SetBypass();
+            Assert.Equal(CoreUtils.FullGuid, ClientFactory.UserGuid);
+            AssertQueryFiltersAndSorts(client);
+        }
+        ClientFactory.UnsetBypass();
+        ClientFactory.UnsetBypass();
+    }
+
     [Fact]
     public void IPCServerAnswersInfo()
     {

@@ -124,7 +124,10 @@ namespace RazorEngine.Templating
         private RazorLightEngine Engine => _engine ??= new RazorLightEngineBuilder()
             .UseProject(_project)
             .UseMemoryCachingProvider()
-            .SetOperatingAssembly(Assembly.GetEntryAssembly() ?? typeof(RazorLightService).Assembly)
+            // RazorLight reads the operating assembly's attributes: the server's entry assembly carries
+            // a WPF one (AssemblyAssociatedContentFile) that can't load off Windows, so this assembly is
+            // used; the program's assemblies come from the resolver below.
+            .SetOperatingAssembly(typeof(RazorLightService).Assembly)
             .AddMetadataReferences((configuration.ReferenceResolver ?? new UseCurrentAssembliesReferenceResolver())
                 .GetReferences(new TypeContext())
                 .Select(x => x.File).Distinct()

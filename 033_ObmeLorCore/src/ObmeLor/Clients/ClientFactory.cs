@@ -191,9 +191,17 @@ public static class ClientFactory
     }
 
     /// <summary>
-    /// Bypass sessions nest; the client stays a bypass client until each one has ended.
+    /// Bypass sessions nest; the client stays a bypass client until each one has ended. Each call
+    /// signs the client in as the bypass user: the current UTC ticks under the two keys that the
+    /// server's CredentialsCache.IsBypassed checks. The server keeps a session per connection, so
+    /// Engine.CheckConnection's call after a reconnect signs the new connection in again.
     /// </summary>
-    public static void SetBypass() => Interlocked.Increment(ref _bypass);
+    public static void SetBypass()
+    {
+        Interlocked.Increment(ref _bypass);
+        var ticks = DateTime.UtcNow.Ticks.ToString();
+        Validate(Encryption.Encrypt(ticks, "<BYPASS_USER_KEY>", true), Encryption.Encrypt(ticks, "<BYPASS_PASSWORD_KEY>", true));
+    }
 
     public static void UnsetBypass() => Interlocked.Decrement(ref _bypass);
 
