@@ -191,10 +191,11 @@ public static class ClientFactory
     }
 
     /// <summary>
-    /// Bypass sessions nest; the client stays a bypass client until each one has ended. Each call
-    /// signs the client in as the bypass user: the current UTC ticks under the two keys that the
-    /// server's CredentialsCache.IsBypassed checks. The server keeps a session per connection, so
-    /// Engine.CheckConnection's call after a reconnect signs the new connection in again.
+    /// Each call signs the client in as the bypass user: the current UTC ticks under the two keys
+    /// that the server's CredentialsCache.IsBypassed checks. The server keeps a session per
+    /// connection, so Engine.CheckConnection's call after a reconnect signs the new connection in
+    /// again. The count only records the open bypass sessions: UnsetBypass leaves the sign-in as it
+    /// is (nothing in the program ends a bypass session).
     /// </summary>
     public static void SetBypass()
     {
