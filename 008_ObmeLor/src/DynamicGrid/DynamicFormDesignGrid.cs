@@ -1809,6 +1809,19 @@ namespace ObmeLor.DynamicGrid
             generic.Invoke(this, new object[] { tuple.Item1, tuple.Item2 });
         }
 
+        private void AddNewElement<TElement>(DynamicFormElement element, CellRange range) where TElement : DFLayoutControl, new()
+        {
+            var control = element.CreateElement != null ? (TElement)(DFLayoutControl)element.CreateElement(element.Tag) : new TElement();
+            SetControlRange(control, range);
+            var grid = new FormControlGrid<TElement>();
+            if (grid.EditItems(new[] { control }))
+            {
+                form.Elements.Add(control);
+                DesignChanged();
+                Render();
+            }
+        }
+
         /// <summary>
         /// The action callback may return null to cancel, in which case nothing is added.
         /// </summary>
