@@ -277,6 +277,40 @@ namespace PRSServer
             return typeof(WebHandler).GetMethod("HandleFormSubmissionResolvedGeneric", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(entityType, generics[1], generics[0]).Invoke(this, [request, base_user]) as IResponseBuilder;
         }
 
+        private IResponseBuilder HandleFormSubmissionResolvedGeneric<TForm, TParentLink, TParent>(IRequest request, User user)
+            where TForm : BaseEntityForm<TParent, TParentLink, TForm>, new()
+            where TParentLink : BaseObject, IEntityLink<TParent>, new()
+            where TParent : Entity, IRemotable, IPersistent, new()
+        {
+            Guid.TryParse(request.Query.GetValueOrDefault("id"), out var id);
+            var form = new Client<TForm>().Load(Filter<TForm>.Where(x => x.ID).IsEqualTo(id)).FirstOrDefault();
+            if (form == null)
+            {
+                return request.Respond().Status(GenHTTP.Api.Protocol.ResponseStatus.NotFound);
+            }
+
+            var parent = new Client<TParent>().Load(Filter<TParent>.Where(x => x.ID).IsEqualTo(form.Parent.ID)).FirstOrDefault();
+            var variables = new Client<DigitalFormVariable>().Load(Filter<DigitalFormVariable>.Where(x => x.Form.ID).IsEqualTo(form.Form.ID));
+
+            var formData = DigitalForm.GenerateFormData(Serialization.Deserialize<Dictionary<string, object>>(request.Content), variables, parent);
+            if (formData == null)
+            {
+                return request.Respond().Status(GenHTTP.Api.Protocol.ResponseStatus.BadRequest);
+            }
+
+            form.FormData = formData;
+            form.FormCompleted = DateTime.Now;
+            form.FormCompletedBy.ID = user.ID;
+            form.FormCompletedBy.UserID = user.UserID;
+
+            // The parent goes first, as DigitalFormDataModel.Update saves it before the instance.
+            if (parent.IsChanged())
+                new Client<TParent>().Save(parent, $"Edited by {user.UserID} from the web");
+            new Client<TForm>().Save(form, $"Edited by {user.UserID} from the web");
+
+            return request.Respond().Status(GenHTTP.Api.Protocol.ResponseStatus.OK);
+        }
+
         #endregion
 
         #region WebTemplates/DataModels (/v1)
