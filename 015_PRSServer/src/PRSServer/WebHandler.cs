@@ -457,10 +457,11 @@ Model.LoadModel(
                     </ul>
                 </div>
     		}}
+    		}}
         </header>
         <main>
             <h1>@Model.Name</h1>
-            @if(WebUtils.UserCanAccess<AutoSecurityDescriptor<{dataModel},CanView<{dataModel}>>>(Model)){{
+            @if(WebUtils.UserCanAccess<CanView<{dataModel}>>(Model)){{
                 <div class=""table_scroll"">
                     @Raw(WebUtils.BuildHTMLTableFromCoreTable<{dataModel}>(Model.AsDictionary[typeof({dataModel})],WebUtils.EntityTableColumns.VISIBLE))
                 </div>

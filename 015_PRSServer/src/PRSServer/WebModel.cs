@@ -29,7 +29,7 @@ public class WebModel : IDataModel
     
     public User? User { get; }
     
-    private IDataModel _dataModel { get; }
+    private DataModel _dataModel { get; }
 
     public IRequest Request { get; init; }
 
@@ -41,6 +41,17 @@ public class WebModel : IDataModel
     public IEnumerable<DataTable> DefaultTables => _dataModel.DefaultTables;
 
     public IEnumerable<KeyValuePair<string, DataModel.DataModelTable>> ModelTables => _dataModel.ModelTables;
+
+    public string Name => _dataModel.Name;
+
+    /// <summary>
+    /// Each table of the model under its entity type; the first table of a type wins, and tables
+    /// with no type are left out.
+    /// </summary>
+    public Dictionary<Type, CoreTable> AsDictionary => ModelTables.Where(x => x.Value.Type is not null)
+        .DistinctBy(x => x.Value.Type).ToDictionary(x => x.Value.Type, x => x.Value.Table);
+
+    public bool IsChildTable(string tableName) => _dataModel.IsChildTable(tableName);
 
     /// <summary>
     /// Each call builds a new response from the request and replaces the one stored before.

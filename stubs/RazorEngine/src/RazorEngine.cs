@@ -1,7 +1,8 @@
 // Stand-in for RazorEngine (package not served here): the template service, its configuration,
 // reference resolvers and encoded strings as the web engine calls them. Templates are compiled
 // and rendered by RazorLight; a configured base template type is given to each template as its
-// @inherits directive, closed over the model type.
+// @inherits directive, closed over the model type, after RazorEngine's default namespaces (System,
+// System.Collections.Generic, System.Linq) as @using lines.
 using System.Reflection;
 using Microsoft.AspNetCore.Html;
 using Microsoft.CodeAnalysis;
@@ -140,9 +141,10 @@ namespace RazorEngine.Templating
 
         public void Compile(string templateSource, string key, Type? modelType = null)
         {
-            _project.Templates[key] = configuration.BaseTemplateType is { } baseType
-                ? $"@inherits {TypeName(baseType.MakeGenericType(modelType ?? typeof(object)))}\n{templateSource}"
-                : templateSource;
+            _project.Templates[key] = "@using System\n@using System.Collections.Generic\n@using System.Linq\n"
+                + (configuration.BaseTemplateType is { } baseType
+                    ? $"@inherits {TypeName(baseType.MakeGenericType(modelType ?? typeof(object)))}\n{templateSource}"
+                    : templateSource);
             Engine.CompileTemplateAsync(key).GetAwaiter().GetResult();
         }
 
