@@ -483,8 +483,9 @@ public class SQLiteProviderFactory : IProviderFactory
     {
         var aEntity = type.GetCustomAttribute<AutoEntity>();
         // An auto entity takes its columns from its generator's definition type rather than from
-        // itself.
-        foreach (var column in DatabaseSchema.Properties(aEntity?.Generator is not null ? aEntity.Generator.Definition : type)
+        // itself; an interface definition also holds those of the interfaces it extends (IEntity's ID).
+        var definition = aEntity?.Generator is not null ? aEntity.Generator.Definition : type;
+        foreach (var column in (definition.IsInterface ? definition.GetInterfaces() : []).Prepend(definition).SelectMany(DatabaseSchema.Properties)
                      .Where(x => x.IsDBColumn))
         {
             // The escaped default is built for every column even when it is not used, so it must

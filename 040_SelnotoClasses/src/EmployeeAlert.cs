@@ -75,7 +75,7 @@ namespace Selnoto.Classes
             public override IComplexFormulaNode<EmployeeAlert, int> GetFormula()
             {
                 // WithLink joins Notification.Employee.ID to the alert's ID. That ID is the
-                // employee ID because of the alias in the union generator.
+                // employee ID: the union view takes it from the Employee row's own ID.
                 return Aggregate<Notification>(AggregateCalculation.Sum, x => x.Constant(1),
                         FilterBuilder.IsEqualTo(Filter<Notification>.Where(x => x.Closed), DateTime.MinValue))
                     .WithLink(x => x.Employee.ID, x => x.ID);

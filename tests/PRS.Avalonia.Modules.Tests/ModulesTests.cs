@@ -27,8 +27,9 @@ namespace PRS.Avalonia.Modules.Tests;
 /// The client as Program.Main starts it, signed in through Settings and Login to one server for the
 /// assembly (DbFactory and ClientFactory are static): a SQLite database with no licence, so
 /// read-only, whose user, that user's employee, one assignment for today, one product held in a
-/// warehouse bay, a second empty bay and one piece of equipment are written into the file before the
-/// server starts. Modules are opened by tapping their Home tiles.
+/// warehouse bay, a second empty bay, one piece of equipment and one qualification of the employee's
+/// that is not yet qualified are written into the file before the server starts. Modules are opened
+/// by tapping their Home tiles.
 /// </summary>
 public static class Client
 {
@@ -76,6 +77,7 @@ public static class Client
             TestServer.Execute(connection, "INSERT INTO [StockMovement] ([ID], [Product.ID], [Location.ID], [Received], [Issued], [Date], [Type], [Employee.ID], [Dimensions.Value], [Dimensions.Quantity]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
                 Guid.NewGuid().ToString(), productID, bayID, 5, 0, DateTime.Today, "Receive", EmployeeID.ToString(), 1, 1);
             TestServer.Execute(connection, "INSERT INTO [Equipment] ([ID], [Code], [Description]) VALUES (@p0, @p1, @p2)", EquipmentID.ToString(), "EQ1", "Cordless drill");
+            TestServer.Execute(connection, "INSERT INTO [EmployeeQualification] ([ID], [Employee.ID]) VALUES (@p0, @p1)", Guid.NewGuid().ToString(), EmployeeID.ToString());
         });
 
     private static MainViewModel? Main => (MainViewModel?)_window?.DataContext;
@@ -212,6 +214,18 @@ public class HRModulesTests
         var notifications = await Client.Open<NotificationsViewModel>(home.Modules, "Notifications");
         Assert.Empty(notifications.NotificationsUnread.Items);
         Assert.Empty(notifications.NotificationsHistory.Items);
+    }
+}
+
+public class HomeAlertsTests
+{
+    [AvaloniaFact]
+    public async Task MyHRTileCountsTheEmployeesQualificationThatNeedsAttention()
+    {
+        // The badge is the Qualifications count of the employee's EmployeeAlert row.
+        var hr = (await Client.Home()).Modules.Items.Single(x => x.Title == "My HR");
+        await Client.Until(() => hr.Alert == "1");
+        Assert.Equal("1", hr.Alert);
     }
 }
 
