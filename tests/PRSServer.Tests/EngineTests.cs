@@ -15,7 +15,7 @@ namespace PRSServer.Tests;
 
 public class EngineTests
 {
-    private static Server CreateServer(string key, ServerType type, ServerProperties properties) =>
+    internal static Server CreateServer(string key, ServerType type, ServerProperties properties) =>
         new ServerSettings { Type = type, Properties = Serialization.Serialize(properties) }.CreateServer(key);
 
     /// <summary>

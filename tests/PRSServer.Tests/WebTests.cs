@@ -14,9 +14,6 @@ namespace PRSServer.Tests;
 
 public class WebTests
 {
-    private static Server CreateServer(string key, ServerType type, ServerProperties properties) =>
-        new ServerSettings { Type = type, Properties = Serialization.Serialize(properties) }.CreateServer(key);
-
     /// <summary>
     /// Writes the rows (each SQL with its IDs as @0, @1 …) into a new SQLite file before the server
     /// starts (it lays out the other tables itself), then runs a Database engine and a Web engine on
@@ -40,13 +37,13 @@ public class WebTests
 
         var key = $"webdb{Guid.NewGuid():N}";
         var database = new DatabaseEngine();
-        database.Configure(CreateServer(key, ServerType.Database, new DatabaseServerProperties { FileName = file, Port = TestPorts.FreePort(), RPCPort = TestPorts.FreePort() }));
+        database.Configure(EngineTests.CreateServer(key, ServerType.Database, new DatabaseServerProperties { FileName = file, Port = TestPorts.FreePort(), RPCPort = TestPorts.FreePort() }));
         database.Run();
         // The database's user cache is static: the users are this file's.
         CredentialsCache.Refresh(true);
         var port = TestPorts.FreePort();
         var web = new WebEngine();
-        web.Configure(CreateServer($"web{Guid.NewGuid():N}", ServerType.Web, new WebServerProperties { Server = key, ListenPort = port }));
+        web.Configure(EngineTests.CreateServer($"web{Guid.NewGuid():N}", ServerType.Web, new WebServerProperties { Server = key, ListenPort = port }));
         web.Run();
         try
         {
