@@ -8,7 +8,7 @@ namespace ObmeLor.Mail
     public class ExchangeMailMessage : ICoreMailMessage, ICoreMailSummary
     {
         /// <summary>
-        /// Keeps the attachments as last given, since the getter returns this copy and not what the
+        /// Keeps the attachments as last given; the getter returns this copy when set, else what the
         /// message holds.
         /// </summary>
         private Tuple<string, byte[]>[] _attachments = new Tuple<string, byte[]>[] { };
@@ -49,9 +49,8 @@ namespace ObmeLor.Mail
         public string From
         {
             get { return Message.From.Address; }
-            // Sets the address on the existing sender object, so it throws when the message has no
-            // sender yet.
-            set { Message.From.Address = value; }
+            // Sets the sender to a new address object, so it works when the message has no sender yet.
+            set { Message.From = new EmailAddress(value); }
         }
 
         public IEnumerable<string> To
@@ -103,7 +102,9 @@ namespace ObmeLor.Mail
         {
             get
             {
-                return _attachments;
+                if (_attachments.Length > 0)
+                    return _attachments;
+                return Message.Attachments.Select(a => Tuple.Create(a.Name, a.Content)).ToArray();
             }
             set
             {
@@ -129,6 +130,8 @@ namespace ObmeLor.Mail
             set
             {
                 // Changes only the body type flag; the body text is kept as it is.
+                if (Message.Body == null)
+                    Message.Body = new MessageBody(BodyType.Text, string.Empty);
                 Message.Body.BodyType = (value ? BodyType.HTML : BodyType.Text);
             }
         }
