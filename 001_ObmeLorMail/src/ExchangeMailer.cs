@@ -106,9 +106,9 @@ namespace ObmeLor.Mail
                             Service.AutodiscoverUrl(MailboxUserName, RedirectionUrlValidationCallback);
                         else
                             Service.Url = new Uri($"https://{MailboxHost}:{(MailboxPort == 0 ? 443 : MailboxPort)}/EWS/Exchange.asmx");
-                        // Binds the inbox as a check of the credentials, but the returned task is
-                        // not awaited, so a failure there does not reach the catch below.
-                        Folder.Bind(Service, WellKnownFolderName.Inbox).ConfigureAwait(true);
+                        // Binds the inbox as a check of the credentials and waits for it, so a
+                        // failure there reaches the catch below.
+                        Folder.Bind(Service, WellKnownFolderName.Inbox).GetAwaiter().GetResult();
                     }
                 }
                 else
@@ -159,9 +159,8 @@ namespace ObmeLor.Mail
 
                 msg.Subject = message.Subject;
                 msg.Body = new MessageBody(BodyType.Text, message.Body);
-                // The send runs without waiting, so true means the send was started, not that it
-                // succeeded.
-                msg.SendAndSaveCopy().ContinueWith(MessageSent);
+                // The send is waited for, so a failure is raised instead of returning true.
+                msg.SendAndSaveCopy().GetAwaiter().GetResult();
                 success = true;
             }
             return success;
@@ -186,8 +185,9 @@ namespace ObmeLor.Mail
                 result = GetService().FindFolders(parent.Folder.Id, new FolderView(int.MaxValue)).Result;
             }
 
-            // When no folder matches, the wrapper holds null and reading its Name or Count throws.
-            return new ExchangeMailFolder(result.FirstOrDefault(x => x.DisplayName.Equals(name)));
+            // When no folder matches, null is returned.
+            Folder found = result.FirstOrDefault(x => x.DisplayName.Equals(name));
+            return found != null ? new ExchangeMailFolder(found) : null;
         }
 
         protected override ExchangeMailFolder GetInbox()
@@ -202,9 +202,8 @@ namespace ObmeLor.Mail
 
         protected override IEnumerable<ExchangeMailMessage> DoGetMessages(ExchangeMailFolder folder)
         {
-            // With no folder given, this takes the first subfolder of the inbox, not the inbox
-            // itself; when there is none, the method returns null.
-            Folder f = (folder != null ? folder.Folder : GetService().FindFolders(WellKnownFolderName.Inbox, new FolderView(1)).Result.FirstOrDefault());
+            // With no folder given, this reads the inbox itself.
+            Folder f = (folder != null ? folder.Folder : Folder.Bind(GetService(), WellKnownFolderName.Inbox).Result);
             if (f != null)
             {
                 FindItemsResults<Item> items = f.FindItems(new ItemView(Int32.MaxValue)).Result;
@@ -259,8 +258,8 @@ namespace ObmeLor.Mail
         {
             if (message != null && to != null)
             {
-                // The move is started but not awaited, so true only means the request was made.
-                message.Message.Move(to.Folder.Id);
+                // The move is waited for, so a failure is raised instead of returning true.
+                message.Message.Move(to.Folder.Id).GetAwaiter().GetResult();
                 return true;
             }
             else return false;
@@ -268,7 +267,7 @@ namespace ObmeLor.Mail
 
         protected override bool DoSaveDraft(ExchangeMailMessage message)
         {
-            message.Message.Save(WellKnownFolderName.Drafts);
+            message.Message.Save(WellKnownFolderName.Drafts).GetAwaiter().GetResult();
             return true;
         }
     }
