@@ -54,12 +54,12 @@ namespace ObmeLor.Poster.Xero
 
         /// <summary>
         /// Builds the connection once and caches it for the process; later calls return the cached
-        /// data without checking token expiry. Must be called on a thread that can show a WPF
-        /// window.
+        /// data until its token expires, after which sign-in runs again. Must be called on a thread
+        /// that can show a WPF window.
         /// </summary>
         public static async Task<XeroConnectionData> GetConnectionData()
         {
-            if (_connectionData != null)
+            if (_connectionData != null && _connectionData.Token.ExpiresAtUtc > DateTime.UtcNow)
                 return _connectionData;
 
             var state = CreateState();

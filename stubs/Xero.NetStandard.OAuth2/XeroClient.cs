@@ -27,6 +27,7 @@ namespace Xero.NetStandard.OAuth2.Token
 {
     public interface IXeroToken
     {
+        DateTime ExpiresAtUtc { get; }
     }
 }
 
