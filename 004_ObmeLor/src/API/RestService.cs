@@ -58,7 +58,7 @@ public class RestService
 
         var id = ValidateRequest(request, out var userID);
         if (id == Guid.Empty)
-            return result;
+            return result.Status(StatusCode.InvalidUser);
 
         logger.Send(LogType.Message, userID, $"[{request.Credentials.Platform} {request.Credentials.Version}] QueryMultiple({request.Queries.Count})");
 
