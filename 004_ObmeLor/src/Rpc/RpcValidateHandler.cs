@@ -91,6 +91,7 @@ namespace ObmeLor.Rpc
                 {
                     logger.Send(LogType.Information, user.UserID, $"Password for ({user.UserID}) has expired!");
                     result.Status = ValidationStatus.Expired;
+                    return result;
                 }
                 else if (retry)
                 {
