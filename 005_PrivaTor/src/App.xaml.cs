@@ -486,7 +486,7 @@ public partial class App
             }
             else
             {
-                Profile = active.First();
+                Profile = active.Any() ? active.First() : allsettings.Keys.First();
                 DatabaseSettings = allsettings[Profile];
             }
         }
