@@ -700,9 +700,11 @@ public partial class AttendancePanel : IPanel<TimeSheet>
         var editor = new LeaveRequests();
         if (editor.EditItems(new[] { leaveRequest }))
             Refresh();
+        else
+            return;
         
-        // The form is saved even if the leave request editor was cancelled, and it links to
-        // leaveRequest.ID, which may not have been saved.
+        // The form is saved only after the leave request editor succeeds, and it links to
+        // leaveRequest.ID, which the editor has saved.
         if (form != null)
         {
             var requestForm = new LeaveRequestForm();
