@@ -205,9 +205,11 @@ namespace PrivaTor
                 var item = LoadItem(row);
                 var editor = NumberEditor(item.ClaimAmount, HorizontalAlignment.Right);
                 editor.ValueChanged += (o, e) => {
+                    var followsClaim = ClaimEditContext.ApprovedFollowsClaim(item);
                     // A cleared editor counts as a zero claim.
                     item.ClaimAmount = (double?)e.NewValue ?? 0;
                     RecalcFromThisClaim(item);
+                    if (followsClaim) SetApproved(item, item.ClaimAmount);
                     UpdateRow(row, item);
                     DoChanged();
                 };
