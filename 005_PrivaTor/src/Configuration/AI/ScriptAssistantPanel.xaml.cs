@@ -520,15 +520,17 @@ public partial class ScriptAssistantPanel : UserControl
 	private string? ExtractCodeBlock(string reply)
 	{
 		// The fence tolerates trailing spaces/tabs after the language tag.
-		const string pattern = @"```(?:csharp|cs|c#)?[ \t]*\r?\n(.*?)```";
-		var blocks = Regex.Matches(reply, pattern, RegexOptions.Singleline);
+		const string pattern = @"```([^\s`]*)[ \t]*\r?\n(.*?)```";
+		var blocks = Regex.Matches(reply, pattern, RegexOptions.Singleline)
+			.Where(m => m.Groups[1].Value is "" or "csharp" or "cs" or "c#")
+			.ToList();
 
 		if (blocks.Count == 0)
 		{
 			return null;
 		}
 
-		return blocks[blocks.Count - 1].Groups[1].Value.TrimEnd();
+		return blocks[blocks.Count - 1].Groups[2].Value.TrimEnd();
 	}
 
 	/// <summary>
@@ -538,8 +540,8 @@ public partial class ScriptAssistantPanel : UserControl
 	/// </summary>
 	private string StripCodeBlocks(string text)
 	{
-		const string pattern = @"```(?:csharp|cs|c#)?[ \t]*\r?\n.*?```";
-		return Regex.Replace(text, pattern, "[script - see the changes below]", RegexOptions.Singleline).Trim();
+		const string pattern = @"```([^\s`]*)[ \t]*\r?\n.*?```";
+		return Regex.Replace(text, pattern, m => m.Groups[1].Value is "" or "csharp" or "cs" or "c#" ? "[script - see the changes below]" : m.Value, RegexOptions.Singleline).Trim();
 	}
 
 
