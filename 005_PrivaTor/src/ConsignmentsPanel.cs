@@ -216,6 +216,7 @@ namespace PrivaTor
             {
                 using var _ = new WaitCursor();
                 new Client<Consignment>().Save(c, "Consignment Closed Date Updated");
+                Refresh();
             }
         }
 
