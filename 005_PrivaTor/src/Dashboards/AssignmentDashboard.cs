@@ -87,7 +87,7 @@ public class AssignmentDashboard : DynamicDataGrid<Selnoto.Classes.Assignment>, 
         {
             return new Client<CustomModule>().Query(
                 Filter<CustomModule>.Where(x => x.Section).Contains("Assignment").And(x => x.Visible).IsEqualTo(true)
-            ).ToObjects<CustomModule>();
+            ).ToObjects<CustomModule>().Where(m => m.Section == "Assignment" || m.Section == "Assignment" + assignment.Number).ToArray();
         }).ContinueWith((task) =>
         {
             try
