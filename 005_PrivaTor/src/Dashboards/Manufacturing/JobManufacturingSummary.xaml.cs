@@ -140,10 +140,12 @@ public partial class JobManufacturingSummary : UserControl, IDashboardWidget<Wid
         JobStatusBox.SelectedValuePath = "Item2";
         // The saved status is used first, then the status marked Default, then the first one
         // loaded. If there are no statuses, the selection stays null.
-        JobStatusBox.SelectedValue = 
+        var initialStatus = 
             (Properties.JobStatus != Guid.Empty ? statuses.FirstOrDefault(x => x.ID == Properties.JobStatus) : null)
             ?? statuses.FirstOrDefault(x => x.Default)
             ?? statuses.FirstOrDefault();
+        JobStatusBox.SelectedValue = initialStatus;
+        Properties.JobStatus = initialStatus?.ID ?? Guid.Empty;
         
         // The handler is attached only after the initial selection is set, so that setting it does
         // not trigger an extra query and refresh.
