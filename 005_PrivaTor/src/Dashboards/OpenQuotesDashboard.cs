@@ -98,7 +98,7 @@ public class OpenQuotesDashboard
                 Filter<CustomModule>
                     .Where(x => x.Section).Contains("OpenQuotes")
                     .And(x => x.Visible).IsEqualTo(true)
-            ).ToObjects<CustomModule>();
+            ).ToObjects<CustomModule>().Where(m => m.Section == "OpenQuotes" || m.Section == "OpenQuotes" + openQutoes.ID.ToString()).ToArray();
 
         }).ContinueWith(task =>
         {
