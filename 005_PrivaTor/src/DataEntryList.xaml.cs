@@ -334,6 +334,7 @@ namespace PrivaTor
             {
                 var files = Clipboard.GetFileDropList()
                                      .OfType<string>()
+                                     .Where(x => new[] { ".PDF", ".PNG", ".JPG", ".JPEG", ".BMP", ".TXT" }.Contains(Path.GetExtension(x.ToUpper())))
                                      .ToArray();
                 foreach (var file in files)
                     Upload(Path.GetFileName(file), new FileStream(file, FileMode.Open));
