@@ -339,11 +339,11 @@ namespace PrivaTor
 
                     default:
                         {
-                            if (TryRenderText(stream, out var doc)) 
-                                return doc;
-                            if (TryRenderImage(stream, out doc))
+                            if (TryRenderImage(stream, out var doc))
                                 return doc;
                             if (TryRenderPDF(stream, out doc)) 
+                                return doc;
+                            if (TryRenderText(stream, out doc)) 
                                 return doc;
                         }
                         break;
@@ -353,10 +353,8 @@ namespace PrivaTor
             
             public static PdfDocumentBase RenderToPDF(string filename)
             {
-                using (var stream = new FileStream(filename, FileMode.Open))
-                {
-                    return RenderToPDF(filename, stream);
-                }
+                var stream = new MemoryStream(File.ReadAllBytes(filename));
+                return RenderToPDF(filename, stream);
             }
 
             /// <summary>
@@ -410,12 +408,12 @@ namespace PrivaTor
             
             private void Documents_Drop(object sender, DragEventArgs e)
             {
-                // Rendering runs off the UI thread. Pages and controls are touched only inside
-                // Dispatcher.Invoke.
+                // The drop data is read and rendered while the drop event is live. Pages and
+                // controls are touched only inside Dispatcher.Invoke.
+                var docs = HandleFileDrop(e);
+
                 Task.Run(() =>
                 {
-                    var docs = HandleFileDrop(e);
-
                     if (docs is not null)
                     {
                         Dispatcher.Invoke(() =>
