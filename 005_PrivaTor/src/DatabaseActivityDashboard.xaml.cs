@@ -417,6 +417,7 @@ namespace PrivaTor
         TypesView.ItemsSource = types;
         // The initial mode groups by record type.
         LoadCategories("");
+        history.Type = "";
 
         Hours.Legend = new ChartLegend() { LegendPosition = LegendPosition.Outside, DockPosition = ChartDock.Right, FontSize = 11 };
       }
