@@ -85,10 +85,9 @@ public partial class DeliveredOnSitePanel : UserControl, IPanel<DeliveryItem>
 
     public void Refresh()
     {
-        // This assumes both pickers have a date. An empty custom picker makes the null-forgiving
-        // Value throw.
-        Items.StartDate = StartPicker.SelectedDate!.Value;
-        Items.EndDate = EndPicker.SelectedDate!.Value;
+        // An empty custom picker keeps the date the grid last used.
+        Items.StartDate = StartPicker.SelectedDate ?? Items.StartDate;
+        Items.EndDate = EndPicker.SelectedDate ?? Items.EndDate;
         Items.Search = Search.Text;
         Items.Refresh(false, true);
     }
@@ -199,14 +198,14 @@ public partial class DeliveredOnSitePanel : UserControl, IPanel<DeliveryItem>
         else if (View.SelectedIndex == 2)
         {
             // View = This Week (Mon-Sun)
-            UpdateStartEndPicker(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek).AddDays(1),
-                DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek).AddDays(7));
+            UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)),
+                DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).AddDays(6));
         }
         else if (View.SelectedIndex == 3)
         {
             // View = Past 7 Days 
-            UpdateStartEndPicker(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek).AddDays(-6),
-                DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek));
+            UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).AddDays(-7),
+                DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).AddDays(-1));
         }
         else if (View.SelectedIndex == 4)
         {
@@ -257,7 +256,7 @@ public partial class DeliveredOnSitePanel : UserControl, IPanel<DeliveryItem>
             return;
         }
 
-        if (!IsReady)
+        if (!IsReady || StartPicker.SelectedDate == null || EndPicker.SelectedDate == null)
         {
             return;
         }
