@@ -916,8 +916,7 @@ namespace PrivaTor
                             var formId = row.Get<Guid>("ID", true);
                             // The form Number is the base file name. When the form's
                             // ExportExpression yields text, it is appended after " - " and passed
-                            // through SanitiseFileName. Path.ChangeExtension then replaces
-                            // anything after the last dot in the name with ".pdf".
+                            // through SanitiseFileName, and ".pdf" is added to the whole name.
                             var fileName = row.Get<string>("Number", true)!;
 
                             progress.Report($"Saving form {fileName}");
@@ -932,7 +931,7 @@ namespace PrivaTor
                                 ? fileName
                                 : $"{fileName} - {computedName.SanitiseFileName()}";
 
-                            File.WriteAllBytes(Path.Combine(dialog.SelectedPath, Path.ChangeExtension(outputFileName,".pdf")), pdf);
+                            File.WriteAllBytes(Path.Combine(dialog.SelectedPath, outputFileName + ".pdf"), pdf);
                         }
                     });
                     Process.Start("explorer.exe", dialog.SelectedPath);
@@ -1083,14 +1082,13 @@ namespace PrivaTor
         private int? CustomFilterIndex { get; set; }
 
         /// <summary>
-        /// Gives the number of days since Monday: Monday is 0, Saturday 5 and Sunday 7. On a
-        /// Sunday, "Week to Date" therefore starts eight days back, on the previous Saturday,
-        /// covering 8 days.
+        /// Gives the number of days since Monday: Monday is 0, Saturday 5 and Sunday 6. On a
+        /// Sunday, "Week to Date" therefore starts six days back, on the Monday, covering 7 days.
         /// </summary>
         private static int WeekDay(DateTime date)
         {
             if (date.DayOfWeek == DayOfWeek.Sunday)
-                return 7;
+                return 6;
             return ((int)date.DayOfWeek) - 1;
         }
 
@@ -1244,12 +1242,11 @@ namespace PrivaTor
         /// Searches the public properties of a type for an EntityLink&lt;&gt; property and returns
         /// a dotted path to the first JobLink it finds, for example "Parent.Job" when a form's
         /// parent holds the job. An empty result means the type has no job link. A null type
-        /// returns the literal "null", which is non-blank, so callers passing a null FormType get a
-        /// non-empty path.
+        /// also returns an empty string.
         /// </summary>
         private static string GetJobLink(string prefix, Type type, bool recursive)
         {
-            if (type == null) return "null";
+            if (type == null) return "";
             
             // Only properties whose immediate base type is EntityLink<> are followed. A link class
             // that derives through an intermediate class is not seen.
@@ -1439,7 +1436,7 @@ namespace PrivaTor
             #region Job Scope Columns
 
             string scopeLink = GetJobScopeLink("", FormType, FormType == typeof(JobForm)? 0 : 1);
-            Grid.JobScopeLink = jobLink;
+            Grid.JobScopeLink = scopeLink;
             if (!string.IsNullOrWhiteSpace(scopeLink))
             {
                 table.AddColumn<Guid>(scopeLink + ".ID");
