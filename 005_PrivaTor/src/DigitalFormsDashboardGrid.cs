@@ -158,9 +158,9 @@ namespace PrivaTor
                 else if (column.ColumnName == "Completed")
                 {
                     column.Width = 100;
-                    // Lowercase hh is a 12-hour clock with no AM/PM marker, so 14:30 displays as
-                    // 02:30.
-                    column.Format = "dd MMM yy hh:mm";
+                    // Uppercase HH is a 24-hour clock, so 14:30 displays as
+                    // 14:30.
+                    column.Format = "dd MMM yy HH:mm";
                     result.Add(column);
                 }
                 else if (column.ColumnName == "Completed By")
@@ -181,7 +181,7 @@ namespace PrivaTor
                 else if (column.ColumnName == "Created")
                 {
                     column.Width = 100;
-                    column.Format = "dd MMM yy hh:mm";
+                    column.Format = "dd MMM yy HH:mm";
                     result.Add(column);
                 }
                 else
