@@ -204,6 +204,7 @@ public partial class DigitalFormsLibrary : INotifyPropertyChanged, IPanel<Digita
             return;
 
         string? newGroup;
+        var wasAllItems = AllItems;
         // Index 0 is always "All Items" after the sort in Forms_AfterRefresh, and an empty
         // selection falls back to it too.
         if (e.AddedItems.Count == 0 || Groups.SelectedIndex == 0)
@@ -219,7 +220,7 @@ public partial class DigitalFormsLibrary : INotifyPropertyChanged, IPanel<Digita
         
         // The grid is refreshed only when the group really changes, which avoids a reload when the
         // same group is picked again.
-        if (!Equals(newGroup, CurrentGroup))
+        if (!Equals(newGroup, CurrentGroup) || wasAllItems != AllItems)
         {
             CurrentGroup = newGroup;
             Forms.Refresh(false, false);
@@ -256,7 +257,7 @@ public partial class DigitalFormsLibrary : INotifyPropertyChanged, IPanel<Digita
         Groups.ItemsSource = GroupList;
         Groups.Visibility = Visibility.Visible;
         
-        var index = GroupList.FindIndex(x => Equals(x.Item2, CurrentGroup));
+        var index = GroupList.FindIndex(AllItems ? 0 : 1, x => Equals(x.Item2, CurrentGroup));
 
         // The previous group no longer exists, so the view resets to All Items and refilters.
         // _refreshing is cleared before the refresh, which lets the later rebuild run normally.
