@@ -61,6 +61,12 @@ namespace PrivaTor
             }
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            DisposeSerialPort();
+            base.OnClosed(e);
+        }
+
         private void CreateSerialPort(string name)
         {
 
@@ -156,7 +162,16 @@ namespace PrivaTor
             // the device answers "OK".
             var key = Guid.NewGuid().ToString();
             port.WriteLine($"PRIVATE {key}");
-            var line = port.ReadLine().Replace("\r", "").Replace("\n", "");
+            string line;
+            try
+            {
+                line = port.ReadLine().Replace("\r", "").Replace("\n", "");
+            }
+            catch (TimeoutException ex)
+            {
+                MessageBox.Show($"No response from device\n\n{ex.Message}");
+                return;
+            }
             if (string.Equals(line, "OK"))
             {
                 _key.Model = Model.Text;
