@@ -316,9 +316,8 @@ namespace PrivaTor
 
         private CoreRow CheckShipment(string code)
         {
-            // Compares with Equals on the stored barcode, so a row with a null barcode would throw
-            // here.
-            if (Shipments.Data.Rows.FirstOrDefault(r => r.Get((Shipment c) => c.BarCode).Equals(code)) is CoreRow row)
+            // A row with a null barcode simply does not match.
+            if (Shipments.Data.Rows.FirstOrDefault(r => string.Equals(r.Get((Shipment c) => c.BarCode), code)) is CoreRow row)
                 return row;
             return null;
         }
@@ -326,7 +325,7 @@ namespace PrivaTor
         private DeliveryItem CheckItem(string code)
         {
             // Scanning before the first cache load has finished finds ItemCache null.
-            if (ItemCache.Rows.FirstOrDefault(r => string.Equals(r.Get((DeliveryItem c) => c.Barcode), code)) is not CoreRow row)
+            if (ItemCache?.Rows.FirstOrDefault(r => string.Equals(r.Get((DeliveryItem c) => c.Barcode), code)) is not CoreRow row)
                 return null;
             return row.ToObject<DeliveryItem>();
         }
@@ -338,7 +337,7 @@ namespace PrivaTor
             // barcode can be returned.
             var row = new Client<DeliveryItem>().Query(Filter<DeliveryItem>.Where(x => x.Barcode).IsEqualTo(code), Items.DataColumns()).Rows.FirstOrDefault();
             if (row is not null)
-                ItemCache.LoadRow(row);
+                ItemCache?.LoadRow(row);
             if (row is null)
                 return null;
             return row.ToObject<DeliveryItem>();
