@@ -430,8 +430,11 @@ namespace PrivaTor
                 {
                     // The widest page is fitted with a 10% margin. E.g. an 800-wide panel and a
                     // 1000-wide page give 800 / 1100 ≈ 0.727, with MinScale ≈ 0.364.
-                    ZoomPanel.Scale = ZoomPanel.ActualWidth / (maxWidth * 1.1);
-                    ZoomPanel.MinScale = ZoomPanel.Scale / 2;
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        ZoomPanel.Scale = ZoomPanel.ActualWidth / (maxWidth * 1.1);
+                        ZoomPanel.MinScale = ZoomPanel.Scale / 2;
+                    });
                 }
             }
         }   
