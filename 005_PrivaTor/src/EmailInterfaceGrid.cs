@@ -250,7 +250,7 @@ namespace PrivaTor
             if (row == null) return false;
             var emailID = row.Get<EmailInterface, string>(x => x.ID);
 
-            var folder = RootFolder == EmailRootFolder.Sent ? Mailer.SentItems : Mailer.Inbox;
+            var folder = Mailer.FindFolder(RootFolder == EmailRootFolder.Sent ? Mailer.SentItems : Mailer.Inbox, Folder);
             var message = Mailer.GetMessage(folder, emailID);
 
             // Adds the prefix that Reload skips, so this message stops appearing after the reload
@@ -339,7 +339,7 @@ namespace PrivaTor
                 var start = arg.Get<EmailInterface, DateTime>(x => x.Date).TimeOfDay;
                 var time = arg.Get<EmailInterface, TimeSpan>(x => x.Time);
 
-                var message = Mailer.GetMessage(RootFolder == EmailRootFolder.Sent ? Mailer.SentItems : Mailer.Inbox,
+                var message = Mailer.GetMessage(Mailer.FindFolder(RootFolder == EmailRootFolder.Sent ? Mailer.SentItems : Mailer.Inbox, Folder),
                     arg.Get<EmailInterface, string>(x => x.ID));
 
                 var entry = new Assignment
