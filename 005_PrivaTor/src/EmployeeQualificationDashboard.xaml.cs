@@ -413,6 +413,7 @@ namespace PrivaTor
         {
             var row = e.RowColumnIndex.RowIndex;
             var column = e.RowColumnIndex.ColumnIndex;
+            if (row <= 0 || column <= 0) return;
             
             DoEditQualification(row, column);
         }
@@ -492,16 +493,17 @@ namespace PrivaTor
                         LoadEmployees();
                         Refresh();
                     });
-                if (rowColIndex.RowIndex > 0)
+                var dataRow = rowColIndex.RowIndex > 0 ? GetDataRowIndex(rowColIndex.RowIndex) : -1;
+                if (dataRow >= 0)
                 {
-                    // Row index minus one skips the header row; CoreTable rows are in the same
+                    // The display row is resolved to its data row; CoreTable rows are in the same
                     // order as EmployeeIDs.
-                    var row = CoreTable.Rows[rowColIndex.RowIndex-1];
+                    var row = CoreTable.Rows[dataRow];
                     var item = new MenuItem();
                     item.Header = $"Hide '{row["Employee"]}'";
                     item.Click += (o, args) =>
                     {
-                        Employees[EmployeeIDs[rowColIndex.RowIndex - 1]] = false;
+                        Employees[EmployeeIDs[dataRow]] = false;
                         Properties.Employees = Employees;
                         Refresh();
                     };
@@ -619,9 +621,11 @@ namespace PrivaTor
         
         private EmployeeQualification? GetCellEmployeeQualification(int row, int column)
         {
-            // Indexes are one-based against the lists because row 0 is the header and column 0 is
-            // the employee name.
-            var employeeID = EmployeeIDs[row - 1];
+            // The display row is resolved to its data row; column indexes are one-based against
+            // the list because column 0 is the employee name.
+            var dataRow = GetDataRowIndex(row);
+            if (dataRow < 0) return null;
+            var employeeID = EmployeeIDs[dataRow];
             var qualificationID = QualificationIDs[column - 1];
             
             // Re-queried from the server by employee and qualification so the editor gets a full
@@ -635,6 +639,13 @@ namespace PrivaTor
             return employeeQualification;
         }
         
+        private int GetDataRowIndex(int row)
+        {
+            var gridCellInfo = SelectionHelper.GetGridCellInfo(DataGrid, new RowColumnIndex(row, 0));
+            if (!gridCellInfo.IsDataRowCell || gridCellInfo.RowData is not DataRowView view) return -1;
+            return DataTable.Rows.IndexOf(view.Row);
+        }
+
         private object? GetCellData(int row, int column)
         {
             var gridCellInfo = SelectionHelper.GetGridCellInfo(DataGrid, new RowColumnIndex(row, column));
