@@ -125,6 +125,7 @@ public class EmployeeRosterItemGrid : DynamicItemsListGrid<EmployeeRosterItem>
                 }
 
                 UpdateRoster(selected);
+                Load(Item);
                 this.DoChanged();
                 return true;
             }
