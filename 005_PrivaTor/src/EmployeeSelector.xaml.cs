@@ -292,6 +292,7 @@ public partial class EmployeeSelector : UserControl
         {
             // Switches to all staff first so the employee is certainly in the list; an unknown ID
             // leaves everyone ticked.
+            Teams.SelectedValue = Guid.Empty;
             LoadTeams(new[] { Guid.Empty });
 
             if (SelectedEmployees.ItemsSource is ObservableCollection<ListEntry> items)
