@@ -347,6 +347,9 @@ namespace PrivaTor
                 var projectNumber = new Label() { HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center};
                     projectNumber.SetValue(Grid.ColumnProperty, 0);
                     projectNumber.SetValue(Grid.RowProperty,0);
+                    projectNumber.SetBinding(
+                        ContentProperty,
+                        new Binding(binding.Path.Path) { Converter = new EquipmentResourcePlannerContentConverter() });
                 grid.Children.Add(projectNumber);
 
                 return grid;
