@@ -75,9 +75,13 @@ namespace PrivaTor
                 InvalidateRow(components[component]);
             }
             
-            // The save runs with an empty callback; the rows were already updated above, before
-            // the save finished.
-            Client.Save(components.Keys.Where(x => x.IsChanged()), "Updated from Factory Floor Screen", (_, _) => { });
+            // The rows were already updated above, before the save finished; if the save fails,
+            // the grid reloads so the rows show the stored values again.
+            Client.Save(components.Keys.Where(x => x.IsChanged()), "Updated from Factory Floor Screen", (_, e) =>
+            {
+                if (e != null)
+                    Dispatcher.BeginInvoke(() => Refresh(false, true));
+            });
             // Returns false so the grid does not reload; the rows changed above are redrawn with
             // InvalidateRow instead.
             return false;
