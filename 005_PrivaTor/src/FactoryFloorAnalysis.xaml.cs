@@ -179,10 +179,14 @@ namespace PrivaTor
             // The upper bound is the day after _to, taken as exclusive, so that work completed at
             // any time on the last selected day is included.
             Filter<ManufacturingPacketStage> packetStageFilter = Filter<ManufacturingPacketStage>.Where(x => x.Completed).IsGreaterThanOrEqualTo(_from).And(x => x.Completed)
-                .IsLessThan(_to.AddDays(1.0));
+                .IsLessThan(_to.Date < DateTime.MaxValue.Date ? _to.AddDays(1.0) : DateTime.MaxValue);
             if (_selectedJob != Guid.Empty)
             {
                 packetStageFilter = packetStageFilter.And(x => x.Parent.Setout.Job.ID).IsEqualTo(_selectedJob);
+            }
+            if (_selectedTemplate != Guid.Empty)
+            {
+                packetStageFilter = packetStageFilter.And(x => x.Parent.ManufacturingTemplate.ID).IsEqualTo(_selectedTemplate);
             }
 
             Progress.SetMessage("Retrieving History (10%) ...");
@@ -498,13 +502,13 @@ namespace PrivaTor
 
         /// <summary>
         /// This returns the offset back to Monday. Monday through Saturday give 0 to 5, while
-        /// Sunday gives 7, which reaches back to the Monday of the previous week.
+        /// Sunday gives 6, which reaches back to the Monday of the same week.
         /// </summary>
         private int WeekDay(DateTime date)
         {
             if (date.DayOfWeek == DayOfWeek.Sunday)
             {
-                return 7;
+                return 6;
             }
             return ((int)date.DayOfWeek) - 1;
         }
