@@ -215,7 +215,8 @@ namespace PrivaTor
             // height of the card.
             button.SetValue(Grid.RowSpanProperty, 4);
             button.SetValue(Grid.ColumnProperty, 4);
-            // The click acts on SelectedRows, not on the card the button sits on.
+            // The click acts on the row of the card the button sits on.
+            button.Tag = row;
             button.Click += UseStock;
             grid.Children.Add(button);
             
@@ -499,7 +500,7 @@ namespace PrivaTor
         }
         
         /// <summary>
-        /// Issues stock from the selected holding to the current packet's job. If the holding
+        /// Issues stock from the pressed card's holding to the current packet's job. If the holding
         /// belongs to another job, a linked issue and receive is first made to move the stock onto
         /// that job.
         /// </summary>
@@ -511,7 +512,7 @@ namespace PrivaTor
                 return;
             }
             
-            var item = SelectedRows.FirstOrDefault();
+            var item = (sender as FrameworkElement)?.Tag as CoreRow ?? SelectedRows.FirstOrDefault();
             if (item == null)
             {
                 MessageBox.Show("Please select a Stock Holding before proceeding");
@@ -607,19 +608,29 @@ namespace PrivaTor
             usageMovement.Notes = "Issued to Manufacturing";
             issueList.Add(usageMovement);
             
-            // The movements are saved together and asynchronously, and the result is ignored. The
-            // card below is updated locally without waiting for the save.
-            new Client<StockMovement>().Save(issueList, "Issued Stock to Factory Floor", (_, _) => {});
-            
-            // Available is only reduced when no allocation was chosen. Stock drawn from an
-            // allocation is assumed not to count against it.
-            if (usageMovement.JobRequisitionItem.ID == Guid.Empty)
+            // The movements are saved together and asynchronously. The card below is updated
+            // locally only once the save has succeeded.
+            new Client<StockMovement>().Save(issueList, "Issued Stock to Factory Floor", (_, error) =>
             {
-                UpdateRow(item, x=>x.Available, holding.Available - ffi.Qty, false);
-            }
-            // The local Units value drops by the issued amount, for example 10 minus 3 leaves 7.
-            // This last update triggers the refresh, since its final argument is true.
-            UpdateRow(item, x=>x.Units, holding.Units - ffi.Qty, true);
+                Dispatcher.Invoke(() =>
+                {
+                    if (error != null)
+                    {
+                        MessageBox.Show($"Unable to issue stock: {error.Message}");
+                        return;
+                    }
+
+                    // Available is only reduced when no allocation was chosen. Stock drawn from an
+                    // allocation is assumed not to count against it.
+                    if (usageMovement.JobRequisitionItem.ID == Guid.Empty)
+                    {
+                        UpdateRow(item, x=>x.Available, holding.Available - ffi.Qty, false);
+                    }
+                    // The local Units value drops by the issued amount, for example 10 minus 3 leaves 7.
+                    // This last update triggers the refresh, since its final argument is true.
+                    UpdateRow(item, x=>x.Units, holding.Units - ffi.Qty, true);
+                });
+            });
         }
         
         
