@@ -175,9 +175,9 @@ namespace PrivaTor
                 // row, stdcost applies.
                 var supprod = supprods.FirstOrDefault(x => x.Job.ID.Equals(item.Job.ID));
                 
-                // The rate is scaled by the treatment parameter. For example, a rate of 3.00 with
-                // a parameter of 2.5 gives a cost of 7.50.
-                item.Cost = (supprod is not null ? supprod.CostPrice : stdcost) * treatment.Parameter;
+                // The rate is scaled by the line length (the treatment parameter, or 1.0 when it is
+                // zero). For example, a rate of 3.00 with a parameter of 2.5 gives a cost of 7.50.
+                item.Cost = (supprod is not null ? supprod.CostPrice : stdcost) * item.Dimensions.Length;
 
                 var lines = new List<string>();
                 // This first line is reused as the item summary in the delivery notes, so it must
