@@ -239,10 +239,10 @@ namespace PrivaTor
                     {
                         var (form, layout) = formAndLayout.Value;
                         var formdata = DigitalForm.DeserializeFormData(packetStage) ?? new DFLoadStorage();
-                        // Reuses the grid that is already open when there is one, so answers the
-                        // user has entered but not yet saved are the ones validated. Otherwise a
-                        // grid is built from the stored form data.
-                        var formGrid = FormGrid ?? GetFormGrid(form, layout, formdata);
+                        // Reuses the grid that is already open when it belongs to this packet, so
+                        // answers the user has entered but not yet saved are the ones validated.
+                        // Otherwise a grid is built from the stored form data.
+                        var formGrid = (CurrentKanban != null && CurrentKanban.PacketID == packet.ID ? FormGrid : null) ?? GetFormGrid(form, layout, formdata);
                         if (!formGrid.Validate(out var messages))
                         {
                             hasPassedQA = false;
