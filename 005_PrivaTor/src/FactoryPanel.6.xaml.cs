@@ -108,9 +108,9 @@ namespace PrivaTor
 
                 if (record != null)
                 {
-                    // The save always stamps the section's own form ID, even when LoadForm picked
-                    // a template-stage form instead.
-                    record.Form.ID = CurrentSection.DigitalForm.ID;
+                    // The save stamps the form ID that LoadForm last picked, which may be a
+                    // template-stage form rather than the section's own form.
+                    record.Form.ID = FormID;
                     DigitalForm.SerializeFormData(record, values);
 
                     record.Description = CurrentSection.DigitalForm.Description;
