@@ -376,6 +376,8 @@ namespace PrivaTor
                             // batch. The kanban view is only reloaded for packets that have a
                             // stage in this section.
                             var packet = KanbanToPacket(kanban);
+                            if (packet == null)
+                                continue;
                             packet.Trolleys = trolley.Code;
                             changes.Add(packet);
                             var stage = GetPacketStage(packet.ID);
