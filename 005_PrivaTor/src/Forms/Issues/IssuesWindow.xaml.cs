@@ -24,7 +24,7 @@ namespace PrivaTor.Forms.Issues
         /// Builds an RPC query provider for any entity type, all sharing the one transport passed
         /// in.
         /// </summary>
-        private class _Factory : IQueryProviderFactory
+        private partial class _Factory : IQueryProviderFactory
         {
             private readonly IRpcClientTransport Transport;
 
