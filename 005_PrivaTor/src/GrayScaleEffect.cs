@@ -55,6 +55,8 @@ public class GrayScaleEffect : BitmapEffect
         // With no input image nothing is drawn.
         if (source == null)
             return;
+        if (source.Format.BitsPerPixel != 32)
+            source = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
         WriteableBitmap bmp = new WriteableBitmap(source);
         // Bytes per row, assuming whole-byte pixels; for example, 100 pixels wide at 32 bits per
         // pixel gives 400 bytes per row.
