@@ -991,9 +991,8 @@ public class QUARAVELMappingWindowViewModel : DependencyObject
                 products.Add(millcost);
             }
 
-            // Both lookups match on product and supplier alone, so the mill entry and the styled
-            // entry can resolve to the same stored record; the styled values are then written onto
-            // it last.
+            // Both lookups match on product, supplier and style, so the mill entry and the styled
+            // entry resolve to separate stored records.
             var product = CreateSupplierProduct(entity, mapping, supplier, mapping.Style, mapping.Cost, false);
             products.Add(product);
             // Only changed records are saved, together in one call.
@@ -1003,7 +1002,7 @@ public class QUARAVELMappingWindowViewModel : DependencyObject
     }
 
     /// <summary>
-    /// Finds the record for this product and supplier or starts a new one, then copies the
+    /// Finds the record for this product, supplier and style or starts a new one, then copies the
     /// mapping's code, dimensions, style and price. The save flag is false at every call shown, so
     /// the caller decides when to save.
     /// </summary>
@@ -1011,10 +1010,14 @@ public class QUARAVELMappingWindowViewModel : DependencyObject
         SupplierIntegrationSource supplier,
         string stylecode, double cost, bool save)
     {
+        // A style code with no mapping in this window, including the empty mill code, leaves the
+        // style empty.
+        var style = StyleMappings?.FirstOrDefault(x => Equals(x.Code, stylecode));
+        var styleid = style?.Entity.ID ?? Guid.Empty;
         var product = new Client<SupplierProduct>()
             .Query(
                 Filter<SupplierProduct>.Where(x => x.Product.ID).IsEqualTo(entity.ID).And(x => x.Supplier.ID)
-                    .IsEqualTo(supplier.Entity.ID), Columns.Local<SupplierProduct>()).ToObjects<SupplierProduct>().FirstOrDefault();
+                    .IsEqualTo(supplier.Entity.ID).And(x => x.Style.ID).IsEqualTo(styleid), Columns.Local<SupplierProduct>()).ToObjects<SupplierProduct>().FirstOrDefault();
         if (product == null)
         {
             product = new SupplierProduct();
@@ -1034,10 +1037,7 @@ public class QUARAVELMappingWindowViewModel : DependencyObject
         product.Dimensions.Value = mapping.Dimensions.Value;
         product.Dimensions.UnitSize = mapping.Dimensions.UnitSize;
 
-        // A style code with no mapping in this window, including the empty mill code, leaves the
-        // style empty.
-        var style = StyleMappings?.FirstOrDefault(x => Equals(x.Code, stylecode));
-        product.Style.ID = style?.Entity.ID ?? Guid.Empty;
+        product.Style.ID = styleid;
 
         product.TradePrice = cost;
         if (save && product.IsChanged()) new Client<SupplierProduct>().Save(product, "Updated by Quaravel Mapping Window");
