@@ -12,8 +12,8 @@ namespace PrivaTor.Integrations.Logikal
         public static string SQL = @"select
     g.[Name] as [Code],
     g.[Description] as [Description],
-    g.[width_output] as [Height],
-    g.[height_output] as [Width], 
+    g.[height_output] as [Height],
+    g.[width_output] as [Width], 
     g.[Configuration] as [Treatment],
     '' as [Location],
     'Glass' as [Group],
