@@ -15,9 +15,9 @@ namespace PrivaTor.Integrations.Logikal
     [group] as [Description], 
     '' as [Parent] 
 from (
-    select case [ArticleType] when 2 then 'Profiles' when 5 then 'Gasket' when 8 then 'Components' when 30 then 'Fills' else '???' end as 'group' from articles 
+    select case [ArticleType] when 1 then 'Profiles' when 2 then 'Profiles' when 5 then 'Gasket' when 7 then 'Gasket' when 8 then 'Components' when 16 then 'Components' when 18 then 'Components' when 30 then 'Fills' else '???' end as 'group' from articles 
     union 
-    select case [ArticleType] when 2 then 'Profiles' when 5 then 'Gasket' when 8 then 'Components' when 30 then 'Fills' else '???' end as 'group' from profilebars 
+    select case [ArticleType] when 1 then 'Profiles' when 2 then 'Profiles' when 5 then 'Gasket' when 7 then 'Gasket' when 8 then 'Components' when 16 then 'Components' when 18 then 'Components' when 30 then 'Fills' else '???' end as 'group' from profilebars 
     union
     select 'Glass' as 'group' from glass
 )";
