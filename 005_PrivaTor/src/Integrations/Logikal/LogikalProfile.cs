@@ -52,7 +52,7 @@ left outer join
     public static string BillOfMaterialsSQL =
         @"select
     sum(p.[Amount]) as [Quantity],
-    case p.[ArticleType] when 2 then 'Profiles' when 5 then 'Gasket' when 8 then 'Components' when 30 then 'Fills' else '???' end as [Group],
+    case p.[ArticleType] when 1 then 'Profiles' when 2 then 'Profiles' when 5 then 'Gasket' when 7 then 'Gasket' when 8 then 'Components' when 16 then 'Components' when 18 then 'Components' when 30 then 'Fills' else '???' end as [Group],
     coalesce(s.[CustomerNo],s.[ActiveTitle]) as [Supplier],
     p.[ArticleCode_BaseNumber] as [Code],
     p.[description] as [Description],
