@@ -43,7 +43,9 @@ public partial class V6ElevationSelection : Window
             {
                 ProjectsRow.Height = new GridLength(0);
                 SplitterRow.Height = new GridLength(0);
-                Variations.Items = _client.GetVariations(_project);
+                var variations = _client.GetVariations(_project);
+                variations.Insert( 0, new V6Variation{ID = "", Description = "Main project", QuoteID = _project.ID} );
+                Variations.Items = variations;
                 Variations.Refresh(false, true);
             }
             else
@@ -91,6 +93,7 @@ public partial class V6ElevationSelection : Window
         // The empty ID stands for the main quote, and it is placed first in the list.
         variations.Insert( 0, new V6Variation{ID = "", Description = "Main project", QuoteID = _project.ID} );
         Variations.Items = variations;
+        Variations.Refresh(false, true);
     }
 
     private void Variations_OnSelectItem(object sender, DynamicGridSelectionEventArgs e)
