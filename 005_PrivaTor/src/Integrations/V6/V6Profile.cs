@@ -79,7 +79,7 @@ from
   ) q on q.BOM_CUTPLAN_ID = bc.BOM_CUTPLAN_ID 
 where 1=1 
 
-UNION
+UNION ALL
 
 SELECT 
     e.extn_code as Code, 
