@@ -8,11 +8,11 @@ public static class V6QueryHelper
 {
     /// <summary>
     /// The number is inserted as a string literal, and single quotes in the variation are doubled.
-    /// A null variation gives '' here, which does not match a NULL suffix.
+    /// A null variation gives '' here, which matches an empty or NULL suffix.
     /// </summary>
     private static string QuoteFilter(int number, string variation)
     {
-        return $"q.quote_num = '{number}' and q.quote_num_suff = '{variation?.Replace("'", "''")}' " +
+        return $"q.quote_num = '{number}' and coalesce(q.quote_num_suff,'') = '{variation?.Replace("'", "''")}' " +
                $"and q.quote_vers = (select max(quote_vers) from quote where quote_id = q.quote_id) ";
     }
 
