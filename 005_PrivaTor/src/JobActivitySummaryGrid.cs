@@ -41,8 +41,8 @@ namespace PrivaTor
             // grid.
             options.Clear();
             
-            // Adding rows depends on view permission for JobActivity, not create permission.
-            if (Security.CanView<JobActivity>())
+            // Adding rows depends on edit permission for JobActivity.
+            if (Security.CanEdit<JobActivity>())
                 options.AddRows = true;
             if (Security.CanEdit<JobActivity>())
                 options.EditRows = true;
