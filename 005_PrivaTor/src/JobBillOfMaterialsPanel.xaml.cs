@@ -126,6 +126,11 @@ public partial class JobBillOfMaterialsPanel : UserControl, IBasePanel, IMasterD
         {
             // In other views the detail grids follow the bill selection through
             // BillsOfMaterials_OnSelectItem.
+            if (bReloadColumns)
+            {
+                BillOfMaterialsItems.Refresh(true, false);
+                BillOfMaterialsLabour.Refresh(true, false);
+            }
             BillsOfMaterials.Refresh(false, true);
         }
 
