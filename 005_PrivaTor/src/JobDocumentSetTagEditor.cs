@@ -69,7 +69,7 @@ public class JobDocumentSetTagEditor : DynamicDataGrid<JobDocumentSetTag>
         var item = base.CreateItem();
         item.Type = TagType;
         // A full job ID is stored as Guid.Empty, so the new tag becomes global.
-        item.Job.ID = JobID == Guid.Empty || JobID == CoreUtils.FullGuid ? Guid.Empty : JobID;
+        item.Job.ID = _viewglobal || JobID == Guid.Empty || JobID == CoreUtils.FullGuid ? Guid.Empty : JobID;
         return item;
     }
 
