@@ -817,7 +817,7 @@ namespace PrivaTor
                 var doc = new Document()
                 {
                     Data = render,
-                    FileName = $"Digital Form - {report.Name} - {DateTime.Now:yyyy-MM-dd hh:mm:ss.fff}.pdf",
+                    FileName = $"Digital Form - {report.Name} - {DateTime.Now:yyyy-MM-dd hh-mm-ss.fff}.pdf",
                     CRC = render.CalculateCRC(),
                     TimeStamp = System.DateTime.Now
                 };
@@ -1316,11 +1316,11 @@ namespace PrivaTor
             foreach (var setid in setids)
             {
                 // The search starts at the type's own position in _types order and steps back
-                // while the index is above 0. The latest row found for the set is used, and an
+                // while the index is not negative. The latest row found for the set is used, and an
                 // unknown type gives -1, so nothing is searched.
                 var typeindex = _types.Keys.ToList().IndexOf(typeid);
                 JobDocumentSetMileStone milestone = null;
-                while (milestone == null && typeindex > 0)
+                while (milestone == null && typeindex >= 0)
                 {
                     milestone = _milestones.Rows.LastOrDefault(r =>
                         r.Get<JobDocumentSetMileStone, Guid>(c => c.DocumentSet.ID, true) == setid
