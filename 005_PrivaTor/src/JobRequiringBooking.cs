@@ -151,7 +151,8 @@ namespace PrivaTor
                 var client = new Client<CustomModule>();
                 return client.Query(FilterBuilder.IsEqualTo(
                             FilterBuilder.Contains(Filter<CustomModule>.Where(x => x.Section), "BookingJob")
-                                .And(x => x.Visible), true)).ToObjects<CustomModule>();
+                                .And(x => x.Visible), true)).ToObjects<CustomModule>()
+                    .Where(m => m.Section == "BookingJob" || m.Section == "BookingJob" + jobObj.JobNumber).ToArray();
             }).ContinueWith(task =>
             {
                 try
@@ -371,8 +372,8 @@ namespace PrivaTor
             {
                 var job = r.ToObject<Job>();
                 // The section name includes the job number, so modules managed here are scoped to
-                // one job. The menu query above matches them because it uses Contains
-                // "BookingJob".
+                // one job. The menu above shows them only for the job whose number matches the
+                // section.
                 var window = new CustomModuleManager() { Section = "BookingJob" + job.JobNumber , DataModel = new JobBookingDataModel(job)};
                 window.ShowDialog();
             });
