@@ -1533,15 +1533,25 @@ public partial class JobResourcePlanner: UserControl
         if(e.Appointment is StageModel model)
         {
             // Dropping keeps the stage's length and moves its start to the drop time, then saves
-            // at once. The save callback ignores any exception.
+            // at once. If the save fails, the stage goes back to its previous dates.
             var duration = model.Stage.EndDate - model.Stage.StartDate;
+            var oldStart = model.Stage.StartDate;
+            var oldEnd = model.Stage.EndDate;
 
             model.Stage.StartDate = e.DropTime;
             model.Stage.EndDate = e.DropTime + duration;
             model.Reload();
             new Client<JobStage>().Save(model.Stage, "Reallocated By Project Planner",
                 (o, ex) => {
-                    return;
+                    if (ex != null)
+                    {
+                        Dispatcher.Invoke(() =>
+                        {
+                            model.Stage.StartDate = oldStart;
+                            model.Stage.EndDate = oldEnd;
+                            model.Reload();
+                        });
+                    }
                 });
         }
     }
