@@ -92,9 +92,11 @@ namespace PrivaTor
 
         private bool ResetGLCodes(Button button, CoreRow[] rows)
         {
+            if (Scope is null || Scope.ID == Guid.Empty)
+                return false;
             var _current = ExtractValues(x => x.CostCentre.ID, Selection.All).ToArray();
             
-            // Scope is dereferenced without a check, so this needs a loaded scope; the new rows
+            // Returns above without a saved scope, so this has a saved scope; the new rows
             // take the scope's job and scope IDs.
             var _masters = Client.Query<CostCentre>(Filter<CostCentre>.Where(x => x.IsJobCostCentre).IsEqualTo(true), Columns.None<CostCentre>().Add(x => x.ID)).Rows.Select(row => new JobScopeCostCentre()
             {
