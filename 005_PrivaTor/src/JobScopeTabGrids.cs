@@ -76,10 +76,12 @@ public class JobScopeActivityGrid : DynamicDataGrid<JobScopeActivity>, IJobScope
     /// <summary>
     /// Adds every master job activity missing from this scope, then deletes activities no longer on
     /// the master list that have no hours booked. Returns true only if something changed, so the
-    /// grid reloads. Assumes Scope is set, since Reset is available regardless.
+    /// grid reloads. Does nothing without a saved Scope, since Reset is available regardless.
     /// </summary>
     private bool ResetActivities(System.Windows.Controls.Button button, CoreRow[] rows)
     {
+        if (Scope == null || Scope.ID == Guid.Empty)
+            return false;
         var current = ExtractValues(x => x.Activity.ID).ToArray();
         var masters = Client.Query<Activity>(
                 FilterBuilder.IsEqualTo<Activity, bool>(Filter<Activity>.Where(x => x.IsJobActity), true),
