@@ -210,7 +210,8 @@ namespace PrivaTor
             foreach (var row in rows)
             {
                 var jm = row.ToObject<JobMaterial>();
-                var holdingFilter = new Filter<StockHolding>(x => x.Product.ID).IsEqualTo(jm.Product.ID);
+                var holdingFilter = new Filter<StockHolding>(x => x.Product.ID).IsEqualTo(jm.Product.ID)
+                    .And(x => x.Job.ID).IsEqualTo(Master?.ID ?? Guid.Empty);
                 if (StyleColumnVisible())
                 {
                     holdingFilter = holdingFilter.And(x => x.Style.ID).IsEqualTo(jm.Style.ID);
@@ -222,7 +223,7 @@ namespace PrivaTor
                         .DimensionEquals(jm.Dimensions);
                 }
 
-                Columns<StockHolding> columns = Columns.None<StockHolding>().Add(x => x.Location.ID).Add(x => x.Product.ID).Add(x => x.Style.ID)
+                Columns<StockHolding> columns = Columns.None<StockHolding>().Add(x => x.Location.ID).Add(x => x.Product.ID).Add(x => x.Style.ID).Add(x => x.Job.ID)
                     .AddDimensionsColumns(x => x.Dimensions);
 
                 var results = new Client<StockHolding>().Query(holdingFilter, columns);
@@ -796,7 +797,7 @@ namespace PrivaTor
         }
 
         /// <summary>
-        /// Returns a None filter when reserves are included. Callers AND it in, so it is expected
+        /// Returns an All filter when reserves are included. Callers AND it in, so it is expected
         /// to act as no restriction there.
         /// </summary>
         private Filter<T> InactiveJobFilter<T>(Expression<Func<T, JobLink>> job)
@@ -805,7 +806,7 @@ namespace PrivaTor
                 return new Filter<T>(CoreUtils.GetFullPropertyName(job, ".") + "." +
                                      CoreUtils.GetFullPropertyName<JobLink, bool>(x => x.JobStatus.Active, "."))
                     .IsEqualTo(false);
-            return new Filter<T>().None();
+            return new Filter<T>().All();
         }
 
         protected override void Reload(Filters<JobMaterial> criteria, Columns<JobMaterial> columns,
