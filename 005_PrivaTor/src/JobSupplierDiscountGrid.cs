@@ -40,9 +40,9 @@ namespace PrivaTor
 
         protected override void Reload(Filters<SupplierDiscount>? criteria, Columns<SupplierDiscount> columns, ref SortOrder<SupplierDiscount>? sort, CancellationToken token, Action<CoreTable, Exception?> action)
         {
-            // With no job selected, a None filter returns no rows instead of every discount from
-            // every job.
-            criteria.Add(Job != null
+            // With no saved job selected, a None filter returns no rows instead of every discount
+            // from every job.
+            criteria.Add(Job != null && Job.ID != Guid.Empty
                 ? Filter<SupplierDiscount>.Where(x => x.Job.ID).IsEqualTo(Job.ID)
                 : new Filter<SupplierDiscount>().None());
             base.Reload(criteria, columns, ref sort, token, action);
@@ -71,7 +71,7 @@ namespace PrivaTor
             // Builds the model from the IDs of the selected rows only.
             var ids = ExtractValues(x => x.ID, selection).ToArray();
 
-            return new BaseDataModel<SupplierProduct>(Filter<SupplierProduct>.Where(x => x.ID).InList(ids));
+            return new BaseDataModel<SupplierDiscount>(Filter<SupplierDiscount>.Where(x => x.ID).InList(ids));
         }
 
         protected override BaseEditor GetEditor(object item, DynamicGridColumn column)
