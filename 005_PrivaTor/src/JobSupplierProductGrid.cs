@@ -162,7 +162,7 @@ namespace PrivaTor
             
             // Shows rows owned by the job or in any discount group with a discount for it; with no
             // Job, no rows are shown.
-            criteria.Add(Job != null ? 
+            criteria.Add(Job != null && Job.ID != Guid.Empty ? 
                              FilterBuilder.InList(
                                  FilterBuilder.IsEqualTo(Filter<SupplierProduct>.Where(x => x.Job.ID), Job.ID)
                                               .Or(x => x.DiscountGroup.ID), groupList) 
