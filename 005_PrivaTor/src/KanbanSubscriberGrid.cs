@@ -140,7 +140,9 @@ namespace PrivaTor
                     // Only plain observers are deleted from the server; the Observer flag is then
                     // cleared on every row, so the later Save writes protected rows back without
                     // it unless the member is re-added below.
-                    Client.Delete(subscribers.Where(x => !x.Manager && !x.Assignee), "Selected team.");
+                    var removed = subscribers.Where(x => !x.Manager && !x.Assignee).ToArray();
+                    Client.Delete(removed, "Selected team.");
+                    subscribers.RemoveAll(x => removed.Contains(x));
                     foreach (var subscriber in subscribers)
                         subscriber.Observer = false;
                 }
@@ -166,8 +168,7 @@ namespace PrivaTor
                     subscriber.Observer = true;
                 }
 
-                // Saves every row, including deleted rows that are still in the list after the
-                // delete above.
+                // Saves every row still in the list; rows deleted above were taken out of it.
                 Client.Save(subscribers, "Selected team.");
 
                 return true;
