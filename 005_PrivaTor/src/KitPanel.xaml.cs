@@ -57,9 +57,10 @@ namespace PrivaTor
         
         public void Refresh()
         {
-            // Labour is not refreshed here; it reloads when the kit selection changes.
+            // Labour also reloads when the kit selection changes.
             Kits.Refresh();
             Products.Refresh();
+            Labour.Refresh();
         }
         
         public void Setup()
