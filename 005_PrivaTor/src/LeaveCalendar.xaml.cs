@@ -108,7 +108,7 @@ public partial class LeaveCalendar : UserControl
 
             var codeText = Codify(description);
 
-            _activityCodes[id] = Codify(codeText);
+            _activityCodes[id] = codeText;
         }
 
         var rStart =
@@ -832,7 +832,7 @@ public partial class LeaveCalendar : UserControl
 
     private void EmployeesSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!bReady || e.AddedItems.Count == 0 || e.AddedItems[0] == null)
+        if (!bReady || ((e.AddedItems.Count == 0 || e.AddedItems[0] == null) && e.RemovedItems.Count == 0))
         {
             return;
         }
