@@ -136,9 +136,9 @@ namespace PrivaTor
                     groups.Insert(0, new EquipmentGroup { ID = CoreUtils.FullGuid, Description = "(All Groups)" });
                     EquipmentGroups = groups.ToArray();
 
-                    // If the saved group ID matches no group, the selection becomes null and
-                    // VisibleEquipment then shows only equipment whose group ID equals null.
-                    SelectedEquipmentGroup = EquipmentGroups?.FirstOrDefault( x=> x.ID == Settings.GroupID);
+                    // If the saved group ID matches no group, the "(All Groups)" entry is used
+                    // instead.
+                    SelectedEquipmentGroup = EquipmentGroups?.FirstOrDefault( x=> x.ID == Settings.GroupID) ?? EquipmentGroups?.FirstOrDefault();
 
                     Equipment = query.Get<Equipment>().ToArray<Equipment>();
                     SelectedEquipment = null;
