@@ -455,12 +455,12 @@ namespace PrivaTor
                 {
                     // This takes the part of the executable path after the last "ofcas\" and
                     // strips the bin suffix. For example, "d:\ofcas\live\common\bin\logikal.exe"
-                    // gives "D:\LIVE", which InstallFolder turns into "D:\LIVE". The list is
+                    // gives "D\LIVE", which InstallFolder turns into "D:\LIVE". The list is
                     // de-duplicated with a case-insensitive comparison because several instances
                     // can share one database.
-                    var drive = path.ToLower().Split(new string[] { "ofcas\\" }, StringSplitOptions.None)
+                    var drive = path.Substring(0, 1).ToUpper() + "\\" + (path.ToLower().Split(new string[] { "ofcas\\" }, StringSplitOptions.None)
                         .LastOrDefault()?.Replace(@"\common\bin\logikal.exe", "")
-                        .Replace(@"\common\bin\reynapro.exe", "")?.ToUpper() ?? "C";
+                        .Replace(@"\common\bin\reynapro.exe", "")?.ToUpper() ?? "C");
                     if (!installations.Contains(drive, StringComparer.OrdinalIgnoreCase)) installations.Add(drive);
                 }
             }
@@ -935,9 +935,8 @@ namespace PrivaTor
                         using (var _stream =
                                OfficeOpenXML.GetInstance().GetExcelStream(_dataSet, false))
                         {
-                            // GetBuffer returns the stream's whole internal buffer, which can be
-                            // longer than the data written to it.
-                            elevation.ExcelData = _stream.GetBuffer();
+                            // ToArray returns only the bytes written to the stream.
+                            elevation.ExcelData = _stream.ToArray();
                         }
 
                         _connection.Close();
