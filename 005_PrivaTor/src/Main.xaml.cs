@@ -138,7 +138,11 @@ namespace PrivaTor
                             EquipmentTechnicalLibrary.Visibility = Visibility.Hidden;
                         }
                     });
-                } catch (Exception) {
+                } catch (Exception E) {
+                    Logger.Send(LogType.Error, "", "Error completing login setup: " + E.ToString());
+                    Dispatcher.Invoke(() => {
+                        MessageWindow.ShowError("Error completing login setup.", E);
+                    });
                 }
          }
 
