@@ -284,9 +284,8 @@ public partial class MainWindow : RibbonWindow, IPanelHostControl
         }
         catch (Exception e)
         {
-            // The indexer is used here because this point is only reached through a panel load,
-            // not through the default path, so the key normally exists.
-            MessageWindow.ShowError("Unable to load " + appSettings.Settings["CurrentPanel"], e);
+            // The panel name is rebuilt from the parts, so the default path is covered as well.
+            MessageWindow.ShowError("Unable to load " + string.Join(" / ", currentPanel), e);
         }
     }
 
