@@ -629,7 +629,7 @@ namespace PrivaTor
                     {
                         var result = work();
 
-                        Dispatcher.Invoke(() => { reconnection.Close(); });
+                        Dispatcher.InvokeAsync(() => { reconnection.Close(); });
 
                         return result;
                     }, ct);
