@@ -870,6 +870,11 @@ namespace PrivaTor
             // items again makes the list re-render. This also refreshes visibility.
             column.Items = []; // force a re-render...
             column.Items = items;
+            if (column == PendingColumn)
+            {
+                Pending.ItemsSource = null;
+                Pending.ItemsSource = items;
+            }
         }
     }
 }
