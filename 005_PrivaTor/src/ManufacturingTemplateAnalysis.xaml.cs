@@ -43,7 +43,7 @@ namespace PrivaTor
         public ManufacturingTemplateAnalysis()
         {
             // The week starts on Monday: Wednesday gives 2, so the range begins two days back. On
-            // Sunday WeekDay returns 7, so the start is seven days earlier.
+            // Sunday WeekDay returns 6, so the start is six days earlier.
             _from = DateTime.Today.AddDays(0 - WeekDay(DateTime.Today));
             _to = DateTime.Today;
             _activeonly = true;
@@ -461,9 +461,9 @@ namespace PrivaTor
 
         private int WeekDay(DateTime date)
         {
-            // DayOfWeek numbers Sunday as 0, so it is mapped to 7 separately. The other days shift
+            // DayOfWeek numbers Sunday as 0, so it is mapped to 6 separately. The other days shift
             // down by one, making Monday 0.
-            if (date.DayOfWeek == DayOfWeek.Sunday) return 7;           
+            if (date.DayOfWeek == DayOfWeek.Sunday) return 6;           
             return (int)date.DayOfWeek - 1;
 
         }
@@ -513,7 +513,7 @@ namespace PrivaTor
         private void FromDate_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsReady) return;
-            if (_changing) return;
+            if (_changing || FromDate.SelectedDate == null) return;
             _from = FromDate.SelectedDate.Value.Date;
             Refresh();
         }
@@ -521,7 +521,7 @@ namespace PrivaTor
         private void ToDate_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsReady) return;
-            if (_changing) return;
+            if (_changing || ToDate.SelectedDate == null) return;
             _to = ToDate.SelectedDate.Value.Date;
             Refresh();
         }
