@@ -59,6 +59,9 @@ namespace PrivaTor
 
         private bool CopyTasks(SWC.Button btn, ObmeLor.Core.CoreRow[] rows)
         {
+            if (MeetingItemID == Guid.Empty)
+                return false;
+
             var meetingSelect = new MultiSelectDialog<Selnoto.Classes.Meeting>(
                 Filter<Selnoto.Classes.Meeting>.Where(x => x.ID).IsNotEqualTo(MeetingID),
                 Columns.None<Selnoto.Classes.Meeting>().Add(x => x.ID).Add(x=>x.Number).Add(x=>x.Date).Add(x=>x.Time.Finish),
