@@ -51,6 +51,8 @@ namespace PrivaTor
             if(Options.AddRows)
                 menu.AddItem("Add Child Item", null, node, n =>
                 {
+                    if (!CanCreateItems())
+                        return;
                     var item = CreateItem();
                     // The parent link is set before the editor opens, so the edited and saved item
                     // already sits under the clicked node.
