@@ -42,6 +42,11 @@ namespace PrivaTor
                                         LookupFactory.DefineSort<Employee>(),
                                         CoreRange.All, (table, exception) =>
                                         {
+                                            if (table == null)
+                                            {
+                                                Dispatcher.Invoke(() => MessageBox.Show(exception?.Message ?? ""));
+                                                return;
+                                            }
                                             Employees = table;
                                             // Guid.Empty means no team filter, so every employee
                                             // is listed at first.
@@ -50,6 +55,11 @@ namespace PrivaTor
             
             new Client<EmployeeTeam>().Query(null, null, new SortOrder<EmployeeTeam>(x => x.Team.Name), CoreRange.All, (table, exception) =>
             {
+                if (table == null)
+                {
+                    Dispatcher.Invoke(() => MessageBox.Show(exception?.Message ?? ""));
+                    return;
+                }
                 Teams = table;
                 Dispatcher.Invoke(() => ReloadTeams());
             });
@@ -59,6 +69,11 @@ namespace PrivaTor
                                          LookupFactory.DefineSort<Job>(),
                                          CoreRange.All, (table, exception) =>
                                          {
+                                             if (table == null)
+                                             {
+                                                 Dispatcher.Invoke(() => MessageBox.Show(exception?.Message ?? ""));
+                                                 return;
+                                             }
                                              Jobs = table;
                                              Dispatcher.Invoke(() => ReloadJobs());
                                          });
@@ -85,6 +100,8 @@ namespace PrivaTor
         
         private void ReloadEmployees(Guid teamid)
         {
+            if (this.Employees == null)
+                return;
             Dictionary<Guid, string> Employees = new();
             foreach (var row in this.Employees.Rows)
             {
