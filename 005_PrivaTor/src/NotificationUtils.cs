@@ -53,6 +53,12 @@ namespace PrivaTor
             columns.Add(x => x.Closed);
             columns.Add(x => x.Sender.Name);
             columns.Add(x => x.Description);
+            columns.Add(x => x.Title);
+            columns.Add(x => x.Job.ID);
+            columns.Add(x => x.Job.JobNumber);
+            columns.Add(x => x.Sender.ID);
+            columns.Add(x => x.Employee.ID);
+            columns.Add(x => x.Created);
 
             using (new WaitCursor())
             {
