@@ -43,6 +43,8 @@ namespace ObmeLor.DynamicGrid.Spreadsheet
 
         private ISpreadsheet _sheet;
 
+        private bool _changesChecked;
+
         public SpreadsheetWindow(ISpreadsheet sheet)
         {
             _sheet = sheet;
@@ -102,6 +104,7 @@ namespace ObmeLor.DynamicGrid.Spreadsheet
                     args.Cancel = true;
                     if (!CheckChanged())
                         return;
+                    _changesChecked = true;
                     // Setting DialogResult closes the window, which runs OnClosing.
                     Dispatcher.Invoke(() => {
                         DialogResult = true;
@@ -153,7 +156,7 @@ namespace ObmeLor.DynamicGrid.Spreadsheet
             using (var mst = new MemoryStream())
             {
                 spreadsheet.SaveAs(mst);
-                OnSave?.Invoke(this, new SpreadsheetSaveArgs(_sheet, mst.GetBuffer(), saveas));
+                OnSave?.Invoke(this, new SpreadsheetSaveArgs(_sheet, mst.ToArray(), saveas));
             }
         }
         
@@ -163,7 +166,7 @@ namespace ObmeLor.DynamicGrid.Spreadsheet
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
-            if (!CheckChanged())
+            if (!_changesChecked && !CheckChanged())
             {
                 e.Cancel = true;
                 return;
