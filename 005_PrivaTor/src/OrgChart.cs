@@ -72,7 +72,7 @@ namespace PrivaTor
                     _layout = value;
                     if (Active)
                     {
-                        UpdateLayout();
+                        Refresh();
                     }
                 }
             }
