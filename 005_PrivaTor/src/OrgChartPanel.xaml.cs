@@ -62,6 +62,8 @@ namespace PrivaTor
             {
                 new GlobalConfiguration<OrgChartSettings>().Save(settings);
                 _settings = settings;
+                model.Appearance = _settings.Appearance;
+                model.Layout = _settings.Layout;
             }
         }
 
