@@ -130,10 +130,10 @@ namespace PrivaTor
             // permission, matching the editor check in GetEditor.
             if (Security.IsAllowed<AllowEmployeeRosterSplitShifts>())
             {
-                columns.Add(x => x.Enabled, 50, "2nd?", "", ObmeLor.Core.Alignment.MiddleLeft);
+                columns.Add(x => x.SplitShift, 50, "2nd?", "", ObmeLor.Core.Alignment.MiddleLeft);
                 columns.Add(x => x.Start2, 80, "Start", "hh:mm", ObmeLor.Core.Alignment.MiddleLeft);
                 columns.Add(x => x.Finish2, 80, "Finish", "hh:mm", ObmeLor.Core.Alignment.MiddleLeft);
-                columns.Add(x => x.Break, 100, " Break", "hh:mm", ObmeLor.Core.Alignment.MiddleLeft);
+                columns.Add(x => x.Break2, 100, " Break", "hh:mm", ObmeLor.Core.Alignment.MiddleLeft);
             }
             
             columns.Add(x => x.Duration, 60, "Total", "F2", ObmeLor.Core.Alignment.MiddleLeft);
@@ -251,12 +251,13 @@ namespace PrivaTor
                     if (rosterTemplate.Contains(item) && item.IsChanged())
                     {
                         modified.Add(item);
+                        changed = true;
                     }
-                    else
+                    else if (!rosterTemplate.Contains(item))
                     {
                         modified.Add(item);
+                        changed = true;
                     }
-                    changed = true;
                 }
                 new ObmeLor.Clients.Client<EmployeeRosterItem>().Save(modified, "");
                 
