@@ -114,7 +114,9 @@ namespace PrivaTor
             if (model.HasTable<PickingList>()) {
                 var table = model.GetTable<PickingList>();
                 // Uses the first picking list's title, e.g. "MyModel - Job 12 picks".
-                name = name + " - " + table.Rows.FirstOrDefault().Get<PickingList,string>(x=>x.Title, true);
+                var first = table.Rows.FirstOrDefault();
+                if (first != null)
+                    name = name + " - " + first.Get<PickingList,string>(x=>x.Title, true);
             }
             else if (model.HasTable<PurchaseOrder>())
             {
