@@ -333,13 +333,13 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
         // Each set is grouped by location and job, so one selection row stands for the net stock
         // at that pair.
         var group1 = movements
-            .Where(x => x.JobRequisitionItem.ID == Item.JobRequisitionItem.ID)
+            .Where(x => Item.JobRequisitionItem.ID != Guid.Empty && x.JobRequisitionItem.ID == Item.JobRequisitionItem.ID)
             .GroupBy(x => new Tuple<Guid, Guid>(x.Location.ID, x.Job.ID));
         
         items.AddRange(CreateStockSelectionItems(group1, values, m => $"{m.Job.JobNumber}:{m.JobRequisitionItem.Requisition.Number} {m.JobRequisitionItem.Requisition.Description}"));
 
         var group2 = movements
-            .Where(x => x.JobRequisitionItem.ID != Guid.Empty
+            .Where(x => x.Job.ID != Guid.Empty
                         && x.Job.ID == Item.PickingList.Job.ID
                         && x.JobRequisitionItem.ID == Guid.Empty)
             .GroupBy(x => new Tuple<Guid, Guid>(x.Location.ID, x.Job.ID));
