@@ -486,9 +486,9 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
 
         /// <summary>
         /// Default supplier choice. First it takes the supplier product whose ID equals the
-        /// product's supplier link, if it is for the same treatment product. Otherwise it takes one
-        /// tied to the item's job, and then any for the treatment product. Because of the query
-        /// order, ties resolve to the lowest supplier code.
+        /// product's supplier link, if it is for the same treatment product and for the item's job
+        /// or no job. Otherwise it takes one tied to the item's job, and then a general one with
+        /// an empty job. Because of the query order, ties resolve to the lowest supplier code.
         /// </summary>
         private SupplierProduct? GetSupplierProduct(ReservationManagementTreatmentPOItem item)
         {
@@ -496,14 +496,15 @@ namespace PrivaTor.Panels.ReservationManagement.TreatmentPO
             SupplierProduct? supplierProduct = SupplierProducts.FirstOrDefault(
                 x => x.ID == item.Product.Supplier.ID
             );
-            if (supplierProduct != null && Matches(item, supplierProduct, false))
+            if (supplierProduct != null && Matches(item, supplierProduct, false)
+                && (supplierProduct.Job.ID == item.JRI.Job.ID || supplierProduct.Job.ID == Guid.Empty))
                 return supplierProduct;
 
             supplierProduct = SupplierProducts.FirstOrDefault(
                 x => Matches(item, x, true)
             );
 
-            return supplierProduct ?? SupplierProducts.FirstOrDefault(x => Matches(item, x, false));
+            return supplierProduct ?? SupplierProducts.FirstOrDefault(x => Matches(item, x, false) && x.Job.ID == Guid.Empty);
         }
 
         /// <summary>
