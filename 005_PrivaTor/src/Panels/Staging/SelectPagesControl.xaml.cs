@@ -188,11 +188,11 @@ namespace PrivaTor.Panels.Staging
             
             if( dialog.ShowDialog() == true )
             {
-                // The returned numbers are positions in the shown list, not Page.Index, so they
-                // differ from the input indices once a page has been dropped.
+                // The returned numbers are Page.Index, the input indices, so dropped pages do not
+                // shift them.
                 pageIndices = control.Pages.WithIndex()
                     .Where(x => x.Value.IsSelected)
-                    .Select(x => x.Key)
+                    .Select(x => x.Value.Index)
                     .ToList();
                 return true;
             }
