@@ -252,12 +252,12 @@ namespace PrivaTor
                 CoreRow? itemRow = null;
                 try
                 {
-                    // An item row with a null BarCode would throw here. The error is logged and
-                    // itemRow stays null, so the scan falls through to the product lookup and may
-                    // add a second line for the same code.
+                    // An item row with a null or empty BarCode simply does not match. Any other
+                    // error is logged and itemRow stays null, so the scan falls through to the
+                    // product lookup.
                     itemRow =
                         Items.Data.Rows.FirstOrDefault(
-                            r => r.Get<PickingListItem, string>(x => x.BarCode).Equals(sCode));
+                            r => string.Equals(r.Get<PickingListItem, string>(x => x.BarCode), sCode));
                 }
                 catch (Exception e)
                 {
