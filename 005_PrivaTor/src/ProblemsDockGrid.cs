@@ -106,7 +106,7 @@ public class ProblemsDockGrid : DynamicDataGrid<Selnoto.Classes.Problems>
     {
         // Shows only the newest note, since notes are appended to the end.
         return row?.Get<Problems, string[]>(x => x.Problem.Notes)
-            .LastOrDefault();
+            ?.LastOrDefault();
     }
 
     protected override void DoReconfigure(DynamicGridOptions options)
