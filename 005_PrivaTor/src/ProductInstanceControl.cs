@@ -66,9 +66,9 @@ namespace PrivaTor
             if (!base.CanCreateItems())
                 return false;
 
-            // A null Product passes this check, so CreateItem below would then throw on
+            // A null Product or an empty ID fails this check, so CreateItem below can read
             // Product.ID.
-            if (Product?.ID == Guid.Empty)
+            if ((Product?.ID ?? Guid.Empty) == Guid.Empty)
             {
                 MessageWindow.ShowMessage("Please select a product first.", "Select Product");
                 return false;
