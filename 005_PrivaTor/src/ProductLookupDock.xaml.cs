@@ -155,7 +155,11 @@ public partial class ProductLookupDock : UserControl, IDockPanel
         product.Image.FileName = System.IO.Path.GetFileName(filename);
 
         new Client<Product>().Save(product, "Cleared Product Image",
-            (p, err) => { });
+            (p, err) =>
+            {
+                if (err != null)
+                    Dispatcher.BeginInvoke(new Action(() => MessageWindow.ShowError("Could not save product image", err)));
+            });
 
         // The preview is set straight away rather than waiting on the save callback.
         Image.Source = bitmap != null ? bitmap.AsBitmapImage(true) : null;
@@ -354,7 +358,8 @@ public partial class ProductLookupDock : UserControl, IDockPanel
         {
             Items.Focus();
             Items.SelectedIndex = 0;
-            (Items.ItemContainerGenerator.ContainerFromItem(Items.SelectedItem) as ListBoxItem)!.Focus();
+            if (Items.ItemContainerGenerator.ContainerFromItem(Items.SelectedItem) is ListBoxItem item)
+                item.Focus();
         }
     }
 
