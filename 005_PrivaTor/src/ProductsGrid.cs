@@ -39,6 +39,8 @@ namespace PrivaTor
 
         private void CustomiseEditor(IDynamicEditorForm sender, Product[] items, DynamicGridColumn column, BaseEditor editor)
         {
+            if (column.ColumnName.Equals("ComponentCost"))
+                _priceComponentGrid = null;
             if (column.ColumnName.Equals("PurchaseGL.ID") || column.ColumnName.Equals("SellGL.ID"))
             {
                 // GL codes are hidden, not just disabled, from users without the permission.
