@@ -253,13 +253,13 @@ namespace PrivaTor
                                 bmp = new Bitmap(stream);
 
                                 // The callback can run after the user has selected another
-                                // product; the posted check against the requested id keeps a late
-                                // reply from overwriting the current image. Decoding happens here,
-                                // off the UI thread, and only the final assignment is marshalled
-                                // back.
+                                // product; the posted check against the current product's image id
+                                // keeps a late reply from overwriting the current image. Decoding
+                                // happens here, off the UI thread, and only the final assignment is
+                                // marshalled back.
                                 Dispatcher.BeginInvoke((Guid o) =>
                                 {
-                                    if (id.Equals(imageid))
+                                    if (id.Equals(_product.Image.ID))
                                     {
                                         ProductImage.Source = ImageUtils.AsBitmapImage(bmp, false);
                                     } 
@@ -429,7 +429,17 @@ namespace PrivaTor
                 Products.UpdateRow<Product, string>(row, x => x.Image.FileName, Path.GetFileName(filename), false);
             }
 
-            new Client<Product>().Save(save, "Cleared Product Image", (p, err) => { });
+            new Client<Product>().Save(save, "Cleared Product Image", (p, err) =>
+            {
+                if (err != null)
+                {
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        MessageWindow.ShowError("Error", err, "Error");
+                        Products.Refresh(false, true);
+                    });
+                }
+            });
             Products.Refresh(false, false);
       
             ProductImage.Source = bitmap != null ? ImageUtils.AsBitmapImage(bitmap, true) : null;
