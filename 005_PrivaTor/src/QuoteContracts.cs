@@ -52,7 +52,7 @@ namespace PrivaTor
                 ImageSource = Lucide.file_signature,
                 OnExecute = (action) =>
                 {
-                    if (new DynamicItemsListGrid<ProjectsSettings>().EditItems([_settings]))
+                    if (new DynamicItemsListGrid<QuoteContractsSettings>().EditItems([_settings]))
                     {
                         // If successful, save the new settings
                         new GlobalConfiguration<QuoteContractsSettings>().Save(_settings);
