@@ -410,7 +410,8 @@ namespace PrivaTor
                                 Columns.None<Product>()
                                     .Add(x => x.ID)
                                     .Add(x => x.NettCost)
-                                    .Add(x => x.Supplier.ID)),
+                                    .Add(x => x.Supplier.ID)
+                                    .Add(x => x.Supplier.Supplier.ID)),
 
                         };
                         // Supplier prices are only queried for Preferred and Lowest pricing. For
