@@ -126,8 +126,12 @@ public partial class QuoteDiagramControl : UserControl
             Diagram.Data = Encoding.UTF8.GetString(stream.ToArray());
 
             var client = new Client<QuoteDiagram>();
-            // The result of the save is ignored.
-            client.Save(Diagram, "", (d, err) => { });
+            // A failed save is reported to the user.
+            client.Save(Diagram, "", (d, err) =>
+            {
+                if (err is { })
+                    Dispatcher.InvokeAsync(() => { MessageBox.Show("Error Saving Diagram"); });
+            });
         }
     }
 
