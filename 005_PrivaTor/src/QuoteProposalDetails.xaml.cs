@@ -113,8 +113,8 @@ namespace PrivaTor
             if (Master != null && !string.Equals(Master.Preamble, Preamble.Value))
             {
                 Master.Preamble = Preamble.Value;
-                // The save runs asynchronously and its result and any error are ignored.
-                new Client<QuoteProposal>().Save(Master, "", (p, e) => { });
+                // The save runs asynchronously; its result is ignored and any error is shown to the user.
+                new Client<QuoteProposal>().Save(Master, "", (p, e) => { if (e != null) Dispatcher.Invoke(() => MessageBox.Show(e.Message)); });
             }
         }
         private void ExTax_OnEditorValueChanged(IDynamicEditorControl sender, Dictionary<string, object> values)
@@ -129,7 +129,7 @@ namespace PrivaTor
             if (Master != null && !string.Equals(Master.Summary, Summary.Value))
             {
                 Master.Summary = Summary.Value;
-                new Client<QuoteProposal>().Save(Master, "", (p, e) => { });
+                new Client<QuoteProposal>().Save(Master, "", (p, e) => { if (e != null) Dispatcher.Invoke(() => MessageBox.Show(e.Message)); });
             }
         }
 
