@@ -37,6 +37,7 @@ namespace PrivaTor
         private AllocationStrategy? _strategy;
         private AllocationPlan? _plan;
         private bool _rebalancing;
+        private readonly HashSet<StockHolding> _convertedHoldings = new HashSet<StockHolding>();
 
         public ReservationManagementAutoAllocationWindow(CoreRow[] rows, ProductStyleLink companyDefaultStyle)
         {
@@ -195,7 +196,7 @@ namespace PrivaTor
                 .ToObjects<StockHolding>();
             foreach (var holding in holdings.Where(x => x.Available.IsEffectivelyGreaterThan(0)))
             {
-                var (exploded, _) = DimensionUtils.ConvertDimensions(holding.Dimensions, holding.Available, 0, Client<ProductDimensionUnit>.Provider);
+                var (exploded, _) = DimensionUtils.ConvertDimensions(holding.Dimensions.Copy<StockDimensions>(), holding.Available, 0, Client<ProductDimensionUnit>.Provider);
                 ctx.Pool.Add(new AllocationCandidate { Holding = holding, InitialRemaining = exploded, ExplodedRemaining = exploded });
             }
             return ctx;
@@ -370,6 +371,7 @@ namespace PrivaTor
             Client.Save(batch, "Created for auto allocation");
 
             var movements = new List<StockMovement>();
+            _convertedHoldings.Clear();
             foreach (var line in plan.Lines)
             {
                 if (!line.Include) continue;
@@ -499,8 +501,8 @@ namespace PrivaTor
             var transferId = Guid.NewGuid();
 
             // Step 1 - "Dimensions" (only if the holding's dimensions differ from the target
-            // line's dimensions).
-            if (!holding.Dimensions.Equals(targetDims))
+            // line's dimensions and the holding has not already been converted in this commit).
+            if (!holding.Dimensions.Equals(targetDims) && _convertedHoldings.Add(holding))
             {
                 // The conversion pair issues the whole holding in its own dimensions and receives
                 // it back as exploded units and cost. The allocation below then moves only the
@@ -518,6 +520,8 @@ namespace PrivaTor
                 holdingSide.Issued = holding.Units;
                 holdingSide.Cost = holding.AverageValue;
 
+                // This converts holding.Dimensions in place, so the receive leg and the allocation
+                // legs below, all created from the holding, carry the converted dimensions.
                 var (explodedUnits, explodedCost) = DimensionUtils.ConvertDimensions(holding.Dimensions, holding.Units, holding.AverageValue, Client<ProductDimensionUnit>.Provider);
                 var targetSide = holding.CreateMovement();
                 targetSide.JobRequisitionItem.ID = Guid.Empty;
