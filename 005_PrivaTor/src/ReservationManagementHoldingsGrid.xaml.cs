@@ -51,10 +51,10 @@ public partial class ReservationManagementHoldingsGrid : UserControl, INotifyPro
             Movement = movement;
             ConvertedDimensions = Dimensions.Copy(Movement.Dimensions);
             (ConvertedUnits, ConvertedCost) = DimensionUtils.ConvertDimensions(ConvertedDimensions, movement.Units, movement.Cost, Client<ProductDimensionUnit>.Provider);
-            // Scaling by the movement's dimension value over the target's expresses the movement's
-            // units as target-sized units. Example: 4 units of value 3 against a target of value 2
-            // becomes 6. A target value of zero would divide by zero.
-            ConvertedUnits *= Movement.Dimensions.Value / targetDimensions.Value;
+            // Scaling by the converted movement's dimension value over the converted target's
+            // expresses the movement's units as target-sized units. Example: 4 units of value 3
+            // against a target of value 2 becomes 6. A target value of zero would divide by zero.
+            ConvertedUnits *= ConvertedDimensions.Value / targetDimensions.Value;
         }
     }
 
