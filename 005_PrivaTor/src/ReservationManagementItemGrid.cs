@@ -1312,16 +1312,16 @@ namespace PrivaTor
                         totalOrders = jriStock.Where(x => x.StyleID == styleID).Sum(x => x.Qty) / size + reqAllocated - onOrder;
                         if (c_GeneralOrder != -1)
                         {
-                            // The division binds only to the polis sum. Unallocated PO quantity is
-                            // added without dividing by size.
-                            gaOrder = pois.Sum(x => x.Unallocated) + polis.Sum(x => x.Quantity) / size;
+                            // Both the unallocated PO quantity and the general allocations are
+                            // divided by size.
+                            gaOrder = (pois.Sum(x => x.Unallocated) + polis.Sum(x => x.Quantity)) / size;
                         }
                         gaQty = plis.Sum(x => x.Quantity) / size;
                     }
                     else
                     {
                         issued = jriStock.Sum(x => x.Units);
-                        inStock = jriStock.Where(x => x.Type == StockMovementType.Receipt && x.StyleID == styleID).Sum(x => x.Issued);
+                        inStock = jriStock.Where(x => x.Type == StockMovementType.Receipt && x.StyleID == styleID).Sum(x => x.Units);
                         reqAllocated = jriOnPO.Where(x => x.ProductID == productID).Sum(x => x.Quantity);
                         onOrder = jriOnPO.Sum(x => x.Quantity);
                         totalOrders = jriStock.Where(x => x.StyleID == styleID).Sum(x => x.Units) + reqAllocated - onOrder;
