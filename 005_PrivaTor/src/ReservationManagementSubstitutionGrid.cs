@@ -113,7 +113,7 @@ namespace PrivaTor
                 // differs from the requested item in style, unit or any dimension. A holding
                 // matching on every one of these is the requested item itself and is left out.
                 criteria.Add(Filter<StockHolding>.Where(x => x.Product.ID).IsEqualTo(jri.Product.ID)
-                    .And(x => x.Available).IsNotEqualTo(0)
+                    .And(x => x.Available).IsGreaterThan(0)
                     .And(Filter<StockHolding>.Where(x => x.Style.ID).IsNotEqualTo(jri.Style.ID).Or(x => x.Dimensions.Unit.ID).IsNotEqualTo(jri.Dimensions.Unit.ID).Or(x => x.Dimensions.Height).IsNotEqualTo(jri.Dimensions.Height).Or(x => x.Dimensions.Width).IsNotEqualTo(jri.Dimensions.Width).Or(x => x.Dimensions.Length).IsNotEqualTo(jri.Dimensions.Length).Or(x => x.Dimensions.Quantity).IsNotEqualTo(jri.Dimensions.Quantity).Or(x => x.Dimensions.Weight).IsNotEqualTo(jri.Dimensions.Weight))
                     );
                 if (FreeStockOnly)
