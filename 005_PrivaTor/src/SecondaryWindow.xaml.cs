@@ -41,6 +41,7 @@ namespace PrivaTor
             
             _id = id;
             _modulesection = modulesection;
+            _type = modulesection;
             
             InitializeComponent();
             
@@ -70,9 +71,9 @@ namespace PrivaTor
         
         private void Wiki_Click(object sender, RoutedEventArgs e)
         {
-            // _type is never assigned here, so the page name is built from an empty string; spaces
-            // become underscores and slashes are dropped.
-            System.Diagnostics.Process.Start("https://wiki.example/wiki/index.php/" + _type.Replace(" ", "_").Replace("/", ""));
+            // The page name is built from the module section; spaces become underscores and
+            // slashes are dropped.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://wiki.example/wiki/index.php/" + _type.Replace(" ", "_").Replace("/", "")) { UseShellExecute = true });
         }
 
         private void SaveSettings()
