@@ -44,10 +44,10 @@ namespace PrivaTor
                         values["Group"] = template.Factory.Name;
                     }
                     
-                    // Finds the stage page by its closed generic one-to-many interface name,
+                    // Finds the stage page by its closed generic one-to-many interface type,
                     // because the page's concrete type is not known here.
                     Type stagetype = typeof(IDynamicOneToManyGrid<,>).MakeGenericType(typeof(ManufacturingPacket), typeof(ManufacturingPacketStage));
-                    IDynamicEditorPage? editorPage = editor.Pages.FirstOrDefault(x => x.GetType().GetInterface(stagetype.Name) != null);
+                    IDynamicEditorPage? editorPage = editor.Pages.FirstOrDefault(x => stagetype.IsInstanceOfType(x));
                     if (editorPage != null)
                     {
                         // Template stages come from the cache, ordered by Sequence, and are copied
