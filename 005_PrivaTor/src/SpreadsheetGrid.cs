@@ -175,9 +175,14 @@ namespace PrivaTor
                     .Query(Filter<SpreadsheetTemplate>.Where(x => x.ID).IsEqualTo(id), null, null, null)
                     .Rows.FirstOrDefault()
                     ?.ToObject<SpreadsheetTemplate>();
-                // This assumes the template ID came from the menu and still exists. A template
-                // deleted since the menu was built leaves this null.
-                item.Code = template!.Code;
+                // A template deleted or deactivated since the menu was built leaves this null, so
+                // the user is told and nothing is created.
+                if (template is null)
+                {
+                    MessageWindow.ShowMessage("The selected template is no longer available.", "Template not found");
+                    return;
+                }
+                item.Code = template.Code;
                 item.Description = template.Description;
                 item.Data = template.Data;
             }
