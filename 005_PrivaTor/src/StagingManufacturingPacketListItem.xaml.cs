@@ -118,7 +118,7 @@ namespace PrivaTor
 
             // Sums the time of every stage now held in the stages grid. This is time per unit,
             // before it is multiplied by the quantity.
-            foreach (TimeSpan span in StagesGrid.Data.ExtractValues<ManufacturingPacketStage, TimeSpan>(x => x.Time, true))
+            foreach (TimeSpan span in StagesGrid.Data.ExtractValues<ManufacturingPacketStage, TimeSpan>(x => x.Time, false))
                 time += span.Ticks;
 
             // Tick total times quantity. For example, stages of 30 min and 15 min with Quantity 4
@@ -459,10 +459,10 @@ namespace PrivaTor
             if (ShowITPLookup())
             {
                 SaveTemplate();
-
-                ITPCode.Text = Packet.ITP.Code;
-                ITPDescription.Text = Packet.ITP.Description;
             }
+
+            ITPCode.Text = Packet.ITP.Code;
+            ITPDescription.Text = Packet.ITP.Description;
         }
 
         private bool ShowITPLookup()
