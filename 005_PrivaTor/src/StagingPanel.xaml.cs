@@ -631,7 +631,7 @@ public partial class StagingPanel : UserControl, IPanel<Setout>
                 .Add(x => x.Superceded).Add(x => x.Document.ID)
                 .Add(x => x.Document.FileName).Add(x => x.Document.CRC)
                 .Add(x => x.Staging.SavePath).Add(x => x.Staging.OriginalCRC)
-                .Add(x => x.Staging.OriginalPath)
+                .Add(x => x.Staging.OriginalPath).Add(x => x.Created)
                 .Add(x => x.Staging.LockedBy.ID).Add(x => x.Staging.LockedBy.Name)).ToArray<Selnoto.Classes.SetoutDocument>();
         
         // An empty document list clears the packet and component views as well, but leaves the
