@@ -96,11 +96,13 @@ public class StagingSetoutComponentGrid : DynamicDataGrid<ManufacturingPacketCom
 
                 var items = new List<ManufacturingPacketComponent>() { split, newItem };
 
-                // This relies on the grid rows being in sequence order, which Reload enforces by
-                // sorting on Sequence.
-                for (var i = row.Index + 1; i < Data.Rows.Count; i++)
+                // The later rows are taken in sequence order, whatever column the grid is sorted by.
+                foreach (var laterRow in Data.Rows
+                    .Select(r => (Row: r, Sequence: r.Get<ManufacturingPacketComponent, long>(x => x.Sequence)))
+                    .Where(r => r.Sequence > split.Sequence || (r.Sequence == split.Sequence && r.Row.Index > row.Index))
+                    .OrderBy(r => r.Sequence).ThenBy(r => r.Row.Index))
                 {
-                    var item = Data.Rows[i].ToObject<ManufacturingPacketComponent>();
+                    var item = laterRow.Row.ToObject<ManufacturingPacketComponent>();
                     item.Sequence = newSequenceNumber;
                     items.Add(item);
                     newSequenceNumber++;
