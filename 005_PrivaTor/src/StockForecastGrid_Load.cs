@@ -141,10 +141,10 @@ public partial class StockForecastGrid
                 foreach (var row in results.Get<PurchaseOrderItemAllocation>().Rows)
                 {
                     var allocation = row.ToObject<PurchaseOrderItemAllocation>();
-                    // These values are passed by value, so the allocation's own Quantity is not
-                    // converted here; the converted values are not kept.
-                    DimensionUtils.ConvertDimensions(allocation.Item.Dimensions, allocation.Quantity,
-                        allocation.Item.Cost, Client<ProductDimensionUnit>.Provider);
+                    // The converted quantity is stored back on the allocation; the converted cost
+                    // is not kept.
+                    allocation.Quantity = DimensionUtils.ConvertDimensions(allocation.Item.Dimensions, allocation.Quantity,
+                        allocation.Item.Cost, Client<ProductDimensionUnit>.Provider).Quantity;
                     var item = GetItem(new(allocation.Item.Product.ID, allocation.Item.Style.ID,
                         allocation.Item.Dimensions));
                     if (allocation.Job.ID == Guid.Empty)
