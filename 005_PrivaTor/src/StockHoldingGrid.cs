@@ -866,7 +866,7 @@ namespace PrivaTor
 
             if (column.ColumnName.Equals("Received"))
             {
-                editor.Editable = (_action == MovementAction.Receive || _action == MovementAction.Transfer) ? Editable.ReadOnly : Editable.Editable;
+                editor.Editable = (_action == MovementAction.Receive || _action == MovementAction.Transfer) ? Editable.Editable : Editable.ReadOnly;
                 editor.Caption = "Quantity";
             }
 
