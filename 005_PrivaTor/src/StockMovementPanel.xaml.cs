@@ -140,8 +140,8 @@ namespace PrivaTor
             if (IsReady)
             {
                 _settings.View = View.SelectedIndex;
-                _settings.StartDate = StartPicker.SelectedDate!.Value;
-                _settings.EndDate = EndPicker.SelectedDate!.Value;
+                _settings.StartDate = StartPicker.SelectedDate ?? _settings.StartDate;
+                _settings.EndDate = EndPicker.SelectedDate ?? _settings.EndDate;
                 _settings.ShowBatches = ShowBatches.IsChecked == true;
                 // The width is taken only while the column is shown. When hidden, the column is 0
                 // wide and would overwrite the stored width.
@@ -187,12 +187,12 @@ namespace PrivaTor
             {
                 // The week runs Monday to Sunday. For example, on a Wednesday (DayOfWeek 3) the
                 // range is today-2 to today+4.
-                UpdateStartEndPicker(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek + 1), DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek + 7));
+                UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)), DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) + 6));
             }
             else if (View.SelectedIndex == 3)
             {
                 // On a Wednesday the range is today-9 (last Monday) to today-3 (last Sunday).
-                UpdateStartEndPicker(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek - 6), DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek));
+                UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) - 7), DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) - 1));
             }
             else if (View.SelectedIndex == 4)
             {
