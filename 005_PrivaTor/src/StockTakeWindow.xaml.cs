@@ -39,7 +39,7 @@ namespace PrivaTor
                     .Query(FilterBuilder.IsEqualTo<Employee, Guid>(x => x.User.ID,
                         ClientFactory.UserGuid))
                     .Rows.FirstOrDefault()
-                    .Get<Employee, Guid>(x => x.ID, true);
+                    ?.Get<Employee, Guid>(x => x.ID, true) ?? Guid.Empty;
 
                 // Only holdings with positive units are loaded. Zero-stock products do not appear
                 // unless added by hand.
