@@ -160,7 +160,7 @@ namespace PrivaTor
         {
             // Caps the editor row so at least 50 units remain for the other pages row. A grid 600
             // high gives a maximum of 550.
-            EditorRow.MaxHeight = e.NewSize.Height - 50;
+            EditorRow.MaxHeight = Math.Max(0, e.NewSize.Height - 50);
         }
 
         private double _poAmount;
