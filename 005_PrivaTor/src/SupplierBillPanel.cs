@@ -366,7 +366,7 @@ namespace PrivaTor
         private void Bill_OnOnCancel()
         {
             CancelApproval();
-            ReloadBills();
+            ReloadBills(true);
             SetChanged(false);
         }
 
@@ -419,11 +419,16 @@ namespace PrivaTor
 
         private void LinkDocumentPage()
         {
-            DocumentPage = Bill.Pages.OfType<DynamicDocumentGrid<BillDocument, Bill, BillLink>>().FirstOrDefault();
+            var page = Bill.Pages.OfType<DynamicDocumentGrid<BillDocument, Bill, BillLink>>().FirstOrDefault();
+            if (ReferenceEquals(page, DocumentPage))
+                return;
+            if (DocumentPage != null)
+                DocumentPage.OnChanged -= DocumentPage_OnChanged;
+            DocumentPage = page;
             if (DocumentPage != null)
             {
-                // A new handler is added every time this runs, and each one rebuilds the preview
-                // list after the document grid refreshes.
+                // Handlers are added once per document grid, and rebuild the preview list after
+                // the document grid refreshes.
                 DocumentPage.AfterRefresh += (o, e) =>
                                           {
                                               // During a drop upload the refresh is done directly,
@@ -496,7 +501,9 @@ namespace PrivaTor
 
             // Forcefully start a new thread to upload documents since HandleFileDrop
             // can't be run in an async function. Without running as a separate
-            // thread, the progress wait message won't display.
+            // thread, the progress wait message won't display. The drop data is read first, while
+            // the drop event is live.
+            var droppedFiles = DocumentUtils.HandleFileDrop(e);
             Task.Run(() =>
             {
                 // The work is sent straight back to the UI thread, so only the progress window's
@@ -507,9 +514,6 @@ namespace PrivaTor
 
                     try
                     {
-                        // Attempt to extract the file paths (and possibly the file image data)
-                        // when a file is dropped into the viewer.
-                        var droppedFiles = DocumentUtils.HandleFileDrop(e);
                         if (droppedFiles != null)
                         {
                             var initialDocuments = new List<Document>();
