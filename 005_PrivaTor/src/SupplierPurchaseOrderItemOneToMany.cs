@@ -494,7 +494,7 @@ namespace PrivaTor
                 var dlg = new PopupList(typeof(Consignment), Guid.Empty, new string[0], null, null);
                 dlg.OnDefineFilter += (Type type) =>
                 {
-                    return Filter<Consignment>.Where(x => x.Closed).IsNotEqualTo(DateTime.MinValue);
+                    return Filter<Consignment>.Where(x => x.Closed).IsEqualTo(DateTime.MinValue);
                 };
                 
                 if(dlg.ShowDialog() ?? false)
@@ -720,7 +720,7 @@ namespace PrivaTor
                         // A supplier product matching the product, style and dimensions is tried
                         // first. If none exists, the catalogue's NettCost is used instead.
                         var supplierProduct = new Client<SupplierProduct>()
-                            .Query(Dimensions.DimensionEquals(Filter<SupplierProduct>.Where(x => x.Product.ID).IsEqualTo(product.Product.ID).And(x => x.Style.ID).IsEqualTo(product.Style.ID).And(x => x.Dimensions), product.Dimensions),
+                            .Query(Dimensions.DimensionEquals(Filter<SupplierProduct>.Where(x => x.Supplier.ID).IsEqualTo(Item.Supplier.ID).And(x => x.Product.ID).IsEqualTo(product.Product.ID).And(x => x.Style.ID).IsEqualTo(product.Style.ID).And(x => x.Dimensions), product.Dimensions),
                             Selnoto.Classes.Dimensions.AddDimensionsColumns(Columns.None<SupplierProduct>()
                                 .Add(x => x.ID)
                                 .Add(x => x.Product.ID).Add(x => x.Product.Code).Add(x => x.Product.Name)
