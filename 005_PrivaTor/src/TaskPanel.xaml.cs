@@ -1080,21 +1080,23 @@ namespace PrivaTor
             var result = DoLoad(models, columns);
 
             // Fallback for linked entities: when nothing of TEntity is cached or stored under the
-            // task's own ID, find them through the TEntityKanban link table. Each pass assigns
-            // result again, so with several tasks only the last task's entities are returned,
-            // although every task's entities go into the cache.
+            // task's own ID, find them through the TEntityKanban link table. Each pass adds that
+            // task's entities to the result, and every task's entities go into the cache.
             if (!result.Any())
             {
+                var linked = new List<TEntity>();
+                result = linked;
                 foreach (var model in models)
                 {
                     var entityClient = new Client<TEntity>();
                     // Loads every TEntity whose ID appears as Entity.ID in a link row pointing at
                     // this task.
-                    result =  entityClient.Load(Filter<TEntity>.Where(x => x.ID).InQuery(
+                    var loaded = entityClient.Load(Filter<TEntity>.Where(x => x.ID).InQuery(
                         Filter<TEntityKanban>.Where(x => x.Kanban.ID).IsEqualTo(model.ID),
                         x => x.Entity.ID
                     ));
-                    foreach (var entity in result)
+                    linked.AddRange(loaded);
+                    foreach (var entity in loaded)
                     {
                         _entitycache.Add(new Tuple<Guid, Entity>(model.ID, entity));    
                     }
