@@ -148,9 +148,9 @@ namespace PrivaTor
                     // The outer loop visits each task; once an employee's row exists, their later
                     // tasks are skipped.
                     if (report.Rows.Find(empid) != null) continue;
-                    // All tasks of this employee, so taskemp always equals empid below and the
-                    // Others count can never be reached.
-                    var empTasks = tasks.Rows.Where(r => r.Get<Kanban, Guid>(c=>c.Employee.ID).Equals(empid));
+                    // All tasks assigned to or managed by this employee.
+                    var empTasks = tasks.Rows.Where(r => r.Get<Kanban, Guid>(c=>c.Employee.ID).Equals(empid)
+                        || r.Get<Kanban, Guid>(c=>c.Manager.ID).Equals(empid));
 
                     int? currents = null, others = null, news = null, completes = null, overdues = null;
                     foreach (var etask in empTasks)
@@ -189,7 +189,7 @@ namespace PrivaTor
 
                         // Overdue means due before the selected day and neither completed nor
                         // closed. A task due 3 March checked on 5 March counts.
-                        if (taskupd < _date && CoreUtils.IsEmpty(taskcom))
+                        if (taskupd < _date && CoreUtils.IsEmpty(taskcom) && taskemp.Equals(empid))
                         {
                             overdues = (overdues ?? 0) + 1;
                         }
