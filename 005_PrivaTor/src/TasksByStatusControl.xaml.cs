@@ -192,10 +192,12 @@ namespace PrivaTor
             if (dict.ContainsKey(Host.KanbanSettings.StatusSettings.SelectedType))
             {
                 TaskTypes.SelectedValue = Host.KanbanSettings.StatusSettings.SelectedType;
+                SelectedType = Host.KanbanSettings.StatusSettings.SelectedType;
             }
             else
             {
                 TaskTypes.SelectedValue = CoreUtils.FullGuid;
+                SelectedType = CoreUtils.FullGuid;
             }
 
             // The type controls start collapsed in XAML and are shown only once the lookup is
