@@ -47,7 +47,6 @@ namespace PrivaTor
             if (!model.Approved.IsEmpty())
                 images.Add("pack://application:,,,/PRS.Shared;component/Resources/lucide/check-circle.svg");
 
-            images.Add("pack://application:,,,/PRS.Shared;component/Resources/lucide/check-circle.svg");
             var bitmap = ImageUtils.MergeBitmaps(images, 10);
 
             Image = bitmap is null ? null : ImageUtils.AsBitmapImage(bitmap, true);
