@@ -120,8 +120,8 @@ namespace PrivaTor
 
         private void ProcessLeave(PanelAction obj)
         {
-            // Assumes both pickers hold a date; LoadSettings always sets them from settings.
-            TimeSheetLeaveProcessor window = new TimeSheetLeaveProcessor(StartPicker.SelectedDate!.Value, EndPicker.SelectedDate!.Value);
+            // A cleared picker is taken as today, as in SaveSettings.
+            TimeSheetLeaveProcessor window = new TimeSheetLeaveProcessor(StartPicker.SelectedDate ?? DateTime.Today, EndPicker.SelectedDate ?? DateTime.Today);
             if (window.ShowDialog() == true)
             {
                 TimeSheets.Refresh(false);
@@ -165,11 +165,11 @@ namespace PrivaTor
 
         public void Refresh()
         {
-            TimeSheets.StartDate = StartPicker.SelectedDate!.Value;
+            TimeSheets.StartDate = StartPicker.SelectedDate ?? DateTime.Today;
             // Without Future, the end date is capped at today so later timesheets are left out
             // even when the period extends beyond today.
-            if (FutureTimes.IsChecked == true) TimeSheets.EndDate = EndPicker.SelectedDate!.Value;
-            else TimeSheets.EndDate = EndPicker.SelectedDate!.Value > DateTime.Today ? DateTime.Today : EndPicker.SelectedDate!.Value;
+            if (FutureTimes.IsChecked == true) TimeSheets.EndDate = EndPicker.SelectedDate ?? DateTime.Today;
+            else TimeSheets.EndDate = (EndPicker.SelectedDate ?? DateTime.Today) > DateTime.Today ? DateTime.Today : (EndPicker.SelectedDate ?? DateTime.Today);
             TimeSheets.Search = Search.Text;
             TimeSheets.ApprovedOnly = ApprovedTimes.IsChecked == true;
             TimeSheets.Refresh();
