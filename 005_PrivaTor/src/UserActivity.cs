@@ -362,7 +362,8 @@ namespace PrivaTor
 					if (!GroupView.SelectedValue.Equals(ObmeLor.Core.CoreUtils.FullGuid))
 						if (!row.Get<Employee, Guid>(x => x.Group.ID, true).Equals(GroupView.SelectedValue)) continue;
 					// Keyed by user ID string to match UpdateHistory's category keys. An employee
-					// without a user maps to the empty Guid.
+					// without a user is skipped, as in StaffView.
+					if (row.Get<Employee, Guid>(x => x.User.ID, true).Equals(Guid.Empty)) continue;
 					history.Categories[row.Get<Employee, Guid>(x => x.User.ID, true).ToString()] = row.Get<Employee, string>(x => x.Name, true);
 				}
 			}
@@ -394,6 +395,7 @@ namespace PrivaTor
 					Guid group = row.Get<Employee, Guid>(x => x.Group.ID, true);
 					if (!groupid.Equals(ObmeLor.Core.CoreUtils.FullGuid))
 						if (!group.Equals(groupid)) continue;
+					if (row.Get<Employee, Guid>(x => x.User.ID, true).Equals(Guid.Empty)) continue;
 					staff[row.Get<Employee, Guid>(x => x.User.ID, true)] = row.Get<Employee, string>(x => x.Name, true);
 				}
 
