@@ -426,14 +426,22 @@ namespace PrivaTor
             if (e.AddedItems.Count == 0) return;
             // The outgoing dashboard is saved and its panels shut down before the new one is
             // shown. Only the dashboard being displayed keeps live panels.
-            ShutdownDashboard();
+            if (e.RemovedItems.Count > 0 && e.RemovedItems[0] is DynamicTabItem oldTab
+                && oldTab.Header is string oldName && _dashboards.TryGetValue(oldName, out var oldGrid))
+                ShutdownDashboard(oldName, oldGrid);
             if (e.AddedItems[0] is DynamicTabItem tab)
             {
                 var name = tab.Header as string;
                 // Dashboards are built lazily on first selection. After that the tab keeps its
-                // content, and only the panels are refreshed.
+                // content and only the panels are refreshed, unless they were shut down, in which
+                // case the dashboard is rebuilt from its saved layout.
                 if (tab.Content == null)
                     tab.Content = CreateDashboard(name!, _settings.Dashboards[name!]);
+                else if (_dashboards.TryGetValue(name!, out var shown) && _panels.TryGetValue(shown, out var live) && live.Count == 0)
+                {
+                    _panels.Remove(shown);
+                    tab.Content = CreateDashboard(name!, _settings.Dashboards[name!]);
+                }
                 else
                     RefreshDashboard(name!);
 
