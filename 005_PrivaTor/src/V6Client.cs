@@ -550,7 +550,7 @@ namespace PrivaTor
                 Code = GetString(row, "Code", ""),
                 Description = GetString(row, "Description", ""),
                 Treatment = GetString(row, "Treatment", ""),
-                Height = GetDouble(row, "Height", 0.0) * GetScale(Settings.ProfileMeasurement),
+                Height = GetDouble(row, "Height", 0.0) * GetScale(Settings.GlassMeasurement),
                 Width = GetDouble(row, "Width", 0.0) * GetScale(Settings.GlassMeasurement),
                 Location = GetString(row, "Location", ""),
                 Quantity = GetDouble(row, "Quantity", 0.0),
@@ -560,14 +560,14 @@ namespace PrivaTor
         
         /// <summary>
         /// Returns the factor a raw length is multiplied by. With scale INCHES it is always 0.0254,
-        /// so 100 becomes 2.54. Otherwise it is 25.4 when Settings.ProfileMeasurement is
+        /// so 100 becomes 2.54. Otherwise it is 25.4 when the passed scale is
         /// MILLIMETRES (100 becomes 2540), and 1.0 in every other case.
         /// </summary>
         private double GetScale(V6Measurement scale)
         {
             if (scale != V6Measurement.INCHES)
             {
-                if (Settings.ProfileMeasurement != V6Measurement.MILLIMETRES)
+                if (scale != V6Measurement.MILLIMETRES)
                     return 1.0;
                 
                 return 25.4;
