@@ -38,10 +38,9 @@ namespace PrivaTor
                         newGlass.Code = fillCode;
                         newGlass.Description = fillCode;
                         newGlass.Treatment = "";
-                        // Height is scaled by the profile measurement setting while width uses the
-                        // glass measurement setting, so the two dimensions can end up in different
-                        // units.
-                        newGlass.Height = glassFill.Height * GetScale(Settings.ProfileMeasurement);
+                        // Height and width are both scaled by the glass measurement setting, so the
+                        // two dimensions are in the same units.
+                        newGlass.Height = glassFill.Height * GetScale(Settings.GlassMeasurement);
                         newGlass.Width = glassFill.Width * GetScale(Settings.GlassMeasurement);
                         newGlass.Location = "";
                         newGlass.Quantity = glassFill.Quantity;
