@@ -132,10 +132,10 @@ namespace PrivaTor
         private double GetScale(V6Measurement scale)
         {
             // Inches give 0.0254 regardless of the profile setting; otherwise the factor is 25.4
-            // when profiles are in millimetres and 1.0 when they are not.
+            // when the passed measurement is millimetres and 1.0 when it is not.
             if (scale == V6Measurement.Inches)
                 return 0.0254;
-            return Settings.ProfileMeasurement == V6Measurement.Millimeters
+            return scale == V6Measurement.Millimeters
                 ? 25.4
                 : 1.0;
         }
