@@ -109,7 +109,7 @@ public partial class V6ComClient : IV6Client, IDisposable
             return reportSetting;
 
         var v6Dir = GetV6InstallDirectory();
-        if (string.IsNullOrWhiteSpace(v6Dir))
+        if (string.IsNullOrWhiteSpace(v6Dir) || string.IsNullOrEmpty(reportSetting))
             return null;
 
         // If V6 is not running, GetV6InstallDirectory returns null and this method returns null,
