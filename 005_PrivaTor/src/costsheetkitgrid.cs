@@ -74,6 +74,12 @@ internal class CostSheetKitGrid : DynamicDataGrid<CostSheetKit>
     /// </summary>
     private bool UpdateSections(System.Windows.Controls.Button arg1, CoreRow[] arg2)
     {
+        if (CostSheet == null)
+        {
+            MessageBox.Show("Please select a single cost sheet!");
+            return false;
+        }
+
         using (new WaitCursor())
         {
             var sections = new Dictionary<Guid, List<Guid>>();
@@ -111,7 +117,7 @@ internal class CostSheetKitGrid : DynamicDataGrid<CostSheetKit>
                 for (int i = 0; i < qty; i++)
                 {
                     var cost_sheet_kit = new CostSheetKit();
-                    // Without a cost sheet the new lines are linked to Guid.Empty.
+                    // The new lines are linked to the current cost sheet.
                     cost_sheet_kit.CostSheet.ID = CostSheet?.ID ?? Guid.Empty;
                     cost_sheet_kit.Section.ID = section;
                     cost_sheet_kit.Sequence = row.Get<CostSheetSection, long>(x => x.Sequence);
