@@ -202,7 +202,7 @@ namespace PrivaTor
 
                 // When every timesheet is confirmed, a placeholder report for today is added so
                 // the calendar still has a day to show. Its empty ID makes
-                // TimeSheetEditorValueChanged save against an empty ID, and the confirm buttons
+                // TimeSheetEditorValueChanged skip saving notes, and the confirm buttons
                 // are hidden because there is nothing to confirm.
                 if (!RequiredReports.Any())
                 {
@@ -814,6 +814,8 @@ namespace PrivaTor
 
             var report = RequiredReports[RequiredReportIndex];
             report.Notes = sender.GetValue(sender.ColumnName) as string;
+            if (report.ID == Guid.Empty)
+                return;
 
             var timesheet = new TimeSheet { Notes = report.Notes }.SetID(report.ID);
 
