@@ -75,15 +75,16 @@ namespace PrivaTor
         {
             if (row == null)
             {
-                if (_entities.Count < Data.Rows.Count)
+                var ids = Data.Rows.Select(x => (Guid)x["ID"]).ToList();
+                if (!ids.All(_entities.Contains))
                 {
-                    // This replaces the set object, so after a select-all Entities no longer
-                    // refers to the set passed in.
-                    _entities = Data.Rows.Select(x => (Guid)x["ID"]).ToHashSet();
+                    // This adds to the set object in place, so Entities still refers to the set
+                    // passed in.
+                    _entities.UnionWith(ids);
                 }
                 else
                 {
-                    _entities.Clear();
+                    _entities.ExceptWith(ids);
                 }
 
                 return true;
@@ -162,8 +163,7 @@ namespace PrivaTor
         }
 
         /// <summary>
-        /// Read from the grid rather than the constructor argument, because a select-all may have
-        /// swapped in a new set.
+        /// Read from the grid rather than the constructor argument.
         /// </summary>
         public HashSet<Guid> Entities => grid.Entities;
 
