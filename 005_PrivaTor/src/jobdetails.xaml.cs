@@ -107,7 +107,7 @@ namespace PrivaTor
                     .Add((x) => x.SiteAddress.State)
                     .Add((x) => x.SiteAddress.PostCode)
                     .Add((x) => x.Account.Code)
-                    .Add((x) => x.Account.Code)
+                    .Add((x) => x.Account.Name)
                     .Add((x) => x.Name)
                     .Add((x) => x.Notes)
                     .Add((x) => x.JobStatus.ID))
@@ -121,7 +121,7 @@ namespace PrivaTor
             State.Text = job?.SiteAddress.State ?? "";
             PostCode.Text = job?.SiteAddress.PostCode ?? "";
             AccountCode.Text = job?.Account.Code ?? "";
-            AccountName.Text = job?.Account.Code ?? "";
+            AccountName.Text = job?.Account.Name ?? "";
             Title.Text = job?.Name ?? "";
 
             var notes = job?.Notes ?? new string[] { };
@@ -148,10 +148,11 @@ namespace PrivaTor
             Master.JobStatus.ID = Status.SelectedValue != null ? (Guid)Status.SelectedValue : Guid.Empty;
             if (IsReady)
             {
-                // The save callback ignores its error, and the message is shown without waiting
-                // for the save to finish.
-                new Client<Job>().Save(Master, "Updated Job Status", (j, err) => { });
-                System.Windows.Forms.MessageBox.Show("Job Status Updated");
+                // The message is shown once the save finishes, and reports whether it succeeded.
+                new Client<Job>().Save(Master, "Updated Job Status", (j, err) =>
+                {
+                    Dispatcher.Invoke(() => System.Windows.Forms.MessageBox.Show(err == null ? "Job Status Updated" : "Job Status could not be updated"));
+                });
             }
         }
     }
