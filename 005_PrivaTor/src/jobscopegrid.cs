@@ -73,9 +73,8 @@ class JobScopeGrid : DynamicDataGrid<JobScope>, IMasterDetailControl<Job, JobSco
                  .Rows.FirstOrDefault()?.ToObject<Job>();
             if (job is not null)
             {
-                // This writes back the ID of the scope just deleted, so the job still points at a
-                // scope that no longer exists.
-                job.DefaultScope.ID = first.Get<JobScope, Guid>(x => x.ID);
+                // The deleted scope was the default, so the job's default scope is cleared.
+                job.DefaultScope.ID = Guid.Empty;
                 Client.Save(job, "Updated Default Scope");
             }
         }
