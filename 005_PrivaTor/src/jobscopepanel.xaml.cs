@@ -130,8 +130,8 @@ public partial class JobScopePanel : UserControl, IPanel<JobScope>, IMasterDetai
 
     public Dictionary<string, object[]> Selected()
     {
-        // This returns every loaded scope row, not only the selected ones.
-        return new Dictionary<string, object[]> { { typeof(JobScope).EntityName(), _scopes.Data.Rows.ToArray() } };
+        // This returns only the selected scope rows.
+        return new Dictionary<string, object[]> { { typeof(JobScope).EntityName(), _scopes.SelectedRows.ToArray() } };
     }
 
     public void Heartbeat(TimeSpan time) { }
