@@ -171,7 +171,7 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
 
         foreach (var stage in stages)
         {
-            var parent = _tasks.FirstOrDefault(x => x.ID.Equals(parentid));
+            var parent = FindTask(_tasks, x => x.ID.Equals(parentid));
 
             
             GanttTask task = new GanttTask
@@ -202,12 +202,25 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
         
     }
 
+    private GanttTask? FindTask(IEnumerable<GanttTask> tasks, Func<GanttTask, bool> match)
+    {
+        foreach (var task in tasks)
+        {
+            if (match(task))
+                return task;
+            var found = FindTask(task.Child.OfType<GanttTask>(), match);
+            if (found != null)
+                return found;
+        }
+        return null;
+    }
+
     private void LoadRelationships()
     {
         foreach (var row in _relationships.Rows)
         {
-            var predecessor = _tasks.FirstOrDefault(x => x.ID == row.Get((JobStageRelationship c) => c.Predecessor.ID));
-            var successor = _tasks.FirstOrDefault(x => x.ID == row.Get((JobStageRelationship c) => c.Successor.ID));
+            var predecessor = FindTask(_tasks, x => x.ID == row.Get((JobStageRelationship c) => c.Predecessor.ID));
+            var successor = FindTask(_tasks, x => x.ID == row.Get((JobStageRelationship c) => c.Successor.ID));
 
             if(predecessor is not null && successor is not null)
             {
@@ -407,43 +420,52 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
         {
             using (new WaitCursor())
             {
-                // Every existing stage and relationship for the job is deleted, and the cached
-                // tables are emptied, before the project file is read.
-                Progress.Show("Clearing Old Stages (0%)");
+                // The project file is read and its stages built first; every existing stage and
+                // relationship for the job is deleted, and the cached tables are emptied, only
+                // once that succeeds.
+                Progress.Show("Loading Project File (20%)");
+
+                var StageArray = new List<JobStage>();
+                var RelationshipArray = new List<JobStageRelationship>();
+
+                ProjectFile file;
+                try
+                {
+                    var reader = new UniversalProjectReader();
+
+                    file = reader.read(dlg.FileName);
+
+                    Progress.SetMessage("Loading Stages (50%)");
+                    foreach (net.sf.mpxj.Task task in file.getTasks())
+                    {
+                        var stage = new JobStage
+                        {
+                            Name = task.getName(),
+                            StartDate = task.getStart().ToDateTime().Date,
+                            EndDate = task.getFinish().ToDateTime().Date,
+                            Sequence = task.getID().longValue()
+                        };
+
+                        stage.Job.ID = Master?.ID ?? Guid.Empty;
+                        stage.Job.Synchronise(Master);
+
+                        StageArray.Add(stage);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Progress.Close();
+                    MessageBox.Show("Error reading project file!\n\n" + ex.Message);
+                    return;
+                }
+
+                Progress.SetMessage("Clearing Old Stages");
                 var stages = _stages.Rows.Select(x => x.ToObject<JobStage>()).ToArray();
                 new Client<JobStage>().Delete(stages, "Deleting Due to Import");
                 _stages.Rows.Clear();
                 var relationships = _relationships.Rows.Select(x => x.ToObject<JobStageRelationship>()).ToArray();
                 new Client<JobStageRelationship>().Delete(relationships, "Deleting Due to Import");
                 _relationships.Rows.Clear();
-
-                Progress.SetMessage("Loading Project File (20%)");
-
-                var StageArray = new List<JobStage>();
-                var RelationshipArray = new List<JobStageRelationship>();
-
-                var reader = new UniversalProjectReader();
-
-                var file = reader.read(dlg.FileName);
-
-                Progress.SetMessage("Loading Stages (50%)");
-                foreach (net.sf.mpxj.Task task in file.getTasks())
-                {
-                    var stage = new JobStage
-                    {
-                        Name = task.getName(),
-                        StartDate = task.getStart().ToDateTime().Date,
-                        EndDate = task.getFinish().ToDateTime().Date,
-                        Sequence = task.getID().longValue()
-                    };
-
-                    
-                    
-                    stage.Job.ID = Master?.ID ?? Guid.Empty;
-                    stage.Job.Synchronise(Master);
-                    
-                    StageArray.Add(stage);
-                }
 
                 if (StageArray.Any())
                 {
@@ -692,15 +714,15 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
 
     private void Gantt_RelationshipEstablished(object sender, GanttRelationshipEstablishedEventArgs args)
     {
-        // Links to or from milestones, or between non-GanttTask items, are refused by throwing.
+        // Links to or from milestones, or between non-GanttTask items, are refused.
         if (args.StartTask is not GanttTask start || start.IsMileStone)
         {
-            throw new Exception("Cannot make a connection here");
+            return;
         }
 
         if (args.EndTask is not GanttTask end || end.IsMileStone)
         {
-            throw new Exception("Cannot make a connection here");
+            return;
         }
 
         var relationship = new JobStageRelationship();
@@ -743,7 +765,7 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
         var links = new List<JobStageRelationship>();
         foreach (var link in successor.Predecessor)
         {
-            var predecessor = _tasks.FirstOrDefault(x => x.TaskId == link.GanttTaskIndex);
+            var predecessor = FindTask(_tasks, x => x.TaskId == link.GanttTaskIndex);
 
             if (predecessor != null)
             {
