@@ -100,7 +100,7 @@ namespace PrivaTor
 
         private void SelectedType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (EventSuppressor.IsSet(Suppress.This))
+            if (!EventSuppressor.IsSet(Suppress.This))
             {
                 Host.KanbanSettings.PlannerSettings.SelectedType = SelectedType.SelectedValue == null ? Guid.Empty : (Guid)SelectedType.SelectedValue;
                 Host.SaveSettings();
@@ -535,13 +535,13 @@ namespace PrivaTor
             GanttTask? predecessorTask = args.StartTask as GanttTask;
             GanttTask? successorTask = args.EndTask as GanttTask;
 
-            // Milestones and non-task items cannot be linked; throwing here stops the link from
+            // Milestones and non-task items cannot be linked; returning here stops the link from
             // being saved.
             if(predecessorTask is null || predecessorTask.IsMileStone)
-                throw new Exception("Cannot make a connection here");
+                return;
             
             if(successorTask is null || successorTask.IsMileStone)
-                throw new Exception("Cannot make a connection here");
+                return;
             
             // The link is stored against the current job, or the empty guid when there is none.
             KanbanRelationship relationship = new KanbanRelationship()
