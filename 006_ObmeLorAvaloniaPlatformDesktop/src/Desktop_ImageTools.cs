@@ -87,8 +87,8 @@ public class Desktop_ImageTools: IImageTools
         {
             await stream.CopyToAsync(ms);
         }
-        // GetBuffer may include unused capacity past the copied bytes.
-        return new ImageFile(first.Name, ms.GetBuffer());
+        // ToArray returns only the copied bytes, without unused capacity.
+        return new ImageFile(first.Name, ms.ToArray());
         
     }
 
