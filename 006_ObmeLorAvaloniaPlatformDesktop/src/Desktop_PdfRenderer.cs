@@ -45,8 +45,7 @@ public class Desktop_PdfRenderer : PdfRendererBase
         page.Graphics.DrawImage(bitmap, 0, 0, page.Size.Width, page.Size.Height);
         using var output = new MemoryStream();
         document.Save(output);
-        // GetBuffer returns the stream's whole backing array, which may run past the written
-        // length.
-        return output.GetBuffer();
+        // ToArray copies only the bytes up to the written length.
+        return output.ToArray();
     }
 }
