@@ -254,7 +254,8 @@ namespace ObmeLor.DynamicGrid
         /// </summary>
         private void AddressChanged(object sender, TextChangedEventArgs e)
         {
-            _dirty = true;
+            if (sender is TextBox box && box.IsKeyboardFocusWithin)
+                _dirty = true;
         }
 
         public override void SetEnabled(bool enabled)
