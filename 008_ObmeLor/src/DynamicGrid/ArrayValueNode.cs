@@ -72,11 +72,10 @@ public class ArrayValueNode<TValueNode> : ValueNode where TValueNode : ValueNode
     
     public override bool IsEnabled
     {
-        get => Display.IsEnabled;
+        get => Edit.IsEnabled;
         set
         {
-            Display.IsEnabled = value;
-            Display.IsReadOnly = !value;
+            Edit.IsEnabled = value;
         }
     }
 
