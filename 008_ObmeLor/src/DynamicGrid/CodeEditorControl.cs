@@ -72,7 +72,7 @@ namespace ObmeLor.DynamicGrid
             // An empty or blank ValidChars allows every character.
             if (string.IsNullOrWhiteSpace(allowable))
                 return true;
-            return text.ToCharArray().All(c => allowable.Contains(c));
+            return text.ToUpper().ToCharArray().All(c => allowable.Contains(c));
         }
 
         private void Editor_PreviewTextInput(object sender, TextCompositionEventArgs e)
