@@ -91,9 +91,9 @@ namespace ObmeLor.DynamicGrid
             {
                 var oldValue = _value;
                 LookupValue(CodeColumn, Editor.Text);
-                // A change is reported only when the old value was empty; an unmatched code sets
-                // the value to empty without being reported.
-                if (oldValue == Guid.Empty)
+                // A change is reported whenever the value differs from the old one; an unmatched
+                // code sets the value to empty.
+                if (oldValue != _value)
                     CheckChanged();
             }
         }
@@ -118,6 +118,7 @@ namespace ObmeLor.DynamicGrid
                 else
                 {
                     string name = Editor.Text;
+                    var oldValue = _value;
                     LookupValue(CodeColumn, name);
                     if (_value != Guid.Empty)
                     {
@@ -126,6 +127,8 @@ namespace ObmeLor.DynamicGrid
                     }
                     else if (DoSearch(name))
                         Editor.MoveFocus(new TraversalRequest(Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) ? FocusNavigationDirection.Previous : FocusNavigationDirection.Next));
+                    else if (oldValue != _value)
+                        CheckChanged();
                 }
                 // The key is always consumed, so Tab and Enter never insert text or move focus on
                 // their own.
