@@ -143,12 +143,12 @@ public class CoreTableGrid : BaseDynamicGrid
         else
         {
             // Remove the selected items from the list
-            foreach (var sort in rows)
+            rows = rows.Select(sort => _recordmap.GetValueOrDefault(sort)).NotNull().ToArray();
+            if (target != null)
+                target = Table.Rows.Skip(target.Index).FirstOrDefault(x => !rows.Contains(x));
+            foreach (var core in rows)
             {
-                if (_recordmap.TryGetValue(sort, out var core))
-                {
-                    Table.Rows.Remove(core);
-                }
+                Table.Rows.Remove(core);
             }
         }
 
