@@ -124,11 +124,13 @@ public class DFMultiSignatureControl
             WPFUtils.AddItem(menu, "Remove Signature", null, image, MultiSignatureRemove_Click);
 
             // The menu stays attached but is suppressed while disabled.
-            image.ContextMenuOpening += (sender, args) =>
+            ContextMenuEventHandler suppressMenu = (sender, args) =>
             {
                 if (!Enabled)
                     args.Handled = true;
             };
+            image.ContextMenuOpening += suppressMenu;
+            label.ContextMenuOpening += suppressMenu;
             Images.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 
             image.ContextMenu = menu;
