@@ -88,8 +88,9 @@ namespace ObmeLor.DynamicGrid
             string value = Text;
             if (TextBoxDialog.Execute("Edit Comment", ref value, true))
             {
-                // Popup edits do not call ChangeField, unlike edits typed into the TextBox.
+                // Popup edits call ChangeField, like edits typed into the TextBox.
                 Text = value;
+                ChangeField();
             }
         }
 
