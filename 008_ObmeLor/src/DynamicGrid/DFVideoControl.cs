@@ -244,7 +244,7 @@ namespace ObmeLor.DynamicGrid
 
         protected override bool IsEmpty()
         {
-            return _value.Data == null || _value.Data.Length == 0;
+            return _value.ID == Guid.Empty && (_value.Data == null || _value.Data.Length == 0);
         }
     }
 }
