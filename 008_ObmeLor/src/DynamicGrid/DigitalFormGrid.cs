@@ -287,10 +287,9 @@ namespace ObmeLor.DynamicGrid
                             }
                         }
                         
-                        // SingleOrDefault after Distinct yields null when the edited forms differ
-                        // in AppliesTo, so mixed selections get no Form or entity names; it would
-                        // throw only if Distinct left several values, which it never does.
-                        string appliesTo = items?.Select(x => x.AppliesTo).Distinct().SingleOrDefault();
+                        // The value is null when the edited forms differ in AppliesTo, so mixed
+                        // selections get no Form or entity names.
+                        string appliesTo = items?.Select(x => x.AppliesTo).Distinct().Count() == 1 ? items.First().AppliesTo : null;
 
                         if (!appliesTo.IsNullOrWhiteSpace())
                         {
