@@ -170,8 +170,9 @@ namespace ObmeLor.DynamicGrid
             TrueValue = trueValue;
             FalseValue = falseValue;
             Required = required;
-            // When defValue is given, _value stays null until the user toggles the box, so
-            // GetValue returns null even though the box is shown ticked or unticked.
+            // When defValue is given, _value starts with it, so GetValue returns the default
+            // that the box shows until the user toggles it.
+            _value = defValue;
             IsChecked = defValue ?? (required ? null : false);
             
             HorizontalContentAlignment = HorizontalAlignment.Center;
