@@ -182,9 +182,13 @@ public class DigitalFormReportGrid : DynamicDataGrid<ReportTemplate>
     {
         if (Form is null) return;
         var model = DigitalFormUtils.GetDataModel(Form.AppliesTo, GetVariables());
+        if (model == null)
+        {
+            Logger.Send(LogType.Error, "", "Invalid entity type for data model.");
+            return;
+        }
 
         var report = CreateItem();
-        // GetDataModel can return null here, which the script and design actions check before use.
         report.DataModel = model.Name;
         report.Name = layout.Description.NotWhiteSpaceOr(layout.Type.ToString());
         // RDL stays null when no report could be generated from the layout.
@@ -204,7 +208,10 @@ public class DigitalFormReportGrid : DynamicDataGrid<ReportTemplate>
         if (Form is not null)
         {
             var model = DigitalFormUtils.GetDataModel(Form.AppliesTo, GetVariables());
-            template.DataModel = model.Name;
+            if (model != null)
+            {
+                template.DataModel = model.Name;
+            }
             // A form whose ID is still empty has no Section to link to, so the template is left
             // unlinked.
             if (Form.ID != Guid.Empty)
