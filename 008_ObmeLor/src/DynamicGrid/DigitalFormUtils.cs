@@ -47,8 +47,8 @@ namespace ObmeLor.DynamicGrid
                     cell.Column--;
             }
 
-            // Only spans below zero are removed, so a cell whose span fell to 0 stays in the list.
-            cells.RemoveAll(x => x.ColumnSpan < 0);
+            // Cells whose span fell to 0 or below are removed from the list.
+            cells.RemoveAll(x => x.ColumnSpan <= 0);
         }
 
         private static List<Cell> GetCells(Scripting.ISheet sheet)
@@ -165,7 +165,7 @@ namespace ObmeLor.DynamicGrid
                 }
                 else if (width <= 0)
                 {
-                    DeleteColumn(cells, i);
+                    DeleteColumn(cells, firstColumn + result.ColumnWidths.Count);
                 }
                 else
                 {
