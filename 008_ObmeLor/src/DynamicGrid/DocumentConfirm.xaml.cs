@@ -189,7 +189,7 @@ public partial class DocumentConfirm : ThemableWindow
                         while (other != null)
                         {
                             fileNo += 1;
-                            newDocument.FileName = System.IO.Path.ChangeExtension($"{name} ({fileNo})", ext);
+                            newDocument.FileName = $"{name} ({fileNo}){ext}";
                             other = findDocument?.Invoke(newDocument.FileName);
                         }
                     }
