@@ -224,11 +224,15 @@ public class DocumentEditorControl : DynamicEditorControl<Guid, BaseDocumentEdit
 
     protected override void UpdateValue(Guid value)
     {
-        // An empty Guid keeps the current _document, so a control that was cleared or is new shows
-        // whatever it already held. An unknown Guid becomes an empty document.
+        // An empty Guid resets _document to an empty document, so no name is shown and an empty ID
+        // is returned. An unknown Guid becomes an empty document.
         if (value != Guid.Empty)
         {
             _document = Host.GetDocument(value) ?? new Document();
+        }
+        else
+        {
+            _document = new Document();
         }
 
         Editor.Text = _document.FileName;
