@@ -40,7 +40,7 @@ public class DoubleEditorControl : DynamicEditorControl<double, DoubleEditor>
 
     public override void Configure()
     {
-        Editor.MinimumNumberDecimalDigits = EditorDefinition.Digits;
+        Editor.MinimumNumberDecimalDigits = EditorDefinition?.Digits ?? 2;
     }
 
     public override int DesiredHeight()
