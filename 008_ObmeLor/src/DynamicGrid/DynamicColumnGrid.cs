@@ -66,8 +66,8 @@ namespace ObmeLor.DynamicGrid
         {
             // Captured before any removal so the insert point survives the move; null means append
             // at the end.
-            var next = index < Columns.Count ? Columns[index] : null;
             var columns = LoadItems(rows);
+            var next = Columns.Skip(index).FirstOrDefault(x => isCopy || !columns.Contains(x));
             if (isCopy)
             {
                 // Copies are new instances, so the originals stay where they are and
