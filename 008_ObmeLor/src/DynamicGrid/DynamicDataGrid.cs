@@ -861,6 +861,15 @@ namespace ObmeLor.DynamicGrid
             foreach (var column in columns)
             {
                 var type = column.Item1;
+                if (type == typeof(TEntity))
+                {
+                    queries[type.Name] = new QueryDef(type)
+                    {
+                        Filter = filter.Combine(),
+                        Columns = column.Item2
+                    };
+                    continue;
+                }
                 IProperty? property = null;
                 var manytomany = CoreUtils.GetManyToMany(type, typeof(TEntity));
                 if (manytomany != null)
