@@ -452,7 +452,7 @@ namespace ObmeLor.DynamicGrid
             var extension = Path.GetExtension(filename);
 
             path = string.Join("_", path.Split(Path.GetInvalidFileNameChars()));
-            return Path.ChangeExtension(path, extension);
+            return path + extension;
         }
 
         private void ViewDocuments()
