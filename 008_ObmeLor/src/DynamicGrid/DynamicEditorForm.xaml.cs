@@ -352,6 +352,8 @@ namespace ObmeLor.DynamicGrid
                     case MessageWindowResult.Yes:
                         this.Result = true;
                         this.Close();
+                        if (this.Result == null && cancel != null)
+                            cancel.Cancel = true;
                         break;
                     case MessageWindowResult.No:
                         this.Result = false;
