@@ -197,6 +197,7 @@ namespace ObmeLor.DynamicGrid
                 {
                     editor.Configure();
                     editor.Loaded = true;
+                    editor.OnEditorValueChanged -= EditorValueChanged;
                     editor.OnEditorValueChanged += EditorValueChanged;
                 }
             }
@@ -333,8 +334,8 @@ namespace ObmeLor.DynamicGrid
             public void Load(object item, Func<Type, CoreTable> PageDataHandler)
             {
                 // Editors must be configured before values are set, and the change handler is
-                // attached here, so Load is meant to run once per page. A second call would attach
-                // the handler again.
+                // attached here, so Load is meant to run once per page. A second call replaces the
+                // handler rather than adding another.
                 ConfigureEditors();
                 LoadEditorValues();
                 foreach (var editor in EditorList)
