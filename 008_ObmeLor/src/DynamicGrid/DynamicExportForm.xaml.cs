@@ -204,7 +204,8 @@ namespace ObmeLor.DynamicGrid
             var deletes = new List<ImportMapping>();
             foreach (var row in rows)
             {
-                deletes.Add(Items[row.Index]);
+                var property = row.Get<ImportMapping, string>(x => x.Property);
+                deletes.Add(Items.First(x => x.Property.Equals(property)));
             }
             Items.RemoveAll(x => deletes.Contains(x));
             Selected.RemoveAll(x => deletes.Contains(x));
@@ -212,16 +213,16 @@ namespace ObmeLor.DynamicGrid
 
         public override ImportMapping LoadItem(CoreRow row)
         {
-            return Items[row.Index];
+            var property = row.Get<ImportMapping, string>(x => x.Property);
+            return Items.First(x => x.Property.Equals(property));
         }
 
         protected override void Reload(Filters<ImportMapping> criteria, Columns<ImportMapping> columns, ref SortOrder<ImportMapping> sort, CancellationToken token, Action<CoreTable, Exception?> action)
         {
             var table = new CoreTable();
             table.LoadColumns(typeof(ImportMapping));
-            // Rows are loaded in Items order, so row.Index in LoadItem and DeleteItems indexes
-            // straight back into Items; any reordering or filtering of Items between reload and
-            // use breaks that mapping.
+            // Rows are loaded in Items order; LoadItem and DeleteItems find each row's mapping
+            // in Items by its property name.
             if (HideBlank)
             {                
                 // HideBlank here means showing only selected mappings, so rows the user has not
@@ -288,16 +289,14 @@ namespace ObmeLor.DynamicGrid
 
             // With a null row (header click) every item is toggled individually, so a mixed
             // selection inverts rather than becoming all-on or all-off; key items are never
-            // removed. A selected item re-added on a second toggle is not guarded, so a non-key
-            // item can only be removed, while an already-selected key item gets a duplicate entry
-            // in Selected.
+            // removed. An already-selected key item stays selected and is not added again.
             foreach (var item in arg is null ? Items.ToArray() : new ImportMapping[] { Items.Where(x => x.Property.Equals(property)).First() })
             {
                 if (Selected.Contains(item) && !item.Key)
                 {
                     Selected.Remove(item);
                 }
-                else
+                else if (!Selected.Contains(item))
                 {
                     Selected.Add(item);
                 }
