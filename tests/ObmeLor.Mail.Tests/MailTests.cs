@@ -33,4 +33,25 @@ public class MailTests
         Assert.Equal(("Please find the invoice attached.", null), (mime.HtmlBody, mime.TextBody));
         Assert.Single(mime.Attachments);
     }
+
+    [Fact]
+    public void ExchangeMailerFillsANewMailAndReportsWhatTheServerRefuses()
+    {
+        // No Exchange server can be reached here: the sign-in check fails, and so does a send.
+        Assert.False(new ExchangeMailer { MailboxHost = "localhost", MailboxUserName = "fred", MailboxPassword = "secret" }.Connect());
+        ICoreMailer mailer = new ExchangeMailer { MailboxHost = "localhost", MailboxDomain = "example", MailboxUserName = "fred" };
+        Assert.True(mailer.Connect());
+        var message = mailer.CreateMessage();
+        message.From = "fred@example.com";
+        message.IsHTML = true;
+        Assert.Equal(("fred@example.com", true), (message.From, message.IsHTML));
+        message.To = ["jane@example.com"];
+        message.Body = "Please find the invoice attached.";
+        Assert.ThrowsAny<Exception>(() => mailer.SendMessage(message));
+
+        // A message read from the mailbox holds its attachments itself.
+        var received = new Microsoft.Exchange.WebServices.Data.EmailMessage(null);
+        received.Attachments.AddFileAttachment("Invoice 42.pdf", [1, 2, 3]);
+        Assert.Equal("Invoice 42.pdf", new ExchangeMailMessage(received).Attachments.Single().Item1);
+    }
 }
