@@ -45,6 +45,8 @@ public sealed class DatabaseFixture
                 command.Parameters.AddWithValue("@description", description);
                 command.ExecuteNonQuery();
             }
+            // BRAVO's password has expired, which counts only where an expiry time is set.
+            new SQLiteCommand("UPDATE [User] SET [PasswordExpiration] = '2000-01-01 00:00:00' WHERE [UserID] = 'BRAVO'", connection).ExecuteNonQuery();
         }
 
         DbFactory.ProviderFactory = new SQLiteProviderFactory(file);
@@ -75,6 +77,9 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
         Assert.False(info.IsHTTPS);
 
         Assert.Equal(ValidationStatus.INVALID, ClientFactory.Validate("ADMIN", "wrong"));
+        UserStore.PasswordExpirationTime = TimeSpan.FromDays(30);
+        Assert.Equal(ValidationStatus.PASSWORD_EXPIRED, ClientFactory.Validate("BRAVO", DatabaseFixture.Password));
+        UserStore.PasswordExpirationTime = TimeSpan.Zero;
 
         // No session was signed in, so the query handler refuses before it reaches the database.
         var refused = Assert.IsType<RpcException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
@@ -107,6 +112,7 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
             Assert.True(client.Ping());
             var refused = Assert.IsType<RemoteException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
             Assert.Equal(StatusCode.InvalidUser, refused.Status);
+            Assert.Throws<RemoteException>(() => client.QueryMultiple(new() { ["users"] = new QueryDef<User>() }));
 
             Assert.Equal(ValidationStatus.VALID, ClientFactory.Validate("ALPHA", DatabaseFixture.Password));
             Assert.NotEqual(Guid.Empty, ClientFactory.SessionID);
