@@ -30,6 +30,7 @@ public class PlatformToolsTests
 
         var renderer = PlatformTools.PdfRenderer;
         var pdf = renderer.ImageToPdf(png);
+        Assert.EndsWith("%%EOF", Encoding.ASCII.GetString(pdf).TrimEnd());
 
         Assert.Equal(1, renderer.PdfPageCount(pdf));
         Assert.Equal((200d, 100d), renderer.PdfPageSize(pdf, 0));
