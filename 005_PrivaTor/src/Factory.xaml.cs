@@ -267,7 +267,7 @@ namespace PrivaTor
                 return;
             var isPending = stage.Station == 0;
 
-            string issuesText = string.Join("\n==========================", packet.Problem.Notes);
+            string issuesText = string.Join("\n==========================", packet.Problem.Notes ?? []);
 
             model.TemplateID = packet.ManufacturingTemplate.ID;
             model.PacketID = packet.ID;
