@@ -52,9 +52,8 @@ class ColumnsEditorGrid : DynamicItemsListGrid<ColumnsEditorItem>
     {
         // The item at the drop index is captured before any removal, because removing dragged rows
         // shifts the indexes.
-        var positionItem = index < Items.Count ? Items[index] : null;
-
         var dragItems = LoadItems(rows);
+        var positionItem = index < Items.Count && (isCopy || !dragItems.Contains(Items[index])) ? Items[index] : null;
         if (isCopy)
         {
             // A copy needs new item instances, so copied rows do not share objects with their
