@@ -178,7 +178,7 @@ public class DynamicImportGrid : DynamicDataGrid<Importer>
                 
                 var name = CoreUtils.SanitiseFileName(args.FileName);
 
-                filename = Path.ChangeExtension(Path.Combine(path, name), ext);
+                filename = Path.Combine(path, name) + ext;
             }
 
             iimporter = ImportFactory.Create(definition, entity!, importer);
