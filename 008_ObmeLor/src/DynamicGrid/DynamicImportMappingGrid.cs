@@ -60,9 +60,8 @@ public class DynamicImportMappingGrid : DynamicGrid<ImportMapping>
         var deletes = new List<ImportMapping>();
         foreach (var row in rows)
         {
-            // Collects the objects first, because removing by index while looping would shift
-            // later rows.
-            deletes.Add(Items[row.Index]);
+            var property = row.Get<ImportMapping, string>(x => x.Property);
+            deletes.Add(Items.First(x => x.Property.Equals(property)));
         }
         
         Items.RemoveAll(x => deletes.Contains(x));
@@ -70,7 +69,8 @@ public class DynamicImportMappingGrid : DynamicGrid<ImportMapping>
 
     public override ImportMapping LoadItem(CoreRow row)
     {
-        return Items[row.Index];
+        var property = row.Get<ImportMapping, string>(x => x.Property);
+        return Items.First(x => x.Property.Equals(property));
     }
 
     protected override void Reload(Filters<ImportMapping> criteria, Columns<ImportMapping> columns, ref SortOrder<ImportMapping> sort, CancellationToken token, Action<CoreTable, Exception?> action)
@@ -78,8 +78,8 @@ public class DynamicImportMappingGrid : DynamicGrid<ImportMapping>
         var table = new CoreTable();
         table.LoadColumns(typeof(ImportMapping));
 
-        // With HideBlank, table row indexes no longer line up with Items, and lookups by row.Index
-        // can pick the wrong mapping.
+        // With HideBlank, table row indexes no longer line up with Items, so rows are matched to
+        // mappings by Property.
         if (HideBlank)
         {
             table.LoadRows(Items.Where(x =>
@@ -205,7 +205,8 @@ public class DynamicImportMappingGrid : DynamicGrid<ImportMapping>
     {
         if (arg is null) return false;
 
-        var item = Items[arg.Index];
+        var property = arg.Get<ImportMapping, string>(c => c.Property);
+        var item = Items.First(x => x.Property.Equals(property));
 
         // An unmapped row can only have its key cleared, never set.
         if (string.IsNullOrWhiteSpace(item.Field) && string.IsNullOrWhiteSpace(item.Constant))
