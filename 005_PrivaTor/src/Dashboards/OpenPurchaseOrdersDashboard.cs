@@ -83,7 +83,7 @@ namespace PrivaTor.Dashboards
             // once, so the module items appear after them.
             Task.Run<IEnumerable<CustomModule>>(() => new Client<CustomModule>().Query(
                     Filter<CustomModule>.Where(x => x.Section).Contains("PurchaseOrder").And(x => x.Visible).IsEqualTo(true))
-                .ToObjects<CustomModule>()).ContinueWith(task =>
+                .ToObjects<CustomModule>().Where(m => m.Section == "PurchaseOrder" || m.Section == "PurchaseOrder" + purchaseOrder.PONumber).ToArray()).ContinueWith(task =>
             {
                 try
                 {
@@ -223,8 +223,7 @@ namespace PrivaTor.Dashboards
         {
             CustomModuleManager dialog = new CustomModuleManager();
             // This section includes the PO number, so modules saved from here are tied to one
-            // order. The menu query above matches them because it filters with Contains on
-            // "PurchaseOrder".
+            // order. The menu above shows them only for the order whose number matches it.
             dialog.Section = "PurchaseOrder"+purchaseOrder.PONumber;
             dialog.DataModel = new PurchaseOrderDataModel(purchaseOrder);
             dialog.ShowDialog();
