@@ -75,6 +75,8 @@ namespace PrivaTor
                     int? FirstVisibleTab = null;
 
                     PdfViewerTab.Items.Clear();
+                    // The old form tab is gone, so its grid no longer belongs to the current packet.
+                    FormGrid = null;
                     // The Quality Checks tab is added first and only outside quality mode. Its Tag
                     // is the DigitalForm type rather than a document.
                     if (QualityMode == false)
