@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using PrivaTor.Integrations.V6;
 using Xunit;
 
@@ -14,11 +15,23 @@ public class V6MappingTests
     {
         // Both halves of the profile UNION get the quote filter; a quote suffix is quoted safely.
         var profiles = V6QueryHelper.CheckQuoteQuery("", V6Profile.BillOfMaterialsSQL, 1234, "O'B");
-        Assert.Equal(2, profiles.Split("q.quote_num = '1234' and q.quote_num_suff = 'O''B'").Length - 1);
+        Assert.Equal(2, profiles.Split("q.quote_num = '1234' and coalesce(q.quote_num_suff,'') = 'O''B'").Length - 1);
         Assert.DoesNotContain("1=1", profiles);
 
         var custom = V6QueryHelper.CheckItemQuery("select g as Code from gasket where 1 = 1", V6Gasket.SQL, [7, 9]);
         Assert.Equal("select g as Code from gasket where qi.quote_item_id in (7,9) ", custom);
+    }
+
+    [Fact]
+    public void APlainQuoteWithANullSuffixIsFound()
+    {
+        using var connection = new SQLiteConnection("Data Source=:memory:");
+        connection.Open();
+        using var command = new SQLiteCommand("create table quote (quote_id, quote_num text, quote_num_suff text, quote_vers);" +
+            "insert into quote values (1, '1234', null, 1), (2, '1234', 'A', 1);", connection);
+        command.ExecuteNonQuery();
+        command.CommandText = V6QueryHelper.CheckQuoteQuery("select q.quote_id from quote q where 1=1", "", 1234, null);
+        Assert.Equal(1L, command.ExecuteScalar());
     }
 
     [Fact]
