@@ -152,7 +152,7 @@ namespace PrivaTor
             if (IsReady && Master is not null)
             {
                 Master.Title = Title.Value;
-                new Client<Quote>().Save(Master, "Updated Title", (Quote j, Exception err) => { });
+                new Client<Quote>().Save(Master, "Updated Title", (Quote j, Exception err) => { if (err != null) Dispatcher.Invoke(() => System.Windows.MessageBox.Show(err.Message)); });
             }
         }
 
