@@ -276,9 +276,7 @@ namespace ObmeLor.DynamicGrid
             PdfExportAnnotationCollection collection = new PdfExportAnnotationCollection();
             collection.Add(annotation);
             doc.ExportAnnotations(ms, AnnotationDataFormat.Xfdf, collection);
-            // GetBuffer returns the whole backing array, which can be longer than the bytes
-            // written, so the decoded string may end with trailing zero characters.
-            return Encoding.UTF8.GetString(ms.GetBuffer());
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
         public void LoadAnnotation(PdfLoadedDocument doc, string encoded, Guid id)
@@ -628,8 +626,7 @@ namespace ObmeLor.DynamicGrid
             }
             MemoryStream newStream = new MemoryStream();
             documentPdf.Save(newStream);
-            // GetBuffer can include unused capacity past the saved PDF bytes.
-            return newStream.GetBuffer();
+            return newStream.ToArray();
         }
 
         private byte[] FlattenPdf(byte[] data)
@@ -657,8 +654,7 @@ namespace ObmeLor.DynamicGrid
 
             MemoryStream stream = new MemoryStream();
             result.Save(stream);
-            // GetBuffer returns the whole backing array, including any trailing unused bytes.
-            return stream.GetBuffer();
+            return stream.ToArray();
         }
 
         #region Event Handlers
@@ -831,9 +827,9 @@ namespace ObmeLor.DynamicGrid
             {
                 MemoryStream stream = new MemoryStream();
                 PdfViewer.LoadedDocument.Save(stream);
-                // The buffer may include trailing unused bytes. Flattening reparses it, and the
-                // exported file has its markup burned in.
-                byte[] data = stream.GetBuffer();
+                // Flattening reparses the saved bytes, and the exported file has its markup burned
+                // in.
+                byte[] data = stream.ToArray();
                 data = FlattenPdf(data);
                 string filename = dlg.FileName;
                 File.WriteAllBytes(filename, data);
