@@ -438,9 +438,7 @@ namespace PRSLogikal
 
                 result.Stream.CopyTo(stream);
 
-                // GetBuffer hands back the stream's backing array, not a trimmed copy, so the
-                // thumbnail bytes may run past the image with unused capacity.
-                target.Thumbnail = stream.GetBuffer();
+                target.Thumbnail = stream.ToArray();
             }
         }
 
@@ -502,10 +500,7 @@ namespace PRSLogikal
                         {
                             stream.CopyTo(temporaryStream);
 
-                            // GetBuffer returns the whole backing array, which can be longer than
-                            // the bytes written, so SQLiteData may carry trailing zero padding
-                            // past the report data.
-                            response.BOM.SQLiteData = temporaryStream.GetBuffer();
+                            response.BOM.SQLiteData = temporaryStream.ToArray();
                         }
                     }
 
@@ -774,7 +769,7 @@ namespace PRSLogikal
                             // Each PDF is keyed by the configured report name, so a name listed
                             // twice overwrites its earlier drawing rather than adding a second
                             // entry.
-                            elevationDetail.Drawings[name] = stream.GetBuffer();
+                            elevationDetail.Drawings[name] = stream.ToArray();
                         }
                     }
                 }
@@ -792,9 +787,7 @@ namespace PRSLogikal
                 using (var temporaryStream = new MemoryStream())
                 {
                     stream.CopyTo(temporaryStream);
-                    // As with the other buffers here, the array may be longer than the part list
-                    // data actually copied.
-                    elevationDetail.SQLiteData = temporaryStream.GetBuffer();
+                    elevationDetail.SQLiteData = temporaryStream.ToArray();
                 }
             }
             
