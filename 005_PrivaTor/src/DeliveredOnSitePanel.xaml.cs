@@ -198,14 +198,14 @@ public partial class DeliveredOnSitePanel : UserControl, IPanel<DeliveryItem>
         else if (View.SelectedIndex == 2)
         {
             // View = This Week (Mon-Sun)
-            UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)),
-                DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).AddDays(6));
+            UpdateStartEndPicker(DateTime.Today.StartOfWeek(),
+                DateTime.Today.StartOfWeek().AddDays(6));
         }
         else if (View.SelectedIndex == 3)
         {
             // View = Past 7 Days 
-            UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).AddDays(-7),
-                DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).AddDays(-1));
+            UpdateStartEndPicker(DateTime.Today.StartOfWeek().AddDays(-7),
+                DateTime.Today.StartOfWeek().AddDays(-1));
         }
         else if (View.SelectedIndex == 4)
         {

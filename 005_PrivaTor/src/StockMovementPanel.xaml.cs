@@ -187,12 +187,12 @@ namespace PrivaTor
             {
                 // The week runs Monday to Sunday. For example, on a Wednesday (DayOfWeek 3) the
                 // range is today-2 to today+4.
-                UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)), DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) + 6));
+                UpdateStartEndPicker(DateTime.Today.StartOfWeek(), DateTime.Today.StartOfWeek().AddDays(6));
             }
             else if (View.SelectedIndex == 3)
             {
                 // On a Wednesday the range is today-9 (last Monday) to today-3 (last Sunday).
-                UpdateStartEndPicker(DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) - 7), DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) - 1));
+                UpdateStartEndPicker(DateTime.Today.StartOfWeek().AddDays(-7), DateTime.Today.StartOfWeek().AddDays(-1));
             }
             else if (View.SelectedIndex == 4)
             {
