@@ -499,10 +499,8 @@ namespace PrivaTor
             // are selected.
             var selectedBill = Bills.SelectedRows[0].ToObject<Bill>();
 
-            // Forcefully start a new thread to upload documents since HandleFileDrop
-            // can't be run in an async function. Without running as a separate
-            // thread, the progress wait message won't display. The drop data is read first, while
-            // the drop event is live.
+            // The drop data is read first, while the drop event is live. The upload then starts
+            // on a new thread, since without it the progress wait message won't display.
             var droppedFiles = DocumentUtils.HandleFileDrop(e);
             Task.Run(() =>
             {
