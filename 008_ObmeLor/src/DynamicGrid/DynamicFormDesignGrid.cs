@@ -1242,7 +1242,7 @@ namespace ObmeLor.DynamicGrid
                 case CellSelection.Direction.Left:
                     {
                         var max = newSize.MaxColumn;
-                        for (var c = column; c <= max; c++)
+                        for (var c = Math.Max(column, 1); c <= max; c++)
                         {
                             newSize.StartColumn = Math.Min(c, max);
                             newSize.EndColumn = max;
@@ -1268,7 +1268,7 @@ namespace ObmeLor.DynamicGrid
                 case CellSelection.Direction.Top:
                     {
                         var max = newSize.MaxRow;
-                        for (var r = row; r <= max; r++)
+                        for (var r = Math.Max(row, 1); r <= max; r++)
                         {
                             newSize.StartRow = Math.Min(r, max);
                             newSize.EndRow = max;
@@ -2747,6 +2747,8 @@ namespace ObmeLor.DynamicGrid
             _changing = true;
 
             InitializeEntityValues();
+
+            _changing = true;
 
             foreach (var (fieldName, value) in values.Items())
             {
