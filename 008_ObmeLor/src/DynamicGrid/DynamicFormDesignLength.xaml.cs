@@ -64,6 +64,10 @@ public partial class DynamicFormDesignLength : ObmeLor.Wpf.ThemableWindow
         // Reselecting the current unit keeps the typed value instead of resetting it.
         if (_length.GridUnitType == newValue) return;
 
+        // Set before the value is reset, so Value_ValueChanged sees no difference and does not
+        // flip the unit back.
+        _length = new GridLength(newValue == GridUnitType.Pixel ? 50 : 1, newValue);
+
         if (newValue == GridUnitType.Star)
             Value.Value = 1;
         else if (newValue == GridUnitType.Auto)
@@ -71,8 +75,7 @@ public partial class DynamicFormDesignLength : ObmeLor.Wpf.ThemableWindow
         else if (newValue == GridUnitType.Pixel)
             Value.Value = 50;
 
-        // Kept in step with the reset value so Value_ValueChanged sees no difference and does not
-        // flip the unit back.
+        // Kept in step with the value actually shown.
         _length = new GridLength(Value.Value ?? 1, newValue);
     }
 
