@@ -28,6 +28,8 @@ public class DynamicEnclosedListGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamic
 
     private readonly List<TMany> MasterList = new();
 
+    private List<TMany> RowItems = new();
+
     public PageType PageType => PageType.Other;
 
     public bool Visible => true;
@@ -154,9 +156,9 @@ public class DynamicEnclosedListGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamic
 
     public override TMany LoadItem(CoreRow row)
     {
-        // Relies on the row index matching the position in Items. Reload always builds rows from
-        // Items, so the index must be taken from the last reload.
-        return Items[row.Index];
+        // Relies on the row index matching the position in RowItems. Reload always builds rows from
+        // RowItems, so the index must be taken from the last reload.
+        return RowItems[row.Index];
     }
 
     public override void SaveItem(TMany item)
@@ -183,7 +185,7 @@ public class DynamicEnclosedListGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamic
         {
             // Removing from the highest index down keeps the lower indexes valid. For rows 2 and
             // 5, removing 2 first would shift row 5 to index 4.
-            Items.RemoveAt(row.Index);
+            Items.Remove(RowItems[row.Index]);
         }
     }
     
@@ -206,11 +208,13 @@ public class DynamicEnclosedListGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamic
                         ? items.ThenBy(thenLambda) 
                         : items.ThenByDescending(thenLambda);
             }
-            table.LoadRows(items);
+            RowItems = items.ToList();
+            table.LoadRows(RowItems);
         }
         else
         {
-            table.LoadRows(Items);
+            RowItems = Items.ToList();
+            table.LoadRows(RowItems);
         }
         // Reload finishes synchronously, and token is not checked.
         action(table, null);
