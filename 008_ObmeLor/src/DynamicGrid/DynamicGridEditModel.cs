@@ -320,10 +320,13 @@ public class ChildDynamicGridEditModel : BaseDynamicGridEditModel
                     item.OriginalValues.TryAdd(key, value);
 
             }
-            // Replaces the parent's list for this key wholesale, so entries the parent held but
-            // this level never loaded are dropped; TryGetChildEntries copies the full non-deleted
+            // Replaces the parent's list for this key, keeping only the parent's pending deletions
+            // from entries this level never loaded; TryGetChildEntries copies the full non-deleted
             // list to keep that consistent.
-            ParentModel._childrenMap[k] = lst;
+            var merged = lst;
+            if (ParentModel._childrenMap.TryGetValue(k, out var parentLst))
+                merged = lst.Concat(parentLst.Where(x => x.Deleted && !lst.Any(y => y.Entity == x.Entity))).ToList();
+            ParentModel._childrenMap[k] = merged;
         }
 
         foreach (var (parent, parentSet) in _childTypes)
@@ -352,10 +355,10 @@ public class ChildDynamicGridEditModel : BaseDynamicGridEditModel
             // the earliest one if an outer dialog already took it.
             ParentModel.TakeSnapshots<TParent, T>(parent, parentID, childID);
 
-            // Fresh entries with empty OriginalValues and no Deleted flag wrap the parent's live
-            // entities, so edits in this dialog touch the same objects and Cancel relies on the
-            // parent's snapshots to undo them.
-            var list = parentLst.Select(x => new Entry(x.Entity)).ToList();
+            // Fresh entries with copies of the parent's OriginalValues and no Deleted flag wrap the
+            // parent's live entities, so edits in this dialog touch the same objects and Cancel
+            // relies on the parent's snapshots to undo them.
+            var list = parentLst.Select(x => new Entry(x.Entity) { OriginalValues = new Dictionary<string, object?>(x.OriginalValues) }).ToList();
             _childrenMap.Add((typeof(T), parent, parentID, childID), list);
 
             children = list;
