@@ -152,12 +152,12 @@ namespace ObmeLor.DynamicGrid
 					if (gfe.ShowDialog() ?? false)
 					{
 						// The editor's list is split back by the Private flag: non-private entries
-						// become shared, private ones personal.
+						// become shared, private ones personal; without shared-filter permission all stay personal.
 						globalFilters.Clear();
 						globalFilters.AddRange(filters.Where(x => !x.Private));
 						
 						userFilters.Clear();
-						userFilters.AddRange(filters.Where(x => x.Private));
+						userFilters.AddRange(filters.Where(x => x.Private || !Security.IsAllowed<CanEditGlobalFilters>()));
 
 						// Shared filters are saved only with edit permission; personal filters are
 						// always saved.
