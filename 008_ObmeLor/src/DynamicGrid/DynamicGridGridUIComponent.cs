@@ -39,7 +39,7 @@ public class DynamicGridGridUIComponent : IDynamicGridUIComponent, IDynamicGridG
                               dataColumn.GridColumn.FilterPredicates.Count > 0
                 ? dataColumn.GridColumn.FilterPredicates.FirstOrDefault()?.FilterValue
                 : null;
-            uiElement.Text = filterValue != null ? (string)filterValue : string.Empty;
+            uiElement.Text = filterValue?.ToString() ?? string.Empty;
         }
     }
 
@@ -1473,9 +1473,13 @@ public class DynamicGridGridUIComponent : IDynamicGridUIComponent, IDynamicGridG
         foreach (var column in columns)
         {
             var filter = Parent!.GetColumnFilter(column);
-            // The handler is added on every refresh and never removed. A filter object reused
-            // across refreshes ends up with several subscriptions.
-            if (filter is not null) filter.FilterChanged += Filter_FilterChanged;
+            // The handler is removed before it is added, so a filter object reused across
+            // refreshes keeps a single subscription.
+            if (filter is not null)
+            {
+                filter.FilterChanged -= Filter_FilterChanged;
+                filter.FilterChanged += Filter_FilterChanged;
+            }
 
             if (column is DynamicActionColumn actionColumn)
             {
