@@ -100,9 +100,9 @@ namespace ObmeLor.DynamicGrid
 
                 for (var i = 0; i < component.ColumnList.Count; i++)
                 {
-                    // Every index is in the map here, so this lookup cannot throw. Columns of any
-                    // type not matched above are skipped by the loop and never get an entry.
-                    if (columnSizes[i] == 0)
+                    // Columns of any type not matched above never get an entry, and their
+                    // missing indexes are skipped here.
+                    if (columnSizes.TryGetValue(i, out var size) && size == 0)
                     {
                         columnSizes[i] = autowidth;
                     }
