@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -32,8 +33,8 @@ public abstract class DynamicGridNumericColumn<TEditor, TGridColumn, TTreeColumn
         {
             try
             {
-                var formatted = 0.ToString(Definition.Format);
-                // Only a '.' counts as the decimal point, so a culture using ',' counts 0 digits.
+                var formatted = 0.ToString(Definition.Format, CultureInfo.InvariantCulture);
+                // Formatted with the invariant culture, so '.' is always the decimal point.
                 var idx = formatted.IndexOf(".", StringComparison.InvariantCulture);
                 Digits = idx == -1 ? 0 : formatted.Length - (idx + 1);
             }
