@@ -20,12 +20,12 @@ namespace ObmeLor.DynamicGrid
     {
 
         /// <summary>
-        /// initialized, helper and defaultstyle are static, so every selector of every grid shares
-        /// the first instance's default style and script. Later subclasses never load their own.
+        /// initialized, helper and defaultstyle belong to each selector, so every selector loads
+        /// its own default style and script once.
         /// </summary>
-        private static bool initialized = false;
-        private static ScriptDocument? helper;
-        private static DynamicGridStyle defaultstyle;
+        private bool initialized = false;
+        private ScriptDocument? helper;
+        private DynamicGridStyle defaultstyle;
         
         protected abstract string? SectionName {get;}
         
@@ -33,7 +33,7 @@ namespace ObmeLor.DynamicGrid
 
         public CoreTable? Data {get; set; }
         /// <summary>
-        /// These setters change the shared default style, so every grid using it sees the change.
+        /// These setters change this selector's default style.
         /// </summary>
         public double FontSize { get => defaultstyle.FontSize; set => defaultstyle.FontSize = value; }
         public FontStyle FontStyle { get => defaultstyle.FontStyle; set => defaultstyle.FontStyle = value; }
@@ -150,7 +150,7 @@ namespace ObmeLor.DynamicGrid
 
         public override Style SelectStyle(object item, DependencyObject container)
         {
-            // Runs on every call. It does work only the first time for the whole process.
+            // Runs on every call. It does work only the first time for this selector.
             Initialize();
 
             if (Data == null) return defaultstyle;
