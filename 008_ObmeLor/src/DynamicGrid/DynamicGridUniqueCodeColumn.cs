@@ -41,7 +41,8 @@ namespace ObmeLor.DynamicGrid
                 var textbox = new TextBox
                 {
                     CharacterCasing = CharacterCasing.Upper,
-                    TextAlignment = column.TextAlignment
+                    TextAlignment = column.TextAlignment,
+                    Tag = false
                 };
                 textbox.SetBinding(TextBox.TextProperty, new Binding
                 {
