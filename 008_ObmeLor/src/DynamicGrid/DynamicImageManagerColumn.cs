@@ -116,7 +116,15 @@ public class DynamicImageManagerColumn<T> : DynamicImagePreviewColumn<T>
         entity.SetPropertyValue(_imagefilename, Path.GetFileName(filename));
 
         var _entity_client = new Client<T>();
-        _entity_client.Save(entity, "", (p, err) => { });
+        try
+        {
+            _entity_client.Save(entity, "");
+        }
+        catch (Exception e)
+        {
+            MessageBox.Show("Error - " + e.Message);
+            return;
+        }
         // The grid row is updated directly so the cell reflects the new link without reloading;
         // the final call passes true, so that option is applied only once both values are set.
         _parent.UpdateRow(row, ImageIDProperty, _id);
@@ -135,9 +143,8 @@ public class DynamicImageManagerColumn<T> : DynamicImagePreviewColumn<T>
 
         var most_recent = rows[rows.Length - 1];
         bool _hasimage = most_recent.Get<Guid>(ImageIDProperty, true) != Guid.Empty;
-        // && binds tighter than ||, so a plain clipboard image enables paste even when canupdate
-        // is false; only the "ProductImage" format depends on it.
-        bool _hasclip = _canupdate && System.Windows.Clipboard.ContainsData("ProductImage") || System.Windows.Clipboard.ContainsImage();
+        // Paste is only offered when canupdate is set, for both clipboard formats.
+        bool _hasclip = _canupdate && (System.Windows.Clipboard.ContainsData("ProductImage") || System.Windows.Clipboard.ContainsImage());
 
         ContextMenu result = new ContextMenu();
 
@@ -204,16 +211,23 @@ public class DynamicImageManagerColumn<T> : DynamicImagePreviewColumn<T>
 
                 if (Path.GetExtension(filename).ToLower().Equals(".dxf"))
                 {
-                    // A new handler is added on every DXF load and never removed, so repeated
-                    // loads show the error message once per earlier load.
-                    DxfUtils.OnProcessError += (message) => { MessageBox.Show("Error - " + message); };
+                    // The handler is removed again after this load, so each error shows a single
+                    // message.
+                    DxfUtils.ProcessError onerror = (message) => { MessageBox.Show("Error - " + message); };
+                    DxfUtils.OnProcessError += onerror;
                     DxfUtils.DXFToBitmap(filename).GetOk(out image);
+                    DxfUtils.OnProcessError -= onerror;
                 }
                 else
                 {
-                    // The cast gives null for an image type that isn't a Bitmap, and the result is
-                    // then saved as a cleared link.
+                    // The cast gives null for an image type that isn't a Bitmap, and the load is
+                    // then abandoned.
                     image = System.Drawing.Image.FromFile(filename) as System.Drawing.Bitmap;
+                }
+                if (image == null)
+                {
+                    MessageBox.Show("Unable to load image from file");
+                    return;
                 }
                 SaveBitmapToDatabase(row, Guid.Empty, filename, image);
             }
