@@ -409,7 +409,6 @@ public partial class DynamicImportForm : ThemableWindow
                 "\r\n" +
                 "    public void AfterProcess(" + _entitytype.Name + " item, Dictionary<String,String> values)\r\n" +
                 "    {\r\n" +
-                "        return true;\r\n" +
                 "    }\r\n" +
                 "\r\n" +
                 "}";
@@ -455,21 +454,29 @@ public partial class DynamicImportForm : ThemableWindow
 
         if (action.ShowDialog() == true)
         {
-            // The grid is cleared because LoadData appends the entity fields again.
-            Mappings.Items.Clear();
-            var json = File.ReadAllText(action.FileName);
-            // The record's ID and EntityID are kept across loading, so a loaded file changes only
-            // the import settings of this record.
-            var id = _importer.ID;
-            var importerid = _importer.EntityID;
-            Serialization.DeserializeInto<Importer>(json, _importer, false);
-            // Observation is turned off around the ID write, so restoring the ID is not observed
-            // as a change.
-            _importer.SetObserving(false);
-            _importer.ID = id;
-            _importer.SetObserving(true);
-            _importer.EntityID = importerid;
-            LoadData();
+            try
+            {
+                var json = File.ReadAllText(action.FileName);
+                // The record's ID and EntityID are kept across loading, so a loaded file changes only
+                // the import settings of this record.
+                var id = _importer.ID;
+                var importerid = _importer.EntityID;
+                Serialization.DeserializeInto<Importer>(json, _importer, false);
+                // Observation is turned off around the ID write, so restoring the ID is not observed
+                // as a change.
+                _importer.SetObserving(false);
+                _importer.ID = id;
+                _importer.SetObserving(true);
+                _importer.EntityID = importerid;
+                // The grid is cleared because LoadData appends the entity fields again.
+                Mappings.Items.Clear();
+                LoadData();
+            }
+            catch (Exception err)
+            {
+                bLoading = false;
+                MessageBox.Show("Error loading import definition!\n\n" + err.Message);
+            }
         }
 
         CheckOKButton();
