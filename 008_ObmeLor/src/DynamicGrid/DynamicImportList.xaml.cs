@@ -20,7 +20,7 @@ public partial class DynamicImportList : ThemableWindow
         Imports.OnCustomiseImport += (o, e) => OnCustomiseImport?.Invoke(o, e);
         Imports.OnSave += (sender,entity) => OnSave?.Invoke(sender, entity);
         Imports.OnLoad +=
-            (object sender, Type type, string[]? fields, string? id) => OnLoad(sender, type, fields, id);
+            (object sender, Type type, string[]? fields, string? id) => OnLoad?.Invoke(sender, type, fields, id);
         
         Imports.CanImport = canImport;
         Imports.Refresh(true, true);
