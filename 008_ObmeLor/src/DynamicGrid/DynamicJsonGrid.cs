@@ -20,10 +20,19 @@ namespace ObmeLor.DynamicGrid
         {
             // Indices are taken before any removal, and each RemoveAt shifts later rows down by
             // one.
-            foreach (var ix in rows.Select(x => x.Index).OrderBy(x => x).ToArray())
+            foreach (var ix in rows.Select(x => x.Index).OrderByDescending(x => x).ToArray())
             {
                 Data.Rows.RemoveAt(ix);
             }
+        }
+
+        /// <summary>
+        /// A new item is appended, even after a row was loaded and its edit cancelled.
+        /// </summary>
+        public override T CreateItem()
+        {
+            rowindex = -1;
+            return base.CreateItem();
         }
 
         public override T LoadItem(CoreRow row)
@@ -43,8 +52,8 @@ namespace ObmeLor.DynamicGrid
         public override void SaveItem(T item)
         {
             CoreRow row;
-            // LoadItem never resets this to -1, so after one load every later save writes back to
-            // that same row.
+            // After writing, this is reset to -1, so only the save following a load writes back to
+            // that row.
             if (rowindex == -1)
             {
                 row = Data.NewRow(false);
@@ -56,6 +65,7 @@ namespace ObmeLor.DynamicGrid
             }
 
             Data.FillRow(row, item);
+            rowindex = -1;
         }
     }
 }
