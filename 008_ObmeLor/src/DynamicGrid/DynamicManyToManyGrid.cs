@@ -574,12 +574,10 @@ namespace ObmeLor.DynamicGrid
         /// </summary>
         public override void DeleteItems(params CoreRow[] rows)
         {
-            foreach (var row in rows)
+            foreach (var item in rows.Select(LoadItem).ToList())
             {
-                // Rows are matched by ID. New rows all share Guid.Empty, so deleting one new row
-                // removes the first Guid.Empty row in the list, which may be a different row.
-                var id = row.Get((TManyToMany c) => c.ID, true);
-                var item = WorkingList.FirstOrDefault(x => x.ID.Equals(id));
+                // Rows are matched by their position in WorkingList, resolved for all rows before
+                // any removal, so new rows sharing Guid.Empty are told apart.
                 if (item is not null)
                     WorkingList.Remove(item);
             }
