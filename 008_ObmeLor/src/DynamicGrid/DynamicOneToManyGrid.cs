@@ -76,7 +76,7 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
 
     private IProperty GetChildIDProperty()
     {
-        return DatabaseSchema.PropertyStrict(typeof(TMany), _property.Name + ".ID");
+        return _property is null ? null : DatabaseSchema.PropertyStrict(typeof(TMany), _property.Name + ".ID");
     }
     
     protected Filters<TMany> Criteria { get; } = new Filters<TMany>();
@@ -165,7 +165,7 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
             var childprop = GetChildIDProperty();
             // An unsaved parent cannot have stored children, so an empty table with the child's
             // columns is used instead of querying.
-            if (Item.ID == Guid.Empty)
+            if (Item.ID == Guid.Empty || childprop is null)
             {
                 data = new CoreTable();
                 data.LoadColumns(typeof(TMany));
@@ -239,7 +239,7 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
             if (!Items.Contains(master)) OnDeleteItem(master);
         }
 
-        if (EditorGrid.Model is not null)
+        if (EditorGrid.Model is not null && _property is not null)
             EditorGrid.Model.AddChildEntities<TOne, TMany>(Item, GetParentIDProperty(), GetChildIDProperty(), Items);
     }
 
@@ -252,7 +252,7 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
 
         // With a shared model the model saves the children, so here the rows only commit their
         // change tracking.
-        if (EditorGrid.Model is not null)
+        if (EditorGrid.Model is not null && _property is not null)
         {
             foreach (var x in Items) x.CommitChanges();
         }
@@ -313,7 +313,7 @@ public class DynamicOneToManyGrid<TOne, TMany> : DynamicGrid<TMany>, IDynamicEdi
     {
         if (IsAutoEntity) return;
 
-        if (EditorGrid.Model is not null)
+        if (EditorGrid.Model is not null && _property is not null)
         {
             EditorGrid.Model.DeleteChildEntities<TOne, TMany>(Item, GetParentIDProperty(), GetChildIDProperty(),
                 [item]);
