@@ -162,10 +162,18 @@ namespace ObmeLor.DynamicGrid;
             obj.Problem.Resolved = DateTime.Now;
             using (new WaitCursor())
             {
-                Client.Save(obj, "Resolving Issues", (o, e) =>{ });
+                Client.Save(obj, "Resolving Issues", (o, e) =>
+                {
+                    Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        if (e != null)
+                            MessageBox.Show(e.Message, "Resolving Issues");
+                        else
+                            // Updates just the Resolved cell locally instead of reloading the row.
+                            _parent.UpdateRow<TEntity, DateTime>(row, x => x.Problem.Resolved, obj.Problem.Resolved);
+                    });
+                });
             }
-            // Updates just the Resolved cell locally instead of reloading the row.
-            _parent.UpdateRow<TEntity, DateTime>(row, x => x.Problem.Resolved, obj.Problem.Resolved);
         }
 
         private void AddIssue(CoreRow[] rows)
@@ -179,8 +187,16 @@ namespace ObmeLor.DynamicGrid;
                     // Appends the same note to every selected record before one batch save.
                     obj.Problem.Notes = obj.Problem.Notes.Concatenate(issue);
                 }
-                Client.Save(objs, "Saving Issues", (o,e) => { });
-                _parent.UpdateRows(rows, objs, true);
+                Client.Save(objs, "Saving Issues", (o,e) =>
+                {
+                    Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        if (e != null)
+                            MessageBox.Show(e.Message, "Saving Issues");
+                        else
+                            _parent.UpdateRows(rows, objs, true);
+                    });
+                });
             }
         }
 
@@ -197,9 +213,16 @@ namespace ObmeLor.DynamicGrid;
  
              using (new WaitCursor())
              {
-                 Client.Save(objs, "Saving Issues", (o,e) => { });
+                 Client.Save(objs, "Saving Issues", (o,e) =>
+                 {
+                     Application.Current.Dispatcher.InvokeAsync(() =>
+                     {
+                         if (e != null)
+                             MessageBox.Show(e.Message, "Saving Issues");
+                         else
+                             _parent.UpdateRows(rows, objs, true);
+                     });
+                 });
              }
-
-             _parent.UpdateRows(rows, objs, true);
         }
     }
