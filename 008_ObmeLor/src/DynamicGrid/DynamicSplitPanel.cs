@@ -32,7 +32,7 @@ namespace ObmeLor.DynamicGrid
             "View",
             typeof(DynamicSplitPanelView),
             typeof(DynamicSplitPanel),
-            new UIPropertyMetadata(DynamicSplitPanelView.Detail)
+            new UIPropertyMetadata(DynamicSplitPanelView.Detail, OnLayoutPropertyChanged)
         );
 
         public static readonly DependencyProperty AnchorProperty = DependencyProperty.Register(
@@ -57,28 +57,28 @@ namespace ObmeLor.DynamicGrid
             "MasterCaption",
             typeof(string),
             typeof(DynamicSplitPanel),
-            new UIPropertyMetadata(null)
+            new UIPropertyMetadata(null, OnLayoutPropertyChanged)
         );
 
         public static readonly DependencyProperty DetailCaptionProperty = DependencyProperty.Register(
             "DetailCaption",
             typeof(string),
             typeof(DynamicSplitPanel),
-            new UIPropertyMetadata(null)
+            new UIPropertyMetadata(null, OnLayoutPropertyChanged)
         );
 
         public static readonly DependencyProperty HeaderProperty = DependencyProperty.Register(
             "Header",
             typeof(FrameworkElement),
             typeof(DynamicSplitPanel),
-            new UIPropertyMetadata(null)
+            new UIPropertyMetadata(null, OnLayoutPropertyChanged)
         );
 
         public static readonly DependencyProperty MasterProperty = DependencyProperty.Register(
             "Master",
             typeof(FrameworkElement),
             typeof(DynamicSplitPanel),
-            new UIPropertyMetadata(null)
+            new UIPropertyMetadata(null, OnLayoutPropertyChanged)
         );
 
         public static readonly DependencyProperty DetailHeaderProperty = DependencyProperty.Register(
@@ -110,7 +110,7 @@ namespace ObmeLor.DynamicGrid
             "SecondaryDetail",
             typeof(FrameworkElement),
             typeof(DynamicSplitPanel),
-            new UIPropertyMetadata(null)
+            new UIPropertyMetadata(null, OnLayoutPropertyChanged)
         );
 
         
@@ -128,6 +128,11 @@ namespace ObmeLor.DynamicGrid
         static DynamicSplitPanel()
         {
             FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(DynamicSplitPanel), new FrameworkPropertyMetadata(typeof(DynamicSplitPanel)));
+        }
+
+        private static void OnLayoutPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((DynamicSplitPanel)d).ConfigureScreen();
         }
 
 #region Properties
@@ -337,26 +342,26 @@ namespace ObmeLor.DynamicGrid
 
 
         /// <summary>
-        /// Steps one view toward Master: Detail to Combined, Combined to Master; from Master the
-        /// view is unchanged but OnChanged still fires.
+        /// Steps one view toward Master: Detail to Combined (to Master when Combined is not
+        /// allowed), Combined to Master; from Master the view is unchanged but OnChanged still fires.
         /// </summary>
         private void RightClick(object sender, RoutedEventArgs e)
         {
             if (View == DynamicSplitPanelView.Detail)
-                View = DynamicSplitPanelView.Combined;
+                View = IsViewAllowed(DynamicSplitPanelView.Combined) ? DynamicSplitPanelView.Combined : DynamicSplitPanelView.Master;
             else if (View == DynamicSplitPanelView.Combined)
                 View = DynamicSplitPanelView.Master;
             Changed();
         }
 
         /// <summary>
-        /// Steps one view toward Detail: Master to Combined, Combined to Detail; from Detail
-        /// nothing changes but OnChanged still fires.
+        /// Steps one view toward Detail: Master to Combined (to Detail when Combined is not
+        /// allowed), Combined to Detail; from Detail nothing changes but OnChanged still fires.
         /// </summary>
         private void LeftClick(object sender, RoutedEventArgs e)
         {
             if (View == DynamicSplitPanelView.Master)
-                View = DynamicSplitPanelView.Combined;
+                View = IsViewAllowed(DynamicSplitPanelView.Combined) ? DynamicSplitPanelView.Combined : DynamicSplitPanelView.Detail;
             else if (View == DynamicSplitPanelView.Combined)
                 View = DynamicSplitPanelView.Detail;
             Changed();
