@@ -69,8 +69,13 @@ namespace ObmeLor.DynamicGrid
             "TabStripVisible",
             typeof(Boolean),
             typeof(DynamicTabControl),
-            new PropertyMetadata(true)
+            new PropertyMetadata(true, OnTabStripVisibleChanged)
         );
+
+        private static void OnTabStripVisibleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((DynamicTabControl)d).ApplyTabStripVisible((Boolean)e.NewValue);
+        }
 
         private Double _tabStripHeight = 0;
 
@@ -202,6 +207,11 @@ namespace ObmeLor.DynamicGrid
             set
             {
                 SetValue(TabStripVisibleProperty, value);
+            }
+        }
+
+        private void ApplyTabStripVisible(Boolean value)
+        {
                 // Hides or shows every tab header by replacing ItemContainerStyle, which discards
                 // any container style set earlier.
                 Style style = new Style();
@@ -210,8 +220,8 @@ namespace ObmeLor.DynamicGrid
                 if (!value)
                 {
                     // Saves the current strip height before zeroing it so it can be restored;
-                    // hiding twice in a row saves 0 and the later restore then leaves the height
-                    // at 0.
+                    // this runs only when the value changes, so hiding again while hidden
+                    // saves nothing.
                     _tabStripHeight = TabStripHeight;
                     TabStripHeight = 0;
                 }
@@ -222,7 +232,6 @@ namespace ObmeLor.DynamicGrid
                     if (TabStripHeight == 0)
                         TabStripHeight = _tabStripHeight;
                 }
-            }
         }
 
         public Double SeparatorMargin
