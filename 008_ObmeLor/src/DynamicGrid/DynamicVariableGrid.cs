@@ -149,11 +149,11 @@ namespace ObmeLor.DynamicGrid
                     {
                         throw new Exception("Could not find form instance that applies to " + Form.AppliesTo);
                     }
-                    // Every instance of the form's applies-to type is loaded, with only the form
+                    // Every instance of this form is loaded, with only the form
                     // data and blob columns added to the default columns, because only those
                     // columns are rewritten.
                     var instances = Client.Create(instanceType).Query(
-                        Filter.Create(instanceType).All(), 
+                        Filter.Create<IDigitalFormInstance>(instanceType, x => x.Form.ID).IsEqualTo(Form.ID), 
                         Columns.Create(instanceType, ColumnTypeFlags.Column)
                             .Add<IDigitalFormInstance>(x => x.FormData)
                             .Add<IDigitalFormInstance>(x => x.BlobData),
