@@ -169,13 +169,20 @@ namespace ObmeLor.DynamicGrid
             }
 
             // UseShellExecute lets the shell open the file with its associated application.
-            var returns = Process.Start(new ProcessStartInfo
+            try
             {
-                Verb = "open",
-                WindowStyle = ProcessWindowStyle.Normal,
-                FileName = Editor.Text,
-                UseShellExecute = true
-            });
+                var returns = Process.Start(new ProcessStartInfo
+                {
+                    Verb = "open",
+                    WindowStyle = ProcessWindowStyle.Normal,
+                    FileName = Editor.Text,
+                    UseShellExecute = true
+                });
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                MessageBox.Show("Unable to open the document: " + ex.Message);
+            }
         }
 
         private void Clear_Click(object sender, RoutedEventArgs e)
