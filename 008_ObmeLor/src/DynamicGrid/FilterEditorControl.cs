@@ -77,7 +77,7 @@ namespace ObmeLor.DynamicGrid
             Grid Container = new Grid
             {
                 VerticalAlignment = VerticalAlignment.Center,
-                HorizontalAlignment = HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
                 ColumnDefinitions =
                 {
                     new ColumnDefinition()
@@ -95,7 +95,7 @@ namespace ObmeLor.DynamicGrid
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Top,
-                HorizontalAlignment = HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
                 Margin = new Thickness(0,0,0,0),
                 IsEnabled = false
             };
