@@ -491,6 +491,8 @@ namespace ObmeLor.DynamicGrid
             CustomValue = CreateCustomValueNode(property, Operator.SelectedOperator, oldcustomvalue);
             if (CustomValue != null)
                 Add(CustomValue.FrameworkElement, 0, 5);
+
+            CheckValueVisibilities();
         }
 
 
