@@ -54,7 +54,10 @@ namespace ObmeLor.DynamicGrid
         {
             CoreTable result = new CoreTable();
             result.LoadColumns(typeof(T));
-            result.LoadRows(Items.OrderBy(x => { return x.Sequence; }));
+            var sorted = Items.OrderBy(x => { return x.Sequence; }).ToList();
+            Items.Clear();
+            Items.AddRange(sorted);
+            result.LoadRows(Items);
 
             action?.Invoke(result, null);
         }
