@@ -87,8 +87,8 @@ namespace ObmeLor.DynamicGrid
 
         protected override void UpdateValue(string value)
         {
-            // The incoming value is discarded and the stored text is reset to empty.
-            _value = "";
+            // The incoming value is kept as the stored text.
+            _value = value;
         }
     }
 }
