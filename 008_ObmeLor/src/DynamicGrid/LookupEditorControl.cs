@@ -106,11 +106,11 @@ namespace ObmeLor.DynamicGrid
                     Lookups[key] = display?.ToString() ?? "";
             }
 
-            CoreRow selected = value is null ? null : values.Rows.FirstOrDefault(r => r[keycol].Equals(value));
+            CoreRow selected = value is null ? null : values.Rows.FirstOrDefault(r => object.Equals(r[keycol], value));
 
-            // Enum editors use the row index directly; others add one for the leading blank. No
-            // match selects index 0.
-            if (EditorDefinition.IsEnumEditor())
+            // Without a blank entry the row index is used directly; otherwise one is added for the
+            // leading blank. No match selects index 0.
+            if (!EditorDefinition.AllowEmpty)
                 Editor.SelectedIndex = selected is null ? 0 : selected.Index;
             else
                 Editor.SelectedIndex = selected is null ? 0 : selected.Index + 1;
@@ -253,15 +253,16 @@ namespace ObmeLor.DynamicGrid
                 Editor.Items.Clear();
                 Editor.Items.Add("");
                 Editor.Items.Add("Loading...");
-                // Non-enum editors select index 1 so "Loading..." shows after the blank entry.
-                Editor.SelectedIndex = EditorDefinition.IsEnumEditor() ? 0 : 1;
+                // With AllowEmpty, index 1 shows "Loading..." after the blank entry; either index
+                // maps back to the pending value through RetrieveValue.
+                Editor.SelectedIndex = EditorDefinition.AllowEmpty ? 1 : 0;
 
                 return;
             }
 
             if (Lookups.ContainsKey(value))
             {
-                if (EditorDefinition.IsEnumEditor())
+                if (!EditorDefinition.AllowEmpty)
                     Editor.SelectedIndex = Lookups.Keys.ToList().IndexOf(value);
                 else
                     Editor.SelectedIndex = Lookups.Keys.ToList().IndexOf(value) + 1;
