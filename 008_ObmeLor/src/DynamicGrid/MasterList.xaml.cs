@@ -195,14 +195,15 @@ namespace ObmeLor.DynamicGrid
     }
 
     /// <summary>
-    /// Returns true for every row when All Items is active or when no grouping applies. Otherwise
-    /// it keeps only rows whose group value equals CurrentGroup.
+    /// Returns true for every row when All Items is active, when no grouping applies, or on a
+    /// first load with no group given, whose rows build the group list. Otherwise it keeps only
+    /// rows whose group value equals CurrentGroup, so Unassigned keeps those with none.
     /// </summary>
     private bool Grid_OnFilterRecord(CoreRow row)
     {
       if (this.AllItems)
         return true;
-      return this.GroupBy == null || this.CurrentGroup == null || object.Equals(this.CurrentGroup, (object) row[this.GroupBy]);
+      return string.IsNullOrEmpty(this.GroupBy) || !this.bLoaded && this.CurrentGroup == null || object.Equals(this.CurrentGroup, (object) row[this.GroupBy]);
     }
 
     private void Groups_SelectionChanged(object sender, SelectionChangedEventArgs e)
