@@ -57,7 +57,7 @@ namespace ObmeLor.DynamicGrid
 
             // The current selection is captured by key before ItemsSource is replaced, then
             // restored against the new items.
-            var selected = Editor.SelectedItems?.Cast<Tuple<object, string>>().Select(x => x.Item1) ?? Enumerable.Empty<object>();
+            var selected = Editor.SelectedItems?.Cast<Tuple<object, string>>().Select(x => x.Item1).ToList() ?? Enumerable.Empty<object>();
 
             foreach (CoreRow row in values.Rows)
             {
@@ -147,7 +147,7 @@ namespace ObmeLor.DynamicGrid
         {
             // Any selection yields the keys joined with commas, for example keys 123 and 125 give
             // "123,125". No selection gives "".
-            if(Editor.SelectedIndex >= 0 && Editor.SelectedIndex < Lookups.Keys.Count)
+            if(Editor.SelectedIndex >= 0 && Editor.SelectedIndex < Editor.Items.Count)
             {
                 return string.Join(',', Editor.SelectedItems.Cast<Tuple<object, string>>().Select(x => x.Item1));
             }
@@ -172,9 +172,8 @@ namespace ObmeLor.DynamicGrid
                 Lookups[value] = "Loading";
 
                 // update the display
-                Editor.Items.Clear();
-                Editor.Items.Add("");
-                Editor.Items.Add("Loading...");
+                Editor.ItemsSource = new List<Tuple<object, string>> { new Tuple<object, string>(null, ""), new Tuple<object, string>(value, "Loading...") };
+                Editor.DisplayMemberPath = nameof(Tuple<object, string>.Item2);
                 Editor.SelectedIndex = IsEnumEditor() ? 0 : 1;
 
                 return;
