@@ -107,7 +107,8 @@ public class PasswordEditorControl : DynamicEditorControl<string, PasswordEditor
     {
         Viewer.Text = Editor.Password;
         DockPanel.Children.Remove(Editor);
-        DockPanel.Children.Add(Viewer);
+        if (!DockPanel.Children.Contains(Viewer))
+            DockPanel.Children.Add(Viewer);
     }
 
     private void Button_MouseUp(object sender, MouseButtonEventArgs e)
@@ -115,7 +116,8 @@ public class PasswordEditorControl : DynamicEditorControl<string, PasswordEditor
         // The plain-text copy is wiped on release so it stays visible no longer than the press.
         Viewer.Text = "";
         DockPanel.Children.Remove(Viewer);
-        DockPanel.Children.Add(Editor);
+        if (!DockPanel.Children.Contains(Editor))
+            DockPanel.Children.Add(Editor);
     }
 
     public override int DesiredHeight()
