@@ -117,7 +117,7 @@ public class PopupEditorControl : DynamicEditorControl<Guid, PopupEditor>
                     {
                         options.AddRows = Security.CanEdit(_type);
                         options.EditRows = Security.CanEdit(_type);
-                        options.EditRows = Security.CanDelete(_type);
+                        options.DeleteRows = Security.CanDelete(_type);
                         options.ReadOnly = false;
                     };
                     // New records created in the popup are passed to LookupFactory with the host
