@@ -159,6 +159,7 @@ namespace ObmeLor.DynamicGrid
             var timer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(500) };
             timer.Tick += Timer_Tick;
             timer.Start();
+            Closed += (s, e) => timer.Stop();
 
             // Constructor work may have marked the script as changed, so the flag is reset to
             // clean.
@@ -629,8 +630,9 @@ namespace ObmeLor.DynamicGrid
         private void Snippets_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             // Inserts the snippet in place of the current selection. Double-clicking with nothing
-            // selected throws a NullReferenceException.
-            Editor.SelectedText = SnippetList.SelectedValue.ToString();
+            // selected does nothing.
+            if (SnippetList.SelectedValue != null)
+                Editor.SelectedText = SnippetList.SelectedValue.ToString();
         }
 
         private void SnippetSection_SelectionChanged(object sender, SelectionChangedEventArgs e)
