@@ -227,6 +227,7 @@ public class TagsControl: TextBox
         if (AddCurrentTag())
         {
             newCaretIdx = null;
+            TagsChanged?.Invoke();
         }
         
         CreatePopup();
