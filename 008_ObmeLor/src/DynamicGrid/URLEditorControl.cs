@@ -38,7 +38,14 @@ namespace ObmeLor.DynamicGrid
             {
                 // UseShellExecute is required for .NET to open a URL in the default handler. Empty
                 // or unresolvable text makes Process.Start throw.
-                Process.Start(new ProcessStartInfo(Editor.Text) { UseShellExecute = true });
+                try
+                {
+                    Process.Start(new ProcessStartInfo(Editor.Text) { UseShellExecute = true });
+                }
+                catch (System.Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             };
             GoButton.SetValue(DockPanel.DockProperty, Dock.Right);
             result.Children.Add(GoButton);
