@@ -99,7 +99,7 @@ public partial class VerticalDynamicEditorGridLayout : DynamicEditorGridLayout
     private void Grid_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         // Caps the editor row so about 50 pixels stay for the lower page tabs. A grid under 50
-        // high gives a negative cap.
-        EditorRow.MaxHeight = e.NewSize.Height - 50;
+        // high gives a cap of zero.
+        EditorRow.MaxHeight = Math.Max(0, e.NewSize.Height - 50);
     }
 }
