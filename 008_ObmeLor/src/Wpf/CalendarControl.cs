@@ -695,7 +695,10 @@ public class CalendarControl : ContentControl
                 
                 column = new Column();
                 dict.Add(blockColumn, column);
-                _columns.Add(blockColumn);
+                if (!_columns.Contains(blockColumn))
+                {
+                    _columns.Add(blockColumn);
+                }
             }
             
             column.Blocks.Add(block);
