@@ -132,11 +132,18 @@ public partial class ConsoleControl : UserControl, INotifyPropertyChanged
             // to plain substring matching.
             if (UseRegEx.IsChecked == true && searchRegex is not null)
             {
-                args.Accepted = string.IsNullOrWhiteSpace(Search.Text) || 
-                                searchRegex.IsMatch(entry.DateTime) ||
-                                searchRegex.IsMatch(entry.Type) ||
-                                searchRegex.IsMatch(entry.User) ||
-                                searchRegex.IsMatch(entry.Message);
+                try
+                {
+                    args.Accepted = string.IsNullOrWhiteSpace(Search.Text) || 
+                                    searchRegex.IsMatch(entry.DateTime) ||
+                                    searchRegex.IsMatch(entry.Type) ||
+                                    searchRegex.IsMatch(entry.User) ||
+                                    searchRegex.IsMatch(entry.Message);
+                }
+                catch (RegexMatchTimeoutException)
+                {
+                    args.Accepted = false;
+                }
             }
             else
             {
