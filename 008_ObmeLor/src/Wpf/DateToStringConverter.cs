@@ -17,7 +17,7 @@ public class DateToStringConverter : AbstractConverter<DateTime,string>
     {
         var t = value;
         // An empty date, as judged by IsEmpty, displays as an empty string.
-        return t.IsEmpty() ? "" : string.Format("{0:" + Format + "}", t);
+        return t.IsEmpty() ? "" : string.Format(CultureInfo.InvariantCulture, "{0:" + Format + "}", t);
     }
 
     public override DateTime Deconvert(string value)
