@@ -138,7 +138,7 @@ public partial class DictionaryRadioEdit : ThemableWindow
             // OK with nothing selected overwrites result with default, and the method then returns
             // false.
             result = list.Selected is null ? default : (T)list.Selected.Key;
-            return result is not null;
+            return list.Selected is not null && result is not null;
         }
 
         return false;
