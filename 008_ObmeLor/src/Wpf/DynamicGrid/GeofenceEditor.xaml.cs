@@ -330,7 +330,7 @@ namespace ObmeLor.Wpf.DynamicGrid
             {
                 case GeoFenceAction.None:
                 case GeoFenceAction.Polygon:
-                    SetGeometry.Visibility = Visibility.Visible;
+                    SetGeometry.Visibility = _canEdit ? Visibility.Visible : Visibility.Hidden;
                     break;
                 default:
                     SetGeometry.Visibility = Visibility.Hidden;
@@ -342,7 +342,7 @@ namespace ObmeLor.Wpf.DynamicGrid
 
             SetRadius.Visibility = action switch
             {
-                GeoFenceAction.None or GeoFenceAction.Square => Visibility.Visible,
+                GeoFenceAction.None or GeoFenceAction.Square => _canEdit ? Visibility.Visible : Visibility.Hidden,
                 _ => Visibility.Hidden
             };
             SetRadius.IsEnabled = action == GeoFenceAction.None;
