@@ -14,7 +14,7 @@ public static class EmailUtils
 {
     public static void CreateEMLFile(string attachmentname, byte[] attachmentdata, string from = "", string subject = "", string body = "", string to = "", bool isHtml = false)
     {
-        var message = CreateMessage(from, subject, body, to, isHtml);
+        using var message = CreateMessage(from, subject, body, to, isHtml);
         AddAttachment(message, attachmentname, attachmentdata);
         // The attachment name also names the .eml file, e.g. "Invoice.pdf" gives "Invoice.eml".
         OpenEmail(message, attachmentname);
@@ -22,7 +22,7 @@ public static class EmailUtils
 
     public static void CreateEMLFile(Dictionary<string, byte[]> attachments, string from = "", string subject = "", string body = "", string to = "", bool isHtml = false)
     {
-        var message = CreateMessage(from, subject, body, to, isHtml);
+        using var message = CreateMessage(from, subject, body, to, isHtml);
         foreach (var attachmentname in attachments.Keys)
         {
             var attachmentdata = attachments[attachmentname];
@@ -39,7 +39,7 @@ public static class EmailUtils
         var message = CreateMessage(from, subject, body, null, isHtml);
         // ChangeExtension treats the text after the address's last dot as an extension and
         // replaces it with .eml.
-        OpenEmail(message, "Message from " + message.From);
+        OpenEmail(message, "Message from " + message.From.Address);
     }
 
     /// <summary>
