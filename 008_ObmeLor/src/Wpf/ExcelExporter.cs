@@ -28,7 +28,7 @@ public static class ExcelExporter
                 var Value = data.Rows[r].Get<object>(Property);
                 // Notes are expected as a string array and joined one per line.
                 if (Editor is NotesEditor)
-                    wsEmployee.Range[r + 2, c + 1].Text = String.Join("\n", Value as string[]);
+                    wsEmployee.Range[r + 2, c + 1].Text = String.Join("\n", Value as string[] ?? Array.Empty<string>());
                 else if (Editor is RichTextEditor)
                     wsEmployee.Range[r + 2, c + 1].Text = CoreUtils.StripHTML(Value as string);
                 else
