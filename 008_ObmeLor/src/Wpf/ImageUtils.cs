@@ -96,7 +96,7 @@ public static class ImageUtils
     public static BitmapImage AsBitmapImage(this SysDrawing.Bitmap src, SysDrawing.Color transparent)
     {
         src.MakeTransparent(transparent);
-        return src.AsBitmapImage();
+        return src.AsBitmapImage(false);
     }
 
     /// <summary>
