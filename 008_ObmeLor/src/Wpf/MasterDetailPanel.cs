@@ -279,6 +279,7 @@ public abstract class
             if (_splitPanel.View == DynamicSplitPanelView.Master)
             {
                 _modelsource = null;
+                _currentPage = -1;
                 OnUpdateDataModel?.Invoke(SectionName,
                     DataModel(Selection.All));
                 return;
