@@ -17,7 +17,11 @@ public class PanelActionEntry<T> : DependencyObject, IPanelActionEntry
     public static readonly DependencyProperty DataProperty =
         DependencyProperty.Register("Data", typeof(T), typeof(PanelActionEntry<T>));
 
-    public T? Data { get; set; }
+    public T? Data
+    {
+        get => (T?)GetValue(DataProperty);
+        set => SetValue(DataProperty, value);
+    }
 
     object? IPanelActionEntry.Data
     {
@@ -29,7 +33,11 @@ public class PanelActionEntry<T> : DependencyObject, IPanelActionEntry
     public static readonly DependencyProperty CaptionProperty =
         DependencyProperty.Register("Caption", typeof(string), typeof(PanelActionEntry<T>), new PropertyMetadata(""));
 
-    public string Caption { get; set; }
+    public string Caption
+    {
+        get => (string)GetValue(CaptionProperty);
+        set => SetValue(CaptionProperty, value);
+    }
 
     public static readonly DependencyProperty ImageProperty =
         DependencyProperty.Register("Image", typeof(ImageSource), typeof(PanelActionEntry<T>));
