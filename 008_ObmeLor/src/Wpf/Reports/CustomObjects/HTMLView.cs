@@ -166,9 +166,9 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                     data = (Report.GetColumnValueNullable(DataColumn.Replace("[", "").Replace("]", "")) as string);
                     var image = CreateBitmap((int)rect.Width, (int)rect.Height, 96, 96, context =>
                     {
-                        HtmlRender.Render(context, data!, 0, 0, (int)Width);
+                        HtmlRender.Render(context, data!, 0, 0, (int)rect.Width);
                     });
-                    var bitmap = image.BitmapSourceToBitmap();
+                    using var bitmap = image.BitmapSourceToBitmap();
                     // The bitmap is drawn at its own pixel size from the padded top-left corner;
                     // the clip above trims any overflow.
                     g.DrawImage(bitmap, rect.X, rect.Y, bitmap.Width, bitmap.Height);
