@@ -85,9 +85,10 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                         {
                             writer.WriteStr("Images", Serialization.Serialize(imageData, false));
                         }
-                        else if (!writer.AreEqual(Images, c.Images))
+                        else if (Images != null && !writer.AreEqual(Images, c.Images))
                         {
-                            writer.WriteValue("Images", Images);
+                            List<byte[]> bytes = Images.Select(x => (byte[])new ImageConverter().ConvertTo(x, typeof(byte[]))!).ToList();
+                            writer.WriteStr("Images", Serialization.Serialize(bytes, false));
                         }
                     }
                 }
