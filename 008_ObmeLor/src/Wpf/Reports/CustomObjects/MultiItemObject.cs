@@ -149,7 +149,7 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                     rows = Convert.ToInt32(sideLength);
                     // When growing, the object's height follows the row count instead of the
                     // designed height.
-                    height = rows * RowHeight;
+                    height = rows * RowHeight + Math.Max(0, rows - 1) * Gap;
                     columns = Convert.ToInt32(Math.Ceiling(items.Count / sideLength));
                 }
                 else
@@ -165,7 +165,7 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                 rows = Convert.ToInt32(Math.Ceiling((double)items.Count / Columns));
                 if (CanGrow)
                 {
-                    height = rows * RowHeight;
+                    height = rows * RowHeight + Math.Max(0, rows - 1) * Gap;
                 }
             }
 
@@ -213,10 +213,9 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                     u = v * ratio;
                 }
 
-                // Padding is added on top of left, which already includes Padding.Left, so the
-                // offset counts twice.
-                float x = currentColumn * (w + Gap) + Padding.Left + left;
-                float y = currentRow * (h + Gap) + Padding.Top + top;
+                // left and top already include the padding offset.
+                float x = currentColumn * (w + Gap) + left;
+                float y = currentRow * (h + Gap) + top;
 
                 switch (HorizontalAlignment)
                 {
@@ -326,12 +325,12 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                 }
 
                 float itemY = currentHeight;
-                itemX += Padding.Left + left;
-                itemY += Padding.Top + top;
+                itemX += left;
+                itemY += top;
 
-                // Coordinates are scaled here, while DrawItem implementations scale again with
+                // Coordinates are passed unscaled; DrawItem implementations scale with
                 // ScaleX and ScaleY.
-                DrawItem(e, item, itemX * e.ScaleX, itemY * e.ScaleY, itemWidth * e.ScaleX, itemHeight * e.ScaleY);
+                DrawItem(e, item, itemX, itemY, itemWidth, itemHeight);
 
                 currentWidth += itemWidth + Gap;
             }
