@@ -135,7 +135,7 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                     }
                     else if (!writer.AreEqual(Signatures, c.Signatures))
                     {
-                        writer.WriteValue("Images", Signatures);
+                        writer.WriteStr("Images", Serialization.Serialize(Signatures?.ToDictionary(x => x.Key, x => (byte[])new ImageConverter().ConvertTo(x.Value, typeof(byte[]))!), false));
                     }
                 }
             }
@@ -323,9 +323,9 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                         y2 += (heightB / 2) - (h2 / 2);
                         break;
 
-                    // Top alignment pushes the picture to the bottom of its area, next to the
+                    // Bottom alignment pushes the picture to the bottom of its area, next to the
                     // caption below it.
-                    case VerticalAlignment.Top:
+                    case VerticalAlignment.Bottom:
                         y2 += heightB - h2;
                         break;
 
@@ -334,9 +334,9 @@ namespace ObmeLor.Wpf.Reports.CustomObjects
                         break;
                 }
 
-                // Caption rectangle starts LabelHeight above the item's bottom; its height is the
-                // full item height, and the text renderer is also given LabelHeight.
-                RectangleF rect = new(x * e.ScaleX, (y + h - LabelHeight) * e.ScaleY, w * e.ScaleX, h * e.ScaleY);
+                // Caption rectangle starts LabelHeight above the item's bottom; its height is
+                // LabelHeight, and the text renderer is also given LabelHeight.
+                RectangleF rect = new(x * e.ScaleX, (y + h - LabelHeight) * e.ScaleY, w * e.ScaleX, LabelHeight * e.ScaleY);
                 Brush? brush = null;
                 if (TextFill is SolidFill)
                 {
