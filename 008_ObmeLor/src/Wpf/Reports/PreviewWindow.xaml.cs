@@ -203,9 +203,10 @@ namespace ObmeLor.Wpf.Reports
                         {
                             try
                             {
-                                // The designer keeps any report it already holds and only takes
-                                // the new one when it has none.
-                                Designer.Report ??= _report;
+                                // The designer is handed the current report whenever it holds a
+                                // different one.
+                                if (Designer.Report != _report)
+                                    Designer.Report = _report;
                                 action();
                                 CloseLoading();
                             }
