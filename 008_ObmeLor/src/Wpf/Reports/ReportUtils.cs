@@ -361,7 +361,7 @@ public static class ReportUtils
         PreviewWindow window = new PreviewWindow(template, data)
         {
             AllowDesign = true,
-            Title = $"Report Designer - {template.Name}",
+            Title = $"Report Designer - {template?.Name}",
             Height = 800,
             Width = 1200,
             WindowState = WindowState.Maximized,
