@@ -113,7 +113,7 @@ namespace ObmeLor.WPF
 
             for (int i = _separators.Count - 1; i >= 0; i--)
             {
-                if (newText.Length >= _separators[i].Item1)
+                if (newText.Length > _separators[i].Item1)
                 {
                     formatted = formatted.Insert(_separators[i].Item1, _separators[i].Item2.ToString());
                 }
