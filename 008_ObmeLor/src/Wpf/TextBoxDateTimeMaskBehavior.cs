@@ -137,9 +137,9 @@ public class TextBoxDateTimeMaskBehavior : Behavior<TextBox>
         // the positions still to be used.
         for (int i = _separators.Count - 1; i >= 0; i--)
         {
-            // A separator is added once enough digits precede it, so the trailing separator
-            // appears as soon as its group is complete.
-            if (original.Length >= _separators[i].Item1)
+            // A separator is added once a digit follows it, so the trailing separator
+            // appears only when the next group is started.
+            if (original.Length > _separators[i].Item1)
             {
                 result = result.Insert(_separators[i].Item1, _separators[i].Item2.ToString());
             }
