@@ -114,7 +114,7 @@ public class TextBoxTimeSpanMaskBehavior : Behavior<TextBox>
         // used.
         for (int i = _separators.Count - 1; i >= 0; i--)
         {
-            if (original.Length >= _separators[i].Item1)
+            if (original.Length > _separators[i].Item1)
             {
                 result = result.Insert(_separators[i].Item1, _separators[i].Item2.ToString());
             }
