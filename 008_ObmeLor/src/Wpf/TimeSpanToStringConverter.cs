@@ -50,7 +50,7 @@ public class TimeSpanToStringConverter: AbstractConverter<TimeSpan, string>
         }
         else
         {
-            if (TimeSpan.TryParseExact(value, Format, CultureInfo.InvariantCulture, TimeSpanStyles.None, out var t))
+            if (TimeSpan.TryParseExact(value, Format.Replace(":", "\\:"), CultureInfo.InvariantCulture, TimeSpanStyles.None, out var t))
             {
                 return t;
             }
