@@ -71,6 +71,7 @@ public class EventTriggerGrid<TEvent, TDataModel>:
                 // Dropping onto a node that cannot hold children leaves the tree unchanged.
                 if (parent is IEventTriggerParent<TEvent, TDataModel> triggerParent)
                 {
+                    container.Parent?.ChildTriggers.Remove(container.Trigger);
                     triggerParent.ChildTriggers.Add(container.Trigger);
                     container.Parent = triggerParent;
                 }
