@@ -92,7 +92,7 @@ namespace BRIVOTO.Shared
 
             var key = TokenCacheKey;
 
-            await _tokenLock.WaitAsync(cancellation);
+            await _tokenLock.WaitAsync(cancellation).ConfigureAwait(false);
             try
             {
                 // Tokens within a minute of expiry are treated as expired, so a request does not
@@ -110,8 +110,8 @@ namespace BRIVOTO.Shared
                     new KeyValuePair<string, string>("refresh_token", RefreshToken)
                 });
 
-                var response = await _http.SendAsync(request, cancellation);
-                var body = await response.Content.ReadAsStringAsync(cancellation);
+                var response = await _http.SendAsync(request, cancellation).ConfigureAwait(false);
+                var body = await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false);
 
                 if (!response.IsSuccessStatusCode)
                     throw new ZohoException($"Zoho authentication failed ({(int)response.StatusCode}): {body}",
@@ -194,7 +194,7 @@ namespace BRIVOTO.Shared
             var attempt = 0;
             while (true)
             {
-                var token = await GetAccessToken(cancellation);
+                var token = await GetAccessToken(cancellation).ConfigureAwait(false);
 
                 // A new request is built on each pass because an HttpRequestMessage cannot be sent
                 // twice.
@@ -206,8 +206,8 @@ namespace BRIVOTO.Shared
                 if (content != null)
                     request.Content = new StringContent(content.ToJsonString(), Encoding.UTF8, "application/json");
 
-                var response = await _http.SendAsync(request, cancellation);
-                var responseBody = await response.Content.ReadAsStringAsync(cancellation);
+                var response = await _http.SendAsync(request, cancellation).ConfigureAwait(false);
+                var responseBody = await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false);
 
                 if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
                 {
@@ -236,14 +236,14 @@ namespace BRIVOTO.Shared
             var attempt = 0;
             while (true)
             {
-                var token = await GetAccessToken(cancellation);
+                var token = await GetAccessToken(cancellation).ConfigureAwait(false);
 
                 var request = new HttpRequestMessage(HttpMethod.Get,
                     $"{DeskDomain.TrimEnd('/')}/api/v1/{path.TrimStart('/')}");
                 request.Headers.TryAddWithoutValidation("Authorization", $"Zoho-oauthtoken {token}");
                 request.Headers.TryAddWithoutValidation("orgId", OrganisationID);
 
-                var response = await _http.SendAsync(request, cancellation);
+                var response = await _http.SendAsync(request, cancellation).ConfigureAwait(false);
 
                 if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
                 {
@@ -254,12 +254,12 @@ namespace BRIVOTO.Shared
 
                 if (!response.IsSuccessStatusCode)
                 {
-                    var responseBody = await response.Content.ReadAsStringAsync(cancellation);
+                    var responseBody = await response.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false);
                     throw new ZohoException(
                         $"Zoho GET {path} failed ({(int)response.StatusCode}): {responseBody}", response.StatusCode);
                 }
 
-                return await response.Content.ReadAsByteArrayAsync(cancellation);
+                return await response.Content.ReadAsByteArrayAsync(cancellation).ConfigureAwait(false);
             }
         }
 
