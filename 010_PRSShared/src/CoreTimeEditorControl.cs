@@ -236,7 +236,7 @@ namespace PRS.Shared
 
             DateTimeEdit edit = new DateTimeEdit()
             {
-                Pattern = Syncfusion.Windows.Shared.DateTimePattern.ShortDate,
+                Pattern = Syncfusion.Windows.Shared.DateTimePattern.CustomPattern,
                 CustomPattern = "HH:mm",
                 VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
                 HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
