@@ -101,9 +101,9 @@ namespace PRS.Shared
             {
                 Number.Value = null;
             }
-            // The button is enabled only while the form is being edited and no value was supplied,
+            // The button is enabled only while the form is being edited and no number was loaded,
             // so a loaded task number cannot be replaced.
-            Button.IsEnabled = FormDesignGrid.IsEditing && value == null;
+            Button.IsEnabled = FormDesignGrid.IsEditing && Number.Value == null;
         }
 
         protected override bool IsEmpty()
