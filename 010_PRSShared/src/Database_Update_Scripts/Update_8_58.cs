@@ -738,6 +738,7 @@ internal class Update_8_58 : DatabaseUpdateScript
         if (maps != null && maps.TryGetValue(filter.Property, out var map))
         {
             filter.Property = map.To.Name;
+            changed = true;
 
             if (map.Map?.Invoke(filter.Value) is {} mapValue)
             {
