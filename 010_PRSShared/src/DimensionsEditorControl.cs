@@ -271,6 +271,7 @@ namespace PRS.Shared
             // Copy the Unit values into OtherValues
             if (unit.ID != _currentUnitID)
             {
+                _currentUnitID = unit.ID;
                 // Every stored property of the chosen unit is copied under keys such as
                 // "<ColumnName>.Unit.<property>", so the surrounding form can use unit fields
                 // without another query.
