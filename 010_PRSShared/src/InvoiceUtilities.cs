@@ -259,7 +259,8 @@ namespace PRS.Shared
                 // Pricing matches on product, style and dimensions together. If there is no exact
                 // instance, the charge falls back to the product default markup.
                 var productInstance = productInstances.GetValueOrDefault((movement.Product.ID, movement.Style.ID, movement.Dimensions));
-                var customerProduct = customerProducts.GetValueOrDefault((invoice.Customer.ID, movement.Product.ID))?.FirstOrDefault();
+                var customerProduct = customerProducts.GetValueOrDefault((invoice.Customer.ID, movement.Product.ID))?.FirstOrDefault() ??
+                                customerProducts.GetValueOrDefault((Guid.Empty, movement.Product.ID))?.FirstOrDefault();
 
                 var quantity = movement.Charge.OverrideQuantity 
                     ? movement.Charge.Quantity 
@@ -427,12 +428,6 @@ namespace PRS.Shared
 
             if(progress != null) progress.Report("Loading Detail Data");
 
-            // Clean up any existing invoice lines
-            var cleanupTask = Task.Run(() => {
-                var lines = new Client<InvoiceLine>().Query(FilterBuilder.IsEqualTo(Filter<InvoiceLine>.Where(x => x.Invoice.ID), invoice.ID), Columns.None<InvoiceLine>().Add(x => x.ID)).Rows.Select(x => x.ToObject<InvoiceLine>()).ToArray();
-                new Client<InvoiceLine>().Delete(lines, "");
-            });
-
             // Get Lines
             var timeTask = TimeLines(invoice, timesummary);
             var partTask = PartLines(invoice, partsummary, strategy);
@@ -441,8 +436,14 @@ namespace PRS.Shared
             if (progress != null) progress.Report("Calculating...");
 
             // Result blocks until each query finishes. Exceptions from these tasks come out here
-            // wrapped in AggregateException, after the cleanup may already have started.
+            // wrapped in AggregateException, before the cleanup has started.
             var lines = CoreUtils.Concatenate(timeTask.Result, partTask.Result, expTask.Result);
+
+            // Clean up any existing invoice lines
+            var cleanupTask = Task.Run(() => {
+                var lines = new Client<InvoiceLine>().Query(FilterBuilder.IsEqualTo(Filter<InvoiceLine>.Where(x => x.Invoice.ID), invoice.ID), Columns.None<InvoiceLine>().Add(x => x.ID)).Rows.Select(x => x.ToObject<InvoiceLine>()).ToArray();
+                new Client<InvoiceLine>().Delete(lines, "");
+            });
 
             // Must finish before saving. Otherwise the delete, which filters by invoice, could
             // also remove the newly saved lines.
