@@ -247,7 +247,7 @@ public class SupplierMYOBPoster : IMYOBPoster<Supplier, SupplierMYOBPosterSettin
                         codes.Add(company.Code);
                         
                         company.Name = item.CompanyName;
-                        company.ABN = item.BuyingDetails.ABN;
+                        company.ABN = item.BuyingDetails?.ABN ?? "";
                         if (item.Addresses != null)
                         {
                             var delivery = item.Addresses.FirstOrDefault(x => x.Location == 2);
