@@ -190,6 +190,7 @@ public class ProductPriceEditorControl : DynamicEnclosedEditorControl<ProductCha
         // product is unchargeable.
         _pricetype.Visibility =
             _priceborder.Visibility = _productCharge.Chargeable ? Visibility.Visible : Visibility.Hidden;
+        CheckChanged();
     }
 
     private void _pricetype_SelectionChanged(object sender, SelectionChangedEventArgs e)
