@@ -26,11 +26,11 @@ public class Update_7_19 : DatabaseUpdateScript
             if (entities.Any())
             {
                 // The largest digit run after a hyphen becomes the counter start; it defaults to 0
-                // when nothing parses. Comparison is by string, so "9" ranks above "10".
+                // when nothing parses. Comparison is by numeric value, so "10" ranks above "9".
                 int.TryParse(
                     table.Rows.Select(
                             r => Regex.Match(r.Get<string>("Number") ?? "", @"(?<=-)\d+")?.Value ?? "0")
-                        .MaxBy(x => x) ?? "0", out var max);
+                        .MaxBy(x => int.TryParse(x, out var n) ? n : 0) ?? "0", out var max);
 
                 string? prefix = null;
                 string? format = null;
