@@ -42,6 +42,7 @@ namespace PRS.Shared
             var id = Guid.NewGuid();
             var document = new Document
             {
+                ID = id,
                 FileName = $"{id}.formdocument",
                 Data = data
             };
