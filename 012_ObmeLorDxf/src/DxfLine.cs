@@ -40,6 +40,7 @@ internal class DxfLine : IDxfObject
                 // at scale 1 on a length 7 line give dashes at 0-2, 3-5 and 6-7.
                 while( length > 0 )
                 {
+                    float before = length;
                     // Go through the linetype segments
                     foreach( var segment in Line.Linetype.Segments )
                     {
@@ -76,6 +77,13 @@ internal class DxfLine : IDxfObject
 
                         if( length <= 0 )
                             break;
+                    }
+
+                    if( length >= before )
+                    {
+                        // The pattern cannot advance along the line, so the rest is drawn solid
+                        data.Graphics.DrawLine(pen, thickness, new PointF(start), new PointF(end));
+                        break;
                     }
                 }
             }
