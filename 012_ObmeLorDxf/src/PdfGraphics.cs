@@ -149,7 +149,7 @@ public class PdfGraphics : IGraphics
         {
             Graphics.TranslateTransform(size.Width / 2, size.Height / 2);
             Graphics.ScaleTransform(scale.X, 1);
-            Graphics.TranslateTransform(-size.Width / 2, (size.Height) / 2);
+            Graphics.TranslateTransform(-size.Width / 2, -(size.Height) / 2);
         }
         Graphics.DrawString(text, _font, new PdfSolidBrush(color), new RectangleF(0, 0, size.Width, size.Height), new PdfStringFormat() { Alignment = PdfTextAlignment.Justify, LineAlignment = PdfVerticalAlignment.Top, EnableBaseline = true });
 
