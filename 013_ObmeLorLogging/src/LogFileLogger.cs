@@ -36,8 +36,8 @@ namespace ObmeLor.Logging
             Folder = folder;
             _trackSessions = trackSessions;
             
-            // Without session tracking the folder is only created later, on the first log write;
-            // journal writes never create it.
+            // Without session tracking the folder is only created later, on the first log or
+            // journal write.
             if(trackSessions && !Directory.Exists(Folder))
                 Directory.CreateDirectory(Folder);
         }
@@ -184,6 +184,9 @@ namespace ObmeLor.Logging
 
             try
             {
+                // Create the log directory if it doesn't exist.
+                if(!Directory.Exists(Folder))
+                    Directory.CreateDirectory(Folder);
                 lock (logfileLock)
                 {
                     // Create the FileStream in Append mode, using 65536 bytes (64KB) of buffer space
