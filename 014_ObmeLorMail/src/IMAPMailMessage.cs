@@ -2,6 +2,7 @@ using MailKit;
 using MimeKit;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ObmeLor.Core;
 
@@ -26,9 +27,19 @@ namespace ObmeLor.Mail
             UniqueID = uniqueid;
             Message = message;
             Summary = null;
-            // The body starts from the HTML part only; IsHTML stays false, so the next
-            // UpdateMessage rebuilds it as plain text.
-            _body = message.HtmlBody;
+            // The body starts from the HTML part when present, else the text part; IsHTML and the
+            // attachments are kept so the next UpdateMessage rebuilds the same content; an unnamed
+            // attachment gets a plain name, since the rebuild cannot add one without.
+            _ishtml = message.HtmlBody != null;
+            _body = message.HtmlBody ?? message.TextBody ?? "";
+            _attachments = message.Attachments.OfType<MimePart>().Select(p =>
+            {
+                using (var stream = new MemoryStream())
+                {
+                    p.Content.DecodeTo(stream);
+                    return Tuple.Create(string.IsNullOrEmpty(p.FileName) ? "attachment" : p.FileName, stream.ToArray());
+                }
+            }).ToArray();
         }
 
         public IMAPMailMessage(IMailFolder folder, UniqueId uniqueid, IMessageSummary summary)
