@@ -161,10 +161,10 @@ namespace ObmeLor.Mail
         {
             var fld = folder?.Folder ?? _client.Inbox;
             if (!fld.IsOpen)
-                fld.Open(FolderAccess.ReadOnly);
+                fld.Open(FolderAccess.ReadWrite);
 
             // Flags are requested in the fetch, so Flags.Value is expected to be present here.
-            var result = fld.Fetch(min, max, MessageSummaryItems.Envelope | MessageSummaryItems.Flags | MessageSummaryItems.UniqueId)
+            var result = fld.Fetch(min, max == int.MaxValue ? -1 : max, MessageSummaryItems.Envelope | MessageSummaryItems.Flags | MessageSummaryItems.UniqueId)
                 .Where(x => !x.Flags.Value.HasFlag(MessageFlags.Deleted))
                 .Select(x => new IMAPMailSummary(fld, x));
 
@@ -225,7 +225,7 @@ namespace ObmeLor.Mail
 
         protected override bool DoSaveDraft(IMAPMailMessage message)
         {
-            var folder = _client.GetFolder(SpecialFolder.Drafts);
+            var folder = (_client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0 ? _client.GetFolder(SpecialFolder.Drafts) : null;
             // Falls back to creating a Drafts folder under the first personal namespace root.
             if (folder == null)
                 folder = _client.GetFolder(_client.PersonalNamespaces[0]).Create(SpecialFolder.Drafts.ToString(), true);
@@ -234,6 +234,8 @@ namespace ObmeLor.Mail
             // and folder.
             message.Move(folder);
 
+            if (!folder.IsOpen)
+                folder.Open(FolderAccess.ReadWrite);
             folder.SetFlags(message.UniqueID, MessageFlags.Draft, true);
             // Expunge permanently removes anything in the Drafts folder already flagged Deleted,
             // not just this message.
