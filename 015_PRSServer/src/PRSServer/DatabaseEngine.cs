@@ -1106,10 +1106,10 @@ public class DatabaseEngine : Engine<DatabaseServerProperties>
                     _certificateRefreshTimer?.Stop();
                     // The halt timer fires when the certificate's NotAfter is reached; with under
                     // a day left the daily refresh timer is stopped so the restart happens at
-                    // expiry rather than up to a day later. A negative remaining time (already
-                    // expired) would make this interval invalid, since System.Timers.Timer
+                    // expiry rather than up to a day later. An already-expired certificate gets
+                    // the smallest interval so the restart runs at once, since System.Timers.Timer
                     // requires a positive interval.
-                    _certificateHaltTimer = new Timer(timeRemaining.TotalMilliseconds);
+                    _certificateHaltTimer = new Timer(Math.Max(timeRemaining.TotalMilliseconds, 1));
                     _certificateHaltTimer.Elapsed += HTTPS_Halt_Elapsed;
                     _certificateHaltTimer.AutoReset = false;
                     _certificateHaltTimer.Start();
