@@ -80,8 +80,8 @@ public static class UpdateDatabaseFiles
 
             var dbSettingsA = DbFactory.GetVersionSettings(containerA);
 
-            // The stored version is set to 1.0 rather than 9.0 in this path.
-            dbSettingsA.Version = new VersionNumber(1,0).ToString();
+            // The stored version is set to 9.0 in this path.
+            dbSettingsA.Version = new VersionNumber(9,0).ToString();
 
 			var global = containerA.NewProvider(Logger.Main).Query<GlobalSettings>(
                 Filter<GlobalSettings>.Where(x => x.Section).IsEqualTo("DatabaseVersion")).Rows.FirstOrDefault()?.ToObject<GlobalSettings>();
@@ -101,9 +101,8 @@ public static class UpdateDatabaseFiles
 			DatabaseSchema.Unload(containerA.NewProvider(Logger.Main).Load<CustomProperty>());
         }).ContinueWith(t =>
         {
-            // Closing the console with true happens even when the task faulted, so the dialog
-            // result alone does not signal success.
-            console.DialogResult = true;
+            // The console closes with true only when the task completed without an exception.
+            console.DialogResult = t.Exception is null;
             if (t.Exception != null)
             {
                 MessageWindow.ShowError("An error occurred while updating database file.", t.Exception, "Error");
