@@ -23,6 +23,13 @@ namespace PRSServer
         /// </summary>
         private Queue<Tuple<string, GPSDeviceUpdate>> LocationQueueCache = new();
 
+        private readonly object QueueLock = new();
+
+        /// <summary>
+        /// Files whose save has been sent but has not yet completed; these are not loaded again.
+        /// </summary>
+        private readonly HashSet<string> InFlightFiles = new();
+
         private System.Timers.Timer? RefreshDevicesTimer;
 
         private System.Timers.Timer? UpdateServerTimer;
@@ -82,7 +89,7 @@ namespace PRSServer
         private void GetLocationQueue(int nLocations)
         {
             LocationQueueCache.EnsureCapacity(LocationQueueCache.Count + nLocations);
-            foreach (var item in UpdateQueue!.GetFirstItems().Take(nLocations))
+            foreach (var item in UpdateQueue!.GetFirstItems().Where(x => !InFlightFiles.Contains(x!.Item1)).Take(nLocations))
             {
                 LocationQueueCache.Enqueue(item!);
             }
@@ -96,12 +103,21 @@ namespace PRSServer
 
             // Only reloads once the batch is used up; the files in it stay on disk until their
             // save succeeds.
-            if (LocationQueueCache.Count == 0)
-                GetLocationQueue(50);
-
-            if (LocationQueueCache.Count > 0)
+            string filename;
+            GPSDeviceUpdate update;
+            lock (QueueLock)
             {
-                (var filename, var update) = LocationQueueCache.Dequeue();
+                if (LocationQueueCache.Count == 0)
+                    GetLocationQueue(50);
+
+                if (LocationQueueCache.Count == 0)
+                    return;
+
+                (filename, update) = LocationQueueCache.Dequeue();
+                InFlightFiles.Add(filename);
+            }
+
+            {
                 Logger.Send(LogType.Information, "", $"Updating Server ({UpdateQueue!.GetNumberOfItems()}): {update.Location.DeviceID} - {update.AuditTrail}");
                 new Client<GPSTrackerLocation>().Save(update.Location, update.AuditTrail, (_, exception) =>
                 {
@@ -110,7 +126,11 @@ namespace PRSServer
                         Logger.Send(LogType.Error, "", $"Error saving GPS Tracker Location ({update.AuditTrail}): {CoreUtils.FormatException(exception)}");
                         // Drops the rest of the batch so the next tick reloads from disk; the
                         // failed file was not deleted, so it is retried.
-                        LocationQueueCache.Clear();
+                        lock (QueueLock)
+                        {
+                            InFlightFiles.Remove(filename);
+                            LocationQueueCache.Clear();
+                        }
                         return;
                     }
                     try
@@ -121,6 +141,10 @@ namespace PRSServer
                     catch
                     {
                         // No concern
+                    }
+                    lock (QueueLock)
+                    {
+                        InFlightFiles.Remove(filename);
                     }
                 });
             }
