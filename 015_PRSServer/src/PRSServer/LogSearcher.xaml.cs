@@ -171,7 +171,17 @@ namespace PRSServer
         {
             Output.Clear();
             #pragma warning disable CS4014
-            Task.Run(() => SearchDir(SearchString, Folder, SendOutput));
+            Task.Run(() =>
+            {
+                try
+                {
+                    SearchDir(SearchString, Folder, SendOutput);
+                }
+                catch (Exception ex)
+                {
+                    SendOutput("Search failed: " + ex.Message, "", 0, false);
+                }
+            });
             #pragma warning restore CS4014
         }
         private void SendOutput(string text, string fileDirectory, int LineNumber, bool Succeed)
@@ -206,8 +216,8 @@ namespace PRSServer
             });
         }
         /// <summary>
-        /// The keyword is a regular expression, matched case-insensitively by upper-casing both the
-        /// line and the pattern. An invalid pattern makes Regex.IsMatch throw inside the background
+        /// The keyword is a regular expression, matched case-insensitively with RegexOptions.IgnoreCase.
+        /// An invalid pattern makes Regex.IsMatch throw inside the background
         /// task.
         /// </summary>
         public void SearchDir(string keyword, string folderDirectory, Action<string, string, int, bool> report)
@@ -240,11 +250,21 @@ namespace PRSServer
 
                 // Each whole file is read into memory. Matches are collected first so the summary
                 // row comes before its lines.
-                var LineData = System.IO.File.ReadAllLines(logFile);
+                string[] LineData;
+                try
+                {
+                    LineData = System.IO.File.ReadAllLines(logFile);
+                }
+                catch (IOException e)
+                {
+                    // A file that cannot be read is reported and the search goes on to the next.
+                    report(File + ": " + e.Message, "", 0, false);
+                    continue;
+                }
                 for (int I = 0; I < LineData.Length; I++)
                 {
                     string? line = LineData[I];
-                    if (Regex.IsMatch(line.ToUpper(), keyword.ToUpper()))
+                    if (Regex.IsMatch(line, keyword, RegexOptions.IgnoreCase))
                     {
                         lines.Add((line, I));
                     }
