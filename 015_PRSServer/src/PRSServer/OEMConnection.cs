@@ -337,6 +337,7 @@ namespace PRSServer
                     else
                     {
                         Logger.Send(LogType.Error, Environment.CurrentManagedThreadId.ToString(), CoreUtils.FormatException(t.Exception));
+                        Finish();
                         return;
                     }
                 }
