@@ -70,12 +70,13 @@ internal class OEMListener
                         }
                     };
                     connection.Run();
-                    AcceptClient();
                 }
                 catch (Exception e)
                 {
                     Logger.Send(LogType.Error, "", e.FormatException());
+                    t.Result.Close();
                 }
+                AcceptClient();
             }, TaskContinuationOptions.OnlyOnRanToCompletion);
     }
 
