@@ -394,6 +394,8 @@ namespace PRSServer
                 {
                     while (!cancel.Token.IsCancellationRequested)
                     {
+                        try
+                        {
                         // Security is only probed while a certificate engine service is running.
                         // Otherwise every security entry is dropped and the column hidden.
                         var testcertificates = false;
@@ -416,6 +418,8 @@ namespace PRSServer
 
                         foreach (var row in table.Rows)
                         {
+                            try
+                            {
                             bool refreshui = false;
 
                             var key = row.Get<Server, string>(x => x.Key);
@@ -538,6 +542,16 @@ namespace PRSServer
                                     });
                                 }
                             }
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Send(LogType.Error, "", CoreUtils.FormatException(ex));
+                            }
+                        }
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Send(LogType.Error, "", CoreUtils.FormatException(e));
                         }
 
                         // This sets the one-second period between passes. The token is checked
@@ -556,15 +570,16 @@ namespace PRSServer
         }
 
         /// <summary>
-        /// Picks the first name not taken by any installed Windows service, e.g. PRSDatabase, then
+        /// Picks the first name not taken by any installed Windows service or configured server, e.g. PRSDatabase, then
         /// PRSDatabase_1, PRSDatabase_2.
         /// </summary>
         private string CreateKey(ServerType type)
         {
             var services = ServiceController.GetServices();
+            var sections = PRSService.GetConfiguration().LoadAll();
             var key = $"PRS{type.ToString()}";
             var index = 1;
-            while (services.Any(x => string.Equals(key, x.ServiceName)))
+            while (services.Any(x => string.Equals(key, x.ServiceName)) || sections.ContainsKey(key))
             {
                 key = $"PRS{type.ToString()}_{index++}";
             }
