@@ -234,20 +234,18 @@ namespace PRSServer
                             var ports = pipe.Send<PortStatusCommand, PortStatusParameters, PortStatusResult>(new PortStatusParameters()).Ports;
                             foreach (var port in ports)
                             {
-                                Dispatcher.Invoke(() =>
+                                Dispatcher.Invoke(() => Messages.Items.Add($"{server.Key}: {port.Type}({port.Port}) -> {port.State}"));
+                                // For each database port, every configured domain is pinged on
+                                // that port. The ping runs on this worker thread and only the
+                                // result is added to the list through Dispatcher.Invoke.
+                                foreach (var domain in _domains)
                                 {
-                                    Messages.Items.Add($"{server.Key}: {port.Type}({port.Port}) -> {port.State}");
-                                    // For each database port, every configured domain is pinged on
-                                    // that port. The ping runs inside Dispatcher.Invoke, so the
-                                    // window is blocked while each ping waits.
-                                    foreach (var domain in _domains)
+                                    if (port.Type == PortType.Database)
                                     {
-                                        if (port.Type == PortType.Database)
-                                        {
-                                            Messages.Items.Add($"Database {domain}:{port.Port} -> {CheckDatabase(domain, port.Port)}");
-                                        }
+                                        var reachable = CheckDatabase(domain, port.Port);
+                                        Dispatcher.Invoke(() => Messages.Items.Add($"Database {domain}:{port.Port} -> {reachable}"));
                                     }
-                                });
+                                }
                             }
                         }
                         catch (Exception err)
