@@ -97,7 +97,7 @@ namespace PRSServer
 
             if(Guid.TryParse(request.Cookies["SessionID"].Value, out Guid guid))
             {
-                return Sessions.GetValueOrDefault(guid);
+                lock (Sessions) return Sessions.GetValueOrDefault(guid);
             }
 
             return null;
@@ -113,7 +113,7 @@ namespace PRSServer
         public static Guid LoginUser(User user)
         {
             var session = Guid.NewGuid();
-            Sessions[session] = new LoginSession(Guid.Empty, user, true);
+            lock (Sessions) Sessions[session] = new LoginSession(Guid.Empty, user, true);
             return session;
         }
 
@@ -207,7 +207,7 @@ namespace PRSServer
                         }
                     };
                     
-                    Sessions[sessionId] = new LoginSession(result.SessionID, user, !require2FA);
+                    lock (Sessions) Sessions[sessionId] = new LoginSession(result.SessionID, user, !require2FA);
 
                     var response = new ValidateResponse()
                     {
@@ -355,20 +355,22 @@ namespace PRSServer
         public static void CompileTemplate(WebTemplate template)
         {
             var key = template.DataModel + "/" + template.Slug;
-            if (templates.TryGetValue(key, out var cache))
+            Tuple<string, string>? cache;
+            lock (templates) templates.TryGetValue(key, out cache);
+            if (cache != null)
             {
                 if (template.Template != cache.Item1)
                 {
-                    var id = (Key++).ToString();
+                    var id = Interlocked.Increment(ref Key).ToString();
                     RazorService.Compile(template.Template, id, typeof(WebModel));
-                    templates[key] = new (template.Template, id);
+                    lock (templates) templates[key] = new (template.Template, id);
                 }
             }
             else
             {
-                var id = (Key++).ToString();
+                var id = Interlocked.Increment(ref Key).ToString();
                 RazorService.Compile(template.Template, id, typeof(WebModel));
-                templates[key] = new(template.Template, id);
+                lock (templates) templates[key] = new(template.Template, id);
             }
         }
 
@@ -378,14 +380,15 @@ namespace PRSServer
             {
                 var key = template.DataModel + "/" + template.Slug;
 
-                if (templates.ContainsKey(key))
+                Tuple<string, string>? cache;
+                lock (templates) templates.TryGetValue(key, out cache);
+                if (cache != null)
                 {
-                    var cache = templates[key];
                     if (template.Template != cache.Item1)
                     {
-                        var id = (Key++).ToString();
+                        var id = Interlocked.Increment(ref Key).ToString();
                         var result = RazorService.RunCompile(template.Template, id, typeof(WebModel), model);
-                        templates[key] = new(template.Template, id);
+                        lock (templates) templates[key] = new(template.Template, id);
                         return result;
                     }
 
@@ -393,9 +396,9 @@ namespace PRSServer
                 }
                 else
                 {
-                    var id = (Key++).ToString();
+                    var id = Interlocked.Increment(ref Key).ToString();
                     var result = RazorService.RunCompile(template.Template, id, typeof(WebModel), model);
-                    templates[key] = new(template.Template, id);
+                    lock (templates) templates[key] = new(template.Template, id);
                     return result;
                 }
             }
@@ -479,6 +482,7 @@ Model.LoadModel(
 </html>";
             return new WebTemplate()
             {
+                DataModel = dataModel,
                 Template = template
             };
         }
@@ -551,7 +555,7 @@ Model.LoadModel(
                         Filter<WebTemplate>.Where(x => x.Slug).IsEqualTo(slug)
                         .And(x => x.DataModel).IsEqualTo(dataModelName)
                         .And(x => x.RootURL).IsEqualTo(isRoot),
-                        Columns.None<WebTemplate>().Add(x => x.Template).Add(x => x.Visible)
+                        Columns.None<WebTemplate>().Add(x => x.Template).Add(x => x.Visible).Add(x => x.Slug).Add(x => x.DataModel)
                         ).Rows;
             WebTemplate template;
 
@@ -589,7 +593,7 @@ Model.LoadModel(
                         Filter<WebTemplate>.Where(x => x.Slug).IsEqualTo(slug)
                         .And(x => x.DataModel).IsEqualTo("")
                         .And(x => x.RootURL).IsEqualTo(isRoot),
-                        Columns.None<WebTemplate>().Add(x => x.Template).Add(x => x.Visible)
+                        Columns.None<WebTemplate>().Add(x => x.Template).Add(x => x.Visible).Add(x => x.Slug).Add(x => x.DataModel)
                         ).Rows;
 
             if (templateTable.Count == 0)
@@ -858,8 +862,12 @@ Model.LoadModel(
                 case ".png":
                     contenttype = GenHTTP.Api.Protocol.ContentType.ImagePng;
                     break;
+                case ".jpg":
+                case ".jpeg":
+                    contenttype = GenHTTP.Api.Protocol.ContentType.ImageJpg;
+                    break;
                 default:
-                    contenttype = GenHTTP.Api.Protocol.ContentType.ApplicationPdf;
+                    contenttype = GenHTTP.Api.Protocol.ContentType.ApplicationOctetStream;
                     break;
             }
 
@@ -898,7 +906,9 @@ Model.LoadModel(
                 try
                 {
                     var sessionId = Guid.Parse(cookie.Value);
-                    if (Sessions.ContainsKey(sessionId))
+                    bool exists;
+                    lock (Sessions) exists = Sessions.ContainsKey(sessionId);
+                    if (exists)
                     {
                         response.Cookie(new Cookie("SessionID", cookie.Value, LoginExpiry));
                     }
