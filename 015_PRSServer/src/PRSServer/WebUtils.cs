@@ -464,11 +464,30 @@ for(var btn of saveButtons){
             return (Guid?)query.Rows.FirstOrDefault()?["ID"];
         }
         
+        private static System.Windows.Media.Imaging.BitmapSource ToBitmapSource(ImageSource source)
+        {
+            if(source is System.Windows.Media.Imaging.BitmapSource bitmap){
+                return bitmap;
+            }
+            var visual = new DrawingVisual();
+            using(var context = visual.RenderOpen()){
+                context.DrawImage(source, new System.Windows.Rect(0, 0, source.Width, source.Height));
+            }
+            var target = new System.Windows.Media.Imaging.RenderTargetBitmap((int)Math.Ceiling(source.Width), (int)Math.Ceiling(source.Height), 96, 96, PixelFormats.Pbgra32);
+            target.Render(visual);
+            return target;
+        }
+
         public static string ResourceToDataURL(ImageSource resource)
         {
-            // The data URL has no media type, so the browser must guess the image format from the
-            // bytes.
-            return "data:;base64," + Convert.ToBase64String((byte[])converter.ConvertTo(resource, typeof(byte[]))!);
+            var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(ToBitmapSource(resource)));
+            using(var stream = new MemoryStream()){
+                encoder.Save(stream);
+                // The data URL has no media type, so the browser must guess the image format from the
+                // bytes.
+                return "data:;base64," + Convert.ToBase64String(stream.ToArray());
+            }
         }
         
         public static string ResourceToDataURL(Bitmap resource)
@@ -1122,7 +1141,7 @@ function addTask(e){
             submitForm(field.closest("".prs-web_utils-digital_form""), true, false);
         }
     }});
-    form.dispatchEvent(addTaskEvent);
+    field.closest("".prs-web_utils-digital_form"").dispatchEvent(addTaskEvent);
 }
 var addTaskFields = document.getElementsByClassName(""prs-web_utils-digital_form-add_task"");
 for(let addTaskField of addTaskFields){
