@@ -103,6 +103,7 @@ public class DefaultGeolocation : INotifyPropertyChanged, IGeolocation
     public event GeoLocationTimerHandler? TimerChanged;
     public Logger? Logger { get; set; }
     private readonly CancellationTokenSource _cancelTokenSource;
+    private CancellationTokenSource? _fetchTokenSource;
     private bool _isCheckingLocation;
 
     public DefaultGeolocation()
@@ -132,7 +133,8 @@ public class DefaultGeolocation : INotifyPropertyChanged, IGeolocation
                             _isCheckingLocation = true;
                             // The fetch goes through PlatformTools.Geolocation, not this
                             // instance's own GetLocationAsync.
-                            CurrentLocation = await PlatformTools.Geolocation.GetLocationAsync(_cancelTokenSource);
+                            _fetchTokenSource = new CancellationTokenSource();
+                            CurrentLocation = await PlatformTools.Geolocation.GetLocationAsync(_fetchTokenSource);
 
                         }
                         catch (Exception ex)
@@ -147,7 +149,8 @@ public class DefaultGeolocation : INotifyPropertyChanged, IGeolocation
 
                         // The next check is counted from when the fetch finished, so slow fetches
                         // push every later check back.
-                        _nextCheck = DateTime.Now.Add(_frequency);
+                        if (_nextCheck != DateTime.MaxValue)
+                            _nextCheck = DateTime.Now.Add(_frequency);
                     }
                     else
                     {
@@ -190,11 +193,11 @@ public class DefaultGeolocation : INotifyPropertyChanged, IGeolocation
     
     public void Cancel()
     {
-        // Cancels only while a fetch is running. Cancelling the shared source also ends the
-        // polling loop for good, as nothing creates a new source.
-        if (_isCheckingLocation && !_cancelTokenSource.IsCancellationRequested)
+        // Cancels only while a fetch is running, and only that fetch; the polling loop continues.
+        var fetch = _fetchTokenSource;
+        if (_isCheckingLocation && fetch != null && !fetch.IsCancellationRequested)
         {
-            _cancelTokenSource.Cancel();
+            fetch.Cancel();
         }
     }
 
