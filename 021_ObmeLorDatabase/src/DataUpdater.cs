@@ -71,9 +71,9 @@ public static class DataUpdater
             
         }
 
-        // A release build records its own version even with no scripts; a development build
-        // records only the last script version.
-        if (!toVersion.IsDevelopmentVersion)
+        // A release build newer than fromVersion records its own version even with no scripts; a
+        // development build records only the last script version.
+        if (!toVersion.IsDevelopmentVersion && fromVersion < toVersion)
         {
             newVersion = toVersion;
         }
