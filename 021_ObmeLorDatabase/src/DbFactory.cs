@@ -147,7 +147,7 @@ namespace ObmeLor.Database
                 if (version != "???")
                 { //only save to database if version information is available. Otherwise will overwrite old details needed to update the database
                     nuVersionSetting.Contents = Serialization.Serialize(nuVersion);
-                    NewProvider(Logger.Main).Save(nuVersionSetting);
+                    provider.Save(nuVersionSetting);
                 }
                 return nuVersion;
             }
