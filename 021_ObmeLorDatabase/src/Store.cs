@@ -720,6 +720,7 @@ public class Store<T> : IStore<T>
             catch (Exception e)
             {
                 Logger.Send(LogType.Error, "", "Error in DoDelete(IEnumerable<T> entities, string auditnote):\n" + e.FormatException());
+                throw;
             }
 
             foreach (var entity in entities)
