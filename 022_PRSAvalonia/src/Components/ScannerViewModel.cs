@@ -77,7 +77,8 @@ public partial class ScannerViewModel : ModuleViewModel
                 return;
 
             Processing = true;
-
+            try
+            {
             bool scanned = false;
             
             if (ItemScanned != null)
@@ -143,9 +144,12 @@ public partial class ScannerViewModel : ModuleViewModel
                 }
             }
             
-            // Processing is only cleared on this path; an exception from a lookup or continuation
-            // leaves it set and blocks later scans.
-            Processing = false;
+            }
+            finally
+            {
+                // Processing is cleared even when a lookup, dialog or continuation throws.
+                Processing = false;
+            }
 
         }
     }
