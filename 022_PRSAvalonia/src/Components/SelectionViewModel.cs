@@ -268,6 +268,8 @@ public partial class SelectionViewModel : PopupViewModel<object[]>, IDualFunctio
                 })
                 .EndUpdate();
 
+            customiseModel?.Invoke(modelView);
+
         }, (args) =>
         {
             return model.Refresh(args.Force);
@@ -477,6 +479,8 @@ public partial class SelectionViewModel : PopupViewModel<object[]>, IDualFunctio
                 })
                 .EndUpdate();
 
+            customiseModel?.Invoke(model);
+
         }, (args) =>
         {
             return categoryModel.Refresh(args.Force);
@@ -502,6 +506,8 @@ public partial class SelectionViewModel : PopupViewModel<object[]>, IDualFunctio
                     Width = GridLength.Star
                 })
                 .EndUpdate();
+
+            customiseModel?.Invoke(model);
 
         }, (args) =>
         {
@@ -849,7 +855,7 @@ public partial class SelectionViewModel : PopupViewModel<object[]>, IDualFunctio
         {
             jobStageTypeModel = new JobStageTypeModel(DataAccess,
                 () => Filter.All<JobStageType>(),
-                () => model.DefaultCacheFileName<JobStageShell>());
+                () => model.DefaultCacheFileName<JobStageTypeShell>());
             jobStageTypeModel.Refresh(false);
 
             model.Columns
