@@ -102,15 +102,31 @@ namespace PRS.Avalonia.DigitalForms
         }
 
         /// <summary>
-        /// Rotates both the thumbnail and the full image by 90 degrees so they stay in step; either
-        /// may be null and is then left alone.
+        /// Rotates both the thumbnail and the full image by 90 degrees so they stay in step. A full
+        /// image held only as a saved document is loaded first, and the rotated image loses its ID
+        /// so that it is saved again.
         /// </summary>
         private void RotateImage()
         {
+            if (_value.Data == null && _value.ID != Guid.Empty)
+            {
+                DigitalFormDocumentFactory.LoadDocument(_value.ID, (data) =>
+                {
+                    if (data != null && data.Length > 0)
+                    {
+                        _value.Data = data;
+                        RotateImage();
+                    }
+                });
+                return;
+            }
             if (_value.Thumbnail != null)
                 _value.Thumbnail = ImageTools.RotateImage(_value.Thumbnail, 90, 100);
             if (_value.Data != null)
+            {
                 _value.Data = ImageTools.RotateImage(_value.Data, 90, 100);
+                _value.ID = Guid.Empty;
+            }
 
             ChangeField();
             UpdateUI();
