@@ -180,6 +180,7 @@ internal partial class DFLookupFieldControl : DigitalFormFieldControl<
         var columns = LookupFactory.DefineColumns(valueType);
         foreach (var additional in Field.Properties.AdditionalPropertiesList)
             columns.Add(additional);
+        columns.Add(Field.Properties.Property);
         
         var row = client.Query(filter, columns)
             .Rows.FirstOrDefault();
