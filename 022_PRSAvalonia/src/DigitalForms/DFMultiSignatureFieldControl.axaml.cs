@@ -370,6 +370,7 @@ internal partial class DFMultiSignatureFieldControl : DigitalFormFieldControl<DF
         // A zero width hides the add, select and clear buttons while keeping the grid layout.
         ButtonColumn.Width = enabled ? GridLength.Auto : new GridLength(0);
         _isEnabled = enabled;
+        Update();
     }
 
     public override bool GetEnabled()
