@@ -145,7 +145,10 @@ class DFImageControl : DigitalFormControl<DFLayoutImage>
         var image = new Image();
         if (Control.Image.IsValid())
         {
-            if (images.TryGetValue(Control.Image.ID, out var cached) && cached != null)
+            Bitmap? cached;
+            lock (images)
+                images.TryGetValue(Control.Image.ID, out cached);
+            if (cached != null)
             {
                 image.Source = cached;
             }
@@ -167,7 +170,8 @@ class DFImageControl : DigitalFormControl<DFLayoutImage>
                             using var stream = new MemoryStream(id);
 
                             Bitmap img = new Bitmap(stream);
-                            images[Control.Image.ID] = img;
+                            lock (images)
+                                images[Control.Image.ID] = img;
                             
                             // The query callback may run off the UI thread, so the source is
                             // assigned through the dispatcher.
