@@ -23,9 +23,9 @@ public class EmployeeQualificationModel : CoreRepository<EmployeeQualificationMo
     protected override Expression<Func<EmployeeQualification, Guid>> ImageColumn => x => x.FrontPhoto.ID;
 
     /// <summary>
-    /// A row counts once if any condition holds: no qualified date, expiry before today, or no
+    /// A row counts once if any condition holds: no qualified date, an expiry set and before today, or no
     /// front photo. An expiry of today still passes.
     /// </summary>
     public int NeedsAttention => Items.Count(x =>
-        x.Qualified.IsEmpty() || x.Expiry < DateTime.Today || x.FrontPhotoID == Guid.Empty);
+        x.Qualified.IsEmpty() || (!x.Expiry.IsEmpty() && x.Expiry < DateTime.Today) || x.FrontPhotoID == Guid.Empty);
 }
