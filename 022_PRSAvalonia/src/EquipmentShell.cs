@@ -45,6 +45,8 @@ public class EquipmentShell: Shell<EquipmentModel, Equipment>, IDisposable
     /// all of them.
     /// </summary>
     private CancellationTokenSource _cancellationTokenSource = new();
+
+    private Task? _twoFactorTask;
     
     public void Dispose()
     {
@@ -52,13 +54,15 @@ public class EquipmentShell: Shell<EquipmentModel, Equipment>, IDisposable
         _cancellationTokenSource.Cancel();
     }
     /// <summary>
-    /// Each call starts another polling loop. Loops only end on cancellation or an exception, so
-    /// repeated row changes leave several loops running side by side.
+    /// Starts the polling loop unless one is already running. The loop only ends on cancellation
+    /// or an exception, and reads the current ID on each pass.
     /// </summary>
     protected override void RowChanged()
     {
         base.RowChanged();
-        Task.Run(async () =>
+        if (_twoFactorTask != null && !_twoFactorTask.IsCompleted)
+            return;
+        _twoFactorTask = Task.Run(async () =>
         {
             try
             {
