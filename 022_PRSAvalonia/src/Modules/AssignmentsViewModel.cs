@@ -182,7 +182,8 @@ public partial class AssignmentsViewModel : ModuleViewModel
                     Column = x => x.Description,
                     Alignment = TextAlignment.Left,
                     Width = GridLength.Star
-                });
+                })
+                .EndUpdate();
         }, args =>
         {
             ActivityModel.Refresh(args.Force);
