@@ -23,7 +23,7 @@ public partial class ConsignmentAddItemViewModel : BasePopupViewModel<PurchaseOr
         // a lambda, so SelectedSupplier is read when it is invoked, not here.
         UnreceivedPurchaseOrderItems = new PurchaseOrderItemModel(ViewModelBase.DataAccess,
             () => Filter<Selnoto.Classes.PurchaseOrderItem>.Where(x => x.ReceivedDate).
-                IsEqualTo(DateTime.MinValue).And(x => x.SupplierCode).IsEqualTo(SelectedSupplier.Code), null);
+                IsEqualTo(DateTime.MinValue).And(x => x.SupplierCode).IsEqualTo(SelectedSupplier?.Code), null);
         UnreceivedPurchaseOrderItems.Refresh(true);
     }
 
