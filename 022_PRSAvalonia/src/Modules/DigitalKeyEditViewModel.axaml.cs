@@ -8,7 +8,7 @@ using ObmeLor.Avalonia.Converters;
 
 namespace PRS.Avalonia.Modules
 {
-    public partial class DigitalKeyEditViewModel : CoreViewModel
+    public partial class DigitalKeyEditViewModel
     {
         [ObservableProperty]
         private string _warning;
