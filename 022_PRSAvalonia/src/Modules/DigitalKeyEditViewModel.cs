@@ -87,9 +87,9 @@ public partial class DigitalKeyEditViewModel : ModuleViewModel
                 Contact = dict["contact"];
                 if (Guid.TryParse(dict["id"], out Guid id))
                 {
-                    // Matches the key's stored id against each item's DigitalKey; no match leaves
+                    // Matches the key's stored id against each item's ID; no match leaves
                     // the selection null.
-                    SelectedEquipment = Equipment.Items.FirstOrDefault(x => x.DigitalKey == id);
+                    SelectedEquipment = Equipment.Items.FirstOrDefault(x => x.ID == id);
                 }
             }
         }
