@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace PRS.Avalonia.Modules
 {
-    public partial class EquipmentListViewModel : CoreViewModel
+    public partial class EquipmentListViewModel : ModuleViewModel
     {
         [ObservableProperty]
         private EquipmentModel _equipment;
