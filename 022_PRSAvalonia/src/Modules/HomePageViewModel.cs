@@ -358,8 +358,9 @@ public partial class HomePageViewModel : ViewModelBase
         DoLocationChanged();
 
         // A blocking qualification counts as expired once its expiry plus grace days is before
-        // today. For example, expiry 1 March with 7 grace days blocks from 9 March.
-        var expired = Repositories.MyQualifications.Items.Count(x => x.IsBlocking && x.Expiry.AddDays(x.GracePeriod) < DateTime.Today);
+        // today; one with no expiry never does. For example, expiry 1 March with 7 grace days
+        // blocks from 9 March.
+        var expired = Repositories.MyQualifications.Items.Count(x => x.IsBlocking && x.Expiry != DateTime.MinValue && x.Expiry.AddDays(x.GracePeriod) < DateTime.Today);
         foreach (var avaloniaModule in Modules.Items)
             avaloniaModule.IsEnabled = avaloniaModule == _hr || expired == 0;
 
@@ -477,9 +478,10 @@ public partial class HomePageViewModel : ViewModelBase
         }
         finally
         {
-            // Restores the caller's scan rate and scanning state, and always drops the busy page.
+            // Restores the caller's scan rate and, while the page is still active, its scanning
+            // state, and always drops the busy page.
             PlatformTools.Geolocation.Frequency = scanGap;
-            PlatformTools.Geolocation.Scanning = wasScanning;
+            PlatformTools.Geolocation.Scanning = wasScanning && _fixTimer is not null;
             ShowBusy(null);
         }
     }
