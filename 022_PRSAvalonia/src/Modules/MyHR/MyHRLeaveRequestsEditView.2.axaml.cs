@@ -54,9 +54,10 @@ internal partial class MyHRLeaveRequestsEditViewModel : ModuleViewModel
         // The filter is a lambda, so it reads the shell's entity ID when the model loads, limiting
         // forms to those whose parent is this request.
         var viewmodel = new LeaveRequestFormModel(DataAccess, () => FilterBuilder.IsEqualTo<LeaveRequestForm, Guid>(Filter<LeaveRequestForm>.Where(x => x.Parent.ID), Shell!.Entity.ID));
-        // Forms are loaded before First() is taken; with no attached form, First() has nothing to
-        // return.
+        // Forms are loaded before First() is taken; with no attached form there is nothing to edit,
+        // so the command does nothing.
         viewmodel.Refresh(true);
+        if (!viewmodel.Any()) return;
 
         DigitalFormsHostViewModel<LeaveRequestFormModel, LeaveRequestFormShell, LeaveRequest, LeaveRequestLink, LeaveRequestForm>
             .EditForm(viewmodel, viewmodel.First(), Shell!.Entity)
