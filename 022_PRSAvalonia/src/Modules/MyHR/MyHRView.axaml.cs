@@ -38,7 +38,7 @@ public partial class MyHRViewModel : ModuleViewModel
     {
         // Both repositories must be loaded before the alert badges and the blocking count below
         // read them.
-        Task.WaitAll(
+        await Task.WhenAll(
             Repositories.MyAlerts.RefreshAsync(),
             Repositories.MyQualifications.RefreshAsync()
         );
@@ -50,7 +50,7 @@ public partial class MyHRViewModel : ModuleViewModel
         
         // A qualification blocks only once its expiry plus grace period is before today, e.g.
         // expiry 1st with a 7-day grace still allows access through the 8th.
-        var blocking = Repositories.MyQualifications.Items.Count(x => x.IsBlocking && x.Expiry.AddDays(x.GracePeriod) < DateTime.Today);
+        var blocking = Repositories.MyQualifications.Items.Count(x => x.IsBlocking && x.Expiry != DateTime.MinValue && x.Expiry.AddDays(x.GracePeriod) < DateTime.Today);
 
         foreach (var module in Modules.Items)
         {
