@@ -118,13 +118,13 @@ public static class PdfUtils
     public static PdfDocumentBase RenderToPDF(string filename, Stream stream)
     {
         var extension = Path.GetExtension(filename).ToLower();
+        var start = stream.CanSeek ? stream.Position : 0;
         if(extension == ".pdf") // Allow PDF to take precedence
         {
-            // Every fallback reuses the same stream without rewinding it, so a later attempt reads
-            // from wherever the failed one stopped.
+            // Every fallback reuses the same stream, rewound to where it started before each attempt.
             if(TryRenderPDF(stream, out var doc) 
-               || TryRenderImage(stream, out doc)
-               || TryRenderText(stream, out doc))
+               || (Rewind(stream, start) && TryRenderImage(stream, out doc))
+               || (Rewind(stream, start) && TryRenderText(stream, out doc)))
             {
                 return doc;
             }
@@ -132,17 +132,17 @@ public static class PdfUtils
         else if(extension == ".jpg" || extension == ".jpeg" || extension == ".png" || extension == ".bmp")
         {
             if(TryRenderImage(stream, out var doc)
-               || TryRenderPDF(stream, out doc)
-               || TryRenderText(stream, out doc))
+               || (Rewind(stream, start) && TryRenderPDF(stream, out doc))
+               || (Rewind(stream, start) && TryRenderText(stream, out doc)))
             {
                 return doc;
             }
         }
         else
         {
-            if(TryRenderText(stream, out var doc)
-               || TryRenderImage(stream, out doc)
-               || TryRenderPDF(stream, out doc))
+            if(TryRenderImage(stream, out var doc)
+               || (Rewind(stream, start) && TryRenderPDF(stream, out doc))
+               || (Rewind(stream, start) && TryRenderText(stream, out doc)))
             {
                 return doc;
             }
@@ -150,6 +150,12 @@ public static class PdfUtils
         
         // Reached only when all three attempts fail, including when text rendering itself throws.
         throw new Exception("Could not render file to PDF");
+    }
+
+    private static bool Rewind(Stream stream, long position)
+    {
+        if(stream.CanSeek) stream.Position = position;
+        return true;
     }
 
     /// <summary>
