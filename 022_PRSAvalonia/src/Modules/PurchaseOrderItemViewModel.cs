@@ -263,10 +263,11 @@ public partial class PurchaseOrderItemViewModel : ModuleViewModel
             })});
         });
         
-        // Choosing "No Job" clears the job number but leaves JobID as it was.
+        // Choosing "No Job" clears both the job number and JobID.
         if (job == null)
         {
             Item!.JobNumber = "";
+            Item!.JobID = Guid.Empty;
             Changed();
             return;
         }
