@@ -45,6 +45,7 @@ public partial class SelectProductViewModel : ModuleViewModel
         quantity = Math.Max(0.0, quantity ?? 0);
         
         Item.Quantity += quantity!.Value;
+        Item.LocationID = shell.LocationID;
 
         if (Item.Quantity < Item.ActualQuantity)
         {
