@@ -7,12 +7,12 @@ using ObmeLor.Core;
 
 namespace PRS.Avalonia.Modules;
 
-public partial class SitePickingListsView : ModuleView
+public partial class SitePickingListsView
 {
     
 }
 
-public class SitePickingListsViewModel : ModuleViewModelBase
+public partial class SitePickingListsViewModel
 {
 
     /// <summary>
