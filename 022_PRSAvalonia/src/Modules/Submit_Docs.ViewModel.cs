@@ -112,12 +112,12 @@ namespace PRS.Avalonia.Modules
 
             var ids = selected.ToArray(x => x.DocumentID);
             
-            // Only Data and FileName are loaded, which is all the rendering loop needs. The
+            // Only ID, Data and FileName are loaded, which is all the rendering loop needs. The
             // dictionary is keyed by ID because the query result order is not tied to the
             // selection order.
             var documents = (await Client.QueryAsync<Document>(
                 Filter<Document>.Where(x => x.ID).InList(ids),
-                Columns.None<Document>().Add(x => x.Data).Add(x => x.FileName)))
+                Columns.None<Document>().Add(x => x.ID).Add(x => x.Data).Add(x => x.FileName)))
                 .ToObjects<Document>().ToDictionary(x => x.ID, x => x);
 
             PdfDocument pdf = new PdfDocument();
@@ -279,6 +279,7 @@ namespace PRS.Avalonia.Modules
                 shell.DocumentID = document.ID;
                 await shell.SaveAsync("Created on Mobile Device");
             });
+            ProgressVisible = false;
 
             return true;
         }
