@@ -201,9 +201,10 @@ internal partial class TaskEditViewModel : ModuleViewModel
 
     private async Task<bool> Save()
     {
-        // Copies the edited text back first, because the description box writes to the shell only
-        // when its text differs from the stripped stored value.
-        Shell.Description = KanbanDescription;
+        // Copies the edited text back first, only when it differs from the stripped stored value,
+        // so an unedited formatted description is kept as stored.
+        if (KanbanDescription != CoreUtils.StripHTML(Shell.Description))
+            Shell.Description = KanbanDescription;
         Shell.Save("Saved on Mobile Device");
 
         // Reloads documents and forms and re-strips the description after saving, then recomputes
