@@ -89,12 +89,12 @@ public partial class WarehouseStockTakeEditViewModel : ModuleViewModel
     }
     
     /// <summary>
-    /// The product is fetched at most once and then cached in Product. Later calls return the
-    /// cached value even when a different productID is passed in.
+    /// The product is fetched and then cached in Product. Later calls return the cached value
+    /// while the same productID is passed in.
     /// </summary>
     private async Task<ProductShell?> GetProduct(Guid productID)
     {
-        if (Product != null)
+        if (Product != null && Product.ID == productID)
             return Product;
         
         var products = new ProductModel(
@@ -152,14 +152,23 @@ public partial class WarehouseStockTakeEditViewModel : ModuleViewModel
         };
         
         // The document record is first saved without its data, which gives it an ID and a CRC. The
-        // data is then attached and uploaded again in the background, without awaiting it, so the
-        // UI is not held up. Any failure in that upload goes unobserved.
+        // data is then attached and uploaded again. A failure in that upload is reported and no
+        // image is linked.
         await Client.SaveAsync(idocument, "Created on Mobile Device");
         idocument.Data = document.Data;
-        Task.Run(() => Client.Save(idocument, ""));
+        try
+        {
+            await Client.SaveAsync(idocument, "");
+        }
+        catch (Exception e)
+        {
+            PlatformTools.Logger.LogExceptionMessage(e, "");
+            await MessageDialog.ShowError(e);
+            return false;
+        }
         
         // The image bytes are put into the parents' image caches under the new ID, so they can be
-        // displayed before the background upload has finished.
+        // displayed without being downloaded again.
         product.Parent.Images[idocument.ID] = document.Data;
         product.ImageID = idocument.ID;
         product.Save("Updated Image from Stocktake Module");
@@ -233,8 +242,7 @@ public partial class WarehouseStockTakeEditViewModel : ModuleViewModel
         if (result?.FirstOrDefault() is not { } prs)
             return;
 
-        // Once Product is cached, GetProduct returns the cached product instead of the one that
-        // was just picked.
+        // GetProduct returns the cached product only when it is the one that was just picked.
         var product = await GetProduct(prs.ID);
             
         if (product is null)
