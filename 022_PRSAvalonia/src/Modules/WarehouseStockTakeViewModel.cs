@@ -344,8 +344,8 @@ public partial class WarehouseStockTakeViewModel : ModuleViewModel
         ProgressVisible = true;
 
         // The document record is first saved with empty Data to get an ID quickly, with the CRC
-        // taken from the real bytes. The full data is then saved in the background, not awaited,
-        // while the batch link is saved.
+        // taken from the real bytes. The full data is then saved and awaited before the batch link
+        // is saved.
         Document document = new Document()
         {
             FileName = source.FileName,
@@ -356,7 +356,17 @@ public partial class WarehouseStockTakeViewModel : ModuleViewModel
 
         await Client.SaveAsync(document, "Created on Mobile Device");
         document.Data = source.Data;
-        Task.Run(() => Client.Save(document, ""));
+        try
+        {
+            await Client.SaveAsync(document, "");
+        }
+        catch (Exception e)
+        {
+            PlatformTools.Logger.LogExceptionMessage(e);
+            await MessageDialog.ShowError(e);
+            ProgressVisible = false;
+            return false;
+        }
         
         item.DocumentID = document.ID;
         var batch = await GetBatch();
