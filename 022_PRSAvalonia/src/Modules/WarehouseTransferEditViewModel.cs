@@ -175,9 +175,8 @@ public partial class WarehouseTransferEditViewModel : ModuleViewModel
         if (allocation.ID != Guid.Empty)
         {
             if (!Security.IsAllowed<CanEditAllocatedJobRequisitions>()) return;
-            // Allocated quantities are not capped by Maximum when raised, only kept from going
-            // negative.
-            allocation.Quantity = Math.Max((allocation.Quantity + 1), 0);
+            // Allocated quantities are capped by Maximum when raised.
+            allocation.Quantity = Math.Min((allocation.Quantity + 1), allocation.Maximum);
             return;
         }
         // Unallocated stock is capped at Maximum, which is Double.MaxValue for an empty ID.
