@@ -146,7 +146,6 @@ public partial class WarehouseTransferViewModel : ModuleViewModel
                     return;
                 case ConfirmChangesResult.Save:
                     SaveBatch();
-                    Navigation.Back();
                     break;
                 default:
                     Navigation.Back();
@@ -307,18 +306,14 @@ public partial class WarehouseTransferViewModel : ModuleViewModel
 
                 }
                 // An allocation the holding does not have yet is added as a copy. The copy starts
-                // from the moved quantity, then takes the same adjustment. At the source 4 becomes
-                // 0, and at the target it becomes 8.
+                // from the moved quantity. At the source it is taken off, so 4 becomes 0, and at
+                // the target it stays 4.
                 if (found)
                 {
                     var copy = CopyAlloc(allocation);
                     if (holding.LocationID == transaction.Source.LocationID)
                     {
                         copy.Quantity -= allocation.Quantity;
-                    }
-                    else
-                    {
-                        copy.Quantity += allocation.Quantity;
                     }
                     holdingAlloc.Add(copy);
                 }
@@ -375,7 +370,7 @@ public partial class WarehouseTransferViewModel : ModuleViewModel
             }
             
             if (holdings == null || location == null)
-                return;
+                continue;
 
             // Product and size come from the transaction. Location, style and job come from the
             // side being checked, because they can differ between source and target.
