@@ -14,11 +14,11 @@ public class ProductInstanceModel : CoreRepository<ProductInstanceModel, Product
 
 /// <summary>
 /// Dimension and cost values are read-only and come from the instance's Dimensions record;
-/// ProductID here is a plain auto-property, separate from the mapped "ProductID" column.
+/// ProductID is read from the mapped "ProductID" column.
 /// </summary>
 public class ProductInstanceShell : Shell<ProductInstanceModel, ProductInstance>
 {
-    public Guid ProductID { get; set; }
+    public Guid ProductID => Get<Guid>("ProductID");
 
     public double Height => Get<double>("Height");
     public double Length => Get<double>("Length");
