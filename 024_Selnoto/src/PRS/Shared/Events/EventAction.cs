@@ -27,7 +27,7 @@ public class ScriptSaveEventAction<T> : IEventAction<SaveEvent<T>> where T: Enti
             if (_scriptDocument == null && Script != null)
             {
                 _scriptDocument = new ScriptDocument(Script);
-                // Result is cleared before compiling so a run that leaves it unset returns null.
+                // Result is cleared before compiling and again before each run, so a run that leaves it unset returns null.
                 _scriptDocument.SetValue("Result", null);
                 _scriptDocument.Compile();
             }
@@ -100,6 +100,7 @@ public class Module
         // save-event model.
         var evDataModel = dataModel.RootModel<SaveEventDataModel<T>>();
 
+        ScriptDocument.SetValue("Result", null);
         // Result is only returned when Execute reports true.
         if (ScriptDocument.Execute("Module", "Execute", new object[] { evDataModel }))
             return ScriptDocument.GetValue("Result");
