@@ -451,10 +451,10 @@ public static class EventUtils
                 if (now >= ev.Properties.NextSchedule)
                 {
                     // Missed periods are skipped, not caught up: the event fires once and
-                    // NextSchedule moves past now. With a Frequency of 0 or less this loop never
-                    // ends.
+                    // NextSchedule moves past now. A Frequency of 0 or less advances by one
+                    // period, here and for months and years.
                     while (now >= ev.Properties.NextSchedule)
-                        ev.Properties.NextSchedule += TimeSpan.FromDays(7 * ev.Properties.Frequency);
+                        ev.Properties.NextSchedule += TimeSpan.FromDays(7 * Math.Max(1, ev.Properties.Frequency));
                     return true;
                 }
 
@@ -463,7 +463,7 @@ public static class EventUtils
                 if (now >= ev.Properties.NextSchedule)
                 {
                     while (now >= ev.Properties.NextSchedule)
-                        ev.Properties.NextSchedule = ev.Properties.NextSchedule.AddMonths(ev.Properties.Frequency);
+                        ev.Properties.NextSchedule = ev.Properties.NextSchedule.AddMonths(Math.Max(1, ev.Properties.Frequency));
                     return true;
                 }
 
@@ -472,7 +472,7 @@ public static class EventUtils
                 if (now >= ev.Properties.NextSchedule)
                 {
                     while (now >= ev.Properties.NextSchedule)
-                        ev.Properties.NextSchedule = ev.Properties.NextSchedule.AddYears(ev.Properties.Frequency);
+                        ev.Properties.NextSchedule = ev.Properties.NextSchedule.AddYears(Math.Max(1, ev.Properties.Frequency));
                     return true;
                 }
                 return false;
