@@ -476,11 +476,11 @@ namespace PRSStores.AssignmentCosting
             // Put in remaining last block
             var finalBlock = result[^1];
             var final = mbCurTimeSheetBlock(ref state);
-            if (final is not null)
+            if (final is not null && final.IsPaid && finalBlock.Finish >= final.Start)
             {
-                // The last block that was placed is stretched to the end of whatever timesheet
-                // block the cursor stopped in. Unused paid time at the end is therefore credited
-                // to the last job.
+                // The last block that was placed is stretched to the end of the paid timesheet
+                // block the cursor stopped in, when that block adjoins it. Unused paid time at the
+                // end is therefore credited to the last job.
                 finalBlock.Finish = final.Finish;
                 mbNextTimeSheetBlock(ref state);
             }
