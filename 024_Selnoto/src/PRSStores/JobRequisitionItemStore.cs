@@ -19,7 +19,7 @@ namespace PRSStores
             
             // Only runs when the Cancelled value changed in this save; other edits leave stock
             // untouched.
-            if (!entity.HasOriginalValue(x => x.Cancelled)) return;
+            if (!entity.HasOriginalValue(x => x.Cancelled) || entity.Cancelled == DateTime.MinValue) return;
             
             // requisition is being cancelled, so need to reverse all stock movements
             CancelMovements(entity);
