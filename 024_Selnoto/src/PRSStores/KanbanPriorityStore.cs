@@ -38,7 +38,7 @@ namespace PRSStores
             else
             {
                 // Require at least one KanbanPriority that IsDefault otherwise the kanban system can't function
-                if (!Provider.Query<KanbanPriority>(new Filter<KanbanPriority>().All(), null).Rows.Any(x => x.Get<bool>("IsDefault", true)))
+                if (!Provider.Query<KanbanPriority>(new Filter<KanbanPriority>().All(), null).Rows.Any(x => x.Get<Guid>("ID", true) != entity.ID && x.Get<bool>("IsDefault", true)))
                 {
                     entity.IsDefault = true;
                 }
