@@ -107,7 +107,7 @@ namespace PRSStores
 
         /// <summary>
         /// Only sort orders built on a member expression carry over; any other expression yields
-        /// null and drops that level and its thens. Property names are not remapped here.
+        /// null and drops that level and its thens. Property names are remapped as for filters.
         /// </summary>
         private SortOrder<TNew>? ConvertSortOrder(SortOrder<T>? sortOrder)
         {
@@ -116,7 +116,8 @@ namespace PRSStores
             if (!sortOrder.Expression.TryFindMemberExpression(out var memberExpression))
                 return null;
 
-            var newSortOrder = new SortOrder<TNew>(CoreUtils.GetFullPropertyName(memberExpression, "/"), sortOrder.Direction);
+            var propertyName = CoreUtils.GetFullPropertyName(memberExpression, ".");
+            var newSortOrder = new SortOrder<TNew>(GetReplacementProperty(DatabaseSchema.Property(typeof(T), propertyName)!) ?? propertyName, sortOrder.Direction);
             foreach (var then in sortOrder.Thens)
             {
                 var newThen = ConvertSortOrder(then);
