@@ -30,7 +30,7 @@ public class ActivityStore : BaseStore<Activity>
         if (activities.Any())
         {
             // Finds job scopes with no link yet for the listed activities, then builds one link
-            // per scope for every entity passed in, not only the ones now flagged.
+            // per scope for each activity now flagged.
             var jobscopeactivity =
                 Provider.Query<JobScope>(FilterBuilder.NotInQuery<JobScope, Guid, JobScopeActivity>(
                             Filter<JobScope>.Where(x => x.ID), 
@@ -40,7 +40,7 @@ public class ActivityStore : BaseStore<Activity>
                         , Columns.None<JobScope>().Add(x => x.ID)
                                 .Add(x => x.Job.ID))
                     .Rows.SelectMany(
-                        r => _activities.Select(
+                        r => activities.Select(
                             e => new JobScopeActivity
                             {
                                 Job = { ID = r.Get<JobScope,Guid>(x => x.Job.ID, true) },
