@@ -65,7 +65,7 @@ internal class EmailStore : BaseStore<Email>
         mailer.SMTPUserName = user.SMTPUserName;
         mailer.SMTPPassword = user.SMTPPassword;
 
-        // When the connection fails the message is silently dropped.
+        // When the connection fails an error is raised so the save does not report success.
         if (mailer.Connect())
         {
             var msg = mailer.CreateMessage();
@@ -76,6 +76,10 @@ internal class EmailStore : BaseStore<Email>
             msg.Body = entity.Message;
 
             mailer.SendMessage(msg);
+        }
+        else
+        {
+            throw new InvalidOperationException("Unable to connect to the mailbox; the e-mail was not sent.");
         }
     }
 
