@@ -51,7 +51,7 @@ namespace Selnoto.Stores
                 .Rows.Select(r =>
                     new KeyValuePair<string, Guid>(r.Get<GPSTracker, string>(c => c.DeviceID, true),
                         r.Get<GPSTracker, Guid>(c => c.ID, true))
-                ));
+                ).DistinctBy(kv => kv.Key));
         }
 
         private static void ReloadAddresses(Guid[] ids)
