@@ -30,10 +30,12 @@ namespace Selnoto.Stores
         }
 
         /// <summary>
-        /// Delivery item creation reads the setout description and the template code from these
-        /// columns.
+        /// Delivery item creation reads the packet's own fields, the setout number, job and
+        /// description, and the template code from these columns.
         /// </summary>
-        private static Columns<ManufacturingPacket> DeliveryItemColumns => new Columns<ManufacturingPacket>()
+        private static Columns<ManufacturingPacket> DeliveryItemColumns => Columns.Local<ManufacturingPacket>()
+                .Add(x => x.Setout.Number)
+                .Add(x => x.Setout.Job.ID)
                 .Add(x => x.Setout.Description)
                 .Add(x => x.ManufacturingTemplate.Code);
 
