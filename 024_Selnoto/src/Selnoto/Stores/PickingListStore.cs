@@ -357,7 +357,7 @@ namespace Selnoto.Stores
                     // transferred in first; a negative holding counts as zero. Example:
                     // ActualQuantity 10 with 4 on hand gives outstanding 6 and leaves iQty at 4.
                     var outstanding = iQty - Math.Max(0, stockonhand);
-                    iQty = stockonhand;
+                    iQty = Math.Max(0, stockonhand);
 
                     // internal transfer to the chosen style and btach
                     var tfissue = CreateStockMovement(
