@@ -36,6 +36,9 @@ public class RpcClientSocketTransport : RpcClientTransport, IDisposable
 
     private ManualResetEventSlim openEvent = new ManualResetEventSlim();
 
+    private readonly object _claimLock = new object();
+    private CancellationToken _claimedBy;
+
     private WebSocket CreateSocket(string url, bool secure, CancellationToken ct)
     {
         WebSocket socket = null;
@@ -89,6 +92,19 @@ public class RpcClientSocketTransport : RpcClientTransport, IDisposable
             {
                 socket.Dispose();
                 return null;
+            }
+
+            lock (_claimLock)
+            {
+                if (ct.IsCancellationRequested || ct == _claimedBy)
+                {
+                    socket.MessageReceived -= Client_MessageReceived;
+                    socket.DataReceived -= Client_DataReceived;
+                    socket.Close();
+                    socket.Dispose();
+                    return null;
+                }
+                _claimedBy = ct;
             }
             
             socket.Opened -= OnOpen;
