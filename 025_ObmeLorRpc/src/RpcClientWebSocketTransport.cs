@@ -32,6 +32,7 @@ public class RpcClientWebSocketTransport : RpcClientTransport, IDisposable
     private ClientWebSocket? _socket;
     private CancellationTokenSource? _readCts;
     private Task? _readTask;
+    private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
     
     public RpcClientWebSocketTransport(string host, int port, bool secure = false)
     {
@@ -201,8 +202,16 @@ public class RpcClientWebSocketTransport : RpcClientTransport, IDisposable
 
         try
         {
-            // Each RPC message is its own binary frame, so EndOfMessage is always true.
-            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, ct).ConfigureAwait(false);
+            await _sendLock.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                // Each RPC message is its own binary frame, so EndOfMessage is always true.
+                await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, ct).ConfigureAwait(false);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
         catch (Exception e)
         {
