@@ -149,6 +149,7 @@ namespace System.Windows.Forms
             owner.OnItemCheck(new ItemCheckEventArgs(owner.Items.IndexOfItem(this), BoolToCheckState(value), BoolToCheckState(isChecked)));
 
             RaiseAndSetIfChanged(ref isChecked, value);
+            owner.ClearCheckedItems();
           }
         }
       }
@@ -315,11 +316,10 @@ namespace System.Windows.Forms
       /// </summary>
       public int IndexOf(object obj)
       {
-        // Compares with == on object, which is reference equality. A separately boxed equal number
-        // or a distinct equal string is not found.
+        // Compares with Equals, so a separately boxed equal number or a distinct equal string is found.
         for (int i = 0; i < Count; i++)
         {
-          if (this[i] == obj)
+          if (Equals(this[i], obj))
             return i;
         }
 
