@@ -831,15 +831,21 @@ namespace System.Windows.Forms
         // The back buffer must stay locked while GDI+ writes into it. The dirty rect marks the
         // whole area for WPF to pick up on unlock.
         writeableBitmap.Lock();
-        using (Graphics graphics = Graphics.FromImage(bitmapBuffer))
+        try
         {
-          PaintEventArgs e = new PaintEventArgs(graphics, new Rectangle(0, 0, bitmapBuffer.Width, bitmapBuffer.Height));
-          OnPaintBackground(e);
-          OnPaint(e);
-        }
+          using (Graphics graphics = Graphics.FromImage(bitmapBuffer))
+          {
+            PaintEventArgs e = new PaintEventArgs(graphics, new Rectangle(0, 0, bitmapBuffer.Width, bitmapBuffer.Height));
+            OnPaintBackground(e);
+            OnPaint(e);
+          }
 
-        writeableBitmap.AddDirtyRect(new Int32Rect(0, 0, Width, Height));
-        writeableBitmap.Unlock();
+          writeableBitmap.AddDirtyRect(new Int32Rect(0, 0, Width, Height));
+        }
+        finally
+        {
+          writeableBitmap.Unlock();
+        }
 
         // Under right-to-left flow WPF mirrors the element, so the image is flipped back
         // horizontally around its width to show unmirrored.
