@@ -78,6 +78,10 @@ namespace System.Windows.Forms
           grid.AutoGenerateColumns = Columns.Count == 0;
           grid.ItemsSource = dataSource as IEnumerable;
         }
+        else if (dataSource == null)
+        {
+          grid.ItemsSource = itemsSource;
+        }
       }
     }
 
@@ -301,7 +305,8 @@ namespace System.Windows.Forms
         if (!isCommit)
         {
           isCommit = true;
-          grid.CommitEdit(Controls.DataGridEditingUnit.Row, true);
+          if (e.EditAction == Controls.DataGridEditAction.Commit)
+            grid.CommitEdit(Controls.DataGridEditingUnit.Row, true);
           DoCellEndEdit(e.Column.DisplayIndex, e.Row.GetIndex());
           isCommit = false;
         }
