@@ -55,7 +55,7 @@ namespace System.Windows.Forms
 
     public int Width
     {
-      get { return (int)column.Width.Value; }
+      get { return Owner == null ? (int)column.Width.Value : (int)Math.Round(column.Width.Value * Owner.DpiScale); }
       set
       {
         // Converts device pixels to WPF device-independent units using the owner's DPI scale. At
