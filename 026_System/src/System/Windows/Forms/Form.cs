@@ -65,7 +65,7 @@ namespace System.Windows.Forms
                 {
                     // Inside Closing the window is already on its way out, and calling Close again
                     // there would re-enter the close sequence.
-                    if (!isClosing)
+                    if (!isClosing && isModal && window.IsVisible)
                         window.Close();
                 }
             }
