@@ -77,8 +77,9 @@ namespace System.Windows.Forms
             set
             {
                 // The platform control refuses a new ItemsSource while Items has direct entries,
-                // so they are cleared first.
-                control.Items.Clear();
+                // so they are cleared first when no source is bound.
+                if (control.ItemsSource == null)
+                    control.Items.Clear();
                 // A value that is not enumerable becomes null and unbinds the list.
                 control.ItemsSource = value as IEnumerable;
             }
