@@ -103,6 +103,8 @@ namespace System.Windows.Forms
         // add still see it without an owner.
         base.Add(item);
         item.SetOwner(owner);
+        if (item.Selected)
+          owner.DoItemSelect(item);
         return item;
       }
 
@@ -658,7 +660,7 @@ namespace System.Windows.Forms
         "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' " +
             "xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>" +
             "<StackPanel Orientation=\"Horizontal\" Margin=\"2,1,2,1\">" +
-            "<Image Source=\"{Binding ImageSource}\" Width=\"{Binding ImageSourceWidth}\" Height=\"{Binding ImageSourceHeight}\" Margin=\"0,0,4,0\"/>" +
+            "<Image x:Name=\"PART_Image\" Source=\"{Binding ImageSource}\" Width=\"{Binding ImageSourceWidth}\" Height=\"{Binding ImageSourceHeight}\" Margin=\"0,0,4,0\"/>" +
             "<TextBlock x:Name=\"PART_TextBlock\" Text=\"{Binding SubItems[0].Text}\" VerticalAlignment=\"Center\"/>" +
             "</StackPanel></DataTemplate>");
 
