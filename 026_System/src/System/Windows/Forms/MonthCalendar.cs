@@ -163,11 +163,15 @@ namespace System.Windows.Forms
     /// </summary>
     private void UpdateSelectionRange()
     {
-      control.SelectedDates.Clear();
       var newStart = SelectionStart;
       var newEnd = SelectionEnd;
+      control.SelectedDates.Clear();
+      // Clear raises the change handler, which overwrites the backing fields; they are put back so
+      // that setting the other end next still sees this requested value.
+      selectionStart = newStart;
+      selectionEnd = newEnd;
       if (newStart >= MinDate && newStart <= MaxDate && newEnd >= MinDate && newEnd <= MaxDate && newStart <= newEnd)
-        control.SelectedDates.AddRange(SelectionStart, SelectionEnd);
+        control.SelectedDates.AddRange(newStart, newEnd);
 
     }
 
