@@ -75,6 +75,17 @@ public class DynamicImportMappingGrid : DynamicGrid<ImportMapping>
 
     protected override void Reload(Filters<ImportMapping> criteria, Columns<ImportMapping> columns, ref SortOrder<ImportMapping> sort, CancellationToken token, Action<CoreTable, Exception?> action)
     {
+        // Clears any field that the current file's header no longer has, so stale mappings are not
+        // shown as matched.
+        foreach (var item in Items)
+        {
+            if (!CoreUtils.IsNullOrWhiteSpace(item.Field) &&
+                !CoreUtils.Contains(ImportFieldGenerator.Fields, item.Field))
+            {
+                item.Field = "";
+            }
+        }
+
         var table = new CoreTable();
         table.LoadColumns(typeof(ImportMapping));
 
@@ -88,17 +99,6 @@ public class DynamicImportMappingGrid : DynamicGrid<ImportMapping>
         else
         {
             table.LoadRows(Items);
-        }
-
-        // Clears any field that the current file's header no longer has, so stale mappings are not
-        // shown as matched.
-        foreach (var item in Items)
-        {
-            if (!CoreUtils.IsNullOrWhiteSpace(item.Field) &&
-                !CoreUtils.Contains(ImportFieldGenerator.Fields, item.Field))
-            {
-                item.Field = "";
-            }
         }
 
         action(table, null);
