@@ -35,6 +35,20 @@ public class MailTests
     }
 
     [Fact]
+    public void IMAPMailReadFromTheServerKeepsItsTextAndAttachmentsWhenEdited()
+    {
+        var builder = new BodyBuilder { TextBody = "Please find the invoice attached." };
+        builder.Attachments.Add("Invoice 42.pdf", new byte[] { 1, 2, 3 });
+        var mime = new MimeMessage { Body = builder.ToMessageBody() };
+        var message = new IMAPMailMessage(null!, MailKit.UniqueId.MinValue, mime);
+        Assert.Equal(("Please find the invoice attached.", false), (message.Body, message.IsHTML));
+
+        message.Body = "Invoice 42 attached.";
+        Assert.Equal("Invoice 42 attached.", mime.TextBody);
+        Assert.Equal("Invoice 42.pdf", ((MimePart)mime.Attachments.Single()).FileName);
+    }
+
+    [Fact]
     public void ExchangeMailerFillsANewMailAndReportsWhatTheServerRefuses()
     {
         // No Exchange server can be reached here: the sign-in check fails, and so does a send.
