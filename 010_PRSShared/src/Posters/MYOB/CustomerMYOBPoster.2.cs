@@ -287,7 +287,7 @@ namespace PRS.Shared.Posters.MYOB
                             codes.Add(customer.Code);
 
                             customer.Name = myobCustomer.CompanyName;
-                            customer.ABN = myobCustomer.SellingDetails.ABN;
+                            customer.ABN = myobCustomer.SellingDetails?.ABN ?? "";
 
                             if (myobCustomer.Addresses is not null)
                             {
