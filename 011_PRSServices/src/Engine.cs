@@ -457,7 +457,7 @@ public class Listener<THandler, TProperties>
                     // Certificate is about to expire, dump certificate under the assumption that at 00:00 expiry of the cert, we expect to find a good cert on disk that is valid
                     CertificateRefreshTimer?.Stop();
 
-                    CertificateHaltTimer = new System.Timers.Timer(expiryTS.TotalMilliseconds);
+                    CertificateHaltTimer = new System.Timers.Timer(Math.Max(expiryTS.TotalMilliseconds, 1));
                     CertificateHaltTimer.Elapsed += HTTPS_Halt_Elapsed;
                     CertificateHaltTimer.AutoReset = false;
                     CertificateHaltTimer.Start();
