@@ -89,6 +89,24 @@ public class WebTests
     }
 
     /// <summary>
+    /// A public document that is neither a pdf nor an image is served as a download, not as a pdf.
+    /// </summary>
+    [Fact]
+    public void DocumentIsServedWithItsOwnType()
+    {
+        var document = Guid.NewGuid();
+        RunWeb([typeof(User), typeof(Document)],
+            [("INSERT INTO [Document] ([ID], [FileName], [Data]) VALUES (@0, 'notes.txt', X'6869')", [document])],
+            http =>
+            {
+                var response = http.GetAsync($"/document?id={document}").Result;
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("application/octet-stream", response.Content.Headers.ContentType!.MediaType);
+                Assert.Equal("hi", response.Content.ReadAsStringAsync().Result);
+            });
+    }
+
+    /// <summary>
     /// A user signed in to the Web engine submits a task's form: a body without the required field
     /// is refused; a full one reaches the KanbanForm store's save (its SaveBefore script hook sees
     /// it) with the generated form data and the user's completion stamp, and the unlicensed,
