@@ -1398,9 +1398,13 @@ namespace ObmeLor.DynamicGrid
             foreach (var column in columns)
             {
                 var filter = Parent.GetColumnFilter(column);
-                // Handlers are added on each rebuild and never removed here, so a filter reused
-                // across rebuilds gets one handler per rebuild.
-                if (filter != null) filter.FilterChanged += Filter_FilterChanged;
+                // The handler is removed before it is added, so a filter reused across rebuilds
+                // keeps a single subscription.
+                if (filter != null)
+                {
+                    filter.FilterChanged -= Filter_FilterChanged;
+                    filter.FilterChanged += Filter_FilterChanged;
+                }
 
                 if (column is DynamicActionColumn actionColumn)
                 {
