@@ -78,7 +78,8 @@ public class DynamicGridCodeColumn : DynamicGridEditorColumn<CodeEditor, GridTem
                     textbox.Tag = true;
                 };
                 // Text changes that arrive while Tag is exactly false get the whole text selected,
-                // so the next keystroke replaces it; a null Tag never triggers this.
+                // so the next keystroke replaces it; Tag starts false, so the first text is.
+                textbox.Tag = false;
                 textbox.TextChanged += (sender, args) =>
                 {
                     if (Object.Equals(textbox.Tag, false))
