@@ -306,12 +306,19 @@ public class EquipmentModulesTests
         await Client.Back(equipment);
 
         // A key in range that advertises the equipment's ID beside the key service is listed under the equipment's code.
-        BLE.InRange.Add(new BLEDevice("EE:FF", "Key 1", [1], new BLEService(PlatformTools.DigitalKeyServiceId), new BLEService(Client.EquipmentID)));
+        var config = new BLECharacteristic(PlatformTools.DigitalKeyConfigId, System.Text.Encoding.UTF8.GetBytes(
+            $$"""{"name":"EQ1","warning":"","contact":"","id":"{{Client.EquipmentID}}"}"""));
+        BLE.InRange.Add(new BLEDevice("EE:FF", "Key 1", [1], new BLEService(PlatformTools.DigitalKeyServiceId, config), new BLEService(Client.EquipmentID)));
         var keys = await Client.Open<DigitalKeyListViewModel>(equipment.Modules, "Digital Keys");
         await Client.Until(() => keys.Keys?.Length > 0);
         Assert.Equal(("EQ1", "Cordless drill"), (Assert.Single(keys.Keys).Code, keys.Keys[0].Description));
         await Client.Until(() => Client.View(keys)!.GetVisualDescendants().OfType<Label>().Any(x => Equals(x.Content, "EQ1")));
         Assert.Contains(Client.View(keys)!.GetVisualDescendants().OfType<Label>(), x => Equals(x.Content, "EQ1"));
+        // Configuring it shows the equipment that the key's stored settings name.
+        await Client.Until(() => Client.Current is DigitalKeyEditViewModel, () => keys.ConfigureCommand.Execute(keys.Keys[0]));
+        var edit = Assert.IsType<DigitalKeyEditViewModel>(Client.Current);
+        await Client.Until(() => edit.SelectedEquipment is not null);
+        Assert.Equal("EQ1", edit.SelectedEquipment?.Code);
     }
 }
 
