@@ -12,8 +12,8 @@ public class ScriptScheduledEventAction: IEventAction<ScheduledEvent>
     private string? _script;
     
     /// <summary>
-    /// Result is seeded as null before compiling, so GetValue("Result") has a value even if the
-    /// script never sets it.
+    /// Result is seeded as null before compiling and again before each run, so GetValue("Result")
+    /// has a value even if the script never sets it.
     /// </summary>
     private ScriptDocument? ScriptDocument       
     {
@@ -76,6 +76,7 @@ public class Module
         // Scripts are written against ScheduledEventDataModel, so the root model is passed rather
         // than the wrapper given here.
         var root = dataModel.RootModel<ScheduledEventDataModel>();
+        ScriptDocument.SetValue("Result", null);
         if (ScriptDocument.Execute("Module", "Execute", new object[] {root}))
         {
             return ScriptDocument.GetValue("Result");
