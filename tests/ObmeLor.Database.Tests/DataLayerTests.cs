@@ -109,6 +109,16 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void StoresStartWhenTwoTrackersShareADeviceID()
+    {
+        // The GPS store's Init reads every tracker into its device cache at start.
+        foreach (var id in new[] { Guid.NewGuid(), Guid.NewGuid() })
+            database.Insert("INSERT INTO [GPSTracker] ([ID], [DeviceID]) VALUES (@id, 'TRACKER-1')", ("@id", id.ToString()));
+
+        DbFactory.InitStores();
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
