@@ -119,6 +119,18 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void UnsettingTheOnlyDefaultKanbanPriorityKeepsItDefault()
+    {
+        database.Insert("INSERT INTO [KanbanPriority] ([ID], [IsDefault]) VALUES (@id, 1)", ("@id", Guid.NewGuid().ToString()));
+        var client = ClientFactory.CreateClient<KanbanPriority>();
+        var priority = client.Query(null, null, null).ToObjects<KanbanPriority>().Single();
+        priority.IsDefault = false;
+
+        Assert.Throws<DbLockedException>(() => client.Save(priority, ""));
+        Assert.True(priority.IsDefault);
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
