@@ -82,6 +82,24 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void ARenamedEntitySortsByAFieldOfItsRenamedLink()
+    {
+        foreach (var number in new[] { 1, 2 })
+        {
+            var list = Guid.NewGuid().ToString();
+            database.Insert("INSERT INTO [PickingList] ([ID], [Number]) VALUES (@id, @number)", ("@id", list), ("@number", number));
+            database.Insert("INSERT INTO [PickingListItem] ([ID], [PickingList.ID]) VALUES (@id, @list)", ("@id", Guid.NewGuid().ToString()), ("@list", list));
+        }
+
+        // RequisitionItem is served from PickingListItem, its Requisition link from PickingList.
+        var items = ClientFactory.CreateClient<RequisitionItem>().Query(null,
+            Columns.None<RequisitionItem>().Add(x => x.Requisition.Number),
+            new SortOrder<RequisitionItem>(x => x.Requisition.Number, SortDirection.Descending)).ToObjects<RequisitionItem>();
+
+        Assert.Equal([2, 1], items.Select(x => x.Requisition.Number));
+    }
+
+    [Fact]
     public void AGetterOnlyOverrideOfCreatedKeepsItsStoredColumn()
     {
         // Notification overrides Created only to show it read-only on its form; the value is still stored.
