@@ -310,15 +310,17 @@ namespace PrivaTor
             public static PdfDocumentBase RenderToPDF(string filename, Stream stream)
             {
                 var extension = Path.GetExtension(filename).ToLower();
+                // Each attempt after the first starts again from where the stream started.
+                var start = stream.CanSeek ? stream.Position : 0;
                 switch (extension)
                 {
                     case ".pdf":
                         {
                             if (TryRenderPDF(stream, out var doc))
                                 return doc;
-                            if (TryRenderImage(stream, out doc))
+                            if (Rewind(stream, start) && TryRenderImage(stream, out doc))
                                 return doc;
-                            if (TryRenderText(stream, out doc)) 
+                            if (Rewind(stream, start) && TryRenderText(stream, out doc)) 
                                 return doc;
                         }
                         break;
@@ -330,9 +332,9 @@ namespace PrivaTor
                         {
                             if (TryRenderImage(stream, out var doc))
                                 return doc;
-                            if (TryRenderPDF(stream, out doc)) 
+                            if (Rewind(stream, start) && TryRenderPDF(stream, out doc)) 
                                 return doc;
-                            if (TryRenderText(stream, out doc)) 
+                            if (Rewind(stream, start) && TryRenderText(stream, out doc)) 
                                 return doc;
                         }
                         break;
@@ -341,9 +343,9 @@ namespace PrivaTor
                         {
                             if (TryRenderImage(stream, out var doc))
                                 return doc;
-                            if (TryRenderPDF(stream, out doc)) 
+                            if (Rewind(stream, start) && TryRenderPDF(stream, out doc)) 
                                 return doc;
-                            if (TryRenderText(stream, out doc)) 
+                            if (Rewind(stream, start) && TryRenderText(stream, out doc)) 
                                 return doc;
                         }
                         break;
@@ -351,6 +353,13 @@ namespace PrivaTor
                 throw new Exception("Could not render file to PDF");
             }
             
+            private static bool Rewind(Stream stream, long position)
+            {
+                if (stream.CanSeek)
+                    stream.Position = position;
+                return true;
+            }
+
             public static PdfDocumentBase RenderToPDF(string filename)
             {
                 var stream = new MemoryStream(File.ReadAllBytes(filename));
