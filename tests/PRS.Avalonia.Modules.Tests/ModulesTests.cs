@@ -27,8 +27,9 @@ namespace PRS.Avalonia.Modules.Tests;
 /// The client as Program.Main starts it, signed in through Settings and Login to one server for the
 /// assembly (DbFactory and ClientFactory are static): a SQLite database with no licence, so
 /// read-only, whose user, that user's employee, one assignment for today, one product held in a
-/// warehouse bay, a second empty bay, one piece of equipment and one qualification of the employee's
-/// that is not yet qualified are written into the file before the server starts. Modules are opened
+/// warehouse bay, a second empty bay, one piece of equipment and one blocking qualification of the
+/// employee's that is not yet qualified and has no expiry are written into the file before the server
+/// starts. Modules are opened
 /// by tapping their Home tiles.
 /// </summary>
 public static class Client
@@ -77,7 +78,9 @@ public static class Client
             TestServer.Execute(connection, "INSERT INTO [StockMovement] ([ID], [Product.ID], [Location.ID], [Received], [Issued], [Date], [Type], [Employee.ID], [Dimensions.Value], [Dimensions.Quantity]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
                 Guid.NewGuid().ToString(), productID, bayID, 5, 0, DateTime.Today, "Receive", EmployeeID.ToString(), 1, 1);
             TestServer.Execute(connection, "INSERT INTO [Equipment] ([ID], [Code], [Description]) VALUES (@p0, @p1, @p2)", EquipmentID.ToString(), "EQ1", "Cordless drill");
-            TestServer.Execute(connection, "INSERT INTO [EmployeeQualification] ([ID], [Employee.ID]) VALUES (@p0, @p1)", Guid.NewGuid().ToString(), EmployeeID.ToString());
+            var qualificationID = Guid.NewGuid().ToString();
+            TestServer.Execute(connection, "INSERT INTO [Qualification] ([ID], [Description], [IsBlocking]) VALUES (@p0, @p1, @p2)", qualificationID, "Induction", 1);
+            TestServer.Execute(connection, "INSERT INTO [EmployeeQualification] ([ID], [Employee.ID], [Qualification.ID]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), EmployeeID.ToString(), qualificationID);
         });
 
     private static MainViewModel? Main => (MainViewModel?)_window?.DataContext;
@@ -208,7 +211,10 @@ public class HRModulesTests
     public async Task MyHROpensEachPageAndNotificationsListNone()
     {
         var home = await Client.Home();
+        // The blocking qualification has no expiry, so it is never overdue: nothing is disabled.
+        Assert.All(home.Modules.Items, x => Assert.True(x.IsEnabled));
         var hr = await Client.Open<MyHRViewModel>(home.Modules, "My HR");
+        Assert.All(hr.Modules.Items, x => Assert.True(x.IsEnabled));
         await Client.OpenEach(hr, hr.Modules, "My Details", "Qualifications", "Digital Forms", "Leave Requests", "Timesheets");
         home = await Client.Home();
         var notifications = await Client.Open<NotificationsViewModel>(home.Modules, "Notifications");
