@@ -187,16 +187,7 @@ namespace ObmeLor.DynamicGrid;
                     // Appends the same note to every selected record before one batch save.
                     obj.Problem.Notes = obj.Problem.Notes.Concatenate(issue);
                 }
-                Client.Save(objs, "Saving Issues", (o,e) =>
-                {
-                    Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        if (e != null)
-                            MessageBox.Show(e.Message, "Saving Issues");
-                        else
-                            _parent.UpdateRows(rows, objs, true);
-                    });
-                });
+                SaveIssues(rows, objs);
             }
         }
 
@@ -213,16 +204,25 @@ namespace ObmeLor.DynamicGrid;
  
              using (new WaitCursor())
              {
-                 Client.Save(objs, "Saving Issues", (o,e) =>
-                 {
-                     Application.Current.Dispatcher.InvokeAsync(() =>
-                     {
-                         if (e != null)
-                             MessageBox.Show(e.Message, "Saving Issues");
-                         else
-                             _parent.UpdateRows(rows, objs, true);
-                     });
-                 });
+                 SaveIssues(rows, objs);
              }
+        }
+
+        /// <summary>
+        /// Saves the records in one batch; once the server answers, their rows are updated, or the
+        /// error is shown.
+        /// </summary>
+        private void SaveIssues(CoreRow[] rows, TEntity[] objs)
+        {
+            Client.Save(objs, "Saving Issues", (o,e) =>
+            {
+                Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    if (e != null)
+                        MessageBox.Show(e.Message, "Saving Issues");
+                    else
+                        _parent.UpdateRows(rows, objs, true);
+                });
+            });
         }
     }
