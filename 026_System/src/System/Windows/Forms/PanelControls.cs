@@ -40,7 +40,7 @@ namespace System.Windows.Forms
         /// Gets or sets a value indicating whether child controls are
         /// vertically stacked.
         /// </summary>
-        [DefaultValue(false)]
+        [DefaultValue(true)]
         public bool Vertical
         {
             get => stackPanel.Orientation == Wpf.Controls.Orientation.Vertical;
