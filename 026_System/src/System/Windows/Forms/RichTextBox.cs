@@ -199,7 +199,11 @@ namespace System.Windows.Forms
                     .FirstOrDefault() as Wpf.Documents.List;
                 return list != null && !list.MarkerStyle.Equals(Wpf.TextMarkerStyle.None);
             }
-            set => Wpf.Documents.EditingCommands.ToggleBullets.Execute(null, control);
+            set
+            {
+                if (value != SelectionBullet)
+                    Wpf.Documents.EditingCommands.ToggleBullets.Execute(null, control);
+            }
         }
 
         /// <summary>
@@ -309,8 +313,7 @@ namespace System.Windows.Forms
         /// <param name="fileType">One of the <see cref="RichTextBoxStreamType"/> values.</param>
         public void SaveFile(Stream stream, RichTextBoxStreamType fileType)
         {
-            control.SelectAll();
-            control.Selection.Save(stream, GetFormat(fileType));
+            new Wpf.Documents.TextRange(control.Document.ContentStart, control.Document.ContentEnd).Save(stream, GetFormat(fileType));
         }
 
         /// <summary>
@@ -414,6 +417,7 @@ namespace System.Windows.Forms
         {
             control = new Wpf.Controls.RichTextBox();
             SetControl(control);
+            ScrollBars = RichTextBoxScrollBars.Both;
 
             control.SelectionChanged += (s, e) => OnSelectionChanged(e);
             control.TextChanged += (s, e) => { OnTextChanged(e); Modified = true; };
