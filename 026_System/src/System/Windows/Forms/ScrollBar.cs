@@ -10,7 +10,7 @@ namespace System.Windows.Forms
     {
         #region Private Fields
 
-        private int maximum;
+        private int maximum = 100;
 
         #endregion Private Fields
 
@@ -144,6 +144,7 @@ namespace System.Windows.Forms
         {
             control = new Wpf.Controls.Primitives.ScrollBar();
             SetControl(control);
+            UpdateMaximum();
 
             control.Scroll += (s, e) => OnScroll(Helper.GetScrollEventArgs(e, control.Orientation == Wpf.Controls.Orientation.Horizontal));
             control.ValueChanged += (s, e) => OnValueChanged(e);
