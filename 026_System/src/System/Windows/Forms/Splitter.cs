@@ -186,6 +186,7 @@ namespace System.Windows.Forms
             }
 
             indicator.Dispose();
+            indicator = null;
             // The event reports the resized sibling's size, not a splitter position.
             OnSplitterMoved(new SplitterEventArgs(0, 0,ctrl.Width, ctrl.Height));
         }
