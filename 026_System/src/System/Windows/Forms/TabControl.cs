@@ -196,6 +196,8 @@ namespace System.Windows.Forms
             int prevIndex = 0;
             control.SelectionChanged += (sender, e) =>
                 {
+                    if (!ReferenceEquals(e.OriginalSource, control))
+                        return;
                     // The toolkit has already changed the selection when this runs, so the event
                     // args carry the new tab and index.
                     var args = new TabControlCancelEventArgs(SelectedTab, SelectedIndex, false, TabControlAction.Selecting);
