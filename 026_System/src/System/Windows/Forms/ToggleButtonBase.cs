@@ -97,10 +97,20 @@ namespace System.Windows.Forms
             base.SetControl(control);
             this.control = control;
 
-            // Checked and Unchecked both raise CheckedChanged. A change into the indeterminate
-            // state raises nothing.
-            control.Checked += (sender, e) => OnCheckedChanged(e);
-            control.Unchecked += (sender, e) => OnCheckedChanged(e);
+            // CheckedChanged is raised only when Checked changes. A change into or out of the
+            // indeterminate state raises it only when Checked changes with it.
+            bool lastChecked = Checked;
+            RoutedEventHandler raise = (sender, e) =>
+            {
+                if (Checked != lastChecked)
+                {
+                    lastChecked = Checked;
+                    OnCheckedChanged(e);
+                }
+            };
+            control.Checked += raise;
+            control.Unchecked += raise;
+            control.Indeterminate += raise;
             TextAlign = ContentAlignment.MiddleLeft;
         }
         #endregion
