@@ -22,6 +22,7 @@ namespace System.Windows.Forms
         /// </summary>
         private ImageList imageList;
         private ToolStripRenderer renderer;
+        private Thumb dragThumb;
 
         /// <summary>
         /// The base control for the <see cref="ToolStrip"/>
@@ -265,7 +266,11 @@ namespace System.Windows.Forms
             control.Loaded += (s, e) =>
             {
                 var thumb = control.Template.FindName("ToolBarThumb", control) as Thumb;
-                SetupThumbDrag(thumb);
+                if (thumb != dragThumb)
+                {
+                    dragThumb = thumb;
+                    SetupThumbDrag(thumb);
+                }
             };
 
             // Items must exist before Dock is set, and Dock also sets the vertical state of the
