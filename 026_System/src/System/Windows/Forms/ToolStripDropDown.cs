@@ -29,7 +29,7 @@ namespace System.Windows.Forms
         /// Still reports visible for 300 ms after closing. A click that closes the pop-up by losing
         /// focus therefore does not reopen it straight away on the owner button.
         /// </summary>
-        public new bool Visible => isOpened || Environment.TickCount - closedTicks < 300;
+        public new bool Visible => isOpened || unchecked((uint)(Environment.TickCount - closedTicks)) < 300;
 
         #endregion
 
