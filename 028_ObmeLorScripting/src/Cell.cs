@@ -65,8 +65,12 @@ public class Cell : ICell
                 return $"{_cell.NumericCellValue.ToString():F}";
             }
 
-            // A non-numeric cached result is read as a string; for boolean or error results NPOI
-            // may throw here.
+            // Boolean and error cached results are converted to text; any other cached result is
+            // read as a string.
+            if( _cell.CachedFormulaResultType == NPOI.SS.UserModel.CellType.Boolean )
+                return _cell.BooleanCellValue ? "TRUE" : "FALSE";
+            if( _cell.CachedFormulaResultType == NPOI.SS.UserModel.CellType.Error )
+                return FormulaError.ForInt( _cell.ErrorCellValue ).String;
             return _cell.StringCellValue;
         }
         return $"{_cell}";
