@@ -37,6 +37,7 @@ public class ExcelFileReader: ITabularFileReader
     {
         _rows = _sheet.GetSheet(sheet).RowEnumerator();
         Columns.Clear();
+        EndOfData = false;
         SkipLine();
     }
 
