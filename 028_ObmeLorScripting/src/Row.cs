@@ -84,8 +84,9 @@ public class Sheet : ObmeLor.Scripting.ISheet
     public ObmeLor.Scripting.IRow NewRow()
     {
         // Appends after the last row. On a sheet with no rows, NPOI reports LastRowNum as 0, so
-        // the new row is 1, not 0.
-        return new Row(_sheet.CreateRow(_sheet.LastRowNum + 1), this);
+        // the new row is placed at 0 in that case.
+        var next = _sheet.PhysicalNumberOfRows == 0 ? 0 : _sheet.LastRowNum + 1;
+        return new Row(_sheet.CreateRow(next), this);
     }
 
     public ObmeLor.Scripting.IRow? GetRow(int row)
@@ -244,8 +245,9 @@ public class Row : ObmeLor.Scripting.IRow
         foreach(var cell in _row)
         {
             // Header matching ignores case and surrounding whitespace and returns the first match.
-            // Numeric cells throw here when their string value is read.
-            if(!String.IsNullOrWhiteSpace(cell.StringCellValue) && cell.StringCellValue.ToUpper().Trim().Equals(name.ToUpper().Trim()))
+            // Numeric cells are compared by their number text.
+            var text = cell.CellType == NPOI.SS.UserModel.CellType.Numeric ? cell.NumericCellValue.ToString() : cell.StringCellValue;
+            if(!String.IsNullOrWhiteSpace(text) && text.ToUpper().Trim().Equals(name.ToUpper().Trim()))
                 return cell.ColumnIndex;
         }
 
