@@ -58,10 +58,10 @@ public static class SqlTokenizer
             }
 
             // CASE opens a nested block
-            if (ch == 'C' && i + 3 < sql.Length && sql[i + 1] == 'A' && sql[i + 2] == 'S' && sql[i + 3] == 'E')
+            if (ch == 'C' && i + 3 < sql.Length && sql[i + 1] == 'A' && sql[i + 2] == 'S' && sql[i + 3] == 'E' && IsWholeWord(sql, i, 4))
             {
-                // Only uppercase letters match, compared character by character with no
-                // word-boundary check. The bound needs at least one character after "CASE".
+                // Only uppercase letters match, compared character by character, and only as a
+                // whole word. The bound needs at least one character after "CASE".
                 depth++;
                 current.Append("CASE");
                 i += 4;
@@ -69,7 +69,7 @@ public static class SqlTokenizer
             }
 
             // BEGIN opens a nested block
-            if (ch == 'B' && i + 4 < sql.Length && sql[i + 1] == 'E' && sql[i + 2] == 'G' && sql[i + 3] == 'I' && sql[i + 4] == 'N')
+            if (ch == 'B' && i + 4 < sql.Length && sql[i + 1] == 'E' && sql[i + 2] == 'G' && sql[i + 3] == 'I' && sql[i + 4] == 'N' && IsWholeWord(sql, i, 5))
             {
                 // Same rule as CASE: uppercase only, and at least one character must follow.
                 depth++;
@@ -79,7 +79,7 @@ public static class SqlTokenizer
             }
 
             // END closes a nested block
-            if (ch == 'E' && i + 2 < sql.Length && sql[i + 1] == 'N' && sql[i + 2] == 'D')
+            if (ch == 'E' && i + 2 < sql.Length && sql[i + 1] == 'N' && sql[i + 2] == 'D' && IsWholeWord(sql, i, 3))
             {
                 // Nothing stops depth from dropping below zero here.
                 depth--;
@@ -191,6 +191,14 @@ public static class SqlTokenizer
                 break;
             }
         }
+    }
+
+    private static bool IsWholeWord(string s, int start, int length)
+    {
+        bool before = start == 0 || !(char.IsLetterOrDigit(s[start - 1]) || s[start - 1] == '_');
+        int end = start + length;
+        bool after = end >= s.Length || !(char.IsLetterOrDigit(s[end]) || s[end] == '_');
+        return before && after;
     }
 
     /// <summary>
