@@ -231,7 +231,7 @@ namespace ObmeLor.DatabaseProxy
             }
             else
             {
-                this.CreateUpdateSQL(table, fields, fallback ? fallbackcriteria! : criteria);
+                this.CreateUpdateSQL(table, fields, fallback ? fallbackcriteria! : crit);
             }
 
             return Execute();
