@@ -9,7 +9,7 @@ namespace ObmeLor.DatabaseProxy
             if (value == null)
                 return "''";
             if (value is double)
-                return value.ToString();
+                return ((double)value).ToString(System.Globalization.CultureInfo.InvariantCulture);
             if (value is int)
                 return value.ToString();
             if (value is bool)
