@@ -328,6 +328,11 @@ namespace ObmeLor.Clients
             PrepareRequest(request);
             var response = SendRequest<QueryRequest<TEntity>, QueryResponse<TEntity>>(request, "List", SerializationFormat.Binary, SerializationFormat.Binary);
 
+            if (response != null && response.Status == StatusCode.NotAuthenticated)
+                throw new RemoteException("Client not authenticated", StatusCode.NotAuthenticated, request);
+            if (response != null && response.Status != StatusCode.OK)
+                throw new RemoteException(response.Messages, request);
+
             if(response.Items != null)
                 foreach (var row in response.Items.Rows)
                 {
@@ -461,13 +466,13 @@ namespace ObmeLor.Clients
 
         protected override bool DoPing()
         {
-            var client = StaticRestClients.GetClient(RestClientCache.URL(_server));
             var request = new RestRequest("/ping", Method.Get)
             {
                 Timeout = TimeSpan.FromSeconds(20),
             };
             try
             {
+                var client = StaticRestClients.GetClient(RestClientCache.URL(_server));
                 var response = client.Execute(request);
                 if (response.StatusCode != System.Net.HttpStatusCode.OK || response.ErrorException != null)
                 {
