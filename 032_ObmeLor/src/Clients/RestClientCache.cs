@@ -19,8 +19,8 @@ internal static class RestClientCache
 
     private static Boolean Check(string host, Boolean https)
     {
-        var uri = new Uri("http://" + host);
         var protocol = https ? "https" : "http";
+        var uri = new Uri(protocol + "://" + host);
         var endpoint = $"{protocol}://{uri.Host}:{uri.Port}";
         
         var request = new RestRequest("/info", Method.Get) { Timeout = TimeSpan.FromSeconds(20) };
