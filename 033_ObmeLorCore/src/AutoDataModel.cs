@@ -119,12 +119,12 @@ namespace ObmeLor.Core
                     columns.Add(prop.Name + ".ID");
                     manyToManys0.Add(new(gen, expr1, expr2, columns, _table));
                     // The link type's partner is the generic argument that is not T. If both
-                    // arguments are T, this yields null.
-                    var otherType = type.GetInterfaces().Where(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IManyToMany<,>)).FirstOrDefault().GenericTypeArguments.Where(x=>x != typeof(T)).FirstOrDefault();
+                    // arguments are T, the partner is T itself.
+                    var otherType = type.GetInterfaces().Where(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IManyToMany<,>)).FirstOrDefault().GenericTypeArguments.Where(x=>x != typeof(T)).FirstOrDefault() ?? typeof(T);
                     if (!typeof(ISkipLoad).IsAssignableFrom(otherType))
                     {
                         gen = AddLookupTable.MakeGenericMethod(type, otherType);
-                        prop = type.GetProperties().Where(x => CoreUtils.Contains(x.PropertyType.GetInterfaces(), typeof(IEntityLink)) && x.CustomAttributes.Any(y=>y.AttributeType == typeof(ObsoleteAttribute)) == false && CoreUtils.GetInheritedGenericTypeArguments(x.PropertyType).FirstOrDefault() == otherType).FirstOrDefault();
+                        prop = type.GetProperties().Where(x => CoreUtils.Contains(x.PropertyType.GetInterfaces(), typeof(IEntityLink)) && x.CustomAttributes.Any(y=>y.AttributeType == typeof(ObsoleteAttribute)) == false && CoreUtils.GetInheritedGenericTypeArguments(x.PropertyType).FirstOrDefault() == otherType && x.Name != prop.Name).FirstOrDefault();
                         expr1 = CoreUtils.GetPropertyExpression(type, prop.Name + ".ID", typeof(object));
                         expr2 = CoreUtils.GetPropertyExpression(otherType, "ID", typeof(object));
                         // Second-level lookup nested under the link table, e.g.
