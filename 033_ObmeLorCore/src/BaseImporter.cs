@@ -174,7 +174,7 @@ public abstract class BaseImporter<T> : IImporter, IDisposable
             {
                 // Matching is exact and case sensitive, unlike the trimmed key match used for the
                 // main record.
-                rows = rows.Where(r => r.Get<string>(childprop).Equals(lookupvalue)).ToList();
+                rows = rows.Where(r => string.Equals(r.Get<string>(childprop), lookupvalue)).ToList();
                 var id = rows.Any() ? rows.First().Get<Guid>("ID") : Guid.Empty;
 
                 if (id == Guid.Empty)
