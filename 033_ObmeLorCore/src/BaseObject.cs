@@ -616,17 +616,20 @@ public abstract partial class BaseObject : INotifyPropertyChanged, IBaseObject, 
                 var type = GetType();
                 // Default custom-property values are computed once per type and shared by later
                 // instances of that type.
-                if (!DefaultProperties.TryGetValue(type, out var kvp))
+                Dictionary<string, object?>? kvp;
+                lock (DefaultProperties)
                 {
-                    kvp = new Dictionary<string, object?>();
-                    // Note: in the rare case that this initialisation is done
-                    // concurrently on different threads, it doesn't matter --
-                    // worst case it's just initialised again.
-                    foreach (var prop in DatabaseSchema.Properties(type).Where(x => x is CustomProperty))
+                    if (!DefaultProperties.TryGetValue(type, out kvp))
                     {
-                        kvp[prop.Name] = DatabaseSchema.DefaultValue(prop.PropertyType);
+                        kvp = new Dictionary<string, object?>();
+                        // Note: the shared cache is locked, so concurrent
+                        // initialisation on different threads is serialised.
+                        foreach (var prop in DatabaseSchema.Properties(type).Where(x => x is CustomProperty))
+                        {
+                            kvp[prop.Name] = DatabaseSchema.DefaultValue(prop.PropertyType);
+                        }
+                        DefaultProperties[type] = kvp;
                     }
-                    DefaultProperties[type] = kvp;
                 }
                 
                 _userproperties.LoadFromDictionary(kvp);
