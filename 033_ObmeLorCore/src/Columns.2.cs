@@ -73,6 +73,7 @@ public class Columns<T> : IColumns, ISerializeBinary, IBaseColumns, ICollection<
             if (flags.HasFlag(ColumnTypeFlags.Required) && prop.Required)
             {
                 columns.Add(new Column<T>(prop));
+                continue;
             }
             else if (flags == ColumnTypeFlags.Required)
             {
