@@ -54,7 +54,7 @@ public class CoreExpression
             var processed = "\"" + expressionString + "\"";
             var regex = new Regex(@"\[(.*?)\]");
             var matches = regex.Matches(expressionString);
-            foreach (var match in matches)
+            foreach (var match in matches.Cast<Match>().Select(m => m.Value).Distinct())
             {
                 processed = processed.Replace($"{match}", $"\"+{match}+\"");
             }
