@@ -5,16 +5,17 @@ namespace ObmeLor.Core;
 public static class CoreFilterDefinitionVisibilityExtensions
 {
     /// <summary>
-    /// Desktop shows the filter only when it is marked DesktopAndMobile. Output formats such as
-    /// print, PDF and spreadsheet always show it, and any other platform, including those not
-    /// listed, never does.
+    /// Mobile shows the filter only when it is marked DesktopAndMobile. Desktop and output formats
+    /// such as print, PDF and spreadsheet always show it, and any other platform, including those
+    /// not listed, never does.
     /// </summary>
     public static bool IsVisibleOn(this CoreFilterDefinitionVisibility visibility, Platform platform)
     {
         switch (platform)
         {
-            case Platform.Desktop:
+            case Platform.Mobile:
                 return visibility == CoreFilterDefinitionVisibility.DesktopAndMobile;
+            case Platform.Desktop:
             case Platform.Email:
             case Platform.Html:
             case Platform.Pdf:
