@@ -67,10 +67,7 @@ public class DFLayoutEmbeddedMediaValues : IEnumerable<DFLayoutEmbeddedMediaValu
                 return;
             }
 
-            // Clear already raises Reset through the forwarding handler, so listeners see Reset
-            // twice here, and each item below raises Add twice.
             _values.Clear();
-            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             foreach (var item in value)
             {
                 // Items built from raw bytes get an empty ID, so Serialize writes them with
@@ -81,7 +78,6 @@ public class DFLayoutEmbeddedMediaValues : IEnumerable<DFLayoutEmbeddedMediaValu
                     Data = item
                 };
                 _values.Add(dflayout);
-                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, dflayout));
             }
 
             OnPropertyChanged(nameof(Values));
