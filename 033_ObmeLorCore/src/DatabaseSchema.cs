@@ -342,16 +342,19 @@ namespace ObmeLor.Core
 
         private static void RegisterProperties(Type master, IEnumerable<IProperty> toAdd)
         {
-            if (!_properties.TryGetValue(master, out var properties))
-                properties = ImmutableSortedDictionary<string, IProperty>.Empty;
-            // Copies the snapshot into a mutable dictionary, edits it and stores a new sorted
-            // snapshot. Later entries with the same name replace earlier ones.
-            var updateDict = properties.ToDictionary(x => x.Key, x => x.Value);
-            foreach (var property in toAdd)
+            lock (_updatelock)
             {
-                updateDict[property.Name] = property;
+                if (!_properties.TryGetValue(master, out var properties))
+                    properties = ImmutableSortedDictionary<string, IProperty>.Empty;
+                // Copies the snapshot into a mutable dictionary, edits it and stores a new sorted
+                // snapshot. Later entries with the same name replace earlier ones.
+                var updateDict = properties.ToDictionary(x => x.Key, x => x.Value);
+                foreach (var property in toAdd)
+                {
+                    updateDict[property.Name] = property;
+                }
+                _properties[master] =  updateDict.ToImmutableSortedDictionary();
             }
-            _properties[master] =  updateDict.ToImmutableSortedDictionary();
         }
 
         private static void UnregisterProperties(Type master, IEnumerable<IProperty> toRemove)
