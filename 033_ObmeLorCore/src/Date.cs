@@ -145,7 +145,7 @@ namespace ObmeLor.Core
         }
         public DFLayoutDateTimeFieldProperties()
         {
-            Format = "mm HH dd MMM yy";
+            Format = "dd MMM yy HH:mm";
         }
 
         private string _format;
