@@ -40,9 +40,8 @@ public abstract class DelimitedImporter<T> : BaseImporter<T> where T: Entity, IR
         if (_parser.EndOfData)
             return false;
         
-        // The header is split on commas itself rather than parsed, so a quoted header name with a
-        // comma in it gives extra fields.
-        Fields = _parser.ReadLine().Split(',');
+        // The header is parsed with the same delimiter and quoting rules as the data rows.
+        Fields = _parser.ReadFields();
         return true;
     }
 
@@ -57,7 +56,7 @@ public abstract class DelimitedImporter<T> : BaseImporter<T> where T: Entity, IR
         var values = _parser.ReadFields();
         // Values are matched to header names by position; trailing values with no header are
         // dropped.
-        for (int i = 0; i < Fields.Length; i++)
+        for (int i = 0; i < Fields.Length && i < values.Length; i++)
         {
             result[Fields[i]] = values[i];
         }
