@@ -245,9 +245,16 @@ public class DigitalForm : Entity, IRemotable, IPersistent, ILicense<DigitalForm
     private static bool IsValidImage(string base64Data)
     {
         // Only the first 8 base64 characters are decoded, which gives 6 bytes and is enough for
-        // every header. Input whose length is not a multiple of 4, such as 5 characters, makes
-        // FromBase64String throw.
-        return IsValidImage(Convert.FromBase64String(base64Data[..Math.Min(8, base64Data.Length)]));
+        // every header. Input that is not base64, or whose length is not a multiple of 4, is not
+        // an image.
+        try
+        {
+            return IsValidImage(Convert.FromBase64String(base64Data[..Math.Min(8, base64Data.Length)]));
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
     }
 
     /// <summary>
