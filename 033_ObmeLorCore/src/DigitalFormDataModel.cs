@@ -234,7 +234,7 @@ namespace ObmeLor.Core
                 instanceSave.Add(typeof(TInstance), Instance);
                 instanceHistory = "Updated from App - Digital Forms Module";
             }
-            else if (Entity.ID == Guid.Empty)
+            else if (Instance.ID == Guid.Empty)
             {
                 instanceSave.Add(typeof(TInstance), Instance);
                 instanceHistory = "Created from App - Digital Forms Module";
@@ -391,7 +391,7 @@ namespace ObmeLor.Core
                 instanceSave.Add((Entity)instance);
                 instanceHistory = "Updated from App - Digital Forms Module";
             }
-            else if (entity.ID == Guid.Empty)
+            else if (((Entity)instance).ID == Guid.Empty)
             {
                 instanceSave.Add((Entity)instance);
                 instanceHistory = "Created from App - Digital Forms Module";
