@@ -32,12 +32,18 @@ public static class DigitalFormDocumentFactory
 
     /// <summary>
     /// The callback runs on the caller's synchronization context, so it must be called from a
-    /// thread that has one, such as a UI thread. If the load fails, task.Result throws inside the
-    /// continuation.
+    /// thread that has one, such as a UI thread. If the load fails, the error is logged and the
+    /// callback does not run.
     /// </summary>
     public static void LoadDocument(Guid id, Action<byte[]> callback)
     {
-        LoadDocumentAsync(id).ContinueWith(task => callback(task.Result), TaskScheduler.FromCurrentSynchronizationContext());
+        LoadDocumentAsync(id).ContinueWith(task =>
+        {
+            if (task.IsFaulted)
+                Logger.Send(LogType.Error, "", $"Error loading document {id}: {task.Exception?.GetBaseException().Message}");
+            else
+                callback(task.Result);
+        }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     public static Task<byte[]> LoadDocumentAsync(Guid id)
