@@ -155,14 +155,15 @@ public class DigitalFormReportDataModel<T> : AutoDataModel<T>, IDigitalFormRepor
                 var dataModelTable = GetDataModelTable(tableName);
                 if (dataModelTable != null)
                 {
+                    var linkedRow = dataModelTable.Table.Rows.FirstOrDefault();
                     foreach (var column in dataModelTable.Table.Columns)
                     {
                         // For example, an entity named "X.Y.Job" gives the prefix "Job", so a
                         // column "Name" becomes the variable "Job.Name".
                         var prefix = CoreUtils.EntityName(entityType).Split('.').Last();
-                        // The value is read from the instance row under the linked table's column
-                        // name, so it is null unless T's table has a column with the same name.
-                        variables[prefix + "." + column.ColumnName] = instance?[column.ColumnName];
+                        // The value is read from the first row of the linked table, and is null
+                        // when that table has no rows.
+                        variables[prefix + "." + column.ColumnName] = linkedRow?[column.ColumnName];
                     }
                 }
             }
