@@ -288,6 +288,7 @@ public abstract class DocumentCache<T> : IDocumentCache where T : class, ICached
         {
             if (!_processing && UncachedDocuments.Any())
             {
+                _processing = true;
                 Task.Run(Process);
             }
         }
