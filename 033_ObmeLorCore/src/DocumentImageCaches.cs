@@ -14,9 +14,9 @@ public static class DocumentCaches
     public static void RegisterAll()
     {
 
-        // IsSubclassOf does not cover interfaces, so this filter matches no class that only
+        // IsAssignableFrom covers interfaces, so this filter matches every concrete class that
         // implements IDocumentCache.
-        foreach (var type in CoreUtils.TypeList(x => !x.IsAbstract && !x.IsGenericType && x.IsSubclassOf(typeof(IDocumentCache))))
+        foreach (var type in CoreUtils.TypeList(x => !x.IsAbstract && !x.IsGenericType && typeof(IDocumentCache).IsAssignableFrom(x)))
         {
             Caches.Add(type, Activator.CreateInstance(type) as IDocumentCache);
         }
