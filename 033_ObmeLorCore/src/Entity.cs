@@ -329,7 +329,7 @@ namespace ObmeLor.Core
                     else if (name.Equals("Tax"))
                     {
                         // Edited tax.. Just change Inc Tax..
-                        taxableThis.ExTax = taxableThis.IncTax - ((double)after);
+                        taxableThis.IncTax = taxableThis.ExTax + ((double)after);
                     }
                     else if (name.Equals("IncTax"))
                     {
