@@ -22,16 +22,19 @@ public class EntityDuplicator<TEntity> : IEntityDuplicator where TEntity : Entit
 
     /// <summary>
     /// Each saved copy gets a new ID, and children are then found by the original linked value and
-    /// copied the same way.
+    /// copied the same way, each copy linked to the parent's copy.
     /// </summary>
-    private void Duplicate(Type parent, IFilter filter)
+    private void Duplicate(Type parent, IFilter filter, Action<Entity>? link = null)
     {
         var table = ClientFactory.CreateClient(parent).Query(filter, Columns.Local(parent), null, null);
         foreach (var row in table.Rows)
         {
             var entity = row.ToObject(parent) as Entity;
+            // Child filters are built before the ID changes, so they use the original values.
+            var childFilters = _relationships.Where(x => x.ParentType == parent).Select(x => (Relationship: x, Filter: x.GetFilter(entity!))).ToList();
             // An empty ID makes Save create a new record.
             entity!.ID = Guid.Empty;
+            link?.Invoke(entity);
             // Committing makes the loaded values count as original, so the save is treated as a
             // new record.
             entity.CommitChanges();
@@ -40,11 +43,10 @@ public class EntityDuplicator<TEntity> : IEntityDuplicator where TEntity : Entit
 
             // Relationships are matched by exact parent type, and a type that links back to itself
             // would recurse without end.
-            foreach (var relationship in _relationships.Where(x => x.ParentType == parent))
+            foreach (var (relationship, childFilter) in childFilters)
             {
-                // The filter is built from the copy; for ID links that is the new ID, which no
-                // child has yet.
-                Duplicate(relationship.ChildType, relationship.GetFilter(entity));
+                // The filter was built from the original record, before its ID was cleared.
+                Duplicate(relationship.ChildType, childFilter, child => relationship.Link(child, entity));
             }
         }
     }
@@ -82,6 +84,7 @@ public class EntityDuplicator<TEntity> : IEntityDuplicator where TEntity : Entit
         Type ParentType { get; }
         Type ChildType { get; }
         IFilter GetFilter(Entity parent);
+        void Link(Entity child, Entity parent);
     }
 
     private class EntityLinkRelationship<TParent, TChild> : IRelationship
@@ -95,6 +98,8 @@ public class EntityDuplicator<TEntity> : IEntityDuplicator where TEntity : Entit
         {
             return FilterBuilder.IsEqualTo(Filter<TChild>.Where<Guid>(Column), (Guid?)parent.ID);
         }
+
+        public void Link(Entity child, Entity parent) => child.SetPropertyValue(Column.Property, parent.ID);
     }
 
     private class GenericRelationship<TParent,TChild> : IRelationship where TParent : Entity
@@ -108,5 +113,7 @@ public class EntityDuplicator<TEntity> : IEntityDuplicator where TEntity : Entit
         {
             return FilterBuilder.IsEqualTo(Filter<TChild>.Where<object>(Column), Func((parent as TParent)!));
         }
+
+        public void Link(Entity child, Entity parent) => child.SetPropertyValue(Column.Property, Func((parent as TParent)!));
     }
 }
