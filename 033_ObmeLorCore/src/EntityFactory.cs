@@ -98,10 +98,8 @@ namespace ObmeLor.Core
         {
             if (!_cache.ContainsKey(typeof(T)))
             {
-                // Uses the first public constructor reflection returns, which need not be the
-                // parameterless one; Invoke passes no arguments, so a constructor that takes
-                // parameters fails when the activator runs.
-                var ctor = typeof(T).GetConstructors().First();
+                // Uses the public parameterless constructor, since Invoke passes no arguments.
+                var ctor = typeof(T).GetConstructors().First(c => c.GetParameters().Length == 0);
                 _cache[typeof(T)] = GetActivator<T>(ctor);
             }
 
@@ -127,7 +125,7 @@ namespace ObmeLor.Core
         {
             if (!_cache.ContainsKey(type))
             {
-                var ctor = type.GetConstructors().First();
+                var ctor = type.GetConstructors().First(c => c.GetParameters().Length == 0);
                 // cant use CreateEntity<T>() since we are using a type object..
                 var generic = typeof(EntityFactory).GetMethod("GetActivator").MakeGenericMethod(type);
                 _cache[type] = (ObjectActivator)generic.Invoke(null, new object[]{ctor});
