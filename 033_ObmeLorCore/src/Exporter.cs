@@ -47,6 +47,13 @@ namespace ObmeLor.Core
     {
         protected char Delimiter;
 
+        private string Quote(string value)
+        {
+            if (value.IndexOf(Delimiter) < 0 && value.IndexOf('"') < 0 && value.IndexOf('\n') < 0 && value.IndexOf('\r') < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
         public override void Export<T>(Stream stream, IEnumerable<T> items,
             Dictionary<string, Expression<Func<T, object>>> expressions)
         {
@@ -66,7 +73,7 @@ namespace ObmeLor.Core
                         if (expression != null)
                         {
                             var result = expression.Compile().Invoke(item);
-                            values.Add(result != null ? result.ToString() : "");
+                            values.Add(result != null ? Quote(result.ToString()) : "");
                         }
                         else
                         {
@@ -97,7 +104,7 @@ namespace ObmeLor.Core
                         if (!string.IsNullOrEmpty(property))
                         {
                             var result = CoreUtils.GetPropertyValue(item, property);
-                            values.Add(result != null ? result.ToString() : "");
+                            values.Add(result != null ? Quote(result.ToString()) : "");
                         }
                         else
                         {
@@ -131,7 +138,7 @@ namespace ObmeLor.Core
                             {
                                 var result = CoreUtils.GetPropertyValue(item, property);
                                 var format = "{0" + (string.IsNullOrWhiteSpace(column.Format) ? "" : ":"+column.Format) + "}";
-                                values.Add(result != null ? string.Format(format, result) : "");
+                                values.Add(result != null ? Quote(string.Format(format, result)) : "");
                             }
                             else
                             {
@@ -160,7 +167,7 @@ namespace ObmeLor.Core
                     foreach (var column in table.Columns)
                     {
                         var result = row[column.ColumnName];
-                        values.Add(result != null ? result.ToString() : "");
+                        values.Add(result != null ? Quote(result.ToString()) : "");
                     }
 
                     sw.WriteLine(string.Join(Convert.ToString(Delimiter), values));
