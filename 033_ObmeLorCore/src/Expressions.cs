@@ -17,6 +17,10 @@ public static class Expressions
     {
         // The parameter is reused as a block variable, so the target expression is evaluated once
         // and then tested for null.
+        if (expression.Type.IsValueType)
+        {
+            return Expression.PropertyOrField(expression, propName);
+        }
         var par                                  = Expression.Parameter(expression.Type);
         MemberExpression retVal                  = Expression.PropertyOrField(par, propName);
         // When the target is null the result is default(T) of the member type instead of a
