@@ -707,6 +707,10 @@ public class Filter<T> : IFilter, ISerializeBinary
 
     private void SerializeValue(CoreBinaryWriter writer, object value, bool includeType)
     {
+        // A typed array holding a null item is sent as an object array, whose items carry their own
+        // tags; the reader converts it back to the property's array type.
+        if (includeType && value is Array typed && typed.GetType() != typeof(object[]) && Array.IndexOf(typed, null) >= 0)
+            value = typed.Cast<object>().ToArray();
         if (includeType)
             WriteValueType(writer, value?.GetType());
 
@@ -737,7 +741,9 @@ public class Filter<T> : IFilter, ISerializeBinary
                 foreach (var item in array)
                 {
                     // No per-item tag, because the element type is written once in the header. A
-                    // null item in a typed array writes no bytes, so the reader gets out of step.
+                    // null item in an untagged nested array cannot be written, so serialization fails.
+                    if (item == null)
+                        throw new Exception("Invalid Filter Value: null item in typed array");
                     SerializeValue(writer, item, false);
                 }
             }
@@ -1124,8 +1130,8 @@ public class Filter<T> : IFilter, ISerializeBinary
     }
 
     /// <summary>
-    /// Renders the tree as readable query text. An operator missing from the table, such as
-    /// EndsWith, throws KeyNotFoundException.
+    /// Renders the tree as readable query text. An operator missing from the table throws
+    /// KeyNotFoundException.
     /// </summary>
     public string AsOData()
     {
@@ -1138,6 +1144,7 @@ public class Filter<T> : IFilter, ISerializeBinary
             { Operator.IsLessThan, "{0} lt {1}" },
             { Operator.IsLessThanOrEqualTo, "{0} le {1}" },
             { Operator.BeginsWith, "startswith({0},{1}) eq true" },
+            { Operator.EndsWith, "endswith({0},{1}) eq true" },
             { Operator.Contains, "substringof({1} {0}) eq true" },
             { Operator.InList, "{0} in ({1})" },
             { Operator.NotInList, "{0} not in ({1})" },
