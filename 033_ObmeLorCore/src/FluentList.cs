@@ -49,6 +49,7 @@ namespace ObmeLor.Core
             set
             {
                 _values[i] = value;
+                _changed = true;
                 // Assigning an index always marks the list changed, even when the value is the
                 // same or already present elsewhere, so uniqueness is not enforced here.
                 Changed();
