@@ -50,9 +50,9 @@ public class GeoPoint
         var dist = Math.Sin(fromLatRad) * Math.Sin(toLatRad) +
                    Math.Cos(fromLatRad) * Math.Cos(toLatRad) * Math.Cos(dDeg);
 
-        // Rounding can push the cosine slightly above 1 for identical points, in which case Acos
-        // returns NaN.
-        dist = Math.Acos(dist);
+        // Rounding can push the cosine slightly above 1 for identical points, so it is clamped
+        // to the valid range before Acos.
+        dist = Math.Acos(Math.Clamp(dist, -1.0, 1.0));
         dist = dist * 180.0 / Math.PI;
         // Degrees of arc to statute miles: 60 nautical miles per degree times 1.1515 miles per
         // nautical mile, so 1 degree is about 69.09 miles.
