@@ -225,9 +225,9 @@ namespace ObmeLor.Core
                 }
 
                 // This will cover calculated columns appropriately, such as in the Defect Report Type entity.
-                foreach (var x in LinkedProperties.FindAll(TEntity).Where(x => x.Path.StartsWith(prefix)))
+                foreach (var x in LinkedProperties.FindAll(TEntity).Where(x => x.Path == prop.Name || x.Path.StartsWith(prefix)))
                 {
-                    var y = x.Path[prefix.Length..];
+                    var y = x.Path.Length > prefix.Length ? x.Path[prefix.Length..] : "";
                     // A linked property on "Job.Address" with source "Street" gives
                     // "Address.Street"; one directly on "Job" gives just "Street".
                     result.Add((y.IsNullOrWhiteSpace() ? "" : y + ".") + x.Source);
