@@ -77,8 +77,8 @@ public class MultiQuery
     /// <summary>
     /// Each query runs on the thread pool. Without a callback this blocks until all finish, and a
     /// failure rethrows as AggregateException. With a callback it returns immediately. The
-    /// continuation then runs whatever the outcome, reading task.Result rethrows any failure inside
-    /// it, and the callback runs on a pool thread.
+    /// continuation then runs whatever the outcome, only queries that succeeded get a result, and
+    /// the callback runs on a pool thread.
     /// </summary>
     public void Query(Action<MultiQuery>? callback = null)
     {
@@ -108,7 +108,7 @@ public class MultiQuery
             Task.WhenAll(tasks.Values.ToArray()).ContinueWith(t => {
                 foreach (var query in _queries)
                 {
-                    if (tasks.TryGetValue(query.Key, out var task))
+                    if (tasks.TryGetValue(query.Key, out var task) && task.Status == TaskStatus.RanToCompletion)
                     {
                         query.Result = task.Result;
                     }
