@@ -55,7 +55,7 @@ public static class ClientDataCache
 {
     /// <summary>
     /// The element type is part of the key, so the same key can hold separate arrays for different
-    /// T. This is a plain Dictionary with no locking.
+    /// T. Every access to this Dictionary is made under a lock on it.
     /// </summary>
     private static Dictionary<(object, Type), object> _cache = new();
     
@@ -68,14 +68,17 @@ public static class ClientDataCache
     {
         // A generated null is stored too, so a null result is cached and generate is not called
         // again for that key.
-        if (!_cache.TryGetValue((key, typeof(T)), out var value))
+        lock (_cache)
         {
-            value = generate();
-            _cache[(key, typeof(T))] = value;
-        }
+            if (!_cache.TryGetValue((key, typeof(T)), out var value))
+            {
+                value = generate();
+                _cache[(key, typeof(T))] = value;
+            }
 
-        // If the stored object is not a T[], the result is null instead of an exception.
-        return value as T[];
+            // If the stored object is not a T[], the result is null instead of an exception.
+            return value as T[];
+        }
     }
 
     public static void Clear<T>(object category, object key)
@@ -87,12 +90,18 @@ public static class ClientDataCache
 
     public static void Clear<T>(object key)
     {
-        _cache.Remove((key, typeof(T)));
+        lock (_cache)
+        {
+            _cache.Remove((key, typeof(T)));
+        }
     }
 
     public static void Clear()
     {
-        _cache.Clear();
+        lock (_cache)
+        {
+            _cache.Clear();
+        }
     }
     
 }
