@@ -103,6 +103,8 @@ public abstract class CustomJsonConverter<T> : JsonConverter<T>
 
                 return list;
             default:
+                if (reader.TokenType == JsonTokenType.StartObject)
+                    reader.Skip();
                 return null;
         }
     }
@@ -172,7 +174,7 @@ public abstract class CustomJsonConverter<T> : JsonConverter<T>
                 writer.WriteNumberValue(itemDouble);
                 break;
             case DateTime itemDateTime:
-                writer.WriteStringValue(itemDateTime.ToString());
+                writer.WriteStringValue(itemDateTime.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
                 break;
             case TimeSpan itemTimeSpan:
                 writer.WriteStringValue(itemTimeSpan.ToString());
@@ -194,6 +196,7 @@ public abstract class CustomJsonConverter<T> : JsonConverter<T>
                 break;
             default:
                 Logger.Send(LogType.Error, "", $"Could not write object of type {value.GetType()} as JSON");
+                writer.WriteNullValue();
                 break;
         }
     }
