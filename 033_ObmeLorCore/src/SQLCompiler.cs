@@ -22,12 +22,12 @@ namespace ObmeLor.Core
 
         protected static SQLTableDefinition GetDefinition(Type type)
         {
-            // The lookup runs unlocked, so a second thread may rebuild a definition that another
-            // just stored; the later write wins.
-            if (!_cache.TryGetValue(type, out var definition))
+            // The lookup runs under the same lock as the write, so each definition is built once.
+            SQLTableDefinition definition;
+            lock (((ICollection)_cache).SyncRoot)
             {
 
-                lock (((ICollection)_cache).SyncRoot)
+                if (!_cache.TryGetValue(type, out definition))
                 {
                     definition = new SQLTableDefinition(type, null);
                     // Table numbers count from zero for the root and are handed out by Load
