@@ -22,9 +22,8 @@ public class SQLFieldDefinition
             tblparent = tblparent.Parent;
         }
 
-        // The formula argument is not stored here, so Formula stays null until it is assigned
-        // afterwards.
-        Formula = null;
+        // The formula argument is stored here, so Formula holds the definition passed in.
+        Formula = formula;
     }
 
     public override string ToString()
