@@ -107,9 +107,9 @@ public class SQLTableDefinition
         var g = entitylink.PropertyType.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityLink<>))?.GenericTypeArguments[0];
         if (g != null)
         {
-            // The foreign key column is named from the property name only, so the prefix of an
-            // enclosing entity is not included here.
-            Fields.Add(new SQLFieldDefinition(this, entitylink.Name + ".ID", null));
+            // The foreign key column is named from the full prefix, so the prefix of an
+            // enclosing entity is included here.
+            Fields.Add(new SQLFieldDefinition(this, prefix + ".ID", null));
             // A join is added only when the link carries properties besides ID.
             if (PropertyList(entitylink.PropertyType, x => !string.Equals(x.Name, @"ID")).Any() )
             {
