@@ -33,7 +33,7 @@ namespace ObmeLor.Core
             // two tables with the same column name don't clash.
             var columns = visiblecolumns.Select(x => $"T{x.Parent.TableNumber}.[{x.ColumnName}] as [{(x.Parent == table ? x.ColumnName : x.FullName)}]").ToList();
             // ID is always returned, first in the list, even when the caller did not ask for it.
-            if (!visiblecolumns.Any(x => string.Equals(x.ColumnName, nameof(ObmeLor.Core.Entity.ID))))
+            if (!visiblecolumns.Any(x => x.Parent == table && string.Equals(x.ColumnName, nameof(ObmeLor.Core.Entity.ID))))
             {
                 columns.Insert(0, $"T{table.TableNumber}.[{nameof(ObmeLor.Core.Entity.ID)}] as [{nameof(ObmeLor.Core.Entity.ID)}]");
             }
