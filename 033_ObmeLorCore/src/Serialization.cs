@@ -180,7 +180,14 @@ namespace ObmeLor.Core
                 }
                 else
                 {
-                    result = (T?)Activator.CreateInstance(typeof(T), true);
+                    try
+                    {
+                        result = (T?)Activator.CreateInstance(typeof(T), true);
+                    }
+                    catch (Exception)
+                    {
+                        result = default;
+                    }
                 }
             }
             return result;
@@ -266,7 +273,14 @@ namespace ObmeLor.Core
                 }
                 else
                 {
-                    result = Activator.CreateInstance(T, true);
+                    try
+                    {
+                        result = Activator.CreateInstance(T, true);
+                    }
+                    catch (Exception)
+                    {
+                        result = CoreUtils.GetDefault(T);
+                    }
                 }
             }
 
