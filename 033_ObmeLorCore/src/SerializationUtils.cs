@@ -94,6 +94,14 @@ public static class SerializationUtils
             {
                 writer.Write(false);
             }
+            else if (typeof(IPackable).IsAssignableFrom(type))
+            {
+                (Activator.CreateInstance(type) as IPackable)!.Pack(writer);
+            }
+            else if (typeof(ISerializeBinary).IsAssignableFrom(type))
+            {
+                (Activator.CreateInstance(type, nonPublic: true) as ISerializeBinary)!.SerializeBinary(writer);
+            }
             else if (Nullable.GetUnderlyingType(type) != null)
             {
                 writer.Write(false);
@@ -502,7 +510,8 @@ public static class SerializationUtils
             var name = Name;
             var value = Value;
             var property = DatabaseSchema.Property(obj.GetType(), name);
-            if (property != null && property.IsSerializable)
+            if (property != null && property.IsSerializable &&
+                (value == null || value is UserProperty || property.PropertyType.IsInstanceOfType(value)))
             {
                 values.Add(new Tuple<Type, string, object>(property.PropertyType, name, value));
             }
