@@ -158,12 +158,12 @@ public class UserProperties
     
     private void Set(string key, object? obj)
     {
-        var before = Dictionary.GetValueOrDefault(key);
+        var before = Dictionary.GetValueOrDefault(key)?.Value;
         // A null value is recorded with type object, so it reads back as null and not as a default
         // instance.
         Dictionary[key] = new UserProperty { Type=obj?.GetType() ?? typeof(object), Value=obj };
         
-        // The previous UserProperty wrapper, not its value, is passed as "before".
+        // The previous stored value, not its UserProperty wrapper, is passed as "before".
         OnPropertyChanged?.Invoke(this, key, before, obj);
     }
     
