@@ -127,7 +127,7 @@ public partial class AvaloniaMenuItem : ObservableObject
                 var headerMenuItem = new MenuItem
                 {
                     Header = headerItem.Header,
-                    Icon = headerItem.Image
+                    Icon = new Image { Source = headerItem.Image }
                 };
                 // Header entries recurse into their own items; item types other than separator,
                 // item and header are skipped.
