@@ -46,6 +46,7 @@ public partial class Accordion: TemplatedControl
         get => Items.FirstOrDefault(x => x.Selected);
         set
         {
+            var oldIndex = SelectedIndex;
             var index = 0;
             foreach (var button in Items)
             {
@@ -58,6 +59,7 @@ public partial class Accordion: TemplatedControl
             }
             // The item's Tag is published as SelectedItem, not the item itself.
             SelectedItem = value?.Tag;
+            RaiseSelectedIndexChanged(oldIndex);
         }
     }
 
@@ -65,6 +67,13 @@ public partial class Accordion: TemplatedControl
     {
         get => GetValue(SelectedItemProperty);
         private set => SetValue(SelectedItemProperty, value);
+    }
+
+    private void RaiseSelectedIndexChanged(int oldIndex)
+    {
+        var newIndex = SelectedIndex;
+        if (oldIndex != newIndex)
+            RaisePropertyChanged(SelectedIndexProperty, oldIndex, newIndex);
     }
 
     public static readonly DirectProperty<Accordion, int> SelectedIndexProperty =
@@ -111,12 +120,15 @@ public partial class Accordion: TemplatedControl
     private static void Items_Changed(Accordion strip, AvaloniaPropertyChangedEventArgs args)
     {
         strip.LogicalChildren.Clear();
-        // Clears the children but not the RowDefinitions, so old rows stay and new items are given
-        // rows after them.
+        if (args.OldValue is ObservableCollection<AccordionItem> oldItems)
+            oldItems.CollectionChanged -= strip.Items_CollectionChanged;
+        // Clears the children and the RowDefinitions, so new items are given rows from 0.
         strip.Grid?.Children.Clear();
+        strip.Grid?.RowDefinitions.Clear();
 
         if (strip.Items != null)
         {
+            strip.Items.CollectionChanged += strip.Items_CollectionChanged;
             strip.SelectedButton = strip.Items.FirstOrDefault();
             strip.LogicalChildren.AddRange(strip.Items);
             foreach (var button in strip.Items)
@@ -137,9 +149,7 @@ public partial class Accordion: TemplatedControl
     public Accordion()
     {
         Items = new ObservableCollection<AccordionItem>();
-        // Only the collection made here is subscribed to. A collection assigned later through
-        // Items does not have this handler attached.
-        Items.CollectionChanged += Items_CollectionChanged;
+        // Items_Changed attaches the handler to this collection and to any assigned later.
     }
 
     private void Items_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
