@@ -185,7 +185,7 @@ public partial class AvaloniaDataGrid : AvaloniaModule, IPrintable
             // The Select is lazy, so the properties are not registered unless fields is
             // enumerated.
             var fields = filter.Property.Split(',').Select(x =>
-                GridHelpers.RegisterProperty(typeof(DataGridListItem), x));
+                GridHelpers.RegisterProperty(typeof(DataGridListItem), x)).ToList();
             _updating = true;
             GroupedGrid = new AvaloniaTreeDataGrid(Properties, UIConfiguration.Sorting, columns.ToArray(), row, Items);
             if (selectedItem is not null)
@@ -234,8 +234,8 @@ public partial class AvaloniaDataGrid : AvaloniaModule, IPrintable
                 if (normalized is DataGridTemplateColumn)
                 {
                     // A template column takes its property from the selected row, so a drop over
-                    // it assumes a row is selected; with none, the null-forgiving access throws.
-                    prop = (grid.SelectedItem as DataGridListItem)!.Property;
+                    // it needs a row to be selected; with none, there is no property.
+                    prop = (grid.SelectedItem as DataGridListItem)?.Property;
                 }
                 else if (normalized is DataGridProperty dropCol)            
                     prop = dropCol.Property;
@@ -278,7 +278,7 @@ public partial class AvaloniaDataGrid : AvaloniaModule, IPrintable
             IProperty? prop = null;
             if (normalized is DataGridTemplateColumn)
             {
-                prop = (grid.SelectedItem as DataGridListItem)!.Property;
+                prop = (grid.SelectedItem as DataGridListItem)?.Property;
             }
             else if (normalized is DataGridProperty dropCol)
                 prop = dropCol.Property;
@@ -314,11 +314,11 @@ public partial class AvaloniaDataGrid : AvaloniaModule, IPrintable
         var lowerFilters = lowerFilter.Split(' ').Select(x => x.Trim()).ToArray();
         var search = item.Value ?? "";
         var up = property.GetIProperty();
-        if (up.DotNetType == typeof(DateTime))
+        if (up.DotNetType == typeof(Guid))
         {
-            if (up.DotNetType == typeof(DateTime))
+            if (up.DotNetType == typeof(Guid))
             {
-                // For DateTime values, the name of the matching user or team is added in brackets
+                // For Guid values, the name of the matching user or team is added in brackets
                 // so the row can be found by that name.
                 SearchResult results = DataManager.Search(item.Value);
                 if (results.ContainsKeyType(typeof(EndUserSubset)) || results.ContainsKeyType(typeof(EndUser)))
@@ -364,7 +364,7 @@ public partial class AvaloniaDataGrid : AvaloniaModule, IPrintable
 
     #region Printing
 
-    public Control GetPrintingContent() => DataGrid;
+    public Control GetPrintingContent() => (ContentPanel.Content as ScrollViewer)?.Content as Control ?? DataGrid;
 
     #endregion
 
