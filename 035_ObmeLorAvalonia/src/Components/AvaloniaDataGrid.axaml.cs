@@ -155,6 +155,7 @@ namespace ObmeLor.Avalonia.Components
                 if (SelectionMode == AvaloniaDataGridSelectionMode.Multiple)
                 {
                     _selectedItems.Clear();
+                    Grid.SelectedItems.Clear();
                     if (value is not null)
                     {
                         foreach (var item in value)
@@ -285,6 +286,7 @@ namespace ObmeLor.Avalonia.Components
         public void ClearSelection()
         {
             // Both are cleared so that single and extended modes end up with nothing selected.
+            _selectedItems.Clear();
             Grid.SelectedItem = null;
             Grid.SelectedItems.Clear();
         }
