@@ -111,7 +111,7 @@ public partial class AvaloniaModule: UserControl
                 // A null title calls every public SetTitle overload through reflection, each with
                 // a null argument, and stops at the first one that leaves the layout title blank.
                 var types = GetType().GetMembers().Where(
-                    x => x.MemberType == MemberTypes.Method && x.Name == "SetTitle"
+                    x => x.MemberType == MemberTypes.Method && x.Name == "SetTitle" && x.DeclaringType != typeof(AvaloniaModule)
                 ).Cast<MethodInfo>().ToArray();
                 
                 foreach (var type in types)
