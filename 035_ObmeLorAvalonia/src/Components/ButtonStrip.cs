@@ -20,7 +20,7 @@ namespace ObmeLor.Avalonia.Components
     public partial class ButtonStrip : TemplatedControl
     {
         public static readonly StyledProperty<IBrush> SelectedBackgroundProperty =
-            AvaloniaProperty.Register<ButtonStripItem, IBrush>(nameof(SelectedBackground));
+            AvaloniaProperty.Register<ButtonStrip, IBrush>(nameof(SelectedBackground));
 
         public IBrush SelectedBackground
         {
@@ -29,7 +29,7 @@ namespace ObmeLor.Avalonia.Components
         }
 
         public static readonly StyledProperty<IBrush> SelectedForegroundProperty =
-            AvaloniaProperty.Register<ButtonStripItem, IBrush>(nameof(SelectedForeground));
+            AvaloniaProperty.Register<ButtonStrip, IBrush>(nameof(SelectedForeground));
         
         public IBrush SelectedForeground
         {
@@ -38,7 +38,7 @@ namespace ObmeLor.Avalonia.Components
         }
 
         public static readonly StyledProperty<double> ItemSpacingProperty =
-            AvaloniaProperty.Register<ButtonStripItem, double>(nameof(ItemSpacing));
+            AvaloniaProperty.Register<ButtonStrip, double>(nameof(ItemSpacing));
         
         public double ItemSpacing
         {
@@ -47,10 +47,10 @@ namespace ObmeLor.Avalonia.Components
         }
 
         public static readonly StyledProperty<ObservableCollection<ButtonStripItem>> ItemsProperty =
-            AvaloniaProperty.Register<ButtonStripItem, ObservableCollection<ButtonStripItem>>(nameof(Items));
+            AvaloniaProperty.Register<ButtonStrip, ObservableCollection<ButtonStripItem>>(nameof(Items));
         
         public static readonly StyledProperty<IEnumerable> ItemsSourceProperty =
-            AvaloniaProperty.Register<ButtonStripItem, IEnumerable>(nameof(ItemsSource));
+            AvaloniaProperty.Register<ButtonStrip, IEnumerable>(nameof(ItemsSource));
         
         public static readonly StyledProperty<ICommand> SelectedCommandProperty =
             AvaloniaProperty.Register<ButtonStrip, ICommand>(nameof(SelectedCommand));
@@ -82,7 +82,6 @@ namespace ObmeLor.Avalonia.Components
         public ButtonStrip()
         {
             Items = new ObservableCollection<ButtonStripItem>();
-            Items.CollectionChanged += Items_CollectionChanged;
         }
 
         static ButtonStrip()
@@ -97,14 +96,18 @@ namespace ObmeLor.Avalonia.Components
         /// </summary>
         private static void ItemsSource_Changed(ButtonStrip strip, AvaloniaPropertyChangedEventArgs args)
         {
+            if (args.OldValue is INotifyCollectionChanged oldNotify)
+                oldNotify.CollectionChanged -= strip.ItemsSource_CollectionChanged;
             if (strip.ItemsSource is INotifyCollectionChanged notify)
             {
-                notify.CollectionChanged += (sender, e) =>
-                {
-                    strip.RebuildItems();
-                };
+                notify.CollectionChanged += strip.ItemsSource_CollectionChanged;
             }
             strip.RebuildItems();
+        }
+
+        private void ItemsSource_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        {
+            RebuildItems();
         }
 
         /// <summary>
@@ -135,10 +138,14 @@ namespace ObmeLor.Avalonia.Components
         /// </summary>
         private static void Items_Changed(ButtonStrip strip, AvaloniaPropertyChangedEventArgs args)
         {
+            if (args.OldValue is ObservableCollection<ButtonStripItem> oldItems)
+                oldItems.CollectionChanged -= strip.Items_CollectionChanged;
+
             strip.LogicalChildren.Clear();
             
             if (strip.Items != null)
             {
+                strip.Items.CollectionChanged += strip.Items_CollectionChanged;
                 strip.SelectedButton = strip.Items.FirstOrDefault();
                 strip.LogicalChildren.AddRange(strip.Items);
                 foreach (var item in strip.Items)
@@ -200,6 +207,10 @@ namespace ObmeLor.Avalonia.Components
                     break;
                 case NotifyCollectionChangedAction.Remove:
                     RemoveControlItemsFromLogicalChildren(e.OldItems);
+                    break;
+                case NotifyCollectionChangedAction.Reset:
+                    LogicalChildren.Clear();
+                    AddControlItemsToLogicalChildren(Items);
                     break;
             }
 
