@@ -24,7 +24,6 @@ public partial class DateSelector: UserControl
 
 public partial class DateSelectorViewModel
 {
-    public DateTime? Date { get; set; }
 
     public IRelayCommand CancelCommand { get; set; }
     public IRelayCommand ClearCommand { get; set; }
