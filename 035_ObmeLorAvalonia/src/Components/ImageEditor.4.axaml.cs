@@ -154,6 +154,7 @@ public partial class ImageEditor : UserControl
             Angle = 0,
         };
         dimensionController.Update();
+        AddObject(dimensionController);
         CurrentObject = dimensionController;
 
         var text = await InputDialog.Show(
