@@ -89,10 +89,12 @@ public partial class InkCanvas : UserControl
         
         RenderTargetBitmap renderTargetBitmap = new(new PixelSize(width, height));
 
-        using var drawingContext = renderTargetBitmap.CreateDrawingContext();
-        foreach (var line in Lines)
+        using (var drawingContext = renderTargetBitmap.CreateDrawingContext())
         {
-            line.Render(drawingContext);
+            foreach (var line in Lines)
+            {
+                line.Render(drawingContext);
+            }
         }
 
         using var stream = new MemoryStream();
