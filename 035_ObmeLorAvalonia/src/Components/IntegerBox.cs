@@ -17,7 +17,7 @@ public class IntegerBox : NumericUpDown
 
     public IntegerBox()
     {
-        ParsingNumberStyle = NumberStyles.Integer;
+        ParsingNumberStyle = NumberStyles.Integer | NumberStyles.AllowThousands;
         FormatString = "N0";
         ShowButtonSpinner = false;
         AddHandler(TextInputEvent, TunnelTextEvent, RoutingStrategies.Direct | RoutingStrategies.Tunnel);
