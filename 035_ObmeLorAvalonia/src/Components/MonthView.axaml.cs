@@ -251,7 +251,13 @@ public partial class MonthView : UserControl
     private void RecreateBlocksList()
     {
         if (ItemsSource is not IEnumerable items)
+        {
+            foreach (var subscription in _oldSubscriptions)
+                subscription.Dispose();
+            _oldSubscriptions.Clear();
+            _blocks.Clear();
             return;
+        }
 
         var startDateMapping = StartDateMapping;
         var endDateMapping = EndDateMapping;
@@ -527,7 +533,7 @@ public partial class MonthView : UserControl
         {
             // Dates outside the grid are registered too. An item with EndDate before StartDate
             // registers nothing.
-            for (var date = block.StartDate; date <= block.EndDate; date = date.AddDays(1))
+            for (var date = block.StartDate.Date; date <= block.EndDate.Date; date = date.AddDays(1))
             {
                 allBlocks.GetValueOrAdd(date).Blocks.Add(new DayBlockEntry(block, -1));
             }
@@ -757,7 +763,7 @@ public partial class MonthView : UserControl
                     Canvas.Bounds.Width - popoutBorder.Bounds.Width));
             Canvas.SetTop(popoutBorder,
                 Math.Clamp(centre.Y - popoutBorder.Bounds.Height / 2, 0,
-                    Canvas.Bounds.Height - popoutBorder.Bounds.Height));
+                    Math.Max(0, Canvas.Bounds.Height - popoutBorder.Bounds.Height)));
         };
 
         var animation = new Animation
