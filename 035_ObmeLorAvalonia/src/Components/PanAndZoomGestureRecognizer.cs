@@ -182,6 +182,7 @@ public class PanAndZoomGestureRecognizer : GestureRecognizer
             if (_firstContact == pointer)
             {
                 _firstContact = _secondContact;
+                _firstPoint = _secondPoint;
                 _initialFirstPoint = _secondPoint;
                 _secondContact = null;
             }
