@@ -439,6 +439,7 @@ public class ZoomPanel: TemplatedControl
                 e.Delta.Y > 0
                     ? ScaleFactor * (1 + e.Delta.Y * speed)
                     : ScaleFactor / (1 + -e.Delta.Y * speed));
+            _gestureStartScaleFactor = ScaleFactor;
             ScheduleQualityRestore();
         }
         else if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
