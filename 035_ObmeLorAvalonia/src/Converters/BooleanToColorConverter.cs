@@ -51,7 +51,8 @@ public class BooleanToColorConverter : AbstractConverter<bool, IBrush>
                     EndPoint = linearGradient.EndPoint,
                     SpreadMethod = linearGradient.SpreadMethod,
                     GradientStops = CloneGradientStops(linearGradient.GradientStops, opacity),
-                    Transform = linearGradient.Transform
+                    Transform = linearGradient.Transform,
+                    Opacity = linearGradient.Opacity * opacity
                 };
                 return newLinear;
 
@@ -63,7 +64,8 @@ public class BooleanToColorConverter : AbstractConverter<bool, IBrush>
                     Radius = radialGradient.Radius,
                     SpreadMethod = radialGradient.SpreadMethod,
                     GradientStops = CloneGradientStops(radialGradient.GradientStops, opacity),
-                    Transform = radialGradient.Transform
+                    Transform = radialGradient.Transform,
+                    Opacity = radialGradient.Opacity * opacity
                 };
                 return newRadial;
 
