@@ -23,9 +23,8 @@ public class ByteArrayToImageSourceConverter : AbstractConverter<byte[],IImage>
             // The colour of the top-left pixel is treated as background, and every pixel with
             // exactly that colour becomes transparent. The result is re-encoded as PNG so the
             // alpha survives.
-            if (Transparent)
+            if (Transparent && SkiaSharp.SKBitmap.Decode(value) is SkiaSharp.SKBitmap skbitmap)
             {
-                var skbitmap = SkiaSharp.SKBitmap.Decode(value);
                 var transparentColor = skbitmap.GetPixel(0, 0);
                 skbitmap.Pixels = skbitmap.Pixels.Select(x => object.Equals(x, transparentColor) ? SKColors.Transparent : x).ToArray();
                 value = SkiaSharp.SKImage.FromPixels(skbitmap.PeekPixels()).Encode(SKEncodedImageFormat.Png, 100).ToArray();
