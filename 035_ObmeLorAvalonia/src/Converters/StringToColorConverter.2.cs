@@ -46,6 +46,8 @@ public class StringToColorConverter: IValueConverter
             // An unknown name does not throw here; it gives a colour whose components are all
             // zero.
             var color = System.Drawing.Color.FromName(text.ToString()!);
+            if (!color.IsKnownColor)
+                return null;
             try
             {
                 return new SolidColorBrush(global::Avalonia.Media.Color.FromArgb(color.A, color.R, color.G, color.B));
