@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading.Tasks;
 using Avalonia.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -20,7 +21,7 @@ public partial class DoubleDialogViewModel: BasePopupViewModel<double?>, IAligne
     public override Task Activate()
     {
         // Seeds the keypad text from any preset Value so editing starts from the current number.
-        Text = Value == null ? "" : $"{Value}";
+        Text = Value == null ? "" : Value.Value.ToString(CultureInfo.InvariantCulture);
         return base.Activate();
     }
 
@@ -33,8 +34,11 @@ public partial class DoubleDialogViewModel: BasePopupViewModel<double?>, IAligne
     [RelayCommand]
     private void Ok()
     {
+        // The keypad's point is the decimal point in any culture; text typed in the user's own
+        // culture, such as 2,5 where a comma is the decimal point, is read in that culture.
         // Empty or unparsable text confirms as 0, not null; only Cancel closes with null.
-        Value = double.TryParse(Text, out var value)
+        Value = double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
+                || double.TryParse(Text, out value)
             ? value
             : 0;
         
