@@ -18,8 +18,8 @@ public partial class MessageDialog: UserControl, IAvaloniaDialog
         foreach (var child in children)
         {
             var childLength = child.GetPropertyOrFieldType().FullName?.Length ?? 0;
-            if (childLength < length)
-                TextPanel.Children.Remove((Control?)child.GetPropertyOrFieldValue(TextPanel));
+            if (childLength < length && child.GetPropertyOrFieldValue(TextPanel) is Control control)
+                TextPanel.Children.Remove(control);
         }
     }
 }
