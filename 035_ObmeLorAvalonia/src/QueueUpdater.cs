@@ -65,6 +65,11 @@ public class QueueUpdater<TEntity> : IDisposable, IQueueUpdater<TEntity>
         _cache[entity] = state;
         // Every edit rewrites the whole state file, so the file on disk always holds the latest
         // value for each property.
+        Track(entity);
+    }
+
+    private void Track(TEntity entity)
+    {
         entity.PropertyEdited += (sender, args) =>
         {
             var state = _cache[entity];
@@ -117,6 +122,7 @@ public class QueueUpdater<TEntity> : IDisposable, IQueueUpdater<TEntity>
                                 item.SetPropertyValue(change.Key, change.Value);
 
                             _cache[item] = state;
+                            Track(item);
                         }
                     }
                 }
@@ -125,17 +131,20 @@ public class QueueUpdater<TEntity> : IDisposable, IQueueUpdater<TEntity>
     }
     
     /// <summary>
-    /// Handles only the first item per call, and only when it has changes and the host reports
+    /// Handles only the first item with changes per call, and only when the host reports
     /// Connected.
     /// </summary>
     public void ProcessQueue()
     {
-        var item = Items.FirstOrDefault();
-        if (item != null && item.IsChanged() && _host.Status == ConnectionStatus.Connected)
+        var item = Items.FirstOrDefault(x => x.IsChanged());
+        if (item != null && _host.Status == ConnectionStatus.Connected)
         {
             new Client<TEntity>().Save(item, "Updated from Mobile Device");
-            var json = Serialization.Serialize(item);
-            File.WriteAllText(Path.Combine(_path, StateFile(_cache[item].ID)), json);
+            // The saved entity is the new snapshot, with nothing left to replay.
+            var state = _cache[item];
+            state.OriginalState = Serialization.Serialize(item);
+            state.Changes.Clear();
+            Save(state);
         }
     }
 
