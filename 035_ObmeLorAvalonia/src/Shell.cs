@@ -263,7 +263,7 @@ public abstract class Shell<TParent, TEntity> : INotifyPropertyChanged, IShell, 
 
         if (_row != null)
         {
-            var idx = _columns?.IndexOf(property!);
+            var idx = Columns?.IndexOf(property!);
             if (idx.HasValue)
             {
                 return Row.Get<T>(idx.Value)!;    
