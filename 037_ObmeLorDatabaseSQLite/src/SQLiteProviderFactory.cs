@@ -1290,7 +1290,7 @@ HAVING
 
     /// <summary>
     /// Drops every stored table or view whose name matches no registered type's name. Views are
-    /// also dropped with DROP TABLE here, which fails for a view name.
+    /// dropped with DROP VIEW and tables with DROP TABLE.
     /// </summary>
     public void DropRedundantTables()
     {
@@ -1305,7 +1305,18 @@ HAVING
             if (!tables.Contains(table))
             {
                 Log(LogType.Message, "Dropping table " + table);
-                MainProvider.ExecuteSQL(access, "DROP TABLE " + table);
+                var kind = "TABLE";
+                using (var command = access.CreateCommand())
+                {
+                    command.CommandText = "select type from sqlite_master where name=@name and sql is not null;";
+                    command.Parameters.AddWithValue("@name", table);
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.Read() && reader.GetString(0).Equals("view"))
+                            kind = "VIEW";
+                    }
+                }
+                MainProvider.ExecuteSQL(access, $"DROP {kind} " + table);
             }
         }
     }
