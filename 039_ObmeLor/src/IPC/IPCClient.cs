@@ -189,7 +189,16 @@ public class IPCClient<TEntity> : SyncBaseClient<TEntity>
         PrepareRequest(request);
 
         var result = Send(IPCMessage.Query<TEntity>(request)).GetResponse<QueryResponse<TEntity>>();
-        // Unlike DoQuery, the status is not checked; a failed query yields an empty array.
+        // As in DoQuery, a failed status throws; an OK reply without items yields an empty array.
+        switch (result.Status)
+        {
+            case StatusCode.OK:
+                break;
+            case StatusCode.InvalidSession:
+                throw new IPCException("Client not authenticated", StatusCode.InvalidSession);
+            default:
+                throw new IPCException(result.Messages);
+        }
         if (result.Items != null)
             return result.Items.ToArray<TEntity>();
         return System.Array.Empty<TEntity>();
