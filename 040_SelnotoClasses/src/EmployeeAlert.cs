@@ -114,14 +114,14 @@ namespace Selnoto.Classes
         private int _notifications;
         
         /// <summary>
-        /// Counts Kanban rows linked to the employee whose Status equals KanbanStatus.Complete.
+        /// Counts Kanban rows linked to the employee whose Status is not KanbanStatus.Complete.
         /// </summary>
         private class TasksAggregate : ComplexFormulaGenerator<EmployeeAlert, int>
         {
             public override IComplexFormulaNode<EmployeeAlert, int> GetFormula()
             {
                 return Aggregate<global::Selnoto.Classes.Kanban>(AggregateCalculation.Sum, x => x.Constant(1),
-                        FilterBuilder.IsEqualTo(Filter<Kanban>.Where(x => x.Status), global::Selnoto.Classes.KanbanStatus.Complete))
+                        FilterBuilder.IsNotEqualTo(Filter<Kanban>.Where(x => x.Status), global::Selnoto.Classes.KanbanStatus.Complete))
                     .WithLink(x => x.Employee.ID, x => x.ID);
             }
         }
