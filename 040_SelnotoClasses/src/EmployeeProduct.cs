@@ -121,11 +121,11 @@ namespace Selnoto.Classes
         }
 
         /// <summary>
-        /// Deleting the return movement deletes this record too, unlike IssuedMovement which is
-        /// only cleared.
+        /// Deleting the return movement only clears this link, as with IssuedMovement, so the
+        /// issue record survives.
         /// </summary>
         [NullEditor]
-        [EntityRelationship(DeleteAction.Cascade)]
+        [EntityRelationship(DeleteAction.SetNull)]
         public StockMovementLink ReturnedMovement
         {
             get { return GetValue<StockMovementLink>("ReturnedMovement"); }
