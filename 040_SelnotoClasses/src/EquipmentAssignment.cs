@@ -318,7 +318,7 @@ namespace Selnoto.Classes
     /// Link used by other entities to reference an equipment assignment; every field other than ID
     /// is read-only in the editor.
     /// </summary>
-    public class EquipmentAssignmentLink : EntityLink<Assignment>
+    public class EquipmentAssignmentLink : EntityLink<EquipmentAssignment>
     {
         private Guid _id;
         [EditorSequence(1)]
