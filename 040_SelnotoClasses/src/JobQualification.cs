@@ -57,7 +57,7 @@ namespace Selnoto.Classes
             get => GetValue<JobLink?>(nameof(Job));
             set
             {
-                if (Equals(_job, value))
+                if (Equals(Job, value))
                     return;
                 var oldValue = Job;
                 SetValue(nameof(Job), value);
@@ -94,7 +94,7 @@ namespace Selnoto.Classes
             get => GetValue<bool>(nameof(Required));
             set
             {
-                if (_required == value)
+                if (Required == value)
                     return;
                 var oldValue = Required;
                 SetValue(nameof(Required), value);
@@ -119,7 +119,7 @@ namespace Selnoto.Classes
             get => GetValue<int>(nameof(Count));
             set
             {
-                if (_count == value)
+                if (Count == value)
                     return;
                 var oldValue = Count;
                 SetValue(nameof(Count), value);
