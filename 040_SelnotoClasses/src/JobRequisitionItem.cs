@@ -1084,9 +1084,9 @@ namespace Selnoto.Classes
 
                 MultiQuery q = new MultiQuery();
 
-                // Only supplier products for suppliers actually set on the lines are fetched;
-                // lines with no supplier add nothing to this list.
-                q.Add<SupplierProduct>(Filter<SupplierProduct>.Where(x => x.Product.ID).InList(productIds).And(x => x.Supplier.ID).InList(jritems.Where(x => x.Supplier.ID != Guid.Empty).Select(x => x.Supplier.ID).ToArray()),
+                // Supplier products of every supplier for these products are fetched, so the
+                // cached arrays still cover a line whose supplier is changed later.
+                q.Add<SupplierProduct>(Filter<SupplierProduct>.Where(x => x.Product.ID).InList(productIds),
                     Columns.None<SupplierProduct>()
                         .Add(x => x.Product.ID).Add(x => x.Supplier.ID).Add(x => x.Style.ID)
                         .AddDimensionsColumns(x => x.Dimensions, Selnoto.Classes.Dimensions.ColumnsType.Local)
