@@ -146,8 +146,8 @@ namespace Selnoto.Classes
                 var children = items.SelectMany(x => tree.GetChildren(x.ID)).ToArray();
                 
                 // Excludes every descendant of the edited scopes, so a scope can never be
-                // re-parented under one of its own children and form a cycle. The scopes
-                // themselves are not in the child list, so they stay selectable here.
+                // re-parented under one of its own children and form a cycle. GetChildren yields
+                // each scope itself first, so none can become its own parent either.
                 return Filter<JobScope>.Where(x => x.Job.ID).IsEqualTo(items.First().Job.ID).And(x => x.ID).NotInList(children.Select(x => x.ID).ToArray());
             }
 
