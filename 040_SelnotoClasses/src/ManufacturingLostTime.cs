@@ -29,7 +29,7 @@ namespace Selnoto.Classes
     }
     public class ManufacturingLostTimeLink: EntityLink<ManufacturingLostTime>, IManufacturingLostTime
     {
-        [LookupEditor(typeof(ManufacturingTrolley))]
+        [LookupEditor(typeof(ManufacturingLostTime))]
         public override Guid ID { get => GetValue<Guid>(nameof(ID)); set => SetValue(nameof(ID), value); }
         
         /// <summary>
