@@ -13,9 +13,9 @@ namespace Selnoto.Classes
         private String FCode;
 
         /// <summary>
-        /// Unique code, hidden and not editable in the generated editor.
+        /// Unique code, shown and editable in the generated editor.
         /// </summary>
-        [UniqueCodeEditor(Visible = Visible.None, Editable = Editable.None)]
+        [UniqueCodeEditor]
         public String Code
         {
             get { return GetValue(typeof(String), ref FCode); }
