@@ -178,7 +178,8 @@ public class PickingListItem : StockEntity, IPersistent, IRemotable, IOneToMany<
         {
             return Columns.None<PickingListItem>()
                 .Add(x => x.Product.ID)
-                .Add(x => x.Style.ID);
+                .Add(x => x.Style.ID)
+                .AddDimensionsColumns<PickingListItem, StockDimensions>(x => x.Dimensions, Selnoto.Classes.Dimensions.ColumnsType.Local);
         }
     }
 
