@@ -17,7 +17,7 @@ namespace Selnoto.Classes
             get => GetValue<string>(nameof(Description));
             set
             {
-                if(string.Equals(_description, value, StringComparison.Ordinal))
+                if(string.Equals(Description, value, StringComparison.Ordinal))
                     return;
                 var oldValue = Description;
                 SetValue(nameof(Description), value);
@@ -37,7 +37,7 @@ namespace Selnoto.Classes
             get => GetValue<QualificationRenewal>(nameof(Renewal));
             set
             {
-                if(_renewal == value) return;
+                if(Renewal == value) return;
                 var oldValue = Renewal;
                 SetValue(nameof(Renewal), value);
                 var newValue = Renewal;
@@ -58,7 +58,7 @@ namespace Selnoto.Classes
             get => GetValue<int>(nameof(Period));
             set
             {
-                if (_period == value)
+                if (Period == value)
                     return;
                 var oldValue = Period;
                 SetValue(nameof(Period), value);
@@ -80,7 +80,7 @@ namespace Selnoto.Classes
             get => GetValue<bool>(nameof(IsBlocking));
             set
             {
-                if(_isBlocking == value)
+                if(IsBlocking == value)
                     return;
                 var oldValue = IsBlocking;
                 SetValue(nameof(IsBlocking), value);
@@ -102,7 +102,7 @@ namespace Selnoto.Classes
             get => GetValue<int>(nameof(GracePeriod));
             set
             {
-                if(_gracePeriod == value)
+                if(GracePeriod == value)
                     return;
                 var oldValue = GracePeriod;
                 SetValue(nameof(GracePeriod), value);
@@ -129,7 +129,7 @@ namespace Selnoto.Classes
             get => GetValue<Guid>(nameof(ID));
             set
             {
-                if (_id == value)
+                if (ID == value)
                     return;
                 var oldValue = ID;
                 SetValue(nameof(ID), value);
@@ -146,7 +146,7 @@ namespace Selnoto.Classes
             get => GetValue<string>(nameof(Description));
             set
             {
-                if(string.Equals(_description, value, StringComparison.Ordinal)) return;
+                if(string.Equals(Description, value, StringComparison.Ordinal)) return;
                 var oldValue = Description;
                 SetValue(nameof(Description), value);
                 var newValue = Description;
@@ -167,7 +167,7 @@ namespace Selnoto.Classes
             get => GetValue<int>(nameof(Period));
             set
             {
-                if (_period == value)
+                if (Period == value)
                     return;
                 var oldValue = Period;
                 SetValue(nameof(Period), value);
@@ -184,7 +184,7 @@ namespace Selnoto.Classes
             get => GetValue<QualificationRenewal>(nameof(Renewal));
             set
             {
-                if(_renewal == value)
+                if(Renewal == value)
                     return;
                 var oldValue = Renewal;
                 SetValue(nameof(Renewal), value);
@@ -206,7 +206,7 @@ namespace Selnoto.Classes
             get => GetValue<bool>(nameof(IsBlocking));
             set
             {
-                if(_isBlocking == value) return;
+                if(IsBlocking == value) return;
                 var oldValue = IsBlocking;
                 SetValue(nameof(IsBlocking), value);
                 var newValue = IsBlocking;
@@ -226,7 +226,7 @@ namespace Selnoto.Classes
             get => GetValue<int>(nameof(GracePeriod));
             set
             {
-                if (_gracePeriod == value)
+                if (GracePeriod == value)
                     return;
                 var oldValue = GracePeriod;
                 SetValue(nameof(GracePeriod), value);
