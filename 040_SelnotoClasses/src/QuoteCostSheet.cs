@@ -152,11 +152,11 @@ public class QuoteCostSheet : Entity, IRemotable, IPersistent, IQuoteCostSheet, 
         }
 
         /// <summary>
-        /// Only the ID column is requested for the records passed to DefineFilter.
+        /// The ID and Quote.ID columns are requested for the records passed to DefineFilter.
         /// </summary>
         public override Columns<QuoteCostSheet> DefineFilterColumns()
         {
-            return new Columns<QuoteCostSheet>(ColumnTypeFlags.IncludeID);
+            return new Columns<QuoteCostSheet>(ColumnTypeFlags.IncludeID).Add(x => x.Quote.ID);
         }
     }
     
