@@ -11,7 +11,7 @@ namespace Selnoto.Classes
         {
             AddChildTable<QuoteProposal, QuoteProposalCostSheet>(
                 x => x.ID,
-                x => x.CostSheet.ID,
+                x => x.Proposal.ID,
                 parentalias: "QuoteProposal",
                 childalias: "QuoteProposal_QuoteProposalCostSheet"
             );
