@@ -190,15 +190,15 @@ namespace Selnoto.Classes
             }
 
             /// <summary>
-            /// These are the columns the lookup loads before calling DefineFilter. Dimensions is
-            /// not among them.
+            /// These are the columns the lookup loads before calling DefineFilter.
             /// </summary>
             public override Columns<RequisitionItem> DefineFilterColumns()
             {
                 return Columns
                     .None<RequisitionItem>()
                     .Add(x => x.Product.ID)
-                    .Add(x => x.Style.ID);
+                    .Add(x => x.Style.ID)
+                    .AddDimensionsColumns<RequisitionItem, StockDimensions>(x => x.Dimensions, Selnoto.Classes.Dimensions.ColumnsType.Local);
             }
         }
 
