@@ -21,9 +21,9 @@ namespace Selnoto.Classes
         {
             if (buffer == null)
                 return;
-            // Only payloads whose low nibble of byte 0 is 2 are decoded; anything else leaves
+            // Only payloads whose low nibble of byte 0 is 1 are decoded; anything else leaves
             // every counter at zero.
-            if ((buffer[0] & 0x0F) == 2) {
+            if ((buffer[0] & 0x0F) == 1) {
                 // Counters are packed bit fields spanning byte boundaries; the arguments give
                 // start byte, bit offset and width, so fields must be changed together with the
                 // layout.
