@@ -46,7 +46,7 @@ namespace Selnoto.Classes
             public override Filter<Product> DefineFilter(StagingManufacturingPacketTreatment[] items)
             {
                 // Distinct drops repeated job IDs so each job adds only one JobStyle condition.
-                var jobs = items.Select(x => x.Packet.Job.ID).Distinct().ToArray();
+                var jobs = items.Select(x => x.Packet.Job.ID).Where(x => x != Guid.Empty).Distinct().ToArray();
                 // With no items there are no jobs, so the only rule left is that the product has a
                 // treatment type.
                 if (jobs.Length == 0)
