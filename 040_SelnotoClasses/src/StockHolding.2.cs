@@ -67,7 +67,8 @@ public class StockHoldingLookups : EntityLookup<StockHolding>
             .Add(x => x.Style!.Description)
             .Add(x => x.Job!.JobNumber)
             .Add(x => x.Units)
-            .Add(x => x.Dimensions.UnitSize);
+            .Add(x => x.Dimensions.UnitSize)
+            .Add(x => x.Product.Units.Description);
     }
 
     bool HasValue(Dictionary<string, object?> values, string key)
@@ -81,9 +82,9 @@ public class StockHoldingLookups : EntityLookup<StockHolding>
     {
         StringBuilder lookup = new StringBuilder();
         // Indexes these keys directly, so the values must contain Location.Description, Units,
-        // UnitSize and Product.Units.Description or a KeyNotFoundException is thrown. Example:
+        // Dimensions.UnitSize and Product.Units.Description or a KeyNotFoundException is thrown. Example:
         // "Store: 12 @ 6 m" then optional " (Red)" and " - Job 1001".
-        lookup.AppendFormat("{0}: {1} @ {2} {3}", values["Location.Description"], values["Units"], values["UnitSize"], values["Product.Units.Description"]);
+        lookup.AppendFormat("{0}: {1} @ {2} {3}", values["Location.Description"], values["Units"], values["Dimensions.UnitSize"], values["Product.Units.Description"]);
         if (HasValue(values, "Style.Description"))
         {
             lookup.AppendFormat(" ({0})", values["Style.Description"]);
