@@ -61,10 +61,9 @@ namespace Selnoto.Classes
                 }
                 
                 holding.Recalculate(selected);
-                // Removes by ID, so movements that share an ID (for example several unsaved ones
-                // with the same ID) are all removed together, whether or not they matched this
-                // holding.
-                list.RemoveAll(x => selected.Any(s => s.ID == x.ID));
+                // Removes exactly the movements gathered into this group, so movements that share
+                // an ID (for example several unsaved ones) but match another holding stay in the list.
+                list.RemoveAll(x => selected.Any(s => ReferenceEquals(s, x)));
             }
             
             return retVal;
