@@ -439,6 +439,7 @@ namespace Selnoto.Classes
             // Both halves of the transfer end up sharing one Transaction. The explicit argument
             // wins, otherwise this movement takes the other's.
             Transaction = transaction ?? other.Transaction;
+            other.Transaction = Transaction;
             // A fresh ID is written to both movements. Guid.Empty means unlinked, which is what
             // the checks above rely on.
             var transferId = Guid.NewGuid();
@@ -467,6 +468,7 @@ namespace Selnoto.Classes
             // Both halves of the transfer end up sharing one Transaction. The explicit argument
             // wins, otherwise this movement takes the other's.
             Transaction = transaction ?? other.Transaction;
+            other.Transaction = Transaction;
             // A fresh ID is written to both movements. Guid.Empty means unlinked, which is what
             // the checks above rely on.
             var transferId = Guid.NewGuid();
