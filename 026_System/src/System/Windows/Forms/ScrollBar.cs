@@ -145,6 +145,7 @@ namespace System.Windows.Forms
             control = new Wpf.Controls.Primitives.ScrollBar();
             SetControl(control);
             UpdateMaximum();
+            SmallChange = 1;
 
             control.Scroll += (s, e) => OnScroll(Helper.GetScrollEventArgs(e, control.Orientation == Wpf.Controls.Orientation.Horizontal));
             control.ValueChanged += (s, e) => OnValueChanged(e);
