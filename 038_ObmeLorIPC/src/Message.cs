@@ -153,12 +153,11 @@ namespace ObmeLor.IPC
                 response = new TResponse();
             }
 
-            // The envelope's error code overwrites any Status the payload carried. NONE always
-            // yields OK, and each other code appends one message.
+            // NONE keeps the Status the payload carried; each other code overwrites it with Error
+            // and appends one message.
             switch (ErrorCode)
             {
                 case RequestError.NONE:
-                    response.Status = StatusCode.OK;
                     break;
                 case RequestError.DISCONNECTED:
                     response.Status = StatusCode.Error;
