@@ -192,6 +192,19 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
+    public void IPCClientLoadWithNoSessionIsRefused()
+    {
+        var name = $"server-tests-{Guid.NewGuid():N}";
+        using var server = new IPCServer(name);
+        server.Start();
+        ClientFactory.SetClientType(typeof(IPCClient<>), Platform.Wpf, "1.0", name);
+        ClientFactory.InvalidateUser();
+
+        // The refusal reaches the caller, not an empty result that reads as no matching rows.
+        Assert.Throws<IPCException>(() => ClientFactory.CreateClient<User>().Load());
+    }
+
+    [Fact]
     public void SessionsExpireAndWaitForTheirSecondFactor()
     {
         var user = new User { ID = Guid.NewGuid(), UserID = "SESSION" };
