@@ -666,8 +666,13 @@ namespace PrivaTor
             string data;
             // Numeric cells, and formulas whose cached result is numeric, are read through
             // NumericCellValue because asking such a cell for StringCellValue throws in NPOI.
+            // Boolean and error formula results are read as their text.
             if( cell.CellType == CellType.Formula ? cell.CachedFormulaResultType == CellType.Numeric : cell.CellType == CellType.Numeric )
                 data = cell.NumericCellValue.ToString();
+            else if( cell.CellType == CellType.Formula && cell.CachedFormulaResultType == CellType.Boolean )
+                data = cell.BooleanCellValue ? "TRUE" : "FALSE";
+            else if( cell.CellType == CellType.Formula && cell.CachedFormulaResultType == CellType.Error )
+                data = FormulaError.ForInt( cell.ErrorCellValue ).String;
             else
                 data = cell.StringCellValue ?? "";
             if( !uppercase )
