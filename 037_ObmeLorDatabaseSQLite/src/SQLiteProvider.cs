@@ -691,7 +691,7 @@ public class SQLiteProvider : IProvider
             return $"'{dateTime:yyyy-MM-dd HH:mm:ss.FFFFFFF}'";
         }
         if (value is TimeSpan)
-            return ((TimeSpan)value).TotalHours.ToString();
+            return ((TimeSpan)value).TotalHours.ToString(System.Globalization.CultureInfo.InvariantCulture);
         // Bools are quoted as '0' and '1' so they compare equal to the text that Encode stores.
         if (value is bool)
         {
@@ -700,7 +700,7 @@ public class SQLiteProvider : IProvider
             return "'1'";
         }
 
-        return value.ToString() ?? "";
+        return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
     }
 
     /// <summary>
@@ -727,7 +727,7 @@ public class SQLiteProvider : IProvider
         {
             if (!TimeSpan.TryParse(value, out TimeSpan timespan))
                 return "0";
-            return timespan.TotalHours.ToString();
+            return timespan.TotalHours.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         return value?.ToString() ?? "";
