@@ -82,6 +82,7 @@ public class CoreTests
         var variables = new Dictionary<string, object?> { ["Length"] = 2.5, ["Width"] = 4.0, ["Name"] = "Fred" };
         Assert.Equal(10.0, Convert.ToDouble(new CoreExpression("[Length] * [Width]").Evaluate(variables)));
         Assert.Equal("Hello Fred", new CoreExpression("Hello [Name]").Evaluate(variables));
+        Assert.Equal("Hello Fred, bye Fred", new CoreExpression("Hello [Name], bye [Name]").Evaluate(variables));
     }
 
     [Fact]
