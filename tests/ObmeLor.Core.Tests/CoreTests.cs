@@ -77,6 +77,13 @@ public class CoreTests
     }
 
     [Fact]
+    public void EditorColumnsHoldEachRequiredPropertyOnce()
+    {
+        var columns = new Columns<User>(ColumnTypeFlags.EditorColumns);
+        Assert.Single(columns, x => x.Property == nameof(Entity.LastUpdate));
+    }
+
+    [Fact]
     public void CoreExpressionEvaluatesFormulasAndText()
     {
         var variables = new Dictionary<string, object?> { ["Length"] = 2.5, ["Width"] = 4.0, ["Name"] = "Fred" };
