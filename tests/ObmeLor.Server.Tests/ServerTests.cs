@@ -112,6 +112,7 @@ public class ServerTests(DatabaseFixture database) : IClassFixture<DatabaseFixtu
             Assert.True(client.Ping());
             var refused = Assert.IsType<RemoteException>(Assert.ThrowsAny<Exception>(() => client.Query(null, null, null, null)));
             Assert.Equal(StatusCode.InvalidUser, refused.Status);
+            Assert.Throws<RemoteException>(() => client.Load(null, null, null));
             Assert.Throws<RemoteException>(() => client.QueryMultiple(new() { ["users"] = new QueryDef<User>() }));
 
             Assert.Equal(ValidationStatus.VALID, ClientFactory.Validate("ALPHA", DatabaseFixture.Password));
