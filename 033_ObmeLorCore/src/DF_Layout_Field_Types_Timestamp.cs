@@ -30,10 +30,10 @@ namespace ObmeLor.Core
         }
 
         /// <summary>
-        /// Shows minutes, hours, day, month and two-digit year in that order; for 14:05 on 3 Mar
-        /// 2024 the text is "05 14 03 Mar 24". A null value gives an empty string.
+        /// Shows day, month, two-digit year, then hours and minutes; for 14:05 on 3 Mar 2024 the
+        /// text is "03 Mar 24 14:05". A null value gives an empty string.
         /// </summary>
-        public override string FormatValue(DateTime? value) => string.Format("{0:mm HH dd MMM yy}", value); 
+        public override string FormatValue(DateTime? value) => string.Format("{0:dd MMM yy HH:mm}", value); 
 
         public override void SerializeValue(DFSaveStorageEntry entry, DateTime? value)
         {
