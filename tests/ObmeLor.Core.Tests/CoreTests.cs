@@ -93,6 +93,16 @@ public class CoreTests
     }
 
     [Fact]
+    public void TabImporterReadsTheHeaderOnTabsAndKeepsAShortRow()
+    {
+        var importer = new TabImporter<User>();
+        importer.Open(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("UserID\tDescription\tLogins\nfred\tFred\n")));
+        Assert.True(importer.ReadHeader());
+        Assert.Equal(["UserID", "Description", "Logins"], importer.Fields);
+        Assert.Equal(new Dictionary<string, string> { ["UserID"] = "fred", ["Description"] = "Fred" }, importer.ReadLine());
+    }
+
+    [Fact]
     public void RegisterClassesFindsEntityTypes()
     {
         CoreUtils.RegisterClasses(typeof(User).Assembly);
