@@ -149,6 +149,15 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void EditingATaxableLinesTaxKeepsExTaxAndMovesIncTax()
+    {
+        var line = new InvoiceLine { TaxRate = 10, ExTax = 100 };
+        Assert.Equal((100.0, 10.0, 110.0), (line.ExTax, line.Tax, line.IncTax));
+        line.Tax = 15;
+        Assert.Equal((100.0, 115.0), (line.ExTax, line.IncTax));
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
