@@ -97,8 +97,8 @@ namespace ObmeLor.Core
 
         /// <summary>
         /// Spherical law of cosines on degree coordinates, with X as longitude and Y as latitude.
-        /// The cosine sum is not clamped, so rounding can push it just past 1 for nearly identical
-        /// points, and Acos then returns NaN.
+        /// Rounding can push the cosine sum just past 1 for nearly identical points, so it is
+        /// clamped to the valid range before Acos.
         /// </summary>
         public static double DistanceBetween(PointF from, PointF to, UnitOfLength unitOfLength)
         {                
@@ -110,7 +110,7 @@ namespace ObmeLor.Core
                 
             double result = Math.Sin(lat1) * Math.Sin(lat2) +
                             Math.Cos(lat1) * Math.Cos(lat2) * Math.Cos(lnDelta);
-            result = Math.Acos(result);
+            result = Math.Acos(Math.Clamp(result, -1.0, 1.0));
                 
             result = result * 180.0 / Math.PI;
             // Degrees of arc times 60 gives nautical miles, and times 1.1515 gives statute miles.
