@@ -47,6 +47,28 @@ public class CoreTests
     }
 
     [Fact]
+    public void CustomPropertyChangesKeepTheOriginalValue()
+    {
+        var colour = new CustomProperty { ClassType = typeof(User), Name = "Colour", PropertyType = typeof(string) };
+        DatabaseSchema.Load([colour]);
+        try
+        {
+            var user = NewUser("fred", 3);
+            user.UserProperties["Colour"] = "red";
+            user.CommitChanges();
+
+            user.UserProperties["Colour"] = "blue";
+            Assert.Equal("red", user.OriginalValueList["Colour"]);
+            user.CancelChanges();
+            Assert.Equal("red", user.UserProperties["Colour"]);
+        }
+        finally
+        {
+            DatabaseSchema.Unload([colour]);
+        }
+    }
+
+    [Fact]
     public void FiltersMatchThroughAndsAndOrs()
     {
         var fred = NewUser("fred", 3);
