@@ -99,6 +99,17 @@ public class CoreTests
     }
 
     [Fact]
+    public void AListHoldingANullSurvivesTheBinaryRoundTrip()
+    {
+        var filter = new Filter<User>(x => x.UserID).InList(new[] { "fred", null });
+        filter.And(x => x.Logins).IsEqualTo(5);
+
+        var read = Serialization.ReadBinary<Filter<User>>(Serialization.WriteBinary(filter, BinarySerializationSettings.Latest), BinarySerializationSettings.Latest)!;
+        Assert.Equal(new[] { "fred", null }, read.Value);
+        Assert.Equal("(Logins eq 5)", read.Ands.Single().ToString());
+    }
+
+    [Fact]
     public void EditorColumnsHoldEachRequiredPropertyOnce()
     {
         var columns = new Columns<User>(ColumnTypeFlags.EditorColumns);
