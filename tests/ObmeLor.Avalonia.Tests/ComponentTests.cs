@@ -51,6 +51,16 @@ public class ComponentTests
         Assert.Equal("04 Mar 2026", date.GetVisualDescendants().OfType<TextBlock>().Single().Text);
     }
 
+    [AvaloniaFact]
+    public void IntegerBoxKeepsTheSignTypedBeforeItsGroupedText()
+    {
+        var box = new IntegerBox { Value = 1000 };
+        new Window { Content = box }.Show();
+        Dispatcher.UIThread.RunJobs();
+        box.Text = "-" + box.Text;
+        Assert.Equal(-1000, box.Value);
+    }
+
     [Fact]
     public void MatchersAndCalculatorsCombineTheBoundValues()
     {
