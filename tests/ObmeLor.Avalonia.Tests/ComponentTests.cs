@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -60,6 +61,24 @@ public class ComponentTests
         box.Text = "-" + box.Text;
         Assert.Equal(-1000, box.Value);
     }
+
+    [AvaloniaFact]
+    public void MonthViewShowsItemsWhoseDatesCarryATimeOfDay()
+    {
+        var item = new DateRangeItem(new DateTime(2026, 3, 10, 9, 0, 0), new DateTime(2026, 3, 11, 17, 0, 0));
+        var month = new MonthView
+        {
+            CurrentDate = new DateTime(2026, 3, 1),
+            StartDateMapping = new Binding(nameof(DateRangeItem.Start)),
+            EndDateMapping = new Binding(nameof(DateRangeItem.End)),
+            ItemsSource = new[] { item }
+        };
+        new Window { Content = month, Width = 700, Height = 600 }.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(month.GetVisualDescendants().OfType<ContentControl>(), x => x.Content == item);
+    }
+
+    public record DateRangeItem(DateTime Start, DateTime End);
 
     [Fact]
     public void MatchersAndCalculatorsCombineTheBoundValues()
