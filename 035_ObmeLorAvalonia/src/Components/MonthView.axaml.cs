@@ -601,7 +601,7 @@ public partial class MonthView : UserControl
                 }
 
                 control = CreateControl(block,
-                    new Thickness(1, 1, endTime == block.EndDate ? 3 : 0, 1));
+                    new Thickness(1, 1, endTime == block.EndDate.Date ? 3 : 0, 1));
                 Canvas.SetLeft(control, startCol * (colWidth + colSpace));
                 Canvas.SetTop(control, level * blockExtra + blockTopOffset + row * (rowHeight + colSpace));
                 // For example, columns 2..4 at width 100 with a 1px gap give 2 × 101 + 100 = 302.
