@@ -225,13 +225,11 @@ public partial class CalendarView : UserControl
     }
 
     /// <summary>
-    /// Nothing is rebuilt until all three mappings and ItemsSource are set, so the previous blocks
-    /// and subscriptions stay in place until then.
+    /// Nothing is rebuilt until all three mappings are set, so the previous blocks and
+    /// subscriptions stay in place until then. A null ItemsSource shows no items.
     /// </summary>
     private void RecreateBlocksList()
     {
-        if (ItemsSource == null)
-            return;
         if (ColumnMapping is null)
             return;
         if (StartTimeMapping is null)
@@ -266,7 +264,7 @@ public partial class CalendarView : UserControl
             }
         }
 
-        foreach (var item in ItemsSource)
+        foreach (var item in ItemsSource ?? Array.Empty<object>())
         {
             if (item == null) continue;
 
