@@ -205,6 +205,7 @@ public partial class ImageEditor : UserControl
             Zoom(point, point,
                 e.Delta.Y > 0 ? ScaleFactor * (1 + e.Delta.Y * wheelSpeed) : ScaleFactor / (1 + (-e.Delta.Y) * wheelSpeed)
             );
+            _originalScaleFactor = ScaleFactor;
         }
         else if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
         {
