@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -63,5 +64,26 @@ public class DialogTests
         Press(window, "+/-");
         Press(window, "OK");
         Assert.Equal(-25.5, await value);
+    }
+
+    [AvaloniaFact]
+    public async Task DoubleDialogKeypadPointIsTheDecimalPointWhereTheCultureUsesAComma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var window = Show();
+            var value = DoubleDialog.Execute("Quantity", 2);
+            Dispatcher.UIThread.RunJobs();
+            Press(window, ".");
+            Press(window, "5");
+            Press(window, "OK");
+            Assert.Equal(2.5, await value);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
