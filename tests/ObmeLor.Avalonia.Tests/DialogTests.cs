@@ -86,4 +86,13 @@ public class DialogTests
             CultureInfo.CurrentCulture = culture;
         }
     }
+
+    [AvaloniaFact]
+    public async Task ProgressDialogPassesOnTheFaultOfItsWork()
+    {
+        Show();
+        var progress = ProgressDialog.Execute("Saving", () => throw new InvalidOperationException("disk full"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => progress);
+        Assert.False(DialogHost.IsDialogOpen());
+    }
 }
