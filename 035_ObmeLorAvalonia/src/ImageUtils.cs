@@ -10,7 +10,7 @@ namespace ObmeLor.Avalonia;
 public static class ImageUtils
 {
     /// <summary>
-    /// Returns null for null or empty input.
+    /// Returns null for null or empty input, and for bytes that are not an image.
     /// </summary>
     public static Bitmap? ImageFromBytes(byte[]? value, bool transparent = true)
     {
@@ -18,11 +18,10 @@ public static class ImageUtils
         
         if (value != null && value.Any())
         {
-            if (transparent)
+            if (transparent && SKBitmap.Decode(value) is { } tmpImage)
             {
                 // The top-left pixel's color is treated as the background, and every pixel of
                 // exactly that color is made fully transparent before re-encoding as PNG.
-                var tmpImage = SKBitmap.Decode(value);
                 var transparentColor = tmpImage.GetPixel(0, 0);
                 var newPixels = tmpImage.Pixels.Select(x => object.Equals(x, transparentColor) ? SKColors.Transparent : x);
                 tmpImage.Pixels = newPixels.ToArray();
@@ -31,7 +30,14 @@ public static class ImageUtils
                 value = newdata.ToArray();
             }
             using var imagestream = new MemoryStream(value);
-            result = new Bitmap(imagestream);
+            try
+            {
+                result = new Bitmap(imagestream);
+            }
+            catch
+            {
+                // Bytes that are not an image give null, as for empty input.
+            }
         }
 
         return result;
