@@ -77,7 +77,7 @@ namespace Selnoto.Classes
             get => GetValue<QualificationLink?>(nameof(Qualification));
             set
             {
-                if (Equals(_quals, value))
+                if (Equals(Qualification, value))
                     return;
                 var oldValue = Qualification;
                 SetValue(nameof(Qualification), value);
@@ -142,7 +142,7 @@ namespace Selnoto.Classes
             get => GetValue<Guid>(nameof(ID));
             set
             {
-                if (_id == value)
+                if (ID == value)
                     return;
                 var oldValue = ID;
                 SetValue(nameof(ID), value);
@@ -159,7 +159,7 @@ namespace Selnoto.Classes
             get => GetValue<JobLink?>(nameof(Job));
             set
             {
-                if (Equals(_job, value))
+                if (Equals(Job, value))
                     return;
                 var oldValue = Job;
                 SetValue(nameof(Job), value);
@@ -176,7 +176,7 @@ namespace Selnoto.Classes
             get => GetValue<QualificationLink?>(nameof(Qualification));
             set
             {
-                if (Equals(_quals, value))
+                if (Equals(Qualification, value))
                     return;
                 var oldValue = Qualification;
                 SetValue(nameof(Qualification), value);
