@@ -25,7 +25,7 @@ namespace Selnoto.Classes
             get => GetValue<RoleLink?>(nameof(Role));
             set
             {
-                if (Equals(_role, value))
+                if (Equals(Role, value))
                     return;
                 var oldValue = Role;
                 SetValue(nameof(Role), value);
@@ -46,7 +46,7 @@ namespace Selnoto.Classes
             get => GetValue<QualificationLink?>(nameof(Qualification));
             set
             {
-                if (Equals(_quals, value))
+                if (Equals(Qualification, value))
                     return;
                 var oldValue = Qualification;
                 SetValue(nameof(Qualification), value);
