@@ -158,6 +158,23 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void DeletingAReturnMovementKeepsTheIssuedProductRecord()
+    {
+        var (issued, returned, record) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        foreach (var movement in new[] { issued, returned })
+            database.Insert("INSERT INTO [StockMovement] ([ID]) VALUES (@id)", ("@id", movement.ToString()));
+        database.Insert("INSERT INTO [EmployeeProduct] ([ID], [IssuedMovement.ID], [ReturnedMovement.ID]) VALUES (@id, @issued, @returned)",
+            ("@id", record.ToString()), ("@issued", issued.ToString()), ("@returned", returned.ToString()));
+
+        // EmployeeProductStore deletes the return movement when the return is undone.
+        database.Insert("DELETE FROM [StockMovement] WHERE [ID] = @id", ("@id", returned.ToString()));
+
+        var product = ClientFactory.CreateClient<EmployeeProduct>().Query(Filter<EmployeeProduct>.Where(x => x.ID).IsEqualTo(record),
+            Columns.None<EmployeeProduct>().Add(x => x.IssuedMovement.ID).Add(x => x.ReturnedMovement.ID)).ToObjects<EmployeeProduct>().Single();
+        Assert.Equal((issued, Guid.Empty), (product.IssuedMovement.ID, product.ReturnedMovement.ID));
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
