@@ -21,7 +21,7 @@ namespace Selnoto.Classes
         private String fPostedReference;
 
         [EditorSequence(1)]
-        [UniqueCodeEditor(Visible = Visible.None, Editable = Editable.No)]
+        [UniqueCodeEditor]
         public String Code
         {
             get => GetValue(ref fCode);
