@@ -17,11 +17,10 @@ namespace Selnoto.Classes
         private bool FActive;
 
         /// <summary>
-        /// Code is unique across terms but hidden and not editable in the generated editor, so it
-        /// is expected to be assigned rather than typed.
+        /// Code is unique across terms, shown and editable in the generated editor.
         /// </summary>
         [EditorSequence(1)]
-        [UniqueCodeEditor(Visible = Visible.None, Editable = Editable.None)]
+        [UniqueCodeEditor]
         public string Code
         {
             get { return GetValue(typeof(string), ref FCode); }
