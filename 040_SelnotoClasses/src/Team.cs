@@ -14,7 +14,7 @@ namespace Selnoto.Classes
         private String fCode;
         private String fName;
 
-        [UniqueCodeEditor(Visible = Visible.None, Editable = Editable.No)]
+        [UniqueCodeEditor]
         public String Code
         {
             get => GetValue(ref fCode);
