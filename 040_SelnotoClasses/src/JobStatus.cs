@@ -9,7 +9,7 @@ namespace Selnoto.Classes
     {
         private string _code;
 
-        [UniqueCodeEditor(Visible = Visible.None, Editable = Editable.None)]
+        [UniqueCodeEditor]
         [EditorSequence(1)]
         public string Code
         {
