@@ -11,7 +11,7 @@ namespace Selnoto.Classes;
 /// </summary>
 public abstract class DimensionUnit : Entity, IRemotable, IPersistent, ISequenceable, IDimensionUnit
 {
-    [UniqueCodeEditor(Visible = Visible.Never, Editable = Editable.Never), EditorSequence(1)]
+    [UniqueCodeEditor, EditorSequence(1)]
     public virtual string Code
     {
         get => GetValue<string>();
