@@ -30,7 +30,7 @@ namespace Selnoto.Classes
         private DateTime _currentStocktake;
         private StockMovementBatchLink _stocktake;
 
-        [UniqueCodeEditor(Editable=Editable.None, Visible = Visible.None)]
+        [UniqueCodeEditor]
         [EditorSequence(1)]
         public string Code
         {
