@@ -46,8 +46,6 @@ namespace Selnoto.Classes
     [UserTracking(typeof(Qualification))]
     public class JobQualification : Entity, IRemotable, IPersistent, IManyToMany<Job, Qualification>, ILicense<ProjectManagementLicense>
     {
-        private JobLink? _job;
-
         /// <summary>
         /// DoNothing keeps this row when the linked job is deleted.
         /// </summary>
@@ -65,8 +63,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(Job), oldValue, newValue);
             }
         }
-
-        private QualificationLink? _quals;
 
         /// <summary>
         /// DoNothing keeps this row when the linked qualification is deleted.
@@ -86,8 +82,6 @@ namespace Selnoto.Classes
             }
         }
 
-        private bool _required;
-
         [CheckBoxEditor]
         public bool Required
         {
@@ -105,12 +99,8 @@ namespace Selnoto.Classes
 
         /// <summary>
         /// Stored result of JobQualificationCount. It is hidden and can never be edited, so it is
-        /// only set from the aggregate.
-        /// </summary>
-        private int _count;
-
-        /// <summary>
-        /// The value depends on today's date, so it can change without any row changing.
+        /// only set from the aggregate. The value depends on today's date, so it can change
+        /// without any row changing.
         /// </summary>
         [Aggregate(typeof(JobQualificationCount))]
         [IntegerEditor(Visible = Visible.None, Editable = Editable.Never)]
@@ -134,8 +124,6 @@ namespace Selnoto.Classes
     /// </summary>
     public class JobQualificationLink : EntityLink<JobQualification>
     {
-        private Guid _id;
-
         [NullEditor]
         public override Guid ID
         {
@@ -151,8 +139,6 @@ namespace Selnoto.Classes
             }
         }
 
-        private JobLink? _job;
-
         [NullEditor]
         public JobLink? Job
         {
@@ -167,8 +153,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(Job), oldValue, newValue);
             }
         }
-
-        private QualificationLink? _quals;
 
         [NullEditor]
         public QualificationLink? Qualification

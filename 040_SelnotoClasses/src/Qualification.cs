@@ -8,8 +8,6 @@ namespace Selnoto.Classes
     [UserTracking("Qualifications & Tickets")]
     public class Qualification : Entity, IRemotable, IPersistent, IQualification, ILicense<HumanResourcesLicense>, IExportable, IImportable, IMergeable
     {
-        private string _description;
-
         [TextBoxEditor(Visible = Visible.None)]
         [EditorSequence(1)]
         public string Description
@@ -26,10 +24,6 @@ namespace Selnoto.Classes
             }
         }
 
-        /// <summary>
-        /// New records start with manual renewal.
-        /// </summary>
-        private QualificationRenewal _renewal = QualificationRenewal.Manual;
         [EnumLookupEditor(typeof(QualificationRenewal), Visible = Visible.Standard)]
         [EditorSequence(2)]
         public QualificationRenewal Renewal
@@ -49,8 +43,6 @@ namespace Selnoto.Classes
         /// Used together with Renewal. Its unit is decided by the renewal setting and not by this
         /// class.
         /// </summary>
-        private int _period;
-
         [IntegerEditor(Visible = Visible.Standard)]
         [EditorSequence(3)]
         public int Period
@@ -66,8 +58,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(Period), oldValue, newValue);
             }
         }
-
-        private bool _isBlocking;
 
         /// <summary>
         /// When this is true, a holder without a valid copy may be stopped from clocking in,
@@ -88,8 +78,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(IsBlocking), oldValue, newValue);
             }
         }
-
-        private int _gracePeriod;
 
         /// <summary>
         /// Counted in days and used only when IsBlocking is true. Zero means no grace.
@@ -118,8 +106,6 @@ namespace Selnoto.Classes
     /// </summary>
     public class QualificationLink: EntityLink<Qualification>, IQualification
     {
-        private Guid _id;
-
         /// <summary>
         /// The lookup also brings back Period and Renewal when a qualification is picked.
         /// </summary>
@@ -138,8 +124,6 @@ namespace Selnoto.Classes
             }
         }
 
-        private string? _description;
-
         [TextBoxEditor(Visible = Visible.None, Editable = Editable.ReadOnly)]
         public string Description
         {
@@ -153,8 +137,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(Description), oldValue, newValue);
             }
         }
-
-        private int _period;
 
         /// <summary>
         /// RequiredColumn makes sure this copy is always loaded along with the link. The same
@@ -176,7 +158,6 @@ namespace Selnoto.Classes
             }
         }
 
-        private QualificationRenewal _renewal;
         [EnumLookupEditor(typeof(QualificationRenewal), Visible = Visible.Join, Editable = Editable.ReadOnly)]
         [RequiredColumn]
         public QualificationRenewal Renewal
@@ -192,8 +173,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(Renewal), oldValue, newValue);
             }
         }
-
-        private bool _isBlocking;
 
         /// <summary>
         /// A copy of Qualification.IsBlocking. It is read-only here and changes only when the
@@ -213,8 +192,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(IsBlocking), oldValue, newValue);
             }
         }
-
-        private int _gracePeriod;
 
         /// <summary>
         /// A copy of Qualification.GracePeriod, in days.

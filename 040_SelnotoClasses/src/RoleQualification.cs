@@ -13,8 +13,6 @@ namespace Selnoto.Classes
     [UserTracking(typeof(Qualification))]
     public class RoleQualification : Entity, IRemotable, IPersistent, IManyToMany<Role, Qualification>, ILicense<HumanResourcesLicense>, IExportable, IImportable
     {
-        private RoleLink? _role;
-
         /// <summary>
         /// DoNothing keeps this row when the linked role is deleted.
         /// </summary>
@@ -33,8 +31,6 @@ namespace Selnoto.Classes
                 OnPropertyChanged(nameof(Role), oldValue, newValue);
             }
         }
-
-        private QualificationLink? _quals;
 
         /// <summary>
         /// DoNothing keeps this row when the linked qualification is deleted.
