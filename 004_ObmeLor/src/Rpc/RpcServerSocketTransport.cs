@@ -8,17 +8,17 @@ using ObmeLor.Core;
 
 namespace ObmeLor.Rpc;
 
-public class RpcServerSocketConnection2
+public class RpcServerSocketConnection
 {
     public IWebSocketConnection Connection { get; set; }
 
-    public RpcServerSocketConnection2(IWebSocketConnection connection)
+    public RpcServerSocketConnection(IWebSocketConnection connection)
     {
         Connection = connection;
     }
 }
 
-public class RpcServerSocketTransport : RpcServerTransport<RpcServerSocketConnection2>
+public class RpcServerSocketTransport : RpcServerTransport<RpcServerSocketConnection>
 {
     /// <summary>
     /// Static, so each new transport replaces the certificate for every instance, and IsSecure
@@ -51,7 +51,7 @@ public class RpcServerSocketTransport : RpcServerTransport<RpcServerSocketConnec
     {
         _server?.Start((socket) =>
         {
-            RpcServerSocketConnection2 connection = new RpcServerSocketConnection2(socket);
+            RpcServerSocketConnection connection = new RpcServerSocketConnection(socket);
             socket.OnOpen = () => ConnectionOpened(connection);
             socket.OnClose = () => ConnectionClosed(connection);
             socket.OnError = (e) => ConnectionException(connection, e);
@@ -82,7 +82,7 @@ public class RpcServerSocketTransport : RpcServerTransport<RpcServerSocketConnec
         });
     }
 
-    public override void Send(RpcServerSocketConnection2 connection, RpcMessage message)
+    public override void Send(RpcServerSocketConnection connection, RpcMessage message)
     {
         connection.Connection.Send(Serialization.WriteBinary(message, BinarySerializationSettings.Latest));
     }
@@ -93,17 +93,17 @@ public class RpcServerSocketTransport : RpcServerTransport<RpcServerSocketConnec
         _server?.ListenerSocket.Close();
     }
 
-    public void ConnectionOpened(RpcServerSocketConnection2 connection)
+    public void ConnectionOpened(RpcServerSocketConnection connection)
     {
         DoOpen(connection);
     }
 
-    public void ConnectionException(RpcServerSocketConnection2 connection, Exception e)
+    public void ConnectionException(RpcServerSocketConnection connection, Exception e)
     {
         DoException(connection, e);
     }
 
-    public void ConnectionClosed(RpcServerSocketConnection2 connection)
+    public void ConnectionClosed(RpcServerSocketConnection connection)
     {
         DoClose(connection, RpcTransportCloseEventType.Unknown);
     }
