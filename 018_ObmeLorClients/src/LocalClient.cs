@@ -196,8 +196,7 @@ public class LocalClient<TEntity> : SyncBaseClient<TEntity> where TEntity : Enti
 
     public override string ReleaseNotes()
     {
-        string result = File.ReadAllText(Path.Combine(CoreUtils.GetCommonAppData("PRSServer"), "update/Release Notes.txt"));
-        return result;
+        return File.ReadAllText(Path.Combine(CoreUtils.GetCommonAppData("PRSServer"), "update/Release Notes.txt"));
     }
 
     public override byte[] Installer()

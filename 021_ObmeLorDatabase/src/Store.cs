@@ -545,8 +545,7 @@ public class Store<T> : IStore<T>
     
     public void Save(Entity entity, string auditnote)
     {
-        var tentity = (T)entity;
-        DoSave(tentity, auditnote);
+        DoSave((T)entity, auditnote);
     }
 
     public void Save(IEnumerable<T> entities, String auditnote)
