@@ -26,7 +26,7 @@ namespace Selnoto.Classes
                 var id1 = this.ID;
                 this.SetValue(ref this._id, value);
                 var id2 = this.ID;
-                this.OnPropertyChanged("ID", (object) id1, (object) id2);
+                this.OnPropertyChanged("ID", id1, id2);
             }
         }
 
@@ -49,7 +49,7 @@ namespace Selnoto.Classes
                 var oldValue = this.Name;
                 this.SetValue(ref this._name, value);
                 var newValue = this.Name;
-                this.OnPropertyChanged("Name", (object)oldValue, (object)newValue);
+                this.OnPropertyChanged("Name", oldValue, newValue);
             }
         }
 

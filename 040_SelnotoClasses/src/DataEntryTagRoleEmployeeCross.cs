@@ -60,7 +60,7 @@ namespace Selnoto.Classes
                 EmployeeLink employee1 = this.Employee;
                 this.SetValue(ref this._employee, value);
                 EmployeeLink employee2 = this.Employee;
-                this.OnPropertyChanged("Employee", (object) employee1, (object) employee2);
+                this.OnPropertyChanged("Employee", employee1, employee2);
             }
         }
 
@@ -76,7 +76,7 @@ namespace Selnoto.Classes
                 DataEntryTagLink tag1 = this.Tag;
                 this.SetValue(ref this._tag, value);
                 DataEntryTagLink tag2 = this.Tag;
-                this.OnPropertyChanged("Tag", (object) tag1, (object) tag2);
+                this.OnPropertyChanged("Tag", tag1, tag2);
             }
         }
     }

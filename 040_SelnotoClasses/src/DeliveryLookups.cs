@@ -12,9 +12,9 @@ namespace Selnoto.Classes
             // Lookup grid shows the delivery number and the employee name; ID is included so a
             // picked row can fill the link.
             return Columns.None<Delivery>().Add([
-                (Expression<Func<Delivery, object>>)(x => x.ID),
-                (Expression<Func<Delivery, object>>)(x => x.Number),
-                (Expression<Func<Delivery, object>>)(x => x.Employee.Name)
+                x => x.ID,
+                x => x.Number,
+                x => x.Employee.Name
                 ]);
         }
 
@@ -22,13 +22,13 @@ namespace Selnoto.Classes
         {
             // Only deliveries whose Completed is still DateTime.MinValue, i.e. not yet completed,
             // are offered for lookup.
-            return FilterBuilder.IsEqualTo(Filter<Delivery>.Where((Expression<Func<Delivery, DateTime>>)(x => x.Completed)), new DateTime?(DateTime.MinValue));
+            return FilterBuilder.IsEqualTo(Filter<Delivery>.Where(x => x.Completed), new DateTime?(DateTime.MinValue));
         }
 
         public override SortOrder<Delivery> DefineSortOrder()
         {
             // Lowest delivery number first.
-            return new SortOrder<Delivery>((Expression<Func<Delivery, object>>)(x => x.Number), SortDirection.Ascending);
+            return new SortOrder<Delivery>(x => x.Number, SortDirection.Ascending);
         }
     }
 }

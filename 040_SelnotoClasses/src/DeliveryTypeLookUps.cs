@@ -10,8 +10,8 @@ namespace Selnoto.Classes
         public override Columns<DeliveryType> DefineColumns()
         {
             return Columns.None<DeliveryType>().Add([
-                (Expression<Func<DeliveryType, object>>)(x => x.ID),
-                (Expression<Func<DeliveryType, object>>)(x => x.Description)
+                x => x.ID,
+                x => x.Description
                 ]);
         }
 
@@ -26,7 +26,7 @@ namespace Selnoto.Classes
         public override SortOrder<DeliveryType> DefineSortOrder()
         {
             // Alphabetical by Description.
-            return new SortOrder<DeliveryType>((Expression<Func<DeliveryType, object>>)(x => x.Description), SortDirection.Ascending);
+            return new SortOrder<DeliveryType>(x => x.Description, SortDirection.Ascending);
         }
     }
 }

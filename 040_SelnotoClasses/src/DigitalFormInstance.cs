@@ -66,7 +66,7 @@ namespace Selnoto.Classes
                 var old = Form;
                 SetValue<DigitalFormLink>(typeof(DigitalFormLink), ref _form, "Form", value);
                 var n = Form;
-                OnPropertyChanged("Form", (object)old, (object)n);
+                OnPropertyChanged("Form", old, n);
             }
         }
 
@@ -80,7 +80,7 @@ namespace Selnoto.Classes
                 var old = FormStarted;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formStarted, "FormStarted", value);
                 var n = FormStarted;
-                OnPropertyChanged("FormStarted", (object)old, (object)n);
+                OnPropertyChanged("FormStarted", old, n);
             }
         }
 
@@ -94,7 +94,7 @@ namespace Selnoto.Classes
                 var old = FormOpen;
                 SetValue<System.TimeSpan>(typeof(System.TimeSpan), ref _formOpen, "FormOpen", value);
                 var n = FormOpen;
-                OnPropertyChanged("FormOpen", (object)old, (object)n);
+                OnPropertyChanged("FormOpen", old, n);
             }
         }
 
@@ -114,7 +114,7 @@ namespace Selnoto.Classes
                 var old = FormCompleted;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formCompleted, "FormCompleted", value);
                 var n = FormCompleted;
-                OnPropertyChanged("FormCompleted", (object)old, (object)n);
+                OnPropertyChanged("FormCompleted", old, n);
             }
         }
 
@@ -128,7 +128,7 @@ namespace Selnoto.Classes
                 var old = FormProcessed;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formProcessed, "FormProcessed", value);
                 var n = FormProcessed;
-                OnPropertyChanged("FormProcessed", (object)old, (object)n);
+                OnPropertyChanged("FormProcessed", old, n);
             }
         }
 
@@ -142,7 +142,7 @@ namespace Selnoto.Classes
                 var old = FormCancelled;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formCancelled, "FormCancelled", value);
                 var n = FormCancelled;
-                OnPropertyChanged("FormCancelled", (object)old, (object)n);
+                OnPropertyChanged("FormCancelled", old, n);
             }
         }
     }

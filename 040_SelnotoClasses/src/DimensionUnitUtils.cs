@@ -120,7 +120,7 @@ public static class DimensionUnitUtils
                     for (var r = 0; r < rows.Count; r++)
                     {
                         if (done % p == 0)
-                            progress.Report($"Updating {CoreUtils.Neatify(CoreUtils.GetCaption(type, true))}: {(double)done / (double)total * 100.0:F0}%");
+                            progress.Report($"Updating {CoreUtils.Neatify(CoreUtils.GetCaption(type, true))}: {(double)done / total * 100.0:F0}%");
 
                         var row = (rows[r].ToObject(type) as Entity);
 

@@ -84,12 +84,12 @@ public static class Dimensions
 
         // Links are yielded in the same six-member order as GetFilterColumns, pairing each member
         // of T with the same member of U.
-        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>((Expression<Func<T, object>>)CoreUtils.GetPropertyExpression<T>(tPrefix + unitid.Property), (Expression<Func<U, object>>)CoreUtils.GetPropertyExpression<U>(uPrefix + unitid.Property));
-        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>((Expression<Func<T, object>>)CoreUtils.GetPropertyExpression<T>(tPrefix + quantity.Property), (Expression<Func<U, object>>)CoreUtils.GetPropertyExpression<U>(uPrefix + quantity.Property));
-        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>((Expression<Func<T, object>>)CoreUtils.GetPropertyExpression<T>(tPrefix + length.Property), (Expression<Func<U, object>>)CoreUtils.GetPropertyExpression<U>(uPrefix + length.Property));
-        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>((Expression<Func<T, object>>)CoreUtils.GetPropertyExpression<T>(tPrefix + width.Property), (Expression<Func<U, object>>)CoreUtils.GetPropertyExpression<U>(uPrefix + width.Property));
-        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>((Expression<Func<T, object>>)CoreUtils.GetPropertyExpression<T>(tPrefix + height.Property), (Expression<Func<U, object>>)CoreUtils.GetPropertyExpression<U>(uPrefix + height.Property));
-        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>((Expression<Func<T, object>>)CoreUtils.GetPropertyExpression<T>(tPrefix + weight.Property), (Expression<Func<U, object>>)CoreUtils.GetPropertyExpression<U>(uPrefix + weight.Property));
+        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>(CoreUtils.GetPropertyExpression<T>(tPrefix + unitid.Property), CoreUtils.GetPropertyExpression<U>(uPrefix + unitid.Property));
+        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>(CoreUtils.GetPropertyExpression<T>(tPrefix + quantity.Property), CoreUtils.GetPropertyExpression<U>(uPrefix + quantity.Property));
+        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>(CoreUtils.GetPropertyExpression<T>(tPrefix + length.Property), CoreUtils.GetPropertyExpression<U>(uPrefix + length.Property));
+        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>(CoreUtils.GetPropertyExpression<T>(tPrefix + width.Property), CoreUtils.GetPropertyExpression<U>(uPrefix + width.Property));
+        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>(CoreUtils.GetPropertyExpression<T>(tPrefix + height.Property), CoreUtils.GetPropertyExpression<U>(uPrefix + height.Property));
+        yield return new KeyValuePair<Expression<Func<T, object>>, Expression<Func<U, object>>>(CoreUtils.GetPropertyExpression<T>(tPrefix + weight.Property), CoreUtils.GetPropertyExpression<U>(uPrefix + weight.Property));
     }
 
     public static int[] GetFilterColumnIndices<T>(Columns<T> columns,

@@ -723,8 +723,8 @@ namespace Selnoto.Classes
         protected override void Init()
         {
             base.Init();
-            ((BaseObject)Customer.Account).PropertyEdited += Account_PropertyChanged;
-            ((BaseObject)Customer.Delivery).PropertyEdited += Delivery_PropertyChanged;
+            Customer.Account.PropertyEdited += Account_PropertyChanged;
+            Customer.Delivery.PropertyEdited += Delivery_PropertyChanged;
         }
 
         /// <summary>

@@ -339,7 +339,7 @@ namespace Selnoto.Classes
             // With no parent entity supplied, the model is built from IDs alone: Parent.ID and
             // this stage's own ID. Parent must therefore be non-null here, and on an unsaved stage
             // the ID may not refer to a stored row yet.
-            return Activator.CreateInstance(type, (object)Parent.ID, (object)ID, variables) as IDigitalFormDataModel;
+            return Activator.CreateInstance(type, Parent.ID, ID, variables) as IDigitalFormDataModel;
         }
 
         [NullEditor]

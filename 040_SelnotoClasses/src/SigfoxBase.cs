@@ -75,7 +75,7 @@ namespace Selnoto.Classes
 
         protected int ParseLittleEndianInt16(byte[] buffer, int offset)
         {
-            int i = (int)(buffer[offset + 1] << 8);
+            int i = buffer[offset + 1] << 8;
             byte j = buffer[offset];
             return i + j;
         }

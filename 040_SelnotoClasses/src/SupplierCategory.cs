@@ -19,11 +19,11 @@ namespace Selnoto.Classes
         /// </summary>
         [UniqueCodeEditor(Visible = Visible.Default, Editable = Editable.Enabled)]
         [EditorSequence(1)]
-        public string Code { get => GetValue<string>(typeof(string), ref code, nameof(Code)); set { SupplierCategory x = this; if (string.Equals(this.code, value, StringComparison.Ordinal)) return; object _oldValue = (object)x.Code; this.SetValue<string>(typeof(string), ref this.code, nameof(Code), value); object _newValue = x.Code; this.OnPropertyChanged(nameof(Code), _oldValue, _newValue); } }
+        public string Code { get => GetValue<string>(typeof(string), ref code, nameof(Code)); set { SupplierCategory x = this; if (string.Equals(this.code, value, StringComparison.Ordinal)) return; object _oldValue = x.Code; this.SetValue<string>(typeof(string), ref this.code, nameof(Code), value); object _newValue = x.Code; this.OnPropertyChanged(nameof(Code), _oldValue, _newValue); } }
 
         [TextBoxEditor]
         [EditorSequence(2)]
-        public string Description { get => GetValue<string>(typeof(string), ref description, nameof(Description)); set { SupplierCategory x = this; if (string.Equals(this.description, value, StringComparison.Ordinal)) return; object _oldValue = (object)x.Description; this.SetValue<string>(typeof(string), ref this.description, nameof(Description), value); object _newValue = x.Description; this.OnPropertyChanged(nameof(Description), _oldValue, _newValue); } }
+        public string Description { get => GetValue<string>(typeof(string), ref description, nameof(Description)); set { SupplierCategory x = this; if (string.Equals(this.description, value, StringComparison.Ordinal)) return; object _oldValue = x.Description; this.SetValue<string>(typeof(string), ref this.description, nameof(Description), value); object _newValue = x.Description; this.OnPropertyChanged(nameof(Description), _oldValue, _newValue); } }
 
         /// <summary>
         /// Both fields start empty so that string comparisons and display never see null on a new
@@ -65,20 +65,20 @@ namespace Selnoto.Classes
                 // empty Guid means no category is linked.
                 if (this.id == value)
                     return;
-                object oldValue = (object)ID;
+                object oldValue = ID;
                 SetValue<Guid>(typeof(Guid), ref this.id, nameof(ID), value);
-                object newValue = (object)ID;
+                object newValue = ID;
                 this.OnPropertyChanged(nameof(ID), oldValue, newValue);
             }
         }
 
         [CodeEditor(Visible = Visible.Default)]
         [EditorSequence(2)]
-        public string Code { get => GetValue<string>(typeof(string), ref code, nameof(Code)); set { SupplierCategoryLink x = this; if (string.Equals(this.code, value, StringComparison.Ordinal)) return; object _oldValue = (object)x.Code; this.SetValue<string>(typeof(string), ref this.code, nameof(Code), value); object _newValue = x.Code; this.OnPropertyChanged(nameof(Code), _oldValue, _newValue); } }
+        public string Code { get => GetValue<string>(typeof(string), ref code, nameof(Code)); set { SupplierCategoryLink x = this; if (string.Equals(this.code, value, StringComparison.Ordinal)) return; object _oldValue = x.Code; this.SetValue<string>(typeof(string), ref this.code, nameof(Code), value); object _newValue = x.Code; this.OnPropertyChanged(nameof(Code), _oldValue, _newValue); } }
 
         [TextBoxEditor(Visible = Visible.Optional, Editable = Editable.Hidden)]
         [EditorSequence(3)]
-        public string Description { get => GetValue<string>(typeof(string), ref description, nameof(Description)); set { SupplierCategoryLink x = this; if (string.Equals(this.description, value, StringComparison.Ordinal)) return; object _oldValue = (object)x.Description; this.SetValue<string>(typeof(string), ref this.description, nameof(Description), value); object _newValue = x.Description; this.OnPropertyChanged(nameof(Description), _oldValue, _newValue); } }
+        public string Description { get => GetValue<string>(typeof(string), ref description, nameof(Description)); set { SupplierCategoryLink x = this; if (string.Equals(this.description, value, StringComparison.Ordinal)) return; object _oldValue = x.Description; this.SetValue<string>(typeof(string), ref this.description, nameof(Description), value); object _newValue = x.Description; this.OnPropertyChanged(nameof(Description), _oldValue, _newValue); } }
 
         /// <summary>
         /// Empty defaults keep an unlinked category showing blank text rather than null.

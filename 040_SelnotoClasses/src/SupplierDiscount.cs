@@ -26,12 +26,12 @@ namespace Selnoto.Classes
         [EntityRelationship(DeleteAction.Cascade)]
         [EditorSequence(1)]
         [RequiredColumn]
-        public SupplierDiscountGroupLink Group { get => GetValue<SupplierDiscountGroupLink>(typeof(SupplierDiscountGroupLink), ref group, nameof(Group)); set { SupplierDiscount x = this; if (object.Equals((object)this.group, (object)value)) return; object _oldValue = (object)x.Group; this.SetValue<SupplierDiscountGroupLink>(typeof(SupplierDiscountGroupLink), ref this.group, nameof(Group), value); object _newValue = x.Group; this.OnPropertyChanged(nameof(Group), _oldValue, _newValue); } }
+        public SupplierDiscountGroupLink Group { get => GetValue<SupplierDiscountGroupLink>(typeof(SupplierDiscountGroupLink), ref group, nameof(Group)); set { SupplierDiscount x = this; if (object.Equals(this.group, value)) return; object _oldValue = x.Group; this.SetValue<SupplierDiscountGroupLink>(typeof(SupplierDiscountGroupLink), ref this.group, nameof(Group), value); object _newValue = x.Group; this.OnPropertyChanged(nameof(Group), _oldValue, _newValue); } }
 
         [EntityRelationship(DeleteAction.Cascade)]
         [EditorSequence(2)]
         [RequiredColumn]
-        public JobLink Job { get => GetValue<JobLink>(typeof(JobLink), ref job, nameof(Job)); set { SupplierDiscount x = this; if (object.Equals((object)this.job, (object)value)) return; object _oldValue = (object)x.Job; this.SetValue<JobLink>(typeof(JobLink), ref this.job, nameof(Job), value); object _newValue = x.Job; this.OnPropertyChanged(nameof(Job), _oldValue, _newValue); } }
+        public JobLink Job { get => GetValue<JobLink>(typeof(JobLink), ref job, nameof(Job)); set { SupplierDiscount x = this; if (object.Equals(this.job, value)) return; object _oldValue = x.Job; this.SetValue<JobLink>(typeof(JobLink), ref this.job, nameof(Job), value); object _newValue = x.Job; this.OnPropertyChanged(nameof(Job), _oldValue, _newValue); } }
 
         /// <summary>
         /// Value is a plain double with no range enforced here, so negative or large values are
@@ -40,7 +40,7 @@ namespace Selnoto.Classes
         [DoubleEditor]
         [EditorSequence(3)]
         [RequiredColumn]
-        public double Value { get => GetValue<double>(typeof(double), ref this.value, nameof(Value)); set { SupplierDiscount x = this; if (value == this.value) return; object _oldValue = (object)x.Value; this.SetValue<double>(typeof(double), ref this.value, nameof(Value), value); object _newValue = x.Value; this.OnPropertyChanged(nameof(Value), _oldValue, _newValue); } }
+        public double Value { get => GetValue<double>(typeof(double), ref this.value, nameof(Value)); set { SupplierDiscount x = this; if (value == this.value) return; object _oldValue = x.Value; this.SetValue<double>(typeof(double), ref this.value, nameof(Value), value); object _newValue = x.Value; this.OnPropertyChanged(nameof(Value), _oldValue, _newValue); } }
 
         /// <summary>
         /// Lookup for choosing a discount group. The filter ignores the discount being edited and

@@ -84,7 +84,7 @@ namespace Selnoto.Classes
             // For example, Start 09:00 with Finish 17:00 gives a Duration of 8:00; a Start at or
             // after Finish gives zero.
             if (string.Equals(name, "Start"))
-                Duration = (Finish > (TimeSpan)after ? ((TimeSpan)Finish).Subtract((TimeSpan)after) : new TimeSpan());
+                Duration = (Finish > (TimeSpan)after ? Finish.Subtract((TimeSpan)after) : new TimeSpan());
             else if (string.Equals(name, "Finish"))
                 Duration = ((TimeSpan)after > Start ? ((TimeSpan)after).Subtract(Start) : new TimeSpan());
             else if (string.Equals(name, "Duration"))

@@ -35,7 +35,7 @@ public class StockMovementStore : BaseStore<StockMovement>
                     
                     // For an existing row with no scope in memory, the stored scope is reused, so
                     // an earlier scope is not overwritten by the job default.
-                    if (scope == Guid.Empty && ((Entity)entity).ID != Guid.Empty)
+                    if (scope == Guid.Empty && entity.ID != Guid.Empty)
                         scope = Provider!.Query<StockMovement>(
                             Filter<StockMovement>.Where(x => x.ID).IsEqualTo(entity.ID),
                             Columns.None<StockMovement>().Add(x => x.JobScope.ID)

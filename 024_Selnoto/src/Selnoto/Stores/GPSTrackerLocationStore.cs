@@ -46,7 +46,7 @@ namespace Selnoto.Stores
             // Trackers whose device ID is null or the empty-Guid text are left out, so those
             // readings never match through the cache.
             _cache = new ConcurrentDictionary<string, Guid>(DbFactory.NewProvider(ObmeLor.Core.Logger.Main).Query<GPSTracker>(
-                    Filter<GPSTracker>.Where(x => x.DeviceID).IsNotEqualTo(Guid.Empty.ToString()).And(x => x.DeviceID).IsNotEqualTo((string?)null), 
+                    Filter<GPSTracker>.Where(x => x.DeviceID).IsNotEqualTo(Guid.Empty.ToString()).And(x => x.DeviceID).IsNotEqualTo(null), 
                     Columns.None<GPSTracker>().Add(x => x.DeviceID).Add(x => x.ID))
                 .Rows.Select(r =>
                     new KeyValuePair<string, Guid>(r.Get<GPSTracker, string>(c => c.DeviceID, true),
