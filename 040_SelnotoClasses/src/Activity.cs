@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Code;
                     SetValue(ref _Code, value);
-                    var _newValue = Code;
-                    OnPropertyChanged("Code", _oldValue, _newValue);
+                    OnPropertyChanged("Code", _oldValue, Code);
                 }
             }
         }
@@ -46,8 +45,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Description;
                     SetValue(ref _Description, value);
-                    var _newValue = Description;
-                    OnPropertyChanged("Description", _oldValue, _newValue);
+                    OnPropertyChanged("Description", _oldValue, Description);
                 }
             }
         }
@@ -70,8 +68,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Color;
                     SetValue(ref _Color, value);
-                    var _newValue = Color;
-                    OnPropertyChanged("Color", _oldValue, _newValue);
+                    OnPropertyChanged("Color", _oldValue, Color);
                 }
             }
         }
@@ -93,8 +90,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = IsLeave;
                     SetValue(ref _IsLeave, value);
-                    var _newValue = IsLeave;
-                    OnPropertyChanged("IsLeave", _oldValue, _newValue);
+                    OnPropertyChanged("IsLeave", _oldValue, IsLeave);
                 }
             }
         }
@@ -112,8 +108,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = IsDefault;
                     SetValue(ref _IsDefault, value);
-                    var _newValue = IsDefault;
-                    OnPropertyChanged("IsDefault", _oldValue, _newValue);
+                    OnPropertyChanged("IsDefault", _oldValue, IsDefault);
                 }
             }
         }
@@ -135,8 +130,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = IsJobActity;
                     SetValue(ref _IsJobActity, value);
-                    var _newValue = IsJobActity;
-                    OnPropertyChanged("IsJobActity", _oldValue, _newValue);
+                    OnPropertyChanged("IsJobActity", _oldValue, IsJobActity);
                 }
             }
         }
@@ -158,8 +152,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = PayrollID;
                     SetValue(ref _PayrollID, value);
-                    var _newValue = PayrollID;
-                    OnPropertyChanged("PayrollID", _oldValue, _newValue);
+                    OnPropertyChanged("PayrollID", _oldValue, PayrollID);
                 }
             }
         }
@@ -179,8 +172,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = CostCentre;
                     SetValue(ref _CostCentre, value);
-                    var _newValue = CostCentre;
-                    OnPropertyChanged("CostCentre", _oldValue, _newValue);
+                    OnPropertyChanged("CostCentre", _oldValue, CostCentre);
                 }
             }
         }
@@ -203,8 +195,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Charge;
                     SetValue(ref _Charge, value);
-                    var _newValue = Charge;
-                    OnPropertyChanged("Charge", _oldValue, _newValue);
+                    OnPropertyChanged("Charge", _oldValue, Charge);
                 }
             }
         }
@@ -227,8 +218,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = DefaultLeaveType;
                     SetValue(ref _DefaultLeaveType, value);
-                    var _newValue = DefaultLeaveType;
-                    OnPropertyChanged("DefaultLeaveType", _oldValue, _newValue);
+                    OnPropertyChanged("DefaultLeaveType", _oldValue, DefaultLeaveType);
                 }
             }
         }
@@ -257,8 +247,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Issues;
                     SetValue(ref _Issues, value);
-                    var _newValue = Issues;
-                    OnPropertyChanged("Issues", _oldValue, _newValue);
+                    OnPropertyChanged("Issues", _oldValue, Issues);
                 }
             }
         }
@@ -278,8 +267,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Problem;
                     SetValue(ref _Problem, value);
-                    var _newValue = Problem;
-                    OnPropertyChanged("Problem", _oldValue, _newValue);
+                    OnPropertyChanged("Problem", _oldValue, Problem);
                 }
             }
         }

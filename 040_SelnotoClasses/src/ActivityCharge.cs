@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                 var before = Chargeable;
                 if (SetValue(nameof(Chargeable), ref _chargeable, value))
                 {
-                    var after = Chargeable;
-                    OnPropertyChanged("Chargeable", before, after);
+                    OnPropertyChanged("Chargeable", before, Chargeable);
                 }
             }
         }
@@ -49,8 +48,7 @@ namespace Selnoto.Classes
                 var before = FixedCharge;
                 if (SetValue(nameof(FixedCharge), ref _fixedCharge, value))
                 {
-                    var after = FixedCharge;
-                    OnPropertyChanged("FixedCharge", before, after);
+                    OnPropertyChanged("FixedCharge", before, FixedCharge);
                 }
             }
         }
@@ -69,8 +67,7 @@ namespace Selnoto.Classes
                 var before = ChargeRate;
                 if (SetValue(nameof(ChargeRate), ref _chargeRate, value))
                 {
-                    var after = ChargeRate;
-                    OnPropertyChanged("ChargeRate", before, after);
+                    OnPropertyChanged("ChargeRate", before, ChargeRate);
                 }
             }
         }
@@ -92,8 +89,7 @@ namespace Selnoto.Classes
                 var before = ChargePeriod;
                 if (SetValue(nameof(ChargePeriod), ref _chargePeriod, value))
                 {
-                    var after = ChargePeriod;
-                    OnPropertyChanged("ChargePeriod", before, after);
+                    OnPropertyChanged("ChargePeriod", before, ChargePeriod);
                 }
             }
         }
@@ -112,8 +108,7 @@ namespace Selnoto.Classes
                 var before = MinimumCharge;
                 if (SetValue(nameof(MinimumCharge), ref _minimumCharge, value))
                 {
-                    var after = MinimumCharge;
-                    OnPropertyChanged("MinimumCharge", before, after);
+                    OnPropertyChanged("MinimumCharge", before, MinimumCharge);
                 }
             }
         }
@@ -134,8 +129,7 @@ namespace Selnoto.Classes
                 var before = TaxCode;
                 if (SetValue(nameof(TaxCode), ref _taxcode, value))
                 {
-                    var after = TaxCode;
-                    OnPropertyChanged("TaxCode", before, after);
+                    OnPropertyChanged("TaxCode", before, TaxCode);
                 }
             }
         }

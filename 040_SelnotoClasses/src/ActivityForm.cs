@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Activity;
                     SetValue(ref _Activity, value);
-                    var _newValue = Activity;
-                    OnPropertyChanged("Activity", _oldValue, _newValue);
+                    OnPropertyChanged("Activity", _oldValue, Activity);
                 }
             }
         }
@@ -44,8 +43,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = QAForm;
                     SetValue(ref _QAForm, value);
-                    var _newValue = QAForm;
-                    OnPropertyChanged("QAForm", _oldValue, _newValue);
+                    OnPropertyChanged("QAForm", _oldValue, QAForm);
                 }
             }
         }
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Form;
                     SetValue(ref _Form, value);
-                    var _newValue = Form;
-                    OnPropertyChanged("Form", _oldValue, _newValue);
+                    OnPropertyChanged("Form", _oldValue, Form);
                 }
             }
         }
@@ -80,8 +77,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Sequence;
                     SetValue(ref _Sequence, value);
-                    var _newValue = Sequence;
-                    OnPropertyChanged("Sequence", _oldValue, _newValue);
+                    OnPropertyChanged("Sequence", _oldValue, Sequence);
                 }
             }
         }

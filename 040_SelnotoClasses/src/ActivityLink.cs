@@ -20,8 +20,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = ID;
                     SetValue(ref _ID, value);
-                    var _newValue = ID;
-                    OnPropertyChanged("ID", _oldValue, _newValue);
+                    OnPropertyChanged("ID", _oldValue, ID);
                 }
             }
         }

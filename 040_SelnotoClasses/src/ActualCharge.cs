@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 var before = Chargeable;
                 if (SetValue(nameof(Chargeable), ref _chargeable, value))
                 {
-                    var after = Chargeable;
-                    OnPropertyChanged("Chargeable", before, after);
+                    OnPropertyChanged("Chargeable", before, Chargeable);
                 }
             }
         }
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                 var before = OverrideQuantity;
                 if (SetValue(nameof(OverrideQuantity), ref _overrideQuantity, value))
                 {
-                    var after = OverrideQuantity;
-                    OnPropertyChanged("OverrideQuantity", before, after);
+                    OnPropertyChanged("OverrideQuantity", before, OverrideQuantity);
                 }
             }
         }
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 var before = Quantity;
                 if (SetValue(nameof(Quantity), ref _quantity, value))
                 {
-                    var after = Quantity;
-                    OnPropertyChanged("Quantity", before, after);
+                    OnPropertyChanged("Quantity", before, Quantity);
                 }
             }
         }
@@ -79,8 +76,7 @@ namespace Selnoto.Classes
                 var before = OverrideCharge;
                 if (SetValue(nameof(OverrideCharge), ref _overrideCharge, value))
                 {
-                    var after = OverrideCharge;
-                    OnPropertyChanged("OverrideCharge", before, after);
+                    OnPropertyChanged("OverrideCharge", before, OverrideCharge);
                 }
             }
         }
@@ -102,8 +98,7 @@ namespace Selnoto.Classes
                 var before = Charge;
                 if (SetValue(nameof(Charge), ref _charge, value))
                 {
-                    var after = Charge;
-                    OnPropertyChanged("Charge", before, after);
+                    OnPropertyChanged("Charge", before, Charge);
                 }
             }
         }

@@ -32,8 +32,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Number;
                 SetValue(value, () => FNumber);
-                var NewValue = Number;
-                OnPropertyChanged(nameof(Number), OldValue, NewValue);
+                OnPropertyChanged(nameof(Number), OldValue, Number);
             }
         }
         
@@ -55,8 +54,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Date;
                 SetValue(value, () => FDate);
-                var NewValue = Date;
-                OnPropertyChanged(nameof(Date), OldValue, NewValue);
+                OnPropertyChanged(nameof(Date), OldValue, Date);
             }
         }
         
@@ -105,8 +103,7 @@ namespace Selnoto.Classes
                 if (Equals(EmployeeLink, value))
                     return;
                 var OldValue = EmployeeLink;
-                var NewValue = EmployeeLink;
-                OnPropertyChanged(nameof(EmployeeLink), OldValue, NewValue);
+                OnPropertyChanged(nameof(EmployeeLink), OldValue, EmployeeLink);
             }
         }
         #endregion
@@ -126,8 +123,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Title;
                 SetValue(value, () => FTitle );
-                var NewValue = Title;
-                OnPropertyChanged(nameof(Title), OldValue, NewValue);
+                OnPropertyChanged(nameof(Title), OldValue, Title);
             }
         }
         
@@ -144,8 +140,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Description;
                 SetValue(value, () => FDescription );
-                var NewValue = Description;
-                OnPropertyChanged(nameof(Description), OldValue, NewValue);
+                OnPropertyChanged(nameof(Description), OldValue, Description);
             }
         }
         
@@ -187,8 +182,7 @@ namespace Selnoto.Classes
                 if (Equals(ActivityLink, value))
                     return;
                 var OldActivity = ActivityLink;
-                var NewActivity = ActivityLink;
-                OnPropertyChanged(nameof(ActivityLink), OldActivity, NewActivity);
+                OnPropertyChanged(nameof(ActivityLink), OldActivity, ActivityLink);
             }
         }
         #endregion
@@ -237,8 +231,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Task;
                 SetValue(value, () => FTask );
-                var NewValue = Task;
-                OnPropertyChanged(nameof(Task), OldValue, NewValue);
+                OnPropertyChanged(nameof(Task), OldValue, Task);
             }
         }
         
@@ -258,8 +251,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Job;
                 SetValue(value, () => FJob );
-                var NewValue = Job;
-                OnPropertyChanged(nameof(Job), OldValue, NewValue);
+                OnPropertyChanged(nameof(Job), OldValue, Job);
             }
         }
 
@@ -281,8 +273,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = JobLink;
                 SetValue(value, () => FJobLink );
-                var NewValue = JobLink;
-                OnPropertyChanged(nameof(JobLink), OldValue, NewValue);
+                OnPropertyChanged(nameof(JobLink), OldValue, JobLink);
             }
         }
         #endregion
@@ -320,8 +311,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = ITP;
                 SetValue(value, () => FITP );
-                var NewValue = ITP;
-                OnPropertyChanged(nameof(ITP), OldValue, NewValue);
+                OnPropertyChanged(nameof(ITP), OldValue, ITP);
             }
         }
         #endregion
@@ -357,8 +347,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = JobStage;
                 SetValue(value, () => FJobStage );
-                var NewValue = JobStage;
-                OnPropertyChanged(nameof(JobStage), OldValue, NewValue);
+                OnPropertyChanged(nameof(JobStage), OldValue, JobStage);
             }
         }
         #endregion
@@ -382,8 +371,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Start;
                 SetValue(value, () => FStart );
-                var NewValue = Start;
-                OnPropertyChanged(nameof(Start), OldValue, NewValue);
+                OnPropertyChanged(nameof(Start), OldValue, Start);
             }
         }
         
@@ -402,8 +390,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Duration;
                 SetValue(value, () => FDuration );
-                var NewValue = Duration;
-                OnPropertyChanged(nameof(Duration), OldValue, NewValue);
+                OnPropertyChanged(nameof(Duration), OldValue, Duration);
             }
         }
         
@@ -422,8 +409,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Finish;
                 SetValue(value, () => FFinish );
-                var NewValue = Finish;
-                OnPropertyChanged(nameof(Finish), OldValue, NewValue);
+                OnPropertyChanged(nameof(Finish), OldValue, Finish);
             }
         }
         
@@ -444,8 +430,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Booked;
                 SetValue(value, () => FBooked );
-                var NewValue = Booked;
-                OnPropertyChanged(nameof(Booked), OldValue, NewValue);
+                OnPropertyChanged(nameof(Booked), OldValue, Booked);
             }
         }
         
@@ -462,8 +447,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Actual;
                 SetValue(value, () => FActual );
-                var NewValue = Actual;
-                OnPropertyChanged(nameof(Actual), OldValue, NewValue);
+                OnPropertyChanged(nameof(Actual), OldValue, Actual);
             }
         }
 
@@ -533,8 +517,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Completed;
                 SetValue(value, () => FCompleted );
-                var NewValue = Completed;
-                OnPropertyChanged(nameof(Completed), OldValue, NewValue);
+                OnPropertyChanged(nameof(Completed), OldValue, Completed);
             }
         }
         
@@ -560,8 +543,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = CostedHours;
                 SetValue(value, () => FCostedHours );
-                var NewValue = CostedHours;
-                OnPropertyChanged(nameof(CostedHours), OldValue, NewValue);
+                OnPropertyChanged(nameof(CostedHours), OldValue, CostedHours);
             }
         }
 
@@ -578,8 +560,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Cost;
                 SetValue(value, () => FCost );
-                var NewValue = Cost;
-                OnPropertyChanged(nameof(Cost), OldValue, NewValue);
+                OnPropertyChanged(nameof(Cost), OldValue, Cost);
             }
         }
 
@@ -593,8 +574,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Charge;
                 SetValue(value, () => FCharge );
-                var NewValue = Charge;
-                OnPropertyChanged(nameof(Charge), OldValue, NewValue);
+                OnPropertyChanged(nameof(Charge), OldValue, Charge);
             }
         }
 
@@ -612,8 +592,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Processed;
                 SetValue(value, () => FProcessed );
-                var NewValue = Processed;
-                OnPropertyChanged(nameof(Processed), OldValue, NewValue);
+                OnPropertyChanged(nameof(Processed), OldValue, Processed);
             }
         }
 
@@ -658,8 +637,7 @@ namespace Selnoto.Classes
                 if (Equals(LeaveRequestLink, value))
                     return;
                 var OldValue = LeaveRequestLink;
-                var NewValue = LeaveRequestLink;
-                OnPropertyChanged(nameof(LeaveRequestLink), OldValue, NewValue);
+                OnPropertyChanged(nameof(LeaveRequestLink), OldValue, LeaveRequestLink);
             }
         }
 
@@ -678,8 +656,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Delivery;
                 SetValue(value, () => FDelivery );
-                var NewValue = Delivery;
-                OnPropertyChanged(nameof(Delivery), OldValue, NewValue);
+                OnPropertyChanged(nameof(Delivery), OldValue, Delivery);
             }
         }
 
@@ -698,8 +675,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Invoice;
                 SetValue(value, () => FInvoice );
-                var NewValue = Invoice;
-                OnPropertyChanged(nameof(Invoice), OldValue, NewValue);
+                OnPropertyChanged(nameof(Invoice), OldValue, Invoice);
             }
         }
         
@@ -714,8 +690,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = Meeting;
                 SetValue(value, () => FMeeting );
-                var NewValue = Meeting;
-                OnPropertyChanged(nameof(Meeting), OldValue, NewValue);
+                OnPropertyChanged(nameof(Meeting), OldValue, Meeting);
             }
         }
         #endregion
@@ -757,8 +732,7 @@ namespace Selnoto.Classes
                     return;
                 var OldValue = JobScope;
                 SetValue(value, () => FJobScope );
-                var NewValue = JobScope;
-                OnPropertyChanged(nameof(JobScope), OldValue, NewValue);
+                OnPropertyChanged(nameof(JobScope), OldValue, JobScope);
             }
         }
         #endregion

@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                 // event reports the true before and after.
                 var oldValue = Algorithm;
                 SetValue(ref fAlgorithm, value);
-                var newValue = Algorithm;
-                OnPropertyChanged(nameof(Algorithm), oldValue, newValue);
+                OnPropertyChanged(nameof(Algorithm), oldValue, Algorithm);
             }
         }
 
@@ -45,8 +44,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Script;
                 SetValue(ref fScript, value);
-                var newValue = Script;
-                OnPropertyChanged(nameof(Script), oldValue, newValue);
+                OnPropertyChanged(nameof(Script), oldValue, Script);
             }
         }
     }

@@ -19,8 +19,7 @@ namespace Selnoto.Classes
                 if (fId == value) return;
                 var oldValue = ID;
                 SetValue(nameof(ID), ref fId, value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 
@@ -37,8 +36,7 @@ namespace Selnoto.Classes
                 if (fNumber == value) return;
                 var oldValue = Number;
                 SetValue(nameof(Number), ref fNumber, value);
-                var newValue = Number;
-                OnPropertyChanged(nameof(Number), oldValue, newValue);
+                OnPropertyChanged(nameof(Number), oldValue, Number);
             }
         }
 
@@ -52,8 +50,7 @@ namespace Selnoto.Classes
                 if (fDate == value) return;
                 var oldValue = Date;
                 SetValue(nameof(Date), ref fDate, value);
-                var newValue = Date;
-                OnPropertyChanged(nameof(Date), oldValue, newValue);
+                OnPropertyChanged(nameof(Date), oldValue, Date);
             }
         }
 
@@ -67,8 +64,7 @@ namespace Selnoto.Classes
                 if (fStart == value) return;
                 var oldValue = Start;
                 SetValue(nameof(Start), ref fStart, value);
-                var newValue = Start;
-                OnPropertyChanged(nameof(Start), oldValue, newValue);
+                OnPropertyChanged(nameof(Start), oldValue, Start);
             }
         }
 
@@ -86,8 +82,7 @@ namespace Selnoto.Classes
                 if (fDuration == value) return;
                 var oldValue = Duration;
                 SetValue(nameof(Duration), ref fDuration, value);
-                var newValue = Duration;
-                OnPropertyChanged(nameof(Duration), oldValue, newValue);
+                OnPropertyChanged(nameof(Duration), oldValue, Duration);
             }
         }
 
@@ -129,8 +124,7 @@ namespace Selnoto.Classes
                 // in which the old and new values are the same current LeaveRequest.
                 if (Equals(LeaveRequestLink, value)) return;
                 var oldValue = LeaveRequestLink;
-                var newValue = LeaveRequestLink;
-                OnPropertyChanged(nameof(LeaveRequestLink), oldValue, newValue);
+                OnPropertyChanged(nameof(LeaveRequestLink), oldValue, LeaveRequestLink);
                 
             }
         }
@@ -170,8 +164,7 @@ namespace Selnoto.Classes
                 // Job as both the old and the new value.
                 if (Equals(JobLink, value)) return;
                 var oldValue = JobLink;
-                var newValue = JobLink;
-                OnPropertyChanged(nameof(JobLink), oldValue, newValue);
+                OnPropertyChanged(nameof(JobLink), oldValue, JobLink);
                 
             }
         }
@@ -186,8 +179,7 @@ namespace Selnoto.Classes
                 if (Equals(fJobScope, value)) return;
                 var oldValue = JobScope;
                 SetValue(nameof(JobScope), ref fJobScope, value);
-                var newValue = JobScope;
-                OnPropertyChanged(nameof(JobScope), oldValue, newValue);
+                OnPropertyChanged(nameof(JobScope), oldValue, JobScope);
             }
         }
     }
@@ -212,8 +204,7 @@ namespace Selnoto.Classes
                 if (fId == value) return;
                 var oldValue = ID;
                 SetValue(nameof(ID), ref fId, value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 
@@ -229,8 +220,7 @@ namespace Selnoto.Classes
                 if (fNumber == value) return;
                 var oldValue = Number;
                 SetValue(nameof(Number), ref fNumber, value);
-                var newValue = Number;
-                OnPropertyChanged(nameof(Number), oldValue, newValue);
+                OnPropertyChanged(nameof(Number), oldValue, Number);
             }
         }
 
@@ -245,8 +235,7 @@ namespace Selnoto.Classes
                 if (fDate == value) return;
                 var oldValue = Date;
                 SetValue(nameof(Date), ref fDate, value);
-                var newValue = Date;
-                OnPropertyChanged(nameof(Date), oldValue, newValue);
+                OnPropertyChanged(nameof(Date), oldValue, Date);
             }
         }
         
@@ -261,8 +250,7 @@ namespace Selnoto.Classes
                 if (fTitle == value) return;
                 var oldValue = Title;
                 SetValue(nameof(Title), ref fTitle, value);
-                var newValue = Title;
-                OnPropertyChanged(nameof(Title), oldValue, newValue);
+                OnPropertyChanged(nameof(Title), oldValue, Title);
             }
         }
 
@@ -280,8 +268,7 @@ namespace Selnoto.Classes
                 if (Equals(fBooked, value)) return;
                 var oldValue = Booked;
                 SetValue(nameof(Booked), ref fBooked, value);
-                var newValue = Booked;
-                OnPropertyChanged(nameof(Booked), oldValue, newValue);
+                OnPropertyChanged(nameof(Booked), oldValue, Booked);
             }
         }
         
@@ -298,8 +285,7 @@ namespace Selnoto.Classes
                 if (Equals(fActual, value)) return;
                 var oldValue = Actual;
                 SetValue(nameof(Actual), ref fActual, value);
-                var newValue = Actual;
-                OnPropertyChanged(nameof(Actual), oldValue, newValue);
+                OnPropertyChanged(nameof(Actual), oldValue, Actual);
             }
         }
         
@@ -319,8 +305,7 @@ namespace Selnoto.Classes
                 if (fCompleted == value) return;
                 var oldValue = Completed;
                 SetValue(nameof(Completed), ref fCompleted, value);
-                var newValue = Completed;
-                OnPropertyChanged(nameof(Completed), oldValue, newValue);
+                OnPropertyChanged(nameof(Completed), oldValue, Completed);
             }
         }
 
@@ -334,8 +319,7 @@ namespace Selnoto.Classes
                 if (Equals(fJob, value)) return;
                 var oldValue = Job;
                 SetValue(nameof(Job), ref fJob, value);
-                var newValue = Job;
-                OnPropertyChanged(nameof(Job), oldValue, newValue);
+                OnPropertyChanged(nameof(Job), oldValue, Job);
             }
         }
         
@@ -349,8 +333,7 @@ namespace Selnoto.Classes
                 if (Equals(fJobScope, value)) return;
                 var oldValue = JobScope;
                 SetValue(nameof(JobScope), ref fJobScope, value);
-                var newValue = JobScope;
-                OnPropertyChanged(nameof(JobScope), oldValue, newValue);
+                OnPropertyChanged(nameof(JobScope), oldValue, JobScope);
             }
         }
 
@@ -364,8 +347,7 @@ namespace Selnoto.Classes
                 if (Equals(fActivity, value)) return;
                 var oldValue = Activity;
                 SetValue(nameof(Activity), ref fActivity, value);
-                var newValue = Activity;
-                OnPropertyChanged(nameof(Activity), oldValue, newValue);
+                OnPropertyChanged(nameof(Activity), oldValue, Activity);
             }
         }
     }

@@ -82,8 +82,7 @@ namespace Selnoto.Classes
                 // The getter is read before SetValue so the event carries the previous value.
                 var originalValue = Type;
                 SetValue(ref fType, value);
-                var updatedValue = Type;
-                OnPropertyChanged(nameof(Type), originalValue, updatedValue);
+                OnPropertyChanged(nameof(Type), originalValue, Type);
             }
         }
 
@@ -100,8 +99,7 @@ namespace Selnoto.Classes
                     return;
                 var originalValue = Location;
                 SetValue(ref fLocation, value);
-                var updatedValue = Location;
-                OnPropertyChanged(nameof(Location), originalValue, updatedValue);
+                OnPropertyChanged(nameof(Location), originalValue, Location);
             }
 
         }
@@ -117,8 +115,7 @@ namespace Selnoto.Classes
                     return;
                 var originalValue = Channel;
                 SetValue(ref fChannel, value);
-                var updatedValue = Channel;
-                OnPropertyChanged(nameof(Channel), originalValue, updatedValue);
+                OnPropertyChanged(nameof(Channel), originalValue, Channel);
             }
         }
 
@@ -133,8 +130,7 @@ namespace Selnoto.Classes
                     return;
                 var originalValue = Elevated;
                 SetValue(ref fElevated, value);
-                var updatedValue = Elevated;
-                OnPropertyChanged(nameof(Elevated), originalValue, updatedValue);
+                OnPropertyChanged(nameof(Elevated), originalValue, Elevated);
             }
         }
     }

@@ -30,8 +30,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Code;
                 SetValue<string>(typeof(String), ref code, nameof(Code), value);
-                Object newvalue = Code;
-                OnPropertyChanged(nameof(Code), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Code), oldvalue, Code);
             }
         }
 
@@ -48,8 +47,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Description;
                 SetValue<string>(typeof(String), ref description, nameof(Description), value);
-                Object newvalue = Description;
-                OnPropertyChanged(nameof(Description), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Description), oldvalue, Description);
             }
         }
 
@@ -70,8 +68,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = PostedReference;
                 SetValue<string>(typeof(String), ref postedReference, nameof(PostedReference), value);
-                Object newvalue = PostedReference;
-                OnPropertyChanged(nameof(PostedReference), oldvalue, newvalue);
+                OnPropertyChanged(nameof(PostedReference), oldvalue, PostedReference);
             }
         }
     }

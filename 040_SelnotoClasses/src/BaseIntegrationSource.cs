@@ -58,8 +58,7 @@ namespace Selnoto.Classes
                 if (_source == value) return; 
                 var pr = Source; 
                 SetValue<IntegrationSourceType>(typeof(IntegrationSourceType), ref _source, "Source", value);
-                var r = Source; 
-                OnPropertyChanged(nameof(Source), pr, r);
+                OnPropertyChanged(nameof(Source), pr, Source);
             }
         }
 
@@ -75,8 +74,7 @@ namespace Selnoto.Classes
                 if (String.Equals(_code, value, StringComparison.Ordinal)) return;
                 var pr = Code; 
                 SetValue<string?>(typeof(string), ref _code, "Code", value);
-                var r = Code; 
-                OnPropertyChanged(nameof(Code), pr, r);
+                OnPropertyChanged(nameof(Code), pr, Code);
             }
         }
 
@@ -91,8 +89,7 @@ namespace Selnoto.Classes
                 if (String.Equals(_description, value, StringComparison.Ordinal)) return;
                 var pr = Description; 
                 SetValue<string?>(typeof(string), ref _description, "Description", value);
-                var r = Description; 
-                OnPropertyChanged(nameof(Description), pr, r);
+                OnPropertyChanged(nameof(Description), pr, Description);
             }
         }
 
@@ -111,8 +108,7 @@ namespace Selnoto.Classes
                 if (_directMatch == value) return; 
                 var pr = DirectMatch; 
                 SetValue<bool>(typeof(bool), ref _directMatch, "DirectMatch", value);
-                var r = DirectMatch; 
-                OnPropertyChanged(nameof(DirectMatch), pr, r);
+                OnPropertyChanged(nameof(DirectMatch), pr, DirectMatch);
             }
         }
 

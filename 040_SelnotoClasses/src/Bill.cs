@@ -55,11 +55,9 @@ namespace Selnoto.Classes
                     
                 SetValue(typeof(SupplierLink), ref _supplier, nameof(Supplier), value);
 
-                var linkAfter = SupplierLink;
-                OnPropertyChanged(nameof(SupplierLink), linkBefore, linkAfter);
+                OnPropertyChanged(nameof(SupplierLink), linkBefore, SupplierLink);
                 
-                var suppAfter = Supplier;
-                OnPropertyChanged(nameof(Supplier), suppBefore, suppAfter);
+                OnPropertyChanged(nameof(Supplier), suppBefore, Supplier);
                 
             }
         }
@@ -79,8 +77,7 @@ namespace Selnoto.Classes
                 // The before and after values are both read from the current Supplier, so this
                 // notification reports no change in value.
                 var valueBefore = SupplierLink;
-                var valueAfter = SupplierLink;
-                OnPropertyChanged(nameof(SupplierLink), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(SupplierLink), valueBefore, SupplierLink);
             }
         }
 
@@ -95,8 +92,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Number;
                 SetValue(typeof(String), ref _number, nameof(Number), value);
-                var valueAfter = Number;
-                OnPropertyChanged(nameof(Number), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Number), valueBefore, Number);
             }
         }
         [MemoEditor]
@@ -111,8 +107,7 @@ namespace Selnoto.Classes
                 
                 var valueBefore = Description;
                 SetValue(typeof(String), ref _description, nameof(Description), value);
-                var valueAfter = Description;
-                OnPropertyChanged(nameof(Description), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Description), valueBefore, Description);
             }
         }
         [DateEditor]
@@ -126,8 +121,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = BillDate;
                 SetValue(typeof(DateTime), ref _date, nameof(BillDate), value);
-                var valueAfter = BillDate;
-                OnPropertyChanged(nameof(BillDate), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(BillDate), valueBefore, BillDate);
             }
         }
 
@@ -152,8 +146,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Terms;
                 SetValue(typeof(PaymentTermsLink), ref _terms, nameof(Terms), value);
-                var valueAfter = Terms;
-                OnPropertyChanged(nameof(Terms), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Terms), valueBefore, Terms);
             }
         }
         [DateEditor]
@@ -167,8 +160,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = PaymentDate;
                 SetValue(typeof(DateTime), ref _paid, nameof(PaymentDate), value);
-                var valueAfter = PaymentDate;
-                OnPropertyChanged(nameof(PaymentDate), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(PaymentDate), valueBefore, PaymentDate);
             }
         }
         [DateEditor]
@@ -182,8 +174,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = AccountingDate;
                 SetValue(typeof(DateTime), ref _accounting, nameof(AccountingDate), value);
-                var valueAfter = AccountingDate;
-                OnPropertyChanged(nameof(AccountingDate), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(AccountingDate), valueBefore, AccountingDate);
             }
         }
         [TimestampEditor]
@@ -197,8 +188,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = DataEntered;
                 SetValue(typeof(DateTime), ref _dataEntered, nameof(DataEntered), value);
-                var valueAfter = DataEntered;
-                OnPropertyChanged(nameof(DataEntered), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(DataEntered), valueBefore, DataEntered);
             }
         }
         /// <summary>
@@ -217,8 +207,7 @@ namespace Selnoto.Classes
                     return;            
                 var valueBefore = Checked;
                 SetValue(typeof(DateTime), ref _checked, nameof(Checked), value);
-                var valueAfter = Checked;
-                OnPropertyChanged(nameof(Checked), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Checked), valueBefore, Checked);
             }
         }
 
@@ -238,8 +227,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = ApprovalSet;
                 SetValue(typeof(BillApprovalSetLink), ref _approvalSet, nameof(ApprovalSet), value);
-                var valueAfter = ApprovalSet;
-                OnPropertyChanged(nameof(ApprovalSet), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(ApprovalSet), valueBefore, ApprovalSet);
             }
         }
 
@@ -258,8 +246,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = IsApproved;
                 SetValue(typeof(bool), ref _isApproved, nameof(IsApproved), value);
-                var valueAfter = IsApproved;
-                OnPropertyChanged(nameof(IsApproved), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(IsApproved), valueBefore, IsApproved);
             }
         }
 
@@ -277,8 +264,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = ApprovalStatus;
                 SetValue(typeof(BillApprovalStatus), ref _status, nameof(ApprovalStatus), value);
-                var valueAfter = ApprovalStatus;
-                OnPropertyChanged(nameof(ApprovalStatus), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(ApprovalStatus), valueBefore, ApprovalStatus);
             }
         }
         
@@ -309,8 +295,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = ExTax;
                 SetValue(typeof(Double), ref _exTax, nameof(ExTax), value);
-                var valueAfter = ExTax;
-                OnPropertyChanged(nameof(ExTax), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(ExTax), valueBefore, ExTax);
             }
         }
         
@@ -337,8 +322,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Tax;
                 SetValue(typeof(Double), ref _tax, nameof(Tax), value);
-                var valueAfter = Tax;
-                OnPropertyChanged(nameof(Tax), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Tax), valueBefore, Tax);
             }
         }
         
@@ -365,8 +349,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = IncTax;
                 SetValue(typeof(Double), ref _incTax, nameof(IncTax), value);
-                var valueAfter = IncTax;
-                OnPropertyChanged(nameof(IncTax), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(IncTax), valueBefore, IncTax);
             }
         }
         
@@ -397,8 +380,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = AmountPaid;
                 SetValue(typeof(Double), ref _paidAmount, nameof(AmountPaid), value);
-                var valueAfter = AmountPaid;
-                OnPropertyChanged(nameof(AmountPaid), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(AmountPaid), valueBefore, AmountPaid);
             }
         }
 
@@ -430,8 +412,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Balance;
                 SetValue(typeof(Double), ref _balance, nameof(Balance), value);
-                var valueAfter = Balance;
-                OnPropertyChanged(nameof(Balance), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Balance), valueBefore, Balance);
             }
         }
 
@@ -461,8 +442,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Documents;
                 SetValue(typeof(int), ref _documents, nameof(Documents), value);
-                var valueAfter = Documents;
-                OnPropertyChanged(nameof(Documents), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Documents), valueBefore, Documents);
             }
         }
 
@@ -495,8 +475,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = OutstandingApprovals;
                 SetValue(typeof(String), ref _outstandingApprovals, nameof(OutstandingApprovals), value);
-                var valueAfter = OutstandingApprovals;
-                OnPropertyChanged(nameof(OutstandingApprovals), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(OutstandingApprovals), valueBefore, OutstandingApprovals);
             }
         }
 
@@ -511,8 +490,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Posted;
                 SetValue(typeof(DateTime), ref _posted, nameof(Posted), value);
-                var valueAfter = Posted;
-                OnPropertyChanged(nameof(Posted), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Posted), valueBefore, Posted);
             }
         }
         
@@ -533,8 +511,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = PostedStatus;
                 SetValue(typeof(PostedStatus), ref _postedStatus, nameof(PostedStatus), value);
-                var valueAfter = PostedStatus;
-                OnPropertyChanged(nameof(PostedStatus), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(PostedStatus), valueBefore, PostedStatus);
             }
         }
         
@@ -548,8 +525,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = PostedNote;
                 SetValue(typeof(String), ref _postedNote, nameof(PostedNote), value);
-                var valueAfter = PostedNote;
-                OnPropertyChanged(nameof(PostedNote), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(PostedNote), valueBefore, PostedNote);
             }
         }
 
@@ -563,8 +539,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = PostedReference;
                 SetValue(typeof(String), ref _postedReference, nameof(PostedReference), value);
-                var valueAfter = PostedReference;
-                OnPropertyChanged(nameof(PostedReference), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(PostedReference), valueBefore, PostedReference);
             }
         }
         
@@ -682,8 +657,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Problem;
                 SetValue(typeof(ManagedProblem), ref _problem, nameof(Problem), value);
-                var valueAfter = Problem;
-                OnPropertyChanged(nameof(Problem), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Problem), valueBefore, Problem);
             }
         }
 
@@ -700,8 +674,7 @@ namespace Selnoto.Classes
                     return;
                 var valueBefore = Approved;
                 SetValue(typeof(DateTime), ref _approved, nameof(Approved), value);
-                var valueAfter = Approved;
-                OnPropertyChanged(nameof(Approved), valueBefore, valueAfter);
+                OnPropertyChanged(nameof(Approved), valueBefore, Approved);
             }
         }
 

@@ -55,10 +55,8 @@ public class BillLine : Entity, IRemotable, IPersistent,
             var before = Bill;
             var beforeLink = BillLink;
             SetValue<BillLink>(ref _billLink, value);
-            var afterLink = BillLink;
-            OnPropertyChanged(nameof(BillLink), beforeLink, afterLink);
-            var after = Bill;
-            OnPropertyChanged(nameof(Bill), before, after);
+            OnPropertyChanged(nameof(BillLink), beforeLink, BillLink);
+            OnPropertyChanged(nameof(Bill), before, Bill);
         }
     }
 
@@ -75,8 +73,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
             if (Equals(BillLink, value)) return;
 
             var before = BillLink;
-            var after = BillLink;
-            OnPropertyChanged(nameof(BillLink), before, after);
+            OnPropertyChanged(nameof(BillLink), before, BillLink);
         }
     }
 
@@ -92,8 +89,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = OrderItem;
             SetValue<PurchaseOrderItemLink>(ref _pOItemLink, value);
-            var after = OrderItem;
-            OnPropertyChanged(nameof(OrderItem), before, after);
+            OnPropertyChanged(nameof(OrderItem), before, OrderItem);
         }
     }
 
@@ -109,8 +105,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Consignment;
             SetValue<ConsignmentLink>(ref _consignLink, value);
-            var after = Consignment;
-            OnPropertyChanged(nameof(Consignment), before, after);
+            OnPropertyChanged(nameof(Consignment), before, Consignment);
         }
     }
 
@@ -125,8 +120,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Product;
             SetValue<ProductLink>(ref _product, value);
-            var after = Product;
-            OnPropertyChanged(nameof(Product), before, after);
+            OnPropertyChanged(nameof(Product), before, Product);
         }
     }
 
@@ -140,8 +134,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Job;
             SetValue<JobLink>(ref _job, value);
-            var after = Job;
-            OnPropertyChanged(nameof(Job), before, after);
+            OnPropertyChanged(nameof(Job), before, Job);
         }
     }
 
@@ -156,8 +149,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Description;
             SetValue<string>(ref _description, value);
-            var after = Description;
-            OnPropertyChanged(nameof(Description), before, after);
+            OnPropertyChanged(nameof(Description), before, Description);
         }
     }
 
@@ -175,8 +167,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
             
             var before = ForeignCurrencyCost;
             SetValue<double>(ref _foreignCurrencyCost, value);
-            var after = ForeignCurrencyCost;
-            OnPropertyChanged(nameof(ForeignCurrencyCost), before, after);
+            OnPropertyChanged(nameof(ForeignCurrencyCost), before, ForeignCurrencyCost);
         }
     }
 
@@ -194,8 +185,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = ExTax;
             SetValue<double>(ref _extax, value);
-            var after = ExTax;
-            OnPropertyChanged(nameof(ExTax), before, after);
+            OnPropertyChanged(nameof(ExTax), before, ExTax);
         }
     }
 
@@ -210,8 +200,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = TaxCode;
             SetValue<TaxCodeLink>(ref _taxCode, value);
-            var after = TaxCode;
-            OnPropertyChanged(nameof(TaxCode), before, after);
+            OnPropertyChanged(nameof(TaxCode), before, TaxCode);
         }
     }
 
@@ -226,8 +215,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Tax;
             SetValue<double>(ref _tax, value);
-            var after = Tax;
-            OnPropertyChanged(nameof(Tax), before, after);
+            OnPropertyChanged(nameof(Tax), before, Tax);
         }
     }
 
@@ -242,8 +230,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = IncTax;
             SetValue<double>(ref _incTax, value);
-            var after = IncTax;
-            OnPropertyChanged(nameof(IncTax), before, after);
+            OnPropertyChanged(nameof(IncTax), before, IncTax);
         }
     }
 
@@ -257,8 +244,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = PurchaseGL;
             SetValue<PurchaseGLCodeLink>(ref _purchaseGL, value);
-            var after = PurchaseGL;
-            OnPropertyChanged(nameof(PurchaseGL), before, after);
+            OnPropertyChanged(nameof(PurchaseGL), before, PurchaseGL);
         }
     }
 
@@ -272,8 +258,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = CostCentre;
             SetValue<CostCentreLink>(ref _costCentre, value);
-            var after = CostCentre;
-            OnPropertyChanged(nameof(CostCentre), before, after);
+            OnPropertyChanged(nameof(CostCentre), before, CostCentre);
         }
     }
 
@@ -288,8 +273,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Invoice;
             SetValue<InvoiceLink>(ref _invoice, value);
-            var after = Invoice;
-            OnPropertyChanged(nameof(Invoice), before, after);
+            OnPropertyChanged(nameof(Invoice), before, Invoice);
         }
     }
 
@@ -303,8 +287,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = Charge;
             SetValue<ActualCharge>(ref _charge, value);
-            var after = Charge;
-            OnPropertyChanged(nameof(Charge), before, after);
+            OnPropertyChanged(nameof(Charge), before, Charge);
         }
     }
 
@@ -321,8 +304,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
 
             var before = TaxRate;
             SetValue<double>(ref _taxrate, value);
-            var after = TaxRate;
-            OnPropertyChanged(nameof(TaxRate), before, after);
+            OnPropertyChanged(nameof(TaxRate), before, TaxRate);
         }
     }
 
@@ -334,8 +316,7 @@ public class BillLine : Entity, IRemotable, IPersistent,
             
             var before = PostedReference;
             SetValue(ref _postedReference, value);
-            var after = PostedReference;
-            OnPropertyChanged(nameof(PostedReference), before, after);
+            OnPropertyChanged(nameof(PostedReference), before, PostedReference);
         }
     }
     

@@ -20,8 +20,7 @@ namespace Selnoto.Classes
                     // carries the same values a caller would see.
                     Object previous = ID;
                     SetValue<Guid>(typeof(Guid), ref _ID, "ID", value);
-                    Object current = ID;
-                    OnPropertyChanged(nameof(ID), previous, current);
+                    OnPropertyChanged(nameof(ID), previous, ID);
                 }
             }
         }
@@ -39,8 +38,7 @@ namespace Selnoto.Classes
                 {
                     Object previous = Bill;
                     SetValue(typeof(BillLink), ref _Bill, nameof(Bill), value);
-                    Object current = Bill;
-                    OnPropertyChanged(nameof(Bill), previous, current);
+                    OnPropertyChanged(nameof(Bill), previous, Bill);
                 }
             }
         }

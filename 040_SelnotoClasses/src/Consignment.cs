@@ -46,8 +46,7 @@ namespace Selnoto.Classes
                 if (FNumber == value) return;
                 var before = Number;
                 SetValue(ref FNumber, value);
-                var after = Number;
-                OnPropertyChanged(nameof(Number), before, after);
+                OnPropertyChanged(nameof(Number), before, Number);
             }
         }
 
@@ -65,8 +64,7 @@ namespace Selnoto.Classes
                 if (Equals(FSupplier, value)) return;
                 var before = Supplier;
                 SetValue(ref FSupplier, value);
-                var after = Supplier;
-                OnPropertyChanged(nameof(Supplier), before, after);
+                OnPropertyChanged(nameof(Supplier), before, Supplier);
             }
         }
 
@@ -79,8 +77,7 @@ namespace Selnoto.Classes
                 if (FDescription == value) return;
                 var before = Description;
                 SetValue(ref FDescription, value);
-                var after = Description;
-                OnPropertyChanged(nameof(Description), before, after);
+                OnPropertyChanged(nameof(Description), before, Description);
             }
         }
 
@@ -93,8 +90,7 @@ namespace Selnoto.Classes
                 if (Equals(FType, value)) return;
                 var before = Type;
                 SetValue(ref FType, value);
-                var after = Type;
-                OnPropertyChanged(nameof(Type), before, after);
+                OnPropertyChanged(nameof(Type), before, Type);
             }
         }
 
@@ -107,8 +103,7 @@ namespace Selnoto.Classes
                 if (Equals(FCategory, value)) return;
                 var before = Category;
                 SetValue(ref FCategory, value);
-                var after = Category;
-                OnPropertyChanged(nameof(Category), before, after);
+                OnPropertyChanged(nameof(Category), before, Category);
             }
         }
 
@@ -121,8 +116,7 @@ namespace Selnoto.Classes
                 if (FClosed == value) return;
                 var before = Closed;
                 SetValue(ref FClosed, value);
-                var after = Closed;
-                OnPropertyChanged(nameof(Closed), before, after);
+                OnPropertyChanged(nameof(Closed), before, Closed);
             }
         }
 
@@ -135,8 +129,7 @@ namespace Selnoto.Classes
                 if (FOrigin == value) return;
                 var before = Origin;
                 SetValue(ref FOrigin, value);
-                var after = Origin;
-                OnPropertyChanged(nameof(Origin), before, after);
+                OnPropertyChanged(nameof(Origin), before, Origin);
             }
         }
 
@@ -149,8 +142,7 @@ namespace Selnoto.Classes
                 if (Equals(FBillOfLading, value)) return;
                 var before = BillOfLading;
                 SetValue(ref FBillOfLading, value);
-                var after = BillOfLading;
-                OnPropertyChanged(nameof(BillOfLading), before, after);
+                OnPropertyChanged(nameof(BillOfLading), before, BillOfLading);
             }
         }
 
@@ -163,8 +155,7 @@ namespace Selnoto.Classes
                 if (FEstimatedDispatchDate == value) return;
                 var before = EstimatedDispatchDate;
                 SetValue(ref FEstimatedDispatchDate, value);
-                var after = EstimatedDispatchDate;
-                OnPropertyChanged(nameof(EstimatedDispatchDate), before, after);
+                OnPropertyChanged(nameof(EstimatedDispatchDate), before, EstimatedDispatchDate);
             }
         }
         [DateEditor, Caption("Act. Shipping Date"), EditorSequence("Shipping", 4)]
@@ -176,8 +167,7 @@ namespace Selnoto.Classes
                 if (FActualDispatchDate == value) return;
                 var before = ActualDispatchDate;
                 SetValue(ref FActualDispatchDate, value);
-                var after = ActualDispatchDate;
-                OnPropertyChanged(nameof(ActualDispatchDate), before, after);
+                OnPropertyChanged(nameof(ActualDispatchDate), before, ActualDispatchDate);
             }
         }
 
@@ -190,8 +180,7 @@ namespace Selnoto.Classes
                 if (FEstimatedPortArrival == value) return;
                 var before = EstimatedPortArrival;
                 SetValue(ref FEstimatedPortArrival, value);
-                var after = EstimatedPortArrival;
-                OnPropertyChanged(nameof(EstimatedPortArrival), before, after);
+                OnPropertyChanged(nameof(EstimatedPortArrival), before, EstimatedPortArrival);
             }
         }
         [DateEditor, Caption("Act. Port Arrival"), EditorSequence("Shipping", 6)]
@@ -203,8 +192,7 @@ namespace Selnoto.Classes
                 if (FActualPortArrival == value) return;
                 var before = ActualPortArrival;
                 SetValue(ref FActualPortArrival, value);
-                var after = ActualPortArrival;
-                OnPropertyChanged(nameof(ActualPortArrival), before, after);
+                OnPropertyChanged(nameof(ActualPortArrival), before, ActualPortArrival);
             }
         }
 
@@ -217,8 +205,7 @@ namespace Selnoto.Classes
                 if (FEstimatedDepotArrival == value) return;
                 var before = EstimatedDepotArrival;
                 SetValue(ref FEstimatedDepotArrival, value);
-                var after = EstimatedDepotArrival;
-                OnPropertyChanged(nameof(EstimatedDepotArrival), before, after);
+                OnPropertyChanged(nameof(EstimatedDepotArrival), before, EstimatedDepotArrival);
             }
         }
         [NullEditor, EditorSequence("Shipping", 8)]
@@ -230,8 +217,7 @@ namespace Selnoto.Classes
                 if (FActualDepotArrival == value) return;
                 var before = ActualDepotArrival;
                 SetValue(ref FActualDepotArrival, value);
-                var after = ActualDepotArrival;
-                OnPropertyChanged(nameof(ActualDepotArrival), before, after);
+                OnPropertyChanged(nameof(ActualDepotArrival), before, ActualDepotArrival);
             }
         }
 
@@ -244,8 +230,7 @@ namespace Selnoto.Classes
                 if (FEstimatedWarehouseArrival == value) return;
                 var before = EstimatedWarehouseArrival;
                 SetValue(ref FEstimatedWarehouseArrival, value);
-                var after = EstimatedWarehouseArrival;
-                OnPropertyChanged(nameof(EstimatedWarehouseArrival), before, after);
+                OnPropertyChanged(nameof(EstimatedWarehouseArrival), before, EstimatedWarehouseArrival);
             }
         }
 
@@ -258,8 +243,7 @@ namespace Selnoto.Classes
                 if (FActualWarehouseArrival == value) return;
                 var before = ActualWarehouseArrival;
                 SetValue(ref FActualWarehouseArrival, value);
-                var after = ActualWarehouseArrival;
-                OnPropertyChanged(nameof(ActualWarehouseArrival), before, after);
+                OnPropertyChanged(nameof(ActualWarehouseArrival), before, ActualWarehouseArrival);
             }
         }
 
@@ -276,8 +260,7 @@ namespace Selnoto.Classes
                 if (FForeignCurrencyCost == value) return;
                 var before = ForeignCurrencyCost;
                 SetValue(ref FForeignCurrencyCost, value);
-                var after = ForeignCurrencyCost;
-                OnPropertyChanged(nameof(ForeignCurrencyCost), before, after);
+                OnPropertyChanged(nameof(ForeignCurrencyCost), before, ForeignCurrencyCost);
             }
         }
 
@@ -293,8 +276,7 @@ namespace Selnoto.Classes
                 if (FExTax == value) return;
                 var before = ExTax;
                 SetValue(ref FExTax, value);
-                var after = ExTax;
-                OnPropertyChanged(nameof(ExTax), before, after);
+                OnPropertyChanged(nameof(ExTax), before, ExTax);
             }
         }
 
@@ -310,8 +292,7 @@ namespace Selnoto.Classes
                 if (Equals(FTaxCode, value)) return;
                 var before = TaxCode;
                 SetValue(ref FTaxCode, value);
-                var after = TaxCode;
-                OnPropertyChanged(nameof(TaxCode), before, after);
+                OnPropertyChanged(nameof(TaxCode), before, TaxCode);
             }
         }
 
@@ -327,8 +308,7 @@ namespace Selnoto.Classes
                 if (FTaxRate == value) return;
                 var before = TaxRate;
                 SetValue(ref FTaxRate, value);
-                var after = TaxRate;
-                OnPropertyChanged(nameof(TaxRate), before, after);
+                OnPropertyChanged(nameof(TaxRate), before, TaxRate);
             }
         }
 
@@ -341,8 +321,7 @@ namespace Selnoto.Classes
                 if (FTax == value) return;
                 var before = Tax;
                 SetValue(ref FTax, value);
-                var after = Tax;
-                OnPropertyChanged(nameof(Tax), before, after);
+                OnPropertyChanged(nameof(Tax), before, Tax);
             }
         }
 
@@ -355,8 +334,7 @@ namespace Selnoto.Classes
                 if (FIncTax == value) return;
                 var before = IncTax;
                 SetValue(ref FIncTax, value);
-                var after = IncTax;
-                OnPropertyChanged(nameof(IncTax), before, after);
+                OnPropertyChanged(nameof(IncTax), before, IncTax);
             }
         }
 
@@ -373,8 +351,7 @@ namespace Selnoto.Classes
                 if (FLastReceived == value) return;
                 var before = LastReceived;
                 SetValue(ref FLastReceived, value);
-                var after = LastReceived;
-                OnPropertyChanged(nameof(LastReceived), before, after);
+                OnPropertyChanged(nameof(LastReceived), before, LastReceived);
             }
         }
 
@@ -391,8 +368,7 @@ namespace Selnoto.Classes
                 if (FUnreceivedItems == value) return;
                 var before = UnreceivedItems;
                 SetValue(ref FUnreceivedItems, value);
-                var after = UnreceivedItems;
-                OnPropertyChanged(nameof(UnreceivedItems), before, after);
+                OnPropertyChanged(nameof(UnreceivedItems), before, UnreceivedItems);
             }
         }
 
@@ -408,8 +384,7 @@ namespace Selnoto.Classes
                 if (Equals(FBillLine, value)) return;
                 var before = BillLine;
                 SetValue(ref FBillLine, value);
-                var after = BillLine;
-                OnPropertyChanged(nameof(BillLine), before, after);
+                OnPropertyChanged(nameof(BillLine), before, BillLine);
             }
         }
 
@@ -425,8 +400,7 @@ namespace Selnoto.Classes
                 if (Equals(FEmployee, value)) return;
                 var before = Employee;
                 SetValue(ref FEmployee, value);
-                var after = Employee;
-                OnPropertyChanged(nameof(Employee), before, after);
+                OnPropertyChanged(nameof(Employee), before, Employee);
             }
         }
 
@@ -443,8 +417,7 @@ namespace Selnoto.Classes
                 if (FStatus == value) return;
                 var before = Status;
                 SetValue(ref FStatus, value);
-                var after = Status;
-                OnPropertyChanged(nameof(Status), before, after);
+                OnPropertyChanged(nameof(Status), before, Status);
             }
         }
 
@@ -574,8 +547,7 @@ namespace Selnoto.Classes
                 if (FID == value) return;
                 var before = ID;
                 SetValue(ref FID, value);
-                var after = ID;
-                OnPropertyChanged(nameof(ID), before, after);
+                OnPropertyChanged(nameof(ID), before, ID);
             }
         }
 
@@ -588,8 +560,7 @@ namespace Selnoto.Classes
                 if (FNumber == value) return;
                 var before = Number;
                 SetValue(ref FNumber, value);
-                var after = Number;
-                OnPropertyChanged(nameof(Number), before, after);
+                OnPropertyChanged(nameof(Number), before, Number);
             }
         }
         [TextBoxEditor(Editable = Editable.Disabled)]
@@ -601,8 +572,7 @@ namespace Selnoto.Classes
                 if (FDescription == value) return;
                 var before = Description;
                 SetValue(ref FDescription, value);
-                var after = Description;
-                OnPropertyChanged(nameof(Description), before, after);
+                OnPropertyChanged(nameof(Description), before, Description);
             }
         }
 
@@ -615,8 +585,7 @@ namespace Selnoto.Classes
                 if (FEstimatedWarehouseArrival == value) return;
                 var before = EstimatedWarehouseArrival;
                 SetValue(ref FEstimatedWarehouseArrival, value);
-                var after = EstimatedWarehouseArrival;
-                OnPropertyChanged(nameof(EstimatedWarehouseArrival), before, after);
+                OnPropertyChanged(nameof(EstimatedWarehouseArrival), before, EstimatedWarehouseArrival);
             }
         }
 
@@ -629,8 +598,7 @@ namespace Selnoto.Classes
                 if (FStatus == value) return;
                 var before = Status;
                 SetValue(ref FStatus, value);
-                var after = Status;
-                OnPropertyChanged(nameof(Status), before, after);
+                OnPropertyChanged(nameof(Status), before, Status);
             }
         }
 
@@ -645,8 +613,7 @@ namespace Selnoto.Classes
                 if (FExTax == value) return;
                 var before = ExTax;
                 SetValue(ref FExTax, value);
-                var after = ExTax;
-                OnPropertyChanged(nameof(ExTax), before, after);
+                OnPropertyChanged(nameof(ExTax), before, ExTax);
             }
         }
 
@@ -658,8 +625,7 @@ namespace Selnoto.Classes
                 if (FIncTax == value) return;
                 var before = IncTax;
                 SetValue(ref FIncTax, value);
-                var after = IncTax;
-                OnPropertyChanged(nameof(IncTax), before, after);
+                OnPropertyChanged(nameof(IncTax), before, IncTax);
             }
         }
     }

@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                 if (Equals(Consignment, value)) return;
                 var from = Consignment;
                 SetValue(nameof(Consignment), value);
-                var to = Consignment;
-                OnPropertyChanged(nameof(Consignment), from, to);
+                OnPropertyChanged(nameof(Consignment), from, Consignment);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                 if (Description == value) return;
                 var from = Description;
                 SetValue(nameof(Description), value);
-                var to = Description;
-                OnPropertyChanged(nameof(Description), from, to);
+                OnPropertyChanged(nameof(Description), from, Description);
             }
         }
     }

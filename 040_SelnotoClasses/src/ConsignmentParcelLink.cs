@@ -18,8 +18,7 @@ namespace Selnoto.Classes
                 if (ID == value) return;
                 var from = ID;
                 SetValue(nameof(ID), value);
-                var to = ID;
-                OnPropertyChanged(nameof(ID), from, to);
+                OnPropertyChanged(nameof(ID), from, ID);
             }
         }
         
@@ -33,8 +32,7 @@ namespace Selnoto.Classes
                 if (Description == value) return;
                 var from = Description;
                 SetValue(nameof(Description), value);
-                var to = Description;
-                OnPropertyChanged(nameof(Description), from, to);
+                OnPropertyChanged(nameof(Description), from, Description);
             }
         }
     }

@@ -51,8 +51,7 @@ namespace Selnoto.Classes
                 if (Hidden == value) return;
                 var from = Hidden;
                 SetValue(nameof(Hidden), value);
-                var to = Hidden;
-                OnPropertyChanged(nameof(Hidden), from, to);
+                OnPropertyChanged(nameof(Hidden), from, Hidden);
             }
         }
     }
@@ -73,8 +72,7 @@ namespace Selnoto.Classes
                 if (ID == value) return;
                 var from = ID;
                 SetValue(nameof(ID), value);
-                var to = ID;
-                OnPropertyChanged(nameof(ID), from, to);
+                OnPropertyChanged(nameof(ID), from, ID);
             }
         }
         

@@ -20,8 +20,7 @@ namespace Selnoto.Classes
                 if (Equals(Address, value)) return;
                 var from = Address;
                 SetValue(nameof(Address), value);
-                var to = Address;
-                OnPropertyChanged(nameof(Address), from, to);
+                OnPropertyChanged(nameof(Address), from, Address);
             }
         }
 
@@ -38,8 +37,7 @@ namespace Selnoto.Classes
                 if (Notes == value) return;
                 var from = Notes;
                 SetValue(nameof(Notes), value);
-                var to = Notes;
-                OnPropertyChanged(nameof(Notes), from, to);
+                OnPropertyChanged(nameof(Notes), from, Notes);
             }
         }
 
@@ -53,8 +51,7 @@ namespace Selnoto.Classes
                 if (Favourite == value) return;
                 var from = Favourite;
                 SetValue(nameof(Favourite), value);
-                var to = Favourite;
-                OnPropertyChanged(nameof(Favourite), from, to);
+                OnPropertyChanged(nameof(Favourite), from, Favourite);
             }
         }
         [TextBoxEditor(Visible=Visible.Default)]

@@ -39,8 +39,7 @@ namespace Selnoto.Classes
                 if (Equals(Address, value)) return;
                 var @from = Address;
                 SetValue(nameof(Address), value);
-                var to = Address;
-                OnPropertyChanged(nameof(Address), from, to);
+                OnPropertyChanged(nameof(Address), from, Address);
             }
         }
         /// <summary>

@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 if (AccountsPayable == value) return;
                 var from = AccountsPayable;
                 SetValue(nameof(AccountsPayable), value);
-                var to = AccountsPayable;
-                OnPropertyChanged(nameof(AccountsPayable), from, to);
+                OnPropertyChanged(nameof(AccountsPayable), from, AccountsPayable);
             }
         }
         [CheckBoxEditor]
@@ -35,8 +34,7 @@ namespace Selnoto.Classes
                 if (AccountsReceivable == value) return;
                 var from = AccountsReceivable;
                 SetValue(nameof(AccountsReceivable), value);
-                var to = AccountsReceivable;
-                OnPropertyChanged(nameof(AccountsReceivable), from, to);
+                OnPropertyChanged(nameof(AccountsReceivable), from, AccountsReceivable);
             }
         }
 
@@ -71,8 +69,7 @@ namespace Selnoto.Classes
                 if (ID == value) return;
                 var from = ID;
                 SetValue(nameof(ID), value);
-                var to = ID;
-                OnPropertyChanged(nameof(ID), from, to);
+                OnPropertyChanged(nameof(ID), from, ID);
             }
         }
 
@@ -88,8 +85,7 @@ namespace Selnoto.Classes
                 if (AccountsPayable == value) return;
                 var from = AccountsPayable;
                 SetValue(nameof(AccountsPayable), value);
-                var to = AccountsPayable;
-                OnPropertyChanged(nameof(AccountsPayable), from, to);
+                OnPropertyChanged(nameof(AccountsPayable), from, AccountsPayable);
             }
         }
         [CheckBoxEditor(Visible=Visible.Optional, Editable=Editable.Disabled)]
@@ -101,8 +97,7 @@ namespace Selnoto.Classes
                 if (AccountsReceivable == value) return;
                 var from = AccountsReceivable;
                 SetValue(nameof(AccountsReceivable), value);
-                var to = AccountsReceivable;
-                OnPropertyChanged(nameof(AccountsReceivable), from, to);
+                OnPropertyChanged(nameof(AccountsReceivable), from, AccountsReceivable);
             }
         }
 

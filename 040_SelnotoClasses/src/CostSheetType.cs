@@ -37,8 +37,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Description, value, StringComparison.Ordinal)) return;
                 var __oldvalue = Description;
                 SetValue(nameof(Description), value);
-                var __newvalue = Description;
-                OnPropertyChanged(nameof(Description), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Description), __oldvalue, Description);
             }
         }
     }

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 // SetValue.
                 object OldValue = this.Code;
                 SetValue<string>(typeof(string), ref _Code, "Code", value);
-                object NewValue = this.Code;
-                OnPropertyChanged("Code", OldValue, NewValue);
+                OnPropertyChanged("Code", OldValue, this.Code);
             }
         }
 
@@ -46,8 +45,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Name;
                 SetValue<string>(typeof(string), ref _Name, "Name", value);
-                object NewValue = this.Name;
-                OnPropertyChanged("Name", OldValue, NewValue);
+                OnPropertyChanged("Name", OldValue, this.Name);
             }
         }
 
@@ -65,8 +63,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.ABN;
                 SetValue<string>(typeof(string), ref _ABN, "ABN", value);
-                object NewValue = this.ABN;
-                OnPropertyChanged("ABN", OldValue, NewValue);
+                OnPropertyChanged("ABN", OldValue, this.ABN);
             }
         }
 
@@ -86,8 +83,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Delivery;
                 SetValue<Address>(typeof(Address), ref _Delivery, "Delivery", value);
-                object NewValue = this.Delivery;
-                OnPropertyChanged("Delivery", OldValue, NewValue);
+                OnPropertyChanged("Delivery", OldValue, this.Delivery);
             }
         }
 
@@ -109,8 +105,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Contact;
                 SetValue<string>(typeof(string), ref _Contact, "Contact", value);
-                object NewValue = this.Contact;
-                OnPropertyChanged("Contact", OldValue, NewValue);
+                OnPropertyChanged("Contact", OldValue, this.Contact);
             }
         }
 
@@ -128,8 +123,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.DefaultContact;
                 SetValue<ContactLink>(typeof(ContactLink), ref _DefaultContact, "DefaultContact", value);
-                object NewValue = this.DefaultContact;
-                OnPropertyChanged("DefaultContact", OldValue, NewValue);
+                OnPropertyChanged("DefaultContact", OldValue, this.DefaultContact);
             }
         }
 
@@ -147,8 +141,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Email;
                 SetValue<string>(typeof(string), ref _Email, "Email", value);
-                object NewValue = this.Email;
-                OnPropertyChanged("Email", OldValue, NewValue);
+                OnPropertyChanged("Email", OldValue, this.Email);
             }
         }
 
@@ -166,8 +159,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.CustomerStatus;
                 SetValue<CustomerStatusLink>(typeof(CustomerStatusLink), ref _CustomerStatus, "CustomerStatus", value);
-                object NewValue = this.CustomerStatus;
-                OnPropertyChanged("CustomerStatus", OldValue, NewValue);
+                OnPropertyChanged("CustomerStatus", OldValue, this.CustomerStatus);
             }
         }
         private AccountLink _Account;
@@ -185,8 +177,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Account;
                 SetValue<AccountLink>(typeof(AccountLink), ref _Account, "Account", value);
-                object NewValue = this.Account;
-                OnPropertyChanged("Account", OldValue, NewValue);
+                OnPropertyChanged("Account", OldValue, this.Account);
             }
         }
 
@@ -204,8 +195,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Postal;
                 SetValue<Address>(typeof(Address), ref _Postal, "Postal", value);
-                object NewValue = this.Postal;
-                OnPropertyChanged("Postal", OldValue, NewValue);
+                OnPropertyChanged("Postal", OldValue, this.Postal);
             }
         }
 
@@ -227,8 +217,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Sites;
                 SetValue<int>(typeof(int), ref _Sites, "Sites", value);
-                object NewValue = this.Sites;
-                OnPropertyChanged("Sites", OldValue, NewValue);
+                OnPropertyChanged("Sites", OldValue, this.Sites);
             }
         }
 
@@ -250,8 +239,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Terms;
                 SetValue<PaymentTermsLink>(typeof(PaymentTermsLink), ref _Terms, "Terms", value);
-                object NewValue = this.Terms;
-                OnPropertyChanged("Terms", OldValue, NewValue);
+                OnPropertyChanged("Terms", OldValue, this.Terms);
             }
         }
 
@@ -273,8 +261,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.GLCode;
                 SetValue<SalesGLCodeLink>(typeof(SalesGLCodeLink), ref _GLCode, "GLCode", value);
-                object NewValue = this.GLCode;
-                OnPropertyChanged("GLCode", OldValue, NewValue);
+                OnPropertyChanged("GLCode", OldValue, this.GLCode);
             }
         }
 
@@ -298,8 +285,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.TotalSales;
                 SetValue<double>(typeof(double), ref _TotalSales, "TotalSales", value);
-                object NewValue = this.TotalSales;
-                OnPropertyChanged("TotalSales", OldValue, NewValue);
+                OnPropertyChanged("TotalSales", OldValue, this.TotalSales);
             }
         }
 
@@ -317,8 +303,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.TotalReceipts;
                 SetValue<double>(typeof(double), ref _TotalReceipts, "TotalReceipts", value);
-                object NewValue = this.TotalReceipts;
-                OnPropertyChanged("TotalReceipts", OldValue, NewValue);
+                OnPropertyChanged("TotalReceipts", OldValue, this.TotalReceipts);
             }
         }
 
@@ -340,8 +325,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Balance;
                 SetValue<double>(typeof(double), ref _Balance, "Balance", value);
-                object NewValue = this.Balance;
-                OnPropertyChanged("Balance", OldValue, NewValue);
+                OnPropertyChanged("Balance", OldValue, this.Balance);
             }
         }
 
@@ -359,8 +343,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Markup;
                 SetValue<double>(typeof(double), ref _Markup, "Markup", value);
-                object NewValue = this.Markup;
-                OnPropertyChanged("Markup", OldValue, NewValue);
+                OnPropertyChanged("Markup", OldValue, this.Markup);
             }
         }
 
@@ -383,8 +366,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.ActiveSchedules;
                 SetValue<int>(typeof(int), ref _ActiveSchedules, "ActiveSchedules", value);
-                object NewValue = this.ActiveSchedules;
-                OnPropertyChanged("ActiveSchedules", OldValue, NewValue);
+                OnPropertyChanged("ActiveSchedules", OldValue, this.ActiveSchedules);
             }
         }
 
@@ -406,8 +388,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.Posted;
                 SetValue<DateTime>(typeof(DateTime), ref _Posted, "Posted", value);
-                object NewValue = this.Posted;
-                OnPropertyChanged("Posted", OldValue, NewValue);
+                OnPropertyChanged("Posted", OldValue, this.Posted);
             }
         }
 
@@ -429,8 +410,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.PostedStatus;
                 SetValue<PostedStatus>(typeof(PostedStatus), ref _PostedStatus, "PostedStatus", value);
-                object NewValue = this.PostedStatus;
-                OnPropertyChanged("PostedStatus", OldValue, NewValue);
+                OnPropertyChanged("PostedStatus", OldValue, this.PostedStatus);
             }
         }
 
@@ -448,8 +428,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.PostedNote;
                 SetValue<string>(typeof(string), ref _PostedNote, "PostedNote", value);
-                object NewValue = this.PostedNote;
-                OnPropertyChanged("PostedNote", OldValue, NewValue);
+                OnPropertyChanged("PostedNote", OldValue, this.PostedNote);
             }
         }
 
@@ -467,8 +446,7 @@ namespace Selnoto.Classes
                     return;
                 object OldValue = this.PostedReference;
                 SetValue<string>(typeof(string), ref _PostedReference, "PostedReference", value);
-                object NewValue = this.PostedReference;
-                OnPropertyChanged("PostedReference", OldValue, NewValue);
+                OnPropertyChanged("PostedReference", OldValue, this.PostedReference);
             }
         }
 

@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                 if (Equals(Customer, value)) return;
                 var from = Customer;
                 SetValue(nameof(Customer), value);
-                var to = Customer;
-                OnPropertyChanged(nameof(Customer), from, to);
+                OnPropertyChanged(nameof(Customer), from, Customer);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                 if (Equals(Contact, value)) return;
                 var from = Contact;
                 SetValue(nameof(Contact), value);
-                var to = Contact;
-                OnPropertyChanged(nameof(Contact), from, to);
+                OnPropertyChanged(nameof(Contact), from, Contact);
             }
         }
 
@@ -57,8 +55,7 @@ namespace Selnoto.Classes
                 if (Equals(Type, value)) return;
                 var from = Type;
                 SetValue(nameof(Type), value);
-                var to = Type;
-                OnPropertyChanged(nameof(Type), from, to);
+                OnPropertyChanged(nameof(Type), from, Type);
             }
         }
     }

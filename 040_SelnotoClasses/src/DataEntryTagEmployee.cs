@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Tag;
                 SetValue(ref _tag, value);
-                var newValue = Tag;
-                OnPropertyChanged(nameof(Tag), oldValue, newValue);
+                OnPropertyChanged(nameof(Tag), oldValue, Tag);
             }
         }
 
@@ -44,8 +43,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Employee;
                 SetValue(ref _employee, value);
-                var newValue = Employee;
-                OnPropertyChanged(nameof(Employee), oldValue, newValue);
+                OnPropertyChanged(nameof(Employee), oldValue, Employee);
             }
         }
 

@@ -25,8 +25,7 @@ namespace Selnoto.Classes
                     return;
                 var id1 = this.ID;
                 this.SetValue(ref this._id, value);
-                var id2 = this.ID;
-                this.OnPropertyChanged("ID", id1, id2);
+                this.OnPropertyChanged("ID", id1, this.ID);
             }
         }
 
@@ -48,8 +47,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = this.Name;
                 this.SetValue(ref this._name, value);
-                var newValue = this.Name;
-                this.OnPropertyChanged("Name", oldValue, newValue);
+                this.OnPropertyChanged("Name", oldValue, this.Name);
             }
         }
 
@@ -68,8 +66,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = AppliesTo;
                 SetValue(ref _appliesTo, value);
-                var newValue = AppliesTo;
-                OnPropertyChanged("AppliesTo", oldValue, newValue);
+                OnPropertyChanged("AppliesTo", oldValue, AppliesTo);
             }
         }
     }

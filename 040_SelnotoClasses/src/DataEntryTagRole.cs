@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Tag;
                 SetValue(ref _tag, value);
-                var newValue = Tag;
-                OnPropertyChanged(nameof(Tag), oldValue, newValue);
+                OnPropertyChanged(nameof(Tag), oldValue, Tag);
             }
         }
 
@@ -43,8 +42,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Role;
                 SetValue(ref _role, value);
-                var newValue = Role;
-                OnPropertyChanged(nameof(Role), oldValue, newValue);
+                OnPropertyChanged(nameof(Role), oldValue, Role);
             }
         }
 

@@ -50,8 +50,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Title;
             SetValue(ref title, value);
-            var newValue = Title;
-            OnPropertyChanged(nameof(Title), oldValue, newValue);
+            OnPropertyChanged(nameof(Title), oldValue, Title);
         }
     }
 
@@ -66,8 +65,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Description;
             SetValue(ref description, value);
-            var newValue = Description;
-            OnPropertyChanged(nameof(Description), oldValue, newValue);
+            OnPropertyChanged(nameof(Description), oldValue, Description);
         }
     }
 
@@ -82,8 +80,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Reference;
             SetValue(ref reference, value);
-            var newValue = Reference;
-            OnPropertyChanged(nameof(Reference), oldValue, newValue);
+            OnPropertyChanged(nameof(Reference), oldValue, Reference);
         }
     }
 
@@ -98,8 +95,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Barcode;
             SetValue(ref barcode, value);
-            var newValue = Barcode;
-            OnPropertyChanged(nameof(Barcode), oldValue, newValue);
+            OnPropertyChanged(nameof(Barcode), oldValue, Barcode);
         }
     }
     
@@ -113,8 +109,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Sequence;
             SetValue(ref sequence, value);
-            var newValue = Sequence;
-            OnPropertyChanged(nameof(Sequence), oldValue, newValue);
+            OnPropertyChanged(nameof(Sequence), oldValue, Sequence);
         }
     }
     
@@ -128,8 +123,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Piece;
             SetValue(ref piece, value);
-            var newValue = Piece;
-            OnPropertyChanged(nameof(Piece), oldValue, newValue);
+            OnPropertyChanged(nameof(Piece), oldValue, Piece);
         }
     }
 
@@ -146,8 +140,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = DeliveredDate;
             SetValue(ref deliveredDate, value);
-            var newValue = DeliveredDate;
-            OnPropertyChanged(nameof(DeliveredDate), oldValue, newValue);
+            OnPropertyChanged(nameof(DeliveredDate), oldValue, DeliveredDate);
         }
     }
 
@@ -161,8 +154,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = InstalledDate;
             SetValue(ref installedDate, value);
-            var newValue = InstalledDate;
-            OnPropertyChanged(nameof(InstalledDate), oldValue, newValue);
+            OnPropertyChanged(nameof(InstalledDate), oldValue, InstalledDate);
         }
     }
 
@@ -176,8 +168,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = DueDate;
             SetValue(ref dueDate, value);
-            var newValue = DueDate;
-            OnPropertyChanged(nameof(DueDate), oldValue, newValue);
+            OnPropertyChanged(nameof(DueDate), oldValue, DueDate);
         }
     }
 
@@ -217,8 +208,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
             if (Equals(JobLink, value))
                 return;
             var oldValue = JobLink;
-            var newValue = JobLink;
-            OnPropertyChanged(nameof(JobLink), oldValue, newValue);
+            OnPropertyChanged(nameof(JobLink), oldValue, JobLink);
         }
     }
 
@@ -252,8 +242,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
             if (Equals(ManufacturingPacketLink, value))
                 return;
             var oldValue = ManufacturingPacketLink;
-            var newValue = ManufacturingPacketLink;
-            OnPropertyChanged(nameof(ManufacturingPacketLink), oldValue, newValue);
+            OnPropertyChanged(nameof(ManufacturingPacketLink), oldValue, ManufacturingPacketLink);
         }
     }
 
@@ -268,8 +257,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = PickingList;
             SetValue(ref pickingList, value);
-            var newValue = PickingList;
-            OnPropertyChanged(nameof(PickingList), oldValue, newValue);
+            OnPropertyChanged(nameof(PickingList), oldValue, PickingList);
         }
     }
 
@@ -287,8 +275,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = RequisitionLink;
             SetValue(ref requisitionLink, value);
-            var newValue = RequisitionLink;
-            OnPropertyChanged(nameof(RequisitionLink), oldValue, newValue);
+            OnPropertyChanged(nameof(RequisitionLink), oldValue, RequisitionLink);
         }
     }
 
@@ -321,8 +308,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
             if (Equals(SetoutLink, value))
                 return;
             var oldValue = SetoutLink;
-            var newValue = SetoutLink;
-            OnPropertyChanged(nameof(SetoutLink), oldValue, newValue);
+            OnPropertyChanged(nameof(SetoutLink), oldValue, SetoutLink);
         }
     }
 
@@ -355,8 +341,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
             if (Equals(ShipmentLink, value))
                 return;
             var oldValue = ShipmentLink;
-            var newValue = ShipmentLink;
-            OnPropertyChanged(nameof(ShipmentLink), oldValue, newValue);
+            OnPropertyChanged(nameof(ShipmentLink), oldValue, ShipmentLink);
         }
     }
 
@@ -371,8 +356,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = ShipmentCode;
             SetValue(ref shipmentCode, value);
-            var newValue = ShipmentCode;
-            OnPropertyChanged(nameof(ShipmentCode), oldValue, newValue);
+            OnPropertyChanged(nameof(ShipmentCode), oldValue, ShipmentCode);
         }
     }
 
@@ -387,8 +371,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Attributes;
             SetValue(ref attributes, value);
-            var newValue = Attributes;
-            OnPropertyChanged(nameof(Attributes), oldValue, newValue);
+            OnPropertyChanged(nameof(Attributes), oldValue, Attributes);
         }
     }
 
@@ -403,8 +386,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Location;
             SetValue(ref location, value);
-            var newValue = Location;
-            OnPropertyChanged(nameof(Location), oldValue, newValue);
+            OnPropertyChanged(nameof(Location), oldValue, Location);
         }
     }
 
@@ -419,8 +401,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Delivery;
             SetValue(ref delivery, value);
-            var newValue = Delivery;
-            OnPropertyChanged(nameof(Delivery), oldValue, newValue);
+            OnPropertyChanged(nameof(Delivery), oldValue, Delivery);
         }
     }
 
@@ -435,8 +416,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = OrderItem;
             SetValue(ref orderItem, value);
-            var newValue = OrderItem;
-            OnPropertyChanged(nameof(OrderItem), oldValue, newValue);
+            OnPropertyChanged(nameof(OrderItem), oldValue, OrderItem);
         }
     }
 
@@ -452,8 +432,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Cost;
             SetValue(ref cost, value);
-            var newValue = Cost;
-            OnPropertyChanged(nameof(Cost), oldValue, newValue);
+            OnPropertyChanged(nameof(Cost), oldValue, Cost);
         }
     }
 
@@ -467,8 +446,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Height;
             SetValue(ref height, value);
-            var newValue = Height;
-            OnPropertyChanged(nameof(Height), oldValue, newValue);
+            OnPropertyChanged(nameof(Height), oldValue, Height);
         }
     }
 
@@ -482,8 +460,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Width;
             SetValue(ref width, value);
-            var newValue = Width;
-            OnPropertyChanged(nameof(Width), oldValue, newValue);
+            OnPropertyChanged(nameof(Width), oldValue, Width);
         }
     }
 
@@ -498,8 +475,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Length;
             SetValue(ref length, value);
-            var newValue = Length;
-            OnPropertyChanged(nameof(Length), oldValue, newValue);
+            OnPropertyChanged(nameof(Length), oldValue, Length);
         }
     }
 
@@ -514,8 +490,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Area;
             SetValue(ref area, value);
-            var newValue = Area;
-            OnPropertyChanged(nameof(Area), oldValue, newValue);
+            OnPropertyChanged(nameof(Area), oldValue, Area);
         }
     }
 
@@ -530,8 +505,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Volume;
             SetValue(ref volume, value);
-            var newValue = Volume;
-            OnPropertyChanged(nameof(Volume), oldValue, newValue);
+            OnPropertyChanged(nameof(Volume), oldValue, Volume);
         }
     }
 
@@ -547,8 +521,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Documents;
             SetValue(ref documents, value);
-            var newValue = Documents;
-            OnPropertyChanged(nameof(Documents), oldValue, newValue);
+            OnPropertyChanged(nameof(Documents), oldValue, Documents);
         }
     }
 
@@ -564,8 +537,7 @@ public class DeliveryItem : Entity, IPersistent, IRemotable, IOneToMany<Job>, IO
                 return;
             var oldValue = Type;
             SetValue(ref type, value);
-            var newValue = Type;
-            OnPropertyChanged(nameof(Type), oldValue, newValue);
+            OnPropertyChanged(nameof(Type), oldValue, Type);
         }
     }
     

@@ -65,8 +65,7 @@ namespace Selnoto.Classes
                     return;
                 var old = Form;
                 SetValue<DigitalFormLink>(typeof(DigitalFormLink), ref _form, "Form", value);
-                var n = Form;
-                OnPropertyChanged("Form", old, n);
+                OnPropertyChanged("Form", old, Form);
             }
         }
 
@@ -79,8 +78,7 @@ namespace Selnoto.Classes
                     return;
                 var old = FormStarted;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formStarted, "FormStarted", value);
-                var n = FormStarted;
-                OnPropertyChanged("FormStarted", old, n);
+                OnPropertyChanged("FormStarted", old, FormStarted);
             }
         }
 
@@ -93,8 +91,7 @@ namespace Selnoto.Classes
                     return;
                 var old = FormOpen;
                 SetValue<System.TimeSpan>(typeof(System.TimeSpan), ref _formOpen, "FormOpen", value);
-                var n = FormOpen;
-                OnPropertyChanged("FormOpen", old, n);
+                OnPropertyChanged("FormOpen", old, FormOpen);
             }
         }
 
@@ -113,8 +110,7 @@ namespace Selnoto.Classes
                     return;
                 var old = FormCompleted;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formCompleted, "FormCompleted", value);
-                var n = FormCompleted;
-                OnPropertyChanged("FormCompleted", old, n);
+                OnPropertyChanged("FormCompleted", old, FormCompleted);
             }
         }
 
@@ -127,8 +123,7 @@ namespace Selnoto.Classes
                     return;
                 var old = FormProcessed;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formProcessed, "FormProcessed", value);
-                var n = FormProcessed;
-                OnPropertyChanged("FormProcessed", old, n);
+                OnPropertyChanged("FormProcessed", old, FormProcessed);
             }
         }
 
@@ -141,8 +136,7 @@ namespace Selnoto.Classes
                     return;
                 var old = FormCancelled;
                 SetValue<System.DateTime>(typeof(System.DateTime), ref _formCancelled, "FormCancelled", value);
-                var n = FormCancelled;
-                OnPropertyChanged("FormCancelled", old, n);
+                OnPropertyChanged("FormCancelled", old, FormCancelled);
             }
         }
     }

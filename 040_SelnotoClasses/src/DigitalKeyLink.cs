@@ -23,8 +23,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             // so the notification carries what GetValue returns.
             var __oldValue = ID;
             SetValue<Guid>(ref _id, value);
-            var __value = ID;
-            OnPropertyChanged(nameof(ID), __oldValue, __value);
+            OnPropertyChanged(nameof(ID), __oldValue, ID);
         }
     }
 
@@ -45,8 +44,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_code == value) return;
             var __oldValue = Code;
             SetValue<string>(ref _code, value);
-            var __value = Code;
-            OnPropertyChanged(nameof(Code), __oldValue, __value);
+            OnPropertyChanged(nameof(Code), __oldValue, Code);
         }
     }
 
@@ -64,8 +62,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_name == value) return;
             var __oldValue = Name;
             SetValue<string>(ref _name, value);
-            var __value = Name;
-            OnPropertyChanged(nameof(Name), __oldValue, __value);
+            OnPropertyChanged(nameof(Name), __oldValue, Name);
         }
     }
 
@@ -80,8 +77,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_model == value) return;
             var __oldValue = Model;
             SetValue<string>(ref _model, value);
-            var __value = Model;
-            OnPropertyChanged(nameof(Model), __oldValue, __value);
+            OnPropertyChanged(nameof(Model), __oldValue, Model);
         }
     }
 
@@ -102,8 +98,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_macAddress == value) return;
             var __oldValue = MacAddress;
             SetValue<string>(ref _macAddress, value);
-            var __value = MacAddress;
-            OnPropertyChanged(nameof(MacAddress), __oldValue, __value);
+            OnPropertyChanged(nameof(MacAddress), __oldValue, MacAddress);
         }
     }
 
@@ -118,8 +113,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_service == value) return;
             var __oldValue = Service;
             SetValue<string>(ref _service, value);
-            var __value = Service;
-            OnPropertyChanged(nameof(Service), __oldValue, __value);
+            OnPropertyChanged(nameof(Service), __oldValue, Service);
         }
     }
 
@@ -134,8 +128,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_characteristic == value) return;
             var __oldValue = Characteristic;
             SetValue<string>(ref _characteristic, value);
-            var __value = Characteristic;
-            OnPropertyChanged(nameof(Characteristic), __oldValue, __value);
+            OnPropertyChanged(nameof(Characteristic), __oldValue, Characteristic);
         }
     }
 
@@ -153,8 +146,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_key == value) return;
             var __oldValue = Key;
             SetValue<string>(ref _key, value);
-            var __value = Key;
-            OnPropertyChanged(nameof(Key), __oldValue, __value);
+            OnPropertyChanged(nameof(Key), __oldValue, Key);
         }
     }
 
@@ -172,8 +164,7 @@ public class DigitalKeyLink : EntityLink<DigitalKey>, IDigitalKey
             if (_active == value) return;
             var __oldValue = Active;
             SetValue<bool>(ref _active, value);
-            var __value = Active;
-            OnPropertyChanged(nameof(Active), __oldValue, __value);
+            OnPropertyChanged(nameof(Active), __oldValue, Active);
         }
     }
 

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 var before = Code;
                 if (SetValue(nameof(Code), ref _code, value))
                 {
-                    var after = Code;
-                    OnPropertyChanged("Code", before, after);
+                    OnPropertyChanged("Code", before, Code);
                 }
             }
         }
@@ -45,8 +44,7 @@ namespace Selnoto.Classes
                 var before = Description;
                 if (SetValue(nameof(Description), ref _description, value))
                 {
-                    var after = Description;
-                    OnPropertyChanged("Description", before, after);
+                    OnPropertyChanged("Description", before, Description);
                 }
             }
         }
@@ -63,8 +61,7 @@ namespace Selnoto.Classes
                 var before = Document;
                 if (SetValue(nameof(Document), ref _document, value))
                 {
-                    var after = Document;
-                    OnPropertyChanged("Document", before, after);
+                    OnPropertyChanged("Document", before, Document);
                 }
             }
         }

@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                 var before = To;
                 if (SetValue(nameof(To), ref _to, value))
                 {
-                    var after = To;
-                    OnPropertyChanged("To", before, after);
+                    OnPropertyChanged("To", before, To);
                 }
             }
         }
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                 var before = CC;
                 if (SetValue(nameof(CC), ref _cc, value))
                 {
-                    var after = CC;
-                    OnPropertyChanged("CC", before, after);
+                    OnPropertyChanged("CC", before, CC);
                 }
             }
         }
@@ -59,8 +57,7 @@ namespace Selnoto.Classes
                 var before = BCC;
                 if (SetValue(nameof(BCC), ref _bcc, value))
                 {
-                    var after = BCC;
-                    OnPropertyChanged("BCC", before, after);
+                    OnPropertyChanged("BCC", before, BCC);
                 }
             }
         }
@@ -79,8 +76,7 @@ namespace Selnoto.Classes
                 var before = Subject;
                 if (SetValue(nameof(Subject), ref _subject, value))
                 {
-                    var after = Subject;
-                    OnPropertyChanged("Subject", before, after);
+                    OnPropertyChanged("Subject", before, Subject);
                 }
             }
         }
@@ -96,8 +92,7 @@ namespace Selnoto.Classes
                 var before = Message;
                 if (SetValue(nameof(Message), ref _message, value))
                 {
-                    var after = Message;
-                    OnPropertyChanged("Message", before, after);
+                    OnPropertyChanged("Message", before, Message);
                 }
             }
         }

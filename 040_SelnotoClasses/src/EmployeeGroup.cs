@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Code;
                 SetValue(ref fCode, "Code", value);
-                var newValue = Code;
-                OnPropertyChanged("Code", oldValue, newValue);
+                OnPropertyChanged("Code", oldValue, Code);
             }
         }
 
@@ -42,8 +41,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue(ref fDescription, "Description", value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 if (fSequence == value) return;
                 var oldValue = Sequence;
                 SetValue(ref fSequence, "Sequence", value);
-                var newValue = Sequence;
-                OnPropertyChanged("Sequence", oldValue, newValue);
+                OnPropertyChanged("Sequence", oldValue, Sequence);
             }
         }
 

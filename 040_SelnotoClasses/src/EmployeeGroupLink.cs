@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ID;
                 SetValue(ref fId, "ID", value);
-                var newValue = ID;
-                OnPropertyChanged("ID", oldValue, newValue);
+                OnPropertyChanged("ID", oldValue, ID);
             }
         }
 
@@ -50,8 +49,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Code;
                 SetValue(ref fCode, "Code", value);
-                var newValue = Code;
-                OnPropertyChanged("Code", oldValue, newValue);
+                OnPropertyChanged("Code", oldValue, Code);
             }
         }
 
@@ -69,8 +67,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue(ref fDescription, "Description", value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -88,8 +85,7 @@ namespace Selnoto.Classes
                 if (fSequence == value) return;
                 var oldValue = Sequence;
                 SetValue(ref fSequence, "Sequence", value);
-                var newValue = Sequence;
-                OnPropertyChanged("Sequence", oldValue, newValue);
+                OnPropertyChanged("Sequence", oldValue, Sequence);
             }
         }
 

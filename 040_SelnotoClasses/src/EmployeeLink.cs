@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Department;
                 SetValue(ref fDepartment, "Department", value);
-                var newValue = Department;
-                OnPropertyChanged("Department", oldValue, newValue);
+                OnPropertyChanged("Department", oldValue, Department);
             }
         }
 
@@ -44,8 +43,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Group;
                 SetValue(ref fGroup, "Group", value);
-                var newValue = Group;
-                OnPropertyChanged("Group", oldValue, newValue);
+                OnPropertyChanged("Group", oldValue, Group);
             }
         }
 
@@ -93,8 +91,7 @@ namespace Selnoto.Classes
                 if (Equals(UserLink, value))
                     return;
                 var oldValue = UserLink;
-                var newValue = UserLink;
-                OnPropertyChanged("UserLink", oldValue, newValue);
+                OnPropertyChanged("UserLink", oldValue, UserLink);
             }
         }
 
@@ -115,8 +112,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = StartDate;
                 SetValue(ref fStartDate, "StartDate", value);
-                var newValue = StartDate;
-                OnPropertyChanged("StartDate", oldValue, newValue);
+                OnPropertyChanged("StartDate", oldValue, StartDate);
             }
         }
 
@@ -137,8 +133,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = FinishDate;
                 SetValue(ref fFinishDate, "FinishDate", value);
-                var newValue = FinishDate;
-                OnPropertyChanged("FinishDate", oldValue, newValue);
+                OnPropertyChanged("FinishDate", oldValue, FinishDate);
             }
         }
 
@@ -156,8 +151,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = PayrollID;
                 SetValue(ref fPayrollID, "PayrollID", value);
-                var newValue = PayrollID;
-                OnPropertyChanged("PayrollID", oldValue, newValue);
+                OnPropertyChanged("PayrollID", oldValue, PayrollID);
             }
         }
 
@@ -177,8 +171,7 @@ namespace Selnoto.Classes
                 if (fHourlyRate == value) return;
                 var oldValue = HourlyRate;
                 SetValue(ref fHourlyRate, "HourlyRate", value);
-                var newValue = HourlyRate;
-                OnPropertyChanged("HourlyRate", oldValue, newValue);
+                OnPropertyChanged("HourlyRate", oldValue, HourlyRate);
             }
         }
 
@@ -192,8 +185,7 @@ namespace Selnoto.Classes
                 if (Equals(fThumbNail, value)) return;
                 var oldValue = Thumbnail;
                 SetValue(ref fThumbNail, "Thumbnail", value);
-                var newValue = Thumbnail;
-                OnPropertyChanged("Thumbnail", oldValue, newValue);
+                OnPropertyChanged("Thumbnail", oldValue, Thumbnail);
             }
         }
 
@@ -210,8 +202,7 @@ namespace Selnoto.Classes
                 if (String.Equals(fRoster, value, StringComparison.Ordinal)) return;
                 var oldValue = Roster;
                 SetValue(ref fRoster, "Roster", value);
-                var newValue = Roster;
-                OnPropertyChanged("Roster", oldValue, newValue);
+                OnPropertyChanged("Roster", oldValue, Roster);
             }
         }
 
@@ -228,8 +219,7 @@ namespace Selnoto.Classes
                 if (fRosterStart == value) return;
                 var oldValue = RosterStart;
                 SetValue(ref fRosterStart, "RosterStart", value);
-                var newValue = RosterStart;
-                OnPropertyChanged("RosterStart", oldValue, newValue);
+                OnPropertyChanged("RosterStart", oldValue, RosterStart);
             }
         }
 
@@ -247,8 +237,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Email;
                 SetValue(ref fEmail, "Email", value);
-                var newValue = Email;
-                OnPropertyChanged("Email", oldValue, newValue);
+                OnPropertyChanged("Email", oldValue, Email);
             }
         }
 
@@ -262,8 +251,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = LeaveRequestApprovalSet;
                 SetValue(ref fLeaveRequestApprovalSet, "LeaveRequestApprovalSet", value);
-                var newValue = LeaveRequestApprovalSet;
-                OnPropertyChanged("LeaveRequestApprovalSet", oldValue, newValue);
+                OnPropertyChanged("LeaveRequestApprovalSet", oldValue, LeaveRequestApprovalSet);
             }
         }
     }

@@ -28,8 +28,7 @@ namespace Selnoto.Classes {
                     return;
                 var oldValue = ID;
                 SetValue(ref fId, "ID", value);
-                var newValue = ID;
-                OnPropertyChanged("ID", oldValue, newValue);
+                OnPropertyChanged("ID", oldValue, ID);
             }
         }
 
@@ -51,8 +50,7 @@ namespace Selnoto.Classes {
                     return;
                 var oldValue = Code;
                 SetValue(ref fCode, "Code", value);
-                var newValue = Code;
-                OnPropertyChanged("Code", oldValue, newValue);
+                OnPropertyChanged("Code", oldValue, Code);
             }
         }
 
@@ -74,8 +72,7 @@ namespace Selnoto.Classes {
                     return;
                 var oldValue = Name;
                 SetValue(ref fName, "Name", value);
-                var newValue = Name;
-                OnPropertyChanged("Name", oldValue, newValue);
+                OnPropertyChanged("Name", oldValue, Name);
             }
         }
 

@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Employee;
                 SetValue(ref fEmployee, "Employee", value);
-                var newValue = Employee;
-                OnPropertyChanged("Employee", oldValue, newValue);
+                OnPropertyChanged("Employee", oldValue, Employee);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Date;
                 SetValue(ref fDate, "Date", value);
-                var newValue = Date;
-                OnPropertyChanged("Date", oldValue, newValue);
+                OnPropertyChanged("Date", oldValue, Date);
             }
         }
 
@@ -64,8 +62,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Note;
                 SetValue(ref fNote, "Note", value);
-                var newValue = Note;
-                OnPropertyChanged("Note", oldValue, newValue);
+                OnPropertyChanged("Note", oldValue, Note);
             }
         }
 

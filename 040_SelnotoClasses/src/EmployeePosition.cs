@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Code;
                 SetValue(ref fCode, "Code", value);
-                var newValue = Code;
-                OnPropertyChanged("Code", oldValue, newValue);
+                OnPropertyChanged("Code", oldValue, Code);
             }
         }
 
@@ -47,8 +46,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue(ref fDescription, "Description", value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -66,8 +64,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = OrgChart;
                 SetValue(ref fOrgChart, "OrgChart", value);
-                var newValue = OrgChart;
-                OnPropertyChanged("OrgChart", oldValue, newValue);
+                OnPropertyChanged("OrgChart", oldValue, OrgChart);
             }
         }
     }

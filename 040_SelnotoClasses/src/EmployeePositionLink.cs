@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                 }
                 var before = ID;
                 SetValue("ID",value);
-                var after = ID;
-                OnPropertyChanged("ID",before,after);
+                OnPropertyChanged("ID",before,ID);
             }
         }
         [CodeEditor(Visible = Visible.Show, Editable = Editable.Editable)]
@@ -43,8 +42,7 @@ namespace Selnoto.Classes
                 }
                 var before = Code;
                 SetValue("Code", value);
-                var after = Code;
-                OnPropertyChanged("Code", before, after);
+                OnPropertyChanged("Code", before, Code);
             }
         }
 
@@ -59,8 +57,7 @@ namespace Selnoto.Classes
                 }
                 var before = Description;
                 SetValue("Description", value);
-                var after = Description;
-                OnPropertyChanged("Description", before, after);
+                OnPropertyChanged("Description", before, Description);
             }
         }
 

@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                 }
                 var before = Employee;
                 SetValue<EmployeeLink>("Employee", value);
-                var after = Employee;
-                OnPropertyChanged("Employee", before, after);
+                OnPropertyChanged("Employee", before, Employee);
             }
         }
 
@@ -40,8 +39,7 @@ namespace Selnoto.Classes
                 }
                 var before = Product;
                 SetValue<ProductLink>("Product", value);
-                var after = Product;
-                OnPropertyChanged("Product", before, after);
+                OnPropertyChanged("Product", before, Product);
             }
         }
 
@@ -57,8 +55,7 @@ namespace Selnoto.Classes
                 }
                 var before = Quantity;
                 SetValue("Quantity", value);
-                var after = Quantity;
-                OnPropertyChanged("Quantity", before, after);
+                OnPropertyChanged("Quantity", before, Quantity);
             }
         }
 
@@ -74,8 +71,7 @@ namespace Selnoto.Classes
                 }       
                 var before = Issued;
                 SetValue("Issued", value);
-                var after = Issued;
-                OnPropertyChanged("Issued", before, after);
+                OnPropertyChanged("Issued", before, Issued);
             }
         }
 
@@ -95,8 +91,7 @@ namespace Selnoto.Classes
                 }
                 var before = IssuedMovement;
                 SetValue<StockMovementLink>("IssuedMovement", value);
-                var after = IssuedMovement;
-                OnPropertyChanged("IssuedMovement", before, after);
+                OnPropertyChanged("IssuedMovement", before, IssuedMovement);
             }
         }
 
@@ -115,8 +110,7 @@ namespace Selnoto.Classes
                 }
                 var before = Returned;
                 SetValue<DateTime>("Returned", value);
-                var after = Returned;
-                OnPropertyChanged("Returned", before, after);
+                OnPropertyChanged("Returned", before, Returned);
             }
         }
 
@@ -137,8 +131,7 @@ namespace Selnoto.Classes
                 }
                 var before = ReturnedMovement;
                 SetValue<StockMovementLink>("ReturnedMovement", value);
-                var after = ReturnedMovement;
-                OnPropertyChanged("ReturnedMovement", before, after);
+                OnPropertyChanged("ReturnedMovement", before, ReturnedMovement);
             }
         }
 
@@ -154,8 +147,7 @@ namespace Selnoto.Classes
                 }
                 var before = Disposed;
                 SetValue("Disposed", value);
-                var after = Disposed;
-                OnPropertyChanged("Disposed", before, after);
+                OnPropertyChanged("Disposed", before, Disposed);
             }
         }
 

@@ -25,8 +25,7 @@ namespace Selnoto.Classes
 
                 var before = Employee;
                 SetValue<EmployeeLink>("Employee", value);
-                var after = Employee;
-                OnPropertyChanged("Employee", before, after);
+                OnPropertyChanged("Employee", before, Employee);
             }
         }
 
@@ -48,8 +47,7 @@ namespace Selnoto.Classes
                 }
 
                 var before = EmployeeLink;
-                var after = EmployeeLink;
-                OnPropertyChanged("EmployeeLink", before, after);
+                OnPropertyChanged("EmployeeLink", before, EmployeeLink);
             }
         }
 
@@ -66,8 +64,7 @@ namespace Selnoto.Classes
 
                 var before = Role;
                 SetValue<RoleLink>("Role", value);
-                var after = Role;
-                OnPropertyChanged("Role", before, after);
+                OnPropertyChanged("Role", before, Role);
             }
         }
 
@@ -88,8 +85,7 @@ namespace Selnoto.Classes
                 }
 
                 var before = RoleLink;
-                var after = RoleLink;
-                OnPropertyChanged("RoleLink", before, after);
+                OnPropertyChanged("RoleLink", before, RoleLink);
             }
         }
 

@@ -26,8 +26,7 @@ namespace Selnoto.Classes
 
                 var before = Code;
                 SetValue("Code", value);
-                var after = Code;
-                OnPropertyChanged("Code", before, after);
+                OnPropertyChanged("Code", before, Code);
             }
         }
 
@@ -45,8 +44,7 @@ namespace Selnoto.Classes
                 var before = Description;
                 SetValue("Description", value);
 
-                var after = Description;
-                OnPropertyChanged("Description", before, after);
+                OnPropertyChanged("Description", before, Description);
             }
         }
 
@@ -64,8 +62,7 @@ namespace Selnoto.Classes
                 var before = Roster;
                 SetValue("Roster", value);
 
-                var after = Roster;
-                OnPropertyChanged("Roster", before, after);
+                OnPropertyChanged("Roster", before, Roster);
             }
         }
 

@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 if (Equals(_entity, value)) return;
                 var before = Entity;
                 SetValue(ref _entity, value);
-                var after = Entity;
-                OnPropertyChanged(nameof(Entity), before, after);
+                OnPropertyChanged(nameof(Entity), before, Entity);
             }
         }
 
@@ -38,8 +37,7 @@ namespace Selnoto.Classes
                 if (Equals(_kanban, value)) return;
                 var before = Kanban;
                 SetValue(ref _kanban, value);
-                var after = Kanban;
-                OnPropertyChanged(nameof(Kanban), before, after);
+                OnPropertyChanged(nameof(Kanban), before, Kanban);
             }
         }
     }

@@ -24,8 +24,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (string.Equals(Code, value, StringComparison.Ordinal)) return;
             var prev = Code;
             SetValue(nameof(Code), value);
-            var curr = Code;
-            OnPropertyChanged(nameof(Code), prev, curr);
+            OnPropertyChanged(nameof(Code), prev, Code);
         }
     }
 
@@ -55,8 +54,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (string.Equals(Notes, value, StringComparison.Ordinal)) return;
             var prev = Notes;
             SetValue(nameof(Notes), value);
-            var curr = Notes;
-            OnPropertyChanged(nameof(Notes), prev, curr);
+            OnPropertyChanged(nameof(Notes), prev, Notes);
         }
     }
 
@@ -90,10 +88,8 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             SetValue(nameof(Group), value);
             // GroupLink is raised before Group, so code still bound to the obsolete name is told
             // of the change too.
-            var currlink = GroupLink;
-            OnPropertyChanged(nameof(GroupLink), prevlink, currlink);
-            var curr = Group;
-            OnPropertyChanged(nameof(Group), prev, curr);
+            OnPropertyChanged(nameof(GroupLink), prevlink, GroupLink);
+            OnPropertyChanged(nameof(Group), prev, Group);
 
         }
     }
@@ -108,8 +104,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
         {
             if (Equals(GroupLink, value)) return;
             var prevlink = GroupLink;
-            var currlink = GroupLink;
-            OnPropertyChanged(nameof(GroupLink), prevlink, currlink);
+            OnPropertyChanged(nameof(GroupLink), prevlink, GroupLink);
 
         }
     }
@@ -141,8 +136,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (DateTime.Equals(Purchased, value)) return;
             var prev = Purchased;
             SetValue(nameof(Purchased), value);
-            var curr = Purchased;
-            OnPropertyChanged(nameof(Purchased), prev, curr);
+            OnPropertyChanged(nameof(Purchased), prev, Purchased);
         }
     }
 
@@ -158,8 +152,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (PurchasePrice == value) return;
             var prev = PurchasePrice;
             SetValue(nameof(PurchasePrice), value);
-            var curr = PurchasePrice;
-            OnPropertyChanged(nameof(PurchasePrice), prev, curr);
+            OnPropertyChanged(nameof(PurchasePrice), prev, PurchasePrice);
         }
     }
 
@@ -189,8 +182,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (DisposalPrice == value) return;
             var prev = DisposalPrice;
             SetValue(nameof(DisposalPrice), value);
-            var curr = DisposalPrice;
-            OnPropertyChanged(nameof(DisposalPrice), prev, curr);
+            OnPropertyChanged(nameof(DisposalPrice), prev, DisposalPrice);
         }
     }
 
@@ -223,8 +215,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (YearOfManufacture == value) return;
             var prev = YearOfManufacture;
             SetValue(nameof(YearOfManufacture), value);
-            var curr = YearOfManufacture;
-            OnPropertyChanged(nameof(YearOfManufacture), prev, curr);
+            OnPropertyChanged(nameof(YearOfManufacture), prev, YearOfManufacture);
         }
     }
 
@@ -253,8 +244,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Equals(Customer, value)) return;
             var prev = Customer;
             SetValue(nameof(Customer), value);
-            var curr = Customer;
-            OnPropertyChanged(nameof(Customer), prev, curr);
+            OnPropertyChanged(nameof(Customer), prev, Customer);
         }
     }
 
@@ -267,8 +257,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Private == value) return;
             var prev = Private;
             SetValue(nameof(Private), value);
-            var curr = Private;
-            OnPropertyChanged(nameof(Private), prev, curr);
+            OnPropertyChanged(nameof(Private), prev, Private);
         }
     }
 
@@ -304,10 +293,8 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             // TrackerLink event carries the real old and new links.
             var prevlink = TrackerLink;
             SetValue(nameof(Tracker), value);
-            var currlink = TrackerLink;
-            OnPropertyChanged(nameof(TrackerLink), prevlink, currlink);
-            var curr = Tracker;
-            OnPropertyChanged(nameof(Tracker), prev, curr);
+            OnPropertyChanged(nameof(TrackerLink), prevlink, TrackerLink);
+            OnPropertyChanged(nameof(Tracker), prev, Tracker);
 
         }
     }
@@ -322,8 +309,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
         {
             if (Equals(TrackerLink, value)) return;
             var prevlink = TrackerLink;
-            var currlink = TrackerLink;
-            OnPropertyChanged(nameof(TrackerLink), prevlink, currlink);
+            OnPropertyChanged(nameof(TrackerLink), prevlink, TrackerLink);
 
         }
     }
@@ -337,8 +323,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Hours == value) return;
             var prev = Hours;
             SetValue(nameof(Hours), value);
-            var curr = Hours;
-            OnPropertyChanged(nameof(Hours), prev, curr);
+            OnPropertyChanged(nameof(Hours), prev, Hours);
         }
     }
 
@@ -351,8 +336,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Distance == value) return;
             var prev = Distance;
             SetValue(nameof(Distance), value);
-            var curr = Distance;
-            OnPropertyChanged(nameof(Distance), prev, curr);
+            OnPropertyChanged(nameof(Distance), prev, Distance);
         }
     }
 
@@ -365,8 +349,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Counter1 == value) return;
             var prev = Counter1;
             SetValue(nameof(Counter1), value);
-            var curr = Counter1;
-            OnPropertyChanged(nameof(Counter1), prev, curr);
+            OnPropertyChanged(nameof(Counter1), prev, Counter1);
         }
     }
 
@@ -379,8 +362,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Counter2 == value) return;
             var prev = Counter2;
             SetValue(nameof(Counter2), value);
-            var curr = Counter2;
-            OnPropertyChanged(nameof(Counter2), prev, curr);
+            OnPropertyChanged(nameof(Counter2), prev, Counter2);
         }
     }
 
@@ -393,8 +375,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Counter3 == value) return;
             var prev = Counter3;
             SetValue(nameof(Counter3), value);
-            var curr = Counter3;
-            OnPropertyChanged(nameof(Counter3), prev, curr);
+            OnPropertyChanged(nameof(Counter3), prev, Counter3);
         }
     }
 
@@ -407,8 +388,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Counter4 == value) return;
             var prev = Counter4;
             SetValue(nameof(Counter4), value);
-            var curr = Counter4;
-            OnPropertyChanged(nameof(Counter4), prev, curr);
+            OnPropertyChanged(nameof(Counter4), prev, Counter4);
         }
     }
 
@@ -421,8 +401,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Counter5 == value) return;
             var prev = Counter5;
             SetValue(nameof(Counter5), value);
-            var curr = Counter5;
-            OnPropertyChanged(nameof(Counter5), prev, curr);
+            OnPropertyChanged(nameof(Counter5), prev, Counter5);
         }
     }
 
@@ -435,8 +414,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Equals(DigitalKey, value)) return;
             var prev = DigitalKey;
             SetValue(nameof(DigitalKey), value);
-            var curr = DigitalKey;
-            OnPropertyChanged(nameof(DigitalKey), prev, curr);
+            OnPropertyChanged(nameof(DigitalKey), prev, DigitalKey);
         }
     }
 
@@ -454,8 +432,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (DateTime.Equals(NextSchedule, value)) return;
             var prev = NextSchedule;
             SetValue(nameof(NextSchedule), value);
-            var curr = NextSchedule;
-            OnPropertyChanged(nameof(NextSchedule), prev, curr);
+            OnPropertyChanged(nameof(NextSchedule), prev, NextSchedule);
         }
     }
 
@@ -472,8 +449,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (ActiveSchedules == value) return;
             var prev = ActiveSchedules;
             SetValue(nameof(ActiveSchedules), value);
-            var curr = ActiveSchedules;
-            OnPropertyChanged(nameof(ActiveSchedules), prev, curr);
+            OnPropertyChanged(nameof(ActiveSchedules), prev, ActiveSchedules);
         }
     }
 
@@ -491,8 +467,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Documents == value) return;
             var prev = Documents;
             SetValue(nameof(Documents), value);
-            var curr = Documents;
-            OnPropertyChanged(nameof(Documents), prev, curr);
+            OnPropertyChanged(nameof(Documents), prev, Documents);
         }
     }
 
@@ -509,8 +484,7 @@ public class Equipment : Entity, IPersistent, IRemotable, ISchedulable, ILicense
             if (Kanbans == value) return;
             var prev = Kanbans;
             SetValue(nameof(Kanbans), value);
-            var curr = Kanbans;
-            OnPropertyChanged(nameof(Kanbans), prev, curr);
+            OnPropertyChanged(nameof(Kanbans), prev, Kanbans);
         }
     }
 

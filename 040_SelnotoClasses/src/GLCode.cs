@@ -37,8 +37,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Code;
                 SetValue<string>(typeof(String), ref code, nameof(Code), value);
-                Object newvalue = Code;
-                OnPropertyChanged(nameof(Code), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Code), oldvalue, Code);
             }
         }
 
@@ -55,8 +54,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Description;
                 SetValue<string>(typeof(String), ref description, nameof(Description), value);
-                Object newvalue = Description;
-                OnPropertyChanged(nameof(Description), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Description), oldvalue, Description);
             }
         }
 
@@ -73,8 +71,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Income;
                 SetValue<Boolean>(typeof(Boolean), ref income, nameof(Income), value);
-                Object newvalue = Income;
-                OnPropertyChanged(nameof(Income), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Income), oldvalue, Income);
             }
         }
 
@@ -91,8 +88,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Expense;
                 SetValue<Boolean>(typeof(Boolean), ref expense, nameof(Expense), value);
-                Object newvalue = Expense;
-                OnPropertyChanged(nameof(Expense), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Expense), oldvalue, Expense);
             }
         }
 
@@ -114,8 +110,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = Hidden;
                 SetValue<Boolean>(typeof(Boolean), ref hidden, nameof(Hidden), value);
-                Object newvalue = Hidden;
-                OnPropertyChanged(nameof(Hidden), oldvalue, newvalue);
+                OnPropertyChanged(nameof(Hidden), oldvalue, Hidden);
             }
         }
 
@@ -136,8 +131,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = PostedReference;
                 SetValue<string>(typeof(String), ref postedReference, nameof(PostedReference), value);
-                Object newvalue = PostedReference;
-                OnPropertyChanged(nameof(PostedReference), oldvalue, newvalue);
+                OnPropertyChanged(nameof(PostedReference), oldvalue, PostedReference);
             }
         }
 

@@ -111,8 +111,7 @@ public class ScheduleLink : EntityLink<Schedule>
 
             var ov = ID;
             SetValue(typeof(Guid), ref id, "ID", value);
-            var nv = ID;
-            OnPropertyChanged("ID", ov, nv);
+            OnPropertyChanged("ID", ov, ID);
         }
     }
 

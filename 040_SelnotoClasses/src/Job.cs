@@ -76,8 +76,7 @@ namespace Selnoto.Classes
                 if( string.Equals( JobNumberValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = JobNumber;
                 SetValue( ref JobNumberValue, value );
-                var newValue = JobNumber;
-                OnPropertyChanged( nameof(JobNumber), oldValue, newValue );
+                OnPropertyChanged( nameof(JobNumber), oldValue, JobNumber );
             }
         }
 
@@ -91,8 +90,7 @@ namespace Selnoto.Classes
                 if( string.Equals( NameValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = Name;
                 SetValue( ref NameValue, value );
-                var newValue = Name;
-                OnPropertyChanged( nameof(Name), oldValue, newValue );
+                OnPropertyChanged( nameof(Name), oldValue, Name );
             }
         }
 
@@ -108,8 +106,7 @@ namespace Selnoto.Classes
                 if( DateTime.Equals( DateValue, value ) ) return;
                 var oldValue = Date;
                 SetValue( ref DateValue, value );
-                var newValue = Date;
-                OnPropertyChanged( "Date", oldValue, newValue );
+                OnPropertyChanged( "Date", oldValue, Date );
             }
         }
 
@@ -122,8 +119,7 @@ namespace Selnoto.Classes
                 if( Equals( ProjectTypeValue, value ) ) return;
                 var oldValue = ProjectType;
                 SetValue( ref ProjectTypeValue, value );
-                var newValue = ProjectType;
-                OnPropertyChanged( nameof(ProjectType), oldValue, newValue );
+                OnPropertyChanged( nameof(ProjectType), oldValue, ProjectType );
             }
         }
 
@@ -141,8 +137,7 @@ namespace Selnoto.Classes
                 if( JobTypeValue == value ) return;
                 var oldValue = JobType;
                 SetValue( ref JobTypeValue, value );
-                var newValue = JobType;
-                OnPropertyChanged( "JobType", oldValue, newValue );
+                OnPropertyChanged( "JobType", oldValue, JobType );
             }
         }
 
@@ -159,8 +154,7 @@ namespace Selnoto.Classes
                 if( Equals( CustomerValue, value ) ) return;
                 var oldValue = Customer;
                 SetValue( ref CustomerValue, value );
-                var newValue = Customer;
-                OnPropertyChanged( "Customer", oldValue, newValue );
+                OnPropertyChanged( "Customer", oldValue, Customer );
             }
         }
 
@@ -196,8 +190,7 @@ namespace Selnoto.Classes
                 if( Equals( ContactValue, value ) ) return;
                 var oldValue = Contact;
                 SetValue( ref ContactValue, value );
-                var newValue = Contact;
-                OnPropertyChanged( "Contact", oldValue, newValue );
+                OnPropertyChanged( "Contact", oldValue, Contact );
             }
         }
         
@@ -213,8 +206,7 @@ namespace Selnoto.Classes
                 if( string.Equals( ClientReferenceValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = ClientReference;
                 SetValue( ref ClientReferenceValue, value );
-                var newValue = ClientReference;
-                OnPropertyChanged( "ClientReference", oldValue, newValue );
+                OnPropertyChanged( "ClientReference", oldValue, ClientReference );
             }
         }
 
@@ -227,8 +219,7 @@ namespace Selnoto.Classes
                 if( Equals( JobStatusValue, value ) ) return;
                 var oldValue = JobStatus;
                 SetValue( ref JobStatusValue, value );
-                var newValue = JobStatus;
-                OnPropertyChanged( "JobStatus", oldValue, newValue );
+                OnPropertyChanged( "JobStatus", oldValue, JobStatus );
             }
         }
         
@@ -246,8 +237,7 @@ namespace Selnoto.Classes
                 if( Equals( QuoteValue, value ) ) return;
                 var oldValue = Quote;
                 SetValue( ref QuoteValue, value );
-                var newValue = Quote;
-                OnPropertyChanged( "Quote", oldValue, newValue );
+                OnPropertyChanged( "Quote", oldValue, Quote );
             }
         }
         #endregion
@@ -270,8 +260,7 @@ namespace Selnoto.Classes
                 if( Equals( AccountValue, value ) ) return;
                 var oldValue = Account;
                 SetValue( ref AccountValue, value );
-                var newValue = Account;
-                OnPropertyChanged( "Account", oldValue, newValue );
+                OnPropertyChanged( "Account", oldValue, Account );
             }
         }
 
@@ -284,8 +273,7 @@ namespace Selnoto.Classes
                 if( Equals( RetentionValue, value ) ) return;
                 var oldValue = Retention;
                 SetValue( ref RetentionValue, value );
-                var newValue = Retention;
-                OnPropertyChanged( "Retention", oldValue, newValue );
+                OnPropertyChanged( "Retention", oldValue, Retention );
             }
         }
 
@@ -308,8 +296,7 @@ namespace Selnoto.Classes
                 if( Equals( NotesValue, value ) ) return;
                 var oldValue = Notes;
                 SetValue( ref NotesValue, value );
-                var newValue = Notes;
-                OnPropertyChanged( NotesPage, oldValue, newValue );
+                OnPropertyChanged( NotesPage, oldValue, Notes );
             }
         }
         #endregion
@@ -326,8 +313,7 @@ namespace Selnoto.Classes
                 if( string.Equals( URLValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = URL;
                 SetValue( ref URLValue, value );
-                var newValue = URL;
-                OnPropertyChanged( "URL", oldValue, newValue );
+                OnPropertyChanged( "URL", oldValue, URL );
             }
         }
         
@@ -341,8 +327,7 @@ namespace Selnoto.Classes
                 if( string.Equals( ColorValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = Color;
                 SetValue( ref ColorValue, value );
-                var newValue = Color;
-                OnPropertyChanged( "Color", oldValue, newValue );
+                OnPropertyChanged( "Color", oldValue, Color );
             }
         }
         
@@ -356,8 +341,7 @@ namespace Selnoto.Classes
                 if( DateTime.Equals( DataEnteredValue, value ) ) return;
                 var oldValue = DataEntered;
                 SetValue( ref DataEnteredValue, value );
-                var newValue = DataEntered;
-                OnPropertyChanged( "DataEntered", oldValue, newValue );
+                OnPropertyChanged( "DataEntered", oldValue, DataEntered );
             }
         }
 
@@ -371,8 +355,7 @@ namespace Selnoto.Classes
                 if( string.Equals( SourceRefValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = SourceRef;
                 SetValue( ref SourceRefValue, value );
-                var newValue = SourceRef;
-                OnPropertyChanged( "SourceRef", oldValue, newValue );
+                OnPropertyChanged( "SourceRef", oldValue, SourceRef );
             }
         }
         #endregion
@@ -389,8 +372,7 @@ namespace Selnoto.Classes
                 if( Equals( ProjectLeadValue, value ) ) return;
                 var oldValue = ProjectLead;
                 SetValue( ref ProjectLeadValue, value );
-                var newValue = ProjectLead;
-                OnPropertyChanged( "ProjectLead", oldValue, newValue );
+                OnPropertyChanged( "ProjectLead", oldValue, ProjectLead );
             }
         }
         
@@ -404,8 +386,7 @@ namespace Selnoto.Classes
                 if( Equals( DraftingLeadValue, value ) ) return;
                 var oldValue = DraftingLead;
                 SetValue( ref DraftingLeadValue, value );
-                var newValue = DraftingLead;
-                OnPropertyChanged( "DraftingLead", oldValue, newValue );
+                OnPropertyChanged( "DraftingLead", oldValue, DraftingLead );
             }
         }
         
@@ -419,8 +400,7 @@ namespace Selnoto.Classes
                 if( Equals( SiteLeadValue, value ) ) return;
                 var oldValue = SiteLead;
                 SetValue( ref SiteLeadValue, value );
-                var newValue = SiteLead;
-                OnPropertyChanged( "SiteLead", oldValue, newValue );
+                OnPropertyChanged( "SiteLead", oldValue, SiteLead );
             }
         }
         
@@ -434,8 +414,7 @@ namespace Selnoto.Classes
                 if( string.Equals( SetoutsFolderValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = SetoutsFolder;
                 SetValue( ref SetoutsFolderValue, value );
-                var newValue = SetoutsFolder;
-                OnPropertyChanged( "SetoutsFolder", oldValue, newValue );
+                OnPropertyChanged( "SetoutsFolder", oldValue, SetoutsFolder );
             }
         }
 
@@ -452,8 +431,7 @@ namespace Selnoto.Classes
                 if( TimeSpan.Equals( UsualStartValue, value ) ) return;
                 var oldValue = UsualStart;
                 SetValue( ref UsualStartValue, value );
-                var newValue = UsualStart;
-                OnPropertyChanged( "UsualStart", oldValue, newValue );
+                OnPropertyChanged( "UsualStart", oldValue, UsualStart );
             }
         }
         
@@ -467,8 +445,7 @@ namespace Selnoto.Classes
                 if( TimeSpan.Equals( UsualFinishValue, value ) ) return;
                 var oldValue = UsualFinish;
                 SetValue( ref UsualFinishValue, value );
-                var newValue = UsualFinish;
-                OnPropertyChanged( "UsualFinish", oldValue, newValue );
+                OnPropertyChanged( "UsualFinish", oldValue, UsualFinish );
             }
         }
 
@@ -485,8 +462,7 @@ namespace Selnoto.Classes
                 if( TimeSpan.Equals( AllowableOvertimeValue, value ) ) return;
                 var oldValue = AllowableOvertime;
                 SetValue( ref AllowableOvertimeValue, value );
-                var newValue = AllowableOvertime;
-                OnPropertyChanged( "AllowableOvertime", oldValue, newValue );
+                OnPropertyChanged( "AllowableOvertime", oldValue, AllowableOvertime );
             }
         }
         
@@ -499,8 +475,7 @@ namespace Selnoto.Classes
                 if (Equals(UsualActivityValue, value)) return;
                 var oldValue = UsualActivity;
                 SetValue( ref UsualActivityValue, value );
-                var newValue = UsualActivity;
-                OnPropertyChanged( "UsualActivity", oldValue, newValue );
+                OnPropertyChanged( "UsualActivity", oldValue, UsualActivity );
             }
         }
 
@@ -516,8 +491,7 @@ namespace Selnoto.Classes
                 if( DateTime.Equals( ExpectedCompletionDateValue, value ) ) return;
                 var oldValue = ExpectedCompletionDate;
                 SetValue( ref ExpectedCompletionDateValue, value );
-                var newValue = ExpectedCompletionDate;
-                OnPropertyChanged( nameof(ExpectedCompletionDate), oldValue, newValue );
+                OnPropertyChanged( nameof(ExpectedCompletionDate), oldValue, ExpectedCompletionDate );
             }
         }
         
@@ -530,8 +504,7 @@ namespace Selnoto.Classes
                 if( DateTime.Equals( CompletedValue, value ) ) return;
                 var oldValue = Completed;
                 SetValue( ref CompletedValue, value );
-                var newValue = Completed;
-                OnPropertyChanged( nameof(Completed), oldValue, newValue );
+                OnPropertyChanged( nameof(Completed), oldValue, Completed );
             }
         }
 
@@ -573,8 +546,7 @@ namespace Selnoto.Classes
                 if( Equals( DefaultScopeValue, value ) ) return;
                 var oldValue = DefaultScope;
                 SetValue( ref DefaultScopeValue, value );
-                var newValue = DefaultScope;
-                OnPropertyChanged( nameof(DefaultScope), oldValue, newValue );
+                OnPropertyChanged( nameof(DefaultScope), oldValue, DefaultScope );
             }
         }        
         
@@ -592,8 +564,7 @@ namespace Selnoto.Classes
                 if( string.Equals( WorkingDaysValue, value, StringComparison.Ordinal ) ) return;
                 var oldValue = WorkingDays;
                 SetValue( ref WorkingDaysValue, value );
-                var newValue = WorkingDays;
-                OnPropertyChanged( "WorkingDays", oldValue, newValue );
+                OnPropertyChanged( "WorkingDays", oldValue, WorkingDays );
             }
         }
 
@@ -609,8 +580,7 @@ namespace Selnoto.Classes
                 if( TimeSpan.Equals( LabourHoursValue, value ) ) return;
                 var oldValue = LabourHours;
                 SetValue( ref LabourHoursValue, value );
-                var newValue = LabourHours;
-                OnPropertyChanged( "LabourHours", oldValue, newValue );
+                OnPropertyChanged( "LabourHours", oldValue, LabourHours );
             }
         }
         
@@ -628,8 +598,7 @@ namespace Selnoto.Classes
                 if( Equals( StyleValue, value ) ) return;
                 var oldValue = Style;
                 SetValue( ref StyleValue, value );
-                var newValue = Style;
-                OnPropertyChanged( "Style", oldValue, newValue );
+                OnPropertyChanged( "Style", oldValue, Style );
             }
         }
 
@@ -646,8 +615,7 @@ namespace Selnoto.Classes
                 if( AssignmentsValue == value ) return;
                 var oldValue = Assignments;
                 SetValue( ref AssignmentsValue, value );
-                var newValue = Assignments;
-                OnPropertyChanged( "Assignments", oldValue, newValue );
+                OnPropertyChanged( "Assignments", oldValue, Assignments );
             }
         }
         
@@ -665,8 +633,7 @@ namespace Selnoto.Classes
                 if( OpenAssignmentsValue == value ) return;
                 var oldValue = OpenAssignments;
                 SetValue( ref OpenAssignmentsValue, value );
-                var newValue = OpenAssignments;
-                OnPropertyChanged( "OpenAssignments", oldValue, newValue );
+                OnPropertyChanged( "OpenAssignments", oldValue, OpenAssignments );
             }
         }
 
@@ -688,10 +655,8 @@ namespace Selnoto.Classes
                 var oldValue = Schedule;
                 var oldScheduleLink = ScheduleLink;
                 SetValue( ref ScheduleValue, value );
-                var newScheduleLink = ScheduleLink;
-                OnPropertyChanged( nameof( ScheduleLink ), oldScheduleLink, newScheduleLink );
-                var newValue = Schedule;
-                OnPropertyChanged( nameof(Schedule), oldValue, newValue );
+                OnPropertyChanged( nameof( ScheduleLink ), oldScheduleLink, ScheduleLink );
+                OnPropertyChanged( nameof(Schedule), oldValue, Schedule );
             }
         }
 
@@ -708,8 +673,7 @@ namespace Selnoto.Classes
                 if( Equals( ScheduleLink, value ) )
                     return;
                 var oldValue = ScheduleLink;
-                var newValue = ScheduleLink;
-                OnPropertyChanged( nameof(ScheduleLink), oldValue, newValue );
+                OnPropertyChanged( nameof(ScheduleLink), oldValue, ScheduleLink );
             }
         }
         #endregion
@@ -823,8 +787,7 @@ namespace Selnoto.Classes
                 if( Equals( ManagerLinkValue, value ) ) return;
                 var oldValue = ManagerLink;
                 SetValue( ref ManagerLinkValue, value );
-                var newValue = ManagerLink;
-                OnPropertyChanged( "ManagerLink", oldValue, newValue );
+                OnPropertyChanged( "ManagerLink", oldValue, ManagerLink );
             }
         }
 
@@ -841,8 +804,7 @@ namespace Selnoto.Classes
                 if( Equals( EmployeeLinkValue, value ) ) return;
                 var oldValue = EmployeeLink;
                 SetValue( ref EmployeeLinkValue, value );
-                var newValue = EmployeeLink;
-                OnPropertyChanged( "EmployeeLink", oldValue, newValue );
+                OnPropertyChanged( "EmployeeLink", oldValue, EmployeeLink );
             }
         }
         #endregion

@@ -256,8 +256,7 @@ namespace Selnoto.Classes
 				if (Equals(Job, value)) return;
 				object oldValue = Job;
 				SetValue(nameof(Job), value);
-				var newValue = Job;
-				OnPropertyChanged(nameof(Job), oldValue, newValue);
+				OnPropertyChanged(nameof(Job), oldValue, Job);
 			}
 		} 
 		
@@ -287,8 +286,7 @@ namespace Selnoto.Classes
 			set {
 				if (Equals(ActivityLink, value)) return;
 				object oldValue = ActivityLink;
-				object newValue = ActivityLink;
-				OnPropertyChanged(nameof(ActivityLink), oldValue, newValue);
+				OnPropertyChanged(nameof(ActivityLink), oldValue, ActivityLink);
 			}
 		}
 		
@@ -299,8 +297,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Quote, value)) return;
 				object oldValue = Quote;
 				SetValue(nameof(Quote), value);
-				object newValue = Quote;
-				OnPropertyChanged(nameof(Quote), oldValue, newValue);
+				OnPropertyChanged(nameof(Quote), oldValue, Quote);
 			}
 		} 
 		
@@ -311,8 +308,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(BOM, value)) return;
 				object oldValue = BOM;
 				SetValue(nameof(BOM), value);
-				object newValue = BOM;
-				OnPropertyChanged(nameof(BOM), oldValue, newValue);
+				OnPropertyChanged(nameof(BOM), oldValue, BOM);
 			}
 		} 
 		
@@ -323,8 +319,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Budget, value)) return;
 				object oldValue = Budget;
 				SetValue(nameof(Budget), value);
-				object newValue = Budget;
-				OnPropertyChanged(nameof(Budget), oldValue, newValue);
+				OnPropertyChanged(nameof(Budget), oldValue, Budget);
 			}
 		} 
 		
@@ -335,8 +330,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Required, value)) return;
 				object oldValue = Required;
 				SetValue(nameof(Required), value);
-				object newValue = Required;
-				OnPropertyChanged(nameof(Required), oldValue, newValue);
+				OnPropertyChanged(nameof(Required), oldValue, Required);
 			}
 		} 
 		
@@ -351,8 +345,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Booked, value)) return;
 				object oldValue = Booked;
 				SetValue(nameof(Booked), value);
-				object newValue = Booked;
-				OnPropertyChanged(nameof(Booked), oldValue, newValue);
+				OnPropertyChanged(nameof(Booked), oldValue, Booked);
 			}
 		} 
 		
@@ -363,8 +356,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Actual, value)) return;
 				object oldValue = Actual;
 				SetValue(nameof(Actual), value);
-				object newValue = Actual;
-				OnPropertyChanged(nameof(Actual), oldValue, newValue);
+				OnPropertyChanged(nameof(Actual), oldValue, Actual);
 			}
 		} 
         
@@ -424,8 +416,7 @@ namespace Selnoto.Classes
             {
                 if (Equals(ActivityLink, value)) return;
                 object oldValue = ActivityLink;
-                object newValue = ActivityLink;
-                OnPropertyChanged(nameof(ActivityLink), oldValue, newValue);
+                OnPropertyChanged(nameof(ActivityLink), oldValue, ActivityLink);
             }
         }
 
@@ -436,8 +427,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Quote, value)) return;
 				object oldValue = Quote;
 				SetValue(nameof(Quote), value);
-				object newValue = Quote;
-				OnPropertyChanged(nameof(Quote), oldValue, newValue);
+				OnPropertyChanged(nameof(Quote), oldValue, Quote);
 			}
 		} 
 		
@@ -448,8 +438,7 @@ namespace Selnoto.Classes
 				if (TimeSpan.Equals(Budget, value)) return;
 				object oldValue = Budget;
 				SetValue(nameof(Budget), value);
-				object newValue = Budget;
-				OnPropertyChanged(nameof(Budget), oldValue, newValue);
+				OnPropertyChanged(nameof(Budget), oldValue, Budget);
 			}
 		}
 

@@ -21,8 +21,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
                 return;
             var before = Job;
             SetValue(ref bus, value);
-            var after = Job;
-            OnPropertyChanged(nameof(Job), before, after);
+            OnPropertyChanged(nameof(Job), before, Job);
         }
     }
     int but;
@@ -37,8 +36,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
                 return;
             var before = Number;
             SetValue(ref but, value);
-            var after = Number;
-            OnPropertyChanged(nameof(Number), before, after);
+            OnPropertyChanged(nameof(Number), before, Number);
         }
     }
     string buu;
@@ -54,8 +52,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
                 return;
             var before = Description;
             SetValue(ref buu, value);
-            var after = Description;
-            OnPropertyChanged(nameof(Description), before, after);
+            OnPropertyChanged(nameof(Description), before, Description);
         }
     }
     DateTime buv;
@@ -71,8 +68,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
                 return;
             var before = Approved;
             SetValue(ref buv, value);
-            var after = Approved;
-            OnPropertyChanged(nameof(Approved), before, after);
+            OnPropertyChanged(nameof(Approved), before, Approved);
         }
     }
     long buw;
@@ -86,8 +82,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
                 return;
             var before = Sequence;
             SetValue(ref buw, value);
-            var after = Sequence;
-            OnPropertyChanged(nameof(Sequence), before, after);
+            OnPropertyChanged(nameof(Sequence), before, Sequence);
         }
     }
     string bux;
@@ -101,8 +96,7 @@ public class JobBillOfMaterials : Entity, IRemotable, IPersistent, IOneToMany<Jo
                 return;
             var before = Notes;
             SetValue(ref bux, value);
-            var after = Notes;
-            OnPropertyChanged(nameof(Notes), before, after);
+            OnPropertyChanged(nameof(Notes), before, Notes);
         }
     }
 
@@ -152,8 +146,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = Sequence;
             SetValue(ref buz, value);
-            var after = Sequence;
-            OnPropertyChanged(nameof(Sequence), before, after);
+            OnPropertyChanged(nameof(Sequence), before, Sequence);
         }
     }
     JobLink bva;
@@ -171,8 +164,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = Job;
             SetValue(ref bva, value);
-            var after = Job;
-            OnPropertyChanged(nameof(Job), before, after);
+            OnPropertyChanged(nameof(Job), before, Job);
         }
     }
     JobLink bvb;
@@ -188,8 +180,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = this.JobLink;
             SetValue(ref bvb, value);
-            var after = this.JobLink;
-            OnPropertyChanged(nameof(JobLink), before, after);
+            OnPropertyChanged(nameof(JobLink), before, this.JobLink);
         }
     }
     JobBillOfMaterialsLink bvc;
@@ -207,8 +198,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = BillOfMaterials;
             SetValue(ref bvc, value);
-            var after = BillOfMaterials;
-            OnPropertyChanged(nameof(BillOfMaterials), before, after);
+            OnPropertyChanged(nameof(BillOfMaterials), before, BillOfMaterials);
         }
     }
     AssignmentActivityLink bvd;
@@ -227,10 +217,8 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
             var beforeA = Activity;
             var beforeB = ActivityLink;
             SetValue(ref bvd, value);
-            var afterB = ActivityLink;
-            OnPropertyChanged(nameof(ActivityLink), beforeB, afterB);
-            var afterA = Activity;
-            OnPropertyChanged(nameof(Activity), beforeA, afterA);
+            OnPropertyChanged(nameof(ActivityLink), beforeB, ActivityLink);
+            OnPropertyChanged(nameof(Activity), beforeA, Activity);
         }
     }
     [Obsolete("Replaced by Activity")]
@@ -245,8 +233,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
             if (Equals(ActivityLink, value))
                 return;
             var before = ActivityLink;
-            var after = ActivityLink;
-            OnPropertyChanged(nameof(ActivityLink), before, after);
+            OnPropertyChanged(nameof(ActivityLink), before, ActivityLink);
         }
     }
     TimeSpan bve;
@@ -262,8 +249,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = Duration;
             SetValue(ref bve, value);
-            var after = Duration;
-            OnPropertyChanged(nameof(Duration), before, after);
+            OnPropertyChanged(nameof(Duration), before, Duration);
         }
     }
     double bvf;
@@ -278,8 +264,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = HourlyCost;
             SetValue(ref bvf, value);
-            var after = HourlyCost;
-            OnPropertyChanged(nameof(HourlyCost), before, after);
+            OnPropertyChanged(nameof(HourlyCost), before, HourlyCost);
         }
     }
     double bvg;
@@ -294,8 +279,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = TotalCost;
             SetValue(ref bvg, value);
-            var after = TotalCost;
-            OnPropertyChanged(nameof(TotalCost), before, after);
+            OnPropertyChanged(nameof(TotalCost), before, TotalCost);
         }
     }
     JobScopeLink bvh;
@@ -310,8 +294,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = Scope;
             SetValue(ref bvh, value);
-            var after = Scope;
-            OnPropertyChanged(nameof(Scope), before, after);
+            OnPropertyChanged(nameof(Scope), before, Scope);
         }
     }
     JobITPLink bvi;
@@ -327,8 +310,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = ITP;
             SetValue(ref bvi, value);
-            var after = ITP;
-            OnPropertyChanged(nameof(ITP), before, after);
+            OnPropertyChanged(nameof(ITP), before, ITP);
         }
     }
     private class JobITPLookup : LookupDefinitionGenerator<JobITP, JobBillOfMaterialsItem>
@@ -364,8 +346,7 @@ public class JobBillOfMaterialsActivity : Entity, IRemotable, IPersistent, IJobA
                 return;
             var before = Problem;
             SetValue(ref bvj, value);
-            var after = Problem;
-            OnPropertyChanged(nameof(Problem), before, after);
+            OnPropertyChanged(nameof(Problem), before, Problem);
         }
     }
 

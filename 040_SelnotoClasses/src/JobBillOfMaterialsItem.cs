@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 if (Equals(bvl, value)) return;
                 var oldvalue = Job;
                 SetValue(typeof(JobLink), ref bvl, "Job", value);
-                var newvalue = Job;
-                OnPropertyChanged("Job", oldvalue, newvalue);
+                OnPropertyChanged("Job", oldvalue, Job);
             }
         }
 
@@ -46,8 +45,7 @@ namespace Selnoto.Classes
                 if (Equals(bvm, value)) return;
                 var oldvalue = BillOfMaterials;
                 SetValue(typeof(JobBillOfMaterialsLink), ref bvm, "BillOfMaterials", value);
-                var newvalue = BillOfMaterials;
-                OnPropertyChanged("BillOfMaterials", oldvalue, newvalue);
+                OnPropertyChanged("BillOfMaterials", oldvalue, BillOfMaterials);
             }
         }
 
@@ -63,8 +61,7 @@ namespace Selnoto.Classes
                 if (Equals(bvn, value)) return;
                 var oldvalue = Product;
                 SetValue(typeof(ProductLink), ref bvn, "Product", value);
-                var newvalue = Product;
-                OnPropertyChanged("Product", oldvalue, newvalue);
+                OnPropertyChanged("Product", oldvalue, Product);
             }
         }
 
@@ -100,8 +97,7 @@ namespace Selnoto.Classes
                 if (Equals(bvo, value)) return;
                 var oldvalue = Style;
                 SetValue(typeof(ProductStyleLink), ref bvo, "Style", value);
-                var newvalue = Style;
-                OnPropertyChanged("Style", oldvalue, newvalue);
+                OnPropertyChanged("Style", oldvalue, Style);
             }
         }
 
@@ -120,8 +116,7 @@ namespace Selnoto.Classes
                 if (bvp == value) return;
                 var oldvalue = UnitSize;
                 SetValue(typeof(double), ref bvp, "UnitSize", value);
-                var newvalue = UnitSize;
-                OnPropertyChanged("UnitSize", oldvalue, newvalue);
+                OnPropertyChanged("UnitSize", oldvalue, UnitSize);
             }
         }
 
@@ -137,8 +132,7 @@ namespace Selnoto.Classes
                 if (Equals(bvq, value)) return;
                 var oldvalue = Dimensions;
                 SetValue(typeof(StockDimensions), ref bvq, "Dimensions", value);
-                var newvalue = Dimensions;
-                OnPropertyChanged("Dimensions", oldvalue, newvalue);
+                OnPropertyChanged("Dimensions", oldvalue, Dimensions);
             }
         }
 
@@ -153,8 +147,7 @@ namespace Selnoto.Classes
                 if (Equals(bvr, value)) return;
                 var oldvalue = Scope;
                 SetValue(typeof(JobScopeLink), ref bvr, "Scope", value);
-                var newvalue = Scope;
-                OnPropertyChanged("Scope", oldvalue, newvalue);
+                OnPropertyChanged("Scope", oldvalue, Scope);
             }
         }
 
@@ -185,8 +178,7 @@ namespace Selnoto.Classes
                 if (bvt == value) return;
                 var oldvalue = UnitCost;
                 SetValue(typeof(double), ref bvt, "UnitCost", value);
-                var newvalue = UnitCost;
-                OnPropertyChanged("UnitCost", oldvalue, newvalue);
+                OnPropertyChanged("UnitCost", oldvalue, UnitCost);
             }
         }
 
@@ -252,8 +244,7 @@ namespace Selnoto.Classes
                 if (Equals(bvx, value)) return;
                 var oldvalue = ITP;
                 SetValue(typeof(JobITPLink), ref bvx, "ITP", value);
-                var newvalue = ITP;
-                OnPropertyChanged("ITP", oldvalue, newvalue);
+                OnPropertyChanged("ITP", oldvalue, ITP);
             }
         }
 
@@ -267,8 +258,7 @@ namespace Selnoto.Classes
                 if (bvy == value) return;
                 var oldvalue = Sequence;
                 SetValue(typeof(long), ref bvy, "Sequence", value);
-                var newvalue = Sequence;
-                OnPropertyChanged("Sequence", oldvalue, newvalue);
+                OnPropertyChanged("Sequence", oldvalue, Sequence);
             }
         }
 
@@ -317,8 +307,7 @@ namespace Selnoto.Classes
                 if (string.Equals(bwb, value, StringComparison.Ordinal)) return;
                 var oldvalue = Issues;
                 SetValue(typeof(string), ref bwb, "Issues", value);
-                var newvalue = Issues;
-                OnPropertyChanged("Issues", oldvalue, newvalue);
+                OnPropertyChanged("Issues", oldvalue, Issues);
             }
         }
 

@@ -20,8 +20,7 @@ namespace Selnoto.Classes
             {
                 var old = ID;
                 SetValue(value);
-                var curr = ID;
-                OnPropertyChanged(nameof(ID), old, curr);
+                OnPropertyChanged(nameof(ID), old, ID);
             }
         }
 
@@ -117,8 +116,7 @@ namespace Selnoto.Classes
             {
                 var old = ID;
                 SetValue(value);
-                var curr = ID;
-                OnPropertyChanged(nameof(ID), old, curr);
+                OnPropertyChanged(nameof(ID), old, ID);
             }
         }
 

@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Required;
                 SetValue(nameof(Required), value);
-                var newValue = Required;
-                OnPropertyChanged(nameof(Required), oldValue, newValue);
+                OnPropertyChanged(nameof(Required), oldValue, Required);
             }
         }
 
@@ -48,8 +47,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Available;
                 SetValue(nameof(Available), value);
-                var newValue = Available;
-                OnPropertyChanged(nameof(Available), oldValue, newValue);
+                OnPropertyChanged(nameof(Available), oldValue, Available);
             }
         }
     }

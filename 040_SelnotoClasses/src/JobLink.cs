@@ -35,8 +35,7 @@ namespace Selnoto.Classes
                 // exactly what callers would see before and after SetValue.
                 var oldValue = ID;
                 SetValue(ref _id, nameof(ID), value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 
@@ -53,8 +52,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_name, value, StringComparison.Ordinal)) return;
                 var oldValue = Name;
                 SetValue(ref _name, nameof(Name), value);
-                var newValue = Name;
-                OnPropertyChanged(nameof(Name), oldValue, newValue);
+                OnPropertyChanged(nameof(Name), oldValue, Name);
             }
         }
 
@@ -74,8 +72,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_jobNumber, value, StringComparison.Ordinal)) return;
                 var oldValue = JobNumber;
                 SetValue(ref _jobNumber, nameof(JobNumber), value);
-                var newValue = JobNumber;
-                OnPropertyChanged(nameof(JobNumber), oldValue, newValue);
+                OnPropertyChanged(nameof(JobNumber), oldValue, JobNumber);
             }
         }
 
@@ -90,8 +87,7 @@ namespace Selnoto.Classes
                 if (_date == value) return;
                 var oldValue = Date;
                 SetValue(ref _date, nameof(Date), value);
-                var newValue = Date;
-                OnPropertyChanged(nameof(Date), oldValue, newValue);
+                OnPropertyChanged(nameof(Date), oldValue, Date);
             }
         }
         
@@ -106,8 +102,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_color, value, StringComparison.Ordinal)) return;
                 var oldValue = Color;
                 SetValue(ref _color, nameof(Color), value);
-                var newValue = Color;
-                OnPropertyChanged(nameof(Color), oldValue, newValue);
+                OnPropertyChanged(nameof(Color), oldValue, Color);
             }
         }
 
@@ -123,8 +118,7 @@ namespace Selnoto.Classes
                 if (Equals(_customer, value)) return;
                 var oldValue = Customer;
                 SetValue(ref _customer, nameof(Customer), value);
-                var newValue = Customer;
-                OnPropertyChanged(nameof(Customer), oldValue, newValue);
+                OnPropertyChanged(nameof(Customer), oldValue, Customer);
             }
         }
 
@@ -138,8 +132,7 @@ namespace Selnoto.Classes
                 if (Equals(_account, value)) return;
                 var oldValue = Account;
                 SetValue(ref _account, nameof(Account), value);
-                var newValue = Account;
-                OnPropertyChanged(nameof(Account), oldValue, newValue);
+                OnPropertyChanged(nameof(Account), oldValue, Account);
             }
         }
 
@@ -154,8 +147,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_clientReference, value, StringComparison.Ordinal)) return;
                 var oldValue = ClientReference;
                 SetValue(ref _clientReference, nameof(ClientReference), value);
-                var newValue = ClientReference;
-                OnPropertyChanged(nameof(ClientReference), oldValue, newValue);
+                OnPropertyChanged(nameof(ClientReference), oldValue, ClientReference);
             }
         }
 
@@ -169,8 +161,7 @@ namespace Selnoto.Classes
                 if (Equals(_siteAddress, value)) return;
                 var oldValue = SiteAddress;
                 SetValue(ref _siteAddress, nameof(SiteAddress), value);
-                var newValue = SiteAddress;
-                OnPropertyChanged(nameof(SiteAddress), oldValue, newValue);
+                OnPropertyChanged(nameof(SiteAddress), oldValue, SiteAddress);
             }
         }
 
@@ -184,8 +175,7 @@ namespace Selnoto.Classes
                 if (Equals(_contact, value)) return;
                 var oldValue = Contact;
                 SetValue(ref _contact, nameof(Contact), value);
-                var newValue = Contact;
-                OnPropertyChanged(nameof(Contact), oldValue, newValue);
+                OnPropertyChanged(nameof(Contact), oldValue, Contact);
             }
         }
 
@@ -200,8 +190,7 @@ namespace Selnoto.Classes
                 if (Equals(_jobStatus, value)) return;
                 var oldValue = JobStatus;
                 SetValue(ref _jobStatus, nameof(JobStatus), value);
-                var newValue = JobStatus;
-                OnPropertyChanged(nameof(JobStatus), oldValue, newValue);
+                OnPropertyChanged(nameof(JobStatus), oldValue, JobStatus);
             }
         }
 
@@ -215,8 +204,7 @@ namespace Selnoto.Classes
                 if (Equals(_defaultScope, value)) return;
                 var oldValue = DefaultScope;
                 SetValue(ref _defaultScope, nameof(DefaultScope), value);
-                var newValue = DefaultScope;
-                OnPropertyChanged(nameof(DefaultScope), oldValue, newValue);
+                OnPropertyChanged(nameof(DefaultScope), oldValue, DefaultScope);
             }
         }
     }
@@ -316,8 +304,7 @@ namespace Selnoto.Classes
                 if (Equals(_job, value)) return;
                 var oldValue = Job;
                 SetValue(ref _job, nameof(Job), value);
-                var newValue = Job;
-                OnPropertyChanged(nameof(Job), oldValue, newValue);
+                OnPropertyChanged(nameof(Job), oldValue, Job);
             }
         }
 
@@ -332,8 +319,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_code, value, StringComparison.Ordinal)) return;
                 var oldValue = Code;
                 SetValue(ref _code, nameof(Code), value);
-                var newValue = Code;
-                OnPropertyChanged(nameof(Code), oldValue, newValue);
+                OnPropertyChanged(nameof(Code), oldValue, Code);
             }
         }
         
@@ -347,8 +333,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 var oldValue = Description;
                 SetValue(ref _description, nameof(Description), value);
-                var newValue = Description;
-                OnPropertyChanged(nameof(Description), oldValue, newValue);
+                OnPropertyChanged(nameof(Description), oldValue, Description);
             }
         }
 
@@ -361,8 +346,7 @@ namespace Selnoto.Classes
                 if (Equals(_product, value)) return;
                 var oldValue = Product;
                 SetValue(ref _product, nameof(Product), value);
-                var newValue = Product;
-                OnPropertyChanged(nameof(Product), oldValue, newValue);
+                OnPropertyChanged(nameof(Product), oldValue, Product);
             }
         }
         
@@ -380,8 +364,7 @@ namespace Selnoto.Classes
                 if (Equals(_documentSet, value)) return;
                 var oldValue = JobDocumentSet;
                 SetValue(ref _documentSet, nameof(JobDocumentSet), value);
-                var newValue = JobDocumentSet;
-                OnPropertyChanged(nameof(JobDocumentSet), oldValue, newValue);
+                OnPropertyChanged(nameof(JobDocumentSet), oldValue, JobDocumentSet);
             }
         }
     }

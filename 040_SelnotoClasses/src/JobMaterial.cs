@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Job;
                 SetValue<JobLink>("Job", value);
-                var newValue = Job;
-                OnPropertyChanged("Job", oldValue, newValue);
+                OnPropertyChanged("Job", oldValue, Job);
             }
         }
 
@@ -43,8 +42,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Product;
                 SetValue<ProductLink>("Product", value);
-                var newValue = Product;
-                OnPropertyChanged("Product", oldValue, newValue);
+                OnPropertyChanged("Product", oldValue, Product);
             }
         }
 
@@ -58,8 +56,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Style;
                 SetValue<ProductStyleLink>("Style", value);
-                var newValue = Style;
-                OnPropertyChanged("Style", oldValue, newValue);
+                OnPropertyChanged("Style", oldValue, Style);
             }
         }
 
@@ -74,8 +71,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = UnitSize;
                 SetValue<double>("UnitSize", value);
-                var newValue = UnitSize;
-                OnPropertyChanged("UnitSize", oldValue, newValue);
+                OnPropertyChanged("UnitSize", oldValue, UnitSize);
             }
         }
 
@@ -91,8 +87,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Dimensions;
                 SetValue<StockDimensions>("Dimensions", value);
-                var newValue = Dimensions;
-                OnPropertyChanged("Dimensions", oldValue, newValue);
+                OnPropertyChanged("Dimensions", oldValue, Dimensions);
             }
         }
 
@@ -108,8 +103,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = BillOfMaterials;
                 SetValue<double>("BillOfMaterials", value);
-                var newValue = BillOfMaterials;
-                OnPropertyChanged("BillOfMaterials", oldValue, newValue);
+                OnPropertyChanged("BillOfMaterials", oldValue, BillOfMaterials);
             }
         }
 
@@ -125,8 +119,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Requisitions;
                 SetValue<double>("Requisitions", value);
-                var newValue = Requisitions;
-                OnPropertyChanged("Requisitions", oldValue, newValue);
+                OnPropertyChanged("Requisitions", oldValue, Requisitions);
             }
         }
 
@@ -142,8 +135,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = PickingLists;
                 SetValue<double>("PickingLists", value);
-                var newValue = PickingLists;
-                OnPropertyChanged("PickingLists", oldValue, newValue);
+                OnPropertyChanged("PickingLists", oldValue, PickingLists);
             }
         }
 
@@ -159,8 +151,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Issued;
                 SetValue<double>("Issued", value);
-                var newValue = Issued;
-                OnPropertyChanged("Issued", oldValue, newValue);
+                OnPropertyChanged("Issued", oldValue, Issued);
             }
         }
 
@@ -176,8 +167,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ReservedStock;
                 SetValue<double>("ReservedStock", value);
-                var newValue = ReservedStock;
-                OnPropertyChanged("ReservedStock", oldValue, newValue);
+                OnPropertyChanged("ReservedStock", oldValue, ReservedStock);
             }
         }
 
@@ -193,8 +183,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = OnOrder;
                 SetValue<double>("OnOrder", value);
-                var newValue = OnOrder;
-                OnPropertyChanged("OnOrder", oldValue, newValue);
+                OnPropertyChanged("OnOrder", oldValue, OnOrder);
             }
         }
 
@@ -210,8 +199,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = JobShortage;
                 SetValue<double>("JobShortage", value);
-                var newValue = JobShortage;
-                OnPropertyChanged("JobShortage", oldValue, newValue);
+                OnPropertyChanged("JobShortage", oldValue, JobShortage);
             }
         }
 
@@ -227,8 +215,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = FreeOnHand;
                 SetValue<double>("FreeOnHand", value);
-                var newValue = FreeOnHand;
-                OnPropertyChanged("FreeOnHand", oldValue, newValue);
+                OnPropertyChanged("FreeOnHand", oldValue, FreeOnHand);
             }
         }
 
@@ -244,8 +231,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = FreeOnOrder;
                 SetValue<double>("FreeOnOrder", value);
-                var newValue = FreeOnOrder;
-                OnPropertyChanged("FreeOnOrder", oldValue, newValue);
+                OnPropertyChanged("FreeOnOrder", oldValue, FreeOnOrder);
             }
         }
 
@@ -261,8 +247,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = FreeStockTotal;
                 SetValue<double>("FreeStockTotal", value);
-                var newValue = FreeStockTotal;
-                OnPropertyChanged("FreeStockTotal", oldValue, newValue);
+                OnPropertyChanged("FreeStockTotal", oldValue, FreeStockTotal);
             }
         }
 
@@ -278,8 +263,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = FreeStockShortage;
                 SetValue<double>("FreeStockShortage", value);
-                var newValue = FreeStockShortage;
-                OnPropertyChanged("FreeStockShortage", oldValue, newValue);
+                OnPropertyChanged("FreeStockShortage", oldValue, FreeStockShortage);
             }
         }
 

@@ -59,8 +59,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Job;
                 SetValue(nameof(Job), value);
-                var newValue = Job;
-                OnPropertyChanged(nameof(Job), oldValue, newValue);
+                OnPropertyChanged(nameof(Job), oldValue, Job);
             }
         }
 
@@ -77,8 +76,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Qualification;
                 SetValue(nameof(Qualification), value);
-                var newValue = Qualification;
-                OnPropertyChanged(nameof(Qualification), oldValue, newValue);
+                OnPropertyChanged(nameof(Qualification), oldValue, Qualification);
             }
         }
 
@@ -92,8 +90,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Required;
                 SetValue(nameof(Required), value);
-                var newValue = Required;
-                OnPropertyChanged(nameof(Required), oldValue, newValue);
+                OnPropertyChanged(nameof(Required), oldValue, Required);
             }
         }
 
@@ -113,8 +110,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Count;
                 SetValue(nameof(Count), value);
-                var newValue = Count;
-                OnPropertyChanged(nameof(Count), oldValue, newValue);
+                OnPropertyChanged(nameof(Count), oldValue, Count);
             }
         }
     }
@@ -134,8 +130,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ID;
                 SetValue(nameof(ID), value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 
@@ -149,8 +144,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Job;
                 SetValue(nameof(Job), value);
-                var newValue = Job;
-                OnPropertyChanged(nameof(Job), oldValue, newValue);
+                OnPropertyChanged(nameof(Job), oldValue, Job);
             }
         }
 
@@ -164,8 +158,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Qualification;
                 SetValue(nameof(Qualification), value);
-                var newValue = Qualification;
-                OnPropertyChanged(nameof(Qualification), oldValue, newValue);
+                OnPropertyChanged(nameof(Qualification), oldValue, Qualification);
             }
         }
     }

@@ -33,8 +33,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Job;
                 SetValue(ref cji, value);
-                var newValue = Job;
-                OnPropertyChanged(nameof(Job), oldValue, newValue);
+                OnPropertyChanged(nameof(Job), oldValue, Job);
             }
         }
 
@@ -55,8 +54,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Requisition;
                 SetValue(ref cjj, value);
-                var newValue = Requisition;
-                OnPropertyChanged(nameof(Requisition), oldValue, newValue);
+                OnPropertyChanged(nameof(Requisition), oldValue, Requisition);
             }
         }
 
@@ -78,8 +76,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Product;
                 SetValue(ref cjk, value);
-                var newValue = Product;
-                OnPropertyChanged(nameof(Product), oldValue, newValue);
+                OnPropertyChanged(nameof(Product), oldValue, Product);
             }
         }
 
@@ -100,8 +97,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Style;
                 SetValue(ref cjl, value);
-                var newValue = Style;
-                OnPropertyChanged(nameof(Style), oldValue, newValue);
+                OnPropertyChanged(nameof(Style), oldValue, Style);
             }
         }
 
@@ -136,8 +132,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = UnitSize;
                 SetValue(ref cjm, value);
-                var newValue = UnitSize;
-                OnPropertyChanged(nameof(UnitSize), oldValue, newValue);
+                OnPropertyChanged(nameof(UnitSize), oldValue, UnitSize);
             }
         }
 
@@ -159,8 +154,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Dimensions;
                 SetValue(ref cjn, value);
-                var newValue = Dimensions;
-                OnPropertyChanged(nameof(Dimensions), oldValue, newValue);
+                OnPropertyChanged(nameof(Dimensions), oldValue, Dimensions);
             }
         }
 
@@ -181,8 +175,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Qty;
                 SetValue(ref cjo, value);
-                var newValue = Qty;
-                OnPropertyChanged(nameof(Qty), oldValue, newValue);
+                OnPropertyChanged(nameof(Qty), oldValue, Qty);
             }
         }
 
@@ -203,8 +196,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TotalQty;
                 SetValue(ref cjp, value);
-                var newValue = TotalQty;
-                OnPropertyChanged(nameof(TotalQty), oldValue, newValue);
+                OnPropertyChanged(nameof(TotalQty), oldValue, TotalQty);
             }
         }
 
@@ -224,8 +216,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = UnitCost;
                 SetValue(ref cjq, value);
-                var newValue = UnitCost;
-                OnPropertyChanged(nameof(UnitCost), oldValue, newValue);
+                OnPropertyChanged(nameof(UnitCost), oldValue, UnitCost);
             }
         }
 
@@ -246,8 +237,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TotalCost;
                 SetValue(ref cjr, value);
-                var newValue = TotalCost;
-                OnPropertyChanged(nameof(TotalCost), oldValue, newValue);
+                OnPropertyChanged(nameof(TotalCost), oldValue, TotalCost);
             }
         }
 
@@ -268,8 +258,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Notes;
                 SetValue(ref cjs, value);
-                var newValue = Notes;
-                OnPropertyChanged(nameof(Notes), oldValue, newValue);
+                OnPropertyChanged(nameof(Notes), oldValue, Notes);
             }
         }
 
@@ -289,8 +278,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Supplier;
                 SetValue(ref cjt, value);
-                var newValue = Supplier;
-                OnPropertyChanged(nameof(Supplier), oldValue, newValue);
+                OnPropertyChanged(nameof(Supplier), oldValue, Supplier);
             }
         }
 
@@ -311,8 +299,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Status;
                 SetValue(ref cju, value);
-                var newValue = Status;
-                OnPropertyChanged(nameof(Status), oldValue, newValue);
+                OnPropertyChanged(nameof(Status), oldValue, Status);
             }
         }
 
@@ -334,8 +321,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = InStock;
                 SetValue(ref cjv, value);
-                var newValue = InStock;
-                OnPropertyChanged(nameof(InStock), oldValue, newValue);
+                OnPropertyChanged(nameof(InStock), oldValue, InStock);
             }
         }
 
@@ -357,8 +343,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = OnOrder;
                 SetValue(ref cjw, value);
-                var newValue = OnOrder;
-                OnPropertyChanged(nameof(OnOrder), oldValue, newValue);
+                OnPropertyChanged(nameof(OnOrder), oldValue, OnOrder);
             }
         }
 
@@ -379,8 +364,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = GeneralOrder;
                 SetValue(ref cjx, value);
-                var newValue = GeneralOrder;
-                OnPropertyChanged(nameof(GeneralOrder), oldValue, newValue);
+                OnPropertyChanged(nameof(GeneralOrder), oldValue, GeneralOrder);
             }
         }
 
@@ -402,8 +386,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TotalOrders;
                 SetValue(ref cjy, value);
-                var newValue = TotalOrders;
-                OnPropertyChanged(nameof(TotalOrders), oldValue, newValue);
+                OnPropertyChanged(nameof(TotalOrders), oldValue, TotalOrders);
             }
         }
 
@@ -425,8 +408,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TreatmentRequired;
                 SetValue(ref cjz, value);
-                var newValue = TreatmentRequired;
-                OnPropertyChanged(nameof(TreatmentRequired), oldValue, newValue);
+                OnPropertyChanged(nameof(TreatmentRequired), oldValue, TreatmentRequired);
             }
         }
 
@@ -448,8 +430,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TreatmentOnOrder;
                 SetValue(ref cka, value);
-                var newValue = TreatmentOnOrder;
-                OnPropertyChanged(nameof(TreatmentOnOrder), oldValue, newValue);
+                OnPropertyChanged(nameof(TreatmentOnOrder), oldValue, TreatmentOnOrder);
             }
         }
 
@@ -471,8 +452,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Allocated;
                 SetValue(ref ckb, value);
-                var newValue = Allocated;
-                OnPropertyChanged(nameof(Allocated), oldValue, newValue);
+                OnPropertyChanged(nameof(Allocated), oldValue, Allocated);
             }
         }
 
@@ -494,8 +474,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = PickRequested;
                 SetValue(ref ckc, value);
-                var newValue = PickRequested;
-                OnPropertyChanged(nameof(PickRequested), oldValue, newValue);
+                OnPropertyChanged(nameof(PickRequested), oldValue, PickRequested);
             }
         }
 
@@ -517,8 +496,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Issued;
                 SetValue(ref ckd, value);
-                var newValue = Issued;
-                OnPropertyChanged(nameof(Issued), oldValue, newValue);
+                OnPropertyChanged(nameof(Issued), oldValue, Issued);
             }
         }
 
@@ -539,8 +517,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TotalIssued;
                 SetValue(ref cke, value);
-                var newValue = TotalIssued;
-                OnPropertyChanged(nameof(TotalIssued), oldValue, newValue);
+                OnPropertyChanged(nameof(TotalIssued), oldValue, TotalIssued);
             }
         }
 
@@ -561,8 +538,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = TotalAllocated;
                 SetValue(ref ckf, value);
-                var newValue = TotalAllocated;
-                OnPropertyChanged(nameof(TotalAllocated), oldValue, newValue);
+                OnPropertyChanged(nameof(TotalAllocated), oldValue, TotalAllocated);
             }
         }
 
@@ -585,8 +561,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = PurchaseOrderItem;
                 SetValue(ref ckg, value);
-                var newValue = PurchaseOrderItem;
-                OnPropertyChanged(nameof(PurchaseOrderItem), oldValue, newValue);
+                OnPropertyChanged(nameof(PurchaseOrderItem), oldValue, PurchaseOrderItem);
             }
         }
 
@@ -607,8 +582,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = PurchaseOrderNumbers;
                 SetValue(ref ckh, value);
-                var newValue = PurchaseOrderNumbers;
-                OnPropertyChanged(nameof(PurchaseOrderNumbers), oldValue, newValue);
+                OnPropertyChanged(nameof(PurchaseOrderNumbers), oldValue, PurchaseOrderNumbers);
             }
         }
 
@@ -629,8 +603,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Cancelled;
                 SetValue(ref cki, value);
-                var newValue = Cancelled;
-                OnPropertyChanged(nameof(Cancelled), oldValue, newValue);
+                OnPropertyChanged(nameof(Cancelled), oldValue, Cancelled);
             }
         }
 
@@ -651,8 +624,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Archived;
                 SetValue(ref ckj, value);
-                var newValue = Archived;
-                OnPropertyChanged(nameof(Archived), oldValue, newValue);
+                OnPropertyChanged(nameof(Archived), oldValue, Archived);
             }
         }
 
@@ -674,8 +646,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Ordered;
                 SetValue(ref ckk, value);
-                var newValue = Ordered;
-                OnPropertyChanged(nameof(Ordered), oldValue, newValue);
+                OnPropertyChanged(nameof(Ordered), oldValue, Ordered);
             }
         }
 
@@ -696,8 +667,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = OrderRequired;
                 SetValue(ref ckl, value);
-                var newValue = OrderRequired;
-                OnPropertyChanged(nameof(OrderRequired), oldValue, newValue);
+                OnPropertyChanged(nameof(OrderRequired), oldValue, OrderRequired);
             }
         }
 
@@ -718,8 +688,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Issues;
                 SetValue(ref ckm, value);
-                var newValue = Issues;
-                OnPropertyChanged(nameof(Issues), oldValue, newValue);
+                OnPropertyChanged(nameof(Issues), oldValue, Issues);
             }
         }
 
@@ -739,8 +708,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Problem;
                 SetValue(ref ckn, value);
-                var newValue = Problem;
-                OnPropertyChanged(nameof(Problem), oldValue, newValue);
+                OnPropertyChanged(nameof(Problem), oldValue, Problem);
             }
         }
 
@@ -1248,8 +1216,7 @@ namespace Selnoto.Classes
                 }
                 var oldValue = Sequence;
                 SetValue(ref cko, value);
-                var newValue = Sequence;
-                OnPropertyChanged(nameof(Sequence), oldValue, newValue);
+                OnPropertyChanged(nameof(Sequence), oldValue, Sequence);
             }
         }
         #endregion

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 if (_id == value) return;
                 var before = ID;
                 SetValue(ref _id, value);
-                var after = ID;
-                OnPropertyChanged(nameof(ID), before, after);
+                OnPropertyChanged(nameof(ID), before, ID);
             }
         }
 
@@ -46,8 +45,7 @@ namespace Selnoto.Classes
                 if (Equals(_requisition, value)) return;
                 var before = Requisition;
                 SetValue(ref  _requisition, value);
-                var after = Requisition;
-                OnPropertyChanged(nameof(Requisition), before, after);
+                OnPropertyChanged(nameof(Requisition), before, Requisition);
             }
         }
         
@@ -65,8 +63,7 @@ namespace Selnoto.Classes
                 if (Equals(_job, value)) return;
                 var before = Job;
                 SetValue(ref  _job, value);
-                var after = Job;
-                OnPropertyChanged(nameof(Job), before, after);
+                OnPropertyChanged(nameof(Job), before, Job);
             }
         }
 
@@ -85,8 +82,7 @@ namespace Selnoto.Classes
                 if (Equals(_product, value)) return;
                 var before = Product;
                 SetValue(ref  _product, value);
-                var after = Product;
-                OnPropertyChanged(nameof(Product), before, after);
+                OnPropertyChanged(nameof(Product), before, Product);
             }
         }
 
@@ -108,8 +104,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_notes, value)) return;
                 var before = Notes;
                 SetValue(ref  _notes, value);
-                var after = Notes;
-                OnPropertyChanged(nameof(Notes), before, after);
+                OnPropertyChanged(nameof(Notes), before, Notes);
             }
         }
         
@@ -124,8 +119,7 @@ namespace Selnoto.Classes
                 if (Equals(_style, value)) return;
                 var before = Style;
                 SetValue(ref  _style, value);
-                var after = Style;
-                OnPropertyChanged(nameof(Style), before, after);
+                OnPropertyChanged(nameof(Style), before, Style);
             }
         }
         
@@ -141,8 +135,7 @@ namespace Selnoto.Classes
                 if (_qty == value) return;
                 var before = Qty;
                 SetValue(ref  _qty, value);
-                var after = Qty;
-                OnPropertyChanged(nameof(Qty), before, after);
+                OnPropertyChanged(nameof(Qty), before, Qty);
             }
         }
 
@@ -157,8 +150,7 @@ namespace Selnoto.Classes
                 if (Equals(_dimensions, value)) return;
                 var before = Dimensions;
                 SetValue(ref  _dimensions, value);
-                var after = Dimensions;
-                OnPropertyChanged(nameof(Dimensions), before, after);
+                OnPropertyChanged(nameof(Dimensions), before, Dimensions);
             }
         }
 
@@ -173,8 +165,7 @@ namespace Selnoto.Classes
                 if (_status == value) return;
                 var before = Status;
                 SetValue(ref  _status, value);
-                var after = Status;
-                OnPropertyChanged(nameof(Status), before, after);
+                OnPropertyChanged(nameof(Status), before, Status);
             }
         }
 
@@ -193,8 +184,7 @@ namespace Selnoto.Classes
                 if (Equals(_purchaseOrderItem, value)) return;
                 var before = PurchaseOrderItem;
                 SetValue(ref  _purchaseOrderItem, value);
-                var after = PurchaseOrderItem;
-                OnPropertyChanged(nameof(PurchaseOrderItem), before, after);
+                OnPropertyChanged(nameof(PurchaseOrderItem), before, PurchaseOrderItem);
             }
         }
         
@@ -216,8 +206,7 @@ namespace Selnoto.Classes
                 if (DateTime.Equals(_cancelled, value)) return;
                 var before = Cancelled;
                 SetValue(ref _cancelled, value);
-                var after = Cancelled;
-                OnPropertyChanged(nameof(Cancelled), before, after);
+                OnPropertyChanged(nameof(Cancelled), before, Cancelled);
             }
         }
     }

@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                 if (_id == value) return;
                 var before = ID;
                 SetValue(ref _id, value);
-                var after = ID;
-                OnPropertyChanged(nameof(ID), before, after);
+                OnPropertyChanged(nameof(ID), before, ID);
             }
         }
 
@@ -43,8 +42,7 @@ namespace Selnoto.Classes
                 if (DateTime.Equals(_date, value)) return;
                 var before = Date;
                 SetValue(ref _date, value);
-                var after = Date;
-                OnPropertyChanged(nameof(Date), before, after);
+                OnPropertyChanged(nameof(Date), before, Date);
             }
         }
 
@@ -57,8 +55,7 @@ namespace Selnoto.Classes
                 if (Equals(_job, value)) return;
                 var before = Job;
                 SetValue(ref _job, value);
-                var after = Job;
-                OnPropertyChanged(nameof(Job), before, after);
+                OnPropertyChanged(nameof(Job), before, Job);
             }
         }
        
@@ -77,8 +74,7 @@ namespace Selnoto.Classes
                 if (_number == value) return;
                 var before = Number;
                 SetValue(ref _number, value);
-                var after = Number;
-                OnPropertyChanged(nameof(Number), before, after);
+                OnPropertyChanged(nameof(Number), before, Number);
             }
         }
 
@@ -93,8 +89,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value)) return;
                 var before = Description;
                 SetValue(ref _description, value);
-                var after = Description;
-                OnPropertyChanged(nameof(Description), before, after);
+                OnPropertyChanged(nameof(Description), before, Description);
             }
         }
 
@@ -109,8 +104,7 @@ namespace Selnoto.Classes
                 if (DateTime.Equals(_approved, value)) return;
                 var before = Approved;
                 SetValue(ref _approved, value);
-                var after = Approved;
-                OnPropertyChanged(nameof(Approved), before, after);
+                OnPropertyChanged(nameof(Approved), before, Approved);
             }
         }
 
@@ -125,8 +119,7 @@ namespace Selnoto.Classes
                 if (DateTime.Equals(_duedate, value)) return;
                 var before = DueDate;
                 SetValue(ref _duedate, value);
-                var after = DueDate;
-                OnPropertyChanged(nameof(DueDate), before, after);
+                OnPropertyChanged(nameof(DueDate), before, DueDate);
             }
         }
     }

@@ -25,8 +25,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (string.Equals(_description, value, StringComparison.Ordinal)) return;
             var oldValue = Description;
             SetValue(ref _description, nameof(Description), value);
-            var newValue = Description;
-            OnPropertyChanged(nameof(Description), oldValue, newValue);
+            OnPropertyChanged(nameof(Description), oldValue, Description);
         }
     }
     
@@ -41,8 +40,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (_rate == value) return;
             var oldValue = Rate;
             SetValue(ref _rate, nameof(Rate), value);
-            var newValue = Rate;
-            OnPropertyChanged(nameof(Rate), oldValue, newValue);
+            OnPropertyChanged(nameof(Rate), oldValue, Rate);
         }
     }
 
@@ -55,8 +53,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (_maximum == value) return;
             var oldValue = Maximum;
             SetValue(ref _maximum, nameof(Maximum), value);
-            var newValue = Maximum;
-            OnPropertyChanged(nameof(Maximum), oldValue, newValue);
+            OnPropertyChanged(nameof(Maximum), oldValue, Maximum);
         }
     }
 
@@ -69,8 +66,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (_completion == value) return;
             var oldValue = Completion;
             SetValue(ref _completion, nameof(Completion), value);
-            var newValue = Completion;
-            OnPropertyChanged(nameof(Completion), oldValue, newValue);
+            OnPropertyChanged(nameof(Completion), oldValue, Completion);
         }
     }
 
@@ -83,8 +79,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (_release == value) return;
             var oldValue = Release;
             SetValue(ref _release, nameof(Release), value);
-            var newValue = Release;
-            OnPropertyChanged(nameof(Release), oldValue, newValue);
+            OnPropertyChanged(nameof(Release), oldValue, Release);
         }
     }
 
@@ -99,8 +94,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (_includeVariations == value) return;
             var oldValue = IncludeVariations;
             SetValue(ref _includeVariations, nameof(IncludeVariations), value);
-            var newValue = IncludeVariations;
-            OnPropertyChanged(nameof(IncludeVariations), oldValue, newValue);
+            OnPropertyChanged(nameof(IncludeVariations), oldValue, IncludeVariations);
         }
     }
 
@@ -119,8 +113,7 @@ public class JobRetentionType : Entity, IRemotable, IPersistent, ILicense<Projec
             if (_sequence == value) return;
             var oldValue = Sequence;
             SetValue(ref _sequence, nameof(Sequence), value);
-            var newValue = Sequence;
-            OnPropertyChanged(nameof(Sequence), oldValue, newValue);
+            OnPropertyChanged(nameof(Sequence), oldValue, Sequence);
         }
     }
 }
@@ -146,8 +139,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (_id == value) return;
             var oldValue = ID;
             SetValue(ref _id, nameof(ID), value);
-            var newValue = ID;
-            OnPropertyChanged(nameof(ID), oldValue, newValue);
+            OnPropertyChanged(nameof(ID), oldValue, ID);
         }
     }
     
@@ -162,8 +154,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (string.Equals(_description, value, StringComparison.Ordinal)) return;
             var oldValue = Description;
             SetValue(ref _description, nameof(Description), value);
-            var newValue = Description;
-            OnPropertyChanged(nameof(Description), oldValue, newValue);
+            OnPropertyChanged(nameof(Description), oldValue, Description);
         }
     }
     
@@ -178,8 +169,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (_rate == value) return;
             var oldValue = Rate;
             SetValue(ref _rate, nameof(Rate), value);
-            var newValue = Rate;
-            OnPropertyChanged(nameof(Rate), oldValue, newValue);
+            OnPropertyChanged(nameof(Rate), oldValue, Rate);
         }
     }
 
@@ -194,8 +184,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (_maximum == value) return;
             var oldValue = Maximum;
             SetValue(ref _maximum, nameof(Maximum), value);
-            var newValue = Maximum;
-            OnPropertyChanged(nameof(Maximum), oldValue, newValue);
+            OnPropertyChanged(nameof(Maximum), oldValue, Maximum);
         }
     }
 
@@ -210,8 +199,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (_completion == value) return;
             var oldValue = Completion;
             SetValue(ref _completion, nameof(Completion), value);
-            var newValue = Completion;
-            OnPropertyChanged(nameof(Completion), oldValue, newValue);
+            OnPropertyChanged(nameof(Completion), oldValue, Completion);
         }
     }
 
@@ -226,8 +214,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (_release == value) return;
             var oldValue = Release;
             SetValue(ref _release, nameof(Release), value);
-            var newValue = Release;
-            OnPropertyChanged(nameof(Release), oldValue, newValue);
+            OnPropertyChanged(nameof(Release), oldValue, Release);
         }
     }
     
@@ -242,8 +229,7 @@ public class JobRetentionTypeLink : EntityLink<JobRetentionType>
             if (_includeVariations == value) return;
             var oldValue = IncludeVariations;
             SetValue(ref _includeVariations, nameof(IncludeVariations), value);
-            var newValue = IncludeVariations;
-            OnPropertyChanged(nameof(IncludeVariations), oldValue, newValue);
+            OnPropertyChanged(nameof(IncludeVariations), oldValue, IncludeVariations);
         }
     }
 }

@@ -218,8 +218,7 @@ namespace Selnoto.Classes
                 var beforeLink = Employee;
                 SetValue(nameof(Employee), value);
                 var after = Employee;
-                var afterLink = Employee;
-                OnPropertyChanged(nameof(EmployeeLink), beforeLink, afterLink);
+                OnPropertyChanged(nameof(EmployeeLink), beforeLink, Employee);
                 OnPropertyChanged(nameof(Employee), before, after);
             }
         }
@@ -234,8 +233,7 @@ namespace Selnoto.Classes
                 // identical before and after values and does not store the value.
                 if (Equals(EmployeeLink, value)) return;
                 var before = EmployeeLink;
-                var after = EmployeeLink;
-                OnPropertyChanged(nameof(EmployeeLink), before, after);
+                OnPropertyChanged(nameof(EmployeeLink), before, EmployeeLink);
             }
         }
 
@@ -268,8 +266,7 @@ namespace Selnoto.Classes
                 var beforeLink = ManagerLink;
                 SetValue(nameof(Manager), value);
                 var after = Manager;
-                var afterLink = ManagerLink;
-                OnPropertyChanged(nameof(ManagerLink), beforeLink, afterLink);
+                OnPropertyChanged(nameof(ManagerLink), beforeLink, ManagerLink);
                 OnPropertyChanged(nameof(Manager), before, after);
             }
         }
@@ -284,8 +281,7 @@ namespace Selnoto.Classes
                 // before and after values.
                 if (Equals(ManagerLink, value)) return;
                 var before = ManagerLink;
-                var after = ManagerLink;
-                OnPropertyChanged(nameof(ManagerLink), before, after);
+                OnPropertyChanged(nameof(ManagerLink), before, ManagerLink);
             }
         }
 
@@ -427,8 +423,7 @@ namespace Selnoto.Classes
                 var beforeLink = ScheduleLink;
                 SetValue(nameof(Schedule), value);
                 var after = Schedule;
-                var afterLink = ScheduleLink;
-                OnPropertyChanged(nameof(ScheduleLink), beforeLink, afterLink);
+                OnPropertyChanged(nameof(ScheduleLink), beforeLink, ScheduleLink);
                 OnPropertyChanged(nameof(Schedule), before, after);
             }
         }
@@ -443,8 +438,7 @@ namespace Selnoto.Classes
                 // before and after values.
                 if (Equals(ScheduleLink, value)) return;
                 var before = ScheduleLink;
-                var after = ScheduleLink;
-                OnPropertyChanged(nameof(ScheduleLink), before, after);
+                OnPropertyChanged(nameof(ScheduleLink), before, ScheduleLink);
             }
         }
 

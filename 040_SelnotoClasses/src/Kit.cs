@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Code, value, StringComparison.Ordinal)) return;
                 var __oldvalue = Code;
                 SetValue(nameof(Code), value);
-                var __newvalue = Code;
-                OnPropertyChanged(nameof(Code), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Code), __oldvalue, Code);
             }
         }
 
@@ -37,8 +36,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Description, value, StringComparison.Ordinal)) return;
                 var __oldvalue = Description;
                 SetValue(nameof(Description), value);
-                var __newvalue = Description;
-                OnPropertyChanged(nameof(Description), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Description), __oldvalue, Description);
             }
 
         }
@@ -54,8 +52,7 @@ namespace Selnoto.Classes
                 if (Equals(Section, value)) return;
                 var __oldvalue = Section;
                 SetValue(nameof(Section), value);
-                var __newvalue = Section;
-                OnPropertyChanged(nameof(Section), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Section), __oldvalue, Section);
             }
         }
         /// <summary>
@@ -70,8 +67,7 @@ namespace Selnoto.Classes
                 if (Active == value) return;
                 var __oldvalue = Active;
                 SetValue(nameof(Active), value);
-                var __newvalue = Active;
-                OnPropertyChanged(nameof(Active), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Active), __oldvalue, Active);
             }
         }
 
@@ -98,8 +94,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Issues, value, StringComparison.Ordinal)) return;
                 var __oldvalue = Issues;
                 SetValue(nameof(Issues), value);
-                var __newvalue = Issues;
-                OnPropertyChanged(nameof(Issues), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Issues), __oldvalue, Issues);
             }
         }
 
@@ -118,8 +113,7 @@ namespace Selnoto.Classes
                 if (Equals(Problem, value)) return;
                 var __oldvalue = Problem;
                 SetValue(nameof(Problem), value);
-                var __newvalue = Problem;
-                OnPropertyChanged(nameof(Problem), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Problem), __oldvalue, Problem);
             }
         }
 

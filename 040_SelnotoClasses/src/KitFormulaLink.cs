@@ -19,8 +19,7 @@ namespace Selnoto.Classes
                     return;
                 var __oldvalue = ID;
                 SetValue(nameof(ID), value);
-                var __newvalue = ID;
-                OnPropertyChanged(nameof(ID), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(ID), __oldvalue, ID);
             }
         }
 
@@ -36,8 +35,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Code, value, StringComparison.Ordinal)) return;
                 var __oldvalue = Code;
                 SetValue(nameof(Code), value);
-                var __newvalue = Code;
-                OnPropertyChanged(nameof(Code), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Code), __oldvalue, Code);
             }
         }
 
@@ -53,8 +51,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Description, value, StringComparison.Ordinal)) return;
                 var __oldvalue = Description;
                 SetValue(nameof(Description), value);
-                var __newvalue = Description;
-                OnPropertyChanged(nameof(Description), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Description), __oldvalue, Description);
             }
         }
     }

@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                 if (Equals(Kit, value)) return;
                 var __oldvalue = Kit;
                 SetValue(nameof(Kit), value);
-                var __newvalue = Kit;
-                OnPropertyChanged(nameof(Kit), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Kit), __oldvalue, Kit);
             }
         }
 
@@ -37,8 +36,7 @@ namespace Selnoto.Classes
                 if (Equals(Activity, value)) return;
                 var __oldvalue = Activity;
                 SetValue(nameof(Activity), value);
-                var __newvalue = Activity;
-                OnPropertyChanged(nameof(Activity), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Activity), __oldvalue, Activity);
             }
         }
 
@@ -54,8 +52,7 @@ namespace Selnoto.Classes
                 if (Equals(Duration, value)) return;
                 var __oldvalue = Duration;
                 SetValue(nameof(Duration), value);
-                var __newvalue = Duration;
-                OnPropertyChanged(nameof(Duration), __oldvalue, __newvalue);
+                OnPropertyChanged(nameof(Duration), __oldvalue, Duration);
             }
         }
 

@@ -41,10 +41,8 @@ namespace Selnoto.Classes
                     var x = Employee;
                     var x2 = EmployeeLink;
                     SetValue(ref FEmployee, value);
-                    var y2 = EmployeeLink;
-                    this.OnPropertyChanged(nameof(EmployeeLink), x2, y2);
-                    var y = Employee;
-                    this.OnPropertyChanged(nameof(Employee), x, y);
+                    this.OnPropertyChanged(nameof(EmployeeLink), x2, EmployeeLink);
+                    this.OnPropertyChanged(nameof(Employee), x, Employee);
                 }
             }
         }
@@ -66,8 +64,7 @@ namespace Selnoto.Classes
                     return;
 
                 var x = EmployeeLink;
-                var y = EmployeeLink;
-                this.OnPropertyChanged(nameof(EmployeeLink), x, y);
+                this.OnPropertyChanged(nameof(EmployeeLink), x, EmployeeLink);
             }
         }
     }

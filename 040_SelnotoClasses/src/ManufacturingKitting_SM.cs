@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Name;
                     SetValue(ref fItemNo, "Name", value);
-                    var _newValue = Name;
-                    OnPropertyChanged("Name", _oldValue, _newValue);
+                    OnPropertyChanged("Name", _oldValue, Name);
                 }
             }
         }
@@ -42,8 +41,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Archived;
                     SetValue(ref fArchived, "Archived", value);
-                    var _newValue = Archived;
-                    OnPropertyChanged("Archived", _oldValue, _newValue);
+                    OnPropertyChanged("Archived", _oldValue, Archived);
                 }
             }
         }
@@ -77,8 +75,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = ID;
                     SetValue(ref fStagingMaterialListGuid, "ID", value);
-                    var _newValue = ID;
-                    OnPropertyChanged("ID", _oldValue, _newValue);
+                    OnPropertyChanged("ID", _oldValue, ID);
 
                 }
             }
@@ -98,8 +95,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Name;
                     SetValue(ref fItemNo, "Name", value);
-                    var _newValue = Name;
-                    OnPropertyChanged("Name", _oldValue, _newValue);
+                    OnPropertyChanged("Name", _oldValue, Name);
                 }
             }
         }
@@ -131,8 +127,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Title;
                     SetValue(ref fTitle, "Title", value);
-                    var _newValue = Title;
-                    OnPropertyChanged("Title", _oldValue, _newValue);
+                    OnPropertyChanged("Title", _oldValue, Title);
                 }
             }
         }
@@ -171,8 +166,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Job;
                 SetValue(ref fJob, "Job", value);
-                var _newValue = Job;
-                OnPropertyChanged("Job", _oldValue, _newValue);
+                OnPropertyChanged("Job", _oldValue, Job);
             }
         }
 
@@ -187,8 +181,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = ITP;
                 SetValue(ref fITP, "ITP", value);
-                var _newValue = ITP;
-                OnPropertyChanged("ITP", _oldValue, _newValue);
+                OnPropertyChanged("ITP", _oldValue, ITP);
             }
         }
 
@@ -206,8 +199,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = StagingSetout;
                 SetValue(ref fStagingSetout, "StagingSetout", value);
-                var _newValue = StagingSetout;
-                OnPropertyChanged("StagingSetout", _oldValue, _newValue);
+                OnPropertyChanged("StagingSetout", _oldValue, StagingSetout);
             }
         }
 
@@ -221,8 +213,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Watermark;
                 SetValue(ref fWatermark, "Watermark", value);
-                var _newValue = Watermark;
-                OnPropertyChanged("Watermark", _oldValue, _newValue);
+                OnPropertyChanged("Watermark", _oldValue, Watermark);
             }
         }
 
@@ -237,8 +228,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Location;
                 SetValue(ref fLocation, "Location", value);
-                var _newValue = Location;
-                OnPropertyChanged("Location", _oldValue, _newValue);
+                OnPropertyChanged("Location", _oldValue, Location);
             }
         }
 
@@ -252,8 +242,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Quantity;
                     SetValue(ref fQuantity, "Quantity", value);
-                    var _newValue = Quantity;
-                    OnPropertyChanged("Quantity", _oldValue, _newValue);
+                    OnPropertyChanged("Quantity", _oldValue, Quantity);
                 }
             }
         }
@@ -268,8 +257,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = BarcodeQuantity;
                     SetValue(ref fBarcodeQuantity, "BarcodeQuantity", value);
-                    var _newValue = BarcodeQuantity;
-                    OnPropertyChanged("BarcodeQuantity", _oldValue, _newValue);
+                    OnPropertyChanged("BarcodeQuantity", _oldValue, BarcodeQuantity);
                 }
             }
         }
@@ -284,8 +272,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Group;
                 SetValue(ref fGroup, "Group", value);
-                var _newValue = Group;
-                OnPropertyChanged("Group", _oldValue, _newValue);
+                OnPropertyChanged("Group", _oldValue, Group);
             }
         }
 
@@ -299,8 +286,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Template;
                 SetValue(ref fTemplate, "Template", value);
-                var _newValue = Template;
-                OnPropertyChanged("Template", _oldValue, _newValue);
+                OnPropertyChanged("Template", _oldValue, Template);
             }
         }
 
@@ -319,8 +305,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = ManufacturingPacket;
                 SetValue(ref fManufacturingPacket, "ManufacturingPacket", value);
-                var _newValue = ManufacturingPacket;
-                OnPropertyChanged("ManufacturingPacket", _oldValue, _newValue);
+                OnPropertyChanged("ManufacturingPacket", _oldValue, ManufacturingPacket);
             }
         }
 
@@ -354,8 +339,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Packet;
                 SetValue(ref fPacket, "Packet", value);
-                var _newValue = Packet;
-                OnPropertyChanged("Packet", _oldValue, _newValue);
+                OnPropertyChanged("Packet", _oldValue, Packet);
             }
         }
 
@@ -370,8 +354,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Description;
                 SetValue(ref fDescription, "Description", value);
-                var _newValue = Description;
-                OnPropertyChanged("Description", _oldValue, _newValue);
+                OnPropertyChanged("Description", _oldValue, Description);
             }
         }
 
@@ -387,8 +370,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Product;
                 SetValue(ref fProduct, "Product", value);
-                var _newValue = Product;
-                OnPropertyChanged("Product", _oldValue, _newValue);
+                OnPropertyChanged("Product", _oldValue, Product);
             }
         }
 
@@ -403,8 +385,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Quantity;
                 SetValue(ref fQuantity, "Quantity", value);
-                var _newValue = Quantity;
-                OnPropertyChanged("Quantity", _oldValue, _newValue);
+                OnPropertyChanged("Quantity", _oldValue, Quantity);
 
             }
         }
@@ -420,8 +401,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = Dimensions;
                 SetValue(ref fDimensions, "Dimensions", value);
-                var _NewValue = Dimensions;
-                OnPropertyChanged("Dimensions", _OldValue, _NewValue);
+                OnPropertyChanged("Dimensions", _OldValue, Dimensions);
             }
         }
 
@@ -486,8 +466,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = ID;
                     SetValue(ref fStagingManufacturingPacketComponentGuid, "ID", value);
-                    var _newValue = ID;
-                    OnPropertyChanged("ID", _oldValue, _newValue);
+                    OnPropertyChanged("ID", _oldValue, ID);
                 }
             }
         }
@@ -506,8 +485,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = ID;
                     SetValue(ref fStagingManufacturingPacketGuid, "ID", value);
-                    var _newValue = ID;
-                    OnPropertyChanged("ID", _oldValue, _newValue);
+                    OnPropertyChanged("ID", _oldValue, ID);
 
                 }
             }
@@ -524,8 +502,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Title;
                     SetValue(ref fTitle, "Title", value);
-                    var _newValue = Title;
-                    OnPropertyChanged("Title", _oldValue, _newValue);
+                    OnPropertyChanged("Title", _oldValue, Title);
                 }
             }
         }
@@ -541,8 +518,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Serial;
                     SetValue(ref fSerial, "Serial", value);
-                    var _newValue = Serial;
-                    OnPropertyChanged("Serial", _oldValue, _newValue);
+                    OnPropertyChanged("Serial", _oldValue, Serial);
                 }
             }
         }
@@ -556,8 +532,7 @@ namespace Selnoto.Classes
                     return;
                 var _oldValue = Job;
                 SetValue(ref fJob, "Job", value);
-                var _newValue = Job;
-                OnPropertyChanged("Job", _oldValue, _newValue);
+                OnPropertyChanged("Job", _oldValue, Job);
             }
         }
 
@@ -572,8 +547,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Quantity;
                     SetValue(ref fQuantity, "Quantity", value);
-                    var _newValue = Quantity;
-                    OnPropertyChanged("Quantity", _oldValue, _newValue);
+                    OnPropertyChanged("Quantity", _oldValue, Quantity);
                 }
             }
         }
@@ -599,8 +573,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = Packet;
                 SetValue(ref fPacket, "Packet", value);
-                var _NewValue = Packet;
-                OnPropertyChanged("Packet", _OldValue, _NewValue);
+                OnPropertyChanged("Packet", _OldValue, Packet);
 
             }
         }
@@ -617,8 +590,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = Section;
                 SetValue(ref fSection, "Section", value);
-                var _NewValue = Section;
-                OnPropertyChanged("Section", _OldValue, _NewValue);
+                OnPropertyChanged("Section", _OldValue, Section);
             }
         }
         private TimeSpan fTime;
@@ -633,8 +605,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = Time;
                 SetValue(ref fTime, "Time", value);
-                var _NewValue = Time;
-                OnPropertyChanged("Time", _OldValue, _NewValue);
+                OnPropertyChanged("Time", _OldValue, Time);
             }
         }
 
@@ -650,8 +621,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = SequenceType;
                 SetValue(ref fSequenceType, "SequenceType", value);
-                var _NewValue = SequenceType;
-                OnPropertyChanged("SequenceType", _OldValue, _NewValue);
+                OnPropertyChanged("SequenceType", _OldValue, SequenceType);
 
             }
         }
@@ -671,8 +641,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = Sequence;
                 SetValue(ref fSequence, "Sequence", value);
-                var _NewValue = Sequence;
-                OnPropertyChanged("Sequence", _OldValue, _NewValue);
+                OnPropertyChanged("Sequence", _OldValue, Sequence);
             }
         }
 
@@ -691,8 +660,7 @@ namespace Selnoto.Classes
                     return;
                 var _OldValue = QualityChecks;
                 SetValue(ref fQualityChecks, "QualityChecks", value);
-                var _NewValue = QualityChecks;
-                OnPropertyChanged("QualityChecks", _OldValue, _NewValue);
+                OnPropertyChanged("QualityChecks", _OldValue, QualityChecks);
             }
         }
 

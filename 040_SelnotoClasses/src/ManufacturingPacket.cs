@@ -66,8 +66,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Title;
             SetValue(ref _title, value);
-            var newvalue = Title;
-            OnPropertyChanged(nameof(Title), old, newvalue);
+            OnPropertyChanged(nameof(Title), old, Title);
         }
     }
     
@@ -82,8 +81,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Serial;
             SetValue(ref _serial, value);
-            var newvalue = Serial;
-            OnPropertyChanged(nameof(Serial), old, newvalue);
+            OnPropertyChanged(nameof(Serial), old, Serial);
         }
     }
 
@@ -104,10 +102,8 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             // Bindings on the old name then still update.
             var oldlink = SetoutLink;
             SetValue(ref _setout, value);
-            var newlink = SetoutLink;
-            OnPropertyChanged(nameof(SetoutLink), oldlink, newlink);
-            var newvalue = Setout;
-            OnPropertyChanged(nameof(Setout), old, newvalue);
+            OnPropertyChanged(nameof(SetoutLink), oldlink, SetoutLink);
+            OnPropertyChanged(nameof(Setout), old, Setout);
         }
     }
 
@@ -121,8 +117,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             if (Equals(SetoutLink, value))
                 return;
             var old = SetoutLink;
-            var newvalue = SetoutLink;
-            OnPropertyChanged(nameof(SetoutLink), old, newvalue);
+            OnPropertyChanged(nameof(SetoutLink), old, SetoutLink);
         }
     }
 
@@ -137,8 +132,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = ITP;
             SetValue(ref _itp, value);
-            var newvalue = ITP;
-            OnPropertyChanged(nameof(ITP), old, newvalue);
+            OnPropertyChanged(nameof(ITP), old, ITP);
         }
     }
 
@@ -153,8 +147,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Location;
             SetValue(ref _location, value);
-            var newvalue = Location;
-            OnPropertyChanged(nameof(Location), old, newvalue);
+            OnPropertyChanged(nameof(Location), old, Location);
         }
     }
     
@@ -169,8 +162,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Quantity;
             SetValue(ref _quantity, value);
-            var newvalue = Quantity;
-            OnPropertyChanged(nameof(Quantity), old, newvalue);
+            OnPropertyChanged(nameof(Quantity), old, Quantity);
         }
     }
     
@@ -185,8 +177,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = BarcodeQty;
             SetValue(ref _barcodeQty, value);
-            var newvalue = BarcodeQty;
-            OnPropertyChanged(nameof(BarcodeQty), old, newvalue);
+            OnPropertyChanged(nameof(BarcodeQty), old, BarcodeQty);
         }
     }
     
@@ -205,8 +196,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = DueDate;
             SetValue(ref _dueDate, value);
-            var newvalue = DueDate;
-            OnPropertyChanged(nameof(DueDate), old, newvalue);
+            OnPropertyChanged(nameof(DueDate), old, DueDate);
         }
     }
 
@@ -221,8 +211,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Drawing;
             SetValue(ref _drawing, value);
-            var newvalue = Drawing;
-            OnPropertyChanged(nameof(Drawing), old, newvalue);
+            OnPropertyChanged(nameof(Drawing), old, Drawing);
         }
     }
     
@@ -237,8 +226,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = WaterMark;
             SetValue(ref _watermark, value);
-            var newvalue = WaterMark;
-            OnPropertyChanged(nameof(WaterMark), old, newvalue);
+            OnPropertyChanged(nameof(WaterMark), old, WaterMark);
         }
     }
     
@@ -252,8 +240,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Height;
             SetValue(ref _height, value);
-            var newvalue = Height;
-            OnPropertyChanged(nameof(Height), old, newvalue);
+            OnPropertyChanged(nameof(Height), old, Height);
         }
     }
 
@@ -267,8 +254,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Width;
             SetValue(ref _width, value);
-            var newvalue = Width;
-            OnPropertyChanged(nameof(Width), old, newvalue);
+            OnPropertyChanged(nameof(Width), old, Width);
         }
     }
     
@@ -282,8 +268,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Length;
             SetValue(ref _length, value);
-            var newvalue = Length;
-            OnPropertyChanged(nameof(Length), old, newvalue);
+            OnPropertyChanged(nameof(Length), old, Length);
         }
     }
     
@@ -298,8 +283,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Approved;
             SetValue(ref _approved, value);
-            var newvalue = Approved;
-            OnPropertyChanged(nameof(Approved), old, newvalue);
+            OnPropertyChanged(nameof(Approved), old, Approved);
         }
     }
 
@@ -313,8 +297,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = TemplateGroup;
             SetValue(ref _templateGroup, value);
-            var newvalue = TemplateGroup;
-            OnPropertyChanged(nameof(TemplateGroup), old, newvalue);
+            OnPropertyChanged(nameof(TemplateGroup), old, TemplateGroup);
         }
     }
 
@@ -331,10 +314,8 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             // both names.
             var oldlink = ManufacturingTemplateLink;
             SetValue(ref _manufacturingTemplate, value);
-            var newlink = ManufacturingTemplateLink;
-            OnPropertyChanged(nameof(ManufacturingTemplateLink), oldlink, newlink);
-            var newvalue = ManufacturingTemplate;
-            OnPropertyChanged(nameof(ManufacturingTemplate), old, newvalue);
+            OnPropertyChanged(nameof(ManufacturingTemplateLink), oldlink, ManufacturingTemplateLink);
+            OnPropertyChanged(nameof(ManufacturingTemplate), old, ManufacturingTemplate);
         }
     }
 
@@ -348,8 +329,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             if (Equals(ManufacturingTemplateLink, value))
                 return;
             var old = ManufacturingTemplateLink;
-            var newvalue = ManufacturingTemplateLink;
-            OnPropertyChanged(nameof(ManufacturingTemplateLink), old, newvalue);
+            OnPropertyChanged(nameof(ManufacturingTemplateLink), old, ManufacturingTemplateLink);
         }
     }
 
@@ -364,8 +344,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Issued;
             SetValue(ref _issued, value);
-            var newvalue = Issued;
-            OnPropertyChanged(nameof(Issued), old, newvalue);
+            OnPropertyChanged(nameof(Issued), old, Issued);
         }
     }
 
@@ -380,8 +359,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Priority;
             SetValue(ref _priority, value);
-            var newvalue = Priority;
-            OnPropertyChanged(nameof(Priority), old, newvalue);
+            OnPropertyChanged(nameof(Priority), old, Priority);
         }
     }
 
@@ -396,8 +374,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Distributed;
             SetValue(ref _distributed, value);
-            var newvalue = Distributed;
-            OnPropertyChanged(nameof(Distributed), old, newvalue);
+            OnPropertyChanged(nameof(Distributed), old, Distributed);
         }
     }
 
@@ -412,8 +389,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Trolleys;
             SetValue(ref _trolleys, value);
-            var newvalue = Trolleys;
-            OnPropertyChanged(nameof(Trolleys), old, newvalue);
+            OnPropertyChanged(nameof(Trolleys), old, Trolleys);
         }
     }
     
@@ -428,8 +404,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = BarcodePrinted;
             SetValue(ref _barcodePrinted, value);
-            var newvalue = BarcodePrinted;
-            OnPropertyChanged(nameof(BarcodePrinted), old, newvalue);
+            OnPropertyChanged(nameof(BarcodePrinted), old, BarcodePrinted);
         }
     }
 
@@ -445,8 +420,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Completed;
             SetValue(ref _completed, value);
-            var newvalue = Completed;
-            OnPropertyChanged(nameof(Completed), old, newvalue);
+            OnPropertyChanged(nameof(Completed), old, Completed);
         }
     }
 
@@ -462,8 +436,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Archived;
             SetValue(ref _archived, value);
-            var newvalue = Archived;
-            OnPropertyChanged(nameof(Archived), old, newvalue);
+            OnPropertyChanged(nameof(Archived), old, Archived);
         }
     }
 
@@ -485,8 +458,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Issues;
             SetValue(ref _issues, value);
-            var newvalue = Issues;
-            OnPropertyChanged(nameof(Issues), old, newvalue);
+            OnPropertyChanged(nameof(Issues), old, Issues);
         }
     }
 
@@ -500,8 +472,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Problem;
             SetValue(ref _problem, value);
-            var newvalue = Problem;
-            OnPropertyChanged(nameof(Problem), old, newvalue);
+            OnPropertyChanged(nameof(Problem), old, Problem);
         }
     }
 
@@ -517,8 +488,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = OnHold;
             SetValue(ref _onHold, value);
-            var newvalue = OnHold;
-            OnPropertyChanged(nameof(OnHold), old, newvalue);
+            OnPropertyChanged(nameof(OnHold), old, OnHold);
         }
     }
 
@@ -717,8 +687,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Area;
             SetValue(ref _area, value);
-            var newvalue = Area;
-            OnPropertyChanged(nameof(Area), old, newvalue);
+            OnPropertyChanged(nameof(Area), old, Area);
         }
     }
 
@@ -733,8 +702,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Volume;
             SetValue(ref _volume, value);
-            var newvalue = Volume;
-            OnPropertyChanged(nameof(Volume), old, newvalue);
+            OnPropertyChanged(nameof(Volume), old, Volume);
         }
     }
 
@@ -749,8 +717,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Time;
             SetValue(ref _time, value);
-            var newvalue = Time;
-            OnPropertyChanged(nameof(Time), old, newvalue);
+            OnPropertyChanged(nameof(Time), old, Time);
         }
     }
 
@@ -765,8 +732,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = TimeRemaining;
             SetValue(ref _timeRemaining, value);
-            var newvalue = TimeRemaining;
-            OnPropertyChanged(nameof(TimeRemaining), old, newvalue);
+            OnPropertyChanged(nameof(TimeRemaining), old, TimeRemaining);
         }
     }
 
@@ -781,8 +747,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = ActualTime;
             SetValue(ref _actualTime, value);
-            var newvalue = ActualTime;
-            OnPropertyChanged(nameof(ActualTime), old, newvalue);
+            OnPropertyChanged(nameof(ActualTime), old, ActualTime);
         }
     }
 
@@ -800,10 +765,8 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             // StageLink mirrors Stage, so listeners on the obsolete name are notified as well.
             var oldlink = StageLink;
             SetValue(ref _stage, value);
-            var newlink = StageLink;
-            OnPropertyChanged(nameof(StageLink), oldlink, newlink);
-            var newvalue = Stage;
-            OnPropertyChanged(nameof(Stage), old, newvalue);
+            OnPropertyChanged(nameof(StageLink), oldlink, StageLink);
+            OnPropertyChanged(nameof(Stage), old, Stage);
         }
     }
 
@@ -817,8 +780,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             if (Equals(StageLink, value))
                 return;
             var old = StageLink;
-            var newvalue = StageLink;
-            OnPropertyChanged(nameof(StageLink), old, newvalue);
+            OnPropertyChanged(nameof(StageLink), old, StageLink);
         }
     }
 
@@ -848,8 +810,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = QAForm;
             SetValue(ref _qaForm, value);
-            var newvalue = QAForm;
-            OnPropertyChanged(nameof(QAForm), old, newvalue);
+            OnPropertyChanged(nameof(QAForm), old, QAForm);
         }
     }
 
@@ -864,8 +825,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = JobStage;
             SetValue(ref _jobstage, value);
-            var newvalue = JobStage;
-            OnPropertyChanged(nameof(JobStage), old, newvalue);
+            OnPropertyChanged(nameof(JobStage), old, JobStage);
         }
     }
 
@@ -894,8 +854,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = OrderItem;
             SetValue(ref _orderItem, value);
-            var newvalue = OrderItem;
-            OnPropertyChanged(nameof(OrderItem), old, newvalue);
+            OnPropertyChanged(nameof(OrderItem), old, OrderItem);
         }
     }
 
@@ -909,8 +868,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = EstimatedDate;
             SetValue(ref _estimatedDate, value);
-            var newvalue = EstimatedDate;
-            OnPropertyChanged(nameof(EstimatedDate), old, newvalue);
+            OnPropertyChanged(nameof(EstimatedDate), old, EstimatedDate);
         }
     }
 
@@ -927,8 +885,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Code;
             SetValue(ref _code, value);
-            var newvalue = Code;
-            OnPropertyChanged(nameof(Code), old, newvalue);
+            OnPropertyChanged(nameof(Code), old, Code);
         }
     }
 
@@ -943,8 +900,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Group;
             SetValue(ref _group, value);
-            var newvalue = Group;
-            OnPropertyChanged(nameof(Group), old, newvalue);
+            OnPropertyChanged(nameof(Group), old, Group);
         }
     }
 
@@ -963,10 +919,8 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             // well.
             var oldType = BarcodeType;
             SetValue(ref _groupedBarcode, value);
-            var newType = BarcodeType;
-            OnPropertyChanged(nameof(BarcodeType), oldType, newType);
-            var newvalue = GroupedBarcode;
-            OnPropertyChanged(nameof(GroupedBarcode), old, newvalue);
+            OnPropertyChanged(nameof(BarcodeType), oldType, BarcodeType);
+            OnPropertyChanged(nameof(GroupedBarcode), old, GroupedBarcode);
         }
     }
     
@@ -989,8 +943,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
             // The value is assigned to the field directly, without SetValue, unlike the other
             // properties.
             _barcodetype = value;
-            var newvalue = BarcodeType;
-            OnPropertyChanged(nameof(BarcodeType), old, newvalue);
+            OnPropertyChanged(nameof(BarcodeType), old, BarcodeType);
         }
     }
     
@@ -1005,8 +958,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Reference;
             SetValue(ref _reference, value);
-            var newvalue = Reference;
-            OnPropertyChanged(nameof(Reference), old, newvalue);
+            OnPropertyChanged(nameof(Reference), old, Reference);
         }
     }
     
@@ -1021,8 +973,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Description;
             SetValue(ref _description, value);
-            var newvalue = Description;
-            OnPropertyChanged(nameof(Description), old, newvalue);
+            OnPropertyChanged(nameof(Description), old, Description);
         }
     }
     
@@ -1037,8 +988,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = ManufacturingItemID;
             SetValue(ref _manufacturingItemID, value);
-            var newvalue = ManufacturingItemID;
-            OnPropertyChanged(nameof(ManufacturingItemID), old, newvalue);
+            OnPropertyChanged(nameof(ManufacturingItemID), old, ManufacturingItemID);
         }
     }
 
@@ -1053,8 +1003,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = Template;
             SetValue(ref _template, value);
-            var newvalue = Template;
-            OnPropertyChanged(nameof(Template), old, newvalue);
+            OnPropertyChanged(nameof(Template), old, Template);
         }
     }
     
@@ -1070,8 +1019,7 @@ public class ManufacturingPacket : Entity, IPersistent, IRemotable, IOneToMany<S
                 return;
             var old = JobLink;
             SetValue(ref _joblink, value);
-            var newvalue = JobLink;
-            OnPropertyChanged(nameof(JobLink), old, newvalue);
+            OnPropertyChanged(nameof(JobLink), old, JobLink);
         }
     }
     #endregion

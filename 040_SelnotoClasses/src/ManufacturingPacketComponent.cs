@@ -159,8 +159,7 @@ namespace Selnoto.Classes
                 if (Equals(_packet, value)) return;
                 var before = Packet;
                 SetValue(typeof(ManufacturingPacketLink), ref _packet, nameof(Packet), value);
-                var after = Packet;
-                OnPropertyChanged(nameof(Packet), before, after);
+                OnPropertyChanged(nameof(Packet), before, Packet);
             }
         }
 
@@ -177,8 +176,7 @@ namespace Selnoto.Classes
                 if (Equals(_setout, value)) return;
                 var before = Setout;
                 SetValue(typeof(SetoutLink), ref _setout, nameof(Setout), value);
-                var after = Setout;
-                OnPropertyChanged(nameof(Setout), before, after);
+                OnPropertyChanged(nameof(Setout), before, Setout);
             }
         }
         
@@ -195,8 +193,7 @@ namespace Selnoto.Classes
                 if (Equals(_product, value)) return;
                 var before = Product;
                 SetValue(typeof(ProductLink), ref _product, nameof(Product), value);
-                var after = Product;
-                OnPropertyChanged(nameof(Product), before, after);
+                OnPropertyChanged(nameof(Product), before, Product);
             }
         }
 
@@ -215,8 +212,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 var before = Description;
                 SetValue(typeof(string), ref _description, nameof(Description), value);
-                var after = Description;
-                OnPropertyChanged(nameof(Description), before, after);
+                OnPropertyChanged(nameof(Description), before, Description);
             }
         }
         
@@ -233,8 +229,7 @@ namespace Selnoto.Classes
                 if (Equals(_dimensions, value)) return;
                 var before = Dimensions;
                 SetValue(typeof(ProductDimensions), ref _dimensions, nameof(Dimensions), value);
-                var after = Dimensions;
-                OnPropertyChanged(nameof(Dimensions), before, after);
+                OnPropertyChanged(nameof(Dimensions), before, Dimensions);
             }
         }
 
@@ -252,8 +247,7 @@ namespace Selnoto.Classes
                 if (_quantity == value) return;
                 var before = Quantity;
                 SetValue(typeof(int), ref _quantity, nameof(Quantity), value);
-                var after = Quantity;
-                OnPropertyChanged(nameof(Quantity), before, after);
+                OnPropertyChanged(nameof(Quantity), before, Quantity);
             }
         }
 
@@ -271,8 +265,7 @@ namespace Selnoto.Classes
                 if (_consumed == value) return;
                 var before = Consumed;
                 SetValue(typeof(int), ref _consumed, nameof(Consumed), value);
-                var after = Consumed;
-                OnPropertyChanged(nameof(Consumed), before, after);
+                OnPropertyChanged(nameof(Consumed), before, Consumed);
             }
         }
         
@@ -288,8 +281,7 @@ namespace Selnoto.Classes
                 if (Equals(_pickingList, value)) return;
                 var before = PickingList;
                 SetValue(typeof(PickingListLink), ref _pickingList, nameof(PickingList), value);
-                var after = PickingList;
-                OnPropertyChanged(nameof(PickingList), before, after);
+                OnPropertyChanged(nameof(PickingList), before, PickingList);
             }
         }
         
@@ -306,8 +298,7 @@ namespace Selnoto.Classes
                 if (Equals(_requisition, value)) return;
                 var before = Requisition;
                 SetValue(typeof(RequisitionLink), ref _requisition, nameof(Requisition), value);
-                var after = Requisition;
-                OnPropertyChanged(nameof(Requisition), before, after);
+                OnPropertyChanged(nameof(Requisition), before, Requisition);
             }
         }
         
@@ -323,8 +314,7 @@ namespace Selnoto.Classes
                 if (_sequence == value) return;
                 var before = Sequence;
                 SetValue(typeof(long), ref _sequence, nameof(Sequence), value);
-                var after = Sequence;
-                OnPropertyChanged(nameof(Sequence), before, after);
+                OnPropertyChanged(nameof(Sequence), before, Sequence);
             }
         }
     }

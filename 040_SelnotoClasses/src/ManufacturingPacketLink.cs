@@ -47,8 +47,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             // GetValue returned before the write rather than the raw field.
             var oldValue = ID;
             SetValue(ref _id, nameof(ID), value);
-            var newValue = ID;
-            OnPropertyChanged(nameof(ID), oldValue, newValue);
+            OnPropertyChanged(nameof(ID), oldValue, ID);
         }
     }
 
@@ -67,8 +66,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (string.Equals(_title, value, StringComparison.Ordinal)) return;
             var oldValue = Title;
             SetValue(ref _title, nameof(Title), value);
-            var newValue = Title;
-            OnPropertyChanged(nameof(Title), oldValue, newValue);
+            OnPropertyChanged(nameof(Title), oldValue, Title);
         }
     }
 
@@ -81,8 +79,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (string.Equals(_serial, value, StringComparison.Ordinal)) return;
             var oldValue = Serial;
             SetValue(ref _serial, nameof(Serial), value);
-            var newValue = Serial;
-            OnPropertyChanged(nameof(Serial), oldValue, newValue);
+            OnPropertyChanged(nameof(Serial), oldValue, Serial);
         }
     }
 
@@ -97,8 +94,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (DateTime.Equals(_estimatedDate, value)) return;
             var oldValue = EstimatedDate;
             SetValue(ref _estimatedDate, nameof(EstimatedDate), value);
-            var newValue = EstimatedDate;
-            OnPropertyChanged(nameof(EstimatedDate), oldValue, newValue);
+            OnPropertyChanged(nameof(EstimatedDate), oldValue, EstimatedDate);
         }
     }
 
@@ -111,8 +107,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (DateTime.Equals(_completed, value)) return;
             var oldValue = Completed;
             SetValue(ref _completed, nameof(Completed), value);
-            var newValue = Completed;
-            OnPropertyChanged(nameof(Completed), oldValue, newValue);
+            OnPropertyChanged(nameof(Completed), oldValue, Completed);
         }
     }
 
@@ -125,8 +120,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_quantity == value) return;
             var oldValue = Quantity;
             SetValue(ref _quantity, nameof(Quantity), value);
-            var newValue = Quantity;
-            OnPropertyChanged(nameof(Quantity), oldValue, newValue);
+            OnPropertyChanged(nameof(Quantity), oldValue, Quantity);
         }
     }
 
@@ -139,8 +133,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (string.Equals(_waterMark, value, StringComparison.Ordinal)) return;
             var oldValue = WaterMark;
             SetValue(ref _waterMark, nameof(WaterMark), value);
-            var newValue = WaterMark;
-            OnPropertyChanged(nameof(WaterMark), oldValue, newValue);
+            OnPropertyChanged(nameof(WaterMark), oldValue, WaterMark);
         }
     }
 
@@ -158,10 +151,8 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             // captured around the write and its change is raised before the one for Setout.
             var oldValueLink = SetoutLink;
             SetValue(ref _setout, nameof(Setout), value);
-            var newValueLink = SetoutLink;
-            OnPropertyChanged(nameof(SetoutLink), oldValueLink, newValueLink);
-            var newValue = Setout;
-            OnPropertyChanged(nameof(Setout), oldValue, newValue);
+            OnPropertyChanged(nameof(SetoutLink), oldValueLink, SetoutLink);
+            OnPropertyChanged(nameof(Setout), oldValue, Setout);
         }
     }
 
@@ -196,10 +187,8 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             // first, then ManufacturingTemplate itself.
             var oldValueLink = ManufacturingTemplateLink;
             SetValue(ref _manufacturingTemplate, nameof(ManufacturingTemplate), value);
-            var newValueLink = ManufacturingTemplateLink;
-            OnPropertyChanged(nameof(ManufacturingTemplateLink), oldValueLink, newValueLink);
-            var newValue = ManufacturingTemplate;
-            OnPropertyChanged(nameof(ManufacturingTemplate), oldValue, newValue);
+            OnPropertyChanged(nameof(ManufacturingTemplateLink), oldValueLink, ManufacturingTemplateLink);
+            OnPropertyChanged(nameof(ManufacturingTemplate), oldValue, ManufacturingTemplate);
         }
     }
 
@@ -228,8 +217,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (Equals(_drawing, value)) return;
             var oldValue = Drawing;
             SetValue(ref _drawing, nameof(Drawing), value);
-            var newValue = Drawing;
-            OnPropertyChanged(nameof(Drawing), oldValue, newValue);
+            OnPropertyChanged(nameof(Drawing), oldValue, Drawing);
         }
     }
 
@@ -245,10 +233,8 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             // itself.
             var oldValueLink = StageLink;
             SetValue(ref _stage, nameof(Stage), value);
-            var newValueLink = StageLink;
-            OnPropertyChanged(nameof(StageLink), oldValueLink, newValueLink);
-            var newValue = Stage;
-            OnPropertyChanged(nameof(Stage), oldValue, newValue);
+            OnPropertyChanged(nameof(StageLink), oldValueLink, StageLink);
+            OnPropertyChanged(nameof(Stage), oldValue, Stage);
         }
     }
 
@@ -277,8 +263,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_distributed == value) return;
             var oldValue = Distributed;
             SetValue(ref _distributed, nameof(Distributed), value);
-            var newValue = Distributed;
-            OnPropertyChanged(nameof(Distributed), oldValue, newValue);
+            OnPropertyChanged(nameof(Distributed), oldValue, Distributed);
         }
     }
 
@@ -293,8 +278,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_height == value) return;
             var oldValue = Height;
             SetValue(ref _height, nameof(Height), value);
-            var newValue = Height;
-            OnPropertyChanged(nameof(Height), oldValue, newValue);
+            OnPropertyChanged(nameof(Height), oldValue, Height);
         }
     }
 
@@ -307,8 +291,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_width == value) return;
             var oldValue = Width;
             SetValue(ref _width, nameof(Width), value);
-            var newValue = Width;
-            OnPropertyChanged(nameof(Width), oldValue, newValue);
+            OnPropertyChanged(nameof(Width), oldValue, Width);
         }
     }
 
@@ -321,8 +304,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_length == value) return;
             var oldValue = Length;
             SetValue(ref _length, nameof(Length), value);
-            var newValue = Length;
-            OnPropertyChanged(nameof(Length), oldValue, newValue);
+            OnPropertyChanged(nameof(Length), oldValue, Length);
         }
     }
 
@@ -335,8 +317,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_area == value) return;
             var oldValue = Area;
             SetValue(ref _area, nameof(Area), value);
-            var newValue = Area;
-            OnPropertyChanged(nameof(Area), oldValue, newValue);
+            OnPropertyChanged(nameof(Area), oldValue, Area);
         }
     }
 
@@ -349,8 +330,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (_volume == value) return;
             var oldValue = Volume;
             SetValue(ref _volume, nameof(Volume), value);
-            var newValue = Volume;
-            OnPropertyChanged(nameof(Volume), oldValue, newValue);
+            OnPropertyChanged(nameof(Volume), oldValue, Volume);
         }
     }
 
@@ -366,8 +346,7 @@ public class ManufacturingPacketLink : EntityLink<ManufacturingPacket>
             if (string.Equals(_location, value, StringComparison.Ordinal)) return;
             var oldValue = Location;
             SetValue(ref _location, nameof(Location), value);
-            var newValue = Location;
-            OnPropertyChanged(nameof(Location), oldValue, newValue);
+            OnPropertyChanged(nameof(Location), oldValue, Location);
         }
     }
 }

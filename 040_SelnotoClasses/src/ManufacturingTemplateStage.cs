@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                 var pTemplate = Template;
                 
                 SetValue(nameof(Template), value);
-                var oTemplate = Template;
-                OnPropertyChanged(nameof(Template), pTemplate, oTemplate);
+                OnPropertyChanged(nameof(Template), pTemplate, Template);
             }
         }
 
@@ -47,8 +46,7 @@ namespace Selnoto.Classes
                 var pSection = Section;
 
                 SetValue(nameof(Section), value);
-                var oSection = Section;
-                OnPropertyChanged(nameof(Section), pSection, oSection);
+                OnPropertyChanged(nameof(Section), pSection, Section);
             }
         }
 
@@ -65,8 +63,7 @@ namespace Selnoto.Classes
                 var pTime = Time;
 
                 SetValue(nameof(Time), value);
-                var oTime = Time;
-                OnPropertyChanged(nameof(Time), pTime, oTime);
+                OnPropertyChanged(nameof(Time), pTime, Time);
             }
         }
 
@@ -81,8 +78,7 @@ namespace Selnoto.Classes
                 var pSequenceType = this.SequenceType;
 
                 this.SetValue(nameof(SequenceType), value);
-                var oSequenceType = SequenceType;
-                this.OnPropertyChanged(nameof(SequenceType), pSequenceType, oSequenceType);
+                this.OnPropertyChanged(nameof(SequenceType), pSequenceType, SequenceType);
             }
         }
 
@@ -100,8 +96,7 @@ namespace Selnoto.Classes
                 var pQAForm = QAForm;
 
                 SetValue(nameof(QAForm), value);
-                var oQAForm = QAForm;
-                OnPropertyChanged(nameof(QAForm), pQAForm, oQAForm);
+                OnPropertyChanged(nameof(QAForm), pQAForm, QAForm);
             }
         }
 
@@ -115,8 +110,7 @@ namespace Selnoto.Classes
                 var pDigitalForm = DigitalForm;
 
                 SetValue(nameof(DigitalForm), value);
-                var oDigitalForm = DigitalForm;
-                OnPropertyChanged(nameof(DigitalForm), pDigitalForm, oDigitalForm);
+                OnPropertyChanged(nameof(DigitalForm), pDigitalForm, DigitalForm);
             }
         }
 
@@ -134,8 +128,7 @@ namespace Selnoto.Classes
                 var pQualityChecks = QualityChecks;
 
                 SetValue(nameof(QualityChecks), value);
-                var oQualityChecks = QualityChecks;
-                OnPropertyChanged(nameof(QualityChecks), pQualityChecks, oQualityChecks);
+                OnPropertyChanged(nameof(QualityChecks), pQualityChecks, QualityChecks);
             }
         }
         
@@ -153,8 +146,7 @@ namespace Selnoto.Classes
                 var pSequence = Sequence;
 
                 SetValue(nameof(Sequence), value);
-                var oSequence = Sequence;
-                OnPropertyChanged(nameof(Sequence), pSequence, oSequence);
+                OnPropertyChanged(nameof(Sequence), pSequence, Sequence);
             }
         }
 

@@ -25,8 +25,7 @@ namespace Selnoto.Classes
                 var pPacket = Packet;
 
                 SetValue(nameof(Packet), value);
-                var oPacket = Packet;
-                OnPropertyChanged(nameof(Packet), pPacket, oPacket);
+                OnPropertyChanged(nameof(Packet), pPacket, Packet);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                 var pProduct = Product;
 
                 SetValue(nameof(Product), value);
-                var oProduct = Product;
-                OnPropertyChanged(nameof(Product), pProduct, oProduct);
+                OnPropertyChanged(nameof(Product), pProduct, Product);
             }
         }
 
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 var pParameter = Parameter;
 
                 SetValue(nameof(Parameter), value);
-                var oParameter = Parameter;
-                OnPropertyChanged(nameof(Parameter), pParameter, oParameter);
+                OnPropertyChanged(nameof(Parameter), pParameter, Parameter);
             }
         }
 
@@ -78,8 +75,7 @@ namespace Selnoto.Classes
                 var pApplied = Applied;
 
                 SetValue(nameof(Applied), value);
-                var oApplied = Applied;
-                OnPropertyChanged(nameof(Applied), pApplied, oApplied);
+                OnPropertyChanged(nameof(Applied), pApplied, Applied);
             }
         }
 

@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                 var pCode = Code;
 
                 SetValue(nameof(Code), value);
-                var oCode = Code;
-                OnPropertyChanged(nameof(Code), pCode, oCode);
+                OnPropertyChanged(nameof(Code), pCode, Code);
             }
         }
 
@@ -44,8 +43,7 @@ namespace Selnoto.Classes
                 var pDescription = Description;
 
                 SetValue(nameof(Description), value);
-                var oDescription = Description;
-                OnPropertyChanged(nameof(Description), pDescription, oDescription);
+                OnPropertyChanged(nameof(Description), pDescription, Description);
             }
         }
 
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 var pActive = Active;
 
                 SetValue(nameof(Active), value);
-                var oActive = Active;
-                OnPropertyChanged(nameof(Active), pActive, oActive);
+                OnPropertyChanged(nameof(Active), pActive, Active);
             }
         }
 
@@ -75,8 +72,7 @@ namespace Selnoto.Classes
                 var pSequence = Sequence;
 
                 SetValue(nameof(Sequence), value);
-                var oSequence = Sequence;
-                OnPropertyChanged(nameof(Sequence), pSequence, oSequence);
+                OnPropertyChanged(nameof(Sequence), pSequence, Sequence);
             }
         }
     }
@@ -102,8 +98,7 @@ namespace Selnoto.Classes
                     return;
                 var pID = ID;
                 SetValue(nameof(ID), value);
-                var oID = ID;
-                OnPropertyChanged(nameof(ID), pID, oID);
+                OnPropertyChanged(nameof(ID), pID, ID);
             }
         }
        
@@ -117,8 +112,7 @@ namespace Selnoto.Classes
                 var pCode = Code;
 
                 SetValue(nameof(Code), value);
-                var oCode = Code;
-                OnPropertyChanged(nameof(Code), pCode, oCode);
+                OnPropertyChanged(nameof(Code), pCode, Code);
             }
         }
 
@@ -132,8 +126,7 @@ namespace Selnoto.Classes
                 var pDescription = Description;
 
                 SetValue(nameof(Description), value);
-                var oDescription = Description;
-                OnPropertyChanged(nameof(Description), pDescription, oDescription);
+                OnPropertyChanged(nameof(Description), pDescription, Description);
             }
         }
     }

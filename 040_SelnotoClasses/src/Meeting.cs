@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                     return;
                 var pNumber = Number;
                 SetValue(nameof(Number), value);
-                var oNumber = Number;
-                OnPropertyChanged(nameof(Number), pNumber, oNumber);
+                OnPropertyChanged(nameof(Number), pNumber, Number);
             }
         }
 
@@ -71,8 +70,7 @@ namespace Selnoto.Classes
                     return;
                 var pDate = Date;
                 SetValue(nameof(Date), value);
-                var oDate = Date;
-                OnPropertyChanged(nameof(Date), pDate, oDate);
+                OnPropertyChanged(nameof(Date), pDate, Date);
             }
         }
 
@@ -92,8 +90,7 @@ namespace Selnoto.Classes
                     return;
                 var pTime = Time;
                 SetValue(nameof(Time), value);
-                var oTime = Time;
-                OnPropertyChanged(nameof(Time), pTime, oTime);
+                OnPropertyChanged(nameof(Time), pTime, Time);
             }
         }
 
@@ -111,8 +108,7 @@ namespace Selnoto.Classes
                     return;
                 var pTitle = Title;
                 SetValue(nameof(Title), value);
-                var oTitle = Title;
-                OnPropertyChanged(nameof(Title), pTitle, oTitle);
+                OnPropertyChanged(nameof(Title), pTitle, Title);
             }
         }
 
@@ -130,8 +126,7 @@ namespace Selnoto.Classes
                     return;
                 var pDescription = Description;
                 SetValue(nameof(Description), value);
-                var oDescription = Description;
-                OnPropertyChanged(nameof(Description), pDescription, oDescription);
+                OnPropertyChanged(nameof(Description), pDescription, Description);
             }
         }
 
@@ -149,8 +144,7 @@ namespace Selnoto.Classes
                     return;
                 var pActivity = Activity;
                 SetValue(nameof(Activity), value);
-                var oActivity = Activity;
-                OnPropertyChanged(nameof(Activity), pActivity, oActivity);
+                OnPropertyChanged(nameof(Activity), pActivity, Activity);
             }
         }
     }

@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                     return;
                 var pLink = Link;
                 SetValue(nameof(Link), value);
-                var oLink = Link;
-                OnPropertyChanged(nameof(Link), pLink, oLink);
+                OnPropertyChanged(nameof(Link), pLink, Link);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                     return;
                 var pRSVP = RSVP;
                 SetValue(nameof(RSVP), value);
-                var oRSVP = RSVP;
-                OnPropertyChanged(nameof(RSVP), pRSVP, oRSVP);
+                OnPropertyChanged(nameof(RSVP), pRSVP, RSVP);
             }
         }
         
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                     return;
                 var pIsAdmin = IsAdmin;
                 SetValue(nameof(IsAdmin), value);
-                var oIsAdmin = IsAdmin;
-                OnPropertyChanged(nameof(IsAdmin), pIsAdmin, oIsAdmin);
+                OnPropertyChanged(nameof(IsAdmin), pIsAdmin, IsAdmin);
             }
         }
     }

@@ -20,8 +20,7 @@ public class OrgChartSettings<TEntityLink> : EnclosedEntity where TEntityLink : 
             if(Equals(_reportsTo, value)) return;
             var orig = ReportsTo;
             SetValue(ref _reportsTo, nameof(ReportsTo), value);
-            var upd = ReportsTo;
-            OnPropertyChanged(nameof(ReportsTo), orig, upd);
+            OnPropertyChanged(nameof(ReportsTo), orig, ReportsTo);
         }
     }
 
@@ -40,8 +39,7 @@ public class OrgChartSettings<TEntityLink> : EnclosedEntity where TEntityLink : 
             if(string.Equals(_color, value, StringComparison.Ordinal)) return;
             var orig = Color;
             SetValue(ref _color, nameof(Color), value);
-            var upd = Color;
-            OnPropertyChanged(nameof(Color), orig, upd);
+            OnPropertyChanged(nameof(Color), orig, Color);
         }
     }
 
@@ -60,8 +58,7 @@ public class OrgChartSettings<TEntityLink> : EnclosedEntity where TEntityLink : 
             if(_visible == value) return;
             var orig = Visible;
             SetValue(ref _visible, nameof(Visible), value);
-            var upd = Visible;
-            OnPropertyChanged(nameof(Visible), orig, upd);
+            OnPropertyChanged(nameof(Visible), orig, Visible);
         }
     }
 }

@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Type;
                     SetValue(ref _Type, value);
-                    var _newValue = Type;
-                    OnPropertyChanged("Type", _oldValue, _newValue);
+                    OnPropertyChanged("Type", _oldValue, Type);
                 }
             }
         }
@@ -44,8 +43,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Code;
                     SetValue(ref _Code, value);
-                    var _newValue = Code;
-                    OnPropertyChanged("Code", _oldValue, _newValue);
+                    OnPropertyChanged("Code", _oldValue, Code);
                 }
             }
         }
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Description;
                     SetValue(ref _Description, value);
-                    var _newValue = Description;
-                    OnPropertyChanged("Description", _oldValue, _newValue);
+                    OnPropertyChanged("Description", _oldValue, Description);
                 }
             }
         }
@@ -80,8 +77,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Problem;
                     SetValue(ref _Problem, value);
-                    var _newValue = Problem;
-                    OnPropertyChanged("Problem", _oldValue, _newValue);
+                    OnPropertyChanged("Problem", _oldValue, Problem);
                 }
             }
         }

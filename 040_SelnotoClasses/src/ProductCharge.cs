@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Chargeable;
                     SetValue(ref _Chargeable, value);
-                    var _newValue = Chargeable;
-                    OnPropertyChanged("Chargeable", _oldValue, _newValue);
+                    OnPropertyChanged("Chargeable", _oldValue, Chargeable);
                 }
             }
         }
@@ -50,8 +49,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = PriceType;
                     SetValue(ref _PriceType, value);
-                    var _newValue = PriceType;
-                    OnPropertyChanged("PriceType", _oldValue, _newValue);
+                    OnPropertyChanged("PriceType", _oldValue, PriceType);
                 }
             }
         }
@@ -76,8 +74,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Price;
                     SetValue(ref _Price, value);
-                    var _newValue = Price;
-                    OnPropertyChanged("Price", _oldValue, _newValue);
+                    OnPropertyChanged("Price", _oldValue, Price);
                 }
             }
         }
@@ -101,8 +98,7 @@ namespace Selnoto.Classes
                 {
                     var _oldValue = Markup;
                     SetValue(ref _Markup, value);
-                    var _newValue = Markup;
-                    OnPropertyChanged("Markup", _oldValue, _newValue);
+                    OnPropertyChanged("Markup", _oldValue, Markup);
                 }
             }
         }

@@ -38,8 +38,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Product;
                 SetValue(ref _product, value);
-                var after = Product;
-                OnPropertyChanged(nameof(Product), before, after);
+                OnPropertyChanged(nameof(Product), before, Product);
             }
         }
         private ProductLink _product = default!;
@@ -54,8 +53,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Component;
                 SetValue(ref _component, value);
-                var after = Component;
-                OnPropertyChanged(nameof(Component), before, after);
+                OnPropertyChanged(nameof(Component), before, Component);
             }
         }
         private ProductLink _component = default!;
@@ -71,8 +69,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Quantity;
                 SetValue(ref _quantity, value);
-                var after = Quantity;
-                OnPropertyChanged(nameof(Quantity), before, after);
+                OnPropertyChanged(nameof(Quantity), before, Quantity);
             }
         }
         private double _quantity = default!;
@@ -93,8 +90,7 @@ namespace Selnoto.Classes
                     return;
                 var before = NettCost;
                 SetValue(ref _nettCost, value);
-                var after = NettCost;
-                OnPropertyChanged(nameof(NettCost), before, after);
+                OnPropertyChanged(nameof(NettCost), before, NettCost);
             }
         }
         private double _nettCost = default!;

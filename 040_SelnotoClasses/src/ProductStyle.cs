@@ -63,8 +63,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Image;
                 SetValue(ref _image, value);
-                var after = Image;
-                OnPropertyChanged(nameof(Image), before, after);
+                OnPropertyChanged(nameof(Image), before, Image);
             }
         }
         private ImageDocumentLink _image = default!;
@@ -79,8 +78,7 @@ namespace Selnoto.Classes
                     return;
                 var before = TreatmentType;
                 SetValue(ref this._treatmentType, value);
-                var after = TreatmentType;
-                OnPropertyChanged(nameof(TreatmentType), before, after);
+                OnPropertyChanged(nameof(TreatmentType), before, TreatmentType);
             }
         }
         private TreatmentTypeLink _treatmentType = default!;
@@ -95,8 +93,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Group;
                 SetValue(ref _group, value);
-                var after = Group;
-                OnPropertyChanged(nameof(Group), before, after);
+                OnPropertyChanged(nameof(Group), before, Group);
             }
         }
         private ProductStyleGroupLink _group = default!;
@@ -154,8 +151,7 @@ namespace Selnoto.Classes
                     return;
                 var before = ManufacturingTreatmentProduct;
                 SetValue(ref _manufacturingTreatmentProduct, value);
-                var after = ManufacturingTreatmentProduct;
-                OnPropertyChanged(nameof(ManufacturingTreatmentProduct), before, after);
+                OnPropertyChanged(nameof(ManufacturingTreatmentProduct), before, ManufacturingTreatmentProduct);
             }
         }
         private ProductLink _manufacturingTreatmentProduct = default!;
@@ -170,8 +166,7 @@ namespace Selnoto.Classes
                     return;
                 var before = StockTreatmentProduct;
                 SetValue(ref _stockTreatmentProduct, value);
-                var after = StockTreatmentProduct;
-                OnPropertyChanged(nameof(StockTreatmentProduct), before, after);
+                OnPropertyChanged(nameof(StockTreatmentProduct), before, StockTreatmentProduct);
             }
         }
         private ProductLink _stockTreatmentProduct = default!;

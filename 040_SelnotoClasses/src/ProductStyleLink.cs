@@ -78,8 +78,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Image;
                 SetValue(ref _image, value);
-                var after = Image;
-                OnPropertyChanged(nameof(Image), before, after);
+                OnPropertyChanged(nameof(Image), before, Image);
             }
         }
         private ImageDocumentLink _image = default!;
@@ -97,8 +96,7 @@ namespace Selnoto.Classes
                     return;
                 var before = Group;
                 SetValue(ref _group, value);
-                var after = Group;
-                OnPropertyChanged(nameof(Group), before, after);
+                OnPropertyChanged(nameof(Group), before, Group);
             }
         }
         private ProductStyleGroupLink _group = default!;

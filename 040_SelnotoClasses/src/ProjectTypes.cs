@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Code;
                 SetValue<string>("Code", value);
-                var newValue = Code;
-                OnPropertyChanged("Code", oldValue, newValue);
+                OnPropertyChanged("Code", oldValue, Code);
             }
         }
 
@@ -38,8 +37,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue<string>("Description", value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -54,8 +52,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Type;
                 SetValue<JobType>("Type", value);
-                var newValue = Type;
-                OnPropertyChanged("Type", oldValue, newValue);
+                OnPropertyChanged("Type", oldValue, Type);
             }
         }
 
@@ -70,8 +67,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = IsDefault;
                 SetValue<bool>("IsDefault", value);
-                var newValue = IsDefault;
-                OnPropertyChanged("IsDefault", oldValue, newValue);
+                OnPropertyChanged("IsDefault", oldValue, IsDefault);
             }
         }
 
@@ -89,8 +85,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Form;
                 SetValue<DigitalFormLink>("Form", value);
-                var newValue = Form;
-                OnPropertyChanged("Form", oldValue, newValue);
+                OnPropertyChanged("Form", oldValue, Form);
             }
         }
     }
@@ -115,8 +110,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ID;
                 SetValue<Guid>("ID", value);
-                var newValue = ID;
-                OnPropertyChanged("ID", oldValue, newValue);
+                OnPropertyChanged("ID", oldValue, ID);
             }
         }
 
@@ -129,8 +123,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Code;
                 SetValue<string>("Code", value);
-                var newValue = Code;
-                OnPropertyChanged("Code", oldValue, newValue);
+                OnPropertyChanged("Code", oldValue, Code);
             }
         }
 
@@ -143,8 +136,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue<string>("Description", value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -157,8 +149,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Type;
                 SetValue<JobType>("Type", value);
-                var newValue = Type;
-                OnPropertyChanged("Type", oldValue, newValue);
+                OnPropertyChanged("Type", oldValue, Type);
             }
         }
     }

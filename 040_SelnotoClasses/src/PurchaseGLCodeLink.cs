@@ -30,8 +30,7 @@ namespace Selnoto.Classes
                     return;
                 Object oldvalue = ID;
                 SetValue<Guid>(typeof(Guid), ref id, nameof(ID), value);
-                Object newvalue = ID;
-                OnPropertyChanged(nameof(ID), oldvalue, newvalue);
+                OnPropertyChanged(nameof(ID), oldvalue, ID);
             }
         }
 

@@ -309,8 +309,7 @@ namespace Selnoto.Classes
                 
                 var before = DataEntered;
                 SetValue(ref _dateEntered, value);
-                var after = DataEntered;
-                OnPropertyChanged("DataEntered", before, after);
+                OnPropertyChanged("DataEntered", before, DataEntered);
             }
         }
 
@@ -475,8 +474,7 @@ namespace Selnoto.Classes
                 
                 var before = Posted;
                 SetValue(ref _posted, value);
-                var after = Posted;
-                OnPropertyChanged("Posted", before, after);
+                OnPropertyChanged("Posted", before, Posted);
             }
         }
 
@@ -493,8 +491,7 @@ namespace Selnoto.Classes
                 
                 var before = PostedStatus;
                 SetValue(ref _postedStatus, value);
-                var after = PostedStatus;
-                OnPropertyChanged("PostedStatus", before, after);
+                OnPropertyChanged("PostedStatus", before, PostedStatus);
             }
         }
 
@@ -509,8 +506,7 @@ namespace Selnoto.Classes
                 
                 var before = PostedNote;
                 SetValue(ref _postedNote, value);
-                var after = PostedNote;
-                OnPropertyChanged("PostedNote", before, after);
+                OnPropertyChanged("PostedNote", before, PostedNote);
             }
         }
 
@@ -525,8 +521,7 @@ namespace Selnoto.Classes
                 
                 var before = PostedReference;
                 SetValue(ref _postedReference, value);
-                var after = PostedReference;
-                OnPropertyChanged("PostedReference", before, after);
+                OnPropertyChanged("PostedReference", before, PostedReference);
             }
         }
 

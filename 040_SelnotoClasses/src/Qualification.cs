@@ -19,8 +19,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue(nameof(Description), value);
-                var newValue = Description;
-                OnPropertyChanged(nameof(Description), oldValue, newValue);
+                OnPropertyChanged(nameof(Description), oldValue, Description);
             }
         }
 
@@ -34,8 +33,7 @@ namespace Selnoto.Classes
                 if(Renewal == value) return;
                 var oldValue = Renewal;
                 SetValue(nameof(Renewal), value);
-                var newValue = Renewal;
-                OnPropertyChanged(nameof(Renewal), oldValue, newValue);
+                OnPropertyChanged(nameof(Renewal), oldValue, Renewal);
             }
         }
 
@@ -54,8 +52,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Period;
                 SetValue(nameof(Period), value);
-                var newValue = Period;
-                OnPropertyChanged(nameof(Period), oldValue, newValue);
+                OnPropertyChanged(nameof(Period), oldValue, Period);
             }
         }
 
@@ -74,8 +71,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = IsBlocking;
                 SetValue(nameof(IsBlocking), value);
-                var newValue = IsBlocking;
-                OnPropertyChanged(nameof(IsBlocking), oldValue, newValue);
+                OnPropertyChanged(nameof(IsBlocking), oldValue, IsBlocking);
             }
         }
 
@@ -94,8 +90,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = GracePeriod;
                 SetValue(nameof(GracePeriod), value);
-                var newValue = GracePeriod;
-                OnPropertyChanged(nameof(GracePeriod), oldValue, newValue);
+                OnPropertyChanged(nameof(GracePeriod), oldValue, GracePeriod);
             }
         }
     }
@@ -119,8 +114,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ID;
                 SetValue(nameof(ID), value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 
@@ -133,8 +127,7 @@ namespace Selnoto.Classes
                 if(string.Equals(Description, value, StringComparison.Ordinal)) return;
                 var oldValue = Description;
                 SetValue(nameof(Description), value);
-                var newValue = Description;
-                OnPropertyChanged(nameof(Description), oldValue, newValue);
+                OnPropertyChanged(nameof(Description), oldValue, Description);
             }
         }
 
@@ -153,8 +146,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Period;
                 SetValue(nameof(Period), value);
-                var newValue = Period;
-                OnPropertyChanged(nameof(Period), oldValue, newValue);
+                OnPropertyChanged(nameof(Period), oldValue, Period);
             }
         }
 
@@ -169,8 +161,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Renewal;
                 SetValue(nameof(Renewal), value);
-                var newValue = Renewal;
-                OnPropertyChanged(nameof(Renewal), oldValue, newValue);
+                OnPropertyChanged(nameof(Renewal), oldValue, Renewal);
             }
         }
 
@@ -188,8 +179,7 @@ namespace Selnoto.Classes
                 if(IsBlocking == value) return;
                 var oldValue = IsBlocking;
                 SetValue(nameof(IsBlocking), value);
-                var newValue = IsBlocking;
-                OnPropertyChanged(nameof(IsBlocking), oldValue, newValue);
+                OnPropertyChanged(nameof(IsBlocking), oldValue, IsBlocking);
             }
         }
 
@@ -207,8 +197,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = GracePeriod;
                 SetValue(nameof(GracePeriod), value);
-                var newValue = GracePeriod;
-                OnPropertyChanged(nameof(GracePeriod), oldValue, newValue);
+                OnPropertyChanged(nameof(GracePeriod), oldValue, GracePeriod);
             }
         }
     }

@@ -22,8 +22,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_number == value) return;
             var before = Number;
             var old = SetValue(value, ref _number, nameof(Number), returnsBefore: true);
-            var changed = Number;
-            OnPropertyChanged(nameof(Number), old, changed);
+            OnPropertyChanged(nameof(Number), old, Number);
         }
     }
 
@@ -39,8 +38,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_title == value) return;
             var before = Title;
             var old = SetValue(value, ref _title, nameof(Title), returnsBefore: true);
-            var changed = Title;
-            OnPropertyChanged(nameof(Title), old, changed);
+            OnPropertyChanged(nameof(Title), old, Title);
         }
     }
 
@@ -55,8 +53,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_customer, value)) return;
             var before = Customer;
             var old = SetValue(value, ref _customer, nameof(Customer));
-            var changed = Customer;
-            OnPropertyChanged(nameof(Customer), old, changed);
+            OnPropertyChanged(nameof(Customer), old, Customer);
         }
     }
 
@@ -72,8 +69,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_contact, value)) return;
             var before = Contact;
             var old = SetValue(value, ref _contact, nameof(Contact));
-            var changed = Contact;
-            OnPropertyChanged(nameof(Contact), old, changed);
+            OnPropertyChanged(nameof(Contact), old, Contact);
         }
     }
 
@@ -124,8 +120,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_siteAddress, value)) return;
             var before = SiteAddress;
             var old = SetValue(value, ref _siteAddress, nameof(SiteAddress));
-            var changed = SiteAddress;
-            OnPropertyChanged(nameof(SiteAddress), old, changed);
+            OnPropertyChanged(nameof(SiteAddress), old, SiteAddress);
         }
     }
 
@@ -141,8 +136,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_requestDetails == value) return;
             var before = Request;
             var old = SetValue(value, ref _requestDetails, nameof(Request), returnsBefore: true);
-            var changed = Request;
-            OnPropertyChanged(nameof(Request), old, changed);
+            OnPropertyChanged(nameof(Request), old, Request);
         }
     }
 
@@ -157,8 +151,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_account, value)) return;
             var before = Account;
             var old = SetValue(value, ref _account, nameof(Account));
-            var changed = Account;
-            OnPropertyChanged(nameof(Account), old, changed);
+            OnPropertyChanged(nameof(Account), old, Account);
         }
     }
 
@@ -179,8 +172,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_exTax == value) return;
             var before = ExTax;
             var old = SetValue(value, ref _exTax, nameof(ExTax));
-            var changed = ExTax;
-            OnPropertyChanged(nameof(ExTax), old, changed);
+            OnPropertyChanged(nameof(ExTax), old, ExTax);
         }
     }
 
@@ -218,8 +210,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_tax == value) return;
             var before = Tax;
             var old = SetValue(value, ref _tax, nameof(Tax));
-            var changed = Tax;
-            OnPropertyChanged(nameof(Tax), old, changed);
+            OnPropertyChanged(nameof(Tax), old, Tax);
         }
     }
     private class TaxAggregate : ProposalAggregate<double>
@@ -239,8 +230,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_incTax == value) return;
             var before = IncTax;
             var old = SetValue(value, ref _incTax, nameof(IncTax));
-            var changed = IncTax;
-            OnPropertyChanged(nameof(IncTax), old, changed);
+            OnPropertyChanged(nameof(IncTax), old, IncTax);
         }
     }
     private class IncTaxAggregate : ProposalAggregate<double>
@@ -259,8 +249,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_status, value)) return;
             var before = Status;
             var old = SetValue(value, ref _status, nameof(Status));
-            var changed = Status;
-            OnPropertyChanged(nameof(Status), old, changed);
+            OnPropertyChanged(nameof(Status), old, Status);
         }
     }
 
@@ -276,8 +265,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_job, value)) return;
             var before = Job;
             var old = SetValue(value, ref _job, nameof(Job));
-            var changed = Job;
-            OnPropertyChanged(nameof(Job), old, changed);
+            OnPropertyChanged(nameof(Job), old, Job);
         }
     }
 
@@ -297,8 +285,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (DataEntered == value) return;
             var before = DataEntered;
             var old = SetValue(value, ref _dataEntered, nameof(DataEntered));
-            var changed = DataEntered;
-            OnPropertyChanged(nameof(DataEntered), old, changed);
+            OnPropertyChanged(nameof(DataEntered), old, DataEntered);
         }
     }
 
@@ -314,8 +301,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_receivedDate == value) return;
             var before = ReceivedDate;
             var old = SetValue(value, ref _receivedDate, nameof(ReceivedDate));
-            var changed = ReceivedDate;
-            OnPropertyChanged(nameof(ReceivedDate), old, changed);
+            OnPropertyChanged(nameof(ReceivedDate), old, ReceivedDate);
         }
     }
 
@@ -331,8 +317,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_dueDate == value) return;
             var before = DueDate;
             var old = SetValue(value, ref _dueDate, nameof(DueDate));
-            var changed = DueDate;
-            OnPropertyChanged(nameof(DueDate), old, changed);
+            OnPropertyChanged(nameof(DueDate), old, DueDate);
         }
     }
 
@@ -348,8 +333,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_quoteDate == value) return;
             var before = QuoteDate;
             var old = SetValue(value, ref _quoteDate, nameof(QuoteDate));
-            var changed = QuoteDate;
-            OnPropertyChanged(nameof(QuoteDate), old, changed);
+            OnPropertyChanged(nameof(QuoteDate), old, QuoteDate);
         }
     }
 
@@ -365,8 +349,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_archivedDate == value) return;
             var before = ArchivedDate;
             var old = SetValue(value, ref _archivedDate, nameof(ArchivedDate));
-            var changed = ArchivedDate;
-            OnPropertyChanged(nameof(ArchivedDate), old, changed);
+            OnPropertyChanged(nameof(ArchivedDate), old, ArchivedDate);
         }
     }
 
@@ -381,8 +364,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (Equals(_salesperson, value)) return;
             var before = Salesperson;
             var old = SetValue(value, ref _salesperson, nameof(Salesperson));
-            var changed = Salesperson;
-            OnPropertyChanged(nameof(Salesperson), old, changed);
+            OnPropertyChanged(nameof(Salesperson), old, Salesperson);
         }
     }
 
@@ -421,8 +403,7 @@ public class Quote : Entity, IRemotable, IPersistent, IStringAutoIncrement<Quote
             if (_notes == value) return;
             var before = Notes;
             var old = SetValue(value, ref _notes, nameof(Notes));
-            var changed = Notes;
-            OnPropertyChanged(nameof(Notes), old, changed);
+            OnPropertyChanged(nameof(Notes), old, Notes);
         }
     }
 

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 // what GetValue returns.
                 var old = Contract;
                 SetValue(typeof(QuoteContractLink), ref _contract, nameof(Contract), value);
-                var newval = Contract;
-                OnPropertyChanged(nameof(Contract), old, newval);
+                OnPropertyChanged(nameof(Contract), old, Contract);
             }
         }
         private QuoteContractLink _contract;
@@ -75,8 +74,7 @@ namespace Selnoto.Classes
                     return;
                 var old = Proposal;
                 SetValue(typeof(QuoteProposalLink), ref _proposal, nameof(Proposal), value);
-                var newval = Proposal;
-                OnPropertyChanged(nameof(Proposal), old, newval);
+                OnPropertyChanged(nameof(Proposal), old, Proposal);
             }
         }
         private QuoteProposalLink _proposal;
@@ -94,8 +92,7 @@ namespace Selnoto.Classes
                     return;
                 var old = Sequence;
                 SetValue(typeof(long), ref _sequence, nameof(Sequence), value);
-                var newval = Sequence;
-                OnPropertyChanged(nameof(Sequence), old, newval);
+                OnPropertyChanged(nameof(Sequence), old, Sequence);
             }
         }
         private long _sequence;
@@ -113,8 +110,7 @@ namespace Selnoto.Classes
                     return;
                 var old = Price;
                 SetValue(typeof(double), ref _price, nameof(Price), value);
-                var newval = Price;
-                OnPropertyChanged(nameof(Price), old, newval);
+                OnPropertyChanged(nameof(Price), old, Price);
             }
         }
         private double _price;
@@ -146,8 +142,7 @@ namespace Selnoto.Classes
                     return;
                 var old = ExTax;
                 SetValue(typeof(double), ref _exTax, nameof(ExTax), value);
-                var newval = ExTax;
-                OnPropertyChanged(nameof(ExTax), old, newval);
+                OnPropertyChanged(nameof(ExTax), old, ExTax);
             }
         }
         private double _exTax;
@@ -180,8 +175,7 @@ namespace Selnoto.Classes
                     return;
                 var old = Tax;
                 SetValue(typeof(double), ref _tax, nameof(Tax), value);
-                var newval = Tax;
-                OnPropertyChanged(nameof(Tax), old, newval);
+                OnPropertyChanged(nameof(Tax), old, Tax);
             }
         }
         private double _tax;
@@ -216,8 +210,7 @@ namespace Selnoto.Classes
                     return;
                 var old = IncTax;
                 SetValue(typeof(double), ref _incTax, nameof(IncTax), value);
-                var newval = IncTax;
-                OnPropertyChanged(nameof(IncTax), old, newval);
+                OnPropertyChanged(nameof(IncTax), old, IncTax);
             }
         }
         private double _incTax;

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 // same pattern.
                 var oldValue = Quote;
                 SetValue<QuoteLink>("Quote", ref fQuote, value);
-                var newValue = Quote;
-                OnPropertyChanged("Quote", oldValue, newValue);
+                OnPropertyChanged("Quote", oldValue, Quote);
             }
         }
 
@@ -72,8 +71,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Description;
                 SetValue<string>("Description", ref fDescription, value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -92,8 +90,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Price;
                 SetValue<double>("Price", ref fPrice, value);
-                var newValue = Price;
-                OnPropertyChanged("Price", oldValue, newValue);
+                OnPropertyChanged("Price", oldValue, Price);
             }
         }
         
@@ -109,8 +106,7 @@ namespace Selnoto.Classes
 
                 var oldValue = TaxCode;
                 SetValue<TaxCodeLink>("TaxCode", ref fTaxCode, value);
-                var newValue = TaxCode;
-                OnPropertyChanged("TaxCode", oldValue, newValue);
+                OnPropertyChanged("TaxCode", oldValue, TaxCode);
             }
         }
 
@@ -154,8 +150,7 @@ namespace Selnoto.Classes
                 
                 var oldValue = ExTax;
                 SetValue<double>("ExTax", ref fExTax, value);
-                var newValue = ExTax;
-                OnPropertyChanged("ExTax", oldValue, newValue);
+                OnPropertyChanged("ExTax", oldValue, ExTax);
             }
         }
 
@@ -197,8 +192,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Tax;
                 SetValue<double>("Tax", ref fTax, value);
-                var newValue = Tax;
-                OnPropertyChanged("Tax", oldValue, newValue);
+                OnPropertyChanged("Tax", oldValue, Tax);
             }
         }
 
@@ -239,8 +233,7 @@ namespace Selnoto.Classes
 
                 var oldValue = IncTax;
                 SetValue<double>("IncTax", ref fIncTax, value);
-                var newValue = IncTax;
-                OnPropertyChanged("IncTax", oldValue, newValue);
+                OnPropertyChanged("IncTax", oldValue, IncTax);
             }
         }
 
@@ -263,8 +256,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Confirmed;
                 SetValue<DateTime>("Confirmed", ref fConfirmed, value);
-                var newValue = Confirmed;
-                OnPropertyChanged("Confirmed", oldValue, newValue);
+                OnPropertyChanged("Confirmed", oldValue, Confirmed);
             }
         }
         private JobScopeLink fJobScope;
@@ -280,8 +272,7 @@ namespace Selnoto.Classes
 
                 var oldValue = JobScope;
                 SetValue<JobScopeLink>("JobScope", ref fJobScope, value);
-                var newValue = JobScope;
-                OnPropertyChanged("JobScope", oldValue, newValue);
+                OnPropertyChanged("JobScope", oldValue, JobScope);
             }
         }
 }
@@ -309,8 +300,7 @@ namespace Selnoto.Classes
 
                 var oldValue = ID;
                 SetValue<Guid>("ID", ref fID, value);
-                var newValue = ID;
-                OnPropertyChanged("ID", oldValue, newValue);
+                OnPropertyChanged("ID", oldValue, ID);
             }
         }
         private QuoteLink fQuote;
@@ -329,8 +319,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Quote;
                 SetValue<QuoteLink>("Quote", ref fQuote, value);
-                var newValue = Quote;
-                OnPropertyChanged("Quote", oldValue, newValue);
+                OnPropertyChanged("Quote", oldValue, Quote);
             }
         }
         private string fDescription;
@@ -348,8 +337,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Description;
                 SetValue<string>("Description", ref fDescription, value);
-                var newValue = Description;
-                OnPropertyChanged("Description", oldValue, newValue);
+                OnPropertyChanged("Description", oldValue, Description);
             }
         }
 
@@ -369,8 +357,7 @@ namespace Selnoto.Classes
                 
                 var oldValue = ExTax;
                 SetValue<double>("ExTax", ref fExTax, value);
-                var newValue = ExTax;
-                OnPropertyChanged("ExTax", oldValue, newValue);
+                OnPropertyChanged("ExTax", oldValue, ExTax);
             }
         }
         
@@ -386,8 +373,7 @@ namespace Selnoto.Classes
 
                 var oldValue = Tax;
                 SetValue<double>("Tax", ref fTax, value);
-                var newValue = Tax;
-                OnPropertyChanged("Tax", oldValue, newValue);
+                OnPropertyChanged("Tax", oldValue, Tax);
             }
         }
 
@@ -403,8 +389,7 @@ namespace Selnoto.Classes
 
                 var oldValue = IncTax;
                 SetValue<double>("IncTax", ref fIncTax, value);
-                var newValue = IncTax;
-                OnPropertyChanged("IncTax", oldValue, newValue);
+                OnPropertyChanged("IncTax", oldValue, IncTax);
             }
         }
 

@@ -20,8 +20,7 @@ public class QuoteDiagramSymbol : QuoteDiagramEntity
             if (Equals(_Symbol, value)) return;
             var e = Symbol;
             SetValue(ref _Symbol, value);
-            var s = Symbol;
-            OnPropertyChanged(nameof(Symbol), e, s);
+            OnPropertyChanged(nameof(Symbol), e, Symbol);
         }
     }
 
@@ -41,8 +40,7 @@ public class QuoteDiagramSymbol : QuoteDiagramEntity
             if (Equals(_Ports, value)) return;
             var e = Ports;
             SetValue(ref _Ports, value);
-            var s = Ports;
-            OnPropertyChanged(nameof(Ports), e, s);
+            OnPropertyChanged(nameof(Ports), e, Ports);
         }
     }
 
@@ -56,8 +54,7 @@ public class QuoteDiagramSymbol : QuoteDiagramEntity
             if (Equals(_Kit, value)) return;
             var e = Kit;
             SetValue(ref _Kit, value);
-            var s = Kit;
-            OnPropertyChanged(nameof(Kit), e, s);
+            OnPropertyChanged(nameof(Kit), e, Kit);
         }
     }
 

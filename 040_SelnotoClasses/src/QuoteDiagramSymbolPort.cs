@@ -23,8 +23,7 @@ public class QuoteDiagramSymbolPort : BaseObject
             if (Equals(_Name, value)) return;
             var e = Name;
             SetValue(ref _Name, value);
-            var s = Name;
-            OnPropertyChanged(nameof(Name), e, s);
+            OnPropertyChanged(nameof(Name), e, Name);
         }
     }
 
@@ -42,8 +41,7 @@ public class QuoteDiagramSymbolPort : BaseObject
             if (_X == value) return;
             var e = X;
             SetValue(ref _X, value);
-            var s = X;
-            OnPropertyChanged(nameof(X), e, s);
+            OnPropertyChanged(nameof(X), e, X);
         }
     }
 
@@ -59,8 +57,7 @@ public class QuoteDiagramSymbolPort : BaseObject
             if (_Y == value) return;
             var e = Y;
             SetValue(ref _Y, value);
-            var s = Y;
-            OnPropertyChanged(nameof(Y), e, s);
+            OnPropertyChanged(nameof(Y), e, Y);
         }
     }
 }

@@ -21,8 +21,7 @@ namespace Selnoto.Classes
                 if (Equals(_Name, value)) return;
                 var e = Name;
                 SetValue(ref _Name, value);
-                var s = Name;
-                OnPropertyChanged(nameof(Name), e, s);
+                OnPropertyChanged(nameof(Name), e, Name);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                     return;
                 var e = Sequence;
                 SetValue(ref _Sequence, value);
-                var s = Sequence;
-                OnPropertyChanged(nameof(Sequence), e, s);
+                OnPropertyChanged(nameof(Sequence), e, Sequence);
             }
         }
     }
@@ -65,8 +63,7 @@ namespace Selnoto.Classes
                 if (_ID == value) return;
                 var e = ID;
                 SetValue(ref _ID, value);
-                var s = ID;
-                OnPropertyChanged(nameof(ID), e, s);
+                OnPropertyChanged(nameof(ID), e, ID);
             }
         }
 
@@ -84,8 +81,7 @@ namespace Selnoto.Classes
                 if (Equals(_Name, value)) return;
                 var e = Name;
                 SetValue(ref _Name, value);
-                var s = Name;
-                OnPropertyChanged(nameof(Name), e, s);
+                OnPropertyChanged(nameof(Name), e, Name);
             }
         }
 
@@ -101,8 +97,7 @@ namespace Selnoto.Classes
                     return;
                 var e = Sequence;
                 SetValue(ref _Sequence, value);
-                var s = Sequence;
-                OnPropertyChanged(nameof(Sequence), e, s);
+                OnPropertyChanged(nameof(Sequence), e, Sequence);
             }
         }
     }

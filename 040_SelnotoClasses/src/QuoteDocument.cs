@@ -28,8 +28,7 @@ namespace Selnoto.Classes
                     return;
                 var e = ID;
                 SetValue(ref _ID, value);
-                var s = ID;
-                OnPropertyChanged(nameof(ID), e, s);
+                OnPropertyChanged(nameof(ID), e, ID);
             }
         }
 
@@ -51,8 +50,7 @@ namespace Selnoto.Classes
                 // Raising the change for the obsolete name as well keeps anything still bound to
                 // DocumentLink up to date.
                 OnPropertyChanged(nameof(DocumentLink), e, s); // Obsolete . OnPropertyChanged is more than just on the changed item - it updates bound properties
-                var s2 = Document;
-                OnPropertyChanged(nameof(Document), e2, s2);
+                OnPropertyChanged(nameof(Document), e2, Document);
 
             }
         }
@@ -70,8 +68,7 @@ namespace Selnoto.Classes
                 if (Equals(DocumentLink, value))
                     return;
                 var e = DocumentLink;
-                var s = DocumentLink;
-                OnPropertyChanged(nameof(DocumentLink), e, s);
+                OnPropertyChanged(nameof(DocumentLink), e, DocumentLink);
             }
         }
     }

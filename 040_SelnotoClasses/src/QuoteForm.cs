@@ -33,8 +33,7 @@ namespace Selnoto.Classes
                     return;
                 var e = ID;
                 SetValue(ref _ID, value);
-                var s = ID;
-                OnPropertyChanged(nameof(ID), e, s);
+                OnPropertyChanged(nameof(ID), e, ID);
             }
         }
     }

@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                     return;
                 var e = ID;
                 SetValue(ref _ID, value);
-                var s = ID;
-                OnPropertyChanged(nameof(ID), e, s);
+                OnPropertyChanged(nameof(ID), e, ID);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                     return;
                 var e = Number;
                 SetValue(ref _Number, value);
-                var s = Number;
-                OnPropertyChanged(nameof(Number), e, s);
+                OnPropertyChanged(nameof(Number), e, Number);
             }
         }
 
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                     return;
                 var e = Title;
                 SetValue(ref _Title, value);
-                var s = Title;
-                OnPropertyChanged(nameof(Title), e, s);
+                OnPropertyChanged(nameof(Title), e, Title);
             }
         }
 
@@ -75,8 +72,7 @@ namespace Selnoto.Classes
                     return;
                 var e = Job;
                 SetValue(ref _Job, value);
-                var s = Job;
-                OnPropertyChanged(nameof(Job), e, s);
+                OnPropertyChanged(nameof(Job), e, Job);
             }
         }
     }

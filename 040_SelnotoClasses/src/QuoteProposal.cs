@@ -41,8 +41,7 @@ namespace Selnoto.Classes
                 // event reports the values as the entity exposes them rather than the raw fields.
                 Object e = this.Quote;
                 SetValue<QuoteLink>( typeof( QuoteLink ), ref _quote, nameof( Quote ), value );
-                Object s = this.Quote;
-                OnPropertyChanged( nameof( Quote ), e, s );
+                OnPropertyChanged( nameof( Quote ), e, this.Quote );
             }
         }
 
@@ -57,8 +56,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Date;
                 SetValue<DateTime>( typeof( DateTime ), ref _date, nameof( Date ), value );
-                Object s = this.Date;
-                OnPropertyChanged( nameof( Date ), e, s );
+                OnPropertyChanged( nameof( Date ), e, this.Date );
             }
         }
 
@@ -74,8 +72,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Description;
                 SetValue<String>( typeof( String ), ref _description, nameof( Description ), value );
-                Object s = this.Description;
-                OnPropertyChanged( nameof( Description ), e, s );
+                OnPropertyChanged( nameof( Description ), e, this.Description );
             }
         }
 
@@ -89,8 +86,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Price;
                 SetValue<Double>( typeof( Double ), ref _price, nameof( Price ), value );
-                Object s = this.Price;
-                OnPropertyChanged( nameof( Price ), e, s );
+                OnPropertyChanged( nameof( Price ), e, this.Price );
             }
         }
 
@@ -104,8 +100,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.TaxCode;
                 SetValue<TaxCodeLink>( typeof( TaxCodeLink ), ref _taxCode, nameof( TaxCode ), value );
-                Object s = this.TaxCode;
-                OnPropertyChanged( nameof( TaxCode ), e, s );
+                OnPropertyChanged( nameof( TaxCode ), e, this.TaxCode );
             }
         }
 
@@ -123,8 +118,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Default;
                 SetValue<Boolean>( typeof( Boolean ), ref _default, nameof( Default ), value );
-                Object s = this.Default;
-                OnPropertyChanged( nameof( Default ), e, s );
+                OnPropertyChanged( nameof( Default ), e, this.Default );
             }
         }
 
@@ -167,8 +161,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.ExTax;
                 SetValue<Double>( typeof( Double ), ref _exTax, nameof( ExTax ), value );
-                Object s = this.ExTax;
-                OnPropertyChanged( nameof( ExTax ), e, s );
+                OnPropertyChanged( nameof( ExTax ), e, this.ExTax );
             }
         }
 
@@ -207,8 +200,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Tax;
                 SetValue<Double>( typeof( Double ), ref _tax, nameof( Tax ), value );
-                Object s = this.Tax;
-                OnPropertyChanged( nameof( Tax ), e, s );
+                OnPropertyChanged( nameof( Tax ), e, this.Tax );
             }
         }
 
@@ -246,8 +238,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.IncTax;
                 SetValue<Double>( typeof( Double ), ref _incTax, nameof( IncTax ), value );
-                Object s = this.IncTax;
-                OnPropertyChanged( nameof( IncTax ), e, s );
+                OnPropertyChanged( nameof( IncTax ), e, this.IncTax );
             }
         }
 
@@ -262,8 +253,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Preamble;
                 SetValue<String>( typeof( String ), ref _preamble, nameof( Preamble ), value );
-                Object s = this.Preamble;
-                OnPropertyChanged( nameof( Preamble ), e, s );
+                OnPropertyChanged( nameof( Preamble ), e, this.Preamble );
             }
         }
 
@@ -278,8 +268,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Summary;
                 SetValue<String>( typeof( String ), ref _summary, nameof( Summary ), value );
-                Object s = this.Summary;
-                OnPropertyChanged( nameof( Summary ), e, s );
+                OnPropertyChanged( nameof( Summary ), e, this.Summary );
             }
         }
 
@@ -296,8 +285,7 @@ namespace Selnoto.Classes
                     return;
                 Object e = this.Sequence;
                 SetValue<Int64>( typeof( Int64 ), ref _sequence, nameof( Sequence ), value );
-                Object s = this.Sequence;
-                OnPropertyChanged( nameof( Sequence ), e, s );
+                OnPropertyChanged( nameof( Sequence ), e, this.Sequence );
             }
         }
     }

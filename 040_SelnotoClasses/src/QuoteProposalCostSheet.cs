@@ -81,8 +81,7 @@ namespace Selnoto.Classes
                 if (Equals(_costSheet, value)) return;
                 var old = CostSheet;
                 SetValue(ref _costSheet, value);
-                var val = CostSheet;
-                OnPropertyChanged(nameof(CostSheet), old, val);
+                OnPropertyChanged(nameof(CostSheet), old, CostSheet);
             }
         }
 
@@ -95,8 +94,7 @@ namespace Selnoto.Classes
                 if (_qty == value) return;
                 var old = Qty;
                 SetValue(ref _qty, value);
-                var val = Qty;
-                OnPropertyChanged(nameof(Qty), old, val);
+                OnPropertyChanged(nameof(Qty), old, Qty);
             }
         }
 
@@ -110,8 +108,7 @@ namespace Selnoto.Classes
                 if (_exTax == value) return;
                 var old = ExTax;
                 SetValue(ref _exTax, value);
-                var val = ExTax;
-                OnPropertyChanged(nameof(ExTax), old, val);
+                OnPropertyChanged(nameof(ExTax), old, ExTax);
             }
         }
 
@@ -125,8 +122,7 @@ namespace Selnoto.Classes
                 if (_tax == value) return;
                 var old = Tax;
                 SetValue(ref _tax, value);
-                var val = Tax;
-                OnPropertyChanged(nameof(Tax), old, val);
+                OnPropertyChanged(nameof(Tax), old, Tax);
             }
         }
 
@@ -140,8 +136,7 @@ namespace Selnoto.Classes
                 if (_incTax == value) return;
                 var old = IncTax;
                 SetValue(ref _incTax, value);
-                var val = IncTax;
-                OnPropertyChanged(nameof(IncTax), old, val);
+                OnPropertyChanged(nameof(IncTax), old, IncTax);
             }
         }
 
@@ -155,8 +150,7 @@ namespace Selnoto.Classes
                 if (_sequence == value) return;
                 var old = Sequence;
                 SetValue(ref _sequence, value);
-                var val = Sequence;
-                OnPropertyChanged(nameof(Sequence), old, val);
+                OnPropertyChanged(nameof(Sequence), old, Sequence);
             }
         }
 

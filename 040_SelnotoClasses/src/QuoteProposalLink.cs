@@ -19,8 +19,7 @@ namespace Selnoto.Classes
 				if (_id == value) return;
 				var old = ID;
 				SetValue(ref _id, value);
-				var val = ID;
-				OnPropertyChanged(nameof(ID), old, val);
+				OnPropertyChanged(nameof(ID), old, ID);
 			}
 		}
 
@@ -33,8 +32,7 @@ namespace Selnoto.Classes
 				if (Equals(_quote, value)) return;
 				var old = Quote;
 				SetValue(ref _quote, value);
-				var val = Quote;
-				OnPropertyChanged(nameof(Quote), old, val);
+				OnPropertyChanged(nameof(Quote), old, Quote);
 			}
 		}
 
@@ -49,8 +47,7 @@ namespace Selnoto.Classes
 				if (DateTime.Equals(_date, value)) return;
 				var old = Date;
 				SetValue(ref _date, value);
-				var val = Date;
-				OnPropertyChanged(nameof(Date), old, val);
+				OnPropertyChanged(nameof(Date), old, Date);
 			}
 		}
 
@@ -64,8 +61,7 @@ namespace Selnoto.Classes
 				if (string.Equals(_description, value, StringComparison.Ordinal)) return;
 				var old = Description;
 				SetValue(ref _description, value);
-				var val = Description;
-				OnPropertyChanged(nameof(Description), old, val);
+				OnPropertyChanged(nameof(Description), old, Description);
 			}
 		}
 
@@ -80,8 +76,7 @@ namespace Selnoto.Classes
 				if (Equals(_taxCode, value)) return;
 				var old = TaxCode;
 				SetValue(ref _taxCode, value);
-				var val = TaxCode;
-				OnPropertyChanged(nameof(TaxCode), old, val);
+				OnPropertyChanged(nameof(TaxCode), old, TaxCode);
 			}
 		}
 
@@ -98,8 +93,7 @@ namespace Selnoto.Classes
 				if (_exTax == value) return;
 				var old = ExTax;
 				SetValue(ref _exTax, value);
-				var val = ExTax;
-				OnPropertyChanged(nameof(ExTax), old, val);
+				OnPropertyChanged(nameof(ExTax), old, ExTax);
 			}
 		}
 
@@ -112,8 +106,7 @@ namespace Selnoto.Classes
 				if (_tax == value) return;
 				var old = Tax;
 				SetValue(ref _tax, value);
-				var val = Tax;
-				OnPropertyChanged(nameof(Tax), old, val);
+				OnPropertyChanged(nameof(Tax), old, Tax);
 			}
 		}
 
@@ -126,8 +119,7 @@ namespace Selnoto.Classes
 				if (_incTax == value) return;
 				var old = IncTax;
 				SetValue(ref _incTax, value);
-				var val = IncTax;
-				OnPropertyChanged(nameof(IncTax), old, val);
+				OnPropertyChanged(nameof(IncTax), old, IncTax);
 			}
 		}
 
@@ -141,8 +133,7 @@ namespace Selnoto.Classes
                 if (_default == value) return;
                 var old = Default;
                 SetValue(ref _default, value);
-                var val = Default;
-                OnPropertyChanged(nameof(Default), old, val);
+                OnPropertyChanged(nameof(Default), old, Default);
             }
         }
 
@@ -156,8 +147,7 @@ namespace Selnoto.Classes
                 if (_sequence == value) return;
                 var old = Sequence;
                 SetValue(ref _sequence, value);
-                var val = Sequence;
-                OnPropertyChanged(nameof(Sequence), old, val);
+                OnPropertyChanged(nameof(Sequence), old, Sequence);
             }
         }
 

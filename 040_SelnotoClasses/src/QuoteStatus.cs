@@ -25,8 +25,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 var old = Description;
                 SetValue(ref _description, value);
-                var val = Description;
-                OnPropertyChanged(nameof(Description), old, val);
+                OnPropertyChanged(nameof(Description), old, Description);
             }
         }
 
@@ -40,8 +39,7 @@ namespace Selnoto.Classes
                 if (_active == value) return;
                 var old = Active;
                 SetValue(ref _active, value);
-                var val = Active;
-                OnPropertyChanged(nameof(Active), old, val);
+                OnPropertyChanged(nameof(Active), old, Active);
             }
         }
 
@@ -65,8 +63,7 @@ namespace Selnoto.Classes
                 if (_id == value) return;
                 var old = ID;
                 SetValue(ref _id, value);
-                var val = ID;
-                OnPropertyChanged(nameof(ID), old, val);
+                OnPropertyChanged(nameof(ID), old, ID);
             }
         }
 
@@ -81,8 +78,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 var old = Description;
                 SetValue(ref _description, value);
-                var val = Description;
-                OnPropertyChanged(nameof(Description), old, val);
+                OnPropertyChanged(nameof(Description), old, Description);
             }
         }
 
@@ -97,8 +93,7 @@ namespace Selnoto.Classes
                 if (_active == value) return;
                 var old = Active;
                 SetValue(ref _active, value);
-                var val = Active;
-                OnPropertyChanged(nameof(Active), old, val);
+                OnPropertyChanged(nameof(Active), old, Active);
             }
         }
 

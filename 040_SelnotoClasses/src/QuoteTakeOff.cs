@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                 if (Equals(_quote, value)) return;
                 var old = Quote;
                 SetValue(ref _quote, value);
-                var val = Quote;
-                OnPropertyChanged(nameof(Quote), old, val);
+                OnPropertyChanged(nameof(Quote), old, Quote);
             }
         }
 
@@ -44,8 +43,7 @@ namespace Selnoto.Classes
 				if (Equals(_diagram, value)) return;
 				var old = Diagram;
 				SetValue(ref _diagram, value);
-				var val = Diagram;
-				OnPropertyChanged(nameof(Diagram), old, val);
+				OnPropertyChanged(nameof(Diagram), old, Diagram);
 			}
 		}
 
@@ -58,8 +56,7 @@ namespace Selnoto.Classes
 				if (string.Equals(_diagramObject, value, StringComparison.Ordinal)) return;
 				var old = DiagramObject;
 				SetValue(ref _diagramObject, value);
-				var val = DiagramObject;
-				OnPropertyChanged(nameof(DiagramObject), old, val);
+				OnPropertyChanged(nameof(DiagramObject), old, DiagramObject);
 			}
 		}
 
@@ -73,8 +70,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 var old = Description;
                 SetValue(ref _description, value);
-                var val = Description;
-                OnPropertyChanged(nameof(Description), old, val);
+                OnPropertyChanged(nameof(Description), old, Description);
             }
         }
 
@@ -91,8 +87,7 @@ namespace Selnoto.Classes
 				if (Equals(_dimensions, value)) return;
 				var old = Dimensions;
 				SetValue(ref _dimensions, value);
-				var val = Dimensions;
-				OnPropertyChanged(nameof(Dimensions), old, val);
+				OnPropertyChanged(nameof(Dimensions), old, Dimensions);
 			}
 		}
 
@@ -109,8 +104,7 @@ namespace Selnoto.Classes
 				if (Equals(_factor, value)) return;
 				var old = Factor;
 				SetValue(ref _factor, value);
-				var val = Factor;
-				OnPropertyChanged(nameof(Factor), old, val);
+				OnPropertyChanged(nameof(Factor), old, Factor);
 			}
 		}
 
@@ -124,8 +118,7 @@ namespace Selnoto.Classes
                 if (_sequence == value) return;
                 var old = Sequence;
                 SetValue(ref _sequence, value);
-                var val = Sequence;
-                OnPropertyChanged(nameof(Sequence), old, val);
+                OnPropertyChanged(nameof(Sequence), old, Sequence);
             }
         }
     }

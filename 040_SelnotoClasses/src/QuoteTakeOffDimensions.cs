@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                 // GetValue returns rather than the raw field.
                 var oldValue = Unit;
                 SetValue(ref _quoteTakeOffUnitLink, value);
-                var newValue = Unit;
-                OnPropertyChanged(nameof(Unit), oldValue, newValue);
+                OnPropertyChanged(nameof(Unit), oldValue, Unit);
             }
         }
 
@@ -45,8 +44,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Quantity;
                 SetValue(ref _quantity, value);
-                var newValue = Quantity;
-                OnPropertyChanged(nameof(Quantity), oldValue, newValue);
+                OnPropertyChanged(nameof(Quantity), oldValue, Quantity);
             }
         }
 
@@ -66,8 +64,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Length;
                 SetValue(ref _length, value);
-                var newValue = Length;
-                OnPropertyChanged(nameof(Length), oldValue, newValue);
+                OnPropertyChanged(nameof(Length), oldValue, Length);
             }
         }
 
@@ -84,8 +81,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Width;
                 SetValue(ref _width, value);
-                var newValue = Width;
-                OnPropertyChanged(nameof(Width), oldValue, newValue);
+                OnPropertyChanged(nameof(Width), oldValue, Width);
             }
         }
 
@@ -102,8 +98,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Height;
                 SetValue(ref _height, value);
-                var newValue = Height;
-                OnPropertyChanged(nameof(Height), oldValue, newValue);
+                OnPropertyChanged(nameof(Height), oldValue, Height);
             }
         }
 
@@ -120,8 +115,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Weight;
                 SetValue(ref _weight, value);
-                var newValue = Weight;
-                OnPropertyChanged(nameof(Weight), oldValue, newValue);
+                OnPropertyChanged(nameof(Weight), oldValue, Weight);
             }
         }
 
@@ -141,8 +135,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Value;
                 SetValue(ref _value, value);
-                var newValue = Value;
-                OnPropertyChanged(nameof(Value), oldValue, newValue);
+                OnPropertyChanged(nameof(Value), oldValue, Value);
             }
         }
 
@@ -164,8 +157,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = UnitSize;
                 SetValue(ref _unitSize, value);
-                var newValue = UnitSize;
-                OnPropertyChanged(nameof(UnitSize), oldValue, newValue);
+                OnPropertyChanged(nameof(UnitSize), oldValue, UnitSize);
             }
         }
     }

@@ -20,8 +20,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = HasQuantity;
                 SetValue(ref _hasQuantity, value);
-                var newValue = HasQuantity;
-                OnPropertyChanged(nameof(HasQuantity), oldValue, newValue);
+                OnPropertyChanged(nameof(HasQuantity), oldValue, HasQuantity);
             }
         }
     }

@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue(ref _description, value);
-                var newValue = Description;
-                OnPropertyChanged(nameof(Description), oldValue, newValue);
+                OnPropertyChanged(nameof(Description), oldValue, Description);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Factor;
                 SetValue(ref _factor, value);
-                var newValue = Factor;
-                OnPropertyChanged(nameof(Factor), oldValue, newValue);
+                OnPropertyChanged(nameof(Factor), oldValue, Factor);
             }
         }
     }

@@ -20,8 +20,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ID;
                 SetValue(ref _quoteTakeoffLinkID, value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 
@@ -36,8 +35,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Description;
                 SetValue(ref _description, value);
-                var newValue = Description;
-                OnPropertyChanged(nameof(Description), oldValue, newValue);
+                OnPropertyChanged(nameof(Description), oldValue, Description);
             }
         }
         
@@ -57,8 +55,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Dimensions;
                 SetValue(ref _dimensions, value);
-                var newValue = Dimensions;
-                OnPropertyChanged(nameof(Dimensions), oldValue, newValue);
+                OnPropertyChanged(nameof(Dimensions), oldValue, Dimensions);
             }
         }
         
@@ -73,8 +70,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Factor;
                 SetValue(ref _quoteTakeoffFactor, value);
-                var newValue = Factor;
-                OnPropertyChanged(nameof(Factor), oldValue, newValue);
+                OnPropertyChanged(nameof(Factor), oldValue, Factor);
             }
         }
     }

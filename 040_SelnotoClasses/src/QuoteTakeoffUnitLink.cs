@@ -20,8 +20,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = ID;
                 SetValue(ref _quoteTakeoffUnitLinkID, value);
-                var newValue = ID;
-                OnPropertyChanged(nameof(ID), oldValue, newValue);
+                OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
     }

@@ -81,8 +81,7 @@ namespace Selnoto.Classes
                     return;
 
                 var oldValue = CustomerLink;
-                var newValue = CustomerLink;
-                OnPropertyChanged(nameof(CustomerLink), oldValue, newValue);
+                OnPropertyChanged(nameof(CustomerLink), oldValue, CustomerLink);
             }
         }
 
@@ -119,8 +118,7 @@ namespace Selnoto.Classes
                     return;
 
                 var oldValue = ReceiptTypeLink;
-                var newValue = ReceiptTypeLink;
-                OnPropertyChanged(nameof(ReceiptTypeLink), oldValue, newValue);
+                OnPropertyChanged(nameof(ReceiptTypeLink), oldValue, ReceiptTypeLink);
             }
         }
 

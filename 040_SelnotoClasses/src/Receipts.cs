@@ -31,10 +31,8 @@ namespace Selnoto.Classes
                 // are taken around SetValue and its change event is raised too.
                 var oldLinkValue = InvoiceLink;
                 SetValue(ref _invoice, value);
-                var newLinkValue = InvoiceLink;
-                OnPropertyChanged(nameof(InvoiceLink), oldLinkValue, newLinkValue);
-                var newValue = Invoice;
-                OnPropertyChanged(nameof(Invoice), oldValue, newValue);
+                OnPropertyChanged(nameof(InvoiceLink), oldLinkValue, InvoiceLink);
+                OnPropertyChanged(nameof(Invoice), oldValue, Invoice);
             }
         }
 
@@ -53,8 +51,7 @@ namespace Selnoto.Classes
                 if (Equals(InvoiceLink, value))
                     return;
                 var oldValue = InvoiceLink;
-                var newValue = InvoiceLink;
-                OnPropertyChanged(nameof(InvoiceLink), oldValue, newValue);
+                OnPropertyChanged(nameof(InvoiceLink), oldValue, InvoiceLink);
             }
         }
 
@@ -72,10 +69,8 @@ namespace Selnoto.Classes
                 // This follows the same order as Invoice, so the ReceiptLink event is raised
                 // before the Receipt event.
                 SetValue(ref _receipt, value);
-                var newLinkValue = ReceiptLink;
-                OnPropertyChanged(nameof(ReceiptLink), oldLinkValue, newLinkValue);
-                var newValue = Receipt;
-                OnPropertyChanged(nameof(Receipt), oldValue, newValue);
+                OnPropertyChanged(nameof(ReceiptLink), oldLinkValue, ReceiptLink);
+                OnPropertyChanged(nameof(Receipt), oldValue, Receipt);
 
             }
         }
@@ -94,8 +89,7 @@ namespace Selnoto.Classes
                 if (Equals(ReceiptLink, value))
                     return;
                 var oldValue = ReceiptLink;
-                var newValue = ReceiptLink;
-                OnPropertyChanged(nameof(ReceiptLink), oldValue, newValue);
+                OnPropertyChanged(nameof(ReceiptLink), oldValue, ReceiptLink);
             }
         }
 
@@ -110,8 +104,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Notes;
                 SetValue(ref _notes, value);
-                var newValue = Notes;
-                OnPropertyChanged(nameof(Notes), oldValue, newValue);
+                OnPropertyChanged(nameof(Notes), oldValue, Notes);
             }
         }
 
@@ -129,8 +122,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Amount;
                 SetValue(ref _amount, value);
-                var newValue = Amount;
-                OnPropertyChanged(nameof(Amount), oldValue, newValue);
+                OnPropertyChanged(nameof(Amount), oldValue, Amount);
             }
         }
 

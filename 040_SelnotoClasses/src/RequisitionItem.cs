@@ -47,8 +47,7 @@ namespace Selnoto.Classes
                 // Listeners bound to the obsolete RequisitionLink name still see the change,
                 // raised before the one for Requisition.
                 OnPropertyChanged(nameof(RequisitionLink), old1, new1);
-                var new0 = Requisition;
-                OnPropertyChanged(nameof(Requisition), old, new0);
+                OnPropertyChanged(nameof(Requisition), old, Requisition);
             }
         }
 
@@ -66,8 +65,7 @@ namespace Selnoto.Classes
                     return;
                 }
                 var old = RequisitionLink;
-                var new0 = RequisitionLink;
-                OnPropertyChanged(nameof(RequisitionLink), old, new0);
+                OnPropertyChanged(nameof(RequisitionLink), old, RequisitionLink);
             }
         }
         
@@ -227,8 +225,7 @@ namespace Selnoto.Classes
 
                 var old = Style;
                 SetValue(ref _style, value);
-                var new0 = Style;
-                OnPropertyChanged(nameof(Style), old, new0);
+                OnPropertyChanged(nameof(Style), old, Style);
             }
         }
         
@@ -248,8 +245,7 @@ namespace Selnoto.Classes
 
                 var old = Dimensions;
                 SetValue(ref _dimensions, value);
-                var new0 = Dimensions;
-                OnPropertyChanged(nameof(Dimensions), old, new0);
+                OnPropertyChanged(nameof(Dimensions), old, Dimensions);
             }
         }
 
@@ -269,8 +265,7 @@ namespace Selnoto.Classes
 
                 var old = Job;
                 SetValue(ref _job, value);
-                var new0 = Job;
-                OnPropertyChanged(nameof(Job), old, new0);
+                OnPropertyChanged(nameof(Job), old, Job);
             }
         }
         
@@ -290,8 +285,7 @@ namespace Selnoto.Classes
 
                 var old = JobLink;
                 SetValue(ref _jobLink, value);
-                var new0 = JobLink;
-                OnPropertyChanged(nameof(JobLink), old, new0);
+                OnPropertyChanged(nameof(JobLink), old, JobLink);
             }
         }
         
@@ -349,8 +343,7 @@ namespace Selnoto.Classes
 
                 var old = SourceJRI;
                 SetValue(ref _sourceJRI, value);
-                var new0 = SourceJRI;
-                OnPropertyChanged(nameof(SourceJRI), old, new0);
+                OnPropertyChanged(nameof(SourceJRI), old, SourceJRI);
             }
         }
 
@@ -369,8 +362,7 @@ namespace Selnoto.Classes
 
                 var old = JobRequisitionItem;
                 SetValue(ref _jobRequisitionItem, value);
-                var new0 = JobRequisitionItem;
-                OnPropertyChanged(nameof(JobRequisitionItem), old, new0);
+                OnPropertyChanged(nameof(JobRequisitionItem), old, JobRequisitionItem);
             }
         }
 
@@ -389,8 +381,7 @@ namespace Selnoto.Classes
 
                 var old = Picked;
                 SetValue(ref _picked, value);
-                var new0 = Picked;
-                OnPropertyChanged(nameof(Picked), old, new0);
+                OnPropertyChanged(nameof(Picked), old, Picked);
             }
         }
 
@@ -413,8 +404,7 @@ namespace Selnoto.Classes
 
                 var old = Done;
                 SetValue(ref _done, value);
-                var new0 = Done;
-                OnPropertyChanged(nameof(Done), old, new0);
+                OnPropertyChanged(nameof(Done), old, Done);
             }
         }
 
@@ -443,8 +433,7 @@ namespace Selnoto.Classes
 
                 var old = BarCode;
                 SetValue(ref _barCode, value);
-                var new0 = BarCode;
-                OnPropertyChanged(nameof(BarCode), old, new0);
+                OnPropertyChanged(nameof(BarCode), old, BarCode);
             }
         }
 
@@ -463,8 +452,7 @@ namespace Selnoto.Classes
 
                 var old = EditType;
                 SetValue(ref _editType, value);
-                var new0 = EditType;
-                OnPropertyChanged(nameof(EditType), old, new0);
+                OnPropertyChanged(nameof(EditType), old, EditType);
             }
         }
 
@@ -495,8 +483,7 @@ namespace Selnoto.Classes
 
                 var old = Charge;
                 SetValue(ref _charge, value);
-                var new0 = Charge;
-                OnPropertyChanged(nameof(Charge), old, new0);
+                OnPropertyChanged(nameof(Charge), old, Charge);
             }
         }
         

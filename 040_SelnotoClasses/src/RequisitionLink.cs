@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                 // event carries what callers would actually see.
                 var orig = ID;
                 SetValue(ref _id, "ID", value);
-                var upd = ID;
-                OnPropertyChanged("ID", orig, upd);
+                OnPropertyChanged("ID", orig, ID);
             }
         }
 
@@ -45,8 +44,7 @@ namespace Selnoto.Classes
                 if (_number == value) return;
                 var orig = Number;
                 SetValue(ref _number, "Number", value);
-                var upd = Number;
-                OnPropertyChanged("Number", orig, upd);
+                OnPropertyChanged("Number", orig, Number);
             }
         }
 
@@ -61,8 +59,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_title, value, StringComparison.Ordinal)) return;
                 var orig = Title;
                 SetValue(ref _title, "Title", value);
-                var upd = Title;
-                OnPropertyChanged("Title", orig, upd);
+                OnPropertyChanged("Title", orig, Title);
             }
         }
 
@@ -75,8 +72,7 @@ namespace Selnoto.Classes
                 if (Equals(_employee, value)) return;
                 var orig = Employee;
                 SetValue(ref _employee, "Employee", value);
-                var upd = Employee;
-                OnPropertyChanged("Employee", orig, upd);
+                OnPropertyChanged("Employee", orig, Employee);
             }
         }
 
@@ -93,8 +89,7 @@ namespace Selnoto.Classes
                 if (Equals(_filled, value)) return;
                 var orig = Filled;
                 SetValue(ref _filled, "Filled", value);
-                var upd = Filled;
-                OnPropertyChanged("Filled", orig, upd);
+                OnPropertyChanged("Filled", orig, Filled);
             }
         }
 
@@ -108,8 +103,7 @@ namespace Selnoto.Classes
                 if (Equals(_stockupdated, value)) return;
                 var orig = StockUpdated;
                 SetValue(ref _stockupdated, "StockUpdated", value);
-                var upd = StockUpdated;
-                OnPropertyChanged("StockUpdated", orig, upd);
+                OnPropertyChanged("StockUpdated", orig, StockUpdated);
             }
         }
 
@@ -123,8 +117,7 @@ namespace Selnoto.Classes
                 if(_archived == value) return;
                 var orig = Archived;
                 SetValue(ref _archived, nameof(Archived), value);
-                var upd = Archived;
-                OnPropertyChanged(nameof(Archived), orig, upd);
+                OnPropertyChanged(nameof(Archived), orig, Archived);
             }
         }
 
@@ -144,8 +137,7 @@ namespace Selnoto.Classes
             {
                 if (Equals(JobLink, value)) return;
                 var orig = JobLink;
-                var upd = JobLink;
-                OnPropertyChanged(nameof(JobLink), orig, upd);
+                OnPropertyChanged(nameof(JobLink), orig, JobLink);
             }
         }
         
@@ -163,8 +155,7 @@ namespace Selnoto.Classes
                 var origx = JobLink;
                 SetValue(ref _job, nameof(Job), value);
                 var upd = Job;
-                var updx = JobLink;
-                OnPropertyChanged(nameof(JobLink), origx, updx);
+                OnPropertyChanged(nameof(JobLink), origx, JobLink);
                 OnPropertyChanged(nameof(Job), orig, upd);
             }
         }
@@ -180,8 +171,7 @@ namespace Selnoto.Classes
                 if (Equals(_jobScope, value)) return;
                 var orig = JobScope;
                 SetValue(ref _jobScope, nameof(JobScope), value);
-                var upd = JobScope;
-                OnPropertyChanged(nameof(JobScope), orig, upd);
+                OnPropertyChanged(nameof(JobScope), orig, JobScope);
             }
         }
 

@@ -26,8 +26,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_code, value, StringComparison.Ordinal)) return;
                 var orig = Code;
                 SetValue(ref _code, nameof(Code), value);
-                var upd = Code;
-                OnPropertyChanged(nameof(Code), orig, upd);
+                OnPropertyChanged(nameof(Code), orig, Code);
             }
         }
 
@@ -42,8 +41,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_name, value, StringComparison.Ordinal)) return;
                 var orig = Name;
                 SetValue(ref _name, nameof(Name), value);
-                var upd = Name;
-                OnPropertyChanged(nameof(Name), orig, upd);
+                OnPropertyChanged(nameof(Name), orig, Name);
             }
         }
 
@@ -62,8 +60,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_description, value, StringComparison.Ordinal)) return;
                 var orig = Description;
                 SetValue(ref _description, nameof(Description), value);
-                var upd = Description;
-                OnPropertyChanged(nameof(Description), orig, upd);
+                OnPropertyChanged(nameof(Description), orig, Description);
             }
         }
 
@@ -78,8 +75,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_jobKnowledge, value, StringComparison.Ordinal)) return;
                 var orig = JobKnowledge;
                 SetValue(ref _jobKnowledge, nameof(JobKnowledge), value);
-                var upd = JobKnowledge;
-                OnPropertyChanged(nameof(JobKnowledge), orig, upd);
+                OnPropertyChanged(nameof(JobKnowledge), orig, JobKnowledge);
             }
         }
 
@@ -94,8 +90,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_workQuality, value, StringComparison.Ordinal)) return;
                 var orig = WorkQuality;
                 SetValue(ref _workQuality, nameof(WorkQuality), value);
-                var upd = WorkQuality;
-                OnPropertyChanged(nameof(WorkQuality), orig, upd);
+                OnPropertyChanged(nameof(WorkQuality), orig, WorkQuality);
             }
         }
 
@@ -114,8 +109,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_productivity, value, StringComparison.Ordinal)) return;
                 var orig = Productivity;
                 SetValue(ref _productivity, nameof(Productivity), value);
-                var upd = Productivity;
-                OnPropertyChanged(nameof(Productivity), orig, upd);
+                OnPropertyChanged(nameof(Productivity), orig, Productivity);
             }
         }
 
@@ -130,8 +124,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_relationships, value, StringComparison.Ordinal)) return;
                 var orig = Relationships;
                 SetValue(ref _relationships, nameof(Relationships), value);
-                var upd = Relationships;
-                OnPropertyChanged(nameof(Relationships), orig, upd);
+                OnPropertyChanged(nameof(Relationships), orig, Relationships);
             }
         }
 
@@ -147,8 +140,7 @@ namespace Selnoto.Classes
                 if (Equals(_orgChart, value)) return;
                 var orig = OrgChart;
                 SetValue(ref _orgChart, nameof(OrgChart), value);
-                var upd = OrgChart;
-                OnPropertyChanged(nameof(OrgChart), orig, upd);
+                OnPropertyChanged(nameof(OrgChart), orig, OrgChart);
             }
         }
         #endregion

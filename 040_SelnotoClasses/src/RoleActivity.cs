@@ -23,8 +23,7 @@ namespace Selnoto.Classes
                 if (Equals(_role, value)) return;
                 var orig = Role;
                 SetValue(ref _role, "Role", value);
-                var upd = Role;
-                OnPropertyChanged("Role", orig, upd);
+                OnPropertyChanged("Role", orig, Role);
             }
         }
 
@@ -38,8 +37,7 @@ namespace Selnoto.Classes
                 if (Equals(_activity, value)) return;
                 var orig = Activity;
                 SetValue(ref _activity, "Activity", value);
-                var upd = Activity;
-                OnPropertyChanged("Activity", orig, upd);
+                OnPropertyChanged("Activity", orig, Activity);
             }
         }
     }

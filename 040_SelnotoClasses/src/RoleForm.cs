@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 if (Equals(_role, value)) return;
                 var orig = Role;
                 SetValue(ref _role, nameof(Role), value);
-                var upd = Role;
-                OnPropertyChanged(nameof(Role), orig, upd);
+                OnPropertyChanged(nameof(Role), orig, Role);
             }
         }
 
@@ -36,8 +35,7 @@ namespace Selnoto.Classes
                 if (Equals(_form, value)) return;
                 var orig = Form;
                 SetValue(ref _form, nameof(Form), value);
-                var upd = Form;
-                OnPropertyChanged(nameof(Form), orig, upd);
+                OnPropertyChanged(nameof(Form), orig, Form);
             }
         }
         #endregion

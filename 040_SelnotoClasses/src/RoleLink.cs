@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                 if (_id == value) return;
                 var orig = ID;
                 SetValue(ref _id, "ID", value);
-                var upd = ID;
-                OnPropertyChanged("ID", orig, upd);
+                OnPropertyChanged("ID", orig, ID);
             }
         }
 
@@ -42,8 +41,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_code, value, StringComparison.Ordinal)) return;
                 var orig = Code;
                 SetValue(ref _code, "Code", value);
-                var upd = Code;
-                OnPropertyChanged("Code", orig, upd);
+                OnPropertyChanged("Code", orig, Code);
             }
         }
 
@@ -57,8 +55,7 @@ namespace Selnoto.Classes
                 if (string.Equals(_name, value, StringComparison.Ordinal)) return;
                 var orig = Name;
                 SetValue(ref _name, "Name", value);
-                var upd = Name;
-                OnPropertyChanged("Name", orig, upd);
+                OnPropertyChanged("Name", orig, Name);
             }
         }
         #endregion

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Role;
                 SetValue(nameof(Role), value);
-                var newValue = Role;
-                OnPropertyChanged(nameof(Role), oldValue, newValue);
+                OnPropertyChanged(nameof(Role), oldValue, Role);
             }
         }
 
@@ -46,8 +45,7 @@ namespace Selnoto.Classes
                     return;
                 var oldValue = Qualification;
                 SetValue(nameof(Qualification), value);
-                var newValue = Qualification;
-                OnPropertyChanged(nameof(Qualification), oldValue, newValue);
+                OnPropertyChanged(nameof(Qualification), oldValue, Qualification);
             }
         }
     }

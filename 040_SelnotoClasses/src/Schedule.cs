@@ -24,8 +24,7 @@ namespace Selnoto.Classes
                 if (string.Equals(DocumentClass, value, StringComparison.Ordinal)) return;
                 var Previous = DocumentClass; 
                 SetValue(nameof(DocumentClass), value); 
-                var New = DocumentClass; 
-                OnPropertyChanged(nameof(DocumentClass), Previous, New); 
+                OnPropertyChanged(nameof(DocumentClass), Previous, DocumentClass); 
             }
         }
 
@@ -56,8 +55,7 @@ namespace Selnoto.Classes
                 if (DocumentID == value) return; 
                 var Previous = DocumentID; 
                 SetValue(nameof(DocumentID), value); 
-                var New = DocumentID; 
-                OnPropertyChanged(nameof(DocumentID), Previous, New); 
+                OnPropertyChanged(nameof(DocumentID), Previous, DocumentID); 
             } 
         }
 
@@ -70,8 +68,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Title, value, StringComparison.Ordinal)) return; 
                 var Previous = Title; 
                 SetValue(nameof(Title), value); 
-                var New = Title; 
-                OnPropertyChanged(nameof(Title), Previous, New); 
+                OnPropertyChanged(nameof(Title), Previous, Title); 
             } 
         }
 
@@ -84,8 +81,7 @@ namespace Selnoto.Classes
                 if (string.Equals(Description, value, StringComparison.Ordinal)) return; 
                 var Previous = Description; 
                 SetValue(nameof(Description), value); 
-                var New = Description; 
-                OnPropertyChanged(nameof(Description), Previous, New); 
+                OnPropertyChanged(nameof(Description), Previous, Description); 
             } 
         }
 
@@ -100,8 +96,7 @@ namespace Selnoto.Classes
                 if (Frequency == value) return; 
                 var Previous = Frequency; 
                 SetValue(nameof(Frequency), value); 
-                var New = Frequency; 
-                OnPropertyChanged(nameof(Frequency), Previous, New); 
+                OnPropertyChanged(nameof(Frequency), Previous, Frequency); 
             } 
         }
 
@@ -117,8 +112,7 @@ namespace Selnoto.Classes
                 if (Period == value) return; 
                 var Previous = Period; 
                 SetValue(nameof(Period), value); 
-                var New = Period; 
-                OnPropertyChanged(nameof(Period), Previous, New); 
+                OnPropertyChanged(nameof(Period), Previous, Period); 
             } 
         }
 
@@ -133,8 +127,7 @@ namespace Selnoto.Classes
                 if (DateTime.Equals(DueDate, value)) return; 
                 var Previous = DueDate; 
                 SetValue(nameof(DueDate), value); 
-                var New = DueDate; 
-                OnPropertyChanged(nameof(DueDate), Previous, New); 
+                OnPropertyChanged(nameof(DueDate), Previous, DueDate); 
             } 
         }
 
@@ -148,8 +141,7 @@ namespace Selnoto.Classes
                 if (Threshold == value) return; 
                 var Previous = Threshold; 
                 SetValue(nameof(Threshold), value); 
-                var New = Threshold; 
-                OnPropertyChanged(nameof(Threshold), Previous, New); 
+                OnPropertyChanged(nameof(Threshold), Previous, Threshold); 
             } 
         }
 
@@ -164,8 +156,7 @@ namespace Selnoto.Classes
                 if (Trigger == value) return; 
                 var Previous = Trigger; 
                 SetValue(nameof(Trigger), value); 
-                var New = Trigger; 
-                OnPropertyChanged(nameof(Trigger), Previous, New); 
+                OnPropertyChanged(nameof(Trigger), Previous, Trigger); 
             } 
         }
 
@@ -180,8 +171,7 @@ namespace Selnoto.Classes
                 if (DueThreshold == value) return;
                 var Previous = DueThreshold;
                 SetValue(nameof(DueThreshold), value);
-                var New = DueThreshold;
-                OnPropertyChanged(nameof(DueThreshold), Previous, New);
+                OnPropertyChanged(nameof(DueThreshold), Previous, DueThreshold);
             }
         }
 
@@ -197,8 +187,7 @@ namespace Selnoto.Classes
                 if (ScheduleType == value) return; 
                 var Previous = ScheduleType; 
                 SetValue(nameof(ScheduleType), value); 
-                var New = ScheduleType; 
-                OnPropertyChanged(nameof(ScheduleType), Previous, New); 
+                OnPropertyChanged(nameof(ScheduleType), Previous, ScheduleType); 
             } 
         }
 
@@ -213,8 +202,7 @@ namespace Selnoto.Classes
                 if (Object.Equals(KanbanType, value)) return; 
                 var Previous = KanbanType; 
                 SetValue(nameof(KanbanType), value); 
-                var New = KanbanType; 
-                OnPropertyChanged(nameof(KanbanType), Previous, New); 
+                OnPropertyChanged(nameof(KanbanType), Previous, KanbanType); 
             } 
         }
 
@@ -229,8 +217,7 @@ namespace Selnoto.Classes
                 if (LeadTime == value) return; 
                 var Previous = LeadTime; 
                 SetValue(nameof(LeadTime), value); 
-                var New = LeadTime; 
-                OnPropertyChanged(nameof(LeadTime), Previous, New); 
+                OnPropertyChanged(nameof(LeadTime), Previous, LeadTime); 
             } 
         }
 
@@ -245,8 +232,7 @@ namespace Selnoto.Classes
                 if (Object.Equals(Offsets, value)) return;
                 var Previous = Offsets;
                 SetValue(nameof(Offsets), value);
-                var New = Offsets;
-                OnPropertyChanged(nameof(Offsets), Previous, New);
+                OnPropertyChanged(nameof(Offsets), Previous, Offsets);
             }
         }
 
@@ -265,10 +251,8 @@ namespace Selnoto.Classes
                 var PreviousEmployee = Employee;
                 var PreviousEmployeeLink = EmployeeLink;
                 SetValue(nameof(Employee), value);
-                var NewEmployeeLink = EmployeeLink;
-                OnPropertyChanged(nameof(EmployeeLink), PreviousEmployeeLink, NewEmployeeLink);
-                var NewEmployee = Employee;
-                OnPropertyChanged(nameof(Employee), PreviousEmployee, NewEmployee);
+                OnPropertyChanged(nameof(EmployeeLink), PreviousEmployeeLink, EmployeeLink);
+                OnPropertyChanged(nameof(Employee), PreviousEmployee, Employee);
             } 
         }
         /// <summary>
@@ -282,8 +266,7 @@ namespace Selnoto.Classes
             {
                 if (Object.Equals(EmployeeLink, value)) return;
                 var Previous = EmployeeLink;
-                var New = EmployeeLink;
-                OnPropertyChanged(nameof(EmployeeLink), Previous, New);
+                OnPropertyChanged(nameof(EmployeeLink), Previous, EmployeeLink);
             }
         }
 
@@ -304,10 +287,8 @@ namespace Selnoto.Classes
                 var PreviousManager = Manager;
                 var PreviousManagerLink = ManagerLink;
                 base.SetValue(nameof(Manager), value);
-                var NewManagerLink = ManagerLink;
-                OnPropertyChanged(nameof(ManagerLink), PreviousManagerLink, NewManagerLink);
-                var NewManager = Manager;
-                OnPropertyChanged(nameof(Manager), PreviousManager, NewManager);
+                OnPropertyChanged(nameof(ManagerLink), PreviousManagerLink, ManagerLink);
+                OnPropertyChanged(nameof(Manager), PreviousManager, Manager);
             }
         }
 
@@ -322,8 +303,7 @@ namespace Selnoto.Classes
             {
                 if (Object.Equals(ManagerLink, value)) return;
                 var Previous = ManagerLink;
-                var New = ManagerLink;
-                OnPropertyChanged(nameof(ManagerLink), Previous, New);
+                OnPropertyChanged(nameof(ManagerLink), Previous, ManagerLink);
             }
         }
 
@@ -337,8 +317,7 @@ namespace Selnoto.Classes
                 if (Object.Equals(Report, value)) return; 
                 var Previous = Report; 
                 SetValue(nameof(Report), value); 
-                var New = Report; 
-                OnPropertyChanged(nameof(Report), Previous, New); 
+                OnPropertyChanged(nameof(Report), Previous, Report); 
             } 
         }
 
@@ -355,8 +334,7 @@ namespace Selnoto.Classes
                 if (Rollover == value) return;
                 var Previous = Rollover;
                 SetValue(nameof(Rollover), value);
-                var New = Rollover;
-                OnPropertyChanged(nameof(Rollover), Previous, New);
+                OnPropertyChanged(nameof(Rollover), Previous, Rollover);
             }
         }
 
@@ -372,8 +350,7 @@ namespace Selnoto.Classes
                 if (DateTime.Equals(Completed, value)) return;
                 var Previous = Completed;
                 SetValue(nameof(Completed), value);
-                var New = Completed;
-                OnPropertyChanged(nameof(Completed), Previous, New);
+                OnPropertyChanged(nameof(Completed), Previous, Completed);
             }
         }
 
@@ -386,8 +363,7 @@ namespace Selnoto.Classes
                 if (Active == value) return;
                 var Previous = Active;
                 SetValue(nameof(Active), value);
-                var New = Active;
-                OnPropertyChanged(nameof(Active), Previous, New);
+                OnPropertyChanged(nameof(Active), Previous, Active);
             }
         }
 
@@ -401,8 +377,7 @@ namespace Selnoto.Classes
                 if (IncludeInAggregate == value) return;
                 var Previous = IncludeInAggregate;
                 SetValue(nameof(IncludeInAggregate), value);
-                var New = IncludeInAggregate;
-                OnPropertyChanged(nameof(IncludeInAggregate), Previous, New);
+                OnPropertyChanged(nameof(IncludeInAggregate), Previous, IncludeInAggregate);
             }
         }
         

@@ -18,8 +18,7 @@ public class ScheduledScript : Entity, IRemotable, IPersistent, ILicense<CoreLic
             if(string.Equals(_name, value, StringComparison.Ordinal)) return;
             var orig = Name;
             SetValue(ref _name, nameof(Name), value);
-            var upd = Name;
-            OnPropertyChanged(nameof(Name), orig, upd);
+            OnPropertyChanged(nameof(Name), orig, Name);
         }
     }
 
@@ -37,8 +36,7 @@ public class ScheduledScript : Entity, IRemotable, IPersistent, ILicense<CoreLic
             if(string.Equals(_script, value, StringComparison.Ordinal)) return;
             var orig = Script;
             SetValue(ref _script, nameof(Script), value);
-            var upd = Script;
-            OnPropertyChanged(nameof(Script), orig, upd);
+            OnPropertyChanged(nameof(Script), orig, Script);
         }
     }
 
@@ -55,8 +53,7 @@ public class ScheduledScript : Entity, IRemotable, IPersistent, ILicense<CoreLic
             if(_activeSchedules == value) return;
             var orig = ActiveSchedules;
             SetValue(ref _activeSchedules, nameof(ActiveSchedules), value);
-            var upd = ActiveSchedules;
-            OnPropertyChanged(nameof(ActiveSchedules), orig, upd);
+            OnPropertyChanged(nameof(ActiveSchedules), orig, ActiveSchedules);
         }
     }
 }

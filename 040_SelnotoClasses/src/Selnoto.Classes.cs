@@ -26,8 +26,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             // argument.
             var oldValue = ID;
             SetValue("ID", value);
-            var newValue = ID;
-            OnPropertyChanged("ID", oldValue, newValue);
+            OnPropertyChanged("ID", oldValue, ID);
         }
     }
     [CodeEditor(Visible = Visible.Hide)]
@@ -41,8 +40,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (String.Equals(Code, value, StringComparison.Ordinal)) return;
             var oldValue = this.Code;
             SetValue("Code", value);
-            var newValue = this.Code;
-            OnPropertyChanged("Code", oldValue, newValue);
+            OnPropertyChanged("Code", oldValue, this.Code);
         }
     }
     [TextBoxEditor(Visible = Visible.Show, Editable = Editable.Edit)]
@@ -56,8 +54,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (String.Equals(Name, value, StringComparison.Ordinal)) return;
             var oldValue = this.Name;
             SetValue("Name", value);
-            var newValue = this.Name;
-            OnPropertyChanged("Name", oldValue, newValue);
+            OnPropertyChanged("Name", oldValue, this.Name);
         }
     }
     /// <summary>
@@ -74,8 +71,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (UnitSize == value) return;
             var oldValue = this.UnitSize;
             SetValue("UnitSize", value);
-            var newValue = this.UnitSize;
-            OnPropertyChanged("UnitSize", oldValue, newValue);
+            OnPropertyChanged("UnitSize", oldValue, this.UnitSize);
         }
     }
     /// <summary>
@@ -92,8 +88,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Weight == value) return;
             var oldValue = this.Weight;
             SetValue("Weight", value);
-            var newValue = this.Weight;
-            OnPropertyChanged("Weight", oldValue, newValue);
+            OnPropertyChanged("Weight", oldValue, this.Weight);
         }
     }
     /// <summary>
@@ -113,8 +108,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Units == value) return;
             var oldValue = this.Units;
             SetValue("Units", value);
-            var newValue = this.Units;
-            OnPropertyChanged("Units", oldValue, newValue);
+            OnPropertyChanged("Units", oldValue, this.Units);
         }
     }
     public ProductGroupLink Group
@@ -125,8 +119,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Group == value) return;
             var oldValue = this.Group;
             SetValue("Group", value);
-            var newValue = this.Group;
-            OnPropertyChanged("Group", oldValue, newValue);
+            OnPropertyChanged("Group", oldValue, this.Group);
         }
     }
     /// <summary>
@@ -142,8 +135,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Supplier == value) return;
             var oldValue = this.Supplier;
             SetValue("Supplier", value);
-            var newValue = this.Supplier;
-            OnPropertyChanged("Supplier", oldValue, newValue);
+            OnPropertyChanged("Supplier", oldValue, this.Supplier);
         }
     }
     /// <summary>
@@ -159,8 +151,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (DefaultInstance == value) return;
             var oldValue = this.DefaultInstance;
             SetValue("DefaultInstance", value);
-            var newValue = this.DefaultInstance;
-            OnPropertyChanged("DefaultInstance", oldValue, newValue);
+            OnPropertyChanged("DefaultInstance", oldValue, this.DefaultInstance);
         }
     }
     public ProductDimensionUnitLink UnitOfMeasure
@@ -171,8 +162,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (UnitOfMeasure == value) return;
             var oldValue = this.UnitOfMeasure;
             SetValue("UnitOfMeasure", value);
-            var newValue = this.UnitOfMeasure;
-            OnPropertyChanged("UnitOfMeasure", oldValue, newValue);
+            OnPropertyChanged("UnitOfMeasure", oldValue, this.UnitOfMeasure);
         }
     }
     /// <summary>
@@ -188,8 +178,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (DefaultLocation == value) return;
             var oldValue = this.DefaultLocation;
             SetValue("DefaultLocation", value);
-            var newValue = this.DefaultLocation;
-            OnPropertyChanged("DefaultLocation", oldValue, newValue);
+            OnPropertyChanged("DefaultLocation", oldValue, this.DefaultLocation);
         }
     }
     [NullEditor]
@@ -201,8 +190,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Warehouse == value) return;
             var oldValue = this.Warehouse;
             SetValue("Warehouse", value);
-            var newValue = this.Warehouse;
-            OnPropertyChanged("Warehouse", oldValue, newValue);
+            OnPropertyChanged("Warehouse", oldValue, this.Warehouse);
         }
     }
     [CurrencyEditor(Visible = Visible.Show, Editable = Editable.Edit)]
@@ -216,8 +204,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (BaseCost == value) return;
             var oldValue = this.BaseCost;
             SetValue("BaseCost", value);
-            var newValue = this.BaseCost;
-            OnPropertyChanged("BaseCost", oldValue, newValue);
+            OnPropertyChanged("BaseCost", oldValue, this.BaseCost);
         }
     }
     [CurrencyEditor(Visible = Visible.Show, Editable = Editable.Edit)]
@@ -229,8 +216,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (NettCost == value) return;
             var oldValue = this.NettCost;
             SetValue("NettCost", value);
-            var newValue = this.NettCost;
-            OnPropertyChanged("NettCost", oldValue, newValue);
+            OnPropertyChanged("NettCost", oldValue, this.NettCost);
         }
     }
     /// <summary>
@@ -247,8 +233,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (AverageCost == value) return;
             var oldValue = this.AverageCost;
             SetValue("AverageCost", value);
-            var newValue = this.AverageCost;
-            OnPropertyChanged("AverageCost", oldValue, newValue);
+            OnPropertyChanged("AverageCost", oldValue, this.AverageCost);
         }
     }
     /// <summary>
@@ -264,8 +249,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (TaxCode == value) return;
             var oldValue = this.TaxCode;
             SetValue("TaxCode", value);
-            var newValue = this.TaxCode;
-            OnPropertyChanged("TaxCode", oldValue, newValue);
+            OnPropertyChanged("TaxCode", oldValue, this.TaxCode);
         }
     }
     /// <summary>
@@ -282,8 +266,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (PurchaseGL == value) return;
             var oldValue = this.PurchaseGL;
             SetValue("PurchaseGL", value);
-            var newValue = this.PurchaseGL;
-            OnPropertyChanged("PurchaseGL", oldValue, newValue);
+            OnPropertyChanged("PurchaseGL", oldValue, this.PurchaseGL);
         }
     }
     /// <summary>
@@ -299,8 +282,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (SellGL == value) return;
             var oldValue = this.SellGL;
             SetValue("SellGL", value);
-            var newValue = this.SellGL;
-            OnPropertyChanged("SellGL", oldValue, newValue);
+            OnPropertyChanged("SellGL", oldValue, this.SellGL);
         }
     }
     [NullEditor]
@@ -312,8 +294,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (NonStock == value) return;
             var oldValue = this.NonStock;
             SetValue("NonStock", value);
-            var newValue = this.NonStock;
-            OnPropertyChanged("NonStock", oldValue, newValue);
+            OnPropertyChanged("NonStock", oldValue, this.NonStock);
         }
     }
     [NullEditor]
@@ -325,8 +306,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Image == value) return;
             var oldValue = this.Image;
             SetValue("Image", value);
-            var newValue = this.Image;
-            OnPropertyChanged("Image", oldValue, newValue);
+            OnPropertyChanged("Image", oldValue, this.Image);
         }
     }
     [CheckBoxEditor(Visible = Visible.Show, Editable = Editable.Edit)]
@@ -338,8 +318,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (UseDefaultSupplierPricing == value) return;
             var oldValue = this.UseDefaultSupplierPricing;
             SetValue("UseDefaultSupplierPricing", value);
-            var newValue = this.UseDefaultSupplierPricing;
-            OnPropertyChanged("UseDefaultSupplierPricing", oldValue, newValue);
+            OnPropertyChanged("UseDefaultSupplierPricing", oldValue, this.UseDefaultSupplierPricing);
         }
     }
     [EnumLookupEditor(typeof(ProductPricingStrategy), Visible = Visible.Show, Editable = Editable.Edit)]
@@ -351,8 +330,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (PricingStrategy == value) return;
             var oldValue = this.PricingStrategy;
             SetValue("PricingStrategy", value);
-            var newValue = this.PricingStrategy;
-            OnPropertyChanged("PricingStrategy", oldValue, newValue);
+            OnPropertyChanged("PricingStrategy", oldValue, this.PricingStrategy);
         }
     }
     [EnumLookupEditor(typeof(SupplierProductOrderStrategy), Visible = Visible.Show, Editable = Editable.Edit)]
@@ -364,8 +342,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (OrderStrategy == value) return;
             var oldValue = this.OrderStrategy;
             SetValue("OrderStrategy", value);
-            var newValue = this.OrderStrategy;
-            OnPropertyChanged("OrderStrategy", oldValue, newValue);
+            OnPropertyChanged("OrderStrategy", oldValue, this.OrderStrategy);
         }
     }
     /// <summary>
@@ -381,8 +358,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (CostCentre == value) return;
             var oldValue = this.CostCentre;
             SetValue("CostCentre", value);
-            var newValue = this.CostCentre;
-            OnPropertyChanged("CostCentre", oldValue, newValue);
+            OnPropertyChanged("CostCentre", oldValue, this.CostCentre);
         }
     }
     /// <summary>
@@ -399,8 +375,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Charge == value) return;
             var oldValue = this.Charge;
             SetValue("Charge", value);
-            var newValue = this.Charge;
-            OnPropertyChanged("Charge", oldValue, newValue);
+            OnPropertyChanged("Charge", oldValue, this.Charge);
         }
     }
     public Boolean Chargeable
@@ -411,8 +386,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Chargeable == value) return;
             var oldValue = this.Chargeable;
             SetValue("Chargeable", value);
-            var newValue = this.Chargeable;
-            OnPropertyChanged("Chargeable", oldValue, newValue);
+            OnPropertyChanged("Chargeable", oldValue, this.Chargeable);
         }
     }
     public Double DefaultMarkUp
@@ -423,8 +397,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (DefaultMarkUp == value) return;
             var oldValue = this.DefaultMarkUp;
             SetValue("DefaultMarkUp", value);
-            var newValue = this.DefaultMarkUp;
-            OnPropertyChanged("DefaultMarkUp", oldValue, newValue);
+            OnPropertyChanged("DefaultMarkUp", oldValue, this.DefaultMarkUp);
         }
     }
     [NullEditor]
@@ -436,8 +409,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (DigitalForm == value) return;
             var oldValue = this.DigitalForm;
             SetValue("DigitalForm", value);
-            var newValue = this.DigitalForm;
-            OnPropertyChanged("DigitalForm", oldValue, newValue);
+            OnPropertyChanged("DigitalForm", oldValue, this.DigitalForm);
         }
     }
     public ProductPurchasingFormStrategy PurchasingFormStrategy
@@ -448,8 +420,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (PurchasingFormStrategy == value) return;
             var oldValue = this.PurchasingFormStrategy;
             SetValue("PurchasingFormStrategy", value);
-            var newValue = this.PurchasingFormStrategy;
-            OnPropertyChanged("PurchasingFormStrategy", oldValue, newValue);
+            OnPropertyChanged("PurchasingFormStrategy", oldValue, this.PurchasingFormStrategy);
         }
     }
     /// <summary>
@@ -464,8 +435,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (PurchasingFormValue == value) return;
             var oldValue = this.PurchasingFormValue;
             SetValue("PurchasingFormValue", value);
-            var newValue = this.PurchasingFormValue;
-            OnPropertyChanged("PurchasingFormValue", oldValue, newValue);
+            OnPropertyChanged("PurchasingFormValue", oldValue, this.PurchasingFormValue);
         }
     }
     [DoubleEditor(Visible = Visible.Show, Editable = Editable.Edit, Summary = Summary.Hide)]
@@ -480,8 +450,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (UnitQty == value) return;
             var oldValue = this.UnitQty;
             SetValue("UnitQty", value);
-            var newValue = this.UnitQty;
-            OnPropertyChanged("UnitQty", oldValue, newValue);
+            OnPropertyChanged("UnitQty", oldValue, this.UnitQty);
         }
     }
     [DoubleEditor(Visible = Visible.Show, Editable = Editable.Edit, Summary = Summary.Hide)]
@@ -493,8 +462,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (RemnantQty == value) return;
             var oldValue = this.RemnantQty;
             SetValue("RemnantQty", value);
-            var newValue = this.RemnantQty;
-            OnPropertyChanged("RemnantQty", oldValue, newValue);
+            OnPropertyChanged("RemnantQty", oldValue, this.RemnantQty);
         }
     }
     [DoubleEditor(Visible = Visible.Show, Editable = Editable.Edit, Summary = Summary.Hide)]
@@ -506,8 +474,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (OnOrder == value) return;
             var oldValue = this.OnOrder;
             SetValue("OnOrder", value);
-            var newValue = this.OnOrder;
-            OnPropertyChanged("OnOrder", oldValue, newValue);
+            OnPropertyChanged("OnOrder", oldValue, this.OnOrder);
         }
     }
     [DoubleEditor(Visible = Visible.Show, Editable = Editable.Edit, Summary = Summary.Hide)]
@@ -519,8 +486,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (TotalStock == value) return;
             var oldValue = this.TotalStock;
             SetValue("TotalStock", value);
-            var newValue = this.TotalStock;
-            OnPropertyChanged("TotalStock", oldValue, newValue);
+            OnPropertyChanged("TotalStock", oldValue, this.TotalStock);
         }
     }
     [DoubleEditor(Visible = Visible.Show, Editable = Editable.Edit, Summary = Summary.Hide)]
@@ -532,8 +498,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (ReservedStock == value) return;
             var oldValue = this.ReservedStock;
             SetValue("ReservedStock", value);
-            var newValue = this.ReservedStock;
-            OnPropertyChanged("ReservedStock", oldValue, newValue);
+            OnPropertyChanged("ReservedStock", oldValue, this.ReservedStock);
         }
     }
     [DoubleEditor(Visible = Visible.Show, Editable = Editable.Edit, Summary = Summary.Hide)]
@@ -545,8 +510,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (FreeStock == value) return;
             var oldValue = this.FreeStock;
             SetValue("FreeStock", value);
-            var newValue = this.FreeStock;
-            OnPropertyChanged("FreeStock", oldValue, newValue);
+            OnPropertyChanged("FreeStock", oldValue, this.FreeStock);
         }
     }
     /// <summary>
@@ -564,8 +528,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (Dimensions == value) return;
             var oldValue = this.Dimensions;
             SetValue("Dimensions", value);
-            var newValue = this.Dimensions;
-            OnPropertyChanged("Dimensions", oldValue, newValue);
+            OnPropertyChanged("Dimensions", oldValue, this.Dimensions);
         }
     }
     [NullEditor]
@@ -579,8 +542,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (DefaultStyle == value) return;
             var oldValue = this.DefaultStyle;
             SetValue("DefaultStyle", value);
-            var newValue = this.DefaultStyle;
-            OnPropertyChanged("DefaultStyle", oldValue, newValue);
+            OnPropertyChanged("DefaultStyle", oldValue, this.DefaultStyle);
         }
     }
     [NullEditor]
@@ -593,8 +555,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (MinimumStockLevel == value) return;
             var oldValue = this.MinimumStockLevel;
             SetValue("MinimumStockLevel", value);
-            var newValue = this.MinimumStockLevel;
-            OnPropertyChanged("MinimumStockLevel", oldValue, newValue);
+            OnPropertyChanged("MinimumStockLevel", oldValue, this.MinimumStockLevel);
         }
     }
     [NullEditor]
@@ -608,8 +569,7 @@ public class ProductLink : EntityLink<Product>, IProduct
             if (String.Equals(Issues, value, StringComparison.Ordinal)) return;
             var oldValue = this.Issues;
             SetValue("Issues", value);
-            var newValue = this.Issues;
-            OnPropertyChanged("Issues", oldValue, newValue);
+            OnPropertyChanged("Issues", oldValue, this.Issues);
         }
     }
     /// <summary>

@@ -27,8 +27,7 @@ namespace Selnoto.Classes
                 // carries both the previous and the new value.
                 object fromValue = Code;
                 SetValue("Code", ref code, value );
-                object toValue = Code;
-                OnPropertyChanged("Code", fromValue, toValue);
+                OnPropertyChanged("Code", fromValue, Code);
             }
         }
         [EditorSequence(2)]
@@ -40,8 +39,7 @@ namespace Selnoto.Classes
                     return;
                 object fromValue = Description;
                 SetValue("Description", ref description, value );
-                object toValue = Description;
-                OnPropertyChanged("Description", fromValue, toValue);
+                OnPropertyChanged("Description", fromValue, Description);
             }
         }
         [EditorSequence(3)]
@@ -53,8 +51,7 @@ namespace Selnoto.Classes
                     return;
                 object fromValue = AppliesTo;
                 SetValue("AppliesTo", ref appliesTo, value );
-                object toValue = AppliesTo;
-                OnPropertyChanged("AppliesTo", fromValue, toValue);
+                OnPropertyChanged("AppliesTo", fromValue, AppliesTo);
             }
         }
         [EditorSequence(4)]
@@ -66,8 +63,7 @@ namespace Selnoto.Classes
                     return;
                 object fromValue = Active;
                 SetValue("Active", ref active, value );
-                object toValue = Active;
-                OnPropertyChanged("Active", fromValue, toValue);
+                OnPropertyChanged("Active", fromValue, Active);
             }
         }
         [NullEditor, RequiredColumn()]
@@ -80,8 +76,7 @@ namespace Selnoto.Classes
                     return;
                 object fromValue = Data;
                 SetValue("Data", ref data, value );
-                object toValue = Data;
-                OnPropertyChanged("Data", fromValue, toValue);
+                OnPropertyChanged("Data", fromValue, Data);
             }
         }
     }

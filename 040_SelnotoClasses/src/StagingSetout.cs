@@ -202,8 +202,7 @@ namespace Selnoto.Classes
                 if (fbx == value) return;
                 var oldValue = Packets;
                 SetValue(ref fbx, value);
-                var newValue = Packets; 
-                OnPropertyChanged(nameof(Packets), oldValue, newValue);
+                OnPropertyChanged(nameof(Packets), oldValue, Packets);
             }
         }
 
@@ -218,8 +217,7 @@ namespace Selnoto.Classes
                 if (fby == value) return;
                 var oldValue = UnprocessedPackets;
                 SetValue(ref fby, value);
-                var newValue = UnprocessedPackets; 
-                OnPropertyChanged(nameof(UnprocessedPackets), oldValue, newValue);
+                OnPropertyChanged(nameof(UnprocessedPackets), oldValue, UnprocessedPackets);
             }
         }
 
@@ -234,8 +232,7 @@ namespace Selnoto.Classes
                 if (fbz == value) return;
                 var oldValue = UnapprovedDocuments;
                 SetValue(ref fbz, value);
-                var newValue = UnapprovedDocuments; 
-                OnPropertyChanged(nameof(UnapprovedDocuments), oldValue, newValue);
+                OnPropertyChanged(nameof(UnapprovedDocuments), oldValue, UnapprovedDocuments);
             }
         }
 
@@ -249,8 +246,7 @@ namespace Selnoto.Classes
                 if (Equals(fca, value)) return;
                 var oldValue = Setout;
                 SetValue(ref fca, value);
-                var newValue = Setout;
-                OnPropertyChanged(nameof(Setout), oldValue, newValue);
+                OnPropertyChanged(nameof(Setout), oldValue, Setout);
             }
         }
 
@@ -264,8 +260,7 @@ namespace Selnoto.Classes
                 if (Equals(fcb, value)) return;
                 var oldValue = Task;
                 SetValue(ref fcb, value);
-                var newValue = Task;
-                OnPropertyChanged(nameof(Task), oldValue, newValue);
+                OnPropertyChanged(nameof(Task), oldValue, Task);
             }
         }
 
@@ -301,8 +296,7 @@ namespace Selnoto.Classes
                 if (fcc == value) return;
                 var oldValue = Forms;
                 SetValue(ref fcc, value);
-                var newValue = Forms;
-                OnPropertyChanged(nameof(Forms), oldValue, newValue);
+                OnPropertyChanged(nameof(Forms), oldValue, Forms);
             }
         }
 
@@ -317,8 +311,7 @@ namespace Selnoto.Classes
                 if (fcd == value) return;
                 var oldValue = OpenForms;
                 SetValue(ref fcd, value);
-                var newValue = OpenForms;
-                OnPropertyChanged(nameof(OpenForms), oldValue, newValue);
+                OnPropertyChanged(nameof(OpenForms), oldValue, OpenForms);
             }
         }
 

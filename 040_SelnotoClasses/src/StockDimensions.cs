@@ -38,8 +38,7 @@ namespace Selnoto.Classes
                 SetValue<ProductDimensionUnitLink>(typeof(ProductDimensionUnitLink), ref fUnit, "Unit", value);
                 // Reading back through the getter after SetValue makes the notice report the value
                 // actually kept, which can differ from the one assigned.
-                Object y = Unit;
-                OnPropertyChanged("Unit", x, y);
+                OnPropertyChanged("Unit", x, Unit);
             }
         }
 
@@ -54,8 +53,7 @@ namespace Selnoto.Classes
                 if (fQuantity == value) return;
                 Object x = Quantity;
                 SetValue<double>(typeof(double), ref fQuantity, "Quantity", value);
-                Object y = Quantity;
-                OnPropertyChanged("Quantity", x, y);
+                OnPropertyChanged("Quantity", x, Quantity);
             }
         }
 
@@ -68,8 +66,7 @@ namespace Selnoto.Classes
                 if (fLength == value) return;
                 Object x = Length;
                 SetValue<double>(typeof(double), ref fLength, "Length", value);
-                Object y = Length;
-                OnPropertyChanged("Length", x, y);
+                OnPropertyChanged("Length", x, Length);
             }
         }
 
@@ -82,8 +79,7 @@ namespace Selnoto.Classes
                 if (fWidth == value) return;
                 Object x = Width;
                 SetValue<double>(typeof(double), ref fWidth, "Width", value);
-                Object y = Width;
-                OnPropertyChanged("Width", x, y);
+                OnPropertyChanged("Width", x, Width);
             }
         }
 
@@ -96,8 +92,7 @@ namespace Selnoto.Classes
                 if (fHeight == value) return;
                 Object x = Height;
                 SetValue<double>(typeof(double), ref fHeight, "Height", value);
-                Object y = Height;
-                OnPropertyChanged("Height", x, y);
+                OnPropertyChanged("Height", x, Height);
             }
         }
 
@@ -110,8 +105,7 @@ namespace Selnoto.Classes
                 if (fWeight == value) return;
                 Object x = Weight;
                 SetValue<double>(typeof(double), ref fWeight, "Weight", value);
-                Object y = Weight;
-                OnPropertyChanged("Weight", x, y);
+                OnPropertyChanged("Weight", x, Weight);
             }
         }
 
@@ -132,8 +126,7 @@ namespace Selnoto.Classes
                 if (fValue == value) return;
                 Object x = Value;
                 SetValue<double>(typeof(double), ref fValue, "Value", value);
-                Object y = Value;
-                OnPropertyChanged("Value", x, y);
+                OnPropertyChanged("Value", x, Value);
             }
         }
 
@@ -154,8 +147,7 @@ namespace Selnoto.Classes
                 if (String.Equals(fUnitSize, value)) return;
                 Object x = UnitSize;
                 SetValue<string>(typeof(string), ref fUnitSize, "UnitSize", value);
-                Object y = UnitSize;
-                OnPropertyChanged("UnitSize", x, y);
+                OnPropertyChanged("UnitSize", x, UnitSize);
             }
         }
         #endregion

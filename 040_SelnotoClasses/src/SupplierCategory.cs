@@ -67,8 +67,7 @@ namespace Selnoto.Classes
                     return;
                 object oldValue = ID;
                 SetValue<Guid>(typeof(Guid), ref this.id, nameof(ID), value);
-                object newValue = ID;
-                this.OnPropertyChanged(nameof(ID), oldValue, newValue);
+                this.OnPropertyChanged(nameof(ID), oldValue, ID);
             }
         }
 

@@ -22,8 +22,7 @@ namespace Selnoto.Classes
                 var before = Start;
                 if (SetValue(nameof(Start), ref _start, value))
                 {
-                    var after = Start;
-                    OnPropertyChanged("Start", before, after);
+                    OnPropertyChanged("Start", before, Start);
                 }
             }
         }
@@ -40,8 +39,7 @@ namespace Selnoto.Classes
                 var before = Duration;
                 if (SetValue(nameof(Duration), ref _duration, value))
                 {
-                    var after = Duration;
-                    OnPropertyChanged("Duration", before, after);
+                    OnPropertyChanged("Duration", before, Duration);
                 }
             }
         }
@@ -60,8 +58,7 @@ namespace Selnoto.Classes
                 var before = Finish;
                 if (SetValue(nameof(Finish), ref _finish, value))
                 {
-                    var after = Finish;
-                    OnPropertyChanged("Finish", before, after);
+                    OnPropertyChanged("Finish", before, Finish);
                 }
             }
         }

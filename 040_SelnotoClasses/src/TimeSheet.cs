@@ -92,8 +92,7 @@ namespace Selnoto.Classes
 
                 object oldDate = Date;
                 SetValue(typeof(DateTime), ref date, "Date", value);
-                object newDate = Date;
-                OnPropertyChanged("Date", oldDate, newDate);
+                OnPropertyChanged("Date", oldDate, Date);
             }
         }
         [NullEditor]
@@ -107,8 +106,7 @@ namespace Selnoto.Classes
 
                 object oldJobID = JobID;
                 SetValue(typeof(Guid), ref jobID, "JobID", value);
-                object newJobID = JobID;
-                OnPropertyChanged("JobID", oldJobID, newJobID);
+                OnPropertyChanged("JobID", oldJobID, JobID);
             }
         }
         [EditorSequence(3)]
@@ -199,8 +197,7 @@ namespace Selnoto.Classes
 
                 object oldStart = Start;
                 SetValue(typeof(TimeSpan), ref start, "Start", value);
-                object newStart = Start;
-                OnPropertyChanged("Start", oldStart, newStart);
+                OnPropertyChanged("Start", oldStart, Start);
             }
         }
         [TimeOfDayEditor]
@@ -216,8 +213,7 @@ namespace Selnoto.Classes
 
                 object oldFinish = Finish;
                 SetValue(typeof(TimeSpan), ref finish, "Finish", value);
-                object newFinish = Finish;
-                OnPropertyChanged("Finish", oldFinish, newFinish);
+                OnPropertyChanged("Finish", oldFinish, Finish);
             }
         }
         [TimeOfDayEditor]
@@ -233,8 +229,7 @@ namespace Selnoto.Classes
 
                 object oldApprovedStart = ApprovedStart;
                 SetValue(typeof(TimeSpan), ref approvedStart, "ApprovedStart", value);
-                object newApprovedStart = ApprovedStart;
-                OnPropertyChanged("ApprovedStart", oldApprovedStart, newApprovedStart);
+                OnPropertyChanged("ApprovedStart", oldApprovedStart, ApprovedStart);
             }
         }
         [TimeOfDayEditor]
@@ -250,8 +245,7 @@ namespace Selnoto.Classes
 
                 object oldApprovedFinish = ApprovedFinish;
                 SetValue(typeof(TimeSpan), ref approvedFinish, "ApprovedFinish", value);
-                object newApprovedFinish = ApprovedFinish;
-                OnPropertyChanged("ApprovedFinish", oldApprovedFinish, newApprovedFinish);
+                OnPropertyChanged("ApprovedFinish", oldApprovedFinish, ApprovedFinish);
             }
         }
         [MemoEditor]
@@ -268,8 +262,7 @@ namespace Selnoto.Classes
 
                 object oldNotes = Notes;
                 SetValue(typeof(string), ref notes, "Notes", value);
-                object newNotes = Notes;
-                OnPropertyChanged("Notes", oldNotes, newNotes);
+                OnPropertyChanged("Notes", oldNotes, Notes);
             }
         }
         [TimestampEditor]
@@ -285,8 +278,7 @@ namespace Selnoto.Classes
 
                 object oldConfirmed = Confirmed;
                 SetValue(typeof(DateTime), ref confirmed, "Confirmed", value);
-                object newConfirmed = Confirmed;
-                OnPropertyChanged("Confirmed", oldConfirmed, newConfirmed);
+                OnPropertyChanged("Confirmed", oldConfirmed, Confirmed);
             }
         }
         [TimestampEditor]
@@ -302,8 +294,7 @@ namespace Selnoto.Classes
 
                 object oldApproved = Approved;
                 SetValue(typeof(DateTime), ref approved, "Approved", value);
-                object newApproved = Approved;
-                OnPropertyChanged("Approved", oldApproved, newApproved);
+                OnPropertyChanged("Approved", oldApproved, Approved);
             }
         }
         /// <summary>
@@ -323,8 +314,7 @@ namespace Selnoto.Classes
 
                 object oldProcessed = Processed;
                 SetValue(typeof(DateTime), ref processed, "Processed", value);
-                object newProcessed = Processed;
-                OnPropertyChanged("Processed", oldProcessed, newProcessed);
+                OnPropertyChanged("Processed", oldProcessed, Processed);
             }
         }
         /// <summary>
@@ -414,8 +404,7 @@ namespace Selnoto.Classes
 
                 object oldSoftwareVersion = SoftwareVersion;
                 SetValue(typeof(string), ref softwareVersion, "SoftwareVersion", value);
-                object newSoftwareVersion = SoftwareVersion;
-                OnPropertyChanged("SoftwareVersion", oldSoftwareVersion, newSoftwareVersion);
+                OnPropertyChanged("SoftwareVersion", oldSoftwareVersion, SoftwareVersion);
             }
         }
         [NullEditor]
@@ -429,8 +418,7 @@ namespace Selnoto.Classes
 
                 object oldStartLocation = StartLocation;
                 SetValue(typeof(Location), ref startLocation, "StartLocation", value);
-                object newStartLocation = StartLocation;
-                OnPropertyChanged("StartLocation", oldStartLocation, newStartLocation);
+                OnPropertyChanged("StartLocation", oldStartLocation, StartLocation);
             }
         }
         [NullEditor]
@@ -444,8 +432,7 @@ namespace Selnoto.Classes
 
                 object oldFinishLocation = FinishLocation;
                 SetValue(typeof(Location), ref finishLocation, "FinishLocation", value);
-                object newFinishLocation = FinishLocation;
-                OnPropertyChanged("FinishLocation", oldFinishLocation, newFinishLocation);
+                OnPropertyChanged("FinishLocation", oldFinishLocation, FinishLocation);
             }
         }
         /// <summary>
@@ -464,8 +451,7 @@ namespace Selnoto.Classes
 
                 object oldApprovedDuration = ApprovedDuration;
                 SetValue(typeof(TimeSpan), ref approvedDuration, "ApprovedDuration", value);
-                object newApprovedDuration = ApprovedDuration;
-                OnPropertyChanged("ApprovedDuration", oldApprovedDuration, newApprovedDuration);
+                OnPropertyChanged("ApprovedDuration", oldApprovedDuration, ApprovedDuration);
             }
         }
         /// <summary>
@@ -484,8 +470,7 @@ namespace Selnoto.Classes
 
                 object oldEmployeeID = EmployeeID;
                 SetValue(typeof(Guid), ref employeeID, "EmployeeID", value);
-                object newEmployeeID = EmployeeID;
-                OnPropertyChanged("EmployeeID", oldEmployeeID, newEmployeeID);
+                OnPropertyChanged("EmployeeID", oldEmployeeID, EmployeeID);
             }
         }
         /// <summary>
@@ -504,8 +489,7 @@ namespace Selnoto.Classes
 
                 object oldDuration = Duration;
                 SetValue(typeof(TimeSpan), ref duration, "Duration", value);
-                object newDuration = Duration;
-                OnPropertyChanged("Duration", oldDuration, newDuration);
+                OnPropertyChanged("Duration", oldDuration, Duration);
             }
         }
         [TextBoxEditor(Editable=Editable.Hidden)]
@@ -519,8 +503,7 @@ namespace Selnoto.Classes
 
                 object oldAddress = Address;
                 SetValue(typeof(string), ref address, "Address", value);
-                object newAddress = Address;
-                OnPropertyChanged("Address", oldAddress, newAddress);
+                OnPropertyChanged("Address", oldAddress, Address);
             }
         }
         [TextBoxEditor(Editable=Editable.Hidden)]
@@ -534,8 +517,7 @@ namespace Selnoto.Classes
 
                 object oldGate = Gate;
                 SetValue(typeof(string), ref gate, "Gate", value);
-                object newGate = Gate;
-                OnPropertyChanged("Gate", oldGate, newGate);
+                OnPropertyChanged("Gate", oldGate, Gate);
             }
         }
         [LoggableProperty(Format = "dd MMM yy HH:mm")]
@@ -551,8 +533,7 @@ namespace Selnoto.Classes
 
                 object oldPosted = Posted;
                 SetValue(typeof(DateTime), ref posted, "Posted", value);
-                object newPosted = Posted;
-                OnPropertyChanged("Posted", oldPosted, newPosted);
+                OnPropertyChanged("Posted", oldPosted, Posted);
             }
         }
         /// <summary>
@@ -572,8 +553,7 @@ namespace Selnoto.Classes
 
                 object oldPostedStatus = PostedStatus;
                 SetValue(typeof(PostedStatus), ref postedStatus, "PostedStatus", value);
-                object newPostedStatus = PostedStatus;
-                OnPropertyChanged("PostedStatus", oldPostedStatus, newPostedStatus);
+                OnPropertyChanged("PostedStatus", oldPostedStatus, PostedStatus);
             }
         }
         [NullEditor]
@@ -587,8 +567,7 @@ namespace Selnoto.Classes
 
                 object oldPostedNote = PostedNote;
                 SetValue(typeof(string), ref postedNote, "PostedNote", value);
-                object newPostedNote = PostedNote;
-                OnPropertyChanged("PostedNote", oldPostedNote, newPostedNote);
+                OnPropertyChanged("PostedNote", oldPostedNote, PostedNote);
             }
         }
         [NullEditor]
@@ -602,8 +581,7 @@ namespace Selnoto.Classes
 
                 object oldPostedReference = PostedReference;
                 SetValue(typeof(string), ref postedReference, "PostedReference", value);
-                object newPostedReference = PostedReference;
-                OnPropertyChanged("PostedReference", oldPostedReference, newPostedReference);
+                OnPropertyChanged("PostedReference", oldPostedReference, PostedReference);
             }
         }
         /// <summary>
@@ -623,8 +601,7 @@ namespace Selnoto.Classes
 
                 object oldDayFirstAssignment = DayFirstAssignment;
                 SetValue(typeof(LightAssignmentLink), ref dayFirstAssignment, "DayFirstAssignment", value);
-                object newDayFirstAssignment = DayFirstAssignment;
-                OnPropertyChanged("DayFirstAssignment", oldDayFirstAssignment, newDayFirstAssignment);
+                OnPropertyChanged("DayFirstAssignment", oldDayFirstAssignment, DayFirstAssignment);
             }
         }
         [ChildEntity(typeof(TimeSheetDayLastAssignment))]
@@ -640,8 +617,7 @@ namespace Selnoto.Classes
 
                 object oldDayLastAssignment = DayLastAssignment;
                 SetValue(typeof(LightAssignmentLink), ref dayLastAssignment, "DayLastAssignment", value);
-                object newDayLastAssignment = DayLastAssignment;
-                OnPropertyChanged("DayLastAssignment", oldDayLastAssignment, newDayLastAssignment);
+                OnPropertyChanged("DayLastAssignment", oldDayLastAssignment, DayLastAssignment);
             }
         }
         /// <summary>

@@ -29,8 +29,7 @@ namespace Selnoto.Classes
                 if (Equals(fEmployee, value)) return;
                 var oldValue = Employee;
                 SetValue(nameof(Employee), ref fEmployee, value);
-                var newValue = Employee;
-                OnPropertyChanged(nameof(Employee), oldValue, newValue);
+                OnPropertyChanged(nameof(Employee), oldValue, Employee);
             }
         }
 
@@ -47,8 +46,7 @@ namespace Selnoto.Classes
                 if (fWindow == value) return;
                 var oldValue = Window;
                 SetValue(nameof(Window), ref fWindow, value);
-                var newValue = Window;
-                OnPropertyChanged(nameof(Window), oldValue, newValue);
+                OnPropertyChanged(nameof(Window), oldValue, Window);
             }
         }
 
@@ -64,8 +62,7 @@ namespace Selnoto.Classes
                 if (Equals(fJob, value)) return;
                 var oldValue = Job;
                 SetValue(nameof(Job), ref fJob, value);
-                var newValue = Job;
-                OnPropertyChanged(nameof(Job), oldValue, newValue);
+                OnPropertyChanged(nameof(Job), oldValue, Job);
             }
         }
         
@@ -77,8 +74,7 @@ namespace Selnoto.Classes
                 if (Equals(fPlan, value)) return;
                 var oldValue = ITP;
                 SetValue(nameof(ITP), ref fPlan, value);
-                var newValue = ITP;
-                OnPropertyChanged(nameof(ITP), oldValue, newValue);
+                OnPropertyChanged(nameof(ITP), oldValue, ITP);
             }
         }
         
@@ -90,8 +86,7 @@ namespace Selnoto.Classes
                 if (Equals(fActivity, value)) return;
                 var oldValue = Activity;
                 SetValue(nameof(Activity), ref fActivity, value);
-                var newValue = Activity;
-                OnPropertyChanged(nameof(Activity), oldValue, newValue);
+                OnPropertyChanged(nameof(Activity), oldValue, Activity);
             }
         }
     }
