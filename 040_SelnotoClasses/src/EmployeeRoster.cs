@@ -114,8 +114,7 @@ namespace Selnoto.Classes
             var finish2 = GetTime(item, "Finish2", name, after);
             // Two shifts, each finish minus start minus break. Example: 8:00 to 17:00 with a 1
             // hour break, no second shift, gives 17 - (8 + 1) = 8 hours.
-            var duration = finish - (start + breakt) + finish2 - (start2 + break2);
-            return duration;
+            return finish - (start + breakt) + finish2 - (start2 + break2);
         }
 
         public static void DoPropertyChanged(this IEmployeeRosterItem item, string name, object before, object after)

@@ -88,8 +88,7 @@ namespace Selnoto.Classes
         {
             int val = ParseLittleEndianInt16(buffer, offset) >> bitOffset;
             int mask = 0xFFff >> (16 - bitLength);
-            int val2 = val & mask;
-            return val2;
+            return val & mask;
         }
     }
 }

@@ -57,14 +57,13 @@ namespace Selnoto.Classes
             {
                 // Distinct supplier IDs across all the selected rows being edited together.
                 System.Guid[] array = items.Select((SupplierProduct x) => x.Supplier.ID).Distinct().ToArray();
-                System.Guid[] array2 = array;
                 // When the rows span several suppliers, or none are selected, no single supplier
                 // applies, so the lookup offers nothing.
-                if (array2.Length != 1)
+                if (array.Length != 1)
                 {
                     return new Filter<SupplierDiscountGroup>().None();
                 }
-                return Filter<SupplierDiscountGroup>.Where((SupplierDiscountGroup x) => x.Supplier.ID).IsEqualTo(array2[0]);
+                return Filter<SupplierDiscountGroup>.Where((SupplierDiscountGroup x) => x.Supplier.ID).IsEqualTo(array[0]);
             }
 
             /// <summary>

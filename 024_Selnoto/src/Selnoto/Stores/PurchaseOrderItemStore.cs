@@ -98,8 +98,7 @@ namespace Selnoto.Stores
                     var sum = Provider.Query<PurchaseOrderItem>(filter,
                         Columns.None<PurchaseOrderItem>().Add(x => x.ExTax)).Rows.Sum(r =>
                     {
-                        var item = r.Get<PurchaseOrderItem, double>(c => c.ExTax);
-                        return item;
+                        return r.Get<PurchaseOrderItem, double>(c => c.ExTax);
                     });
                     return sum;
                 }
