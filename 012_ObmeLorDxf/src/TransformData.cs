@@ -44,12 +44,12 @@ public class TransformData
     protected Matrix ProjectMatrix(Matrix4x4 matrix)
     {
         var elements = new System.Numerics.Matrix3x2();
-        elements.M11 = (float)matrix.M11;
-        elements.M12 = (float)matrix.M12;
-        elements.M21 = (float)matrix.M21;
-        elements.M22 = (float)matrix.M22;
-        elements.M31 = (float)matrix.M41;
-        elements.M32 = (float)matrix.M42;
+        elements.M11 = matrix.M11;
+        elements.M12 = matrix.M12;
+        elements.M21 = matrix.M21;
+        elements.M22 = matrix.M22;
+        elements.M31 = matrix.M41;
+        elements.M32 = matrix.M42;
         return new System.Drawing.Drawing2D.Matrix
         {
             MatrixElements = elements

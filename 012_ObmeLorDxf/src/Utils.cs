@@ -63,7 +63,7 @@ internal static class Utils
 
     public static netDxf.Vector3 ToNetVec3(this System.Numerics.Vector3 vec)
     {
-        return new netDxf.Vector3((double)vec.X, (double)vec.Y, (double)vec.Z);
+        return new netDxf.Vector3(vec.X, vec.Y, vec.Z);
     }
 
     /// <summary>
