@@ -179,7 +179,7 @@ public class Cell : ICell
     public ICell SetValue( byte value )
     {
         // Stored as a double, because the cell has no byte type.
-        _cell.SetCellValue( (double)value );
+        _cell.SetCellValue( value );
         return this;
     }
 
