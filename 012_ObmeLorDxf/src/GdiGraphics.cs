@@ -169,14 +169,12 @@ public class GdiGraphics : IGraphics
 
     public void SetFont(string fontName, float fontSize, System.Drawing.FontStyle fontStyle)
     {
-        var font = new Font(new FontFamily(fontName), fontSize, fontStyle);
-        Font = font;
+        Font = new Font(new FontFamily(fontName), fontSize, fontStyle);
     }
 
     public void SetFont(float fontSize, FontStyle fontStyle = System.Drawing.FontStyle.Regular)
     {
-        var font = new Font(SystemFonts.DefaultFont.FontFamily, fontSize, fontStyle);
-        Font = font;
+        Font = new Font(SystemFonts.DefaultFont.FontFamily, fontSize, fontStyle);
     }
 
     public void SetTransform(System.Drawing.Drawing2D.Matrix transform)
