@@ -255,8 +255,8 @@ namespace ObmeLor.Scripting
                 // the first line and strips the wrapper, leaving the message text.
                 if (str.StartsWith("CSDiagnostic("))
                 {
-                    string strr = str.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).First().Replace("CSDiagnostic(", "").Replace(") {", "");
-                    Diagnostics.Add(new Diagnostic(diagnostic.Severity, strr));
+                    string message = str.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).First().Replace("CSDiagnostic(", "").Replace(") {", "");
+                    Diagnostics.Add(new Diagnostic(diagnostic.Severity, message));
                 }
             }
 
