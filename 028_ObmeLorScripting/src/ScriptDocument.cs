@@ -338,8 +338,7 @@ namespace ObmeLor.Scripting
         {
             var type = GetClassType(className);
             if (compiled == true && type != null){
-                var method = type.GetMethod(methodName);
-                return method;
+                return type.GetMethod(methodName);
             }
             return null;
         }
