@@ -523,8 +523,7 @@ public partial class ImageEditor : UserControl
                     Navigation.Popup<TextDialogViewModel, string>(x => x.Title = "Enter Dimension:", true)
                         .ContinueWith(x => 
                         {
-                            var text = x.Result;
-                            dimension.Text = text;
+                            dimension.Text = x.Result;
                             // The offset is read again after the dialog closes, so it uses the
                             // value _panSpeed holds at that moment rather than the value from when
                             // the drag started.
