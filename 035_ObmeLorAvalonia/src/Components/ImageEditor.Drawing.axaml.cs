@@ -278,7 +278,6 @@ public partial class ImageEditor : UserControl
         // Clearing CurrentObject ends any drag in progress, so pointer moves arriving during the
         // save no longer change a shape.
         CurrentObject = null;
-        var state = new ImageEditorState(1);
         // Objects are drawn in list order, so later objects cover earlier ones, the same as on the
         // live canvas.
         foreach (var o in Objects)
