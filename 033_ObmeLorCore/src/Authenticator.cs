@@ -24,7 +24,7 @@ public static class Authenticator
         
     public static int GetHexVal(char hex)
     {
-        int val = (int)hex;
+        int val = hex;
         // Maps '0'-'9' by subtracting 48, 'A'-'F' by 55 and 'a'-'f' by 87; other characters are
         // not rejected and give out-of-range values.
         return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
@@ -56,7 +56,7 @@ public static class Authenticator
         // offset is 0 to 15.
         int offset = hashResult.Last() & 0xf;
         byte[] cTime = new byte[4];
-        System.Buffer.BlockCopy((Array)hashResult, offset, (Array)cTime, 0, 4);
+        System.Buffer.BlockCopy(hashResult, offset, cTime, 0, 4);
         // The slice is read as a big-endian number; reversing on little-endian hosts makes ToInt32
         // read it that way.
         if (BitConverter.IsLittleEndian)
@@ -65,7 +65,7 @@ public static class Authenticator
         }
         // Masking clears the sign bit before the modulo, and left-padding keeps codes like
         // "004213" at six digits.
-        return ((BitConverter.ToInt32(cTime, 0) & (int)int.MaxValue) % CODE_MODULO).ToString().PadLeft(CODE_LENGTH, '0');
+        return ((BitConverter.ToInt32(cTime, 0) & int.MaxValue) % CODE_MODULO).ToString().PadLeft(CODE_LENGTH, '0');
     }
     
     public static bool CheckAuthenticationCode(byte[] key, string code)

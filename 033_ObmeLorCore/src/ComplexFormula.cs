@@ -125,7 +125,7 @@ public class ComplexFormulaAggregateNode<TType, TAggregate, TExpression, TResult
     /// Paths are resolved at read time; the null-forgiving operators assume every link lambda
     /// resolves to a property path.
     /// </summary>
-    Dictionary<string, string> IComplexFormulaAggregateNode.GetLinks() => Links.ToDictionary(x => x.Key.GetFullPropertyName(".")!, x => (string) x.Value.GetFullPropertyName(".")!);
+    Dictionary<string, string> IComplexFormulaAggregateNode.GetLinks() => Links.ToDictionary(x => x.Key.GetFullPropertyName(".")!, x => x.Value.GetFullPropertyName(".")!);
 
 }
 

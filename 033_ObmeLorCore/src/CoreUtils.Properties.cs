@@ -304,7 +304,7 @@ public static partial class CoreUtils
     /// The value of each property of the item, by name; a null link part way gives null.
     /// </summary>
     public static Dictionary<string, object?> GetValues(object item, IEnumerable<IProperty> properties) =>
-        properties.ToDictionary(x => x.Name, x => (object?)x.NullSafeGetter()?.Invoke(item));
+        properties.ToDictionary(x => x.Name, x => x.NullSafeGetter()?.Invoke(item));
 
     /// <summary>
     /// Records in changes each value of after that differs from before.

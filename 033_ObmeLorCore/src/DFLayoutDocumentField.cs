@@ -63,7 +63,7 @@ namespace ObmeLor.Core
         public override void SerializeValue(DFSaveStorageEntry entry, Guid? value)
         {
             // Null is written as well, so storing null clears an earlier value.
-            entry.SetValue((object)value);
+            entry.SetValue(value);
         }
 
         public override Guid GetValue(Guid? value)

@@ -179,7 +179,7 @@ namespace ObmeLor.Core
         {
             if (value is not null)
             {
-                entry.SetValue((object)value);
+                entry.SetValue(value);
             }
         }
 

@@ -298,7 +298,7 @@ namespace ObmeLor.Core
                 {
                     // Only the first matching row is used; when no rows match, the existing object
                     // is kept.
-                    Entity = (Entity)tEntityTable.Rows.First().ToObject<TEntity>();
+                    Entity = tEntityTable.Rows.First().ToObject<TEntity>();
                 }
             }
             if (client.Contains(typeof(TInstance)))

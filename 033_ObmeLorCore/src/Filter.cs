@@ -50,7 +50,7 @@ namespace ObmeLor.Core
         {
             // Operator and value are set after construction, so the filter takes the value as
             // given with no type check here.
-            var result = Filter.Create(concrete, property) as IFilter;
+            var result = Filter.Create(concrete, property);
             result.Operator = op;
             result.Value = value;
             return result;

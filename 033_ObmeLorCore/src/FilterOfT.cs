@@ -723,7 +723,7 @@ public class Filter<T> : IFilter, ISerializeBinary
                 object[] array = value as object[];
                 if (array != null)
                 {
-                    writer.Write((int)array.Length);
+                    writer.Write(array.Length);
                     foreach (var item in array)
                     {
                         SerializeValue(writer, item, true);
@@ -736,7 +736,7 @@ public class Filter<T> : IFilter, ISerializeBinary
             if (value.GetType().IsArray)
             {
                 Array array = value as Array;
-                writer.Write((int)array.Length);
+                writer.Write(array.Length);
 
                 foreach (var item in array)
                 {

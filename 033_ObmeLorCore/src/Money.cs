@@ -46,7 +46,7 @@ namespace ObmeLor.Core
         {
             if (value is not null)
             {
-                entry.SetValue((object) value);
+                entry.SetValue(value);
             }
         }
 

@@ -327,7 +327,7 @@ namespace ObmeLor.Core
                 result.ThenBy(then);
             }
 
-            return (ISortOrder)result!;
+            return result!;
         }
 
         public override void Write(

@@ -109,7 +109,7 @@ namespace ObmeLor.Clients
         {
             // Unlike the synchronous path, this skips column pruning, profiling and central error
             // reporting, and passes straight through to the underlying client.
-            return ((IClient)_client).QueryAsync(
+            return _client.QueryAsync(
                 filter as Filter<TEntity>,
                 columns as Columns<TEntity>,
                 sortOrder as SortOrder<TEntity>,

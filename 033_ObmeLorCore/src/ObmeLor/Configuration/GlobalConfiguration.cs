@@ -48,7 +48,7 @@ public class GlobalConfiguration<T> : Configuration<T>, IGlobalConfiguration
 
     IGlobalConfigurationSettings IGlobalConfiguration.Load(bool useCache)
     {
-        return (IGlobalConfigurationSettings)Load(useCache);
+        return Load(useCache);
     }
 
     Dictionary<string, IGlobalConfigurationSettings> IGlobalConfiguration.LoadAll(IEnumerable<string> sections)
