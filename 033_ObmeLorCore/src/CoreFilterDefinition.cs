@@ -40,8 +40,7 @@ public class CoreFilterDefinition : BaseObject, ISequenceable, ICoreFilterDefini
     {
         get
         {
-            var item = this;
-            return item._name;
+            return _name;
         }
         set { 
             var item = this;
@@ -60,8 +59,7 @@ public class CoreFilterDefinition : BaseObject, ISequenceable, ICoreFilterDefini
     {
         get
         {
-            var item = this;
-            return item._filter;
+            return _filter;
         }
         set { 
             var item = this;
@@ -78,8 +76,7 @@ public class CoreFilterDefinition : BaseObject, ISequenceable, ICoreFilterDefini
     public CoreFilterDefinitionVisibility Visibility {
         get
         {
-            var item = this;
-            return item._visibility;
+            return _visibility;
         }
         set { 
             var item = this;
@@ -101,8 +98,7 @@ public class CoreFilterDefinition : BaseObject, ISequenceable, ICoreFilterDefini
     public bool Private {
         get
         {
-            var item = this;
-            return item._private;
+            return _private;
         }
         set { 
             var item = this;
@@ -120,8 +116,7 @@ public class CoreFilterDefinition : BaseObject, ISequenceable, ICoreFilterDefini
     {
         get
         {
-            var item = this;
-            return item._sequence;
+            return _sequence;
         }
         set { 
             var item = this;
@@ -149,8 +144,7 @@ public class CoreFilterDefinition : BaseObject, ISequenceable, ICoreFilterDefini
     public bool IsSelected {
         get
         {
-            var item = this;
-            return item._isSelected;
+            return _isSelected;
         }
         set { 
             var item = this;

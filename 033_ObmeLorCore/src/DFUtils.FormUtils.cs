@@ -148,9 +148,8 @@ public static partial class DFUtils
     /// </summary>
     public static Type? FormEntityLinkType(Type TForm)
     {
-        var entityType = CoreUtils.GetInterfaceDefinition(TForm, typeof(IDigitalFormInstance<>))
+        return CoreUtils.GetInterfaceDefinition(TForm, typeof(IDigitalFormInstance<>))
                              ?.GenericTypeArguments[0] ?? throw new Exception("Form does not implement IDigitalFormInstance<>");
-        return entityType;
     }
 
     /// <summary>
@@ -160,8 +159,7 @@ public static partial class DFUtils
     {
         var linkType = FormEntityLinkType(TForm);
         // Throws if the link type does not implement IEntityLink<>.
-        var entityType = CoreUtils.GetInterfaceDefinition(linkType!, typeof(IEntityLink<>))!.GenericTypeArguments[0];
-        return entityType;
+        return CoreUtils.GetInterfaceDefinition(linkType!, typeof(IEntityLink<>))!.GenericTypeArguments[0];
     }
     
     /// <summary>

@@ -342,8 +342,7 @@ public static class SerializationUtils
         if (type == typeof(byte[]))
         {
             var size = reader.ReadInt32();
-            var bytes = reader.ReadBytes(size);
-            return bytes;
+            return reader.ReadBytes(size);
         }
 
         if (type.IsArray)

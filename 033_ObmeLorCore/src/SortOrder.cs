@@ -22,8 +22,7 @@ namespace ObmeLor.Core
             Type type = typeof(SortOrder<>).MakeGenericType(concrete);
             var property = CoreUtils.GetFullPropertyName(expression, ".");
 
-            var result = Activator.CreateInstance(type, property, direction) as ISortOrder;
-            return result;
+            return Activator.CreateInstance(type, property, direction) as ISortOrder;
         }
     }
 
