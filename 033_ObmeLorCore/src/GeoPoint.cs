@@ -36,7 +36,7 @@ public class GeoPoint
     /// </summary>
     private static double WGS84_RADIUS = 6370997.0;
 
-    private static double EarthCircumFence = 2.0 * WGS84_RADIUS * Math.PI;
+    private static double EarthCircumference = 2.0 * WGS84_RADIUS * Math.PI;
 
     public static double DistanceBetween(GeoPoint from, GeoPoint to, UnitOfLength? unitOfLength = null)
     {
@@ -70,7 +70,7 @@ public class GeoPoint
     public GeoPoint Move(double mEastWest, double mNorthSouth)
     {
         // Meters per degree of latitude, about 111,194 for this radius.
-        var meter = EarthCircumFence / 360.0;
+        var meter = EarthCircumference / 360.0;
         var cosLat = Math.Cos(Latitude * Math.PI / 180.0);
         // A degree of longitude shrinks with the cosine of latitude, e.g. about 55,597 m at 60
         // degrees; at the poles this is zero and the longitude becomes infinite.

@@ -38,13 +38,13 @@ public class DatabaseInfo : ISerializeBinary
     }
 
     public DatabaseInfo(string colorScheme, byte[] 
-        logo, string version, bool isHTTTPS,
+        logo, string version, bool isHTTPS,
         int restPort, int rpcPort, Guid databaseID)
     {
         ColorScheme = colorScheme;
         Logo = logo;
         Version = version;
-        IsHTTPS = isHTTTPS;
+        IsHTTPS = isHTTPS;
         RestPort = restPort;
         RPCPort = rpcPort;
         DatabaseID = databaseID;
