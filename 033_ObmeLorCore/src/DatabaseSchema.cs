@@ -120,18 +120,18 @@ namespace ObmeLor.Core
                 return new NullEditor();
             }
 
-            BaseEditor querier = prop.GetCustomAttributes<BaseEditor>(true).FirstOrDefault() ??
-                                 EditorUtils.GetEditor(prop.PropertyType);
+            BaseEditor editor = prop.GetCustomAttributes<BaseEditor>(true).FirstOrDefault() ??
+                                EditorUtils.GetEditor(prop.PropertyType);
 
             // A read-only property gets a disabled copy of its editor. The copy is needed because
             // the shared editor must not be disabled for other properties. Sub-object properties
             // stay editable, because their own fields are edited in place.
-            if (querier != null && !prop.CanWrite  && !prop.PropertyType.HasInterface<ISubObject>())
+            if (editor != null && !prop.CanWrite  && !prop.PropertyType.HasInterface<ISubObject>())
             {
-                querier = querier.CloneEditor();
-                querier.Editable = EditableUtils.Combine(querier.Editable, Editable.Disabled);
+                editor = editor.CloneEditor();
+                editor.Editable = EditableUtils.Combine(editor.Editable, Editable.Disabled);
             }
-            return querier;
+            return editor;
         }
 
         private static readonly Object _updatelock = new Object();
