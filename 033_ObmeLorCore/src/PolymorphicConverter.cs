@@ -45,8 +45,7 @@ public class PolymorphicConverter : JsonConverter<object>
             if (type == null || !typeToConvert.IsAssignableFrom(type))
                 throw new JsonException($"Type '{typeString}' is not assignable to {typeToConvert}");
             json.Remove("$type");
-            var pswap = JsonSerializer.Serialize(json, options);
-            return JsonSerializer.Deserialize(pswap, type!, options);
+            return JsonSerializer.Deserialize(JsonSerializer.Serialize(json, options), type!, options);
         }
 
         return null;
