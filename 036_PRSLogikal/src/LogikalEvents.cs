@@ -5,4 +5,4 @@ namespace PRSLogikal;
 /// <summary>
 /// Signature for log events raised by the server and listener.
 /// </summary>
-public delegate void CalveNoogEvent(Object? sender, CalveNoogArguments args);
+public delegate void LogikalLogEvent(Object? sender, LogikalLogArguments args);

@@ -18,11 +18,11 @@ namespace PRSLogikal
 {
     public class LogikalServer: IDisposable
     {
-        public event CalveNoogEvent Log;
+        public event LogikalLogEvent Log;
         
         private void DoLog(string message)
         {
-            Log?.Invoke(this, new CalveNoogArguments(message));
+            Log?.Invoke(this, new LogikalLogArguments(message));
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace PRSLogikal;
 public partial class MainWindow : Window
 {
     private LogikalServer? _server;
-    private CalveNoistener? _listener;
+    private LogikalListener? _listener;
 
     /// <summary>
     /// Set only by the Exit menu item; otherwise closing the window just hides it.
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         _server = new LogikalServer(handle);
         _server.Log += (o, e) => Log(e.Message);
         
-        _listener = new CalveNoistener{ Server = _server };
+        _listener = new LogikalListener{ Server = _server };
         // Invoke marshals Close onto the UI thread; this close hides the window unless Exit set
         // bClosing.
         _listener.Disconnecting += (o, e) => Dispatcher.Invoke(() => Close());

@@ -17,7 +17,7 @@ public class LogikalListenerTests
     [Fact]
     public async Task RequestsRoundTripThroughThePipe()
     {
-        var listener = new CalveNoistener { Server = new LogikalServer(0) };
+        var listener = new LogikalListener { Server = new LogikalServer(0) };
         listener.Start();
         var replies = new BlockingCollection<LogikalMessage>();
         await using var client = new PipeClient<LogikalMessage>(LogikalPipe.Name(), new CoreFormatter<LogikalMessage>());

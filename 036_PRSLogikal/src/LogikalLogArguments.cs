@@ -2,11 +2,11 @@ using System;
 
 namespace PRSLogikal;
 
-public class CalveNoogArguments : EventArgs
+public class LogikalLogArguments : EventArgs
 {
     public string Message { get; }
 
-    public CalveNoogArguments(string message)
+    public LogikalLogArguments(string message)
     {
         Message = message;
     }

@@ -11,11 +11,11 @@ namespace PRSLogikal;
 /// Serves the pipe named by LogikalPipe.Name(): each LogikalMessage from the desktop goes to the
 /// matching LogikalServer method, and the reply goes back under the request's ID.
 /// </summary>
-public class CalveNoistener
+public class LogikalListener
 {
     public LogikalServer Server { get; set; }
 
-    public event CalveNoogEvent? Log;
+    public event LogikalLogEvent? Log;
 
     /// <summary>
     /// Raised when the desktop closes its end of the pipe.
@@ -24,7 +24,7 @@ public class CalveNoistener
 
     private PipeServer<LogikalMessage>? _pipe;
 
-    private void DoLog(string message) => Log?.Invoke(this, new CalveNoogArguments(message));
+    private void DoLog(string message) => Log?.Invoke(this, new LogikalLogArguments(message));
 
     public void Start()
     {
