@@ -214,7 +214,7 @@ namespace PrivaTor
                                         MessageWindow.ShowMessage("Unable to login to Logikal!\n\n" + error.Message, "Error", null);
                                     },
                                     LogikalStatus.ExecutableNotFound)
-                                .Success<CalveNooginResponse>(login =>
+                                .Success<LogikalLoginResponse>(login =>
                                 {
                                     ImportBOMFromLogikal();
                                 });

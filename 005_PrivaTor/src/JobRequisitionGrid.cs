@@ -282,7 +282,7 @@ namespace PrivaTor
                         {
                             MessageWindow.ShowMessage($"Unable to login to Logikal!\n\n{error.Message}", "Error");
                         })
-                        .Success<CalveNooginResponse>(login =>
+                        .Success<LogikalLoginResponse>(login =>
                         {
                             ImportRequiFromLogikal();
                         });

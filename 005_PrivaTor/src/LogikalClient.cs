@@ -41,8 +41,8 @@ namespace PrivaTor
         private static Dictionary<LogikalMethod, Type> _methods = new Dictionary<LogikalMethod, Type>
         {
             { LogikalMethod.Connect, typeof(LogikalConnectResponse) },
-            { LogikalMethod.Login, typeof(CalveNooginResponse) },
-            { LogikalMethod.Logout, typeof(CalveNoogoutResponse) },
+            { LogikalMethod.Login, typeof(LogikalLoginResponse) },
+            { LogikalMethod.Logout, typeof(LogikalLogoutResponse) },
             { LogikalMethod.Disconnect, typeof(LogikalDisconnectResponse) },
             { LogikalMethod.ProjectCentres, typeof(LogikalProjectCentresResponse<LogikalProjectCentre, LogikalProject>) },
             { LogikalMethod.Projects, typeof(LogikalProjectsResponse<LogikalProject>) },
@@ -596,7 +596,7 @@ namespace PrivaTor
                 try
                 {
                     _result = Send(new LogikalDisconnectRequest(), DefaultRequestTimeout)
-                        .Success<CalveNoogoutResponse>(r =>
+                        .Success<LogikalLogoutResponse>(r =>
                         {
                             Ready = false;
                         });
@@ -617,7 +617,7 @@ namespace PrivaTor
             if (Ready || File.Exists(simulatorFile))
             {
                 Ready = true;
-                return new CalveNooginResponse();
+                return new LogikalLoginResponse();
             }
             
             LogikalResponse? _result = new LogikalErrorResponse { Status = LogikalStatus.Exception, Message = "Unknown Error" };
@@ -625,8 +625,8 @@ namespace PrivaTor
             {
                 try
                 {
-                    _result = Send(new CalveNooginRequest(), DefaultRequestTimeout)
-                        .Success<CalveNooginResponse>(r =>
+                    _result = Send(new LogikalLoginRequest(), DefaultRequestTimeout)
+                        .Success<LogikalLoginResponse>(r =>
                         {
                             Ready = true;
                         });
@@ -647,7 +647,7 @@ namespace PrivaTor
             if (!Ready || File.Exists(simulatorFile))
             {
                 Ready = false;
-                return new CalveNoogoutResponse();
+                return new LogikalLogoutResponse();
             }
 
             LogikalResponse _result = new LogikalErrorResponse { Status = LogikalStatus.Exception, Message = "Unknown Error" };
@@ -655,8 +655,8 @@ namespace PrivaTor
             {
                 try
                 {
-                    _result = Send(new CalveNoogoutRequest(), DefaultRequestTimeout)
-                        .Success<CalveNoogoutResponse>(r =>
+                    _result = Send(new LogikalLogoutRequest(), DefaultRequestTimeout)
+                        .Success<LogikalLogoutResponse>(r =>
                         {
                             Ready = false;
                         });

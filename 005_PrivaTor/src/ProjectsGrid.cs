@@ -172,7 +172,7 @@ namespace PrivaTor
                     LogikalClient.Instance.Login().Error(error =>
                     {
                         MessageWindow.ShowMessage("Unable to log in to Logikal!\n\n" + error.Message, "Error");
-                    }).Success<CalveNooginResponse>(login =>
+                    }).Success<LogikalLoginResponse>(login =>
                     {
                         var importer = new LogikalProjectImport(FilterLogikalProjects, CreateLogikalProject);
                         // The grid is refreshed only when the import dialog returns true.

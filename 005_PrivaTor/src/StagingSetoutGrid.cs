@@ -1252,7 +1252,7 @@ namespace PrivaTor
                                                            {
                                                                MessageWindow.ShowMessage($"Unable to login to Logikal!\n\n{error.Message}", "Error");
                                                            }, LogikalStatus.Error)
-                                                           .Success<CalveNooginResponse>(login =>
+                                                           .Success<LogikalLoginResponse>(login =>
                                                            {
                                                                ImportDesignsFromLogikal();
                                                            });

@@ -141,7 +141,7 @@ public class LogikalInitializeResponse : LogikalResponse
 /// <summary>
 /// Carries no credentials; only the method tag is sent.
 /// </summary>
-public class CalveNooginRequest: LogikalRequest
+public class LogikalLoginRequest: LogikalRequest
 {
     public override LogikalMethod Method()
     {
@@ -149,7 +149,7 @@ public class CalveNooginRequest: LogikalRequest
     }
 }
 
-public class CalveNooginResponse: LogikalResponse
+public class LogikalLoginResponse: LogikalResponse
 {
     public override LogikalMethod Method()
     {
@@ -162,7 +162,7 @@ public class CalveNooginResponse: LogikalResponse
     }
 }
 
-public class CalveNoogoutRequest: LogikalRequest
+public class LogikalLogoutRequest: LogikalRequest
 {
     public override LogikalMethod Method()
     {
@@ -170,7 +170,7 @@ public class CalveNoogoutRequest: LogikalRequest
     }
 }
 
-public class CalveNoogoutResponse: LogikalResponse
+public class LogikalLogoutResponse: LogikalResponse
 {
     public override LogikalMethod Method()
     {

@@ -67,7 +67,7 @@ public class LogikalListener
     {
         LogikalMethod.Connect => Server.Connect(Read<LogikalConnectRequest>(message)),
         LogikalMethod.Disconnect => Server.Disconnect(),
-        LogikalMethod.Login => Server.Login(Read<CalveNooginRequest>(message)),
+        LogikalMethod.Login => Server.Login(Read<LogikalLoginRequest>(message)),
         LogikalMethod.Logout => Server.Logout(),
         LogikalMethod.ProjectCentres => Server.GetProjectCentres(Read<LogikalProjectCentresRequest>(message)),
         LogikalMethod.Projects => Server.GetProjects(Read<LogikalProjectsRequest>(message)),

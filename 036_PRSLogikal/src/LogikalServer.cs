@@ -142,7 +142,7 @@ namespace PRSLogikal
         /// Requires a connection. An existing login is reused and returned as success without
         /// checking CanLogin again.
         /// </summary>
-        public LogikalResponse Login(CalveNooginRequest request)
+        public LogikalResponse Login(LogikalLoginRequest request)
         {
             Dictionary<string, object> options = new Dictionary<string, object>()
             {
@@ -155,7 +155,7 @@ namespace PRSLogikal
                 return NOTCONNECTED;
             
             if (_login != null)
-                return new CalveNooginResponse();
+                return new LogikalLoginResponse();
             
             var loginability = _proxy.ServiceProxyUi.CanLogin(options);
             if (!loginability.CanExecute)
@@ -183,7 +183,7 @@ namespace PRSLogikal
                 else
                 {
                     _login = result;
-                    return new CalveNooginResponse();
+                    return new LogikalLoginResponse();
                 }
             }
             catch (Exception exception)
@@ -201,7 +201,7 @@ namespace PRSLogikal
             _login?.Dispose();
             _login = null;
             
-            return new CalveNoogoutResponse();
+            return new LogikalLogoutResponse();
         }
 
         public bool IsLoggedIn()

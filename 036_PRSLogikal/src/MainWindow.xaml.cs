@@ -68,10 +68,10 @@ public partial class MainWindow : Window
     {
         var server = _server!;
 
-        var request = new CalveNooginRequest();
+        var request = new LogikalLoginRequest();
         var response = server.Login(request);
         Log($"Login(): {response}");
-        if (response is CalveNooginResponse)
+        if (response is LogikalLoginResponse)
         {
             _disconnect.IsEnabled = false;
             _login.IsEnabled = false;
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         var response = server.Logout();
         Log($"Logout(): {response}");
         // Logout is treated as successful only when it answers with a login response.
-        if (response is CalveNooginResponse)
+        if (response is LogikalLoginResponse)
         {
             _disconnect.IsEnabled = true;
             _login.IsEnabled = true;
