@@ -32,7 +32,7 @@ public partial class TestViewModel: ModuleViewModel
                 
                 // Relative luminance per sRGB: linearised channels weighted 0.2126/0.7152/0.0722,
                 // so green dominates; pure green (0,255,0) gives about 0.715 and takes black text.
-                var lum =  0.2126 * bdi(color.R) + 0.7152 * bdi(color.G) + 0.0722 * bdi(color.B);
+                var lum =  0.2126 * SrgbToLinear(color.R) + 0.7152 * SrgbToLinear(color.G) + 0.0722 * SrgbToLinear(color.B);
                 // 0.179 is roughly where black and white give equal contrast against the
                 // background, so lighter backgrounds get black and darker ones white.
                 if (lum > 0.179)
@@ -45,7 +45,7 @@ public partial class TestViewModel: ModuleViewModel
         /// Converts one 0-255 sRGB channel to linear light; 128 gives (0.502+0.055)/1.055 raised to
         /// 2.4, about 0.216.
         /// </summary>
-        internal static double bdi(byte c)
+        internal static double SrgbToLinear(byte c)
         {
             var val = c / 255.0;
             // Below 0.04045 the sRGB curve is linear, which avoids the power function near zero.
@@ -58,7 +58,7 @@ public partial class TestViewModel: ModuleViewModel
 
         public override string Title => "Test";
 
-        [ObservableProperty] private ObservableCollection<A> _items = new();
+        [ObservableProperty] private ObservableCollection<MonthViewItem> _items = new();
 
         [ObservableProperty] private string _block = "";
 
@@ -72,14 +72,14 @@ public partial class TestViewModel: ModuleViewModel
             {
                 // Replacing the collection with a copy raises a property change for Items, so
                 // bound views rebuild without the contents changing.
-                Items = new ObservableCollection<A>(Items);
+                Items = new ObservableCollection<MonthViewItem>(Items);
             }));
             
         }
 
         public void BlockHeld(object value, object column, TimeSpan start, TimeSpan end)
         {
-            if (value is A a)
+            if (value is MonthViewItem a)
             {
                 Block = $"Held {a.Name}";
             }
@@ -92,7 +92,7 @@ public partial class TestViewModel: ModuleViewModel
         }
         public void BlockClicked(object value, object column, TimeSpan start, TimeSpan end)
         {
-            if (value is A a)
+            if (value is MonthViewItem a)
             {
                 Block = $"Clicked {a.Name}";
             }
@@ -127,7 +127,7 @@ public partial class TestViewModel: ModuleViewModel
                 
                 var bytes = new byte[3];
                 Random.Shared.NextBytes(bytes);
-                Items.Add(new A
+                Items.Add(new MonthViewItem
                 {
                     Start = now.AddDays(start),
                     End = now.AddDays(amt),

@@ -5,7 +5,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 namespace PRS.Avalonia;
 
-public partial class A : ObservableObject
+public partial class MonthViewItem : ObservableObject
 {
     /// <summary>
     /// The calendar reads Start, End and Colour through bindings set on the MonthView.
