@@ -45,7 +45,7 @@ public static class Client
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"avmodules-{Guid.NewGuid():N}")).FullName;
+        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"prs-avalonia-modules-{Guid.NewGuid():N}")).FullName;
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         // The headless dispatcher and xunit each hold a pool thread for the whole run; the client's
