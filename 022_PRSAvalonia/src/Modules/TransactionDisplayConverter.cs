@@ -17,13 +17,12 @@ public class TransactionDisplayConverter : IMultiValueConverter
             {
                 // A second value that is not a Guid gives null, which falls through to an empty
                 // string.
-                var locationID = values[1] as Guid? ?? null;
+                var locationID = values[1] as Guid?;
                 if (locationID != null)
                 {
-                    // Matching the source location shows the view numbered 0, any other location
-                    // shows view 1.
-                    var view = (StockTransactionView)((locationID == transaction.Source.LocationID) ? 0 : 1);
-                    return transaction.Display(view);
+                    // Matching the source location shows the source view, any other location
+                    // shows the target view.
+                    return transaction.Display(locationID == transaction.Source.LocationID ? StockTransactionView.Source : StockTransactionView.Target);
                 }
             }
         }
