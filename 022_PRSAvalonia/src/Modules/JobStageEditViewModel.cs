@@ -50,8 +50,7 @@ internal partial class JobStageEditViewModel : ModuleViewModel
         CanEdit = Security.CanEdit<JobStage>();
         // Save stays visible for an unsaved booking even when nothing has changed yet, so a new
         // booking can always be saved.
-        var saveVisible = Shell.ID == Guid.Empty || Shell.IsChanged();
-        SaveButton.IsVisible = saveVisible;
+        SaveButton.IsVisible = Shell.ID == Guid.Empty || Shell.IsChanged();
     }
 
     public override bool OnBackButtonPressed()

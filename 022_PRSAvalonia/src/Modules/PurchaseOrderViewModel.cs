@@ -380,8 +380,7 @@ public partial class PurchaseOrderViewModel : ModuleViewModel
                 doc.Save("Created on Mobile Device");
 
                 PurchaseOrderDocumentShell vm = Documents.CreateItem();
-                var thumbnail = PlatformTools.ImageTools.CreateThumbnail(mobiledocument.Data, 256, 256);
-                vm.Thumbnail = thumbnail;
+                vm.Thumbnail = PlatformTools.ImageTools.CreateThumbnail(mobiledocument.Data, 256, 256);
                 vm.DocumentID = doc.ID;
                 // The link ties the document to this order through its ID.
                 vm.Entity.Entity.ID = PurchaseOrder.ID;

@@ -236,9 +236,7 @@ internal partial class TaskEditViewModel : ModuleViewModel
         // Save stays visible for a task that has never been stored (empty ID) even when nothing
         // has been edited, so a new task can always be saved. This assumes Shell is set before any
         // change callback fires.
-        var changed = Shell!.ID == Guid.Empty || Shell.IsChanged();
-        
-        SaveButton.IsVisible = changed;
+        SaveButton.IsVisible = Shell!.ID == Guid.Empty || Shell.IsChanged();
         
         // Menu buttons depend on the tab index: 1 shows Add Note, 2 shows the photo menu, 3 shows
         // New Form. Any other tab hides all three. Reordering the tabs in the view means changing

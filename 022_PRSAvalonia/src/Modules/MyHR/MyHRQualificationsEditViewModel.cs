@@ -112,9 +112,7 @@ internal partial class MyHRQualificationsEditViewModel : ModuleViewModel
         
         // A shell with an empty ID counts as modified, so a new record shows Save even before any
         // edit.
-        var IsModified = Shell.ID == Guid.Empty || Shell.IsChanged();
-        
-        SaveButton.IsVisible = IsModified;
+        SaveButton.IsVisible = Shell.ID == Guid.Empty || Shell.IsChanged();
         // The camera menu shows only while tab 1 is selected; other tabs hide it.
         ImageMenuButton.IsVisible = SelectedTab == 1;
     }

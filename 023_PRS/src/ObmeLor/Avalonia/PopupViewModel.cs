@@ -11,8 +11,7 @@ public abstract class PopupViewModel : ViewModelBase, IPopupViewModel
     {
         IsClosed = true;
         
-        var session = DialogHost.GetDialogSession(null);
-        session?.Close();
+        DialogHost.GetDialogSession(null)?.Close();
     }
     
     public void RequestClose()

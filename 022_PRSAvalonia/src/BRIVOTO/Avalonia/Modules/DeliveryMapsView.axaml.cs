@@ -232,13 +232,12 @@ namespace BRIVOTO.Avalonia.Modules
 
         private MemoryLayer CreateShipmentLayer()
         {
-            var layer = new MemoryLayer
+            return new MemoryLayer
             {
                 Name = "Shipment Layer",
                 Features = ShipmentMarkers.Select(x => x.ToFeature(x.IsConcat)),
                 Style = new SymbolStyle { SymbolScale = 0 }
             };
-            return layer;
         }
     }
 }
