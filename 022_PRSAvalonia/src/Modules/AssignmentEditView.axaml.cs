@@ -69,12 +69,12 @@ public partial class AssignmentEditView : UserControl
             ViewModel.TakePhotoAction = async () =>
             {
                 await Documents.AddImage<MobileDocumentCameraSource, MobileDocumentCameraOptions, AssignmentDocumentShell>(
-                    PhotoUtils.CreateCameraOptions(), CreateAssignmentDocuemnt);
+                    PhotoUtils.CreateCameraOptions(), CreateAssignmentDocument);
             };
             ViewModel.BrowseLibraryAction = async () =>
             {
                 await Documents.AddImage<MobileDocumentPhotoLibrarySource, MobileDocumentPhotoLibraryOptions, AssignmentDocumentShell>(
-                    PhotoUtils.CreatePhotoLibraryOptions(), CreateAssignmentDocuemnt);
+                    PhotoUtils.CreatePhotoLibraryOptions(), CreateAssignmentDocument);
             };
             
             // Passing true emits the current Shell at once, so a view model that already holds a
@@ -128,7 +128,7 @@ public partial class AssignmentEditView : UserControl
     /// Links each new photo document to the assignment before it is stored; returning true lets the
     /// add go ahead.
     /// </summary>
-    Task<bool> CreateAssignmentDocuemnt(AssignmentDocumentShell shell)
+    Task<bool> CreateAssignmentDocument(AssignmentDocumentShell shell)
     {
         shell.ParentID = ViewModel?.Shell.ID ?? Guid.Empty;
         return Task.FromResult(true);
