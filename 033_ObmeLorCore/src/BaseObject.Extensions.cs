@@ -121,7 +121,7 @@ public static class BaseObjectExtensions
     /// <summary>
     /// Reads OriginalValueList without a null check, unlike HasOriginalValue.
     /// </summary>
-    public static Dictionary<string,object?> GetOriginaValues<T>(this T sender) where T: BaseObject
+    public static Dictionary<string,object?> GetOriginalValues<T>(this T sender) where T: BaseObject
     {
         var result = new Dictionary<string, object?>();
 

@@ -275,7 +275,7 @@ public class RestService<TEntity> : RestService
         try
         {
             var item = request.Item;
-            var origValues = item.GetOriginaValues();
+            var origValues = item.GetOriginalValues();
 
             var store = DbFactory.FindStore<TEntity>(id, userID, request.Credentials.Platform, request.Credentials.Version, logger);
             
@@ -283,7 +283,7 @@ public class RestService<TEntity> : RestService
             
             if(request.ReturnOnlyChanged)
             {
-                foreach (var change in item.GetOriginaValues())
+                foreach (var change in item.GetOriginalValues())
                 {
                     if(origValues.TryGetValue(change.Key, out var orig))
                     {
@@ -334,7 +334,7 @@ public class RestService<TEntity> : RestService
             var origValues = new Dictionary<TEntity, Dictionary<string, object?>>();
             var items = request.Items;
             foreach (var item in items)
-                origValues[item] = item.GetOriginaValues();
+                origValues[item] = item.GetOriginalValues();
             
             var store = DbFactory.FindStore<TEntity>(id, userID, request.Credentials.Platform, request.Credentials.Version, logger);
             
@@ -346,7 +346,7 @@ public class RestService<TEntity> : RestService
                 {
                     var changes = new Dictionary<string, object?>();
                     var item = items[i];
-                    var changedValues = item.GetOriginaValues();
+                    var changedValues = item.GetOriginalValues();
                     var origValue = origValues[item];
                     foreach (var field in changedValues)
                     {

@@ -37,7 +37,7 @@ namespace ObmeLor.Rpc
                 {
                     trace.Add("");
                     // An empty trace entry per item keeps the count visible in the failure log.
-                    original[i] = items[i].GetOriginaValues();
+                    original[i] = items[i].GetOriginalValues();
                 }
                 
                 var store = DbFactory.FindStore(parameters.Type, user.ID, user.UserID, session.Platform, session.Version ?? "", logger);
@@ -55,7 +55,7 @@ namespace ObmeLor.Rpc
                     trace.Add($"Save::Constructing Delta #{i}");
                     var originalValues = original[i];
                     var item = items[i];
-                    var savedValues = item.GetOriginaValues();
+                    var savedValues = item.GetOriginalValues();
                     var delta = new Dictionary<string, object>();
                     trace.Add($"Save::Building Changelist ({i})");
                     // A key goes into the delta when its value differs from before the save or was
