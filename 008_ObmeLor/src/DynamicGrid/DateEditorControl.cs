@@ -38,12 +38,12 @@ public class DateEditorControl : DynamicEditorControl<DateTime, DateEditor>
     }
 
     private Button Button;
-    private DateTimePicker2 Editor;
+    private CommitOnCloseDateTimePicker Editor;
 
     /// <summary>
     /// Picker that commits the date highlighted in the popup calendar when the popup closes.
     /// </summary>
-    private class DateTimePicker2 : DateTimePicker
+    private class CommitOnCloseDateTimePicker : DateTimePicker
     {
         private Calendar _current;
 
@@ -84,7 +84,7 @@ public class DateEditorControl : DynamicEditorControl<DateTime, DateEditor>
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
 
-        Editor = new DateTimePicker2
+        Editor = new CommitOnCloseDateTimePicker
         {
             Format = DateTimeFormat.Custom,
             FormatString = "dd MMM yyyy",
