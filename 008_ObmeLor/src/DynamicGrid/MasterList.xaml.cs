@@ -36,33 +36,33 @@ namespace ObmeLor.DynamicGrid
       this.SelectedGroup = selectedgroup;
       // CurrentGroup is seeded here but reset after the first refresh: to the selected group, or
       // to an empty string when none was given.
-      this.CurrentGroup = (object) selectedgroup;
+      this.CurrentGroup = selectedgroup;
       this.GroupBy = groupby;
       if (dynamicGrid == null)
       {
-        if (dataGrid == (Type) null)
+        if (dataGrid == null)
           dataGrid = DynamicGridUtils.FindDynamicGrid(typeof (DynamicDataGrid<>), type);
         // Throws when the resolved type does not implement IDynamicGrid, or when no grid type
         // could be resolved.
-        this.grid = Activator.CreateInstance(dataGrid) as IDynamicGrid ?? throw new Exception(string.Format("Invalid Grid Type {0}", (object) dataGrid));
+        this.grid = Activator.CreateInstance(dataGrid) as IDynamicGrid ?? throw new Exception(string.Format("Invalid Grid Type {0}", dataGrid));
       }
       else
         this.grid = dynamicGrid;
       this.grid.Margin = new Thickness(5.0, 5.0, 5.0, 5.0);
-      ((FrameworkElement) this.grid).SetValue(Grid.ColumnProperty, (object) 1);
-      ((FrameworkElement) this.grid).SetValue(Grid.RowProperty, (object) 0);
+      ((FrameworkElement) this.grid).SetValue(Grid.ColumnProperty, 1);
+      ((FrameworkElement) this.grid).SetValue(Grid.RowProperty, 0);
       this.layoutGrid.Width = this.Width;
       this.layoutGrid.Children.Add((UIElement) this.grid);
       this.DataModelType = typeof (AutoDataModel<>).MakeGenericType(type);
-      this.grid.Reconfigure((IBaseDynamicGrid.ReconfigureEvent) (options =>
+      this.grid.Reconfigure(options =>
       {
         options.SelectColumns = true;
         options.FilterRows = true;
         options.ShowHelp = true;
-        if (!(this.DataModelType != (Type) null))
+        if (!(this.DataModelType != null))
           return;
         options.Print = true;
-      }));
+      });
       // The group-by field is added as a hidden column so its value is present in row data even
       // when the user does not display it.
       if (!string.IsNullOrWhiteSpace(this.GroupBy))
@@ -93,15 +93,15 @@ namespace ObmeLor.DynamicGrid
         return;
       if (!string.IsNullOrEmpty(this.GroupBy))
       {
-        CoreTable table = (CoreTable) null;
+        CoreTable table = null;
         // First throws when GroupBy names no master column, so GroupBy must be an existing column
         // name.
-        if (this.grid.MasterColumns.First<DynamicGridColumn>((Func<DynamicGridColumn, bool>) (x => x.ColumnName.Equals(this.GroupBy))).Editor is ILookupEditor editor)
+        if (this.grid.MasterColumns.First<DynamicGridColumn>(x => x.ColumnName.Equals(this.GroupBy)).Editor is ILookupEditor editor)
           table = editor.Values(this.GroupBy);
         this.GroupList = new List<Tuple<string, object, ImageSource>>();
         if (this.AllowAllItems)
-          this.GroupList.Add(new Tuple<string, object, ImageSource>("All Items", (object) null, (ImageSource) Lucide.file_type));
-        if (this.grid.MasterColumns.Where<DynamicGridColumn>((Func<DynamicGridColumn, bool>) (x => x.ColumnName.Equals(this.GroupBy))).FirstOrDefault<DynamicGridColumn>() != null)
+          this.GroupList.Add(new Tuple<string, object, ImageSource>("All Items", null, Lucide.file_type));
+        if (this.grid.MasterColumns.Where<DynamicGridColumn>(x => x.ColumnName.Equals(this.GroupBy)).FirstOrDefault<DynamicGridColumn>() != null)
         {
           foreach (CoreRow row in this.grid.Data.Rows)
           {
@@ -112,43 +112,43 @@ namespace ObmeLor.DynamicGrid
               display = entry.ToString();
               if (table != null)
               {
-                CoreRow coreRow = table.Rows.FirstOrDefault<CoreRow>((Func<CoreRow, bool>) (r => r[this.GroupBy] != null && r[this.GroupBy].Equals(entry)));
+                CoreRow coreRow = table.Rows.FirstOrDefault<CoreRow>(r => r[this.GroupBy] != null && r[this.GroupBy].Equals(entry));
                 if (coreRow != null)
                   display = coreRow.Get<string>("Display");
               }
             }
             // Deduplicates by display text. Two different values that share a label collapse into
             // one entry, and the first value seen wins.
-            if (!this.GroupList.Any<Tuple<string, object, ImageSource>>((Func<Tuple<string, object, ImageSource>, bool>) (x => x.Item1 == null && display == "" || x.Item1 != null && x.Item1.Equals(display))))
-              this.GroupList.Add(new Tuple<string, object, ImageSource>(entry == null ? "Unassigned" : display, entry, (ImageSource) Lucide.file_type));
+            if (!this.GroupList.Any<Tuple<string, object, ImageSource>>(x => x.Item1 == null && display == "" || x.Item1 != null && x.Item1.Equals(display)))
+              this.GroupList.Add(new Tuple<string, object, ImageSource>(entry == null ? "Unassigned" : display, entry, Lucide.file_type));
           }
         }
         // A preselected group that matches no row still gets an entry, so it can be selected and
         // new items are still assigned to it.
-        if (!string.IsNullOrWhiteSpace(this.SelectedGroup) && !this.GroupList.Any<Tuple<string, object, ImageSource>>((Func<Tuple<string, object, ImageSource>, bool>) (x => Equals((object) x.Item2, (object) this.SelectedGroup))))
-          this.GroupList.Add(new Tuple<string, object, ImageSource>(this.SelectedGroup, (object) this.SelectedGroup, (ImageSource) Lucide.file_type));
+        if (!string.IsNullOrWhiteSpace(this.SelectedGroup) && !this.GroupList.Any<Tuple<string, object, ImageSource>>(x => Equals(x.Item2, this.SelectedGroup)))
+          this.GroupList.Add(new Tuple<string, object, ImageSource>(this.SelectedGroup, this.SelectedGroup, Lucide.file_type));
         // The sort key prefixes "0" for All Items, "1" for Unassigned and "2" for the rest. All
         // Items therefore comes first, then Unassigned, then the rest alphabetically, e.g. "2Blue"
         // before "2Red".
-        this.GroupList = this.GroupList.OrderBy<Tuple<string, object, ImageSource>, string>((Func<Tuple<string, object, ImageSource>, string>) (x => (x.Item1 == "All Items" ? "0" : (x.Item1 == "Unassigned" ? "1" : "2")) + x.Item1)).ToList<Tuple<string, object, ImageSource>>();
-        this.Groups.ItemsSource = (IEnumerable) this.GroupList;
+        this.GroupList = this.GroupList.OrderBy<Tuple<string, object, ImageSource>, string>(x => (x.Item1 == "All Items" ? "0" : (x.Item1 == "Unassigned" ? "1" : "2")) + x.Item1).ToList<Tuple<string, object, ImageSource>>();
+        this.Groups.ItemsSource = this.GroupList;
         if (string.IsNullOrEmpty(this.SelectedGroup))
         {
           // Groups that were not preselected leave the side list visible. A preselected group
           // hides it and locks the window to that group.
-          this.CurrentGroup = (object) "";
-          ((UIElement) this.Groups).Visibility = Visibility.Visible;
+          this.CurrentGroup = "";
+          this.Groups.Visibility = Visibility.Visible;
         }
         else
         {
-          this.CurrentGroup = (object) this.SelectedGroup;
-          ((UIElement) this.Groups).Visibility = Visibility.Hidden;
+          this.CurrentGroup = this.SelectedGroup;
+          this.Groups.Visibility = Visibility.Hidden;
         }
       }
       else
-        ((UIElement) this.Groups).Visibility = Visibility.Hidden;
+        this.Groups.Visibility = Visibility.Hidden;
       this.bLoaded = true;
-      Tuple<string, object, ImageSource> selected = this.GroupList == null ? (Tuple<string, object, ImageSource>) null : this.GroupList.FirstOrDefault<Tuple<string, object, ImageSource>>((Func<Tuple<string, object, ImageSource>, bool>) (x => this.SelectedGroup == null && x.Item2 == null || x.Item2 != null && x.Item2.Equals((object) this.SelectedGroup)));
+      Tuple<string, object, ImageSource> selected = this.GroupList == null ? null : this.GroupList.FirstOrDefault<Tuple<string, object, ImageSource>>(x => this.SelectedGroup == null && x.Item2 == null || x.Item2 != null && x.Item2.Equals(this.SelectedGroup));
       // When All Items is not allowed and nothing matched, the first group in the sorted list is
       // used, so some group is always filtered on.
       if (!this.AllowAllItems && selected == null)
@@ -157,12 +157,12 @@ namespace ObmeLor.DynamicGrid
         Tuple<string, object, ImageSource> tuple;
         if (tupleList == null)
         {
-          tuple = (Tuple<string, object, ImageSource>) null;
+          tuple = null;
         }
         else
         {
-          IEnumerable<Tuple<string, object, ImageSource>> source = (IEnumerable<Tuple<string, object, ImageSource>>) tupleList;
-          tuple = source != null ? source.FirstOrDefault<Tuple<string, object, ImageSource>>() : (Tuple<string, object, ImageSource>) null;
+          IEnumerable<Tuple<string, object, ImageSource>> source = tupleList;
+          tuple = source != null ? source.FirstOrDefault<Tuple<string, object, ImageSource>>() : null;
         }
         selected = tuple;
       }
@@ -171,16 +171,16 @@ namespace ObmeLor.DynamicGrid
       // runs and may refresh.
       this.Groups.SelectedIndex = selected == null ? 0 : this.GroupList.IndexOf(selected);
       this.Title = this.Type.Name + " Master List" + (selected == null ? "" : " - " + selected.Item1);
-      ((UIElement) this.Groups).Focus();
+      this.Groups.Focus();
     }
 
     private void PrintData(object sender)
     {
-      IFilter filter = Activator.CreateInstance(typeof (Filter<>).MakeGenericType(this.Type), (object) "ID") as IFilter;
+      IFilter filter = Activator.CreateInstance(typeof (Filter<>).MakeGenericType(this.Type), "ID") as IFilter;
       filter.Property = "ID";
       filter.Operator = Operator.Includes;
-      filter.Value = (object) this.grid.SelectedRows.Select<CoreRow, Guid>((Func<CoreRow, Guid>) (r => r.Get<Guid>("ID"))).ToArray<Guid>();
-      Activator.CreateInstance(this.DataModelType, (object) filter);
+      filter.Value = this.grid.SelectedRows.Select<CoreRow, Guid>(r => r.Get<Guid>("ID")).ToArray<Guid>();
+      Activator.CreateInstance(this.DataModelType, filter);
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ namespace ObmeLor.DynamicGrid
     {
       if (this.AllItems)
         return true;
-      return string.IsNullOrEmpty(this.GroupBy) || !this.bLoaded && this.CurrentGroup == null || object.Equals(this.CurrentGroup, (object) row[this.GroupBy]);
+      return string.IsNullOrEmpty(this.GroupBy) || !this.bLoaded && this.CurrentGroup == null || object.Equals(this.CurrentGroup, row[this.GroupBy]);
     }
 
     private void Groups_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -216,7 +216,7 @@ namespace ObmeLor.DynamicGrid
       if (e.AddedItems.Count == 0 || this.Groups.SelectedIndex == 0)
       {
         this.AllItems = this.AllowAllItems;
-        obj = this.GroupList.Any<Tuple<string, object, ImageSource>>() ? this.GroupList.First<Tuple<string, object, ImageSource>>().Item2 : (object) null;
+        obj = this.GroupList.Any<Tuple<string, object, ImageSource>>() ? this.GroupList.First<Tuple<string, object, ImageSource>>().Item2 : null;
       }
       else
       {
@@ -236,9 +236,9 @@ namespace ObmeLor.DynamicGrid
       // The centre point is captured before the grid's minimum width changes the window size, and
       // the window is re-centred on it afterwards.
       Point point = new Point(this.Left + this.Width / 2.0, this.Top + this.Height / 2.0);
-      VisualTreeHelper.GetDpi((Visual) this);
-      WpfScreen.GetScreenFrom((Window) this);
-      ((FrameworkElement) this.grid).MinWidth = (double) this.grid.DesiredWidth();
+      VisualTreeHelper.GetDpi(this);
+      WpfScreen.GetScreenFrom(this);
+      ((FrameworkElement) this.grid).MinWidth = this.grid.DesiredWidth();
       this.Left = point.X - this.Width / 2.0;
       this.Top = point.Y - this.Height / 2.0;
     }
