@@ -86,7 +86,7 @@ public class DateTimeEditorControl : DynamicEditorControl<DateTime, DateTimeEdit
         {
             // Today plus the current hour and minute, so seconds are always zero; e.g. 14:37:52
             // gives 14:37.
-            Editor.Value = DateTime.Today.AddHours((double)DateTime.Now.TimeOfDay.Hours)
+            Editor.Value = DateTime.Today.AddHours(DateTime.Now.TimeOfDay.Hours)
                 .AddMinutes(DateTime.Now.TimeOfDay.Minutes);
         };
 

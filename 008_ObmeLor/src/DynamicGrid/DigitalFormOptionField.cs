@@ -123,7 +123,7 @@ namespace ObmeLor.DynamicGrid
                 this.Items.Add(option);
             this.SelectedValue = defValue;
             
-            (this as Control).VerticalContentAlignment = VerticalAlignment.Center;
+            this.VerticalContentAlignment = VerticalAlignment.Center;
 
             // Attached after the default is set, so building the control does not report a change.
             this.SelectionChanged += ComboBoxOptionControl_SelectionChanged;

@@ -1124,7 +1124,7 @@ namespace ObmeLor.DynamicGrid
 
             if (contextMenu.Items.Count == 0)
             {
-                contextMenu.AddItem("No actions available", null, (Action)null, false);
+                contextMenu.AddItem("No actions available", null, null, false);
             }
 
             contextMenu.IsOpen = true;

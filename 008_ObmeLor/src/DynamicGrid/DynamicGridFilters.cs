@@ -105,7 +105,7 @@ namespace ObmeLor.DynamicGrid
 				menu.AddCheckMenuItem("<Custom Filter>", TemporaryFilter_Click, true);
 			}
 
-			menu.AddMenuItem("Clear Filters", (ImageSource?)null, ClearFilter_Click, true);
+			menu.AddMenuItem("Clear Filters", null, ClearFilter_Click, true);
 			
 			var xx = menu.AddCheckMenuItem("Use Multiple Filters", MultipleFilters_Click, MultipleFilters);
 
@@ -145,7 +145,7 @@ namespace ObmeLor.DynamicGrid
 			{
 				menu.AddMenuSeparatorIfNeeded();
 
-				menu.AddMenuItem("Manage Filters", (ImageSource?)null, () =>
+				menu.AddMenuItem("Manage Filters", null, () =>
 				{
 					DynamicGridFilterEditor gfe = new DynamicGridFilterEditor(filters, typeof(T));
 

@@ -181,7 +181,7 @@ namespace ObmeLor.DynamicGrid
 
         protected override DynamicGridStyle CreateStyle()
         {
-            return new TStyle() as DynamicGridStyle;
+            return new TStyle();
         }
 
     }
@@ -193,7 +193,7 @@ namespace ObmeLor.DynamicGrid
 
         protected override DynamicGridStyle CreateStyle()
         {
-            return new TStyle() as DynamicGridStyle;
+            return new TStyle();
         }
         
     }

@@ -868,7 +868,7 @@ namespace ObmeLor.DynamicGrid
             else if (Parent.Options.AddRows)
             {
                 // Adding here creates a child of the selected node and opens it for editing.
-                _menu.AddItem("Add Item", (ImageSource)null, ((_tree.SelectedItem as CoreTreeNode<TKey>)!).ID, selectedid => DoAddItem(selectedid, true));
+                _menu.AddItem("Add Item", null, ((_tree.SelectedItem as CoreTreeNode<TKey>)!).ID, selectedid => DoAddItem(selectedid, true));
             }
         }
 

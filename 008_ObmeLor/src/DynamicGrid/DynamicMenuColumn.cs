@@ -113,7 +113,7 @@ public class DynamicMenuColumn : DynamicImageColumn
         // any first pick counts as a change.
         calendar.SelectedDatesChanged += (o, e) =>
         {
-            var row = GetRow((System.Windows.Controls.MenuItem)calendarItem);
+            var row = GetRow(calendarItem);
             action?.Invoke(row, calendar.SelectedDate);
             _menu.IsOpen = false;
         };

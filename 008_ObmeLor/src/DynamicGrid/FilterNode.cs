@@ -109,7 +109,7 @@ namespace ObmeLor.DynamicGrid
 
             // When the property is unset or has no supported value type, an EmptyValueNode fills
             // the slot, so Value is never null.
-            var valuenode = (Property.SelectedProperty != null ? CreateValueNode(Property.SelectedProperty, filter.Operator) : null) ?? (ValueNode)new EmptyValueNode();
+            var valuenode = (Property.SelectedProperty != null ? CreateValueNode(Property.SelectedProperty, filter.Operator) : null) ?? new EmptyValueNode();
 
             SetValueNode(valuenode, filter.Value);
             
@@ -469,7 +469,7 @@ namespace ObmeLor.DynamicGrid
 
             Children.Remove(Value);
             var node = property != null
-                    ? (ValueNode?)CreateValueNode(property, Operator.SelectedOperator)
+                    ? CreateValueNode(property, Operator.SelectedOperator)
                     : new EmptyValueNode()
                 ;
 

@@ -337,10 +337,10 @@ namespace ObmeLor.DynamicGrid
             {
                 // The notice is posted to the dispatcher so the download can carry on under the
                 // wait cursor without blocking.
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     MessageBox.Show("This PDF has been revised, and will now refresh.\n\nPlease check the drawing for any applicable changes.");
-                }));
+                });
                 return true;
             }
 

@@ -26,6 +26,6 @@ public class EnumFormatterExtension : MarkupExtension
     {
         // The cast to int throws for enums whose underlying type is not int. Names are split at
         // camel-case boundaries for display.
-        return from e in Enum.GetValues(_type).Cast<object>() select new KeyValuePair<int, string>((int)e, ((string)$"{e}").SplitCamelCase());
+        return from e in Enum.GetValues(_type).Cast<object>() select new KeyValuePair<int, string>((int)e, $"{e}".SplitCamelCase());
     }
 }

@@ -21,11 +21,11 @@ public class EnumToStringConverter : AbstractConverter<object, string>
             
         // A combined flags value such as "A, B" finds no field and falls through to the split
         // name.
-        var field = enumType.GetField(((string) $"{enumValue}"));
+        var field = enumType.GetField($"{enumValue}");
         if (field?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).FirstOrDefault() is System.ComponentModel.DescriptionAttribute attr)
             return attr.Description;
 
-        return ((string)$"{enumValue}").SplitCamelCase() ?? "";
+        return $"{enumValue}".SplitCamelCase() ?? "";
     }
     
     public override string Convert(object value)
