@@ -317,8 +317,7 @@ namespace ObmeLor.DynamicGrid
             // The report model is filtered to this single instance, matched on its ID.
             var filter = Filter.Create<Entity>(dataModelType, x => x.ID).IsEqualTo(dataModel.Instance.ID);
             var type = typeof(DigitalFormReportDataModel<>).MakeGenericType(dataModelType);
-            var reportDataModel = Activator.CreateInstance(type, filter, dataModel.Instance.Form.ID) as DataModel;
-            return reportDataModel;
+            return Activator.CreateInstance(type, filter, dataModel.Instance.Form.ID) as DataModel;
         }
         
         private void PrintForm_Click(object sender, RoutedEventArgs e)

@@ -361,8 +361,7 @@ public class MultiSelectDialog<T> : IMultiSelectDialog where T : Entity, IRemota
 
     Entity[] IMultiSelectDialog.Items(IColumns? columns)
     {
-        var items = Items(columns as Columns<T>);
-        return items;
+        return Items(columns as Columns<T>);
     }
 
     private void Grid_DoubleClick(object? sender, HandledEventArgs args)

@@ -112,8 +112,7 @@ namespace ObmeLor.DynamicGrid
             if (!Swatches.TryGetValue(color, out var brushColor))
                 return Brushes.Transparent;
 
-            var brush = new SolidColorBrush(brushColor);
-            return brush;
+            return new SolidColorBrush(brushColor);
         }
 
         public object? ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

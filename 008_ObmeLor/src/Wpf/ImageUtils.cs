@@ -1118,8 +1118,7 @@ public static class ImageUtils
         using (PdfToImageConverter converter = new PdfToImageConverter(fileStream))
         {
             // A zero-page document passes an end index of -1 to the converter.
-            var page2 = converter.Convert(0, converter.PageCount - 1, false, false).ToArray(x => new SysDrawing.Bitmap(x));
-            return page2;
+            return converter.Convert(0, converter.PageCount - 1, false, false).ToArray(x => new SysDrawing.Bitmap(x));
         }
     }
 
@@ -1424,8 +1423,7 @@ public static class ImageUtils
         var converter  = new StreamSvgConverter(new WpfDrawingSettings());  
         if (converter.Convert(stream, raster))
         {
-            DrawingImage image = new DrawingImage(converter.Drawing);
-            return image;
+            return new DrawingImage(converter.Drawing);
         }
 
         return null;
