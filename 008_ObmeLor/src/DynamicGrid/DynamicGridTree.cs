@@ -2101,11 +2101,11 @@ namespace ObmeLor.DynamicGrid
         /// </summary>
         private void CancelEdit()
         {
-            var object1 = _editingObject;
+            var editingObject = _editingObject;
             bChanged = false;
             _editingObject = null;
             _tree.SelectionController.CurrentCellManager.EndEdit(false);
-            if (object1 != null) UpdateRow(object1.Row, object1.Node);
+            if (editingObject != null) UpdateRow(editingObject.Row, editingObject.Node);
         }
 
         /// <summary>
