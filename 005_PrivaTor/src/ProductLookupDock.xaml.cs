@@ -280,7 +280,7 @@ public partial class ProductLookupDock : UserControl, IDockPanel
         }
         else if (Clipboard.ContainsImage())
         {
-            bitmap = Clipboard.GetImage().AsBitmap2();
+            bitmap = Clipboard.GetImage().AsPremultipliedBitmap();
             // A plain clipboard image has no name, so a timestamped one is made; a file on the
             // clipboard supplies a better name, forced to .png.
             filename = $"clip{DateTime.Now:yyyyMMddhhmmss}.png";

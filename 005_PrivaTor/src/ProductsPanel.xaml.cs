@@ -520,7 +520,7 @@ namespace PrivaTor
             } 
             else if (Clipboard.ContainsImage())
             {
-                bitmap = ImageUtils.AsBitmap2(Clipboard.GetImage());
+                bitmap = ImageUtils.AsPremultipliedBitmap(Clipboard.GetImage());
                 // A pasted raw image gets a time-stamped name; if files are also on the clipboard,
                 // the first file's name with a .png extension is used instead.
                 filename = $"clip{DateTime.Now:yyyyMMddhhmmss}.png";

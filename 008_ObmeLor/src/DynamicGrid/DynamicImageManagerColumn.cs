@@ -282,7 +282,7 @@ public class DynamicImageManagerColumn<T> : DynamicImagePreviewColumn<T>
         }
         else if (System.Windows.Clipboard.ContainsImage())
         {
-            image = ImageUtils.AsBitmap2(System.Windows.Clipboard.GetImage());
+            image = ImageUtils.AsPremultipliedBitmap(System.Windows.Clipboard.GetImage());
             // Clipboard images have no name, so one is built from the current time, e.g.
             // clip20240105031522.png; hh is the 12-hour clock, so morning and afternoon times can
             // give the same name.

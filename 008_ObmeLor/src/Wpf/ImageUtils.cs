@@ -211,7 +211,7 @@ public static class ImageUtils
     /// Assumes the source is already premultiplied 32-bit BGRA; CopyPixels does no format
     /// conversion, so other formats give wrong or failing copies.
     /// </summary>
-    public static SysDrawing.Bitmap AsBitmap2(this BitmapSource source)
+    public static SysDrawing.Bitmap AsPremultipliedBitmap(this BitmapSource source)
     {
         var bitmap   = new SysDrawing.Bitmap(source.PixelWidth, source.PixelHeight, SysDrawImage2.PixelFormat.Format32bppPArgb);
         var data     = bitmap.LockBits(new SysDrawing.Rectangle(SysDrawing.Point.Empty, bitmap.Size), SysDrawImage2.ImageLockMode.WriteOnly,
