@@ -309,7 +309,7 @@ namespace PrivaTor
                         File.WriteAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Requisition.xlsx"), bom.ExcelData);
                         File.WriteAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Requisition.sqlite"), bom.SQLiteData);
                     }
-                    var window = new Integrations.Common.QUARAVELMappingWindow(IntegrationSourceType.Logikal, bom.Styles, bom.Groups, bom.Suppliers, bom.Discounts, bom.Profiles, bom.Gaskets, bom.Components, bom.Glass, new Integrations.Logikal.CalveNoabour[0], PopulateDiscount, CreateDiscount, CreateRequiPart);
+                    var window = new Integrations.Common.QUARAVELMappingWindow(IntegrationSourceType.Logikal, bom.Styles, bom.Groups, bom.Suppliers, bom.Discounts, bom.Profiles, bom.Gaskets, bom.Components, bom.Glass, new Integrations.Logikal.LogikalLabour[0], PopulateDiscount, CreateDiscount, CreateRequiPart);
                     return window.ShowDialog() ?? false;
                 }
                 return false;

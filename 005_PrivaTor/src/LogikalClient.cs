@@ -49,8 +49,8 @@ namespace PrivaTor
             { LogikalMethod.Project, typeof(LogikalProjectResponse<LogikalProject>) },
             { LogikalMethod.Phases, typeof(LogikalPhasesResponse<LogikalPhase>) },
             { LogikalMethod.Elevations, typeof(LogikalElevationSummaryResponse<LogikalElevationSummary>) },
-            { LogikalMethod.ElevationDetail, typeof(LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>) },
-            { LogikalMethod.BillOfMaterial, typeof(LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>) },
+            { LogikalMethod.ElevationDetail, typeof(LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>) },
+            { LogikalMethod.BillOfMaterial, typeof(LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>) },
             { LogikalMethod.Error, typeof(LogikalErrorResponse) }
         };
         
@@ -785,7 +785,7 @@ namespace PrivaTor
                         {
                             
                         }, LogikalStatus.BadRequest)
-                        .Success<LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>(response =>
+                        .Success<LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>>(response =>
                         {
                             // Data is extracted from the returned response object in place, so the
                             // caller receives profiles, styles and the rest on that same response.
@@ -813,7 +813,7 @@ namespace PrivaTor
                 {
                     var request = new LogikalElevationDetailRequest(projectid, elevationids, Settings.DesignReport);
                     _result = Send(request, DefaultRequestTimeout)
-                        .Success<LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>(response =>
+                        .Success<LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>>(response =>
                         {
                             // Elevation details use the design profile query (optimised=false).
                             ExtractBOMData(response.Elevations, false, excel);
@@ -871,7 +871,7 @@ namespace PrivaTor
         /// which the lists are filled. Any query failure is rethrown with the SQL text attached and
         /// stops the remaining elevations.
         /// </summary>
-        private void ExtractBOMData(IEnumerable<ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>> elevations, bool optimised, bool includeexcel)
+        private void ExtractBOMData(IEnumerable<ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>> elevations, bool optimised, bool includeexcel)
         {
             foreach (var elevation in elevations)
             {
@@ -950,7 +950,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractLabour(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractLabour(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -964,10 +964,10 @@ namespace PrivaTor
                     {
                         DataTable _table = new DataTable();
                         _table.Load(reader);
-                        List<CalveNoabour> _labour = new List<CalveNoabour>();
+                        List<LogikalLabour> _labour = new List<LogikalLabour>();
                         foreach (DataRow r in _table.Rows)
                         {
-                            CalveNoabour _item = new CalveNoabour
+                            LogikalLabour _item = new LogikalLabour
                             {
                                 Code = CheckValue<string>(r["Code"])?.ToUpper() ?? "",
                                 Description = CheckValue<string>(r["Description"]),
@@ -987,7 +987,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractGlass(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractGlass(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1027,7 +1027,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractComponents(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractComponents(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1065,7 +1065,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractGaskets(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractGaskets(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1103,7 +1103,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractProfiles(bool optimised, SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractProfiles(bool optimised, SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1146,7 +1146,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractSuppliers(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractSuppliers(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1178,7 +1178,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractGroups(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractGroups(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1211,7 +1211,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractDiscounts(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractDiscounts(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {
@@ -1245,7 +1245,7 @@ namespace PrivaTor
             }
         }
 
-        private void ExtractStyles(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour> elevation)
+        private void ExtractStyles(SQLiteConnection _connection, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour> elevation)
         {
             using (SQLiteCommand command = new SQLiteCommand(_connection))
             {

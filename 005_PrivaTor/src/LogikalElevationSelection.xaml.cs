@@ -20,11 +20,11 @@ namespace PrivaTor
         /// </summary>
         private readonly Job? _job;
         private LogikalElevationSelectionType _type;
-        private Func<LogikalProject, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>[], bool>? _callback;
+        private Func<LogikalProject, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>[], bool>? _callback;
 
         public double SelectedWindowsQuantity { get; private set; }
         
-        public LogikalElevationSelection(Job? job, LogikalElevationSelectionType type, Func<LogikalProject, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>[], bool> callback)
+        public LogikalElevationSelection(Job? job, LogikalElevationSelectionType type, Func<LogikalProject, ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>[], bool> callback)
         {
             _type = type;
             InitializeComponent();
@@ -161,7 +161,7 @@ namespace PrivaTor
                     {
                         MessageWindow.ShowMessage(error.Message, "Error");
                     }, LogikalStatus.Failed)
-                    .Success<LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>(response =>
+                    .Success<LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>>(response =>
                     {
                         // The callback's result decides whether the dialog closes; returning false
                         // keeps it open.
@@ -180,11 +180,11 @@ namespace PrivaTor
                         bok = false;
                         MessageWindow.ShowMessage(error.Message, "Error");
                     }, LogikalStatus.Failed)
-                    .Success<LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>(response =>
+                    .Success<LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>>(response =>
                     {
                         // Elevations that do not implement the BOM interface are dropped before
                         // the callback sees them.
-                        bok = bok && _callback(_project, response.Elevations.OfType<ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>>().ToArray());
+                        bok = bok && _callback(_project, response.Elevations.OfType<ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>>().ToArray());
                     });
                 close = bok;
             }

@@ -37,7 +37,7 @@ namespace PrivaTor
                 form.SetEditorValue(nameof(LogikalSettings.GasketSQL), LogikalGasket.SQL);
                 form.SetEditorValue(nameof(LogikalSettings.ComponentSQL), LogikalComponent.SQL);
                 form.SetEditorValue(nameof(LogikalSettings.GlassSQL), LogikalGlass.SQL);
-                form.SetEditorValue(nameof(LogikalSettings.LabourSQL), CalveNoabour.SQL);
+                form.SetEditorValue(nameof(LogikalSettings.LabourSQL), LogikalLabour.SQL);
             }
         }
 
@@ -89,7 +89,7 @@ namespace PrivaTor
             ValidateSQL<LogikalGasket>("4. Gaskets", item.GasketSQL, errors);
             ValidateSQL<LogikalComponent>("5. Components", item.ComponentSQL, errors);
             ValidateSQL<LogikalGlass>("6. Glass", item.GlassSQL, errors);
-            ValidateSQL<CalveNoabour>("7. Labour", item.LabourSQL, errors);
+            ValidateSQL<LogikalLabour>("7. Labour", item.LabourSQL, errors);
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace PrivaTor
             item.GasketSQL = string.IsNullOrWhiteSpace(item.GasketSQL) ? LogikalGasket.SQL.Trim(' ', '\r', '\n') : item.GasketSQL;
             item.ComponentSQL = string.IsNullOrWhiteSpace(item.ComponentSQL) ? LogikalComponent.SQL.Trim(' ', '\r', '\n') : item.ComponentSQL;
             item.GlassSQL = string.IsNullOrWhiteSpace(item.GlassSQL) ? LogikalGlass.SQL.Trim(' ', '\r', '\n') : item.GlassSQL;
-            item.LabourSQL = string.IsNullOrWhiteSpace(item.LabourSQL) ? CalveNoabour.SQL.Trim(' ', '\r', '\n') : item.LabourSQL;
+            item.LabourSQL = string.IsNullOrWhiteSpace(item.LabourSQL) ? LogikalLabour.SQL.Trim(' ', '\r', '\n') : item.LabourSQL;
         }
     }
 }

@@ -1272,9 +1272,9 @@ namespace PrivaTor
                 var gaskets = new List<LogikalGasket>();
                 var components = new List<LogikalComponent>();
                 var glass = new List<LogikalGlass>();
-                var labour = new List<CalveNoabour>();
+                var labour = new List<LogikalLabour>();
 
-                var comps = new Dictionary<ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>, List<ManufacturingPacketComponent>>();
+                var comps = new Dictionary<ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>, List<ManufacturingPacketComponent>>();
 
                 foreach (var elevation in elevations)
                 {

@@ -17,7 +17,7 @@ public interface ILogikalBOM<TDiscount, TGroup, TStyle, TSupplier, TProfile, TGa
     where TGasket: ILogikalGasket
     where TComponent: ILogikalComponent
     where TGlass: ILogikalGlass
-    where TLabour: ICalveNoabour
+    where TLabour: ILogikalLabour
 {
     public byte[] SQLiteData { get; set; }
     public byte[] ExcelData { get; set; }

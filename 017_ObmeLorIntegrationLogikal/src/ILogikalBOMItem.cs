@@ -42,6 +42,6 @@ public interface ILogikalGlass : IQuaravelGlass, ILogikalBOMItem
 {
 }
 
-public interface ICalveNoabour : IQuaravelLabour, ILogikalBOMItem
+public interface ILogikalLabour : IQuaravelLabour, ILogikalBOMItem
 {
 }

@@ -27,7 +27,7 @@ public interface ILogikalElevationDetail<
     where TGasket: ILogikalGasket 
     where TComponent: ILogikalComponent 
     where TGlass: ILogikalGlass 
-    where TLabour: ICalveNoabour
+    where TLabour: ILogikalLabour
 {
     /// <summary>
     /// Drawings are keyed by name and hold raw bytes. The key format is not fixed here.

@@ -41,7 +41,7 @@ public class LogikalBOMResponse<TBOM, TDiscount, TGroup, TStyle, TSupplier, TPro
     where TGasket: ILogikalGasket
     where TComponent: ILogikalComponent
     where TGlass: ILogikalGlass
-    where TLabour: ICalveNoabour
+    where TLabour: ILogikalLabour
 
 {
     public override LogikalMethod Method()

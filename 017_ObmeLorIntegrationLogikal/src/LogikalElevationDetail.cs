@@ -42,7 +42,7 @@ public class LogikalElevationDetailResponse<TElevation, TDiscount, TGroup, TStyl
     where TGasket: ILogikalGasket
     where TComponent: ILogikalComponent
     where TGlass: ILogikalGlass
-    where TLabour: ICalveNoabour
+    where TLabour: ILogikalLabour
 
 {
     public override LogikalMethod Method()

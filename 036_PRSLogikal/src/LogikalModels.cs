@@ -44,7 +44,7 @@ public class LogikalElevationSummary : ILogikalElevationSummary
     public byte[] Thumbnail { get; set; }
 }
 
-public class LogikalBOM : ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>
+public class LogikalBOM : ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>
 {
     public IEnumerable<LogikalDiscount> Discounts { get; set; }
     public IEnumerable<LogikalGroup> Groups { get; set; }
@@ -54,12 +54,12 @@ public class LogikalBOM : ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyl
     public IEnumerable<LogikalGasket> Gaskets { get; set; }
     public IEnumerable<LogikalComponent> Components { get; set; }
     public IEnumerable<LogikalGlass> Glass { get; set; }
-    public IEnumerable<CalveNoabour> Labour { get; set; }
+    public IEnumerable<LogikalLabour> Labour { get; set; }
     public byte[] SQLiteData { get; set; }
     public byte[] ExcelData { get; set; }
 }
 
-public class LogikalElevationDetail : LogikalElevationSummary, ILogikalElevationDetail<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>
+public class LogikalElevationDetail : LogikalElevationSummary, ILogikalElevationDetail<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>
 {
     public Dictionary<string, byte[]> Drawings { get; set; }
     public IEnumerable<LogikalDiscount> Discounts { get; set; }
@@ -70,7 +70,7 @@ public class LogikalElevationDetail : LogikalElevationSummary, ILogikalElevation
     public IEnumerable<LogikalGasket> Gaskets { get; set; }
     public IEnumerable<LogikalComponent> Components { get; set; }
     public IEnumerable<LogikalGlass> Glass { get; set; }
-    public IEnumerable<CalveNoabour> Labour { get; set; }
+    public IEnumerable<LogikalLabour> Labour { get; set; }
     public byte[] SQLiteData { get; set; }
     public byte[] ExcelData { get; set; }
 }
@@ -148,6 +148,6 @@ public class LogikalGlass : LogikalBOMItem, ILogikalGlass
     public double Width { get; set; }
 }
 
-public class CalveNoabour : LogikalBOMItem, ICalveNoabour
+public class LogikalLabour : LogikalBOMItem, ILogikalLabour
 {
 }

@@ -488,7 +488,7 @@ namespace PRSLogikal
                 
                 using (var synchronizedOperationResult = _project.CoreObject.BeginGetReport(_erpReport, _elevationInfos, _reportOptions))
                 {
-                    var response = new LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>();
+                    var response = new LogikalBOMResponse<LogikalBOM, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>();
 
                     // EndGetReport runs on a pool thread while this thread blocks on Result; an
                     // exception from it surfaces as an AggregateException.
@@ -590,7 +590,7 @@ namespace PRSLogikal
                     };
                 
                 return new LogikalElevationDetailResponse<LogikalElevationDetail, LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier,
-                LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>()
+                LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>()
                 {
                     Elevations = elevations.ToArray()
                 };

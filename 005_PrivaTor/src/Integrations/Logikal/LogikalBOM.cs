@@ -7,7 +7,7 @@ namespace PrivaTor.Integrations.Logikal
     /// <summary>
     /// Holds one bill of materials, grouped by kind, with the raw Excel and SQLite data beside it.
     /// </summary>
-    public class LogikalBOM : ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>
+    public class LogikalBOM : ILogikalBOM<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>
     {
         public IEnumerable<LogikalDiscount> Discounts { get; set; }
         public IEnumerable<LogikalGroup> Groups { get; set; }
@@ -17,7 +17,7 @@ namespace PrivaTor.Integrations.Logikal
         public IEnumerable<LogikalGasket> Gaskets { get; set; }
         public IEnumerable<LogikalComponent> Components { get; set; }
         public IEnumerable<LogikalGlass> Glass { get; set; }
-        public IEnumerable<CalveNoabour> Labour { get; set; }
+        public IEnumerable<LogikalLabour> Labour { get; set; }
 
         /// <summary>
         /// Raw bytes, kept alongside the parsed lists.

@@ -9,7 +9,7 @@ namespace PrivaTor.Integrations.Logikal
     /// Adds drawings and full BOM lists to an elevation summary; NullEditor keeps these properties
     /// out of the editors.
     /// </summary>
-    public class LogikalElevationDetail : LogikalElevationSummary, ILogikalElevationDetail<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, CalveNoabour>
+    public class LogikalElevationDetail : LogikalElevationSummary, ILogikalElevationDetail<LogikalDiscount, LogikalGroup, LogikalStyle, LogikalSupplier, LogikalProfile, LogikalGasket, LogikalComponent, LogikalGlass, LogikalLabour>
     {
         /// <summary>
         /// Drawings are kept by name as raw bytes.
@@ -34,7 +34,7 @@ namespace PrivaTor.Integrations.Logikal
         [NullEditor]
         public IEnumerable<LogikalGlass> Glass { get; set; }
         [NullEditor]
-        public IEnumerable<CalveNoabour> Labour { get; set; }
+        public IEnumerable<LogikalLabour> Labour { get; set; }
         /// <summary>
         /// Raw data kept with the parsed lists above.
         /// </summary>

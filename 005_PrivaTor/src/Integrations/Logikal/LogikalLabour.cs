@@ -7,7 +7,7 @@ namespace PrivaTor.Integrations.Logikal
     using System;
     using System.Collections.Generic;
 
-    public class CalveNoabour : LogikalBOMItem, ICalveNoabour
+    public class LogikalLabour : LogikalBOMItem, ILogikalLabour
     {
         /// <summary>
         /// Dividing by 60.0 keeps the arithmetic real, so 90 minutes becomes 1.5 hours. Only main
