@@ -12,7 +12,7 @@ using ObmeLor.WPF;
 namespace PrivaTor
 {
     /// <summary>
-    /// Interaction logic for LoginScreen.xaml: the login dialog. A profile that signs in by PIN
+    /// Interaction logic for PinLogin.xaml: the login dialog. A profile that signs in by PIN
     /// asks for the PIN alone.
     /// </summary>
     public partial class PinLogin : ThemableWindow
