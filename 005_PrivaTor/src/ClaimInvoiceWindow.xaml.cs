@@ -54,8 +54,8 @@ namespace PrivaTor
             // DateTime.MinValue stands for "not set" on the invoice. The claim date defaults to
             // today, and the period dates show as empty.
             ClaimDate.SelectedDate = _context.Invoice.Date == DateTime.MinValue ? DateTime.Today : _context.Invoice.Date;
-            PeriodStart.SelectedDate = _context.Invoice.PeriodStart == DateTime.MinValue ? (DateTime?)null : _context.Invoice.PeriodStart;
-            PeriodEnd.SelectedDate = _context.Invoice.PeriodEnd == DateTime.MinValue ? (DateTime?)null : _context.Invoice.PeriodEnd;
+            PeriodStart.SelectedDate = _context.Invoice.PeriodStart == DateTime.MinValue ? null : _context.Invoice.PeriodStart;
+            PeriodEnd.SelectedDate = _context.Invoice.PeriodEnd == DateTime.MinValue ? null : _context.Invoice.PeriodEnd;
             ClaimStatus.SelectedItem = _statuses.FirstOrDefault(s => s.ID == _context.Invoice.Status.ID);
             ClaimPaymentTerm.SelectedItem = _paymentTerms.FirstOrDefault(t => t.ID == _context.Invoice.Terms.ID) ?? _paymentTerms[0];
             ClaimDescription.Text = _context.Invoice.Description ?? "";

@@ -154,7 +154,7 @@ namespace PrivaTor
             ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : LoadItem(row).Scope.Description) {
                 Position = DynamicActionColumnPosition.Left, HeaderText = "Description", Width = 250
             });
-            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : (object)ScopeValue(LoadItem(row))) {
+            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : ScopeValue(LoadItem(row))) {
                 Position = DynamicActionColumnPosition.Left, Format = "C2", HeaderText = "Scope $", Width = 110
             });
 
@@ -171,7 +171,7 @@ namespace PrivaTor
             });
 
             // Previously billed — $
-            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : (object)Baseline(LoadItem(row))) {
+            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : Baseline(LoadItem(row))) {
                 Position = DynamicActionColumnPosition.Left, Format = "C2", HeaderText = "Prev $", Width = 110
             });
 
@@ -221,7 +221,7 @@ namespace PrivaTor
             });
 
             // Claimed to date — $
-            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : (object)(Baseline(LoadItem(row)) + LoadItem(row).ClaimAmount)) {
+            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : Baseline(LoadItem(row)) + LoadItem(row).ClaimAmount) {
                 Format = "C2", HeaderText = "Claimed to Date $", Width = 120,
                 GetSummary = () => new DynamicGridCustomSummary(rows => rows.Sum(x => { var i = LoadItem(x); return Baseline(i) + i.ClaimAmount; }), "C2")
             });
@@ -249,13 +249,13 @@ namespace PrivaTor
             });
 
             // Approved to date — $
-            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : (object)(Baseline(LoadItem(row)) + LoadItem(row).ExTax)) {
+            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : Baseline(LoadItem(row)) + LoadItem(row).ExTax) {
                 Format = "C2", HeaderText = "Approved to Date $", Width = 120,
                 GetSummary = () => new DynamicGridCustomSummary(rows => rows.Sum(x => { var i = LoadItem(x); return Baseline(i) + i.ExTax; }), "C2")
             });
 
             // Difference to the claim ($)
-            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : (object)(LoadItem(row).ExTax - LoadItem(row).ClaimAmount)) {
+            ActionColumns.Add(new DynamicTextColumn(row => row == null ? null : LoadItem(row).ExTax - LoadItem(row).ClaimAmount) {
                 Format = "C2", HeaderText = "Difference", Width = 110,
                 GetSummary = () => new DynamicGridCustomSummary(rows => rows.Sum(x => { var i = LoadItem(x); return i.ExTax - i.ClaimAmount; }), "C2")
             });

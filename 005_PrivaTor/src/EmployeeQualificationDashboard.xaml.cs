@@ -652,7 +652,7 @@ namespace PrivaTor
             // Header and other non-data cells yield null, which callers treat as no data.
             if (!gridCellInfo.IsDataRowCell) return null;
 
-            var data = DataGrid.View.GetPropertyAccessProvider().GetValue(gridCellInfo.RowData, ((GridColumn)gridCellInfo.Column).MappingName);
+            var data = DataGrid.View.GetPropertyAccessProvider().GetValue(gridCellInfo.RowData, gridCellInfo.Column.MappingName);
             return data;
         }
 

@@ -47,7 +47,7 @@ namespace PrivaTor
             }
             var enumerator = ((IRow)_row.Current).GetEnumerator();
             while (enumerator.MoveNext()) {
-                var cell = (ICell)enumerator.Current;
+                var cell = enumerator.Current;
                 var field = cell.ToString();
                 if (!string.IsNullOrWhiteSpace(field))
                 {

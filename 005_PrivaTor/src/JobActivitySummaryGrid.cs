@@ -93,7 +93,7 @@ namespace PrivaTor
                     }
 
                     if (String.Equals(column.ColumnName, "Activity.ID"))
-                        ((StaticLookupEditor)(editor as ComboLookupEditor)).Type = typeof(JobActivityLookup);
+                        (editor as ComboLookupEditor).Type = typeof(JobActivityLookup);
                 };
             }
         }

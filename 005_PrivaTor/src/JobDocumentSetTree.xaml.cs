@@ -1041,7 +1041,7 @@ namespace PrivaTor
             JobDocumentSet newdoc = new JobDocumentSet();
             newdoc.Parent.ID = node.ID;
             newdoc.Job.ID = Master?.ID ?? Guid.Empty;
-            (newdoc.Job as ISubObject).Synchronise(Master ?? new Job());
+            newdoc.Job.Synchronise(Master ?? new Job());
             newdoc.Folder.ID = folder;
 
             if (new DynamicDataGrid<JobDocumentSet>().EditItems(new[] { newdoc }))
@@ -1663,7 +1663,7 @@ namespace PrivaTor
                     };
                     JobDocumentSet set = new JobDocumentSet();
                     set.Job.ID = Master?.ID ?? Guid.Empty;
-                    (set.Job as ISubObject).Synchronise(Master ?? new Job());
+                    set.Job.Synchronise(Master ?? new Job());
                     set.Folder.ID = folderid;
                     // Code and description are both the uppercased file name without its
                     // extension.
@@ -1721,7 +1721,7 @@ namespace PrivaTor
             var folderid = FolderIDs?.FirstOrDefault() ?? Guid.Empty;
             JobDocumentSet set = new JobDocumentSet();
             set.Job.ID = Master?.ID ?? Guid.Empty;
-            (set.Job as ISubObject).Synchronise(Master ?? new Job());
+            set.Job.Synchronise(Master ?? new Job());
             set.Folder.ID = folderid;
             set.Discipline.ID = DisciplineID;
             set.Type.ID = TypeID;
@@ -1783,7 +1783,7 @@ namespace PrivaTor
             var folder = FolderIDs?.FirstOrDefault() ?? Guid.Empty;
             JobDocumentSet set = new JobDocumentSet();
             set.Job.ID = Master?.ID ?? Guid.Empty;
-            (set.Job as ISubObject).Synchronise(Master ?? new Job());
+            set.Job.Synchronise(Master ?? new Job());
             set.Folder.ID = folder;
             set.Discipline.ID = DisciplineID;
             set.Type.ID = TypeID;

@@ -122,7 +122,7 @@ namespace PrivaTor
             // if Master has not loaded that column.
             var requiNum = Client.Query<Job>(new Filter<Job>(x => x.ID).IsEqualTo(Master?.ID ?? Guid.Empty), Columns.None<Job>().Add(x => x.JobNumber)).Rows.FirstOrDefault()?.Get<Job, string>(x => x.JobNumber);
             kan.Job.ID = Master?.ID ?? Guid.Empty;
-            ((ISubObject)kan.Job).Synchronise(Master ?? new Job());
+            kan.Job.Synchronise(Master ?? new Job());
             kan.Title = $"New Job Requisition Raised for Ordering (Job {requiNum} ({item.Number}))";
             kan.Status = KanbanStatus.New;
             kan.Description = $"Requisition number: {requiNum} ({item.Number}):{Environment.NewLine}";

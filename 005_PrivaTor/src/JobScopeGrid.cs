@@ -144,7 +144,7 @@ class JobScopeGrid : DynamicDataGrid<JobScope>, IMasterDetailControl<Job, JobSco
     {
         var item = base.CreateItem();
         item.Job.ID = Master?.ID ?? Guid.Empty;
-        (item.Job as ISubObject).Synchronise(Master ?? new Job());
+        item.Job.Synchronise(Master ?? new Job());
         // The first scope added to a job becomes the base scope, and every later one is a
         // variation. For example, with 0 rows loaded the new scope is Base, and with 2 rows it is
         // Variation.

@@ -622,8 +622,8 @@ public partial class JobStagesPanel:UserControl, IPanel<JobStage>, IMasterDetail
         // and finish dates in column 5.
         foreach (var row in _stages.Rows)
         {
-            worksheet.Range[row.Index + 2, maxlevel + 1].Value2 = $"{(DateTime)row.Get((JobStage c) => c.StartDate):dd/MM/yyyy}";
-            worksheet.Range[row.Index + 2, maxlevel + 2].Value2 = $"{(DateTime)row.Get((JobStage c) => c.EndDate):dd/MM/yyyy}";
+            worksheet.Range[row.Index + 2, maxlevel + 1].Value2 = $"{row.Get((JobStage c) => c.StartDate):dd/MM/yyyy}";
+            worksheet.Range[row.Index + 2, maxlevel + 2].Value2 = $"{row.Get((JobStage c) => c.EndDate):dd/MM/yyyy}";
         }
 
 

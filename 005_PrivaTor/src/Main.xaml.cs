@@ -343,8 +343,8 @@ namespace PrivaTor
             if (CurrentTab != null) {
                 var border = ObmeLor.WPF.WPFUtils.FindVisualChildren<Border>(CurrentTab).LastOrDefault();
                 if (border != null) {
-                    ((Border)border).Background = new SolidColorBrush(Colors.Transparent);
-                    ((Border)border).BorderBrush = new SolidColorBrush(Colors.Transparent);
+                    border.Background = new SolidColorBrush(Colors.Transparent);
+                    border.BorderBrush = new SolidColorBrush(Colors.Transparent);
                 }
 
                 var printBar = FindRibbonBar(CurrentTab, x => x.Header.Equals("Print"));

@@ -724,7 +724,7 @@ namespace PrivaTor
                             {
                                 if (!IsHeader(item))
                                 {
-                                    ((IQuoteCostSheetChild)item).Kit.ID = kitid;
+                                    item.Kit.ID = kitid;
                                 }
                             }
                             
@@ -743,7 +743,7 @@ namespace PrivaTor
                         {
                             if (!IsHeader(item))
                             {
-                                ((IQuoteCostSheetChild)item).Kit.ID = kitid;
+                                item.Kit.ID = kitid;
                             }
                         }
                         
@@ -790,7 +790,7 @@ namespace PrivaTor
                         {
                             if (!IsHeader(item))
                             {
-                                ((IQuoteCostSheetChild)item).Kit.ID = kitid;
+                                item.Kit.ID = kitid;
                             }
                         }
                         

@@ -315,13 +315,13 @@ public partial class QuoteDiagramControl : UserControl
 
             if (sender is CustomDiagram diagram && (diagram.Nodes as NodeCollection) is { } nodes)
             {
-                if ((((DiagramEventArgs)args).Item as NodeViewModel) is { } node)
+                if ((args.Item as NodeViewModel) is { } node)
                 {
                     if (node is QuoteDiagramScalerModel)
                     {
                         node.ContentTemplate = QuoteDiagramSymbolCache.ScalerTemplate();
                     }
-                    else if (((DiagramEventArgs)args).OriginalSource as NodeViewModel is { } original)
+                    else if (args.OriginalSource as NodeViewModel is { } original)
                     {
                         // A copied or dropped node takes the stencil item's ID as its Key. Sibling
                         // counting and the cost sheet both look it up by that Key.
@@ -345,9 +345,9 @@ public partial class QuoteDiagramControl : UserControl
                     node.UnitHeight = node.UnitHeight * 37.795275590551185 / 10 ;
                     node.UnitWidth = node.UnitWidth * 37.795275590551185 / 10;
                 }
-                else if (((DiagramEventArgs)args).Item as QuoteDiagramConnectorModel is { } connector)
+                else if (args.Item as QuoteDiagramConnectorModel is { } connector)
                 {
-                    LoadConnectorContent(connector, (((DiagramEventArgs)args).OriginalSource as ConnectorViewModel)?.ID?.ToString());
+                    LoadConnectorContent(connector, (args.OriginalSource as ConnectorViewModel)?.ID?.ToString());
                 }
             }
         }

@@ -110,7 +110,7 @@ public partial class SelectDatabase : ThemableWindow
             button.Tag = key;
 
             var column = i % columns;
-            var row = (int)(i / columns);
+            var row = i / columns;
 
             button.SetValue(Grid.ColumnProperty, column);
             button.SetValue(Grid.RowProperty, row);

@@ -195,8 +195,8 @@ namespace PrivaTor
                 MOVEMENT_DIMCOL = Dimensions.GetFilterColumnIndices<StockMovement>(Movements.Data, x=>x.Dimensions);
             }
 
-            StockHolding holding = (StockHolding)Holdings.SelectedRows[0].ToObject<StockHolding>();
-            StockMovement movement = (StockMovement)row.ToObject<StockMovement>();
+            StockHolding holding = Holdings.SelectedRows[0].ToObject<StockHolding>();
+            StockMovement movement = row.ToObject<StockMovement>();
 
             // Location is not compared here. All four other keys must be equal for the row to
             // show.

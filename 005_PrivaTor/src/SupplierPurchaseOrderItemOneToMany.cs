@@ -301,7 +301,7 @@ namespace PrivaTor
                 var forms = column.AddItem("Digital Forms", Lucide.clipboard_list);
                 DynamicGridUtils.PopulateFormMenu<PurchaseOrderItemForm, PurchaseOrderItem, PurchaseOrderItemLink>(
                     forms, 
-                    (Guid)purchaseOrderItemID, 
+                    purchaseOrderItemID, 
                     row.ToObject<PurchaseOrderItem>, 
                     false
                 );

@@ -20,7 +20,7 @@ public class WpfCodePromptHandler(Window? owner) : ICodePromptHandler
         return dispatcher.Invoke(() =>
         {
             var code = "";
-            return Task.FromResult(TextBoxDialog.Execute("Paste the sign-in code", ref code, false) ? code : (string?)null);
+            return Task.FromResult(TextBoxDialog.Execute("Paste the sign-in code", ref code, false) ? code : null);
         });
     }
 }
