@@ -921,7 +921,7 @@ public partial class StagingPanel : UserControl, IPanel<Setout>
         }
     }
 
-    private void stagingSetoutGrid_OnCustomiseSetouts(IReadOnlyList<StagingSetoutGrid.SetoutDocument0> setouts)
+    private void stagingSetoutGrid_OnCustomiseSetouts(IReadOnlyList<StagingSetoutGrid.ImportedSetoutDocument> setouts)
     {
         if (CustomiseSetoutsMethod is not null && ScriptObject is not null)
         {

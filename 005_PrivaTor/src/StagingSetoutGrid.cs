@@ -67,7 +67,7 @@ namespace PrivaTor
 
         private Dictionary<Guid, byte[]> _formDocuments = new();
 
-        public delegate void CustomiseSetoutsEvent(IReadOnlyList<SetoutDocument0> setouts);
+        public delegate void CustomiseSetoutsEvent(IReadOnlyList<ImportedSetoutDocument> setouts);
 
         public event CustomiseSetoutsEvent? OnCustomiseSetouts;
 
@@ -1712,7 +1712,7 @@ namespace PrivaTor
                     
                     setout.Job.Synchronise(Job ?? new Job());
 
-                    return new SetoutDocument0(document, setout, originalPath, document.CRC);
+                    return new ImportedSetoutDocument(document, setout, originalPath, document.CRC);
                 }).ToList();
 
                 var numbers = newDocuments.Select(x => x.Setout.Number).ToArray();
@@ -1903,7 +1903,7 @@ namespace PrivaTor
         /// Carries one imported document with the design it will go into, the source path and CRC
         /// recorded on the link, and whether it was skipped as a duplicate.
         /// </summary>
-        public class SetoutDocument0
+        public class ImportedSetoutDocument
         {
             public Document Document { get; set; }
             public Setout Setout { get; set; }
@@ -1912,7 +1912,7 @@ namespace PrivaTor
             public string OriginalCRC { get; set; }
             public bool Skipped { get; set; }
 
-            public SetoutDocument0(Document document, Setout setout, string originalPath, string originalCRC)
+            public ImportedSetoutDocument(Document document, Setout setout, string originalPath, string originalCRC)
             {
                 Document = document;
                 Setout = setout;
