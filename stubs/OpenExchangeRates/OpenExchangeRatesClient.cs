@@ -1,4 +1,4 @@
-// Stand-in for the Open Exchange Rates client library (not served here): the members 005's
+// Stand-in for the Open Exchange Rates client library (not served here): the members the desktop client's
 // ForeignCurrencyGrid calls. It asks the web service's currencies and latest-rates lists over HTTP.
 using System.Net.Http.Json;
 
