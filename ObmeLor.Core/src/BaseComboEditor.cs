@@ -32,13 +32,11 @@ namespace ObmeLor.Core
                 // The generator type needs a constructor taking the items array; it is built once
                 // and kept until Clear.
                 _generator = Activator.CreateInstance(Type!, new object?[] { items }) as ILookupGenerator;
+                _generator!.OnBeforeGenerateLookups += OnBeforeGenerateLookups;
+                _generator.OnAfterGenerateLookups += OnAfterGenerateLookups;
             }
 
-            // Handlers are added on every call, so repeated calls attach the same handlers again.
-            _generator!.OnBeforeGenerateLookups += OnBeforeGenerateLookups;
-            _generator.OnAfterGenerateLookups += OnAfterGenerateLookups;
-
-            return _generator.AsTable(propertyname);
+            return _generator!.AsTable(propertyname);
         }
 
         public override void Clear() => _generator = null;

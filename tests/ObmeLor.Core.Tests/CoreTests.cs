@@ -117,6 +117,17 @@ public class CoreTests
     }
 
     [Fact]
+    public void ComboEditorHandlersRunOncePerLookup()
+    {
+        var editor = new ComboLookupEditor(typeof(DigitalFormCategoryLookups));
+        var calls = 0;
+        editor.OnAfterGenerateLookups += (_, _) => calls++;
+        editor.Values("AppliesTo");
+        editor.Values("AppliesTo");
+        Assert.Equal(2, calls);
+    }
+
+    [Fact]
     public void CoreExpressionEvaluatesFormulasAndText()
     {
         var variables = new Dictionary<string, object?> { ["Length"] = 2.5, ["Width"] = 4.0, ["Name"] = "Fred" };
