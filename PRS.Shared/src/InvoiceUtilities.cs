@@ -289,10 +289,10 @@ namespace PRS.Shared
                     }
                     else
                     {
-                        // Here DefaultMarkUp multiplies the cost directly, unlike the instance
-                        // markup above, which is a percentage added on top. For example, cost 10
-                        // with markup 1.5 gives 15 per unit.
-                        charge = quantity * movement.Cost * movement.Product.DefaultMarkUp * units;
+                        // DefaultMarkUp is a percentage added on top of the cost, like the
+                        // instance markup above. For example, cost 10 with markup 50 gives 15 per
+                        // unit.
+                        charge = quantity * movement.Cost * (1 + movement.Product.DefaultMarkUp / 100) * units;
                     }
                 }
 
