@@ -21,8 +21,9 @@ public static class SqlTokenizer
         StringBuilder current = new StringBuilder(sql.Length);
 
         // Depth is the number of CASE and BEGIN seen minus the number of END seen. A semicolon
-        // ends a statement only at depth 0. For example, in "BEGIN x; END;" depth is 1 at the
-        // first semicolon, so the whole text is one statement.
+        // ends a statement only at depth 0. For example, in "CREATE TRIGGER t ... BEGIN x; END;"
+        // depth is 1 at the first semicolon, so the whole text is one statement. A BEGIN or END
+        // that starts a statement begins or ends a transaction and opens or closes no block.
         int depth = 0;
         int i = 0;
         while (i < sql.Length)
@@ -72,7 +73,8 @@ public static class SqlTokenizer
             if (ch == 'B' && i + 4 < sql.Length && sql[i + 1] == 'E' && sql[i + 2] == 'G' && sql[i + 3] == 'I' && sql[i + 4] == 'N' && IsWholeWord(sql, i, 5))
             {
                 // Same rule as CASE: uppercase only, and at least one character must follow.
-                depth++;
+                if (current.ToString().Trim().Length > 0)
+                    depth++;
                 current.Append("BEGIN");
                 i += 5;
                 continue;
@@ -82,7 +84,8 @@ public static class SqlTokenizer
             if (ch == 'E' && i + 2 < sql.Length && sql[i + 1] == 'N' && sql[i + 2] == 'D' && IsWholeWord(sql, i, 3))
             {
                 // Nothing stops depth from dropping below zero here.
-                depth--;
+                if (current.ToString().Trim().Length > 0)
+                    depth--;
                 current.Append("END");
                 i += 3;
                 continue;

@@ -49,6 +49,25 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public async Task GoReplaysATransactionClosedByCommitStatementByStatement()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var journal = Path.Combine(folder, "2024-03-05.sql");
+        File.WriteAllLines(journal, [
+            "BEGIN TRANSACTION;",
+            "CREATE TABLE Customer ([ID] TEXT, [Name] TEXT);",
+            "INSERT INTO Missing ([ID]) VALUES ('1');",
+            "INSERT INTO Customer ([ID], [Name]) VALUES ('1', 'first');",
+            "COMMIT;",
+            "INSERT INTO Customer ([ID], [Name]) VALUES ('2', 'second');"]);
+
+        var model = await Replay(folder, journal);
+
+        Assert.Equal(["1=first", "2=second"], Rows(folder));
+        Assert.Contains("INSERT INTO Missing", Assert.Single(model.Log));
+    }
+
+    [Fact]
     public async Task GoReplaysADaysJournalBeforeItsLaterSessions()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
