@@ -375,13 +375,15 @@ public partial class DataBaseConfiguration : ThemableWindow
         // bLoading doubles as a re-entry guard: replacing the list entry below raises
         // Profiles_SelectionChanged, and that must not reload the fields over the text being
         // typed.
-        if (bLoading)
+        // A name that another profile already has, even on the way to a longer name, leaves both
+        // profiles as they are.
+        if (bLoading || _settings.ContainsKey(ProfileName.Text))
             return;
 
         bLoading = true;
 
         // The profile keeps its settings object under the new key, so edits made under the old
-        // name carry over; typing a name that already exists replaces that profile's entry.
+        // name carry over.
         var settings = _settings[_current];
 
         _settings.Remove(_current);
