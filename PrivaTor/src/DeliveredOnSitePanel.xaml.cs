@@ -203,9 +203,9 @@ public partial class DeliveredOnSitePanel : UserControl, IPanel<DeliveryItem>
         }
         else if (View.SelectedIndex == 3)
         {
-            // View = Past 7 Days 
-            UpdateStartEndPicker(DateTime.Today.StartOfWeek().AddDays(-7),
-                DateTime.Today.StartOfWeek().AddDays(-1));
+            // View = Past 7 Days, today included
+            UpdateStartEndPicker(DateTime.Today.AddDays(-6),
+                DateTime.Today);
         }
         else if (View.SelectedIndex == 4)
         {
