@@ -72,11 +72,13 @@ namespace PrivaTor
             ExTax.OnEditorValueChanged += ExTax_OnEditorValueChanged;
             ExTax.Loaded = true;
             
-            ExTax.EditorDefinition = new DoubleEditor();
-            ExTax.ColumnName = "Tax";
+            var taxCode = DatabaseSchema.PropertyStrict<QuoteProposal>(x => x.TaxCode.ID);
+            TaxCode.EditorDefinition = taxCode.Editor.CloneEditor() as ILookupEditor;
+            TaxCode.ColumnName = taxCode.Name;
+            TaxCode.Host = new DefaultDynamicEditorHost<QuoteProposal>();
             
-            ExTax.Configure();
-            ExTax.Loaded = true;
+            TaxCode.Configure();
+            TaxCode.Loaded = true;
 
             IncTax.EditorDefinition = new DoubleEditor();
             IncTax.ColumnName = "IncTax";
