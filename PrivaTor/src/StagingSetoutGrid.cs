@@ -1538,14 +1538,14 @@ namespace PrivaTor
         {
             var drawingSet = client.GetDrawingSet(project, elevation.ID) ?? new V6Drawings();
             var frameDrawing = drawingSet?.DecodeDrawings(new string[] { "FrameDrawing" })?.FirstOrDefault();
-            // With no frame drawing the design is never saved, yet components are still saved
-            // afterwards linking to an unsaved design ID.
-            if (frameDrawing == null)
-                return;
-            
             setout.Job.CopyFrom(job);
             setout.Number = elevation.Description;
             Client.Save(setout, "Imported From V6");
+
+            // The design is saved even with no frame drawing, since its components are saved
+            // afterwards; only the document is left out.
+            if (frameDrawing == null)
+                return;
 
             ObmeLor.Core.Document document = new ObmeLor.Core.Document();
             using (MemoryStream ms = new(frameDrawing.Data!))
