@@ -46,9 +46,8 @@ public class DynamicGridColumns : List<DynamicGridColumn>, IGlobalConfigurationS
                 }
             }
         }
-        // The cached column objects are appended as they are, not copied, so changing one changes
-        // it for every later caller.
-        AddRange(mycolumns);
+        // Copies of the cached columns are appended, so a caller's changes stay with its own list.
+        AddRange(mycolumns.Select(x => x.Copy()));
         return this;
     }
 
