@@ -386,6 +386,8 @@ namespace ObmeLor.DynamicGrid
                     .Add<IDigitalFormInstance>(x => x.ID)
                     .Add<IDigitalFormInstance>(x => x.Number)
                     .Add<IDigitalFormInstance>(x => x.Description)
+                    .Add<IDigitalFormInstance>(x => x.FormStarted)
+                    .Add<IDigitalFormInstance>(x => x.FormOpen)
                     .Add<IDigitalFormInstance>(x => x.FormCompleted)
                     .Add<IDigitalFormInstance>(x => x.FormData)
                     .Add<IDigitalFormInstance>(x => x.BlobData)
@@ -554,10 +556,9 @@ namespace ObmeLor.DynamicGrid
                 if (formInstance.FormStarted == DateTime.MinValue)
                 {
                     formInstance.FormStarted = form.FormStarted;
-                    // Open time is only added on the first save, when FormStarted is still
-                    // MinValue; later sessions overwrite nothing and add no time.
-                    formInstance.FormOpen += DateTime.Now - form.FormStarted;
                 }
+                // Every saved session adds its open time to the total.
+                formInstance.FormOpen += DateTime.Now - form.FormStarted;
 
                 // Values are read back from the grid after the dialog closes, so the window must
                 // stay alive until this call.
@@ -594,8 +595,8 @@ namespace ObmeLor.DynamicGrid
                     if (formInstance.FormStarted == DateTime.MinValue)
                     {
                         formInstance.FormStarted = form.FormStarted;
-                        formInstance.FormOpen += DateTime.Now - form.FormStarted;
                     }
+                    formInstance.FormOpen += DateTime.Now - form.FormStarted;
 
                     DigitalForm.SerializeFormData(formInstance, form.SaveValues());
                     // Result and data model are returned only on save or complete; otherwise the
