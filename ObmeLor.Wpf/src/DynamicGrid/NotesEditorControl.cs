@@ -187,6 +187,13 @@ public class NotesEditorControl : DynamicEditorControl<String[], NotesEditor>
             return [$"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {ClientFactory.UserID}: {History.Text}"];
         }
 
+        // An editable box over existing notes (AlwaysEnabled) returns its text, split back into
+        // the notes that FormatNotes joined.
+        if (!History.IsReadOnly && _value != null && _value.Length != 0)
+        {
+            return History.Text.Split("\n===================================\n");
+        }
+
         return _value;
     }
 
