@@ -110,11 +110,14 @@ namespace ObmeLor.DynamicGrid;
 
         private static void ToggleImages(DockPanel d)
         {
-            // Relies on the ticked image being added first and the unticked one last.
+            // Relies on the ticked image being added first and the unticked one last. Both are set
+            // from the ticked image's state before the flip, since the unticked one may already
+            // have followed the shared binding.
             var ticked = d.Children.OfType<Image>().First();
             var unticked = d.Children.OfType<Image>().Last();
-            ticked.Visibility = ticked.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
-            unticked.Visibility = unticked.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+            var wasTicked = ticked.Visibility == Visibility.Visible;
+            ticked.Visibility = wasTicked ? Visibility.Collapsed : Visibility.Visible;
+            unticked.Visibility = wasTicked ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private Image CreateImage(string mapping, ImageSource source,
