@@ -180,7 +180,7 @@ namespace ObmeLor.DynamicGrid
       filter.Property = "ID";
       filter.Operator = Operator.Includes;
       filter.Value = this.grid.SelectedRows.Select<CoreRow, Guid>(r => r.Get<Guid>("ID")).ToArray<Guid>();
-      Activator.CreateInstance(this.DataModelType, filter);
+      DynamicGridUtils.PrintMenu?.Invoke(sender as FrameworkElement, this.Type.Name + " Master List", (DataModel) Activator.CreateInstance(this.DataModelType, filter), true);
     }
 
     /// <summary>
