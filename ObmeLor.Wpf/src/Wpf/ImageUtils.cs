@@ -178,12 +178,12 @@ public static class ImageUtils
     }
     
     /// <summary>
-    /// The pixel data is always wrapped as 1 bit per pixel indexed regardless of the source format,
-    /// so the stride computed from the source's bits per pixel must match that layout for the copy
-    /// to be meaningful.
+    /// The source is converted to 32-bit BGRA first, so its pixels match the 32 bpp ARGB bitmap
+    /// they are wrapped in, whatever the source format.
     /// </summary>
     public static SysDrawing.Bitmap AsBitmap(this BitmapSource source)
     {
+        source = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
         int    width      = source.PixelWidth;
         int    height     = source.PixelHeight;
         // Stride is whole bytes per row: bits per pixel rounded up to bytes, times the width.
@@ -195,7 +195,7 @@ public static class ImageUtils
         {
             ptr = Marshal.AllocHGlobal(height * stride);
             source.CopyPixels(new Int32Rect(0, 0, width, height), ptr, height * stride, stride);
-            using var btm = new SysDrawing.Bitmap(width, height, stride, SysDrawImage2.PixelFormat.Format1bppIndexed, ptr);
+            using var btm = new SysDrawing.Bitmap(width, height, stride, SysDrawImage2.PixelFormat.Format32bppArgb, ptr);
             // The wrapper bitmap only points at the unmanaged buffer, so a copy is returned before
             // the finally block frees that buffer.
             return new SysDrawing.Bitmap(btm);
