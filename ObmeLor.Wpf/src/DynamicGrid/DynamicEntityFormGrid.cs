@@ -206,6 +206,8 @@ namespace ObmeLor.DynamicGrid
                 Columns.None<TForm>().Add(x => x.ID)
                     .Add(x => x.FormData)
                     .Add(x => x.BlobData)
+                    .Add(x => x.FormStarted)
+                    .Add(x => x.FormOpen)
                     .Add(x => x.FormCompleted)
                     .Add(x => x.FormCompletedBy.ID)
                     .Add(x => x.Form.ID)
