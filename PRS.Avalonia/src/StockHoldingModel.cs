@@ -63,8 +63,8 @@ namespace PRS.Avalonia
 
         /// <summary>
         /// Splits a holding into one allocation per requisition item from its movements, matching
-        /// on product, job, style, unit and unit size but not on location, since the movement rows
-        /// are only narrowed by the holding filter's locations.
+        /// on location, product, job, style, unit and unit size, since the movement rows are only
+        /// narrowed by the holding filter's locations.
         /// </summary>
         public StockTransactionAllocation[] GetAllocations(StockHoldingShell shell)
         {
@@ -76,6 +76,7 @@ namespace PRS.Avalonia
                 // Units of the group.
                 allocations = _movements.Rows
                     .Where(r =>
+                        r.Get<StockMovement, Guid>(c => c.Location.ID) == shell.LocationID &&
                         r.Get<StockMovement, Guid>(c => c.Product.ID) == shell.ProductID &&
                         r.Get<StockMovement, Guid>(c => c.Job.ID) == shell.JobID &&
                         r.Get<StockMovement, Guid>(c => c.Style.ID) == shell.StyleID &&

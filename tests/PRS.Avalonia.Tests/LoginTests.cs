@@ -19,13 +19,14 @@ namespace PRS.Avalonia.Tests;
 
 /// <summary>
 /// The client's start as Program.Main makes it, signing in to a server started here: a SQLite
-/// database with no licence (read-only, no ADMIN), whose one user, and that user's refusal of the
-/// Quotes module, are written into the file before the server starts.
+/// database with no licence (read-only, no ADMIN), whose one user, that user's refusal of the
+/// Quotes module and one product held in two bays are written into the file before the server
+/// starts.
 /// </summary>
 public class LoginTests
 {
     private const string Password = "secret";
-    private static int _port;
+    internal static int _port;
 
     public static AppBuilder BuildAvaloniaApp()
     {
@@ -49,7 +50,18 @@ public class LoginTests
             TestServer.Execute(connection, "INSERT INTO [User] ([ID], [UserID], [Password]) VALUES (@p0, @p1, @p2)", userID, "ALPHA", Password);
             TestServer.Execute(connection, "INSERT INTO [UserSecurityToken] ([ID], [User.ID], [Descriptor], [Enabled]) VALUES (@p0, @p1, @p2, @p3)",
                 Guid.NewGuid().ToString(), userID, new ViewMobileQuotingModule().Code, false);
+            // Five brackets received into bay L1 and three into L2.
+            TestServer.Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", ProductID.ToString(), "P1", "Bracket");
+            foreach (var (code, units) in new[] { ("L1", 5), ("L2", 3) })
+            {
+                var locationID = Guid.NewGuid().ToString();
+                TestServer.Execute(connection, "INSERT INTO [StockLocation] ([ID], [Code], [Description], [Active]) VALUES (@p0, @p1, @p2, @p3)", locationID, code, "Bay " + code, 1);
+                TestServer.Execute(connection, "INSERT INTO [StockMovement] ([ID], [Product.ID], [Location.ID], [Received], [Issued], [Date], [Type], [Dimensions.Value], [Dimensions.Quantity]) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)",
+                    Guid.NewGuid().ToString(), ProductID.ToString(), locationID, units, 0, DateTime.Today, "Receive", 1, 1);
+            }
         });
+
+    internal static readonly Guid ProductID = Guid.NewGuid();
 
     private static MainWindow? _window;
 
@@ -57,7 +69,7 @@ public class LoginTests
     /// The profile is entered in the Settings page and saved, which starts the login page as the
     /// app does; returns the page the login goes on to.
     /// </summary>
-    private static async Task<T> SignIn<T>(string url, string userID) where T : ViewModelBase
+    internal static async Task<T> SignIn<T>(string url, string userID) where T : ViewModelBase
     {
         _window ??= new MainWindow { DataContext = new MainViewModel() };
         _window.Show();

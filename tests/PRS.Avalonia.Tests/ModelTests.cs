@@ -1,0 +1,27 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using ObmeLor.Avalonia;
+using ObmeLor.Core;
+using PRS.Avalonia.Modules;
+using Selnoto.Classes;
+using Xunit;
+
+namespace PRS.Avalonia.Tests;
+
+/// <summary>
+/// The client's models and filters over what the server holds, signed in as the app is.
+/// </summary>
+public class ModelTests
+{
+    [AvaloniaFact]
+    public async Task AProductsHoldingsAcrossBaysAllocateOnlyTheirOwnBaysMovements()
+    {
+        await LoginTests.SignIn<HomePageViewModel>($"127.0.0.1:{LoginTests._port}", "ALPHA");
+        // As the product's details list its holdings.
+        var holdings = new StockHoldingModel(ViewModelBase.DataAccess, () => Filter<StockHolding>.Where(x => x.Product.ID).IsEqualTo(LoginTests.ProductID));
+        await holdings.RefreshAsync(true);
+
+        var l1 = holdings.Items.Single(x => x.LocationCode == "L1");
+        Assert.Equal(5, Assert.Single(holdings.GetAllocations(l1)).Quantity);
+    }
+}
