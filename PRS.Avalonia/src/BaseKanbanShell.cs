@@ -170,7 +170,7 @@ public abstract class BaseKanbanShell<TModel>
 
     /// <summary>
     /// Each property name must match a Map entry here, or Get and Set have no column to read or
-    /// write. PriorityColour has no entry.
+    /// write.
     /// </summary>
     protected override void ConfigureColumns(ShellColumns<TModel, Kanban> columns)
     {
@@ -196,6 +196,7 @@ public abstract class BaseKanbanShell<TModel>
             .Map(nameof(JobName), x => x.Job.Name)
             .Map(nameof(EquipmentID), x => x.Equipment.ID)
             .Map(nameof(EquipmentDescription), x => x.Equipment.Description)
+            .Map(nameof(PriorityColour), x => x.Priority.Colour)
             ;
     }
 

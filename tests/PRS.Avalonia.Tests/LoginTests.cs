@@ -20,8 +20,8 @@ namespace PRS.Avalonia.Tests;
 /// <summary>
 /// The client's start as Program.Main makes it, signing in to a server started here: a SQLite
 /// database with no licence (read-only, no ADMIN), whose one user, that user's refusal of the
-/// Quotes module and one product held in two bays are written into the file before the server
-/// starts.
+/// Quotes module, one task of a red priority and one product held in two bays are written into the
+/// file before the server starts.
 /// </summary>
 public class LoginTests
 {
@@ -50,6 +50,9 @@ public class LoginTests
             TestServer.Execute(connection, "INSERT INTO [User] ([ID], [UserID], [Password]) VALUES (@p0, @p1, @p2)", userID, "ALPHA", Password);
             TestServer.Execute(connection, "INSERT INTO [UserSecurityToken] ([ID], [User.ID], [Descriptor], [Enabled]) VALUES (@p0, @p1, @p2, @p3)",
                 Guid.NewGuid().ToString(), userID, new ViewMobileQuotingModule().Code, false);
+            var priorityID = Guid.NewGuid().ToString();
+            TestServer.Execute(connection, "INSERT INTO [KanbanPriority] ([ID], [Code], [Description], [Colour]) VALUES (@p0, @p1, @p2, @p3)", priorityID, "HIGH", "High", "#FFFF0000");
+            TestServer.Execute(connection, "INSERT INTO [Kanban] ([ID], [Number], [Title], [Priority.ID]) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid().ToString(), 1, "Urgent", priorityID);
             // Five brackets received into bay L1 and three into L2.
             TestServer.Execute(connection, "INSERT INTO [Product] ([ID], [Code], [Name]) VALUES (@p0, @p1, @p2)", ProductID.ToString(), "P1", "Bracket");
             foreach (var (code, units) in new[] { ("L1", 5), ("L2", 3) })

@@ -14,6 +14,16 @@ namespace PRS.Avalonia.Tests;
 public class ModelTests
 {
     [AvaloniaFact]
+    public async Task ATaskLoadsItsPriorityColour()
+    {
+        await LoginTests.SignIn<HomePageViewModel>($"127.0.0.1:{LoginTests._port}", "ALPHA");
+        var tasks = new KanbanModel(ViewModelBase.DataAccess, () => new Filter<Kanban>().All());
+        await tasks.RefreshAsync(true);
+
+        Assert.Equal("#FFFF0000", Assert.Single(tasks.Items).PriorityColour);
+    }
+
+    [AvaloniaFact]
     public async Task AProductsHoldingsAcrossBaysAllocateOnlyTheirOwnBaysMovements()
     {
         await LoginTests.SignIn<HomePageViewModel>($"127.0.0.1:{LoginTests._port}", "ALPHA");
