@@ -34,4 +34,19 @@ public class ModelTests
         var l1 = holdings.Items.Single(x => x.LocationCode == "L1");
         Assert.Equal(5, Assert.Single(holdings.GetAllocations(l1)).Quantity);
     }
+
+    [AvaloniaFact]
+    public async Task TheOverdueFilterListsALocationDueLaterTodayThatItsMarkerShowsOverdue()
+    {
+        await LoginTests.SignIn<HomePageViewModel>($"127.0.0.1:{LoginTests._port}", "ALPHA");
+        var selection = new StockLocationSelectionViewModel { Options = { DisplayStockTakeInfo = true } };
+        selection.Settings.StockTakeStatus = StockLocationStockTakeStatus.Overdue;
+        var location = selection.Locations.CreateItem();
+        location.Active = true;
+        location.StocktakeFrequency = StockTakeFrequency.Daily;
+        location.NextStocktake = DateTime.Today.AddDays(1).AddSeconds(-1);
+
+        Assert.Equal(Brushes.Orange, new StockLocationStockTakeColorConverter().Convert([location, selection], typeof(IBrush), null, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.True(selection.FilterShell(location));
+    }
 }

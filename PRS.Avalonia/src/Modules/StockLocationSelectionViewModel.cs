@@ -130,7 +130,7 @@ public partial class StockLocationSelectionViewModel : ModuleViewModel
             if (Settings.StockTakeStatus == StockLocationStockTakeStatus.Current && shell.StocktakeId != Guid.Empty)
                 return true;
             if (Settings.StockTakeStatus == StockLocationStockTakeStatus.Overdue &&
-                shell.StocktakeFrequency != StockTakeFrequency.None && shell.NextStocktake <= DateTime.Now)
+                shell.StocktakeFrequency != StockTakeFrequency.None && shell.NextStocktake.Date <= DateTime.Today)
                 return true;
             return false;
         }
