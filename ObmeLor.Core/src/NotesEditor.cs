@@ -5,9 +5,11 @@ public class NotesEditor : BaseEditor
     public bool AlwaysEnabled { get; set; }
 
     /// <summary>
-    /// Notes are joined with a line of equals signs.
+    /// The line of equals signs that notes are joined with.
     /// </summary>
-    public static string FormatNotes(string[] notes) => string.Join("\n===================================\n",notes);
+    public const string Separator = "\n===================================\n";
+
+    public static string FormatNotes(string[] notes) => string.Join(Separator,notes);
 
     protected override BaseEditor DoClone()
     {

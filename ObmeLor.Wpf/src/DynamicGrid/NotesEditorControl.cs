@@ -191,7 +191,7 @@ public class NotesEditorControl : DynamicEditorControl<String[], NotesEditor>
         // the notes that FormatNotes joined.
         if (!History.IsReadOnly && _value != null && _value.Length != 0)
         {
-            return History.Text.Split("\n===================================\n");
+            return History.Text.Split(NotesEditor.Separator);
         }
 
         return _value;
