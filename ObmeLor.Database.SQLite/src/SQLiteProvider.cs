@@ -1806,8 +1806,8 @@ public class SQLiteProvider : IProvider
     }
 
     /// <summary>
-    /// Adds a real property of the type to the column list. Returns true only when it was newly
-    /// added, so each condition operand is resolved at most once.
+    /// Adds a real property of the type to the column list. Returns true when the column is a
+    /// property, whether or not it was listed already, so each condition operand is resolved.
     /// </summary>
     private static bool CheckColumn(Type type, List<string> columns, string column)
     {
@@ -1816,8 +1816,8 @@ public class SQLiteProvider : IProvider
             if (!columns.Contains(column))
             {
                 columns.Add(column);
-                return true;
             }
+            return true;
         }
         return false;
     }

@@ -1,4 +1,5 @@
 using System.Data.SQLite;
+using System.Linq.Expressions;
 using ObmeLor.Clients;
 using ObmeLor.Core;
 using ObmeLor.Database;
@@ -25,6 +26,7 @@ public sealed class DatabaseFixture
         File = Path.Combine(folder, "test.dbs");
         StoreUtils.RegisterClasses();
         CoreUtils.RegisterClasses();
+        CoreUtils.RegisterClasses(typeof(ConditionRow).Assembly);
         SelnotoUtils.RegisterClasses();
         DbFactory.Stores = CoreUtils.TypeList(AppDomain.CurrentDomain.GetAssemblies(),
             type => type is { IsClass: true, IsAbstract: false, IsGenericType: false } && type.GetInterfaces().Contains(typeof(IStore))).ToArray();
@@ -46,6 +48,29 @@ public sealed class DatabaseFixture
             command.Parameters.AddWithValue(name, value);
         command.ExecuteNonQuery();
     }
+}
+
+/// <summary>
+/// The larger of Quantity and Limit, as a condition column.
+/// </summary>
+public class LargerOfQuantityAndLimit : ICondition<ConditionRow, int, int>
+{
+    public Expression<Func<ConditionRow, int>> Left => x => x.Quantity;
+    public Condition Condition => Condition.Greater;
+    public Expression<Func<ConditionRow, int>> Right => x => x.Limit;
+    public Expression<Func<ConditionRow, int>> True => x => x.Quantity;
+    public Expression<Func<ConditionRow, int>> False => x => x.Limit;
+    public ConditionType Type => default;
+}
+
+public class ConditionRow : Entity, IRemotable, IPersistent
+{
+    public int Quantity { get; set; }
+    public int Limit { get; set; }
+#pragma warning disable CS0612
+    [Condition(typeof(LargerOfQuantityAndLimit))]
+#pragma warning restore CS0612
+    public int Larger { get; set; }
 }
 
 public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFixture>
@@ -79,6 +104,17 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
             new SortOrder<Customer>(x => x.Name, SortDirection.Descending)).ToObjects<Customer>().ToArray();
 
         Assert.Equal(["Zenith", "Bolt"], customers.Select(x => x.Name));
+    }
+
+    [Fact]
+    public void AConditionColumnComparesFieldsThatAreAlsoQueried()
+    {
+        database.Insert("INSERT INTO [ConditionRow] ([ID], [Quantity], [Limit]) VALUES (@id, 3, 7)", ("@id", Guid.NewGuid().ToString()));
+
+        var row = ClientFactory.CreateClient<ConditionRow>().Query(null,
+            Columns.None<ConditionRow>().Add(x => x.Quantity).Add(x => x.Limit).Add(x => x.Larger)).ToObjects<ConditionRow>().Single();
+
+        Assert.Equal(7, row.Larger);
     }
 
     [Fact]
