@@ -13,6 +13,7 @@ namespace ObmeLor.IPC;
 internal static class LocalCache
 {
     public static string Password { get; set; }
+    public static bool UsePIN { get; set; }
 }
 
 public class IPCClient<TEntity> : SyncBaseClient<TEntity>
@@ -34,10 +35,12 @@ public class IPCClient<TEntity> : SyncBaseClient<TEntity>
             // Validation requests skip this so that re-login cannot recurse into itself.
             if (_pipe.Disconnected)
             {
-                // After a pipe loss, every request first logs in again with the cached password.
-                // This always uses the password path, even when the cached value came from a PIN
-                // login.
-                ClientFactory.Validate(ClientFactory.UserID, LocalCache.Password, default(Guid));
+                // After a pipe loss, every request first logs in again with the cached password,
+                // or with the cached PIN when that is what signed in.
+                if (LocalCache.UsePIN)
+                    ClientFactory.Validate(LocalCache.Password, default(Guid));
+                else
+                    ClientFactory.Validate(ClientFactory.UserID, LocalCache.Password, default(Guid));
             }    
         }
         
@@ -117,6 +120,7 @@ public class IPCClient<TEntity> : SyncBaseClient<TEntity>
             {
                 // Stored only on success; a PIN login stores the PIN here.
                 LocalCache.Password = password;
+                LocalCache.UsePIN = usePin;
                 
                 return new ValidationData(response.ValidationStatus, response.UserID, response.UserGuid,
                     response.SecurityID, response.Session, response.Recipient2FA, response.PasswordExpiration);
