@@ -96,8 +96,11 @@ namespace ObmeLor.Mail
                     if (string.IsNullOrWhiteSpace(MailboxUserName))
                     {
                         // With neither domain nor user name given, the process's own Windows
-                        // identity is used and no server address is set.
+                        // identity is used at the configured host; binding the inbox checks it.
                         Service.UseDefaultCredentials = true;
+                        if (!string.IsNullOrWhiteSpace(MailboxHost))
+                            Service.Url = new Uri($"https://{MailboxHost}:{(MailboxPort == 0 ? 443 : MailboxPort)}/EWS/Exchange.asmx");
+                        Folder.Bind(Service, WellKnownFolderName.Inbox).GetAwaiter().GetResult();
                     }
                     else
                     {

@@ -53,6 +53,7 @@ public class MailTests
     {
         // No Exchange server can be reached here: the sign-in check fails, and so does a send.
         Assert.False(new ExchangeMailer { MailboxHost = "localhost", MailboxUserName = "fred", MailboxPassword = "secret" }.Connect());
+        Assert.False(new ExchangeMailer().Connect());
         ICoreMailer mailer = new ExchangeMailer { MailboxHost = "localhost", MailboxDomain = "example", MailboxUserName = "fred" };
         Assert.True(mailer.Connect());
         var message = mailer.CreateMessage();
