@@ -210,9 +210,9 @@ public static class DxfUtils
     
     public static Result<Bitmap, Exception> DXFToBitmap(string filename, DxfImportSettings settings = null)
     {
-        using FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
         try
         {
+            using FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
             return Result.Ok(ProcessImage(stream, settings));
         }
         catch (Exception ex)

@@ -125,4 +125,16 @@ public class DxfLoadingTests
 
         AssertRectangle(0, -5, 22, 17, DxfUtils.CalculateDxfSize(data));
     }
+
+    [Fact]
+    public void DxfToBitmapReportsAMissingFileAsAnError()
+    {
+        string? reported = null;
+        DxfUtils.OnProcessError += message => reported = message;
+
+        var result = DxfUtils.DXFToBitmap(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dxf"));
+
+        Assert.False(result.IsOK);
+        Assert.NotNull(reported);
+    }
 }
