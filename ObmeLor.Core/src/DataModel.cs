@@ -228,12 +228,12 @@ public abstract class DataModel : IDataModel
         requiredQueries?.TryGetValue(tableName, out queryDef);
         Filter<TType>? userFilter = queryDef?.Filter as Filter<TType>;
 
-        // A caller's filter is ANDed onto the table's stored filter. When the stored filter
-        // exists, And changes that stored object in place.
+        // A caller's filter is ANDed onto a copy of the table's stored filter, so the stored
+        // filter stays as it was for the next load.
         if (userFilter is not null)
         {
             if (filter is not null)
-                filter.And(userFilter);
+                filter = filter.Cast<TType>().And(userFilter);
             else
                 filter = userFilter;
         }

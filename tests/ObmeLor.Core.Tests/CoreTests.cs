@@ -98,6 +98,22 @@ public class CoreTests
         Assert.Equal("(UserID eq 'fred')", subQuery.GetFilter()!.ToString());
     }
 
+    private class UserModel : DataModel
+    {
+        public override string Name => "Users";
+    }
+
+    [Fact]
+    public void LoadingAModelWithACallerFilterKeepsTheStoredFilter()
+    {
+        var model = new UserModel();
+        var query = new DataModelQueryDef<User>(Filter<User>.Where(x => x.Logins).IsEqualTo(5), null!, null!);
+        // No client is set, so each load stops at the query after its filters are built.
+        Assert.ThrowsAny<Exception>(() => model.LoadModel(["User"], query));
+        Assert.Equal("No client type has been set", Assert.ThrowsAny<Exception>(() => model.LoadModel(["User"], query)).Message);
+        Assert.Empty(model.ModelTables.Single(x => x.Key == "User").Value.Filter!.Ands);
+    }
+
     [Fact]
     public void AListHoldingANullSurvivesTheBinaryRoundTrip()
     {
