@@ -252,7 +252,7 @@ public abstract class DataModel : IDataModel
                 .Invoke(this, new object?[] { relation, requiredQueries })
                 as Filter<TType>;
             if (filter is not null)
-                filter.And(newFilter);
+                filter = filter.Cast<TType>().And(newFilter);
             else
                 filter = newFilter;
         }

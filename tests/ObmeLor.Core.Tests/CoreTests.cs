@@ -115,6 +115,15 @@ public class CoreTests
     }
 
     [Fact]
+    public void LoadingAModelKeepsTheStoredFilterOfAChildTable()
+    {
+        var model = new UserModel();
+        model.AddChildTable<CompanyInformation, Document>(x => x.Logo.ID, x => x.ID, Filter<Document>.Where(x => x.FileName).IsEqualTo("logo.png"), childalias: "Logos");
+        Assert.ThrowsAny<Exception>(() => model.LoadModel(["Logos"]));
+        Assert.Empty(model.ModelTables.Single(x => x.Key == "Logos").Value.Filter!.Ands);
+    }
+
+    [Fact]
     public void AListHoldingANullSurvivesTheBinaryRoundTrip()
     {
         var filter = new Filter<User>(x => x.UserID).InList(new[] { "fred", null });
