@@ -28,8 +28,8 @@ namespace ObmeLor.Core
         public bool Enabled
         {
             get => _enabled == 0;
-            // Setting false twice needs setting true twice; each setter call adjusts the counter
-            // by one.
+            // Setting false twice needs setting true twice; setting true on an enabled list
+            // leaves it enabled.
             set
             {
                 if (value)
@@ -231,9 +231,9 @@ namespace ObmeLor.Core
         /// <returns></returns>
         public FluentList<T> EndUpdate()
         {
-            // The counter is not floored at zero, so an extra EndUpdate makes Enabled false until
-            // a matching BeginUpdate.
-            _enabled -= 1;
+            // The counter is floored at zero, so an extra EndUpdate leaves the list enabled.
+            if (_enabled > 0)
+                _enabled -= 1;
             return Changed();
         }
         

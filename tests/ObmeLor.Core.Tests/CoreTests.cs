@@ -135,6 +135,17 @@ public class CoreTests
     }
 
     [Fact]
+    public void EnablingAnEnabledFluentListKeepsItRaisingChanges()
+    {
+        var list = new FluentList<int>();
+        var changes = 0;
+        list.OnChanged += (_, _) => changes++;
+        list.Enabled = true;
+        list.Add(1);
+        Assert.Equal((true, 1), (list.Enabled, changes));
+    }
+
+    [Fact]
     public void EditorColumnsHoldEachRequiredPropertyOnce()
     {
         var columns = new Columns<User>(ColumnTypeFlags.EditorColumns);
