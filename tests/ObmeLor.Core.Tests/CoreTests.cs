@@ -146,6 +146,12 @@ public class CoreTests
     }
 
     [Fact]
+    public void TheNonSimpleCipherDecryptsWhatItEncrypts()
+    {
+        Assert.Equal("fred", Encryption.Decrypt(Encryption.Encrypt("fred", "secret"), "secret", false));
+    }
+
+    [Fact]
     public void EditorColumnsHoldEachRequiredPropertyOnce()
     {
         var columns = new Columns<User>(ColumnTypeFlags.EditorColumns);
