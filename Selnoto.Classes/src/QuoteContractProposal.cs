@@ -55,9 +55,8 @@ namespace Selnoto.Classes
 
             public override Columns<QuoteContractProposal> DefineFilterColumns()
             {
-                // No columns of this record are needed to build the filter beyond those it reads
-                // from the rows passed in.
-                return new Columns<QuoteContractProposal>(ColumnTypeFlags.None);
+                // The filter reads Contract.Quote.ID from the rows passed in, so it must be loaded.
+                return new Columns<QuoteContractProposal>(ColumnTypeFlags.None).Add(x => x.Contract.Quote.ID);
             }
         }
 

@@ -211,6 +211,23 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void AContractProposalsLookupListsTheProposalsOfItsContractsQuote()
+    {
+        var (quote, contract, proposal, row) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid(), Guid.NewGuid());
+        database.Insert("INSERT INTO [QuoteContract] ([ID], [Quote.ID]) VALUES (@id, @quote)", ("@id", contract), ("@quote", quote));
+        database.Insert("INSERT INTO [QuoteProposal] ([ID], [Quote.ID]) VALUES (@id, @quote)", ("@id", proposal.ToString()), ("@quote", quote));
+        database.Insert("INSERT INTO [QuoteContractProposal] ([ID], [Contract.ID]) VALUES (@id, @contract)", ("@id", row.ToString()), ("@contract", contract));
+
+        // The editor loads the row with the columns that the Proposal lookup's filter asks for.
+        var columns = LookupFactory.DefineLookupFilterColumns<QuoteContractProposal, QuoteProposal, QuoteProposalLink>(x => x.Proposal);
+        var item = ClientFactory.CreateClient<QuoteContractProposal>().Query(Filter<QuoteContractProposal>.Where(x => x.ID).IsEqualTo(row),
+            columns.Add(x => x.ID)).ToObjects<QuoteContractProposal>().Single();
+        var filter = LookupFactory.DefineLookupFilter<QuoteContractProposal, QuoteProposal, QuoteProposalLink>(x => x.Proposal, item);
+
+        Assert.Equal([proposal], ClientFactory.CreateClient<QuoteProposal>().Query(filter, Columns.None<QuoteProposal>().Add(x => x.ID)).ToObjects<QuoteProposal>().Select(x => x.ID));
+    }
+
+    [Fact]
     public void ReadOnlyModeRefusesSavesAndDeletesAfterTheStoreRulesRun()
     {
         var client = ClientFactory.CreateClient<TaxCode>();
