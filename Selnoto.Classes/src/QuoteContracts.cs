@@ -50,9 +50,8 @@ namespace Selnoto.Classes
 
             public override Columns<QuoteContract> DefineFilterColumns()
             {
-                // The filter is built from items[0].Quote.Job.ID, but only the primary key is
-                // asked for here.
-                return new Columns<QuoteContract>(ColumnTypeFlags.IncludeID);
+                // The filter is built from items[0].Quote.Job.ID, so it is loaded with the primary key.
+                return new Columns<QuoteContract>(ColumnTypeFlags.IncludeID).Add(x => x.Quote.Job.ID);
             }
         }
         
