@@ -530,7 +530,7 @@ namespace ObmeLor.DynamicGrid
             String inputFile = Path.GetTempFileName();
             File.WriteAllBytes(inputFile, data);
 
-            byte[] result = new byte[] { };
+            byte[] result = data;
             // The version arguments are placeholders. Only the 64-bit DLL name is used to locate
             // Ghostscript.
             var x = new GhostscriptVersionInfo(new Version(0, 0, 0), "gsdll64.dll", "", 0);
@@ -568,7 +568,7 @@ namespace ObmeLor.DynamicGrid
                 catch (Exception exception)
                 {
                     // A Ghostscript failure is only written to the console. The method then
-                    // returns an empty array, which LoadPDF caches and then does not display.
+                    // returns the input unchanged, so LoadPDF carries on with the downloaded PDF.
                     Console.WriteLine(exception.Message);
                 }
                 finally
