@@ -323,10 +323,7 @@ public partial class ReservationManagementHoldingsGrid : UserControl, INotifyPro
                     holdingsID, holdingsJob?.JobNumber ?? "", holdingsJob?.Name ?? ""
                 ) { AlreadyAllocated = true };
 
-                // Requisitioned stock is summed in raw movement units, while the other groups use
-                // converted units; these totals are not on the same scale when a conversion
-                // applies.
-                DistributeItems(holdingsMvts, item.Style.ID, holdingsModel, x => x.Movement.Units);
+                DistributeItems(holdingsMvts, item.Style.ID, holdingsModel, x => x.ConvertedUnits);
 
                 if (!holdingsModel.Empty)
                     redList.Add(holdingsModel);
