@@ -64,7 +64,7 @@ namespace PrivaTor
 
         /// <summary>
         /// Loaded once when the panel is constructed; null when no employee is linked to the
-        /// current user, which empties every folder and leaves create actions dereferencing null.
+        /// current user, which empties every folder.
         /// </summary>
         private readonly Employee me = new Client<Employee>().Load(Filter<Employee>.Where(x => x.User.ID).IsEqualTo(ClientFactory.UserGuid)).FirstOrDefault();
 
@@ -122,8 +122,9 @@ namespace PrivaTor
             if (!(item is Notification notification))
                 return;
 
-            // New notifications always record the current employee as sender.
-            notification.Sender.ID = me.ID;
+            // New notifications record the current employee as sender; with none linked the sender
+            // stays blank and validation refuses the save.
+            notification.Sender.ID = me?.ID ?? Guid.Empty;
         }
 
         /// <summary>
