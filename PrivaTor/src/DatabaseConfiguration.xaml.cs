@@ -391,13 +391,16 @@ public partial class DataBaseConfiguration : ThemableWindow
 
         var profiles = Profiles.ItemsSource as ObservableCollection<string>;
         var index = profiles.IndexOf(_current);
+        // Replacing the selected entry clears the selection, and Profiles_SelectionChanged then
+        // sets _current to null, so the old name is kept for the link below.
+        var oldName = _current;
         profiles[index] = ProfileName.Text;
 
         // A desktop link is named after the profile, so renaming moves it: the old .lnk is removed
         // and a new one is made with the new name in its /profile argument.
-        if (_current != null && ShortcutExists(_current))
+        if (oldName != null && ShortcutExists(oldName))
         {
-            DeleteShortcut(_current);
+            DeleteShortcut(oldName);
             CreateShortcut(ProfileName.Text);
         }
 
