@@ -87,7 +87,8 @@ public partial class V6ElevationSelection : Window
         if (row == null)
             return;
         
-        _project = Projects.Items[row.Index];
+        // A copy, so a variation's quote ID set below stays off the listed project.
+        _project = Projects.Items[row.Index].Clone();
         
         var variations = _client.GetVariations( _project );
         // The empty ID stands for the main quote, and it is placed first in the list.
