@@ -188,6 +188,8 @@ namespace PrivaTor
             {
                 packetStageFilter = packetStageFilter.And(x => x.Parent.ManufacturingTemplate.ID).IsEqualTo(_selectedTemplate);
             }
+            packetStageFilter = packetStageFilter.TextSearch(_search, x => x.Parent.ManufacturingTemplate.Code, x => x.Parent.Setout.Job.JobNumber,
+                x => x.Parent.Setout.Number, x => x.Parent.Serial, x => x.Parent.Title);
 
             Progress.SetMessage("Retrieving History (10%) ...");
             // LinkValid with Guid.Empty is used for the "All Employees" choice, with the employee
