@@ -271,9 +271,10 @@ namespace PrivaTor
                         : Client.Query(Filter<Document>.Where(x => x.ID).InList(ids.ToArray())).ToArray<Document>();
                 }
 
-                // Starts at 1, the first factory after "All Sections", so a saved factory that is
-                // not found still falls back to a factory entry if there is one.
-                int iCurrentImage = 1;
+                // A saved "All Sections" (Guid.Empty) starts at 0; otherwise at 1, the first factory
+                // after "All Sections", so a saved factory that is not found still falls back to a
+                // factory entry if there is one.
+                int iCurrentImage = settings.FactoryID == Guid.Empty ? 0 : 1;
                 foreach (var Factory in Data.Factories)
                 {
                     // Factories are de-duplicated by name; a later factory with the same name gets
