@@ -451,8 +451,9 @@ namespace PrivaTor
                             // is 1.
                             var multiplier = 1 - (customerpricing?.Discount ?? 0) / 100;
                                 
-                            // Items with no matching chargeable instance, or whose product no
-                            // longer loads, fall back to a mark-up on the item's current cost.
+                            // Items with no matching chargeable instance fall back to a mark-up
+                            // on the product's nett cost, or on the item's current cost when the
+                            // product no longer loads.
                             if (instance != null && productitem != null)
                             {
 
@@ -480,7 +481,7 @@ namespace PrivaTor
                             }
                             else
                             {
-                                product.Cost = product.Cost * ((product.Product.DefaultMarkUp + 100) / 100) * multiplier;
+                                product.Cost = (productitem?.NettCost ?? product.Cost) * ((product.Product.DefaultMarkUp + 100) / 100) * multiplier;
                             }
                         }
 
