@@ -410,6 +410,7 @@ namespace PrivaTor
                                 Columns.None<Product>()
                                     .Add(x => x.ID)
                                     .Add(x => x.NettCost)
+                                    .Add(x => x.DefaultMarkUp)
                                     .Add(x => x.Supplier.ID)
                                     .Add(x => x.Supplier.Supplier.ID)),
 
@@ -481,7 +482,7 @@ namespace PrivaTor
                             }
                             else
                             {
-                                product.Cost = (productitem?.NettCost ?? product.Cost) * ((product.Product.DefaultMarkUp + 100) / 100) * multiplier;
+                                product.Cost = (productitem?.NettCost ?? product.Cost) * (((productitem?.DefaultMarkUp ?? product.Product.DefaultMarkUp) + 100) / 100) * multiplier;
                             }
                         }
 
