@@ -205,23 +205,35 @@ public abstract class Shell<TParent, TEntity> : INotifyPropertyChanged, IShell, 
     
     /// <summary>
     /// Static, so the column map is built once per closed generic type, on the first instance that
-    /// asks, and shared by all instances.
+    /// asks, and shared by all instances. Models load on several threads, so the map is built under
+    /// a lock, and other threads wait until it is complete.
     /// </summary>
     private static ShellColumns<TParent, TEntity>? _columns;
+
+    private static readonly object _columnsLock = new();
+
+    private static volatile bool _columnsConfigured;
     
     public ShellColumns<TParent, TEntity> Columns
     {
         get
         {
-            if (_columns == null)
+            if (!_columnsConfigured)
             {
-                _columns = new ShellColumns<TParent, TEntity>();
-                // ID is mapped before the subclass columns so it always takes index 0.
-                _columns.Map("ID", x => x.ID);
-                ConfigureColumns(_columns);
+                lock (_columnsLock)
+                {
+                    if (_columns == null)
+                    {
+                        _columns = new ShellColumns<TParent, TEntity>();
+                        // ID is mapped before the subclass columns so it always takes index 0.
+                        _columns.Map("ID", x => x.ID);
+                        ConfigureColumns(_columns);
+                        _columnsConfigured = true;
+                    }
+                }
             }
 
-            return _columns;
+            return _columns!;
         }
     }
 
