@@ -72,8 +72,8 @@ namespace PRS.Avalonia
         
         public TransportStatus Connect(string[] urls, CancellationToken ct = default)
         {
-            // Only a connected previous transport is disconnected; its handlers stay attached and
-            // it is then dropped.
+            // Only a connected previous transport is disconnected; it is then dropped, and its late
+            // close no longer reaches this layer.
             if (_transport?.IsConnected() ?? false)
                 _transport.Disconnect();
             
@@ -85,9 +85,10 @@ namespace PRS.Avalonia
             {
                 DoConnected();
             };
-            _transport.OnClose += (_, _) =>
+            _transport.OnClose += (transport, _) =>
             {
-                DoDisconnected();
+                if (ReferenceEquals(transport, _transport))
+                    DoDisconnected();
             };
             _transport.OnException += (_, e) =>
             {
