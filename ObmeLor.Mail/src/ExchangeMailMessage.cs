@@ -27,7 +27,8 @@ namespace ObmeLor.Mail
 
         public void Save()
         {
-            Message.Save();
+            // The save is waited for, so a failure is raised instead of returning as if stored.
+            Message.Save().GetAwaiter().GetResult();
         }
 
         public string ID

@@ -63,6 +63,7 @@ public class MailTests
         message.To = ["jane@example.com"];
         message.Body = "Please find the invoice attached.";
         Assert.ThrowsAny<Exception>(() => mailer.SendMessage(message));
+        Assert.ThrowsAny<Exception>(() => message.Save());
 
         // A message read from the mailbox holds its attachments itself.
         var received = new Microsoft.Exchange.WebServices.Data.EmailMessage(null);
