@@ -161,7 +161,9 @@ namespace ObmeLor.Mail
                     msg.BccRecipients.AddRange(message.BCC.Select(x => new EmailAddress(x)));
 
                 msg.Subject = message.Subject;
-                msg.Body = new MessageBody(BodyType.Text, message.Body);
+                msg.Body = new MessageBody(message.IsHTML ? BodyType.HTML : BodyType.Text, message.Body);
+                foreach (Tuple<string, byte[]> attachment in message.Attachments)
+                    msg.Attachments.AddFileAttachment(attachment.Item1, attachment.Item2);
                 // The send is waited for, so a failure is raised instead of returning true.
                 msg.SendAndSaveCopy().GetAwaiter().GetResult();
                 success = true;
