@@ -94,9 +94,10 @@ namespace ObmeLor.Mail
 
         public string Body
         {
-            // Converts the MessageBody to a string on read, and a string becomes a body on write.
+            // Converts the MessageBody to a string on read, and a string becomes a body on write,
+            // keeping the body type already set.
             get { return Message.Body; }
-            set { Message.Body = value; }
+            set { Message.Body = new MessageBody(Message.Body?.BodyType ?? BodyType.Text, value); }
         }
 
         public IEnumerable<Tuple<string, byte[]>> Attachments

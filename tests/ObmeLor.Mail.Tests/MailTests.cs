@@ -62,6 +62,7 @@ public class MailTests
         Assert.Equal(("fred@example.com", true), (message.From, message.IsHTML));
         message.To = ["jane@example.com"];
         message.Body = "Please find the invoice attached.";
+        Assert.True(message.IsHTML);
         Assert.ThrowsAny<Exception>(() => mailer.SendMessage(message));
         Assert.ThrowsAny<Exception>(() => message.Save());
 
