@@ -236,6 +236,9 @@ namespace ObmeLor.Mail
 
             if (!folder.IsOpen)
                 folder.Open(FolderAccess.ReadWrite);
+            // Save replaces that copy with the message as it now stands, so an edited draft keeps
+            // its changes.
+            message.Save();
             folder.SetFlags(message.UniqueID, MessageFlags.Draft, true);
             // Expunge permanently removes anything in the Drafts folder already flagged Deleted,
             // not just this message.
