@@ -9,7 +9,7 @@ using ObmeLor.Core;
 namespace ObmeLor.Mail
 {
     /// <summary>
-    /// A UniqueID of MinValue marks a message that does not yet exist on the server.
+    /// A UniqueID of Invalid marks a message that does not yet exist on the server.
     /// </summary>
     public class IMAPMailMessage : ICoreMailMessage, ICoreMailSummary
     {
@@ -64,7 +64,7 @@ namespace ObmeLor.Mail
         public void Save()
         {
             //if this is a move, delete the original
-            if (UniqueID != UniqueId.MinValue)
+            if (UniqueID != UniqueId.Invalid)
                 Folder.SetFlags(UniqueID, MessageFlags.Deleted, true);
 
             //add the new message
@@ -175,7 +175,7 @@ namespace ObmeLor.Mail
         {
             //Move the email to this folder, before it's saved
 
-            if (UniqueID == UniqueId.MinValue)
+            if (UniqueID == UniqueId.Invalid)
                 //this hasn't been saved, so just add it to the dest folder
                 UniqueID = to.Append(Message).Value;
             else

@@ -74,7 +74,7 @@ namespace ObmeLor.Mail
 
         protected override IMAPMailMessage DoCreateMessage()
         {
-            return new IMAPMailMessage(null, UniqueId.MinValue, new MimeMessage());
+            return new IMAPMailMessage(null, UniqueId.Invalid, new MimeMessage());
         }
 
         protected override IMAPMailFolder DoFindFolder(IMAPMailFolder parent, string name)

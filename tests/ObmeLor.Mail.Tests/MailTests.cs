@@ -40,7 +40,7 @@ public class MailTests
         var builder = new BodyBuilder { TextBody = "Please find the invoice attached." };
         builder.Attachments.Add("Invoice 42.pdf", new byte[] { 1, 2, 3 });
         var mime = new MimeMessage { Body = builder.ToMessageBody() };
-        var message = new IMAPMailMessage(null!, MailKit.UniqueId.MinValue, mime);
+        var message = new IMAPMailMessage(null!, MailKit.UniqueId.Invalid, mime);
         Assert.Equal(("Please find the invoice attached.", false), (message.Body, message.IsHTML));
 
         message.Body = "Invoice 42 attached.";
