@@ -569,9 +569,9 @@ public class SQLiteProvider : IProvider
         
         if (o is string[] arr)
         {
-            // An empty array, or one whose first element is blank, is stored as NULL regardless of
+            // An empty array, or one whose elements are all blank, is stored as NULL regardless of
             // convertToNull.
-            if (arr.Length == 0 || string.IsNullOrWhiteSpace(arr[0]))
+            if (arr.All(string.IsNullOrWhiteSpace))
             {
                 return DBNull.Value;
             }

@@ -107,6 +107,19 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void AStringArrayWhoseFirstElementIsBlankKeepsItsLaterElements()
+    {
+        var id = Guid.NewGuid();
+        database.Insert("INSERT INTO [Kanban] ([ID], [Notes]) VALUES (@id, @notes)",
+            ("@id", id.ToString()), ("@notes", SQLiteProvider.Encode(new[] { "", "Call the site" }, typeof(string[]))));
+
+        var kanban = ClientFactory.CreateClient<Kanban>().Query(Filter<Kanban>.Where(x => x.ID).IsEqualTo(id),
+            Columns.None<Kanban>().Add(x => x.Notes)).ToObjects<Kanban>().Single();
+
+        Assert.Equal(["", "Call the site"], kanban.Notes);
+    }
+
+    [Fact]
     public void AConditionColumnComparesFieldsThatAreAlsoQueried()
     {
         database.Insert("INSERT INTO [ConditionRow] ([ID], [Quantity], [Limit]) VALUES (@id, 3, 7)", ("@id", Guid.NewGuid().ToString()));
