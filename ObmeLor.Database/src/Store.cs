@@ -302,28 +302,29 @@ public class Store<T> : IStore<T>
                 var prefix = autoInc.AutoIncrementPrefix() ?? "";
                 String runningKey = null;
                 // The running maximum is cached only for unfiltered numbering, keyed "<entity
-                // name>|<prefix>". With a filter, the maximum is read from the database on every
-                // call.
+                // name>|<prefix>". The stored maximum is read on every call, as codes are also
+                // written elsewhere; the cached one still counts, as a save that has numbered its
+                // entities may not have stored them yet.
                 if (autofilter is null)
                     runningKey = $"{CoreUtils.EntityName(typeof(T))}|{prefix}";
                 // The lock keeps two saves from reading the same maximum and handing out the same
                 // code.
                 lock (_stringAutoIncMax)
                 {
-                    if (runningKey is null || !_stringAutoIncMax.TryGetValue(runningKey, out var max))
-                    {
-                        // Only existing values made of the prefix followed by digits count toward
-                        // the maximum.
-                        var query = (autofilter ?? new Filter<T>().All()).And(new Filter<T>(prop.Name).Regex($"^{prefix}\\d+$"));
-                        var result = Provider.Query(query, Columns.None<T>().Add(prop.Name), null, null, false, false);
-                        // The prefix is stripped and the rest parsed. For example, prefix "INV"
-                        // and value "INV0042" give 42.
-                        var numeric = result.ExtractValues<T, String>(autoInc.AutoIncrementField()).Select(x => x.Substring(prefix.Length)).Where(x => int.TryParse(x, out _)).Select(int.Parse).ToArray();
-                        if (numeric.Any())
-                            max = numeric.Max();
-                        else
-                            max = autoInc.AutoIncrementDefault() - 1;
-                    }
+                    int max;
+                    // Only existing values made of the prefix followed by digits count toward
+                    // the maximum.
+                    var query = (autofilter ?? new Filter<T>().All()).And(new Filter<T>(prop.Name).Regex($"^{prefix}\\d+$"));
+                    var result = Provider.Query(query, Columns.None<T>().Add(prop.Name), null, null, false, false);
+                    // The prefix is stripped and the rest parsed. For example, prefix "INV"
+                    // and value "INV0042" give 42.
+                    var numeric = result.ExtractValues<T, String>(autoInc.AutoIncrementField()).Select(x => x.Substring(prefix.Length)).Where(x => int.TryParse(x, out _)).Select(int.Parse).ToArray();
+                    if (numeric.Any())
+                        max = numeric.Max();
+                    else
+                        max = autoInc.AutoIncrementDefault() - 1;
+                    if (runningKey is not null && _stringAutoIncMax.TryGetValue(runningKey, out var cached))
+                        max = Math.Max(max, cached);
                     foreach (var item in items)
                     {
                         // Each item takes the next number in list order. For example, with max 42
@@ -332,7 +333,7 @@ public class Store<T> : IStore<T>
                         prop.SetValue(item, prefix + string.Format(autoInc.AutoIncrementFormat(), max));
                     }
                     // The last number handed out is kept so the next unfiltered save continues
-                    // from it without querying.
+                    // from it even before this save is stored.
                     if (runningKey is not null)
                         _stringAutoIncMax[runningKey] = max;
                 }

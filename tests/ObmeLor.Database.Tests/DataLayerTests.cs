@@ -186,6 +186,21 @@ public class DataLayerTests(DatabaseFixture database) : IClassFixture<DatabaseFi
     }
 
     [Fact]
+    public void NumberingCountsCodesStoredByAnotherProcessAfterItsLastNumber()
+    {
+        var client = ClientFactory.CreateClient<QuoteDiagram>();
+        var first = new QuoteDiagram();
+        Assert.Throws<DbLockedException>(() => client.Save(first, ""));
+        database.Insert("INSERT INTO [QuoteDiagram] ([ID], [Number]) VALUES (@id, @number)",
+            ("@id", Guid.NewGuid().ToString()), ("@number", $"{int.Parse(first.Number) + 1:D4}"));
+
+        var second = new QuoteDiagram();
+        Assert.Throws<DbLockedException>(() => client.Save(second, ""));
+
+        Assert.Equal($"{int.Parse(first.Number) + 2:D4}", second.Number);
+    }
+
+    [Fact]
     public void UnsettingTheOnlyDefaultKanbanPriorityKeepsItDefault()
     {
         database.Insert("INSERT INTO [KanbanPriority] ([ID], [IsDefault]) VALUES (@id, 1)", ("@id", Guid.NewGuid().ToString()));
