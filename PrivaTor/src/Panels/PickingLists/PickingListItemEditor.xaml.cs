@@ -409,17 +409,19 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
     
     private void SaveAllocations()
     {
-        // The quantity is read before the loop, because the loop overwrites Item.Quantity with the
-        // first source's issue.
+        // The quantity and requisition are read before the loop, because the loop overwrites
+        // Item.Quantity with the first source's issue and may give Item that source's requisition.
         double remaining = Item.Quantity;
+        Guid requisition = Item.JobRequisitionItem.ID;
         
         List<PickingListItem> items = new List<PickingListItem>();
         
         foreach (StockSelectionItem allocation in Allocations.Items.Where(x => !CoreUtils.IsEffectivelyEqual(x.Issued, 0, CoreUtils.TOLERANCE)))
         {
             // The first chosen source reuses the edited line itself, so its ID is kept. Every
-            // later source becomes a new line that copies the original's fields.
+            // later source becomes a new line that copies the original's fields and requisition.
             PickingListItem item = (items.Count == 0) ? Item : CopyPickingListItem();
+            item.JobRequisitionItem.ID = requisition;
             
             item.Location.CopyFrom(allocation.Holding.Location);
             item.Cost = allocation.Holding.AverageValue;
@@ -449,6 +451,7 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
             item.Location.CopyFrom(new StockLocationLink());
             item.SourceJRI.CopyFrom(new JobRequisitionItemLink());
             item.Job.CopyFrom(new JobLink());
+            item.JobRequisitionItem.ID = requisition;
             item.Quantity = remaining;
             item.Done = false;
             items.Add(item);
@@ -715,8 +718,10 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
         Item.Cost = StockHolding.AverageValue;
         Item.EditType = PickingListItemEditType.Source;
         
-        // Item.Quantity is read here, before the first record replaces it with its taken amount.
+        // Item.Quantity and its requisition are read here, before the first record replaces the
+        // quantity with its taken amount and may give Item that record's requisition.
         double remaining = Item.Quantity;
+        Guid requisition = Item.JobRequisitionItem.ID;
         
         List<PickingListItem> items = new List<PickingListItem>();
         
@@ -737,6 +742,7 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
                 };
                 item.Image.CopyFrom(Item.Image);
                 item.JobRequisitionItem.CopyFrom(Item.JobRequisitionItem);
+                item.JobRequisitionItem.ID = requisition;
                 item.Product.CopyFrom(Item.Product);
                 item.Style.CopyFrom(Item.Style);
                 item.Location.CopyFrom(Item.Location);
@@ -778,6 +784,7 @@ public partial class PickingListItemEditor : INotifyPropertyChanged
             };
             item.Image.CopyFrom(Item.Image);
             item.JobRequisitionItem.CopyFrom(Item.JobRequisitionItem);
+            item.JobRequisitionItem.ID = requisition;
             item.Product.CopyFrom(Item.Product);
             item.Style.CopyFrom(Item.Style);
             item.Dimensions.CopyFrom(Item.Dimensions, true);
