@@ -495,9 +495,7 @@ namespace ObmeLor.DynamicGrid
                                         $"<freetext date=\"D:{DateTime.Now:yyyyMMddHHmmss}+08'00'\"");
                                 }
 
-                                // Every '&' is replaced with '+' before import, and this also
-                                // affects legitimate entities in the XFDF.
-                                LoadAnnotation(doc, ann.Data.Replace("&", "+"), ann.ID);
+                                LoadAnnotation(doc, ann.Data, ann.ID);
                             }
                         }
                         catch (Exception e)
