@@ -73,7 +73,7 @@ namespace PRS.Avalonia
         public TransportStatus Connect(string[] urls, CancellationToken ct = default)
         {
             // Only a connected previous transport is disconnected; it is then dropped, and its late
-            // close no longer reaches this layer.
+            // close no longer reaches this layer, so a connect that fails reports the drop itself.
             if (_transport?.IsConnected() ?? false)
                 _transport.Disconnect();
             
@@ -101,7 +101,11 @@ namespace PRS.Avalonia
             
             // An empty URL list never attempts a connection.
             if (urls.Length == 0)
+            {
+                if (IsConnected)
+                    DoDisconnected();
                 return TransportStatus.BadConfiguration;
+            }
             
             try
             {
@@ -119,7 +123,11 @@ namespace PRS.Avalonia
             }
             
             if (!_transport.IsConnected())
+            {
+                if (IsConnected)
+                    DoDisconnected();
                 return TransportStatus.NoConnection;
+            }
             return TransportStatus.OK;
         }
 
